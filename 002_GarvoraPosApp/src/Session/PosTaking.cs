@@ -1,0 +1,83 @@
+using Garvora.Core.Models;
+using Garvora.Core.Support;
+using Garvora.Device;
+using Garvora.Orders.Hall;
+using Garvora.Orders.Taking;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.Scan;
+using Garvora.Pos.Taking;
+using Garvora.Scan;
+
+namespace Garvora.Pos.App.Session;
+
+public sealed class PosTaking : IPosTaking
+{
+    readonly PosShell _shell;
+    IDisposable? _scanClaim;
+
+    public PosTaking(PosShell shell)
+    {
+        _shell = shell;
+        var s = shell.Session;
+        Controller = s.Controller;
+        Host = new TakingHost(Controller,
+            checkoutBusy: () => shell.Checkout?.IsPaying ?? false,
+            orderMonitorItems: () => s.Monitor.Orders.Orders,
+            orderNumberAt: s.Monitor.OrderFolder,
+            acceptChecks: (orderId, folder) => shell.Checkout?.HandOverAfterPay(orderId, folder));
+        VoidGate = new TakingVoidGate(ApproveAsync);
+        // Voids and line moves both ask for approval as ApprovalKind.VoidLine.
+        Controller.VoidGate = VoidGate.GateAsync;
+        Controller.MoveApproval = ApproveAsync;
+        // Read on every call, so an operator must be set whenever void permissions are asked.
+        Controller.VoidPermissions = () => TakingApprovals.ToTaking(s.Operator.Value!.Permissions);
+        MoveLines = TakingMoveLines.For(Controller, MoveLinesTexts.From(s.Text),
+            readOnly: () => OrdersStrings.NoStaffAccess, toast: s.ShowFlash,
+            offline: e => s.Log.Warn("taking", "перенос позиций", e));
+    }
+
+    public PosOrderController Controller { get; }
+    public TakingHost Host { get; }
+    public TakingVoidGate VoidGate { get; }
+    public TakingMoveLines MoveLines { get; }
+    public TakingScreenOptions Options { get; } = TakingScreenOptions.Pos;
+
+    public PosSession Session => _shell.Session;
+
+    async Task<ReceiptApproval?> ApproveAsync(string detail) => TakingApprovals.ToTaking(await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.VoidLine, detail));
+
+    public void NewTicket() => Host.NewTicket();
+    public void StartOrderAt(TableCode table, string locationId) => Host.StartOrderAt(table, locationId);
+    public void OpenOrder(OrderSummary order) => Host.OpenOrder(order);
+    public void HandOverAfterPay(OrderSummary order) => Host.HandOverAfterPay(order);
+    public void StartExchange(string refundReceiptId) => Host.StartExchange(refundReceiptId);
+    public Task<ScanFeedback> HandleScanAsync(string code) => Host.HandleScanAsync(code, Session.Life);
+
+    public void AttachScans(Action<ScanFeedback> show)
+    {
+        // A second call keeps the first claim and its feedback callback; the new callback is
+        // ignored until DetachScans.
+        if (_scanClaim != null) return;
+        // Scanner events arrive off the UI thread, so each scan is handled on the shell
+        // dispatcher.
+        _scanClaim = _shell.Scans.Claim(e => DispatcherCompat.BeginInvoke(_shell.Dispatcher, () => ScanAsync(PosScanInput.CodeOf(e), show)));
+    }
+
+    async Task ScanAsync(string code, Action<ScanFeedback> show)
+    {
+        // Blank codes and scans made while any sheet is open are dropped, not queued.
+        if (string.IsNullOrWhiteSpace(code) || _shell.HasSheets) return;
+        try { show(await HandleScanAsync(code)); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { Session.Log.Warn("taking", "скан в чек", ex); }
+    }
+
+    /// <summary>
+    /// Clearing the claim lets a later AttachScans claim the scanner again.
+    /// </summary>
+    public void DetachScans() { _scanClaim?.Dispose(); _scanClaim = null; }
+}

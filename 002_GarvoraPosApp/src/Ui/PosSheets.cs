@@ -1,0 +1,193 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Automation;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using System.Linq;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Paper;
+
+namespace Garvora.Pos.App.Ui;
+
+/// <summary>
+/// A sheet that participates in the workstation keyboard's hardware-Back chain.
+/// <see cref="OnEnter"/> / <see cref="OnBack"/> run while the sheet is topmost;
+/// returning <c>false</c> lets the host apply its fallback.
+/// </summary>
+public interface IPosSheet
+{
+    /// <summary>A hardware Enter while the sheet is topmost. Return <c>true</c> when consumed.</summary>
+    bool OnEnter() => false;
+
+    /// <summary>Hardware Back. Return <c>true</c> when the sheet handled it, else runs the host fallback.</summary>
+    bool OnBack() => false;
+
+    /// <summary>Invoked once when the sheet is closed.</summary>
+    void OnClosed()
+    {
+    }
+
+    /// <summary>
+    /// Whether the user may dismiss this sheet himself — a close button, <c>Esc</c>, Back.
+    /// </summary>
+    bool CanDismiss => true;
+
+    /// <summary>Whether the sheet stays on top while it is on screen.</summary>
+    bool StaysOnTop => false;
+}
+
+/// <summary>
+/// The cashier's modal surface — a panel with a title and a small <c>×</c>,
+/// a body that scrolls when asked to, and an optional footer.
+/// </summary>
+public static class PosSheet
+{
+    public static UserControl Frame(string title, Control body, Action close,
+        string? testId = null, Control? footer = null, string? closeTestId = null,
+        Control? headerExtra = null, bool scroll = true, bool closable = true)
+    {
+        // The button is always built and only hidden, so the header always has two children for
+        // Split.
+        var closeButton = Ux.IconButton("\uF36A", PosAppStrings.PosCancel, closeTestId, close);
+        closeButton.IsVisible = closable;
+        var header = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        header.Children.Add(Ux.SheetTitle(title));
+        if (headerExtra is not null)
+        {
+            header.Children.Add(headerExtra);
+        }
+        var top = Ux.Split(header, closeButton);
+        top.Margin = new Thickness(16, 12, 8, 4);
+
+        // Header and footer size to their content, and the body takes the remaining height. This
+        // keeps the footer pinned while the body scrolls.
+        var panel = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,*,Auto")
+        };
+        panel.Children.Add(top);
+        var inner = new Border
+        {
+            Child = body,
+            Padding = new Thickness(16, 4, 16, 16)
+        };
+        // Only a sheet whose body must never scroll its own buttons away asks to stand still.
+        Control scroller = inner;
+        // Horizontal scrolling is disabled, so the body is measured at the sheet's width instead
+        // of growing sideways.
+        if (scroll)
+        {
+            scroller = new ScrollViewer
+            {
+                Content = inner,
+                VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
+            };
+        }
+        Grid.SetRow(scroller, 1);
+        panel.Children.Add(scroller);
+        if (footer is not null)
+        {
+            var foot = new Border
+            {
+                Child = footer,
+                Padding = new Thickness(16, 8, 16, 12),
+                BorderThickness = new Thickness(0, 1, 0, 0)
+            };
+            Ux.Res(foot, Border.BorderBrushProperty, "Pos.Divider");
+            Grid.SetRow(foot, 2);
+            panel.Children.Add(foot);
+        }
+        Ux.Res(panel, Panel.BackgroundProperty, "Pos.BgPanel");
+        Ux.Res(panel, TextElement.ForegroundProperty, "Pos.TextPrimary");
+        // The sheet container is neither focusable nor a tab stop, so keyboard focus goes to its
+        // content.
+        var sheet = new UserControl
+        {
+            Content = panel,
+            IsTabStop = false,
+            Focusable = false
+        };
+        if (testId is not null)
+        {
+            AutomationProperties.SetAutomationId(sheet, testId);
+        }
+        // The automation name is always the title. The automation id is set only when one is
+        // given.
+        AutomationProperties.SetName(sheet, title);
+        KeepFocus(sheet);
+        return sheet;
+    }
+
+    internal static void KeepFocus(Control sheet)
+    {
+        // When keyboard focus leaves the open sheet and lands nowhere, bring it back
+        // to the sheet's first focusable control.
+        sheet.PropertyChanged += (_, e) =>
+        {
+            // Only a loss of focus-within (new value false) triggers the check.
+            if (e.Property != InputElement.IsKeyboardFocusWithinProperty
+                || e.GetNewValue<bool>()) return;
+            // Deferred to Input priority so any focus move still in progress can finish before the
+            // check.
+            Dispatcher.UIThread.Post(() =>
+            {
+                // Rechecked after the post, because the sheet may have closed or focus may have
+                // returned meanwhile.
+                if (!sheet.IsAttachedToVisualTree() || sheet.IsKeyboardFocusWithin)
+                {
+                    return;
+                }
+                var focused = TopLevel.GetTopLevel(sheet)?.FocusManager?
+                    .GetFocusedElement() as Visual;
+                // Focus that moved to another live control is left alone. Focus is pulled back
+                // only when nothing, the window itself, or a detached element holds it.
+                if (focused is null || focused is TopLevel || !focused.IsAttachedToVisualTree())
+                {
+                    FocusFirst(sheet);
+                }
+            }, DispatcherPriority.Input);
+        };
+    }
+
+    public static void FocusFirst(Control root)
+    {
+        // Takes the first element in visual-tree order that is focusable, a tab stop, enabled and
+        // visible. If none exists, the root itself is focused.
+        if (root.GetVisualDescendants().OfType<InputElement>()
+            .FirstOrDefault(x => x.Focusable && x.IsTabStop
+                && x.IsEffectivelyEnabled && x.IsEffectivelyVisible) is { } input)
+        {
+            input.Focus(NavigationMethod.Tab);
+            return;
+        }
+        root.Focus();
+    }
+
+    private static bool IsAttachedToVisualTree(this Visual v) => TopLevel.GetTopLevel(v) is not null;
+
+    /// <summary>A right-aligned action row (Cancel, then OK) for a sheet footer.</summary>
+    public static Control Actions(params Control[] buttons)
+    {
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        foreach (var b in buttons)
+        {
+            // Every button gets the 8-unit left gap, including the first.
+            b.Margin = new Thickness(8, 0, 0, 0);
+            row.Children.Add(b);
+        }
+        return row;
+    }
+}
