@@ -1,0 +1,29 @@
+namespace Garvora.Core.Support;
+
+/// <summary>Уровень строки журнала.</summary>
+public enum CoreLogLevel
+{
+    Debug,
+    Info,
+    Warn,
+    Error,
+}
+
+/// <summary>Журнал ядра: одна точка записи, приёмник решает сам, куда и как писать.</summary>
+public interface ICoreLog
+{
+    void Write(CoreLogLevel level, string category, string message, Exception? error = null);
+}
+
+/// <summary>Короткие формы записи по уровню.</summary>
+public static class CoreLogExtensions
+{
+    public static void Info(this ICoreLog log, string category, string message, Exception? error = null)
+        => log.Write(CoreLogLevel.Info, category, message, error);
+
+    public static void Warn(this ICoreLog log, string category, string message, Exception? error = null)
+        => log.Write(CoreLogLevel.Warn, category, message, error);
+
+    public static void Error(this ICoreLog log, string category, string message, Exception? error = null)
+        => log.Write(CoreLogLevel.Error, category, message, error);
+}
