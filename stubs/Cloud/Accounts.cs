@@ -42,6 +42,7 @@ internal sealed class Accounts
             .ToList();
         _file = file;
         _ttl = ttl;
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         _sessions = File.Exists(file) ? JsonSerializer.Deserialize<List<TokenSession>>(File.ReadAllText(file))! : new();
     }
 
@@ -51,6 +52,13 @@ internal sealed class Accounts
     public Staff? ByEmail(string? email) =>
         Staff.FirstOrDefault(s => string.Equals(s.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>Prints a line to the console and appends it to cloud.log beside auth.json.</summary>
+    private void Say(string line)
+    {
+        Console.WriteLine("[cloud-stub] " + line);
+        lock (_gate) File.AppendAllText(Path.Combine(Path.GetDirectoryName(_file)!, "cloud.log"), line + "\n");
+    }
+
     private static string Random(int bytes) => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(bytes));
 
     /// <summary>Issues a one-time code for a staff e-mail and prints it (the stand-in for the mail).</summary>
@@ -59,7 +67,7 @@ internal sealed class Accounts
         if (ByEmail(email) is not { } staff) return false;
         var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
         lock (_gate) _codes[staff.Email] = (staff.Email, code, DateTimeOffset.UtcNow.AddMinutes(10));
-        Console.WriteLine($"[cloud-stub] код входа для {staff.Email}: {code}");
+        Say($"код входа для {staff.Email}: {code}");
         return true;
     }
 
@@ -86,7 +94,7 @@ internal sealed class Accounts
         };
         var deviceCode = Random(16);
         lock (_gate) _devices[deviceCode] = grant;
-        Console.WriteLine($"[cloud-stub] код устройства ({asWho}): {grant.UserCode}");
+        Say($"код устройства ({asWho}): {grant.UserCode}");
         return (deviceCode, grant.UserCode);
     }
 

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
 
-public static class CloudStub
+public static class CloudServer
 {
     public static async Task Main(string[] args)
     {
