@@ -45,14 +45,3 @@ public sealed class LinuxSecretsTests : IDisposable
         Assert.Equal("2", store.Read("b"));
     }
 }
-
-internal sealed class NullLog : ICoreLog
-{
-    public static readonly NullLog Instance = new();
-    public readonly List<string> Lines = new();
-
-    public void Write(CoreLogLevel level, string category, string message, Exception? error = null)
-    {
-        lock (Lines) Lines.Add($"{level} [{category}] {message}");
-    }
-}
