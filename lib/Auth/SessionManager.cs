@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Auth.Storage;
+using Garvora.Core.Config;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
 
@@ -29,7 +30,10 @@ public sealed class SessionManager
     private readonly ICoreLog _log;
     private readonly SemaphoreSlim _refresh = new(1, 1);
     private readonly CloudStorage _storage;
-    private Brand? _brand;
+    /// <summary>До первого входа: адресов нет.</summary>
+    private static readonly BrandConfig NoBrand = new("", BrandCircuit.Garvora, "", "", "", "", "", "", "");
+
+    private BrandConfig? _brand;
 
     internal SessionManager(ISecretStore secrets, AuthGateway gateway, AuthContour contour, HttpClient http, ICoreLog log)
     {
@@ -44,7 +48,10 @@ public sealed class SessionManager
     public TokenStore Tokens { get; }
 
     /// <summary>Бренд текущего входа; до входа — пустой.</summary>
-    public Brand Brand => _brand ?? Brand.None;
+    public BrandConfig Brand => _brand ?? NoBrand;
+
+    /// <summary>Контур бренда текущего входа.</summary>
+    public BrandCircuit CurrentCircuit => Brand.Circuit;
 
     public string WsUrl => Brand.WsUrl;
 
@@ -72,7 +79,7 @@ public sealed class SessionManager
     public async Task RestoreAsync(CancellationToken ct = default)
     {
         Tokens.Load();
-        _brand = Read<Brand>(BrandSecret);
+        _brand = Read<BrandConfig>(BrandSecret);
         RetainedIdentity = Read<SessionIdentity>(IdentitySecret);
         if (Tokens.Current is not { } t)
         {
@@ -135,7 +142,7 @@ public sealed class SessionManager
         => Task.FromResult(Tokens.Current?.OwnerId);
 
     /// <summary>Бренд входа; не сохранённый — спрашивается у облака.</summary>
-    public async Task<Brand> BrandAsync(CancellationToken ct = default)
+    public async Task<BrandConfig> BrandAsync(CancellationToken ct = default)
     {
         if (_brand is null && Tokens.Current is not null)
         {
@@ -184,7 +191,9 @@ public sealed class SessionManager
 
     private void SaveBrand(JsonNode json)
     {
-        _brand = Brand.From(json);
+        string S(string name) => (string?)json[name] ?? "";
+        _brand = new BrandConfig(S("domain"), Enum.TryParse<BrandCircuit>(S("circuit"), true, out var circuit) ? circuit : BrandCircuit.Garvora,
+            S("apiBase"), S("wsUrl"), S("storageBase"), S("dataBucket"), S("ordersBucket"), S("imagesBase"), S("adminWebBase"));
         _secrets.Write(BrandSecret, JsonSerializer.Serialize(_brand));
     }
 

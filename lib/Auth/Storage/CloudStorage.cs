@@ -9,7 +9,7 @@ namespace Garvora.Auth.Storage;
 public sealed record StorageObject(string Key, long Size, string ETag);
 
 /// <summary>
-/// Хранилище бакетов бренда (<see cref="Brand.StorageBase"/>): чтение, запись и список по ключам от имени
+/// Хранилище бакетов бренда (<see cref="Garvora.Core.Config.BrandConfig.StorageBase"/>): чтение, запись и список по ключам от имени
 /// текущего входа. Ошибка ответа — <see cref="HttpRequestException"/> с кодом (см. <see cref="StorageErrors"/>).
 /// </summary>
 public sealed partial class CloudStorage
