@@ -24,7 +24,7 @@ internal sealed class RpcStore(string root)
     }
 
     /// <summary>Stores one call and answers the stored record (with its number "seq").</summary>
-    public JsonObject Append(string name, JsonNode? body, Staff staff)
+    public JsonObject Append(string name, JsonNode? body, Staff? staff)
     {
         lock (_gate)
         {
@@ -32,7 +32,7 @@ internal sealed class RpcStore(string root)
             {
                 ["seq"] = Read(name).Count + 1,
                 ["at"] = DateTimeOffset.UtcNow.ToString("O"),
-                ["staff"] = staff.Id,
+                ["staff"] = staff?.Id,
                 ["body"] = body?.DeepClone(),
             };
             Directory.CreateDirectory(root);
@@ -47,6 +47,10 @@ internal sealed class RpcStore(string root)
             accounts.Check(req) is { } staff
                 ? Results.Json(Append(name, await AuthRoutes.Body(req), staff))
                 : Results.Unauthorized());
+
+        // Error reports come before sign-in too: kept as the "telemetry" journal.
+        app.MapPost("/api/telemetry", async (HttpRequest req) =>
+            Results.Json(Append("telemetry", await AuthRoutes.Body(req), accounts.Check(req))));
 
         app.MapGet("/api/rpc/{name}", (HttpRequest req, string name, int? after) =>
             accounts.Check(req) is null

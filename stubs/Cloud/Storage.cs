@@ -85,6 +85,13 @@ internal static class StorageRoutes
             return Results.Bytes(bytes, "application/octet-stream");
         });
 
+        // Update feed and packages ({ApiBase}/updates/{app}/linux/{channel}/latest.json): objects of the
+        // garvora-updates bucket, put there with PUT /s3/garvora-updates/…; read without sign-in.
+        app.MapGet("/api/updates/{**key}", (string key) =>
+            buckets.PathOf("garvora-updates", key) is { } path && File.Exists(path)
+                ? Results.File(path, key.EndsWith(".json") ? "application/json" : "application/octet-stream")
+                : Results.NotFound());
+
         app.MapPut("/s3/{bucket}/{**key}", async (HttpRequest req, HttpResponse res, string bucket, string key) =>
         {
             if (!Allowed(req, bucket)) return Results.Unauthorized();
