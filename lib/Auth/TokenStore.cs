@@ -31,8 +31,27 @@ public sealed class TokenStore(ISecretStore secrets)
 {
     internal const string Name = "auth.tokens";
 
-    /// <summary>Действующий вход; null — не вошли.</summary>
-    public TokenSet? Current { get; private set; }
+    private TokenSet? _current;
+    private bool _loaded;
+
+    /// <summary>Действующий вход; null — не вошли. До первого чтения берётся из хранилища (так выход до
+    /// восстановления, <c>--sign-out</c>, отзывает сохранённый вход в облаке).</summary>
+    public TokenSet? Current
+    {
+        get
+        {
+            if (!_loaded)
+            {
+                Load();
+            }
+            return _current;
+        }
+        private set
+        {
+            _current = value;
+            _loaded = true;
+        }
+    }
 
     internal void Load()
     {

@@ -1,6 +1,7 @@
 // Stand-in for the Garvora cloud: staff sign-in (one-time code printed to the console), the brand it hands
-// back (every address points at this program), bucket storage on disk, the WebSocket feed and a generic RPC
-// store. Not the real service; it only lets the till's own code run against something on this machine.
+// back (every address points at this program), bucket storage on disk, the WebSocket feed, a generic RPC
+// store, the error-report journal and the update feed. Not the real service; it only lets the till's own code
+// run against something on this machine.
 using System.Net;
 using System.Text.Json.Nodes;
 
