@@ -103,4 +103,30 @@ public sealed class SignInTests : IAsyncLifetime
         Assert.Equal("own-1", till.Sessions.RetainedIdentity?.OwnerId);
         Assert.False(await till.Sessions.IsSignedInAsync());
     }
+
+    [Fact]
+    public async Task DeviceCodeApprovedAtTheCloudSignsInWithTheDeclaredPlace()
+    {
+        await StartCloudAsync();
+        var till = Till();
+        var flow = new SignInFlow(new AuthServicesSignInBackend(till, "windows", null), SignInOptions.Staff with { DeviceCodeAs = ["device", "self"] });
+        SignedInEvent? signedIn = null;
+        flow.SignedIn += e => signedIn = e;
+
+        var shown = new TaskCompletionSource();
+        flow.Changed += () => { if (flow.Step == SignInStep.Device) shown.TrySetResult(); };
+        var polling = flow.StartDeviceAsync("self");
+        await shown.Task;
+        using var http = new HttpClient();
+        var approve = await http.PostAsync(flow.Device!.VerificationUri, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["user_code"] = flow.Device.UserCode, ["email"] = "cashier@example.test", ["location"] = "loc-1",
+        }));
+        approve.EnsureSuccessStatusCode();
+        await polling;
+
+        Assert.Equal(SignInVia.DeviceGrant, signedIn?.Via);
+        Assert.Equal(new DeviceSignIn("self", "loc-1", null), signedIn?.Device);
+        Assert.Equal("cashier@example.test", till.Sessions.Tokens.Current?.Email);
+    }
 }
