@@ -50,7 +50,7 @@ public sealed class AuthGateway
         {
             response = await _http.PostAsJsonAsync(Cloud + path, body, ct).ConfigureAwait(false);
         }
-        catch (HttpRequestException e)
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             throw new AuthException(AuthError.Network, "облако недоступно", e);
         }
@@ -131,7 +131,7 @@ public sealed class AuthGateway
         {
             return JsonNode.Parse(await _http.GetStringAsync(Cloud + "/brand", ct).ConfigureAwait(false))!;
         }
-        catch (HttpRequestException e)
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             throw new AuthException(AuthError.Network, "облако недоступно", e);
         }

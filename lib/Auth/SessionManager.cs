@@ -34,6 +34,7 @@ public sealed class SessionManager
     private static readonly BrandConfig NoBrand = new("", BrandCircuit.Garvora, "", "", "", "", "", "", "");
 
     private BrandConfig? _brand;
+    private bool _brandLoaded;
 
     internal SessionManager(ISecretStore secrets, AuthGateway gateway, AuthContour contour, HttpClient http, ICoreLog log)
     {
@@ -48,7 +49,18 @@ public sealed class SessionManager
     public TokenStore Tokens { get; }
 
     /// <summary>Бренд текущего входа; до входа — пустой.</summary>
-    public BrandConfig Brand => _brand ?? NoBrand;
+    public BrandConfig Brand
+    {
+        get
+        {
+            if (!_brandLoaded)
+            {
+                _brand = Read<BrandConfig>(BrandSecret);
+                _brandLoaded = true;
+            }
+            return _brand ?? NoBrand;
+        }
+    }
 
     /// <summary>Контур бренда текущего входа.</summary>
     public BrandCircuit CurrentCircuit => Brand.Circuit;
@@ -80,6 +92,7 @@ public sealed class SessionManager
     {
         Tokens.Load();
         _brand = Read<BrandConfig>(BrandSecret);
+        _brandLoaded = true;
         RetainedIdentity = Read<SessionIdentity>(IdentitySecret);
         if (Tokens.Current is not { } t)
         {
@@ -144,7 +157,7 @@ public sealed class SessionManager
     /// <summary>Бренд входа; не сохранённый — спрашивается у облака.</summary>
     public async Task<BrandConfig> BrandAsync(CancellationToken ct = default)
     {
-        if (_brand is null && Tokens.Current is not null)
+        if (Brand == NoBrand && Tokens.Current is not null)
         {
             SaveBrand(await _gateway.BrandAsync(ct));
         }
@@ -194,6 +207,7 @@ public sealed class SessionManager
         string S(string name) => (string?)json[name] ?? "";
         _brand = new BrandConfig(S("domain"), Enum.TryParse<BrandCircuit>(S("circuit"), true, out var circuit) ? circuit : BrandCircuit.Garvora,
             S("apiBase"), S("wsUrl"), S("storageBase"), S("dataBucket"), S("ordersBucket"), S("imagesBase"), S("adminWebBase"));
+        _brandLoaded = true;
         _secrets.Write(BrandSecret, JsonSerializer.Serialize(_brand));
     }
 
