@@ -177,7 +177,7 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
         Session.Capture = CaptureMode switch
         {
             HidCaptureMode.Always => true,
-            HidCaptureMode.Never => false,
+            HidCaptureMode.Off => false,
             _ => !IsTextInputFocused(),
         };
 
@@ -203,7 +203,19 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
         if (Session.FlushIfIdle(_mono()) is { } scan) Emit(scan);
     }
 
-    private void Emit(HidScan scan)
+    /// <summary>
+    /// Ends the pending keys with an Enter that reached the window before this receiver and hands
+    /// the scan to <paramref name="input"/> first; false when the keys made no scan.
+    /// </summary>
+    public bool CompleteOnEnter(IHidDirectInput input)
+    {
+        if (Session.OnKey(new HidKey("Enter", null, false, false, false), _mono()).Scan is not { } scan) return false;
+        _idle.Stop();
+        Emit(scan, input);
+        return true;
+    }
+
+    private void Emit(HidScan scan, IHidDirectInput? direct = null)
     {
         // Manual takeover built the whole string itself — there is no echo to remove.
         if (!scan.Manual && StripScanFromField) StripFromFocusedField(scan.Raw);
@@ -214,7 +226,7 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
             Via = "hid",
             HidTiming = scan.Timing,
         };
-        _sink?.Invoke(evt);
+        if (direct?.OnHidScan(evt) != true) _sink?.Invoke(evt);
         Scanned?.Invoke(evt);
     }
 
@@ -262,5 +274,5 @@ public enum HidCaptureMode
     Always,
 
     /// <summary>Never.</summary>
-    Never,
+    Off,
 }
