@@ -3,7 +3,6 @@ using Garvora.Auth;
 using Garvora.Auth.Screens;
 using Garvora.CloudStub;
 using Garvora.Platform.Linux.Secrets;
-using Garvora.Tests.Platform;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
