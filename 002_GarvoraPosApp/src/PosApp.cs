@@ -140,7 +140,7 @@ public sealed class PosApp : Application
 
             // A null result means the resource monitor did not start, so nothing is attached or
             // stopped.
-            var resources = PosResources.Start(shell.Layout.Cache, log, System.Environment.GetEnvironmentVariable, DBusAddress.System);
+            var resources = PosResources.Start(shell.Layout.Cache, log, System.Environment.GetEnvironmentVariable, Address.System);
             if (resources is not null)
             {
                 PosResources.Attach(window, resources, System.Environment.GetEnvironmentVariable);

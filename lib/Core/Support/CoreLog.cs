@@ -13,9 +13,16 @@ public enum CoreLogLevel
 public interface ICoreLog
 {
     void Write(CoreLogLevel level, string category, string message, Exception? error = null);
+
+    void Info(string category, string message, Exception? error = null) => Write(CoreLogLevel.Info, category, message, error);
+
+    void Warn(string category, string message, Exception? error = null) => Write(CoreLogLevel.Warn, category, message, error);
+
+    void Error(string category, string message, Exception? error = null) => Write(CoreLogLevel.Error, category, message, error);
 }
 
-/// <summary>Короткие формы записи по уровню.</summary>
+/// <summary>Короткие формы записи по уровню для переменных класса-журнала (у них члены интерфейса
+/// по умолчанию не видны) и для явного вызова.</summary>
 public static class CoreLogExtensions
 {
     public static void Info(this ICoreLog log, string category, string message, Exception? error = null)
