@@ -100,8 +100,8 @@ public sealed class DecodedBudgetLedger(long budgetBytes)
 
     /// <summary>
     /// Записывает картинку под <paramref name="key"/> с её настоящим размером. False — заявка уже
-    /// закрыта, ключ занят без <paramref name="replace"/>, или размер не поместился в бюджет по
-    /// заявке, выданной в его пределах.
+    /// закрыта, ключ занят без <paramref name="replace"/>, или картинка вышла больше заявки,
+    /// выданной в пределах бюджета, и больше в него не помещается.
     /// </summary>
     public bool Commit(DecodeReservation reservation, string key, long measuredBytes, bool replace)
     {
@@ -120,7 +120,7 @@ public sealed class DecodedBudgetLedger(long budgetBytes)
             }
 
             var already = existing?.Bytes ?? 0;
-            if (!reservation.Overflow && _resident - already + _inflight + measuredBytes > _budget)
+            if (!reservation.Overflow && measuredBytes > reservation.Bytes && _resident - already + _inflight + measuredBytes > _budget)
             {
                 return false;
             }
