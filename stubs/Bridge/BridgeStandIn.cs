@@ -1,0 +1,249 @@
+// Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
+// A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
+// certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
+// numbered in order, drawer kicks). Loopback only.
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Garvora.BridgeStandIn;
+
+/// <summary>Settings of the stand-in: arguments first, then environment, then defaults.</summary>
+public sealed record BridgeOptions
+{
+    /// <summary>LAN port (TLS, pairing required); 9101 is the documented default, 0 picks a free port.</summary>
+    public int Port { get; init; } = 9101;
+    /// <summary>Port of the local plain-HTTP endpoint on 127.0.0.1 (no pairing); null means none.</summary>
+    public int? LocalPort { get; init; }
+    public string DataDir { get; init; } = Path.Combine(Path.GetTempPath(), "garvora-bridge");
+    /// <summary>Weight on the scale, grams; the file <c>scale-grams</c> in the data folder overrides it.</summary>
+    public int WeightGrams { get; init; }
+    /// <summary>Card charges of this amount or more are declined.</summary>
+    public decimal? DeclineOver { get; init; }
+    public bool DeclineAll { get; init; }
+    /// <summary>Make a new certificate at start even if one is kept.</summary>
+    public bool NewCertificate { get; init; }
+
+    public static BridgeOptions Parse(string[] args)
+    {
+        string? Arg(string name, string env)
+        {
+            var i = Array.IndexOf(args, name);
+            return i >= 0 && i + 1 < args.Length ? args[i + 1] : Environment.GetEnvironmentVariable(env);
+        }
+        var o = new BridgeOptions();
+        if (Arg("--port", "GARVORA_BRIDGE_PORT") is { } port) o = o with { Port = int.Parse(port) };
+        if (Arg("--local-port", "GARVORA_BRIDGE_LOCAL_PORT") is { } local) o = o with { LocalPort = int.Parse(local) };
+        if (Arg("--data", "GARVORA_BRIDGE_DATA") is { } data) o = o with { DataDir = data };
+        if (Arg("--weight-g", "GARVORA_BRIDGE_WEIGHT_G") is { } weight) o = o with { WeightGrams = int.Parse(weight) };
+        if (Arg("--decline-over", "GARVORA_BRIDGE_DECLINE_OVER") is { } over)
+            o = o with { DeclineOver = decimal.Parse(over, System.Globalization.CultureInfo.InvariantCulture) };
+        return o with { DeclineAll = args.Contains("--decline-all"), NewCertificate = args.Contains("--new-cert") };
+    }
+}
+
+/// <summary>The stand-in server. Start, read <see cref="Pin"/> and <see cref="Port"/>, dispose to stop.</summary>
+public sealed class BridgeStandIn : IAsyncDisposable
+{
+    private readonly BridgeOptions _o;
+    private readonly object _gate = new();
+    private readonly HashSet<string> _tokens;
+    private X509Certificate2 _cert;
+    private WebApplication? _app;
+    private int _weightGrams;
+
+    public BridgeStandIn(BridgeOptions options)
+    {
+        _o = options;
+        Directory.CreateDirectory(_o.DataDir);
+        _weightGrams = _o.WeightGrams;
+        _cert = _o.NewCertificate || !File.Exists(CertPath) ? MakeCertificate() : LoadCertificate();
+        _tokens = File.Exists(TokensPath)
+            ? JsonSerializer.Deserialize<HashSet<string>>(File.ReadAllText(TokensPath)) ?? new()
+            : new();
+        Pin = NewPin();
+    }
+
+    /// <summary>The PIN a till must give to pair; a new one is made after each pairing.</summary>
+    public string Pin { get; private set; }
+    public event Action<string>? PinChanged;
+    public int Port { get; private set; }
+    public int? LocalPort { get; private set; }
+    public string Fingerprint => Convert.ToHexString(SHA256.HashData(_cert.RawData));
+    public string ShortFingerprint => Fingerprint[..16];
+    public int WeightGrams { get => _weightGrams; set => _weightGrams = value; }
+    public string DataDir => _o.DataDir;
+
+    private string CertPath => Path.Combine(_o.DataDir, "bridge-cert.pfx");
+    private string TokensPath => Path.Combine(_o.DataDir, "tokens.json");
+
+    public async Task StartAsync()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(k =>
+        {
+            k.Listen(IPAddress.Loopback, _o.Port, l => l.UseHttps(h => h.ServerCertificateSelector = (_, _) => _cert));
+            if (_o.LocalPort is int local)
+                k.Listen(IPAddress.Loopback, local);
+        });
+        _app = builder.Build();
+        _app.Use(async (ctx, next) =>
+        {
+            // The LAN side (TLS) answers paired tills only; the local side trusts this machine.
+            if (ctx.Request.IsHttps && ctx.Request.Path != "/pair" && !Authorized(ctx))
+            {
+                ctx.Response.StatusCode = 401;
+                await ctx.Response.WriteAsJsonAsync(new { error = "unpaired" });
+                return;
+            }
+            await next(ctx);
+        });
+        _app.MapPost("/pair", Pair);
+        _app.MapGet("/devices", () => Results.Json(new { devices = Devices() }));
+        _app.MapGet("/scale/weight", () => Results.Json(new { grams = Weight(), stable = true, unit = "g" }));
+        _app.MapPost("/drawer/open", DrawerOpen);
+        _app.MapPost("/print", Print);
+        _app.MapPost("/fiscal/sale", FiscalSale);
+        _app.MapGet("/fiscal/status", FiscalStatus);
+        _app.MapPost("/card/charge", CardCharge);
+        await _app.StartAsync();
+        foreach (var address in _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses)
+        {
+            var uri = new Uri(address);
+            if (uri.Scheme == "https") Port = uri.Port;
+            else LocalPort = uri.Port;
+        }
+    }
+
+    /// <summary>Makes and keeps a new certificate; paired tills must refuse it until paired again.</summary>
+    public void RenewCertificate() => _cert = MakeCertificate();
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_app is not null)
+            await _app.DisposeAsync();
+    }
+
+    private bool Authorized(HttpContext ctx)
+    {
+        var header = ctx.Request.Headers.Authorization.ToString();
+        lock (_gate)
+            return header.StartsWith("Bearer ") && _tokens.Contains(header[7..]);
+    }
+
+    private async Task<IResult> Pair(HttpContext ctx)
+    {
+        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var pin = body?["pin"]?.GetValue<string>();
+        lock (_gate)
+        {
+            if (pin != Pin)
+                return Results.Json(new { error = "pin" }, statusCode: 403);
+            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            _tokens.Add(token);
+            File.WriteAllText(TokensPath, JsonSerializer.Serialize(_tokens));
+            Pin = NewPin();
+            PinChanged?.Invoke(Pin);
+            return Results.Json(new { token, name = "Garvora bridge stand-in" });
+        }
+    }
+
+    private static object[] Devices() => new object[]
+    {
+        new { id = "kkt-1", role = "fiscal", name = "Fiscal register (stand-in)", health = "ok" },
+        new { id = "terminal-1", role = "terminal", name = "Card terminal (stand-in)", health = "ok" },
+        new { id = "printer-receipt", role = "printer", name = "Receipt printer (stand-in)", health = "ok" },
+        new { id = "printer-kitchen", role = "printer", name = "Kitchen printer (stand-in)", health = "ok" },
+        new { id = "scale-1", role = "scale", name = "Scale (stand-in)", health = "ok" },
+        new { id = "drawer-1", role = "drawer", name = "Cash drawer (stand-in)", health = "ok" },
+    };
+
+    private int Weight()
+    {
+        var file = Path.Combine(_o.DataDir, "scale-grams");
+        return File.Exists(file) && int.TryParse(File.ReadAllText(file).Trim(), out var g) ? g : _weightGrams;
+    }
+
+    private IResult DrawerOpen()
+    {
+        lock (_gate)
+            File.AppendAllText(Path.Combine(_o.DataDir, "drawer.log"), DateTime.UtcNow.ToString("O") + " kick\n");
+        return Results.Json(new { opened = true });
+    }
+
+    private async Task<IResult> Print(HttpContext ctx)
+    {
+        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var printer = body?["printer"]?.GetValue<string>() ?? "printer-receipt";
+        var text = body?["text"]?.GetValue<string>() ?? "";
+        var file = Next("prints", printer + ".txt");
+        File.WriteAllText(file, text);
+        return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
+    }
+
+    private async Task<IResult> FiscalSale(HttpContext ctx)
+    {
+        var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+        var file = Next("fiscal", "receipt.json");
+        File.WriteAllText(file, body);
+        var number = int.Parse(Path.GetFileName(file)[..6]);
+        return Results.Json(new { number, fiscalSign = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(body)))[..10] });
+    }
+
+    private IResult FiscalStatus()
+    {
+        var dir = Path.Combine(_o.DataDir, "fiscal");
+        var last = Directory.Exists(dir) ? Directory.GetFiles(dir).Length : 0;
+        return Results.Json(new { ready = true, lastReceipt = last });
+    }
+
+    private async Task<IResult> CardCharge(HttpContext ctx)
+    {
+        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var amount = body?["amount"]?.GetValue<decimal>() ?? 0;
+        var declined = _o.DeclineAll || amount <= 0 || _o.DeclineOver is { } over && amount >= over;
+        lock (_gate)
+            File.AppendAllText(Path.Combine(_o.DataDir, "card.log"),
+                $"{DateTime.UtcNow:O} {amount.ToString(System.Globalization.CultureInfo.InvariantCulture)} {(declined ? "declined" : "approved")}\n");
+        return declined
+            ? Results.Json(new { approved = false, reason = amount <= 0 ? "amount" : "declined" })
+            : Results.Json(new { approved = true, auth = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)) });
+    }
+
+    /// <summary>Next numbered file in a folder of the data dir: 000001-name, 000002-name…</summary>
+    private string Next(string folder, string name)
+    {
+        lock (_gate)
+        {
+            var dir = Path.Combine(_o.DataDir, folder);
+            Directory.CreateDirectory(dir);
+            var n = Directory.GetFiles(dir).Length + 1;
+            var file = Path.Combine(dir, $"{n:000000}-{name}");
+            File.WriteAllText(file, "");
+            return file;
+        }
+    }
+
+    private static string NewPin() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("000000");
+
+    private X509Certificate2 MakeCertificate()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=garvora-bridge-standin", key, HashAlgorithmName.SHA256);
+        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        File.WriteAllBytes(CertPath, made.Export(X509ContentType.Pfx));
+        return LoadCertificate();
+    }
+
+    private X509Certificate2 LoadCertificate() => X509CertificateLoader.LoadPkcs12FromFile(CertPath, null);
+}
