@@ -141,9 +141,9 @@ public sealed class BridgeStandIn : IAsyncDisposable
             return header.StartsWith("Bearer ") && _tokens.Contains(header[7..]);
     }
 
-    private async Task<IResult> Pair(HttpContext ctx)
+    private async Task<IResult> Pair(HttpRequest request)
     {
-        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var body = await JsonNode.ParseAsync(request.Body);
         var pin = body?["pin"]?.GetValue<string>();
         lock (_gate)
         {
@@ -181,9 +181,9 @@ public sealed class BridgeStandIn : IAsyncDisposable
         return Results.Json(new { opened = true });
     }
 
-    private async Task<IResult> Print(HttpContext ctx)
+    private async Task<IResult> Print(HttpRequest request)
     {
-        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var body = await JsonNode.ParseAsync(request.Body);
         var printer = body?["printer"]?.GetValue<string>() ?? "printer-receipt";
         var text = body?["text"]?.GetValue<string>() ?? "";
         var file = Next("prints", printer + ".txt");
@@ -191,9 +191,9 @@ public sealed class BridgeStandIn : IAsyncDisposable
         return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
     }
 
-    private async Task<IResult> FiscalSale(HttpContext ctx)
+    private async Task<IResult> FiscalSale(HttpRequest request)
     {
-        var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+        var body = await new StreamReader(request.Body).ReadToEndAsync();
         var file = Next("fiscal", "receipt.json");
         File.WriteAllText(file, body);
         var number = int.Parse(Path.GetFileName(file)[..6]);
@@ -207,9 +207,9 @@ public sealed class BridgeStandIn : IAsyncDisposable
         return Results.Json(new { ready = true, lastReceipt = last });
     }
 
-    private async Task<IResult> CardCharge(HttpContext ctx)
+    private async Task<IResult> CardCharge(HttpRequest request)
     {
-        var body = await JsonNode.ParseAsync(ctx.Request.Body);
+        var body = await JsonNode.ParseAsync(request.Body);
         var amount = body?["amount"]?.GetValue<decimal>() ?? 0;
         var declined = _o.DeclineAll || amount <= 0 || _o.DeclineOver is { } over && amount >= over;
         lock (_gate)
