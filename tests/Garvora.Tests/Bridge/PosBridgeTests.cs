@@ -2,6 +2,7 @@ using Garvora.BridgeStandIn;
 using Garvora.Device.Bridge;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
+using Garvora.Pos.Scale;
 using Garvora.Print.Bridge;
 using Xunit;
 
@@ -51,8 +52,12 @@ public sealed class PosBridgeTests : IAsyncLifetime
 
         Assert.Equal(PosPcCommands.DrawerKick.Opened, await bridge.OpenDrawerAsync("loc-1", default));
         Assert.Single(File.ReadAllLines(Path.Combine(_standIn.DataDir, "drawer.log")));
-        var weight = await bridge.LanOpAsync("loc-1", "GET", "/scale/weight", null, TimeSpan.FromSeconds(5), default);
-        Assert.Contains("\"grams\":750", Assert.IsType<BridgeHttpReply.Answered>(weight).Body);
+        // The weigh sheet's read: the stand-in's weight is stable and confirms 0.75 kg.
+        var weight = Assert.IsType<BridgeHttpReply.Answered>(await bridge.LanOpAsync("loc-1", "GET", "/scale/weight", null, TimeSpan.FromSeconds(5), default));
+        var weigh = new PosWeighSession();
+        weigh.OnRead(ScaleRead.FromHttp(weight.Status, weight.Body), 1000);
+        Assert.True(weigh.Stable(1000));
+        Assert.Equal(0.75, weigh.ConfirmKg(1000));
     }
 
     [Fact]
