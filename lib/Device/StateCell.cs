@@ -19,4 +19,7 @@ public sealed class StateCell<T>
             Changed?.Invoke(value);
         }
     }
+
+    /// <summary>Записывает значение, вычисленное из текущего.</summary>
+    public void Update(Func<T, T> change) => Value = change(_value);
 }

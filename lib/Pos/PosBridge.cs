@@ -104,6 +104,19 @@ public sealed class PosBridge
         return reply is BridgeHttpReply.Answered ? reply : await LanOpAsync(locationId, method, path, body, TimeSpan.FromSeconds(10), ct);
     }
 
+    /// <summary>Путь к мосту для устройств: локальный, если он есть (с <paramref name="probe"/> — после новой
+    /// проверки), иначе привязанный по LAN, иначе <see cref="BridgeLink.None"/>.</summary>
+    public async Task<BridgeLink> DeviceLinkAsync(CancellationToken ct, bool probe)
+    {
+        if (probe)
+            await ProbeLocalAsync(ct);
+        if (LocalPort.Value is not null)
+            return new BridgeLink(BridgeLink.LocalRoute, (method, path, body, timeout, c) => LocalOpAsync(null, method, path, body, timeout, c));
+        if (Pair.Value is not null && Flow.State.Value.CertChanged is null)
+            return new BridgeLink(BridgeLink.LanRoute, (method, path, body, timeout, c) => LanOpAsync(null, method, path, body, timeout, c));
+        return BridgeLink.None;
+    }
+
     /// <summary>Продажа на ККТ: тело чека (JSON) уходит мосту, ответ — номер и признак чека.</summary>
     public Task<BridgeHttpReply> FiscalSaleAsync(string? locationId, string receiptJson, CancellationToken ct)
         => OpAsync(locationId, "POST", "/fiscal/sale", receiptJson, ct);
