@@ -79,7 +79,8 @@ public sealed class BridgeStandIn : IAsyncDisposable
     public int Port { get; private set; }
     public int? LocalPort { get; private set; }
     public string Fingerprint => Convert.ToHexString(SHA256.HashData(_cert.RawData));
-    public string ShortFingerprint => Fingerprint[..16];
+    /// <summary>As the till shows it for comparing: the first 16 hex digits in groups of 4.</summary>
+    public string ShortFingerprint => string.Join(" ", Fingerprint[..16].Chunk(4).Select(c => new string(c)));
     public int WeightGrams { get => _weightGrams; set => _weightGrams = value; }
     public string DataDir => _o.DataDir;
 
