@@ -174,7 +174,7 @@ public sealed class PosBridge
             error = LanPairError.CertChanged;
         else if (reply is BridgeHttpReply.Answered { Status: 403 })
             error = LanPairError.Pin;
-        else if (reply is BridgeHttpReply.Answered { Status: 200 } ok && JsonNode.Parse(ok.Body)?["token"]?.GetValue<string>() is { } token)
+        else if (reply is BridgeHttpReply.Answered { Status: 200 } ok && Token(ok.Body) is { } token)
         {
             var pair = new LanTerminalPair(pending.Host, pending.Port, pending.Fingerprint, token);
             _prefs.BridgePair = pair;
@@ -192,19 +192,25 @@ public sealed class PosBridge
     public async Task TestAsync()
     {
         Testing.Value = true;
-        var reply = await LanOpAsync(null, "GET", "/devices", null, PairTimeout, default);
-        TestResult.Value = reply switch
+        try
         {
-            BridgeHttpReply.NoAnswer when Flow.State.Value.CertChanged is not null => BridgeTestOutcome.CertChanged,
-            BridgeHttpReply.Answered a => BridgeRoster.Parse(a.Status, a.Body) switch
+            var reply = await LanOpAsync(null, "GET", "/devices", null, PairTimeout, default);
+            TestResult.Value = reply switch
             {
-                BridgeRoster.Ok { Devices.Count: > 0 } => BridgeTestOutcome.HasDevice,
-                BridgeRoster.Ok => BridgeTestOutcome.NoDevice,
-                _ => BridgeTestOutcome.Error,
-            },
-            _ => BridgeTestOutcome.Unreachable,
-        };
-        Testing.Value = false;
+                BridgeHttpReply.NoAnswer when Flow.State.Value.CertChanged is not null => BridgeTestOutcome.CertChanged,
+                BridgeHttpReply.Answered a => BridgeRoster.Parse(a.Status, a.Body) switch
+                {
+                    BridgeRoster.Ok { Devices.Count: > 0 } => BridgeTestOutcome.HasDevice,
+                    BridgeRoster.Ok => BridgeTestOutcome.NoDevice,
+                    _ => BridgeTestOutcome.Error,
+                },
+                _ => BridgeTestOutcome.Unreachable,
+            };
+        }
+        finally
+        {
+            Testing.Value = false;
+        }
     }
 
     /// <summary>Отвязка: связка и ключ забыты, для новой нужен новый PIN моста.</summary>
@@ -237,6 +243,18 @@ public sealed class PosBridge
         BridgeTestOutcome.CertChanged => Ru ? "Сертификат моста сменился — привяжите заново." : "The bridge certificate changed; pair again.",
         _ => Ru ? "Мост ответил ошибкой." : "The bridge answered with an error.",
     };
+
+    private static string? Token(string body)
+    {
+        try
+        {
+            return JsonNode.Parse(body)?["token"]?.GetValue<string>();
+        }
+        catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
 
     private static Uri Local(int port) => new($"http://127.0.0.1:{port}");
 
