@@ -18,6 +18,7 @@ using CdnCategory = Garvora.Orders.Hall.CdnCategory;
 using CdnMenuItem = Garvora.Orders.Hall.CdnMenuItem;
 using Garvora.Pos.App.Session;
 using Garvora.Orders;
+using Garvora.Orders.Logic;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
@@ -439,4 +440,207 @@ public sealed partial class OrderTakingView : UserControl
         VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
         Margin = new Thickness(0, 2, 0, 2),
     };
+
+    /// <summary>Guest count stepper and per-guest chips.</summary>
+    private Control GuestControls(bool showCount, int barCount)
+    {
+        StackPanel row = Ux.Row();
+        if (showCount)
+        {
+            int? n = _ui.Guests;
+            Button minus = Ux.Button("−", Ux.Id("pos-guest-minus"),
+                () => Ctl.SetGuests(TakingScreen.GuestsMinus(_ui.Guests)),
+                ButtonKind.Normal, n > 0);
+            AutomationName(minus, PosAppStrings.PosTakingGuestsFewer);
+            minus.MinWidth = 48;
+            Button plus = Ux.Button("+", Ux.Id("pos-guest-plus"),
+                () => Ctl.SetGuests(TakingScreen.GuestsPlus(_ui.Guests)),
+                ButtonKind.Normal, n.GetValueOrDefault() < 99);
+            AutomationName(plus, PosAppStrings.PosTakingGuestsMore);
+            plus.MinWidth = 48;
+            var value = Ux.Text(PosAppStrings.PosTakingGuestsLabel(n?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "—"),
+                "Garvora.Text.Body", null, true, true);
+            value.VerticalAlignment = VerticalAlignment.Center;
+            value.Margin = new Thickness(10, 0, 10, 0);
+            Border pill = new()
+            {
+                Child = Ux.Row(minus, value, plus),
+                CornerRadius = new CornerRadius(24),
+                Padding = new Thickness(2),
+                Margin = new Thickness(0, 0, 8, 0),
+            };
+            pill.Res<Border>(Border.BackgroundProperty, "Garvora.Brand.SurfaceAlt.Brush");
+            row.Children.Add(Ux.Group("pos-guest-count", pill, value.Text));
+        }
+        // The per-guest chip bar appears only for two or more guests; chip 0 stands for all
+        // guests.
+        if (barCount >= 2)
+        {
+            StackPanel chips = Ux.Row(
+                Ux.Chip(PosAppStrings.PosTakingGuestAll, _ui.ActiveGuestNo == 0,
+                    Ux.Id("pos-guest-chip-0"), () => Ctl.SelectGuest(0)));
+            for (int g = 1; g <= barCount; g++)
+            {
+                // A for-loop variable is one variable shared by all iterations, so the lambda
+                // captures a copy; capturing g itself would make every chip select barCount + 1.
+                int gn = g;
+                var chip = Ux.Chip(PosAppStrings.PosTakingGuestChip(gn), _ui.ActiveGuestNo == gn,
+                    Ux.Id("pos-guest-chip-" + gn), () => Ctl.SelectGuest(gn));
+                // Touch-sized chip height.
+                chip.MinHeight = 48;
+                chips.Children.Add(chip);
+            }
+            row.Children.Add(Ux.Group("pos-guest-bar", HScroll(chips)));
+        }
+        return row;
+    }
+
+    private static void AutomationName(Control o, string name) =>
+        AutomationProperties.SetName(o, name);
+
+    private Control FlatStrip(string? selectedId)
+    {
+        var row = Ux.Row(Ux.Chip(PosAppStrings.PosAllCategories, selectedId == null,
+            Ux.Id("pos-cat-all"), () => SelectCategory("", false)));
+        foreach (CdnCategory c in _ui.Categories)
+        {
+            string id = c.Id;
+            row.Children.Add(Ux.Chip(c.Name, selectedId == id, Ux.Id("pos-cat-" + c.Id),
+                () => SelectCategory(selectedId == id ? "" : id, false)));
+        }
+        return HScroll(row);
+    }
+
+    /// <summary>Drill stripe: ⬅ Back + breadcrumb while inside a level.</summary>
+    private Control LevelStrip(TakingMenuArea a)
+    {
+        string level = a.Nav.LevelIdFor(a.Tree, a.ActiveId);
+        var row = Ux.Row();
+        // An empty level id means the root: no Back button and no breadcrumb.
+        if (level != "")
+        {
+            string up = TakingScreen.StripUp(a);
+            row.Children.Add(StripButton("⬅", PosAppStrings.PosCategoryNavBack,
+                Ux.Id("pos-category-strip-up"), () => SelectCategory(up, false)));
+            foreach (CdnCategory c in a.Nav.Trail(a.Tree, level))
+            {
+                string id = c.Id;
+                // A category is shown selected only when it is active on its own, not in subtree
+                // mode.
+                row.Children.Add(Ux.Chip(c.Name, a.ActiveId == id && !a.SubtreeOn,
+                    Ux.Id("pos-category-crumb-" + c.Id), () => SelectCategory(id, false)));
+            }
+        }
+        // Inside a level, "all" means the whole subtree;
+        // at the top "all" means the whole menu.
+        bool atRoot = level == "";
+        row.Children.Add(Ux.Chip(atRoot ? PosAppStrings.PosAllCategories
+                : PosAppStrings.PosCategoryNavAll,
+            atRoot ? a.ActiveId == "" : a.SubtreeOn,
+            Ux.Id("pos-cat-all"), () => SelectCategory(atRoot ? "" : level, !atRoot)));
+        foreach (CdnCategory c in a.Nav.Children(level))
+        {
+            string id = c.Id;
+            row.Children.Add(Ux.Chip(a.Nav.HasChildren(id) ? c.Name + " ›" : c.Name,
+                a.ActiveId == id && !a.SubtreeOn,
+                Ux.Id("pos-cat-" + c.Id), () => SelectCategory(id, false)));
+        }
+        return Ux.Group("pos-category-strip", HScroll(row));
+    }
+
+    /// <summary>Tiles-mode breadcrumb: ⬅ Up, Back to All, then the ancestor path
+    /// up to and including the active category.</summary>
+    private Control TrailBar(TakingMenuArea a)
+    {
+        var area = a;
+        StackPanel row = Ux.Row(
+            StripButton("⬅", PosAppStrings.PosCategoryNavBack, Ux.Id("pos-category-trail-up"),
+                () =>
+                {
+                    var (id, sub) = TakingScreen.DrillUp(area);
+                    SelectCategory(id, sub);
+                }),
+            Ux.Chip(PosAppStrings.PosAllCategories, false, Ux.Id("pos-category-trail-root"),
+                () => SelectCategory("", false)));
+        foreach (CdnCategory c in a.Nav.Trail(a.Tree, a.ActiveId))
+        {
+            string id = c.Id;
+            row.Children.Add(Ux.Chip(c.Name, a.ActiveId == id && !a.SubtreeOn,
+                Ux.Id("pos-category-crumb-" + c.Id), () => SelectCategory(id, false)));
+        }
+        // Subtree mode: a selected, inert "all" chip.
+        if (a.SubtreeOn)
+            row.Children.Add(Ux.Chip(PosAppStrings.PosCategoryNavAll, true,
+                Ux.Id("pos-category-trail-subtree"), () => { }));
+        return Ux.Group("pos-category-trail", HScroll(row));
+    }
+
+    /// <summary>Icon button for the nav strips.</summary>
+    private static Button StripButton(string label, string name, string testId, Action onClick)
+    {
+        Button b = Ux.Button(label, testId, onClick);
+        AutomationName(b, name);
+        b.MinHeight = 40;
+        b.MinWidth = 48;
+        b.Margin = new Thickness(0, 0, 6, 6);
+        return b;
+    }
+
+    /// <summary>List-layout row: name with a stoplist or has-options hint, the
+    /// price, and − / N / + steppers once a plain dish is on the ticket; a tap
+    /// opens Item Options.</summary>
+    private Button ItemRow(CdnMenuItem item, double ticketQty)
+    {
+        bool stop = TakingScreen.IsDisabled(item);
+        bool plain = TakingScreen.IsPlain(item);
+        StackPanel left = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 8, 4) };
+        left.Children.Add(Ux.Text(item.Name, "Garvora.Text.Body", null, true, true));
+        if (stop)
+            left.Children.Add(Ux.Text(PosAppStrings.PosStoplist, "Garvora.Text.Caption",
+                Ux.Rgb(0xDC2626, 1), false, true));
+        else if (!plain)
+            left.Children.Add(Ux.Caption(PosAppStrings.PosHasOptions));
+        var priceArea = Ux.Text(Ux.Price(item.Price, _ui.Currency), "Garvora.Text.Body",
+            null, true, false);
+        priceArea.VerticalAlignment = VerticalAlignment.Center;
+        StackPanel trail = Ux.Row(priceArea);
+        // The inline stepper appears only for a plain dish already on the ticket. Minus steps the
+        // line MinusLineId picks, if any; plus goes through TapItem like a tap on the row.
+        if (ticketQty > 0 && plain)
+        {
+            // "−" / N / "+" stepper.
+            Button minus = StepButton("−", PosAppStrings.PosCancel, () =>
+            {
+                string? lid = TakingScreen.MinusLineId(_ui.Lines, item.Id);
+                if (lid != null)
+                    Ctl.ChangeLineQty(lid, -1);
+            });
+            var num = Ux.Text(QtyFormat.FormatQty(ticketQty), "Garvora.Text.Title", null, false, false);
+            num.MinWidth = 22;
+            num.TextAlignment = TextAlignment.Center;
+            num.VerticalAlignment = VerticalAlignment.Center;
+            num.Res<TextBlock>(TextBlock.ForegroundProperty, "Garvora.Brand.Brand.Brush");
+            Button plus = StepButton("+", PosAppStrings.PosAddToTicket, () => TapItem(item));
+            var card = Ux.Group("menu-item-stepper-" + item.Id, Ux.Row(minus, num, plus), item.Name);
+            card.Margin = new Thickness(4, 0, 0, 0);
+            trail.Children.Add(card);
+        }
+        else if (ticketQty > 0)
+        {
+            // Not a plain dish: show the added quantity as a pill.
+            Border pill = Ux.Pill("×" + QtyFormat.FormatQty(ticketQty), 0xFF2563EB, "menu-item-badge-" + item.Id);
+            pill.Margin = new Thickness(8, 0, 8, 0);
+            trail.Children.Add(pill);
+        }
+        Button b = Ux.CardButton(Ux.Split(left, trail), Ux.Id("menu-item-" + item.Id), item.Name,
+            () => TapItem(item));
+        if (b.Content is Border rowCard)
+            rowCard.Padding = new Thickness(12, 4, 4, 4);
+        b.MinHeight = 56;
+        b.Margin = new Thickness(0, 2, 0, 2);
+        if (stop)
+            b.Opacity = 0.6;
+        WireDishCard(b, item);
+        return b;
+    }
 }

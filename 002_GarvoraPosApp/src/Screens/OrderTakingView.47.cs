@@ -349,59 +349,6 @@ public sealed partial class OrderTakingView : UserControl
         }
     }
 
-    /// The order-type choice.
-    private sealed class OrderTypeChoice
-    {
-        public string mc;
-
-        public List<PosChoiceItem> items;
-
-        public OrderTakingView view;
-
-        public string current;
-
-        public bool IsCurrent(PosChoiceItem i)
-        {
-            return i.Value == this.mc;
-        }
-
-        public string LabelOf(string v)
-        {
-            return this.items.First(delegate (PosChoiceItem i)
-            {
-                return i.Value == v;
-            }
-            ).Label;
-        }
-
-        public void Choose(PosChoiceItem i)
-        {
-            if (i.Value == "delivery")
-            {
-                // Nothing happens if the ticket is already a delivery or the delivery ticket
-                // cannot be started. Otherwise the screen redraws and delivery details are
-                // requested.
-                if (this.view.Ctl.Taking.Value.IsDeliveryTicket || !this.view.Ctl.StartDeliveryTicket(null, null))
-                    return;
-
-                this.view.QueueRender();
-                this.view.EditDeliveryAsync();
-            }
-            else
-            {
-                this.view.Ctl.ChooseOrderType(i.Value);
-            }
-        }
-
-        public bool Revert()
-        {
-            // This restores the type that was current, and returns false so the caller does not
-            // proceed.
-            this.view.Ctl.ChooseOrderType(this.current);
-            return false;
-        }
-    }
-
     /// One choice control, built for the label and working state the caller resolved. tid is the choice's test id and the prefix of its parts'.
     private sealed class ChoiceDraft
     {
