@@ -818,7 +818,7 @@ public sealed class AvaloniaWindowHost : IFrameSource, IUiTreeSource, ICommandSi
     {
       // A field's own text is deliberately NOT the label: what was typed into it is not its name.
       // The placeholder is the sign.
-      case TextBox tb: return !string.IsNullOrWhiteSpace(tb.PlaceholderText) ? tb.PlaceholderText : null;
+      case TextBox tb: return !string.IsNullOrWhiteSpace(tb.Watermark) ? tb.Watermark : null;
       // A pick-list's current value is not its label either.
       case AutoCompleteBox:
       case NumericUpDown:
