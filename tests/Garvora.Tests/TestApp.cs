@@ -6,12 +6,11 @@ using Avalonia.Themes.Fluent;
 
 namespace Garvora.Tests;
 
-/// <summary>The headless application UI tests run in: Fluent theme, Skia drawing so frames have pixels.</summary>
+/// <summary>The headless Avalonia app the UI tests run in. Skia draws, so captured frames have pixels.</summary>
 public sealed class TestApp : Application
 {
-  public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
-    .UseSkia()
-    .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    public override void Initialize() => Styles.Add(new FluentTheme());
 
-  public override void Initialize() => Styles.Add(new FluentTheme());
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
