@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Garvora.Auth;
 using System.Net.WebSockets;
 using System.Text.Json;
 using Garvora.RemoteSession.Contract;
@@ -32,6 +33,19 @@ public sealed class RemoteSupport : IDisposable
   public RemoteSupport(RemoteSupportConfig cfg, HttpClient http, Func<CancellationToken, Task<string?>> token,
                        Func<Uri?> relay, string codeCache)
   { _cfg = cfg; _http = http; _token = token; _relay = relay; _codeCache = codeCache; }
+
+  /// <summary>The setting that points the client at the coordinator (e.g. <c>http://127.0.0.1:5090</c>); no address is built in.</summary>
+  public const string RelayEnvVar = "GARVORA_REMOTE_RELAY";
+
+  /// <summary>
+  /// The client for a signed-in station: the session's id token authorizes it, and the coordinator is
+  /// found through <see cref="RelayEnvVar"/>. Without the setting, offering fails as unreachable.
+  /// </summary>
+  public static RemoteSupport ForSession(SessionManager sessions, HttpClient http, string codeCache, RemoteSupportConfig cfg)
+    => new(cfg, http, ct => sessions.CurrentIdTokenAsync(ct),
+           () => Environment.GetEnvironmentVariable(RelayEnvVar) is { Length: > 0 } v
+                   && Uri.TryCreate(v.TrimEnd('/') + "/", UriKind.Absolute, out var u) ? u : null,
+           codeCache);
 
   /// <summary>Raised on the UI thread after <see cref="State"/>, <see cref="SupportCode"/> or <see cref="Incoming"/> changed.</summary>
   public event Action? Changed;
