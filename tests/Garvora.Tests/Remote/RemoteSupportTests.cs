@@ -42,6 +42,7 @@ public class RemoteSupportTests
     pay.Click += (_, _) => clicks++;
     var window = new Window { Width = 300, Height = 200, Content = pay };
     window.Show();
+    WindowHostTests.Shown();
     using var support = Support(window, url);
 
     support.Allow();

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Garvora.RemoteSession.Avalonia;
@@ -18,9 +19,17 @@ public class WindowHostTests
     panel.Children.AddRange(children);
     var window = new Window { Width = 320, Height = 200, Content = panel };
     window.Show();
-    Dispatcher.UIThread.RunJobs();
+    Shown();
     var (frames, tree, commands) = new AvaloniaWindowHost(window).Ports();
     return (window, new RemoteCommandHost(frames, tree, commands, AvaloniaRemoteDispatcher.Instance));
+  }
+
+  /// <summary>Lays the window out and renders it once, so hit tests see it.</summary>
+  internal static void Shown()
+  {
+    Dispatcher.UIThread.RunJobs();
+    AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+    Dispatcher.UIThread.RunJobs();
   }
 
   private static T Tagged<T>(T control, string id) where T : Control
