@@ -24,7 +24,15 @@ public static class Viewer
             ["name"] = A("--name") ?? "Оператор", ["kind"] = A("--kind") ?? "garvora", ["firm"] = A("--firm"),
             ["scope"] = A("--scope") ?? "manage", ["request"] = args.Contains("--request") ? "1" : null,
         };
-        using var view = await ViewerSession.ConnectAsync(new Uri(relay), code, query);
+        ViewerSession view;
+        try { view = await ViewerSession.ConnectAsync(new Uri(relay), code, query); }
+        catch (WebSocketException e)
+        {
+            // 404: no such code; 409: the station offers no session (ask with --request instead).
+            Console.WriteLine($"[viewer] could not join {code}: {e.Message}");
+            return 1;
+        }
+        using var _ = view;
         Console.WriteLine($"[viewer] joined {code}, waiting for the station…");
         var start = await view.WaitStartedAsync();
         if (start.GetProperty("t").GetString() != "started")
