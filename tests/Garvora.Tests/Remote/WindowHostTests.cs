@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Garvora.RemoteSession.Avalonia;
 using Garvora.RemoteSession.Contract;
@@ -56,6 +57,11 @@ public class WindowHostTests
 
     Assert.Null((await host.RunAsync(new NativeCmd { Op = "text", Tag = "note", Insert = "table 4" })).Verdict);
     Assert.Equal("table 4", note.Text);
+
+    var escapes = 0;
+    window.AddHandler(InputElement.KeyDownEvent, (_, e) => escapes += e.Key == Key.Escape ? 1 : 0, handledEventsToo: true);
+    Assert.Null((await host.RunAsync(new NativeCmd { Op = "nav.back" })).Verdict);
+    Assert.Equal(1, escapes);
 
     var frame = (await host.RunAsync(new NativeCmd { Op = "frame" })).Frame!;
     var px = PixelSize.FromSize(window.ClientSize, window.RenderScaling);
