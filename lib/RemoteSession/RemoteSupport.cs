@@ -209,7 +209,7 @@ public sealed class RemoteSupport : IDisposable
         }
       }
     }
-    catch (Exception e) when (e is SupportFailure or WebSocketException or HttpRequestException or OperationCanceledException or JsonException) { }
+    catch (Exception e) when (e is not OutOfMemoryException) { }
     Post(ct, () => Incoming = null);
   }
 
@@ -297,7 +297,8 @@ public sealed class RemoteSupport : IDisposable
     }
     catch (SupportFailure f) { failed = f.Code; }
     catch (OperationCanceledException) when (_life.IsCancellationRequested) { }
-    catch (Exception e) when (e is WebSocketException or HttpRequestException or JsonException or IOException) { }
+    // Anything else that breaks the connection reads as the network: the panel never stays on Starting.
+    catch (Exception e) when (e is not OutOfMemoryException) { }
     finally
     {
       host?.Dispose();
