@@ -97,11 +97,14 @@ public sealed class Stations(Rules rules)
         Session? session = null;
         lock (_gate)
         {
-            if (station.Live is not null || station.Offer is not null) { ctx.Response.StatusCode = 409; return; }
+            if (station.Live is not null) { ctx.Response.StatusCode = 409; return; }
             if (requestId.Length > 0)
             {
                 if (!station.Requests.Remove(requestId, out req) || req.ExpiresAt < Now) { ctx.Response.StatusCode = 410; return; }
+                // A station taking a request gives up its own open offer; that connection is closing.
+                station.Offer = null;
             }
+            else if (station.Offer is not null) { ctx.Response.StatusCode = 409; return; }
             else station.Offer = offer = new Offer(hello, Now + rules.Offer * 1000L);
         }
         var device = new Peer(await ctx.WebSockets.AcceptWebSocketAsync());
