@@ -1,0 +1,33 @@
+namespace Garvora.Core.Models;
+
+/// <summary>
+/// Краткая запись заказа из списка заказов точки: то, что показывают списки счетов, онлайн-заказов и зал.
+/// Строки заказа сюда не входят — только их товары (<see cref="ItemIds"/>) для предпросмотра.
+/// </summary>
+public sealed record OrderSummary
+{
+    public string OrderId { get; init; } = "";
+    /// <summary>Номер заказа в точке; 0 — номер ещё не выдан.</summary>
+    public int OrderNumber { get; init; }
+    public string LocationId { get; init; } = "";
+    /// <summary>Статус заказа ("new", "open", "accepted", "ready", "paid", "cancelled", …).</summary>
+    public string Status { get; init; } = "";
+    /// <summary>"dine_in", "pickup" или "delivery".</summary>
+    public string? OrderType { get; init; }
+    public string? CustomerName { get; init; }
+    /// <summary>Время предзаказа, ISO 8601; null — как можно скорее.</summary>
+    public string? ScheduledFor { get; init; }
+    public double TotalAmount { get; init; }
+    public bool HandedOver { get; init; }
+    /// <summary>Товары заказа по порядку строк.</summary>
+    public IReadOnlyList<string> ItemIds { get; init; } = [];
+    public int? Guests { get; init; }
+    public string? WaiterName { get; init; }
+    /// <summary>Код стола (QR), к которому привязан заказ.</summary>
+    public string? QrCode { get; init; }
+    public string? QrCodeName { get; init; }
+    public string? FrontDomain { get; init; }
+    public bool WaiterCallActive { get; init; }
+    public string? UpdatedAt { get; init; }
+    public string? SessionStart { get; init; }
+}

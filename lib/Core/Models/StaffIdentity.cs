@@ -1,0 +1,10 @@
+namespace Garvora.Core.Models;
+
+/// <summary>Кто вошёл в кассу: учётная запись сотрудника и его роль у владельца.</summary>
+public sealed record StaffIdentity
+{
+    public string Sub { get; init; } = "";
+    public string Name { get; init; } = "";
+    /// <summary>"owner", "manager", "cashier", "waiter", …</summary>
+    public string? Role { get; init; }
+}

@@ -1,0 +1,114 @@
+using System.Text.Json.Nodes;
+
+namespace Garvora.Orders.Hall;
+
+/// <summary>
+/// Товар меню. Цена варианта, добавки и модификатора — надбавка к <see cref="Price"/>:
+/// база 10 + вариант 2 + добавка 1.5 = 13.5 за единицу.
+/// </summary>
+public sealed record CdnMenuItem
+{
+    public string Id { get; init; } = "";
+    public string CategoryId { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string? Description { get; init; }
+    public double Price { get; init; }
+    /// <summary>Ставка НДС, в процентах.</summary>
+    public double? Vat { get; init; }
+    public string? Barcode { get; init; }
+    /// <summary>Короткий код товара для набора на кассе.</summary>
+    public string? PosCode { get; init; }
+    public bool HasImage { get; init; }
+    /// <summary>Продаётся на вес; цена — за <see cref="Unit"/>.</summary>
+    public bool? SoldByWeight { get; init; }
+    public string? Unit { get; init; }
+    /// <summary>Товар в стоп-листе точки.</summary>
+    public bool Stoplist { get; init; }
+    public IReadOnlyList<CdnVariantGroup> VariantGroups { get; init; } = [];
+    public IReadOnlyList<CdnAddon> Addons { get; init; } = [];
+    public IReadOnlyList<CdnModifierGroup> Modifiers { get; init; } = [];
+    public IReadOnlyList<string> Allergens { get; init; } = [];
+    public double? Calories { get; init; }
+    public double? Proteins { get; init; }
+    public double? Fats { get; init; }
+    public double? Carbs { get; init; }
+    /// <summary>Время приготовления, в минутах.</summary>
+    public int? CookingTime { get; init; }
+
+    internal static CdnMenuItem From(JsonObject o, IReadOnlyDictionary<string, CdnModifierGroup> groups)
+    {
+        double? Opt(string key) => o[key] is null ? null : CdnMenu.Num(o, key);
+        return new CdnMenuItem
+        {
+            Id = CdnMenu.Str(o, "id") ?? "",
+            CategoryId = CdnMenu.Str(o, "categoryId") ?? "",
+            Name = CdnMenu.Str(o, "name") ?? "",
+            Description = CdnMenu.Str(o, "description"),
+            Price = CdnMenu.Num(o, "price"),
+            Vat = Opt("vat"),
+            Barcode = CdnMenu.Str(o, "barcode"),
+            PosCode = CdnMenu.Str(o, "posCode"),
+            HasImage = CdnMenu.Flag(o, "hasImage"),
+            SoldByWeight = o["byWeight"] is null ? null : CdnMenu.Flag(o, "byWeight"),
+            Unit = CdnMenu.Str(o, "unit"),
+            Stoplist = CdnMenu.Flag(o, "stoplist"),
+            VariantGroups = (o["variantGroups"]?.AsArray() ?? [])
+                .OfType<JsonObject>()
+                .Select(g => new CdnVariantGroup
+                {
+                    Id = CdnMenu.Str(g, "id") ?? "",
+                    Name = CdnMenu.Str(g, "name") ?? "",
+                    Variants = (g["variants"]?.AsArray() ?? []).OfType<JsonObject>().Select(CdnOption.From).ToList(),
+                })
+                .ToList(),
+            Addons = (o["addons"]?.AsArray() ?? []).OfType<JsonObject>().Select(x => new CdnAddon
+            {
+                Id = CdnMenu.Str(x, "id") ?? "",
+                Name = CdnMenu.Str(x, "name") ?? "",
+                Price = CdnMenu.Num(x, "price"),
+                StoppedUntil = CdnMenu.Flag(x, "stopped") ? DateTimeOffset.MaxValue : CdnMenu.Time(x, "stoppedUntil"),
+            }).ToList(),
+            // Группа модификаторов, которой нет среди групп меню, пропускается.
+            Modifiers = (o["modifierGroups"]?.AsArray() ?? [])
+                .Select(n => n?.GetValue<string>())
+                .Where(id => id is not null && groups.ContainsKey(id))
+                .Select(id => groups[id!])
+                .ToList(),
+            Allergens = (o["allergens"]?.AsArray() ?? []).Select(n => n?.GetValue<string>() ?? "").Where(s => s.Length > 0).ToList(),
+            Calories = Opt("calories"),
+            Proteins = Opt("proteins"),
+            Fats = Opt("fats"),
+            Carbs = Opt("carbs"),
+            CookingTime = o["cookingTime"] is null ? null : (int)CdnMenu.Num(o, "cookingTime"),
+        };
+    }
+}
+
+/// <summary>Группа вариантов товара: из неё выбирают ровно один.</summary>
+public sealed record CdnVariantGroup
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public IReadOnlyList<CdnOption> Variants { get; init; } = [];
+}
+
+/// <summary>Вариант или добавка товара с надбавкой к цене.</summary>
+public record CdnOption
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public double Price { get; init; }
+    /// <summary>Остановлен до этого времени; null — не остановлен. <see cref="DateTimeOffset.MaxValue"/> — до отмены.</summary>
+    public DateTimeOffset? StoppedUntil { get; init; }
+
+    internal static CdnOption From(JsonObject o) => new()
+    {
+        Id = CdnMenu.Str(o, "id") ?? "",
+        Name = CdnMenu.Str(o, "name") ?? "",
+        Price = CdnMenu.Num(o, "price"),
+        StoppedUntil = CdnMenu.Flag(o, "stopped") ? DateTimeOffset.MaxValue : CdnMenu.Time(o, "stoppedUntil"),
+    };
+}
+
+/// <summary>Добавка: отдельная опция товара, которую отмечают или нет.</summary>
+public sealed record CdnAddon : CdnOption;

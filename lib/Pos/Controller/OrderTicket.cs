@@ -1,0 +1,65 @@
+using System.Text.Json.Nodes;
+using Garvora.Orders.Taking;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>
+/// Чек, который касса отправляет в облако: новый заказ (<see cref="OrderId"/> null) или строки к существующему.
+/// Суммы — как их показал экран.
+/// </summary>
+public sealed record OrderTicket
+{
+    public string? OrderId { get; init; }
+    public string LocationId { get; init; } = "";
+    public string OrderType { get; init; } = "dine-in";
+    public string? TableCode { get; init; }
+    public string? TabName { get; init; }
+    public int? Guests { get; init; }
+    public string? Notes { get; init; }
+    public string? GuestAllergy { get; init; }
+    public IReadOnlyList<TicketLine> Lines { get; init; } = [];
+    public JsonObject? Discount { get; init; }
+    public double Subtotal { get; init; }
+    public double DiscountAmount { get; init; }
+    public double Total { get; init; }
+    public bool SendKitchen { get; init; }
+    public string? StaffSub { get; init; }
+    public string? StaffName { get; init; }
+    public string StationId { get; init; } = "";
+
+    public JsonObject ToJson() => new()
+    {
+        ["orderId"] = OrderId,
+        ["locationId"] = LocationId,
+        ["orderType"] = OrderType,
+        ["tableCode"] = TableCode,
+        ["tabName"] = TabName,
+        ["guests"] = Guests,
+        ["notes"] = Notes,
+        ["guestAllergy"] = GuestAllergy,
+        ["lines"] = new JsonArray(Lines.Select(l => (JsonNode)new JsonObject
+        {
+            ["lineId"] = l.LineId,
+            ["itemId"] = l.ItemId,
+            ["name"] = l.Name,
+            ["quantity"] = l.Quantity,
+            ["itemPrice"] = l.ItemPrice,
+            ["variantId"] = l.VariantId,
+            ["options"] = new JsonArray(l.OptionNames.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()),
+            ["note"] = l.Note,
+            ["guestNo"] = l.GuestNo,
+            ["course"] = l.Course,
+            ["held"] = l.Held,
+            ["discount"] = l.LineDiscount?.DeepClone(),
+            ["lineTotal"] = l.LineTotal,
+        }).ToArray()),
+        ["discount"] = Discount?.DeepClone(),
+        ["subtotal"] = Subtotal,
+        ["discountAmount"] = DiscountAmount,
+        ["total"] = Total,
+        ["sendKitchen"] = SendKitchen,
+        ["staffSub"] = StaffSub,
+        ["staffName"] = StaffName,
+        ["stationId"] = StationId,
+    };
+}

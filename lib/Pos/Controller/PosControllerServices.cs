@@ -1,0 +1,47 @@
+using Garvora.Core.Models;
+using Garvora.Orders.Hall;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>Что контроллер заказа берёт снаружи: заказы точки, меню, кто работает и где.</summary>
+public sealed class PosControllerServices
+{
+    public IOrdersPosHost Orders { get; init; } = null!;
+    public IMenuSource Menu { get; init; } = null!;
+    /// <summary>Кто вошёл в кассу; null — пока не известно.</summary>
+    public Func<StaffIdentity?> Staff { get; init; } = () => null;
+    /// <summary>Id этой кассы: пишется в каждый отправленный заказ.</summary>
+    public string StationId { get; init; } = "";
+    /// <summary>Точка смены, когда заказ начат без точки.</summary>
+    public Func<string?> HomeLocationId { get; init; } = () => null;
+}
+
+public sealed class PosControllerOptions
+{
+    public string Locale { get; init; } = "ru";
+    /// <summary>Сбой фоновой работы контроллера (загрузка меню, отправка): исключение и что делалось.</summary>
+    public Action<Exception, string>? OnError { get; init; }
+}
+
+/// <summary>Заказы точек, как их видит касса: список точек и заказов, сохранение нового заказа или дополнения.</summary>
+public interface IOrdersPosHost
+{
+    IReadOnlyList<LocationInfo> Locations { get; }
+    IReadOnlyList<OrderSummary> Orders { get; }
+    /// <summary>Список заказов изменился.</summary>
+    event Action? Changed;
+    /// <summary>Сохраняет заказ (новый или дополнение <see cref="OrderTicket.OrderId"/>); ответ — id и номер.</summary>
+    Task<OrderSummary> SubmitAsync(OrderTicket ticket, CancellationToken ct);
+}
+
+/// <summary>Меню точки.</summary>
+public interface IMenuSource
+{
+    Task<CdnMenu> LoadAsync(string locationId, CancellationToken ct);
+}
+
+/// <summary>Итог отправки чека: id сохранённого заказа (null — не сохранён) и поставлен ли он в очередь.</summary>
+public sealed record SubmitResult(string? OrderId, bool Queued)
+{
+    public static readonly SubmitResult None = new(null, false);
+}

@@ -1,0 +1,373 @@
+using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+using Garvora.Core.Orders;
+using Garvora.Orders.Hall;
+using Garvora.Orders.State;
+using Garvora.Orders.Taking;
+using Garvora.Pos.Scan;
+using Garvora.Pos.Taking;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>
+/// Контроллер приёма заказа: держит чек экрана (<see cref="Taking"/>), меняет его по командам экрана и отправляет
+/// в облако. Экран только читает состояние и зовёт методы; все правила чека — здесь.
+/// </summary>
+public sealed partial class PosOrderController
+{
+    private readonly PosControllerServices _services;
+    private readonly PosControllerOptions _options;
+    private CdnMenu? _menu;
+    private int _menuRev;
+
+    public PosOrderController(PosControllerServices services, PosControllerOptions options)
+    {
+        _services = services;
+        _options = options;
+        Taking = new StateCell<TakingUi>(new TakingUi { Locale = options.Locale });
+        _services.Orders.Changed += OnOrdersChanged;
+    }
+
+    public StateCell<TakingUi> Taking { get; }
+
+    /// <summary>Загрузка меню, начатая последним <see cref="StartNewOrder"/>.</summary>
+    internal Task MenuLoad { get; private set; } = Task.CompletedTask;
+
+    private void Set(Func<TakingUi, TakingUi> change) => Taking.Update(t => Recount(change(t)));
+
+    private static TakingUi Recount(TakingUi t) => t with { UnsentCount = t.Lines.Count };
+
+    /// <summary>
+    /// Начинает новый чек в точке (или в точке смены, когда id не дан). Меню точки грузится заново, если точка другая.
+    /// Без точки чек не начинается.
+    /// </summary>
+    public void StartNewOrder(string? tableCode, string? locationId, string? orderType = null)
+    {
+        var id = locationId ?? _services.HomeLocationId();
+        if (string.IsNullOrEmpty(id))
+        {
+            Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            return;
+        }
+        var location = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
+        var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
+        Taking.Value = Recount(new TakingUi
+        {
+            Active = true,
+            Locale = _options.Locale,
+            Location = location,
+            Currency = location.Currency,
+            Categories = sameMenu ? Taking.Value.Categories : [],
+            Loading = !sameMenu,
+            OrderType = orderType ?? "dine-in",
+        });
+        _tableCode = tableCode;
+        if (!sameMenu) MenuLoad = LoadMenuAsync(id);
+    }
+
+    private string? _tableCode;
+
+    private async Task LoadMenuAsync(string locationId)
+    {
+        var rev = ++_menuRev;
+        try
+        {
+            var menu = await _services.Menu.LoadAsync(locationId, CancellationToken.None);
+            if (rev != _menuRev) return;
+            _menu = menu;
+            Set(t => t with { Categories = menu.Categories, Loading = false, MenuLoadFailed = false });
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            if (rev != _menuRev) return;
+            _options.OnError?.Invoke(e, "меню точки " + locationId);
+            Set(t => t with { Loading = false, MenuLoadFailed = true });
+        }
+    }
+
+    /// <summary>Повторяет загрузку меню текущей точки.</summary>
+    public void RetryMenu()
+    {
+        if (Taking.Value.Location?.Id is { } id)
+        {
+            Set(t => t with { Loading = true, MenuLoadFailed = false });
+            MenuLoad = LoadMenuAsync(id);
+        }
+    }
+
+    public CdnMenuItem? MenuItem(string id) => _menu?.Item(id);
+
+    /// <summary>Открытые счета точки (все точки, когда id не дан), старые первыми.</summary>
+    public IReadOnlyList<OrderSummary> OpenBills(string? locationId) =>
+        _services.Orders.Orders
+            .Where(o => (locationId is null || o.LocationId == locationId) && IsOpen(o.Status))
+            .OrderBy(o => o.OrderNumber)
+            .ToList();
+
+    private static bool IsOpen(string status) => status is "" or "new" or "open" or "accepted" or "cooking" or "ready";
+
+    private void OnOrdersChanged()
+    {
+        // Дополняемый заказ подхватывает новый номер и статус из списка.
+        if (Taking.Value.TargetOrder is { } target
+            && _services.Orders.Orders.FirstOrDefault(o => o.OrderId == target.OrderId) is { } fresh
+            && fresh != target)
+        {
+            Set(t => t with { TargetOrder = fresh });
+        }
+    }
+
+    // ---------- строки ----------------------------------------------------
+
+    /// <summary>Нажатие на товар: товар с вариантами, добавками или модификаторами открывает окно опций, остальные
+    /// сразу идут в чек одной штукой.</summary>
+    public void OpenItemOptions(CdnMenuItem item)
+    {
+        if (item.VariantGroups.Count > 0 || item.Addons.Count > 0 || item.Modifiers.Any(g => g.Options.Count > 0))
+        {
+            Set(t => t with { Editing = item, EditingPreset = null });
+            return;
+        }
+        AddLine(item, new Dictionary<string, string>(), [], 1, false, null, false, null);
+    }
+
+    public void CloseItemOptions() => Set(t => t with { Editing = null, EditingPreset = null });
+
+    /// <summary>
+    /// Добавляет товар в чек. Цена единицы — цена товара (или SKU) плюс выбранные варианты, добавки и модификаторы.
+    /// Такая же новая строка без заметки и скидки (тот же товар, выбор, гость) лишь получает количество.
+    /// Весовой товар всегда идёт отдельной строкой с весом <paramref name="weight"/>.
+    /// </summary>
+    public void AddLine(CdnMenuItem item, IReadOnlyDictionary<string, string> variants, IReadOnlyList<string> addons,
+        int quantity, bool soldByWeight, double? weight, bool fromScan, ScanSku? sku,
+        IReadOnlyDictionary<string, IReadOnlyList<string>>? modifiers = null,
+        IReadOnlyDictionary<string, string>? prefixes = null, string? note = null)
+    {
+        var t = Taking.Value;
+        if (!t.Active) return;
+        modifiers = ModifierGroups.Compact(modifiers ?? new Dictionary<string, IReadOnlyList<string>>());
+        prefixes = ModifierGroups.CompactPrefixes(item.Modifiers, modifiers, prefixes ?? new Dictionary<string, string>());
+        var byWeight = soldByWeight || item.SoldByWeight == true;
+        var qty = byWeight ? weight ?? quantity : Math.Max(1, quantity);
+        if (qty <= 0) return;
+
+        var variantNames = new List<string>();
+        double price = sku?.Price ?? item.Price;
+        foreach (var (g, v) in variants)
+        {
+            if (item.VariantGroups.FirstOrDefault(x => x.Id == g)?.Variants.FirstOrDefault(x => x.Id == v) is { } opt)
+            {
+                price += opt.Price;
+                variantNames.Add(opt.Name);
+            }
+        }
+        var optionNames = new List<string>();
+        foreach (var id in addons.Distinct())
+        {
+            if (item.Addons.FirstOrDefault(a => a.Id == id) is { } a)
+            {
+                price += a.Price;
+                optionNames.Add(a.Name);
+            }
+        }
+        price += ModifierGroups.Price(item.Modifiers, modifiers, prefixes);
+        foreach (var g in item.Modifiers)
+        {
+            foreach (var id in modifiers.GetValueOrDefault(g.Id) ?? [])
+            {
+                if (g.Options.FirstOrDefault(o => o.Id == id) is not { } o) continue;
+                var prefix = prefixes.GetValueOrDefault(ModifierGroups.Key(g.Id, id));
+                optionNames.Add(prefix is null ? o.Name : prefix + " " + o.Name);
+            }
+        }
+        if (sku?.Label is { } label) variantNames.Insert(0, label);
+
+        var line = new TicketLine
+        {
+            LineId = NewLineId(),
+            ItemId = item.Id,
+            Name = variantNames.Count == 0 ? item.Name : item.Name + " · " + string.Join(", ", variantNames),
+            Quantity = qty,
+            ItemPrice = TicketLine.Round(price),
+            SoldByWeight = byWeight,
+            VariantId = sku?.VariantId ?? variants.Values.FirstOrDefault(),
+            Variants = new Dictionary<string, string>(variants),
+            Addons = [.. addons.Distinct()],
+            Modifiers = modifiers,
+            Prefixes = prefixes,
+            OptionNames = optionNames,
+            Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim(),
+            GuestNo = t.ActiveGuestNo > 0 ? t.ActiveGuestNo : null,
+        };
+        var same = byWeight || line.Note is not null ? null : t.Lines.FirstOrDefault(l => SameChoice(l, line));
+        Set(x => x with
+        {
+            Lines = same is null
+                ? [.. x.Lines, line]
+                : x.Lines.Select(l => l.LineId == same.LineId ? l with { Quantity = l.Quantity + line.Quantity } : l).ToList(),
+            Editing = null,
+            EditingPreset = null,
+        });
+    }
+
+    private static bool SameChoice(TicketLine a, TicketLine b) =>
+        !a.SoldByWeight && !a.IsCompanion && a.Note is null && a.LineDiscount is null && a.PriceOverride is null
+        && a.ItemId == b.ItemId && a.VariantId == b.VariantId && a.ItemPrice == b.ItemPrice && a.GuestNo == b.GuestNo
+        && a.Course == b.Course && a.OptionNames.SequenceEqual(b.OptionNames);
+
+    private static string NewLineId() => Guid.NewGuid().ToString("N")[..12];
+
+    private void EditLine(string lineId, Func<TicketLine, TicketLine?> change) => Set(t =>
+        t with { Lines = t.Lines.Select(l => l.LineId == lineId ? change(l) : l).OfType<TicketLine>().ToList() });
+
+    /// <summary>Меняет количество новой строки; ноль и меньше убирают её. Весовая строка так не меняется.</summary>
+    public void ChangeLineQty(string lineId, int delta) => EditLine(lineId, l =>
+        l.SoldByWeight || l.IsCompanion ? l : l.Quantity + delta <= 0 ? null : l with { Quantity = l.Quantity + delta });
+
+    public void RemoveLine(string lineId) => EditLine(lineId, _ => null);
+
+    /// <summary>Возвращает убранную строку на её место (отмена удаления).</summary>
+    public void RestoreLine(TicketLine line, int index) => Set(t =>
+    {
+        if (t.Lines.Any(l => l.LineId == line.LineId)) return t;
+        var lines = t.Lines.ToList();
+        lines.Insert(Math.Clamp(index, 0, lines.Count), line);
+        return t with { Lines = lines };
+    });
+
+    public void SetLineNote(string lineId, string? note) =>
+        EditLine(lineId, l => l with { Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim() });
+
+    /// <summary>Переводит строку к следующему гостю: общее → 1 → … → последний гость → общее.</summary>
+    public void CycleLineGuest(string lineId)
+    {
+        var count = Math.Max(1, Taking.Value.GuestBarCount);
+        EditLine(lineId, l => l with { GuestNo = (l.GuestNo ?? 0) >= count ? null : (l.GuestNo ?? 0) + 1 });
+    }
+
+    /// <summary>Следующий курс строки: 1 → 2 → 3 → 1.</summary>
+    public void CycleLineCourse(string lineId) =>
+        EditLine(lineId, l => l with { Course = (l.Course ?? 1) >= 3 ? 1 : (l.Course ?? 1) + 1 });
+
+    public void SelectGuest(int guestNo) => Set(t => t with { ActiveGuestNo = Math.Max(0, guestNo) });
+
+    /// <summary>Число гостей; null или меньше 1 — не задано. Выбранный гость за пределами числа сбрасывается на общее.</summary>
+    public void SetGuests(int? guests) => Set(t =>
+    {
+        var n = guests is > 0 ? guests : null;
+        return t with { Guests = n, ActiveGuestNo = n is { } c && t.ActiveGuestNo > c ? 0 : t.ActiveGuestNo };
+    });
+
+    /// <summary>Ещё один гость, и он становится выбранным.</summary>
+    public void AddGuest() => Set(t =>
+    {
+        var n = Math.Max(t.Guests ?? 0, t.GuestBarCount) + 1;
+        return t with { Guests = n, ActiveGuestNo = n };
+    });
+
+    public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
+
+    public void SetTabName(string? name) => Set(t => t with { TabName = name });
+
+    public void SetOrderType(string orderType) => Set(t => t with { OrderType = orderType });
+
+    public void ChooseOrderType(string orderType) => SetOrderType(orderType);
+
+    /// <summary>Сбрасывает новые строки и всё, что задано в чеке; точка и меню остаются.</summary>
+    public void DiscardTicket()
+    {
+        if (Taking.Value.Location?.Id is { } id) StartNewOrder(null, id);
+    }
+
+    // ---------- скидка на чек ---------------------------------------------
+
+    /// <summary>
+    /// Ставит ручную скидку на чек (null — снимает). Ответ — текст отказа или null. Скидку на пустой чек и больше
+    /// суммы чека поставить нельзя. Предел роли проверяет экран до вызова (<see cref="PosCheckDiscount.NeedsApproval(Money.RolePermissions?, PosCheckDiscountRule, double)"/>)
+    /// и приносит одобрение в самой скидке.
+    /// </summary>
+    public Task<string?> ApplyCheckDiscountAsync(PosCheckDiscountRule? rule)
+    {
+        var t = Taking.Value;
+        if (rule is null)
+        {
+            Set(x => x with { ManualDiscount = null });
+            return Task.FromResult<string?>(null);
+        }
+        if (t.CheckDiscountBase <= 0)
+            return Task.FromResult<string?>(Texts.EmptyCheck(t.Locale));
+        if (rule.Value <= 0 || (rule.Type == PosCheckDiscount.Percent && rule.Value > 100)
+            || (rule.Type == PosCheckDiscount.Amount && rule.Value > t.CheckDiscountBase))
+            return Task.FromResult<string?>(Texts.DiscountTooBig(t.Locale));
+        Set(x => x with { ManualDiscount = rule });
+        return Task.FromResult<string?>(null);
+    }
+
+    // ---------- отправка --------------------------------------------------
+
+    /// <summary>
+    /// Сохраняет чек в облаке: новый заказ или новые строки к дополняемому. После сохранения начинается новый чек в
+    /// той же точке. Пустой чек, чек без точки и повторное нажатие во время отправки ничего не делают.
+    /// </summary>
+    public async Task<SubmitResult> SubmitTicketAsync(CancellationToken ct, bool sendKitchen = true, bool pay = true)
+    {
+        var t = Taking.Value;
+        if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
+            return SubmitResult.None;
+        var staff = _services.Staff();
+        var ticket = new OrderTicket
+        {
+            OrderId = t.TargetOrder?.OrderId,
+            LocationId = t.Location.Id,
+            OrderType = t.OrderType,
+            TableCode = _tableCode,
+            TabName = t.TabName,
+            Guests = t.Guests,
+            Notes = t.OrderNotes,
+            GuestAllergy = t.GuestAllergy,
+            Lines = t.Lines,
+            Discount = t.ManualDiscount is { } d ? new JsonObject
+            {
+                ["type"] = d.Type,
+                ["value"] = d.Value,
+                ["reason"] = d.Reason,
+                ["approvedBy"] = d.ApprovalBySub,
+            } : null,
+            Subtotal = t.Subtotal,
+            DiscountAmount = t.CheckDiscountAmount,
+            Total = t.Total,
+            SendKitchen = sendKitchen,
+            StaffSub = staff?.Sub,
+            StaffName = staff?.Name,
+            StationId = _services.StationId,
+        };
+        Set(x => x with { Submitting = true, Error = null });
+        OrderSummary saved;
+        try
+        {
+            saved = await _services.Orders.SubmitAsync(ticket, ct);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _options.OnError?.Invoke(e, "отправка чека");
+            Set(x => x with { Submitting = false, Error = Texts.SubmitFailed(x.Locale) });
+            return SubmitResult.None;
+        }
+        catch (OperationCanceledException)
+        {
+            Set(x => x with { Submitting = false });
+            throw;
+        }
+        StartNewOrder(null, t.Location.Id);
+        return new SubmitResult(saved.OrderId, false);
+    }
+
+    private static class Texts
+    {
+        private static bool En(string locale) => locale.StartsWith("en", StringComparison.OrdinalIgnoreCase);
+        public static string NoLocation(string l) => En(l) ? "Choose a location to take orders." : "Выберите точку, чтобы принимать заказы.";
+        public static string EmptyCheck(string l) => En(l) ? "The check is empty." : "Чек пуст.";
+        public static string DiscountTooBig(string l) => En(l) ? "The discount is more than the check." : "Скидка больше суммы чека.";
+        public static string SubmitFailed(string l) => En(l) ? "The order was not saved. Try again." : "Заказ не сохранён. Повторите.";
+    }
+}

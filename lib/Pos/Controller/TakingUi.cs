@@ -1,0 +1,75 @@
+using Garvora.Core.Models;
+using Garvora.Core.Orders;
+using Garvora.Orders.Hall;
+using Garvora.Orders.Taking;
+using Garvora.Pos.Taking;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>
+/// Состояние экрана приёма заказа: точка и её меню, строки чека (новые и уже отправленные), гости, скидка и суммы.
+/// Суммы считаются из строк: <see cref="Subtotal"/> — все строки после их скидок, <see cref="Total"/> — после скидки
+/// на чек, с сервисным сбором, доставкой и чаевыми.
+/// </summary>
+public sealed record TakingUi
+{
+    /// <summary>Идёт заказ: есть точка и начат чек.</summary>
+    public bool Active { get; init; }
+    public bool Loading { get; init; }
+    public string? Error { get; init; }
+    public bool MenuLoadFailed { get; init; }
+    /// <summary>Когда взята копия меню из кэша (мс Unix); null — меню свежее.</summary>
+    public long? MenuCachedAtMs { get; init; }
+    public LocationInfo? Location { get; init; }
+    public string Currency { get; init; } = "";
+    public string Locale { get; init; } = "ru";
+    public IReadOnlyList<CdnCategory> Categories { get; init; } = [];
+
+    /// <summary>Новые строки, ещё не сохранённые в заказе.</summary>
+    public IReadOnlyList<TicketLine> Lines { get; init; } = [];
+    /// <summary>Строки, уже сохранённые в заказе <see cref="TargetOrder"/>.</summary>
+    public IReadOnlyList<TicketLine> SentLines { get; init; } = [];
+    /// <summary>Заказ, который дополняется; null — новый чек.</summary>
+    public OrderSummary? TargetOrder { get; init; }
+    /// <summary>Черновик: к заказу добавляются строки.</summary>
+    public bool DraftMode { get; init; }
+    public bool Submitting { get; init; }
+    public int UnsentCount { get; init; }
+    public int NewCount => Lines.Count(l => !l.IsCompanion);
+
+    /// <summary>Товар, для которого открыто окно опций.</summary>
+    public CdnMenuItem? Editing { get; init; }
+    public PosItemOptionsPreset? EditingPreset { get; init; }
+
+    /// <summary>"dine-in", "pickup" или "delivery".</summary>
+    public string OrderType { get; init; } = "dine-in";
+    public string? OrderNotes { get; init; }
+    public string? SentNotes { get; init; }
+    public string? GuestAllergy { get; init; }
+    public string? SentGuestAllergy { get; init; }
+    public string? TabName { get; init; }
+    public string? SentTabName { get; init; }
+    public int? Guests { get; init; }
+    public int? SentGuests { get; init; }
+    /// <summary>Гость, к которому идут новые строки; 0 — общее.</summary>
+    public int ActiveGuestNo { get; init; }
+    /// <summary>Сколько гостей показывает полоса гостей: не меньше числа гостей и наибольшего номера в строках.</summary>
+    public int GuestBarCount => Math.Max(Guests ?? 0, AllLines.Select(l => l.GuestNo ?? 0).DefaultIfEmpty(0).Max());
+
+    public PosCheckDiscountRule? ManualDiscount { get; init; }
+    public double ServiceFeeAmount { get; init; }
+    public double DeliveryFeeAmount { get; init; }
+    public double TipAmount { get; init; }
+
+    public IEnumerable<TicketLine> AllLines => SentLines.Concat(Lines);
+
+    /// <summary>Сумма строк после их скидок (отменённые строки не считаются).</summary>
+    public double Subtotal => Math.Round(AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
+        .Sum(l => l.LineTotal), 2, MidpointRounding.AwayFromZero);
+    /// <summary>От чего считается скидка на чек.</summary>
+    public double CheckDiscountBase => Subtotal;
+    public double ManualDiscountAmount => ManualDiscount is null ? 0 : PosCheckDiscount.AmountOf(ManualDiscount, CheckDiscountBase);
+    public double CheckDiscountAmount => ManualDiscountAmount;
+    public double Total => Math.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount + TipAmount,
+        2, MidpointRounding.AwayFromZero);
+}
