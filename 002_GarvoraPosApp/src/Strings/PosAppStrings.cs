@@ -375,7 +375,7 @@ public static class PosAppStrings
     public static string DesignModeWindow => Table.Get("DesignModeWindow");
     public static string DesignModeZoneCount(object found, object rest) => Table.Format("DesignModeZoneCount", ("found", found), ("rest", rest));
     public static string DiagAndBridge => Table.Get("DiagAndBridge");
-    public static string DiagBody(object operator, object bridge) => Table.Format("DiagBody", ("operator", operator), ("bridge", bridge));
+    public static string DiagBody(object person, object bridge) => Table.Format("DiagBody", ("person", person), ("bridge", bridge));
     public static string DiagDecline => Table.Get("DiagDecline");
     public static string DiagExpiresIn(object time) => Table.Format("DiagExpiresIn", ("time", time));
     public static string DiagNote(object note) => Table.Format("DiagNote", ("note", note));
