@@ -6,6 +6,9 @@ public enum BannerTone
     Warning = 1,
     Error = 2,
     Success = 3,
+    Accent = 4,
+    Muted = 5,
+    Busy = 6,
 }
 
 public enum ButtonKind
@@ -13,6 +16,19 @@ public enum ButtonKind
     Normal = 0,
     Primary = 1,
     Danger = 2,
+    Critical = 3,
+    DangerSolid = 4,
+    Tonal = 5,
+    Quiet = 6,
+    Ghost = 7,
+    Accent = 8,
+    Active = 9,
+    Chip = 10,
+    Confirm = 11,
+    HeroTonal = 12,
+    Secondary = 13,
+    Subtle = 14,
+    Success = 15,
 }
 
 /// <summary>

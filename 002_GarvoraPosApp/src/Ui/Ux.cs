@@ -111,11 +111,12 @@ public static class Ux
     /// <summary>The style key for a button <paramref name="kind" />.</summary>
     public static string RoleStyle(ButtonKind kind) => kind switch
     {
-        ButtonKind.Primary or ButtonKind.Critical => "Pos.Button.Primary",
+        ButtonKind.Primary or ButtonKind.Critical or ButtonKind.Accent or ButtonKind.Confirm
+            or ButtonKind.Success or ButtonKind.Active => "Pos.Button.Primary",
         ButtonKind.Danger => "Pos.Button.Danger",
         ButtonKind.DangerSolid => "Pos.Button.DangerSolid",
-        ButtonKind.Tonal => "Pos.Button.Tonal",
-        ButtonKind.Quiet => "Pos.Button.Quiet",
+        ButtonKind.Tonal or ButtonKind.HeroTonal or ButtonKind.Chip => "Pos.Button.Tonal",
+        ButtonKind.Quiet or ButtonKind.Ghost or ButtonKind.Subtle => "Pos.Button.Quiet",
         _ => "Pos.Button.Secondary"
     };
 
