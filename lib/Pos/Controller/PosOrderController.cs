@@ -1,8 +1,8 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Core.Orders;
+using Garvora.Device;
 using Garvora.Orders.Hall;
-using Garvora.Orders.State;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Scan;
 using Garvora.Pos.Taking;
