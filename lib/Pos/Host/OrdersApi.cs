@@ -1,0 +1,106 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using Garvora.Auth;
+using Garvora.Core.Models;
+using Garvora.Pos.Controller;
+
+namespace Garvora.Pos.Host;
+
+/// <summary>
+/// Заказы точки в облаке ({ApiBase}/orders): отправка чека и список открытых заказов. Список обновляется после
+/// каждой отправки и по <see cref="RefreshAsync"/>; точки берутся из locations.json владельца.
+/// </summary>
+public sealed class OrdersApi : IOrdersPosHost
+{
+    private readonly SessionManager _sessions;
+    private readonly HttpClient _http;
+    private IReadOnlyList<OrderSummary> _orders = [];
+    private IReadOnlyList<LocationInfo> _locations = [];
+
+    public OrdersApi(SessionManager sessions, HttpClient http)
+    {
+        _sessions = sessions;
+        _http = http;
+    }
+
+    public IReadOnlyList<LocationInfo> Locations => _locations;
+    public IReadOnlyList<OrderSummary> Orders => _orders;
+    public event Action? Changed;
+
+    /// <summary>Перечитывает точки владельца и открытые заказы каждой.</summary>
+    public async Task RefreshAsync(CancellationToken ct)
+    {
+        var owner = await _sessions.CurrentOwnerIdAsync(ct) ?? throw new InvalidOperationException("нет входа");
+        var brand = await _sessions.BrandAsync(ct);
+        var json = JsonNode.Parse(await _sessions.Storage().DownloadTextAsync(brand.DataBucket, $"users/{owner}/locations.json", ct));
+        _locations = (json?["locations"]?.AsArray() ?? []).OfType<JsonObject>().Select(LocationOf).ToList();
+        var orders = new List<OrderSummary>();
+        foreach (var loc in _locations)
+        {
+            using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(loc.Id)}", null, ct);
+            orders.AddRange((JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>().Select(SummaryOf));
+        }
+        _orders = orders;
+        Changed?.Invoke();
+    }
+
+    public async Task<OrderSummary> SubmitAsync(OrderTicket ticket, CancellationToken ct)
+    {
+        using var res = await SendAsync(HttpMethod.Post, "/orders",
+            new StringContent(ticket.ToJson().ToJsonString(), Encoding.UTF8, "application/json"), ct);
+        var saved = SummaryOf(JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsObject());
+        _orders = [.. _orders.Where(o => o.OrderId != saved.OrderId), saved];
+        Changed?.Invoke();
+        return saved;
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content, CancellationToken ct)
+    {
+        var brand = await _sessions.BrandAsync(ct);
+        var request = new HttpRequestMessage(method, brand.ApiBase + path) { Content = content };
+        if (await _sessions.CurrentIdTokenAsync(ct) is { } token)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var res = await _http.SendAsync(request, ct);
+        if (!res.IsSuccessStatusCode)
+        {
+            res.Dispose();
+            throw new HttpRequestException($"{method} {path}: {(int)res.StatusCode}", null, res.StatusCode);
+        }
+        return res;
+    }
+
+    private static LocationInfo LocationOf(JsonObject o) => new()
+    {
+        Id = (string?)o["id"] ?? "",
+        Name = (string?)o["name"] ?? "",
+        Currency = (string?)o["currency"] ?? "",
+        Country = (string?)o["country"],
+        Timezone = (string?)o["timezone"],
+        Address = (string?)o["address"],
+        BusinessType = (string?)o["businessType"],
+        S3Prefix = (string?)o["s3Prefix"],
+        CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
+        OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
+        MerchantId = (string?)o["merchantId"],
+    };
+
+    internal static OrderSummary SummaryOf(JsonObject o) => new()
+    {
+        OrderId = (string?)o["orderId"] ?? "",
+        OrderNumber = (int?)o["orderNumber"] ?? 0,
+        LocationId = (string?)o["locationId"] ?? "",
+        Status = (string?)o["status"] ?? "",
+        OrderType = (string?)o["orderType"],
+        CustomerName = (string?)o["customerName"] ?? (string?)o["tabName"],
+        ScheduledFor = (string?)o["scheduledFor"],
+        TotalAmount = (double?)o["totalAmount"] ?? 0,
+        HandedOver = (bool?)o["handedOver"] ?? false,
+        ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
+        Guests = (int?)o["guests"],
+        WaiterName = (string?)o["waiterName"],
+        QrCode = (string?)o["tableCode"],
+        UpdatedAt = (string?)o["updatedAt"],
+        SessionStart = (string?)o["createdAt"],
+    };
+}

@@ -1,0 +1,81 @@
+// Stand-in for the Garvora cloud's orders API ({ApiBase}/orders): a till submits a ticket (a new order, or lines
+// added to an open one), the stand-in stores it in the orders bucket (orders/{locationId}/{orderId}.json), gives a
+// new order the next number of its location, answers the stored summary, and tells every connected till over the
+// WebSocket feed. GET answers the location's orders as stored, open ones by default.
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Garvora.CloudStub;
+
+internal static class OrderRoutes
+{
+    private const string Bucket = "garvora-orders";
+    private static readonly object Gate = new();
+
+    public static void Map(WebApplication app, Buckets buckets, Accounts accounts, Feed feed)
+    {
+        app.MapPost("/api/orders", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject ticket || (string?)ticket["locationId"] is not { Length: > 0 } loc
+                || buckets.PathOf(Bucket, $"orders/{loc}/x.json") is null)
+                return Results.BadRequest();
+            JsonObject order;
+            lock (Gate)
+            {
+                var stored = All(buckets, loc);
+                var id = (string?)ticket["orderId"];
+                if (id is not null)
+                {
+                    if (stored.FirstOrDefault(o => (string?)o["orderId"] == id) is not { } open) return Results.NotFound();
+                    if ((string?)open["status"] is not "open") return Results.Conflict();
+                    order = open;
+                    foreach (var line in ticket["lines"]?.AsArray() ?? []) order["lines"]!.AsArray().Add(line?.DeepClone());
+                }
+                else
+                {
+                    id = Guid.NewGuid().ToString("N");
+                    order = new JsonObject
+                    {
+                        ["orderId"] = id,
+                        ["orderNumber"] = stored.Count + 1,
+                        ["locationId"] = loc,
+                        ["status"] = "open",
+                        ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                        ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
+                    };
+                }
+                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "discount", "stationId" })
+                {
+                    if (ticket[key] is { } value) order[key] = value.DeepClone();
+                }
+                // The total is what the lines and the check discount come to, as the till counted them.
+                var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
+                var subtotal = lines.Sum(l => (double?)l["lineTotal"] ?? 0);
+                order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0), 2);
+                order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
+                order["waiterName"] = staff.Name;
+                order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                if ((bool?)ticket["sendKitchen"] == true) order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
+                buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
+            }
+            feed.Publish(new JsonObject { ["type"] = "order", ["order"] = order.DeepClone() }.ToJsonString());
+            return Results.Json(order);
+        });
+
+        app.MapGet("/api/orders", (HttpRequest req, string locationId, string? status) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            if (buckets.PathOf(Bucket, $"orders/{locationId}/x.json") is null) return Results.BadRequest();
+            var list = All(buckets, locationId).Where(o => status == "all" || (string?)o["status"] == (status ?? "open"));
+            return Results.Json(new JsonArray(list.Select(o => (JsonNode)o).ToArray()));
+        });
+    }
+
+    private static List<JsonObject> All(Buckets buckets, string locationId) =>
+        buckets.List(Bucket, $"orders/{locationId}/")
+            .Select(e => buckets.PathOf(Bucket, (string)e!["key"]!)!)
+            .Select(path => JsonNode.Parse(File.ReadAllText(path))!.AsObject())
+            .OrderBy(o => (int?)o["orderNumber"] ?? 0)
+            .ToList();
+}

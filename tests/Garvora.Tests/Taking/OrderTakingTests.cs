@@ -1,0 +1,135 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Orders.Taking;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.Taking;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>Order taking against the cloud stand-in (its seed menu and location) on a free loopback port.</summary>
+public sealed class OrderTakingTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-taking-").FullName;
+    private WebApplication _cloud = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>A till signed in as the cashier: its controller over the menu and orders of the stand-in.</summary>
+    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name)
+    {
+        var dir = Path.Combine(_dir, name);
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            StationId = name,
+        }, new PosControllerOptions());
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.MenuLoad;
+        return (ctl, orders);
+    }
+
+    /// <summary>Latte L (+60) with oat milk (+60) and vanilla (+30), two of them, as the options sheet hands them over.</summary>
+    private static void AddLatte(PosOrderController ctl)
+    {
+        var latte = ctl.MenuItem("it-latte")!;
+        ctl.OpenItemOptions(latte);
+        Assert.Same(latte, ctl.Taking.Value.Editing);
+        ctl.AddLine(latte, new Dictionary<string, string> { ["vg-size"] = "v-latte-l" }, [], 2, false, null, false, null,
+            new Dictionary<string, IReadOnlyList<string>> { ["mg-milk"] = ["m-oat"], ["mg-syrup"] = ["m-vanilla"] },
+            new Dictionary<string, string>(), null);
+    }
+
+    [Fact]
+    public async Task ItemWithVariantAndTwoModifiersAddsLineAtItsPrice()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        AddLatte(ctl);
+        var line = Assert.Single(ctl.Taking.Value.Lines);
+        Assert.Equal(370, line.ItemPrice);
+        Assert.Equal(740, line.LineTotal);
+        Assert.Equal("Латте · L 400 мл", line.Name);
+        Assert.Equal("Овсяное, Ваниль", line.OptionsText());
+        Assert.Null(ctl.Taking.Value.Editing);
+
+        // A plain item goes straight in; the same tap again adds to its line.
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.Equal(2, ctl.Taking.Value.Lines[1].Quantity);
+        Assert.Equal(1040, ctl.Taking.Value.Subtotal);
+    }
+
+    [Fact]
+    public async Task CheckDiscountOverCashierLimitNeedsApproval()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        AddLatte(ctl);
+        var config = PosPermissions.Parse(null);
+        var cashier = PosPermissions.Of("cashier", config);
+        var manager = PosPermissions.Of("manager", config);
+        var baseSum = ctl.Taking.Value.CheckDiscountBase;
+
+        var fifteen = PosCheckDiscount.Draft(PosCheckDiscount.Percent, "15", "", null)!;
+        Assert.True(PosCheckDiscount.NeedsApproval(cashier, fifteen, baseSum));
+        Assert.False(PosCheckDiscount.NeedsApproval(manager, fifteen, baseSum));
+        Assert.False(PosCheckDiscount.NeedsApproval(cashier, PosCheckDiscount.Draft(PosCheckDiscount.Percent, "10", "", null)!, baseSum));
+        // A fixed amount is judged as its share of the check: 100 of 740 is 13.5 %.
+        Assert.True(PosCheckDiscount.NeedsApproval(cashier, PosCheckDiscount.Draft(PosCheckDiscount.Amount, "100", "", null)!, baseSum));
+        Assert.Equal(PosCheckDiscount.OverLimit, PosCheckDiscount.ParseFor(cashier, "15", PosCheckDiscount.Percent));
+
+        // Once approved, it applies and comes off the total.
+        var approved = fifteen with { ApprovalBySub = "st-1", ApprovedByName = "Анна Смирнова" };
+        Assert.False(PosCheckDiscount.NeedsApproval(cashier, approved, baseSum));
+        Assert.Null(await ctl.ApplyCheckDiscountAsync(approved));
+        Assert.Equal(111, ctl.Taking.Value.ManualDiscountAmount);
+        Assert.Equal(629, ctl.Taking.Value.Total);
+        Assert.NotNull(await ctl.ApplyCheckDiscountAsync(PosCheckDiscount.Draft(PosCheckDiscount.Amount, "1000", "", null)));
+    }
+
+    [Fact]
+    public async Task SubmittedTicketIsStoredAndComesBackAsOpenOrderWithItsNumber()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        AddLatte(ctl);
+        ctl.SetGuests(2);
+        var first = await ctl.SubmitTicketAsync(default);
+        Assert.NotNull(first.OrderId);
+        Assert.Empty(ctl.Taking.Value.Lines);
+
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var second = await ctl.SubmitTicketAsync(default);
+
+        // Another till reads the stored orders back from the stand-in.
+        var (other, _) = await TillAsync("till-2");
+        var bills = other.OpenBills("loc-1");
+        Assert.Equal([first.OrderId, second.OrderId], bills.Select(b => b.OrderId));
+        Assert.Equal([1, 2], bills.Select(b => b.OrderNumber));
+        Assert.Equal(740, bills[0].TotalAmount);
+        Assert.Equal(2, bills[0].Guests);
+        Assert.Equal(["it-latte"], bills[0].ItemIds);
+        Assert.Equal(SubmitResult.None, await other.SubmitTicketAsync(default));
+    }
+}
