@@ -1,0 +1,245 @@
+using System.Text.Json;
+
+namespace Garvora.Sync;
+
+/// <summary>
+/// Журнал команд на диске: каждая запись в облако сначала ложится сюда и уходит, когда облако ответит.
+/// Файл — JSON-массив записей, переписывается целиком через временный файл, так что обрыв питания оставляет
+/// либо прежний, либо новый журнал. Порядок записей — порядок отправки.
+/// </summary>
+public sealed class CommandJournal
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly string _path;
+    private List<CommandRecord> _records;
+    private SyncStatus _status = new();
+
+    public CommandJournal(string path)
+    {
+        _path = path;
+        _records = Load(path);
+        _status = _status with { Waiting = _records.Count(r => r.State == CommandState.Pending) };
+    }
+
+    public string Path => _path;
+
+    /// <summary>Подпись станции; если задана, каждая новая запись подписывается.</summary>
+    public ICommandSigner? StationSigner { get; set; }
+
+    /// <summary>После каждой смены очереди или связи.</summary>
+    public event Action<SyncStatus>? StatusChanged;
+
+    public SyncStatus Status => _status;
+
+    private static List<CommandRecord> Load(string path)
+    {
+        try
+        {
+            return File.Exists(path)
+                ? JsonSerializer.Deserialize<List<CommandRecord>>(File.ReadAllText(path), Json) ?? []
+                : [];
+        }
+        catch (JsonException)
+        {
+            // Испорченный журнал не теряется: он откладывается рядом, касса начинает новый.
+            File.Move(path, path + ".broken-" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), true);
+            return [];
+        }
+    }
+
+    private void Save()
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path)!);
+        var tmp = _path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(_records, Json));
+        File.Move(tmp, _path, true);
+    }
+
+    /// <summary>Кладёт команду в очередь; повтор того же OperationId не добавляет вторую.</summary>
+    public async Task<CommandRecord> AppendAsync(string route, string body, string? operationId = null)
+    {
+        CommandRecord record;
+        await _gate.WaitAsync();
+        try
+        {
+            var id = operationId ?? Guid.NewGuid().ToString("N");
+            if (_records.FirstOrDefault(r => r.OperationId == id) is { } known)
+            {
+                return known;
+            }
+            record = new CommandRecord
+            {
+                OperationId = id,
+                Route = route,
+                Body = body,
+                CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            };
+            if (StationSigner is { } signer)
+            {
+                record = record with { Signature = signer.Sign(record) };
+            }
+            _records.Add(record);
+            Save();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+        Publish(s => s);
+        return record;
+    }
+
+    public async Task<IReadOnlyList<CommandRecord>> SnapshotAsync()
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            return _records.ToList();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>Перечитывает файл (его мог переписать другой процесс той же кассы).</summary>
+    public async Task RefreshAsync()
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            _records = Load(_path);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+        Publish(s => s);
+    }
+
+    /// <summary>Первая запись, ждущая отправки.</summary>
+    internal async Task<CommandRecord?> NextPendingAsync()
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            return _records.FirstOrDefault(r => r.State == CommandState.Pending);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>Записывает исход отправки: принятая уходит из журнала, отказ и конфликт ждут человека,
+    /// неудача связи остаётся в очереди (после <paramref name="quarantineAfter"/> попыток — в карантин).</summary>
+    internal async Task ApplyAsync(CommandRecord record, CommandOutcome outcome, int quarantineAfter)
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            var i = _records.FindIndex(r => r.OperationId == record.OperationId);
+            if (i < 0)
+            {
+                return;
+            }
+            var attempts = _records[i].Attempts + 1;
+            switch (outcome.Result)
+            {
+                case CommandResult.Accepted:
+                    _records.RemoveAt(i);
+                    break;
+                case CommandResult.Rejected:
+                    _records[i] = _records[i] with { State = CommandState.Rejected, Attempts = attempts, Error = outcome.Error };
+                    break;
+                case CommandResult.Conflict:
+                    _records[i] = _records[i] with { State = CommandState.Conflict, Attempts = attempts, Error = outcome.Error };
+                    break;
+                default:
+                    _records[i] = _records[i] with
+                    {
+                        Attempts = attempts,
+                        Error = outcome.Error,
+                        State = attempts >= quarantineAfter ? CommandState.Quarantined : CommandState.Pending,
+                    };
+                    break;
+            }
+            Save();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+        Publish(s => s with
+        {
+            Offline = outcome.Result == CommandResult.Offline,
+            AuthRequired = outcome.Result == CommandResult.AuthRequired,
+            LastAcceptedAt = outcome.Result == CommandResult.Accepted ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : s.LastAcceptedAt,
+        });
+    }
+
+    private async Task<bool> ChangeAsync(string operationId, Func<CommandRecord, bool> allowed, Func<CommandRecord, CommandRecord?> change)
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            var i = _records.FindIndex(r => r.OperationId == operationId);
+            if (i < 0 || !allowed(_records[i]))
+            {
+                return false;
+            }
+            if (change(_records[i]) is { } next)
+            {
+                _records[i] = next;
+            }
+            else
+            {
+                _records.RemoveAt(i);
+            }
+            Save();
+        }
+        finally
+        {
+            _gate.Release();
+        }
+        Publish(s => s);
+        return true;
+    }
+
+    /// <summary>Отказ облака признан человеком: запись уходит из журнала.</summary>
+    public Task<bool> AcknowledgeAsync(string operationId)
+        => ChangeAsync(operationId, r => r.State == CommandState.Rejected, _ => null);
+
+    /// <summary>Конфликт решён в пользу облака: своя запись снимается.</summary>
+    public Task<bool> ResolveConflictAsync(string operationId)
+        => ChangeAsync(operationId, r => r.State == CommandState.Conflict, _ => null);
+
+    /// <summary>Отложенная или отвергнутая запись снова в очереди, счёт попыток с нуля.</summary>
+    public Task<bool> RetryNowAsync(string operationId)
+        => ChangeAsync(operationId, r => r.State != CommandState.Conflict,
+            r => r with { State = CommandState.Pending, Attempts = 0, Error = null });
+
+    /// <summary>Отложенная запись выброшена.</summary>
+    public Task<bool> DiscardQuarantinedAsync(string operationId)
+        => ChangeAsync(operationId, r => r.State == CommandState.Quarantined, _ => null);
+
+    internal void SetLink(bool offline, bool authRequired) =>
+        Publish(s => s with { Offline = offline, AuthRequired = authRequired });
+
+    private void Publish(Func<SyncStatus, SyncStatus> change)
+    {
+        List<CommandRecord> records;
+        lock (_records)
+        {
+            records = _records.ToList();
+        }
+        _status = change(_status) with
+        {
+            Waiting = records.Count(r => r.State == CommandState.Pending),
+            Rejected = records.Count(r => r.State == CommandState.Rejected),
+            Conflicts = records.Count(r => r.State == CommandState.Conflict),
+        };
+        StatusChanged?.Invoke(_status);
+    }
+}

@@ -1,0 +1,76 @@
+using System.Net.Http.Headers;
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Core.Platform;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Sync;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Session;
+
+/// <summary>The command journal against the cloud stand-in, which is stopped and started again on the same port.</summary>
+public sealed class SyncJournalTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-sync-").FullName;
+    private WebApplication? _cloud;
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        if (_cloud is not null) await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    private async Task<string> StartCloudAsync(int port)
+    {
+        _cloud = CloudServer.Build(["--port", port.ToString(), "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        return _cloud.Urls.Single();
+    }
+
+    private SyncRuntime Runtime(AuthServices auth, string url) => new(
+        "pos", new AppDataLayout(Path.Combine(_dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false), "test",
+        [(RpcHttpTransport.Prefix, new RpcHttpTransport(name => url + "/api/rpc/" + name,
+            async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions))))],
+        60_000L);
+
+    [Fact]
+    public async Task WriteWhileCloudIsDownIsJournaledAndReachesItWhenBack()
+    {
+        var url = await StartCloudAsync(0);
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        var token = (await auth.Gateway.VerifyCodeAsync("cashier@example.test", code)).IdToken;
+        await auth.Sessions.BrandAsync();
+        await _cloud!.DisposeAsync();
+        _cloud = null;
+
+        using (var offline = Runtime(auth, url))
+        {
+            await offline.StartAsync();
+            await offline.Journal!.AppendAsync("rpc:cash-shift", """{"op":"open","float":500}""");
+            Assert.False(await offline.Engine!.DrainOnceAsync(CancellationToken.None));
+            Assert.Equal(1, offline.Status.Waiting);
+            Assert.True(offline.Status.Offline);
+        }
+
+        await StartCloudAsync(new Uri(url).Port);
+        // A new start of the till finds the write in the journal on disk and sends it.
+        using var online = Runtime(auth, url);
+        Assert.Equal(1, online.Status.Waiting);
+        await online.StartAsync();
+        Assert.True(await online.Engine!.DrainOnceAsync(CancellationToken.None));
+        Assert.Equal(0, online.Status.Waiting);
+        Assert.Empty(await online.Journal!.SnapshotAsync());
+
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var stored = await http.GetStringAsync(url + "/api/rpc/cash-shift");
+        Assert.Contains("\"float\":500", stored);
+        Assert.Contains("st-2", stored);
+    }
+}
