@@ -48,6 +48,7 @@ public static class CloudServer
         StorageRoutes.Map(app, buckets, accounts);
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
+        StaffRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

@@ -1,0 +1,143 @@
+using System.Text.Json.Nodes;
+
+namespace Garvora.Pos;
+
+/// <summary>
+/// Настройки кассы в pos-prefs.json (секретные части — в хранилище секретов, см. PosPrefs.Bridge.cs).
+/// Файл читается при первом обращении и переписывается целиком через временный файл при каждой записи.
+/// Выбор точки и экрана кассы хранится по учётной записи (<see cref="Account"/>): у другого владельца свои точки.
+/// </summary>
+public sealed partial class PosPrefs
+{
+    private readonly object _gate = new();
+    private JsonObject? _json;
+
+    /// <summary>Ключ учётной записи для настроек, которые у каждой своя (null — общие).</summary>
+    public Func<string?> Account { get; set; } = () => null;
+
+    private JsonObject Root
+    {
+        get
+        {
+            if (_json is null)
+            {
+                try
+                {
+                    _json = File.Exists(Path) ? JsonNode.Parse(File.ReadAllText(Path)) as JsonObject : null;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                    _json = null;
+                }
+                _json ??= new JsonObject();
+            }
+            return _json;
+        }
+    }
+
+    private JsonObject Scope
+    {
+        get
+        {
+            if (Account() is not { } key)
+            {
+                return Root;
+            }
+            var accounts = Root["accounts"] as JsonObject ?? (JsonObject)(Root["accounts"] = new JsonObject());
+            return accounts[key] as JsonObject ?? (JsonObject)(accounts[key] = new JsonObject());
+        }
+    }
+
+    private T? Read<T>(bool perAccount, string name)
+    {
+        lock (_gate)
+        {
+            var node = (perAccount ? Scope : Root)[name];
+            return node is null ? default : node.GetValue<T>();
+        }
+    }
+
+    private void Write(bool perAccount, string name, JsonNode? value)
+    {
+        lock (_gate)
+        {
+            (perAccount ? Scope : Root)[name] = value;
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
+            var tmp = Path + ".tmp";
+            File.WriteAllText(tmp, Root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            File.Move(tmp, Path, true);
+        }
+    }
+
+    /// <summary>Точка, на которой работает касса (выбрана на кассе или пришла со входом по коду устройства).</summary>
+    public string? ShiftLocationId
+    {
+        get => Read<string>(true, "shiftLocationId");
+        set => Write(true, "shiftLocationId", value);
+    }
+
+    /// <summary>Экран кассы, выбранный для этой кассы (null — по маршрутизации точки).</summary>
+    public string? WorkspaceChoice => Read<string>(true, "workspace");
+
+    public void SetWorkspaceChoice(string? workspaceId) => Write(true, "workspace", workspaceId);
+
+    /// <summary>Имя кассы, которое видят в отчётах и на других кассах.</summary>
+    public string? RegisterName
+    {
+        get => Read<string>(false, "registerName");
+        set => Write(false, "registerName", string.IsNullOrWhiteSpace(value) ? null : value.Trim());
+    }
+
+    /// <summary>Чем заперта касса (чтобы запор пережил перезапуск); null — не заперта.</summary>
+    public string? OperatorLock
+    {
+        get => Read<string>(false, "operatorLock");
+        set => Write(false, "operatorLock", value);
+    }
+
+    /// <summary>Следующий номер офлайн-документа этой кассы; номер не повторяется и после перезапуска.</summary>
+    public int NextOfflineSeq()
+    {
+        lock (_gate)
+        {
+            var next = Read<int>(false, "offlineSeq") + 1;
+            Write(false, "offlineSeq", next);
+            return next;
+        }
+    }
+
+    /// <summary>Автоблокировка, заданная на этой кассе (минуты; 0 — не запирать; null — как на точке).</summary>
+    public int? AutoLockChoice
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return Root["autoLockMinutes"]?.GetValue<int>();
+            }
+        }
+        set => Write(false, "autoLockMinutes", value);
+    }
+
+    /// <summary>Правила работы с учётом точки: что задано на кассе, то и действует, иначе — правило точки.</summary>
+    public PosWorkChoice WorkChoice => new(new PosChoice<int>(PosIdleLock.SiteDefault, AutoLockChoice));
+}
+
+/// <summary>Значение, которое касса берёт с точки или задаёт сама.</summary>
+public sealed record PosChoice<T>(T Site, T? Device) where T : struct
+{
+    public bool FollowsSite => Device is null;
+    public T Value => Device ?? Site;
+}
+
+/// <summary>Правила работы кассы (с учётом точки).</summary>
+public sealed record PosWorkChoice(PosChoice<int> AutoLockMinutes);
+
+/// <summary>Автоблокировка кассы без дела: выбор минут.</summary>
+public static class PosIdleLock
+{
+    /// <summary>Без правила точки касса запирается через 5 минут без дела.</summary>
+    public const int SiteDefault = 5;
+
+    public static readonly IReadOnlyList<int> Choices = [0, 1, 2, 5, 10, 15, 30];
+}

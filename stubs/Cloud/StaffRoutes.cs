@@ -1,0 +1,43 @@
+// Stand-in for the Garvora cloud's staff API used by the till's shell: the operator PIN check (the PINs stay in
+// the cloud; the till sends the typed PIN or a scanned badge and gets the staff member back) and the register
+// state of each till (active / locked / retired, with who marked it). Answers come from seed.json and what the
+// tills stored.
+using System.Text.Json.Nodes;
+
+namespace Garvora.CloudStub;
+
+internal static class StaffRoutes
+{
+    public static void Map(WebApplication app, Accounts accounts, RpcStore rpc)
+    {
+        // POST {ApiBase}/staff/pin {"pin": "1111"} → the staff member of the same owner with that PIN or badge.
+        app.MapPost("/api/staff/pin", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            var pin = ((string?)(await AuthRoutes.Body(req))["pin"] ?? "").Trim();
+            var staff = accounts.Staff.FirstOrDefault(s => pin.Length > 0 && s.Pin == pin);
+            return staff is null
+                ? Results.NotFound()
+                : Results.Json(new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name, ["role"] = staff.Role });
+        });
+
+        // GET/POST {ApiBase}/registers/{id}: the register's state; a POST records a new mark (kept in the rpc
+        // journal "registers"), the latest mark of the register is its state.
+        app.MapGet("/api/registers/{id}", (HttpRequest req, string id) =>
+            accounts.Check(req) is null ? Results.Unauthorized() : Results.Json(RegisterState(rpc, id)));
+        app.MapPost("/api/registers/{id}", async (HttpRequest req, string id) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            var body = (await AuthRoutes.Body(req)).AsObject();
+            body["register"] = id;
+            body["byName"] = staff.Name;
+            body["at"] = DateTimeOffset.UtcNow.ToString("O");
+            rpc.Append("registers", body, staff);
+            return Results.Json(RegisterState(rpc, id));
+        });
+    }
+
+    private static JsonObject RegisterState(RpcStore rpc, string id) =>
+        rpc.Read("registers").Select(r => r["body"]).OfType<JsonObject>().LastOrDefault(b => (string?)b["register"] == id)
+            ?.DeepClone().AsObject() ?? new JsonObject { ["register"] = id, ["state"] = "active" };
+}

@@ -1,0 +1,110 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Core.Staff;
+using Garvora.Device;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Money;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Session;
+
+/// <summary>The operator PIN pad against the cloud stand-in: PINs and role permissions come from its seed data.</summary>
+public sealed class OperatorTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-operator-").FullName;
+    private WebApplication _cloud = null!;
+    private PosPrefs _prefs = null!;
+    private StateCell<OperatorUiState> _current = null!;
+    private PosPermissionsConfig _permissions = null!;
+    private StaffApi _staff = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        var url = _cloud.Urls.Single();
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        _staff = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        _permissions = PosPermissions.Parse(await auth.Storage.DownloadTextAsync(auth.Sessions.Brand.DataBucket, PosPermissions.PathOf("own-1")));
+        _prefs = new PosPrefs(Path.Combine(_dir, "pos-prefs.json"), new FileSecretStore(Path.Combine(_dir, "bridge.json"), NullLog.Instance));
+        _current = new StateCell<OperatorUiState>(new OperatorUiState(null, null));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    private PosOperatorModel Model() => new(_staff, _current, () => _permissions,
+        op => _current.Value = new OperatorUiState(op, PosPermissions.Of(op.Role, _permissions)), _prefs, () => "ru", () => { });
+
+    private static async Task TypeAsync(PosOperatorModel model, string pin)
+    {
+        foreach (var c in pin) model.Digit(c);
+        await model.SubmitAsync();
+    }
+
+    [Fact]
+    public async Task ManagerPinApprovesDiscountThatCashierPinCannot()
+    {
+        var model = Model();
+        var asked = model.RequestApprovalAsync(ApprovalKind.Discount, "15%");
+        Assert.IsType<PinPadRequest.Approve>(model.Pad.Value.Request);
+
+        await TypeAsync(model, "2222");
+        Assert.False(asked.IsCompleted);
+        Assert.NotNull(model.Pad.Value.Error);
+
+        await TypeAsync(model, "9999");
+        Assert.False(asked.IsCompleted);
+
+        await TypeAsync(model, "1111");
+        var approval = await asked;
+        Assert.Equal("st-1", approval?.BySub);
+        Assert.Equal(ApprovalKind.Discount, approval?.Kind);
+        Assert.Null(model.Pad.Value.Request);
+
+        // A closed pad answers the asking operation with no approval.
+        var cancelled = model.RequestApprovalAsync(ApprovalKind.Discount, "50%");
+        model.Close();
+        Assert.Null(await cancelled);
+    }
+
+    [Fact]
+    public async Task IdleLockLocksSurvivesRestartAndPinUnlocks()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var busy = false;
+        var model = Model();
+        var watch = new PosIdleLockWatch(_prefs, model, () => busy, () => now);
+
+        now += TimeSpan.FromMinutes(PosIdleLock.SiteDefault - 1);
+        Assert.False(watch.Tick());
+        busy = true;
+        now += TimeSpan.FromMinutes(PosIdleLock.SiteDefault);
+        Assert.False(watch.Tick());
+        busy = false;
+        now += TimeSpan.FromMinutes(PosIdleLock.SiteDefault);
+        Assert.True(watch.Tick());
+        Assert.True(model.IsLocked);
+        model.Close();
+        Assert.True(model.IsLocked);
+
+        var restarted = Model();
+        restarted.RestoreLock();
+        Assert.True(restarted.IsLocked);
+        await TypeAsync(restarted, "0000");
+        Assert.True(restarted.IsLocked);
+        await TypeAsync(restarted, "2222");
+        Assert.False(restarted.IsLocked);
+        Assert.Equal("st-2", _current.Value.Operator?.Sub);
+        Assert.Null(_prefs.OperatorLock);
+    }
+}
