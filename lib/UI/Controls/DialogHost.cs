@@ -54,6 +54,7 @@ public sealed class DialogHost : Panel
         IsVisible = true;
         dialog.Focusable = true;
         Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog.Focus());
+        dialog.RaiseShown();
         return done.Task;
     }
 
@@ -68,6 +69,7 @@ public sealed class DialogHost : Panel
         Children.Remove(dialog);
         IsVisible = _open.Count > 0;
         done.TrySetResult(result);
+        dialog.RaiseClosed();
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

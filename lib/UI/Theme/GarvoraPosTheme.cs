@@ -30,6 +30,12 @@ public sealed record GarvoraPosTheme(
     double RadiusSm = 4)
 {
     public bool IsDark => Base == "dark";
+
+    /// <summary>The accent as it reads as text on the surface.</summary>
+    public uint AccentText => 0xFF000000u | PosScreenTheme.ReadableAccent(Accent, BgSurface);
+
+    /// <summary>The success colour as it reads as text on the surface.</summary>
+    public uint SuccessText => 0xFF000000u | PosScreenTheme.ReadableAccent(Success, BgSurface);
 }
 
 /// <summary>Фиксированный список схем кассы.</summary>
