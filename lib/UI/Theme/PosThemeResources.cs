@@ -124,6 +124,8 @@ public static partial class PosThemeResources
         list.Add(new PosResource("Pos.Font.Numeric", PosResourceKind.FontFamily, new FontFamily(theme.FontNumeric)));
         list.Add(new PosResource("Pos.Shadow.Sheet", PosResourceKind.Shadow,
             BoxShadows.Parse(theme.IsDark ? "0 8 24 0 #99000000" : "0 8 24 0 #33000000")));
+        list.Add(new PosResource("Pos.Effect.RaisedHover", PosResourceKind.Shadow,
+            BoxShadows.Parse(theme.IsDark ? "0 2 6 0 #66000000" : "0 2 6 0 #26000000")));
         return list;
     }
 }
