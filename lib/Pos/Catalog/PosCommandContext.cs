@@ -1,0 +1,62 @@
+namespace Garvora.Pos.Catalog;
+
+/// <summary>
+/// Что известно экрану, когда решается, какие команды доступны: общие признаки экрана и факты, которые добавляют
+/// обработчики команд (<see cref="With"/>: ключ «команда.признак»). Контекст не меняется: With отдаёт новый.
+/// </summary>
+public sealed record PosCommandContext
+{
+    private IReadOnlyDictionary<string, object?> _facts = new Dictionary<string, object?>(StringComparer.Ordinal);
+
+    /// <summary>Открыт экран приёма заказа.</summary>
+    public bool Taking { get; init; }
+    /// <summary>Есть шаг оплаты.</summary>
+    public bool Checkout { get; init; }
+    public bool ShiftOpen { get; init; }
+    public bool ShiftBusy { get; init; }
+    public bool CanHallAdmin { get; init; }
+    public bool Online { get; init; }
+    /// <summary>Чек можно отправить сейчас.</summary>
+    public bool CanSubmit { get; init; }
+    public bool MoveLinesOption { get; init; }
+    public bool DiscardOption { get; init; }
+    /// <summary>Заказов, ждущих выдачи.</summary>
+    public int HandoffCount { get; init; }
+
+    /// <summary>Новый контекст с фактом <paramref name="key"/> (прежнее значение заменяется).</summary>
+    public PosCommandContext With(string key, object? value)
+    {
+        var facts = new Dictionary<string, object?>(_facts, StringComparer.Ordinal) { [key] = value };
+        return this with { _facts = facts };
+    }
+
+    /// <summary>Факт как есть; null — не задан.</summary>
+    public object? Fact(string key) => _facts.GetValueOrDefault(key);
+
+    /// <summary>Факт-признак: true, только если задан и равен true.</summary>
+    public bool Is(string key) => _facts.GetValueOrDefault(key) is true;
+}
+
+/// <summary>Команда, как её показывает экран: доступна ли и число на значке (0 — без значка).</summary>
+public sealed record PosCommandState(string Id, bool Enabled, int Badge = 0);
+
+/// <summary>
+/// Обработчик группы команд экрана: добавляет свои факты в контекст, называет свои команды, выполняет их и
+/// подсказывает. Label и Hint отвечают null, Run — false на чужую команду.
+/// </summary>
+public sealed class PosCommandHandler
+{
+    public PosCommandHandler(Func<PosCommandContext, PosCommandContext> facts, Func<string, string?> label,
+        Func<string, bool> run, Func<string, string?>? hint = null)
+    {
+        Facts = facts;
+        Label = label;
+        Run = run;
+        Hint = hint;
+    }
+
+    public Func<PosCommandContext, PosCommandContext> Facts { get; }
+    public Func<string, string?> Label { get; }
+    public Func<string, bool> Run { get; }
+    public Func<string, string?>? Hint { get; }
+}
