@@ -97,6 +97,13 @@ public sealed partial class PosOrderController
 
     public CdnMenuItem? MenuItem(string id) => _menu?.Item(id);
 
+    /// <summary>Товар по штрихкоду или короткому коду.</summary>
+    internal CdnMenuItem? ItemByCode(string code) =>
+        _menu?.Items.FirstOrDefault(i => i.Barcode == code) ?? _menu?.Items.FirstOrDefault(i => i.PosCode == code);
+
+    /// <summary>Окно, которое само ждёт скан (серийный номер, SKU): ответ не null — скан взят им.</summary>
+    public Func<string, ScanFeedback?>? ScanIntercept { get; set; }
+
     /// <summary>Открытые счета точки (все точки, когда id не дан), старые первыми.</summary>
     public IReadOnlyList<OrderSummary> OpenBills(string? locationId) =>
         _services.Orders.Orders
@@ -309,11 +316,19 @@ public sealed partial class PosOrderController
     /// Сохраняет чек в облаке: новый заказ или новые строки к дополняемому. После сохранения начинается новый чек в
     /// той же точке. Пустой чек, чек без точки и повторное нажатие во время отправки ничего не делают.
     /// </summary>
-    public async Task<SubmitResult> SubmitTicketAsync(CancellationToken ct, bool sendKitchen = true, bool pay = true)
+    public async Task<SubmitResult> SubmitTicketAsync(CancellationToken ct, bool sendKitchen = true, bool pay = true) =>
+        await SaveAsync(ct, sendKitchen, keepOpen: false) is { } saved ? new SubmitResult(saved.OrderId, false) : SubmitResult.None;
+
+    /// <summary>
+    /// Сохраняет чек; null — не сохранён (ошибка в <see cref="TakingUi.Error"/>) или нечего сохранять.
+    /// <paramref name="keepOpen"/>: сохранённый заказ остаётся на экране открытым счётом — его строки становятся
+    /// отправленными; иначе начинается новый чек.
+    /// </summary>
+    internal async Task<OrderSummary?> SaveAsync(CancellationToken ct, bool sendKitchen, bool keepOpen)
     {
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
-            return SubmitResult.None;
+            return null;
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {
@@ -351,15 +366,32 @@ public sealed partial class PosOrderController
         {
             _options.OnError?.Invoke(e, "отправка чека");
             Set(x => x with { Submitting = false, Error = Texts.SubmitFailed(x.Locale) });
-            return SubmitResult.None;
+            return null;
         }
         catch (OperationCanceledException)
         {
             Set(x => x with { Submitting = false });
             throw;
         }
-        StartNewOrder(null, t.Location.Id);
-        return new SubmitResult(saved.OrderId, false);
+        if (!keepOpen)
+        {
+            StartNewOrder(null, t.Location.Id);
+            return saved;
+        }
+        var sentStatus = sendKitchen ? "new" : null;
+        Set(x => x with
+        {
+            Submitting = false,
+            TargetOrder = saved,
+            DraftMode = false,
+            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus })],
+            Lines = [],
+            SentNotes = x.OrderNotes,
+            SentGuests = x.Guests,
+            SentTabName = x.TabName,
+            SentGuestAllergy = x.GuestAllergy,
+        });
+        return saved;
     }
 
     private static class Texts

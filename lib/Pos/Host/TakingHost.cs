@@ -1,0 +1,85 @@
+using Garvora.Core.Models;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Scan;
+
+namespace Garvora.Pos.Host;
+
+/// <summary>Чем кончилось сохранение счёта.</summary>
+public enum BillSaveKind
+{
+    /// <summary>Счёт сохранён и остался открытым на экране.</summary>
+    Saved,
+    /// <summary>Чек отправлен целиком (на кухню), экран начал новый.</summary>
+    Submitted,
+    /// <summary>Облако недоступно: сохранение ждёт в очереди.</summary>
+    Queued,
+    Failed,
+}
+
+public sealed record BillSave(BillSaveKind Kind, OrderSummary? Bill);
+
+/// <summary>
+/// Связь экрана приёма заказа с остальной кассой: новый чек, открытие заказа, скан в чек, сохранение и парковка
+/// счёта. Правила чека — в <see cref="PosOrderController"/>.
+/// </summary>
+public sealed class TakingHost
+{
+    private readonly PosOrderController _ctl;
+    private readonly Func<bool> _checkoutBusy;
+    private readonly Func<IReadOnlyList<OrderSummary>> _orders;
+    private readonly Func<string, string> _folderOf;
+    private readonly Action<string, string>? _acceptChecks;
+
+    public TakingHost(PosOrderController controller, Func<bool> checkoutBusy,
+        Func<IReadOnlyList<OrderSummary>> orderMonitorItems, Func<string, string> orderNumberAt,
+        Action<string, string>? acceptChecks)
+    {
+        _ctl = controller;
+        _checkoutBusy = checkoutBusy;
+        _orders = orderMonitorItems;
+        _folderOf = orderNumberAt;
+        _acceptChecks = acceptChecks;
+    }
+
+    /// <summary>Новый чек в точке текущего; во время оплаты чек не меняется.</summary>
+    public void NewTicket()
+    {
+        if (_checkoutBusy()) return;
+        _ctl.StartNewOrder(null, _ctl.Taking.Value.Location?.Id);
+    }
+
+    /// <summary>Выдача оплаченного заказа: касса оплаты отмечает его выданным в папке его точки.</summary>
+    public void HandOverAfterPay(OrderSummary order) => _acceptChecks?.Invoke(order.OrderId, _folderOf(order.LocationId));
+
+    /// <summary>
+    /// Скан в чек: сначала его берёт открытое окно, которое ждёт скан (серийный номер, SKU); иначе ищется товар по
+    /// штрихкоду или коду. Товар с выбором открывает окно опций. Неизвестный код возвращается в ответе.
+    /// </summary>
+    public Task<ScanFeedback> HandleScanAsync(string code, CancellationToken ct)
+    {
+        if (_ctl.ScanIntercept is { } intercept && intercept(code) is { } taken)
+            return Task.FromResult(taken);
+        var t = _ctl.Taking.Value;
+        var en = t.Locale.StartsWith("en", StringComparison.OrdinalIgnoreCase);
+        if (!t.Active || _checkoutBusy())
+            return Task.FromResult(new ScanFeedback(en ? "No open ticket" : "Нет открытого чека", ScanTone.Warning));
+        if (_ctl.ItemByCode(code) is not { } item)
+            return Task.FromResult(new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code));
+        if (TakingScreen.IsDisabled(item))
+            return Task.FromResult(new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning));
+        _ctl.OpenItemOptions(item);
+        return Task.FromResult(new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item)));
+    }
+
+    /// <summary>Сохраняет счёт и оставляет его открытым на экране.</summary>
+    public async Task<BillSave> SaveBillAsync(CancellationToken ct)
+    {
+        var saved = await _ctl.SaveAsync(ct, sendKitchen: false, keepOpen: true);
+        return saved is null ? new BillSave(BillSaveKind.Failed, null) : new BillSave(BillSaveKind.Saved, saved);
+    }
+
+    /// <summary>Откладывает чек открытым счётом и начинает новый.</summary>
+    public async Task<SubmitResult> ParkAsync(CancellationToken ct) =>
+        await _ctl.SaveAsync(ct, sendKitchen: false, keepOpen: false) is { } saved
+            ? new SubmitResult(saved.OrderId, false) : SubmitResult.None;
+}
