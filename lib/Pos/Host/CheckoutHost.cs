@@ -1,0 +1,257 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+using Garvora.Device;
+using Garvora.Orders.Pay;
+using Garvora.Pos.Card;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.FiscalFirst;
+using Garvora.Pos.Money.StoredValue;
+using Garvora.UI.Localization;
+
+namespace Garvora.Pos.Host;
+
+/// <summary>Заказ на листе оплаты: сам заказ, валюта точки, скидка за наличные (%), заказ без связи.</summary>
+public sealed record PayingState(OrderSummary Order, string Currency, double CashDiscountPercent = 0, bool Offline = false);
+
+/// <summary>Выбор кассира при подтверждении: чаевые, способ, смена и её кассир, сколько дали наличными, надбавки.</summary>
+public sealed record PayChoice(double Tip, string Method, string? ShiftId, string? CashierSub, double? Received, PosPayExtras? Extras = null);
+
+/// <summary>Состояние оплаты: открыт ли лист, какой заказ платят, ход и итог оплаты, разделы способов.</summary>
+public sealed record CheckoutUi
+{
+    public bool Open { get; init; }
+    public PayingState? Paying { get; init; }
+    public PaymentProgress? Progress { get; init; }
+    public string ResultCurrency { get; init; } = "";
+    public double ResultChange { get; init; }
+    public bool ResultOffline { get; init; }
+    public bool ResultTraining { get; init; }
+    public bool ResultPaper { get; init; }
+    /// <summary>Растёт при каждом новом открытии листа: форма сбрасывается.</summary>
+    public int SheetKey { get; init; }
+    public GiftCardUiState GiftCard { get; init; } = new();
+    public CorporateUiState Corporate { get; init; } = new();
+    public DebtUiState Debt { get; init; } = new();
+    public FiscalFirstPending? FiscalFirst { get; init; }
+}
+
+/// <summary>
+/// Оплата заказа: карта — через терминал моста (отказ оставляет заказ неоплаченным), затем чек на ККТ через мост,
+/// затем оплата записывается на заказ в облаке, и облако закрывает оплаченный заказ. Долг гостя — с лимитом:
+/// сверх лимита только после подтверждения, и только если сотрудник вправе его дать.
+/// </summary>
+public sealed class CheckoutHost
+{
+    /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя.</summary>
+    private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null);
+
+    private readonly OrderPaymentsApi _payments;
+    private readonly PosFiscalChannel _fiscal;
+    private readonly CardChargeFlow _card;
+    private readonly Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> _debtPolicy;
+    private Func<Task>? _last;
+
+    public CheckoutHost(OrderPaymentsApi payments, PosFiscalChannel fiscal, CardChargeFlow card,
+        Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> debtPolicy)
+    {
+        _payments = payments;
+        _fiscal = fiscal;
+        _card = card;
+        _debtPolicy = debtPolicy;
+    }
+
+    public StateCell<CheckoutUi> State { get; } = new(new CheckoutUi());
+
+    /// <summary>Счёт с сервера для открытого заказа; null — считаем по сумме заказа.</summary>
+    public PayQuote? Quote { get; private set; }
+
+    private static bool Ru => GarvoraLanguage.Current.StartsWith("ru", StringComparison.OrdinalIgnoreCase);
+
+    public void Open(PayingState paying, PayQuote? quote = null)
+    {
+        Quote = quote;
+        _last = null;
+        State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1 };
+    }
+
+    /// <summary>Кассир закрыл лист, не оплатив.</summary>
+    public void Dismiss() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
+
+    /// <summary>Закрыть показанный итог.</summary>
+    public void CloseResult() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
+
+    public Task ConfirmAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, c.Method, c.Method == "card")], c.Received));
+
+    /// <summary>Карта без терминала: кассир провёл её сам, терминал не спрашиваем.</summary>
+    public Task ConfirmManualCardAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, "card", false)], null));
+
+    /// <summary>Раздельная оплата: наличные и карта через терминал; чаевые идут с картой, если она есть.</summary>
+    public Task ConfirmMixedAsync(double tip, string? shiftId, string? cashierSub, PosMixedTender s)
+    {
+        var tipOnCard = s.Card > 0;
+        var parts = new List<Part>();
+        if (s.Cash > 0) parts.Add(new Part("cash", s.Cash, tipOnCard ? 0 : tip, 0, false));
+        if (s.Card > 0) parts.Add(new Part("card", s.Card, tip, 0, true));
+        return Run(() => PayAsync(parts, null));
+    }
+
+    public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
+
+    /// <summary>Раздел долга: журнал долгов точки и её правила лимита.</summary>
+    public async Task DebtOpenAsync()
+    {
+        if (State.Value.Paying is not { } p) return;
+        State.Update(s => s with { Debt = s.Debt with { Loading = true, Error = null } });
+        try
+        {
+            var records = (await _payments.JournalAsync(DebtJournal(p.Order.LocationId), default)).Select(r => new DebtRecord(
+                (string?)r["phone"] ?? "", (string?)r["name"], (double?)r["amount"] ?? 0, (string?)r["orderId"])).ToList();
+            var (limit, canApprove) = await _debtPolicy(p.Order.LocationId, default);
+            State.Update(s => s with { Debt = s.Debt with { Loading = false, Records = records, LimitMinor = limit, CanApprove = canApprove } });
+        }
+        catch (HttpRequestException e)
+        {
+            State.Update(s => s with { Debt = s.Debt with { Loading = false, Error = e.Message } });
+        }
+    }
+
+    public void DebtConfirmDismiss() => State.Update(s => s with { Debt = s.Debt with { Confirm = null } });
+
+    /// <summary>
+    /// Записать сумму в долг гостю. Сверх лимита сначала спрашиваем (<see cref="DebtUiState.Confirm"/>);
+    /// подтверждённое сверх лимита проходит, только если сотрудник вправе разрешить, иначе нужен менеджер.
+    /// </summary>
+    public async Task PayDebtAsync(double tip, string? shiftId, string? cashierSub, DebtGuest guest, bool confirmed)
+    {
+        if (State.Value is not { Paying: { } p, Debt: var debt }) return;
+        var amount = Figures(p, "debt", tip).Payable;
+        var balance = Debts.BalanceOf(debt.Records, guest.Phone);
+        var gate = Debts.Gate(Debts.LimitExceeded(balance, amount, debt.LimitMinor), debt.CanApprove);
+        if (gate != DebtLimitGate.Within)
+        {
+            var limit = (debt.LimitMinor ?? 0) / 100d;
+            if (!confirmed)
+            {
+                State.Update(s => s with { Debt = s.Debt with { Confirm = Ru
+                    ? $"Долг {Money(balance)} + {Money(amount)} больше лимита {Money(limit)}. Записать всё равно?"
+                    : $"Debt {Money(balance)} + {Money(amount)} is over the {Money(limit)} limit. Put on account anyway?" } });
+                return;
+            }
+            if (gate == DebtLimitGate.NeedsManager)
+            {
+                State.Update(s => s with { Debt = s.Debt with { Confirm = null, Error = Ru
+                    ? "Долг сверх лимита разрешает менеджер."
+                    : "A manager must approve debt over the limit." } });
+                return;
+            }
+        }
+        State.Update(s => s with { Debt = s.Debt with { Busy = true, Confirm = null, Error = null } });
+        await Run(() => PayAsync([new Part("debt", amount, tip, 0, false, guest)], null));
+        State.Update(s => s with { Debt = s.Debt with { Busy = false } });
+    }
+
+    private Part PartOf(PayChoice c, string method, bool terminal)
+    {
+        var f = Figures(State.Value.Paying!, method, c.Tip);
+        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, f.CashDiscount, terminal);
+    }
+
+    private PaySheetFigures Figures(PayingState p, string method, double tip) =>
+        CheckoutLogic.Figures(Quote, p.Order.TotalAmount, p.CashDiscountPercent, method, null, CashTender.PlainAmount(tip));
+
+    private Task Run(Func<Task> attempt)
+    {
+        _last = attempt;
+        return attempt();
+    }
+
+    private async Task PayAsync(IReadOnlyList<Part> parts, double? received)
+    {
+        if (State.Value.Paying is not { } p || State.Value.Progress is PaymentProgress.Sending) return;
+        var order = p.Order;
+        State.Update(s => s with { Progress = new PaymentProgress.Sending() });
+        var payments = new JsonArray();
+        foreach (var part in parts)
+        {
+            var paid = new JsonObject
+            {
+                ["method"] = part.Method,
+                ["amount"] = part.Amount,
+                ["tip"] = part.Tip,
+                ["discount"] = part.Discount,
+            };
+            if (part.Terminal)
+            {
+                var request = new CardChargeRequest(order.LocationId, order.OrderId,
+                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null,
+                    (long)Math.Round(part.Amount * 100, MidpointRounding.AwayFromZero), p.Currency.ToUpperInvariant(),
+                    "terminal", "bridge", "", ReaderTipRequest.Off);
+                if (await _card.ChargeAsync(request, default) is not CardChargeState.Approved approved)
+                {
+                    var reason = (_card.State.Value as CardChargeState.Declined)?.Reason ?? "";
+                    State.Update(s => s with { Progress = new PaymentProgress.Failed((Ru ? "Карта не прошла: " : "Card declined: ") + reason) });
+                    return;
+                }
+                paid["card"] = approved.Payment.ToJson();
+            }
+            if (part.Guest is { } guest)
+            {
+                paid["guestPhone"] = guest.Phone;
+                paid["guestName"] = guest.Name;
+            }
+            payments.Add(paid);
+        }
+
+        var total = CashTender.Round2(parts.Sum(x => x.Amount));
+        var tip = CashTender.Round2(parts.Sum(x => x.Tip));
+        var receipt = new JsonObject
+        {
+            ["orderId"] = order.OrderId,
+            ["orderNumber"] = order.OrderNumber,
+            ["currency"] = p.Currency,
+            ["total"] = total,
+            ["payments"] = payments.DeepClone(),
+        };
+        var fiscal = await _fiscal.SaleAsync(order.LocationId, receipt, default);
+        var fiscalText = fiscal.Ok
+            ? (Ru ? $"Чек ККТ № {fiscal.Number}" : $"Fiscal receipt No. {fiscal.Number}")
+            : (Ru ? "Чек ККТ не пробит: " : "Fiscal receipt not printed: ") + fiscal.Error;
+
+        bool recorded;
+        try
+        {
+            var fiscalJson = fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null;
+            await _payments.PayAsync(order.LocationId, order.OrderId, payments, fiscalJson, default);
+            foreach (var part in parts.Where(x => x.Guest is not null))
+            {
+                await _payments.AppendAsync(DebtJournal(order.LocationId), new JsonObject
+                {
+                    ["phone"] = part.Guest!.Phone,
+                    ["name"] = part.Guest.Name,
+                    ["amount"] = part.Amount,
+                    ["orderId"] = order.OrderId,
+                }, default);
+            }
+            recorded = true;
+        }
+        catch (HttpRequestException)
+        {
+            recorded = false;
+        }
+        var method = parts.Count == 1 ? parts[0].Method : "mixed";
+        var change = received is double r && method == "cash" ? Math.Max(0, CashTender.Round2(r - total)) : 0;
+        State.Update(s => s with
+        {
+            Paying = null,
+            Progress = new PaymentProgress.Done(total, tip, method, fiscalText, fiscal.Ok, recorded),
+            ResultCurrency = p.Currency,
+            ResultChange = change,
+            ResultOffline = p.Offline,
+        });
+    }
+
+    private static string DebtJournal(string locationId) => "debts-" + locationId;
+
+    private static string Money(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+}
