@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Garvora.Core.Models;
+using Garvora.Orders.Pay;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.Card;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money.FiscalFirst;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>
+/// Шаг оплаты кассы: из чека на экране (или из счёта по id) открывает оплату заказа в <see cref="CheckoutHost"/>,
+/// лист оплаты показывает её. Перед оплатой — проверки (<see cref="BeforeCheckout"/>, резервы склада).
+/// </summary>
+public sealed class PosCheckout : IPosCheckout
+{
+    readonly PosShell _shell;
+    string? _preferred;
+
+    public PosCheckout(PosShell shell)
+    {
+        _shell = shell;
+        var s = shell.Session;
+        Host = new CheckoutHost(new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http),
+            new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
+            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)));
+        PaymentView.Attach(shell, this);
+        StockReserveView.AttachGuard(shell, this);
+        Host.State.Changed += ui =>
+        {
+            // A settled order goes back to taking as handed over; the screen starts a new ticket.
+            if (ui.Progress is PaymentProgress.Done && _paying is { } paid)
+            {
+                _paying = null;
+                shell.Taking?.HandOverAfterPay(paid);
+            }
+        };
+    }
+
+    OrderSummary? _paying;
+
+    public CheckoutHost Host { get; }
+    public PosSession Session => _shell.Session;
+    public PosModels Models => _shell.Models;
+
+    /// <summary>Проверка перед оплатой; false — оплату не открываем.</summary>
+    public Func<Task<bool>>? BeforeCheckout { get; set; }
+
+    public bool IsPaying => Host.State.Value.Paying != null || Host.State.Value.Progress is PaymentProgress.Sending;
+
+    public void Checkout() => _ = OpenAsync(null);
+
+    public void CheckoutWith(string method) => _ = OpenAsync(method);
+
+    /// <summary>Способ, выбранный до открытия листа; берётся один раз.</summary>
+    public string? TakePreferredMethod()
+    {
+        var m = _preferred;
+        _preferred = null;
+        return m;
+    }
+
+    public Task<bool> PayGuardAsync() => BeforeCheckout?.Invoke() ?? Task.FromResult(true);
+
+    /// <summary>
+    /// Чек этого заказа уже пробит, а оплата не записана: другой путь оплаты (QR, деление) не открываем, пока кассир
+    /// не доведёт её на листе оплаты.
+    /// </summary>
+    public Task<bool> FiscalFirstEntryAsync(PrecheckEntry entry, OrderSummary order)
+    {
+        if (Host.State.Value.FiscalFirst is { } ff && ff.OrderId == order.OrderId)
+        {
+            Open(order, null);
+            return Task.FromResult(false);
+        }
+        return Task.FromResult(true);
+    }
+
+    /// <summary>Заказ оплачен не листом (онлайн, QR): открытый лист этого заказа закрывается.</summary>
+    public void NotifyPaidOutsideSheet()
+    {
+        if (Host.State.Value.Paying != null) Host.Dismiss();
+    }
+
+    /// <summary>Принять оплату за счёт по его id (счета зала и онлайн-заказов).</summary>
+    public void HandOverAfterPay(string orderId, string domainFolder)
+    {
+        if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is { } order)
+            Open(order, null);
+    }
+
+    async Task OpenAsync(string? method)
+    {
+        if (!await PayGuardAsync()) return;
+        var ctl = Session.Controller;
+        var taking = ctl.Taking.Value;
+        var order = taking.TargetOrder;
+        // New lines are saved first: the order is paid as the cloud has it.
+        if (order is null || taking.UnsentCount > 0)
+        {
+            var sent = await ctl.SubmitTicketAsync(Session.Life, true, true);
+            if (sent.OrderId is not { } id) return;
+            order = ctl.OpenBills(taking.Location?.Id).FirstOrDefault(o => o.OrderId == id);
+            if (order is null) return;
+        }
+        Open(order, method);
+    }
+
+    void Open(OrderSummary order, string? method)
+    {
+        var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
+        _preferred = method;
+        _paying = order;
+        Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
+            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()));
+    }
+}
