@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Garvora.Orders.Logic;
 using Garvora.Pos.App.Strings;
@@ -76,14 +77,23 @@ public static class Ux
     }
 
     public static TextBlock Text(string text, string style = "Garvora.Text.Body", IBrush? color = null,
-        bool bold = false, bool wrap = true)
+        bool bold = false, bool wrap = true, bool medium = false, bool semibold = false, bool italic = false,
+        bool muted = false, bool emphasize = false, bool selectable = false, bool semantic = false,
+        bool body = false, string? classes = null, string? role = null)
     {
-        var block = new TextBlock
-        {
-            Text = text,
-            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
-            TextTrimming = TextTrimming.CharacterEllipsis
-        };
+        // classes and role name the style as the style argument does; body asks for the body style.
+        style = classes ?? role ?? (body ? "Garvora.Text.Body" : style);
+        var block = selectable ? new SelectableTextBlock() : new TextBlock();
+        block.Text = text;
+        block.TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap;
+        block.TextTrimming = TextTrimming.CharacterEllipsis;
+        if (medium) block.FontWeight = FontWeight.Medium;
+        if (semibold) block.FontWeight = FontWeight.SemiBold;
+        if (italic) block.FontStyle = FontStyle.Italic;
+        if (muted) block.Res(TextBlock.ForegroundProperty, "Pos.TextSecondary");
+        // A semantic line (an error, a status) is read out when it changes.
+        if (semantic) AutomationProperties.SetLiveSetting(block, AutomationLiveSetting.Polite);
+        bold |= emphasize;
         var (key, weight, foreground, margin) = TextStyle(style);
         block.Styled(key);
         // The caller's color and bold flag are applied after the style's keys, so they are the
@@ -120,10 +130,39 @@ public static class Ux
         _ => "Pos.Button.Secondary"
     };
 
-    public static Button Button(string label, string? testId, Action onClick,
-        ButtonKind kind = ButtonKind.Normal, bool enabled = true)
+    public static Button Button(string label, string? testId = null, Action? onClick = null,
+        ButtonKind kind = ButtonKind.Normal, bool enabled = true, ButtonKind? tone = null, string? id = null,
+        Action? act = null, Action? onTap = null, bool wide = false, bool grow = false, bool stretch = false,
+        bool fill = false, bool width = false, bool outline = false, bool textIcon = false, bool screenReaderName = false)
     {
+        // tone, id, act and onTap are other names for kind, testId and onClick.
+        kind = tone ?? kind;
+        testId ??= id;
+        var click = onClick ?? act ?? onTap;
         var button = new Button { Content = label, IsEnabled = enabled }.Pos(RoleStyle(kind));
+        if (wide || grow || stretch || fill)
+        {
+            button.HorizontalAlignment = HorizontalAlignment.Stretch;
+            button.HorizontalContentAlignment = textIcon ? HorizontalAlignment.Left : HorizontalAlignment.Center;
+        }
+        if (fill) button.VerticalAlignment = VerticalAlignment.Stretch;
+        // width: a square touch target, as the ± steppers use.
+        if (width) button.MinWidth = Touch;
+        if (textIcon) button.HorizontalContentAlignment = HorizontalAlignment.Left;
+        if (outline)
+        {
+            // Outlined: the role's colour on the frame and the text, the fill left to the surface.
+            var ink = RoleStyle(kind) switch
+            {
+                "Pos.Button.Primary" => ("Pos.Accent", "Pos.AccentText"),
+                "Pos.Button.Danger" or "Pos.Button.DangerSolid" => ("Pos.Danger", "Pos.DangerText"),
+                _ => ("Pos.BorderStrong", "Pos.TextPrimary"),
+            };
+            button.Res(TemplatedControl.BackgroundProperty, "Pos.BgSurface");
+            button.Res(TemplatedControl.BorderBrushProperty, ink.Item1);
+            button.Res(TemplatedControl.ForegroundProperty, ink.Item2);
+            button.BorderThickness = new Thickness(1);
+        }
         // Critical shares the Primary style class but not these size, font and radius bindings.
         if (kind == ButtonKind.Primary)
         {
@@ -133,8 +172,9 @@ public static class Ux
             button.Res(TemplatedControl.CornerRadiusProperty, "Pos.RadiusMd");
         }
         if (testId is not null) AutomationProperties.SetAutomationId(button, testId);
-        AutomationProperties.SetName(button, label);
-        button.Click += (_, _) => onClick();
+        // screenReaderName: the arrows that show the state are left out of the spoken name.
+        AutomationProperties.SetName(button, screenReaderName ? label.TrimEnd(' ', '▴', '▾') : label);
+        if (click is not null) button.Click += (_, _) => click();
         return button;
     }
 
@@ -159,8 +199,9 @@ public static class Ux
     }
 
     /// <summary>String chip labels are the common case; <see cref="Chip(object,string,bool,string?,Action)" /> takes any content.</summary>
-    public static ToggleButton Chip(string label, bool selected, string? testId, Action onClick) =>
-        Chip(label, label, selected, testId, onClick);
+    public static ToggleButton Chip(string label, bool selected, string? testId = null, Action? onClick = null,
+        Action? onTap = null) =>
+        Chip(label, label, selected, testId, onClick ?? onTap ?? (() => { }));
 
     /// <summary>
     ///     One chip primitive for filters, shortcuts and settings pickers, built on <see cref="ChipButton" />.
@@ -247,7 +288,7 @@ public static class Ux
     ///     A card button hosting rich content (guides, setting tiles), with optional custom border and background.
     /// </summary>
     public static Button CardButton(Control content, string? testId, string name, Action onClick,
-        IBrush? border = null, IBrush? background = null, double borderWidth = 1)
+        IBrush? border = null, IBrush? background = null, double borderWidth = 1, double? minHeight = null)
     {
         var card = new Button
         {
@@ -261,7 +302,7 @@ public static class Ux
         card.Res(TemplatedControl.CornerRadiusProperty, "Pos.RadiusLg");
         // Local zero minimums take precedence over the button style's minimum size, so a card can
         // be as small as its content.
-        card.MinHeight = 0;
+        card.MinHeight = minHeight ?? 0;
         card.MinWidth = 0;
         // The thickness is only set when it differs from 1, so the default keeps the style's
         // thickness.
@@ -363,7 +404,7 @@ public static class Ux
         return row;
     }
 
-    public static StackPanel Column(double spacing, params Control[] children)
+    public static StackPanel Column(double spacing = 0, params Control[] children)
     {
         var column = new StackPanel();
         foreach (var child in children)
@@ -408,11 +449,11 @@ public static class Ux
     public static string Id(string testId) => testId;
 
     /// <summary>Full-width actions: stretched, with a bottom margin (8 px by default).</summary>
-    public static T Wide<T>(T button, double bottom = 8) where T : Control
+    public static T Wide<T>(T button, double bottom = 8, double? marginBottom = null) where T : Control
     {
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         // All four margins are replaced, so any earlier side margins are lost.
-        button.Margin = new Thickness(0, 0, 0, bottom);
+        button.Margin = new Thickness(0, 0, 0, marginBottom ?? bottom);
         if (button is ContentControl content) content.HorizontalContentAlignment = HorizontalAlignment.Center;
         return button;
     }
@@ -454,11 +495,23 @@ public static class Ux
     ///     digits (plus '.' and ',' for decimals); typed text and pasted text are filtered.
     /// </summary>
     public static TextBox Input(string? testId, string label, string text = "",
-        bool digits = false, bool decimalInput = false, int maxLength = 0)
+        bool digits = false, bool decimalInput = false, int maxLength = 0, bool numeric = false,
+        bool allowDecimal = false, bool isPassword = false, bool multiline = false, bool mono = false, double? px = null)
     {
+        // numeric and allowDecimal are other names for digits and decimalInput.
+        digits |= numeric;
+        decimalInput |= allowDecimal;
         // A MaxLength of 0 puts no limit on length.
         var field = new TextBox { Text = text, MaxLength = maxLength, PlaceholderText = label };
         field.Pos("Pos.TextBox");
+        if (isPassword) field.PasswordChar = '•';
+        if (multiline)
+        {
+            field.AcceptsReturn = true;
+            field.TextWrapping = TextWrapping.Wrap;
+        }
+        if (mono) field.Res(TemplatedControl.FontFamilyProperty, "Pos.Font.Numeric");
+        if (px is { } pad) field.Padding = new Thickness(pad, field.Padding.Top, pad, field.Padding.Bottom);
         if (testId is not null) AutomationProperties.SetAutomationId(field, testId);
         AutomationProperties.SetName(field, label);
         ToolTip.SetTip(field, label);
@@ -500,8 +553,9 @@ public static class Ux
     }
 
     /// <summary>A message banner in one of the Error/Warning/Success/Info tones.</summary>
-    public static Control Banner(string text, BannerTone tone, string? testId = null)
+    public static Control Banner(string text, BannerTone tone, string? testId = null, string? id = null)
     {
+        testId ??= id;
         var label = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap };
         var block = new Border { Child = label };
         var toneKey = tone switch
@@ -533,6 +587,143 @@ public static class Ux
         return group;
     }
 
+    /// <summary>A form label over a field.</summary>
+    public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
+
+    /// <summary>A masked field for a PIN or a password.</summary>
+    public static TextBox Password(string label) => Input(null, label, isPassword: true);
+
+    public static void SetWidth(Control control, double width) => control.Width = width;
+
+    /// <summary>Gives a text block the classes, weight and colour of a text style.</summary>
+    public static void SetToken(Control control, string style)
+    {
+        if (control is not TextBlock block) return;
+        var (key, weight, foreground, _) = TextStyle(style);
+        block.Role(key);
+        if (weight is not null) block.Res(TextBlock.FontWeightProperty, weight);
+        if (foreground is not null) block.Res(TextBlock.ForegroundProperty, foreground);
+    }
+
+    /// <summary>A surface card around <paramref name="content"/>.</summary>
+    public static Border Card(Control content) =>
+        new Border { Child = content, Padding = new Thickness(12) }.Pos("Pos.Surface");
+
+    /// <summary>A list row card; the selected one is framed in the accent.</summary>
+    public static Border ListCard(bool selected)
+    {
+        var card = new Border { Padding = new Thickness(12), Margin = new Thickness(0, 0, 0, 6) }.Pos("Pos.Surface");
+        if (selected)
+        {
+            card.Res(Border.BorderBrushProperty, "Pos.Accent");
+            card.BorderThickness = new Thickness(2);
+        }
+        return card;
+    }
+
+    /// <summary>Action buttons side by side, wrapping when the row is full.</summary>
+    public static WrapPanel Actions(params Control[] buttons)
+    {
+        foreach (var b in buttons) b.Margin = new Thickness(0, 0, 8, 8);
+        return Wrap(buttons);
+    }
+
+    /// <summary>A row of chips from their specs.</summary>
+    public static WrapPanel Chips(IEnumerable<ChipSpec> chips) =>
+        Wrap(chips.Select(c => (Control)Chip(c.Label, c.Selected, c.TestId, c.OnClick)).ToArray());
+
+    /// <summary>
+    /// A typed number: spaces dropped, ',' read as the decimal point. Null when it is no number.
+    /// </summary>
+    public static double? Parse(string? text)
+    {
+        var t = (text ?? "").Replace(" ", "").Replace("\u00A0", "").Replace(',', '.');
+        return double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)
+            ? v : null;
+    }
+
+    public static CheckBox Check(string? testId, string label, bool isChecked)
+    {
+        var box = new CheckBox { Content = label, IsChecked = isChecked };
+        if (testId is not null) AutomationProperties.SetAutomationId(box, testId);
+        AutomationProperties.SetName(box, label);
+        return box;
+    }
+
+    /// <summary>A check box that runs <paramref name="onToggle"/> on every change by the user.</summary>
+    public static CheckBox CheckBox(string label, bool? isChecked, string? testId, Action onToggle)
+    {
+        var box = Check(testId, label, isChecked == true);
+        box.IsCheckedChanged += (_, _) => onToggle();
+        return box;
+    }
+
+    /// <summary>An amount or money note in the numeric face.</summary>
+    public static TextBlock MoneyText(string text, string? testId)
+    {
+        var block = Text(text, "Pos.Text.Price");
+        if (testId is not null) AutomationProperties.SetAutomationId(block, testId);
+        return block;
+    }
+
+    /// <summary>Controls in one row, centred on the line.</summary>
+    public static StackPanel StatusRow(params Control[] items)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        foreach (var item in items)
+        {
+            item.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(item);
+        }
+        return row;
+    }
+
+    /// <summary>A running progress line with its text, shown only while busy.</summary>
+    public static Control Status(string text, bool busy)
+    {
+        var bar = new ProgressBar { IsIndeterminate = true, Width = 48 };
+        var row = StatusRow(bar, Caption(text));
+        row.IsVisible = busy;
+        return row;
+    }
+
+    /// <summary>The − step of a quantity stepper.</summary>
+    public static Button Step(bool busy, Action onClick) => Button("−", null, onClick, enabled: !busy, width: true);
+
+    /// <summary>The + step of a quantity stepper.</summary>
+    public static Button StepPlus(bool busy, Action onClick) => Button("+", null, onClick, enabled: !busy, width: true);
+
+    /// <summary>Enter in the field presses the dialog's primary button.</summary>
+    public static void FieldInForm(GarvoraDialog dialog, TextBox field) =>
+        field.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter && dialog.TryPressPrimary()) e.Handled = true;
+        };
+
+    /// <summary>
+    /// Enter in a number field first tidies the number (handled); an Enter on a tidy number goes on
+    /// to the form, so the second Enter confirms.
+    /// </summary>
+    public static void CommitNumberField(TextBox field) =>
+        field.AddHandler(InputElement.KeyDownEvent, (_, e) =>
+        {
+            if (e.Key != Key.Enter || Parse(field.Text) is not { } v) return;
+            var tidy = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (tidy == field.Text) return;
+            field.Text = tidy;
+            e.Handled = true;
+        }, RoutingStrategies.Tunnel);
+
+    /// <summary>Closes a picker list open under the focus inside <paramref name="host"/>; false when none was open.</summary>
+    public static bool TryCloseOpenFocusedPicker(Control host)
+    {
+        var focused = TopLevel.GetTopLevel(host)?.FocusManager?.GetFocusedElement() as Visual;
+        var combo = focused as ComboBox ?? focused?.FindAncestorOfType<ComboBox>();
+        if (combo is not { IsDropDownOpen: true } || !host.IsVisualAncestorOf(combo)) return false;
+        combo.IsDropDownOpen = false;
+        return true;
+    }
+
     /// <summary>
     ///     A style setter value: strings are treated as resource keys and become dynamic resource
     ///     bindings; any other value is used as is.
@@ -540,3 +731,6 @@ public static class Ux
     internal static object? Doq<T>(object? v) where T : TemplatedControl =>
         v is string key ? new DynamicResourceExtension(key) : v;
 }
+
+/// <summary>One chip of <see cref="Ux.Chips"/>: its label, whether it is picked, its test id and what a tap does.</summary>
+public sealed record ChipSpec(string Label, bool Selected, string? TestId, Action OnClick);
