@@ -1,4 +1,6 @@
-namespace Garvora.UI.Theme;
+using Garvora.UI.Theme;
+
+namespace Garvora.UI.Strings;
 
 /// <summary>The theme picker's texts in one language.</summary>
 public sealed record PosThemeStrings(string Title, string Site, string Own, string OwnHint, string NowFormat, bool English)

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 
-namespace Garvora.UI.Components;
+namespace Garvora.UI.Theme;
 
 /// <summary>
 /// Extra looks for the till's templated controls, drawn on the template's "PosChrome" border:
