@@ -1074,6 +1074,20 @@ public static class PosAppStrings
     public static string WriteoffPrintBlank => Table.Get("WriteoffPrintBlank");
     public static string WriteoffReasonLabel => Table.Get("WriteoffReasonLabel");
     public static string WriteoffTitle => Table.Get("WriteoffTitle");
+    public static string WinWorkstationLockMenu(object state) => Table.Format("WinWorkstationLockMenu", ("state", state));
+    public static string WinWorkstationOn => Table.Get("WinWorkstationOn");
+    public static string WinWorkstationOff => Table.Get("WinWorkstationOff");
+    public static string WinWorkstationStateMaintenance(object minutes) => Table.Format("WinWorkstationStateMaintenance", ("minutes", minutes));
+    public static string WinWorkstationStateLocked => Table.Get("WinWorkstationStateLocked");
+    public static string WinWorkstationStateOff => Table.Get("WinWorkstationStateOff");
+    public static string WinWorkstationLockHint => Table.Get("WinWorkstationLockHint");
+    public static string WinWorkstationAdminHint => Table.Get("WinWorkstationAdminHint");
+    public static string WinWorkstationLinuxLimit => Table.Get("WinWorkstationLinuxLimit");
+    public static string WinWorkstationSecondMonitor => Table.Get("WinWorkstationSecondMonitor");
+    public static string WinWorkstationMaintenanceHint(object keys) => Table.Format("WinWorkstationMaintenanceHint", ("keys", keys));
+    public static string WinWorkstationMaintenance => Table.Get("WinWorkstationMaintenance");
+    public static string WinWorkstationAutostart => Table.Get("WinWorkstationAutostart");
+    public static string WinWorkstationAutostartUnknown => Table.Get("WinWorkstationAutostartUnknown");
 
     private const string ResourceBaseName = "Garvora.Pos.App.Strings.PosAppStrings";
 
