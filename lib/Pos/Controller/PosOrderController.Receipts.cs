@@ -1,0 +1,245 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Garvora.Orders.Pay;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>Что нужно контроллеру для чеков и возвратов.</summary>
+public sealed partial class PosControllerServices
+{
+    /// <summary>Журнал записей в реестр чеков; null — досылки ещё нет.</summary>
+    public Func<Garvora.Pos.Money.ReceiptsJournal?> ReceiptsJournal { get; init; } = () => null;
+    /// <summary>Недоигранные возвраты на диске.</summary>
+    public RefundSagaStore? RefundSagas { get; init; }
+    /// <summary>Копия реестра чеков точки; null — реестра нет.</summary>
+    public Func<string, CancellationToken, Task<IReceiptsDb?>> ReceiptsDb { get; init; } = (_, _) => Task.FromResult<IReceiptsDb?>(null);
+    /// <summary>ККТ через мост; null — ККТ нет.</summary>
+    public PosFiscalChannel? Fiscal { get; init; }
+}
+
+/// <summary>Чеки точки и возвраты: реестр (облако) → наличные → ККТ, каждый шаг идемпотентен (<see cref="RefundSaga"/>).</summary>
+public sealed partial class PosOrderController
+{
+    private RefundSagaStore Sagas => _services.RefundSagas ?? throw new InvalidOperationException("нет хранилища возвратов");
+
+    /// <summary>Чеки точки из реестра, новые первыми; реестра ещё нет — пустой список.</summary>
+    public async Task<IReadOnlyList<Receipt>> LoadReceiptsAsync(string locationId, CancellationToken ct)
+    {
+        using var db = await _services.ReceiptsDb(locationId, ct);
+        return db is null ? [] : ReceiptsClient.ParseReceipts(db, locationId);
+    }
+
+    public Task<IReadOnlyList<RefundSaga>> UnfinishedRefundsAsync(string locationId, CancellationToken ct) =>
+        Task.FromResult(_services.RefundSagas?.All(locationId) ?? []);
+
+    /// <summary>Дописывает продажу в реестр (например, онлайн-заказ, у которого чека нет) и отдаёт записанный чек.</summary>
+    public async Task<Receipt> RecordBackfillReceiptAsync(RecordReceiptInput input, CancellationToken ct)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var body = new JsonObject
+        {
+            ["op"] = "record",
+            ["receipt"] = ReceiptsClient.ToJson(new Receipt
+            {
+                Id = id,
+                Type = "sale",
+                LocationId = input.LocationId,
+                OrderId = input.OrderId,
+                OrderNumber = input.OrderNumber,
+                Cashier = _services.Staff() is { } me ? new ReceiptCashier(me.Sub, me.Name) : new ReceiptCashier(null, null),
+                Audit = input.Audit,
+                Items = input.Items.Select((i, n) => new ReceiptItem(n, i.ItemId, i.Name, i.Options, i.Qty, i.UnitPrice, i.LineTotal)).ToList(),
+                Subtotal = input.Subtotal,
+                ServiceFee = input.ServiceFee,
+                Tip = input.Tip,
+                Total = input.Total,
+                Currency = input.Currency,
+                PayMethod = input.PayMethod,
+            }),
+        };
+        var journal = _services.ReceiptsJournal() ?? throw new InvalidOperationException("нет журнала реестра чеков");
+        var reply = await journal.SendAsync(id, body, ct) ?? throw new TimeoutException("реестр чеков не ответил");
+        return ReceiptsClient.ParseReceipt(reply);
+    }
+
+    /// <summary>
+    /// Возврат по чеку. full — весь остаток (по реестру, если чек уже возвращали: <paramref name="wasKnownRefund"/>),
+    /// иначе количества по номерам позиций. Реестр не ответил — <see cref="RefundUncertainException"/> (сага остаётся),
+    /// сверх остатка — <see cref="RefundExceedsException"/> (сага выбрасывается).
+    /// </summary>
+    public async Task<RefundOutcome> RefundReceiptAsync(string locationId, string? shiftId, string saleId,
+        IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, OperatorAudit? audit,
+        bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund)
+    {
+        var basis = wasKnownRefund ? await LoadReceiptsAsync(locationId, ct) : [];
+        var qty = full
+            ? ReceiptsMath.Remaining(sale, basis).Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value)
+            : qtyByIdx.Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);
+        var saga = new RefundSaga
+        {
+            Id = Guid.NewGuid().ToString("N"),
+            LocationId = locationId,
+            ShiftId = shiftId,
+            SaleId = saleId,
+            Sale = sale,
+            Qty = qty,
+            Full = full,
+            Reason = reason,
+            Method = method,
+            Amount = ReceiptsMath.Round2(sale.Items.Where(i => qty.ContainsKey(i.Idx)).Sum(i => qty[i.Idx] * i.UnitPrice)),
+            Restock = restock,
+            Audit = audit,
+            CreatedAt = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
+        };
+        Sagas.Save(saga);
+        return await RunSagaAsync(saga, ct);
+    }
+
+    /// <summary>Продолжает недоигранный возврат с того шага, где он встал. automatic — только принятые реестром.</summary>
+    public async Task<RefundOutcome?> ResumeRefundAsync(string sagaId, bool automatic, CancellationToken ct)
+    {
+        if (Sagas.Get(sagaId) is not { } saga || automatic && !saga.RegistryAccepted) return null;
+        return await RunSagaAsync(saga, ct);
+    }
+
+    /// <summary>Продолжает все принятые реестром возвраты точки; сбой одного не мешает другим.</summary>
+    public async Task ResumeAcceptedRefundsAsync(string locationId, CancellationToken ct)
+    {
+        foreach (var saga in Sagas.All(locationId).Where(s => s.RegistryAccepted))
+        {
+            try
+            {
+                await RunSagaAsync(saga, ct);
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                _options.OnError?.Invoke(e, "продолжение возврата " + saga.Id);
+            }
+        }
+    }
+
+    /// <summary>Выбрасывает возврат, пока реестр его не принял; принятый выбросить нельзя.</summary>
+    public bool DiscardRefund(string sagaId) =>
+        Sagas.Get(sagaId) is { RegistryAccepted: false } && Sagas.Delete(sagaId);
+
+    /// <summary>Строка о чеке ККТ для сообщения кассиру.</summary>
+    public string FiscalFlashMessage(FiscalSaleOutcome fiscal) => fiscal.Ok
+        ? $"ККТ: чек №{fiscal.Number}"
+        : $"ККТ: {fiscal.Error}";
+
+    private async Task<RefundOutcome> RunSagaAsync(RefundSaga saga, CancellationToken ct)
+    {
+        if (saga.Registry != RefundStep.Done)
+        {
+            saga = Step(saga with { Registry = RefundStep.Acting });
+            string? reply;
+            try
+            {
+                reply = _services.ReceiptsJournal() is { } journal
+                    ? await journal.SendAsync(saga.Id, RegistryBody(saga), ct)
+                    : null;
+            }
+            catch (ReceiptsRejectedException e) when (e.Conflict)
+            {
+                // Реестр возврат не принял — сагу можно выбросить.
+                Sagas.Delete(saga.Id);
+                throw new RefundExceedsException(e.Message);
+            }
+            catch (ReceiptsRejectedException)
+            {
+                Step(saga with { Registry = RefundStep.Failed });
+                throw;
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                Step(saga with { Registry = RefundStep.Unknown });
+                throw new RefundUncertainException("реестр чеков: " + e.Message, e);
+            }
+            if (reply is null)
+            {
+                Step(saga with { Registry = RefundStep.Unknown });
+                throw new RefundUncertainException("реестр чеков не ответил");
+            }
+            saga = Step(saga with
+            {
+                Registry = RefundStep.Done,
+                Refund = ReceiptsClient.ParseReceipt(reply),
+                Cash = saga.Method == ReceiptPayMethod.Cash ? RefundStep.CashOut : RefundStep.NA,
+            });
+        }
+        // Наличные выдаются из ящика по принятому реестром чеку возврата.
+        if (saga.Cash is RefundStep.CashOut or RefundStep.Acting)
+            saga = Step(saga with { Cash = RefundStep.Done });
+
+        FiscalSaleOutcome? fiscal = null;
+        if (saga.Fiscal != RefundStep.Done)
+        {
+            if (_services.Fiscal is not { } channel)
+            {
+                saga = Step(saga with { Fiscal = RefundStep.Failed });
+            }
+            else
+            {
+                saga = Step(saga with { Fiscal = RefundStep.Acting });
+                try
+                {
+                    fiscal = await channel.SaleAsync(saga.LocationId, FiscalBody(saga), ct);
+                    saga = Step(fiscal.Ok
+                        ? saga with { Fiscal = RefundStep.Done, FiscalNumber = fiscal.Number }
+                        : saga with { Fiscal = RefundStep.Failed });
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                    _options.OnError?.Invoke(e, "чек возврата на ККТ");
+                    saga = Step(saga with { Fiscal = RefundStep.Unknown });
+                }
+            }
+        }
+        if (saga.Finished) Sagas.Delete(saga.Id);
+        return new RefundOutcome(saga.Refund!, fiscal, !saga.Finished);
+    }
+
+    private RefundSaga Step(RefundSaga saga)
+    {
+        Sagas.Save(saga);
+        return saga;
+    }
+
+    /// <summary>Запись возврата в реестр: ключ — id саги, повтор того же ключа реестр не выполняет второй раз.</summary>
+    private static JsonObject RegistryBody(RefundSaga saga) => new()
+    {
+        ["op"] = "refund",
+        ["refundId"] = saga.Id,
+        ["locationId"] = saga.LocationId,
+        ["shiftId"] = saga.ShiftId,
+        ["saleId"] = saga.SaleId,
+        ["items"] = new JsonArray(saga.Qty.Select(kv => (JsonNode)new JsonObject { ["idx"] = kv.Key, ["qty"] = kv.Value }).ToArray()),
+        ["reason"] = saga.Reason,
+        ["payMethod"] = ReceiptsClient.ToJson(saga.Method),
+        ["restock"] = saga.Restock,
+        ["audit"] = ReceiptsClient.ToJson(saga.Audit),
+    };
+
+    /// <summary>Чек возврата для ККТ: ключ операции — id саги (мост не пробивает его дважды).</summary>
+    private static JsonObject FiscalBody(RefundSaga saga)
+    {
+        var refund = saga.Refund!;
+        return new JsonObject
+        {
+            ["operation"] = "refund",
+            ["operationId"] = saga.Id,
+            ["receiptId"] = refund.Id,
+            ["items"] = new JsonArray(refund.Items.Select(i => (JsonNode)new JsonObject
+            {
+                ["name"] = i.Name,
+                ["qty"] = i.Qty,
+                ["price"] = i.UnitPrice,
+                ["sum"] = Math.Abs(i.LineTotal),
+            }).ToArray()),
+            ["total"] = Math.Abs(refund.Total),
+            ["payMethod"] = ReceiptsClient.ToJson(saga.Method),
+        };
+    }
+}
