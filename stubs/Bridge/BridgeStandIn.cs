@@ -195,8 +195,15 @@ public sealed class BridgeStandIn : IAsyncDisposable
     private async Task<IResult> FiscalSale(HttpRequest request)
     {
         var body = await new StreamReader(request.Body).ReadToEndAsync();
-        var file = Next("fiscal", "receipt.json");
-        File.WriteAllText(file, body);
+        // A receipt sent again with the same "operationId" is not printed twice: the recorded one answers.
+        var op = JsonNode.Parse(body)?["operationId"]?.GetValue<string>();
+        var dir = Path.Combine(_o.DataDir, "fiscal");
+        var file = op is null || !Directory.Exists(dir) ? null : Directory.GetFiles(dir).Order(StringComparer.Ordinal)
+            .FirstOrDefault(f => new FileInfo(f).Length > 0 && JsonNode.Parse(File.ReadAllText(f))?["operationId"]?.GetValue<string>() == op);
+        if (file is not null)
+            body = File.ReadAllText(file);
+        else
+            File.WriteAllText(file = Next("fiscal", "receipt.json"), body);
         var number = int.Parse(Path.GetFileName(file)[..6]);
         return Results.Json(new { number, fiscalSign = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(body)))[..10] });
     }

@@ -1,0 +1,155 @@
+// Stand-in for the Garvora cloud's receipt registry ({ApiBase}/receipts): a till records a sale or asks for a refund
+// of a stored sale. Receipts are numbered per location and kept in one SQLite file per location, which is also put
+// into the "db.receipts.example" bucket (users/{owner}/receipts/{location}.db) for the tills to read. A refund is
+// checked against what is left of the sale (409 when it asks for more); the same receipt or refund id asked again
+// answers the stored one and writes nothing.
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+
+namespace Garvora.CloudStub;
+
+internal static class ReceiptRoutes
+{
+    private const string Bucket = "db.receipts.example";
+    private static readonly object Gate = new();
+
+    public static void Map(WebApplication app, Buckets buckets, Accounts accounts, string dir)
+    {
+        app.MapPost("/api/receipts", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject body) return Results.BadRequest();
+            lock (Gate)
+            {
+                return (string?)body["op"] switch
+                {
+                    "record" when body["receipt"] is JsonObject r && (string?)r["locationId"] is { Length: > 0 } loc =>
+                        Write(buckets, accounts, dir, loc, db => Record(db, loc, (JsonObject)r.DeepClone(), staff)),
+                    "refund" when (string?)body["locationId"] is { Length: > 0 } loc =>
+                        Write(buckets, accounts, dir, loc, db => Refund(db, loc, body, staff)),
+                    _ => Results.BadRequest(),
+                };
+            }
+        });
+    }
+
+    private static IResult Write(Buckets buckets, Accounts accounts, string dir, string loc, Func<SqliteConnection, IResult> change)
+    {
+        Directory.CreateDirectory(dir);
+        var file = Path.Combine(dir, string.Concat(loc.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".db");
+        IResult result;
+        using (var db = new SqliteConnection($"Data Source={file};Pooling=False"))
+        {
+            db.Open();
+            Exec(db, "CREATE TABLE IF NOT EXISTS receipts (id TEXT PRIMARY KEY, location_id TEXT NOT NULL, number INTEGER NOT NULL, issued_at TEXT NOT NULL, body TEXT NOT NULL)");
+            result = change(db);
+        }
+        buckets.Put(Bucket, $"users/{accounts.OwnerId}/receipts/{loc}.db", File.ReadAllBytes(file));
+        return result;
+    }
+
+    private static IResult Record(SqliteConnection db, string loc, JsonObject receipt, Staff staff)
+    {
+        var id = (string?)receipt["id"] is { Length: > 0 } given ? given : Guid.NewGuid().ToString("N");
+        if (Find(db, id) is { } known) return Results.Text(known.ToJsonString(), "application/json");
+        receipt["id"] = id;
+        receipt["type"] = "sale";
+        if ((string?)receipt["cashier"]?["name"] is null) receipt["cashier"] = new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name };
+        return Results.Text(Insert(db, loc, receipt).ToJsonString(), "application/json");
+    }
+
+    /// <summary>Refund of the given lines (or of all that is left when "full"), each no more than is left of it.</summary>
+    private static IResult Refund(SqliteConnection db, string loc, JsonObject body, Staff staff)
+    {
+        var id = (string?)body["refundId"] is { Length: > 0 } given ? given : Guid.NewGuid().ToString("N");
+        if (Find(db, id) is { } known) return Results.Text(known.ToJsonString(), "application/json");
+        if ((string?)body["saleId"] is not { } saleId || Find(db, saleId) is not { } sale || (string?)sale["type"] != "sale")
+            return Results.NotFound();
+        var left = new Dictionary<int, double>();
+        foreach (var item in sale["items"]!.AsArray().OfType<JsonObject>())
+            left[(int)item["idx"]!] = (double)item["qty"]!;
+        foreach (var refund in All(db).Where(r => (string?)r["originalReceiptId"] == saleId))
+        foreach (var item in refund["items"]!.AsArray().OfType<JsonObject>())
+            left[(int)item["idx"]!] -= Math.Abs((double)item["qty"]!);
+        var asked = body["items"] is JsonArray lines
+            ? lines.OfType<JsonObject>().ToDictionary(l => (int)l["idx"]!, l => (double)l["qty"]!)
+            : [];
+        if (asked.Count == 0 || asked.Any(kv => !left.TryGetValue(kv.Key, out var rest) || kv.Value > rest + 1e-9))
+            return Results.Conflict(new JsonObject { ["error"] = "exceeds" });
+        var items = new JsonArray();
+        double total = 0;
+        foreach (var item in sale["items"]!.AsArray().OfType<JsonObject>())
+        {
+            if (!asked.TryGetValue((int)item["idx"]!, out var qty) || qty <= 0) continue;
+            var line = Math.Round(-qty * (double)item["unitPrice"]!, 2);
+            total += line;
+            var back = (JsonObject)item.DeepClone();
+            back["qty"] = qty;
+            back["lineTotal"] = line;
+            items.Add(back);
+        }
+        return Results.Text(Insert(db, loc, new JsonObject
+        {
+            ["id"] = id,
+            ["type"] = "refund",
+            ["locationId"] = loc,
+            ["shiftId"] = body["shiftId"]?.DeepClone(),
+            ["orderId"] = sale["orderId"]?.DeepClone(),
+            ["originalReceiptId"] = saleId,
+            ["cashier"] = new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name },
+            ["audit"] = body["audit"]?.DeepClone(),
+            ["items"] = items,
+            ["subtotal"] = Math.Round(total, 2),
+            ["total"] = Math.Round(total, 2),
+            ["currency"] = sale["currency"]?.DeepClone(),
+            ["payMethod"] = body["payMethod"]?.DeepClone(),
+            ["reason"] = body["reason"]?.DeepClone(),
+            ["restock"] = body["restock"]?.DeepClone(),
+        }).ToJsonString(), "application/json");
+    }
+
+    private static JsonObject Insert(SqliteConnection db, string loc, JsonObject receipt)
+    {
+        using var next = db.CreateCommand();
+        next.CommandText = "SELECT COALESCE(MAX(number), 0) + 1 FROM receipts WHERE location_id = $loc";
+        next.Parameters.AddWithValue("$loc", loc);
+        receipt["number"] = Convert.ToInt32(next.ExecuteScalar(), CultureInfo.InvariantCulture);
+        receipt["locationId"] = loc;
+        receipt["issuedAt"] = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
+        using var insert = db.CreateCommand();
+        insert.CommandText = "INSERT INTO receipts (id, location_id, number, issued_at, body) VALUES ($id, $loc, $n, $at, $body)";
+        insert.Parameters.AddWithValue("$id", (string)receipt["id"]!);
+        insert.Parameters.AddWithValue("$loc", loc);
+        insert.Parameters.AddWithValue("$n", (int)receipt["number"]!);
+        insert.Parameters.AddWithValue("$at", (string)receipt["issuedAt"]!);
+        insert.Parameters.AddWithValue("$body", receipt.ToJsonString());
+        insert.ExecuteNonQuery();
+        return receipt;
+    }
+
+    private static JsonObject? Find(SqliteConnection db, string id)
+    {
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = "SELECT body FROM receipts WHERE id = $id";
+        cmd.Parameters.AddWithValue("$id", id);
+        return cmd.ExecuteScalar() is string body ? JsonNode.Parse(body)!.AsObject() : null;
+    }
+
+    private static List<JsonObject> All(SqliteConnection db)
+    {
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = "SELECT body FROM receipts";
+        using var reader = cmd.ExecuteReader();
+        var list = new List<JsonObject>();
+        while (reader.Read()) list.Add(JsonNode.Parse(reader.GetString(0))!.AsObject());
+        return list;
+    }
+
+    private static void Exec(SqliteConnection db, string sql)
+    {
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+}
