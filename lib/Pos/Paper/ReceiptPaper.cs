@@ -1,0 +1,34 @@
+using System.Globalization;
+using Garvora.Pos.Money;
+using Garvora.Pos.Print;
+
+namespace Garvora.Pos.Paper;
+
+/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, итог.</summary>
+public static class ReceiptPaper
+{
+    public static PrintDocument Of(Receipt r, string currency, PrecheckTexts t, bool copy)
+    {
+        var lines = new List<PrintLine>();
+        if (copy) lines.Add(PrintLine.Of(t.Copy, "center", true));
+        lines.Add(PrintLine.Of($"{(r.Type == "refund" ? t.Refund : t.Receipt)} #{r.Number}", "center", true));
+        var at = DateTimeOffset.TryParse(r.IssuedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var issued)
+            ? issued.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture)
+            : r.IssuedAt;
+        lines.Add(PrintLine.Of(at, "center"));
+        if (!string.IsNullOrWhiteSpace(r.Cashier.Name)) lines.Add(PrintLine.Of($"{t.Cashier}: {r.Cashier.Name}"));
+        if (!string.IsNullOrWhiteSpace(r.TableLabel)) lines.Add(PrintLine.Of($"{t.Table}: {r.TableLabel}"));
+        lines.Add(PrintLine.Rule);
+        foreach (var item in r.Items)
+        {
+            lines.Add(PrintLine.Of(item.Name));
+            if (!string.IsNullOrWhiteSpace(item.Options)) lines.Add(PrintLine.Of("  " + item.Options));
+            lines.Add(PrintLine.Cols($"  {Num(item.Qty)} x {Num(item.UnitPrice)}", Num(item.LineTotal)));
+        }
+        lines.Add(PrintLine.Rule);
+        lines.Add(PrintLine.Cols(t.Total, $"{Num(r.Total)} {r.Currency ?? currency}", true));
+        return new PrintDocument(null, lines);
+    }
+
+    private static string Num(double v) => v.ToString(v == Math.Floor(v) ? "0" : "0.00", CultureInfo.InvariantCulture);
+}

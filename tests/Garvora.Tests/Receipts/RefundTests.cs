@@ -1,0 +1,183 @@
+using Garvora.Auth;
+using Garvora.BridgeStandIn;
+using Garvora.CloudStub;
+using Garvora.Core.Platform;
+using Garvora.Orders.Bill;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.Paper;
+using Garvora.Pos.Print;
+using Garvora.Print.Bridge;
+using Garvora.Sync;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Receipts;
+
+/// <summary>Receipts, refunds and the receipt copy against the cloud and bridge stand-ins on free loopback ports.</summary>
+public sealed class RefundTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-receipts-").FullName;
+    private WebApplication _cloud = null!;
+    private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
+    private SyncRuntime? _sync;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        await _bridgeStandIn.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        _sync?.Dispose();
+        await _bridgeStandIn.DisposeAsync();
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>A signed-in till as PosSession wires it: registry writes through the journal, reads from the stored
+    /// registry file, sagas on disk, fiscal receipts through the local bridge (<paramref name="fiscalSale"/> may wrap it).</summary>
+    private async Task<(PosOrderController Ctl, PosBridge Bridge)> TillAsync(
+        Func<Func<string?, string, CancellationToken, Task<BridgeHttpReply>>, Func<string?, string, CancellationToken, Task<BridgeHttpReply>>>? fiscalSale = null)
+    {
+        var url = _cloud.Urls.Single();
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var rpc = new RpcHttpTransport(name => name == "receipts" ? url + "/api/receipts" : null,
+            async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions)));
+        _sync = new SyncRuntime("pos", new AppDataLayout(Path.Combine(_dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false),
+            "test", [(RpcHttpTransport.Prefix, rpc)], 60_000L);
+        await _sync.StartAsync();
+        var journal = new ReceiptsJournal(() => _sync.Engine, rpc.TakeResponse, 4000L);
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        bridge.LocalPort.Value = _bridgeStandIn.LocalPort;
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ReceiptsJournal = () => journal,
+            RefundSagas = RefundSagaStore.CreateDefault(Path.Combine(_dir, "till")),
+            ReceiptsDb = async (loc, ct) =>
+            {
+                var owner = (await auth.Sessions.CurrentOwnerIdAsync(ct))!;
+                try
+                {
+                    return SqliteReceiptsDb.FromBytes(await auth.Storage.GetBytesAsync("db.receipts.example", SqliteReceiptsDb.KeyOf(owner, loc), ct),
+                        Path.Combine(_dir, "till", "cache"), loc);
+                }
+                catch (Exception e) when (Garvora.Auth.Storage.StorageErrors.IsNotFound(e))
+                {
+                    return null;
+                }
+            },
+            Fiscal = new PosFiscalChannel(fiscalSale?.Invoke(bridge.FiscalSaleAsync) ?? bridge.FiscalSaleAsync, bridge.FiscalStatusAsync),
+        }, new PosControllerOptions());
+        return (ctl, bridge);
+    }
+
+    /// <summary>Three lines: 2 × 150, 1 × 200, 3 × 50.</summary>
+    private static async Task<Receipt> SaleAsync(PosOrderController ctl)
+    {
+        await ctl.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-1",
+            Items = [new("it-latte", "Латте", null, 2, 150, 300), new("it-cake", "Чизкейк", null, 1, 200, 200), new("it-cookie", "Печенье", null, 3, 50, 150)],
+            Subtotal = 650,
+            Total = 650,
+            Currency = "RUB",
+            PayMethod = ReceiptPayMethod.Cash,
+        }, default);
+        return (await ctl.LoadReceiptsAsync("loc-1", default)).Single(r => r.Type == "sale");
+    }
+
+    [Fact]
+    public async Task RefundOfOneLineLeavesTheRestAndAFullRefundTakesOnlyWhatIsLeft()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        var form = RefundForm.Of(sale, [sale], new Dictionary<int, string> { [0] = "2" }, null);
+        Assert.False(form.Full);
+        Assert.Equal(300, form.Total);
+        var first = await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, form.Wanted, form.Full, null, ReceiptPayMethod.Cash,
+            null, null, default, sale, false);
+        Assert.False(first.Incomplete);
+        Assert.Equal(-300, first.Refund.Total);
+
+        var list = await ctl.LoadReceiptsAsync("loc-1", default);
+        Assert.Equal(RefundState.Partial, ReceiptsMath.RefundStateOf(sale, list));
+        var rest = RefundForm.Of(sale, list, new Dictionary<int, string> { [1] = "1", [2] = "3" }, null);
+        Assert.Equal(0, rest.Remaining[0]);
+        Assert.True(rest.Full);
+        Assert.True(RefundForm.Of(sale, list, new Dictionary<int, string> { [0] = "1" }, null).Exceeds);
+
+        // A form that still shows all three lines (a list read before the first refund) asks for everything:
+        // the full refund takes only what the registry says is left.
+        var stale = RefundForm.Of(sale, [sale], new Dictionary<int, string> { [0] = "2", [1] = "1", [2] = "3" }, null);
+        var second = await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, stale.Wanted, stale.Full, null, ReceiptPayMethod.Cash,
+            null, null, default, sale, true);
+        Assert.Equal([1, 2], second.Refund.Items.Select(i => i.Idx));
+        Assert.Equal(-350, second.Refund.Total);
+        Assert.Equal(RefundState.Full, ReceiptsMath.RefundStateOf(sale, await ctl.LoadReceiptsAsync("loc-1", default)));
+
+        // Nothing is left: the registry refuses and the refund is dropped, not left unfinished.
+        await Assert.ThrowsAsync<RefundExceedsException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
+            new Dictionary<int, double> { [2] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, true));
+        Assert.Empty(await ctl.UnfinishedRefundsAsync("loc-1", default));
+    }
+
+    [Fact]
+    public async Task RefundResumedAfterItsFiscalStepDoesNotRefundTwice()
+    {
+        // The register prints the refund but its answer is lost on the way back.
+        var lost = true;
+        var (ctl, _) = await TillAsync(sale => async (loc, json, ct) =>
+        {
+            var reply = await sale(loc, json, ct);
+            if (lost) throw new HttpRequestException("connection reset");
+            return reply;
+        });
+        var sale = await SaleAsync(ctl);
+        var outcome = await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, new Dictionary<int, double> { [1] = 1 }, false,
+            null, ReceiptPayMethod.Card, null, null, default, sale, false);
+        Assert.True(outcome.Incomplete);
+        var saga = Assert.Single(await ctl.UnfinishedRefundsAsync("loc-1", default));
+        Assert.True(saga.RegistryAccepted);
+        Assert.Equal(RefundStep.Unknown, saga.Fiscal);
+
+        lost = false;
+        await ctl.ResumeAcceptedRefundsAsync("loc-1", default);
+        Assert.Empty(await ctl.UnfinishedRefundsAsync("loc-1", default));
+        Assert.False(ctl.DiscardRefund(saga.Id));
+        Assert.Single(await ctl.LoadReceiptsAsync("loc-1", default), r => r.Type == "refund");
+        Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "fiscal")));
+    }
+
+    [Fact]
+    public async Task ReceiptCopyReachesTheBridgeAsTextWithItsLines()
+    {
+        var (ctl, bridge) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var texts = PrecheckTexts.ForLocale("ru");
+        var outcome = await printer.PrintAsync("loc-1", ReceiptPaper.Of(sale, "RUB", texts, true), SlipPrinter.NewOpId(), texts, default);
+
+        Assert.IsType<PrecheckOutcome.Printed>(outcome);
+        var text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "prints"))));
+        Assert.Contains("КОПИЯ", text);
+        Assert.Contains($"Чек #{sale.Number}", text);
+        Assert.Contains("Чизкейк", text);
+        Assert.Matches(@"3 x 50 +150\n", text);
+        Assert.Matches(@"ИТОГО +650 RUB", text);
+    }
+}
