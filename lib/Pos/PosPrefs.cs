@@ -95,6 +95,38 @@ public sealed partial class PosPrefs
         set => Write(false, "operatorLock", value);
     }
 
+    /// <summary>Набор станций кухни, который показывает эта касса (null — все станции).</summary>
+    public string? StationSetId
+    {
+        get => Read<string>(true, "stationSet");
+        set => Write(true, "stationSet", value);
+    }
+
+    /// <summary>Диагональ экрана, заданная на кассе вручную (дюймы; null — определять самой).</summary>
+    public double? ScreenManualDiag
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return Root["screenDiag"]?.GetValue<double>();
+            }
+        }
+        set => Write(false, "screenDiag", value);
+    }
+
+    /// <summary>Забывает на этой кассе всё, что хранилось для текущей учётной записи (точку, экран, набор станций).</summary>
+    public void ForgetAccount()
+    {
+        lock (_gate)
+        {
+            if (Account() is { } key && Root["accounts"] is JsonObject accounts && accounts.Remove(key))
+            {
+                Write(false, "accounts", accounts.DeepClone());
+            }
+        }
+    }
+
     /// <summary>Следующий номер офлайн-документа этой кассы; номер не повторяется и после перезапуска.</summary>
     public int NextOfflineSeq()
     {

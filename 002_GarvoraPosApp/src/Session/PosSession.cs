@@ -36,7 +36,7 @@ namespace Garvora.Pos.App.Session;
 
 /// <summary>Живой сеанс кассы: вход, машинная копия, фоновая синхронизация,
 /// монитор заказов, зал и приём заказов.</summary>
-public sealed class PosSession : IAsyncDisposable
+public sealed partial class PosSession : IAsyncDisposable
 {
     private readonly ICoreLog _log;
     private readonly CancellationTokenSource _life = new();
@@ -322,11 +322,22 @@ public sealed class PosSession : IAsyncDisposable
     /// permissions before the sync identity change. A failed identity read leaves Me null and the
     /// session keeps going.
     /// </summary>
-    public async Task StartAsync()
+    public async Task StartLocalAsync()
     {
         Network.Start();
         await _copyPort.BindCurrentAsync();
         await Sync.StartAsync();
+        // Order taking starts from what is on disk; StartTakingAsync waits for locations itself.
+        BindLan();
+        StartTakingAsync();
+    }
+
+    /// <summary>
+    /// The network part of the start, run in the background after the shell is shown: the order
+    /// feed, the signed-in staff member, role permissions, the sync identity and device logs.
+    /// </summary>
+    public async Task StartNetworkAsync()
+    {
         await Monitor.StartAsync(Locale);
         try
         {
@@ -344,12 +355,12 @@ public sealed class PosSession : IAsyncDisposable
         await Sync.OnIdentityChangedAsync();
         Sync.Kick();
         await PublishSyncAsync();
-        // The probe, the overlay refresh and StartTakingAsync are not awaited, so StartAsync
-        // returns before they finish.
+        // The probe and the overlay refresh are not awaited, so StartNetworkAsync returns before
+        // they finish.
         Bridge.ProbeLocalAsync(_life.Token);
         BindLan();
         Lan.RefreshOverlayAsync();
-        StartTakingAsync();
+        _deviceLogs?.Resume();
     }
 
     public async Task ResumeCloudAsync()
@@ -722,6 +733,7 @@ public sealed class PosSession : IAsyncDisposable
     {
         await _life.CancelAsync();
         Network.Dispose();
+        WifiSignal.Dispose();
         await Controller.DisposeAsync();
         await Monitor.DisposeAsync();
         await Lan.DisposeAsync();

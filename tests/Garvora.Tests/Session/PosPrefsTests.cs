@@ -1,0 +1,32 @@
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Xunit;
+
+namespace Garvora.Tests.Session;
+
+public sealed class PosPrefsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-prefs-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private PosPrefs Prefs(string? account) => new(Path.Combine(_dir, "pos-prefs.json"), new FileSecretStore(Path.Combine(_dir, "bridge.json"), NullLog.Instance))
+    {
+        Account = () => account,
+    };
+
+    [Fact]
+    public void ChosenLocationIsKeptInPrefsFilePerAccountUntilForgotten()
+    {
+        Prefs("own-1").ShiftLocationId = "loc-1";
+        Prefs("own-2").ShiftLocationId = "loc-9";
+
+        Assert.Contains("loc-1", File.ReadAllText(Path.Combine(_dir, "pos-prefs.json")));
+        Assert.Equal("loc-1", Prefs("own-1").ShiftLocationId);
+        Assert.Equal("loc-9", Prefs("own-2").ShiftLocationId);
+
+        Prefs("own-1").ForgetAccount();
+        Assert.Null(Prefs("own-1").ShiftLocationId);
+        Assert.Equal("loc-9", Prefs("own-2").ShiftLocationId);
+    }
+}
