@@ -21,8 +21,8 @@ internal static class StaffRoutes
                 : Results.Json(new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name, ["role"] = staff.Role });
         });
 
-        // GET/POST {ApiBase}/registers/{id}: the register's state; a POST records a new mark (kept in the rpc
-        // journal "registers"), the latest mark of the register is its state.
+        // GET/POST {ApiBase}/registers/{id}: the register's record (state active/locked/retired, who marked it and
+        // why, its screen size, its version); a POST records a mark in the rpc journal "registers".
         app.MapGet("/api/registers/{id}", (HttpRequest req, string id) =>
             accounts.Check(req) is null ? Results.Unauthorized() : Results.Json(RegisterState(rpc, id)));
         app.MapPost("/api/registers/{id}", async (HttpRequest req, string id) =>
@@ -37,7 +37,14 @@ internal static class StaffRoutes
         });
     }
 
-    private static JsonObject RegisterState(RpcStore rpc, string id) =>
-        rpc.Read("registers").Select(r => r["body"]).OfType<JsonObject>().LastOrDefault(b => (string?)b["register"] == id)
-            ?.DeepClone().AsObject() ?? new JsonObject { ["register"] = id, ["state"] = "active" };
+    /// <summary>The register's record: every mark stored for it, later fields over earlier ones.</summary>
+    private static JsonObject RegisterState(RpcStore rpc, string id)
+    {
+        var state = new JsonObject { ["register"] = id, ["state"] = "active" };
+        foreach (var mark in rpc.Read("registers").Select(r => r["body"]).OfType<JsonObject>().Where(b => (string?)b["register"] == id))
+        {
+            foreach (var (name, value) in mark) state[name] = value?.DeepClone();
+        }
+        return state;
+    }
 }
