@@ -73,4 +73,28 @@ public sealed class SyncJournalTests : IAsyncLifetime
         Assert.Contains("\"float\":500", stored);
         Assert.Contains("st-2", stored);
     }
+
+    [Fact]
+    public async Task ReadsComeFromTheMachineCopyWhileTheCloudIsDown()
+    {
+        var url = await StartCloudAsync(0);
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
+        var port = LocalCopyRuntime.Port(LocalCopyRuntime.Open(new AppDataLayout(Path.Combine(_dir, "till"))), new PosSessionView(auth.Sessions, () => false), null);
+        await port.BindCurrentAsync();
+        var storage = new CopyingStorage(auth.Storage, port);
+
+        Assert.Equal(CopyState.Fresh, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default)).State);
+        Assert.Equal(CopyState.Missing, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/none.json", null, default)).State);
+        await _cloud!.DisposeAsync();
+        _cloud = null;
+
+        var kept = await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default);
+        Assert.Equal(CopyState.Copy, kept.State);
+        Assert.Contains("loc-1", kept.Text);
+        Assert.Equal(CopyState.Unavailable, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/staff.json", null, default)).State);
+    }
 }
