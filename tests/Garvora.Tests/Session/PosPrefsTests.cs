@@ -1,5 +1,7 @@
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Core.Models;
 using Garvora.Pos;
+using Garvora.Pos.Data;
 using Xunit;
 
 namespace Garvora.Tests.Session;
@@ -28,5 +30,19 @@ public sealed class PosPrefsTests : IDisposable
         Prefs("own-1").ForgetAccount();
         Assert.Null(Prefs("own-1").ShiftLocationId);
         Assert.Equal("loc-9", Prefs("own-2").ShiftLocationId);
+    }
+}
+
+public sealed class ShiftLocationResolutionTests
+{
+    private static readonly LocationInfo A = new() { Id = "a" }, B = new() { Id = "b" };
+
+    [Fact]
+    public void OrderLocationWinsThenChosenOneAndAnUnknownChoiceIsIgnored()
+    {
+        Assert.Equal(B, Assert.IsType<ShiftLocationResolution.Resolved>(ShiftLocationResolution.Resolve("b", "a", null, [A, B])).Location);
+        Assert.Equal(A, Assert.IsType<ShiftLocationResolution.Resolved>(ShiftLocationResolution.Resolve(null, "a", "b", [A, B])).Location);
+        Assert.IsType<ShiftLocationResolution.NeedsChoice>(ShiftLocationResolution.Resolve(null, "gone", null, [A, B]));
+        Assert.Equal(A, Assert.IsType<ShiftLocationResolution.Resolved>(ShiftLocationResolution.Resolve(null, "gone", null, [A])).Location);
     }
 }
