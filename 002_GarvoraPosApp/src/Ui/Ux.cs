@@ -575,7 +575,7 @@ public static class Ux
     ///     One row of mutually exclusive choices as chips, inside a non-focusable named container.
     /// </summary>
     public static UserControl Segmented(string testId, string name,
-        IReadOnlyList<(string Label, bool Selected, Action OnClick)> options)
+        params IReadOnlyList<(string Label, bool Selected, Action OnClick)> options)
     {
         var row = new WrapPanel();
         foreach (var (label, selected, onClick) in options)
