@@ -587,6 +587,48 @@ public static class Ux
         return group;
     }
 
+    /// <summary>Stamps <paramref name="control"/> with a test id and hands it back.</summary>
+    public static T Id<T>(T control, string testId) where T : Control
+    {
+        AutomationProperties.SetAutomationId(control, testId);
+        return control;
+    }
+
+    /// <summary>An action button with an optional glyph before its label.</summary>
+    public static Button Action(string label, string? glyph, Action onClick, string? testId)
+    {
+        var button = Button(glyph is null ? label : glyph + " " + label, testId, onClick);
+        AutomationProperties.SetName(button, label);
+        return button;
+    }
+
+    /// <summary>Separates lines joined into one text block.</summary>
+    public const string LineSep = "\n";
+
+    /// <summary>A grid of the given columns; the largest gap becomes the column spacing.</summary>
+    public static Grid Grid(params (ColumnDefinition Column, double Gap)[] columns)
+    {
+        var grid = new Grid { ColumnSpacing = columns.Length == 0 ? 0 : columns.Max(c => c.Gap) };
+        foreach (var (column, _) in columns) grid.ColumnDefinitions.Add(column);
+        return grid;
+    }
+
+    /// <summary>
+    /// One choice among <paramref name="values"/> as chips; each chip's test id is
+    /// <paramref name="idKey"/> plus "-" and its value.
+    /// </summary>
+    public static UserControl Pills<T>(IEnumerable<T> values, Action<T> pick, Func<T, string> label, T selected,
+        string idKey, string group)
+    {
+        var row = new WrapPanel();
+        foreach (var value in values)
+        {
+            var v = value;
+            row.Children.Add(Chip(label(v), EqualityComparer<T>.Default.Equals(v, selected), idKey + "-" + v, () => pick(v)));
+        }
+        return Group(group, row);
+    }
+
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
 
