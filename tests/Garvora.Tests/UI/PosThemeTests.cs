@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Garvora.UI.Theme;
 using Xunit;
 
@@ -16,7 +17,8 @@ public class PosThemeTests
         Assert.Equal("dark", PosThemeChoice.SiteId(site, Known));
     }
 
-    [Fact]
+    // Apply writes the application's resources, so it runs on the UI thread as in the app.
+    [AvaloniaFact]
     public void An_accent_that_cannot_be_read_on_the_surface_is_rejected()
     {
         var pale = PosTheme.Apply("light", "light", 0xFFF2CCu, new PosThemeOptions(true, false, false, null));
