@@ -629,6 +629,27 @@ public static class Ux
         return Group(group, row);
     }
 
+    /// <summary>What a segmented toggle's group announces besides its options.</summary>
+    public enum BadgeValue
+    {
+        /// <summary>The current option's label.</summary>
+        Label = 0,
+    }
+
+    /// <summary>
+    /// One code among <paramref name="options"/> as chips; a tap sets it. Each chip's test id is
+    /// <paramref name="testId"/> plus "-" and its code.
+    /// </summary>
+    public static UserControl SegmentedToggle(string testId, string current,
+        IEnumerable<(string Code, string Label)> options, Func<string?> get, Action<string> set, BadgeValue badge)
+    {
+        var row = new WrapPanel();
+        var selected = get();
+        foreach (var (code, label) in options)
+            row.Children.Add(Chip(label, code == selected, testId + "-" + code, () => set(code)));
+        return Group(testId, row, badge == BadgeValue.Label && current.Length > 0 ? current : null);
+    }
+
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
 
