@@ -1,7 +1,8 @@
 // Stand-in for the Garvora cloud's orders API ({ApiBase}/orders): a till submits a ticket (a new order, or lines
 // added to an open one), the stand-in stores it in the orders bucket (orders/{locationId}/{orderId}.json), gives a
 // new order the next number of its location, answers the stored summary, and tells every connected till over the
-// WebSocket feed. GET answers the location's orders as stored, open ones by default.
+// WebSocket feed. GET answers the location's orders as stored, open ones by default. Kitchen commands (fire a
+// course, reprint, rush) and messages to the kitchen are kept in the order's document and fed live too.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -69,6 +70,82 @@ internal static class OrderRoutes
             if (buckets.PathOf(Bucket, $"orders/{locationId}/x.json") is null) return Results.BadRequest();
             var list = All(buckets, locationId).Where(o => status == "all" || (string?)o["status"] == (status ?? "open"));
             return Results.Json(new JsonArray(list.Select(o => (JsonNode)o).ToArray()));
+        });
+    }
+
+    /// <summary>Reads one stored order, changes it under the lock, stores and announces it.</summary>
+    private static IResult Change(Buckets buckets, Feed feed, string loc, string id, Func<JsonObject, JsonNode?> change, string type)
+    {
+        JsonObject order;
+        JsonNode? answer;
+        lock (Gate)
+        {
+            if (buckets.PathOf(Bucket, $"orders/{loc}/{id}.json") is not { } path) return Results.BadRequest();
+            if (!File.Exists(path)) return Results.NotFound();
+            order = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            answer = change(order);
+            order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+            buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
+        }
+        feed.Publish(new JsonObject { ["type"] = type, ["order"] = order.DeepClone() }.ToJsonString());
+        return Results.Json(answer ?? order);
+    }
+
+    public static void MapKitchen(WebApplication app, Buckets buckets, Accounts accounts, Feed feed)
+    {
+        app.MapPost("/api/orders/{id}/kitchen", async (HttpRequest req, string id, string locationId) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject command) return Results.BadRequest();
+            return Change(buckets, feed, locationId, id, order =>
+            {
+                switch ((string?)command["action"])
+                {
+                    case "fire":
+                        var ids = (command["lineIds"]?.AsArray() ?? []).Select(n => (string?)n).ToHashSet();
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>())
+                            if (ids.Contains((string?)line["lineId"])) line["held"] = false;
+                        break;
+                    case "rush":
+                        order["rush"] = (bool?)command["on"] ?? true;
+                        break;
+                }
+                var log = order["kitchen"] as JsonArray ?? new JsonArray();
+                command["at"] = DateTimeOffset.UtcNow.ToString("O");
+                command["staff"] = staff.Id;
+                log.Add(command.DeepClone());
+                order["kitchen"] = log;
+                return null;
+            }, "kitchen");
+        });
+
+        app.MapGet("/api/orders/{id}/messages", (HttpRequest req, string id, string locationId) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            if (buckets.PathOf(Bucket, $"orders/{locationId}/{id}.json") is not { } path) return Results.BadRequest();
+            return File.Exists(path)
+                ? Results.Json(JsonNode.Parse(File.ReadAllText(path))!["messages"] ?? new JsonArray())
+                : Results.NotFound();
+        });
+
+        app.MapPost("/api/orders/{id}/messages", async (HttpRequest req, string id, string locationId) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if ((string?)(await AuthRoutes.Body(req))["text"] is not { Length: > 0 } text) return Results.BadRequest();
+            return Change(buckets, feed, locationId, id, order =>
+            {
+                var list = order["messages"] as JsonArray ?? new JsonArray();
+                var msg = new JsonObject
+                {
+                    ["id"] = Guid.NewGuid().ToString("N")[..12],
+                    ["text"] = text,
+                    ["at"] = DateTimeOffset.UtcNow.ToString("O"),
+                    ["byName"] = staff.Name,
+                };
+                list.Add(msg);
+                order["messages"] = list;
+                return msg.DeepClone();
+            }, "kitchen-message");
         });
     }
 

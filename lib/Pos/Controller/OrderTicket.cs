@@ -23,6 +23,7 @@ public sealed record OrderTicket
     public double DiscountAmount { get; init; }
     public double Total { get; init; }
     public bool SendKitchen { get; init; }
+    public bool Rush { get; init; }
     public string? StaffSub { get; init; }
     public string? StaffName { get; init; }
     public string StationId { get; init; } = "";
@@ -49,7 +50,7 @@ public sealed record OrderTicket
             ["note"] = l.Note,
             ["guestNo"] = l.GuestNo,
             ["course"] = l.Course,
-            ["held"] = l.Held,
+            ["held"] = l.Course is > 1,
             ["discount"] = l.LineDiscount?.DeepClone(),
             ["lineTotal"] = l.LineTotal,
         }).ToArray()),
@@ -58,6 +59,7 @@ public sealed record OrderTicket
         ["discountAmount"] = DiscountAmount,
         ["total"] = Total,
         ["sendKitchen"] = SendKitchen,
+        ["rush"] = Rush,
         ["staffSub"] = StaffSub,
         ["staffName"] = StaffName,
         ["stationId"] = StationId,

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 
@@ -32,6 +33,10 @@ public interface IOrdersPosHost
     event Action? Changed;
     /// <summary>Сохраняет заказ (новый или дополнение <see cref="OrderTicket.OrderId"/>); ответ — id и номер.</summary>
     Task<OrderSummary> SubmitAsync(OrderTicket ticket, CancellationToken ct);
+    /// <summary>Команда кухне по заказу ({"action": "fire"|"reprint"|"rush", …}); ответ — заказ после неё.</summary>
+    Task<OrderSummary> KitchenAsync(string locationId, string orderId, JsonObject command, CancellationToken ct);
+    Task<IReadOnlyList<OrderKitchen.KitchenMsg>> KitchenMessagesAsync(string locationId, string orderId, CancellationToken ct);
+    Task<OrderKitchen.KitchenMsg> SendKitchenMessageAsync(string locationId, string orderId, string text, CancellationToken ct);
 }
 
 /// <summary>Меню точки.</summary>

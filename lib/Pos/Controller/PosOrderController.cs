@@ -352,6 +352,7 @@ public sealed partial class PosOrderController
             DiscountAmount = t.CheckDiscountAmount,
             Total = t.Total,
             SendKitchen = sendKitchen,
+            Rush = t.KitchenRush,
             StaffSub = staff?.Sub,
             StaffName = staff?.Name,
             StationId = _services.StationId,
@@ -379,12 +380,13 @@ public sealed partial class PosOrderController
             return saved;
         }
         var sentStatus = sendKitchen ? "new" : null;
+        // Курс старше первого ждёт на кухне, пока его не подадут.
         Set(x => x with
         {
             Submitting = false,
             TargetOrder = saved,
             DraftMode = false,
-            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus })],
+            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus, Held = l.Course is > 1 })],
             Lines = [],
             SentNotes = x.OrderNotes,
             SentGuests = x.Guests,

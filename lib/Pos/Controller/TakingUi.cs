@@ -56,6 +56,8 @@ public sealed record TakingUi
     /// <summary>Сколько гостей показывает полоса гостей: не меньше числа гостей и наибольшего номера в строках.</summary>
     public int GuestBarCount => Math.Max(Guests ?? 0, AllLines.Select(l => l.GuestNo ?? 0).DefaultIfEmpty(0).Max());
 
+    /// <summary>Заказ срочный: кухня готовит его первым.</summary>
+    public bool KitchenRush { get; init; }
     public PosCheckDiscountRule? ManualDiscount { get; init; }
     public double ServiceFeeAmount { get; init; }
     public double DeliveryFeeAmount { get; init; }

@@ -55,6 +55,32 @@ public sealed class OrdersApi : IOrdersPosHost
         return saved;
     }
 
+    public async Task<OrderSummary> KitchenAsync(string locationId, string orderId, JsonObject command, CancellationToken ct)
+    {
+        using var res = await SendAsync(HttpMethod.Post, $"/orders/{Uri.EscapeDataString(orderId)}/kitchen?locationId={Uri.EscapeDataString(locationId)}",
+            new StringContent(command.ToJsonString(), Encoding.UTF8, "application/json"), ct);
+        var order = SummaryOf(JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsObject());
+        _orders = _orders.Select(o => o.OrderId == order.OrderId ? order : o).ToList();
+        Changed?.Invoke();
+        return order;
+    }
+
+    public async Task<IReadOnlyList<OrderKitchen.KitchenMsg>> KitchenMessagesAsync(string locationId, string orderId, CancellationToken ct)
+    {
+        using var res = await SendAsync(HttpMethod.Get, $"/orders/{Uri.EscapeDataString(orderId)}/messages?locationId={Uri.EscapeDataString(locationId)}", null, ct);
+        return (JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>().Select(MsgOf).ToList();
+    }
+
+    public async Task<OrderKitchen.KitchenMsg> SendKitchenMessageAsync(string locationId, string orderId, string text, CancellationToken ct)
+    {
+        using var res = await SendAsync(HttpMethod.Post, $"/orders/{Uri.EscapeDataString(orderId)}/messages?locationId={Uri.EscapeDataString(locationId)}",
+            new StringContent(new JsonObject { ["text"] = text }.ToJsonString(), Encoding.UTF8, "application/json"), ct);
+        return MsgOf(JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsObject());
+    }
+
+    private static OrderKitchen.KitchenMsg MsgOf(JsonObject o) => new(
+        (string?)o["id"] ?? "", (string?)o["text"] ?? "", (string?)o["at"] ?? "", (string?)o["byName"], (string?)o["readAt"], (string?)o["readBy"]);
+
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content, CancellationToken ct)
     {
         var brand = await _sessions.BrandAsync(ct);

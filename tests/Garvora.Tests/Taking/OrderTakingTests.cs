@@ -6,6 +6,7 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -131,5 +132,29 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(2, bills[0].Guests);
         Assert.Equal(["it-latte"], bills[0].ItemIds);
         Assert.Equal(SubmitResult.None, await other.SubmitTicketAsync(default));
+    }
+
+    [Fact]
+    public async Task SavedBillFiresItsNextCourseAndMessagesReachTheKitchen()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        ctl.CycleLineCourse(ctl.Taking.Value.Lines[1].LineId);
+        var save = await host.SaveBillAsync(default);
+        Assert.Equal(BillSaveKind.Saved, save.Kind);
+        Assert.Empty(ctl.Taking.Value.Lines);
+
+        var next = PosFireCourse.Next(PosFireCourse.OrderLines(ctl.Taking.Value))!;
+        Assert.Equal(2, next.Course);
+        Assert.True((await ctl.FireCourseAsync(next, default))!.Success);
+        Assert.Null(PosFireCourse.Next(PosFireCourse.OrderLines(ctl.Taking.Value)));
+        Assert.NotNull(await ctl.SendKitchenMsgAsync("Без лука", default));
+
+        var stored = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(_dir, "cloud", "buckets", "garvora-orders",
+            "orders", "loc-1", save.Bill!.OrderId + ".json")))!;
+        Assert.Equal([false, false], stored["lines"]!.AsArray().Select(l => (bool)l!["held"]!));
+        Assert.Equal("Без лука", (string?)(await ctl.KitchenMsgsAsync(default)).Single().Text);
     }
 }
