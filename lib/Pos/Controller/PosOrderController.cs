@@ -127,15 +127,17 @@ public sealed partial class PosOrderController
     // ---------- строки ----------------------------------------------------
 
     /// <summary>Нажатие на товар: товар с вариантами, добавками или модификаторами открывает окно опций, остальные
-    /// сразу идут в чек одной штукой.</summary>
+    /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
-        if (item.VariantGroups.Count > 0 || item.Addons.Count > 0 || item.Modifiers.Any(g => g.Options.Count > 0))
+        var sticky = StickyVariantsOf(item);
+        var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
+        if (onlyVariants && sticky.Count == item.VariantGroups.Count)
         {
-            Set(t => t with { Editing = item, EditingPreset = null });
+            AddLine(item, sticky, [], 1, false, null, false, null);
             return;
         }
-        AddLine(item, new Dictionary<string, string>(), [], 1, false, null, false, null);
+        Set(t => t with { Editing = item, EditingPreset = sticky.Count > 0 ? new PosItemOptionsPreset { Variants = sticky } : null });
     }
 
     public void CloseItemOptions() => Set(t => t with { Editing = null, EditingPreset = null });
