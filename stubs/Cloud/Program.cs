@@ -48,12 +48,9 @@ public static class CloudServer
         StorageRoutes.Map(app, buckets, accounts);
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
-<<<<<<< HEAD
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
-=======
         StaffRoutes.Map(app, accounts, rpc);
->>>>>>> session
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
