@@ -274,6 +274,8 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
+
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
 
     public void SetTabName(string? name) => Set(t => t with { TabName = name });

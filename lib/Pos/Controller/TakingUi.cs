@@ -9,7 +9,7 @@ namespace Garvora.Pos.Controller;
 /// <summary>
 /// Состояние экрана приёма заказа: точка и её меню, строки чека (новые и уже отправленные), гости, скидка и суммы.
 /// Суммы считаются из строк: <see cref="Subtotal"/> — все строки после их скидок, <see cref="Total"/> — после скидки
-/// на чек, с сервисным сбором, доставкой и чаевыми.
+/// на чек, с сервисным сбором и доставкой (чаевые <see cref="TicketTip"/> добавляет оплата).
 /// </summary>
 public sealed record TakingUi
 {
@@ -61,7 +61,8 @@ public sealed record TakingUi
     public PosCheckDiscountRule? ManualDiscount { get; init; }
     public double ServiceFeeAmount { get; init; }
     public double DeliveryFeeAmount { get; init; }
-    public double TipAmount { get; init; }
+    /// <summary>Чаевые, выбранные в чеке; уходят в оплату, в сумму чека не входят.</summary>
+    public PosTicketTip TicketTip { get; init; } = PosTicketTip.None;
 
     public IEnumerable<TicketLine> AllLines => SentLines.Concat(Lines);
 
@@ -72,6 +73,6 @@ public sealed record TakingUi
     public double CheckDiscountBase => Subtotal;
     public double ManualDiscountAmount => ManualDiscount is null ? 0 : PosCheckDiscount.AmountOf(ManualDiscount, CheckDiscountBase);
     public double CheckDiscountAmount => ManualDiscountAmount;
-    public double Total => Math.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount + TipAmount,
+    public double Total => Math.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount,
         2, MidpointRounding.AwayFromZero);
 }
