@@ -48,6 +48,8 @@ public static class CloudServer
         StorageRoutes.Map(app, buckets, accounts);
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
+        OrderRoutes.Map(app, buckets, accounts, feed);
+        OrderRoutes.MapKitchen(app, buckets, accounts, feed);
         StaffRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
