@@ -151,8 +151,58 @@ public sealed partial class PosPrefs
         set => Write(false, "autoLockMinutes", value);
     }
 
+    /// <summary>Горячие клавиши, заданные на этой кассе (null — как на точке).</summary>
+    public bool? KeyboardShortcutsChoice
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return Root["keyboardShortcuts"]?.GetValue<bool>();
+            }
+        }
+        set => Write(false, "keyboardShortcuts", value);
+    }
+
+    /// <summary>Звук отклика, заданный на этой кассе (null — как на точке).</summary>
+    public PosFeedbackSound? FeedbackSoundChoice
+    {
+        get => Enum.TryParse<PosFeedbackSound>(Read<string>(false, "feedbackSound"), out var v) ? v : null;
+        set => Write(false, "feedbackSound", value?.ToString());
+    }
+
+    /// <summary>Правила работы точки (из её настроек; пока их нет — правила по умолчанию).</summary>
+    public PosWorkSite WorkSite { get; set; } = new();
+
     /// <summary>Правила работы с учётом точки: что задано на кассе, то и действует, иначе — правило точки.</summary>
-    public PosWorkChoice WorkChoice => new(new PosChoice<int>(PosIdleLock.SiteDefault, AutoLockChoice));
+    public PosWorkChoice WorkChoice => new(
+        WorkSite,
+        new PosChoice<int>(WorkSite.AutoLockMinutes, AutoLockChoice),
+        new PosChoice<bool>(WorkSite.KeyboardShortcuts, KeyboardShortcutsChoice),
+        new PosChoice<PosFeedbackSound>(WorkSite.Sound, FeedbackSoundChoice));
+}
+
+/// <summary>Когда касса подаёт звук отклика.</summary>
+public enum PosFeedbackSound
+{
+    /// <summary>На каждый скан (и на ошибки).</summary>
+    OnScans,
+    /// <summary>Только на ошибки.</summary>
+    OnErrors,
+    Off,
+}
+
+/// <summary>Правила работы, заданные точкой.</summary>
+public sealed record PosWorkSite
+{
+    public int AutoLockMinutes { get; init; } = PosIdleLock.SiteDefault;
+    public bool KeyboardShortcuts { get; init; } = true;
+    public PosFeedbackSound Sound { get; init; } = PosFeedbackSound.OnScans;
+    /// <summary>Вибрации нет (касса на Linux без вибромотора).</summary>
+    public bool HapticsUnsupported { get; init; } = true;
+    public bool AutoNextAfterPay { get; init; }
+    /// <summary>Что делают клавиши быстрой оплаты на точке (null — правило по умолчанию).</summary>
+    public string? InstantPayKeys { get; init; }
 }
 
 /// <summary>Значение, которое касса берёт с точки или задаёт сама.</summary>
@@ -163,7 +213,16 @@ public sealed record PosChoice<T>(T Site, T? Device) where T : struct
 }
 
 /// <summary>Правила работы кассы (с учётом точки).</summary>
-public sealed record PosWorkChoice(PosChoice<int> AutoLockMinutes);
+public sealed record PosWorkChoice(PosWorkSite Site, PosChoice<int> AutoLockMinutes, PosChoice<bool> KeyboardShortcuts, PosChoice<PosFeedbackSound> Sound)
+{
+    /// <summary>Можно ли подать звук: <paramref name="error"/> — звук ошибки или предупреждения.</summary>
+    public bool SoundAllowed(bool error) => Sound.Value switch
+    {
+        PosFeedbackSound.OnScans => true,
+        PosFeedbackSound.OnErrors => error,
+        _ => false,
+    };
+}
 
 /// <summary>Автоблокировка кассы без дела: выбор минут.</summary>
 public static class PosIdleLock
