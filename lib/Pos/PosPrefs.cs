@@ -151,6 +151,47 @@ public sealed partial class PosPrefs
         set => Write(false, "autoLockMinutes", value);
     }
 
+    /// <summary>Сенсорный экран, заданный вручную (null — определять самой).</summary>
+    public bool? TouchScreen
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return Root["touchScreen"]?.GetValue<bool>();
+            }
+        }
+        set => Write(false, "touchScreen", value);
+    }
+
+    /// <summary>Класс размера экрана, выбранный на кассе (null — по измерению).</summary>
+    public string? ScreenSizeClass
+    {
+        get => Read<string>(false, "screenSizeClass");
+        set => Write(false, "screenSizeClass", value);
+    }
+
+    /// <summary>Экран покупателя включён на этой кассе.</summary>
+    public bool CustomerScreenEnabled
+    {
+        get => Read<bool>(false, "customerScreen");
+        set => Write(false, "customerScreen", value);
+    }
+
+    /// <summary>Монитор экрана покупателя (null — выбрать самой).</summary>
+    public string? CustomerScreenMonitor
+    {
+        get => Read<string>(false, "customerScreenMonitor");
+        set => Write(false, "customerScreenMonitor", value);
+    }
+
+    /// <summary>Вид режима оформления, запомненный на кассе.</summary>
+    public string? DesignView
+    {
+        get => Read<string>(false, "designView");
+        set => Write(false, "designView", value);
+    }
+
     /// <summary>Горячие клавиши, заданные на этой кассе (null — как на точке).</summary>
     public bool? KeyboardShortcutsChoice
     {
