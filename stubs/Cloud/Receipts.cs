@@ -2,7 +2,8 @@
 // of a stored sale. Receipts are numbered per location and kept in one SQLite file per location, which is also put
 // into the "db.receipts.example" bucket (users/{owner}/receipts/{location}.db) for the tills to read. A refund is
 // checked against what is left of the sale (409 when it asks for more); the same receipt or refund id asked again
-// answers the stored one and writes nothing.
+// answers the stored one and writes nothing. A refund to store credit ("giftcard") gets a credit code; a loyalty
+// claim puts the guest's phone on a sale once.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -28,6 +29,8 @@ internal static class ReceiptRoutes
                         Write(buckets, accounts, dir, loc, db => Record(db, loc, (JsonObject)r.DeepClone(), staff)),
                     "refund" when (string?)body["locationId"] is { Length: > 0 } loc =>
                         Write(buckets, accounts, dir, loc, db => Refund(db, loc, body, staff)),
+                    "loyalty-claim" when (string?)body["locationId"] is { Length: > 0 } loc =>
+                        Write(buckets, accounts, dir, loc, db => Claim(db, body)),
                     _ => Results.BadRequest(),
                 };
             }
@@ -106,7 +109,25 @@ internal static class ReceiptRoutes
             ["payMethod"] = body["payMethod"]?.DeepClone(),
             ["reason"] = body["reason"]?.DeepClone(),
             ["restock"] = body["restock"]?.DeepClone(),
+            // A refund to store credit gets a credit code; an e-mail given with it counts as sent.
+            ["creditCode"] = (string?)body["payMethod"] == "giftcard" ? Convert.ToHexString(Guid.NewGuid().ToByteArray())[..10] : null,
+            ["creditEmailed"] = (string?)body["payMethod"] == "giftcard" && ((string?)body["creditEmail"])?.Contains('@') == true,
         }).ToJsonString(), "application/json");
+    }
+
+    /// <summary>Loyalty points of a sale go to the guest's phone, once.</summary>
+    private static IResult Claim(SqliteConnection db, JsonObject body)
+    {
+        if ((string?)body["receiptId"] is not { } id || Find(db, id) is not { } sale || (string?)sale["type"] != "sale")
+            return Results.NotFound();
+        if (sale["loyaltyPhone"] is not null) return Results.Conflict(new JsonObject { ["error"] = "claimed" });
+        sale["loyaltyPhone"] = body["phone"]?.DeepClone();
+        using var update = db.CreateCommand();
+        update.CommandText = "UPDATE receipts SET body = $body WHERE id = $id";
+        update.Parameters.AddWithValue("$body", sale.ToJsonString());
+        update.Parameters.AddWithValue("$id", id);
+        update.ExecuteNonQuery();
+        return Results.Text(sale.ToJsonString(), "application/json");
     }
 
     private static JsonObject Insert(SqliteConnection db, string loc, JsonObject receipt)

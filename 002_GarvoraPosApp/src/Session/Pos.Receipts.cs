@@ -6,6 +6,7 @@ using Garvora.Device;
 using Garvora.Orders.Bill;
 using Garvora.Orders.Pay;
 using Garvora.Pos.App.Strings;
+using Garvora.Pos.App.Ui;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
@@ -14,7 +15,7 @@ namespace Garvora.Pos.App.Session;
 
 /// <summary>Модель экрана чеков: список чеков точки, возврат (полный или выбранных позиций) и обмен.
 /// Возврат оформляется только при открытой смене; возврат наличными обновляет смену.</summary>
-public sealed class PosReceiptsModel
+public sealed partial class PosReceiptsModel
 {
     private PosSession _session;
 
@@ -224,7 +225,7 @@ public sealed class PosReceiptsModel
 
     /// <summary>Оформление возврата по выбранному чеку: qtyByIdx — количество по индексу позиции,
     /// full — полный возврат. Без права отмены нужно подтверждение менеджера.</summary>
-    public async Task ConfirmRefundAsync(IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, bool? restock)
+    public async Task ConfirmRefundAsync(IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, bool? restock, string? creditEmail = null)
     {
         var target = S.RefundTarget;
         var loc = LocationId;
@@ -273,7 +274,7 @@ public sealed class PosReceiptsModel
             var wasKnownRefund = ReceiptsMath.RefundStateOf(target, S.Receipts ?? Array.Empty<Receipt>()) != RefundState.None;
             var outcome = await _session.Controller.RefundReceiptAsync(loc, shift.Id, target.Id,
                 qtyByIdx, full, reasonText, method, _operator.BuildAudit(approval), restock == false ? false : null, _session.Life,
-                target, wasKnownRefund);
+                target, wasKnownRefund, creditEmail);
             var refund = outcome.Refund;
             var fiscal = outcome.Fiscal;
             if (method == ReceiptPayMethod.Cash) _shift.RefreshAsync();
@@ -319,6 +320,8 @@ public sealed class PosReceiptsModel
                 Warning = outcome.Incomplete ? PosAppStrings.WinRefundIncomplete : null
             };
 
+            if (refund.CreditCode is { } code && ShowCreditIssued is { } credit)
+                await credit(code, Ux.Price(Math.Abs(refund.Total), Currency), refund.CreditEmailed);
             // Обмен: сразу переходим к новой приёмке с чеком возврата.
             if (exchange && Taking != null)
             {

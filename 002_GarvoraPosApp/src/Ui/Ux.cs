@@ -575,7 +575,7 @@ public static class Ux
     ///     One row of mutually exclusive choices as chips, inside a non-focusable named container.
     /// </summary>
     public static UserControl Segmented(string testId, string name,
-        IReadOnlyList<(string Label, bool Selected, Action OnClick)> options)
+        params IReadOnlyList<(string Label, bool Selected, Action OnClick)> options)
     {
         var row = new WrapPanel();
         foreach (var (label, selected, onClick) in options)
@@ -585,6 +585,69 @@ public static class Ux
         if (testId is not null) AutomationProperties.SetAutomationId(group, testId);
         AutomationProperties.SetName(group, name);
         return group;
+    }
+
+    /// <summary>Stamps <paramref name="control"/> with a test id and hands it back.</summary>
+    public static T Id<T>(T control, string testId) where T : Control
+    {
+        AutomationProperties.SetAutomationId(control, testId);
+        return control;
+    }
+
+    /// <summary>An action button with an optional glyph before its label.</summary>
+    public static Button Action(string label, string? glyph, Action onClick, string? testId)
+    {
+        var button = Button(glyph is null ? label : glyph + " " + label, testId, onClick);
+        AutomationProperties.SetName(button, label);
+        return button;
+    }
+
+    /// <summary>Separates lines joined into one text block.</summary>
+    public const string LineSep = "\n";
+
+    /// <summary>A grid of the given columns; the largest gap becomes the column spacing.</summary>
+    public static Grid Grid(params (ColumnDefinition Column, double Gap)[] columns)
+    {
+        var grid = new Grid { ColumnSpacing = columns.Length == 0 ? 0 : columns.Max(c => c.Gap) };
+        foreach (var (column, _) in columns) grid.ColumnDefinitions.Add(column);
+        return grid;
+    }
+
+    /// <summary>
+    /// One choice among <paramref name="values"/> as chips; each chip's test id is
+    /// <paramref name="idKey"/> plus "-" and its value.
+    /// </summary>
+    public static UserControl Pills<T>(IEnumerable<T> values, Action<T> pick, Func<T, string> label, T selected,
+        string idKey, string group)
+    {
+        var row = new WrapPanel();
+        foreach (var value in values)
+        {
+            var v = value;
+            row.Children.Add(Chip(label(v), EqualityComparer<T>.Default.Equals(v, selected), idKey + "-" + v, () => pick(v)));
+        }
+        return Group(group, row);
+    }
+
+    /// <summary>What a segmented toggle's group announces besides its options.</summary>
+    public enum BadgeValue
+    {
+        /// <summary>The current option's label.</summary>
+        Label = 0,
+    }
+
+    /// <summary>
+    /// One code among <paramref name="options"/> as chips; a tap sets it. Each chip's test id is
+    /// <paramref name="testId"/> plus "-" and its code.
+    /// </summary>
+    public static UserControl SegmentedToggle(string testId, string current,
+        IEnumerable<(string Code, string Label)> options, Func<string?> get, Action<string> set, BadgeValue badge)
+    {
+        var row = new WrapPanel();
+        var selected = get();
+        foreach (var (code, label) in options)
+            row.Children.Add(Chip(label, code == selected, testId + "-" + code, () => set(code)));
+        return Group(testId, row, badge == BadgeValue.Label && current.Length > 0 ? current : null);
     }
 
     /// <summary>A form label over a field.</summary>

@@ -71,7 +71,7 @@ public sealed partial class PosOrderController
     /// </summary>
     public async Task<RefundOutcome> RefundReceiptAsync(string locationId, string? shiftId, string saleId,
         IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, OperatorAudit? audit,
-        bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund)
+        bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund, string? creditEmail = null)
     {
         var basis = wasKnownRefund ? await LoadReceiptsAsync(locationId, ct) : [];
         var qty = full
@@ -90,6 +90,7 @@ public sealed partial class PosOrderController
             Method = method,
             Amount = ReceiptsMath.Round2(sale.Items.Where(i => qty.ContainsKey(i.Idx)).Sum(i => qty[i.Idx] * i.UnitPrice)),
             Restock = restock,
+            CreditEmail = string.IsNullOrWhiteSpace(creditEmail) ? null : creditEmail.Trim(),
             Audit = audit,
             CreatedAt = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture),
         };
@@ -219,6 +220,7 @@ public sealed partial class PosOrderController
         ["reason"] = saga.Reason,
         ["payMethod"] = ReceiptsClient.ToJson(saga.Method),
         ["restock"] = saga.Restock,
+        ["creditEmail"] = saga.CreditEmail,
         ["audit"] = ReceiptsClient.ToJson(saga.Audit),
     };
 

@@ -127,15 +127,17 @@ public sealed partial class PosOrderController
     // ---------- строки ----------------------------------------------------
 
     /// <summary>Нажатие на товар: товар с вариантами, добавками или модификаторами открывает окно опций, остальные
-    /// сразу идут в чек одной штукой.</summary>
+    /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
-        if (item.VariantGroups.Count > 0 || item.Addons.Count > 0 || item.Modifiers.Any(g => g.Options.Count > 0))
+        var sticky = StickyVariantsOf(item);
+        var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
+        if (onlyVariants && sticky.Count == item.VariantGroups.Count)
         {
-            Set(t => t with { Editing = item, EditingPreset = null });
+            AddLine(item, sticky, [], 1, false, null, false, null);
             return;
         }
-        AddLine(item, new Dictionary<string, string>(), [], 1, false, null, false, null);
+        Set(t => t with { Editing = item, EditingPreset = sticky.Count > 0 ? new PosItemOptionsPreset { Variants = sticky } : null });
     }
 
     public void CloseItemOptions() => Set(t => t with { Editing = null, EditingPreset = null });
@@ -272,6 +274,8 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
+
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
 
     public void SetTabName(string? name) => Set(t => t with { TabName = name });
@@ -352,6 +356,7 @@ public sealed partial class PosOrderController
             DiscountAmount = t.CheckDiscountAmount,
             Total = t.Total,
             SendKitchen = sendKitchen,
+            Rush = t.KitchenRush,
             StaffSub = staff?.Sub,
             StaffName = staff?.Name,
             StationId = _services.StationId,
@@ -379,12 +384,13 @@ public sealed partial class PosOrderController
             return saved;
         }
         var sentStatus = sendKitchen ? "new" : null;
+        // Курс старше первого ждёт на кухне, пока его не подадут.
         Set(x => x with
         {
             Submitting = false,
             TargetOrder = saved,
             DraftMode = false,
-            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus })],
+            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus, Held = l.Course is > 1 })],
             Lines = [],
             SentNotes = x.OrderNotes,
             SentGuests = x.Guests,

@@ -56,13 +56,23 @@ public sealed record Receipt
     public string? TableLabel { get; init; }
     public IReadOnlyList<ReceiptItem> Items { get; init; } = [];
     public double Subtotal { get; init; }
+    /// <summary>Скидка чека (сумма).</summary>
+    public double Discount { get; init; }
     public double ServiceFee { get; init; }
     public double Tip { get; init; }
     public double Total { get; init; }
     public string? Currency { get; init; }
     public ReceiptPayMethod PayMethod { get; init; }
+    /// <summary>Последние 4 цифры карты оплаты.</summary>
+    public string? CardLast4 { get; init; }
     public string? Reason { get; init; }
     public bool? Restock { get; init; }
+    /// <summary>Код депозита магазина, выданного этим возвратом.</summary>
+    public string? CreditCode { get; init; }
+    /// <summary>Код депозита ушёл гостю на e-mail.</summary>
+    public bool CreditEmailed { get; init; }
+    /// <summary>Телефон гостя, на которого начислены бонусы по чеку.</summary>
+    public string? LoyaltyPhone { get; init; }
     public IReadOnlyList<JsonObject> PaymentAdjustments { get; init; } = [];
 }
 

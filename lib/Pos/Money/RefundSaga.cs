@@ -43,6 +43,8 @@ public sealed record RefundSaga
     /// <summary>Сумма возврата по форме (до ответа реестра).</summary>
     public double Amount { get; init; }
     public bool? Restock { get; init; }
+    /// <summary>E-mail для кода депозита (возврат депозитом магазина).</summary>
+    public string? CreditEmail { get; init; }
     public OperatorAudit? Audit { get; init; }
     /// <summary>ISO 8601.</summary>
     public string CreatedAt { get; init; } = "";
