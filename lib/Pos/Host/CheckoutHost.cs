@@ -63,14 +63,29 @@ public sealed class CheckoutHost
 
     public StateCell<CheckoutUi> State { get; } = new(new CheckoutUi());
 
-    /// <summary>Счёт с сервера для открытого заказа; null — считаем по сумме заказа.</summary>
-    public PayQuote? Quote { get; private set; }
+    private PayQuote? _quote;
+    private PosCashRounding.Rule? _rounding;
+
+    /// <summary>
+    /// Счёт открытого заказа для способа оплаты; null — считаем по сумме заказа. Наличным — с округлением по правилу
+    /// точки.
+    /// </summary>
+    public PayQuote? Quote(string method)
+    {
+        if (_rounding is not { } rule || method != "cash" || State.Value.Paying is not { } p) return _quote;
+        var due = CashTender.Round2((_quote?.Total ?? p.Order.TotalAmount) - (_quote?.Paid ?? 0));
+        return (_quote ?? new PayQuote(p.Order.TotalAmount)) with { CashRounding = PosCashRounding.Of(due, rule) };
+    }
+
+    /// <summary>Наличные округляются только вниз (в пользу гостя).</summary>
+    public bool CashRoundingDownOnly() => _rounding?.DownOnly ?? false;
 
     private static bool Ru => GarvoraLanguage.Current.StartsWith("ru", StringComparison.OrdinalIgnoreCase);
 
-    public void Open(PayingState paying, PayQuote? quote = null)
+    public void Open(PayingState paying, PayQuote? quote = null, PosCashRounding.Rule? rounding = null)
     {
-        Quote = quote;
+        _quote = quote;
+        _rounding = rounding;
         _last = null;
         State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1 };
     }

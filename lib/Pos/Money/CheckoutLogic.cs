@@ -3,8 +3,12 @@ using Garvora.Orders.Pay;
 
 namespace Garvora.Pos.Money;
 
-/// <summary>Счёт с сервера к оплате: скидка на чек, налог сверху, уже оплаченное и итог счёта.</summary>
-public sealed record PayQuote(double Total, double OrderDiscount = 0, double Tax = 0, string? TaxCaption = null, double Paid = 0);
+/// <summary>
+/// Счёт с сервера к оплате этим способом: скидка на чек, налог сверху, уже оплаченное, итог счёта и округление
+/// наличных (со знаком; только для наличных).
+/// </summary>
+public sealed record PayQuote(double Total, double OrderDiscount = 0, double Tax = 0, string? TaxCaption = null, double Paid = 0,
+    double? CashRounding = null);
 
 /// <summary>
 /// Цифры листа оплаты: строка счёта, чаевые, скидка за наличные и сумма к оплате
@@ -19,12 +23,14 @@ public static class CheckoutLogic
     public static IReadOnlyList<int> TipPercents { get; } = [0, 5, 10, 15];
 
     /// <summary>
-    /// <paramref name="tipPercent"/> null — чаевые суммой из <paramref name="customTip"/>. Чаевые считаются от счёта
-    /// до скидки за наличные; скидка за наличные — только при оплате наличными.
+    /// <paramref name="quoteOf"/> — счёт сервера для способа оплаты (или его нет). <paramref name="tipPercent"/> null —
+    /// чаевые суммой из <paramref name="customTip"/>. Чаевые считаются от счёта до скидки за наличные; скидка за
+    /// наличные и округление наличных — только при оплате наличными.
     /// </summary>
-    public static PaySheetFigures Figures(PayQuote? quote, double total, double cashDiscountPercent, string method,
+    public static PaySheetFigures Figures(Func<string, PayQuote?>? quoteOf, double total, double cashDiscountPercent, string method,
         int? tipPercent, string? customTip)
     {
+        var quote = quoteOf?.Invoke(method);
         var bill = CashTender.Round2(quote?.Total ?? total);
         var due = CashTender.Round2(bill - (quote?.Paid ?? 0));
         var tip = tipPercent is int pct
@@ -32,7 +38,8 @@ public static class CheckoutLogic
             : CashTender.Parse(customTip) ?? 0;
         var applied = method == "cash" && cashDiscountPercent > 0 && due > 0;
         var discount = applied ? CashTender.Round2(due * cashDiscountPercent / 100) : 0;
-        return new PaySheetFigures(quote, bill, tip, discount, applied, Math.Max(0, CashTender.Round2(due + tip - discount)));
+        var rounding = method == "cash" ? quote?.CashRounding ?? 0 : 0;
+        return new PaySheetFigures(quote, bill, tip, discount, applied, Math.Max(0, CashTender.Round2(due + tip - discount + rounding)));
     }
 
     /// <summary>« (5%)» к строке скидки; без процента — пусто.</summary>
