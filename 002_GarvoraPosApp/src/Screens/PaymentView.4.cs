@@ -316,7 +316,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 BannerTone.Error);
             var confirm = Ux.Wide(Button(fft.Refund,
                 "pos-fiscal-first-refund-yes",
-                () => _ = VoidCompletedThenRetryAsync(ff, cur, shift),
+                ConfirmFiscalFirstRefund,
                 ButtonKind.DangerSolid, enabled: !busy), 8);
             var back = Ux.Wide(Button(fft.Cancel,
                 "pos-fiscal-first-refund-no",
@@ -335,7 +335,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 BannerTone.Warning);
             var confirm = Ux.Wide(Button(fft.OtherMethod,
                 "pos-fiscal-first-other-yes",
-                () => _ = OtherMethodThenRetryAsync(ff, cur, shift),
+                ConfirmFiscalFirstOtherMethod,
                 ButtonKind.Critical, enabled: !busy), 8);
             var back = Ux.Wide(Button(fft.Cancel,
                 "pos-fiscal-first-other-no",
@@ -354,10 +354,10 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         if (pollTerm)
             row.Children.Add(Ux.Wide(Button(fft.RetryTerminal,
                 "pos-fiscal-first-retry-terminal",
-                () => _ = RetryFiscalFirstTerminalAsync(ff),
+                () => RetryFiscalFirstTerminal(shift),
                 ButtonKind.Primary, enabled: !busy), 8));
         row.Children.Add(Ux.Wide(Button(fft.Confirm,
-            "pos-fiscal-first-confirm", () => _ = ConfirmFiscalFirstDecisionAsync(ff, shift),
+            "pos-fiscal-first-confirm", () => MarkFiscalFirstReceived(shift),
             pollTerm ? ButtonKind.Normal : ButtonKind.Success, enabled: !busy), 8));
         row.Children.Add(Ux.Text(fft.ConfirmHint, "Garvora.Text.Body", wrap: true));
         if (_host.FiscalFirstOtherAvailable())
@@ -376,7 +376,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         row.Children.Add(refund);
         stack.Children.Add(row);
         // Enter confirms only when there is no terminal to poll and nothing is busy.
-        _primary = pollTerm || busy ? null : () => _ = ConfirmFiscalFirstDecisionAsync(ff, shift);
+        _primary = pollTerm || busy ? null : () => MarkFiscalFirstReceived(shift);
         // 48pt touch targets for every button in the bar.
         MoneyTargets(stack);
         return Group("pos-fiscal-first-bar", stack, fft.BarTitle);

@@ -178,7 +178,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         // Chặn ngay khi gõ nội dung không được phép vào ô SĐT.
         _debtPhone.AddHandler(InputElement.TextInputEvent, (_, e) =>
         {
-            if (IsReservedPhoneText(e.Text))
+            if (HasInvalidPhoneChars(e.Text))
             {
                 e.Handled = true;
             }
@@ -194,7 +194,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             // restores exactly that.
             Dispatcher.UIThread.Post(() =>
             {
-                if (!IsReservedPhoneText(_debtPhone.Text))
+                if (!HasInvalidPhoneChars(_debtPhone.Text))
                 {
                     return;
                 }

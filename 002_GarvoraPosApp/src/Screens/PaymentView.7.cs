@@ -188,11 +188,10 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         }
         var change = Ux.Button(PosAppStrings.StoredValueDebtChangeGuest, "payment-debt-change", () =>
         {
-            // Switching guests drops the pending confirmation and the resolved account, so neither
-            // carries over to the new guest.
-            _confirm = null;
+            // Switching guests drops the pending confirmation, so it does not carry over to the new
+            // guest.
+            _host.DebtConfirmDismiss();
             _debtGuest = null;
-            _debtAccount = null;
         });
         var who = Ux.Split(Ux.Column(0,
             Ux.Text(_debtGuest.Name ?? PosAppStrings.StoredValueDebtNoName, "Garvora.Text.Body", bold: true, wrap: true),
@@ -243,7 +242,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             // The override calls RunDebit directly, skipping the AttemptDebit path that raised the
             // question.
             var overrideBtn = Ux.Button(PosAppStrings.StoredValueDebtConfirm, "payment-debt-override", () => RunDebit(tip), ButtonKind.Danger);
-            var askCancel = Ux.Button(PosAppStrings.PosCancel, null, () => _confirm = null, ButtonKind.Quiet);
+            var askCancel = Ux.Button(PosAppStrings.PosCancel, null, () => _host.DebtConfirmDismiss(), ButtonKind.Quiet);
             Control box = MoneyUx.AskBox(Ux.Column(8,
                 Ux.Text(PosAppStrings.StoredValueDebtTitle, "Garvora.Text.Body", bold: true, wrap: true),
                 Ux.Text(ask, "Garvora.Text.Body", wrap: true),
