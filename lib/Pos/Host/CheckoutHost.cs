@@ -72,9 +72,81 @@ public sealed class CheckoutHost
     /// </summary>
     public PayQuote? Quote(string method)
     {
-        if (_rounding is not { } rule || method != "cash" || State.Value.Paying is not { } p) return _quote;
-        var due = CashTender.Round2((_quote?.Total ?? p.Order.TotalAmount) - (_quote?.Paid ?? 0));
-        return (_quote ?? new PayQuote(p.Order.TotalAmount)) with { CashRounding = PosCashRounding.Of(due, rule) };
+        if (State.Value.Paying is not { } p) return _quote;
+        var gift = GiftApplied();
+        var quote = gift > 0 ? (_quote ?? new PayQuote(p.Order.TotalAmount)) with { Paid = CashTender.Round2((_quote?.Paid ?? 0) + gift) } : _quote;
+        if (_rounding is not { } rule || method != "cash") return quote;
+        var due = CashTender.Round2((quote?.Total ?? p.Order.TotalAmount) - (quote?.Paid ?? 0));
+        return (quote ?? new PayQuote(p.Order.TotalAmount)) with { CashRounding = PosCashRounding.Of(due, rule) };
+    }
+
+    /// <summary>Сколько уже списано с подарочных карт в счёт этого заказа.</summary>
+    private double GiftApplied() => State.Value.GiftCard.Applied.Sum(a => a.AppliedMinor) / 100d;
+
+    /// <summary>Подарочная карта по коду: остаток — по журналу карт в облаке (пополнения плюсом, списания минусом).</summary>
+    public async Task GiftCardLookupAsync(string code, double tip)
+    {
+        if (State.Value.Paying is not { } p) return;
+        State.Update(s => s with { GiftCard = s.GiftCard with { Busy = true, Error = null, Preview = null, Suggested = null } });
+        try
+        {
+            var records = (await _payments.JournalAsync(GiftJournal, default)).Where(r => (string?)r["code"] == code).ToList();
+            if (records.Count == 0)
+            {
+                State.Update(s => s with { GiftCard = s.GiftCard with { Busy = false, Error = Ru ? "Карта не найдена." : "Card not found." } });
+                return;
+            }
+            var first = records[0];
+            var preview = new GiftCardPreview((string?)first["cardId"] ?? code, code, (string?)first["last4"],
+                records.Sum(r => (long?)r["amountMinor"] ?? 0), records.Select(r => (string?)r["expiresAt"]).LastOrDefault(e => e is not null));
+            var due = Figures(p, "giftcard", tip).Payable;
+            State.Update(s => s with { GiftCard = s.GiftCard with
+            {
+                Busy = false, Preview = preview, Suggested = Math.Min(preview.BalanceMinor / 100d, due),
+                Error = preview.BalanceMinor <= 0 ? (Ru ? "На карте нет денег." : "The card is empty.") : null,
+            } });
+        }
+        catch (HttpRequestException e)
+        {
+            State.Update(s => s with { GiftCard = s.GiftCard with { Busy = false, Error = e.Message } });
+        }
+    }
+
+    /// <summary>
+    /// Списывает сумму с найденной карты в счёт заказа (не больше остатка и суммы к оплате). Покрыла всё — заказ
+    /// оплачен картой; иначе остаток платят другим способом.
+    /// </summary>
+    public async Task GiftCardApplyAsync(double amount, double tip)
+    {
+        if (State.Value is not { Paying: { } p, GiftCard.Preview: { } card }) return;
+        var due = Figures(p, "giftcard", tip).Payable;
+        var minor = (long)Math.Round(amount * 100, MidpointRounding.AwayFromZero);
+        if (minor > card.BalanceMinor || amount > due + 0.005)
+        {
+            State.Update(s => s with { GiftCard = s.GiftCard with { Error = Ru ? "Больше остатка карты или суммы к оплате." : "More than the card balance or the amount due." } });
+            return;
+        }
+        State.Update(s => s with { GiftCard = s.GiftCard with { Busy = true, Error = null } });
+        try
+        {
+            await _payments.AppendAsync(GiftJournal, new JsonObject
+            {
+                ["code"] = card.Code, ["cardId"] = card.CardId, ["last4"] = card.Last4, ["amountMinor"] = -minor,
+                ["orderId"] = p.Order.OrderId,
+            }, default);
+        }
+        catch (HttpRequestException e)
+        {
+            State.Update(s => s with { GiftCard = s.GiftCard with { Busy = false, Error = e.Message } });
+            return;
+        }
+        State.Update(s => s with { GiftCard = s.GiftCard with
+        {
+            Busy = false, Preview = null, Suggested = null,
+            Applied = [.. s.GiftCard.Applied, new AppliedGiftCard(card.CardId, card.Code, card.Last4, minor, card.BalanceMinor - minor)],
+        } });
+        if (Math.Abs(due - amount) < 0.005)
+            await Run(() => PayAsync([], null));
     }
 
     /// <summary>Наличные округляются только вниз (в пользу гостя).</summary>
@@ -90,8 +162,19 @@ public sealed class CheckoutHost
         State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1 };
     }
 
-    /// <summary>Кассир закрыл лист, не оплатив.</summary>
-    public void Dismiss() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
+    /// <summary>Кассир закрыл лист, не оплатив: списанное с подарочных карт возвращается на них.</summary>
+    public void Dismiss()
+    {
+        var (applied, orderId) = (State.Value.GiftCard.Applied, State.Value.Paying?.Order.OrderId);
+        State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
+        foreach (var gift in applied)
+        {
+            _ = _payments.AppendAsync(GiftJournal, new JsonObject
+            {
+                ["code"] = gift.Code, ["cardId"] = gift.CardId, ["last4"] = gift.Last4, ["amountMinor"] = gift.AppliedMinor, ["orderId"] = orderId, ["reason"] = "dismissed",
+            }, default);
+        }
+    }
 
     /// <summary>Закрыть показанный итог.</summary>
     public void CloseResult() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
@@ -218,7 +301,9 @@ public sealed class CheckoutHost
             payments.Add(paid);
         }
 
-        var total = CashTender.Round2(parts.Sum(x => x.Amount));
+        foreach (var gift in State.Value.GiftCard.Applied)
+            payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId });
+        var total = CashTender.Round2(parts.Sum(x => x.Amount) + GiftApplied());
         var tip = CashTender.Round2(parts.Sum(x => x.Tip));
         var receipt = new JsonObject
         {
@@ -254,7 +339,8 @@ public sealed class CheckoutHost
         {
             recorded = false;
         }
-        var method = parts.Count == 1 ? parts[0].Method : "mixed";
+        var method = parts.Count == 1 && State.Value.GiftCard.Applied.Count == 0 ? parts[0].Method
+            : parts.Count == 0 ? "giftcard" : "mixed";
         var change = received is double r && method == "cash" ? Math.Max(0, CashTender.Round2(r - total)) : 0;
         State.Update(s => s with
         {
@@ -267,6 +353,8 @@ public sealed class CheckoutHost
     }
 
     private static string DebtJournal(string locationId) => "debts-" + locationId;
+
+    private const string GiftJournal = "giftcards";
 
     private static string Money(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 }
