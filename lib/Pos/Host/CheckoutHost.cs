@@ -270,6 +270,7 @@ public sealed class CheckoutHost
         var order = p.Order;
         State.Update(s => s with { Progress = new PaymentProgress.Sending() });
         var payments = new JsonArray();
+        var charged = new List<string>();
         foreach (var part in parts)
         {
             var paid = new JsonObject
@@ -292,6 +293,7 @@ public sealed class CheckoutHost
                     return;
                 }
                 paid["card"] = approved.Payment.ToJson();
+                charged.Add(approved.Payment.OpId);
             }
             if (part.Guest is { } guest)
             {
@@ -334,6 +336,7 @@ public sealed class CheckoutHost
                 }, default);
             }
             recorded = true;
+            charged.ForEach(_card.Recorded);
         }
         catch (HttpRequestException)
         {
