@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Garvora.Device;
+using Garvora.Device.Bridge;
+using Garvora.Pos.App.Session;
+using Garvora.Print.Bridge;
+
+namespace Garvora.Pos.Card;
+
+/// <summary>
+/// Оплата картой кассы: терминал моста (из его списка устройств), поток списания с журналом и владелец списания,
+/// которому уходит одобрение (лист чаевых после оплаты и др.). Лежит в приложении: владелец — его контракт.
+/// </summary>
+public sealed class PosCardModel
+{
+    readonly PosBridge _bridge;
+    (CardChargeRequest Request, ICardChargeOwner Owner)? _last;
+
+    public PosCardModel(PosBridge bridge, string journalPath)
+    {
+        _bridge = bridge;
+        Flow = new CardChargeFlow(bridge, journalPath);
+        // Терминал перечитывается, когда мост появился или сменилась привязка.
+        bridge.Pair.Changed += _ => _ = RefreshTerminalAsync();
+        bridge.LocalPort.Changed += _ => _ = RefreshTerminalAsync();
+        Flow.LoadRecovery();
+    }
+
+    public CardChargeFlow Flow { get; }
+
+    /// <summary>Терминал моста; null — моста или терминала нет.</summary>
+    public StateCell<CardTerminalInfo?> Terminal { get; } = new(null);
+
+    /// <summary>Имя терминала для чека и заявки.</summary>
+    public static string Label(CardTerminalInfo info) => info.Name.Length > 0 ? info.Name : info.Id;
+
+    /// <summary>Запускает списание для владельца; false — идёт другое списание.</summary>
+    public bool Charge(CardChargeRequest request, ICardChargeOwner owner)
+    {
+        if (Flow.Busy) return false;
+        _last = (request, owner);
+        _ = RunAsync(request, owner);
+        return true;
+    }
+
+    /// <summary>Повтор последнего списания владельца после отказа; без него лист просто закрывается.</summary>
+    public Task RetryAsync()
+    {
+        if (_last is { } last && Flow.State.Value is CardChargeState.Declined)
+            return RunAsync(last.Request, last.Owner);
+        Flow.Reset();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Кассир платит другим способом: списание отменено для владельца.</summary>
+    public void OtherMethod()
+    {
+        var owner = _last?.Owner;
+        _last = null;
+        Flow.Reset();
+        owner?.Cancelled();
+    }
+
+    /// <summary>Ответ кассира на неизвестный исход списания.</summary>
+    public void OperatorResolves(bool paid) => Flow.OperatorResolves(paid);
+
+    async Task RunAsync(CardChargeRequest request, ICardChargeOwner owner)
+    {
+        if (await Flow.ChargeAsync(request, CancellationToken.None) is not CardChargeState.Approved approved) return;
+        _last = null;
+        if (await owner.ApprovedAsync(request, approved.Payment.OpId, approved.Payment, ReaderTip.None))
+            Flow.Recorded(approved.Payment.OpId);
+        Flow.Reset();
+    }
+
+    async Task RefreshTerminalAsync()
+    {
+        var link = await _bridge.DeviceLinkAsync(CancellationToken.None, probe: false);
+        var reply = await link.Send("GET", "/devices", null, TimeSpan.FromSeconds(5), CancellationToken.None);
+        Terminal.Value = reply is BridgeHttpReply.Answered a && BridgeRoster.Parse(a.Status, a.Body) is BridgeRoster.Ok ok
+            && ok.Devices.FirstOrDefault(d => d.Role == "terminal") is { } t
+                ? new CardTerminalInfo(t.Id, t.Name, null)
+                : null;
+    }
+}
