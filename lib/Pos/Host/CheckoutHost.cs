@@ -44,7 +44,7 @@ public sealed record CheckoutUi
 public sealed class CheckoutHost
 {
     /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя.</summary>
-    private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null);
+    private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null, PosPayExtras? Extras = null);
 
     private readonly OrderPaymentsApi _payments;
     private readonly PosFiscalChannel _fiscal;
@@ -252,7 +252,7 @@ public sealed class CheckoutHost
     private Part PartOf(PayChoice c, string method, bool terminal)
     {
         var f = Figures(State.Value.Paying!, method, c.Tip);
-        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, f.CashDiscount, terminal);
+        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, f.CashDiscount, terminal, null, c.Extras);
     }
 
     private PaySheetFigures Figures(PayingState p, string method, double tip) =>
@@ -294,6 +294,13 @@ public sealed class CheckoutHost
                 }
                 paid["card"] = approved.Payment.ToJson();
                 charged.Add(approved.Payment.OpId);
+            }
+            if (part.Extras is { } extras)
+            {
+                paid["donation"] = extras.Donation;
+                paid["tender"] = extras.Custom;
+                if (extras.Fx is { } fx)
+                    paid["fx"] = new JsonObject { ["code"] = fx.Code, ["rate"] = fx.Rate, ["received"] = fx.Received, ["local"] = fx.Local };
             }
             if (part.Guest is { } guest)
             {
