@@ -46,7 +46,7 @@ public sealed record PayOptionsTexts
         TenderSection = "Быстрые способы", TenderConfigure = "Настроить", TenderEmpty = "Быстрых способов оплаты пока нет.",
         FxSection = "Наличные в валюте", FxConfigure = "Курсы", FxEmpty = "Валюты для приёма наличных не настроены.",
         FxDue = "К оплате в {code}", FxRateLine = "1 {code} = {rate} {local} · курс от {date}", FxRateStale = "Курс не сегодняшний — проверьте его.",
-        FxReceived = "Получено, {code}", FxEquivalent = "В рублях по курсу", FxShort = "Не хватает {amount}", FxChange = "Сдача в {local}",
+        FxReceived = "Получено, {code}", FxEquivalent = "В своей валюте по курсу", FxShort = "Не хватает {amount}", FxChange = "Сдача в {local}",
         DonateNoFund = "Фонд для округления не выбран.", DonateConfigure = "Настроить", DonateNone = "Сумма уже круглая — округлять нечего.",
         DonateButton = "Округлить до {total} в пользу «{fund}»", DonateTail = "+{amount}",
         RoundingLine = "Округление наличных: {amount}", RoundingDownOnly = "только вниз",
