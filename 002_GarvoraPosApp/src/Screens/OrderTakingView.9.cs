@@ -4,7 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Garvora.Pos.App.Design.Shell;
-using Garvora.Pos.App.Design.Targets;
+using Garvora.Pos.Design.Session;
 using Garvora.Pos.App.Navigation;
 using Garvora.Pos.App.Reports;
 using Garvora.Pos.App.Session;

@@ -17,6 +17,7 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.App.Design.Shell;
+using Garvora.Pos.Design.Session;
 using Garvora.Pos.App.Design.Blocks;
 using Garvora.UI.Theme;
 using Garvora.Pos.Catalog;

@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Pos.App.Design.Blocks;
+using Garvora.Pos.App.Design.Edit;
 using Garvora.Pos.App.Design.Fit;
 using Garvora.Pos.App.Design.Inspector;
 using Garvora.Pos.App.Design.Library;

@@ -51,7 +51,7 @@ public sealed class PosDesignMoreSheet : UserControl, IPosSheet
             rows.Add(Ux.Button(PosAppStrings.DesignModeDefer, "pos-dm-defer", () =>
             {
                 mode.Shell.Close(this);
-                mode.Exit(Garvora.Pos.Design.Session.PosDesignExitKind.Defer);
+                mode.Exit(Garvora.Pos.Design.Session.PosDesignExitKind.Later);
             }));
         }
         rows.Add(Ux.Button(PosAppStrings.DesignModeKeys, "pos-dm-help", () =>

@@ -107,7 +107,7 @@ public sealed partial class PosDesignActionPanel : Border
         {
             bool pad2 = ed.Rules?.Design.PadSpan2(a.Id) ?? false;
             // The suffix shows the current span, 2 or 1. Without rules it reads 1.
-            row4.Add(Act(PosAppStrings.DesignModeActSpan + (pad2 ? " · 2" : " · 1"), "pos-dm-act-span", span, names, () => ed.Apply(span.Op, a.Id, select: false)));
+            row4.Add(Act(PosAppStrings.DesignModeActSpan + (pad2 ? " · 2" : " · 1"), "pos-dm-act-span", span, names, () => ed.Apply(span.Op, a.Id)));
         }
         if (a.Zone == "functionPad")
         {
@@ -135,7 +135,7 @@ public sealed partial class PosDesignActionPanel : Border
                 {
                     // Without a library, remove is applied at once. With one, the library asks
                     // first.
-                    if (lib is null) { ed.Apply(remove.Op, a.Id, select: false); }
+                    if (lib is null) { ed.Apply(remove.Op, a.Id); }
                     else { lib.AskRemove(a.Id); }
                 }));
         }
@@ -314,7 +314,7 @@ public sealed partial class PosDesignActionPanel : Border
             var step = s.Current ? new PosDesignStep(new JsonObject(), null) : s.Step;
             var current = s.Current;
             var b = Act((current ? "✓ " : "") + labelText + (v.SizeOpen && mm is not null ? "\n" + mm : ""),
-                "pos-dm-size-" + s.Size, step, names, () => { if (!current) ed.Apply(step.Op, a.Id, select: false); },
+                "pos-dm-size-" + s.Size, step, names, () => { if (!current) ed.Apply(step.Op, a.Id); },
                 current ? ButtonKind.Chip : ButtonKind.Normal);
             // A refusal tooltip set by Act takes precedence. The size tooltip only fills an empty
             // slot.

@@ -100,7 +100,7 @@ public sealed class PosDesignListView : Grid
         _col.HorizontalAlignment = HorizontalAlignment.Left;
         // Extra space at the end of the list while the panel is docked and something is selected.
         // Height 500 gives 250, Height 900 gives 320, otherwise 8.
-        var tail = layout.ListPanel == PosDesignListPanel.Docked && _vs.Mode.Session?.Selected != null
+        var tail = layout.ListPanel == PosDesignPanelPlacement.Bottom && _vs.Mode.Session?.Selected != null
             ? Math.Min(320, layout.Height / 2)
             : 8;
         RenderJump(layout);
@@ -503,7 +503,7 @@ public sealed class PosDesignListView : Grid
         var row = entry.Row;
         // A shown row becomes the selection and is brought into view. Hidden rows and headers
         // clear any selection.
-        if (row is { Shown: true }) _vs.Mode.Select(row.Id, bring: true);
+        if (row is { Shown: true }) _vs.Mode.Select(row.Id, true);
         else if (_vs.Mode.Session?.Selected != null) _vs.Mode.Select(null);
         Render();
     }

@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.Core.Support;
 using Garvora.Pos.App.Design.Commands;
+using Garvora.Pos.App.Design.Edit;
 using Garvora.Pos.App.Design.Fit;
 using Garvora.Pos.App.Design.Inspector;
 using Garvora.Pos.App.Design.Shell;
@@ -106,8 +107,8 @@ public sealed class PosDesignViewState
   /// <summary>Jaký pohled je teď vidět.</summary>
   public PosDesignViewKind View { get; private set; }
 
-  /// <summary>Je vidět seznam? V režimu <see cref="PosDesignLayoutMode.Expanded" /> ne.</summary>
-  public bool ListActive => _attached && View == PosDesignViewKind.List && Layout.Mode != PosDesignLayoutMode.Expanded;
+  /// <summary>Je vidět seznam? V režimu <see cref="PosDesignLayoutMode.TooSmall" /> ne.</summary>
+  public bool ListActive => _attached && View == PosDesignViewKind.List && Layout.Mode != PosDesignLayoutMode.TooSmall;
 
   internal bool Touch => _mode.Shell.Window.AppTheme.Touch;
   internal double? DipPerMm => SizeUnknown ? null : _mode.Shell.Session.ScreenDipPerMm;
@@ -130,7 +131,7 @@ public sealed class PosDesignViewState
   internal void Locate(string id)
   {
     SetView(PosDesignViewKind.Screen, remember: true);
-    _mode.Select(id, reveal: true);
+    _mode.Select(id, true);
   }
 
   // -- Překreslení -------------------------------------------------------
@@ -280,7 +281,7 @@ public sealed class PosDesignViewState
     if (w.Kind == PosDesignWarningKind.SizeUnknown || w.Id is null) { OpenSizeChoice(); return; }
     // The list row is focused before selecting, so the element is visible in both views.
     if (ListActive) _list.FocusKey(w.Id);
-    _mode.Select(w.Id, reveal: true);
+    _mode.Select(w.Id, true);
   }
 
   internal void OpenSizeChoice() => _mode.Shell.Open(new PosDesignSizeSheet(this), "design-screen-size", SheetPlacement.Center, 480);
@@ -306,7 +307,7 @@ public sealed class PosDesignViewState
     var stack = new StackPanel { Margin = new Thickness(8, 6, 8, 0), HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 720 };
     // Not shown in Expanded, where the cover hides everything. Closing lasts only for this state's
     // lifetime.
-    if (Layout.Mode != PosDesignLayoutMode.Expanded && SizeUnknown && !_sizeUnknownClosed)
+    if (Layout.Mode != PosDesignLayoutMode.TooSmall && SizeUnknown && !_sizeUnknownClosed)
     {
       stack.Children.Add(PosDesignFitBar.Plate(
           PosAppStrings.DesignModeWarnSizeUnknown, "pos-dm-size-unknown",
@@ -332,7 +333,7 @@ public sealed class PosDesignViewState
   private void RenderCover()
   {
     // Content is dropped when hidden so the cover keeps no stale controls.
-    if (Layout.Mode != PosDesignLayoutMode.Expanded) { _cover.IsVisible = false; _cover.Content = null; return; }
+    if (Layout.Mode != PosDesignLayoutMode.TooSmall) { _cover.IsVisible = false; _cover.Content = null; return; }
     _cover.Content = PosDesignFitBar.TooSmall(() => _mode.OpenSite(), _mode.Cancel, Layout.MinTargetDip);
     _cover.IsVisible = true;
     // Above the banners (ZIndex 5), so nothing shows over the too-small cover.
@@ -346,7 +347,7 @@ public sealed class PosDesignViewState
     if (!_attached || _mode.Session is not { Closed: false }) return false;
     // In Expanded every key except Escape is swallowed, so shortcuts cannot act behind the cover.
     // Escape goes on to the previous hook.
-    if (Layout.Mode == PosDesignLayoutMode.Expanded) return chord != "Escape";
+    if (Layout.Mode == PosDesignLayoutMode.TooSmall) return chord != "Escape";
     switch (chord)
     {
       case "Ctrl+1": SetView(PosDesignViewKind.Screen); return true;

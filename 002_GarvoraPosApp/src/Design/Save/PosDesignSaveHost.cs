@@ -1,0 +1,157 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Garvora.Pos.App.Design.Edit;
+using Garvora.Pos.App.Design.Shell;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.App.Ui;
+using Garvora.Pos.Design.Model;
+using Garvora.Pos.Design.Session;
+using Garvora.Pos.Design.Write;
+
+namespace Garvora.Pos.App.Design.Save;
+
+/// <summary>
+/// Сохранение правки из режима: выбор цели (это устройство или профиль), запись, и после неё
+/// — решение по конфликту (копия, моя, их) или по пределу профилей. Правка, сохранённая раньше
+/// и ещё не записанная, при входе предлагается дослать, продолжить или выбросить.
+/// </summary>
+public static class PosDesignSaveHost
+{
+    private static readonly ConditionalWeakTable<PosDesignMode, List<Control>> Open_ = new();
+
+    /// Листы сохранения закрываются вместе со слоем режима.
+    public static void Attach(PosDesignMode mode, PosDesignOverlay overlay)
+    {
+        var sheets = Open_.GetOrCreateValue(mode);
+        overlay.Detached += () =>
+        {
+            foreach (var s in sheets.ToList()) mode.Shell.Close(s);
+            sheets.Clear();
+        };
+    }
+
+    /// Лист выбора цели сохранения.
+    public static void Open(PosDesignMode mode)
+    {
+        if (mode.Session is not { Closed: false } s) return;
+        var file = s.Start.File;
+        var map = PosDesignSave.WorkspacesRaw(file);
+        var device = s.Start.Context.DeviceId;
+        var editingProfile = device is not null && PosDesignSave.DeviceProfileId(file, device) == s.Start.Workspace;
+        var ws = map?[s.Start.Workspace] as JsonObject;
+        var name = PosDesignJson.Str(ws?["name"]) ?? s.Start.Workspace;
+        var routing = file["workspaceRouting"] as JsonObject;
+        var routed = (routing?["byDevice"] as JsonObject)?.Where(kv => PosDesignJson.Str(kv.Value) == s.Start.Workspace && kv.Key != device)
+            .Select(kv => new PosDesignOtherScreen(kv.Key, kv.Key, "")).ToList() ?? [];
+        // на основной профиль ведут и не перечисленные устройства: их число неизвестно
+        var isDefault = PosDesignJson.Str(routing?["defaultWorkspaceId"]) == s.Start.Workspace;
+        var choice = new PosDesignSaveChoice(editingProfile, s.Start.Workspace, name, s.Start.Workspace, name,
+            !editingProfile, s.Start.Context.DeviceName ?? device ?? "", routed.Count + 1, routed, false, false, !isDefault);
+        Show(mode, PosDesignSaveSheet.Choose(mode.Shell, choice, target => _ = SaveAsync(mode, target)), "design-save");
+    }
+
+    private static async Task SaveAsync(PosDesignMode mode, string target)
+    {
+        var account = mode.Account;
+        var loc = mode.Loc;
+        var w = await mode.SaveAsync(target);
+        if (w is null || account is not { Length: > 0 } own || loc is null) return;
+        var pending = mode.Shell.Session.DesignOutbox.Get(own, loc, mode.Shell.Session.DeviceId);
+        if (pending is null) return;
+        switch (w.Kind)
+        {
+            case PosDesignSaveKind.Superseded: Conflict(mode, own, pending, null); break;
+            case PosDesignSaveKind.Limit: await LimitAsync(mode, own, pending, target); break;
+        }
+    }
+
+    /// <summary>
+    /// Правка, сохранённая и не записанная, при новом входе: требует решения — лист конфликта;
+    /// ждёт связи — дослать, продолжить или выбросить. true — вход взял лист на себя.
+    /// </summary>
+    public static bool TakePending(PosDesignMode mode, PosDesignPending pending, PosDesignVia via, bool approved)
+    {
+        if (mode.Account is not { Length: > 0 } own) return false;
+        if (pending.NeedsPerson)
+        {
+            Conflict(mode, own, pending, () => _ = mode.OpenAfterPendingAsync(via, approved, null));
+            return true;
+        }
+        var d = pending.Draft;
+        Show(mode, PosDesignSaveSheet.Result(mode.Shell, PosAppStrings.DesignModePendingBadge, "pos-dm-pending",
+            retry: () => _ = mode.FlushAsync(),
+            resume: () => _ = mode.OpenAfterPendingAsync(via, approved, null),
+            discard: () =>
+            {
+                mode.Shell.Session.DesignOutbox.Discard(own, d.LocationId, d.DeviceId);
+                _ = mode.OpenAfterPendingAsync(via, approved, null);
+            }), "design-pending");
+        return true;
+    }
+
+    private static void Conflict(PosDesignMode mode, string owner, PosDesignPending pending, Action? then)
+    {
+        Show(mode, PosDesignSaveSheet.Conflict(mode.Shell, PosAppStrings.DesignModePendingConflict, [],
+            choice => _ = ResolveAsync(mode, owner, pending, choice, then), pending.Draft.Ops.Count), "design-conflict");
+    }
+
+    /// Решение по конфликту: "mine" — записать поверх, "copy" — копией профиля, "theirs" — выбросить свою.
+    private static async Task ResolveAsync(PosDesignMode mode, string owner, PosDesignPending pending, string choice, Action? then)
+    {
+        var s = mode.Shell.Session;
+        var d = pending.Draft;
+        if (choice == "theirs")
+        {
+            s.DesignOutbox.Discard(owner, d.LocationId, d.DeviceId);
+            then?.Invoke();
+            return;
+        }
+        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), null, choice, s.Life);
+        await Done(mode, d, w);
+        then?.Invoke();
+    }
+
+    /// Предел профилей устройств: убрать один из профилей других устройств или сохранить в профиль.
+    private static async Task LimitAsync(PosDesignMode mode, string owner, PosDesignPending pending, string target)
+    {
+        var s = mode.Shell.Session;
+        var d = pending.Draft;
+        var read = await s.ReadDesignFileAsync(d.LocationId, s.Life);
+        if (read is null) return;
+        var rows = (PosDesignSave.WorkspacesRaw(read.Value.File) ?? [])
+            .Where(kv => kv.Value is JsonObject o && PosDesignJson.Str(o["deviceId"]) is { } dev && dev != d.DeviceId)
+            .Select(kv => new PosDesignProfileRow(kv.Key, PosDesignJson.Str(kv.Value!["name"]) ?? kv.Key, PosDesignJson.Str(kv.Value!["deviceId"]),
+                DateTimeOffset.TryParse(PosDesignJson.Str(kv.Value!["updatedAt"]), out var at) ? at : null))
+            .ToList();
+        Show(mode, PosDesignSaveSheet.Limit(mode.Shell, target == "device",
+            rows,
+            () => _ = RetryAsync(mode, owner, pending with { Draft = d with { Target = "workspace" } }, null),
+            id => _ = RetryAsync(mode, owner, pending, id)), "design-save-limit");
+    }
+
+    private static async Task RetryAsync(PosDesignMode mode, string owner, PosDesignPending pending, string? retire)
+    {
+        var s = mode.Shell.Session;
+        var d = pending.Draft;
+        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, null, s.Life);
+        await Done(mode, d, w);
+    }
+
+    private static async Task Done(PosDesignMode mode, PosDesignDraft d, PosDesignWrite w)
+    {
+        var s = mode.Shell.Session;
+        if (w.Kind == PosDesignSaveKind.Saved && w.Text is { } written)
+        {
+            await s.ApplyWrittenDesignAsync(d.LocationId, written);
+            s.ShowFlash(PosAppStrings.DesignModeSavedCloud);
+        }
+        else s.ShowFlash(w.Kind is PosDesignSaveKind.KeptLocal ? PosAppStrings.DesignModeSavedLocal : PosAppStrings.DesignModeSaveError);
+    }
+
+    private static void Show(PosDesignMode mode, Control sheet, string route)
+    {
+        if (Open_.TryGetValue(mode, out var list)) list.Add(sheet);
+        mode.Shell.Open(sheet, route, SheetPlacement.Center, 480);
+    }
+}
