@@ -25,5 +25,5 @@ public static class PosDesignLayout
     }
 
     /// Свойства панели функций по умолчанию.
-    public static JsonObject DefaultPad() => new() { ["columns"] = 4, ["rows"] = 2 };
+    public static JsonObject DefaultPad() => new() { ["slot"] = "aboveTicketDock", ["cols"] = 3, ["rows"] = 2, ["buttonSize"] = "lg" };
 }

@@ -14,7 +14,7 @@ public static class PosDesignOps
     public static readonly IReadOnlyList<string> Sizes = ["icon", "sm", "md", "lg"];
 
     /// Предел длины подписи в кодовых точках.
-    public const int LabelLength = 24;
+    public const int LabelLength = 16;
 
     /// Объект "design" части; создаётся, если его нет.
     public static JsonObject Design(JsonObject part) =>
@@ -78,6 +78,35 @@ public static class PosDesignOps
                 if (id is null || !Known(d, id)) return "unknown";
                 if (size is null || !Sizes.Contains(size)) return "size";
                 Look(d, id)["size"] = size;
+                return null;
+            }
+            case "restore":
+                if (id is null || (d["looks"] as JsonObject)?.Remove(id) != true) return "noop";
+                return null;
+            case "padSwap":
+            {
+                var with = PosDesignJson.Str(op["with"]);
+                if (id is null || with is null || !Known(d, id) || ZoneOf(d, with) != "functionPad") return "unknown";
+                var zones = Zones(d);
+                var from = ZoneOf(d, id);
+                var at = from is null ? -1 : PosDesignJson.Strings(zones[from]).ToList().IndexOf(id);
+                var pad = PosDesignJson.Strings(zones["functionPad"]).ToList();
+                var slot = pad.IndexOf(with);
+                if (from == "functionPad")
+                {
+                    pad[slot] = id;
+                    pad[at] = with;
+                    Set(zones, "functionPad", pad);
+                    return null;
+                }
+                pad[slot] = id;
+                Set(zones, "functionPad", pad);
+                if (from is not null)
+                {
+                    var back = PosDesignJson.Strings(zones[from]).ToList();
+                    back[at] = with;
+                    Set(zones, from, back);
+                }
                 return null;
             }
             case "setIcon":

@@ -35,7 +35,7 @@ public sealed class PosScreenDesign
         _buttons = d?["buttons"] as JsonObject;
         if (!options.FunctionPad) return;
         var pad = d?["pad"] as JsonObject ?? PosDesignLayout.DefaultPad();
-        var cells = (PosDesignJson.Int(pad["columns"]) ?? 4) * (PosDesignJson.Int(pad["rows"]) ?? 2);
+        var cells = (PosDesignJson.Int(pad["cols"]) ?? 3) * (PosDesignJson.Int(pad["rows"]) ?? 2);
         var items = new List<(string, int)>();
         var overflow = new List<string>();
         var used = 0;
@@ -48,6 +48,9 @@ public sealed class PosScreenDesign
         }
         Pad = new PosDesignPadDesign(pad, items, cells - used, overflow);
     }
+
+    /// Клавиша панели функций шириной в две ячейки.
+    public bool PadSpan2(string id) => Pad?.Items.Any(i => i.Id == id && i.Span == 2) == true;
 
     /// Своя кнопка по id или null.
     public PosCustomButton? Button(string id) => _buttons?[id] is JsonObject o ? PosCustomButton.Of(id, o) : null;
