@@ -109,6 +109,21 @@ public static class PosDesignOps
                 }
                 return null;
             }
+            case "setBlock":
+            {
+                var block = PosDesignJson.Str(op["block"]);
+                var key = PosDesignJson.Str(op["key"]);
+                if (block is null || key is null) return "unknown";
+                var blocks = d["blocks"] as JsonObject ?? (JsonObject)(d["blocks"] = new JsonObject());
+                var b = blocks[block] as JsonObject ?? (JsonObject)(blocks[block] = new JsonObject());
+                b[key] = op["value"]?.DeepClone();
+                return null;
+            }
+            case "resetBlock":
+            {
+                var block = PosDesignJson.Str(op["block"]);
+                return block is not null && (d["blocks"] as JsonObject)?.Remove(block) == true ? null : "noop";
+            }
             case "setIcon":
                 if (id is null || !Known(d, id)) return "unknown";
                 Look(d, id)["icon"] = PosDesignJson.Str(op["icon"]);

@@ -44,6 +44,7 @@ public sealed class PosDesignSession : IDisposable
     public JsonObject Current { get; private set; }
     public IReadOnlyList<JsonObject> Ops => _ops;
     public bool Dirty => _ops.Count > 0;
+    public bool CanUndo => _ops.Count > 0;
     public bool CanRedo => _redo.Count > 0;
     public string? Selected { get; private set; }
     public bool Closed { get; private set; }

@@ -1,0 +1,4 @@
+namespace Garvora.Pos.App.Design.Blocks;
+
+/// Листы свойств блока экрана.
+public enum PosDesignSheetKind { Catalog, Geometry, ListView }
