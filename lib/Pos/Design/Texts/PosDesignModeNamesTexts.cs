@@ -6,15 +6,11 @@ namespace Garvora.Pos.Design.Texts;
 /// </summary>
 public sealed class PosDesignModeNamesTexts
 {
-    private readonly Func<string, string?> _text;
+    private readonly PosText _text;
 
-    public PosDesignModeNamesTexts(Func<string, string?> text) => _text = text;
+    public PosDesignModeNamesTexts(PosText text) => _text = text;
 
-    private string? Get(string key)
-    {
-        try { return _text(key) is { Length: > 0 } s ? s : null; }
-        catch (KeyNotFoundException) { return null; }
-    }
+    private string? Get(string key) => _text.Find(key);
 
     public string? ZoneName(string zone) => Get("design.zone." + zone);
     public string? ListName(string id) => Get("design.list." + id);
