@@ -49,7 +49,7 @@ public static class PosDesignKeyboardLayouts
     public static readonly IReadOnlyDictionary<string, PosKbLayout> Letters = new Dictionary<string, PosKbLayout>(StringComparer.Ordinal)
     {
         ["en"] = Letters3("en", "qwertyuiop", "asdfghjkl", "zxcvbnm"),
-        ["ru"] = Letters3("ru", "йцукенгшщзхъ", "фывапролджэ", "ячсмитьбюё"),
+        ["ru"] = Letters3("ru", "йцукенгшщзхъ", "фывапролджэ", "ячсмитьбю"),
     };
 
     public static readonly PosKbLayout SymbolLayout = Letters3("sym", "1234567890", "-/:;()₽&@\"", "%+=?!'#");

@@ -2,12 +2,6 @@ using System.Text.Json.Nodes;
 
 namespace Garvora.Pos.Design.Model;
 
-/// Своя кнопка части: подпись, значок, вид действия и его цель.
-public sealed record PosCustomButton(string Id, string? Label, string? Icon, string? Kind, string? Target)
-{
-    public static PosCustomButton Of(string id, JsonObject o) => new(id, PosDesignJson.Str(o["label"]),
-        PosDesignJson.Str(o["icon"]), PosDesignJson.Str(o["kind"]), PosDesignJson.Str(o["target"]));
-}
 
 /// Панель функций части: её свойства, занятые клавиши с шириной, свободные ячейки и не вместившиеся.
 public sealed record PosDesignPadDesign(JsonObject Pad, IReadOnlyList<(string Id, int Span)> Items, int Span, IReadOnlyList<string> Overflow);
@@ -53,5 +47,5 @@ public sealed class PosScreenDesign
     public bool PadSpan2(string id) => Pad?.Items.Any(i => i.Id == id && i.Span == 2) == true;
 
     /// Своя кнопка по id или null.
-    public PosCustomButton? Button(string id) => _buttons?[id] is JsonObject o ? PosCustomButton.Of(id, o) : null;
+    public PosCustomButton? Button(string id) => _buttons?[id] is JsonObject o ? PosCustomButtons.Sanitize(o, id) : null;
 }
