@@ -1,24 +1,22 @@
 namespace Garvora.Pos;
 
-/// <summary>
-/// Переводимые строки приложения по ключу: обёртка над таблицей строк. Ключа нет в таблице —
-/// <see cref="Find"/> даёт null.
-/// </summary>
+/// <summary>Тексты кассы по ключу из таблицы строк (язык решает таблица); ключ без текста возвращается как есть.</summary>
 public sealed class PosText
 {
-    private readonly Func<string, string> _get;
+    private readonly Func<string, string> _lookup;
 
-    public PosText(Func<string, string> get) => _get = get;
+    public PosText(Func<string, string> lookup) => _lookup = lookup;
 
-    public string this[string key] => Find(key) ?? key;
+    public string this[string key] => _lookup(key);
 
-    public string? Find(string key)
+    /// <summary>Текст ключа с подставленными значениями {имя}.</summary>
+    public string Format(string key, params (string Name, object? Value)[] args)
     {
-        try
+        var text = _lookup(key);
+        foreach (var (name, value) in args)
         {
-            var s = _get(key);
-            return string.IsNullOrEmpty(s) || s == key ? null : s;
+            text = text.Replace("{" + name + "}", Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture));
         }
-        catch (KeyNotFoundException) { return null; }
+        return text;
     }
 }

@@ -150,7 +150,11 @@ public sealed class PosDesignKeyboardTexts
 
     public static PosDesignKeyboardTexts For(PosText text) => new(text);
 
-    private string T(string key, string fallback) => _text.Find(key) ?? fallback;
+    private string T(string key, string fallback)
+    {
+        try { return _text[key] is { Length: > 0 } s && s != key ? s : fallback; }
+        catch (KeyNotFoundException) { return fallback; }
+    }
 
     public string Title => T("DesignKbTitle", "Keyboard");
     public string Hide => T("DesignKbHide", "Hide keyboard");

@@ -10,7 +10,12 @@ public sealed class PosDesignModeNamesTexts
 
     public PosDesignModeNamesTexts(PosText text) => _text = text;
 
-    private string? Get(string key) => _text.Find(key);
+    /// Таблица отдаёт ключ без текста как есть: такой ключ — нет названия.
+    private string? Get(string key)
+    {
+        try { return _text[key] is { Length: > 0 } s && s != key ? s : null; }
+        catch (KeyNotFoundException) { return null; }
+    }
 
     public string? ZoneName(string zone) => Get("design.zone." + zone);
     public string? ListName(string id) => Get("design.list." + id);
