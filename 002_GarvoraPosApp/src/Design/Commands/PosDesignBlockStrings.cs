@@ -29,6 +29,7 @@ public sealed class PosDesignBlockStrings
         ["block.hallPanel"] = "Зал", ["block.upsell"] = "Допродажа", ["block.orderNote"] = "Комментарий к заказу",
         ["block.favoriteDock"] = "Избранное",
         ["auto"] = "раскладка выбрана автоматически: {0}",
+        ["style.split"] = "Кнопка с выбором", ["style.sheet"] = "Лист выбора", ["style.pinned"] = "Закреплённые варианты",
     };
 
     private static readonly Dictionary<string, string> En = new(StringComparer.Ordinal)
@@ -51,6 +52,7 @@ public sealed class PosDesignBlockStrings
         ["block.hallPanel"] = "Hall", ["block.upsell"] = "Upsell", ["block.orderNote"] = "Order note",
         ["block.favoriteDock"] = "Favourites",
         ["auto"] = "layout chosen automatically: {0}",
+        ["style.split"] = "Split button", ["style.sheet"] = "Choice sheet", ["style.pinned"] = "Pinned options",
     };
 
     public static PosDesignBlockStrings For(string? locale) =>
@@ -80,6 +82,7 @@ public sealed class PosDesignBlockStrings
     public string ViewName(string v) => Maybe("view." + v) ?? v;
     public string SizeName(string v) => Maybe("size." + v) ?? v;
     public string SortName(string v) => Maybe("sort." + v) ?? v;
+    public string StyleName(string v) => Maybe("style." + v) ?? v;
     public string FieldNameOf(string id) => Maybe("field." + id) ?? id;
     public string GeoKey(string key) => Maybe("geo." + key) ?? key;
     public string GeoValue(string key, string value) => Maybe("geo." + key + "." + value) ?? value;

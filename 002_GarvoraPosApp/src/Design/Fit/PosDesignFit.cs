@@ -12,7 +12,7 @@ public enum PosDesignPanelPlacement { Side, Bottom }
 
 /// Решение о раскладке: ступень, окно, минимальная цель касания и размеры списка.
 public sealed record PosDesignFitLayout(PosDesignLayoutMode Mode, double Width, double Height, double MinTargetDip,
-    PosDesignPanelPlacement ListPanel, double SidePanelWidth, double ListWidth, double RowHeight)
+    PosDesignPanelPlacement ListPanel, double SidePanelWidth, double ListWidth, double RowHeight, double MmPerDip = 0)
 {
     public string Code => Mode.ToString().ToLowerInvariant();
 
@@ -65,7 +65,7 @@ public static class PosDesignFit
         var sideWidth = Math.Min(420, Math.Round(width * 0.35));
         return new PosDesignFitLayout(mode, width, height, min,
             side ? PosDesignPanelPlacement.Side : PosDesignPanelPlacement.Bottom, sideWidth,
-            side ? width - sideWidth : width, min + 8);
+            side ? width - sideWidth : width, min + 8, dipPerMm is > 0 ? 1 / dipPerMm.Value : 0);
     }
 
     /// Размер экрана неизвестен: сенсорный экран без определённого размера.

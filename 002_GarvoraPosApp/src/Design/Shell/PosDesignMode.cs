@@ -156,7 +156,7 @@ public sealed class PosDesignMode
         else S.ShowFlash(PosAppStrings.WinDesignBrowserFailed(S.DesignerUrl("linux")));
     }
 
-    internal async Task ContinueAsync(PosDesignVia via, bool approved, bool ticketHandled = false,
+    internal async Task ContinueAsync(PosDesignVia via, bool approved = false, bool ticketHandled = false,
         bool resumeChosen = false, PosDesignDraft? resume = null)
     {
         if (Active || _starting) return;

@@ -94,7 +94,7 @@ internal static class PosDesignTextInput
 
     // Wires one field to the policy exactly once. Called by the window for every text field it
     // builds; calling it twice on a field is a no-op.
-    public static void Attach(TextBox field, PosDesignFieldKind kind, string locale)
+    public static void Attach(this TextBox field, PosDesignFieldKind kind, string locale)
     {
         // The kind is nullable, so its presence alone marks an attached field; an attached kind is
         // never cleared here.

@@ -124,6 +124,14 @@ public static class PosDesignOps
                 var block = PosDesignJson.Str(op["block"]);
                 return block is not null && (d["blocks"] as JsonObject)?.Remove(block) == true ? null : "noop";
             }
+            case "setLook":
+            {
+                var key = PosDesignJson.Str(op["key"]);
+                if (id is null || !Known(d, id)) return "unknown";
+                if (key is not "style") return "key";
+                Look(d, id)[key] = PosDesignJson.Str(op["value"]);
+                return null;
+            }
             case "setIcon":
                 if (id is null || !Known(d, id)) return "unknown";
                 Look(d, id)["icon"] = PosDesignJson.Str(op["icon"]);

@@ -1,7 +1,8 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Garvora.Pos.Design.Session;
 
-namespace Garvora.Pos.Design.Session;
+namespace Garvora.Pos.App.Design.Shell;
 
 /// Правила оболочки режима настройки: вход, выход, клавиши, журнал.
 public static class PosDesignShellRules
