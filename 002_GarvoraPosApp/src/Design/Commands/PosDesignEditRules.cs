@@ -140,7 +140,8 @@ public sealed class PosDesignEditRules
         var size = PosDesignJson.Str(_design["looks"]?[id]?["size"]) ?? "md";
         var command = kind == PosDesignTargetKind.Command;
         var prev = at > 0 ? Step(PosDesignOp.Move(id, zone, RawIndex(id, zone, at - 1))) : PosDesignStep.None;
-        var next = at >= 0 && at + 1 < order.Count ? Step(PosDesignOp.Move(id, zone, RawIndex(id, zone, at + 1) + 1)) : PosDesignStep.None;
+        // без самого элемента следующий видимый стоит на его месте: ставим сразу за ним
+        var next = at >= 0 && at + 1 < order.Count ? Step(PosDesignOp.Move(id, zone, RawIndex(id, zone, at) + 1)) : PosDesignStep.None;
         var moves = command
             ? CommandZones.Where(z => z != zone).Select(z =>
             {
