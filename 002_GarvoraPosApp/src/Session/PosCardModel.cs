@@ -31,7 +31,7 @@ public sealed class PosCardModel
     public CardChargeFlow Flow { get; }
 
     /// <summary>Терминал моста; null — моста или терминала нет.</summary>
-    public StateCell<CardTerminalInfo?> Terminal { get; } = new(null);
+    public StateCell<CardTerminalInfo?> Terminal => Flow.Terminal;
 
     /// <summary>Имя терминала для чека и заявки.</summary>
     public static string Label(CardTerminalInfo info) => info.Name.Length > 0 ? info.Name : info.Id;

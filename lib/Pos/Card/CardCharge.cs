@@ -82,6 +82,9 @@ public sealed class CardChargeFlow
 
     public StateCell<CardChargeState> State { get; } = new(new CardChargeState.Idle());
 
+    /// <summary>Терминал моста; null — моста или терминала в его списке нет.</summary>
+    public StateCell<CardTerminalInfo?> Terminal { get; } = new(null);
+
     /// <summary>Списание идёт или ждёт решения кассира.</summary>
     public bool Busy => State.Value is CardChargeState.Charging or CardChargeState.Unknown;
 

@@ -149,6 +149,12 @@ public sealed class CheckoutHost
             await Run(() => PayAsync([], null));
     }
 
+    /// <summary>Терминал для карты: есть мост, через который её можно провести.</summary>
+    public CardTerminalStatus CardTerminalState() => _card.TerminalKnown ? CardTerminalStatus.Ready : CardTerminalStatus.Unreachable;
+
+    /// <summary>Имя терминала моста, когда он в списке устройств и доступен.</summary>
+    public string? CardTerminalLabel() => _card.TerminalKnown && _card.Terminal.Value is { } t ? t.Name : null;
+
     /// <summary>Наличные округляются только вниз (в пользу гостя).</summary>
     public bool CashRoundingDownOnly() => _rounding?.DownOnly ?? false;
 
