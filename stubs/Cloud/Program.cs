@@ -51,6 +51,7 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         PaymentRoutes.Map(app, buckets, accounts, feed);
         StaffRoutes.Map(app, accounts, rpc);
+        CashShiftRoutes.Map(app, buckets, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
