@@ -1,7 +1,8 @@
 // Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
-// numbered in order, drawer kicks). Loopback only.
+// numbered in order, register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
+// settlement — with the register's shift state, drawer kicks). Loopback only.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -116,6 +117,12 @@ public sealed class BridgeStandIn : IAsyncDisposable
         _app.MapPost("/print", Print);
         _app.MapPost("/fiscal/sale", FiscalSale);
         _app.MapGet("/fiscal/status", FiscalStatus);
+        _app.MapPost("/fiscal/x", () => FiscalOp("x", null));
+        _app.MapPost("/fiscal/z", () => FiscalOp("z", null));
+        _app.MapPost("/fiscal/shift/open", () => FiscalOp("open", null));
+        _app.MapPost("/fiscal/cash", async (HttpRequest request) => FiscalOp("cash", await JsonNode.ParseAsync(request.Body) as JsonObject));
+        _app.MapPost("/fiscal/receipt/cancel", () => FiscalOp("cancel", null));
+        _app.MapPost("/card/settle", () => FiscalOp("settle", null));
         _app.MapPost("/card/charge", CardCharge);
         await _app.StartAsync();
         foreach (var address in _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses)
@@ -195,6 +202,18 @@ public sealed class BridgeStandIn : IAsyncDisposable
     private async Task<IResult> FiscalSale(HttpRequest request)
     {
         var body = await new StreamReader(request.Body).ReadToEndAsync();
+        lock (_gate)
+        {
+            // A register opens its shift with the first receipt after a Z.
+            var st = KktState();
+            if ((bool?)st["shiftOpen"] != true)
+            {
+                st["shiftOpen"] = true;
+                st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
+                st["cashMinor"] = 0;
+                File.WriteAllText(Path.Combine(_o.DataDir, "fiscal-state.json"), st.ToJsonString());
+            }
+        }
         var file = Next("fiscal", "receipt.json");
         File.WriteAllText(file, body);
         var number = int.Parse(Path.GetFileName(file)[..6]);
@@ -205,7 +224,75 @@ public sealed class BridgeStandIn : IAsyncDisposable
     {
         var dir = Path.Combine(_o.DataDir, "fiscal");
         var last = Directory.Exists(dir) ? Directory.GetFiles(dir).Length : 0;
-        return Results.Json(new { ready = true, lastReceipt = last });
+        var st = KktState();
+        return Results.Json(new
+        {
+            ready = true,
+            lastReceipt = last,
+            shift = (bool?)st["shiftOpen"] == true ? "open" : "closed",
+            shiftNumber = (int?)st["shiftNumber"] ?? 0,
+            lastZ = (string?)st["lastZ"],
+            receiptOpen = File.Exists(ReceiptOpenPath),
+            cashMinor = (long?)st["cashMinor"] ?? 0,
+        });
+    }
+
+    /// <summary>The register's own state (fiscal-state.json): shift open and its number, cash in it, last Z.
+    /// The file <c>receipt-open</c> in the data folder makes the register report a receipt left open.</summary>
+    private JsonObject KktState()
+    {
+        var file = Path.Combine(_o.DataDir, "fiscal-state.json");
+        return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsObject() : new JsonObject();
+    }
+
+    private string ReceiptOpenPath => Path.Combine(_o.DataDir, "receipt-open");
+
+    /// <summary>A register operation (X, Z, shift open, cash in/out, cancel receipt, terminal settlement): checked against
+    /// the register's state, recorded in order under fiscal-ops/ and answered with its number.</summary>
+    private IResult FiscalOp(string op, JsonObject? body)
+    {
+        lock (_gate)
+        {
+            var st = KktState();
+            var open = (bool?)st["shiftOpen"] == true;
+            var cash = (long?)st["cashMinor"] ?? 0;
+            string? error = op switch
+            {
+                "z" or "x" when !open => "shift_closed",
+                "open" when open => "shift_open",
+                "cash" when (long?)body?["amountMinor"] is not > 0 => "amount",
+                "cash" when !open => "shift_closed",
+                "cash" when (int?)body?["sign"] < 0 && (long)body!["amountMinor"]! > cash => "no_cash",
+                "cancel" when !File.Exists(ReceiptOpenPath) => "no_receipt",
+                _ => null,
+            };
+            if (error != null)
+                return Results.Json(new { error }, statusCode: 409);
+            var now = DateTime.UtcNow.ToString("O");
+            switch (op)
+            {
+                case "open":
+                    st["shiftOpen"] = true;
+                    st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
+                    st["cashMinor"] = 0;
+                    break;
+                case "z":
+                    st["shiftOpen"] = false;
+                    st["lastZ"] = now;
+                    break;
+                case "cash":
+                    st["cashMinor"] = cash + Math.Sign((int?)body!["sign"] ?? 1) * (long)body["amountMinor"]!;
+                    break;
+                case "cancel":
+                    File.Delete(ReceiptOpenPath);
+                    break;
+            }
+            File.WriteAllText(Path.Combine(_o.DataDir, "fiscal-state.json"), st.ToJsonString());
+            var record = new JsonObject { ["op"] = op, ["at"] = now, ["shiftNumber"] = (int?)st["shiftNumber"] ?? 0, ["body"] = body?.DeepClone() };
+            var file = Next("fiscal-ops", op + ".json");
+            File.WriteAllText(file, record.ToJsonString());
+            return Results.Json(new { number = int.Parse(Path.GetFileName(file)[..6]), op, shiftNumber = (int?)st["shiftNumber"] ?? 0, cashMinor = (long?)st["cashMinor"] ?? 0 });
+        }
     }
 
     private async Task<IResult> CardCharge(HttpRequest request)
