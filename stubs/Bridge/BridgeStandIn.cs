@@ -210,7 +210,7 @@ public sealed class BridgeStandIn : IAsyncDisposable
             {
                 st["shiftOpen"] = true;
                 st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
-                st["cashMinor"] = 0;
+                st["cashMinor"] = 0L;
                 File.WriteAllText(Path.Combine(_o.DataDir, "fiscal-state.json"), st.ToJsonString());
             }
         }
@@ -274,7 +274,7 @@ public sealed class BridgeStandIn : IAsyncDisposable
                 case "open":
                     st["shiftOpen"] = true;
                     st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
-                    st["cashMinor"] = 0;
+                    st["cashMinor"] = 0L;
                     break;
                 case "z":
                     st["shiftOpen"] = false;

@@ -1,0 +1,130 @@
+using System.Text.Json.Nodes;
+using Garvora.Auth;
+using Garvora.BridgeStandIn;
+using Garvora.CloudStub;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.Pos.ShiftClose;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Shift;
+
+/// <summary>A cash shift against the cloud stand-in (shifts, movements, X/Z) and the register through the bridge stand-in.</summary>
+public sealed class CashShiftTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-shift-").FullName;
+    private WebApplication _cloud = null!;
+    private BridgeStandIn.BridgeStandIn _bridge = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        await _bridge.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _bridge.DisposeAsync();
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>The cashier's till: its shift client, and a cash sale of an order through the order payments.</summary>
+    private async Task<(CashShiftApi Shifts, Func<double, Task> CashSale)> TillAsync()
+    {
+        var dir = Path.Combine(_dir, "till");
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var shifts = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        var payments = new OrderPaymentsApi(auth.Sessions, auth.Http);
+        return (shifts, async amount =>
+        {
+            var order = await orders.SubmitAsync(new OrderTicket { LocationId = "loc-1", Total = amount, StationId = "till" }, default);
+            await payments.PayAsync("loc-1", order.OrderId, [new JsonObject { ["method"] = "cash", ["amount"] = amount, ["tip"] = 0 }], null, default);
+        });
+    }
+
+    [Fact]
+    public async Task OpenMovementsAndACashSaleMakeTheExpectedCashOfTheXReport()
+    {
+        var (shifts, cashSale) = await TillAsync();
+        var shift = await shifts.OpenAsync("loc-1", CashShiftMath.ParseOpeningFloat("5 000")!.Value, null, null, default);
+        await shifts.MoveAsync(shift.Id, CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false, default);
+        await shifts.MoveAsync(shift.Id, CashMovementType.PayOut, 300, "молоко", new SupplierPayout("ООО Ферма", "Н-17", CashMovementCategories.Supplier, null), false, default);
+        await cashSale(1234);
+
+        var x = await shifts.XReportAsync(shift.Id, default);
+        Assert.Equal(6934, x.ExpectedCash);
+        Assert.Equal(new CashReportLine(1, 1234), x.Cash);
+        Assert.Equal((5000, 1000, 300), (x.OpeningFloat, x.PayIn, x.PayOut));
+        // The paid supplier is found again for the next payout.
+        Assert.Equal("ООО Ферма", Assert.Single(await shifts.SuppliersAsync("ферм", default)).Name);
+        // Only one shift at a time per location.
+        await Assert.ThrowsAsync<HttpRequestException>(() => shifts.OpenAsync("loc-1", 0, null, null, default));
+    }
+
+    [Fact]
+    public async Task CloseBeyondToleranceAsksARecountThenAReasonAndKeepsTheShortageInZ()
+    {
+        var (shifts, cashSale) = await TillAsync();
+        var shift = await shifts.OpenAsync("loc-1", 5000, null, null, default);
+        await shifts.MoveAsync(shift.Id, CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false, default);
+        await shifts.MoveAsync(shift.Id, CashMovementType.PayOut, 300, null, new SupplierPayout(null, null, CashMovementCategories.Expense, null), false, default);
+        await cashSale(1234);
+        var x = await shifts.XReportAsync(shift.Id, default);
+
+        var d = CashShiftMath.Discrepancy(6900, x.ExpectedCash);
+        Assert.Equal(new CashDiscrepancy(DiscrepancyKind.Shortage, 34), d);
+        // The location allows 10: −34 is past it, so the close asks to confirm; −5 would not.
+        Assert.True(CloseChecklist.ConfirmDiff(6900, x.ExpectedCash, 10, blind: false));
+        Assert.False(CloseChecklist.ConfirmDiff(6929, x.ExpectedCash, 10, blind: false));
+
+        var recount = Assert.IsType<CloseOutcome.Recount>(await shifts.CloseAsync(shift.Id, 6900, null, null, null, default));
+        Assert.Equal(new CloseRecount(6900, -34, 10), recount.Required);
+        var reason = Assert.IsType<CloseOutcome.ReasonNeeded>(await shifts.CloseAsync(shift.Id, 6900, null, null, null, default));
+        Assert.Equal(-34, reason.Discrepancy);
+        Assert.NotEmpty(reason.Reasons);
+
+        var closed = Assert.IsType<CloseOutcome.Closed>(await shifts.CloseAsync(shift.Id, 6900, null, null, reason.Reasons[0], default));
+        Assert.False(closed.Shift.IsOpen);
+        Assert.Equal((6900, -34), (closed.Shift.Report!.CountedCash, closed.Shift.Report.Discrepancy));
+        var kept = Assert.Single(await shifts.HistoryAsync("loc-1", new ShiftHistoryFilter(ShiftHistoryPeriod.Today, ""), DateTimeOffset.UtcNow, default));
+        Assert.Equal(-34, kept.Report!.Discrepancy);
+    }
+
+    [Fact]
+    public async Task RegisterZAfterTheShiftCloseIsRecordedByTheBridge()
+    {
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        bridge.LocalPort.Value = _bridge.LocalPort;
+        var kkt = new PosFiscalOps(bridge);
+
+        // No register shift yet: Z is refused with its code, the guide says to open the shift.
+        Assert.Equal(new FiscalOpResult.Refused("shift_closed"), await kkt.SendAsync(FiscalCommand.Z, "loc-1"));
+        Assert.IsType<FiscalOpResult.Ok>(await kkt.SendAsync(FiscalCommand.OpenShift, "loc-1"));
+        Assert.IsType<FiscalOpResult.Ok>(await kkt.SendAsync(FiscalCommand.Cash, "loc-1",
+            new JsonObject { ["sign"] = 1, ["amountMinor"] = 100_000, ["text"] = PosFiscalOps.CashTextOf("размен") }));
+        Assert.Equal(new FiscalOpResult.Refused("no_cash"), await kkt.SendAsync(FiscalCommand.Cash, "loc-1",
+            new JsonObject { ["sign"] = -1, ["amountMinor"] = 100_001 }));
+        var status = Assert.IsType<FiscalOpResult.Ok>(await kkt.SendAsync(FiscalCommand.Status, "loc-1"));
+        Assert.True(CloseChecklist.KktShiftOpen(status.Data));
+
+        Assert.IsType<FiscalOpResult.Ok>(await kkt.SendAsync(FiscalCommand.Z, "loc-1"));
+        var ops = Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal-ops")).Order().ToList();
+        Assert.EndsWith("-z.json", ops[^1]);
+        status = Assert.IsType<FiscalOpResult.Ok>(await kkt.SendAsync(FiscalCommand.Status, "loc-1"));
+        Assert.False(CloseChecklist.KktShiftOpen(status.Data));
+        Assert.NotNull((string?)status.Data!["lastZ"]);
+    }
+}
