@@ -764,7 +764,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
                         _shell.Close(this);
                         // The sheet closes first. The button then opens the fiscal error screen
                         // when a fiscal sale waits, otherwise the receipts.
-                        if (fiscal) FiscalErrorView.Show(_shell, null);
+                        if (fiscal) FiscalErrorView.Show(_shell, null, "", null);
                         else _shell.OpenReceipts();
                     }, ButtonKind.Quiet, !st.Busy));
             }

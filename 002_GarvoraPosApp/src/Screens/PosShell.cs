@@ -642,7 +642,7 @@ public sealed class PosShell : UserControl
 
     public void OpenCashShift(bool startOnOpenShift = false)
     {
-        OpenCashShift(startOnOpenShift ? CashShiftEntry.OpenShift : CashShiftEntry.Main);
+        OpenCashShift(startOnOpenShift ? CashShiftEntry.Open : CashShiftEntry.Main);
     }
 
     public void OpenCashShift(CashShiftEntry entry)

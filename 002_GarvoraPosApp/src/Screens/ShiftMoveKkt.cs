@@ -12,7 +12,7 @@ internal static class ShiftMoveKkt
     public const bool DefaultOn = false;
 
     /// <summary>Знак для расчёта наличных по сменной ленте: +1 внесение, −1 изъятие.</summary>
-    public static int Sign(CashMovementType type) => type == CashMovementType.In ? 1 : -1;
+    public static int Sign(CashMovementType type) => type == CashMovementType.PayIn ? 1 : -1;
 
     /// <summary>Рубли экрана — в копейки ленты. Округление до копейки снимает двоичный хвост: 0,29 × 100 = 28,999999999999996.</summary>
     public static long Minor(double amount) => (long)Math.Round(amount * 100, MidpointRounding.AwayFromZero);

@@ -36,7 +36,7 @@ namespace Garvora.Pos.App.Session;
 
 /// <summary>Живой сеанс кассы: вход, машинная копия, фоновая синхронизация,
 /// монитор заказов, зал и приём заказов.</summary>
-public sealed class PosSession : IAsyncDisposable
+public sealed partial class PosSession : IAsyncDisposable
 {
     private readonly ICoreLog _log;
     private readonly CancellationTokenSource _life = new();

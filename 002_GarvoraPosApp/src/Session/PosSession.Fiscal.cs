@@ -1,0 +1,14 @@
+using Garvora.Pos.Controller;
+using Garvora.Pos.Money;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>ККТ кассы: операции через мост и продажи, чек которых ещё не пробит.</summary>
+public sealed partial class PosSession
+{
+    private PosFiscalOps? _fiscalOps;
+
+    public PosFiscalOps FiscalOps => _fiscalOps ??= new PosFiscalOps(Bridge);
+
+    public FiscalSales FiscalSales { get; } = new();
+}
