@@ -98,16 +98,17 @@ public sealed record FiscalOpsUiState
 }
 
 /// <summary>Заголовки экрана операций ККТ по языку.</summary>
-public sealed record PosFiscalOpsTexts(string Title, string KktGroup, string TerminalGroup, string OpenShift, string OpenFromShift)
+public sealed record PosFiscalOpsTexts(string Title, string KktGroup, string TerminalGroup, string OpenShift, string OpenFromShift,
+    string OpenShiftFailed)
 {
     public static PosFiscalOpsTexts For(string? lang) =>
         (lang ?? "").StartsWith("ru", StringComparison.OrdinalIgnoreCase) ? Ru : En;
 
     private static readonly PosFiscalOpsTexts En = new("Cash register & terminal", "Fiscal register", "Card terminal",
-        "Open register shift", "Fiscal register operations");
+        "Open register shift", "Fiscal register operations", "The register shift did not open");
 
     private static readonly PosFiscalOpsTexts Ru = new("Касса и терминал", "ККТ", "Банковский терминал",
-        "Открыть смену на ККТ", "Операции ККТ");
+        "Открыть смену на ККТ", "Операции ККТ", "Смена на ККТ не открылась");
 }
 
 /// <summary>Подписи и разбор отказов ККТ (ru, иначе en).</summary>
