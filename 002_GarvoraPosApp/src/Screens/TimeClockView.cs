@@ -30,7 +30,7 @@ public sealed class TimeClockView : UserControl, IPosSheet{
         _shell = shell; _flow = flow; _t = t; _lead = lead;
         _pin = Ux.Input(Ux.Id("pos-time-clock-pin"), t.Pin, "", false, false, 8);
         _pin.PasswordChar = '•'; _pin.PlaceholderText = null;
-        var title = route == PosClockRoute.SelfClock ? t.TitleSelf : t.TitleHall;
+        var title = route == PosClockRoute.Self ? t.TitleSelf : t.TitleHall;
         Content = PosSheet.Frame(title, _body, Dismiss, "pos-time-clock-sheet", _footer, "pos-time-clock-close");
         _flow.Changed += OnChanged;
         Refresh(_flow.Ui);
@@ -66,7 +66,7 @@ public sealed class TimeClockView : UserControl, IPosSheet{
     void Submit(){ var pin = _pin.Text ?? ""; _pin.Text = ""; _flow.SubmitPinAsync(pin); }
 
     void Refresh(TimeClockUi st){
-        var self = st.Route == PosClockRoute.SelfClock;
+        var self = st.Route == PosClockRoute.Self;
         _body.Children.Clear();
         _body.Children.Add(Ux.Caption(self ? _t.HintSelf : _lead ? _t.HintHallLead : _t.HintHall));
         var note = Ux.Caption(_t.NotCashShift);
