@@ -202,20 +202,29 @@ public sealed class BridgeStandIn : IAsyncDisposable
     private async Task<IResult> FiscalSale(HttpRequest request)
     {
         var body = await new StreamReader(request.Body).ReadToEndAsync();
-        lock (_gate)
+        // A receipt sent again with the same "operationId" is not printed twice: the recorded one answers.
+        var op = JsonNode.Parse(body)?["operationId"]?.GetValue<string>();
+        var dir = Path.Combine(_o.DataDir, "fiscal");
+        var file = op is null || !Directory.Exists(dir) ? null : Directory.GetFiles(dir).Order(StringComparer.Ordinal)
+            .FirstOrDefault(f => new FileInfo(f).Length > 0 && JsonNode.Parse(File.ReadAllText(f))?["operationId"]?.GetValue<string>() == op);
+        if (file is not null)
+            body = File.ReadAllText(file);
+        else
         {
-            // A register opens its shift with the first receipt after a Z.
-            var st = KktState();
-            if ((bool?)st["shiftOpen"] != true)
+            lock (_gate)
             {
-                st["shiftOpen"] = true;
-                st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
-                st["cashMinor"] = 0L;
-                File.WriteAllText(Path.Combine(_o.DataDir, "fiscal-state.json"), st.ToJsonString());
+                // A register opens its shift with the first receipt after a Z.
+                var st = KktState();
+                if ((bool?)st["shiftOpen"] != true)
+                {
+                    st["shiftOpen"] = true;
+                    st["shiftNumber"] = ((int?)st["shiftNumber"] ?? 0) + 1;
+                    st["cashMinor"] = 0L;
+                    File.WriteAllText(Path.Combine(_o.DataDir, "fiscal-state.json"), st.ToJsonString());
+                }
             }
+            File.WriteAllText(file = Next("fiscal", "receipt.json"), body);
         }
-        var file = Next("fiscal", "receipt.json");
-        File.WriteAllText(file, body);
         var number = int.Parse(Path.GetFileName(file)[..6]);
         return Results.Json(new { number, fiscalSign = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(body)))[..10] });
     }

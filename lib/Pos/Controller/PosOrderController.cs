@@ -97,6 +97,13 @@ public sealed partial class PosOrderController
 
     public CdnMenuItem? MenuItem(string id) => _menu?.Item(id);
 
+    /// <summary>Товар по штрихкоду или короткому коду.</summary>
+    internal CdnMenuItem? ItemByCode(string code) =>
+        _menu?.Items.FirstOrDefault(i => i.Barcode == code) ?? _menu?.Items.FirstOrDefault(i => i.PosCode == code);
+
+    /// <summary>Окно, которое само ждёт скан (серийный номер, SKU): ответ не null — скан взят им.</summary>
+    public Func<string, ScanFeedback?>? ScanIntercept { get; set; }
+
     /// <summary>Открытые счета точки (все точки, когда id не дан), старые первыми.</summary>
     public IReadOnlyList<OrderSummary> OpenBills(string? locationId) =>
         _services.Orders.Orders
@@ -120,15 +127,17 @@ public sealed partial class PosOrderController
     // ---------- строки ----------------------------------------------------
 
     /// <summary>Нажатие на товар: товар с вариантами, добавками или модификаторами открывает окно опций, остальные
-    /// сразу идут в чек одной штукой.</summary>
+    /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
-        if (item.VariantGroups.Count > 0 || item.Addons.Count > 0 || item.Modifiers.Any(g => g.Options.Count > 0))
+        var sticky = StickyVariantsOf(item);
+        var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
+        if (onlyVariants && sticky.Count == item.VariantGroups.Count)
         {
-            Set(t => t with { Editing = item, EditingPreset = null });
+            AddLine(item, sticky, [], 1, false, null, false, null);
             return;
         }
-        AddLine(item, new Dictionary<string, string>(), [], 1, false, null, false, null);
+        Set(t => t with { Editing = item, EditingPreset = sticky.Count > 0 ? new PosItemOptionsPreset { Variants = sticky } : null });
     }
 
     public void CloseItemOptions() => Set(t => t with { Editing = null, EditingPreset = null });
@@ -265,6 +274,8 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
+
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
 
     public void SetTabName(string? name) => Set(t => t with { TabName = name });
@@ -309,11 +320,19 @@ public sealed partial class PosOrderController
     /// Сохраняет чек в облаке: новый заказ или новые строки к дополняемому. После сохранения начинается новый чек в
     /// той же точке. Пустой чек, чек без точки и повторное нажатие во время отправки ничего не делают.
     /// </summary>
-    public async Task<SubmitResult> SubmitTicketAsync(CancellationToken ct, bool sendKitchen = true, bool pay = true)
+    public async Task<SubmitResult> SubmitTicketAsync(CancellationToken ct, bool sendKitchen = true, bool pay = true) =>
+        await SaveAsync(ct, sendKitchen, keepOpen: false) is { } saved ? new SubmitResult(saved.OrderId, false) : SubmitResult.None;
+
+    /// <summary>
+    /// Сохраняет чек; null — не сохранён (ошибка в <see cref="TakingUi.Error"/>) или нечего сохранять.
+    /// <paramref name="keepOpen"/>: сохранённый заказ остаётся на экране открытым счётом — его строки становятся
+    /// отправленными; иначе начинается новый чек.
+    /// </summary>
+    internal async Task<OrderSummary?> SaveAsync(CancellationToken ct, bool sendKitchen, bool keepOpen)
     {
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
-            return SubmitResult.None;
+            return null;
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {
@@ -337,6 +356,7 @@ public sealed partial class PosOrderController
             DiscountAmount = t.CheckDiscountAmount,
             Total = t.Total,
             SendKitchen = sendKitchen,
+            Rush = t.KitchenRush,
             StaffSub = staff?.Sub,
             StaffName = staff?.Name,
             StationId = _services.StationId,
@@ -351,15 +371,33 @@ public sealed partial class PosOrderController
         {
             _options.OnError?.Invoke(e, "отправка чека");
             Set(x => x with { Submitting = false, Error = Texts.SubmitFailed(x.Locale) });
-            return SubmitResult.None;
+            return null;
         }
         catch (OperationCanceledException)
         {
             Set(x => x with { Submitting = false });
             throw;
         }
-        StartNewOrder(null, t.Location.Id);
-        return new SubmitResult(saved.OrderId, false);
+        if (!keepOpen)
+        {
+            StartNewOrder(null, t.Location.Id);
+            return saved;
+        }
+        var sentStatus = sendKitchen ? "new" : null;
+        // Курс старше первого ждёт на кухне, пока его не подадут.
+        Set(x => x with
+        {
+            Submitting = false,
+            TargetOrder = saved,
+            DraftMode = false,
+            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus, Held = l.Course is > 1 })],
+            Lines = [],
+            SentNotes = x.OrderNotes,
+            SentGuests = x.Guests,
+            SentTabName = x.TabName,
+            SentGuestAllergy = x.GuestAllergy,
+        });
+        return saved;
     }
 
     private static class Texts
