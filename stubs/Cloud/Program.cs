@@ -52,6 +52,8 @@ public static class CloudServer
         PaymentRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
         StaffRoutes.Map(app, accounts, rpc);
+        CashShiftRoutes.Map(app, buckets, accounts, rpc);
+        WorkShiftRoutes.Map(app, buckets, accounts, rpc);
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
