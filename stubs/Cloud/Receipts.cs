@@ -3,7 +3,7 @@
 // into the "db.receipts.example" bucket (users/{owner}/receipts/{location}.db) for the tills to read. A refund is
 // checked against what is left of the sale (409 when it asks for more); the same receipt or refund id asked again
 // answers the stored one and writes nothing. A refund to store credit ("giftcard") gets a credit code; a loyalty
-// claim puts the guest's phone on a sale once.
+// claim puts the guest's phone on a sale once; a refund without a receipt is stored with its own lines.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -29,6 +29,8 @@ internal static class ReceiptRoutes
                         Write(buckets, accounts, dir, loc, db => Record(db, loc, (JsonObject)r.DeepClone(), staff)),
                     "refund" when (string?)body["locationId"] is { Length: > 0 } loc =>
                         Write(buckets, accounts, dir, loc, db => Refund(db, loc, body, staff)),
+                    "refund-free" when (string?)body["locationId"] is { Length: > 0 } loc =>
+                        Write(buckets, accounts, dir, loc, db => FreeRefund(db, loc, body, staff)),
                     "loyalty-claim" when (string?)body["locationId"] is { Length: > 0 } loc =>
                         Write(buckets, accounts, dir, loc, db => Claim(db, body)),
                     _ => Results.BadRequest(),
@@ -112,6 +114,42 @@ internal static class ReceiptRoutes
             // A refund to store credit gets a credit code; an e-mail given with it counts as sent.
             ["creditCode"] = (string?)body["payMethod"] == "giftcard" ? Convert.ToHexString(Guid.NewGuid().ToByteArray())[..10] : null,
             ["creditEmailed"] = (string?)body["payMethod"] == "giftcard" && ((string?)body["creditEmail"])?.Contains('@') == true,
+        }).ToJsonString(), "application/json");
+    }
+
+    /// <summary>A refund without a receipt: its own lines (no sale behind it), each with a quantity and price above zero.</summary>
+    private static IResult FreeRefund(SqliteConnection db, string loc, JsonObject body, Staff staff)
+    {
+        var id = (string?)body["refundId"] is { Length: > 0 } given ? given : Guid.NewGuid().ToString("N");
+        if (Find(db, id) is { } known) return Results.Text(known.ToJsonString(), "application/json");
+        var lines = (body["items"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        if (lines.Count == 0 || lines.Any(l => ((double?)l["qty"] ?? 0) <= 0 || ((double?)l["unitPrice"] ?? 0) <= 0))
+            return Results.BadRequest();
+        var items = new JsonArray();
+        double total = 0;
+        for (var i = 0; i < lines.Count; i++)
+        {
+            var line = Math.Round(-(double)lines[i]["qty"]! * (double)lines[i]["unitPrice"]!, 2);
+            total += line;
+            var item = (JsonObject)lines[i].DeepClone();
+            item["idx"] = i;
+            item["lineTotal"] = line;
+            items.Add(item);
+        }
+        return Results.Text(Insert(db, loc, new JsonObject
+        {
+            ["id"] = id,
+            ["type"] = "refund",
+            ["shiftId"] = body["shiftId"]?.DeepClone(),
+            ["cashier"] = new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name },
+            ["audit"] = body["audit"]?.DeepClone(),
+            ["items"] = items,
+            ["subtotal"] = Math.Round(total, 2),
+            ["total"] = Math.Round(total, 2),
+            ["currency"] = body["currency"]?.DeepClone(),
+            ["payMethod"] = body["payMethod"]?.DeepClone(),
+            ["reason"] = body["reason"]?.DeepClone(),
+            ["restock"] = body["restock"]?.DeepClone(),
         }).ToJsonString(), "application/json");
     }
 

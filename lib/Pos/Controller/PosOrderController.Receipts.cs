@@ -130,6 +130,64 @@ public sealed partial class PosOrderController
         ? $"ККТ: чек №{fiscal.Number}"
         : $"ККТ: {fiscal.Error}";
 
+    /// <summary>
+    /// Возврат без чека: чек возврата в реестр (ключ — <see cref="NoReceiptRefundRequest.OperationId"/>), затем чек ККТ
+    /// с тем же ключом. <paramref name="progress"/> — сделанное прошлой попыткой: сделанные шаги не повторяются.
+    /// </summary>
+    public async Task<NoReceiptRefundResult> RefundWithoutReceiptAsync(NoReceiptRefundRequest req, NoReceiptProgress? progress, CancellationToken ct)
+    {
+        var refund = progress?.Refund;
+        if (refund is null)
+        {
+            var body = new JsonObject
+            {
+                ["op"] = "refund-free",
+                ["refundId"] = req.OperationId,
+                ["locationId"] = req.LocationId,
+                ["shiftId"] = req.ShiftId,
+                ["items"] = ReceiptsClient.ToJson(req.Items),
+                ["currency"] = req.Currency,
+                ["payMethod"] = ReceiptsClient.ToJson(req.Method),
+                ["restock"] = req.Restock,
+                ["reason"] = req.Reason,
+                ["audit"] = ReceiptsClient.ToJson(req.Audit),
+            };
+            var reply = _services.ReceiptsJournal() is { } journal ? await journal.SendAsync(req.OperationId, body, ct) : null;
+            refund = reply is null ? throw new RefundUncertainException("реестр чеков не ответил") : ReceiptsClient.ParseReceipt(reply);
+        }
+        var fiscalDone = progress?.FiscalDone ?? false;
+        FiscalSaleOutcome? fiscal = null;
+        if (!fiscalDone && _services.Fiscal is { } channel)
+        {
+            try
+            {
+                fiscal = await channel.SaleAsync(req.LocationId, FiscalBody(refund, req.OperationId, req.Method), ct);
+                fiscalDone = fiscal.Ok;
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                _options.OnError?.Invoke(e, "чек возврата без чека на ККТ");
+            }
+        }
+        // Деньги выдаются из ящика по записанному в реестр чеку возврата.
+        return new NoReceiptRefundResult(new NoReceiptProgress(refund, true, fiscalDone), fiscal);
+    }
+
+    /// <summary>Коды товаров меню точки (штрихкод, код кассы) → id товара: для скана в возврате без чека.</summary>
+    public async Task<IReadOnlyDictionary<string, string>> RefundInventoryIndexAsync(CancellationToken ct)
+    {
+        var menu = _menu;
+        if (menu is null && _services.HomeLocationId() is { } home)
+            menu = await _services.Menu.LoadAsync(home, ct);
+        var index = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var item in menu?.Categories.SelectMany(c => c.Items) ?? [])
+        {
+            if (!string.IsNullOrWhiteSpace(item.Barcode)) index.TryAdd(item.Barcode, item.Id);
+            if (!string.IsNullOrWhiteSpace(item.PosCode)) index.TryAdd(item.PosCode, item.Id);
+        }
+        return index;
+    }
+
     private async Task<RefundOutcome> RunSagaAsync(RefundSaga saga, CancellationToken ct)
     {
         if (saga.Registry != RefundStep.Done)
@@ -225,13 +283,14 @@ public sealed partial class PosOrderController
     };
 
     /// <summary>Чек возврата для ККТ: ключ операции — id саги (мост не пробивает его дважды).</summary>
-    private static JsonObject FiscalBody(RefundSaga saga)
+    private static JsonObject FiscalBody(RefundSaga saga) => FiscalBody(saga.Refund!, saga.Id, saga.Method);
+
+    private static JsonObject FiscalBody(Receipt refund, string operationId, ReceiptPayMethod method)
     {
-        var refund = saga.Refund!;
         return new JsonObject
         {
             ["operation"] = "refund",
-            ["operationId"] = saga.Id,
+            ["operationId"] = operationId,
             ["receiptId"] = refund.Id,
             ["items"] = new JsonArray(refund.Items.Select(i => (JsonNode)new JsonObject
             {
@@ -241,7 +300,7 @@ public sealed partial class PosOrderController
                 ["sum"] = Math.Abs(i.LineTotal),
             }).ToArray()),
             ["total"] = Math.Abs(refund.Total),
-            ["payMethod"] = ReceiptsClient.ToJson(saga.Method),
+            ["payMethod"] = ReceiptsClient.ToJson(method),
         };
     }
 }

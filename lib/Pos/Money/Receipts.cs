@@ -71,6 +71,8 @@ public sealed record Receipt
     public string? CreditCode { get; init; }
     /// <summary>Код депозита ушёл гостю на e-mail.</summary>
     public bool CreditEmailed { get; init; }
+    /// <summary>Продажа депозита/карты ("giftcard", "membership"…); null — обычная продажа.</summary>
+    public string? StoredValueKind { get; init; }
     /// <summary>Телефон гостя, на которого начислены бонусы по чеку.</summary>
     public string? LoyaltyPhone { get; init; }
     public IReadOnlyList<JsonObject> PaymentAdjustments { get; init; } = [];
