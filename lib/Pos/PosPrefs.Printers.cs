@@ -18,6 +18,14 @@ public sealed partial class PosPrefs
     public IReadOnlyList<PrinterGroup> PrinterGroupsOf(string locationId) =>
         PrinterNode(locationId, "groups")?.Deserialize<List<PrinterGroup>>(PrinterJson) ?? [];
 
+    /// <summary>Запомненная сеть и пароль листка Wi‑Fi точки; null — не запомнены.</summary>
+    public (string Ssid, string Password)? WifiSlip(string locationId) =>
+        PrinterNode(locationId, "wifi") is JsonObject w && (string?)w["ssid"] is { } ssid ? (ssid, (string?)w["password"] ?? "") : null;
+
+    /// <summary>Запомнить сеть листка Wi‑Fi; null — забыть.</summary>
+    public void SetWifiSlip(string locationId, string? ssid, string password) =>
+        SetPrinterNode(locationId, "wifi", ssid is null ? null : new JsonObject { ["ssid"] = ssid, ["password"] = password });
+
     private JsonNode? PrinterNode(string locationId, string name)
     {
         lock (_gate)

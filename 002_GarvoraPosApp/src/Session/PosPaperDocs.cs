@@ -1,0 +1,107 @@
+using System.Globalization;
+using Garvora.Core.Models;
+using Garvora.Orders.Bill;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Money.Paper;
+using Garvora.Pos.Print;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>
+/// Бумага по заказу целиком (заказ, лист раздачи, лист доставки, онлайн-заказ) и листок Wi‑Fi: когда документ
+/// уместен и его печать на чековый принтер кассы. Итог печати — во всплывающей строке.
+/// </summary>
+public static class PosPaperDocs
+{
+    public static string Label(string kind) => kind switch
+    {
+        "delivery.slip" => "🛵 " + new PosPrintDocsWords(GarvoraLocale).Slip,
+        _ => "🖨 " + new PosPrintDocsWords(GarvoraLocale).OnlineOrder,
+    };
+
+    private static string GarvoraLocale => Garvora.UI.Localization.GarvoraLanguage.Current;
+
+    private static bool Live(OrderSummary o) => o.ItemIds.Count > 0 && o.Status is not ("cancelled" or "rejected");
+
+    public static bool OrderTicketOn(PosSession s, OrderSummary o) => Live(o);
+
+    /// <summary>Раздача — пока заказ не выдан и не закрыт.</summary>
+    public static bool ExpoOn(PosSession s, OrderSummary o) => Live(o) && !o.HandedOver && o.Status is not ("paid" or "completed" or "closed");
+
+    public static bool DeliverySlipOn(PosSession s, OrderSummary o) => Live(o) && o.OrderType == "delivery";
+
+    /// <summary>Заказ с витрины (онлайн).</summary>
+    public static bool OnlineOrderOn(PosSession s, OrderSummary o) => Live(o) && !string.IsNullOrEmpty(o.FrontDomain);
+
+    public static bool WifiOn(PosSession s, string? locationId) => !string.IsNullOrWhiteSpace(locationId);
+
+    public static Task OrderTicketAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, false));
+
+    public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, true, false));
+
+    public static Task DeliverySlipAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, true));
+
+    public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, false));
+
+    public static Task WifiAsync(PosSession s, string locationId, string ssid, string password)
+    {
+        var w = new PosPrintDocsWords(s.Locale);
+        return PrintAsync(s, locationId, WifiSlipPaper.Of(w.WifiTitle, w.WifiSsid, w.WifiPassword, ssid, password));
+    }
+
+    /// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у доставки — гость и время), позиции по
+    /// порядку с количеством (названия — из меню точки); на раздачу — крупно, у доставки — сумма.</summary>
+    private static PrintDocument OrderDoc(PosSession s, OrderSummary o, bool expo, bool delivery)
+    {
+        var w = new PosPrintDocsWords(s.Locale);
+        var lines = new List<PrintLine>
+        {
+            new() { Text = $"{(expo ? w.Expo : delivery ? w.Slip : w.Order)} #{(o.OrderNumber > 0 ? o.OrderNumber.ToString(CultureInfo.InvariantCulture) : o.OrderId)}", Align = "center", Bold = true, Size = expo ? 2 : null },
+        };
+        if (!string.IsNullOrWhiteSpace(o.QrCodeName)) lines.Add(PrintLine.Of($"{w.Table}: {o.QrCodeName}"));
+        if (o.Guests is > 0) lines.Add(PrintLine.Of($"{w.Guests}: {o.Guests}"));
+        if (!string.IsNullOrWhiteSpace(o.WaiterName)) lines.Add(PrintLine.Of($"{w.Waiter}: {o.WaiterName}"));
+        if (delivery)
+        {
+            if (!string.IsNullOrWhiteSpace(o.CustomerName)) lines.Add(PrintLine.Of($"{w.Guest}: {o.CustomerName}"));
+            lines.Add(PrintLine.Of($"{w.When}: {When(o.ScheduledFor) ?? w.Asap}"));
+        }
+        lines.Add(PrintLine.Rule);
+        foreach (var (id, count) in o.ItemIds.GroupBy(i => i).Select(g => (g.Key, g.Count())))
+            lines.Add(new PrintLine { Text = $"{count} x {s.Controller.MenuItem(id)?.Name ?? id}", Bold = expo, Size = expo ? 2 : null });
+        if (delivery)
+        {
+            lines.Add(PrintLine.Rule);
+            lines.Add(PrintLine.Cols(w.Total, $"{o.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture)} {s.CurrencyOf(o.LocationId)}", true));
+        }
+        return new PrintDocument(null, lines);
+    }
+
+    private static string? When(string? iso) =>
+        DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at)
+            ? at.ToLocalTime().ToString("dd.MM HH:mm", CultureInfo.InvariantCulture)
+            : null;
+
+    private static async Task PrintAsync(PosSession s, string? locationId, PrintDocument doc)
+    {
+        var texts = s.PrecheckText();
+        var outcome = await s.SlipPrinter.PrintAsync(locationId, doc, SlipPrinter.NewOpId(), texts, s.Life);
+        s.ShowFlash(outcome switch
+        {
+            PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),
+            PrecheckOutcome.Queued => PosAppStrings.BillPrintQueued,
+            _ => PosAppStrings.BillPrintedOk,
+        });
+    }
+}
+
+/// <summary>Запомненное для документов точки на этой кассе: сеть и пароль листка Wi‑Fi.</summary>
+public static class PosPrintDocsModels
+{
+    public static (string Ssid, string Password)? Wifi(PosSession s, string locationId) => s.Prefs.WifiSlip(locationId);
+
+    /// <summary>Запомнить (ssid null — забыть) сеть листка Wi‑Fi точки.</summary>
+    public static void SaveWifi(PosSession s, string locationId, string? ssid, string password) =>
+        s.Prefs.SetWifiSlip(locationId, ssid, ssid is null ? "" : password);
+}
