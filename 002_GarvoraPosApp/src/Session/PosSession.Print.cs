@@ -9,9 +9,11 @@ public sealed partial class PosSession
 {
     private SlipPrinter? _slipPrinter;
 
-    /// <summary>Чековый принтер (через мост, который есть сейчас: локальный или по LAN).</summary>
+    /// <summary>Чековый принтер (через мост, который есть сейчас: локальный или по LAN); принтер — выбранный для
+    /// точки на этой кассе (DevicePrinterView), иначе принтер чеков моста.</summary>
     public SlipPrinter SlipPrinter => _slipPrinter ??=
-        new SlipPrinter(Bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(DataRoot, "print-failures.json")));
+        new SlipPrinter(Bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(DataRoot, "print-failures.json")),
+            loc => string.IsNullOrWhiteSpace(loc) ? null : Prefs.DevicePrinter(loc).Receipt?.DeviceId);
 
     /// <summary>Документы, которые не вышли на печать (с повтором).</summary>
     public PrintFailures PrintFailures => SlipPrinter.Failures;

@@ -22,12 +22,13 @@ public sealed class SlipPrinter
 {
     public const string ReceiptPrinter = "printer-receipt";
     private readonly Func<CancellationToken, bool, Task<BridgeLink>> _link;
-    private readonly string _printer;
+    private readonly Func<string?, string?> _printerOf;
 
-    public SlipPrinter(Func<CancellationToken, bool, Task<BridgeLink>> link, PrintFailures failures, string printer = ReceiptPrinter)
+    /// <param name="printerOf">Чековый принтер кассы для точки (id устройства моста); null — принтер чеков моста.</param>
+    public SlipPrinter(Func<CancellationToken, bool, Task<BridgeLink>> link, PrintFailures failures, Func<string?, string?>? printerOf = null)
     {
         _link = link;
-        _printer = printer;
+        _printerOf = printerOf ?? (_ => null);
         Failures = failures;
     }
 
@@ -40,7 +41,7 @@ public sealed class SlipPrinter
         var link = await _link(ct, false);
         if (!link.Reachable)
             return Failures.Add(opId, locationId, document, "offline", texts.NoPrinter);
-        var body = new JsonObject { ["printer"] = _printer, ["operationId"] = opId, ["text"] = document.ToText() };
+        var body = new JsonObject { ["printer"] = _printerOf(locationId) ?? ReceiptPrinter, ["operationId"] = opId, ["text"] = document.ToText() };
         switch (await link.Send("POST", "/print", body.ToJsonString(), TimeSpan.FromSeconds(15), ct))
         {
             case BridgeHttpReply.Answered { Status: >= 200 and < 300 }:
