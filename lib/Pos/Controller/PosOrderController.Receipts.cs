@@ -31,6 +31,10 @@ public sealed partial class PosOrderController
         return db is null ? [] : ReceiptsClient.ParseReceipts(db, locationId);
     }
 
+    /// <summary>История чеков точки из копии реестра; реестра нет — null.</summary>
+    public async Task<ReceiptsHistory?> OpenReceiptsHistoryAsync(string locationId, CancellationToken ct) =>
+        await _services.ReceiptsDb(locationId, ct) is { } db ? new ReceiptsHistory(db, locationId) : null;
+
     public Task<IReadOnlyList<RefundSaga>> UnfinishedRefundsAsync(string locationId, CancellationToken ct) =>
         Task.FromResult(_services.RefundSagas?.All(locationId) ?? []);
 
