@@ -3,7 +3,8 @@
 // into the "db.receipts.example" bucket (users/{owner}/receipts/{location}.db) for the tills to read. A refund is
 // checked against what is left of the sale (409 when it asks for more); the same receipt or refund id asked again
 // answers the stored one and writes nothing. A refund to store credit ("giftcard") gets a credit code; a loyalty
-// claim puts the guest's phone on a sale once; a refund without a receipt is stored with its own lines.
+// claim puts the guest's phone on a sale once; a refund without a receipt is stored with its own lines. An order
+// stored as paid gets its sale receipt here (once).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -17,6 +18,16 @@ internal static class ReceiptRoutes
 
     public static void Map(WebApplication app, Buckets buckets, Accounts accounts, string dir)
     {
+        // An order that became paid gets its sale receipt: lines, totals and payments as the tills stored them.
+        buckets.Written += (bucket, key, _) =>
+        {
+            if (bucket != "garvora-orders" || !key.StartsWith("orders/", StringComparison.Ordinal) || buckets.PathOf(bucket, key) is not { } path
+                || !File.Exists(path) || JsonNode.Parse(File.ReadAllText(path)) is not JsonObject order
+                || (string?)order["status"] != "paid" || (string?)order["locationId"] is not { Length: > 0 } loc)
+                return;
+            lock (Gate)
+                Write(buckets, accounts, dir, loc, db => SaleOf(db, loc, order, accounts));
+        };
         app.MapPost("/api/receipts", async (HttpRequest req) =>
         {
             if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
@@ -151,6 +162,51 @@ internal static class ReceiptRoutes
             ["reason"] = body["reason"]?.DeepClone(),
             ["restock"] = body["restock"]?.DeepClone(),
         }).ToJsonString(), "application/json");
+    }
+
+    /// <summary>The sale receipt of a paid order (once per order): its lines, discount, total and how it was paid.</summary>
+    private static IResult SaleOf(SqliteConnection db, string loc, JsonObject order, Accounts accounts)
+    {
+        var orderId = (string?)order["orderId"] ?? "";
+        if (All(db).Any(r => (string?)r["type"] == "sale" && (string?)r["orderId"] == orderId)) return Results.Ok();
+        var lines = (order["lines"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        var items = new JsonArray();
+        for (var i = 0; i < lines.Count; i++)
+        {
+            var qty = (double?)lines[i]["quantity"] ?? 1;
+            var total = (double?)lines[i]["lineTotal"] ?? qty * ((double?)lines[i]["itemPrice"] ?? 0);
+            items.Add(new JsonObject
+            {
+                ["idx"] = i,
+                ["itemId"] = lines[i]["itemId"]?.DeepClone(),
+                ["name"] = lines[i]["name"]?.DeepClone(),
+                ["options"] = lines[i]["options"] is JsonArray o && o.Count > 0 ? string.Join(", ", o.Select(n => (string?)n)) : null,
+                ["qty"] = qty,
+                ["unitPrice"] = qty > 0 ? Math.Round(total / qty, 2) : total,
+                ["lineTotal"] = total,
+            });
+        }
+        var payments = (order["payments"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        var method = payments.Select(p => (string?)p["method"]).FirstOrDefault(m => m is not null) ?? "cash";
+        var staff = accounts.Staff.FirstOrDefault(s => s.Id == (string?)payments.LastOrDefault()?["staff"]);
+        Insert(db, loc, new JsonObject
+        {
+            ["id"] = Guid.NewGuid().ToString("N"),
+            ["type"] = "sale",
+            ["orderId"] = orderId,
+            ["orderNumber"] = order["orderNumber"]?.ToString(),
+            ["shiftId"] = payments.Select(p => (string?)p["shiftId"]).LastOrDefault(x => x is not null),
+            ["cashier"] = new JsonObject { ["sub"] = staff?.Id, ["name"] = staff?.Name },
+            ["tableLabel"] = order["tableName"]?.DeepClone() ?? order["tableCode"]?.DeepClone(),
+            ["items"] = items,
+            ["subtotal"] = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2),
+            ["discount"] = (double?)order["discountAmount"] ?? 0,
+            ["tip"] = Math.Round(payments.Sum(p => (double?)p["tip"] ?? 0), 2),
+            ["total"] = (double?)order["totalAmount"] ?? 0,
+            ["currency"] = order["currency"]?.DeepClone(),
+            ["payMethod"] = method is "cash" or "card" or "giftcard" ? method : "externalOnline",
+        });
+        return Results.Ok();
     }
 
     /// <summary>Loyalty points of a sale go to the guest's phone, once.</summary>
