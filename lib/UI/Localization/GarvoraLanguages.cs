@@ -6,8 +6,8 @@ namespace Garvora.UI.Localization;
 /// </summary>
 public static class GarvoraLanguages
 {
-    public static readonly GarvoraLanguageInfo Russian = new("ru", "Русский");
-    public static readonly GarvoraLanguageInfo English = new("en", "English");
+    private static readonly GarvoraLanguageInfo Russian = new("ru", "Русский");
+    private static readonly GarvoraLanguageInfo English = new("en", "English");
 
     /// <summary>Order here is the order of the language pickers.</summary>
     public static readonly GarvoraLanguageInfo[] All = [Russian, English];

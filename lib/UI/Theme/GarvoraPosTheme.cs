@@ -49,7 +49,7 @@ public static class GarvoraPosThemes
         TextPrimary: 0xFF111827u, TextSecondary: 0xFF374151u, TextMuted: 0xFF6B7280u, TextDisabled: 0xFF9CA3AFu,
         Info: 0xFF2563EBu, Success: 0xFF059669u, Warning: 0xFFD97706u, Danger: 0xFFDC2626u);
 
-    public static readonly GarvoraPosTheme Dark = new(
+    private static readonly GarvoraPosTheme Dark = new(
         "dark", "Тёмная", "Dark", "dark",
         Accent: 0xFF60A5FAu, OnAccent: 0xFF0B1220u,
         BgApp: 0xFF0F172Au, BgPanel: 0xFF111827u, BgSurface: 0xFF1F2937u, BgSurfaceAlt: 0xFF273244u,
@@ -57,7 +57,7 @@ public static class GarvoraPosThemes
         TextPrimary: 0xFFF9FAFBu, TextSecondary: 0xFFD1D5DBu, TextMuted: 0xFF9CA3AFu, TextDisabled: 0xFF6B7280u,
         Info: 0xFF60A5FAu, Success: 0xFF34D399u, Warning: 0xFFFBBF24u, Danger: 0xFFF87171u);
 
-    public static readonly GarvoraPosTheme Graphite = Dark with
+    private static readonly GarvoraPosTheme Graphite = Dark with
     {
         Id = "graphite", Name = "Графит", NameEn = "Graphite",
         Accent = 0xFFF59E0Bu, OnAccent = 0xFF111111u,
@@ -65,7 +65,7 @@ public static class GarvoraPosThemes
         Border = 0xFF3F3F46u, BorderStrong = 0xFF52525Bu,
     };
 
-    public static readonly GarvoraPosTheme Mint = Light with
+    private static readonly GarvoraPosTheme Mint = Light with
     {
         Id = "mint", Name = "Мята", NameEn = "Mint",
         Accent = 0xFF0F766Eu, Info = 0xFF0E7490u,

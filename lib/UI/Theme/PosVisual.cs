@@ -25,8 +25,6 @@ public sealed class PosVisual : AvaloniaObject
         StripeBrushProperty.Changed.AddClassHandler<TemplatedControl>((c, _) => Hook(c));
     }
 
-    public static BoxShadows GetEffect(TemplatedControl control) => control.GetValue(EffectProperty);
-
     public static void SetEffect(TemplatedControl control, BoxShadows value) => control.SetValue(EffectProperty, value);
 
     private static readonly AttachedProperty<bool> HookedProperty =
