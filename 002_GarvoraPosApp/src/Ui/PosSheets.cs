@@ -47,24 +47,43 @@ public interface IPosSheet
 /// </summary>
 public static class PosSheet
 {
-    public static UserControl Frame(string title, Control body, Action close,
+    public static UserControl Frame(string title, Control body, Action? close = null,
         string? testId = null, Control? footer = null, string? closeTestId = null,
-        Control? headerExtra = null, bool scroll = true, bool closable = true)
+        Control? headerExtra = null, bool scroll = true, bool closable = true,
+        string? id = null, string? content = null, string? automationId = null,
+        Action? onClose = null, Action? dismiss = null, Action? onBackdrop = null,
+        string? closeId = null, string? closeAutomationId = null, Control? actions = null,
+        bool? scrollBody = null, bool? scrolls = null, bool? bodyScroll = null, bool? scrollWork = null,
+        Control? header = null, Control? headerRight = null, Control? headerLeft = null, string? subtitle = null,
+        Control? tabs = null, bool? showClose = null, bool clampHeight = false, bool barred = false,
+        bool stretchBody = false, bool grow = false, bool expand = false, bool matchSheetWidth = false,
+        bool loadFocus = false)
     {
+        // The screens name the same parts in several ways; each group below is one part.
+        testId ??= id ?? content ?? automationId;
+        close ??= onClose ?? dismiss ?? onBackdrop ?? (() => { });
+        closeTestId ??= closeId ?? closeAutomationId;
+        footer ??= actions;
+        scroll = scrollBody ?? scrolls ?? bodyScroll ?? scrollWork ?? scroll;
+        headerExtra ??= header ?? headerRight;
+        closable = showClose ?? closable;
         // The button is always built and only hidden, so the header always has two children for
         // Split.
         var closeButton = Ux.IconButton("\uF36A", PosAppStrings.PosCancel, closeTestId, close);
         closeButton.IsVisible = closable;
-        var header = new StackPanel
+        var head = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        header.Children.Add(Ux.SheetTitle(title));
+        if (headerLeft is not null) head.Children.Add(headerLeft);
+        head.Children.Add(Ux.SheetTitle(title));
+        if (subtitle is not null) head.Children.Add(Ux.Caption(subtitle));
         if (headerExtra is not null)
         {
-            header.Children.Add(headerExtra);
+            head.Children.Add(headerExtra);
         }
-        var top = Ux.Split(header, closeButton);
+        if (tabs is not null) head.Children.Add(tabs);
+        var top = Ux.Split(head, closeButton);
         top.Margin = new Thickness(16, 12, 8, 4);
 
         // Header and footer size to their content, and the body takes the remaining height. This
@@ -103,6 +122,8 @@ public static class PosSheet
                 BorderThickness = new Thickness(0, 1, 0, 0)
             };
             Ux.Res(foot, Border.BorderBrushProperty, "Pos.Divider");
+            // A barred footer sits on its own band, apart from the body.
+            if (barred) Ux.Res(foot, Border.BackgroundProperty, "Pos.BgSurfaceAlt");
             Grid.SetRow(foot, 2);
             panel.Children.Add(foot);
         }
@@ -123,8 +144,25 @@ public static class PosSheet
         // The automation name is always the title. The automation id is set only when one is
         // given.
         AutomationProperties.SetName(sheet, title);
+        if (stretchBody || grow || expand) sheet.VerticalAlignment = VerticalAlignment.Stretch;
+        if (matchSheetWidth) sheet.HorizontalAlignment = HorizontalAlignment.Stretch;
+        // A clamped sheet never grows past nine tenths of its window's height.
+        if (clampHeight)
+            sheet.AttachedToVisualTree += (_, _) =>
+            {
+                if (TopLevel.GetTopLevel(sheet) is { } top) sheet.MaxHeight = top.ClientSize.Height * 0.9;
+            };
+        if (loadFocus) sheet.Loaded += (_, _) => FocusFirst(sheet);
         KeepFocus(sheet);
         return sheet;
+    }
+
+    /// <summary>Keeps a container out of the tab order, so focus goes to what it holds.</summary>
+    public static T NoTab<T>(T control) where T : Control
+    {
+        control.Focusable = false;
+        if (control is InputElement input) input.IsTabStop = false;
+        return control;
     }
 
     internal static void KeepFocus(Control sheet)

@@ -178,8 +178,10 @@ public static class Ux
         return button;
     }
 
-    public static Button IconButton(string glyph, string name, string? testId, Action onClick)
+    public static Button IconButton(string glyph, string name, string? testId = null, Action? onClick = null,
+        Action? onTap = null)
     {
+        var click = onClick ?? onTap;
         var icon = new GarvoraIcon { Glyph = PosGlyphs.FromSegoe(glyph) };
         // A font size bound to the token; the target size is MinWidth/Height below.
         icon.Res(TextBlock.FontSizeProperty, "Pos.Size.Icon");
@@ -194,7 +196,7 @@ public static class Ux
         button.Res(TemplatedControl.ForegroundProperty, "Pos.TextSecondary");
         if (testId is not null) AutomationProperties.SetAutomationId(button, testId);
         AutomationProperties.SetName(button, name);
-        button.Click += (_, _) => onClick();
+        if (click is not null) button.Click += (_, _) => click();
         return button;
     }
 
