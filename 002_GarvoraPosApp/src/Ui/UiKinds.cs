@@ -40,3 +40,10 @@ public enum SheetPlacement
     Left = 1,
     Center = 2,
 }
+
+/// <summary>What a grouped part is to assistive technology.</summary>
+public enum AccessibilityRole
+{
+    Text = 0,
+    ListItem = 1,
+}

@@ -399,6 +399,18 @@ public static class Ux
         return group;
     }
 
+    /// <summary>A group that assistive technology reads as <paramref name="role"/>.</summary>
+    public static UserControl Group(string testId, Control content, AccessibilityRole role, string? name = null)
+    {
+        var group = Group(testId, content, name);
+        AutomationProperties.SetControlTypeOverride(group, role switch
+        {
+            AccessibilityRole.ListItem => Avalonia.Automation.Peers.AutomationControlType.ListItem,
+            _ => Avalonia.Automation.Peers.AutomationControlType.Text,
+        });
+        return group;
+    }
+
     public static StackPanel Row(params Control[] children)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal };
