@@ -52,7 +52,8 @@ public sealed partial class PosPrefs
     {
         lock (_gate)
         {
-            var node = (perAccount ? Scope : Root)[name];
+            // Заданное до входа (например, --location) лежит в корне и служит учётной записи, у которой своего нет.
+            var node = (perAccount ? Scope[name] : null) ?? Root[name];
             return node is null ? default : node.GetValue<T>();
         }
     }

@@ -30,6 +30,11 @@ public sealed class PosPrefsTests : IDisposable
         Prefs("own-1").ForgetAccount();
         Assert.Null(Prefs("own-1").ShiftLocationId);
         Assert.Equal("loc-9", Prefs("own-2").ShiftLocationId);
+
+        // Chosen before sign-in (--location): serves an account that has no choice of its own.
+        Prefs(null).ShiftLocationId = "loc-2";
+        Assert.Equal("loc-2", Prefs("own-1").ShiftLocationId);
+        Assert.Equal("loc-9", Prefs("own-2").ShiftLocationId);
     }
 }
 
