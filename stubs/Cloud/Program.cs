@@ -50,7 +50,7 @@ public static class CloudServer
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
-        StaffRoutes.Map(app, accounts, rpc);
+        StaffRoutes.Map(app, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

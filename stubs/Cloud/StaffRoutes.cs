@@ -8,14 +8,18 @@ namespace Garvora.CloudStub;
 
 internal static class StaffRoutes
 {
-    public static void Map(WebApplication app, Accounts accounts, RpcStore rpc)
+    public static void Map(WebApplication app, Accounts accounts, RpcStore rpc, JsonObject seed)
     {
-        // POST {ApiBase}/staff/pin {"pin": "1111"} → the staff member of the same owner with that PIN or badge.
+        // Staff badges (card number or badge barcode) from seed.json, by staff id.
+        var badges = seed["staff"]!.AsArray()
+            .Where(s => s?["badge"] is not null)
+            .ToDictionary(s => (string)s!["badge"]!, s => (string)s!["id"]!);
+        // POST {ApiBase}/staff/pin {"pin": "1111"} → the staff member of the same owner with that PIN or badge number.
         app.MapPost("/api/staff/pin", async (HttpRequest req) =>
         {
             if (accounts.Check(req) is null) return Results.Unauthorized();
             var pin = ((string?)(await AuthRoutes.Body(req))["pin"] ?? "").Trim();
-            var staff = accounts.Staff.FirstOrDefault(s => pin.Length > 0 && s.Pin == pin);
+            var staff = accounts.Staff.FirstOrDefault(s => pin.Length > 0 && (s.Pin == pin || badges.GetValueOrDefault(pin) == s.Id));
             return staff is null
                 ? Results.NotFound()
                 : Results.Json(new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name, ["role"] = staff.Role });

@@ -107,4 +107,14 @@ public sealed class OperatorTests : IAsyncLifetime
         Assert.Equal("st-2", _current.Value.Operator?.Sub);
         Assert.Null(_prefs.OperatorLock);
     }
+
+    [Fact]
+    public async Task ScannedBadgeSwitchesOperator()
+    {
+        var model = Model();
+        model.OpenSwitch();
+        await TypeAsync(model, "%B700100002?");
+        Assert.Equal("st-2", _current.Value.Operator?.Sub);
+        Assert.Null(model.Pad.Value.Request);
+    }
 }
