@@ -10,7 +10,7 @@ namespace Garvora.Sync;
 public sealed class CommandJournal
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly object _gate = new();
     private readonly string _path;
     private List<CommandRecord> _records;
     private SyncStatus _status = new();
@@ -57,16 +57,15 @@ public sealed class CommandJournal
     }
 
     /// <summary>Кладёт команду в очередь; повтор того же OperationId не добавляет вторую.</summary>
-    public async Task<CommandRecord> AppendAsync(string route, string body, string? operationId = null)
+    public Task<CommandRecord> AppendAsync(string route, string body, string? operationId = null)
     {
         CommandRecord record;
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var id = operationId ?? Guid.NewGuid().ToString("N");
             if (_records.FirstOrDefault(r => r.OperationId == id) is { } known)
             {
-                return known;
+                return Task.FromResult(known);
             }
             record = new CommandRecord
             {
@@ -82,67 +81,48 @@ public sealed class CommandJournal
             _records.Add(record);
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
-        return record;
+        return Task.FromResult(record);
     }
 
-    public async Task<IReadOnlyList<CommandRecord>> SnapshotAsync()
+    public Task<IReadOnlyList<CommandRecord>> SnapshotAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
-            return _records.ToList();
-        }
-        finally
-        {
-            _gate.Release();
+            return Task.FromResult<IReadOnlyList<CommandRecord>>(_records.ToList());
         }
     }
 
     /// <summary>Перечитывает файл (его мог переписать другой процесс той же кассы).</summary>
-    public async Task RefreshAsync()
+    public Task RefreshAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             _records = Load(_path);
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
+        return Task.CompletedTask;
     }
 
     /// <summary>Первая запись, ждущая отправки.</summary>
-    internal async Task<CommandRecord?> NextPendingAsync()
+    internal Task<CommandRecord?> NextPendingAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
-            return _records.FirstOrDefault(r => r.State == CommandState.Pending);
-        }
-        finally
-        {
-            _gate.Release();
+            return Task.FromResult(_records.FirstOrDefault(r => r.State == CommandState.Pending));
         }
     }
 
     /// <summary>Записывает исход отправки: принятая уходит из журнала, отказ и конфликт ждут человека,
     /// неудача связи остаётся в очереди (после <paramref name="quarantineAfter"/> попыток — в карантин).</summary>
-    internal async Task ApplyAsync(CommandRecord record, CommandOutcome outcome, int quarantineAfter)
+    internal Task ApplyAsync(CommandRecord record, CommandOutcome outcome, int quarantineAfter)
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var i = _records.FindIndex(r => r.OperationId == record.OperationId);
             if (i < 0)
             {
-                return;
+                return Task.CompletedTask;
             }
             var attempts = _records[i].Attempts + 1;
             switch (outcome.Result)
@@ -167,27 +147,23 @@ public sealed class CommandJournal
             }
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s with
         {
             Offline = outcome.Result == CommandResult.Offline,
             AuthRequired = outcome.Result == CommandResult.AuthRequired,
             LastAcceptedAt = outcome.Result == CommandResult.Accepted ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : s.LastAcceptedAt,
         });
+        return Task.CompletedTask;
     }
 
-    private async Task<bool> ChangeAsync(string operationId, Func<CommandRecord, bool> allowed, Func<CommandRecord, CommandRecord?> change)
+    private Task<bool> ChangeAsync(string operationId, Func<CommandRecord, bool> allowed, Func<CommandRecord, CommandRecord?> change)
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var i = _records.FindIndex(r => r.OperationId == operationId);
             if (i < 0 || !allowed(_records[i]))
             {
-                return false;
+                return Task.FromResult(false);
             }
             if (change(_records[i]) is { } next)
             {
@@ -199,12 +175,8 @@ public sealed class CommandJournal
             }
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
-        return true;
+        return Task.FromResult(true);
     }
 
     /// <summary>Отказ облака признан человеком: запись уходит из журнала.</summary>
@@ -229,17 +201,16 @@ public sealed class CommandJournal
 
     private void Publish(Func<SyncStatus, SyncStatus> change)
     {
-        List<CommandRecord> records;
-        lock (_records)
+        SyncStatus status;
+        lock (_gate)
         {
-            records = _records.ToList();
+            status = _status = change(_status) with
+            {
+                Waiting = _records.Count(r => r.State == CommandState.Pending),
+                Rejected = _records.Count(r => r.State == CommandState.Rejected),
+                Conflicts = _records.Count(r => r.State == CommandState.Conflict),
+            };
         }
-        _status = change(_status) with
-        {
-            Waiting = records.Count(r => r.State == CommandState.Pending),
-            Rejected = records.Count(r => r.State == CommandState.Rejected),
-            Conflicts = records.Count(r => r.State == CommandState.Conflict),
-        };
-        StatusChanged?.Invoke(_status);
+        StatusChanged?.Invoke(status);
     }
 }
