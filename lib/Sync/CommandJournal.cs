@@ -19,10 +19,16 @@ public sealed class CommandJournal
     {
         _path = path;
         _records = Load(path);
-        _status = _status with { Waiting = _records.Count(r => r.State == CommandState.Pending) };
+        _status = _status with { Waiting = _records.Count(r => r.State == CommandState.Pending && Mine(r)) };
     }
 
     public string Path => _path;
+
+    /// <summary>Владелец текущего входа: новые записи помечаются им, уходят только его записи (чужие ждут
+    /// своего входа). null — вход ещё не известен: в счёт идут все.</summary>
+    public string? Account { get; set; }
+
+    private bool Mine(CommandRecord r) => Account is null || r.Account is null || r.Account == Account;
 
     /// <summary>Подпись станции; если задана, каждая новая запись подписывается.</summary>
     public ICommandSigner? StationSigner { get; set; }
@@ -72,6 +78,7 @@ public sealed class CommandJournal
                 OperationId = id,
                 Route = route,
                 Body = body,
+                Account = Account,
                 CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             };
             if (StationSigner is { } signer)
@@ -109,7 +116,7 @@ public sealed class CommandJournal
     {
         lock (_gate)
         {
-            return Task.FromResult(_records.FirstOrDefault(r => r.State == CommandState.Pending));
+            return Task.FromResult(_records.FirstOrDefault(r => r.State == CommandState.Pending && Mine(r)));
         }
     }
 
@@ -206,7 +213,7 @@ public sealed class CommandJournal
         {
             status = _status = change(_status) with
             {
-                Waiting = _records.Count(r => r.State == CommandState.Pending),
+                Waiting = _records.Count(r => r.State == CommandState.Pending && Mine(r)),
                 Rejected = _records.Count(r => r.State == CommandState.Rejected),
                 Conflicts = _records.Count(r => r.State == CommandState.Conflict),
             };

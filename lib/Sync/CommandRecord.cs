@@ -23,6 +23,8 @@ public sealed record CommandRecord
     public CommandState State { get; init; }
     public int Attempts { get; init; }
     public string? Error { get; init; }
+    /// <summary>Владелец входа, под которым команда записана: уходит только под его входом.</summary>
+    public string? Account { get; init; }
     /// <summary>Подпись станции (автономный режим), если журнал её ставит.</summary>
     public string? Signature { get; init; }
 }

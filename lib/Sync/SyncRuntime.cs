@@ -50,20 +50,25 @@ public sealed class SyncRuntime : IDisposable
 
     public SyncStatus Status => Journal?.Status ?? new SyncStatus();
 
-    public Task StartAsync()
+    public async Task StartAsync()
     {
         if (Engine is null && Journal is not null)
         {
+            Journal.Account = await _view.OwnerIdAsync();
             Engine = new SyncEngine(Journal, _transports, _retry, _log);
             Engine.Start();
         }
-        return Task.CompletedTask;
     }
 
-    /// <summary>Вход сменился: без владельца (и не в режиме станции) очередь ждёт нового входа.</summary>
+    /// <summary>Вход сменился: уходят записи нового владельца; без владельца (и не в режиме станции) очередь
+    /// ждёт нового входа.</summary>
     public async Task OnIdentityChangedAsync()
     {
         var owner = await _view.OwnerIdAsync();
+        if (Journal is not null)
+        {
+            Journal.Account = owner;
+        }
         if (owner is null && !_view.StationMode)
         {
             Journal?.SetLink(Status.Offline, true);
