@@ -318,9 +318,7 @@ public sealed partial class PosSession : IAsyncDisposable
     public string DeviceId { get; }
 
     /// <summary>
-    /// Order matters. The copy port is bound before sync starts, identity before permissions, and
-    /// permissions before the sync identity change. A failed identity read leaves Me null and the
-    /// session keeps going.
+    /// Order matters. The copy port is bound before sync starts.
     /// </summary>
     public async Task StartLocalAsync()
     {
@@ -333,8 +331,9 @@ public sealed partial class PosSession : IAsyncDisposable
     }
 
     /// <summary>
-    /// The network part of the start, run in the background after the shell is shown: the order
-    /// feed, the signed-in staff member, role permissions, the sync identity and device logs.
+    /// The network part of the start, run in the background after the shell is shown. Order
+    /// matters: identity before permissions, and permissions before the sync identity change. A
+    /// failed identity read leaves Me null and the session keeps going.
     /// </summary>
     public async Task StartNetworkAsync()
     {
