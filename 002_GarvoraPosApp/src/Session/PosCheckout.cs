@@ -6,6 +6,7 @@ using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.Card;
 using Garvora.Pos.Host;
+using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;
 
 namespace Garvora.Pos.App.Session;
@@ -23,9 +24,12 @@ public sealed class PosCheckout : IPosCheckout
     {
         _shell = shell;
         var s = shell.Session;
+        var shifts = new CashShiftApi(s.Auth.Http, async ct => (await s.Auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => s.Auth.Sessions.CurrentIdTokenAsync(ct));
         Host = new CheckoutHost(new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http),
             new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
-            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)));
+            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)),
+            shifts.CurrentAsync);
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
         Host.State.Changed += ui =>

@@ -50,11 +50,14 @@ public sealed class CheckoutHost
     private readonly PosFiscalChannel _fiscal;
     private readonly CardChargeFlow _card;
     private readonly Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> _debtPolicy;
+    private readonly Func<string, CancellationToken, Task<CashShiftRecord?>>? _currentShift;
     private Func<Task>? _last;
 
     public CheckoutHost(OrderPaymentsApi payments, PosFiscalChannel fiscal, CardChargeFlow card,
-        Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> debtPolicy)
+        Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> debtPolicy,
+        Func<string, CancellationToken, Task<CashShiftRecord?>>? currentShift = null)
     {
+        _currentShift = currentShift;
         _payments = payments;
         _fiscal = fiscal;
         _card = card;
@@ -146,7 +149,7 @@ public sealed class CheckoutHost
             Applied = [.. s.GiftCard.Applied, new AppliedGiftCard(card.CardId, card.Code, card.Last4, minor, card.BalanceMinor - minor)],
         } });
         if (Math.Abs(due - amount) < 0.005)
-            await Run(() => PayAsync([], null));
+            await Run(() => PayAsync([], null, null));
     }
 
     /// <summary>Терминал для карты: есть мост, через который её можно провести.</summary>
@@ -185,10 +188,10 @@ public sealed class CheckoutHost
     /// <summary>Закрыть показанный итог.</summary>
     public void CloseResult() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
 
-    public Task ConfirmAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, c.Method, c.Method == "card")], c.Received));
+    public Task ConfirmAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, c.Method, c.Method == "card")], c.Received, c.ShiftId));
 
     /// <summary>Карта без терминала: кассир провёл её сам, терминал не спрашиваем.</summary>
-    public Task ConfirmManualCardAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, "card", false)], null));
+    public Task ConfirmManualCardAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, "card", false)], null, c.ShiftId));
 
     /// <summary>Раздельная оплата: наличные и карта через терминал; чаевые идут с картой, если она есть.</summary>
     public Task ConfirmMixedAsync(double tip, string? shiftId, string? cashierSub, PosMixedTender s)
@@ -197,10 +200,14 @@ public sealed class CheckoutHost
         var parts = new List<Part>();
         if (s.Cash > 0) parts.Add(new Part("cash", s.Cash, tipOnCard ? 0 : tip, 0, false));
         if (s.Card > 0) parts.Add(new Part("card", s.Card, tip, 0, true));
-        return Run(() => PayAsync(parts, null));
+        return Run(() => PayAsync(parts, null, shiftId));
     }
 
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
+
+    /// <summary>Открытые смены точки, на которые можно провести оплату.</summary>
+    public async Task<IReadOnlyList<CashShiftRecord>> LoadOpenShiftsAsync(string locationId) =>
+        _currentShift is not null && await _currentShift(locationId, default) is { IsOpen: true } shift ? [shift] : [];
 
     /// <summary>Раздел долга: журнал долгов точки и её правила лимита.</summary>
     public async Task DebtOpenAsync()
@@ -251,7 +258,7 @@ public sealed class CheckoutHost
             }
         }
         State.Update(s => s with { Debt = s.Debt with { Busy = true, Confirm = null, Error = null } });
-        await Run(() => PayAsync([new Part("debt", amount, tip, 0, false, guest)], null));
+        await Run(() => PayAsync([new Part("debt", amount, tip, 0, false, guest)], null, shiftId));
         State.Update(s => s with { Debt = s.Debt with { Busy = false } });
     }
 
@@ -270,7 +277,7 @@ public sealed class CheckoutHost
         return attempt();
     }
 
-    private async Task PayAsync(IReadOnlyList<Part> parts, double? received)
+    private async Task PayAsync(IReadOnlyList<Part> parts, double? received, string? shiftId)
     {
         if (State.Value.Paying is not { } p || State.Value.Progress is PaymentProgress.Sending) return;
         var order = p.Order;
@@ -285,6 +292,7 @@ public sealed class CheckoutHost
                 ["amount"] = part.Amount,
                 ["tip"] = part.Tip,
                 ["discount"] = part.Discount,
+                ["shiftId"] = shiftId,
             };
             if (part.Terminal)
             {

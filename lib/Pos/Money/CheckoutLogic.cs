@@ -16,7 +16,10 @@ public sealed record PayQuote(double Total, double OrderDiscount = 0, double Tax
 /// </summary>
 public sealed record PaySheetFigures(PayQuote? Quote, double BillLine, double Tip, double CashDiscount, bool DiscountApplied, double Payable);
 
-/// <summary>Правила листа оплаты без экрана: суммы, чаевые, можно ли подтверждать.</summary>
+/// <summary>Что показать про смену на листе оплаты.</summary>
+public enum ShiftSectionKind { Loading, Required, NoneOpenWarning, AutoSelected, Picker }
+
+/// <summary>Правила листа оплаты без экрана: суммы, чаевые, смена, можно ли подтверждать.</summary>
 public static class CheckoutLogic
 {
     /// <summary>Чипы чаевых, 0 — без чаевых.</summary>
@@ -51,6 +54,28 @@ public static class CheckoutLogic
         !payBlocked && !submitted && (method != "cash" || tender.Enough);
 
     public static string PlainAmount(double v) => CashTender.PlainAmount(v);
+
+    /// <summary>Смена по умолчанию: единственная открытая, или из нескольких — смена этого кассира; иначе выбирает кассир.</summary>
+    public static string InitialShift(IReadOnlyList<CashShiftRecord>? shifts, string? sub) =>
+        shifts switch
+        {
+            null or [] => "",
+            [var only] => only.Id,
+            _ => shifts.FirstOrDefault(s => sub is not null && s.Cashier.Sub == sub)?.Id ?? "",
+        };
+
+    /// <summary>Оплата закрыта, пока смена нужна, а открытая смена не выбрана (или ещё грузятся).</summary>
+    public static bool PayBlocked(bool requireShift, IReadOnlyList<CashShiftRecord>? shifts, string shiftId) =>
+        requireShift && (shifts is null || !shifts.Any(s => s.Id == shiftId && s.IsOpen));
+
+    public static ShiftSectionKind ShiftSection(IReadOnlyList<CashShiftRecord>? shifts, bool requireOpenShift) =>
+        shifts switch
+        {
+            null => ShiftSectionKind.Loading,
+            [] => requireOpenShift ? ShiftSectionKind.Required : ShiftSectionKind.NoneOpenWarning,
+            [_] => ShiftSectionKind.AutoSelected,
+            _ => ShiftSectionKind.Picker,
+        };
 
     /// <summary>Быстрая сумма выбрана, когда в поле ровно она.</summary>
     public static bool QuickSelected(string? text, double amount) =>
