@@ -55,6 +55,7 @@ public static class CloudServer
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
+        ReceiptSendRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

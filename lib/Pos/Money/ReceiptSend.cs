@@ -103,6 +103,9 @@ public static class ReceiptSendRules
         return v.Length <= 5 ? v : v[..2] + new string('•', v.Length - 6) + v[^4..^2] + "-" + v[^2..];
     }
 
+    /// <summary>Копию можно отправить, когда чек записан в реестре (есть id и номер).</summary>
+    public static bool Sendable(Receipt? receipt) => receipt is { Id.Length: > 0, Number: > 0 };
+
     /// <summary>Имя канала в запросе.</summary>
     public static string Wire(ReceiptSendChannel channel) => channel switch
     {
@@ -114,4 +117,72 @@ public static class ReceiptSendRules
     /// <summary>Ключ операции: повтор той же отправки (тот же номер попытки) сервер не шлёт второй раз.</summary>
     public static string OpId(string receiptId, ReceiptSendChannel channel, string value, int attempt) =>
         $"receipt-send:{receiptId}:{Wire(channel)}:{value}:{attempt.ToString(CultureInfo.InvariantCulture)}";
+}
+
+/// <summary>Ответ на отправку: сколько раз отправлено по каналу, кому (маской) и ссылка на чек, если она есть.</summary>
+public sealed record ReceiptSendResult(int Sent, string? ToMasked, string? Link);
+
+/// <summary>
+/// Отправка копии чека через облако ({ApiBase}/receipt-send): e-mail, SMS или только ссылка. Ключ операции не даёт
+/// отправить одну и ту же копию дважды. Отказ облака — <see cref="ReceiptSendFailure"/> с причиной.
+/// </summary>
+public sealed class ReceiptSendClient(MoneyPost post)
+{
+    public async Task<ReceiptSendResult> SendAsync(string locationId, string receiptId, ReceiptSendChannel channel, string? to,
+        string locale, string? opId, bool smsAllowed, CancellationToken ct)
+    {
+        if (channel == ReceiptSendChannel.Sms && !smsAllowed) throw new ReceiptSendFailure(ReceiptSendError.Failed);
+        JsonNode? answer;
+        try
+        {
+            answer = await post.PostAsync("/receipt-send", new JsonObject
+            {
+                ["locationId"] = locationId, ["receiptId"] = receiptId, ["channel"] = ReceiptSendRules.Wire(channel),
+                ["to"] = to, ["locale"] = locale, ["opId"] = opId, ["max"] = ReceiptSendRules.SendMax(channel),
+            }, ct);
+        }
+        catch (HttpRequestException e)
+        {
+            throw new ReceiptSendFailure(e.StatusCode switch
+            {
+                System.Net.HttpStatusCode.NotFound => ReceiptSendError.NotFound,
+                System.Net.HttpStatusCode.TooManyRequests => ReceiptSendError.Limit,
+                null => ReceiptSendError.Offline,
+                _ => ReceiptSendError.Failed,
+            });
+        }
+        return new ReceiptSendResult((int?)answer?["sent"] ?? 1, (string?)answer?["toMasked"], (string?)answer?["link"]);
+    }
+}
+
+/// <summary>Чек покупателю после продажи: через ОФД (контакт ушёл в фискальный чек) или копией из реестра.</summary>
+public static class ReceiptSendDelivery
+{
+    /// <param name="findReceipt">Продажа заказа в реестре; чек может дойти не сразу — ищем ещё дважды.</param>
+    /// <param name="delay">Пауза между поисками; null — две секунды.</param>
+    public static async Task<ReceiptDelivery> AfterSaleAsync(ReceiptContact contact, bool ofd, bool smsAvailable,
+        Func<CancellationToken, Task<Receipt?>> findReceipt, ReceiptSendClient client, string locale,
+        Func<TimeSpan, CancellationToken, Task>? delay, CancellationToken ct)
+    {
+        if (ofd) return new ReceiptDelivery.Ofd(ReceiptSendRules.Mask(contact));
+        var channel = contact.Kind == ReceiptContactKind.Email ? ReceiptSendChannel.Email : ReceiptSendChannel.Sms;
+        if (channel == ReceiptSendChannel.Sms && !smsAvailable) return new ReceiptDelivery.Failed(ReceiptSendError.Failed);
+        Receipt? receipt = null;
+        for (var attempt = 0; attempt < 3 && !ReceiptSendRules.Sendable(receipt); attempt++)
+        {
+            if (attempt > 0) await (delay ?? Task.Delay)(TimeSpan.FromSeconds(2), ct);
+            receipt = await findReceipt(ct);
+        }
+        if (receipt is null || !ReceiptSendRules.Sendable(receipt)) return new ReceiptDelivery.Failed(ReceiptSendError.NotFound);
+        try
+        {
+            var sent = await client.SendAsync(receipt.LocationId, receipt.Id, channel, contact.Value, locale,
+                ReceiptSendRules.OpId(receipt.Id, channel, contact.Value, 0), smsAvailable, ct);
+            return new ReceiptDelivery.Sent(sent.ToMasked ?? ReceiptSendRules.Mask(contact));
+        }
+        catch (ReceiptSendFailure f)
+        {
+            return new ReceiptDelivery.Failed(f.Reason);
+        }
+    }
 }
