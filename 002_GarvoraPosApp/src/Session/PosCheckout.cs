@@ -29,7 +29,7 @@ public sealed class PosCheckout : IPosCheckout
         Host = new CheckoutHost(new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http),
             new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
             (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)),
-            shifts.CurrentAsync);
+            shifts.CurrentAsync, s.ReceiptContact);
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
         Host.State.Changed += ui =>

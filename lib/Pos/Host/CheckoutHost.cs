@@ -51,12 +51,14 @@ public sealed class CheckoutHost
     private readonly CardChargeFlow _card;
     private readonly Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> _debtPolicy;
     private readonly Func<string, CancellationToken, Task<CashShiftRecord?>>? _currentShift;
+    private readonly ReceiptContactArms? _contacts;
     private Func<Task>? _last;
 
     public CheckoutHost(OrderPaymentsApi payments, PosFiscalChannel fiscal, CardChargeFlow card,
         Func<string, CancellationToken, Task<(long? LimitMinor, bool CanApprove)>> debtPolicy,
-        Func<string, CancellationToken, Task<CashShiftRecord?>>? currentShift = null)
+        Func<string, CancellationToken, Task<CashShiftRecord?>>? currentShift = null, ReceiptContactArms? contacts = null)
     {
+        _contacts = contacts;
         _currentShift = currentShift;
         _payments = payments;
         _fiscal = fiscal;
@@ -336,7 +338,15 @@ public sealed class CheckoutHost
             ["total"] = total,
             ["payments"] = payments.DeepClone(),
         };
+        // Контакт покупателя (Россия) идёт в чек: его пришлёт ОФД.
+        var arm = _contacts?.ForFiscal(order.OrderId);
+        if (arm is { Contact: { } contact })
+        {
+            receipt["customerContact"] = contact.Value;
+            receipt["paperless"] = arm.Paperless;
+        }
         var fiscal = await _fiscal.SaleAsync(order.LocationId, receipt, default);
+        if (fiscal.Ok && arm is not null) _contacts!.MarkStamped(order.OrderId);
         var fiscalText = fiscal.Ok
             ? (Ru ? $"Чек ККТ № {fiscal.Number}" : $"Fiscal receipt No. {fiscal.Number}")
             : (Ru ? "Чек ККТ не пробит: " : "Fiscal receipt not printed: ") + fiscal.Error;

@@ -186,3 +186,46 @@ public static class ReceiptSendDelivery
         }
     }
 }
+
+/// <summary>Взведённый контакт заказа: контакт, Россия ли, без бумаги, ушёл ли в фискальный чек.</summary>
+public sealed record ArmedContact(ReceiptContact? Contact, bool Ru, bool Paperless, bool Stamped);
+
+/// <summary>
+/// Контакты покупателя, взведённые на листе оплаты, по заказу: в России контакт уходит в фискальный чек (чек присылает
+/// ОФД, без бумаги — если выбрано и ККТ умеет); пробитый с контактом чек помечается, и копию уже не шлём.
+/// </summary>
+public sealed class ReceiptContactArms
+{
+    private readonly Dictionary<string, ArmedContact> _arms = new(StringComparer.Ordinal);
+    private readonly object _gate = new();
+
+    /// <summary>Контакт для заказа (null — очистить взведённый).</summary>
+    public void Arm(string orderId, ReceiptContact? contact, bool ru, bool paperless)
+    {
+        lock (_gate) _arms[orderId] = new ArmedContact(contact, ru, paperless && contact is not null, false);
+    }
+
+    public void Disarm(string orderId)
+    {
+        lock (_gate) _arms.Remove(orderId);
+    }
+
+    /// <summary>Контакт, который надо положить в фискальный чек заказа; null — нечего.</summary>
+    public ArmedContact? ForFiscal(string orderId)
+    {
+        lock (_gate) return _arms.TryGetValue(orderId, out var a) && a is { Ru: true, Contact: not null } ? a : null;
+    }
+
+    /// <summary>Чек заказа пробит с контактом.</summary>
+    public void MarkStamped(string orderId)
+    {
+        lock (_gate)
+            if (_arms.TryGetValue(orderId, out var a)) _arms[orderId] = a with { Stamped = true };
+    }
+
+    /// <summary>Контакт заказа ушёл в фискальный чек — чек пришлёт ОФД.</summary>
+    public bool Stamped(string orderId)
+    {
+        lock (_gate) return _arms.TryGetValue(orderId, out var a) && a.Stamped;
+    }
+}
