@@ -85,8 +85,101 @@ public sealed class CheckoutHost
         return (quote ?? new PayQuote(p.Order.TotalAmount)) with { CashRounding = PosCashRounding.Of(due, rule) };
     }
 
-    /// <summary>Сколько уже списано с подарочных карт в счёт этого заказа.</summary>
-    private double GiftApplied() => State.Value.GiftCard.Applied.Sum(a => a.AppliedMinor) / 100d;
+    /// <summary>Сколько уже списано с подарочных карт и корпоративного счёта в счёт этого заказа.</summary>
+    private double GiftApplied() =>
+        (State.Value.GiftCard.Applied.Sum(a => a.AppliedMinor) + (State.Value.Corporate.Applied?.RedeemedMinor ?? 0)) / 100d;
+
+    private bool _corporateAvailable;
+
+    /// <summary>У владельца заведены корпоративные счета (журнал счетов не пуст).</summary>
+    public bool CorporateAvailable() => _corporateAvailable;
+
+    /// <summary>Списание с корпоративного счёта в счёт открытого заказа; null — не списывали.</summary>
+    public CorporateApplied? CorporateApplied() => State.Value.Corporate.Applied;
+
+    private async Task WarmCorporateAsync()
+    {
+        try
+        {
+            var any = (await _payments.JournalAsync(CorporateJournal, default)).Count > 0;
+            if (any == _corporateAvailable) return;
+            _corporateAvailable = any;
+            State.Update(s => s);
+        }
+        catch (HttpRequestException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Корпоративный счёт по коду сотрудника: остаток по журналу счетов, дневной лимит — по сегодняшним списаниям.
+    /// </summary>
+    public async Task CorporateLookupAsync(string code, double tip)
+    {
+        if (State.Value.Paying is not { } p) return;
+        State.Update(s => s with { Corporate = s.Corporate with { Busy = true, Error = null, Preview = null, Suggested = null } });
+        try
+        {
+            var records = (await _payments.JournalAsync(CorporateJournal, default)).Where(r => (string?)r["code"] == code).ToList();
+            if (records.FirstOrDefault(r => r["employeeName"] is not null) is not { } account)
+            {
+                State.Update(s => s with { Corporate = s.Corporate with { Busy = false, Error = Ru ? "Счёт не найден." : "Account not found." } });
+                return;
+            }
+            var balance = records.Sum(r => (long?)r["amountMinor"] ?? 0);
+            var postpaid = (bool?)account["postpaid"] ?? false;
+            var today = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var spentToday = -records.Where(r => (string?)r["day"] == today).Sum(r => Math.Min(0, (long?)r["amountMinor"] ?? 0));
+            var spendable = (long?)account["dailyLimitMinor"] is long limit ? Math.Max(0, limit - spentToday) : long.MaxValue;
+            if (!postpaid) spendable = Math.Min(spendable, Math.Max(0, balance));
+            if (spendable == long.MaxValue) spendable = (long)Math.Round(Figures(p, "corporate", tip).Payable * 100);
+            var preview = new CorporatePreview((string?)account["accountId"] ?? code, code, (string?)account["employeeName"] ?? "",
+                (string?)account["clientName"], balance, spendable, postpaid);
+            var due = Figures(p, "corporate", tip).Payable;
+            State.Update(s => s with { Corporate = s.Corporate with
+            {
+                Busy = false, Preview = preview, Suggested = Math.Min(spendable / 100d, due),
+                Error = spendable <= 0 ? (Ru ? "Сегодня по счёту больше нельзя." : "Nothing left to spend today.") : null,
+            } });
+        }
+        catch (HttpRequestException e)
+        {
+            State.Update(s => s with { Corporate = s.Corporate with { Busy = false, Error = e.Message } });
+        }
+    }
+
+    /// <summary>Списывает с корпоративного счёта (не больше доступного сегодня и суммы к оплате); покрыло всё — заказ оплачен.</summary>
+    public async Task CorporateApplyAsync(double amount, double tip)
+    {
+        if (State.Value is not { Paying: { } p, Corporate.Preview: { } acc, Corporate.Applied: null }) return;
+        var due = Figures(p, "corporate", tip).Payable;
+        var minor = (long)Math.Round(amount * 100, MidpointRounding.AwayFromZero);
+        if (minor > acc.SpendableMinor || amount > due + 0.005)
+        {
+            State.Update(s => s with { Corporate = s.Corporate with { Error = Ru ? "Больше доступного по счёту или суммы к оплате." : "More than the account allows or the amount due." } });
+            return;
+        }
+        State.Update(s => s with { Corporate = s.Corporate with { Busy = true, Error = null } });
+        try
+        {
+            await _payments.AppendAsync(CorporateJournal, new JsonObject
+            {
+                ["code"] = acc.Code, ["accountId"] = acc.AccountId, ["amountMinor"] = -minor, ["orderId"] = p.Order.OrderId,
+                ["day"] = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            }, default);
+        }
+        catch (HttpRequestException e)
+        {
+            State.Update(s => s with { Corporate = s.Corporate with { Busy = false, Error = e.Message } });
+            return;
+        }
+        State.Update(s => s with { Corporate = s.Corporate with
+        {
+            Busy = false, Preview = null, Suggested = null, Applied = new CorporateApplied(acc.AccountId, acc.Code, acc.EmployeeName, acc.ClientName, minor),
+        } });
+        if (Math.Abs(due - amount) < 0.005)
+            await Run(() => PayAsync([], null, null));
+    }
 
     /// <summary>Подарочная карта по коду: остаток — по журналу карт в облаке (пополнения плюсом, списания минусом).</summary>
     public async Task GiftCardLookupAsync(string code, double tip)
@@ -171,18 +264,27 @@ public sealed class CheckoutHost
         _rounding = rounding;
         _last = null;
         State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1 };
+        if (!paying.Offline) _ = WarmCorporateAsync();
     }
 
     /// <summary>Кассир закрыл лист, не оплатив: списанное с подарочных карт возвращается на них.</summary>
     public void Dismiss()
     {
-        var (applied, orderId) = (State.Value.GiftCard.Applied, State.Value.Paying?.Order.OrderId);
+        var (applied, corp, orderId) = (State.Value.GiftCard.Applied, State.Value.Corporate.Applied, State.Value.Paying?.Order.OrderId);
         State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
         foreach (var gift in applied)
         {
             _ = _payments.AppendAsync(GiftJournal, new JsonObject
             {
                 ["code"] = gift.Code, ["cardId"] = gift.CardId, ["last4"] = gift.Last4, ["amountMinor"] = gift.AppliedMinor, ["orderId"] = orderId, ["reason"] = "dismissed",
+            }, default);
+        }
+        if (corp is not null)
+        {
+            _ = _payments.AppendAsync(CorporateJournal, new JsonObject
+            {
+                ["code"] = corp.Code, ["accountId"] = corp.AccountId, ["amountMinor"] = corp.RedeemedMinor, ["orderId"] = orderId,
+                ["day"] = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["reason"] = "dismissed",
             }, default);
         }
     }
@@ -328,6 +430,8 @@ public sealed class CheckoutHost
 
         foreach (var gift in State.Value.GiftCard.Applied)
             payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId });
+        if (State.Value.Corporate.Applied is { } corp)
+            payments.Add(new JsonObject { ["method"] = "corporate", ["amount"] = corp.RedeemedMinor / 100d, ["accountId"] = corp.AccountId });
         var total = CashTender.Round2(parts.Sum(x => x.Amount) + GiftApplied());
         var tip = CashTender.Round2(parts.Sum(x => x.Tip));
         var receipt = new JsonObject
@@ -373,8 +477,10 @@ public sealed class CheckoutHost
         {
             recorded = false;
         }
-        var method = parts.Count == 1 && State.Value.GiftCard.Applied.Count == 0 ? parts[0].Method
-            : parts.Count == 0 ? "giftcard" : "mixed";
+        var stored = State.Value.GiftCard.Applied.Count + (State.Value.Corporate.Applied is null ? 0 : 1);
+        var method = parts.Count == 1 && stored == 0 ? parts[0].Method
+            : parts.Count == 0 && stored == 1 ? (State.Value.Corporate.Applied is null ? "giftcard" : "corporate")
+            : "mixed";
         var change = received is double r && method == "cash" ? Math.Max(0, CashTender.Round2(r - total)) : 0;
         State.Update(s => s with
         {
@@ -389,6 +495,7 @@ public sealed class CheckoutHost
     private static string DebtJournal(string locationId) => "debts-" + locationId;
 
     private const string GiftJournal = "giftcards";
+    private const string CorporateJournal = "corporate-accounts";
 
     private static string Money(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 }

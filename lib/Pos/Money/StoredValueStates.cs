@@ -16,11 +16,25 @@ public sealed record GiftCardUiState
     public string? Error { get; init; }
 }
 
+/// <summary>
+/// Найденный корпоративный счёт сотрудника: кто, чья компания, остаток (копейки; у постоплатного не показывается) и
+/// сколько можно потратить сегодня (остаток и дневной лимит).
+/// </summary>
+public sealed record CorporatePreview(string AccountId, string Code, string EmployeeName, string? ClientName, long BalanceMinor,
+    long SpendableMinor, bool Postpaid);
+
+/// <summary>Списание с корпоративного счёта в счёт заказа.</summary>
+public sealed record CorporateApplied(string AccountId, string Code, string EmployeeName, string? ClientName, long RedeemedMinor);
+
 /// <summary>Раздел корпоративного счёта листа оплаты.</summary>
 public sealed record CorporateUiState
 {
     public bool Busy { get; init; }
     public string? Error { get; init; }
+    public CorporatePreview? Preview { get; init; }
+    /// <summary>Сколько предложить списать: меньшее из доступного сегодня и суммы к оплате.</summary>
+    public double? Suggested { get; init; }
+    public CorporateApplied? Applied { get; init; }
 }
 
 /// <summary>Возврат на карты и счета: сколько знаков после запятой у валюты.</summary>
