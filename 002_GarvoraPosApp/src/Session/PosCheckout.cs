@@ -32,18 +32,7 @@ public sealed class PosCheckout : IPosCheckout
             shifts.CurrentAsync, s.ReceiptContact);
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
-        Host.State.Changed += ui =>
-        {
-            // A settled order goes back to taking as handed over; the screen starts a new ticket.
-            if (ui.Progress is PaymentProgress.Done && _paying is { } paid)
-            {
-                _paying = null;
-                shell.Taking?.HandOverAfterPay(paid);
-            }
-        };
     }
-
-    OrderSummary? _paying;
 
     public CheckoutHost Host { get; }
     public PosSession Session => _shell.Session;
@@ -88,7 +77,7 @@ public sealed class PosCheckout : IPosCheckout
         if (Host.State.Value.Paying != null) Host.Dismiss();
     }
 
-    /// <summary>Принять оплату за счёт по его id (счета зала и онлайн-заказов).</summary>
+    /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате.</summary>
     public void HandOverAfterPay(string orderId, string domainFolder)
     {
         if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is { } order)
@@ -116,7 +105,6 @@ public sealed class PosCheckout : IPosCheckout
     {
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
-        _paying = order;
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
             location?.CashDiscountPercent ?? 0, !Session.CloudReachable()));
     }
