@@ -1,3 +1,5 @@
+using Garvora.Auth.Canon;
+
 namespace Garvora.Orders.Pay;
 
 /// <summary>Ход оплаты заказа после подтверждения: отправка, отказ (с текстом) или оплачено.</summary>
@@ -10,8 +12,9 @@ public abstract record PaymentProgress
     /// <summary>
     /// Оплачено. <see cref="FiscalText"/> — строка о фискальном чеке (null — чек не пробивался);
     /// <see cref="FiscalOk"/>: true — пробит, false — ошибка ККТ, null — пропущен. <see cref="ReceiptRecorded"/>:
-    /// false — облако оплату не записало.
+    /// false — облако оплату не записало. <see cref="Canon"/> — что облако подтвердило (null — ответа ещё нет: без
+    /// связи или запись не дошла).
     /// </summary>
     public sealed record Done(double Total, double Tip, string Method, string? FiscalText = null, bool? FiscalOk = null,
-        bool? ReceiptRecorded = null) : PaymentProgress;
+        bool? ReceiptRecorded = null, CanonOutcome? Canon = null) : PaymentProgress;
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Garvora.Auth.Canon;
 using Garvora.Core.Models;
 using Garvora.Device;
 using Garvora.Orders.Pay;
@@ -456,10 +457,12 @@ public sealed class CheckoutHost
             : (Ru ? "Чек ККТ не пробит: " : "Fiscal receipt not printed: ") + fiscal.Error;
 
         bool recorded;
+        CanonOutcome? canon = null;
         try
         {
             var fiscalJson = fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null;
-            await _payments.PayAsync(order.LocationId, order.OrderId, payments, fiscalJson, default);
+            var saved = await _payments.PayAsync(order.LocationId, order.OrderId, payments, fiscalJson, default);
+            canon = saved.Status == "paid" ? CanonOutcome.Done : CanonOutcome.Unverified;
             foreach (var part in parts.Where(x => x.Guest is not null))
             {
                 await _payments.AppendAsync(DebtJournal(order.LocationId), new JsonObject
@@ -485,7 +488,7 @@ public sealed class CheckoutHost
         State.Update(s => s with
         {
             Paying = null,
-            Progress = new PaymentProgress.Done(total, tip, method, fiscalText, fiscal.Ok, recorded),
+            Progress = new PaymentProgress.Done(total, tip, method, fiscalText, fiscal.Ok, recorded, canon),
             ResultCurrency = p.Currency,
             ResultChange = change,
             ResultOffline = p.Offline,

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
+using Garvora.Auth.Canon;
 using Garvora.BridgeStandIn;
 using Garvora.CloudStub;
 using Garvora.Core.Models;
@@ -157,6 +158,7 @@ public sealed class CheckoutTests : IAsyncLifetime
         var done = Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress);
         Assert.True(done.FiscalOk);
         Assert.True(done.ReceiptRecorded);
+        Assert.Equal(CanonOutcome.Done, done.Canon);
         Assert.Equal(642.6, _host.State.Value.ResultChange);
 
         var stored = await StoredAsync(order.OrderId);
