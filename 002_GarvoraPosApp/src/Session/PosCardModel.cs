@@ -4,7 +4,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garvora.Device;
 using Garvora.Device.Bridge;
+using System.Text.Json.Nodes;
 using Garvora.Pos.App.Session;
+using Garvora.Pos.Host;
 using Garvora.Print.Bridge;
 
 namespace Garvora.Pos.Card;
@@ -18,10 +20,12 @@ public sealed class PosCardModel
     readonly PosBridge _bridge;
     (CardChargeRequest Request, ICardChargeOwner Owner)? _last;
 
-    public PosCardModel(PosBridge bridge, string journalPath)
+    public PosCardModel(PosBridge bridge, string journalPath, OrderPaymentsApi payments)
     {
         _bridge = bridge;
         Flow = new CardChargeFlow(bridge, journalPath);
+        // Разбор прошлого запуска: кассир подтвердил списание — оплата записывается на заказ, запись журнала закрывается.
+        Flow.RecoveredPaid += entry => _ = RecordRecoveredAsync(payments, entry);
         // Терминал перечитывается, когда мост появился или сменилась привязка.
         bridge.Pair.Changed += _ => _ = RefreshTerminalAsync();
         bridge.LocalPort.Changed += _ => _ = RefreshTerminalAsync();
@@ -73,6 +77,27 @@ public sealed class PosCardModel
         if (await owner.ApprovedAsync(request, approved.Payment.OpId, approved.Payment, ReaderTip.None))
             Flow.Recorded(approved.Payment.OpId);
         Flow.Reset();
+    }
+
+    async Task RecordRecoveredAsync(OrderPaymentsApi payments, PosChargeJournalEntry entry)
+    {
+        try
+        {
+            var paid = new JsonObject
+            {
+                ["method"] = "card",
+                ["amount"] = entry.AmountMinor / 100d,
+                ["card"] = new CardTerminalPayment(entry.OpId, entry.AuthCode ?? "", entry.AmountMinor, "").ToJson(),
+                ["recovered"] = true,
+            };
+            await payments.PayAsync(entry.LocationId, entry.OrderId, new JsonArray(paid), null, CancellationToken.None);
+            Flow.Recorded(entry.OpId);
+            Flow.RecoveryDismissApproved();
+        }
+        catch (System.Net.Http.HttpRequestException)
+        {
+            // Запись остаётся «одобрено, не записано» — разбор покажет её снова.
+        }
     }
 
     async Task RefreshTerminalAsync()

@@ -1,5 +1,6 @@
 using System.IO;
 using Garvora.Pos.Card;
+using Garvora.Pos.Host;
 
 namespace Garvora.Pos.App.Session;
 
@@ -8,5 +9,6 @@ public sealed partial class PosModels
 {
     PosCardModel? _card;
 
-    public PosCardModel Card => _card ??= new PosCardModel(Session.Bridge, Path.Combine(Session.DataRoot, "card-charges.json"));
+    public PosCardModel Card => _card ??= new PosCardModel(Session.Bridge, Path.Combine(Session.DataRoot, "card-charges.json"),
+        new OrderPaymentsApi(Session.Auth.Sessions, Session.Auth.Http));
 }
