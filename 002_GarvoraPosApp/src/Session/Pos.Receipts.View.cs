@@ -1,0 +1,126 @@
+using System.Text.Json.Nodes;
+using Garvora.Orders.Bill;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.NetworkReturn;
+using Garvora.Pos.Money.StoreCredit;
+using Garvora.Pos.Paper;
+using Garvora.Pos.Print;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>Что экран чеков берёт у модели сверх списка и возврата: фильтр, депозит магазина, возврат из другой
+/// точки, бонусы по чеку, печать копии и последнего чека.</summary>
+public sealed partial class PosReceiptsModel
+{
+    /// <summary>Фильтр истории; живёт в модели, чтобы пережить повторное открытие листа.</summary>
+    public ReceiptFilter Filter { get; set; } = new();
+
+    /// <summary>Подтверждение (заголовок, текст, кнопка «да»); ставит экран.</summary>
+    public Func<string, string, string, Task<bool>>? AskConfirm { get; set; }
+
+    /// <summary>Показ выданного депозита (код, сумма, ушёл ли на e-mail); ставит экран.</summary>
+    public Func<string, string, bool, Task>? ShowCreditIssued { get; set; }
+
+    /// <summary>Лист открыт командой «возврат на депозит»: форма возврата сразу выбирает депозит.</summary>
+    public bool CreditIntent { get; set; }
+
+    public PosStoreCreditTexts CreditTexts => PosStoreCreditTexts.ForLocale(_session.Locale);
+
+    public string CreditHint => CreditTexts.Hint;
+
+    /// <summary>Почему депозит для этого чека недоступен; null — доступен.</summary>
+    public StoreCreditBlock? CreditBlock(Receipt target) => PosStoreCredit.Block(
+        LocationId is { } loc && _session.TakingSettings.StoreCreditRefundOf(loc), _session.CloudReachable(), target);
+
+    /// <summary>Точка продажи, когда возвращают чек другой точки; null — чек своей точки.</summary>
+    public NetworkOrigin? NetworkOrigin { get; private set; }
+
+    public PosNetworkReturnTexts NetworkTexts => PosNetworkReturnTexts.ForLocale(_session.Locale);
+
+    public string? NetworkBlockText(Receipt target, ReceiptPayMethod method) =>
+        NetworkOrigin is { } origin ? PosNetworkReturn.BlockText(NetworkTexts, origin, target, method) : null;
+
+    /// <summary>Чеки, по которым считаются остатки возврата: загруженный список (в нём и возвраты этого чека).</summary>
+    public IReadOnlyList<Receipt> RefundBasis(Receipt target) => S.Receipts ?? [target];
+
+    /// <summary>Бонусы можно начислить по продаже, по которой их ещё не начисляли.</summary>
+    public bool CanClaimLoyalty(Receipt r) => r.Type == "sale" && r.Total > 0 && r.LoyaltyPhone is null;
+
+    /// <summary>Телефон гостя из ввода: 10–15 цифр (ведущий «+» и разделители допустимы); null — не телефон.</summary>
+    public string? LoyaltyClaimPhone(Receipt r, string text)
+    {
+        if (!CanClaimLoyalty(r)) return null;
+        var t = text.Trim();
+        if (t.Any(c => !char.IsDigit(c) && c is not ('+' or ' ' or '-' or '(' or ')'))) return null;
+        var digits = new string(t.Where(char.IsDigit).ToArray());
+        return digits.Length is >= 10 and <= 15 ? "+" + digits : null;
+    }
+
+    /// <summary>Начисление бонусов по чеку на телефон гостя: запись в реестр чеков, затем список заново.</summary>
+    public async Task ClaimLoyaltyAsync(Receipt r, string text)
+    {
+        var loc = LocationId;
+        if (loc == null || S.Busy || LoyaltyClaimPhone(r, text) is not { } phone) return;
+        S = S with { Busy = true, Error = null, Message = null };
+        try
+        {
+            var reply = await _session.ReceiptCommands.SendAsync(Guid.NewGuid().ToString("N"), new JsonObject
+            {
+                ["op"] = "loyalty-claim",
+                ["locationId"] = loc,
+                ["receiptId"] = r.Id,
+                ["phone"] = phone,
+            }, _session.Life);
+            S = S with { Busy = false, Error = reply is null ? PosAppStrings.PosSaveError : null };
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _session.Log.Warn("receipts", "бонусы по чеку", e);
+            S = S with { Busy = false, Error = PosAppStrings.PosSaveError };
+        }
+        await ReloadAsync(loc);
+    }
+
+    /// <summary>Копия чека на чековый принтер; итог — во всплывающей строке.</summary>
+    public async Task PrintCopyAsync(Receipt r)
+    {
+        var texts = _session.PrecheckText();
+        var outcome = await _session.SlipPrinter.PrintAsync(r.LocationId is { Length: > 0 } l ? l : LocationId,
+            ReceiptPaper.Of(r, Currency, texts, true), SlipPrinter.NewOpId(), texts, _session.Life);
+        _session.ShowFlash(outcome switch
+        {
+            PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),
+            PrecheckOutcome.Queued => PosAppStrings.BillPrintQueued,
+            PrecheckOutcome.Fiscal => PosAppStrings.BillPrintedOnRegister,
+            _ => PosAppStrings.BillPrintedOk,
+        });
+    }
+
+    /// <summary>Последняя продажа открытой смены (без смены — последняя продажа точки); null — продаж нет.</summary>
+    public async Task<Receipt?> LastOfShiftAsync()
+    {
+        var loc = LocationId;
+        if (loc == null) return null;
+        var sales = (await _session.Controller.LoadReceiptsAsync(loc, _session.Life)).Where(r => r.Type == "sale").ToList();
+        var shiftId = _shift.State.Value.Current is { IsOpen: true } open ? open.Id : null;
+        return sales.FirstOrDefault(r => shiftId != null && r.ShiftId == shiftId) ?? sales.FirstOrDefault();
+    }
+
+    /// <summary>Печать последнего чека.</summary>
+    public async Task PrintLastAsync()
+    {
+        try
+        {
+            if (await LastOfShiftAsync() is { } last)
+                await PrintCopyAsync(last);
+            else
+                _session.ShowFlash(PosAppStrings.PosNoReceipts);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _session.Log.Warn("receipts", "печать последнего чека", e);
+            _session.ShowFlash(PosAppStrings.PosReceiptsLoadError);
+        }
+    }
+}
