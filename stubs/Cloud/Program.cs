@@ -53,6 +53,7 @@ public static class CloudServer
         StaffRoutes.Map(app, accounts, rpc);
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
+        TaskRoutes.Map(app, buckets, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
