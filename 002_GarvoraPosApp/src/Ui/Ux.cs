@@ -178,8 +178,10 @@ public static class Ux
         return button;
     }
 
-    public static Button IconButton(string glyph, string name, string? testId, Action onClick)
+    public static Button IconButton(string glyph, string name, string? testId = null, Action? onClick = null,
+        Action? onTap = null)
     {
+        var click = onClick ?? onTap;
         var icon = new GarvoraIcon { Glyph = PosGlyphs.FromSegoe(glyph) };
         // A font size bound to the token; the target size is MinWidth/Height below.
         icon.Res(TextBlock.FontSizeProperty, "Pos.Size.Icon");
@@ -194,7 +196,7 @@ public static class Ux
         button.Res(TemplatedControl.ForegroundProperty, "Pos.TextSecondary");
         if (testId is not null) AutomationProperties.SetAutomationId(button, testId);
         AutomationProperties.SetName(button, name);
-        button.Click += (_, _) => onClick();
+        if (click is not null) button.Click += (_, _) => click();
         return button;
     }
 
@@ -394,6 +396,18 @@ public static class Ux
         var group = new UserControl { Content = content, IsTabStop = false, Focusable = false };
         AutomationProperties.SetAutomationId(group, testId);
         if (name is not null) AutomationProperties.SetName(group, name);
+        return group;
+    }
+
+    /// <summary>A group that assistive technology reads as <paramref name="role"/>.</summary>
+    public static UserControl Group(string testId, Control content, AccessibilityRole role, string? name = null)
+    {
+        var group = Group(testId, content, name);
+        AutomationProperties.SetControlTypeOverride(group, role switch
+        {
+            AccessibilityRole.ListItem => Avalonia.Automation.Peers.AutomationControlType.ListItem,
+            _ => Avalonia.Automation.Peers.AutomationControlType.Text,
+        });
         return group;
     }
 
