@@ -1,6 +1,7 @@
 // Stand-in for the Garvora cloud's cash shifts ({ApiBase}/cash-shift, RPC style: POST {"action": …}). Shifts and
 // their cash movements are kept in the rpc journal "cash-shift"; X and Z are counted from them and from the cash,
-// card and other payments recorded on the location's orders while the shift was open. Close rule: a count off the
+// card and other payments recorded on the location's orders while the shift was open, less the cash refunds the
+// receipt registry recorded on the shift (cash sales are net of them). Close rule: a count off the
 // expected cash by more than the location's tolerance asks for a recount first, then for a reason.
 using System.Text.Json.Nodes;
 
@@ -178,6 +179,20 @@ internal static class CashShiftRoutes
         }
         JsonObject Line(IEnumerable<(string Order, string Method, double Amount, double Tip)> list) =>
             new() { ["count"] = list.Count(), ["total"] = Math.Round(list.Sum(p => p.Amount), 2) };
+        // Cash refunds of this shift from the receipt registry's copy (negative totals).
+        var registry = buckets.PathOf("db.receipts.example", $"users/{accounts.OwnerId}/receipts/{loc}.db");
+        if (registry is not null && File.Exists(registry))
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={registry};Mode=ReadOnly;Pooling=False");
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "SELECT body FROM receipts";
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read())
+                if (JsonNode.Parse(reader.GetString(0)) is JsonObject r && (string?)r["type"] == "refund" && (string?)r["shiftId"] == id
+                    && (string?)r["payMethod"] == "cash")
+                    payments.Add(((string?)r["orderId"] ?? (string)r["id"]!, "cash", (double?)r["total"] ?? 0, 0));
+        }
         var cash = payments.Where(p => p.Method == "cash").ToList();
         var opening = (double)shift["openingFloat"]!;
         var expected = Math.Round(opening + cash.Sum(p => p.Amount) + Moves("payIn") - Moves("payOut") - Moves("drop"), 2);
