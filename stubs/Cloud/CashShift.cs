@@ -2,7 +2,8 @@
 // their cash movements are kept in the rpc journal "cash-shift"; X and Z are counted from them and from the cash,
 // card and other payments recorded on the location's orders while the shift was open, less the cash refunds the
 // receipt registry recorded on the shift (cash sales are net of them). Close rule: a count off the
-// expected cash by more than the location's tolerance asks for a recount first, then for a reason.
+// expected cash by more than the location's tolerance asks for a recount first, then for a reason; a close made on the
+// till offline (sent later from its journal) is kept as counted. A write repeated with the same "opId" is done once.
 using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
@@ -29,6 +30,18 @@ internal static class CashShiftRoutes
         var records = rpc.Read(Journal);
         var shiftId = (string?)body["shiftId"];
         var shift = shiftId is null ? null : Shifts(records).FirstOrDefault(s => (string?)s["id"] == shiftId);
+        // A write sent again with the same operation ("opId", the till's journal retrying) answers what it did the first time.
+        if ((string?)body["opId"] is { Length: > 0 } op
+            && records.Select(r => r["body"] as JsonObject).FirstOrDefault(b => (string?)b?["opId"] == op) is { } done)
+        {
+            var again = Shifts(records).FirstOrDefault(s => (string?)s["id"] == ((string?)done["shiftId"] ?? (string?)done["id"]));
+            if (again is null) return Results.NotFound();
+            if ((string?)done["action"] == "move")
+                return Results.Json(new JsonObject { ["movement"] = done.DeepClone(), ["report"] = Report(again, records, buckets, accounts) });
+            var answer = (JsonObject)again.DeepClone();
+            if (answer["closedAt"] is not null) answer["report"] = Report(answer, records, buckets, accounts);
+            return Results.Json(new JsonObject { ["shift"] = answer });
+        }
         switch ((string?)body["action"])
         {
             case "current":
@@ -42,7 +55,9 @@ internal static class CashShiftRoutes
                 var opened = new JsonObject
                 {
                     ["action"] = "open",
-                    ["id"] = "sh-" + (Shifts(records).Count() + 1),
+                    ["id"] = (string?)body["id"] is { Length: > 0 } given && Shifts(records).All(x => (string?)x["id"] != given)
+                        ? given : "sh-" + (Shifts(records).Count() + 1),
+                    ["opId"] = (string?)body["opId"],
                     ["locationId"] = loc,
                     ["openingFloat"] = (double)body["openingFloat"]!,
                     ["note"] = body["note"]?.DeepClone(),
@@ -76,7 +91,8 @@ internal static class CashShiftRoutes
                 var attempts = records.Select(r => r["body"] as JsonObject)
                     .Count(b => (string?)b?["action"] == "close-attempt" && (string?)b["shiftId"] == shiftId);
                 var blind = (bool?)x["blind"] == true;
-                if (tolerance is { } tol && Math.Abs(diff) > tol && string.IsNullOrWhiteSpace((string?)body["reason"]))
+                // A close made on the till without a connection is kept as counted: there is no one to recount.
+                if (tolerance is { } tol && Math.Abs(diff) > tol && string.IsNullOrWhiteSpace((string?)body["reason"]) && (bool?)body["offline"] != true)
                 {
                     if (attempts == 0)
                     {
@@ -105,7 +121,9 @@ internal static class CashShiftRoutes
                     ["note"] = body["note"]?.DeepClone(),
                     ["count"] = body["count"]?.DeepClone(),
                     ["reason"] = body["reason"]?.DeepClone(),
-                    ["closedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                    ["offline"] = (bool?)body["offline"] == true,
+                    ["opId"] = (string?)body["opId"],
+                    ["closedAt"] = (bool?)body["offline"] == true && (string?)body["closedAt"] is { } at ? at : DateTimeOffset.UtcNow.ToString("O"),
                 }, staff);
                 var after = rpc.Read(Journal);
                 var closed = (JsonObject)Shifts(after).First(s => (string?)s["id"] == shiftId).DeepClone();

@@ -13,6 +13,8 @@ namespace Garvora.Pos.App.Session;
 /// Смена кассы точки: открытие с разменом (и подсчётом по купюрам), движения наличных с категориями и поставщиками,
 /// X-отчёт, подготовка и закрытие с подсчётом (расхождение, пересчёт сверх допуска, причина), история закрытых смен.
 /// Смены и движения хранит облако ({ApiBase}/cash-shift), оно же считает X и Z; модель держит состояние экрана.
+/// Открытие, движения и закрытие без связи идут через журнал смены: не дошедшие до облака держат смену в Pending,
+/// закрытие при них — без системного подсчёта (облако примет подсчёт, когда журнал его дошлёт).
 /// </summary>
 public sealed class PosShiftModel
 {
@@ -24,7 +26,7 @@ public sealed class PosShiftModel
         _session = session;
         _api = new CashShiftApi(session.Auth.Http,
             async ct => (await session.Auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => session.Auth.Sessions.CurrentIdTokenAsync(ct));
+            ct => session.Auth.Sessions.CurrentIdTokenAsync(ct), session.Shifts);
     }
 
     public StateCell<CashShiftUiState> State { get; } = new(new CashShiftUiState { Loading = true });
@@ -82,8 +84,12 @@ public sealed class PosShiftModel
         try
         {
             var current = await _api.CurrentAsync(location.Id, Life);
+            var pending = await _session.Shifts.PendingAsync();
             if (current is not null)
-                current = current with { Report = await _api.XReportAsync(current.Id, Life) };
+                current = current with { Report = await _api.XReportAsync(current.Id, Life), Pending = pending };
+            // A shift opened on the till whose open is still in the journal stays as the till has it.
+            else if (pending && State.Value.Current is { Pending: true } local && local.LocationId == location.Id)
+                current = local;
             State.Update(s => s with { Loading = false, Current = current, CopyAtMs = null });
         }
         catch (Exception e) when (e is not OperationCanceledException || !Life.IsCancellationRequested)
@@ -112,7 +118,9 @@ public sealed class PosShiftModel
     {
         if (State.Value.LocationId is not { } loc) return;
         var shift = await _api.OpenAsync(loc, openingFloat, note, count, Life);
-        shift = shift with { Report = await _api.XReportAsync(shift.Id, Life) };
+        shift = shift.Pending
+            ? shift with { Cashier = new ShiftCashier(_session.Me.Value?.Sub ?? "", _session.Me.Value?.Name) }
+            : shift with { Report = await _api.XReportAsync(shift.Id, Life) };
         State.Update(s => s with { Current = shift });
     });
 
@@ -121,7 +129,8 @@ public sealed class PosShiftModel
         {
             if (State.Value.Current is not { } cur) return;
             var x = await _api.MoveAsync(cur.Id, type, amount, reason, payout, printSlip, Life);
-            State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x } : null });
+            var pending = x is null || await _session.Shifts.PendingAsync();
+            State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x ?? c.Report, Pending = pending } : null });
             if (printSlip) await PrintAsync(SlipText(cur, type, amount, reason, payout));
         });
 
@@ -141,6 +150,12 @@ public sealed class PosShiftModel
         return RunAsync("подготовка закрытия", async () =>
         {
             if (State.Value.Current is not { } cur) return;
+            // Writes still in the journal are not in the cloud's count: the close goes without one.
+            if (cur.Pending || await _session.Shifts.PendingAsync())
+            {
+                State.Update(s => s with { CloseOffline = true });
+                return;
+            }
             var x = await _api.XReportAsync(cur.Id, Life);
             State.Update(s => s with { CloseXReport = x, CloseXProvisional = false });
         }, offline: () => State.Update(s => s with { CloseOffline = true }));
@@ -149,6 +164,18 @@ public sealed class PosShiftModel
     public Task CloseAsync(double counted, string? note, CashCount? count, string? reason) => RunAsync("закрытие смены", async () =>
     {
         if (State.Value.Current is not { } cur) return;
+        if (State.Value.CloseOffline)
+        {
+            var z = await _api.CloseOfflineAsync(cur.Id, counted, note, count, reason, Life);
+            State.Update(s => s with
+            {
+                Current = null,
+                CloseOffline = false,
+                Report = z?.Report is { } report ? new ShownReport(report, ReportKind.Z) : null,
+            });
+            if (z is null) _session.ShowFlash(PosAppStrings.AutonomyShiftCloseLocal);
+            return;
+        }
         switch (await _api.CloseAsync(cur.Id, counted, note, count, reason, Life))
         {
             case CloseOutcome.Closed closed:

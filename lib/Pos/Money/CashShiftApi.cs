@@ -23,39 +23,52 @@ public abstract record CloseOutcome
 /// <summary>
 /// Смены кассы в облаке ({ApiBase}/cash-shift, POST {"action": …}): открытие, движения, X, закрытие, история,
 /// поставщики. Облако хранит смены и движения и считает X/Z. Ответ не 2xx — <see cref="HttpRequestException"/> с кодом;
-/// 409 на закрытии — пересчёт или причина (<see cref="CloseOutcome"/>).
+/// 409 на закрытии — пересчёт или причина (<see cref="CloseOutcome"/>). С журналом открытие, движения и закрытие без
+/// связи идут через него: без ответа облака запись остаётся в журнале (смена — Pending, движение и закрытие — null).
 /// </summary>
 public sealed class CashShiftApi
 {
     private readonly HttpClient _http;
     private readonly Func<CancellationToken, Task<string>> _apiBase;
     private readonly Func<CancellationToken, Task<string?>> _idToken;
+    private readonly ShiftJournal? _journal;
 
-    public CashShiftApi(HttpClient http, Func<CancellationToken, Task<string>> apiBase, Func<CancellationToken, Task<string?>> idToken)
+    public CashShiftApi(HttpClient http, Func<CancellationToken, Task<string>> apiBase, Func<CancellationToken, Task<string?>> idToken,
+        ShiftJournal? journal = null)
     {
         _http = http;
         _apiBase = apiBase;
         _idToken = idToken;
+        _journal = journal;
     }
 
     public async Task<CashShiftRecord?> CurrentAsync(string locationId, CancellationToken ct) =>
         ShiftOf((await CallAsync(new JsonObject { ["action"] = "current", ["locationId"] = locationId }, ct)).Body?["shift"]);
 
-    public async Task<CashShiftRecord> OpenAsync(string locationId, double openingFloat, string? note, CashCount? count, CancellationToken ct) =>
-        ShiftOf((await CallAsync(new JsonObject
+    public async Task<CashShiftRecord> OpenAsync(string locationId, double openingFloat, string? note, CashCount? count, CancellationToken ct)
+    {
+        var id = "sh-" + Guid.NewGuid().ToString("N")[..12];
+        var (queued, body) = await WriteAsync(new JsonObject
         {
             ["action"] = "open",
+            ["id"] = id,
+            ["opId"] = id,
             ["locationId"] = locationId,
             ["openingFloat"] = openingFloat,
             ["note"] = note,
             ["count"] = CountJson(count),
-        }, ct)).Body?["shift"])!;
+        }, ct);
+        return queued
+            ? new CashShiftRecord { Id = id, LocationId = locationId, OpeningFloat = openingFloat, OpenedAt = DateTimeOffset.UtcNow.ToString("O"), Pending = true }
+            : ShiftOf(body?["shift"])!;
+    }
 
-    /// <summary>Записывает движение; ответ — X смены после него.</summary>
-    public async Task<CashReport> MoveAsync(string shiftId, CashMovementType type, double amount, string? reason, SupplierPayout payout, bool printSlip, CancellationToken ct) =>
-        ReportOf((await CallAsync(new JsonObject
+    /// <summary>Записывает движение; ответ — X смены после него, null — движение ждёт в журнале.</summary>
+    public async Task<CashReport?> MoveAsync(string shiftId, CashMovementType type, double amount, string? reason, SupplierPayout payout, bool printSlip, CancellationToken ct) =>
+        ReportOf((await WriteAsync(new JsonObject
         {
             ["action"] = "move",
+            ["opId"] = "mv-" + Guid.NewGuid().ToString("N")[..12],
             ["shiftId"] = shiftId,
             ["type"] = TypeWire(type),
             ["amount"] = amount,
@@ -68,7 +81,7 @@ public sealed class CashShiftApi
                 ["doc"] = string.IsNullOrWhiteSpace(payout.Doc) ? null : payout.Doc.Trim(),
             },
             ["printSlip"] = printSlip,
-        }, ct)).Body?["report"])!;
+        }, ct)).Body?["report"]);
 
     public async Task<CashReport> XReportAsync(string shiftId, CancellationToken ct) =>
         ReportOf((await CallAsync(new JsonObject { ["action"] = "x", ["shiftId"] = shiftId }, ct)).Body?["report"])!;
@@ -95,6 +108,22 @@ public sealed class CashShiftApi
         };
     }
 
+    /// <summary>Закрытие без связи: облако примет подсчёт как есть, когда журнал его дошлёт. Ответ — закрытая смена с Z,
+    /// null — закрытие ждёт в журнале.</summary>
+    public async Task<CashShiftRecord?> CloseOfflineAsync(string shiftId, double counted, string? note, CashCount? count, string? reason, CancellationToken ct) =>
+        ShiftOf((await WriteAsync(new JsonObject
+        {
+            ["action"] = "close",
+            ["opId"] = "cl-" + Guid.NewGuid().ToString("N")[..12],
+            ["shiftId"] = shiftId,
+            ["counted"] = counted,
+            ["note"] = note,
+            ["count"] = CountJson(count),
+            ["reason"] = reason,
+            ["offline"] = true,
+            ["closedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+        }, ct)).Body?["shift"]);
+
     public async Task<IReadOnlyList<CashShiftRecord>> HistoryAsync(string locationId, ShiftHistoryFilter filter, DateTimeOffset now, CancellationToken ct)
     {
         var (from, to) = ShiftHistoryFilters.Range(filter.Period, now);
@@ -119,6 +148,14 @@ public sealed class CashShiftApi
         CashMovementType.Drop => "drop",
         _ => "payIn",
     };
+
+    /// <summary>Запись: через журнал, если он есть (Queued — ответа облака ещё нет), иначе прямо.</summary>
+    private async Task<(bool Queued, JsonNode? Body)> WriteAsync(JsonObject body, CancellationToken ct)
+    {
+        if (_journal is null) return (false, (await CallAsync(body, ct)).Body);
+        var reply = await _journal.SendAsync((string)body["opId"]!, body, ct);
+        return reply is null ? (true, null) : (false, JsonNode.Parse(reply));
+    }
 
     private async Task<(HttpStatusCode Status, JsonNode? Body)> CallAsync(JsonObject body, CancellationToken ct, HttpStatusCode? allowed = null)
     {
