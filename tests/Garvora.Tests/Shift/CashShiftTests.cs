@@ -2,12 +2,14 @@ using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
 using Garvora.CloudStub;
+using Garvora.Core.Platform;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.ShiftClose;
+using Garvora.Sync;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -19,6 +21,7 @@ public sealed class CashShiftTests : IAsyncLifetime
     private readonly string _dir = Directory.CreateTempSubdirectory("garvora-shift-").FullName;
     private WebApplication _cloud = null!;
     private BridgeStandIn.BridgeStandIn _bridge = null!;
+    private SyncRuntime? _sync;
 
     public async Task InitializeAsync()
     {
@@ -30,12 +33,14 @@ public sealed class CashShiftTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        _sync?.Dispose();
         await _bridge.DisposeAsync();
         await _cloud.DisposeAsync();
         Directory.Delete(_dir, true);
     }
 
-    /// <summary>The cashier's till: its shift client, and a cash sale of an order through the order payments.</summary>
+    /// <summary>The cashier's till: its shift client writing through the command journal as the session wires it
+    /// ({ApiBase}/cash-shift), and a cash sale of an order through the order payments.</summary>
     private async Task<(CashShiftApi Shifts, Func<double, Task> CashSale)> TillAsync()
     {
         var dir = Path.Combine(_dir, "till");
@@ -44,7 +49,15 @@ public sealed class CashShiftTests : IAsyncLifetime
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
-        var shifts = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var apiBase = (await auth.Sessions.BrandAsync()).ApiBase;
+        var rpc = new RpcHttpTransport(route => route == "cash-shift" ? apiBase + "/cash-shift" : null,
+            async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions)), ShiftJournal.Ids);
+        var sync = new SyncRuntime("pos", new AppDataLayout(dir), auth.Storage, new PosSessionView(auth.Sessions, () => true), "test",
+            [(RpcHttpTransport.Prefix, rpc)], 6000L);
+        await sync.StartAsync();
+        _sync = sync;
+        var shifts = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct),
+            new ShiftJournal(() => sync.Engine, rpc.TakeResponse, 4000L));
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         var payments = new OrderPaymentsApi(auth.Sessions, auth.Http);
         return (shifts, async amount =>
