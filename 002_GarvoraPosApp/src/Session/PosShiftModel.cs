@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Device;
 using Garvora.Pos.App.Strings;
@@ -91,11 +92,20 @@ public sealed class PosShiftModel
             else if (pending && State.Value.Current is { Pending: true } local && local.LocationId == location.Id)
                 current = local;
             State.Update(s => s with { Loading = false, Current = current, CopyAtMs = null });
+            SaveCopy(location.Id, current);
         }
         catch (Exception e) when (e is not OperationCanceledException || !Life.IsCancellationRequested)
         {
             _session.Log.Warn("shift", "смена точки", e);
-            State.Update(s => s with { Loading = false, Error = PosAppStrings.PosShiftLoadError });
+            // Without the cloud the page shows the till's last copy of the shift with its age.
+            var copy = ReadCopy(location.Id);
+            State.Update(s => s with
+            {
+                Loading = false,
+                Error = copy is null ? PosAppStrings.PosShiftLoadError : null,
+                Current = copy is null ? s.Current : copy.Shift,
+                CopyAtMs = copy?.AtMs,
+            });
         }
     }
 
@@ -136,12 +146,18 @@ public sealed class PosShiftModel
 
     public Task<IReadOnlyList<SupplierCard>> SearchSuppliersAsync(string query) => _api.SuppliersAsync(query, Life);
 
+    /// <summary>X из облака; без связи или при неотправленных записях — последний известный X как предварительный.</summary>
     public Task XReportAsync() => RunAsync("X-отчёт", async () =>
     {
         if (State.Value.Current is not { } cur) return;
+        if (cur.Pending && cur.Report is { } last)
+        {
+            State.Update(s => s with { Report = new ShownReport(last, ReportKind.X, true) });
+            return;
+        }
         var x = await _api.XReportAsync(cur.Id, Life);
         State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x } : null, Report = new ShownReport(x, ReportKind.X) });
-    });
+    }, offline: () => State.Update(s => s.Current?.Report is { } last ? s with { Report = new ShownReport(last, ReportKind.X, true) } : s));
 
     /// <summary>Системный подсчёт перед закрытием; новое закрытие начинается без пересчёта и причин.</summary>
     public Task PrepareCloseAsync()
@@ -150,16 +166,20 @@ public sealed class PosShiftModel
         return RunAsync("подготовка закрытия", async () =>
         {
             if (State.Value.Current is not { } cur) return;
-            // Writes still in the journal are not in the cloud's count: the close goes without one.
+            // Writes still in the journal are not in the cloud's count: the close goes on the last count in hand.
             if (cur.Pending || await _session.Shifts.PendingAsync())
             {
-                State.Update(s => s with { CloseOffline = true });
+                CloseLocally();
                 return;
             }
             var x = await _api.XReportAsync(cur.Id, Life);
             State.Update(s => s with { CloseXReport = x, CloseXProvisional = false });
-        }, offline: () => State.Update(s => s with { CloseOffline = true }));
+        }, offline: CloseLocally);
     }
+
+    /// <summary>Закрытие без облака: подсчёт сверяется с последним известным X (предварительно), закрытие уйдёт журналом.</summary>
+    private void CloseLocally() =>
+        State.Update(s => s with { CloseOffline = true, CloseXReport = s.Current?.Report, CloseXProvisional = s.Current?.Report is not null });
 
     public Task CloseAsync(double counted, string? note, CashCount? count, string? reason) => RunAsync("закрытие смены", async () =>
     {
@@ -256,6 +276,29 @@ public sealed class PosShiftModel
         sb.AppendLine(PosAppStrings.PosShiftCashierLabel + ": " + (shift.Cashier.Name ?? shift.Cashier.Sub));
         sb.AppendLine(DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
         return sb.ToString();
+    }
+
+    private sealed record ShiftCopy(long AtMs, CashShiftRecord? Shift);
+
+    private string CopyFile(string locationId) =>
+        Path.Combine(_session.DataRoot, "shift-copy", string.Concat(locationId.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".json");
+
+    /// <summary>Копия смены точки на кассе: что облако сказало последним и когда.</summary>
+    private void SaveCopy(string locationId, CashShiftRecord? shift)
+    {
+        try
+        {
+            var file = CopyFile(locationId);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, JsonSerializer.Serialize(new ShiftCopy(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), shift)));
+        }
+        catch (IOException e) { _session.Log.Warn("shift", "копия смены не записана", e); }
+    }
+
+    private ShiftCopy? ReadCopy(string locationId)
+    {
+        try { return File.Exists(CopyFile(locationId)) ? JsonSerializer.Deserialize<ShiftCopy>(File.ReadAllText(CopyFile(locationId))) : null; }
+        catch (Exception e) when (e is IOException or JsonException) { return null; }
     }
 
     /// <summary>Печать текста на чековом принтере через мост; без моста — строка в журнал.</summary>
