@@ -10,5 +10,7 @@ public sealed partial class PosSession
 
     public PosFiscalOps FiscalOps => _fiscalOps ??= new PosFiscalOps(Bridge);
 
-    public FiscalSales FiscalSales { get; } = new();
+    private FiscalSales? _fiscalSales;
+
+    public FiscalSales FiscalSales => _fiscalSales ??= new FiscalSales(Path.Combine(DataRoot, "fiscal-sales.json"));
 }
