@@ -54,6 +54,7 @@ public static class CloudServer
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
+        TaskRoutes.Map(app, buckets, accounts, rpc);
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
         ReceiptSendRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Device;
 using Garvora.Pos.App.Strings;
@@ -13,6 +14,8 @@ namespace Garvora.Pos.App.Session;
 /// Смена кассы точки: открытие с разменом (и подсчётом по купюрам), движения наличных с категориями и поставщиками,
 /// X-отчёт, подготовка и закрытие с подсчётом (расхождение, пересчёт сверх допуска, причина), история закрытых смен.
 /// Смены и движения хранит облако ({ApiBase}/cash-shift), оно же считает X и Z; модель держит состояние экрана.
+/// Открытие, движения и закрытие без связи идут через журнал смены: не дошедшие до облака держат смену в Pending,
+/// закрытие при них — без системного подсчёта (облако примет подсчёт, когда журнал его дошлёт).
 /// </summary>
 public sealed class PosShiftModel
 {
@@ -24,7 +27,7 @@ public sealed class PosShiftModel
         _session = session;
         _api = new CashShiftApi(session.Auth.Http,
             async ct => (await session.Auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => session.Auth.Sessions.CurrentIdTokenAsync(ct));
+            ct => session.Auth.Sessions.CurrentIdTokenAsync(ct), session.Shifts);
     }
 
     public StateCell<CashShiftUiState> State { get; } = new(new CashShiftUiState { Loading = true });
@@ -82,14 +85,27 @@ public sealed class PosShiftModel
         try
         {
             var current = await _api.CurrentAsync(location.Id, Life);
+            var pending = await _session.Shifts.PendingAsync();
             if (current is not null)
-                current = current with { Report = await _api.XReportAsync(current.Id, Life) };
+                current = current with { Report = await _api.XReportAsync(current.Id, Life), Pending = pending };
+            // A shift opened on the till whose open is still in the journal stays as the till has it.
+            else if (pending && State.Value.Current is { Pending: true } local && local.LocationId == location.Id)
+                current = local;
             State.Update(s => s with { Loading = false, Current = current, CopyAtMs = null });
+            SaveCopy(location.Id, current);
         }
         catch (Exception e) when (e is not OperationCanceledException || !Life.IsCancellationRequested)
         {
             _session.Log.Warn("shift", "смена точки", e);
-            State.Update(s => s with { Loading = false, Error = PosAppStrings.PosShiftLoadError });
+            // Without the cloud the page shows the till's last copy of the shift with its age.
+            var copy = ReadCopy(location.Id);
+            State.Update(s => s with
+            {
+                Loading = false,
+                Error = copy is null ? PosAppStrings.PosShiftLoadError : null,
+                Current = copy is null ? s.Current : copy.Shift,
+                CopyAtMs = copy?.AtMs,
+            });
         }
     }
 
@@ -112,7 +128,9 @@ public sealed class PosShiftModel
     {
         if (State.Value.LocationId is not { } loc) return;
         var shift = await _api.OpenAsync(loc, openingFloat, note, count, Life);
-        shift = shift with { Report = await _api.XReportAsync(shift.Id, Life) };
+        shift = shift.Pending
+            ? shift with { Cashier = new ShiftCashier(_session.Me.Value?.Sub ?? "", _session.Me.Value?.Name) }
+            : shift with { Report = await _api.XReportAsync(shift.Id, Life) };
         State.Update(s => s with { Current = shift });
     });
 
@@ -121,18 +139,25 @@ public sealed class PosShiftModel
         {
             if (State.Value.Current is not { } cur) return;
             var x = await _api.MoveAsync(cur.Id, type, amount, reason, payout, printSlip, Life);
-            State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x } : null });
+            var pending = x is null || await _session.Shifts.PendingAsync();
+            State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x ?? c.Report, Pending = pending } : null });
             if (printSlip) await PrintAsync(SlipText(cur, type, amount, reason, payout));
         });
 
     public Task<IReadOnlyList<SupplierCard>> SearchSuppliersAsync(string query) => _api.SuppliersAsync(query, Life);
 
+    /// <summary>X из облака; без связи или при неотправленных записях — последний известный X как предварительный.</summary>
     public Task XReportAsync() => RunAsync("X-отчёт", async () =>
     {
         if (State.Value.Current is not { } cur) return;
+        if (cur.Pending && cur.Report is { } last)
+        {
+            State.Update(s => s with { Report = new ShownReport(last, ReportKind.X, true) });
+            return;
+        }
         var x = await _api.XReportAsync(cur.Id, Life);
         State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x } : null, Report = new ShownReport(x, ReportKind.X) });
-    });
+    }, offline: () => State.Update(s => s.Current?.Report is { } last ? s with { Report = new ShownReport(last, ReportKind.X, true) } : s));
 
     /// <summary>Системный подсчёт перед закрытием; новое закрытие начинается без пересчёта и причин.</summary>
     public Task PrepareCloseAsync()
@@ -141,14 +166,36 @@ public sealed class PosShiftModel
         return RunAsync("подготовка закрытия", async () =>
         {
             if (State.Value.Current is not { } cur) return;
+            // Writes still in the journal are not in the cloud's count: the close goes on the last count in hand.
+            if (cur.Pending || await _session.Shifts.PendingAsync())
+            {
+                CloseLocally();
+                return;
+            }
             var x = await _api.XReportAsync(cur.Id, Life);
             State.Update(s => s with { CloseXReport = x, CloseXProvisional = false });
-        }, offline: () => State.Update(s => s with { CloseOffline = true }));
+        }, offline: CloseLocally);
     }
+
+    /// <summary>Закрытие без облака: подсчёт сверяется с последним известным X (предварительно), закрытие уйдёт журналом.</summary>
+    private void CloseLocally() =>
+        State.Update(s => s with { CloseOffline = true, CloseXReport = s.Current?.Report, CloseXProvisional = s.Current?.Report is not null });
 
     public Task CloseAsync(double counted, string? note, CashCount? count, string? reason) => RunAsync("закрытие смены", async () =>
     {
         if (State.Value.Current is not { } cur) return;
+        if (State.Value.CloseOffline)
+        {
+            var z = await _api.CloseOfflineAsync(cur.Id, counted, note, count, reason, Life);
+            State.Update(s => s with
+            {
+                Current = null,
+                CloseOffline = false,
+                Report = z?.Report is { } report ? new ShownReport(report, ReportKind.Z) : null,
+            });
+            if (z is null) _session.ShowFlash(PosAppStrings.AutonomyShiftCloseLocal);
+            return;
+        }
         switch (await _api.CloseAsync(cur.Id, counted, note, count, reason, Life))
         {
             case CloseOutcome.Closed closed:
@@ -229,6 +276,29 @@ public sealed class PosShiftModel
         sb.AppendLine(PosAppStrings.PosShiftCashierLabel + ": " + (shift.Cashier.Name ?? shift.Cashier.Sub));
         sb.AppendLine(DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
         return sb.ToString();
+    }
+
+    private sealed record ShiftCopy(long AtMs, CashShiftRecord? Shift);
+
+    private string CopyFile(string locationId) =>
+        Path.Combine(_session.DataRoot, "shift-copy", string.Concat(locationId.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".json");
+
+    /// <summary>Копия смены точки на кассе: что облако сказало последним и когда.</summary>
+    private void SaveCopy(string locationId, CashShiftRecord? shift)
+    {
+        try
+        {
+            var file = CopyFile(locationId);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, JsonSerializer.Serialize(new ShiftCopy(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), shift)));
+        }
+        catch (IOException e) { _session.Log.Warn("shift", "копия смены не записана", e); }
+    }
+
+    private ShiftCopy? ReadCopy(string locationId)
+    {
+        try { return File.Exists(CopyFile(locationId)) ? JsonSerializer.Deserialize<ShiftCopy>(File.ReadAllText(CopyFile(locationId))) : null; }
+        catch (Exception e) when (e is IOException or JsonException) { return null; }
     }
 
     /// <summary>Печать текста на чековом принтере через мост; без моста — строка в журнал.</summary>
