@@ -51,10 +51,12 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         PaymentRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
-        StaffRoutes.Map(app, accounts, rpc);
+        StaffRoutes.Map(app, accounts, rpc, seedJson);
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
+        TaskRoutes.Map(app, buckets, accounts, rpc);
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
+        ReceiptSendRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

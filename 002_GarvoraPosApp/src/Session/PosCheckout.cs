@@ -6,6 +6,7 @@ using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.Card;
 using Garvora.Pos.Host;
+using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;
 
 namespace Garvora.Pos.App.Session;
@@ -23,23 +24,15 @@ public sealed class PosCheckout : IPosCheckout
     {
         _shell = shell;
         var s = shell.Session;
+        var shifts = new CashShiftApi(s.Auth.Http, async ct => (await s.Auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => s.Auth.Sessions.CurrentIdTokenAsync(ct));
         Host = new CheckoutHost(new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http),
             new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
-            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)));
+            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)),
+            shifts.CurrentAsync, s.ReceiptContact);
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
-        Host.State.Changed += ui =>
-        {
-            // A settled order goes back to taking as handed over; the screen starts a new ticket.
-            if (ui.Progress is PaymentProgress.Done && _paying is { } paid)
-            {
-                _paying = null;
-                shell.Taking?.HandOverAfterPay(paid);
-            }
-        };
     }
-
-    OrderSummary? _paying;
 
     public CheckoutHost Host { get; }
     public PosSession Session => _shell.Session;
@@ -84,7 +77,7 @@ public sealed class PosCheckout : IPosCheckout
         if (Host.State.Value.Paying != null) Host.Dismiss();
     }
 
-    /// <summary>Принять оплату за счёт по его id (счета зала и онлайн-заказов).</summary>
+    /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате.</summary>
     public void HandOverAfterPay(string orderId, string domainFolder)
     {
         if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is { } order)
@@ -112,7 +105,6 @@ public sealed class PosCheckout : IPosCheckout
     {
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
-        _paying = order;
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
             location?.CashDiscountPercent ?? 0, !Session.CloudReachable()));
     }
