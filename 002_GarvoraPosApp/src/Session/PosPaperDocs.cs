@@ -1,9 +1,9 @@
-using System.Globalization;
 using Garvora.Core.Models;
 using Garvora.Orders.Bill;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.Money.Paper;
+using Garvora.Pos.Paper;
 using Garvora.Pos.Print;
 
 namespace Garvora.Pos.App.Session;
@@ -36,13 +36,13 @@ public static class PosPaperDocs
 
     public static bool WifiOn(PosSession s, string? locationId) => !string.IsNullOrWhiteSpace(locationId);
 
-    public static Task OrderTicketAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, false));
+    public static Task OrderTicketAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 
-    public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, true, false));
+    public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Expo));
 
-    public static Task DeliverySlipAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, true));
+    public static Task DeliverySlipAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip));
 
-    public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, false, false));
+    public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 
     public static Task WifiAsync(PosSession s, string locationId, string ssid, string password)
     {
@@ -50,38 +50,13 @@ public static class PosPaperDocs
         return PrintAsync(s, locationId, WifiSlipPaper.Of(w.WifiTitle, w.WifiSsid, w.WifiPassword, ssid, password));
     }
 
-    /// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у доставки — гость и время), позиции по
-    /// порядку с количеством (названия — из меню точки); на раздачу — крупно, у доставки — сумма.</summary>
-    private static PrintDocument OrderDoc(PosSession s, OrderSummary o, bool expo, bool delivery)
+    private static PrintDocument OrderDoc(PosSession s, OrderSummary o, PosOrderPaper.Format format)
     {
         var w = new PosPrintDocsWords(s.Locale);
-        var lines = new List<PrintLine>
-        {
-            new() { Text = $"{(expo ? w.Expo : delivery ? w.Slip : w.Order)} #{(o.OrderNumber > 0 ? o.OrderNumber.ToString(CultureInfo.InvariantCulture) : o.OrderId)}", Align = "center", Bold = true, Size = expo ? 2 : null },
-        };
-        if (!string.IsNullOrWhiteSpace(o.QrCodeName)) lines.Add(PrintLine.Of($"{w.Table}: {o.QrCodeName}"));
-        if (o.Guests is > 0) lines.Add(PrintLine.Of($"{w.Guests}: {o.Guests}"));
-        if (!string.IsNullOrWhiteSpace(o.WaiterName)) lines.Add(PrintLine.Of($"{w.Waiter}: {o.WaiterName}"));
-        if (delivery)
-        {
-            if (!string.IsNullOrWhiteSpace(o.CustomerName)) lines.Add(PrintLine.Of($"{w.Guest}: {o.CustomerName}"));
-            lines.Add(PrintLine.Of($"{w.When}: {When(o.ScheduledFor) ?? w.Asap}"));
-        }
-        lines.Add(PrintLine.Rule);
-        foreach (var (id, count) in o.ItemIds.GroupBy(i => i).Select(g => (g.Key, g.Count())))
-            lines.Add(new PrintLine { Text = $"{count} x {s.Controller.MenuItem(id)?.Name ?? id}", Bold = expo, Size = expo ? 2 : null });
-        if (delivery)
-        {
-            lines.Add(PrintLine.Rule);
-            lines.Add(PrintLine.Cols(w.Total, $"{o.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture)} {s.CurrencyOf(o.LocationId)}", true));
-        }
-        return new PrintDocument(null, lines);
+        return PosOrderPaper.Of(o, format, id => s.Controller.MenuItem(id)?.Name ?? id,
+            new PosOrderPaper.Words(w.Order, w.Expo, w.Slip, w.Table, w.Guests, w.Waiter, w.Guest, w.When, w.Asap, w.Total),
+            s.CurrencyOf(o.LocationId));
     }
-
-    private static string? When(string? iso) =>
-        DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at)
-            ? at.ToLocalTime().ToString("dd.MM HH:mm", CultureInfo.InvariantCulture)
-            : null;
 
     private static async Task PrintAsync(PosSession s, string? locationId, PrintDocument doc)
     {

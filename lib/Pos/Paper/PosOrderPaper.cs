@@ -1,0 +1,56 @@
+using System.Globalization;
+using Garvora.Core.Models;
+using Garvora.Pos.Print;
+
+namespace Garvora.Pos.Paper;
+
+/// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у листа доставки — гость и время), позиции по порядку
+/// с количеством; на раздачу — крупно, у листа доставки — сумма.</summary>
+public static class PosOrderPaper
+{
+    /// <summary>Какой документ заказа.</summary>
+    public enum Format
+    {
+        Ticket,
+        Expo,
+        DeliverySlip,
+    }
+
+    /// <summary>Слова документа на языке кассы.</summary>
+    public sealed record Words(string Order, string Expo, string Slip, string Table, string Guests, string Waiter, string Guest,
+        string When, string Asap, string Total);
+
+    /// <param name="nameOf">Название товара по id (из меню точки).</param>
+    public static PrintDocument Of(OrderSummary o, Format format, Func<string, string> nameOf, Words w, string currency)
+    {
+        var expo = format == Format.Expo;
+        var delivery = format == Format.DeliverySlip;
+        var number = o.OrderNumber > 0 ? o.OrderNumber.ToString(CultureInfo.InvariantCulture) : o.OrderId;
+        var lines = new List<PrintLine>
+        {
+            new() { Text = $"{(expo ? w.Expo : delivery ? w.Slip : w.Order)} #{number}", Align = "center", Bold = true, Size = expo ? 2 : null },
+        };
+        if (!string.IsNullOrWhiteSpace(o.QrCodeName)) lines.Add(PrintLine.Of($"{w.Table}: {o.QrCodeName}"));
+        if (o.Guests is > 0) lines.Add(PrintLine.Of($"{w.Guests}: {o.Guests}"));
+        if (!string.IsNullOrWhiteSpace(o.WaiterName)) lines.Add(PrintLine.Of($"{w.Waiter}: {o.WaiterName}"));
+        if (delivery)
+        {
+            if (!string.IsNullOrWhiteSpace(o.CustomerName)) lines.Add(PrintLine.Of($"{w.Guest}: {o.CustomerName}"));
+            lines.Add(PrintLine.Of($"{w.When}: {When(o.ScheduledFor) ?? w.Asap}"));
+        }
+        lines.Add(PrintLine.Rule);
+        foreach (var (id, count) in o.ItemIds.GroupBy(i => i).Select(g => (g.Key, g.Count())))
+            lines.Add(new PrintLine { Text = $"{count} x {nameOf(id)}", Bold = expo, Size = expo ? 2 : null });
+        if (delivery)
+        {
+            lines.Add(PrintLine.Rule);
+            lines.Add(PrintLine.Cols(w.Total, $"{o.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture)} {currency}", true));
+        }
+        return new PrintDocument(null, lines);
+    }
+
+    private static string? When(string? iso) =>
+        DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at)
+            ? at.ToLocalTime().ToString("dd.MM HH:mm", CultureInfo.InvariantCulture)
+            : null;
+}
