@@ -644,42 +644,27 @@ public sealed partial class OrderTakingView : UserControl
     /// and hands the matched order to <see cref="ReceiptsView"/>'s network-refund mode.</summary>
     private async Task NetworkReturnAsync(string? query = null)
     {
-        ReceiptsModel model = _shell.Models.Receipts;
-        PosReceiptTexts t = model.NetworkTexts;
-        IReadOnlyList<PosReceiptLocation> locations = model.NetworkLocations;
+        PosReceiptsModel model = _shell.Models.Receipts;
+        PosNetworkReturnTexts t = model.NetworkTexts;
+        IReadOnlyList<(string, string)> locations = model.NetworkLocations;
         // With no locations there is nothing to search, so no sheet is shown.
         if (locations.Count == 0) return; // nothing to search
 
-        string? @where = null;
-        NetworkReturnSearchResult? result = null;
-        NetworkLookupError? error = null;
-        bool loading = false;
-        int seq = 0;
-        (NetworkMatch Match, RefundMode Mode)? picked = null;
-        GarvoraDialog? dlg = null;
-        TextBox search = Ux.Input(Ux.Id("pos-network-return-search"), t.SearchLabel, (query ?? "").Trim(), maxLength: 128);
-        ContentControl whereHost = new() { IsTabStop = false, Focusable = false };
-        ContentControl body = new() { IsTabStop = false, Focusable = false };
-        Button? find = null;
-        find = Ux.Button(t.Search, "pos-network-return-find", () => _ = SearchAsync(), kind: ButtonKind.Primary);
+        // The search sheet's state and rendering live in NetworkReturnSearch (.47).
+        NetworkReturnSearch s = new() { locations = locations, t = t, model = model, view = this };
+        TextBox search = s.search = Ux.Input(Ux.Id("pos-network-return-search"), t.SearchLabel, (query ?? "").Trim(), maxLength: 128);
+        ContentControl whereHost = s.whereHost = new() { IsTabStop = false, Focusable = false };
+        ContentControl body = s.body = new() { IsTabStop = false, Focusable = false };
+        Button find = s.find = Ux.Button(t.Search, "pos-network-return-find", () => _ = s.RunSearchAsync(), kind: ButtonKind.Primary);
         // Search on Enter, find enabled while the field has anything.
-        search.TextChanged += (_, _) => find.IsEnabled = TrimLength() > 0;
-        search.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter && find.IsEnabled)
-            {
-                e.Handled = true;
-                _ = SearchAsync();
-            }
-        };
-        // The first render runs before `dlg` exists. Its pick callback can only fire after the
-        // dialog is built and shown.
-        Renderer();
-        int TrimLength() => (search.Text ?? "").Trim().Length;
+        search.TextChanged += s.OnSearchTextChanged;
+        search.KeyDown += s.OnSearchKeyDown;
+        s.RenderWhere();
+        s.RenderBody();
         // A seeded query starts searching right away, before the sheet appears.
-        if (TrimLength() > 0) _ = SearchAsync();
+        if (s.Query().Length > 0) _ = s.RunSearchAsync();
 
-        dlg = new GarvoraDialog
+        GarvoraDialog dlg = s.dlg = new GarvoraDialog
         {
             Title = "🏬 " + t.Title,
             Content = Ux.Column(8, Ux.Split(search, find), whereHost, body),
@@ -689,55 +674,11 @@ public sealed partial class OrderTakingView : UserControl
         };
         // `picked` is set only by choosing a match, which closes with true. Closing the sheet any
         // other way opens nothing.
-        if (await GarvoraDialogs.ShowAsync(this, dlg.TestId("pos-network-return-modal")) && picked is { } p)
+        if (await GarvoraDialogs.ShowAsync(this, dlg.TestId("pos-network-return-modal")) && s.picked is { } p)
         {
-            model.OpenNetworkRefund(p.Match, p.Mode, model.NetworkTexts.CashierOf(p.Match.LocationId));
+            model.OpenNetworkRefund(p.Item1, p.Item2, model.NetworkTexts.CashierOf(p.Item1.LocationId));
             model.LoadAsync();
             _shell.Open(new ReceiptsView(_shell, model), "receipts", SheetPlacement.Right, 600);
-        }
-
-        // ----- builders (local, like the other dialogs' tiny render funcs)
-
-        void Renderer()
-        {
-            // The where panel is shown only while there is a result.
-            whereHost.Content = result is { } r ? WherePanel(t, r) : null;
-            body.Content = BodyFor(
-                locations, t, @where, result, error, loading,
-                (match, mode) => { picked = (match, mode); dlg.Close(true); });
-        }
-
-        async Task SearchAsync()
-        {
-            string token = TokenOf(search.Text);
-            // A blank token starts no search and leaves the current result as it is.
-            if (token.Length == 0) return;
-            // Each search bumps `seq`. A response that comes back after a newer search has started
-            // is dropped, so an older result can never overwrite a newer one.
-            int my = ++seq;
-            (result, error, loading, @where) = (null, null, true, null);
-            Renderer();
-            try
-            {
-                // ConfigureAwait(true) keeps the rest of this method on the UI thread, because
-                // Renderer touches controls.
-                NetworkReturnSearchResult r = await NetworkReturnLogic.SearchAsync(_shell.Session, _ui.Location, token, Session.Life).ConfigureAwait(true);
-                if (my != seq) return;
-                @where = r.Where;
-                result = r;
-            }
-            catch (NetworkLookupException ex)
-            {
-                if (my != seq) return;
-                error = ex.Error;
-            }
-            finally
-            {
-                // Only the newest search clears `loading`. A stale search that finishes late must
-                // not end the spinner of the one still running.
-                if (my == seq) loading = false;
-            }
-            Renderer();
         }
     }
 
