@@ -41,8 +41,60 @@ public sealed partial class PosReceiptsModel
     public string? NetworkBlockText(Receipt target, ReceiptPayMethod method) =>
         NetworkOrigin is { } origin ? PosNetworkReturn.BlockText(NetworkTexts, origin, target, method) : null;
 
-    /// <summary>Чеки, по которым считаются остатки возврата: загруженный список (в нём и возвраты этого чека).</summary>
-    public IReadOnlyList<Receipt> RefundBasis(Receipt target) => S.Receipts ?? [target];
+    /// <summary>Другие точки сети (id, имя), где можно искать чек.</summary>
+    public IReadOnlyList<(string, string)> NetworkLocations =>
+        _session.AllLocations.Where(l => l.Id != LocationId).Select(l => (l.Id, l.DisplayName)).ToList();
+
+    private NetworkReturnPolicy? _networkPolicy;
+    private Task? _networkPolicyLoad;
+
+    /// <summary>Разрешён ли возврат по чеку другой точки: флаг "networkReturn" в locations.json владельца
+    /// (читается один раз; пока не прочитан — выключен).</summary>
+    public NetworkReturnPolicy NetworkPolicy
+    {
+        get
+        {
+            _networkPolicyLoad ??= LoadNetworkPolicyAsync();
+            return _networkPolicy ?? new(false);
+        }
+    }
+
+    private async Task LoadNetworkPolicyAsync()
+    {
+        try
+        {
+            var sessions = _session.Auth.Sessions;
+            var owner = await sessions.CurrentOwnerIdAsync(_session.Life);
+            var brand = await sessions.BrandAsync(_session.Life);
+            var json = JsonNode.Parse(await sessions.Storage().DownloadTextAsync(brand.DataBucket, $"users/{owner}/locations.json", _session.Life));
+            _networkPolicy = new((bool?)json?["networkReturn"] == true);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _session.Log.Warn("network-return", "политика возврата между точками", e);
+            _networkPolicyLoad = null;
+        }
+    }
+
+    /// <summary>Поиск продажи в реестрах других точек (<paramref name="where"/> — одна точка; null — все).</summary>
+    public Task<NetworkLookupResult> NetworkLookupAsync(string query, string? where) =>
+        _session.Controller.NetworkLookupAsync(where is null ? NetworkLocations.Select(l => l.Item1).ToList() : [where], query, _session.Life);
+
+    private IReadOnlyList<Receipt>? _networkBasis;
+
+    /// <summary>Возврат или обмен по найденной продаже другой точки: реестр — той точки, деньги — из этой кассы.</summary>
+    public void OpenNetworkRefund(NetworkMatch match, RefundMode mode, string cashierNote)
+    {
+        var name = _session.AllLocations.FirstOrDefault(l => l.Id == match.LocationId)?.DisplayName ?? NetworkTexts.UnknownLocation;
+        NetworkOrigin = new NetworkOrigin(match.LocationId, name);
+        _networkBasis = match.Basis;
+        OpenRefund(match.Receipt, mode);
+        S = S with { Message = string.Join(" · ", new[] { PosNetworkReturnTexts.Fill(NetworkTexts.OriginNote, "name", name), cashierNote }.Where(x => x.Length > 0)) };
+    }
+
+    /// <summary>Чеки, по которым считаются остатки возврата: загруженный список (в нём и возвраты этого чека);
+    /// у чека другой точки — он и его возвраты из её реестра.</summary>
+    public IReadOnlyList<Receipt> RefundBasis(Receipt target) => NetworkOrigin is not null && _networkBasis is { } nb ? nb : S.Receipts ?? [target];
 
     /// <summary>Бонусы можно начислить по продаже, по которой их ещё не начисляли.</summary>
     public bool CanClaimLoyalty(Receipt r) => r.Type == "sale" && r.Total > 0 && r.LoyaltyPhone is null;

@@ -215,6 +215,7 @@ public sealed partial class PosReceiptsModel
 
     public void CloseRefund()
     {
+        NetworkOrigin = null;
         S = S with
         {
             RefundTarget = null,
@@ -271,8 +272,9 @@ public sealed partial class PosReceiptsModel
             var reasonText = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
             // Computed from the list as it stands before this refund, so it reflects earlier
             // refunds of the receipt only.
-            var wasKnownRefund = ReceiptsMath.RefundStateOf(target, S.Receipts ?? Array.Empty<Receipt>()) != RefundState.None;
-            var outcome = await _session.Controller.RefundReceiptAsync(loc, shift.Id, target.Id,
+            var wasKnownRefund = ReceiptsMath.RefundStateOf(target, RefundBasis(target)) != RefundState.None;
+            // A receipt of another location is refunded in that location's registry; the cash leaves this shift.
+            var outcome = await _session.Controller.RefundReceiptAsync(NetworkOrigin?.LocationId ?? loc, shift.Id, target.Id,
                 qtyByIdx, full, reasonText, method, _operator.BuildAudit(approval), restock == false ? false : null, _session.Life,
                 target, wasKnownRefund, creditEmail);
             var refund = outcome.Refund;
@@ -310,6 +312,7 @@ public sealed partial class PosReceiptsModel
                 // so this is not reported as an error.
                 refreshed = S.Receipts ?? Array.Empty<Receipt>();
             }
+            NetworkOrigin = null;
             S = S with
             {
                 Busy = false,

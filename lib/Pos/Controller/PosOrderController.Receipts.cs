@@ -31,6 +31,11 @@ public sealed partial class PosOrderController
         return db is null ? [] : ReceiptsClient.ParseReceipts(db, locationId);
     }
 
+    /// <summary>Продажа по номеру чека/заказа или id в реестрах точек <paramref name="locationIds"/> (возврат по чеку
+    /// другой точки).</summary>
+    public Task<Garvora.Pos.Money.NetworkReturn.NetworkLookupResult> NetworkLookupAsync(IReadOnlyList<string> locationIds, string query, CancellationToken ct) =>
+        Garvora.Pos.Money.NetworkReturn.NetworkLookup.SearchAsync(locationIds, query, async (loc, c) => await LoadReceiptsAsync(loc, c), ct);
+
     /// <summary>История чеков точки из копии реестра; реестра нет — null.</summary>
     public async Task<ReceiptsHistory?> OpenReceiptsHistoryAsync(string locationId, CancellationToken ct) =>
         await _services.ReceiptsDb(locationId, ct) is { } db ? new ReceiptsHistory(db, locationId) : null;

@@ -9,6 +9,7 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Pos.Paper;
 using Garvora.Pos.Print;
 using Garvora.Print.Bridge;
@@ -87,18 +88,18 @@ public sealed class RefundTests : IAsyncLifetime
     }
 
     /// <summary>Three lines: 2 × 150, 1 × 200, 3 × 50.</summary>
-    private static async Task<Receipt> SaleAsync(PosOrderController ctl)
+    private static async Task<Receipt> SaleAsync(PosOrderController ctl, string loc = "loc-1")
     {
         await ctl.RecordBackfillReceiptAsync(new RecordReceiptInput
         {
-            LocationId = "loc-1",
+            LocationId = loc,
             Items = [new("it-latte", "Латте", null, 2, 150, 300), new("it-cake", "Чизкейк", null, 1, 200, 200), new("it-cookie", "Печенье", null, 3, 50, 150)],
             Subtotal = 650,
             Total = 650,
             Currency = "RUB",
             PayMethod = ReceiptPayMethod.Cash,
         }, default);
-        return (await ctl.LoadReceiptsAsync("loc-1", default)).Single(r => r.Type == "sale");
+        return (await ctl.LoadReceiptsAsync(loc, default)).Single(r => r.Type == "sale");
     }
 
     [Fact]
@@ -179,5 +180,28 @@ public sealed class RefundTests : IAsyncLifetime
         Assert.Contains("Чизкейк", text);
         Assert.Matches(@"3 x 50 +150\n", text);
         Assert.Matches(@"ИТОГО +650 RUB", text);
+    }
+
+    [Fact]
+    public async Task NetworkReturnFindsAReceiptOfAnotherLocationAndRefundsOnlyWhatIsLeft()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl, "loc-2");
+        await ctl.RefundReceiptAsync("loc-2", "shift-1", sale.Id, new Dictionary<int, double> { [0] = 2 }, false, null,
+            ReceiptPayMethod.Cash, null, null, default, sale, false);
+
+        // Searched from loc-1 over the other locations; one of them has no registry at all.
+        var found = await ctl.NetworkLookupAsync(["loc-3", "loc-2"], "#" + sale.Number, default);
+        var match = Assert.Single(found.Matches);
+        Assert.Equal("loc-2", match.LocationId);
+        Assert.Equal(300, match.Refunded);
+        Assert.True(PosNetworkReturn.HasRemaining(match));
+        await Assert.ThrowsAsync<NetworkLookupFailure>(() => ctl.NetworkLookupAsync(["loc-2"], "  # ", default));
+
+        // A full refund from the match goes to loc-2's registry and takes only the two lines left.
+        var full = await ctl.RefundReceiptAsync(match.LocationId, "shift-here", sale.Id, new Dictionary<int, double> { [0] = 2, [1] = 1, [2] = 3 },
+            true, null, ReceiptPayMethod.Cash, null, null, default, match.Receipt, match.Refunded > 0);
+        Assert.Equal(-350, full.Refund.Total);
+        Assert.False(PosNetworkReturn.HasRemaining(Assert.Single((await ctl.NetworkLookupAsync(["loc-2"], sale.Number.ToString(), default)).Matches)));
     }
 }
