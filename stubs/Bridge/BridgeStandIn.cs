@@ -2,7 +2,8 @@
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
 // numbered in order, register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
-// settlement — with the register's shift state, drawer kicks). Loopback only.
+// settlement — with the register's shift state, drawer kicks; a print queue while the file "printer-offline"
+// is in its data dir: GET /print/jobs, POST /print/jobs/{opId}/retry). Loopback only.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -115,6 +116,8 @@ public sealed class BridgeStandIn : IAsyncDisposable
         _app.MapGet("/scale/weight", () => Results.Json(new { grams = Weight(), stable = true, unit = "g" }));
         _app.MapPost("/drawer/open", DrawerOpen);
         _app.MapPost("/print", Print);
+        _app.MapGet("/print/jobs", () => Results.Json(new { jobs = Jobs().Select(j => new { opId = j.OpId, deviceId = j.Printer, role = "printer", attempts = j.Attempts, lastErr = j.LastErr, queuedAt = j.QueuedAt }) }));
+        _app.MapPost("/print/jobs/{opId}/retry", (string opId) => RetryJob(opId));
         _app.MapPost("/fiscal/sale", FiscalSale);
         _app.MapGet("/fiscal/status", FiscalStatus);
         _app.MapPost("/fiscal/x", () => FiscalOp("x", null));
@@ -194,8 +197,56 @@ public sealed class BridgeStandIn : IAsyncDisposable
         var body = await JsonNode.ParseAsync(request.Body);
         var printer = body?["printer"]?.GetValue<string>() ?? "printer-receipt";
         var text = body?["text"]?.GetValue<string>() ?? "";
+        // While the file "printer-offline" is in the data dir the printer is away: the job waits in the bridge's queue.
+        if (File.Exists(Path.Combine(_o.DataDir, "printer-offline")))
+        {
+            var opId = body?["operationId"]?.GetValue<string>() ?? Guid.NewGuid().ToString("N");
+            lock (_gate)
+            {
+                var jobs = Jobs().Where(j => j.OpId != opId).ToList();
+                jobs.Add(new PrintJob(opId, printer, text, DateTimeOffset.UtcNow, 1, "printer offline"));
+                SaveJobs(jobs);
+            }
+            return Results.Json(new { queued = true, job = opId }, statusCode: 202);
+        }
         var file = Next("prints", printer + ".txt");
         File.WriteAllText(file, text);
+        return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
+    }
+
+    /// <summary>A job waiting in the bridge's print queue (print-jobs.json).</summary>
+    private sealed record PrintJob(string OpId, string Printer, string Text, DateTimeOffset QueuedAt, int Attempts, string? LastErr);
+
+    private string JobsPath => Path.Combine(_o.DataDir, "print-jobs.json");
+
+    private List<PrintJob> Jobs()
+    {
+        lock (_gate)
+            return File.Exists(JobsPath) ? JsonSerializer.Deserialize<List<PrintJob>>(File.ReadAllText(JobsPath)) ?? [] : [];
+    }
+
+    private void SaveJobs(List<PrintJob> jobs) => File.WriteAllText(JobsPath, JsonSerializer.Serialize(jobs));
+
+    /// <summary>Another try of a waiting job: printed (and gone from the queue) when the printer is back, else one attempt more.</summary>
+    private IResult RetryJob(string opId)
+    {
+        PrintJob? job;
+        lock (_gate)
+        {
+            var jobs = Jobs();
+            job = jobs.FirstOrDefault(j => j.OpId == opId);
+            if (job is null) return Results.NotFound();
+            jobs.Remove(job);
+            if (File.Exists(Path.Combine(_o.DataDir, "printer-offline")))
+            {
+                jobs.Add(job with { Attempts = job.Attempts + 1 });
+                SaveJobs(jobs);
+                return Results.Json(new { queued = true, job = opId }, statusCode: 202);
+            }
+            SaveJobs(jobs);
+        }
+        var file = Next("prints", job.Printer + ".txt");
+        File.WriteAllText(file, job.Text);
         return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
     }
 

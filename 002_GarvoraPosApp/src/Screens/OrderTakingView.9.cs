@@ -399,7 +399,7 @@ public sealed partial class OrderTakingView : UserControl
         // Two kinds of job: the LAN terminal bridge jobs, and failed DIRECT
         // printer jobs kept in a persisted log with their own retry.
         var t=Garvora.Pos.Service.PrintQueue.PrintQueueTexts.ForLocale(Session.Locale);
-        var jobs=PrintJobs( refetch: true );
+        var jobs=(await PrintJobs( probe: true ).ListAsync(Session.Life)).Jobs;
         var log=Session.PrintFailures;
         var selected=new HashSet<string>(StringComparer.Ordinal);
         bool retrying=false;
@@ -433,16 +433,16 @@ public sealed partial class OrderTakingView : UserControl
                     :null);
             bridgeNote.Content=Ux.Caption(PosQueueText.QueueNote(jobs.Count,t));
         }
-        async Task RetryOne(Action act)
+        async Task RetryOne(Func<Task> act)
         {
-            try { await _shell.Transport.RetryAsync(act); }
+            try { await act(); }
             catch(Exception ex) { Session.Log.Log(OrderLog.Level.Info,"print", "manual retry failed: "+ex.Message); return; }
             // The refetched list replaces the shown one only when RefetchChanged reports a
             // difference from this count.
             int before=jobs.Count;
             try
             {
-                var relisted=await Ctl.QueueJobsAsync(Session.CurrentLocation?.Id,Session.Life);
+                var relisted=(await PrintJobs( probe: false ).ListAsync(Session.Life)).Jobs;
                 if( PosQueueText.RefetchChanged(before,relisted.Count) )
                 {
                     jobs=relisted;

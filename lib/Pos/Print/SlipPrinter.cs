@@ -44,6 +44,10 @@ public sealed class SlipPrinter
         var body = new JsonObject { ["printer"] = _printerOf(locationId) ?? ReceiptPrinter, ["operationId"] = opId, ["text"] = document.ToText() };
         switch (await link.Send("POST", "/print", body.ToJsonString(), TimeSpan.FromSeconds(15), ct))
         {
+            case BridgeHttpReply.Answered { Status: 202 }:
+                // Принтер недоступен мосту: задание ждёт в очереди моста.
+                Failures.Dismiss(opId);
+                return new PrecheckOutcome.Queued();
             case BridgeHttpReply.Answered { Status: >= 200 and < 300 }:
                 Failures.Dismiss(opId);
                 return new PrecheckOutcome.Printed();

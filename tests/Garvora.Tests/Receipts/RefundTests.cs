@@ -12,6 +12,7 @@ using Garvora.Pos.Money;
 using Garvora.Pos.Money.NetworkReturn;
 using Garvora.Pos.Paper;
 using Garvora.Pos.Print;
+using Garvora.Pos.Service.PrintQueue;
 using Garvora.Print.Bridge;
 using Garvora.Sync;
 using Microsoft.AspNetCore.Builder;
@@ -203,5 +204,28 @@ public sealed class RefundTests : IAsyncLifetime
             true, null, ReceiptPayMethod.Cash, null, null, default, match.Receipt, match.Refunded > 0);
         Assert.Equal(-350, full.Refund.Total);
         Assert.False(PosNetworkReturn.HasRemaining(Assert.Single((await ctl.NetworkLookupAsync(["loc-2"], sale.Number.ToString(), default)).Matches)));
+    }
+
+    [Fact]
+    public async Task AReceiptPrintedWhileThePrinterIsAwayWaitsInTheBridgeQueueAndPrintsOnRetry()
+    {
+        var (ctl, bridge) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var texts = PrecheckTexts.ForLocale("ru");
+        var offline = Path.Combine(_bridgeStandIn.DataDir, "printer-offline");
+        File.WriteAllText(offline, "");
+        Assert.IsType<PrecheckOutcome.Queued>(await printer.PrintAsync("loc-1", ReceiptPaper.Of(sale, "RUB", texts, true), "op-1", texts, default));
+
+        var jobs = new BridgeJobsClient(new BridgeLinkJobsTransport(ct => bridge.DeviceLinkAsync(ct, false)));
+        var job = Assert.Single((await jobs.ListAsync(default)).Jobs);
+        Assert.Equal(("op-1", "printer-receipt"), (job.OpId, job.Name));
+        await job.Retry!();
+        Assert.Equal(2, Assert.Single((await jobs.ListAsync(default)).Jobs).Attempts);
+
+        File.Delete(offline);
+        await job.Retry!();
+        Assert.Empty((await jobs.ListAsync(default)).Jobs);
+        Assert.Contains("Чизкейк", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "prints")))));
     }
 }
