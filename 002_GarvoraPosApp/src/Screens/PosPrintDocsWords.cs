@@ -39,4 +39,10 @@ internal sealed class PosPrintDocsWords(string locale) {
     public string When => P("When", "Когда", "როდის");
     public string Asap => P("As soon as possible", "Как можно скорее", "რაც შეიძლება მალე");
     public string Total => P("TOTAL", "ИТОГО", "სულ");
+    public string VoucherTitle => P("GIFT VOUCHER", "ПОДАРОЧНЫЙ СЕРТИФИКАТ", "სასაჩუქრე ვაუჩერი");
+    public string VoucherCode => P("Code", "Код", "კოდი");
+    public string VoucherAmount => P("Amount", "Сумма", "თანხა");
+    public string VoucherPaid => P("Paid", "Оплачен", "გადახდილი");
+    public string VoucherCash => P("cash", "наличными", "ნაღდით");
+    public string VoucherCard => P("card", "картой", "ბარათით");
 }

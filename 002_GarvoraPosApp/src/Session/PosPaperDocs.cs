@@ -36,6 +36,26 @@ public static class PosPaperDocs
 
     public static bool WifiOn(PosSession s, string? locationId) => !string.IsNullOrWhiteSpace(locationId);
 
+    /// <summary>Сертификат проданной подарочной карты печатается, когда точка известна.</summary>
+    public static bool VoucherOn(PosSession s, string? locationId) => !string.IsNullOrWhiteSpace(locationId);
+
+    /// <summary>Сертификат проданной подарочной карты: код, сумма, чем оплачен, когда.</summary>
+    public static Task VoucherAsync(PosSession s, string? locationId, string currency, IssuedGiftCardView issued, string method)
+    {
+        var w = new PosPrintDocsWords(s.Locale);
+        return PrintAsync(s, locationId, new PrintDocument(null,
+        [
+            PrintLine.Of(w.VoucherTitle, "center", true),
+            PrintLine.Rule,
+            new PrintLine { Text = issued.Code, Align = "center", Bold = true, Size = 2 },
+            new PrintLine { Type = "barcode", Code = issued.Code, Symbology = "code128", Align = "center" },
+            PrintLine.Cols(w.VoucherCode, issued.Code),
+            PrintLine.Cols(w.VoucherAmount, Garvora.Pos.App.Ui.Ux.Price(issued.Amount, currency), true),
+            PrintLine.Cols(w.VoucherPaid, method == "card" ? w.VoucherCard : method == "cash" ? w.VoucherCash : method),
+            PrintLine.Of(DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), "center"),
+        ]));
+    }
+
     public static Task OrderTicketAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 
     public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Expo));
