@@ -27,6 +27,7 @@ public sealed class RefundTests : IAsyncLifetime
     private WebApplication _cloud = null!;
     private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
     private SyncRuntime? _sync;
+    private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
@@ -54,6 +55,7 @@ public sealed class RefundTests : IAsyncLifetime
             new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        _auth = auth;
         var rpc = new RpcHttpTransport(name => name == "receipts" ? url + "/api/receipts" : null,
             async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions)));
         _sync = new SyncRuntime("pos", new AppDataLayout(Path.Combine(_dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false),
@@ -227,5 +229,28 @@ public sealed class RefundTests : IAsyncLifetime
         await job.Retry!();
         Assert.Empty((await jobs.ListAsync(default)).Jobs);
         Assert.Contains("Чизкейк", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "prints")))));
+    }
+
+    [Fact]
+    public async Task ATemplateSavedForTheLocationIsWhatADeviceWithoutItsOwnPrints()
+    {
+        var (_, bridge) = await TillAsync();
+        var owner = (await _auth.Sessions.CurrentOwnerIdAsync())!;
+        var bucket = (await _auth.Sessions.BrandAsync()).DataBucket;
+        PrintDocLayers Till(string device) => new(_auth.Storage, bucket, owner, "loc-1", device);
+        await Till("till-1").SaveAsync(PrintDocLevel.Workspace, "pos.receipt", new() { ["header"] = "Кафе на Садовой", ["copies"] = 2 }, default);
+        await Till("till-2").SaveAsync(PrintDocLevel.Device, "pos.receipt", new() { ["header"] = "Касса у окна" }, default);
+
+        var plain = (await Till("till-1").EffectiveAsync("pos.receipt", default))!;
+        Assert.Equal(("Кафе на Садовой", 2, PrintDocLevel.Workspace), (plain.Text(false, null), plain.Copies, plain.SourceOf("header")));
+        var own = (await Till("till-2").EffectiveAsync("pos.receipt", default))!;
+        Assert.Equal(("Касса у окна", 2, PrintDocLevel.Device), (own.Text(false, null), own.Copies, own.SourceOf("header")));
+        Assert.Null(own.SourceOf("font.size"));
+
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var texts = PrecheckTexts.ForLocale("ru");
+        await printer.PrintAsync("loc-1", PrintDocTestPage.Of(plain, "Чек", "Латте", "ИТОГО", null), "op-test", texts, default);
+        var text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "prints"))));
+        Assert.Equal(2, text.Split("Кафе на Садовой").Length - 1);
     }
 }
