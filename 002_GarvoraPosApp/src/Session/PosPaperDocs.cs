@@ -92,7 +92,7 @@ public static class PosPaperDocs
 }
 
 /// <summary>Запомненное для документов точки на этой кассе: сеть и пароль листка Wi‑Fi.</summary>
-public static class PosPrintDocsModels
+public static partial class PosPrintDocsModels
 {
     public static (string Ssid, string Password)? Wifi(PosSession s, string locationId) => s.Prefs.WifiSlip(locationId);
 

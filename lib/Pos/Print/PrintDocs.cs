@@ -127,7 +127,7 @@ public sealed class PrintDocEffective
 /// users/{owner}/locations/{loc}/print-docs.json, касса — .../devices/{device}/print-docs.json. В файле уровня —
 /// тела документов по виду: {"docs": {"pos.receipt": {...}}}.
 /// </summary>
-public sealed class PrintDocLayers(CloudStorage storage, string bucket, string ownerId, string locationId, string deviceId)
+public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucket, string ownerId, string locationId, string deviceId)
 {
     public string KeyOf(PrintDocLevel level) => level switch
     {
@@ -141,7 +141,7 @@ public sealed class PrintDocLayers(CloudStorage storage, string bucket, string o
     {
         var own = new Dictionary<PrintDocLevel, JsonObject>();
         foreach (var level in Enum.GetValues<PrintDocLevel>())
-            if ((await ReadAsync(level, ct))[kind] is JsonObject body)
+            if ((await DocsAsync(level, ct))[kind] is JsonObject body)
                 own[level] = body.DeepClone().AsObject();
         return own;
     }
@@ -152,13 +152,14 @@ public sealed class PrintDocLayers(CloudStorage storage, string bucket, string o
     /// <summary>Записать тело документа на уровне; null — убрать своё тело уровня (дальше действует верхний).</summary>
     public async Task SaveAsync(PrintDocLevel level, string kind, JsonObject? body, CancellationToken ct)
     {
-        var docs = await ReadAsync(level, ct);
+        var docs = await DocsAsync(level, ct);
         if (body is null) docs.Remove(kind);
         else docs[kind] = body.DeepClone();
         await storage.PutBytesAsync(bucket, KeyOf(level), Encoding.UTF8.GetBytes(new JsonObject { ["docs"] = docs }.ToJsonString()), ct);
     }
 
-    private async Task<JsonObject> ReadAsync(PrintDocLevel level, CancellationToken ct)
+    /// <summary>Тела документов уровня по виду (файла уровня нет — пусто).</summary>
+    public async Task<JsonObject> DocsAsync(PrintDocLevel level, CancellationToken ct)
     {
         try
         {
