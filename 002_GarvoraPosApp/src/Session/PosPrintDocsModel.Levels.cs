@@ -161,6 +161,58 @@ public sealed partial class PosPrintDocsModel
 
     public void SetEnabled(bool on) => SetValue("enabled", on);
 
+    /// <summary>Поле задано на редактируемом уровне (в черновике, а без него — в своём теле уровня).</summary>
+    public bool SetHere(string path) =>
+        (_draft ?? (_own.TryGetValue(Ui.Level, out var own) ? own : null)) is { } body && Value(body, path) is not null;
+
+    /// <summary>Шаги размера текста, от мелкого к крупному.</summary>
+    public static string[] FontSizeSteps { get; } = ["small", "normal", "large", "xl"];
+
+    /// <summary>Высота букв шага на ленте, мм.</summary>
+    private static double FontMm(string step) => step switch { "small" => 2.0, "large" => 3.5, "xl" => 5.0, _ => 2.5 };
+
+    public string FontSizeValue => Effective()?.Font.Size ?? "normal";
+
+    public string FontSizeLabel => FontSizeValue switch
+    {
+        "small" => Texts.SizeSmall,
+        "large" => Texts.SizeLarge,
+        "xl" => Texts.SizeXl,
+        _ => Texts.SizeNormal,
+    };
+
+    public string FontSizeHint => Texts.FontSizeHint.Replace("{mm}", FontMm(FontSizeValue).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture), StringComparison.Ordinal);
+
+    public bool CanStepFontSize(int delta)
+    {
+        var i = Array.IndexOf(FontSizeSteps, FontSizeValue) + delta;
+        return i >= 0 && i < FontSizeSteps.Length;
+    }
+
+    public void StepFontSize(int delta)
+    {
+        if (CanStepFontSize(delta)) SetValue("font.size", FontSizeSteps[Array.IndexOf(FontSizeSteps, FontSizeValue) + delta]);
+    }
+
+    public void SetItemsSize(string size) => SetValue("font.items", size);
+
+    public void SetFontFace(string face) => SetValue("font.face", face);
+
+    public void SetRotate(bool on) => SetValue("rotate", on ? 90 : 0);
+
+    public void SetLang(bool second, string value) => SetValue(second ? "lang.second" : "lang.primary", value);
+
+    public void SetImage(bool bottom, string image) => SetValue(bottom ? "images.bottom" : "images.top", image);
+
+    /// <summary>null — убрать значение с уровня (как у принтера или уровня выше).</summary>
+    public void SetFeedBottom(int? lines)
+    {
+        if (lines is { } n) SetValue("feedBottom", Math.Clamp(n, 0, 20));
+        else ResetField("feedBottom");
+    }
+
+    public void SetBlock(string id, bool on) => SetValue("blocks." + id, on);
+
     public void SetCopies(int n)
     {
         var lim = PosPrintDocCatalog.Current.Limits;

@@ -10,7 +10,7 @@ public sealed record PosPrintDocsTexts
         LangLocation, LangUi, LangGuest, LangNone, AutoHint, Rotate, RotateHint, PaperWidth, PaperAuto, PaperHint, Preview,
         PreviewWidth, Printer, PrinterAsk, PrinterByStation, PrinterGroup, PrinterRole, TabLook, TabBlocks, TabPrinter, TabAuto,
         FieldReset, Reset, Save, TestPrint, Approve, Denied, DiscardTitle, DiscardDrop, DiscardKeep, LocalDrop, LocalDropConfirm,
-        LocalDropYes, LocalKeep, Saved, Pending, SaveFailed, TestOk, TestQueued, TestFailed, FromCatalog, Sample, SampleItem, Total;
+        LocalDropYes, LocalKeep, Saved, Pending, SaveFailed, TestOk, TestQueued, TestFailed, FromCatalog, Sample, SampleItem, Total, FontSizeHint;
 
     /// <summary>Название или подсказка документа каталога по ключу (receipt, receipt.hint…); неизвестный ключ — сам ключ.</summary>
     public required IReadOnlyDictionary<string, string> Docs { get; init; }
@@ -39,6 +39,7 @@ public sealed record PosPrintDocsTexts
         LocalDropYes = "Drop", LocalKeep = "Keep", Saved = "Saved", Pending = "Saved on this till, waiting for the cloud",
         SaveFailed = "Not saved", TestOk = "Test page printed", TestQueued = "Test page waits in the print queue",
         TestFailed = "Test page did not print", FromCatalog = "default", Sample = "SAMPLE", SampleItem = "Sample item", Total = "TOTAL",
+        FontSizeHint = "Letters about {mm} mm high on the tape.",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Receipt", ["receipt.hint"] = "The guest's receipt after payment.",
@@ -73,6 +74,7 @@ public sealed record PosPrintDocsTexts
         LocalDropYes = "Убрать", LocalKeep = "Оставить", Saved = "Сохранено", Pending = "Сохранено на кассе, ждёт облака",
         SaveFailed = "Не сохранено", TestOk = "Пробная страница напечатана", TestQueued = "Пробная страница ждёт в очереди печати",
         TestFailed = "Пробная страница не вышла", FromCatalog = "по умолчанию", Sample = "ОБРАЗЕЦ", SampleItem = "Позиция", Total = "ИТОГО",
+        FontSizeHint = "Буквы на ленте высотой около {mm} мм.",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Чек", ["receipt.hint"] = "Чек гостя после оплаты.",

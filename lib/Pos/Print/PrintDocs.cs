@@ -112,6 +112,33 @@ public sealed class PrintDocEffective
 
     public bool Enabled => (bool?)Value("enabled") ?? true;
 
+    /// <summary>Шрифт: шаг размера текста (small, normal, large, xl), размер строк позиций, шрифт принтера (a, b).</summary>
+    public sealed record FontOf(string Size, string Items, string Face);
+
+    public FontOf Font => new((string?)Value("font.size") ?? "normal", (string?)Value("font.items") ?? "normal", (string?)Value("font.face") ?? "a");
+
+    /// <summary>Язык документа (location, ui) и второй язык (guest, none).</summary>
+    public sealed record LangOf(string Primary, string Second);
+
+    public LangOf Lang => new((string?)Value("lang.primary") ?? "location", (string?)Value("lang.second") ?? "none");
+
+    /// <summary>Картинки сверху и снизу: none, logo или id загруженной картинки.</summary>
+    public sealed record ImagesOf(string? Top, string? Bottom);
+
+    public ImagesOf Images => new((string?)Value("images.top"), (string?)Value("images.bottom"));
+
+    /// <summary>Поворот печати в градусах (0 или 90).</summary>
+    public int Rotate => (int?)Value("rotate") ?? 0;
+
+    /// <summary>Пустых строк после документа; null — как у принтера.</summary>
+    public int? FeedBottom => (int?)Value("feedBottom");
+
+    /// <summary>События, по которым документ печатается сам.</summary>
+    public IReadOnlyList<string> AutoOn => (Value("autoOn") as JsonArray ?? []).Select(x => (string?)x).OfType<string>().ToList();
+
+    /// <summary>Блок документа включён (не задан — включён).</summary>
+    public bool Block(string id) => (bool?)Value("blocks." + id) ?? true;
+
     public int Copies => (int?)Value("copies") ?? 1;
 
     /// <summary>Шапка или подвал для канала (свой текст канала, иначе общий).</summary>
