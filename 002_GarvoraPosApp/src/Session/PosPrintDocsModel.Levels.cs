@@ -213,6 +213,9 @@ public sealed partial class PosPrintDocsModel
 
     public void SetBlock(string id, bool on) => SetValue("blocks." + id, on);
 
+    /// <summary>Принтер документа выбирается целиком (режим, устройство, группа): поле заменяется, не сливается.</summary>
+    public void SetPrinter(PrintDocPrinter printer) => SetValue("printer", printer.ToJson());
+
     public void SetCopies(int n)
     {
         var lim = PosPrintDocCatalog.Current.Limits;
@@ -369,6 +372,9 @@ public sealed partial class PosPrintDocsModel
 public static partial class PosPrintDocsModels
 {
     private static readonly ConditionalWeakTable<PosSession, PosPrintDocsModel> Models = new();
+
+    /// <summary>Точка, чьи принтеры и шаблоны правит лист: точка кассы ("" — не выбрана).</summary>
+    public static string LocationOf(PosSession session) => session.CurrentLocation?.Id ?? "";
 
     /// <summary>Модель листа «Печать документов» сессии (одна на сессию: недавние документы и разрешение живут в ней).</summary>
     public static PosPrintDocsModel For(PosSession session, Func<Task<bool>> approve) =>

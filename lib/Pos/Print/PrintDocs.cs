@@ -22,6 +22,19 @@ public sealed record PrintDocDef(string Kind, string Group, string Title, string
     public bool Has(string field) => Fields.Contains(field);
 }
 
+/// <summary>Куда печатается документ: mode "role" (чековый принтер кассы), "ask" (спросить), "group" (группа принтеров
+/// точки), "device" (принтер моста), "fiscal" (ККТ).</summary>
+public sealed record PrintDocPrinter(string Mode, string? DeviceId, string? BridgeId, string? GroupId, string? Name)
+{
+    public static readonly PrintDocPrinter Role = new("role", null, null, null, null);
+
+    public JsonObject ToJson() => new() { ["mode"] = Mode, ["deviceId"] = DeviceId, ["bridgeId"] = BridgeId, ["groupId"] = GroupId, ["name"] = Name };
+
+    public static PrintDocPrinter Of(JsonNode? node) => node is JsonObject o
+        ? new((string?)o["mode"] ?? "role", (string?)o["deviceId"], (string?)o["bridgeId"], (string?)o["groupId"], (string?)o["name"])
+        : Role;
+}
+
 /// <summary>Пределы полей шаблона.</summary>
 public sealed record PrintDocsLimits(int CopiesMin, int CopiesMax, int TextChars);
 
@@ -99,8 +112,11 @@ public sealed class PrintDocEffective
         }
     }
 
-    /// <summary>Уровень, задавший поле по пути ("font.size", "byChannel.pickup.header"); null — значение каталога.</summary>
-    public PrintDocLevel? SourceOf(string path) => _sources.TryGetValue(path, out var level) ? level : null;
+    /// <summary>Уровень, задавший поле по пути ("font.size", "byChannel.pickup.header"; у поля-объекта — самый нижний
+    /// из уровней его частей); null — значение каталога.</summary>
+    public PrintDocLevel? SourceOf(string path) => _sources.TryGetValue(path, out var level)
+        ? level
+        : _sources.Where(kv => kv.Key.StartsWith(path + ".", StringComparison.Ordinal)).Select(kv => (PrintDocLevel?)kv.Value).Max();
 
     public JsonNode? Value(string path)
     {
@@ -126,6 +142,8 @@ public sealed class PrintDocEffective
     public sealed record ImagesOf(string? Top, string? Bottom);
 
     public ImagesOf Images => new((string?)Value("images.top"), (string?)Value("images.bottom"));
+
+    public PrintDocPrinter Printer => PrintDocPrinter.Of(Value("printer"));
 
     /// <summary>Поворот печати в градусах (0 или 90).</summary>
     public int Rotate => (int?)Value("rotate") ?? 0;
