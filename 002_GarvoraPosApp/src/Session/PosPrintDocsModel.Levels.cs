@@ -20,6 +20,8 @@ public sealed record PrintDocsUiState
     public bool ListStep { get; init; }
     public PrintDocsBanner? Banner { get; init; }
     public string? BannerText { get; init; }
+    /// <summary>Ширина ленты образца, мм (58 или 80).</summary>
+    public int PreviewMm { get; init; } = 80;
 }
 
 /// <summary>Итог последнего действия листа.</summary>
@@ -270,6 +272,16 @@ public sealed partial class PosPrintDocsModel
         node[parts[^1]] = value;
         Set(Ui with { Dirty = true, Banner = null });
     }
+
+    public int PreviewMm() => Ui.PreviewMm;
+
+    public void SetPreviewMm(int mm) => Set(Ui with { PreviewMm = mm });
+
+    /// <summary>Образец документа с черновиком: то же, что уйдёт на пробную печать, на ленте образца (58 мм — 32
+    /// колонки, 80 мм — 42).</summary>
+    public PrintDocument? Preview() => Effective() is { } eff
+        ? PrintDocTestPage.Of(eff, Texts.Sample + " · " + Title(eff.Def.Title), Texts.SampleItem, Texts.Total, Ui.Channel, Ui.PreviewMm == 58 ? 32 : 42)
+        : null;
 
     public PrintDocsBanner? VisibleBanner() => Ui.Banner;
 

@@ -220,7 +220,7 @@ public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucke
 /// <summary>Пробная печать шаблона: шапка, образец строки и итога, подвал — столько копий, сколько в шаблоне.</summary>
 public static class PrintDocTestPage
 {
-    public static PrintDocument Of(PrintDocEffective eff, string title, string sampleItem, string total, string? channel)
+    public static PrintDocument Of(PrintDocEffective eff, string title, string sampleItem, string total, string? channel, int? width = null)
     {
         var lines = new List<PrintLine>();
         foreach (var line in eff.Text(false, channel).Split('\n', StringSplitOptions.RemoveEmptyEntries))
@@ -232,6 +232,6 @@ public static class PrintDocTestPage
         lines.Add(PrintLine.Rule);
         foreach (var line in eff.Text(true, channel).Split('\n', StringSplitOptions.RemoveEmptyEntries))
             lines.Add(PrintLine.Of(line, "center"));
-        return new PrintDocument(null, Enumerable.Repeat(lines, Math.Max(1, eff.Copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList());
+        return new PrintDocument(width, Enumerable.Repeat(lines, Math.Max(1, eff.Copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList());
     }
 }
