@@ -10,7 +10,8 @@ public sealed record PosPrintDocsTexts
         LangLocation, LangUi, LangGuest, LangNone, AutoHint, Rotate, RotateHint, PaperWidth, PaperAuto, PaperHint, Preview,
         PreviewWidth, Printer, PrinterAsk, PrinterByStation, PrinterGroup, PrinterRole, TabLook, TabBlocks, TabPrinter, TabAuto,
         FieldReset, Reset, Save, TestPrint, Approve, Denied, DiscardTitle, DiscardDrop, DiscardKeep, LocalDrop, LocalDropConfirm,
-        LocalDropYes, LocalKeep, Saved, Pending, SaveFailed, TestOk, TestQueued, TestFailed, FromCatalog, Sample, SampleItem, Total, FontSizeHint;
+        LocalDropYes, LocalKeep, Saved, Pending, SaveFailed, TestOk, TestQueued, TestFailed, FromCatalog, Sample, SampleItem, Total, FontSizeHint,
+        CodeEmpty, CodeTooLong, CodeUnknownField, CodeBarcodeChars;
 
     /// <summary>Название или подсказка документа каталога по ключу (receipt, receipt.hint…); неизвестный ключ — сам ключ.</summary>
     public required IReadOnlyDictionary<string, string> Docs { get; init; }
@@ -40,6 +41,8 @@ public sealed record PosPrintDocsTexts
         SaveFailed = "Not saved", TestOk = "Test page printed", TestQueued = "Test page waits in the print queue",
         TestFailed = "Test page did not print", FromCatalog = "default", Sample = "SAMPLE", SampleItem = "Sample item", Total = "TOTAL",
         FontSizeHint = "Letters about {mm} mm high on the tape.",
+        CodeEmpty = "it holds nothing", CodeTooLong = "it is too long", CodeUnknownField = "there is no field {field}",
+        CodeBarcodeChars = "a barcode takes Latin letters, digits and signs only",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Receipt", ["receipt.hint"] = "The guest's receipt after payment.",
@@ -48,6 +51,26 @@ public sealed record PosPrintDocsTexts
             ["slip"] = "Delivery slip", ["slip.hint"] = "Guest, time and amount for the courier.",
             ["pos"] = "Till", ["delivery"] = "Delivery", ["sale"] = "after a sale", ["refund"] = "after a refund",
             ["order.save"] = "when an order is sent",
+            ["block.table"] = "Table", ["block.waiter"] = "Waiter", ["block.taxes"] = "Taxes", ["block.billCode"] = "Bill code",
+            ["block.tips"] = "Tip suggestions", ["block.itemCodes"] = "Item codes", ["block.review"] = "Review link",
+            ["v2.codes"] = "Codes", ["v2.feedTop"] = "Blank lines before", ["v2.markup"] = "Markup in texts",
+            ["v2.fallback"] = "Spare printer", ["v2.beep"] = "Beep", ["v2.drawer"] = "Open the drawer", ["v2.cut"] = "Cut",
+            ["v2.kitchen"] = "Kitchen ticket", ["v2.autoWhen"] = "Print by itself only", ["v2.prepLead"] = "Minutes before the time",
+            ["cut.full"] = "Full", ["cut.partial"] = "Partial", ["cut.none"] = "None",
+            ["codeKind.qr"] = "QR code", ["codeKind.barcode"] = "Barcode", ["codeSize.s"] = "Small", ["codeSize.m"] = "Medium",
+            ["codeSize.l"] = "Large", ["align.left"] = "Left", ["align.center"] = "Centre", ["align.right"] = "Right",
+            ["codePlace.top"] = "Above", ["codePlace.bottom"] = "Below",
+            ["codePreset.receiptQr"] = "QR with the receipt number", ["codePreset.orderBarcode"] = "Barcode of the order",
+            ["codeVar.number"] = "receipt number", ["codeVar.order"] = "order number", ["codeVar.total"] = "total",
+            ["codeVar.date"] = "date", ["codeVar.table"] = "table", ["codeVar.location"] = "location",
+            ["payMethod.cash"] = "Cash", ["payMethod.card"] = "Card", ["payMethod.other"] = "Other",
+            ["autoWhen.channels"] = "Channels", ["autoWhen.payMethods"] = "Paid by", ["autoWhen.skipIfDigital"] = "Not when the receipt went by e-mail",
+            ["autoWhen.ask"] = "Ask before printing",
+            ["kitchenSort.course"] = "By course", ["kitchenSort.station"] = "By station", ["kitchenSort.added"] = "As added",
+            ["kitchenSplit.none"] = "One ticket", ["kitchenSplit.course"] = "A ticket per course", ["kitchenSplit.item"] = "A ticket per item",
+            ["kitchenChanges.mark"] = "Mark changes", ["kitchenChanges.only"] = "Changes only",
+            ["kitchenModifiers.under"] = "Under the item", ["kitchenModifiers.inline"] = "In the item line",
+            ["kitchen.mergeSame"] = "Merge same items", ["kitchen.cutByCourse"] = "Cut between courses", ["kitchen.count"] = "Count of items",
         },
     };
 
@@ -75,6 +98,8 @@ public sealed record PosPrintDocsTexts
         SaveFailed = "Не сохранено", TestOk = "Пробная страница напечатана", TestQueued = "Пробная страница ждёт в очереди печати",
         TestFailed = "Пробная страница не вышла", FromCatalog = "по умолчанию", Sample = "ОБРАЗЕЦ", SampleItem = "Позиция", Total = "ИТОГО",
         FontSizeHint = "Буквы на ленте высотой около {mm} мм.",
+        CodeEmpty = "в нём ничего нет", CodeTooLong = "он слишком длинный", CodeUnknownField = "нет поля {field}",
+        CodeBarcodeChars = "в штрихкоде только латиница, цифры и знаки",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Чек", ["receipt.hint"] = "Чек гостя после оплаты.",
@@ -83,6 +108,26 @@ public sealed record PosPrintDocsTexts
             ["slip"] = "Лист доставки", ["slip.hint"] = "Гость, время и сумма для курьера.",
             ["pos"] = "Касса", ["delivery"] = "Доставка", ["sale"] = "после продажи", ["refund"] = "после возврата",
             ["order.save"] = "когда заказ отправлен",
+            ["block.table"] = "Стол", ["block.waiter"] = "Официант", ["block.taxes"] = "Налоги", ["block.billCode"] = "Код счёта",
+            ["block.tips"] = "Чаевые", ["block.itemCodes"] = "Коды позиций", ["block.review"] = "Ссылка на отзыв",
+            ["v2.codes"] = "Коды", ["v2.feedTop"] = "Пустых строк до", ["v2.markup"] = "Разметка в текстах",
+            ["v2.fallback"] = "Запасной принтер", ["v2.beep"] = "Сигнал", ["v2.drawer"] = "Открыть ящик", ["v2.cut"] = "Отрез",
+            ["v2.kitchen"] = "Бегунок", ["v2.autoWhen"] = "Печатать само только", ["v2.prepLead"] = "Минут до времени",
+            ["cut.full"] = "Полный", ["cut.partial"] = "Частичный", ["cut.none"] = "Без отреза",
+            ["codeKind.qr"] = "QR-код", ["codeKind.barcode"] = "Штрихкод", ["codeSize.s"] = "Мелкий", ["codeSize.m"] = "Средний",
+            ["codeSize.l"] = "Крупный", ["align.left"] = "Слева", ["align.center"] = "По центру", ["align.right"] = "Справа",
+            ["codePlace.top"] = "Сверху", ["codePlace.bottom"] = "Снизу",
+            ["codePreset.receiptQr"] = "QR с номером чека", ["codePreset.orderBarcode"] = "Штрихкод заказа",
+            ["codeVar.number"] = "номер чека", ["codeVar.order"] = "номер заказа", ["codeVar.total"] = "итог",
+            ["codeVar.date"] = "дата", ["codeVar.table"] = "стол", ["codeVar.location"] = "точка",
+            ["payMethod.cash"] = "Наличные", ["payMethod.card"] = "Карта", ["payMethod.other"] = "Другое",
+            ["autoWhen.channels"] = "Каналы", ["autoWhen.payMethods"] = "Оплата", ["autoWhen.skipIfDigital"] = "Не печатать, если чек ушёл на почту",
+            ["autoWhen.ask"] = "Спросить перед печатью",
+            ["kitchenSort.course"] = "По курсам", ["kitchenSort.station"] = "По цехам", ["kitchenSort.added"] = "Как добавлены",
+            ["kitchenSplit.none"] = "Одним бегунком", ["kitchenSplit.course"] = "Бегунок на курс", ["kitchenSplit.item"] = "Бегунок на позицию",
+            ["kitchenChanges.mark"] = "Отмечать изменения", ["kitchenChanges.only"] = "Только изменения",
+            ["kitchenModifiers.under"] = "Под позицией", ["kitchenModifiers.inline"] = "В строке позиции",
+            ["kitchen.mergeSame"] = "Сводить одинаковые", ["kitchen.cutByCourse"] = "Отрез между курсами", ["kitchen.count"] = "Число позиций",
         },
     };
 }

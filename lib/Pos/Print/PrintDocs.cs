@@ -15,12 +15,65 @@ public enum PrintDocLevel
 }
 
 /// <summary>Документ каталога: вид, группа, ключи названия и подсказки, какие поля у него есть, события
-/// автопечати и значения по умолчанию.</summary>
+/// автопечати, блоки, поля движка v2 и значения по умолчанию. Routing "station" — печатается по станции.</summary>
 public sealed record PrintDocDef(string Kind, string Group, string Title, string Hint, IReadOnlyList<string> Fields,
     IReadOnlyList<string> Auto, JsonObject Defaults)
 {
+    public string Routing { get; init; } = "role";
+    public IReadOnlyList<PrintDocBlockDef> Blocks { get; init; } = [];
+    public IReadOnlyList<string> V2 { get; init; } = [];
+    public IReadOnlyList<PrintDocV2BlockDef> V2Blocks { get; init; } = [];
+
     public bool Has(string field) => Fields.Contains(field);
 }
+
+/// <summary>Блок документа, который включают и выключают (ключ названия — Title).</summary>
+public sealed record PrintDocBlockDef(string Id, string Title);
+
+/// <summary>Блок движка v2 в части документа (header, items, totals, footer); Default null — без умолчания
+/// (три состояния: как выше, вкл, выкл).</summary>
+public sealed record PrintDocV2BlockDef(string Id, string Part, string Title, bool? Default);
+
+/// <summary>Списки выбора движка v2 и пределы графических кодов.</summary>
+public sealed record PrintDocsV2Catalog(IReadOnlyList<string> CodeKind, IReadOnlyList<string> CodeSize, IReadOnlyList<string> Align,
+    IReadOnlyList<string> Cut, IReadOnlyList<string> PayMethods, IReadOnlyList<string> KitchenSort, IReadOnlyList<string> KitchenSplit,
+    IReadOnlyList<string> KitchenChanges, IReadOnlyList<string> KitchenModifiers, int CodesMax, int CodeValueChars, int CodeCaptionChars);
+
+/// <summary>Общие списки каталога: каналы продаж.</summary>
+public sealed record PrintDocsEnums(IReadOnlyList<string> Channels);
+
+/// <summary>Части документа, у которых свой размер текста.</summary>
+public static class PrintDocFont
+{
+    public static IReadOnlyList<string> PartNames { get; } = ["header", "items", "totals", "footer"];
+}
+
+/// <summary>Графический код на документе: qr или barcode, значение (с полями {number}…), сверху или снизу, подпись,
+/// размер, выравнивание.</summary>
+public sealed record PrintCode(string Kind, string Value, string Place, string? Caption, string? Size, string? Align)
+{
+    public JsonObject ToJson() => new() { ["kind"] = Kind, ["value"] = Value, ["place"] = Place, ["caption"] = Caption, ["size"] = Size, ["align"] = Align };
+
+    public static PrintCode Of(JsonObject o) => new((string?)o["kind"] ?? "qr", (string?)o["value"] ?? "", (string?)o["place"] ?? "bottom",
+        (string?)o["caption"], (string?)o["size"], (string?)o["align"]);
+}
+
+/// <summary>Запасной принтер документа.</summary>
+public sealed record PrintDocFallback(string DeviceId, string? BridgeId, string? Name);
+
+/// <summary>Кухонный чек v2: порядок строк, разделение, изменения, модификаторы; флаги (null — не задан).</summary>
+public sealed record PrintDocKitchen(string Sort, string Split, string Changes, string Modifiers, bool? MergeSame, bool? CutByCourse, bool? Count)
+{
+    public JsonObject ToJson() => new() { ["sort"] = Sort, ["split"] = Split, ["changes"] = Changes, ["modifiers"] = Modifiers,
+        ["mergeSame"] = MergeSame, ["cutByCourse"] = CutByCourse, ["count"] = Count };
+}
+
+/// <summary>Когда документ печатается сам: каналы и способы оплаты (null — любые), не печатать при электронном
+/// чеке, спрашивать.</summary>
+public sealed record PrintDocAutoWhen(IReadOnlyList<string>? Channels, IReadOnlyList<string>? PayMethods, bool? SkipIfDigital, bool? Ask);
+
+/// <summary>Поля движка v2 действующего шаблона (null — не задано).</summary>
+public sealed record PrintDocV2Settings(int? FeedTop, bool? Markup, PrintDocFallback? Fallback, bool? Beep, bool? Drawer, string? Cut, int? PrepLead);
 
 /// <summary>Куда печатается документ: mode "role" (чековый принтер кассы), "ask" (спросить), "group" (группа принтеров
 /// точки), "device" (принтер моста), "fiscal" (ККТ).</summary>
@@ -47,10 +100,16 @@ public sealed class PosPrintDocCatalog
 
     public PrintDocsLimits Limits { get; }
 
-    private PosPrintDocCatalog(IReadOnlyList<PrintDocDef> docs, PrintDocsLimits limits)
+    public PrintDocsV2Catalog V2 { get; }
+
+    public PrintDocsEnums Enums { get; }
+
+    private PosPrintDocCatalog(IReadOnlyList<PrintDocDef> docs, PrintDocsLimits limits, PrintDocsV2Catalog v2, PrintDocsEnums enums)
     {
         Docs = docs;
         Limits = limits;
+        V2 = v2;
+        Enums = enums;
     }
 
     public PrintDocDef? Def(string? kind) => Docs.FirstOrDefault(d => d.Kind == kind);
@@ -63,8 +122,20 @@ public sealed class PosPrintDocCatalog
         var limits = root["limits"]!;
         static IReadOnlyList<string> Strings(JsonNode? n) => (n as JsonArray ?? []).Select(x => (string)x!).ToList();
         var docs = root["docs"]!.AsArray().OfType<JsonObject>().Select(d => new PrintDocDef((string)d["kind"]!, (string)d["group"]!,
-            (string)d["title"]!, (string)d["hint"]!, Strings(d["fields"]), Strings(d["auto"]), d["defaults"]!.DeepClone().AsObject())).ToList();
-        return new PosPrintDocCatalog(docs, new PrintDocsLimits((int)limits["copiesMin"]!, (int)limits["copiesMax"]!, (int)limits["textChars"]!));
+            (string)d["title"]!, (string)d["hint"]!, Strings(d["fields"]), Strings(d["auto"]), d["defaults"]!.DeepClone().AsObject())
+        {
+            Routing = (string?)d["routing"] ?? "role",
+            Blocks = (d["blocks"] as JsonArray ?? []).OfType<JsonObject>().Select(b => new PrintDocBlockDef((string)b["id"]!, (string)b["title"]!)).ToList(),
+            V2 = Strings(d["v2"]),
+            V2Blocks = (d["v2Blocks"] as JsonArray ?? []).OfType<JsonObject>()
+                .Select(b => new PrintDocV2BlockDef((string)b["id"]!, (string)b["part"]!, (string)b["title"]!, (bool?)b["default"])).ToList(),
+        }).ToList();
+        var v2 = root["v2"]!;
+        return new PosPrintDocCatalog(docs, new PrintDocsLimits((int)limits["copiesMin"]!, (int)limits["copiesMax"]!, (int)limits["textChars"]!),
+            new PrintDocsV2Catalog(Strings(v2["codeKind"]), Strings(v2["codeSize"]), Strings(v2["align"]), Strings(v2["cut"]),
+                Strings(v2["payMethods"]), Strings(v2["kitchenSort"]), Strings(v2["kitchenSplit"]), Strings(v2["kitchenChanges"]),
+                Strings(v2["kitchenModifiers"]), (int)v2["codesMax"]!, (int)v2["codeValueChars"]!, (int)v2["codeCaptionChars"]!),
+            new PrintDocsEnums(Strings(root["enums"]?["channels"])));
     }
 }
 
@@ -144,6 +215,29 @@ public sealed class PrintDocEffective
     public ImagesOf Images => new((string?)Value("images.top"), (string?)Value("images.bottom"));
 
     public PrintDocPrinter Printer => PrintDocPrinter.Of(Value("printer"));
+
+    public PrintDocV2Settings V2Fields => new((int?)Value("feedTop"), (bool?)Value("markup"),
+        Value("fallback") is JsonObject f && (string?)f["deviceId"] is { } fd ? new PrintDocFallback(fd, (string?)f["bridgeId"], (string?)f["name"]) : null,
+        (bool?)Value("beep"), (bool?)Value("drawer"), (string?)Value("cut"), (int?)Value("prepLead"));
+
+    /// <summary>Кухонный чек; не заданное — первое значение списка каталога.</summary>
+    public PrintDocKitchen Kitchen
+    {
+        get
+        {
+            var v2 = PosPrintDocCatalog.Current.V2;
+            return new((string?)Value("kitchen.sort") ?? v2.KitchenSort[0], (string?)Value("kitchen.split") ?? v2.KitchenSplit[0],
+                (string?)Value("kitchen.changes") ?? v2.KitchenChanges[0], (string?)Value("kitchen.modifiers") ?? v2.KitchenModifiers[0],
+                (bool?)Value("kitchen.mergeSame"), (bool?)Value("kitchen.cutByCourse"), (bool?)Value("kitchen.count"));
+        }
+    }
+
+    public PrintDocAutoWhen AutoWhen => new(Strings(Value("autoWhen.channels")), Strings(Value("autoWhen.payMethods")),
+        (bool?)Value("autoWhen.skipIfDigital"), (bool?)Value("autoWhen.ask"));
+
+    private static IReadOnlyList<string>? Strings(JsonNode? n) => n is JsonArray a ? a.Select(x => (string?)x).OfType<string>().ToList() : null;
+
+    public IReadOnlyList<PrintCode> Codes => (Value("codes") as JsonArray ?? []).OfType<JsonObject>().Select(PrintCode.Of).ToList();
 
     /// <summary>Поворот печати в градусах (0 или 90).</summary>
     public int Rotate => (int?)Value("rotate") ?? 0;
