@@ -70,6 +70,7 @@ public sealed record PosPrintDocsTexts
             ["kitchenSplit.none"] = "One ticket", ["kitchenSplit.course"] = "A ticket per course", ["kitchenSplit.item"] = "A ticket per item",
             ["kitchenChanges.mark"] = "Mark changes", ["kitchenChanges.only"] = "Changes only",
             ["kitchenModifiers.under"] = "Under the item", ["kitchenModifiers.inline"] = "In the item line",
+            ["preset.compact"] = "Compact", ["preset.large"] = "Large print",
             ["kitchen.mergeSame"] = "Merge same items", ["kitchen.cutByCourse"] = "Cut between courses", ["kitchen.count"] = "Count of items",
         },
     };
@@ -127,6 +128,7 @@ public sealed record PosPrintDocsTexts
             ["kitchenSplit.none"] = "Одним бегунком", ["kitchenSplit.course"] = "Бегунок на курс", ["kitchenSplit.item"] = "Бегунок на позицию",
             ["kitchenChanges.mark"] = "Отмечать изменения", ["kitchenChanges.only"] = "Только изменения",
             ["kitchenModifiers.under"] = "Под позицией", ["kitchenModifiers.inline"] = "В строке позиции",
+            ["preset.compact"] = "Компактно", ["preset.large"] = "Крупно",
             ["kitchen.mergeSame"] = "Сводить одинаковые", ["kitchen.cutByCourse"] = "Отрез между курсами", ["kitchen.count"] = "Число позиций",
         },
     };

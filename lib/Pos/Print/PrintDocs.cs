@@ -23,6 +23,8 @@ public sealed record PrintDocDef(string Kind, string Group, string Title, string
     public IReadOnlyList<PrintDocBlockDef> Blocks { get; init; } = [];
     public IReadOnlyList<string> V2 { get; init; } = [];
     public IReadOnlyList<PrintDocV2BlockDef> V2Blocks { get; init; } = [];
+    /// <summary>Готовые наборы полей (ключ названия и тело, которое ложится на уровень).</summary>
+    public IReadOnlyList<(string Id, string Title, JsonObject Body)> Presets { get; init; } = [];
 
     public bool Has(string field) => Fields.Contains(field);
 }
@@ -129,6 +131,8 @@ public sealed class PosPrintDocCatalog
             V2 = Strings(d["v2"]),
             V2Blocks = (d["v2Blocks"] as JsonArray ?? []).OfType<JsonObject>()
                 .Select(b => new PrintDocV2BlockDef((string)b["id"]!, (string)b["part"]!, (string)b["title"]!, (bool?)b["default"])).ToList(),
+            Presets = (d["presets"] as JsonArray ?? []).OfType<JsonObject>()
+                .Select(x => ((string)x["id"]!, (string)x["title"]!, x["body"]!.DeepClone().AsObject())).ToList(),
         }).ToList();
         var v2 = root["v2"]!;
         return new PosPrintDocCatalog(docs, new PrintDocsLimits((int)limits["copiesMin"]!, (int)limits["copiesMax"]!, (int)limits["textChars"]!),
@@ -311,20 +315,47 @@ public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucke
     }
 }
 
+/// <summary>Тексты шапки и подвала шаблона для канала, по строкам.</summary>
+public static class PosPrintDocResolver
+{
+    public static (IReadOnlyList<string> Top, IReadOnlyList<string> Bottom) Texts(PrintDocEffective eff, string? channel) =>
+        (Lines(eff.Text(false, channel)), Lines(eff.Text(true, channel)));
+
+    private static IReadOnlyList<string> Lines(string text) => text.Length == 0 ? [] : text.Split('\n');
+}
+
+/// <summary>ККТ моста, на которую можно печатать нефискальный документ.</summary>
+public sealed record FiscalKkt(string DeviceId, string Name, bool Offline);
+
+/// <summary>Слова печати документа на ККТ.</summary>
+public sealed record FiscalPrintTexts(string Option, string DeviceFormat, string Hint, string OldPos, string PreviewNote, string NoKkt, string KktOffline)
+{
+    public string Device(string name) => DeviceFormat.Replace("{name}", name, StringComparison.Ordinal);
+
+    public static FiscalPrintTexts ForLocale(string? locale) => locale?.StartsWith("ru", StringComparison.OrdinalIgnoreCase) == true
+        ? new("На ККТ", "ККТ {name}", "Документ печатается на ленте кассового аппарата, без фискального признака.",
+            "Старые кассы печатают его на чековом принтере.", "На ККТ лента уже: образец — по ширине ККТ.",
+            "Мост не видит ни одной ККТ.", "Выбранная ККТ не в сети.")
+        : new("On the fiscal register", "Register {name}", "The document prints on the fiscal register's tape, not as a fiscal receipt.",
+            "Older tills print it on the receipt printer.", "The register's tape is narrower: the sample follows its width.",
+            "The bridge sees no fiscal register.", "The chosen fiscal register is offline.");
+}
+
 /// <summary>Пробная печать шаблона: шапка, образец строки и итога, подвал — столько копий, сколько в шаблоне.</summary>
 public static class PrintDocTestPage
 {
     public static PrintDocument Of(PrintDocEffective eff, string title, string sampleItem, string total, string? channel, int? width = null)
     {
         var lines = new List<PrintLine>();
-        foreach (var line in eff.Text(false, channel).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        var (top, bottom) = PosPrintDocResolver.Texts(eff, channel);
+        foreach (var line in top)
             lines.Add(PrintLine.Of(line, "center"));
         lines.Add(PrintLine.Of(title, "center", true));
         lines.Add(PrintLine.Rule);
         lines.Add(PrintLine.Cols(sampleItem, "1 x 100"));
         lines.Add(PrintLine.Cols(total, "100", true));
         lines.Add(PrintLine.Rule);
-        foreach (var line in eff.Text(true, channel).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var line in bottom)
             lines.Add(PrintLine.Of(line, "center"));
         return new PrintDocument(width, Enumerable.Repeat(lines, Math.Max(1, eff.Copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList());
     }
