@@ -71,6 +71,10 @@ public sealed record PosPrintDocsTexts
             ["kitchenChanges.mark"] = "Mark changes", ["kitchenChanges.only"] = "Changes only",
             ["kitchenModifiers.under"] = "Under the item", ["kitchenModifiers.inline"] = "In the item line",
             ["preset.compact"] = "Compact", ["preset.large"] = "Large print",
+            ["sheet.paper"] = "Paper", ["sheet.paper.tape"] = "Tape", ["sheet.paper.sheet"] = "Sheet", ["sheet.size"] = "Sheet size",
+            ["sheet.orientation"] = "Orientation", ["sheet.orientation.portrait"] = "Portrait", ["sheet.orientation.landscape"] = "Landscape",
+            ["sheet.margins"] = "Margins, mm", ["sheet.logo"] = "Logo", ["sheet.requisites"] = "Company details", ["sheet.printer"] = "Print with",
+            ["sheet.printer.browser"] = "System printing", ["sheet.printer.role"] = "Sheet printer", ["sheet.printer.ask"] = "Ask every time",
             ["kitchen.mergeSame"] = "Merge same items", ["kitchen.cutByCourse"] = "Cut between courses", ["kitchen.count"] = "Count of items",
         },
     };
@@ -129,6 +133,10 @@ public sealed record PosPrintDocsTexts
             ["kitchenChanges.mark"] = "Отмечать изменения", ["kitchenChanges.only"] = "Только изменения",
             ["kitchenModifiers.under"] = "Под позицией", ["kitchenModifiers.inline"] = "В строке позиции",
             ["preset.compact"] = "Компактно", ["preset.large"] = "Крупно",
+            ["sheet.paper"] = "Бумага", ["sheet.paper.tape"] = "Лента", ["sheet.paper.sheet"] = "Лист", ["sheet.size"] = "Размер листа",
+            ["sheet.orientation"] = "Ориентация", ["sheet.orientation.portrait"] = "Книжная", ["sheet.orientation.landscape"] = "Альбомная",
+            ["sheet.margins"] = "Поля, мм", ["sheet.logo"] = "Логотип", ["sheet.requisites"] = "Реквизиты", ["sheet.printer"] = "Чем печатать",
+            ["sheet.printer.browser"] = "Системная печать", ["sheet.printer.role"] = "Принтер листов", ["sheet.printer.ask"] = "Спрашивать каждый раз",
             ["kitchen.mergeSame"] = "Сводить одинаковые", ["kitchen.cutByCourse"] = "Отрез между курсами", ["kitchen.count"] = "Число позиций",
         },
     };

@@ -41,6 +41,12 @@ public sealed record PrintDocsV2Catalog(IReadOnlyList<string> CodeKind, IReadOnl
     IReadOnlyList<string> Cut, IReadOnlyList<string> PayMethods, IReadOnlyList<string> KitchenSort, IReadOnlyList<string> KitchenSplit,
     IReadOnlyList<string> KitchenChanges, IReadOnlyList<string> KitchenModifiers, int CodesMax, int CodeValueChars, int CodeCaptionChars);
 
+/// <summary>Сопроводительный лист: размеры (мм), ориентации, поле по умолчанию (мм).</summary>
+public sealed record PrintDocsSheetCatalog(IReadOnlyList<(string Name, double Width, double Height)> Sizes, IReadOnlyList<string> Orientations, int Margin);
+
+/// <summary>Страница сопроводительного листа для образца: размер, поля (мм), логотип и реквизиты.</summary>
+public sealed record SheetPage(string Size, double WidthMm, double HeightMm, double Top, double Right, double Bottom, double Left, bool Logo, bool Requisites);
+
 /// <summary>Общие списки каталога: каналы продаж.</summary>
 public sealed record PrintDocsEnums(IReadOnlyList<string> Channels);
 
@@ -106,6 +112,8 @@ public sealed class PosPrintDocCatalog
 
     public PrintDocsEnums Enums { get; }
 
+    public PrintDocsSheetCatalog Sheet { get; private init; } = new([], [], 0);
+
     private PosPrintDocCatalog(IReadOnlyList<PrintDocDef> docs, PrintDocsLimits limits, PrintDocsV2Catalog v2, PrintDocsEnums enums)
     {
         Docs = docs;
@@ -139,7 +147,12 @@ public sealed class PosPrintDocCatalog
             new PrintDocsV2Catalog(Strings(v2["codeKind"]), Strings(v2["codeSize"]), Strings(v2["align"]), Strings(v2["cut"]),
                 Strings(v2["payMethods"]), Strings(v2["kitchenSort"]), Strings(v2["kitchenSplit"]), Strings(v2["kitchenChanges"]),
                 Strings(v2["kitchenModifiers"]), (int)v2["codesMax"]!, (int)v2["codeValueChars"]!, (int)v2["codeCaptionChars"]!),
-            new PrintDocsEnums(Strings(root["enums"]?["channels"])));
+            new PrintDocsEnums(Strings(root["enums"]?["channels"])))
+        {
+            Sheet = new PrintDocsSheetCatalog(
+                (root["sheet"]?["sizes"] as JsonArray ?? []).OfType<JsonObject>().Select(x => ((string)x["name"]!, (double)x["width"]!, (double)x["height"]!)).ToList(),
+                Strings(root["sheet"]?["orientations"]), (int?)root["sheet"]?["margin"] ?? 10),
+        };
     }
 }
 
