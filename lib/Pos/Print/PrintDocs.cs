@@ -47,6 +47,20 @@ public sealed record PrintDocsSheetCatalog(IReadOnlyList<(string Name, double Wi
 /// <summary>Страница сопроводительного листа для образца: размер, поля (мм), логотип и реквизиты.</summary>
 public sealed record SheetPage(string Size, double WidthMm, double HeightMm, double Top, double Right, double Bottom, double Left, bool Logo, bool Requisites);
 
+/// <summary>Шаблон этикетки каталога: вид, ключи названия и подсказки, что на ней может быть, значения по умолчанию.</summary>
+public sealed record PrintLabelDef(string Kind, string Title, string Hint, IReadOnlyList<string> Content, JsonObject Defaults)
+{
+    /// <summary>Этикетка как документ без полей — для слияния уровней.</summary>
+    public PrintDocDef AsDoc() => new(Kind, "label", Title, Hint, [], [], Defaults);
+}
+
+/// <summary>Этикетки каталога: размеры (мм), списки выбора и шаблоны.</summary>
+public sealed record PrintLabelsCatalog(IReadOnlyList<(string Name, double Width, double Height)> Sizes,
+    IReadOnlyDictionary<string, IReadOnlyList<string>> Enums, IReadOnlyList<PrintLabelDef> Kinds);
+
+/// <summary>Этикетка для образца: размер, строки текста, код (null — без кода), вывод.</summary>
+public sealed record LabelPage(double WidthMm, double HeightMm, IReadOnlyList<string> Lines, string? Code, string Output);
+
 /// <summary>Общие списки каталога: каналы продаж.</summary>
 public sealed record PrintDocsEnums(IReadOnlyList<string> Channels);
 
@@ -114,6 +128,8 @@ public sealed class PosPrintDocCatalog
 
     public PrintDocsSheetCatalog Sheet { get; private init; } = new([], [], 0);
 
+    public PrintLabelsCatalog Labels { get; private init; } = new([], new Dictionary<string, IReadOnlyList<string>>(), []);
+
     private PosPrintDocCatalog(IReadOnlyList<PrintDocDef> docs, PrintDocsLimits limits, PrintDocsV2Catalog v2, PrintDocsEnums enums)
     {
         Docs = docs;
@@ -152,6 +168,11 @@ public sealed class PosPrintDocCatalog
             Sheet = new PrintDocsSheetCatalog(
                 (root["sheet"]?["sizes"] as JsonArray ?? []).OfType<JsonObject>().Select(x => ((string)x["name"]!, (double)x["width"]!, (double)x["height"]!)).ToList(),
                 Strings(root["sheet"]?["orientations"]), (int?)root["sheet"]?["margin"] ?? 10),
+            Labels = new PrintLabelsCatalog(
+                (root["labels"]?["sizes"] as JsonArray ?? []).OfType<JsonObject>().Select(x => ((string)x["name"]!, (double)x["width"]!, (double)x["height"]!)).ToList(),
+                (root["labels"]?["enums"] as JsonObject ?? []).ToDictionary(kv => kv.Key, kv => Strings(kv.Value)),
+                (root["labels"]?["kinds"] as JsonArray ?? []).OfType<JsonObject>().Select(x => new PrintLabelDef((string)x["kind"]!, (string)x["title"]!,
+                    (string)x["hint"]!, Strings(x["content"]), x["defaults"]!.DeepClone().AsObject())).ToList()),
         };
     }
 }
