@@ -33,6 +33,7 @@ public sealed partial class PosPrintDocsModel
     {
         if (LabelDef(kind) is null) return;
         _draft = null;
+        _conflict = null;
         Set(Ui with { Kind = kind, Dirty = false, ListStep = false, Banner = null, BannerText = null, Channel = null });
         _ = LoadAsync(kind);
     }

@@ -88,6 +88,7 @@ public sealed partial class PosPrintDocsModel
         _recent.Insert(0, kind);
         if (_recent.Count > 4) _recent.RemoveAt(4);
         _draft = null;
+        _conflict = null;
         Set(Ui with { Kind = kind, Dirty = false, ListStep = false, Banner = null, BannerText = null, Channel = null });
         _ = LoadAsync(kind);
     }
@@ -315,12 +316,31 @@ public sealed partial class PosPrintDocsModel
     {
         if (Ui.Kind is not { } kind || Ui.Busy || !await UnlockAsync()) return;
         Set(Ui with { Busy = true, Banner = null, BannerText = null });
+        PrintDocLayers? layers = null;
         try
         {
-            var layers = await LayersAsync() ?? throw new InvalidOperationException("нет входа");
+            layers = await LayersAsync() ?? throw new InvalidOperationException("нет входа");
             await layers.SaveAsync(level, kind, body, _session.Life);
+            Pending.Remove(layers.Scope, level, kind);
+            _conflict = null;
             if (level == Ui.Level) _draft = null;
             Set(Ui with { Busy = false, Dirty = false, Banner = PrintDocsBanner.Saved });
+            await LoadAsync(kind);
+        }
+        catch (PrintDocConflictException e)
+        {
+            // Документ изменили на другой кассе после чтения: черновик остаётся, поверх не пишем.
+            _session.Log.Warn("print-docs", "шаблон изменён в другом месте", e);
+            _conflict = kind;
+            Set(Ui with { Busy = false, Banner = PrintDocsBanner.Error, BannerText = null });
+        }
+        catch (Exception e) when (e is not OperationCanceledException && layers != null)
+        {
+            // Облако не приняло: тело остаётся на кассе и уходит при следующем открытии листа.
+            _session.Log.Warn("print-docs", "сохранение шаблона " + kind + " — на кассе до облака", e);
+            Pending.Put(new PrintDocPending.Entry(layers.Scope, level, kind, body?.DeepClone().AsObject()));
+            if (level == Ui.Level) _draft = null;
+            Set(Ui with { Busy = false, Dirty = false, Banner = PrintDocsBanner.Pending, BannerText = null });
             await LoadAsync(kind);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -351,22 +371,43 @@ public sealed partial class PosPrintDocsModel
         });
     }
 
+    private PrintDocLayers? _layers;
+
+    /// <summary>Уровни этого владельца, точки и кассы; один экземпляр на область — он помнит, что было прочитано.</summary>
     private async Task<PrintDocLayers?> LayersAsync()
     {
         var owner = await _session.Auth.Sessions.CurrentOwnerIdAsync(_session.Life);
         if (string.IsNullOrWhiteSpace(owner)) return null;
-        return new PrintDocLayers(_session.Storage, _session.Auth.Sessions.Brand.DataBucket, owner,
+        var fresh = new PrintDocLayers(_session.Storage, _session.Auth.Sessions.Brand.DataBucket, owner,
             _session.CurrentLocation?.Id ?? "", _session.DeviceId);
+        return _layers is { } known && known.Scope == fresh.Scope ? known : _layers = fresh;
     }
 
-    /// <summary>Тела документа по уровням и документы с телом этой кассы; устаревший ответ отбрасывается.</summary>
+    /// <summary>Тела документа по уровням (поверх — не принятые облаком тела кассы) и документы с телом этой кассы;
+    /// сначала в облако уходят тела, сохранённые на кассе. Устаревший ответ отбрасывается.</summary>
     private async Task LoadAsync(string? kind)
     {
         var seq = ++_loadSeq;
         try
         {
             if (await LayersAsync() is not { } layers) return;
-            var own = kind is null ? new Dictionary<PrintDocLevel, JsonObject>() : await layers.OwnAsync(kind, _session.Life);
+            foreach (var p in Pending.Of(layers.Scope))
+            {
+                try
+                {
+                    await layers.SaveAsync(p.Level, p.Kind, p.Body, _session.Life, force: true);
+                    Pending.Remove(layers.Scope, p.Level, p.Kind);
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                    _session.Log.Warn("print-docs", "шаблон с кассы ещё не принят облаком", e);
+                    break;
+                }
+            }
+            var own = kind is null ? new Dictionary<PrintDocLevel, JsonObject>() : new Dictionary<PrintDocLevel, JsonObject>(await layers.OwnAsync(kind, _session.Life));
+            foreach (var p in Pending.Of(layers.Scope).Where(p => p.Kind == kind))
+                if (p.Body is null) own.Remove(p.Level);
+                else own[p.Level] = p.Body;
             var device = _session.CurrentLocation is null ? new JsonObject() : await layers.DocsAsync(PrintDocLevel.Device, _session.Life);
             if (seq != _loadSeq) return;
             _own = own;
@@ -378,7 +419,39 @@ public sealed partial class PosPrintDocsModel
             _session.Log.Warn("print-docs", "чтение шаблонов", e);
         }
     }
+
+    private PrintDocPending? _pendingStore;
+
+    private PrintDocPending Pending => _pendingStore ??= new PrintDocPending(Path.Combine(_session.DataRoot, "print-docs-pending.json"));
+
+    /// <summary>Вид документа, чьё сохранение упёрлось в правку с другой кассы.</summary>
+    private string? _conflict;
+
+    /// <summary>Что сказать о облаке: документ изменён в другом месте, или его тело лежит на кассе до облака.</summary>
+    public PrintDocsCloudState? Notice() =>
+        Ui.Kind is { } kind && _conflict == kind ? PrintDocsCloudState.InUse
+        : CanDiscardLocal ? PrintDocsCloudState.Local
+        : null;
+
+    public string NoticeLabel(PrintDocsCloudState state) => state == PrintDocsCloudState.InUse ? Texts.NoticeInUse : Texts.NoticeLocal;
+
+    /// <summary>У выбранного документа есть тело, сохранённое на кассе и не принятое облаком.</summary>
+    public bool CanDiscardLocal => Ui.Kind is { } kind && _layers is { } layers && Pending.Of(layers.Scope).Any(p => p.Kind == kind);
+
+    /// <summary>Убрать тела кассы выбранного документа (с разрешения менеджера); false — не разрешили.</summary>
+    public async Task<bool> DiscardLocalAsync()
+    {
+        if (Ui.Kind is not { } kind || _layers is not { } layers || !await UnlockAsync()) return false;
+        foreach (var p in Pending.Of(layers.Scope).Where(p => p.Kind == kind))
+            Pending.Remove(layers.Scope, p.Level, kind);
+        _conflict = null;
+        await LoadAsync(kind);
+        return true;
+    }
 }
+
+/// <summary>Состояние документа относительно облака.</summary>
+public enum PrintDocsCloudState { Local, InUse }
 
 /// <summary>Модели экранов печати кассы.</summary>
 public static partial class PosPrintDocsModels

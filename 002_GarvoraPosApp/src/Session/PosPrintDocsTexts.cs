@@ -11,7 +11,7 @@ public sealed record PosPrintDocsTexts
         PreviewWidth, Printer, PrinterAsk, PrinterByStation, PrinterGroup, PrinterRole, TabLook, TabBlocks, TabPrinter, TabAuto,
         FieldReset, Reset, Save, TestPrint, Approve, Denied, DiscardTitle, DiscardDrop, DiscardKeep, LocalDrop, LocalDropConfirm,
         LocalDropYes, LocalKeep, Saved, Pending, SaveFailed, TestOk, TestQueued, TestFailed, FromCatalog, Sample, SampleItem, Total, FontSizeHint,
-        CodeEmpty, CodeTooLong, CodeUnknownField, CodeBarcodeChars;
+        CodeEmpty, CodeTooLong, CodeUnknownField, CodeBarcodeChars, NoticeLocal, NoticeInUse;
 
     /// <summary>Название или подсказка документа каталога по ключу (receipt, receipt.hint…); неизвестный ключ — сам ключ.</summary>
     public required IReadOnlyDictionary<string, string> Docs { get; init; }
@@ -43,6 +43,8 @@ public sealed record PosPrintDocsTexts
         FontSizeHint = "Letters about {mm} mm high on the tape.",
         CodeEmpty = "it holds nothing", CodeTooLong = "it is too long", CodeUnknownField = "there is no field {field}",
         CodeBarcodeChars = "a barcode takes Latin letters, digits and signs only",
+        NoticeLocal = "Saved on this till only: it goes to the cloud when the cloud answers.",
+        NoticeInUse = "This document was changed elsewhere after you opened it. Reopen it to see the changes.",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Receipt", ["receipt.hint"] = "The guest's receipt after payment.",
@@ -115,6 +117,8 @@ public sealed record PosPrintDocsTexts
         FontSizeHint = "Буквы на ленте высотой около {mm} мм.",
         CodeEmpty = "в нём ничего нет", CodeTooLong = "он слишком длинный", CodeUnknownField = "нет поля {field}",
         CodeBarcodeChars = "в штрихкоде только латиница, цифры и знаки",
+        NoticeLocal = "Сохранено только на этой кассе: уйдёт в облако, когда оно ответит.",
+        NoticeInUse = "Документ изменили в другом месте после открытия. Откройте его заново, чтобы увидеть изменения.",
         Docs = new Dictionary<string, string>
         {
             ["receipt"] = "Чек", ["receipt.hint"] = "Чек гостя после оплаты.",

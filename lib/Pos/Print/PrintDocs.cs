@@ -306,6 +306,13 @@ public sealed class PrintDocEffective
 /// </summary>
 public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucket, string ownerId, string locationId, string deviceId)
 {
+    /// <summary>Тела документов, как они были прочитаны (уровень, вид) → JSON или null: по ним видно, что другой
+    /// экран изменил документ после чтения.</summary>
+    private readonly Dictionary<(PrintDocLevel, string), string?> _seen = [];
+
+    /// <summary>Область уровней: владелец, точка и касса.</summary>
+    public string Scope => ownerId + "/" + locationId + "/" + deviceId;
+
     public string KeyOf(PrintDocLevel level) => level switch
     {
         PrintDocLevel.Default => $"users/{ownerId}/print-docs.json",
@@ -318,21 +325,29 @@ public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucke
     {
         var own = new Dictionary<PrintDocLevel, JsonObject>();
         foreach (var level in Enum.GetValues<PrintDocLevel>())
-            if ((await DocsAsync(level, ct))[kind] is JsonObject body)
-                own[level] = body.DeepClone().AsObject();
+        {
+            var body = (await DocsAsync(level, ct))[kind] as JsonObject;
+            _seen[(level, kind)] = body?.ToJsonString();
+            if (body != null) own[level] = body.DeepClone().AsObject();
+        }
         return own;
     }
 
     public async Task<PrintDocEffective?> EffectiveAsync(string kind, CancellationToken ct) =>
         PosPrintDocCatalog.Current.Def(kind) is { } def ? PrintDocEffective.Of(def, await OwnAsync(kind, ct)) : null;
 
-    /// <summary>Записать тело документа на уровне; null — убрать своё тело уровня (дальше действует верхний).</summary>
-    public async Task SaveAsync(PrintDocLevel level, string kind, JsonObject? body, CancellationToken ct)
+    /// <summary>Записать тело документа на уровне; null — убрать своё тело уровня (дальше действует верхний).
+    /// Документ, который после чтения (<see cref="OwnAsync"/>) изменили в другом месте, не перезаписывается —
+    /// <see cref="PrintDocConflictException"/>; <paramref name="force"/> пишет поверх.</summary>
+    public async Task SaveAsync(PrintDocLevel level, string kind, JsonObject? body, CancellationToken ct, bool force = false)
     {
         var docs = await DocsAsync(level, ct);
+        if (!force && _seen.TryGetValue((level, kind), out var seen) && (docs[kind] as JsonObject)?.ToJsonString() != seen)
+            throw new PrintDocConflictException(level, kind);
         if (body is null) docs.Remove(kind);
         else docs[kind] = body.DeepClone();
         await storage.PutBytesAsync(bucket, KeyOf(level), Encoding.UTF8.GetBytes(new JsonObject { ["docs"] = docs }.ToJsonString()), ct);
+        _seen[(level, kind)] = (docs[kind] as JsonObject)?.ToJsonString();
     }
 
     /// <summary>Тела документов уровня по виду (файла уровня нет — пусто).</summary>
@@ -346,6 +361,53 @@ public sealed class PrintDocLayers(Garvora.Sync.IS3Storing storage, string bucke
         {
             return new JsonObject();
         }
+    }
+}
+
+/// <summary>Документ на уровне изменили в другом месте после того, как его прочитали здесь.</summary>
+public sealed class PrintDocConflictException(PrintDocLevel level, string kind) : Exception($"шаблон {kind} ({level}) изменён в другом месте")
+{
+    public PrintDocLevel Level { get; } = level;
+    public string Kind { get; } = kind;
+}
+
+/// <summary>Сохранённые на кассе тела документов, которые облако ещё не приняло (файл JSON): (уровень, вид) → тело
+/// или null (убрать своё тело уровня).</summary>
+public sealed class PrintDocPending(string path)
+{
+    public sealed record Entry(string Scope, PrintDocLevel Level, string Kind, JsonObject? Body);
+
+    private List<Entry> Read() => File.Exists(path)
+        ? (JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? []).OfType<JsonObject>().Select(e => new Entry((string)e["scope"]!,
+            Enum.Parse<PrintDocLevel>((string)e["level"]!), (string)e["kind"]!, e["body"]?.DeepClone() as JsonObject)).ToList()
+        : [];
+
+    private void Write(List<Entry> entries)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, new JsonArray(entries.Select(e => (JsonNode?)new JsonObject
+        {
+            ["scope"] = e.Scope, ["level"] = e.Level.ToString(), ["kind"] = e.Kind, ["body"] = e.Body?.DeepClone(),
+        }).ToArray()).ToJsonString());
+        File.Move(tmp, path, true);
+    }
+
+    /// <summary>Записи области (владелец/точка/касса).</summary>
+    public IReadOnlyList<Entry> Of(string scope) => Read().Where(e => e.Scope == scope).ToList();
+
+    public void Put(Entry entry)
+    {
+        var all = Read();
+        all.RemoveAll(e => e.Scope == entry.Scope && e.Level == entry.Level && e.Kind == entry.Kind);
+        all.Add(entry);
+        Write(all);
+    }
+
+    public void Remove(string scope, PrintDocLevel level, string kind)
+    {
+        var all = Read();
+        if (all.RemoveAll(e => e.Scope == scope && e.Level == level && e.Kind == kind) > 0) Write(all);
     }
 }
 

@@ -238,7 +238,11 @@ public sealed class RefundTests : IAsyncLifetime
         var owner = (await _auth.Sessions.CurrentOwnerIdAsync())!;
         var bucket = (await _auth.Sessions.BrandAsync()).DataBucket;
         PrintDocLayers Till(string device) => new(_auth.Storage, bucket, owner, "loc-1", device);
+        // Another till reads the location's receipt, then this one saves it: the other till's save is refused.
+        var other = Till("till-3");
+        await other.OwnAsync("pos.receipt", default);
         await Till("till-1").SaveAsync(PrintDocLevel.Workspace, "pos.receipt", new() { ["header"] = "Кафе на Садовой", ["copies"] = 2 }, default);
+        await Assert.ThrowsAsync<PrintDocConflictException>(() => other.SaveAsync(PrintDocLevel.Workspace, "pos.receipt", new() { ["copies"] = 3 }, default));
         await Till("till-2").SaveAsync(PrintDocLevel.Device, "pos.receipt", new() { ["header"] = "Касса у окна" }, default);
 
         var plain = (await Till("till-1").EffectiveAsync("pos.receipt", default))!;
