@@ -78,4 +78,53 @@ public sealed partial class PosPrintDocsModel
                 yield return (prefix + key, value);
         }
     }
+
+    private IReadOnlyList<(string, string)> _images = [];
+
+    /// <summary>Загруженные картинки владельца (id, имя).</summary>
+    public IReadOnlyList<(string, string)> Images() => _images;
+
+    /// <summary>У владельца есть логотип (users/{owner}/logo.png).</summary>
+    public bool HasLogo { get; private set; }
+
+    private async Task<PrintDocImages?> ImagesStoreAsync()
+    {
+        var owner = await _session.Auth.Sessions.CurrentOwnerIdAsync(_session.Life);
+        return string.IsNullOrWhiteSpace(owner) ? null : new PrintDocImages(_session.Storage, _session.Auth.Sessions.Brand.DataBucket, owner);
+    }
+
+    /// <summary>Список картинок и наличие логотипа; не вышло — остаются прежними.</summary>
+    private async Task LoadImagesAsync()
+    {
+        try
+        {
+            if (await ImagesStoreAsync() is not { } store) return;
+            _images = await store.ListAsync(_session.Life);
+            HasLogo = await store.HasLogoAsync(_session.Life);
+            Changed?.Invoke();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _session.Log.Warn("print-docs", "картинки шаблонов", e);
+        }
+    }
+
+    /// <summary>Новая картинка сверху документа: в хранилище и в черновик уровня. Заменяемая загруженная картинка
+    /// уходит из списка.</summary>
+    public async Task PutImageAsync(int width, int height, byte[] gray, string name, bool replace)
+    {
+        if (await ImagesStoreAsync() is not { } store) return;
+        var current = Effective()?.Images.Top;
+        try
+        {
+            var id = await store.PutAsync(width, height, gray, name, replace && current is not (null or "none" or "logo") ? current : null, _session.Life);
+            SetImage(false, id);
+            await LoadImagesAsync();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _session.Log.Warn("print-docs", "загрузка картинки", e);
+            Set(Ui with { Banner = PrintDocsBanner.Error, BannerText = Texts.ImageFailed });
+        }
+    }
 }

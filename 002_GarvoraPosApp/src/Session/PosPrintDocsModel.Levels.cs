@@ -22,6 +22,15 @@ public sealed record PrintDocsUiState
     public string? BannerText { get; init; }
     /// <summary>Ширина ленты образца, мм (58 или 80).</summary>
     public int PreviewMm { get; init; } = 80;
+    /// <summary>Бумага принтера этой кассы (null — как скажет принтер).</summary>
+    public PrintDocsPaper? PaperDraft { get; init; }
+}
+
+/// <summary>Бумага принтера кассы: ширина ленты, мм, и число колонок (null — по ширине).</summary>
+public sealed record PrintDocsPaper(int? Width, int? Columns)
+{
+    /// <summary>Колонок на ленте: заданные, иначе 32 для 58 мм и 42 для 80 мм; ширина не задана — null.</summary>
+    public int? Cols => Columns ?? Width switch { 58 => 32, 80 => 42, _ => null };
 }
 
 /// <summary>Итог последнего действия листа.</summary>
@@ -79,6 +88,7 @@ public sealed partial class PosPrintDocsModel
         Set(new PrintDocsUiState { Unlocked = Ui.Unlocked, Level = Levels().Contains(PrintDocLevel.Workspace) ? PrintDocLevel.Workspace : PrintDocLevel.Default });
         if (kind != null) Select(kind);
         else _ = LoadAsync(null);
+        _ = LoadImagesAsync();
     }
 
     public void Select(string kind)
@@ -117,6 +127,17 @@ public sealed partial class PosPrintDocsModel
     }
 
     public void SetChannel(string? channel) => Set(Ui with { Channel = channel });
+
+    /// <summary>Документ уровня кассы, где лежит её бумага.</summary>
+    private const string PaperKind = "device.paper";
+
+    private bool _paperDirty;
+
+    public void SetPaper(PrintDocsPaper? paper)
+    {
+        _paperDirty = true;
+        Set(Ui with { PaperDraft = paper, Dirty = true, Banner = null });
+    }
 
     public void SetTab(string tab) => Set(Ui with { Tab = tab });
 
@@ -309,6 +330,19 @@ public sealed partial class PosPrintDocsModel
     public async Task SaveAsync()
     {
         if (Ui.Kind is null || Ui.Busy || !await UnlockAsync()) return;
+        if (_paperDirty && await LayersAsync() is { } layers)
+        {
+            var paper = Ui.PaperDraft is { } p ? new JsonObject { ["width"] = p.Width, ["columns"] = p.Columns } : null;
+            try
+            {
+                await layers.SaveAsync(PrintDocLevel.Device, PaperKind, paper, _session.Life, force: true);
+                _paperDirty = false;
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                _session.Log.Warn("print-docs", "бумага кассы", e);
+            }
+        }
         await WriteAsync(Ui.Level, _draft ?? (_own.TryGetValue(Ui.Level, out var own) ? own : new JsonObject()));
     }
 
@@ -356,7 +390,7 @@ public sealed partial class PosPrintDocsModel
         if (Effective() is not { } eff || Ui.Busy) return;
         var t = Texts;
         Set(Ui with { Busy = true, Banner = null, BannerText = null });
-        var doc = PrintDocTestPage.Of(eff, t.Sample + " · " + Title(eff.Def.Title), t.SampleItem, t.Total, Ui.Channel);
+        var doc = PrintDocTestPage.Of(eff, t.Sample + " · " + Title(eff.Def.Title), t.SampleItem, t.Total, Ui.Channel, Ui.PaperDraft?.Cols);
         var outcome = await _session.SlipPrinter.PrintAsync(_session.CurrentLocation?.Id, doc, SlipPrinter.NewOpId(), _session.PrecheckText(), _session.Life);
         Set(Ui with
         {
@@ -412,6 +446,8 @@ public sealed partial class PosPrintDocsModel
             if (seq != _loadSeq) return;
             _own = own;
             _deviceDocs = device;
+            if (!_paperDirty)
+                Ui = Ui with { PaperDraft = device[PaperKind] is JsonObject p ? new PrintDocsPaper((int?)p["width"], (int?)p["columns"]) : null };
             Changed?.Invoke();
         }
         catch (Exception e) when (e is not OperationCanceledException)

@@ -456,3 +456,60 @@ public static class PrintDocTestPage
         return new PrintDocument(width, Enumerable.Repeat(lines, Math.Max(1, eff.Copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList());
     }
 }
+
+/// <summary>
+/// Картинки шаблонов владельца в бакете данных: PNG в оттенках серого users/{owner}/print-images/{id}.png и их список
+/// users/{owner}/print-images.json ([{id, name}]). Логотип — users/{owner}/logo.png.
+/// </summary>
+public sealed class PrintDocImages(Garvora.Sync.IS3Storing storage, string bucket, string ownerId)
+{
+    private string IndexKey => $"users/{ownerId}/print-images.json";
+
+    public string KeyOf(string id) => $"users/{ownerId}/print-images/{id}.png";
+
+    public async Task<IReadOnlyList<(string Id, string Name)>> ListAsync(CancellationToken ct)
+    {
+        try
+        {
+            return (JsonNode.Parse(await storage.DownloadTextAsync(bucket, IndexKey, ct)) as JsonArray ?? []).OfType<JsonObject>()
+                .Select(x => ((string)x["id"]!, (string?)x["name"] ?? "")).ToList();
+        }
+        catch (Exception e) when (StorageErrors.IsNotFound(e))
+        {
+            return [];
+        }
+    }
+
+    public async Task<bool> HasLogoAsync(CancellationToken ct)
+    {
+        try
+        {
+            return (await storage.GetBytesAsync(bucket, $"users/{ownerId}/logo.png", ct)).Length > 0;
+        }
+        catch (Exception e) when (StorageErrors.IsNotFound(e))
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Серое изображение (байт на точку) — в PNG и в список; <paramref name="replacing"/> — загруженная
+    /// картинка, которую новая заменяет (уходит из списка). Возвращает id новой.</summary>
+    public async Task<string> PutAsync(int width, int height, byte[] gray, string name, string? replacing, CancellationToken ct)
+    {
+        var id = Guid.NewGuid().ToString("N")[..12];
+        await storage.PutBytesAsync(bucket, KeyOf(id), Png(width, height, gray), ct);
+        var list = (await ListAsync(ct)).Where(x => x.Id != replacing).Append((id, name)).ToList();
+        await storage.PutBytesAsync(bucket, IndexKey, Encoding.UTF8.GetBytes(new JsonArray(list.Select(x =>
+            (JsonNode?)new JsonObject { ["id"] = x.Item1, ["name"] = x.Item2 }).ToArray()).ToJsonString()), ct);
+        return id;
+    }
+
+    private static byte[] Png(int width, int height, byte[] gray)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(width, height, SkiaSharp.SKColorType.Gray8, SkiaSharp.SKAlphaType.Opaque));
+        for (var y = 0; y < height; y++)
+            System.Runtime.InteropServices.Marshal.Copy(gray, y * width, bitmap.GetPixels() + y * bitmap.RowBytes, width);
+        using var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        return data.ToArray();
+    }
+}
