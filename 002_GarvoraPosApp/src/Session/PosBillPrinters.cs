@@ -31,6 +31,24 @@ public static class PosBillPrinters
             : [];
     }
 
+    /// <summary>Принтер пречека: выбранный оператором (когда выбирали; null — по роли), иначе принтер из шаблона
+    /// документа (устройство, или первое устройство группы точки), иначе чековый принтер этой кассы для точки,
+    /// иначе null — по роли.</summary>
+    public static PrinterTarget? PrecheckTarget(PosSession s, string locationId, bool picked, PrinterTarget? chosen, Garvora.Pos.Print.PrintDocEffective? doc)
+    {
+        if (picked) return chosen;
+        switch (doc?.Printer)
+        {
+            case { Mode: "device", DeviceId: { } device } p:
+                return new PrinterTarget(device, p.BridgeId, p.Name);
+            case { Mode: "group", GroupId: { } group }:
+                if (Groups(s, locationId).FirstOrDefault(g => g.Id == group)?.DeviceIds.FirstOrDefault() is { } first)
+                    return new PrinterTarget(first, null, null);
+                break;
+        }
+        return Pref(s, locationId).Receipt;
+    }
+
     /// <summary>Имя принтера из списка моста (или сохранённое), с пометкой, если он не в сети.</summary>
     public static string Label(PrinterTarget target, IReadOnlyList<LocationPrinter>? available, string offline)
     {

@@ -287,7 +287,10 @@ public sealed class PrintDocEffective
     public IReadOnlyList<string> AutoOn => (Value("autoOn") as JsonArray ?? []).Select(x => (string?)x).OfType<string>().ToList();
 
     /// <summary>Блок документа включён (не задан — включён).</summary>
-    public bool Block(string id) => (bool?)Value("blocks." + id) ?? true;
+    public bool Block(string id) => Block(id, true);
+
+    /// <summary>Блок документа: заданное на уровнях, иначе <paramref name="fallback"/> (настройка точки).</summary>
+    public bool Block(string id, bool fallback) => (bool?)Value("blocks." + id) ?? fallback;
 
     public int Copies => (int?)Value("copies") ?? 1;
 
