@@ -273,10 +273,10 @@ public sealed partial class PosReceiptsModel
             // Computed from the list as it stands before this refund, so it reflects earlier
             // refunds of the receipt only.
             var wasKnownRefund = ReceiptsMath.RefundStateOf(target, RefundBasis(target)) != RefundState.None;
-            // A receipt of another location is refunded in that location's registry; the cash leaves this shift.
-            var outcome = await _session.Controller.RefundReceiptAsync(NetworkOrigin?.LocationId ?? loc, shift.Id, target.Id,
+            // A receipt of another location is refunded in that location's registry; the cash and the fiscal receipt are this till's.
+            var outcome = await _session.Controller.RefundReceiptAsync(loc, shift.Id, target.Id,
                 qtyByIdx, full, reasonText, method, _operator.BuildAudit(approval), restock == false ? false : null, _session.Life,
-                target, wasKnownRefund, creditEmail);
+                target, wasKnownRefund, creditEmail, NetworkOrigin?.LocationId);
             var refund = outcome.Refund;
             var fiscal = outcome.Fiscal;
             if (method == ReceiptPayMethod.Cash) _shift.RefreshAsync();

@@ -80,9 +80,9 @@ public sealed partial class PosOrderController
     /// </summary>
     public async Task<RefundOutcome> RefundReceiptAsync(string locationId, string? shiftId, string saleId,
         IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, OperatorAudit? audit,
-        bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund, string? creditEmail = null)
+        bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund, string? creditEmail = null, string? registryLocationId = null)
     {
-        var basis = wasKnownRefund ? await LoadReceiptsAsync(locationId, ct) : [];
+        var basis = wasKnownRefund ? await LoadReceiptsAsync(registryLocationId ?? locationId, ct) : [];
         var qty = full
             ? ReceiptsMath.Remaining(sale, basis).Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value)
             : qtyByIdx.Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);
@@ -90,6 +90,7 @@ public sealed partial class PosOrderController
         {
             Id = Guid.NewGuid().ToString("N"),
             LocationId = locationId,
+            RegistryLocationId = registryLocationId,
             ShiftId = shiftId,
             SaleId = saleId,
             Sale = sale,
@@ -280,7 +281,7 @@ public sealed partial class PosOrderController
     {
         ["op"] = "refund",
         ["refundId"] = saga.Id,
-        ["locationId"] = saga.LocationId,
+        ["locationId"] = saga.RegistryLocationId ?? saga.LocationId,
         ["shiftId"] = saga.ShiftId,
         ["saleId"] = saga.SaleId,
         ["items"] = new JsonArray(saga.Qty.Select(kv => (JsonNode)new JsonObject { ["idx"] = kv.Key, ["qty"] = kv.Value }).ToArray()),

@@ -30,6 +30,8 @@ public sealed record RefundSaga
 {
     public string Id { get; init; } = "";
     public string LocationId { get; init; } = "";
+    /// <summary>Реестр, где лежит продажа, когда это чек другой точки сети; null — реестр <see cref="LocationId"/>.</summary>
+    public string? RegistryLocationId { get; init; }
     public string? ShiftId { get; init; }
     public string SaleId { get; init; } = "";
     /// <summary>Продажа, как её видела касса при возврате.</summary>

@@ -202,8 +202,8 @@ public sealed class RefundTests : IAsyncLifetime
         await Assert.ThrowsAsync<NetworkLookupFailure>(() => ctl.NetworkLookupAsync(["loc-2"], "  # ", default));
 
         // A full refund from the match goes to loc-2's registry and takes only the two lines left.
-        var full = await ctl.RefundReceiptAsync(match.LocationId, "shift-here", sale.Id, new Dictionary<int, double> { [0] = 2, [1] = 1, [2] = 3 },
-            true, null, ReceiptPayMethod.Cash, null, null, default, match.Receipt, match.Refunded > 0);
+        var full = await ctl.RefundReceiptAsync("loc-1", "shift-here", sale.Id, new Dictionary<int, double> { [0] = 2, [1] = 1, [2] = 3 },
+            true, null, ReceiptPayMethod.Cash, null, null, default, match.Receipt, match.Refunded > 0, null, match.LocationId);
         Assert.Equal(-350, full.Refund.Total);
         Assert.False(PosNetworkReturn.HasRemaining(Assert.Single((await ctl.NetworkLookupAsync(["loc-2"], sale.Number.ToString(), default)).Matches)));
     }
