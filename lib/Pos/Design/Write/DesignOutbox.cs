@@ -28,6 +28,8 @@ public sealed class DesignOutbox
 
     private readonly IPosDesignFiles _files;
     private readonly Func<string, string, string> _pathOf;
+    /// Записи идут по одной: досылка по нескольким поводам сразу не пишет одну правку дважды.
+    private readonly SemaphoreSlim _sending = new(1, 1);
 
     public DesignOutbox(PosDesignPendingStore store, IPosDesignFiles files, Func<string, string, string> pathOf)
     {
@@ -65,7 +67,9 @@ public sealed class DesignOutbox
         var p = new PosDesignPending(draft with { Key = key }, true, false, actor);
         Store.Put(owner, p);
         Raise(owner, draft, false);
-        return await SendAsync(owner, p, _pathOf(owner, draft.LocationId), context, retire, choice, ct);
+        await _sending.WaitAsync(ct);
+        try { return await SendAsync(owner, p, _pathOf(owner, draft.LocationId), context, retire, choice, ct); }
+        finally { _sending.Release(); }
     }
 
     /// Досылает сохранённые правки владельца, не ждущие решения человека.
@@ -73,12 +77,19 @@ public sealed class DesignOutbox
         Func<string, string> pathOf, Func<PosDesignDraft, PosDesignContext?> contextOf, CancellationToken ct)
     {
         var done = new List<(PosDesignPending, PosDesignWrite)>();
-        foreach (var p in Store.List(owner).Where(p => p.Saved && !p.NeedsPerson))
+        await _sending.WaitAsync(ct);
+        try
         {
-            var w = await SendAsync(owner, p, pathOf(p.Draft.LocationId), contextOf(p.Draft), null, null, ct);
-            done.Add((p, w));
-            if (w.Kind == PosDesignSaveKind.KeptLocal) break;
+            foreach (var listed in Store.List(owner))
+            {
+                // перечитывается: пока ждали очереди, правку могли дослать или выбросить
+                if (Store.Get(owner, listed.Draft.LocationId, listed.Draft.DeviceId) is not { Saved: true, NeedsPerson: false } p) continue;
+                var w = await SendAsync(owner, p, pathOf(p.Draft.LocationId), contextOf(p.Draft), null, null, ct);
+                done.Add((p, w));
+                if (w.Kind == PosDesignSaveKind.KeptLocal) break;
+            }
         }
+        finally { _sending.Release(); }
         return done;
     }
 
