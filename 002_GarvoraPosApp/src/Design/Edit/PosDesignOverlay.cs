@@ -133,19 +133,19 @@ public sealed class PosDesignOverlay : UserControl
     /// Новый входящий заказ: баннер с переходом к заказам (правка откладывается).
     public void ShowIncoming()
     {
-        var open = Ux.Button(PosAppStrings.DesignModeIncomingOpen, "pos-dm-incoming-open", () =>
+        var open = Ux.Button(PosAppStrings.PosOnlineOrders, "pos-dm-incoming-open", () =>
         {
             _incoming.IsVisible = false;
             _mode.IncomingExit();
         }, ButtonKind.Primary);
         var close = Ux.Button("✕", "pos-dm-incoming-close", () => _incoming.IsVisible = false, ButtonKind.Quiet);
         AutomationProperties.SetName(close, PosAppStrings.DesignModeActClose);
-        var text = Ux.Text(PosAppStrings.DesignModeIncoming, "Garvora.Text.Body");
+        var text = Ux.Text(PosAppStrings.PosNewOrder, "Garvora.Text.Body");
         text.VerticalAlignment = VerticalAlignment.Center;
         open.Margin = new Thickness(12, 0, 4, 0);
         var plate = new Border { Child = Ux.Row(text, open, close), Padding = new Thickness(14, 6, 6, 6), CornerRadius = new CornerRadius(10), Margin = new Thickness(8) };
         Ux.Res(plate, Border.BackgroundProperty, "Pos.WarningSoft");
-        _incoming.Content = Ux.Group("pos-dm-incoming", plate, PosAppStrings.DesignModeIncoming);
+        _incoming.Content = Ux.Group("pos-dm-incoming", plate, PosAppStrings.PosNewOrder);
         _incoming.IsVisible = true;
     }
 
