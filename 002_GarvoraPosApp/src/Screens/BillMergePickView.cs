@@ -38,7 +38,7 @@ public sealed class BillMergePickView : UserControl, IPosSheet {
     private bool _busy;
 
     public BillMergePickView(BillMergeOptions options, PosHallTimelineTexts texts, Func<bool> online,
-        Func<double, string> money, Func<BillMergeChoice, Task<string>> precheckOf,
+        Func<double, string> price, Func<BillMergeChoice, Task<string>> precheck,
         Func<BillMergeChoice, Task<bool>> run, Action close) {
         // The holders must exist before PosSheet.Frame receives them. Render only swaps their
         // content.
@@ -47,8 +47,8 @@ public sealed class BillMergePickView : UserControl, IPosSheet {
         _o = options;
         _t = texts;
         _online = online;
-        _money = money;
-        _precheckOf = precheckOf;
+        _money = price;
+        _precheckOf = precheck;
         _run = run;
         _close = close;
         Content = PosSheet.Frame("🔀 " + texts.MergeTitle, _body,

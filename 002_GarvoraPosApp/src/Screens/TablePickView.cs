@@ -156,7 +156,7 @@ public sealed class TablePickView : UserControl, IPosSheet
                 PosTableChips.Label(s.Table, s.Busy, _host.Price) + " · "
                     + StatusLabel(s.View.Status)
                     + (s.Badge is { } b ? " · " + b : ""),
-                s.View, Selected: s.Selected, SizeLine: OrderPlate(s)));
+                s.View, Selected: s.Selected, OrderLabel: OrderPlate(s)));
         if (h.Empty)
         {
             var none = Ux.Caption(_tx.EmptyHall);
@@ -176,7 +176,7 @@ public sealed class TablePickView : UserControl, IPosSheet
             _ => { },
             ViewportBudget(m.Halls.Count > 1, FloorAreas.IsMultiArea(h.Hall), m.Unplaced.Count > 0)
                 - (h.Empty ? 44 : 0),
-            onSeat: el => TapOrder(m, el));
+            onOrderTap: el => TapOrder(m, el));
         var group = Ux.Group("pos-table-floor-plan", plan, h.Hall.Name);
         group.Margin = new Thickness(0, 6, 0, 6);
         col.Children.Add(group);
