@@ -49,6 +49,7 @@ public static class CloudServer
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
+        OrderMoveRoutes.Map(app, buckets, accounts, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

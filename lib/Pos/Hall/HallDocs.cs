@@ -1,0 +1,40 @@
+using System.Text;
+using System.Text.Json;
+using Garvora.Auth;
+using Garvora.Auth.Storage;
+
+namespace Garvora.Pos.Hall;
+
+/// <summary>
+/// Документы зала в бакете данных владельца (users/{owner}/…): схема, столы, брони, лист ожидания, статусы
+/// столов. Читаются и пишутся целиком, JSON в camelCase; документа нет — значение по умолчанию.
+/// </summary>
+internal sealed class HallDocs(CloudStorage storage, SessionManager sessions)
+{
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    private async Task<(string Bucket, string Key)> WhereAsync(string path, CancellationToken ct)
+    {
+        var owner = await sessions.CurrentOwnerIdAsync(ct) ?? throw new InvalidOperationException("нет входа");
+        return ((await sessions.BrandAsync(ct)).DataBucket, $"users/{owner}/{path}");
+    }
+
+    public async Task<T> ReadAsync<T>(string path, Func<T> empty, CancellationToken ct)
+    {
+        var (bucket, key) = await WhereAsync(path, ct);
+        try
+        {
+            return JsonSerializer.Deserialize<T>(await storage.DownloadTextAsync(bucket, key, ct), Json) ?? empty();
+        }
+        catch (HttpRequestException e) when (StorageErrors.IsNotFound(e))
+        {
+            return empty();
+        }
+    }
+
+    public async Task WriteAsync<T>(string path, T value, CancellationToken ct)
+    {
+        var (bucket, key) = await WhereAsync(path, ct);
+        await storage.PutBytesAsync(bucket, key, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, Json)), ct);
+    }
+}
