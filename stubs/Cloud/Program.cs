@@ -50,6 +50,7 @@ public static class CloudServer
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderMoveRoutes.Map(app, buckets, accounts, feed);
+        StaffRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
