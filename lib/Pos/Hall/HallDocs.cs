@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Garvora.Auth;
 using Garvora.Auth.Storage;
+using Garvora.Sync;
 
 namespace Garvora.Pos.Hall;
 
@@ -9,7 +10,7 @@ namespace Garvora.Pos.Hall;
 /// Документы зала в бакете данных владельца (users/{owner}/…): схема, столы, брони, лист ожидания, статусы
 /// столов. Читаются и пишутся целиком, JSON в camelCase; документа нет — значение по умолчанию.
 /// </summary>
-internal sealed class HallDocs(CloudStorage storage, SessionManager sessions)
+internal sealed class HallDocs(IS3Storing storage, SessionManager sessions)
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

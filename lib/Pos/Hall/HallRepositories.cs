@@ -1,11 +1,11 @@
 using Garvora.Auth;
-using Garvora.Auth.Storage;
+using Garvora.Sync;
 using Garvora.Orders.Hall;
 
 namespace Garvora.Pos.Hall;
 
 /// <summary>Схема залов точки: users/{owner}/locations/{loc}/floor-plan.json.</summary>
-public sealed class FloorPlanRepository(CloudStorage storage, SessionManager sessions)
+public sealed class FloorPlanRepository(IS3Storing storage, SessionManager sessions)
 {
     private readonly HallDocs _docs = new(storage, sessions);
 
@@ -14,7 +14,7 @@ public sealed class FloorPlanRepository(CloudStorage storage, SessionManager ses
 }
 
 /// <summary>Коды столов владельца: users/{owner}/tables.json ({"tables": [...]}).</summary>
-public sealed class TablesRepository(CloudStorage storage, SessionManager sessions)
+public sealed class TablesRepository(IS3Storing storage, SessionManager sessions)
 {
     private readonly HallDocs _docs = new(storage, sessions);
 
@@ -39,7 +39,7 @@ public sealed record TableStatusDoc
 /// Брони точки: users/{owner}/locations/{loc}/reservations.json. Новая бронь получает id и время создания;
 /// изменение переписывает документ с заменённой бронью.
 /// </summary>
-public sealed class ReservationsRepository(CloudStorage storage, SessionManager sessions)
+public sealed class ReservationsRepository(IS3Storing storage, SessionManager sessions)
 {
     private readonly HallDocs _docs = new(storage, sessions);
     private readonly SemaphoreSlim _gate = new(1, 1);
