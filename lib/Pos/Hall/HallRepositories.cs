@@ -11,6 +11,14 @@ public sealed class FloorPlanRepository(IS3Storing storage, SessionManager sessi
 
     public Task<LocationFloorPlan> FetchFloorPlanAsync(string locationId, CancellationToken ct) =>
         _docs.ReadAsync($"locations/{locationId}/floor-plan.json", () => new LocationFloorPlan(), ct);
+
+    /// <summary>Официанты, закреплённые за столами: locations/{loc}/table-waiters.json.</summary>
+    public Task<TableWaitersFile> FetchWaitersAsync(string locationId, CancellationToken ct) =>
+        _docs.ReadAsync($"locations/{locationId}/table-waiters.json", () => new TableWaitersFile(), ct);
+
+    /// <summary>Ручные статусы столов (уборка): locations/{loc}/table-status.json.</summary>
+    public Task<TableStatusDoc> FetchTableStatusAsync(string locationId, CancellationToken ct) =>
+        _docs.ReadAsync($"locations/{locationId}/table-status.json", () => new TableStatusDoc(), ct);
 }
 
 /// <summary>Коды столов владельца: users/{owner}/tables.json ({"tables": [...]}).</summary>
