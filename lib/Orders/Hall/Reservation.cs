@@ -21,6 +21,8 @@ public sealed record Reservation
     public string? TableLabel { get; init; }
     public string? CreatedAt { get; init; }
     public string? UpdatedAt { get; init; }
+    /// <summary>Предзаказ к брони (заказ, который уходит на кухню, когда гости сели); null — нет.</summary>
+    public string? PreorderOrderId { get; init; }
 
     /// <summary>Бронь ещё занимает стол: не завершена, не отменена, гость не пропал.</summary>
     public bool IsLive => Status is "pending" or "confirmed" or "seated";

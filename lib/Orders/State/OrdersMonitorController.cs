@@ -17,11 +17,15 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private readonly BillMovesApi _actions;
     private bool _started;
 
-    public OrdersMonitorController(OrdersApi orders, BillMovesApi actions)
+    public OrdersMonitorController(OrdersApi orders, BillMovesApi actions, Logic.OrdersText strings)
     {
         _orders = orders;
         _actions = actions;
+        Strings = strings;
     }
+
+    /// <summary>Тексты статусов и причин вызова.</summary>
+    public Logic.OrdersText Strings { get; }
 
     public OrdersUi Orders { get; private set; } = new();
     public OrderDetailUi Detail { get; private set; } = new(null);

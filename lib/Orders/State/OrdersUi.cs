@@ -14,6 +14,8 @@ public sealed record OrdersUi
     public string? LocationFilter { get; init; }
     public string? Error { get; init; }
     public bool Loading { get; init; }
+    /// <summary>Вызовы официанта по id заказа (причина и время), как их прислала лента заказов.</summary>
+    public IReadOnlyDictionary<string, Logic.WaiterCall> WaiterCalls { get; init; } = new Dictionary<string, Logic.WaiterCall>();
 
     /// <summary>Онлайн-заказы, которые ещё не приняты.</summary>
     public IReadOnlyList<OrderSummary> AwaitingAcceptance =>
