@@ -1,7 +1,8 @@
 // Stand-in for the Garvora cloud's order actions ({ApiBase}/orders/{orderId}/…): accept or reject an online order,
-// move a bill to another table, dismiss a guest's waiter call, and move lines (all or part of a quantity) to another
-// open bill or to a new bill on a free table. It changes the stored orders in the orders bucket as asked, answers
-// the stored result and tells every till over the feed. A bill left without lines is closed ("merged").
+// note a printed pre-bill, move a bill to another table, dismiss a guest's waiter call, and move lines (all or part
+// of a quantity) to another open bill or to a new bill on a free table. It changes the stored orders in the orders
+// bucket as asked, answers the stored result and tells every till over the feed. A bill left without lines is closed
+// ("merged").
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -34,6 +35,9 @@ internal static class OrderMoveRoutes
                         if ((string?)order["status"] is not ("open" or "new" or "accepted")) return Results.Conflict();
                         order["tableCode"] = table;
                         order["tableName"] = body["tableName"]?.DeepClone();
+                        break;
+                    case "precheck" when (string?)body["at"] is { Length: > 0 } at:
+                        order["precheckAt"] = at;
                         break;
                     case "waiter-call":
                         order["waiterCallActive"] = false;

@@ -92,6 +92,13 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         return new OrderActionResult(error is null, error);
     }
 
+    /// <summary>Отмечает в заказе, что по нему напечатан пречек (время ISO UTC).</summary>
+    public async Task<OrderActionResult> MarkPrecheckPrintedAsync(OrderSummary order, string at)
+    {
+        var error = await ActAsync(order, "precheck", new JsonObject { ["at"] = at }, flash: false);
+        return new OrderActionResult(error is null, error);
+    }
+
     private async Task<string?> ActAsync(OrderSummary order, string action, JsonObject body, string? unconfirmed = null, bool flash = true)
     {
         string? error;
