@@ -184,7 +184,7 @@ public sealed class OpenBillsView : UserControl, IPosSheet
             : Ux.Segmented(Ux.Id("pos-open-orders-kind"), OrdersStrings.BillKindLabel,
                 kinds.Select(k =>
                     ($"{KindLabel(k.Kind)} · {k.Count}",
-                     selected == k.Kind, () => Pick(selected == k.Kind ? null : k.Kind))).ToList());
+                     selected == k.Kind, (Action)(() => Pick(selected == k.Kind ? null : k.Kind)))).ToList());
 
         _list.Children.Clear();
         var narrowed = PosOpenBills.Rows(rows, selected);

@@ -36,6 +36,8 @@ public sealed class TableTimelineView : UserControl, IPosSheet
     private readonly PosShell _shell;
     private readonly PosTaking? _taking;
     private readonly HallPanelController _hall;
+    /// <summary>Диспетчер UI-потока (у контролов Avalonia 11 своего свойства нет).</summary>
+    private Dispatcher Dispatcher => Dispatcher.UIThread;
     private readonly TimeZoneInfo _zone;
     private readonly PosHallTimelineTexts _t;
     private readonly StackPanel _body = new();

@@ -27,6 +27,8 @@ public sealed class WaitlistView : UserControl, IPosSheet
 {
     private readonly PosShell _shell;
     private readonly WaitlistController _wl;
+    /// <summary>Диспетчер UI-потока (у контролов Avalonia 11 своего свойства нет).</summary>
+    private Dispatcher Dispatcher => Dispatcher.UIThread;
     private readonly WaitlistTexts _t;
     private readonly StackPanel _body = new();
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(30) };

@@ -33,6 +33,20 @@ internal sealed class HallDocs(IS3Storing storage, SessionManager sessions)
         }
     }
 
+    /// <summary>
+    /// Чтение с отметкой, откуда оно: поверх копирующего хранилища без связи отдаётся машинная копия (с временем
+    /// копии); документа нет — значение по умолчанию; ни облака, ни копии — Value null и ошибка.
+    /// </summary>
+    public async Task<CopyRead<T>> ReadCopyAsync<T>(string path, Func<T> empty, CancellationToken ct)
+    {
+        if (storage is not CopyingStorage copying) return new CopyRead<T>(await ReadAsync(path, empty, ct), CopyState.Fresh, null, null);
+        var (bucket, key) = await WhereAsync(path, ct);
+        var read = await copying.ReadAsync(bucket, key, ct);
+        var value = read.Value is { } bytes ? JsonSerializer.Deserialize<T>(bytes, Json) ?? empty()
+            : read.State == CopyState.Missing ? empty() : default;
+        return new CopyRead<T>(value, read.State, read.Error, read.CopiedAt);
+    }
+
     public async Task WriteAsync<T>(string path, T value, CancellationToken ct)
     {
         var (bucket, key) = await WhereAsync(path, ct);

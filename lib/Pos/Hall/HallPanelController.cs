@@ -2,6 +2,7 @@ using Garvora.Core.Models;
 using Garvora.Device;
 using Garvora.Orders.Hall;
 using Garvora.Orders.State;
+using Garvora.Pos.Data;
 using Garvora.Pos.Hall.Timeline;
 
 namespace Garvora.Pos.Hall;
@@ -100,23 +101,25 @@ public sealed class HallPanelController
         {
             var plan = _data.FloorPlans.FetchFloorPlanAsync(loc, ct);
             var tables = _data.Tables.FetchTableCodesAsync(loc, ct);
-            var reservations = _data.Reservations.FetchReservationsAsync(loc, ct);
+            var reservations = _data.Reservations.ReadReservationsAsync(loc, ct);
             var waiters = _data.FloorPlans.FetchWaitersAsync(loc, ct);
             var statuses = _data.FloorPlans.FetchTableStatusAsync(loc, ct);
             await Task.WhenAll(plan, tables, reservations, waiters, statuses);
             if (rev != _loadRev || State.Value.LocationId != loc) return;
+            if (reservations.Result.Value is not { } list) throw reservations.Result.Error ?? new InvalidOperationException("брони недоступны");
             State.Update(s => s with
             {
                 Floorplan = plan.Result,
                 TableCodes = tables.Result,
-                Reservations = reservations.Result,
+                Reservations = list,
                 TableWaiters = waiters.Result,
                 TableStatusDoc = statuses.Result,
                 Loading = false,
-                CopyAtMs = null,
+                CopyAtMs = reservations.Result.CopiedAt,
             });
         }
-        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException
+                                       or TaskCanceledException or IOException && !ct.IsCancellationRequested)
         {
             _log("зал: загрузка не удалась: " + e.Message);
             if (rev == _loadRev) State.Update(s => s with { Loading = false, LoadFailed = true });

@@ -1,6 +1,7 @@
 using Garvora.Auth;
 using Garvora.Device;
 using Garvora.Orders.Hall;
+using Garvora.Pos.Data;
 using Garvora.Sync;
 
 namespace Garvora.Pos.Hall.Waitlist;
@@ -28,6 +29,9 @@ public enum WaitlistError
     SeatPartial,
 }
 
+/// <summary>Сводка листа для кнопки на экране заказа: сколько гостей ждёт.</summary>
+public sealed record WaitlistSummary(string LocationId, int Count);
+
 /// <summary>Состояние листа ожидания: точка, документ, загрузка, ошибка, сообщение о посадке, идущие действия.</summary>
 public sealed record WaitlistUiState
 {
@@ -52,11 +56,14 @@ public sealed record WaitlistUiState
 public sealed class WaitlistController
 {
     private const long StaleMs = 12 * 3600_000L;
+    /// <summary>Лист старше минуты перечитывается, когда его сводку показывают снова.</summary>
+    private const long FreshMs = 60_000L;
 
     private readonly WaitlistRepository _repo;
     private readonly HallPanelController _hall;
     private readonly Func<string, CancellationToken, Task<IReadOnlyList<Reservation>>> _reservations;
     private readonly Func<bool> _online;
+    private long _loadedAtMs;
 
     private WaitlistController(WaitlistRepository repo, HallPanelController hall,
         Func<string, CancellationToken, Task<IReadOnlyList<Reservation>>> reservations, Func<bool> online)
@@ -75,11 +82,27 @@ public sealed class WaitlistController
 
     public bool CanWrite => _online() && State.Value.LocationId is not null && !State.Value.LoadFailed;
 
+    public bool Online => _online();
+
+    /// <summary>Лист другой точки, не загружен или загружен больше минуты назад — и сейчас не грузится.</summary>
+    public bool NeedsRefresh(string locationId) =>
+        State.Value.LocationId != locationId
+        || (!State.Value.Loading && Now() - _loadedAtMs > FreshMs);
+
+    /// <summary>Сколько гостей ждёт в загруженной точке; null — лист не загружен.</summary>
+    public WaitlistSummary? Summary() => State.Value.LocationId is { } loc && _loadedAtMs > 0
+        ? new WaitlistSummary(loc, WaitlistLogic.Active(State.Value.File.Entries).Count)
+        : null;
+
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     public Task OpenAsync(string locationId, CancellationToken ct)
     {
-        if (State.Value.LocationId != locationId) State.Value = new WaitlistUiState { LocationId = locationId };
+        if (State.Value.LocationId != locationId)
+        {
+            _loadedAtMs = 0;
+            State.Value = new WaitlistUiState { LocationId = locationId };
+        }
         return RefreshAsync(ct);
     }
 
@@ -97,7 +120,9 @@ public sealed class WaitlistController
                 file = Replace(file, stale.Select(e => e with { Status = "cancelled", ClosedBy = "auto", ClosedAt = WaitlistCodec.Iso(now) }));
                 await _repo.SaveAsync(loc, file, ct);
             }
-            State.Update(s => s.LocationId == loc ? s with { File = file, Loading = false } : s);
+            if (State.Value.LocationId != loc) return;
+            _loadedAtMs = now;
+            State.Update(s => s with { File = file, Loading = false });
         }
         catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
         {

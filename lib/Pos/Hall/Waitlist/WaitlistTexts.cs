@@ -4,6 +4,7 @@ namespace Garvora.Pos.Hall.Waitlist;
 public sealed record WaitlistTexts
 {
     public string Title { get; init; } = "";
+    public string Command { get; init; } = "";
     public string FName { get; init; } = "";
     public string FParty { get; init; } = "";
     public string FPhone { get; init; } = "";
@@ -50,7 +51,7 @@ public sealed record WaitlistTexts
 
     private static readonly WaitlistTexts Ru = new()
     {
-        Title = "Лист ожидания", FName = "Имя", FParty = "Гостей", FPhone = "Телефон",
+        Title = "Лист ожидания", Command = "Лист ожидания", FName = "Имя", FParty = "Гостей", FPhone = "Телефон",
         FQuoted = "Обещанное ожидание, мин", FComment = "Комментарий",
         OfflineReadOnly = "Нет связи: лист только для просмотра", SeatedToast = "Гости посажены",
         HistoryToggle = "История", AddBtn = "Добавить гостя", QueuedCount = "В очереди", Empty = "Очередь пуста",
@@ -66,7 +67,7 @@ public sealed record WaitlistTexts
 
     private static readonly WaitlistTexts En = new()
     {
-        Title = "Waitlist", FName = "Name", FParty = "Guests", FPhone = "Phone", FQuoted = "Quoted wait, min",
+        Title = "Waitlist", Command = "Waitlist", FName = "Name", FParty = "Guests", FPhone = "Phone", FQuoted = "Quoted wait, min",
         FComment = "Comment", OfflineReadOnly = "Offline: the list is read-only", SeatedToast = "Guests seated",
         HistoryToggle = "History", AddBtn = "Add guest", QueuedCount = "Waiting", Empty = "Nobody is waiting",
         EmptyHint = "Add guests who are waiting for a free table.", SaveError = "The list was not saved. Try again.",
