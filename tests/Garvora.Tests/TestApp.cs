@@ -6,11 +6,11 @@ using Avalonia.Themes.Fluent;
 
 namespace Garvora.Tests;
 
-/// <summary>The headless Avalonia app the UI tests run in.</summary>
+/// <summary>The headless Avalonia app the UI tests run in. Skia draws, so captured frames have pixels.</summary>
 public sealed class TestApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
