@@ -51,7 +51,7 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderMoveRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
-        StaffRoutes.Map(app, accounts, rpc);
+        StaffRoutes.Map(app, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
