@@ -58,14 +58,17 @@ public sealed class PosTaking : IPosTaking
     public void StartExchange(string refundReceiptId) => Host.StartExchange(refundReceiptId);
     public Task<ScanFeedback> HandleScanAsync(string code) => Host.HandleScanAsync(code, Session.Life);
 
-    public void AttachScans(Action<ScanFeedback> show)
+    /// <summary>
+    /// A scan that <paramref name="macro"/> takes (a keypad macro) is not looked up as a code.
+    /// </summary>
+    public void AttachScans(Action<ScanFeedback> show, Func<ScanEvent, bool>? macro = null)
     {
         // A second call keeps the first claim and its feedback callback; the new callback is
         // ignored until DetachScans.
         if (_scanClaim != null) return;
         // Scanner events arrive off the UI thread, so each scan is handled on the shell
         // dispatcher.
-        _scanClaim = _shell.Scans.Claim(e => DispatcherCompat.BeginInvoke(_shell.Dispatcher, () => ScanAsync(PosScanInput.CodeOf(e), show)));
+        _scanClaim = _shell.Scans.Claim(e => DispatcherCompat.BeginInvoke(_shell.Dispatcher, () => { if (macro?.Invoke(e) != true) _ = ScanAsync(PosScanInput.CodeOf(e), show); }));
     }
 
     async Task ScanAsync(string code, Action<ScanFeedback> show)
