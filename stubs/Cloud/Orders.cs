@@ -53,6 +53,7 @@ internal static class OrderRoutes
                 // The total is what the lines and the check discount come to, as the till counted them.
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
                 var subtotal = lines.Sum(l => (double?)l["lineTotal"] ?? 0);
+                order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
                 order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
                 order["waiterName"] = staff.Name;
@@ -105,6 +106,22 @@ internal static class OrderRoutes
                         var ids = (command["lineIds"]?.AsArray() ?? []).Select(n => (string?)n).ToHashSet();
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>())
                             if (ids.Contains((string?)line["lineId"])) line["held"] = false;
+                        break;
+                    case "line":
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))
+                        {
+                            line["workflowStatus"] = (string?)command["to"];
+                            if ((string?)command["to"] == "cancelled")
+                            {
+                                line["voidReason"] = (string?)command["reason"];
+                                line["voidDisposition"] = (string?)command["disposition"];
+                                line["voidApprovedBy"] = (string?)command["approvedBy"];
+                            }
+                        }
+                        // A cancelled line no longer counts in the total.
+                        order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
+                            .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
+                            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
                         break;
                     case "rush":
                         order["rush"] = (bool?)command["on"] ?? true;

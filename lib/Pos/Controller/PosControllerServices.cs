@@ -13,6 +13,8 @@ public sealed class PosControllerServices
     public Func<StaffIdentity?> Staff { get; init; } = () => null;
     /// <summary>Id этой кассы: пишется в каждый отправленный заказ.</summary>
     public string StationId { get; init; } = "";
+    /// <summary>Правила отмены отправленных строк точки.</summary>
+    public Func<string?, Taking.VoidPolicy> VoidPolicyOf { get; init; } = _ => new Taking.VoidPolicy(true, false, true);
     /// <summary>Точка смены, когда заказ начат без точки.</summary>
     public Func<string?> HomeLocationId { get; init; } = () => null;
 }

@@ -7,6 +7,7 @@ using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderKitchen;
+using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -156,5 +157,33 @@ public sealed class OrderTakingTests : IAsyncLifetime
             "orders", "loc-1", save.Bill!.OrderId + ".json")))!;
         Assert.Equal([false, false], stored["lines"]!.AsArray().Select(l => (bool)l!["held"]!));
         Assert.Equal("Без лука", (string?)(await ctl.KitchenMsgsAsync(default)).Single().Text);
+    }
+
+    [Fact]
+    public async Task CashierVoidOfSentLineNeedsReasonAndManagerPin()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        string? asked = null;
+        var gate = new TakingVoidGate(detail => { asked = detail; return Task.FromResult<ReceiptApproval?>(null); });
+        ctl.VoidGate = gate.GateAsync;
+        ctl.VoidPermissions = () => TakingApprovals.ToTaking(PosPermissions.Of("cashier", PosPermissions.Parse(null)));
+        gate.Ask.Changed += ask => { if (ask is not null) gate.Answer(TakingVoidGate.Compose(ask.Policy, "Гость отказался", VoidDisposition.Waste)); };
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        var bill = (await host.SaveBillAsync(default)).Bill!;
+        var line = ctl.Taking.Value.SentLines.Single().LineId;
+
+        // The manager's PIN is refused: nothing is cancelled.
+        Assert.Equal(LifecycleOutcome.Rejected, (await ctl.TransitionLineAsync(line, "cancelled")).Outcome);
+        Assert.Contains("Суп дня", asked);
+
+        gate = new TakingVoidGate(_ => Task.FromResult<ReceiptApproval?>(new ReceiptApproval { BySub = "st-1", ByName = "Анна Смирнова" }));
+        ctl.VoidGate = gate.GateAsync;
+        gate.Ask.Changed += ask => { if (ask is not null) gate.Answer(TakingVoidGate.Compose(ask.Policy, "Гость отказался", VoidDisposition.Waste)); };
+        Assert.Equal(LifecycleOutcome.Synced, (await ctl.TransitionLineAsync(line, "cancelled")).Outcome);
+        Assert.Equal(0, ctl.Taking.Value.Subtotal);
+
+        var (other, _) = await TillAsync("till-2");
+        Assert.Equal(0, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
     }
 }

@@ -1,0 +1,67 @@
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using Garvora.Pos.Taking;
+
+namespace Garvora.Pos.Host;
+
+/// <summary>
+/// Настройки приёма заказа по точкам (users/{owner}/locations/{loc}/settings.json): читаются один раз на точку
+/// (<see cref="WarmAsync"/>), дальше отвечают из памяти. Пока файл не прочитан или не читается — правила по умолчанию.
+/// Другие области добавляют свои разделы в этот же класс (partial).
+/// </summary>
+public sealed partial class TakingLocationSettings
+{
+    private readonly Func<CancellationToken, Task<string?>> _ownerOf;
+    private readonly Func<string, CancellationToken, Task<string>> _readJson;
+    private readonly Action<Exception>? _onWarning;
+    private readonly ConcurrentDictionary<string, JsonObject> _loaded = new(StringComparer.Ordinal);
+
+    public TakingLocationSettings(Func<CancellationToken, Task<string?>> ownerOf,
+        Func<string, CancellationToken, Task<string>> readJson, Action<Exception>? onWarning)
+    {
+        _ownerOf = ownerOf;
+        _readJson = readJson;
+        _onWarning = onWarning;
+    }
+
+    public static string PathOf(string ownerId, string locationId) => $"users/{ownerId}/locations/{locationId}/settings.json";
+
+    public bool IsLoaded(string? locationId) => locationId is not null && _loaded.ContainsKey(locationId);
+
+    /// <summary>Читает настройки точки; сбой чтения — предупреждение и правила по умолчанию до следующей попытки.</summary>
+    public async Task WarmAsync(string locationId)
+    {
+        try
+        {
+            var owner = await _ownerOf(CancellationToken.None);
+            if (owner is null) return;
+            var json = JsonNode.Parse(await _readJson(PathOf(owner, locationId), CancellationToken.None)) as JsonObject;
+            _loaded[locationId] = json ?? new JsonObject();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _onWarning?.Invoke(e);
+        }
+    }
+
+    /// <summary>Раздел настроек точки; null — нет раздела или настройки не прочитаны.</summary>
+    public JsonObject? Section(string? locationId, string name) =>
+        locationId is not null && _loaded.TryGetValue(locationId, out var o) ? o[name] as JsonObject : null;
+
+    /// <summary>Правила отмены отправленных строк: {"void": {"requireReason", "wasteChoice", "pin"}}.
+    /// По умолчанию причина нужна, выбора списания нет, PIN нужен тому, кто сам отменять не вправе.</summary>
+    public VoidPolicy PolicyOf(string? locationId)
+    {
+        var v = Section(locationId, "void");
+        return new VoidPolicy(
+            RequireReason: (bool?)v?["requireReason"] ?? true,
+            WasteChoice: (bool?)v?["wasteChoice"] ?? false,
+            NeedsPin: (bool?)v?["pin"] ?? true);
+    }
+
+    /// <summary>Свои причины отмены точки; пусто — у точки их нет.</summary>
+    public IReadOnlyList<string> ReasonsOf(string? locationId) =>
+        locationId is not null && _loaded.TryGetValue(locationId, out var o) && o["voidReasons"] is JsonArray a
+            ? a.Select(n => (string?)n ?? "").Where(s => s.Trim().Length > 0).ToList()
+            : [];
+}
