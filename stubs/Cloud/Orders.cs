@@ -119,6 +119,25 @@ internal static class OrderRoutes
                             }
                         }
                         // A cancelled line no longer counts in the total.
+                        goto case "total";
+                    case "lineDiscount":
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))
+                        {
+                            // The till sends the discount; the line total is what is left of price × quantity.
+                            line["discount"] = command["discount"]?.DeepClone();
+                            var gross = Math.Round(((double?)line["itemPrice"] ?? 0) * ((double?)line["quantity"] ?? 0), 2);
+                            var d = command["discount"] as JsonObject;
+                            var value = (double?)d?["value"] ?? 0;
+                            var off = d is null ? 0 : (string?)d["type"] switch
+                            {
+                                "amount" => Math.Clamp(value, 0, gross),
+                                "pct" => Math.Round(gross * Math.Clamp(value, 0, 100) / 100, 2),
+                                _ => gross,
+                            };
+                            line["lineTotal"] = Math.Round(gross - off, 2);
+                        }
+                        goto case "total";
+                    case "total":
                         order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
                             .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
                             .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
