@@ -912,7 +912,7 @@ public sealed partial class OrderTakingView :
             Ux.Id("pos-order-ready-number"),
             t.NumberLabel,
             (_ui.TargetOrder?.OrderNumber ?? 0) > 0
-                ? _ui.TargetOrder!.OrderNumber!.Value
+                ? _ui.TargetOrder!.OrderNumber
                     .ToString(
                         System.Globalization
                             .CultureInfo.InvariantCulture)
