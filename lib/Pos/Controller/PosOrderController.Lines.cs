@@ -14,9 +14,6 @@ public sealed partial class PosOrderController
     /// <summary>Права кассира на экране, читаются при каждой отмене.</summary>
     public Func<TakingPermissions>? VoidPermissions { get; set; }
 
-    /// <summary>Одобрение переноса строк в другой счёт.</summary>
-    public Func<string, Task<ReceiptApproval?>>? MoveApproval { get; set; }
-
     /// <summary>Кассир сам вправе отменять отправленное.</summary>
     public bool CanVoidNow => VoidPermissions?.Invoke().CanVoid ?? false;
 
