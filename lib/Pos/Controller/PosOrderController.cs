@@ -41,31 +41,30 @@ public sealed partial class PosOrderController
     /// Начинает новый чек в точке (или в точке смены, когда id не дан). Меню точки грузится заново, если точка другая.
     /// Без точки чек не начинается.
     /// </summary>
-    public void StartNewOrder(string? tableCode, string? locationId, string? orderType = null)
+    public void StartNewOrder(TableCode? table = null, string? location = null, string? orderType = null)
     {
-        var id = locationId ?? _services.HomeLocationId();
+        var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
             Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
-        var location = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
+        var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
         Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
-            Location = location,
-            Currency = location.Currency,
+            Location = info,
+            Currency = info.Currency,
             Categories = sameMenu ? Taking.Value.Categories : [],
             Loading = !sameMenu,
             OrderType = orderType ?? "dine-in",
+            Table = table,
         });
-        _tableCode = tableCode;
         if (!sameMenu) MenuLoad = LoadMenuAsync(id);
     }
 
-    private string? _tableCode;
 
     private async Task LoadMenuAsync(string locationId)
     {
@@ -274,6 +273,9 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
+    public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
+
     public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
 
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
@@ -287,7 +289,7 @@ public sealed partial class PosOrderController
     /// <summary>Сбрасывает новые строки и всё, что задано в чеке; точка и меню остаются.</summary>
     public void DiscardTicket()
     {
-        if (Taking.Value.Location?.Id is { } id) StartNewOrder(null, id);
+        if (Taking.Value.Location?.Id is { } id) StartNewOrder(location: id);
     }
 
     // ---------- скидка на чек ---------------------------------------------
@@ -339,7 +341,7 @@ public sealed partial class PosOrderController
             OrderId = t.TargetOrder?.OrderId,
             LocationId = t.Location.Id,
             OrderType = t.OrderType,
-            TableCode = _tableCode,
+            TableCode = t.Table?.Id,
             TabName = t.TabName,
             Guests = t.Guests,
             Notes = t.OrderNotes,
@@ -380,7 +382,7 @@ public sealed partial class PosOrderController
         }
         if (!keepOpen)
         {
-            StartNewOrder(null, t.Location.Id);
+            StartNewOrder(location: t.Location.Id);
             return saved;
         }
         var sentStatus = sendKitchen ? "new" : null;

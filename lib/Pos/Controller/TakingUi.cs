@@ -59,7 +59,14 @@ public sealed record TakingUi
     /// <summary>Заказ срочный: кухня готовит его первым.</summary>
     public bool KitchenRush { get; init; }
     public PosCheckDiscountRule? ManualDiscount { get; init; }
-    public double ServiceFeeAmount { get; init; }
+    /// <summary>Стол чека; null — без стола.</summary>
+    public TableCode? Table { get; init; }
+    /// <summary>Сервисный сбор стола: процент от суммы после скидки на чек ("percentage") или сумма.</summary>
+    public double ServiceFeeAmount => Table is { ServiceChargeEnabled: true } t && Subtotal > 0
+        ? t.ServiceChargeType == "percentage"
+            ? Math.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100, 2, MidpointRounding.AwayFromZero)
+            : t.ServiceChargeValue
+        : 0;
     public double DeliveryFeeAmount { get; init; }
     /// <summary>Чаевые, выбранные в чеке; уходят в оплату, в сумму чека не входят.</summary>
     public PosTicketTip TicketTip { get; init; } = PosTicketTip.None;

@@ -78,6 +78,13 @@ public sealed class OrdersApi : IOrdersPosHost
         return MsgOf(JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsObject());
     }
 
+    /// <summary>В общий журнал облака ({ApiBase}/rpc/risk).</summary>
+    public async Task RecordRiskAsync(JsonObject entry, CancellationToken ct)
+    {
+        using var _ = await SendAsync(HttpMethod.Post, "/rpc/risk",
+            new StringContent(entry.ToJsonString(), Encoding.UTF8, "application/json"), ct);
+    }
+
     private static OrderKitchen.KitchenMsg MsgOf(JsonObject o) => new(
         (string?)o["id"] ?? "", (string?)o["text"] ?? "", (string?)o["at"] ?? "", (string?)o["byName"], (string?)o["readAt"], (string?)o["readBy"]);
 

@@ -45,7 +45,7 @@ public sealed class TakingHost
     public void NewTicket()
     {
         if (_checkoutBusy()) return;
-        _ctl.StartNewOrder(null, _ctl.Taking.Value.Location?.Id);
+        _ctl.StartNewOrder(location: _ctl.Taking.Value.Location?.Id);
     }
 
     /// <summary>Выдача оплаченного заказа: касса оплаты отмечает его выданным в папке его точки.</summary>
