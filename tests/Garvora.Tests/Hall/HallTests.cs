@@ -120,11 +120,11 @@ public sealed class HallTests : IAsyncLifetime
         ctl.Moves = new BillMovesApi(auth.Sessions, auth.Http, orders.RefreshAsync);
         var host = new TakingHost(ctl, () => false, () => orders.Orders, loc => loc, null);
 
-        ctl.StartNewOrder("t-2", "loc-1");
+        ctl.StartNewOrder(new TableCode("t-2", "Стол 2", "loc-1", false, "percentage", 0), "loc-1");
         await ctl.MenuLoad;
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
         var other = await host.SaveBillAsync(default);
-        ctl.StartNewOrder("t-1", "loc-1");
+        ctl.StartNewOrder(new TableCode("t-1", "Стол 1", "loc-1", false, "percentage", 0), "loc-1");
         await ctl.MenuLoad;
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
