@@ -38,6 +38,8 @@ public interface IOrdersPosHost
     /// <summary>Команда кухне по заказу ({"action": "fire"|"reprint"|"rush", …}); ответ — заказ после неё.</summary>
     Task<OrderSummary> KitchenAsync(string locationId, string orderId, JsonObject command, CancellationToken ct);
     Task<IReadOnlyList<OrderKitchen.KitchenMsg>> KitchenMessagesAsync(string locationId, string orderId, CancellationToken ct);
+    /// <summary>Строки сохранённого заказа, как их хранит облако.</summary>
+    Task<IReadOnlyList<Garvora.Orders.Taking.TicketLine>> LinesAsync(OrderSummary order, CancellationToken ct);
     /// <summary>Событие журнала рисков.</summary>
     Task RecordRiskAsync(JsonObject entry, CancellationToken ct);
     Task<OrderKitchen.KitchenMsg> SendKitchenMessageAsync(string locationId, string orderId, string text, CancellationToken ct);

@@ -84,6 +84,41 @@ public sealed partial class PosOrderController
         }
     }
 
+    /// <summary>
+    /// Открывает сохранённый заказ для дополнения: его строки (из облака) становятся отправленными, новые строки
+    /// пойдут к нему. Меню точки заказа грузится, если оно другое.
+    /// </summary>
+    public void StartAddItems(OrderSummary order, JsonObject? patchPreorder = null)
+    {
+        StartNewOrder(location: order.LocationId, orderType: order.OrderType);
+        Set(t => t with
+        {
+            TargetOrder = order,
+            DraftMode = true,
+            Guests = order.Guests,
+            SentGuests = order.Guests,
+            Loading = true,
+        });
+        _ = LoadSentLinesAsync(order);
+    }
+
+    private async Task LoadSentLinesAsync(OrderSummary order)
+    {
+        try
+        {
+            var lines = await _services.Orders.LinesAsync(order, CancellationToken.None);
+            if (Taking.Value.TargetOrder?.OrderId != order.OrderId) return;
+            await MenuLoad;
+            Set(t => t with { SentLines = lines, Loading = false });
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _options.OnError?.Invoke(e, "строки заказа " + order.OrderId);
+            if (Taking.Value.TargetOrder?.OrderId == order.OrderId)
+                Set(t => t with { Loading = false, Error = Texts.SubmitFailed(t.Locale) });
+        }
+    }
+
     /// <summary>Повторяет загрузку меню текущей точки.</summary>
     public void RetryMenu()
     {

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Core.Models;
+using Garvora.Orders.Taking;
 using Garvora.Pos.Controller;
 
 namespace Garvora.Pos.Host;
@@ -76,6 +77,31 @@ public sealed class OrdersApi : IOrdersPosHost
         using var res = await SendAsync(HttpMethod.Post, $"/orders/{Uri.EscapeDataString(orderId)}/messages?locationId={Uri.EscapeDataString(locationId)}",
             new StringContent(new JsonObject { ["text"] = text }.ToJsonString(), Encoding.UTF8, "application/json"), ct);
         return MsgOf(JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))!.AsObject());
+    }
+
+    public async Task<IReadOnlyList<TicketLine>> LinesAsync(OrderSummary order, CancellationToken ct)
+    {
+        using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(order.LocationId)}&status=all", null, ct);
+        var stored = (JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>()
+            .FirstOrDefault(o => (string?)o["orderId"] == order.OrderId)
+            ?? throw new HttpRequestException("нет заказа " + order.OrderId, null, System.Net.HttpStatusCode.NotFound);
+        var sent = stored["sentToKitchenAt"] is not null ? "new" : null;
+        return (stored["lines"]?.AsArray() ?? []).OfType<JsonObject>().Select(l => new TicketLine
+        {
+            LineId = (string?)l["lineId"] ?? "",
+            ItemId = (string?)l["itemId"] ?? "",
+            Name = (string?)l["name"] ?? "",
+            Quantity = (double?)l["quantity"] ?? 0,
+            ItemPrice = (double?)l["itemPrice"] ?? 0,
+            VariantId = (string?)l["variantId"],
+            OptionNames = (l["options"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
+            Note = (string?)l["note"],
+            GuestNo = (int?)l["guestNo"],
+            Course = (int?)l["course"],
+            Held = (bool?)l["held"] ?? false,
+            LineDiscount = l["discount"]?.DeepClone() as JsonObject,
+            WorkflowStatus = (string?)l["workflowStatus"] ?? sent,
+        }).ToList();
     }
 
     /// <summary>В общий журнал облака ({ApiBase}/rpc/risk).</summary>

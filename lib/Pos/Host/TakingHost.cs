@@ -48,6 +48,20 @@ public sealed class TakingHost
         _ctl.StartNewOrder(location: _ctl.Taking.Value.Location?.Id);
     }
 
+    /// <summary>Новый чек за столом.</summary>
+    public void StartOrderAt(Garvora.Orders.Hall.TableCode table, string locationId)
+    {
+        if (_checkoutBusy()) return;
+        _ctl.StartNewOrder(table, locationId);
+    }
+
+    /// <summary>Открывает сохранённый заказ для дополнения.</summary>
+    public void OpenOrder(OrderSummary order)
+    {
+        if (_checkoutBusy()) return;
+        _ctl.StartAddItems(order);
+    }
+
     /// <summary>Выдача оплаченного заказа: касса оплаты отмечает его выданным в папке его точки.</summary>
     public void HandOverAfterPay(OrderSummary order) => _acceptChecks?.Invoke(order.OrderId, _folderOf(order.LocationId));
 

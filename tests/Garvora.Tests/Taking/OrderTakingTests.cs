@@ -133,6 +133,20 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(2, bills[0].Guests);
         Assert.Equal(["it-latte"], bills[0].ItemIds);
         Assert.Equal(SubmitResult.None, await other.SubmitTicketAsync(default));
+
+        // The other till adds a croissant to order 1: the stand-in keeps it as order 1 with both lines.
+        new TakingHost(other, () => false, () => [], loc => loc, null).OpenOrder(bills[0]);
+        await WaitAsync(() => other.Taking.Value.SentLines.Count == 1);
+        other.OpenItemOptions(other.MenuItem("it-croissant")!);
+        Assert.Equal(first.OrderId, (await other.SubmitTicketAsync(default)).OrderId);
+        var (third, _) = await TillAsync("till-3");
+        Assert.Equal(920, third.OpenBills("loc-1")[0].TotalAmount);
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
     }
 
     [Fact]
