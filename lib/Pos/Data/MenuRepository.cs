@@ -1,5 +1,6 @@
 using Garvora.Auth;
 using Garvora.Auth.Storage;
+using Garvora.Sync;
 using Garvora.Orders.Hall;
 
 namespace Garvora.Pos.Data;
@@ -10,11 +11,11 @@ namespace Garvora.Pos.Data;
 /// </summary>
 public sealed class MenuRepository
 {
-    private readonly CloudStorage _storage;
+    private readonly IS3Storing _storage;
     private readonly SessionManager _sessions;
     private readonly AuthCache _cache;
 
-    public MenuRepository(CloudStorage storage, SessionManager sessions, AuthCache cache)
+    public MenuRepository(IS3Storing storage, SessionManager sessions, AuthCache cache)
     {
         _storage = storage;
         _sessions = sessions;
