@@ -51,6 +51,7 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderMoveRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
+        KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         StaffRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
