@@ -164,6 +164,7 @@ public sealed partial class PosOrderController
     /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
+        if (AskWeight(item)) return;
         var sticky = StickyVariantsOf(item);
         var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
         if (onlyVariants && sticky.Count == item.VariantGroups.Count)

@@ -8,6 +8,7 @@ using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.OrderLifecycle;
+using Garvora.Pos.Scale;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -82,6 +83,15 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         Assert.Equal(2, ctl.Taking.Value.Lines[1].Quantity);
         Assert.Equal(1040, ctl.Taking.Value.Subtotal);
+
+        // Candy by weight: the tap asks the weigh screen, 0.25 kg at 900/kg adds 225.
+        using var screen = ctl.AttachWeighScreen();
+        PosWeighRequest? asked = null;
+        ctl.WeighRequested += r => asked = r;
+        ctl.OpenItemOptions(ctl.MenuItem("it-candy")!);
+        ctl.ConfirmWeigh(asked!, 0.25);
+        Assert.Equal(225, ctl.Taking.Value.Lines[2].LineTotal);
+        Assert.Equal(1265, ctl.Taking.Value.Subtotal);
     }
 
     [Fact]
