@@ -39,6 +39,7 @@ public sealed record CdnMenu
                 {
                     Id = id,
                     Name = Str(o, "name") ?? id,
+                    ParentId = Str(o, "parentId") is { Length: > 0 } parent ? parent : null,
                     Items = items.Where(i => i.CategoryId == id).ToList(),
                 };
             })

@@ -58,6 +58,7 @@ public sealed partial class PosOrderController
             Location = info,
             Currency = info.Currency,
             Categories = sameMenu ? Taking.Value.Categories : [],
+            CategoryNodes = sameMenu ? Taking.Value.CategoryNodes : [],
             Loading = !sameMenu,
             OrderType = orderType ?? "dine-in",
             Table = table,
@@ -74,7 +75,14 @@ public sealed partial class PosOrderController
             var menu = await _services.Menu.LoadAsync(locationId, CancellationToken.None);
             if (rev != _menuRev) return;
             _menu = menu;
-            Set(t => t with { Categories = menu.Categories, Loading = false, MenuLoadFailed = false });
+            var parents = menu.Categories.Select(c => c.ParentId).OfType<string>().ToHashSet(StringComparer.Ordinal);
+            Set(t => t with
+            {
+                Categories = menu.Categories.Where(c => c.Items.Count > 0 || !parents.Contains(c.Id)).ToList(),
+                CategoryNodes = menu.Categories.Where(c => c.Items.Count == 0 && parents.Contains(c.Id)).ToList(),
+                Loading = false,
+                MenuLoadFailed = false,
+            });
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

@@ -23,7 +23,10 @@ public sealed record TakingUi
     public LocationInfo? Location { get; init; }
     public string Currency { get; init; } = "";
     public string Locale { get; init; } = "ru";
+    /// <summary>Категории меню с товарами.</summary>
     public IReadOnlyList<CdnCategory> Categories { get; init; } = [];
+    /// <summary>Категории-узлы дерева меню: без своих товаров, только с подкатегориями.</summary>
+    public IReadOnlyList<CdnCategory> CategoryNodes { get; init; } = [];
 
     /// <summary>Новые строки, ещё не сохранённые в заказе.</summary>
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];

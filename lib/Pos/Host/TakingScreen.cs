@@ -1,4 +1,5 @@
 using Garvora.Orders.Hall;
+using Garvora.Pos.Catalog;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Controller;
 
@@ -84,5 +85,77 @@ public static class TakingScreen
         uint h = 2166136261;
         foreach (var c in id) h = (h ^ c) * 16777619;
         return Placeholders[h % (uint)Placeholders.Length];
+    }
+
+    /// <summary>
+    /// Что показать в меню. Поиск (непустой <paramref name="query"/>) показывает все категории с подходящими товарами
+    /// (по названию или, с индексом, по описанию и кодам). Иначе: «лента» — всё меню с заголовками; «уровни» — плитки
+    /// детей уровня и товары выбранной категории (на верхнем уровне — только плитки); «полоса» — выбранная категория
+    /// (без выбора — всё меню). Выбранной категории, которой больше нет, не остаётся: выбор сбрасывается.
+    /// </summary>
+    public static TakingMenuArea Compute(TakingUi ui, PosCategoryNavMode mode, string? activeId, bool subtree, string? query,
+        IReadOnlyDictionary<string, string>? searchIndex)
+    {
+        var all = ui.CategoryNodes.Concat(ui.Categories).ToList();
+        var nav = new CategoryNav(all);
+        var tree = new CategoryTree(all.Where(c => c.ParentId is not null)
+            .GroupBy(c => c.Id, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().ParentId!, StringComparer.Ordinal));
+        var active = activeId is { Length: > 0 } id && nav.ById.ContainsKey(id) ? id : "";
+        var sub = subtree && active != "" && nav.HasChildren(active);
+        var nested = all.Any(c => c.ParentId is not null);
+        var level = nav.LevelIdFor(tree, active);
+        var strip = mode == PosCategoryNavMode.Strip ? nested ? CategoryStripKind.Levels : CategoryStripKind.Flat : CategoryStripKind.None;
+
+        var words = (query ?? "").Trim().ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0)
+        {
+            bool Hit(CdnMenuItem i)
+            {
+                var text = searchIndex?.GetValueOrDefault(i.Id) ?? i.Name.ToLowerInvariant();
+                return words.All(w => text.Contains(w, StringComparison.Ordinal));
+            }
+            var found = ui.Categories.Select(c => c with { Items = c.Items.Where(Hit).ToList() }).Where(c => c.Items.Count > 0).ToList();
+            return new TakingMenuArea(active, sub, found, true, nav, tree, new DrillLevel(false, [], null), strip, false, active);
+        }
+
+        IReadOnlyList<CdnCategory> shown;
+        DrillLevel drill = new(false, [], null);
+        switch (mode)
+        {
+            case PosCategoryNavMode.Mega:
+                shown = nav.Leaves("");
+                return new TakingMenuArea(active, sub, shown, true, nav, tree, drill, strip, false, active);
+            case PosCategoryNavMode.Drill:
+                // Плитки детей показываются, пока выбранная категория — узел без «всех».
+                var kids = sub ? [] : nav.Children(level == active ? active : level);
+                shown = active == "" ? [] : sub ? nav.Leaves(active) : nav.HasChildren(active) ? [] : nav.Leaves(active);
+                drill = new DrillLevel(active != "", kids, kids.Count > 0 && !sub ? nav.SubtreeCount(level) : null);
+                return new TakingMenuArea(active, sub, shown, sub, nav, tree, drill, strip, active != "", active);
+            default:
+                shown = active == "" ? nav.Leaves("") : nav.Leaves(active);
+                return new TakingMenuArea(active, sub, shown, active == "" || sub || shown.Count > 1, nav, tree, drill, strip, false, active);
+        }
+    }
+
+    /// <summary>На уровень выше: из «всех» ветви — к самой категории, иначе к родителю.</summary>
+    public static (string Id, bool Subtree) DrillUp(TakingMenuArea area) =>
+        area.SubtreeOn ? (area.ActiveId, false) : (area.Tree.ParentOrRoot(area.ActiveId), false);
+
+    /// <summary>Уровень над уровнем полосы.</summary>
+    public static string StripUp(TakingMenuArea area) =>
+        area.Tree.ParentOrRoot(area.Nav.LevelIdFor(area.Tree, area.ActiveId));
+
+    /// <summary>Текст поиска каждого товара (строчными): название, а с <paramref name="withDetails"/> — ещё описание,
+    /// штрихкод и код.</summary>
+    public static IReadOnlyDictionary<string, string> SearchIndex(TakingUi ui, bool withDetails)
+    {
+        var index = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var item in ui.Categories.SelectMany(c => c.Items))
+        {
+            if (index.ContainsKey(item.Id)) continue;
+            var parts = withDetails ? new[] { item.Name, item.Description, item.Barcode, item.PosCode } : [item.Name];
+            index[item.Id] = string.Join(' ', parts.Where(p => !string.IsNullOrWhiteSpace(p))).ToLowerInvariant();
+        }
+        return index;
     }
 }

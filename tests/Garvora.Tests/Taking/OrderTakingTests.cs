@@ -2,6 +2,7 @@ using Garvora.Auth;
 using Garvora.CloudStub;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
@@ -70,6 +71,12 @@ public sealed class OrderTakingTests : IAsyncLifetime
     public async Task ItemWithVariantAndTwoModifiersAddsLineAtItsPrice()
     {
         var (ctl, _) = await TillAsync("till-1");
+        // Browse: the coffee category holds two items; a search finds the latte by a part of its name.
+        var coffee = TakingScreen.Compute(ctl.Taking.Value, PosCategoryNavMode.Strip, "cat-coffee", false, "", null);
+        Assert.Equal(["it-espresso", "it-latte"], coffee.Shown.Single().Items.Select(i => i.Id));
+        var search = TakingScreen.Compute(ctl.Taking.Value, PosCategoryNavMode.Strip, "", false, "лат",
+            TakingScreen.SearchIndex(ctl.Taking.Value, true));
+        Assert.Equal("it-latte", search.Shown.SelectMany(c => c.Items).Single().Id);
         AddLatte(ctl);
         var line = Assert.Single(ctl.Taking.Value.Lines);
         Assert.Equal(370, line.ItemPrice);
