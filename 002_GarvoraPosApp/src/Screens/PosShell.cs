@@ -17,6 +17,7 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.App.Design.Shell;
+using Garvora.Pos.Design.Session;
 using Garvora.Pos.App.Design.Blocks;
 using Garvora.UI.Theme;
 using Garvora.Pos.Catalog;
@@ -642,7 +643,7 @@ public sealed class PosShell : UserControl
 
     public void OpenCashShift(bool startOnOpenShift = false)
     {
-        OpenCashShift(startOnOpenShift ? CashShiftEntry.OpenShift : CashShiftEntry.Main);
+        OpenCashShift(startOnOpenShift ? CashShiftEntry.Open : CashShiftEntry.Main);
     }
 
     public void OpenCashShift(CashShiftEntry entry)
