@@ -28,8 +28,10 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     public Logic.OrdersText Strings { get; }
 
     public OrdersUi Orders { get; private set; } = new();
-    public OrderDetailUi Detail { get; private set; } = new(null);
+    public DetailUi Detail { get; private set; } = new(null);
     public event Action<OrdersUi>? OrdersChanged;
+    /// <summary>Сообщение действия над заказом появилось или снято.</summary>
+    public event Action<DetailUi>? DetailChanged;
 
     /// <summary>Сотрудник кассы (решения и отмены пишутся от его имени).</summary>
     public CancelledBy? ActingStaff { get; set; }
@@ -119,11 +121,17 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         {
             error = e.Message;
         }
-        if (flash) Detail = new OrderDetailUi(error);
+        if (flash) SetDetail(new DetailUi(error));
         return error;
     }
 
-    public void ClearFlash() => Detail = new OrderDetailUi(null);
+    public void ClearFlash() => SetDetail(new DetailUi(null));
+
+    private void SetDetail(DetailUi detail)
+    {
+        Detail = detail;
+        DetailChanged?.Invoke(detail);
+    }
 
     public ValueTask DisposeAsync()
     {

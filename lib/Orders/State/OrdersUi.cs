@@ -23,7 +23,7 @@ public sealed record OrdersUi
 }
 
 /// <summary>Сообщение последнего действия над заказом (показывается один раз).</summary>
-public sealed record OrderDetailUi(string? Flash);
+public sealed record DetailUi(string? Flash);
 
 /// <summary>Кто сейчас работает с заказами: id сотрудника и имя (пишется в отмены и решения).</summary>
 public sealed record CancelledBy(string Sub, string? Name);
