@@ -258,7 +258,7 @@ public sealed class WaitlistView : UserControl, IPosSheet
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
         var party = Labeled(_t.FParty, _party);
         var quoted = Labeled(_t.FQuoted, _quoted);
-        Grid.SetColumn(quoted, 2);
+        Avalonia.Controls.Grid.SetColumn(quoted, 2);
         grid.Children.Add(party);
         grid.Children.Add(quoted);
         c.Children.Add(grid);
