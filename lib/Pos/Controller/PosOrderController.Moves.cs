@@ -40,6 +40,18 @@ public sealed partial class PosOrderController
         try
         {
             var (a, b) = await moves.MoveLinesAsync(from, refs, target, ct);
+            // Чек на экране — тот, откуда ушли строки: в нём остаётся то, что не перенесли.
+            if (Taking.Value.TargetOrder?.OrderId == from.OrderId)
+            {
+                var moved = refs.ToDictionary(r => r.LineId, r => r.Quantity);
+                Set(t => t with
+                {
+                    TargetOrder = a,
+                    SentLines = t.SentLines
+                        .Select(l => moved.TryGetValue(l.LineId, out var q) ? l with { Quantity = l.Quantity - q } : l)
+                        .Where(l => l.Quantity > 1e-9).ToList(),
+                });
+            }
             return new MoveLinesOutcome.Done(a, b);
         }
         catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)

@@ -143,6 +143,7 @@ public sealed class HallTests : IAsyncLifetime
         pick.Step(ui.Lines.Single(l => l.Name == "Эспрессо"), +1);
         await move.ConfirmAsync(pick.Refs, pick.Target);
         Assert.Null(move.State.Value);
+        Assert.Equal(["Круассан"], ctl.Taking.Value.SentLines.Select(l => l.Name));
 
         await orders.RefreshAsync(default);
         Assert.Equal(["it-croissant"], orders.Orders.Single(o => o.OrderId == bill.OrderId).ItemIds);
