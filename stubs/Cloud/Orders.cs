@@ -142,6 +142,9 @@ internal static class OrderRoutes
                             .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
                             .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
                         break;
+                    case "allergy":
+                        order["guestAllergy"] = command["guestAllergy"]?.DeepClone();
+                        break;
                     case "rush":
                         order["rush"] = (bool?)command["on"] ?? true;
                         break;

@@ -16,7 +16,7 @@ public sealed record OrderTicket
     public string? TabName { get; init; }
     public int? Guests { get; init; }
     public string? Notes { get; init; }
-    public string? GuestAllergy { get; init; }
+    public Garvora.Core.Orders.GuestAllergy? GuestAllergy { get; init; }
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
     public JsonObject? Discount { get; init; }
     public double Subtotal { get; init; }
@@ -37,7 +37,11 @@ public sealed record OrderTicket
         ["tabName"] = TabName,
         ["guests"] = Guests,
         ["notes"] = Notes,
-        ["guestAllergy"] = GuestAllergy,
+        ["guestAllergy"] = GuestAllergy is { } a ? new JsonObject
+        {
+            ["codes"] = new JsonArray(a.Codes.Select(c => (JsonNode)JsonValue.Create(c)).ToArray()),
+            ["note"] = a.Note,
+        } : null,
         ["lines"] = new JsonArray(Lines.Select(l => (JsonNode)new JsonObject
         {
             ["lineId"] = l.LineId,

@@ -322,6 +322,26 @@ public sealed partial class PosOrderController
 
     public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
 
+    /// <summary>Аллергия гостя (null — снять). У сохранённого заказа она уходит в облако сразу.</summary>
+    public async Task SetGuestAllergyAsync(GuestAllergy? value, CancellationToken ct)
+    {
+        value = GuestAllergies.Normalize(value);
+        Set(t => t with { GuestAllergy = value });
+        if (Taking.Value.TargetOrder is { } order)
+        {
+            var ok = await KitchenCommandAsync(order.LocationId, order.OrderId, new JsonObject
+            {
+                ["action"] = "allergy",
+                ["guestAllergy"] = value is null ? null : new JsonObject
+                {
+                    ["codes"] = new JsonArray(value.Codes.Select(c => (JsonNode)JsonValue.Create(c)).ToArray()),
+                    ["note"] = value.Note,
+                },
+            }, ct) is null;
+            if (ok) Set(t => t with { SentGuestAllergy = value });
+        }
+    }
+
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
 
     public void SetTabName(string? name) => Set(t => t with { TabName = name });

@@ -48,8 +48,8 @@ public sealed record TakingUi
     public string OrderType { get; init; } = "dine-in";
     public string? OrderNotes { get; init; }
     public string? SentNotes { get; init; }
-    public string? GuestAllergy { get; init; }
-    public string? SentGuestAllergy { get; init; }
+    public GuestAllergy? GuestAllergy { get; init; }
+    public GuestAllergy? SentGuestAllergy { get; init; }
     public string? TabName { get; init; }
     public string? SentTabName { get; init; }
     public int? Guests { get; init; }
