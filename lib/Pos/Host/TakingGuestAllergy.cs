@@ -6,6 +6,9 @@ namespace Garvora.Pos.Host;
 /// <summary>Аллергия гостя на экране заказа: названия, плашка, строки с опасными товарами.</summary>
 public static class TakingGuestAllergy
 {
+    /// <summary>Блок аллергии показывается, когда экран ведёт заметки заказа и идёт заказ.</summary>
+    public static bool Offered(TakingUi ui, TakingScreenOptions options) => options.OrderNotes && ui.Active;
+
     public static string NameOf(string code, string locale) => Allergens.Label(code, AllergenNames.For(locale));
 
     /// <summary>«⚠ Аллергия: Молоко, Орехи · без сливочного соуса».</summary>
