@@ -28,6 +28,8 @@ public sealed record CdnMenuItem
     public IReadOnlyList<CdnAddon> Addons { get; init; } = [];
     public IReadOnlyList<CdnModifierGroup> Modifiers { get; init; } = [];
     public IReadOnlyList<string> Allergens { get; init; } = [];
+    /// <summary>Слоты комбо: товар — комбо, если они есть.</summary>
+    public IReadOnlyList<CdnComboSlot> ComboSlots { get; init; } = [];
     public double? Calories { get; init; }
     public double? Proteins { get; init; }
     public double? Fats { get; init; }
@@ -74,6 +76,17 @@ public sealed record CdnMenuItem
                 .Where(id => id is not null && groups.ContainsKey(id))
                 .Select(id => groups[id!])
                 .ToList(),
+            ComboSlots = (o["comboSlots"]?.AsArray() ?? []).OfType<JsonObject>()
+                .Select(x => new CdnComboSlot
+                {
+                    Id = CdnMenu.Str(x, "id") ?? "",
+                    Name = CdnMenu.Str(x, "name"),
+                    Required = x["required"] is null || CdnMenu.Flag(x, "required"),
+                    Choices = (x["choices"]?.AsArray() ?? []).OfType<JsonObject>()
+                        .Select(c => new CdnComboChoice(CdnMenu.Str(c, "itemId") ?? "", CdnMenu.Num(c, "delta")))
+                        .ToList(),
+                })
+                .ToList(),
             Allergens = (o["allergens"]?.AsArray() ?? []).Select(n => n?.GetValue<string>() ?? "").Where(s => s.Length > 0).ToList(),
             Calories = Opt("calories"),
             Proteins = Opt("proteins"),
@@ -83,6 +96,18 @@ public sealed record CdnMenuItem
         };
     }
 }
+
+/// <summary>Слот комбо: что из него можно выбрать (с надбавкой к цене комбо) и обязателен ли он.</summary>
+public sealed record CdnComboSlot
+{
+    public string Id { get; init; } = "";
+    public string? Name { get; init; }
+    public bool Required { get; init; } = true;
+    public List<CdnComboChoice>? Choices { get; init; }
+}
+
+/// <summary>Пункт слота комбо и его надбавка (может быть отрицательной).</summary>
+public sealed record CdnComboChoice(string ItemId, double Delta);
 
 /// <summary>Группа вариантов товара: из неё выбирают ровно один.</summary>
 public sealed record CdnVariantGroup

@@ -49,6 +49,8 @@ public sealed record TicketLine
     /// <summary>Товар с обязательной маркировкой.</summary>
     public bool IsMarked { get; init; }
     public string? SerialNumber { get; init; }
+    /// <summary>Выбор слотов, если строка — комбо.</summary>
+    public IReadOnlyList<Garvora.Pos.Taking.OrderComboSelection> ComboSelections { get; init; } = [];
 
     public double GrossTotal => Round(ItemPrice * Quantity);
 

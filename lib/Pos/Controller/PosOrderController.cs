@@ -173,6 +173,11 @@ public sealed partial class PosOrderController
     public void OpenItemOptions(CdnMenuItem item)
     {
         if (AskWeight(item)) return;
+        if (item.ComboSlots.Count > 0 && ComboAddRequested is { } combo)
+        {
+            combo(item);
+            return;
+        }
         var sticky = StickyVariantsOf(item);
         var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
         if (onlyVariants && sticky.Count == item.VariantGroups.Count)
@@ -273,17 +278,27 @@ public sealed partial class PosOrderController
         t with { Lines = t.Lines.Select(l => l.LineId == lineId ? change(l) : l).OfType<TicketLine>().ToList() });
 
     /// <summary>Меняет количество новой строки; ноль и меньше убирают её. Весовая строка так не меняется.</summary>
-    public void ChangeLineQty(string lineId, int delta) => EditLine(lineId, l =>
-        l.SoldByWeight || l.IsCompanion ? l : l.Quantity + delta <= 0 ? null : l with { Quantity = l.Quantity + delta });
+    public void ChangeLineQty(string lineId, int delta)
+    {
+        if (Taking.Value.Lines.FirstOrDefault(l => l.LineId == lineId) is not { SoldByWeight: false, IsCompanion: false } line) return;
+        var qty = line.Quantity + delta;
+        // Спутники комбо идут за своей строкой.
+        Set(t => t with
+        {
+            Lines = t.Lines.Where(l => qty > 0 || (l.LineId != lineId && !IsCompanionOf(l, lineId)))
+                .Select(l => l.LineId == lineId || IsCompanionOf(l, lineId) ? l with { Quantity = qty } : l).ToList(),
+        });
+    }
 
-    public void RemoveLine(string lineId) => EditLine(lineId, _ => null);
+    public void RemoveLine(string lineId) =>
+        Set(t => t with { Lines = t.Lines.Where(l => l.LineId != lineId && !IsCompanionOf(l, lineId)).ToList() });
 
     /// <summary>Возвращает убранную строку на её место (отмена удаления).</summary>
     public void RestoreLine(TicketLine line, int index) => Set(t =>
     {
         if (t.Lines.Any(l => l.LineId == line.LineId)) return t;
         var lines = t.Lines.ToList();
-        lines.Insert(Math.Clamp(index, 0, lines.Count), line);
+        lines.InsertRange(Math.Clamp(index, 0, lines.Count), [line, .. Companions(line)]);
         return t with { Lines = lines };
     });
 

@@ -59,6 +59,8 @@ public sealed record TakingUi
     /// <summary>Сколько гостей показывает полоса гостей: не меньше числа гостей и наибольшего номера в строках.</summary>
     public int GuestBarCount => Math.Max(Guests ?? 0, AllLines.Select(l => l.GuestNo ?? 0).DefaultIfEmpty(0).Max());
 
+    /// <summary>Отклонённые предложения комбо (их подписи).</summary>
+    public IReadOnlySet<string> DismissedCombos { get; init; } = new HashSet<string>();
     /// <summary>Заказ срочный: кухня готовит его первым.</summary>
     public bool KitchenRush { get; init; }
     public PosCheckDiscountRule? ManualDiscount { get; init; }
