@@ -102,6 +102,26 @@ public sealed class OrderTakingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ComboIsPricedByItsChoicesAndTicketLinesAreOfferedAsCombo()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var lunch = ctl.MenuItem("it-lunch")!;
+        ctl.AddComboLine(lunch, new Dictionary<string, string> { ["main"] = "it-soup", ["drink"] = "it-latte" });
+        Assert.Equal([490d, 0, 0], ctl.Taking.Value.Lines.Select(l => l.LineTotal));
+        ctl.RemoveLine(ctl.Taking.Value.Lines[0].LineId);
+        Assert.Empty(ctl.Taking.Value.Lines);
+
+        // Soup 320 + espresso 150 cost 470 apart, 450 as the lunch: the ticket offers the combo.
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var offer = PosComboSuggest.ForTicket(ctl.Taking.Value)!;
+        Assert.Equal(20, offer.Savings);
+        ctl.ApplyComboSuggestion(offer.Signature);
+        Assert.Equal(450, ctl.Taking.Value.Subtotal);
+        Assert.Null(PosComboSuggest.ForTicket(ctl.Taking.Value));
+    }
+
+    [Fact]
     public async Task CheckDiscountOverCashierLimitNeedsApproval()
     {
         var (ctl, _) = await TillAsync("till-1");
