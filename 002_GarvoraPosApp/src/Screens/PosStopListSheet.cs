@@ -86,15 +86,15 @@ public sealed class PosStopListSheet : UserControl, IPosSheet
 
         column.Children.Add(Ux.Section(_st.StopOutNow));
         if (stopped.Count == 0) column.Children.Add(Ux.Caption(_st.StopOutNowEmpty));
-        foreach (var r in stopped) column.Children.Add(RowFor(r, Ux.Button(_st.StopRestore, Ux.Id($"pos-stop-return-{r.Item.Id}"), () => Set(r, PosStopMode.Available), ButtonKind.Normal, Busy == null)));
+        foreach (var r in stopped) column.Children.Add(RowFor(r, Ux.Button(_st.StopRestore, Ux.Id($"pos-stop-return-{r.Item.Id}"), () => Set(r, PosStopMode.Unstop), ButtonKind.Normal, Busy == null)));
 
         column.Children.Add(Ux.Section(_st.StopInSale));
         // "Nothing found" appears only when the search empties both lists. The in-sale heading is
         // still shown above it.
         if (waiting.Count == 0 && stopped.Count == 0) column.Children.Add(Ux.Group("pos-stop-list-nothing", Ux.Caption(_st.StopNothingFound)));
         foreach (var r in waiting) column.Children.Add(RowFor(r, Ux.Row(
-            Ux.Button(_st.StopUntilEod, Ux.Id($"pos-stop-today-{r.Item.Id}"), () => Set(r, PosStopMode.StoppedToday), ButtonKind.Normal, Busy == null),
-            Ux.Button(_st.StopOne, Ux.Id($"pos-stop-one-{r.Item.Id}"), () => Set(r, PosStopMode.OutOfStock), ButtonKind.Primary, Busy == null))));
+            Ux.Button(_st.StopUntilEod, Ux.Id($"pos-stop-today-{r.Item.Id}"), () => Set(r, PosStopMode.StopToday), ButtonKind.Normal, Busy == null),
+            Ux.Button(_st.StopOne, Ux.Id($"pos-stop-one-{r.Item.Id}"), () => Set(r, PosStopMode.Stop), ButtonKind.Primary, Busy == null))));
 
         _list.Content = column;
     }

@@ -21,6 +21,11 @@ public sealed record LocationInfo
     public double CashDiscountPercent { get; init; }
     public bool OnlinePaymentEnabled { get; init; }
     public string? MerchantId { get; init; }
+    /// <summary>Правила точки (часовой пояс для «до конца дня», смен и расписаний).</summary>
+    public LocationPointRules? PointRules { get; init; }
     /// <summary>Предлагаемые чаевые, в процентах.</summary>
     public IReadOnlyList<double>? TipPresets { get; init; }
 }
+
+/// <summary>Правила точки: её часовой пояс (IANA); null — пояс кассы.</summary>
+public sealed record LocationPointRules(string? Timezone);

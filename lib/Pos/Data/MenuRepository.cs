@@ -24,6 +24,28 @@ public sealed class MenuRepository
 
     public static string PathOf(string ownerId, string locationId) => $"users/{ownerId}/locations/{locationId}/menu.json";
 
+    /// <summary>Товары из стоп-листа точки отмечены <see cref="CdnMenuItem.Stoplist"/>; без стоп-листа — меню как есть.</summary>
+    private async Task<CdnMenu> WithStopsAsync(CdnMenu menu, string owner, string locationId, CancellationToken ct)
+    {
+        string? stops;
+        try
+        {
+            stops = await _storage.DownloadTextAsync((await _sessions.BrandAsync(ct)).DataBucket, Catalog.PosItemStop.PathOf(owner, locationId), ct);
+        }
+        catch (HttpRequestException e) when (StorageErrors.IsNotFound(e))
+        {
+            return menu;
+        }
+        var stopped = Catalog.PosItemStop.StoppedNow(stops, DateTimeOffset.UtcNow);
+        if (stopped.Count == 0) return menu;
+        CdnMenuItem Mark(CdnMenuItem i) => stopped.Contains(i.Id) ? i with { Stoplist = true } : i;
+        return menu with
+        {
+            Items = menu.Items.Select(Mark).ToList(),
+            Categories = menu.Categories.Select(c => c with { Items = c.Items.Select(Mark).ToList() }).ToList(),
+        };
+    }
+
     /// <summary>Меню и время копии из кэша (мс Unix; null — меню прочитано из облака).</summary>
     public async Task<(CdnMenu Menu, long? CachedAtMs)> ReadAsync(string locationId, CancellationToken ct)
     {
@@ -43,7 +65,7 @@ public sealed class MenuRepository
         var menu = CdnMenu.Parse(json);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         await File.WriteAllTextAsync(file, json, ct);
-        return (menu, null);
+        return (await WithStopsAsync(menu, owner, locationId, ct), null);
     }
 }
 

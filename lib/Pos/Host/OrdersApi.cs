@@ -136,6 +136,7 @@ public sealed class OrdersApi : IOrdersPosHost
         Currency = (string?)o["currency"] ?? "",
         Country = (string?)o["country"],
         Timezone = (string?)o["timezone"],
+        PointRules = new LocationPointRules((string?)o["timezone"]),
         Address = (string?)o["address"],
         BusinessType = (string?)o["businessType"],
         S3Prefix = (string?)o["s3Prefix"],
