@@ -158,4 +158,44 @@ public static class TakingScreen
         }
         return index;
     }
+
+    /// <summary>Со столами чек уходит на кухню без оплаты; у стойки отправка — это оплата.</summary>
+    public static bool SendsWithoutPay(TakingUi ui, PosServiceMode mode) => mode == PosServiceMode.Table;
+
+    /// <summary>
+    /// Что делает главная кнопка: у стойки — к оплате; со столами — отправить новые строки сохранённого счёта
+    /// (с их числом), отправить новый чек, а без новых строк у сохранённого счёта — оплатить его.
+    /// </summary>
+    public static SubmitKind SubmitKindOf(TakingUi ui, PosServiceMode mode) =>
+        !SendsWithoutPay(ui, mode) ? SubmitKind.Charge
+        : ui.TargetOrder is null ? SubmitKind.SendNew
+        : ui.NewCount > 0 ? SubmitKind.New
+        : SubmitKind.Pay;
+
+    /// <summary>Кнопка оплаты рядом с отправкой — со столами, когда есть что оплачивать.</summary>
+    public static bool ShowsPayButton(TakingUi ui, PosServiceMode mode) => SendsWithoutPay(ui, mode) && CanPay(ui);
+
+    /// <summary>Полоса гостей — со столами.</summary>
+    public static bool GuestBarOn(TakingUi ui, TakingScreenOptions o, PosServiceMode mode) =>
+        o.Guests && mode == PosServiceMode.Table && ui.Active;
+
+    public static bool GuestCountOn(TakingUi ui, TakingScreenOptions o, PosServiceMode mode) => GuestBarOn(ui, o, mode);
+
+    /// <summary>Гость у строки показывается, когда гостей больше одного.</summary>
+    public static bool LineGuestOn(TakingUi ui, TakingScreenOptions o) => o.Guests && ui.GuestBarCount > 1;
+
+    public static bool OrderTypeOn(TakingUi ui, TakingScreenOptions o) => o.OrderType && ui.TargetOrder is null;
+
+    public static bool ShowSentGuest(TakingUi ui) => ui.SentLines.Any(l => l.GuestNo is > 0);
+}
+
+/// <summary>Что делает главная кнопка чека.</summary>
+public enum SubmitKind
+{
+    SendNew,
+    New,
+    Charge,
+    Pay,
+    MarkReady,
+    SentToCourier,
 }
