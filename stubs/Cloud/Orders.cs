@@ -84,7 +84,8 @@ internal static class OrderRoutes
             if (buckets.PathOf(Bucket, $"orders/{loc}/{id}.json") is not { } path) return Results.BadRequest();
             if (!File.Exists(path)) return Results.NotFound();
             order = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-            answer = change(order);
+            try { answer = change(order); }
+            catch (InvalidOperationException) { return Results.Conflict(); }
             order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
             buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
         }
@@ -141,6 +142,12 @@ internal static class OrderRoutes
                         order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
                             .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
                             .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
+                        break;
+                    case "status":
+                        // A paid order stays as it is; the rest take the status the till sets (cancel, complete).
+                        if ((string?)order["status"] == "paid") throw new InvalidOperationException("paid");
+                        order["status"] = (string?)command["status"];
+                        order["statusReason"] = (string?)command["reason"];
                         break;
                     case "allergy":
                         order["guestAllergy"] = command["guestAllergy"]?.DeepClone();

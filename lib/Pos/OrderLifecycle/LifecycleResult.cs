@@ -17,4 +17,23 @@ public enum LifecycleOutcome
     Failed,
 }
 
-public sealed record LifecycleResult(LifecycleOutcome Outcome, string? Detail = null);
+public sealed record LifecycleResult(LifecycleOutcome Outcome, string? Detail = null)
+{
+    /// <summary>Действие выполнено или ждёт в очереди.</summary>
+    public bool Ok => Outcome is LifecycleOutcome.Done or LifecycleOutcome.Synced or LifecycleOutcome.Queued;
+}
+
+/// <summary>Правила жизни заказа: отмена целиком (с причиной; PIN, если кассир сам не вправе), закрытые статусы.</summary>
+public static class PosOrderLifecycle
+{
+    public static bool CancelNeedsPin(bool canVoid) => !canVoid;
+
+    public static bool IsClosed(string? status) => status is "paid" or "closed" or "completed" or "cancelled" or "rejected";
+
+    /// <summary>Причина без лишних пробелов, не короче 3 знаков; иначе null.</summary>
+    public static string? NormalizeReason(string text)
+    {
+        var s = string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        return s.Length >= 3 ? s : null;
+    }
+}
