@@ -10,10 +10,8 @@ using Garvora.Orders.Logic;
 using Garvora.Orders.State;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
-using Garvora.Pos.App.Theme;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Taking;
-using Garvora.UI.Avalonia;
 
 namespace Garvora.Pos.App.Screens;
 
