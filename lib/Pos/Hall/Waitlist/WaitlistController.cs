@@ -16,6 +16,10 @@ public sealed class WaitlistRepository(IS3Storing storage, SessionManager sessio
     public Task<WaitlistFile> FetchAsync(string locationId, CancellationToken ct) =>
         _docs.ReadAsync(PathOf(locationId), () => new WaitlistFile(), ct);
 
+    /// <summary>Лист с отметкой, откуда он: из облака или (без связи) из машинной копии.</summary>
+    public Task<CopyRead<WaitlistFile>> ReadAsync(string locationId, CancellationToken ct) =>
+        _docs.ReadCopyAsync(PathOf(locationId), () => new WaitlistFile(), ct);
+
     public Task SaveAsync(string locationId, WaitlistFile file, CancellationToken ct) => _docs.WriteAsync(PathOf(locationId), file, ct);
 }
 
@@ -112,19 +116,21 @@ public sealed class WaitlistController
         State.Update(s => s with { Loading = true, LoadFailed = false });
         try
         {
-            var file = await _repo.FetchAsync(loc, ct);
+            var read = await _repo.ReadAsync(loc, ct);
+            var file = read.Value ?? throw read.Error ?? new InvalidOperationException("лист недоступен");
             var now = Now();
             var stale = file.Entries.Where(e => WaitlistStatus.IsActive(e.Status) && now - (WaitlistCodec.Ms(e.CreatedAt) ?? now) > StaleMs).ToList();
-            if (stale.Count > 0 && _online())
+            if (stale.Count > 0 && _online() && read.CopiedAt is null)
             {
                 file = Replace(file, stale.Select(e => e with { Status = "cancelled", ClosedBy = "auto", ClosedAt = WaitlistCodec.Iso(now) }));
                 await _repo.SaveAsync(loc, file, ct);
             }
             if (State.Value.LocationId != loc) return;
             _loadedAtMs = now;
-            State.Update(s => s with { File = file, Loading = false });
+            State.Update(s => s with { File = file, Loading = false, CopyAtMs = read.CopiedAt });
         }
-        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException
+                                       or TaskCanceledException or IOException && !ct.IsCancellationRequested)
         {
             State.Update(s => s with { Loading = false, LoadFailed = true });
         }
