@@ -53,6 +53,7 @@ internal static class OrderRoutes
                 // The total is what the lines and the check discount come to, as the till counted them.
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
                 var subtotal = lines.Sum(l => (double?)l["lineTotal"] ?? 0);
+                order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
                 order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
                 order["waiterName"] = staff.Name;
@@ -83,7 +84,8 @@ internal static class OrderRoutes
             if (buckets.PathOf(Bucket, $"orders/{loc}/{id}.json") is not { } path) return Results.BadRequest();
             if (!File.Exists(path)) return Results.NotFound();
             order = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-            answer = change(order);
+            try { answer = change(order); }
+            catch (InvalidOperationException) { return Results.Conflict(); }
             order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
             buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
         }
@@ -105,6 +107,50 @@ internal static class OrderRoutes
                         var ids = (command["lineIds"]?.AsArray() ?? []).Select(n => (string?)n).ToHashSet();
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>())
                             if (ids.Contains((string?)line["lineId"])) line["held"] = false;
+                        break;
+                    case "line":
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))
+                        {
+                            line["workflowStatus"] = (string?)command["to"];
+                            if ((string?)command["to"] == "cancelled")
+                            {
+                                line["voidReason"] = (string?)command["reason"];
+                                line["voidDisposition"] = (string?)command["disposition"];
+                                line["voidApprovedBy"] = (string?)command["approvedBy"];
+                            }
+                        }
+                        // A cancelled line no longer counts in the total.
+                        goto case "total";
+                    case "lineDiscount":
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))
+                        {
+                            // The till sends the discount; the line total is what is left of price × quantity.
+                            line["discount"] = command["discount"]?.DeepClone();
+                            var gross = Math.Round(((double?)line["itemPrice"] ?? 0) * ((double?)line["quantity"] ?? 0), 2);
+                            var d = command["discount"] as JsonObject;
+                            var value = (double?)d?["value"] ?? 0;
+                            var off = d is null ? 0 : (string?)d["type"] switch
+                            {
+                                "amount" => Math.Clamp(value, 0, gross),
+                                "pct" => Math.Round(gross * Math.Clamp(value, 0, 100) / 100, 2),
+                                _ => gross,
+                            };
+                            line["lineTotal"] = Math.Round(gross - off, 2);
+                        }
+                        goto case "total";
+                    case "total":
+                        order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
+                            .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
+                            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
+                        break;
+                    case "status":
+                        // A paid order stays as it is; the rest take the status the till sets (cancel, complete).
+                        if ((string?)order["status"] == "paid") throw new InvalidOperationException("paid");
+                        order["status"] = (string?)command["status"];
+                        order["statusReason"] = (string?)command["reason"];
+                        break;
+                    case "allergy":
+                        order["guestAllergy"] = command["guestAllergy"]?.DeepClone();
                         break;
                     case "rush":
                         order["rush"] = (bool?)command["on"] ?? true;
