@@ -7,7 +7,7 @@ public sealed record GuestAllergy(IReadOnlyList<string> Codes, string Note);
 public static class GuestAllergies
 {
     /// <summary>Аллергены, которые отмечает касса (14 основных пищевых аллергенов), в порядке показа.</summary>
-    public static IReadOnlyList<string> Codes => Allergens.Known;
+    public static IReadOnlyList<string> Codes => Pos.Catalog.Allergens.Known;
 
     /// <summary>Только известные коды, без повторов, в порядке <see cref="Codes"/>; заметка без пробелов по краям, не
     /// длиннее 120. Ни кодов, ни заметки — null.</summary>
@@ -29,48 +29,4 @@ public static class GuestAllergies
 
     public static IReadOnlyList<string> Toggle(IReadOnlyList<string> codes, string code) =>
         codes.Contains(code) ? codes.Where(c => c != code).ToList() : [.. codes, code];
-}
-
-/// <summary>Аллергены товаров меню: коды, значки, названия.</summary>
-public static class Allergens
-{
-    public static readonly IReadOnlyList<string> Known =
-        ["gluten", "crustaceans", "eggs", "fish", "peanuts", "soy", "milk", "nuts", "celery", "mustard", "sesame", "sulphites", "lupin", "molluscs"];
-
-    private static readonly IReadOnlyDictionary<string, string> Emoji = new Dictionary<string, string>
-    {
-        ["gluten"] = "🌾", ["crustaceans"] = "🦐", ["eggs"] = "🥚", ["fish"] = "🐟", ["peanuts"] = "🥜", ["soy"] = "🫘",
-        ["milk"] = "🥛", ["nuts"] = "🌰", ["celery"] = "🥬", ["mustard"] = "🟡", ["sesame"] = "⚪", ["sulphites"] = "🍷",
-        ["lupin"] = "🌼", ["molluscs"] = "🦪",
-    };
-
-    /// <summary>Коды товара строчными, без пустых и повторов; неизвестные коды остаются (их пишет меню).</summary>
-    public static IReadOnlyList<string> Normalize(IEnumerable<string>? codes) =>
-        (codes ?? []).Select(c => c.Trim().ToLowerInvariant()).Where(c => c.Length > 0).Distinct().ToList();
-
-    public static string EmojiOf(string code) => Emoji.GetValueOrDefault(code, "⚠");
-
-    /// <summary>Название по таблице языка; без названия — сам код.</summary>
-    public static string Label(string code, IReadOnlyDictionary<string, string> names) => names.GetValueOrDefault(code, code);
-}
-
-/// <summary>Названия аллергенов на языке кассы (русский; английский для "en").</summary>
-public static class AllergenNames
-{
-    private static readonly IReadOnlyDictionary<string, string> Ru = new Dictionary<string, string>
-    {
-        ["gluten"] = "Глютен", ["crustaceans"] = "Ракообразные", ["eggs"] = "Яйца", ["fish"] = "Рыба", ["peanuts"] = "Арахис",
-        ["soy"] = "Соя", ["milk"] = "Молоко", ["nuts"] = "Орехи", ["celery"] = "Сельдерей", ["mustard"] = "Горчица",
-        ["sesame"] = "Кунжут", ["sulphites"] = "Сульфиты", ["lupin"] = "Люпин", ["molluscs"] = "Моллюски",
-    };
-
-    private static readonly IReadOnlyDictionary<string, string> En = new Dictionary<string, string>
-    {
-        ["gluten"] = "Gluten", ["crustaceans"] = "Crustaceans", ["eggs"] = "Eggs", ["fish"] = "Fish", ["peanuts"] = "Peanuts",
-        ["soy"] = "Soy", ["milk"] = "Milk", ["nuts"] = "Nuts", ["celery"] = "Celery", ["mustard"] = "Mustard",
-        ["sesame"] = "Sesame", ["sulphites"] = "Sulphites", ["lupin"] = "Lupin", ["molluscs"] = "Molluscs",
-    };
-
-    public static IReadOnlyDictionary<string, string> For(string? locale) =>
-        locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true ? En : Ru;
 }

@@ -1,4 +1,5 @@
 using Garvora.Core.Orders;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 
 namespace Garvora.Pos.Host;

@@ -1,7 +1,7 @@
 using Garvora.Orders.Taking;
 using Garvora.Pos.Controller;
 
-namespace Garvora.Pos.OrderKitchen;
+namespace Garvora.Pos.OrderLifecycle;
 
 /// <summary>Курс, который пора подать: его номер и придержанные строки.</summary>
 public sealed record FireCourseStep(int Course, IReadOnlyList<string> LineIds);
@@ -24,16 +24,4 @@ public static class PosFireCourse
         var course = held.Min(l => l.Course ?? 1);
         return new FireCourseStep(course, held.Where(l => (l.Course ?? 1) == course).Select(l => l.LineId).ToList());
     }
-}
-
-/// <summary>Сообщение кухне по заказу и когда (кем) его прочли.</summary>
-public sealed record KitchenMsg(string Id, string Text, string At, string? ByName, string? ReadAt, string? ReadBy);
-
-/// <summary>Почему пункт комбо нельзя выбрать: его нет в меню, он в стопе, или это алкоголь там, где его в комбо
-/// продавать нельзя.</summary>
-public enum PosComboBlock
-{
-    Missing,
-    Unavailable,
-    RuAlcohol,
 }
