@@ -63,9 +63,13 @@ public sealed partial class PosOrderController
             OrderType = orderType ?? "dine-in",
             Table = table,
         });
-        if (!sameMenu) MenuLoad = LoadMenuAsync(id);
+        if (!sameMenu)
+        {
+            // Меню прежней точки не отвечает за товары новой.
+            _menu = null;
+            MenuLoad = LoadMenuAsync(id);
+        }
     }
-
 
     private async Task LoadMenuAsync(string locationId)
     {
@@ -234,7 +238,7 @@ public sealed partial class PosOrderController
             {
                 if (g.Options.FirstOrDefault(o => o.Id == id) is not { } o) continue;
                 var prefix = prefixes.GetValueOrDefault(ModifierGroups.Key(g.Id, id));
-                optionNames.Add(prefix is null ? o.Name : prefix + " " + o.Name);
+                optionNames.Add(Catalog.ModifierPrefixWords.Label(o.Name, prefix, Taking.Value.Locale));
             }
         }
         if (sku?.Label is { } label) variantNames.Insert(0, label);
