@@ -28,6 +28,10 @@ public sealed record CdnMenuItem
     public IReadOnlyList<CdnAddon> Addons { get; init; } = [];
     public IReadOnlyList<CdnModifierGroup> Modifiers { get; init; } = [];
     public IReadOnlyList<string> Allergens { get; init; } = [];
+    /// <summary>Характеристики для карточки блюда (вес, объём…).</summary>
+    public IReadOnlyList<CdnItemSpec> Specs { get; init; } = [];
+    /// <summary>Что входит в набор (для карточки блюда).</summary>
+    public IReadOnlyList<CdnComboInclude> ComboIncludes { get; init; } = [];
     /// <summary>Слоты комбо: товар — комбо, если они есть.</summary>
     public IReadOnlyList<CdnComboSlot> ComboSlots { get; init; } = [];
     public double? Calories { get; init; }
@@ -76,6 +80,12 @@ public sealed record CdnMenuItem
                 .Where(id => id is not null && groups.ContainsKey(id))
                 .Select(id => groups[id!])
                 .ToList(),
+            Specs = (o["specs"]?.AsArray() ?? []).OfType<JsonObject>()
+                .Select(x => new CdnItemSpec(CdnMenu.Str(x, "name") ?? "", CdnMenu.Str(x, "value") ?? "", CdnMenu.Str(x, "unit")))
+                .ToList(),
+            ComboIncludes = (o["includes"]?.AsArray() ?? []).OfType<JsonObject>()
+                .Select(x => new CdnComboInclude(CdnMenu.Str(x, "name") ?? "", x["quantity"] is null ? 1 : CdnMenu.Num(x, "quantity")))
+                .ToList(),
             ComboSlots = (o["comboSlots"]?.AsArray() ?? []).OfType<JsonObject>()
                 .Select(x => new CdnComboSlot
                 {
@@ -96,6 +106,12 @@ public sealed record CdnMenuItem
         };
     }
 }
+
+/// <summary>Характеристика блюда: название, значение, единица.</summary>
+public sealed record CdnItemSpec(string Name, string Value, string? Unit);
+
+/// <summary>Что входит в набор и сколько.</summary>
+public sealed record CdnComboInclude(string Name, double Quantity);
 
 /// <summary>Слот комбо: что из него можно выбрать (с надбавкой к цене комбо) и обязателен ли он.</summary>
 public sealed record CdnComboSlot
