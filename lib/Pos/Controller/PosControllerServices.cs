@@ -9,6 +9,8 @@ public sealed class PosControllerServices
 {
     public IOrdersPosHost Orders { get; init; } = null!;
     public IMenuSource Menu { get; init; } = null!;
+    /// <summary>Матрицы SKU; null — их нет.</summary>
+    public IProductsSource? Products { get; init; }
     /// <summary>Кто вошёл в кассу; null — пока не известно.</summary>
     public Func<StaffIdentity?> Staff { get; init; } = () => null;
     /// <summary>Id этой кассы: пишется в каждый отправленный заказ.</summary>
@@ -49,6 +51,12 @@ public interface IOrdersPosHost
 public interface IMenuSource
 {
     Task<CdnMenu> LoadAsync(string locationId, CancellationToken ct);
+}
+
+/// <summary>Матрицы SKU владельца по товару.</summary>
+public interface IProductsSource
+{
+    Task<IReadOnlyDictionary<string, Catalog.PosSkuProduct>> LoadAsync(CancellationToken ct);
 }
 
 /// <summary>Итог отправки чека: id сохранённого заказа (null — не сохранён) и поставлен ли он в очередь.</summary>

@@ -69,20 +69,27 @@ public sealed class TakingHost
     /// Скан в чек: сначала его берёт открытое окно, которое ждёт скан (серийный номер, SKU); иначе ищется товар по
     /// штрихкоду или коду. Товар с выбором открывает окно опций. Неизвестный код возвращается в ответе.
     /// </summary>
-    public Task<ScanFeedback> HandleScanAsync(string code, CancellationToken ct)
+    public async Task<ScanFeedback> HandleScanAsync(string code, CancellationToken ct)
     {
+        await _ctl.WarmSkusAsync().WaitAsync(ct);
         if (_ctl.ScanIntercept is { } intercept && intercept(code) is { } taken)
-            return Task.FromResult(taken);
+            return taken;
         var t = _ctl.Taking.Value;
         var en = t.Locale.StartsWith("en", StringComparison.OrdinalIgnoreCase);
         if (!t.Active || _checkoutBusy())
-            return Task.FromResult(new ScanFeedback(en ? "No open ticket" : "Нет открытого чека", ScanTone.Warning));
+            return new ScanFeedback(en ? "No open ticket" : "Нет открытого чека", ScanTone.Warning);
+        if (_ctl.SkuByCode(code) is { } sku)
+        {
+            _ctl.AddLine(sku.Item, new Dictionary<string, string>(), [], 1, false, null, true,
+                new Controller.ScanSku(sku.Sku.Id, sku.Sku.Label.Length > 0 ? sku.Sku.Label : null, sku.Sku.Price));
+            return new ScanFeedback(sku.Item.Name + " · " + sku.Sku.Label, ScanTone.Ok, true);
+        }
         if (_ctl.ItemByCode(code) is not { } item)
-            return Task.FromResult(new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code));
+            return new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code);
         if (TakingScreen.IsDisabled(item))
-            return Task.FromResult(new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning));
+            return new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning);
         _ctl.OpenItemOptions(item);
-        return Task.FromResult(new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item)));
+        return new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item));
     }
 
     /// <summary>Сохраняет счёт и оставляет его открытым на экране.</summary>

@@ -99,6 +99,12 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.ConfirmWeigh(asked!, 0.25);
         Assert.Equal(225, ctl.Taking.Value.Lines[2].LineTotal);
         Assert.Equal(1265, ctl.Taking.Value.Subtotal);
+
+        // Scans: the espresso's barcode adds to its line; an unknown code comes back to be bound.
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        Assert.True((await host.HandleScanAsync("4600000000011", default)).Added);
+        Assert.Equal(3, ctl.Taking.Value.Lines[1].Quantity);
+        Assert.Equal("123", (await host.HandleScanAsync("123", default)).NotFoundCode);
     }
 
     [Fact]

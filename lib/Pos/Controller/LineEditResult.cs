@@ -1,0 +1,18 @@
+namespace Garvora.Pos.Controller;
+
+public enum LineEditOutcome
+{
+    Done,
+    Offline,
+    /// <summary>Строки нет (или она уже не новая).</summary>
+    NotFound,
+    SerialLocked,
+    SerialConflict,
+    Failed,
+}
+
+/// <summary>Итог правки строки.</summary>
+public sealed record LineEditResult(LineEditOutcome Outcome, string? Detail = null)
+{
+    public bool Ok => Outcome == LineEditOutcome.Done;
+}
