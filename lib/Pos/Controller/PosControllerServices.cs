@@ -13,6 +13,8 @@ public sealed class PosControllerServices
     public IProductsSource? Products { get; init; }
     /// <summary>Кто вошёл в кассу; null — пока не известно.</summary>
     public Func<StaffIdentity?> Staff { get; init; } = () => null;
+    /// <summary>Облако сейчас достижимо (в режиме станции — нет).</summary>
+    public Func<bool> IsOnline { get; init; } = () => true;
     /// <summary>Id этой кассы: пишется в каждый отправленный заказ.</summary>
     public string StationId { get; init; } = "";
     /// <summary>Правила отмены отправленных строк точки.</summary>

@@ -33,6 +33,8 @@ public sealed partial class PosOrderController
             return new CompResult(CompOutcome.Blocked, StaffMealBlock.Paid);
         if (order.HandedOver)
             return new CompResult(CompOutcome.Blocked, StaffMealBlock.Delivered);
+        if (!_services.IsOnline())
+            return new CompResult(CompOutcome.NeedsNetwork);
         var error = await KitchenCommandAsync(order.LocationId, order.OrderId,
             new JsonObject { ["action"] = "lineDiscount", ["lineId"] = lineId, ["discount"] = discount?.DeepClone() }, ct);
         if (error is not null) return new CompResult(CompOutcome.Failed, Detail: error);

@@ -29,6 +29,7 @@ public sealed partial class PosOrderController
     {
         if (order.Status is "paid") return new LifecycleResult(LifecycleOutcome.PaidBlocked);
         if (PosOrderLifecycle.IsClosed(order.Status)) return new LifecycleResult(LifecycleOutcome.Blocked);
+        if (!_services.IsOnline()) return new LifecycleResult(LifecycleOutcome.Offline);
         var error = await KitchenCommandAsync(order.LocationId, order.OrderId, new JsonObject
         {
             ["action"] = "status",

@@ -29,6 +29,7 @@ public sealed partial class PosOrderController
         var t = Taking.Value;
         if (t.TargetOrder is not { } order || t.SentLines.FirstOrDefault(l => l.LineId == lineId) is not { } line)
             return new LifecycleResult(LifecycleOutcome.Blocked);
+        if (!_services.IsOnline()) return new LifecycleResult(LifecycleOutcome.Offline);
         var command = new JsonObject { ["action"] = "line", ["lineId"] = lineId, ["to"] = to };
         if (to is "cancelled")
         {
