@@ -191,9 +191,9 @@ public sealed partial class OrderTakingView : UserControl
     private bool _printingBill;
     private string? _foreignAsking;
     private (bool, bool, bool, bool)? _geomKey;
-    private readonly PosQtyEntry _qtyEntry;
-    private readonly PosQtyArm _qtyArm;
-    private readonly ScanTonePlayer _scanTones;
+    private readonly PosQtyEntry _qtyEntry = new();
+    private readonly PosQtyArm _qtyArm = new();
+    private readonly ScanTonePlayer _scanTones = new(ScanWav.Play);
     private bool _qtyApplying;
     private bool _keyTaken;
     private const string KeyboardGlyph = "\uE765";
@@ -255,7 +255,7 @@ public sealed partial class OrderTakingView : UserControl
     private PosStopListUi? _stopUi;
     private PosStopListSheet? _stopSheet;
     private readonly TextBox _orderNotes;
-    private readonly Timer _undoTimer;
+    private readonly Timer _undoTimer = new() { Interval = TakingScreen.UndoWindow };
     private bool _syncingNotes;
     private IReadOnlyDictionary<string, IReadOnlyList<string>>? _allergyMatches;
     private (TicketLine Line, int Index)? _undo;
