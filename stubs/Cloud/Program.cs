@@ -16,7 +16,7 @@ public static class CloudServer
     }
 
     /// <summary>Builds the stand-in. Settings: <c>--port N</c> (or GARVORA_CLOUD_PORT; 0 picks a free one),
-    /// <c>--data DIR</c> (or GARVORA_CLOUD_DATA), <c>--seed FILE</c>, <c>--token-ttl SECONDS</c>.
+    /// <c>--data DIR</c> (or GARVORA_CLOUD_DATA), <c>--seed FILE</c>, <c>--token-ttl SECONDS</c>, <c>--bundle-ttl SECONDS</c> (station bundles).
     /// It binds 127.0.0.1 only.</summary>
     public static WebApplication Build(string[] args)
     {
@@ -27,6 +27,7 @@ public static class CloudServer
         var data = Path.GetFullPath(Arg("--data", "GARVORA_CLOUD_DATA") ?? "cloud-data");
         var seed = Arg("--seed", "GARVORA_CLOUD_SEED") ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
         var ttl = int.Parse(Arg("--token-ttl", "GARVORA_CLOUD_TOKEN_TTL") ?? "3600");
+        var bundleTtl = int.Parse(Arg("--bundle-ttl", "GARVORA_CLOUD_BUNDLE_TTL") ?? "604800");
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, port));
@@ -51,6 +52,7 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
         StaffRoutes.Map(app, accounts, rpc, seedJson);
+        StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

@@ -1,0 +1,77 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Pos.App.Platform;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.App.Strings;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Sync.Autonomy;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Device;
+
+/// <summary>The station set up against the cloud stand-in, then a cashier unlocking it by PIN with no network.</summary>
+public sealed class StationUnlockTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-station-").FullName;
+    private WebApplication _cloud = null!;
+    private AuthServices _auth = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud"), "--bundle-ttl", "3600"]);
+        await _cloud.StartAsync();
+        var url = _cloud.Urls.Single();
+        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await _auth.Gateway.RequestCodeAsync("manager@example.test", "linux");
+        await _auth.Gateway.VerifyCodeAsync("manager@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        PosAutonomy.KeyStore = () => new LinuxStationKeys(new FileSecretStore(Path.Combine(_dir, "keys.json"), NullLog.Instance));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    private static void Type(PosAutonomy a, string pin)
+    {
+        foreach (var c in pin) a.Digit(c);
+        a.Submit();
+    }
+
+    [Fact]
+    public async Task ProvisionedBundleUnlocksByPinUntilItExpires()
+    {
+        var autonomy = PosAutonomy.Create(_auth, "inst-1", NullLog.Instance);
+        var station = autonomy.Station!;
+        Assert.Null(autonomy.Active);
+        Assert.Equal(new PosUnlockResult.Refused("not_provisioned"), station.Unlock(new Person("staff", "st-2"), "2222"));
+
+        await autonomy.RegisterAsync("loc-1", "Front");
+        Assert.Null(autonomy.Ui.Value.Error);
+        Assert.Same(station, autonomy.Active);
+        var cashier = station.Operators().Single(o => o.Person.Id == "st-2");
+
+        autonomy.Pick(cashier);
+        Type(autonomy, "1111");
+        Assert.Equal(PosAppStrings.AutonomyWrongPin, autonomy.Ui.Value.PinError);
+        Assert.Null(station.Session);
+        Type(autonomy, "2222");
+        Assert.Equal(cashier, station.Session);
+
+        // An hour later the bundle has run out: the same PIN no longer opens the till, and no station mode either.
+        autonomy.Lock();
+        station.Now = () => DateTimeOffset.UtcNow.AddHours(2);
+        autonomy.Pick(cashier);
+        Type(autonomy, "2222");
+        Assert.Null(station.Session);
+        Assert.Equal(PosAppStrings.AutonomyRefusedExpired, autonomy.Ui.Value.PinError);
+        var owner = station.Account.OwnerId!;
+        Assert.Equal(PosStart.SignIn, PosStationMode.Decide(false, new PosStationAccount(station.Account.Brand!, owner),
+            PosStationMode.Probe(station), DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds()));
+        Assert.Equal(PosStart.StationMode, PosStationMode.Decide(false, new PosStationAccount(station.Account.Brand!, owner),
+            PosStationMode.Probe(station), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+    }
+}
