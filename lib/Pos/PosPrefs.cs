@@ -175,7 +175,7 @@ public sealed partial class PosPrefs
     /// <summary>Экран покупателя включён на этой кассе.</summary>
     public bool CustomerScreenEnabled
     {
-        get => Read<bool>(false, "customerScreen");
+        get => Read<bool?>(false, "customerScreen") ?? CustomerScreenSiteDefault?.Invoke() ?? false;
         set => Write(false, "customerScreen", value);
     }
 
