@@ -50,7 +50,7 @@ public sealed class PosWorkstationGuard : IDisposable
     // What the window looked like before the lock touched it, so unlocking hands back
     // what was there. Captured once per lock — re-entering the lock must not
     // re-capture its own state.
-    private (WindowDecorations Decorations, bool Resizable, WindowState State)? _before;
+    private (SystemDecorations Decorations, bool Resizable, WindowState State)? _before;
 
     // When State.Tick() was last asked; the tick asks it at most every 30 seconds.
     private long _maintenanceCheckAt;
@@ -166,8 +166,8 @@ public sealed class PosWorkstationGuard : IDisposable
         // state or the decorations.
         if (next.Fullscreen && !was.Fullscreen)
         {
-            _before ??= (_window.WindowDecorations, _window.CanResize, _window.WindowState);
-            _window.WindowDecorations = WindowDecorations.None;
+            _before ??= (_window.SystemDecorations, _window.CanResize, _window.WindowState);
+            _window.SystemDecorations = SystemDecorations.None;
             _window.CanResize = false;
             _window.WindowState = WindowState.FullScreen;
         }
@@ -175,7 +175,7 @@ public sealed class PosWorkstationGuard : IDisposable
         {
             // Cleared so the next lock captures the window afresh.
             _before = null;
-            _window.WindowDecorations = before.Decorations;
+            _window.SystemDecorations = before.Decorations;
             _window.CanResize = before.Resizable;
             // A window that was minimized or fullscreen before the lock comes back maximized, so
             // unlocking neither hides the register nor leaves it fullscreen.

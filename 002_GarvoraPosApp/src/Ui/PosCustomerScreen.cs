@@ -583,7 +583,7 @@ public sealed class PosCustomerScreen : IPosCustomerScreen, IDisposable
             var w = new Window
             {
                 Title = $"Garvora POS · {number}",
-                WindowDecorations = WindowDecorations.None,
+                SystemDecorations = SystemDecorations.None,
                 CanResize = false,
                 ShowInTaskbar = false,
                 ShowActivated = false,
@@ -713,7 +713,7 @@ public sealed class PosCustomerScreen : IPosCustomerScreen, IDisposable
         var w = new Window
         {
             Title = "Garvora POS · Customer",
-            WindowDecorations = WindowDecorations.None,
+            SystemDecorations = SystemDecorations.None,
             CanResize = false,
             ShowInTaskbar = false,
             ShowActivated = false,

@@ -22,6 +22,35 @@ internal static partial class PosDeviceClass
             Environment.GetEnvironmentVariable("GARVORA_POS_TOUCH"),
             () => File.ReadAllText("/proc/bus/input/devices"));
 
+    /// <summary>
+    /// Touch from the override ("1"/"true"/"touch" or "0"/"false"/"desktop"), else from the kernel's
+    /// input list: a direct (on-screen) device, not a touchpad, with multitouch axes or X/Y plus BTN_TOUCH.
+    /// An unreadable list means no touch.
+    /// </summary>
+    internal static bool HasTouch(string? forced, Func<string> devices)
+    {
+        switch (forced?.Trim().ToLowerInvariant())
+        {
+            case "1" or "true" or "touch": return true;
+            case "0" or "false" or "desktop": return false;
+        }
+        string list;
+        try { list = devices(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        foreach (var block in list.Replace("\r", "").Split("\n\n", StringSplitOptions.RemoveEmptyEntries))
+        {
+            string Mask(string name) => block.Split('\n')
+                .FirstOrDefault(l => l.StartsWith("B: " + name + "=", StringComparison.Ordinal))?[(name.Length + 4)..] ?? "";
+            var prop = Mask("PROP");
+            var abs = Mask("ABS");
+            if (!Bit(prop, PropDirect) || Bit(prop, PropPointer)) continue;
+            if ((Bit(abs, AbsMtPositionX) && Bit(abs, AbsMtPositionY))
+                || (Bit(abs, AbsX) && Bit(abs, AbsY) && Bit(Mask("KEY"), BtnTouch)))
+                return true;
+        }
+        return false;
+    }
+
     // A [w0]...[wN] mask → bit n (the highest word is the first token).
     internal static bool Bit(string mask, int n)
     {

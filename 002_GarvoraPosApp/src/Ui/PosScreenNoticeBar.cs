@@ -19,7 +19,7 @@ internal static class PosScreenNoticeBar
     public static Control? Build(PosCustomerScreen screen)
     {
         var notice = screen.Notice;
-        if (notice == CustomerScreenNotice.Hidden)
+        if (notice == CustomerScreenNotice.None)
             return null;
         var row = new DockPanel { Margin = new Thickness(12, 8, 12, 4) };
         var actions = new StackPanel
@@ -29,7 +29,7 @@ internal static class PosScreenNoticeBar
             Spacing = 8,
         };
         Control? copy;
-        if (notice == CustomerScreenNotice.Conflict)
+        if (notice == CustomerScreenNotice.ExtendX11)
         {
             copy = Ux.Banner(PosAppStrings.WinCustomerScreenMirrored, BannerTone.Warning, "pos-screen-notice");
             actions.Children.Add(Ux.Button(PosAppStrings.WinCustomerScreenExtend, "pos-screen-notice-extend", () =>

@@ -4,6 +4,7 @@ using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Offline;
 using Garvora.Sync.Autonomy;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
