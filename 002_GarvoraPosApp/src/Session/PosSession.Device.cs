@@ -1,0 +1,59 @@
+using System.Text.Json.Nodes;
+using Garvora.Core.Update;
+using Garvora.Pos.Display;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>Сессия кассы: экран покупателя, отчёт об обновлении в записи кассы, безопасный вид.</summary>
+public sealed partial class PosSession
+{
+    private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
+
+    /// <summary>Экран покупателя окна кассы; null — его нет.</summary>
+    public IPosCustomerScreen? CustomerScreen { get; set; }
+
+    /// <summary>Состояние обновления кассы (ставит окно).</summary>
+    public Func<UpdateReport>? UpdateReport { get; set; }
+
+    /// <summary>Обновление сменило стадию: версия и стадия уходят в запись кассы в облаке (registers/{касса}).</summary>
+    public void NotifyUpdateReport()
+    {
+        if (UpdateReport?.Invoke() is not { } r) return;
+        // Прогресс скачивания не отправляется — только смена стадии, предложенной версии или ошибки.
+        if (_updateSent == (r.Stage, r.Available, r.Error)) return;
+        _updateSent = (r.Stage, r.Available, r.Error);
+        var body = new JsonObject
+        {
+            ["version"] = r.Current,
+            ["update"] = new JsonObject
+            {
+                ["stage"] = r.Stage.ToString(), ["available"] = r.Available, ["error"] = r.Error,
+                ["checkedAt"] = r.CheckedAt?.ToString("O"),
+            },
+        };
+        _ = Task.Run(async () =>
+        {
+            try { await StaffApi.PostAsync("registers/" + Uri.EscapeDataString(DeviceId), body, Life); }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+            {
+                _updateSent = null;
+                Log.Warn("update", "отчёт об обновлении в запись кассы", e);
+            }
+        });
+    }
+
+    /// <summary>Касса запущена в безопасном виде (--safe-view).</summary>
+    public static bool SafeViewAtLaunch { get; set; }
+
+    /// <summary>Безопасный вид: настройки вида точки не применяются.</summary>
+    public bool SafeView { get; private set; } = SafeViewAtLaunch;
+
+    public event Action<bool>? SafeViewChanged;
+
+    public void SetSafeView(bool on)
+    {
+        if (SafeView == on) return;
+        SafeView = on;
+        SafeViewChanged?.Invoke(on);
+    }
+}
