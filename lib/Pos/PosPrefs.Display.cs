@@ -1,6 +1,6 @@
 namespace Garvora.Pos;
 
-/// <summary>Настройки кассы: мониторы кассы и покупателя.</summary>
+/// <summary>Настройки кассы: мониторы кассы и покупателя, замок рабочего места.</summary>
 public sealed partial class PosPrefs
 {
     /// <summary>Включён ли экран покупателя по настройке сайта (null — ещё не известно); служит, пока на кассе не выбрано.</summary>
@@ -18,5 +18,12 @@ public sealed partial class PosPrefs
     {
         get => Read<string>(false, "posMonitor");
         set => Write(false, "posMonitor", value);
+    }
+
+    /// <summary>Рабочее место заперто: касса во весь экран, системные клавиши съедаются.</summary>
+    public bool WorkstationLock
+    {
+        get => Read<bool>(false, "workstationLock");
+        set => Write(false, "workstationLock", value);
     }
 }

@@ -53,6 +53,7 @@ public static class CloudServer
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
+        DiagRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

@@ -8,6 +8,10 @@ namespace Garvora.Pos.App.Session;
 public sealed partial class PosSession
 {
     private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
+    private PosSupportDiag? _diag;
+
+    /// <summary>Диагностика для поддержки (запросы поддержки и обращения кассира).</summary>
+    public PosSupportDiag Diag => _diag ??= new PosSupportDiag(this);
 
     /// <summary>Экран покупателя окна кассы; null — его нет.</summary>
     public IPosCustomerScreen? CustomerScreen { get; set; }
