@@ -54,6 +54,7 @@ public static class CloudServer
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
         DiagRoutes.Map(app, accounts, rpc);
+        StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

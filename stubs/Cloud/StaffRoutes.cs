@@ -1,5 +1,6 @@
 // Stand-in for the Garvora cloud's staff API used by the till's shell: the operator PIN check (the PINs stay in
-// the cloud; the till sends the typed PIN or a scanned badge and gets the staff member back) and the register
+// the cloud; the till sends the typed PIN or a scanned badge and gets the staff member back; PINs and badges as
+// seed.json gives them and as managers changed them, see StaffCredentialRoutes) and the register
 // state of each till (active / locked / retired, with who marked it). Answers come from seed.json and what the
 // tills stored.
 using System.Text.Json.Nodes;
@@ -10,16 +11,12 @@ internal static class StaffRoutes
 {
     public static void Map(WebApplication app, Accounts accounts, RpcStore rpc, JsonObject seed)
     {
-        // Staff badges (card number or badge barcode) from seed.json, by staff id.
-        var badges = seed["staff"]!.AsArray()
-            .Where(s => s?["badge"] is not null)
-            .ToDictionary(s => (string)s!["badge"]!, s => (string)s!["id"]!);
         // POST {ApiBase}/staff/pin {"pin": "1111"} → the staff member of the same owner with that PIN or badge number.
         app.MapPost("/api/staff/pin", async (HttpRequest req) =>
         {
             if (accounts.Check(req) is null) return Results.Unauthorized();
             var pin = ((string?)(await AuthRoutes.Body(req))["pin"] ?? "").Trim();
-            var staff = accounts.Staff.FirstOrDefault(s => pin.Length > 0 && (s.Pin == pin || badges.GetValueOrDefault(pin) == s.Id));
+            var staff = StaffCredentialRoutes.Current(accounts, rpc, seed).FirstOrDefault(c => pin.Length > 0 && (c.Pin == pin || c.Badge == pin)).Staff;
             return staff is null
                 ? Results.NotFound()
                 : Results.Json(new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name, ["role"] = staff.Role });

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Update;
 using Garvora.Pos.Display;
+using Garvora.Pos.Money;
 
 namespace Garvora.Pos.App.Session;
 
@@ -9,6 +10,11 @@ public sealed partial class PosSession
 {
     private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
     private PosSupportDiag? _diag;
+    private StaffCredentialsFlow? _staffCredentials;
+
+    /// <summary>Управление PIN и бейджами коллег: управляет вошедший по PIN с правом одобрять или подтвердивший себя.</summary>
+    public StaffCredentialsFlow StaffCredentials => _staffCredentials ??= new StaffCredentialsFlow(StaffApi,
+        () => Operator.Value.Operator, role => PosPermissions.Of(role, Permissions).CanApprove);
 
     /// <summary>Диагностика для поддержки (запросы поддержки и обращения кассира).</summary>
     public PosSupportDiag Diag => _diag ??= new PosSupportDiag(this);
