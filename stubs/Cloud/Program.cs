@@ -50,7 +50,9 @@ public static class CloudServer
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
+        OrderMoveRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
+        KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
         DiagRoutes.Map(app, accounts, rpc);
