@@ -57,6 +57,7 @@ public static class CloudServer
         StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
         DiagRoutes.Map(app, accounts, rpc);
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
+        ApprovalRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

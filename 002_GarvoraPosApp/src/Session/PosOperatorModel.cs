@@ -13,7 +13,7 @@ namespace Garvora.Pos.App.Session;
 /// владельца может одобрять) и запор кассы. PIN и бейдж проверяет облако ({ApiBase}/staff/pin); на кассе
 /// PIN не хранится. Запор записан в настройках и переживает перезапуск.
 /// </summary>
-public sealed class PosOperatorModel
+public sealed partial class PosOperatorModel
 {
     private const int MaxInput = 64;
     private readonly StaffApi _staff;
