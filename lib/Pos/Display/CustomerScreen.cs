@@ -129,6 +129,23 @@ public static class CustomerScreen
         return list;
     }
 
+    private static readonly Regex XrandrMm = new(@"^(?<name>\S+) connected.*?\) (?<w>\d+)mm x (?<h>\d+)mm", RegexOptions.CultureInvariant);
+
+    /// <summary>Физический размер подключённых выходов (мм) из вывода <c>xrandr --query</c>; нулевые размеры пропускаются.</summary>
+    public static IReadOnlyDictionary<string, (double WidthMm, double HeightMm)> ParseXrandrMm(string output)
+    {
+        var map = new Dictionary<string, (double, double)>(StringComparer.OrdinalIgnoreCase);
+        foreach (var line in output.Split('\n'))
+        {
+            var m = XrandrMm.Match(line.TrimEnd());
+            if (!m.Success) continue;
+            var w = double.Parse(m.Groups["w"].Value, CultureInfo.InvariantCulture);
+            var h = double.Parse(m.Groups["h"].Value, CultureInfo.InvariantCulture);
+            if (w > 0 && h > 0) map[m.Groups["name"].Value] = (w, h);
+        }
+        return map;
+    }
+
     /// <summary>Зеркало: два и больше включённых выхода показывают одно и то же место.</summary>
     public static bool XrandrMirrored(IReadOnlyList<XrandrOutput> outputs)
     {
