@@ -58,6 +58,7 @@ public static class CloudServer
         DiagRoutes.Map(app, accounts, rpc);
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         ApprovalRoutes.Map(app, accounts, rpc);
+        CompanionRoutes.Map(app, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

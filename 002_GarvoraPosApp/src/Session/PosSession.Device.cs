@@ -11,6 +11,23 @@ public sealed partial class PosSession
     private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
     private PosSupportDiag? _diag;
     private StaffCredentialsFlow? _staffCredentials;
+    private PosStationApi? _stationApi;
+    private PosStationHub? _companions;
+
+    /// <summary>Станция этой кассы в облаке.</summary>
+    public PosStationApi StationApi => _stationApi ??= new PosStationApi(StaffApi, DeviceId);
+
+    /// <summary>Телефоны станции (нужен мост кассы); опрос останавливается с концом сессии.</summary>
+    public PosStationHub Companions
+    {
+        get
+        {
+            if (_companions is not null) return _companions;
+            _companions = new PosStationHub(StationApi, () => Bridge.Pair.Value is not null || Bridge.LocalPort.Value is not null, Log);
+            Life.Register(_companions.Dispose);
+            return _companions;
+        }
+    }
 
     /// <summary>Управление PIN и бейджами коллег: управляет вошедший по PIN с правом одобрять или подтвердивший себя.</summary>
     public StaffCredentialsFlow StaffCredentials => _staffCredentials ??= new StaffCredentialsFlow(StaffApi,
