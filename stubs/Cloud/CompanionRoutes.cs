@@ -161,6 +161,85 @@ internal static class CompanionRoutes
             return Step(req, device, _ => new JsonObject { ["type"] = "signout", ["deviceId"] = body["deviceId"]?.DeepClone() });
         });
 
+        // Cash requests from phones ("issue" or "collect"), folded from the station journal: created, then approved /
+        // rejected by a manager or owner signed in on the till, marked by the phone (dispatched, done, unknown), or
+        // settled by the cashier with a written reason (at most 600 bytes).
+        Dictionary<string, JsonObject> Money(string device)
+        {
+            var all = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+            foreach (var e in Events(device))
+            {
+                if ((string?)e["type"] == "intent") all[(string)e["intentId"]!] = (JsonObject)e.DeepClone();
+                else if ((string?)e["type"] == "intent-mark" && all.TryGetValue((string)e["intentId"]!, out var i))
+                    foreach (var (name, value) in e) if (name != "type") i[name] = value?.DeepClone();
+            }
+            return all;
+        }
+
+        bool CanApprove(string? sub) =>
+            StaffCredentialRoutes.Current(accounts, rpc, seed).Any(c => c.Staff.Id == sub && c.Staff.Role is "manager" or "owner");
+
+        app.MapPost("/api/station/{device}/money", async (HttpRequest req, string device) =>
+        {
+            var body = (await AuthRoutes.Body(req)).AsObject();
+            var id = "int-" + (Money(device).Count + 1);
+            return Step(req, device, staff => new JsonObject
+            {
+                ["type"] = "intent", ["intentId"] = id, ["kind"] = (string?)body["kind"] == "collect" ? "collect" : "issue",
+                ["amount"] = body["amount"]?.DeepClone(), ["currency"] = body["currency"]?.DeepClone(), ["by"] = staff.Id,
+                ["state"] = "awaiting_approval", ["at"] = DateTimeOffset.UtcNow.ToString("O"),
+            });
+        });
+
+        app.MapGet("/api/station/{device}/money", (HttpRequest req, string device, string? actor) => accounts.Check(req) is null
+            ? Results.Unauthorized()
+            : Results.Json(new JsonObject
+            {
+                ["list"] = true,
+                ["canApprove"] = CanApprove(actor),
+                ["intents"] = new JsonArray(Money(device).Values.Select(i => (JsonNode)i).ToArray()),
+            }));
+
+        app.MapGet("/api/station/{device}/money/{intentId}", (HttpRequest req, string device, string intentId) => accounts.Check(req) is null
+            ? Results.Unauthorized()
+            : Money(device).TryGetValue(intentId, out var i) ? Results.Json(i) : Results.NotFound());
+
+        app.MapPost("/api/station/{device}/money/{intentId}/{action}", async (HttpRequest req, string device, string intentId, string action) =>
+        {
+            var body = (await AuthRoutes.Body(req)).AsObject();
+            if (!Money(device).TryGetValue(intentId, out var intent)) return Results.NotFound();
+            var state = (string?)intent["state"];
+            var mark = new JsonObject { ["type"] = "intent-mark", ["intentId"] = intentId };
+            switch (action)
+            {
+                case "approve" or "reject":
+                    if (!CanApprove((string?)body["actor"])) return Results.Json(new JsonObject { ["error"] = "money_no_right" }, statusCode: 403);
+                    if (state != "awaiting_approval") return Results.Json(new JsonObject { ["error"] = "money_state_changed" }, statusCode: 409);
+                    mark["state"] = action == "approve" ? "approved" : "rejected";
+                    mark["decidedBy"] = body["actor"]?.DeepClone();
+                    break;
+                case "reconcile":
+                    if (!CanApprove((string?)body["actor"])) return Results.Json(new JsonObject { ["error"] = "money_no_right" }, statusCode: 403);
+                    if (state != "unknown") return Results.Json(new JsonObject { ["error"] = "money_state_changed" }, statusCode: 409);
+                    var evidence = ((string?)body["evidence"] ?? "").Trim();
+                    if (evidence.Length == 0 || System.Text.Encoding.UTF8.GetByteCount(evidence) > 600)
+                        return Results.Json(new JsonObject { ["error"] = "money_evidence_too_long" }, statusCode: 400);
+                    mark["state"] = (string?)body["outcome"] == "issued" ? "done" : "not_issued";
+                    mark["evidence"] = evidence;
+                    mark["decidedBy"] = body["actor"]?.DeepClone();
+                    break;
+                // The phone's own marks: the dispatch went out, finished, or its outcome is unknown.
+                case "mark":
+                    mark["state"] = body["state"]?.DeepClone();
+                    mark["reconcile"] = body["reconcile"]?.DeepClone();
+                    mark["cashierReason"] = body["cashierReason"]?.DeepClone();
+                    break;
+                default:
+                    return Results.NotFound();
+            }
+            return Step(req, device, _ => mark);
+        });
+
         // Phones record their operations; the till asks whether one went through.
         app.MapPost("/api/station/{device}/ops", async (HttpRequest req, string device) =>
         {
