@@ -240,6 +240,36 @@ internal static class CompanionRoutes
             return Step(req, device, _ => mark);
         });
 
+        // Handing the till to a phone: which sign-in the phone may get. With a staff member signed in by PIN on the till
+        // the cashier chooses (as the till's device or as that staff member); without one the phone is only paired.
+        app.MapPost("/api/station/{device}/handoff/plan", async (HttpRequest req, string device) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            var body = await AuthRoutes.Body(req);
+            var op = (string?)body["operator"];
+            var known = op is not null && accounts.Staff.Any(s => s.Id == op);
+            return Results.Json(new JsonObject
+            {
+                ["decision"] = new JsonObject { ["action"] = known ? "ask_cashier" : "pair", ["reason"] = known ? null : "no_operator" },
+                ["card"] = new JsonObject { ["deviceAllowed"] = true, ["selfOk"] = known },
+            });
+        });
+
+        app.MapPost("/api/station/{device}/handoff/login", async (HttpRequest req, string device) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            var body = await AuthRoutes.Body(req);
+            var pairId = (string?)body["pairId"];
+            var choice = (string?)body["choice"];
+            var op = (string?)body["operator"];
+            if (Hub(device)["devices"]!.AsArray().OfType<JsonObject>().All(d => (string?)d["deviceId"] != pairId)) return Results.NotFound();
+            if (choice == "self" && (op is null || accounts.Staff.All(s => s.Id != op)))
+                return Results.Json(new JsonObject { ["error"] = "no_operator" }, statusCode: 409);
+            if (choice is not ("self" or "device")) return Results.Json(new JsonObject { ["signedIn"] = false });
+            rpc.Append(Journal(device), new JsonObject { ["type"] = "signin", ["deviceId"] = pairId, ["actorId"] = choice == "self" ? op : "till:" + device }, staff);
+            return Results.Json(new JsonObject { ["signedIn"] = true });
+        });
+
         // Phones record their operations; the till asks whether one went through.
         app.MapPost("/api/station/{device}/ops", async (HttpRequest req, string device) =>
         {
