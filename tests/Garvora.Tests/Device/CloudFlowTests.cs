@@ -1,0 +1,131 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Core.Staff;
+using Garvora.Core.SupportDiag;
+using Garvora.Device;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Money;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Device;
+
+/// <summary>The device menu's cloud jobs against the cloud stand-in: phones of the station, remote approval, staff PINs,
+/// support diagnostics.</summary>
+public sealed class CloudFlowTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-device-").FullName;
+    private WebApplication _cloud = null!;
+    private StaffApi _api = null!;
+    private HttpClient _phone = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        var url = _cloud.Urls.Single();
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("manager@example.test", "linux");
+        await auth.Gateway.VerifyCodeAsync("manager@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        _api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        _phone = new HttpClient { BaseAddress = new Uri(url) };
+        _phone.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
+    }
+
+    public async Task DisposeAsync()
+    {
+        _phone.Dispose();
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task PhonePairsOnlyWithTheCodeItShowsAndCanBeUnpaired()
+    {
+        using var hub = new PosStationHub(new PosStationApi(_api, "till-1"), () => true, NullLog.Instance);
+        await hub.NewQrAsync("waiter");
+        var url = hub.View.Qr!.Url;
+        var scan = await (await _phone.PostAsJsonAsync(new Uri(url).PathAndQuery, new { name = "Vera's phone" })).Content.ReadFromJsonAsync<JsonObject>();
+        await hub.RefreshAsync();
+        var pending = Assert.Single(hub.View.Pending);
+        Assert.Equal("pending_confirmation", hub.View.QrState);
+
+        await hub.ConfirmAsync(pending.PairId, (string)scan!["confirmCode"]! == "0000" ? "0001" : "0000", pending.Name);
+        Assert.Equal("code_mismatch", hub.View.Error);
+        Assert.Empty(hub.View.Devices);
+        await hub.ConfirmAsync(pending.PairId, pending.ConfirmCode, pending.Name);
+        Assert.Equal("Vera's phone", Assert.Single(hub.View.Trusted).Name);
+
+        await hub.RevokeAsync(pending.PairId, "cashier");
+        Assert.Empty(hub.View.Devices);
+    }
+
+    [Fact]
+    public async Task AdministratorsDecisionFromAfarAnswersTheApprovalLikeAPin()
+    {
+        var current = new StateCell<OperatorUiState>(new OperatorUiState(new PinOperator("st-2", "Борис", "cashier"), null));
+        var prefs = new PosPrefs(Path.Combine(_dir, "prefs.json"), new FileSecretStore(Path.Combine(_dir, "bridge.json"), NullLog.Instance));
+        var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
+        var asked = model.RequestApprovalAsync(ApprovalKind.Discount, "15%", null);
+        Assert.True(model.Remote.Ready);
+        await model.Remote.SendAsync();
+        var waiting = Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Waiting>(model.Remote.Current);
+
+        var decided = await _phone.PostAsJsonAsync($"/api/approvals/{waiting.Request.Id}/decide", new { decision = "approved" });
+        decided.EnsureSuccessStatusCode();
+        var approval = await asked.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("st-1", approval!.BySub);
+        Assert.Equal(PinPadUiState.Closed, model.Pad.Value);
+        Assert.Equal("approved", Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Final>(model.Remote.Current).Outcome);
+    }
+
+    [Fact]
+    public async Task ManagerSetsAColleaguesPinThatThenSignsIn()
+    {
+        var flow = new StaffCredentialsFlow(_api, () => null, role => PosPermissions.Of(role, null).CanApprove);
+        flow.Open();
+        foreach (var c in "2222") flow.AuthKey(c);
+        await flow.AuthenticateAsync();
+        Assert.Equal(StaffCredentialsMsg.NoRights, flow.Ui.Value.Error);
+        foreach (var c in "1111") flow.AuthKey(c);
+        await flow.AuthenticateAsync();
+        Assert.Equal("st-1", flow.Ui.Value.Actor?.Sub);
+
+        flow.Pick("st-3");
+        flow.SetPinInput("2222");
+        await flow.SavePinAsync();
+        Assert.Equal(StaffCredentialsMsg.PinTaken, flow.Ui.Value.Error);
+        flow.SetPinInput("4321");
+        await flow.SavePinAsync();
+        Assert.Equal(StaffCredentialsMsg.PinSaved, flow.Ui.Value.Note);
+        Assert.Equal("st-3", (string?)(await _api.PostAsync("staff/pin", new JsonObject { ["pin"] = "4321" }, default))?["sub"]);
+    }
+
+    [Fact]
+    public async Task SupportRequestIsSentWithConsentAndASelfReportWaitsOnDiskWithoutTheCloud()
+    {
+        var diag = new DiagController(_api, "till-1", () => new JsonObject { ["log"] = "pos.log tail" }, () => false,
+            _ => Task.FromResult<JsonObject?>(null), Path.Combine(_dir, "support"), NullLog.Instance);
+        var results = new List<DiagResult>();
+        diag.Result += results.Add;
+        await _phone.PostAsJsonAsync("/api/diag/requests", new { device = "till-1", note = "receipts stuck" });
+
+        await diag.PollAsync();
+        Assert.Equal("receipts stuck", diag.Prompt!.Request.Note);
+        await diag.SendAsync();
+        Assert.Null(diag.Prompt);
+        Assert.StartsWith("SUP-", Assert.IsType<DiagResult.Sent>(Assert.Single(results)).Ref);
+        await diag.PollAsync();
+        Assert.Null(diag.Prompt);
+
+        await _cloud.StopAsync();
+        var report = await diag.SendSelfReportAsync("printer silent", null);
+        Assert.Equal(DiagSelfStatus.Saved, report.Status);
+        Assert.Contains("printer silent", File.ReadAllText(report.SavedPath!));
+    }
+}
