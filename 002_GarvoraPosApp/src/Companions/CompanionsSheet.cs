@@ -8,7 +8,6 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Ui;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
-using Garvora.UI.Theming;
 
 namespace Garvora.Pos.App.Companions;
 
