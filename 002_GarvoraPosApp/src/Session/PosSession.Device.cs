@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Update;
+using Garvora.Pos.App.Ui;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Display;
 using Garvora.Pos.Money;
 
@@ -83,4 +85,16 @@ public sealed partial class PosSession
         SafeView = on;
         SafeViewChanged?.Invoke(on);
     }
+
+    /// <summary>Диагональ экрана по монитору (EDID или xrandr); null — неизвестна.</summary>
+    public double? ScreenPassportDiagIn => PosScreenPassport.Probe().DiagonalIn;
+
+    /// <summary>Диагональ, заданная на кассе руками; null — не задана.</summary>
+    public PosScreenManualDiag? ScreenManualDiag => Prefs.ScreenManualDiag is { } d ? new PosScreenManualDiag(d) : null;
+
+    /// <summary>Размер экрана: выбранный класс, ручная или измеренная диагональ.</summary>
+    public PosScreenSize ScreenSize => PosScreenSize.Of(Prefs.ScreenSizeClass, Prefs.ScreenManualDiag, ScreenPassportDiagIn);
+
+    /// <summary>Класс размера экрана, выбранный на кассе; null — по диагонали.</summary>
+    public void SetScreenSizeClass(string? id) => Prefs.ScreenSizeClass = id;
 }
