@@ -86,8 +86,16 @@ public sealed partial class PosSession
         SafeViewChanged?.Invoke(on);
     }
 
-    /// <summary>Диагональ экрана по монитору (EDID или xrandr); null — неизвестна.</summary>
-    public double? ScreenPassportDiagIn => PosScreenPassport.Probe().DiagonalIn;
+    /// <summary>Диагональ экрана по монитору (EDID, а как ответит xrandr — по нему); null — неизвестна.</summary>
+    public double? ScreenPassportDiagIn
+    {
+        get
+        {
+            // Размеры xrandr спрашиваются один раз в фоне; следующее чтение их уже видит.
+            PosScreenPassport.Watch(() => { });
+            return PosScreenPassport.Probe().DiagonalIn;
+        }
+    }
 
     /// <summary>Диагональ, заданная на кассе руками; null — не задана.</summary>
     public PosScreenManualDiag? ScreenManualDiag => Prefs.ScreenManualDiag is { } d ? new PosScreenManualDiag(d) : null;
