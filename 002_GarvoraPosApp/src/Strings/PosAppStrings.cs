@@ -892,6 +892,8 @@ public static class PosAppStrings
     public static string StoredValueDebtRepayAction => Table.Get("StoredValueDebtRepayAction");
     public static string StoredValueDebtRepayAmountLabel => Table.Get("StoredValueDebtRepayAmountLabel");
     public static string StoredValueDebtRepayConfirm => Table.Get("StoredValueDebtRepayConfirm");
+    public static string StoredValueDebtRepayError => Table.Get("StoredValueDebtRepayError");
+    public static string StoredValueDebtRepayOverBalance(object balance) => Table.Format("StoredValueDebtRepayOverBalance", ("balance", balance));
     public static string StoredValueDebtRepayTitle => Table.Get("StoredValueDebtRepayTitle");
     public static string StoredValueDebtSearchPlaceholder => Table.Get("StoredValueDebtSearchPlaceholder");
     public static string StoredValueDebtTitle => Table.Get("StoredValueDebtTitle");

@@ -1,0 +1,84 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Core.Models;
+using Garvora.Core.Staff;
+using Garvora.Orders.Taking;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Card;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Stored;
+
+/// <summary>Stored-value sales against the cloud stand-in on a free loopback port.</summary>
+public sealed class StoredValueTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-stored-").FullName;
+    private WebApplication _cloud = null!;
+    private AuthServices _auth = null!;
+    private StoredValueSale _sale = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await _auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        _sale = new StoredValueSale(new StaffApi(_auth.Http, async ct => (await _auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => _auth.Sessions.CurrentIdTokenAsync(ct)));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task GiftCertificateSoldForThousandRedeemsFourHundredAndKeepsSixHundred()
+    {
+        var card = await _sale.SellGiftCardAsync("loc-1", 1000, "cash", null, "gc_1", default);
+        Assert.Equal(1000, card.Amount);
+        Assert.Equal(16, card.Code.Length);
+
+        // The pay sheet finds the card by its code and takes 400 off a bill of 500.
+        var payments = new OrderPaymentsApi(_auth.Sessions, _auth.Http);
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_dir, "bridge-secrets.json"), NullLog.Instance)), "till-1");
+        var host = new CheckoutHost(payments, new PosFiscalChannel(bridge.FiscalSaleAsync, bridge.FiscalStatusAsync),
+            new CardChargeFlow(bridge), (_, _) => Task.FromResult<(long?, bool)>((null, false)));
+        var order = await new OrdersApi(_auth.Sessions, _auth.Http).SubmitAsync(new OrderTicket
+        {
+            LocationId = "loc-1",
+            Lines = [new TicketLine { LineId = "l1", ItemId = "it-latte", Name = "Латте", Quantity = 1, ItemPrice = 500 }],
+        }, default);
+        host.Open(new PayingState(order, "RUB"));
+        await host.GiftCardLookupAsync(card.Code, 0);
+        Assert.Equal(100_000, host.State.Value.GiftCard.Preview!.BalanceMinor);
+        await host.GiftCardApplyAsync(400, 0);
+        Assert.Equal(60_000, Assert.Single(host.State.Value.GiftCard.Applied).BalanceMinor);
+        await host.GiftCardLookupAsync(card.Code, 0);
+        Assert.Equal(60_000, host.State.Value.GiftCard.Preview!.BalanceMinor);
+    }
+
+    [Fact]
+    public async Task DebtRepaidBeyondTheBalanceIsRefused()
+    {
+        var payments = new OrderPaymentsApi(_auth.Sessions, _auth.Http);
+        await payments.AppendAsync("debts-loc-1", new() { ["phone"] = "79001234567", ["name"] = "Анна", ["amount"] = 300.0 }, default);
+        var guest = new DebtGuest("79001234567", "Анна");
+
+        var refused = await Assert.ThrowsAsync<DebtRepayRefused>(() => _sale.RepayAsync("loc-1", guest, 300.01, "cash", "r1", default));
+        Assert.Equal(300, refused.Balance);
+        Assert.Equal(100, await _sale.RepayAsync("loc-1", guest, 200, "cash", "r2", default));
+        await Assert.ThrowsAsync<DebtRepayRefused>(() => _sale.RepayAsync("loc-1", guest, 150, "cash", "r3", default));
+        Assert.Equal(100, Assert.Single(await _sale.DebtorsAsync("loc-1", default)).Balance);
+    }
+}
