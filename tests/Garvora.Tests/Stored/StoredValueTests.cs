@@ -9,6 +9,7 @@ using Garvora.Pos.Card;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Service.StockReserve;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -21,6 +22,7 @@ public sealed class StoredValueTests : IAsyncLifetime
     private WebApplication _cloud = null!;
     private AuthServices _auth = null!;
     private StoredValueSale _sale = null!;
+    private StaffApi _api = null!;
 
     public async Task InitializeAsync()
     {
@@ -31,8 +33,9 @@ public sealed class StoredValueTests : IAsyncLifetime
         await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await _auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
-        _sale = new StoredValueSale(new StaffApi(_auth.Http, async ct => (await _auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => _auth.Sessions.CurrentIdTokenAsync(ct)));
+        _api = new StaffApi(_auth.Http, async ct => (await _auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => _auth.Sessions.CurrentIdTokenAsync(ct));
+        _sale = new StoredValueSale(_api);
     }
 
     public async Task DisposeAsync()
@@ -80,5 +83,30 @@ public sealed class StoredValueTests : IAsyncLifetime
         Assert.Equal(100, await _sale.RepayAsync("loc-1", guest, 200, "cash", "r2", default));
         await Assert.ThrowsAsync<DebtRepayRefused>(() => _sale.RepayAsync("loc-1", guest, 150, "cash", "r3", default));
         Assert.Equal(100, Assert.Single(await _sale.DebtorsAsync("loc-1", default)).Balance);
+    }
+
+    [Fact]
+    public async Task ReservationForMoreThanIsAvailableIsRefused()
+    {
+        await _api.PostAsync("/rpc/stock", new System.Text.Json.Nodes.JsonObject
+        {
+            ["sku"] = "it-mug", ["name"] = "Кружка", ["locationId"] = "loc-1", ["locationName"] = "Центр", ["qty"] = 5.0,
+        }, default);
+        var client = new PosStockReserveClient(_api.PostAsync);
+        PosReserveInput Input(string attempt, double qty) => new("", "loc-1", attempt, "loc-1", "it-mug", null, "Кружка", qty,
+            "Анна", null, "2026-12-20", null, false, null);
+
+        Assert.True((await client.ReserveAsync(Input("a1", 3), default)).Reserved);
+        var here = Assert.Single((await client.AvailabilityAsync("", "it-mug", default)).Locations);
+        Assert.Equal(2, PosStockReserve.AvailableQty(here));
+        // The form refuses more than is free before asking; the cloud refuses it too and says what is free.
+        Assert.Equal(PosReserveError.TooMany,
+            PosStockReserve.Validate(new PosReserveDraft("loc-1", 3, "Борис", "2026-12-20"), "2026-12-14", PosStockReserve.AvailableQty(here)));
+        var refused = await client.ReserveAsync(Input("a2", 3), default);
+        Assert.False(refused.Reserved);
+        Assert.Equal(2, refused.Available);
+        // The same attempt sent again reserves once.
+        Assert.True((await client.ReserveAsync(Input("a1", 3), default)).Reserved);
+        Assert.Single(await client.ListAsync("", "loc-1", null, default));
     }
 }
