@@ -1075,6 +1075,13 @@ public static class PosAppStrings
     public static string WriteoffNotePlaceholder => Table.Get("WriteoffNotePlaceholder");
     public static string WriteoffPrintBlank => Table.Get("WriteoffPrintBlank");
     public static string WriteoffReasonLabel => Table.Get("WriteoffReasonLabel");
+    public static string WriteoffReasonBroken => Table.Get("WriteoffReasonBroken");
+    public static string WriteoffReasonOther => Table.Get("WriteoffReasonOther");
+    public static string WriteoffReasonSpoiled => Table.Get("WriteoffReasonSpoiled");
+    public static string WriteoffReasonStaff => Table.Get("WriteoffReasonStaff");
+    public static string WriteoffReasonWaste => Table.Get("WriteoffReasonWaste");
+    public static string WriteoffSaved => Table.Get("WriteoffSaved");
+    public static string WriteoffSaveFailed => Table.Get("WriteoffSaveFailed");
     public static string WriteoffTitle => Table.Get("WriteoffTitle");
     public static string WinWorkstationLockMenu(object state) => Table.Format("WinWorkstationLockMenu", ("state", state));
     public static string WinWorkstationOn => Table.Get("WinWorkstationOn");
