@@ -49,8 +49,10 @@ public static class CloudServer
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
+        OrderMoveRoutes.Map(app, buckets, accounts, feed);
         PaymentRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
+        KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);

@@ -23,7 +23,10 @@ public sealed record TakingUi
     public LocationInfo? Location { get; init; }
     public string Currency { get; init; } = "";
     public string Locale { get; init; } = "ru";
+    /// <summary>Категории меню с товарами.</summary>
     public IReadOnlyList<CdnCategory> Categories { get; init; } = [];
+    /// <summary>Категории-узлы дерева меню: без своих товаров, только с подкатегориями.</summary>
+    public IReadOnlyList<CdnCategory> CategoryNodes { get; init; } = [];
 
     /// <summary>Новые строки, ещё не сохранённые в заказе.</summary>
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
@@ -59,7 +62,14 @@ public sealed record TakingUi
     /// <summary>Заказ срочный: кухня готовит его первым.</summary>
     public bool KitchenRush { get; init; }
     public PosCheckDiscountRule? ManualDiscount { get; init; }
-    public double ServiceFeeAmount { get; init; }
+    /// <summary>Стол чека; null — без стола.</summary>
+    public TableCode? Table { get; init; }
+    /// <summary>Сервисный сбор стола: процент от суммы после скидки на чек ("percentage") или сумма.</summary>
+    public double ServiceFeeAmount => Table is { ServiceChargeEnabled: true } t && Subtotal > 0
+        ? t.ServiceChargeType == "percentage"
+            ? Math.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100, 2, MidpointRounding.AwayFromZero)
+            : t.ServiceChargeValue
+        : 0;
     public double DeliveryFeeAmount { get; init; }
     /// <summary>Чаевые, выбранные в чеке; уходят в оплату, в сумму чека не входят.</summary>
     public PosTicketTip TicketTip { get; init; } = PosTicketTip.None;

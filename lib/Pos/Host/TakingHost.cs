@@ -45,7 +45,21 @@ public sealed class TakingHost
     public void NewTicket()
     {
         if (_checkoutBusy()) return;
-        _ctl.StartNewOrder(null, _ctl.Taking.Value.Location?.Id);
+        _ctl.StartNewOrder(location: _ctl.Taking.Value.Location?.Id);
+    }
+
+    /// <summary>Новый чек за столом.</summary>
+    public void StartOrderAt(Garvora.Orders.Hall.TableCode table, string locationId)
+    {
+        if (_checkoutBusy()) return;
+        _ctl.StartNewOrder(table, locationId);
+    }
+
+    /// <summary>Открывает сохранённый заказ для дополнения.</summary>
+    public void OpenOrder(OrderSummary order)
+    {
+        if (_checkoutBusy()) return;
+        _ctl.StartAddItems(order);
     }
 
     /// <summary>Выдача оплаченного заказа: касса оплаты отмечает его выданным в папке его точки.</summary>
