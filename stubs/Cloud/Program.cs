@@ -60,6 +60,7 @@ public static class CloudServer
         ReceiptSendRoutes.Map(app, accounts, rpc);
         StoredValueRoutes.Map(app, accounts, rpc);
         StockReserveRoutes.Map(app, accounts, rpc);
+        SchoolPosRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
