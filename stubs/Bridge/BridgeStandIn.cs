@@ -2,7 +2,7 @@
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
 // numbered in order, register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
-// settlement — with the register's shift state, drawer kicks). Loopback only.
+// settlement — with the register's shift state, drawer kicks, card holds for bar pre-authorisation). Loopback only.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -53,7 +53,7 @@ public sealed record BridgeOptions
 }
 
 /// <summary>The stand-in server. Start, read <see cref="Pin"/> and <see cref="Port"/>, dispose to stop.</summary>
-public sealed class BridgeStandIn : IAsyncDisposable
+public sealed partial class BridgeStandIn : IAsyncDisposable
 {
     private readonly BridgeOptions _o;
     private readonly object _gate = new();
@@ -124,6 +124,7 @@ public sealed class BridgeStandIn : IAsyncDisposable
         _app.MapPost("/fiscal/receipt/cancel", () => FiscalOp("cancel", null));
         _app.MapPost("/card/settle", () => FiscalOp("settle", null));
         _app.MapPost("/card/charge", CardCharge);
+        MapPreauth(_app);
         await _app.StartAsync();
         foreach (var address in _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses)
         {
