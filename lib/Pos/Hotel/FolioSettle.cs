@@ -15,10 +15,14 @@ public sealed record PosFolio(string Id, string LocationId, string Label, string
     public IReadOnlyList<FolioCharge> Charges { get; init; } = [];
     public IReadOnlyList<FolioPayment> Payments { get; init; } = [];
     public IReadOnlyList<FolioHold> Holds { get; init; } = [];
-    /// <summary>Почему на счёт сейчас нельзя начислять (счёт закрыт, стоп по лимиту); null — можно.</summary>
-    public string? ChargeBlock { get; init; }
     /// <summary>Счёт закрыт расчётом.</summary>
     public bool Closed { get; init; }
+    /// <summary>Предел долга по счёту; null — без предела.</summary>
+    public double? CreditLimit { get; init; }
+
+    /// <summary>Почему на счёт нельзя начислить сумму: "closed" — закрыт, "limit" — выйдет за предел; null — можно.</summary>
+    public string? ChargeBlock(double amount) =>
+        Closed ? "closed" : CreditLimit is { } limit && FolioMoney.Balance(this) + amount > limit + 0.005 ? "limit" : null;
 }
 
 /// <summary>Чем кончается расчёт по счёту: гость уезжает (счёт закрывается), гость живёт дальше (оплата за
