@@ -61,6 +61,7 @@ public static class CloudServer
         StoredValueRoutes.Map(app, accounts, rpc);
         StockReserveRoutes.Map(app, accounts, rpc);
         SchoolPosRoutes.Map(app, accounts, rpc);
+        HotelRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
