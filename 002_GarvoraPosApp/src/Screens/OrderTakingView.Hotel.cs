@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Garvora.Core.Support;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.App.Ui;
 using Garvora.UI.Controls;
 
