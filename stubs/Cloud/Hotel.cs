@@ -2,7 +2,8 @@
 // journal "hotel-rooms" (locationId, id, name, occupied), folios "hotel-folios" (locationId, id, label, currency, roomId,
 // creditLimit); both are seeded by POSTing to /api/rpc/{name}, the last record of an id wins. Charges, payments, holds
 // and closings are events in "hotel-ledger"; a folio is answered as its events add up. A settle operation is recorded
-// once; a charge on a closed folio or over its credit limit is refused (409).
+// once; a charge on a closed folio or over its credit limit is refused (409). Meal packages are "hotel-meals" (locationId,
+// folioId, day, meals [{meal, limit}]); covers used are counted from charges that carry a meal choice.
 using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
@@ -34,6 +35,27 @@ internal static class HotelRoutes
                             ["rooms"] = new JsonArray(Latest(rpc, "hotel-rooms", loc).Select(r => (JsonNode)new JsonObject
                                 { ["id"] = (string?)r["id"], ["name"] = (string?)r["name"], ["occupied"] = (bool?)r["occupied"] ?? false }).ToArray()),
                         });
+                    case "meals":
+                    {
+                        var day = (string?)body["day"] ?? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
+                        var packages = new JsonObject();
+                        foreach (var p in Bodies(rpc, "hotel-meals").Where(m => (string?)m["locationId"] == loc && (string?)m["day"] == day)
+                                     .GroupBy(m => (string?)m["folioId"] ?? "").Select(g => g.Last()))
+                        {
+                            var fid = (string?)p["folioId"] ?? "";
+                            packages[fid] = new JsonObject
+                            {
+                                ["meals"] = new JsonArray((p["meals"]?.AsArray() ?? []).OfType<JsonObject>().Select(m => (JsonNode)new JsonObject
+                                {
+                                    ["meal"] = (string?)m["meal"], ["limit"] = (int?)m["limit"] ?? 0,
+                                    ["used"] = ledger.Where(e => (string?)e["folioId"] == fid && (string?)e["kind"] == "charge"
+                                            && (string?)e["meal"]?["meal"] == (string?)m["meal"] && (string?)e["meal"]?["day"] == day)
+                                        .Sum(e => (int?)e["meal"]?["covers"] ?? 0),
+                                }).ToArray()),
+                            };
+                        }
+                        return Results.Json(new JsonObject { ["day"] = day, ["folios"] = packages });
+                    }
                     case "hold" when folio is not null && body["hold"] is JsonObject hold:
                         rpc.Append(Ledger, new JsonObject { ["folioId"] = folioId, ["kind"] = "hold", ["hold"] = hold.DeepClone(), ["by"] = (string?)body["by"] }, staff);
                         return Results.Json(View(folio, Bodies(rpc, Ledger)));
@@ -64,6 +86,7 @@ internal static class HotelRoutes
                         {
                             ["folioId"] = folioId, ["kind"] = "charge", ["id"] = "ch_" + Guid.NewGuid().ToString("N")[..10], ["amount"] = amount,
                             ["orderId"] = (string?)body["orderId"], ["note"] = (string?)body["note"], ["at"] = DateTimeOffset.UtcNow.ToString("O"),
+                            ["meal"] = body["meal"]?.DeepClone(),
                         }, staff);
                         return Results.Json(View(folio, Bodies(rpc, Ledger)));
                     }

@@ -816,12 +816,12 @@ public sealed partial class OrderTakingView
                 OwnStamp = _ui.MealStamp,
                 OwnFolioId = _ui.FolioId,
                 TicketGuests = _ui.Guests ?? 1,
-                ConfirmMeal = (folio, meal, rest) => ConfirmMealAsync(loc, folio, meal, rest),
+                ConfirmMeal = (folio, meal, rest) => ChargeToRoomAsync(loc, folio, meal, rest),
                 Slip = RoomChargeSlipButton(loc),
-                SettleOf = f => Hotel.SettleDisabled(f.LocationId, f.Id),
-                Settle = f => _ = ConfirmSettleAsync(loc, f),
+                SettleOf = f => FolioSettleOf(loc, f),
+                Settle = f => _ = OpenFolioSettleAsync(loc, f),
             },
-            () => { CloseTicketSheet(); ToolbarClosed(false, false); _ = OpenBarPreauthAsync(); });
+            () => { CloseTicketSheet(); ToolbarClosed(false, false); OpenBarPreauth(); });
         _shell.Open(view, "room-charge", Garvora.Pos.App.Ui.SheetPlacement.Right, ShortHeight);
         LoadFolios();
         LoadMeals();

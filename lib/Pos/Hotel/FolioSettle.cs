@@ -20,9 +20,9 @@ public sealed record PosFolio(string Id, string LocationId, string Label, string
     /// <summary>Предел долга по счёту; null — без предела.</summary>
     public double? CreditLimit { get; init; }
 
-    /// <summary>Почему на счёт нельзя начислить сумму: "closed" — закрыт, "limit" — выйдет за предел; null — можно.</summary>
+    /// <summary>Почему на счёт нельзя начислить сумму: "no_post" — счёт закрыт, "charge_limit" — выйдет за предел; null — можно.</summary>
     public string? ChargeBlock(double amount) =>
-        Closed ? "closed" : CreditLimit is { } limit && FolioMoney.Balance(this) + amount > limit + 0.005 ? "limit" : null;
+        Closed ? "no_post" : CreditLimit is { } limit && FolioMoney.Balance(this) + amount > limit + 0.005 ? "charge_limit" : null;
 }
 
 /// <summary>Чем кончается расчёт по счёту: гость уезжает (счёт закрывается), гость живёт дальше (оплата за
