@@ -62,6 +62,7 @@ public static class CloudServer
         StockReserveRoutes.Map(app, accounts, rpc);
         SchoolPosRoutes.Map(app, accounts, rpc);
         HotelRoutes.Map(app, accounts, rpc);
+        MembershipRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
