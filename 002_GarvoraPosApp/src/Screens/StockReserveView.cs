@@ -168,7 +168,7 @@ public sealed class StockReserveView : UserControl, IPosSheet
 
     private string? _title;
 
-    internal enum Tab { Stock, Reserve, List }
+    internal enum Tab { Stock, Reserve, List, StockAll }
 
     private StockReserveView(PosShell shell, TicketLine? line, Tab tab)
     {
