@@ -65,6 +65,11 @@ public static class CloudServer
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         ApprovalRoutes.Map(app, accounts, rpc);
         CompanionRoutes.Map(app, accounts, rpc, seedJson);
+        StoredValueRoutes.Map(app, accounts, rpc);
+        StockReserveRoutes.Map(app, accounts, rpc);
+        SchoolPosRoutes.Map(app, accounts, rpc);
+        HotelRoutes.Map(app, accounts, rpc);
+        MembershipRoutes.Map(app, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
