@@ -13,6 +13,8 @@ public sealed partial class PosControllerServices
     public Func<StaffIdentity?> Staff { get; init; } = () => null;
     /// <summary>Id этой кассы: пишется в каждый отправленный заказ.</summary>
     public string StationId { get; init; } = "";
+    /// <summary>Правила отмены отправленных строк точки.</summary>
+    public Func<string?, Taking.VoidPolicy> VoidPolicyOf { get; init; } = _ => new Taking.VoidPolicy(true, false, true);
     /// <summary>Точка смены, когда заказ начат без точки.</summary>
     public Func<string?> HomeLocationId { get; init; } = () => null;
 }
@@ -36,6 +38,10 @@ public interface IOrdersPosHost
     /// <summary>Команда кухне по заказу ({"action": "fire"|"reprint"|"rush", …}); ответ — заказ после неё.</summary>
     Task<OrderSummary> KitchenAsync(string locationId, string orderId, JsonObject command, CancellationToken ct);
     Task<IReadOnlyList<OrderKitchen.KitchenMsg>> KitchenMessagesAsync(string locationId, string orderId, CancellationToken ct);
+    /// <summary>Строки сохранённого заказа, как их хранит облако.</summary>
+    Task<IReadOnlyList<Garvora.Orders.Taking.TicketLine>> LinesAsync(OrderSummary order, CancellationToken ct);
+    /// <summary>Событие журнала рисков.</summary>
+    Task RecordRiskAsync(JsonObject entry, CancellationToken ct);
     Task<OrderKitchen.KitchenMsg> SendKitchenMessageAsync(string locationId, string orderId, string text, CancellationToken ct);
 }
 

@@ -23,7 +23,10 @@ public sealed record TakingUi
     public LocationInfo? Location { get; init; }
     public string Currency { get; init; } = "";
     public string Locale { get; init; } = "ru";
+    /// <summary>Категории меню с товарами.</summary>
     public IReadOnlyList<CdnCategory> Categories { get; init; } = [];
+    /// <summary>Категории-узлы дерева меню: без своих товаров, только с подкатегориями.</summary>
+    public IReadOnlyList<CdnCategory> CategoryNodes { get; init; } = [];
 
     /// <summary>Новые строки, ещё не сохранённые в заказе.</summary>
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
@@ -45,8 +48,8 @@ public sealed record TakingUi
     public string OrderType { get; init; } = "dine-in";
     public string? OrderNotes { get; init; }
     public string? SentNotes { get; init; }
-    public string? GuestAllergy { get; init; }
-    public string? SentGuestAllergy { get; init; }
+    public GuestAllergy? GuestAllergy { get; init; }
+    public GuestAllergy? SentGuestAllergy { get; init; }
     public string? TabName { get; init; }
     public string? SentTabName { get; init; }
     public int? Guests { get; init; }
@@ -56,10 +59,19 @@ public sealed record TakingUi
     /// <summary>Сколько гостей показывает полоса гостей: не меньше числа гостей и наибольшего номера в строках.</summary>
     public int GuestBarCount => Math.Max(Guests ?? 0, AllLines.Select(l => l.GuestNo ?? 0).DefaultIfEmpty(0).Max());
 
+    /// <summary>Отклонённые предложения комбо (их подписи).</summary>
+    public IReadOnlySet<string> DismissedCombos { get; init; } = new HashSet<string>();
     /// <summary>Заказ срочный: кухня готовит его первым.</summary>
     public bool KitchenRush { get; init; }
     public PosCheckDiscountRule? ManualDiscount { get; init; }
-    public double ServiceFeeAmount { get; init; }
+    /// <summary>Стол чека; null — без стола.</summary>
+    public TableCode? Table { get; init; }
+    /// <summary>Сервисный сбор стола: процент от суммы после скидки на чек ("percentage") или сумма.</summary>
+    public double ServiceFeeAmount => Table is { ServiceChargeEnabled: true } t && Subtotal > 0
+        ? t.ServiceChargeType == "percentage"
+            ? Math.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100, 2, MidpointRounding.AwayFromZero)
+            : t.ServiceChargeValue
+        : 0;
     public double DeliveryFeeAmount { get; init; }
     /// <summary>Чаевые, выбранные в чеке; уходят в оплату, в сумму чека не входят.</summary>
     public PosTicketTip TicketTip { get; init; } = PosTicketTip.None;
