@@ -31,7 +31,7 @@ public sealed partial class OrderTakingView
                 // A Done stage is expected to carry a verdict.
                 var v = attempt.Verdict!;
                 Ctl.RecordRisk("payment_adjust", locationId, v.Amount, $"{v.FromMethod}→{v.ToMethod}",
-                    attempt.OrderId, orderNumber, receiptId, approval, 0d, attempt.Reason, v.ReasonCode);
+                    attempt.OrderId, orderNumber, receiptId, approval, 0, attempt.Reason, v.ReasonCode);
                 // Зеркало аудита — фоном, без ожидания
                 _ = Ctl.PaymentAdjustMirrorAsync(PosPaymentAdjust.ReceiptMirrorBody(locationId, attempt.OpId, receiptId, v), Session.Life)
                     .ContinueWith(static _ => { }, TaskScheduler.Default);

@@ -68,7 +68,7 @@ partial class OrderTakingView
 
     /// <summary>Resumes a specific saved debt.</summary>
     internal void ResumePaymentAdjust(PaymentAdjustDebt debt)
-        => _ = RunPaymentAdjustAsync(debt.LocationId, debt.ReceiptId, debt.OrderNumber, debt.ToAttempt(), debt.Approval, debt);
+        => _ = ResumePaymentAdjustAsync(debt, debt.ToAttempt(), debt.LocationId, debt.OrderNumber, debt.ReceiptId, debt.Approval);
 
     /// <summary>The order reader; null ⇒ the default source.</summary>
     internal Func<string, CancellationToken, Task<JsonObject?>>? AdjustOrderSource { get; set; }
@@ -346,11 +346,11 @@ partial class OrderTakingView
                 return;
             }
         }
-        await RunPaymentAdjustAsync(loc.Id, receipt.Id, receipt.OrderNumber, attempt, approval, debt);
+        await ResumePaymentAdjustAsync(debt, attempt, loc.Id, receipt.OrderNumber, receipt.Id, approval);
     }
 
     private string AdjustServiceLineName()
-        => Ctl.Texts.FiscalServiceLine;
+        => AdjustTexts.ServiceLine;
 
     private Avalonia.Controls.Control? AdjustRefusalBanner(string code, PosPaymentAdjustSettings s, AdjustKktProbe? probe)
     {

@@ -170,6 +170,8 @@ public sealed partial class PosSession : IAsyncDisposable
             {
                 Orders = new OrdersMonitorPosHost(Monitor),
                 Post = Money,
+                Cloud = StaffApi,
+                PaymentAdjustDebtsPath = Path.Combine(layout.Root, "payment-adjust-debts.json"),
                 OwnerId = async ct => await auth.Sessions.CurrentOwnerIdAsync(ct),
                 Staff = () => Me.Value,
                 Menu = new MenuRepositorySource(new MenuRepository(Storage, auth.Sessions, auth.Cache)),
