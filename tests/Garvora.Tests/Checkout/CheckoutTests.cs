@@ -19,7 +19,7 @@ using Xunit;
 namespace Garvora.Tests.Checkout;
 
 /// <summary>Checkout against the cloud stand-in and the bridge stand-in (cards of 5000 or more declined), both on free loopback ports.</summary>
-public sealed class CheckoutTests : IAsyncLifetime
+public sealed partial class CheckoutTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("garvora-checkout-").FullName;
     private WebApplication _cloud = null!;

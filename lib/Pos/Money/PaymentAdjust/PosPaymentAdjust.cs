@@ -111,7 +111,7 @@ public static class PosPaymentAdjust
             .Select(a => new AdjustRecord((int?)a["number"] ?? 0, (string?)a["from"] ?? "", (string?)a["to"] ?? "",
                 ToMinor((double?)a["amount"] ?? 0), (string?)a["opId"])).ToList() ?? [];
         var paidShift = payments.Select(p => (string?)p["shiftId"]).FirstOrDefault(s => s is not null) ?? (string?)canon["shiftId"];
-        return new PaymentAdjustOrder((string?)canon["id"] ?? "", tenders, adjustments,
+        return new PaymentAdjustOrder((string?)canon["orderId"] ?? (string?)canon["id"] ?? "", tenders, adjustments,
             payments.Count == 0 ? null : tenders.Sum(t => t.Minor), dayOf((string?)canon["paidAt"]),
             shiftId is not null && paidShift == shiftId);
     }
