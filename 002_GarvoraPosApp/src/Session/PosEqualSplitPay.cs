@@ -1,0 +1,106 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+using Garvora.Device;
+using Garvora.Pos.Card;
+using Garvora.Pos.Host;
+using Garvora.Pos.Money;
+using Garvora.UI.Controls;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>
+/// Оплата счёта поровну: доля за долей, каждая записывается на заказ в облаке (наличными или картой через терминал);
+/// последняя доля — весь остаток, её платят обычным листом оплаты. Облако закрывает заказ, когда доли покрыли счёт.
+/// </summary>
+public sealed class PosEqualSplitPay
+{
+    private readonly PosSession _session;
+    private readonly PosCardModel _card;
+    private readonly OrderPaymentsApi _payments;
+    private OrderSummary? _order;
+    private long _paidMinor;
+
+    public PosEqualSplitPay(PosSession session, PosCardModel card, PosOperatorModel operatorModel)
+    {
+        _session = session;
+        _card = card;
+        _payments = new OrderPaymentsApi(session.Auth.Sessions, session.Auth.Http);
+    }
+
+    /// <summary>Лист деления; null — деления нет.</summary>
+    public StateCell<EqualSplitUi?> State { get; } = new(null);
+
+    public int Parts => State.Value?.Parts ?? EqualSplit.MinParts;
+
+    private long TotalMinor => (long)Math.Round((_order?.TotalAmount ?? 0) * 100, MidpointRounding.AwayFromZero);
+
+    /// <summary>Открывает деление заказа на части; заказа без суммы не делит.</summary>
+    public Task<bool> OpenAsync(OrderSummary order, int parts, EqualSplitTexts t)
+    {
+        if (order.TotalAmount <= 0) return Task.FromResult(false);
+        _order = order;
+        _paidMinor = 0;
+        var currency = _session.CurrentLocation is { Currency.Length: > 0 } l ? l.Currency : "RUB";
+        State.Value = Quote(parts, 1, new EqualSplitUi { Currency = currency, CanCard = _card.Terminal.Value is not null });
+        return Task.FromResult(true);
+    }
+
+    private EqualSplitUi Quote(int parts, int index, EqualSplitUi ui)
+    {
+        var share = EqualSplit.Share(TotalMinor, _paidMinor, Math.Clamp(parts, Math.Max(EqualSplit.MinParts, index), EqualSplit.MaxParts), index);
+        var width = (TotalMinor / 100.0).ToString("0.00", CultureInfo.CurrentCulture).Length;
+        return ui with { Share = share, WidthPer = width, Error = null, PartsBusy = false };
+    }
+
+    /// <summary>Другое число частей (из листа).</summary>
+    public void SetParts(int parts, GarvoraDialog dialog, EqualSplitTexts t) => Want(parts, t);
+
+    public void Want(int parts, EqualSplitTexts t)
+    {
+        if (State.Value is not { Busy: false } ui) return;
+        State.Value = Quote(parts, ui.Share.Index, ui);
+    }
+
+    /// <summary>Доля посчитана от того, что уже оплачено; false — считать нечего.</summary>
+    public Task<bool> EnsureQuotedAsync(EqualSplitTexts t)
+    {
+        if (State.Value is not { } ui) return Task.FromResult(false);
+        State.Value = Quote(ui.Parts, ui.Share.Index, ui);
+        return Task.FromResult(State.Value?.Fixed is not null);
+    }
+
+    /// <summary>Оплата текущей доли: "cash" — наличными, "card" — картой через терминал. Отказ оставляет долю с ошибкой.</summary>
+    public async Task ConfirmAsync(string action, EqualSplitTexts t)
+    {
+        if (State.Value is not { Busy: false, Fixed: { } minor } ui || _order is not { } order) return;
+        State.Value = ui with { Busy = true, Error = null };
+        var paid = new JsonObject { ["method"] = action, ["amount"] = minor / 100d, ["tip"] = 0, ["split"] = ui.IndexLine(t) };
+        try
+        {
+            if (action == "card")
+            {
+                var request = new CardChargeRequest(order.LocationId, order.OrderId,
+                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null, minor, ui.Currency.ToUpperInvariant(),
+                    _card.Terminal.Value is { } info ? PosCardModel.Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off);
+                if (await _card.Flow.ChargeAsync(request, _session.Life) is not CardChargeState.Approved approved)
+                {
+                    State.Value = ui with { Busy = false, Error = t.Failed };
+                    return;
+                }
+                paid["card"] = approved.Payment.ToJson();
+            }
+            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
+            _paidMinor += minor;
+            State.Value = Quote(ui.Parts, ui.Share.Index + 1, ui with { Busy = false });
+            _session.ShowFlash(t.Paid);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            State.Value = ui with { Busy = false, Error = t.Failed };
+        }
+    }
+
+    /// <summary>Закрывает лист; оплаченные доли остаются на заказе.</summary>
+    public void Dismiss() => State.Value = null;
+}
