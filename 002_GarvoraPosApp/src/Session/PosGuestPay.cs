@@ -1,0 +1,82 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+using Garvora.Device;
+using Garvora.Pos.Card;
+using Garvora.Pos.Host;
+using Garvora.Pos.Taking;
+
+namespace Garvora.Pos.App.Session;
+
+/// <summary>Оплата счёта одного гостя: сумма, валюта, идёт ли работа, можно ли картой, ошибка последней попытки.</summary>
+public sealed record GuestPayUi(double Amount, string Currency, bool Busy, bool CanCard, string? Error);
+
+/// <summary>
+/// Оплата гостем своей части заказа: сумма его строк записывается на заказ в облаке наличными или картой через
+/// терминал; облако закрывает заказ, когда оплаты покрыли счёт.
+/// </summary>
+public sealed class PosGuestPay
+{
+    private readonly PosSession _session;
+    private readonly PosCardModel _card;
+    private readonly OrderPaymentsApi _payments;
+    private OrderSummary? _order;
+    private int _guestNo;
+
+    public PosGuestPay(PosSession session, PosCardModel card)
+    {
+        _session = session;
+        _card = card;
+        _payments = new OrderPaymentsApi(session.Auth.Sessions, session.Auth.Http);
+    }
+
+    public StateCell<GuestPayUi?> State { get; } = new(null);
+
+    /// <summary>Открывает оплату гостя по строкам заказа на экране приёма.</summary>
+    public Task OpenAsync(OrderSummary order, int guestNo)
+    {
+        var ui = _session.Controller.Taking.Value;
+        _order = order;
+        _guestNo = guestNo;
+        var bill = GuestBill.Of(ui.Lines, ui.SentLines, guestNo);
+        State.Value = bill.Total > 0 ? new GuestPayUi(bill.Total, ui.Currency, false, _card.Terminal.Value is not null, null) : null;
+        return Task.CompletedTask;
+    }
+
+    public async Task ConfirmAsync(string method)
+    {
+        if (State.Value is not { Busy: false } st || _order is not { } order) return;
+        State.Value = st with { Busy = true, Error = null };
+        var minor = (long)Math.Round(st.Amount * 100, MidpointRounding.AwayFromZero);
+        var paid = new JsonObject { ["method"] = method, ["amount"] = st.Amount, ["tip"] = 0, ["guestNo"] = _guestNo };
+        try
+        {
+            if (method == "card")
+            {
+                var request = new CardChargeRequest(order.LocationId, order.OrderId,
+                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null, minor, st.Currency.ToUpperInvariant(),
+                    _card.Terminal.Value is { } info ? PosCardModel.Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off);
+                if (await _card.Flow.ChargeAsync(request, _session.Life) is not CardChargeState.Approved approved)
+                {
+                    State.Value = st with { Busy = false, Error = Texts.NotPaid(_session.Locale) };
+                    return;
+                }
+                paid["card"] = approved.Payment.ToJson();
+            }
+            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
+            State.Value = null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            State.Value = st with { Busy = false, Error = Texts.NotPaid(_session.Locale) };
+        }
+    }
+
+    public void Dismiss() => State.Value = null;
+
+    private static class Texts
+    {
+        public static string NotPaid(string? locale) => (locale ?? "").StartsWith("ru", StringComparison.OrdinalIgnoreCase)
+            ? "Оплата гостя не прошла." : "The guest's payment didn't go through.";
+    }
+}
