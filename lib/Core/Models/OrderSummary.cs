@@ -30,4 +30,6 @@ public sealed record OrderSummary
     public bool WaiterCallActive { get; init; }
     public string? UpdatedAt { get; init; }
     public string? SessionStart { get; init; }
+    /// <summary>Отложен до этого дня (yyyy-MM-dd); null — не отложен.</summary>
+    public string? LayawayUntil { get; init; }
 }

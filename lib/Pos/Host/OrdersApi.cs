@@ -161,5 +161,6 @@ public sealed class OrdersApi : IOrdersPosHost
         QrCode = (string?)o["tableCode"],
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
+        LayawayUntil = o["layaway"] is JsonObject lay && lay["cancelledAt"] is null ? (string?)lay["until"] : null,
     };
 }
