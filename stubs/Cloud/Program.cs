@@ -60,6 +60,7 @@ public static class CloudServer
         KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         PaymentAdjustRoutes.Map(app, buckets, accounts, feed);
         LayawayRoutes.Map(app, buckets, accounts, feed);
+        PayLinkRoutes.Map(app, buckets, accounts, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
