@@ -5,6 +5,7 @@ using Garvora.Core.Models;
 using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.Card;
+using Garvora.Pos.Display;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;
@@ -53,6 +54,23 @@ public sealed class PosCheckout : IPosCheckout
         var m = _preferred;
         _preferred = null;
         return m;
+    }
+
+    // Экран покупателя занят тем, что показал держатель (QR оплаты, заставка режима оформления), до ReleaseCustomerScreen.
+    private bool _screenHeld;
+
+    public void HoldCustomerScreen(CustomerScreenInput input)
+    {
+        _screenHeld = true;
+        Session.CustomerScreen?.Show(input);
+    }
+
+    /// <summary>Отпускает экран покупателя: он возвращается к заставке.</summary>
+    public void ReleaseCustomerScreen()
+    {
+        if (!_screenHeld) return;
+        _screenHeld = false;
+        Session.CustomerScreen?.Show(CustomerScreenInput.Idle);
     }
 
     public Task<bool> PayGuardAsync() => BeforeCheckout?.Invoke() ?? Task.FromResult(true);

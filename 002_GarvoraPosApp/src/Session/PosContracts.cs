@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Card;
+using Garvora.Pos.Display;
 using Garvora.Pos.Scan;
 
 namespace Garvora.Pos.App.Session;
@@ -24,6 +25,8 @@ public interface IPosCheckout
     /// </summary>
     void HandOverAfterPay(string orderId, string domainFolder);
     bool IsPaying { get; }
+    void HoldCustomerScreen(CustomerScreenInput input);
+    void ReleaseCustomerScreen();
 }
 
 public interface IPosTaking
