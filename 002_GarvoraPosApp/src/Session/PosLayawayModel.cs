@@ -10,6 +10,12 @@ using ReceiptAudit = Garvora.Orders.Taking.ReceiptAudit;
 
 namespace Garvora.Pos.App.Session;
 
+/// <summary>Итог взноса: бронь после него и заказ, как его теперь хранит облако.</summary>
+public sealed record LayawayDepositResult(PosLayaway Layaway, Garvora.Core.Models.OrderSummary Order);
+
+/// <summary>Взнос закончен: прошёл ли и с чем.</summary>
+public sealed record LayawayDepositDone(bool Ok, LayawayDepositResult? Result, string? Error);
+
 /// <summary>
 /// Отложенные заказы кассы: взнос (картой — через терминал; в России — чек аванса на ККТ) записывается оплатой заказа
 /// с пометкой "advance", и облако закрывает заказ, когда взносы его покрыли; отмена возвращает взносы и отменяет заказ.

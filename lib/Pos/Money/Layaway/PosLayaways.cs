@@ -69,12 +69,6 @@ public enum LayawayError { None, NoName, BadUntil, UntilPast, BadDeposit, Deposi
 /// <summary>Строка списка отложенных: заказ и до какого дня.</summary>
 public sealed record LayawayListRow(OrderSummary Order, string Until);
 
-/// <summary>Итог взноса: бронь после него и заказ, как его теперь хранит облако.</summary>
-public sealed record LayawayDepositResult(PosLayaway Layaway, OrderSummary Order);
-
-/// <summary>Взнос закончен: прошёл ли и с чем.</summary>
-public sealed record LayawayDepositDone(bool Ok, LayawayDepositResult? Result, string? Error);
-
 /// <summary>
 /// Итог отмены отложенного: отменено ли, ошибка, сколько возвращено, из них на карту (возврат на терминале), ККТ не
 /// умеет возврат аванса, сколько возвратов ККТ/реестра/движений денег не прошло.
