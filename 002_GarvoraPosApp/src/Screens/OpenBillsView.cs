@@ -10,10 +10,8 @@ using Garvora.Orders.Logic;
 using Garvora.Orders.State;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
-using Garvora.Pos.App.Theme;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Taking;
-using Garvora.UI.Avalonia;
 
 namespace Garvora.Pos.App.Screens;
 
@@ -184,7 +182,7 @@ public sealed class OpenBillsView : UserControl, IPosSheet
             : Ux.Segmented(Ux.Id("pos-open-orders-kind"), OrdersStrings.BillKindLabel,
                 kinds.Select(k =>
                     ($"{KindLabel(k.Kind)} · {k.Count}",
-                     selected == k.Kind, () => Pick(selected == k.Kind ? null : k.Kind))).ToList());
+                     selected == k.Kind, (Action)(() => Pick(selected == k.Kind ? null : k.Kind)))).ToList());
 
         _list.Children.Clear();
         var narrowed = PosOpenBills.Rows(rows, selected);

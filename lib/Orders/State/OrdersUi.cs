@@ -14,6 +14,8 @@ public sealed record OrdersUi
     public string? LocationFilter { get; init; }
     public string? Error { get; init; }
     public bool Loading { get; init; }
+    /// <summary>Вызовы официанта по id заказа (причина и время), как их прислала лента заказов.</summary>
+    public IReadOnlyDictionary<string, Logic.WaiterCall> WaiterCalls { get; init; } = new Dictionary<string, Logic.WaiterCall>();
 
     /// <summary>Онлайн-заказы, которые ещё не приняты.</summary>
     public IReadOnlyList<OrderSummary> AwaitingAcceptance =>
@@ -21,7 +23,7 @@ public sealed record OrdersUi
 }
 
 /// <summary>Сообщение последнего действия над заказом (показывается один раз).</summary>
-public sealed record OrderDetailUi(string? Flash);
+public sealed record DetailUi(string? Flash);
 
 /// <summary>Кто сейчас работает с заказами: id сотрудника и имя (пишется в отмены и решения).</summary>
 public sealed record CancelledBy(string Sub, string? Name);
