@@ -25,8 +25,11 @@ internal static class PaymentRoutes
             {
                 if (!File.Exists(path)) return Results.NotFound();
                 order = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-                if ((string?)order["status"] is "paid" or "cancelled") return Results.Conflict();
                 var list = order["payments"] as JsonArray ?? new JsonArray();
+                // A payment sent again under the same "opId" (a retried advance) is recorded once: the order answers.
+                var known = list.OfType<JsonObject>().Select(p => (string?)p["opId"]).OfType<string>().ToHashSet();
+                if (payments.OfType<JsonObject>().All(p => (string?)p["opId"] is { } op && known.Contains(op))) return Results.Json(order);
+                if ((string?)order["status"] is "paid" or "cancelled") return Results.Conflict();
                 order["payments"] = list;
                 var now = DateTimeOffset.UtcNow.ToString("O");
                 foreach (var p in payments.OfType<JsonObject>())

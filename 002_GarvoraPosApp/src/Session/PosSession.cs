@@ -172,6 +172,8 @@ public sealed partial class PosSession : IAsyncDisposable
                 Post = Money,
                 Cloud = StaffApi,
                 PaymentAdjustDebtsPath = Path.Combine(layout.Root, "payment-adjust-debts.json"),
+                CurrentShift = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+                    ct => auth.Sessions.CurrentIdTokenAsync(ct)).CurrentAsync,
                 OwnerId = async ct => await auth.Sessions.CurrentOwnerIdAsync(ct),
                 Staff = () => Me.Value,
                 Menu = new MenuRepositorySource(new MenuRepository(Storage, auth.Sessions, auth.Cache)),
