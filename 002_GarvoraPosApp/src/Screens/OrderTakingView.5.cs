@@ -570,7 +570,7 @@ public sealed partial class OrderTakingView : UserControl
             {
                 // A null result means the list was closed.
                 if (await LayawayListAsync() is not { } named) return;
-                if (named.Pick is { } chosen)
+                if (named.Order is { } chosen)
                 {
                     // Picking from the list also opens that order on the taking screen.
                     _taking.OpenOrder(chosen);

@@ -288,7 +288,7 @@ partial class OrderTakingView
         string orderNo = $"#{receipt.Number.ToString(CultureInfo.InvariantCulture)} · {t.MethodLabel(from)} → {t.MethodLabel(to)} · {Ux.Price(AdjustInput(null).Amount, money)}";
         if (ok.NeedsPin)
         {
-            approval = (await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.PaymentAdjust, t.Title + ": " + orderNo)).ToTaking();
+            approval = TakingApprovals.ToTaking(await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.PaymentAdjust, t.Title + ": " + orderNo));
             if (approval is null) return;
             // After a PIN the approver carries the adjust role, so the verdict is recomputed with
             // it.

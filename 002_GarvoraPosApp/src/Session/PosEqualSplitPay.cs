@@ -49,7 +49,7 @@ public sealed class PosEqualSplitPay
     private EqualSplitUi Quote(int parts, int index, EqualSplitUi ui)
     {
         var share = EqualSplit.Share(TotalMinor, _paidMinor, Math.Clamp(parts, Math.Max(EqualSplit.MinParts, index), EqualSplit.MaxParts), index);
-        var width = (TotalMinor / 100.0).ToString("0.00", CultureInfo.CurrentCulture).Length;
+        var width = (TotalMinor / 100m).ToString("N2", CultureInfo.CurrentCulture).Length;
         return ui with { Share = share, WidthPer = width, Error = null, PartsBusy = false };
     }
 

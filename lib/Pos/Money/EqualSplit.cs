@@ -43,7 +43,7 @@ public sealed record EqualSplitUi
     public bool PartsBusy { get; init; }
     public bool CanCard { get; init; }
     public string? Error { get; init; }
-    /// <summary>Ширина поля суммы: символов в самой длинной сумме листа, чтобы цифры не прыгали.</summary>
+    /// <summary>Ширина поля суммы: символов в самой длинной сумме листа (весь счёт), чтобы цифры не прыгали.</summary>
     public int WidthPer { get; init; }
 
     public int Parts => Share.Parts;
@@ -105,4 +105,13 @@ public sealed record EqualSplitTexts
         Cash = "Cash", Card = "Card", Unsent = "Send the order first.", Offline = "No connection to the cloud.",
         Failed = "The share was not paid.", Paid = "The share is paid.", Count = "{n}",
     };
+}
+
+/// <summary>Суммы листа равного деления: с валютой, слева добиты цифровыми пробелами до ширины листа, чтобы цифры не прыгали.</summary>
+public static class EqualSplitMoney
+{
+    public static string Money(this double amount, string currency, int width) => ((decimal)amount).Money(currency, width);
+
+    public static string Money(this decimal amount, string currency, int width)
+        => amount.ToString("N2", CultureInfo.CurrentCulture).PadLeft(width, '\u2007') + (currency.Length > 0 ? " " + currency : "");
 }
