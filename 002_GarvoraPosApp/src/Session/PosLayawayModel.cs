@@ -4,6 +4,7 @@ using Garvora.Orders.Pay;
 using Garvora.Pos.Card;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Advance;
 using Garvora.Pos.Money.Layaway;
 using TakingApproval = Garvora.Orders.Taking.ReceiptApproval;
 using ReceiptAudit = Garvora.Orders.Taking.ReceiptAudit;
@@ -18,7 +19,8 @@ public sealed record LayawayDepositDone(bool Ok, LayawayDepositResult? Result, s
 
 /// <summary>
 /// Отложенные заказы кассы: взнос (картой — через терминал; в России — чек аванса на ККТ) записывается оплатой заказа
-/// с пометкой "advance", и облако закрывает заказ, когда взносы его покрыли; отмена возвращает взносы и отменяет заказ.
+/// с пометкой "advance", и облако закрывает заказ, когда взносы его покрыли; отмена возвращает взносы (наличные — выплатой
+/// из смены, в России — чеками возврата аванса) и отменяет заказ.
 /// </summary>
 public sealed class PosLayawayModel
 {
@@ -28,6 +30,7 @@ public sealed class PosLayawayModel
     private readonly PosOperatorModel _operator;
     private readonly OrderPaymentsApi _payments;
     private readonly PosFiscalChannel _fiscal;
+    private readonly CashShiftApi _shifts;
 
     public PosLayawayModel(PosSession session, PosShiftModel shift, PosCardModel card, PosOperatorModel operatorModel)
     {
@@ -37,6 +40,8 @@ public sealed class PosLayawayModel
         _operator = operatorModel;
         _payments = new OrderPaymentsApi(session.Auth.Sessions, session.Auth.Http);
         _fiscal = new PosFiscalChannel(session.Bridge.FiscalSaleAsync, session.Bridge.FiscalStatusAsync);
+        _shifts = new CashShiftApi(session.Auth.Http, async ct => (await session.Auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => session.Auth.Sessions.CurrentIdTokenAsync(ct));
     }
 
     /// <summary>Взнос закончен (прошёл или нет).</summary>
@@ -135,7 +140,33 @@ public sealed class PosLayawayModel
             await _session.Controller.SaveLayawayAsync(st.LocationId, st.Order.OrderId,
                 lay with { CancelledAt = DateTimeOffset.UtcNow.ToString("O"), CancelReason = why }, _session.Life);
             var card = live.Where(a => a.Method == "card").Sum(a => PosLayaways.ToMinor(a.Amount));
-            return new LayawayCancelDone(true, null, live.Sum(a => PosLayaways.ToMinor(a.Amount)), card, false, 0, 0, 0);
+            var cash = live.Where(a => a.Method != "card").Sum(a => PosLayaways.ToMinor(a.Amount));
+            // Наличные взносы выдаются из ящика: выплата записывается в смену.
+            var movementFailed = 0;
+            if (cash > 0 && shiftId is not null)
+            {
+                try
+                {
+                    await _shifts.MoveAsync(shiftId, CashMovementType.PayOut, cash / 100d, T.CancelReason + ": " + why,
+                        new SupplierPayout(null, null, CashMovementCategories.Other, null), false, _session.Life);
+                }
+                catch (HttpRequestException) { movementFailed = 1; }
+            }
+            // Где аванс пробивался на ККТ, каждый возвращённый взнос — чек возврата аванса.
+            var fiscalFailed = 0;
+            if (PosAdvances.Visible(_session.CurrentLocation?.Country))
+            {
+                foreach (var a in live)
+                {
+                    var back = new JsonObject
+                    {
+                        ["operationId"] = "return-" + st.Order.OrderId + "-" + a.PaidAt, ["kind"] = "advance_return", ["orderId"] = st.Order.OrderId,
+                        ["total"] = a.Amount, ["payments"] = new JsonArray(new JsonObject { ["method"] = a.Method, ["amount"] = a.Amount }),
+                    };
+                    if (!(await _fiscal.SaleAsync(st.LocationId, back, _session.Life)).Ok) fiscalFailed++;
+                }
+            }
+            return new LayawayCancelDone(true, null, cash + card, card, false, fiscalFailed, 0, movementFailed);
         }
         catch (HttpRequestException e)
         {
