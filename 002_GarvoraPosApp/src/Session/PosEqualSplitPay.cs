@@ -35,15 +35,35 @@ public sealed class PosEqualSplitPay
 
     private long TotalMinor => (long)Math.Round((_order?.TotalAmount ?? 0) * 100, MidpointRounding.AwayFromZero);
 
-    /// <summary>Открывает деление заказа на части; заказа без суммы не делит.</summary>
-    public Task<bool> OpenAsync(OrderSummary order, int parts, EqualSplitTexts t)
+    /// <summary>Открывает деление заказа на части от того, что по нему ещё не оплачено; заказа без суммы или без ответа облака не делит.</summary>
+    public async Task<bool> OpenAsync(OrderSummary order, int parts, EqualSplitTexts t)
     {
-        if (order.TotalAmount <= 0) return Task.FromResult(false);
+        if (order.TotalAmount <= 0) return false;
         _order = order;
-        _paidMinor = 0;
+        if (await PaidMinorAsync() is not { } paid)
+        {
+            _session.ShowFlash(t.Offline);
+            return false;
+        }
+        _paidMinor = paid;
         var currency = _session.CurrentLocation is { Currency.Length: > 0 } l ? l.Currency : "RUB";
         State.Value = Quote(parts, 1, new EqualSplitUi { Currency = currency, CanCard = _card.Terminal.Value is not null });
-        return Task.FromResult(true);
+        return true;
+    }
+
+    /// <summary>Сколько по заказу уже оплачено (копейки), как это знает облако; null — облако не ответило.</summary>
+    private async Task<long?> PaidMinorAsync()
+    {
+        try
+        {
+            return await _session.Controller.LoadOrderForGateAsync(_order!.OrderId, _session.Life) is { } canon
+                ? (long)Math.Round(((double?)canon["paidAmount"] ?? 0) * 100, MidpointRounding.AwayFromZero)
+                : null;
+        }
+        catch (HttpRequestException)
+        {
+            return null;
+        }
     }
 
     private EqualSplitUi Quote(int parts, int index, EqualSplitUi ui)
@@ -62,12 +82,19 @@ public sealed class PosEqualSplitPay
         State.Value = Quote(parts, ui.Share.Index, ui);
     }
 
-    /// <summary>Доля посчитана от того, что уже оплачено; false — считать нечего.</summary>
-    public Task<bool> EnsureQuotedAsync(EqualSplitTexts t)
+    /// <summary>Доля пересчитана от того, что облако знает оплаченным (могли заплатить и мимо листа); false — не посчитана.</summary>
+    public async Task<bool> EnsureQuotedAsync(EqualSplitTexts t)
     {
-        if (State.Value is not { } ui) return Task.FromResult(false);
+        if (State.Value is not { } ui) return false;
+        State.Value = ui with { PartsBusy = true };
+        if (await PaidMinorAsync() is not { } paid)
+        {
+            State.Value = ui with { PartsBusy = false, Error = t.Offline };
+            return false;
+        }
+        _paidMinor = paid;
         State.Value = Quote(ui.Parts, ui.Share.Index, ui);
-        return Task.FromResult(State.Value?.Fixed is not null);
+        return State.Value?.Fixed is not null;
     }
 
     /// <summary>Оплата текущей доли: "cash" — наличными, "card" — картой через терминал. Отказ оставляет долю с ошибкой.</summary>
