@@ -50,7 +50,6 @@ public static class CloudServer
         feed.Map(app, accounts);
         rpc.Map(app, accounts);
         OrderRoutes.Map(app, buckets, accounts, feed);
-        OrderMoveRoutes.Map(app, buckets, accounts, feed);
         PaymentRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
         KitchenPauseRoutes.Map(app, accounts, rpc, feed);
@@ -60,6 +59,10 @@ public static class CloudServer
         TaskRoutes.Map(app, buckets, accounts, rpc);
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
         ReceiptSendRoutes.Map(app, accounts, rpc);
+        OrderMoveRoutes.Map(app, buckets, accounts, feed);
+        PaymentAdjustRoutes.Map(app, buckets, accounts, feed);
+        LayawayRoutes.Map(app, buckets, accounts, feed);
+        PayLinkRoutes.Map(app, buckets, accounts, feed);
         StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
         DiagRoutes.Map(app, accounts, rpc);
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);

@@ -68,7 +68,7 @@ partial class OrderTakingView
 
     /// <summary>Resumes a specific saved debt.</summary>
     internal void ResumePaymentAdjust(PaymentAdjustDebt debt)
-        => _ = RunPaymentAdjustAsync(debt.LocationId, debt.ReceiptId, debt.OrderNumber, debt.ToAttempt(), debt.Approval, debt);
+        => _ = ResumePaymentAdjustAsync(debt, debt.ToAttempt(), debt.LocationId, debt.OrderNumber, debt.ReceiptId, debt.Approval);
 
     /// <summary>The order reader; null ⇒ the default source.</summary>
     internal Func<string, CancellationToken, Task<JsonObject?>>? AdjustOrderSource { get; set; }
@@ -288,7 +288,7 @@ partial class OrderTakingView
         string orderNo = $"#{receipt.Number.ToString(CultureInfo.InvariantCulture)} · {t.MethodLabel(from)} → {t.MethodLabel(to)} · {Ux.Price(AdjustInput(null).Amount, money)}";
         if (ok.NeedsPin)
         {
-            approval = (await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.PaymentAdjust, t.Title + ": " + orderNo)).ToTaking();
+            approval = TakingApprovals.ToTaking(await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.PaymentAdjust, t.Title + ": " + orderNo));
             if (approval is null) return;
             // After a PIN the approver carries the adjust role, so the verdict is recomputed with
             // it.
@@ -346,11 +346,11 @@ partial class OrderTakingView
                 return;
             }
         }
-        await RunPaymentAdjustAsync(loc.Id, receipt.Id, receipt.OrderNumber, attempt, approval, debt);
+        await ResumePaymentAdjustAsync(debt, attempt, loc.Id, receipt.OrderNumber, receipt.Id, approval);
     }
 
     private string AdjustServiceLineName()
-        => Ctl.Texts.FiscalServiceLine;
+        => AdjustTexts.ServiceLine;
 
     private Avalonia.Controls.Control? AdjustRefusalBanner(string code, PosPaymentAdjustSettings s, AdjustKktProbe? probe)
     {
