@@ -16,6 +16,9 @@ public sealed partial class PosSession
     private PosStationApi? _stationApi;
     private PosStationHub? _companions;
 
+    /// <summary>Вид этого устройства: по экрану окна кассы и сенсору (выбор на кассе прежде найденного).</summary>
+    public PosFormFactor FormFactor => PosDeviceClass.Detect(Prefs.TouchScreen);
+
     /// <summary>Станция этой кассы в облаке.</summary>
     public PosStationApi StationApi => _stationApi ??= new PosStationApi(StaffApi, DeviceId);
 
