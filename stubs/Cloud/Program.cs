@@ -70,6 +70,7 @@ public static class CloudServer
         SchoolPosRoutes.Map(app, accounts, rpc);
         HotelRoutes.Map(app, accounts, rpc);
         MembershipRoutes.Map(app, accounts, rpc);
+        AdScreenRoutes.Map(app, buckets, accounts, rpc);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
