@@ -7,7 +7,7 @@ using Garvora.Pos.Money;
 
 namespace Garvora.Pos.App.Session;
 
-/// <summary>Сессия кассы: экран покупателя, отчёт об обновлении в записи кассы, безопасный вид.</summary>
+/// <summary>Сессия кассы: экран покупателя, отчёт об обновлении в записи кассы.</summary>
 public sealed partial class PosSession
 {
     private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
@@ -72,21 +72,6 @@ public sealed partial class PosSession
                 Log.Warn("update", "отчёт об обновлении в запись кассы", e);
             }
         });
-    }
-
-    /// <summary>Касса запущена в безопасном виде (--safe-view).</summary>
-    public static bool SafeViewAtLaunch { get; set; }
-
-    /// <summary>Безопасный вид: настройки вида точки не применяются.</summary>
-    public bool SafeView { get; private set; } = SafeViewAtLaunch;
-
-    public event Action<bool>? SafeViewChanged;
-
-    public void SetSafeView(bool on)
-    {
-        if (SafeView == on) return;
-        SafeView = on;
-        SafeViewChanged?.Invoke(on);
     }
 
     /// <summary>Диагональ экрана по монитору (EDID, а как ответит xrandr — по нему); null — неизвестна.</summary>
