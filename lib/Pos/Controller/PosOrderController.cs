@@ -41,31 +41,35 @@ public sealed partial class PosOrderController
     /// Начинает новый чек в точке (или в точке смены, когда id не дан). Меню точки грузится заново, если точка другая.
     /// Без точки чек не начинается.
     /// </summary>
-    public void StartNewOrder(string? tableCode, string? locationId, string? orderType = null)
+    public void StartNewOrder(TableCode? table = null, string? location = null, string? orderType = null)
     {
-        var id = locationId ?? _services.HomeLocationId();
+        var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
             Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
-        var location = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
+        var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
         Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
-            Location = location,
-            Currency = location.Currency,
+            Location = info,
+            Currency = info.Currency,
             Categories = sameMenu ? Taking.Value.Categories : [],
+            CategoryNodes = sameMenu ? Taking.Value.CategoryNodes : [],
             Loading = !sameMenu,
             OrderType = orderType ?? "dine-in",
+            Table = table,
         });
-        _tableCode = tableCode;
-        if (!sameMenu) MenuLoad = LoadMenuAsync(id);
+        if (!sameMenu)
+        {
+            // Меню прежней точки не отвечает за товары новой.
+            _menu = null;
+            MenuLoad = LoadMenuAsync(id);
+        }
     }
-
-    private string? _tableCode;
 
     private async Task LoadMenuAsync(string locationId)
     {
@@ -75,13 +79,55 @@ public sealed partial class PosOrderController
             var menu = await _services.Menu.LoadAsync(locationId, CancellationToken.None);
             if (rev != _menuRev) return;
             _menu = menu;
-            Set(t => t with { Categories = menu.Categories, Loading = false, MenuLoadFailed = false });
+            var parents = menu.Categories.Select(c => c.ParentId).OfType<string>().ToHashSet(StringComparer.Ordinal);
+            Set(t => t with
+            {
+                Categories = menu.Categories.Where(c => c.Items.Count > 0 || !parents.Contains(c.Id)).ToList(),
+                CategoryNodes = menu.Categories.Where(c => c.Items.Count == 0 && parents.Contains(c.Id)).ToList(),
+                Loading = false,
+                MenuLoadFailed = false,
+            });
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
             if (rev != _menuRev) return;
             _options.OnError?.Invoke(e, "меню точки " + locationId);
             Set(t => t with { Loading = false, MenuLoadFailed = true });
+        }
+    }
+
+    /// <summary>
+    /// Открывает сохранённый заказ для дополнения: его строки (из облака) становятся отправленными, новые строки
+    /// пойдут к нему. Меню точки заказа грузится, если оно другое.
+    /// </summary>
+    public void StartAddItems(OrderSummary order, JsonObject? patchPreorder = null)
+    {
+        StartNewOrder(location: order.LocationId, orderType: order.OrderType);
+        Set(t => t with
+        {
+            TargetOrder = order,
+            DraftMode = true,
+            Guests = order.Guests,
+            SentGuests = order.Guests,
+            Loading = true,
+        });
+        _ = LoadSentLinesAsync(order);
+    }
+
+    private async Task LoadSentLinesAsync(OrderSummary order)
+    {
+        try
+        {
+            var lines = await _services.Orders.LinesAsync(order, CancellationToken.None);
+            if (Taking.Value.TargetOrder?.OrderId != order.OrderId) return;
+            await MenuLoad;
+            Set(t => t with { SentLines = lines, Loading = false });
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _options.OnError?.Invoke(e, "строки заказа " + order.OrderId);
+            if (Taking.Value.TargetOrder?.OrderId == order.OrderId)
+                Set(t => t with { Loading = false, Error = Texts.SubmitFailed(t.Locale) });
         }
     }
 
@@ -130,6 +176,12 @@ public sealed partial class PosOrderController
     /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
+        if (AskWeight(item)) return;
+        if (item.ComboSlots.Count > 0 && ComboAddRequested is { } combo)
+        {
+            combo(item);
+            return;
+        }
         var sticky = StickyVariantsOf(item);
         var onlyVariants = item.Addons.Count == 0 && item.Modifiers.All(g => g.Options.Count == 0);
         if (onlyVariants && sticky.Count == item.VariantGroups.Count)
@@ -186,7 +238,7 @@ public sealed partial class PosOrderController
             {
                 if (g.Options.FirstOrDefault(o => o.Id == id) is not { } o) continue;
                 var prefix = prefixes.GetValueOrDefault(ModifierGroups.Key(g.Id, id));
-                optionNames.Add(prefix is null ? o.Name : prefix + " " + o.Name);
+                optionNames.Add(Catalog.ModifierPrefixWords.Label(o.Name, prefix, Taking.Value.Locale));
             }
         }
         if (sku?.Label is { } label) variantNames.Insert(0, label);
@@ -230,17 +282,27 @@ public sealed partial class PosOrderController
         t with { Lines = t.Lines.Select(l => l.LineId == lineId ? change(l) : l).OfType<TicketLine>().ToList() });
 
     /// <summary>Меняет количество новой строки; ноль и меньше убирают её. Весовая строка так не меняется.</summary>
-    public void ChangeLineQty(string lineId, int delta) => EditLine(lineId, l =>
-        l.SoldByWeight || l.IsCompanion ? l : l.Quantity + delta <= 0 ? null : l with { Quantity = l.Quantity + delta });
+    public void ChangeLineQty(string lineId, int delta)
+    {
+        if (Taking.Value.Lines.FirstOrDefault(l => l.LineId == lineId) is not { SoldByWeight: false, IsCompanion: false } line) return;
+        var qty = line.Quantity + delta;
+        // Спутники комбо идут за своей строкой.
+        Set(t => t with
+        {
+            Lines = t.Lines.Where(l => qty > 0 || (l.LineId != lineId && !IsCompanionOf(l, lineId)))
+                .Select(l => l.LineId == lineId || IsCompanionOf(l, lineId) ? l with { Quantity = qty } : l).ToList(),
+        });
+    }
 
-    public void RemoveLine(string lineId) => EditLine(lineId, _ => null);
+    public void RemoveLine(string lineId) =>
+        Set(t => t with { Lines = t.Lines.Where(l => l.LineId != lineId && !IsCompanionOf(l, lineId)).ToList() });
 
     /// <summary>Возвращает убранную строку на её место (отмена удаления).</summary>
     public void RestoreLine(TicketLine line, int index) => Set(t =>
     {
         if (t.Lines.Any(l => l.LineId == line.LineId)) return t;
         var lines = t.Lines.ToList();
-        lines.Insert(Math.Clamp(index, 0, lines.Count), line);
+        lines.InsertRange(Math.Clamp(index, 0, lines.Count), [line, .. Companions(line)]);
         return t with { Lines = lines };
     });
 
@@ -274,7 +336,30 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
+    public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
+
     public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
+
+    /// <summary>Аллергия гостя (null — снять). У сохранённого заказа она уходит в облако сразу.</summary>
+    public async Task SetGuestAllergyAsync(GuestAllergy? value, CancellationToken ct)
+    {
+        value = GuestAllergies.Normalize(value);
+        Set(t => t with { GuestAllergy = value });
+        if (Taking.Value.TargetOrder is { } order)
+        {
+            var ok = await KitchenCommandAsync(order.LocationId, order.OrderId, new JsonObject
+            {
+                ["action"] = "allergy",
+                ["guestAllergy"] = value is null ? null : new JsonObject
+                {
+                    ["codes"] = new JsonArray(value.Codes.Select(c => (JsonNode)JsonValue.Create(c)).ToArray()),
+                    ["note"] = value.Note,
+                },
+            }, ct) is null;
+            if (ok) Set(t => t with { SentGuestAllergy = value });
+        }
+    }
 
     public void SetOrderNotes(string? notes) => Set(t => t with { OrderNotes = notes });
 
@@ -287,7 +372,7 @@ public sealed partial class PosOrderController
     /// <summary>Сбрасывает новые строки и всё, что задано в чеке; точка и меню остаются.</summary>
     public void DiscardTicket()
     {
-        if (Taking.Value.Location?.Id is { } id) StartNewOrder(null, id);
+        if (Taking.Value.Location?.Id is { } id) StartNewOrder(location: id);
     }
 
     // ---------- скидка на чек ---------------------------------------------
@@ -339,7 +424,7 @@ public sealed partial class PosOrderController
             OrderId = t.TargetOrder?.OrderId,
             LocationId = t.Location.Id,
             OrderType = t.OrderType,
-            TableCode = _tableCode,
+            TableCode = t.Table?.Id,
             TabName = t.TabName,
             Guests = t.Guests,
             Notes = t.OrderNotes,
@@ -380,7 +465,7 @@ public sealed partial class PosOrderController
         }
         if (!keepOpen)
         {
-            StartNewOrder(null, t.Location.Id);
+            StartNewOrder(location: t.Location.Id);
             return saved;
         }
         var sentStatus = sendKitchen ? "new" : null;

@@ -2,11 +2,14 @@ using Garvora.Auth;
 using Garvora.CloudStub;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.OrderKitchen;
+using Garvora.Pos.OrderLifecycle;
+using Garvora.Pos.Scale;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -68,6 +71,12 @@ public sealed class OrderTakingTests : IAsyncLifetime
     public async Task ItemWithVariantAndTwoModifiersAddsLineAtItsPrice()
     {
         var (ctl, _) = await TillAsync("till-1");
+        // Browse: the coffee category holds two items; a search finds the latte by a part of its name.
+        var coffee = TakingScreen.Compute(ctl.Taking.Value, PosCategoryNavMode.Strip, "cat-coffee", false, "", null);
+        Assert.Equal(["it-espresso", "it-latte"], coffee.Shown.Single().Items.Select(i => i.Id));
+        var search = TakingScreen.Compute(ctl.Taking.Value, PosCategoryNavMode.Strip, "", false, "лат",
+            TakingScreen.SearchIndex(ctl.Taking.Value, true));
+        Assert.Equal("it-latte", search.Shown.SelectMany(c => c.Items).Single().Id);
         AddLatte(ctl);
         var line = Assert.Single(ctl.Taking.Value.Lines);
         Assert.Equal(370, line.ItemPrice);
@@ -81,6 +90,41 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         Assert.Equal(2, ctl.Taking.Value.Lines[1].Quantity);
         Assert.Equal(1040, ctl.Taking.Value.Subtotal);
+
+        // Candy by weight: the tap asks the weigh screen, 0.25 kg at 900/kg adds 225.
+        using var screen = ctl.AttachWeighScreen();
+        PosWeighRequest? asked = null;
+        ctl.WeighRequested += r => asked = r;
+        ctl.OpenItemOptions(ctl.MenuItem("it-candy")!);
+        ctl.ConfirmWeigh(asked!, 0.25);
+        Assert.Equal(225, ctl.Taking.Value.Lines[2].LineTotal);
+        Assert.Equal(1265, ctl.Taking.Value.Subtotal);
+
+        // Scans: the espresso's barcode adds to its line; an unknown code comes back to be bound.
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        Assert.True((await host.HandleScanAsync("4600000000011", default)).Added);
+        Assert.Equal(3, ctl.Taking.Value.Lines[1].Quantity);
+        Assert.Equal("123", (await host.HandleScanAsync("123", default)).NotFoundCode);
+    }
+
+    [Fact]
+    public async Task ComboIsPricedByItsChoicesAndTicketLinesAreOfferedAsCombo()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var lunch = ctl.MenuItem("it-lunch")!;
+        ctl.AddComboLine(lunch, new Dictionary<string, string> { ["main"] = "it-soup", ["drink"] = "it-latte" });
+        Assert.Equal([490d, 0, 0], ctl.Taking.Value.Lines.Select(l => l.LineTotal));
+        ctl.RemoveLine(ctl.Taking.Value.Lines[0].LineId);
+        Assert.Empty(ctl.Taking.Value.Lines);
+
+        // Soup 320 + espresso 150 cost 470 apart, 450 as the lunch: the ticket offers the combo.
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var offer = PosComboSuggest.ForTicket(ctl.Taking.Value)!;
+        Assert.Equal(20, offer.Savings);
+        ctl.ApplyComboSuggestion(offer.Signature);
+        Assert.Equal(450, ctl.Taking.Value.Subtotal);
+        Assert.Null(PosComboSuggest.ForTicket(ctl.Taking.Value));
     }
 
     [Fact]
@@ -132,6 +176,20 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(2, bills[0].Guests);
         Assert.Equal(["it-latte"], bills[0].ItemIds);
         Assert.Equal(SubmitResult.None, await other.SubmitTicketAsync(default));
+
+        // The other till adds a croissant to order 1: the stand-in keeps it as order 1 with both lines.
+        new TakingHost(other, () => false, () => [], loc => loc, null).OpenOrder(bills[0]);
+        await WaitAsync(() => other.Taking.Value.SentLines.Count == 1);
+        other.OpenItemOptions(other.MenuItem("it-croissant")!);
+        Assert.Equal(first.OrderId, (await other.SubmitTicketAsync(default)).OrderId);
+        var (third, _) = await TillAsync("till-3");
+        Assert.Equal(920, third.OpenBills("loc-1")[0].TotalAmount);
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
     }
 
     [Fact]
@@ -156,5 +214,33 @@ public sealed class OrderTakingTests : IAsyncLifetime
             "orders", "loc-1", save.Bill!.OrderId + ".json")))!;
         Assert.Equal([false, false], stored["lines"]!.AsArray().Select(l => (bool)l!["held"]!));
         Assert.Equal("Без лука", (string?)(await ctl.KitchenMsgsAsync(default)).Single().Text);
+    }
+
+    [Fact]
+    public async Task CashierVoidOfSentLineNeedsReasonAndManagerPin()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        string? asked = null;
+        var gate = new TakingVoidGate(detail => { asked = detail; return Task.FromResult<ReceiptApproval?>(null); });
+        ctl.VoidGate = gate.GateAsync;
+        ctl.VoidPermissions = () => TakingApprovals.ToTaking(PosPermissions.Of("cashier", PosPermissions.Parse(null)));
+        gate.Ask.Changed += ask => { if (ask is not null) gate.Answer(TakingVoidGate.Compose(ask.Policy, "Гость отказался", VoidDisposition.Waste)); };
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        var bill = (await host.SaveBillAsync(default)).Bill!;
+        var line = ctl.Taking.Value.SentLines.Single().LineId;
+
+        // The manager's PIN is refused: nothing is cancelled.
+        Assert.Equal(LifecycleOutcome.Rejected, (await ctl.TransitionLineAsync(line, "cancelled")).Outcome);
+        Assert.Contains("Суп дня", asked);
+
+        gate = new TakingVoidGate(_ => Task.FromResult<ReceiptApproval?>(new ReceiptApproval { BySub = "st-1", ByName = "Анна Смирнова" }));
+        ctl.VoidGate = gate.GateAsync;
+        gate.Ask.Changed += ask => { if (ask is not null) gate.Answer(TakingVoidGate.Compose(ask.Policy, "Гость отказался", VoidDisposition.Waste)); };
+        Assert.Equal(LifecycleOutcome.Synced, (await ctl.TransitionLineAsync(line, "cancelled")).Outcome);
+        Assert.Equal(0, ctl.Taking.Value.Subtotal);
+
+        var (other, _) = await TillAsync("till-2");
+        Assert.Equal(0, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
     }
 }
