@@ -10,4 +10,6 @@ public enum PosComboBlock
     Missing,
     Unavailable,
     RuAlcohol,
+    /// <summary>Товар с обязательной маркировкой: в комбо без скана кода не продаётся.</summary>
+    RuMarking,
 }
