@@ -125,10 +125,10 @@ public sealed partial class OrderTakingView
         // list only a caption is shown and the code stays null.
         void sync()
         {
-            var text = code == null ? "" : t.Reason(code);
+            var text = code == null ? "" : t.ReasonLabel(code);
             holder.Content = s.Reasons.Length == 0
                 ? (Control)Ux.Caption(t.ReasonNoList)
-                : Ux.SegmentedToggle(prefix + "-reason", text, s.Reasons.Select(r => (r, t.Reason(r))),
+                : Ux.SegmentedToggle(prefix + "-reason", text, s.Reasons.Select(r => (r, t.ReasonLabel(r))),
                     () => code, v => { code = v; sync(); changed(); }, BvNv.Label);
         }
         var input = Ux.Input(Ux.Id(prefix + "-reason-text"), t.ReasonText, "", false, false, 200);
