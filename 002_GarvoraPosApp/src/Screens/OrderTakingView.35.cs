@@ -81,7 +81,7 @@ public sealed partial class OrderTakingView : UserControl
         string kind = "staff";
         // The signed-in operator takes precedence over the session's own user when finding "me".
         string? meSub = Session.Operator.Value.Operator?.Sub ?? Session.Me.Value?.Sub;
-        EmployeeEntry? me = staff.FirstOrDefault(e => e.Id == meSub);
+        EmployeeEntry? me = staff.FirstOrDefault(e => e.Sub == meSub);
         string? meName = PosStaffMeal.MeName(Session.Operator.Value.Operator?.Name, me?.Name ?? Session.Me.Value?.Name);
         string? pickedSub = null;
         string? pickedName = null;
@@ -98,6 +98,15 @@ public sealed partial class OrderTakingView : UserControl
         ContentControl staffListHost = new() { IsTabStop = false, Focusable = false };
         StackPanel? staffBlock = null;
         GarvoraDialog? dlg = null;
+        StaffMealChoice choice = new()
+        {
+            meSub = meSub, staff = staff, meName = meName, day = day, kind = kind, policy = policy, subtotal = subtotal,
+            note = note, kindHost = kindHost, t = t, meHost = meHost, search = search, staffListHost = staffListHost,
+            staffHost = staffHost, cur = cur, manager = manager, usageHost = usageHost, errorHost = errorHost, view = this,
+        };
+        void Section() => choice.Fill();
+        void RenderStaffList() => choice.Fill();
+        StaffMealDraft CurrentDraft() => choice.Draft();
 
         search.TextChanged += (_, _) => RenderStaffList();
         note.TextChanged += (_, _) => Section();
@@ -117,13 +126,13 @@ public sealed partial class OrderTakingView : UserControl
             Ux.Group("pos-staff-meal-menu-value", menuValue, null),
             usageHost,
             errorHost,
-            TodayBlock(t, day, cur, nameOf: sub => staff.FirstOrDefault(e => e.Id == sub)?.Name));
+            TodayBlock(t, day, cur, nameOf: sub => staff.FirstOrDefault(e => e.Sub == sub)?.Name));
         // Норму задаёт управляющий: без права касса не показывает редактор
         if (manager && Ctl.CanSaveStaffMealPolicy)
         {
             // The editor reads and writes the same local policy, so a norm saved here replaces it
             // for the rest of this dialog.
-            body.Children.Add(NormEditor(t, loc.Id, () => policy!, p => policy = p));
+            body.Children.Add(NormEditor(t, loc.Id, choice.CurrentPolicy, choice.SetPolicy));
         }
         body.Children.Add(normOnSite);
         Section();
@@ -143,6 +152,7 @@ public sealed partial class OrderTakingView : UserControl
                 PrimaryTestId = Ux.Id("pos-staff-meal-confirm"),
                 SecondaryTestId = Ux.Id("pos-staff-meal-cancel")
             };
+            choice.dlg = dlg;
             bool ok = await GarvoraDialogs.ShowAsync(this, dlg.TestId("pos-staff-meal-modal"));
             // Detaching the content lets the same ScrollViewer be parented by the next dialog
             // instance, since an Avalonia control can have only one parent.
@@ -154,7 +164,7 @@ public sealed partial class OrderTakingView : UserControl
             if (PosStaffMeal.Problem(CurrentDraft()) != StaffMealProblem.None)
             {
                 // From now on the sections show validation errors, not only after edits.
-                showErrors = true;
+                choice.showErrors = true;
                 Section();
                 continue;
             }
@@ -164,7 +174,7 @@ public sealed partial class OrderTakingView : UserControl
         // This snapshot feeds both the approval detail and the close, so they describe the same
         // meal.
         StaffMealDraft draft = CurrentDraft();
-        string reasonLabel = kind == "guest" ? t.ReasonGuest : t.ReasonStaff;
+        string reasonLabel = choice.kind == "guest" ? t.ReasonGuest : t.ReasonStaff;
 
         Garvora.Orders.Taking.ReceiptApproval? granted = null;
         if (PosStaffMeal.NeedsApproval(draft, manager, perm))

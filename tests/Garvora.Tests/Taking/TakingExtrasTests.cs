@@ -1,3 +1,4 @@
+using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FreePrice;
 using Xunit;
 
@@ -30,5 +31,26 @@ public sealed class TakingExtrasTests
         Assert.Equal("down", down.Direction);
         Assert.Equal(25, down.Percent, 3);
         Assert.Equal("line.sent", PosFreePrice.DecideLinePrice(s, cashier, line with { Sent = true }, 150, false, null).Refusal);
+    }
+
+    [Fact]
+    public void StaffMealOverTheDaysAllowanceNeedsManagerAndNote()
+    {
+        var policy = new StaffMealPolicy(2, 600);
+        var now = DateTimeOffset.Now;
+        IReadOnlyList<StaffMealEntry> day =
+        [
+            new("staff", "anna", 250, now), new("staff", "boris", 400, now), new("guest", null, 900, now),
+        ];
+        var anna = PosStaffMeal.Usage(day, "anna");
+        Assert.Empty(PosStaffMeal.Breaches(policy, anna, 300));
+        Assert.Equal(["amount"], PosStaffMeal.Breaches(policy, anna, 400));
+        Assert.Equal(["count", "amount"], PosStaffMeal.Breaches(policy, PosStaffMeal.Usage([.. day, new("staff", "anna", 10, now)], "anna"), 400));
+
+        var over = new StaffMealDraft("staff", "anna", "Анна", null, true);
+        Assert.Equal(StaffMealProblem.NoteRequired, PosStaffMeal.Problem(over));
+        Assert.True(PosStaffMeal.NeedsApproval(over with { Note = "смена 12 ч" }, false, null));
+        Assert.False(PosStaffMeal.NeedsApproval(over, true, null));
+        Assert.Equal(StaffMealProblem.NoStaff, PosStaffMeal.Problem(new StaffMealDraft("staff", null, null, "x", false)));
     }
 }
