@@ -68,6 +68,7 @@ public static class CloudServer
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         ApprovalRoutes.Map(app, accounts, rpc);
         CompanionRoutes.Map(app, accounts, rpc, seedJson);
+        CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

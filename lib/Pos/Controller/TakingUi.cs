@@ -11,7 +11,7 @@ namespace Garvora.Pos.Controller;
 /// Суммы считаются из строк: <see cref="Subtotal"/> — все строки после их скидок, <see cref="Total"/> — после скидки
 /// на чек, с сервисным сбором и доставкой (чаевые <see cref="TicketTip"/> добавляет оплата).
 /// </summary>
-public sealed record TakingUi
+public sealed partial record TakingUi
 {
     /// <summary>Идёт заказ: есть точка и начат чек.</summary>
     public bool Active { get; init; }
@@ -84,7 +84,7 @@ public sealed record TakingUi
     /// <summary>От чего считается скидка на чек.</summary>
     public double CheckDiscountBase => Subtotal;
     public double ManualDiscountAmount => ManualDiscount is null ? 0 : PosCheckDiscount.AmountOf(ManualDiscount, CheckDiscountBase);
-    public double CheckDiscountAmount => ManualDiscountAmount;
+    public double CheckDiscountAmount => ManualDiscountAmount + CouponOrderAmount;
     public double Total => Math.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount,
         2, MidpointRounding.AwayFromZero);
 }

@@ -1,0 +1,76 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Core.Staff;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Money;
+using Garvora.Pos.Taking;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>Coupons against the cloud stand-in (its seed coupons) on a free loopback port.</summary>
+public sealed class CouponTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-coupon-").FullName;
+    private WebApplication _cloud = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    private async Task<PosOrderController> TillAsync(string name)
+    {
+        var dir = Path.Combine(_dir, name);
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = new OrdersApi(auth.Sessions, auth.Http),
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            Post = MoneyApi.Of(api),
+            StationId = name,
+        }, new PosControllerOptions());
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.MenuLoad;
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        return ctl;
+    }
+
+    [Fact]
+    public async Task CouponTakesItsDiscountOnceAndASingleUseCodeOnlyOnOneTicket()
+    {
+        var ctl = await TillAsync("till-1");
+        var subtotal = ctl.Taking.Value.Subtotal;
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync(" welcome10 "));
+        Assert.Equal(Math.Round(subtotal * 0.1, 2), ctl.Taking.Value.CouponOrderAmount);
+        Assert.Equal(subtotal - ctl.Taking.Value.CouponOrderAmount, ctl.Taking.Value.Total);
+
+        // The same code again leaves the one discount; a second till can't take the single-use code.
+        Assert.Equal("already", Assert.IsType<PosCouponResult.Invalid>(await ctl.ApplyCouponCodeAsync("WELCOME10")).Reason);
+        Assert.Equal(subtotal - ctl.Taking.Value.CouponOrderAmount, ctl.Taking.Value.Total);
+        var other = await TillAsync("till-2");
+        Assert.Equal("used", Assert.IsType<PosCouponResult.Invalid>(await other.ApplyCouponCodeAsync("WELCOME10")).Reason);
+        Assert.Equal("minOrder", Assert.IsType<PosCouponResult.Invalid>(await other.ApplyCouponCodeAsync("MINUS100")).Reason);
+
+        // Removed from the first ticket, the code is free again for the second.
+        Assert.Null(await ctl.RemoveCouponAsync());
+        Assert.Equal(subtotal, ctl.Taking.Value.Total);
+        Assert.IsType<PosCouponResult.Applied>(await other.ApplyCouponCodeAsync("WELCOME10"));
+    }
+}
