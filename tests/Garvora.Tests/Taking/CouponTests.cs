@@ -4,6 +4,7 @@ using Garvora.Core.Staff;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
+using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
