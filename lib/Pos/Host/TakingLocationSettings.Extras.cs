@@ -5,6 +5,9 @@ namespace Garvora.Pos.Host;
 
 public sealed partial class TakingLocationSettings
 {
+    /// <summary>Ключ файла настроек точки в хранилище (тот же, что <see cref="PathOf"/>).</summary>
+    public static string KeyOf(string ownerId, string locationId) => PathOf(ownerId, locationId);
+
     /// <summary>Свободная цена точки: {"freePrice": {"openAmount", "priceOverride", "pinAlways", "maxAmount",
     /// "openAmountName", "reasons": [...], "taxProfile"}}; без раздела — правила по умолчанию.</summary>
     public PosFreePriceSettings FreePriceOf(string? locationId)
