@@ -30,6 +30,12 @@ public sealed record PosCommandContext
         return this with { _facts = facts };
     }
 
+    /// <summary>Новый контекст со счётчиком <paramref name="key"/> (число на значке команды; 0 — без значка).</summary>
+    public PosCommandContext WithCount(string key, int count) => With(key, Math.Max(0, count));
+
+    /// <summary>Счётчик; не задан — 0.</summary>
+    public int Count(string key) => _facts.GetValueOrDefault(key) is int n ? n : 0;
+
     /// <summary>Факт как есть; null — не задан.</summary>
     public object? Fact(string key) => _facts.GetValueOrDefault(key);
 
