@@ -298,7 +298,7 @@ public sealed partial class OrderTakingView : UserControl
                 // The sheet closes first; picking the language already selected changes nothing
                 // else.
                 if (on) return;
-                v.Ctl.GuestLang.Pick(orderId, value);
+                v.Ctl.GuestLang.SetPicked(orderId, value);
                 (v._shell.Checkout as PosCheckout)?.Host.RefreshDisplay();
                 v.RenderTicket();
             }, on ? ButtonKind.Primary : ButtonKind.Normal, true);

@@ -23,6 +23,10 @@ public sealed record LocationInfo
     public string? MerchantId { get; init; }
     /// <summary>Правила точки (часовой пояс для «до конца дня», смен и расписаний).</summary>
     public LocationPointRules? PointRules { get; init; }
+    /// <summary>Язык точки (чеки, экран гостя); null — язык кассы.</summary>
+    public string? Language { get; init; }
+    /// <summary>Другие языки, на которых гостю можно выдать чек и экран.</summary>
+    public IReadOnlyList<string> GuestLanguages { get; init; } = [];
     /// <summary>Предлагаемые чаевые, в процентах.</summary>
     public IReadOnlyList<double>? TipPresets { get; init; }
 }

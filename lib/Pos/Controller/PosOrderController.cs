@@ -336,6 +336,16 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    /// <summary>Язык гостя по заказам.</summary>
+    public PosGuestLangPicks GuestLang { get; } = new();
+
+    /// <summary>Языки гостя точки, кроме её собственного.</summary>
+    public IReadOnlyList<string> GuestLangOptions(LocationInfo? location) =>
+        (location?.GuestLanguages ?? []).Where(l => !string.Equals(l, GuestLangPrimary(location), StringComparison.OrdinalIgnoreCase)).ToList();
+
+    /// <summary>Язык точки; без него — язык кассы.</summary>
+    public string GuestLangPrimary(LocationInfo? location) => location?.Language ?? _options.Locale;
+
     /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
     public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
 
