@@ -428,6 +428,20 @@ public sealed partial class PosOrderController
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
             return null;
+        // В учебном режиме чек не уходит ни на кухню, ни в облако: он засчитывается учебной продажей.
+        if (Service.Training.PosTrainingMode.Current.Active)
+        {
+            var training = Service.Training.PosTrainingMode.Current;
+            training.RecordSale(t.Total);
+            StartNewOrder(location: t.Location.Id);
+            return new OrderSummary
+            {
+                OrderId = "training-" + NewLineId(),
+                LocationId = t.Location.Id,
+                Status = "training",
+                TotalAmount = t.Total,
+            };
+        }
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {
