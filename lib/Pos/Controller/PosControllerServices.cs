@@ -5,7 +5,7 @@ using Garvora.Orders.Hall;
 namespace Garvora.Pos.Controller;
 
 /// <summary>Что контроллер заказа берёт снаружи: заказы точки, меню, кто работает и где.</summary>
-public sealed class PosControllerServices
+public sealed partial class PosControllerServices
 {
     public IOrdersPosHost Orders { get; init; } = null!;
     public IMenuSource Menu { get; init; } = null!;
