@@ -364,7 +364,7 @@ public sealed partial class OrderTakingView
     {
         if (QuickReplacing is not { } n || _ui is not { Active: true, Loading: false }) return null;
         var entries = PosQuickTabs.Items(_ui.View, n, _ui.Categories, Ctl.QuickTileNames);
-        var grid = Layout == PosLayout.Tile;
+        var grid = Layout == PosLayout.Tiles;
         var inner = new A.StackPanel { Margin = new Thickness(12) };
         // In tile layout the tiles wrap inside a WrapPanel nested in the stack. In list layout,
         // rows go straight into the stack.

@@ -28,6 +28,9 @@ public static class PosOrderLifecycle
 {
     public static bool CancelNeedsPin(bool canVoid) => !canVoid;
 
+    /// <summary>Готовые причины отмены.</summary>
+    public static IReadOnlyList<string> CancelReasonChips(PosLifecycleTexts t) => t.ReasonChips;
+
     public static bool IsClosed(string? status) => status is "paid" or "closed" or "completed" or "cancelled" or "rejected";
 
     /// <summary>Причина без лишних пробелов, не короче 3 знаков; иначе null.</summary>
