@@ -1,7 +1,7 @@
 using System.Globalization;
 using Garvora.Core.Models;
 
-namespace Garvora.Pos.Host;
+namespace Garvora.Pos.Taking;
 
 /// <summary>Брошенный счёт: открытый счёт точки старше порога, и сколько часов он открыт.</summary>
 public sealed record PosStaleBill(OrderSummary Order, int Hours);
