@@ -83,6 +83,12 @@ public static class PosQtyMultiplier
     public static int? ParseLine(string? text) =>
         int.TryParse((text ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) && n is >= 1 and <= 999 ? n : null;
 
+    /// <summary>Почему набранное не годится для умножителя (допустимый диапазон); null — годится.</summary>
+    public static string? Refusal(int? typed, PosSaleTexts t) => typed is null ? t.QtyRange : null;
+
+    /// <summary>Почему набранное не годится для строки (допустимый диапазон); null — годится.</summary>
+    public static string? LineRefusal(int? typed, PosSaleTexts t) => typed is null ? t.LineQtyRange : null;
+
     /// <summary>Разница до нового количества строки (дробное количество округляется).</summary>
     public static int LineDelta(double quantity, int value) => value - (int)Math.Round(quantity);
 }
