@@ -23,6 +23,16 @@ public sealed record PosTicketWebTexts
     public string GuestModalConfirm { get; init; } = "";
     public string GuestLangTitle { get; init; } = "";
     public string GuestLangLocationOnly { get; init; } = "";
+    public string GuestsNone { get; init; } = "";
+    /// <summary>«Заказ №{n}».</summary>
+    public string OrderNumber { get; init; } = "";
+    public string Notes { get; init; } = "";
+    public string Coupon { get; init; } = "";
+    public string StatusNew { get; init; } = "";
+    public string StatusCooking { get; init; } = "";
+    public string StatusReady { get; init; } = "";
+    public string StatusServed { get; init; } = "";
+    public string StatusCancelled { get; init; } = "";
 
     /// <summary>Название языка на нём самом с большой буквы («English», «Deutsch»); неизвестный код — как есть.</summary>
     public static string LangName(string code)
@@ -51,6 +61,8 @@ public sealed record PosTicketWebTexts
         PickTable = "Выбрать стол", Precheck = "Пречек", DetailsShow = "Подробнее", DetailsHide = "Скрыть подробности",
         CompositionShow = "Показать состав", CompositionHide = "Скрыть состав", GuestModalTitle = "Гостей за столом",
         GuestModalConfirm = "Готово", GuestLangTitle = "Язык гостя", GuestLangLocationOnly = "Язык точки",
+        GuestsNone = "гости", OrderNumber = "Заказ №{n}", Notes = "Заметка", Coupon = "Купон", StatusNew = "на кухне",
+        StatusCooking = "готовится", StatusReady = "готово", StatusServed = "подано", StatusCancelled = "отменено",
     };
 
     private static readonly PosTicketWebTexts En = new()
@@ -60,5 +72,7 @@ public sealed record PosTicketWebTexts
         PickTable = "Pick a table", Precheck = "Pre-check", DetailsShow = "Details", DetailsHide = "Hide details",
         CompositionShow = "Show contents", CompositionHide = "Hide contents", GuestModalTitle = "Guests at the table",
         GuestModalConfirm = "Done", GuestLangTitle = "Guest language", GuestLangLocationOnly = "Location language",
+        GuestsNone = "guests", OrderNumber = "Order #{n}", Notes = "Note", Coupon = "Coupon", StatusNew = "at the kitchen",
+        StatusCooking = "cooking", StatusReady = "ready", StatusServed = "served", StatusCancelled = "cancelled",
     };
 }
