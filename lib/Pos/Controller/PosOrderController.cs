@@ -336,6 +336,16 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    /// <summary>Язык гостя по заказам.</summary>
+    public PosGuestLangPicks GuestLang { get; } = new();
+
+    /// <summary>Языки гостя точки, кроме её собственного.</summary>
+    public IReadOnlyList<string> GuestLangOptions(LocationInfo? location) =>
+        (location?.GuestLanguages ?? []).Where(l => !string.Equals(l, GuestLangPrimary(location), StringComparison.OrdinalIgnoreCase)).ToList();
+
+    /// <summary>Язык точки; без него — язык кассы.</summary>
+    public string GuestLangPrimary(LocationInfo? location) => location?.Language ?? _options.Locale;
+
     /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
     public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
 
@@ -418,6 +428,20 @@ public sealed partial class PosOrderController
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
             return null;
+        // В учебном режиме чек не уходит ни на кухню, ни в облако: он засчитывается учебной продажей.
+        if (Service.Training.PosTrainingMode.Current.Active)
+        {
+            var training = Service.Training.PosTrainingMode.Current;
+            training.RecordSale(t.Total);
+            StartNewOrder(location: t.Location.Id);
+            return new OrderSummary
+            {
+                OrderId = "training-" + NewLineId(),
+                LocationId = t.Location.Id,
+                Status = "training",
+                TotalAmount = t.Total,
+            };
+        }
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {
