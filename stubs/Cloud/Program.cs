@@ -69,6 +69,7 @@ public static class CloudServer
         ApprovalRoutes.Map(app, accounts, rpc);
         CompanionRoutes.Map(app, accounts, rpc, seedJson);
         CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
+        ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

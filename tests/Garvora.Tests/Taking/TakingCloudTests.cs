@@ -5,6 +5,7 @@ using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
+using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
@@ -31,7 +32,10 @@ public sealed class TakingCloudTests : IAsyncLifetime
         Directory.Delete(_dir, true);
     }
 
-    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name)
+    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name) =>
+        await TillAsync(name, null);
+
+    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name, Action<StaffApi>? api)
     {
         var dir = Path.Combine(_dir, name);
         var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
@@ -39,14 +43,15 @@ public sealed class TakingCloudTests : IAsyncLifetime
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
-        var api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var staffApi = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        api?.Invoke(staffApi);
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices
         {
             Orders = orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
-            Post = MoneyApi.Of(api),
+            Post = MoneyApi.Of(staffApi),
             StationId = name,
         }, new PosControllerOptions());
         ctl.StartNewOrder(null, "loc-1");
@@ -101,5 +106,22 @@ public sealed class TakingCloudTests : IAsyncLifetime
         var number = PosOrderReady.DisplayNumber(ready.OrderNumber)!;
         Assert.Equal(("loc-1", number), PosOrderReady.ParseCommand(PosOrderReady.CallFrame("loc-1", "00" + number)));
         Assert.Null(PosOrderReady.CallFrame("loc-1", "12a"));
+    }
+
+    [Fact]
+    public async Task ManagerCallReachesManagersOnceAMinute()
+    {
+        ManagerAssistClient? first = null, second = null;
+        ManagerAssistClient Client(StaffApi a) => new(new AssistPorts(a.GetAsync, a.PostAsync), () => true);
+        await TillAsync("till-1", a => first = Client(a));
+        await TillAsync("till-2", a => second = Client(a));
+
+        var sent = await first!.CallAsync("loc-1", "Кафе", "Кассир", "Нужна помощь", default);
+        Assert.Equal(AssistOutcomeKind.Sent, sent.Kind);
+        Assert.True(sent.Called > 0);
+        Assert.True(first.CoolingDown);
+        Assert.Equal(AssistOutcomeKind.Cooldown, (await first.CallAsync("loc-1", null, null, "x", default)).Kind);
+        // Another till of the same location is held back by the cloud.
+        Assert.Equal(AssistOutcomeKind.SendCooldown, (await second!.CallAsync("loc-1", null, null, "x", default)).Kind);
     }
 }
