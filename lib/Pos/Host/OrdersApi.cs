@@ -9,7 +9,8 @@ using Garvora.Pos.Controller;
 namespace Garvora.Pos.Host;
 
 /// <summary>
-/// Заказы точки в облаке ({ApiBase}/orders): отправка чека и список открытых заказов. Список обновляется после
+/// Заказы точки в облаке ({ApiBase}/orders): отправка чека и список заказов точек (всех статусов: открытые счета,
+/// онлайн-заказы, закрытые). Список обновляется после
 /// каждой отправки и по <see cref="RefreshAsync"/>; точки берутся из locations.json владельца.
 /// </summary>
 public sealed class OrdersApi : IOrdersPosHost
@@ -29,7 +30,7 @@ public sealed class OrdersApi : IOrdersPosHost
     public IReadOnlyList<OrderSummary> Orders => _orders;
     public event Action? Changed;
 
-    /// <summary>Перечитывает точки владельца и открытые заказы каждой.</summary>
+    /// <summary>Перечитывает точки владельца и заказы каждой.</summary>
     public async Task RefreshAsync(CancellationToken ct)
     {
         var owner = await _sessions.CurrentOwnerIdAsync(ct) ?? throw new InvalidOperationException("нет входа");
@@ -39,7 +40,7 @@ public sealed class OrdersApi : IOrdersPosHost
         var orders = new List<OrderSummary>();
         foreach (var loc in _locations)
         {
-            using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(loc.Id)}", null, ct);
+            using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(loc.Id)}&status=all", null, ct);
             orders.AddRange((JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>().Select(SummaryOf));
         }
         _orders = orders;
