@@ -33,7 +33,13 @@ public sealed partial class PosOrderController
     /// <summary>Загрузка меню, начатая последним <see cref="StartNewOrder"/>.</summary>
     internal Task MenuLoad { get; private set; } = Task.CompletedTask;
 
-    private void Set(Func<TakingUi, TakingUi> change) => Taking.Update(t => Recount(change(t)));
+    private readonly object _gate = new();
+
+    /// <summary>Меняет чек. Ответы облака приходят не на потоке экрана, поэтому изменения идут по одному.</summary>
+    private void Set(Func<TakingUi, TakingUi> change)
+    {
+        lock (_gate) Taking.Update(t => Recount(change(t)));
+    }
 
     private static TakingUi Recount(TakingUi t) => t with { UnsentCount = t.Lines.Count };
 
