@@ -52,12 +52,12 @@ public sealed partial class PosOrderController
         var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
-            Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
-        Taking.Value = Recount(new TakingUi
+        lock (_gate) Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
