@@ -33,7 +33,13 @@ public sealed partial class PosOrderController
     /// <summary>Загрузка меню, начатая последним <see cref="StartNewOrder"/>.</summary>
     internal Task MenuLoad { get; private set; } = Task.CompletedTask;
 
-    private void Set(Func<TakingUi, TakingUi> change) => Taking.Update(t => Recount(change(t)));
+    private readonly object _gate = new();
+
+    /// <summary>Меняет чек. Ответы облака приходят не на потоке экрана, поэтому изменения идут по одному.</summary>
+    private void Set(Func<TakingUi, TakingUi> change)
+    {
+        lock (_gate) Taking.Update(t => Recount(change(t)));
+    }
 
     private static TakingUi Recount(TakingUi t) => t with { UnsentCount = t.Lines.Count };
 
@@ -46,12 +52,12 @@ public sealed partial class PosOrderController
         var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
-            Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
-        Taking.Value = Recount(new TakingUi
+        lock (_gate) Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
