@@ -1,5 +1,9 @@
 using Garvora.Pos.Money.Comp;
+using Garvora.Orders.Hall;
+using Garvora.Orders.Taking;
+using Garvora.Pos.Controller;
 using Garvora.Pos.Money.FreePrice;
+using Garvora.Pos.Service.Upsell;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -52,5 +56,26 @@ public sealed class TakingExtrasTests
         Assert.True(PosStaffMeal.NeedsApproval(over with { Note = "смена 12 ч" }, false, null));
         Assert.False(PosStaffMeal.NeedsApproval(over, true, null));
         Assert.Equal(StaffMealProblem.NoStaff, PosStaffMeal.Problem(new StaffMealDraft("staff", null, null, "x", false)));
+    }
+
+    [Fact]
+    public void UpsellSuggestsWhatIsBoughtWithTheAddedItemUntilItIsTaken()
+    {
+        var table = CopurchaseClient.Parse("""{"items": {"latte": [{"itemId": "cake", "count": 3}, {"itemId": "cookie", "count": 9}, {"itemId": "off", "count": 20}]}}""");
+        CdnMenuItem Item(string id, bool stop = false) => new() { Id = id, Name = id, Price = 100, Stoplist = stop };
+        var ui = new TakingUi { Categories = [new CdnCategory { Items = [Item("latte"), Item("cake"), Item("cookie"), Item("off", true)] }] };
+        var seen = PosUpsell.Snapshot(ui.Lines);
+        ui = ui with { Lines = [new TicketLine { LineId = "l1", ItemId = "latte", Quantity = 1 }] };
+
+        Assert.Equal("latte", PosUpsell.JustAdded(seen, ui.Lines));
+        Assert.Null(PosUpsell.JustAdded(PosUpsell.Snapshot(ui.Lines), ui.Lines));
+        var offer = PosUpsell.ForAdded(ui, "latte", table, null);
+        Assert.Equal(["cookie", "cake"], offer.Select(s => s.ItemId));
+
+        // Taking the cookie drops it; removing the latte drops the rest.
+        var lines = ui.Lines.Append(new TicketLine { LineId = "l2", ItemId = "cookie", Quantity = 1 }).ToList();
+        var (left, anchor) = PosUpsell.Reconcile(offer, new UpsellAnchor("latte", null), lines);
+        Assert.Equal(["cake"], left.Select(s => s.ItemId));
+        Assert.Empty(PosUpsell.Reconcile(left, anchor, [lines[1]]).Item1);
     }
 }
