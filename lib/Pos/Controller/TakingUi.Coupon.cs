@@ -1,3 +1,4 @@
+using Garvora.Pos.Coupon;
 using Garvora.Pos.Taking;
 
 namespace Garvora.Pos.Controller;
