@@ -124,4 +124,19 @@ public sealed class TakingCloudTests : IAsyncLifetime
         // Another till of the same location is held back by the cloud.
         Assert.Equal(AssistOutcomeKind.SendCooldown, (await second!.CallAsync("loc-1", null, null, "x", default)).Kind);
     }
+
+    [Fact]
+    public async Task CustomerAttachesByPhoneAndIsRememberedForItsCashier()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        Assert.NotNull(await ctl.AttachCustomerAsync(new PosTicketCustomer("12-34", "Анна"), "st-1"));
+        Assert.Null(ctl.Taking.Value.Customer);
+        Assert.Null(await ctl.AttachCustomerAsync(new PosTicketCustomer(" +7 900 555-01-99 ", " Анна "), "st-1"));
+        Assert.Equal("Анна", ctl.Taking.Value.Customer!.Name);
+        Assert.Equal("•••• 0199", PosCustomer.Mask(ctl.Taking.Value.Customer.Phone));
+        Assert.Null(await ctl.DetachCustomerAsync());
+        Assert.Null(ctl.Taking.Value.Customer);
+        Assert.Equal("Анна", ctl.LastCustomer("st-1")!.Name);
+        Assert.Null(ctl.LastCustomer("st-2"));
+    }
 }

@@ -1,0 +1,45 @@
+using Garvora.Pos.Taking;
+
+namespace Garvora.Pos.Controller;
+
+public sealed partial record TakingUi
+{
+    /// <summary>Клиент чека; null — не привязан.</summary>
+    public PosTicketCustomer? Customer { get; init; }
+}
+
+/// <summary>Клиент чека: привязать, отвязать, последний привязанный этим сотрудником.</summary>
+public sealed partial class PosOrderController
+{
+    private readonly Dictionary<string, PosTicketCustomer> _lastCustomer = new(StringComparer.Ordinal);
+
+    /// <summary>Привязывает клиента к чеку; ответ — текст отказа или null.</summary>
+    public Task<string?> AttachCustomerAsync(PosTicketCustomer customer, string? operatorSub, CancellationToken ct = default)
+    {
+        var t = Taking.Value;
+        var texts = PosCustomerTexts.ForLocale(t.Locale);
+        if (!PosCustomer.PhoneOk(customer.Phone)) return Task.FromResult<string?>(texts.PhoneInvalid);
+        if (t.Submitting) return Task.FromResult<string?>(texts.Fill(texts.Locked, null));
+        var c = new PosTicketCustomer(customer.Phone.Trim(), string.IsNullOrWhiteSpace(customer.Name) ? null : customer.Name.Trim());
+        Set(x => x with { Customer = c });
+        lock (_lastCustomer) _lastCustomer[operatorSub ?? ""] = c;
+        return Task.FromResult<string?>(null);
+    }
+
+    /// <summary>Отвязывает клиента; ответ — текст отказа или null.</summary>
+    public Task<string?> DetachCustomerAsync(CancellationToken ct = default)
+    {
+        var t = Taking.Value;
+        var texts = PosCustomerTexts.ForLocale(t.Locale);
+        if (t.Customer is null) return Task.FromResult<string?>(texts.Fill(texts.NoneOnTicket, null));
+        if (t.Submitting) return Task.FromResult<string?>(texts.Fill(texts.Locked, null));
+        Set(x => x with { Customer = null });
+        return Task.FromResult<string?>(null);
+    }
+
+    /// <summary>Последний клиент, которого этот сотрудник привязывал на этой кассе; null — не было.</summary>
+    public PosTicketCustomer? LastCustomer(string? operatorSub)
+    {
+        lock (_lastCustomer) return _lastCustomer.GetValueOrDefault(operatorSub ?? "");
+    }
+}
