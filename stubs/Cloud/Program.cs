@@ -70,6 +70,7 @@ public static class CloudServer
         CompanionRoutes.Map(app, accounts, rpc, seedJson);
         CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
+        BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

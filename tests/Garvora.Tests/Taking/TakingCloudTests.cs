@@ -35,7 +35,8 @@ public sealed class TakingCloudTests : IAsyncLifetime
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name) =>
         await TillAsync(name, null);
 
-    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name, Action<StaffApi>? api)
+    private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name, Action<StaffApi>? api,
+        Action<AuthServices>? signedIn = null)
     {
         var dir = Path.Combine(_dir, name);
         var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
@@ -45,6 +46,7 @@ public sealed class TakingCloudTests : IAsyncLifetime
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
         var staffApi = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
         api?.Invoke(staffApi);
+        signedIn?.Invoke(auth);
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices
@@ -138,5 +140,57 @@ public sealed class TakingCloudTests : IAsyncLifetime
         Assert.Null(ctl.Taking.Value.Customer);
         Assert.Equal("Анна", ctl.LastCustomer("st-1")!.Name);
         Assert.Null(ctl.LastCustomer("st-2"));
+    }
+
+    [Fact]
+    public async Task BirthdayGiftIsGivenOnceAYearAndCanBeTakenBack()
+    {
+        StaffApi? api1 = null, api2 = null;
+        AuthServices? auth = null;
+        var (ctl, _) = await TillAsync("till-1", a => api1 = a, a => auth = a);
+        await TillAsync("till-2", a => api2 = a);
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        await auth!.Storage.PutBytesAsync("garvora-data", "users/own-1/guests.json", System.Text.Encoding.UTF8.GetBytes(
+            "{\"guests\": [{\"phone\": \"+79005550199\", \"name\": \"Анна\", \"birthday\": \"" + today.Replace(today[..4], "1990") + "\"}]}"));
+
+        // The first look asks the cloud; the chip shows "loading" until the answer is in.
+        static async Task<BirthdayChipView> ViewAsync(PosBirthdayGiftModel m)
+        {
+            var v = m.View("loc-1", "+7 900 555-01-99", true);
+            for (var i = 0; v.Kind == BirthdayChipKind.Loading && i < 100; i++)
+            {
+                await Task.Delay(20);
+                v = m.View("loc-1", "+7 900 555-01-99", true);
+            }
+            return v;
+        }
+        var first = new PosBirthdayGiftModel(api1!.PostAsync, () => { }, null);
+        var view = await ViewAsync(first);
+        Assert.Equal(BirthdayChipKind.Available, view.Kind);
+        Assert.Equal(0, view.Delta);
+
+        var discount = PosBirthdayGift.Resolve(view.Reward, [new BirthdayGiftLine("l1", "it-espresso", 2, 300, false, false)]);
+        Assert.Equal(10, discount.Pct);
+        Assert.Equal(BirthdayGiftOutcome.Ok, await first.ClaimAsync("loc-1", "+79005550199", view.Reward, null, "Кассир",
+            async (redeemRef, period, reward) =>
+            {
+                var rule = PosBirthdayGift.OrderRule(discount.Pct, "ДР");
+                return await ctl.ApplyCheckDiscountAsync(rule) is null ? new BirthdayGiftApplied(redeemRef, period, "+79005550199", reward, rule, null) : null;
+            }));
+        Assert.Equal(BirthdayChipKind.Applied, first.View("loc-1", "+79005550199", true).Kind);
+        Assert.True(ctl.Taking.Value.CheckDiscountAmount > 0);
+
+        // Another till sees it used and can't claim it again this year.
+        var second = new PosBirthdayGiftModel(api2!.PostAsync, () => { }, null);
+        Assert.Equal(BirthdayChipKind.Used, (await ViewAsync(second)).Kind);
+        Assert.Equal(BirthdayGiftOutcome.AlreadyGiven, await second.ClaimAsync("loc-1", "+79005550199", view.Reward, null, null,
+            (_, _, _) => Task.FromResult<BirthdayGiftApplied?>(null)));
+
+        var applied = first.Applied!;
+        Assert.Equal(BirthdayGiftOutcome.Ok, await first.ReleaseAsync("loc-1", applied.Phone, applied.Period, applied.RedeemRef, false,
+            async () => await ctl.ApplyCheckDiscountAsync(null)));
+        Assert.Equal(0, ctl.Taking.Value.CheckDiscountAmount);
+        second.Refresh();
+        Assert.Equal(BirthdayChipKind.Available, (await ViewAsync(second)).Kind);
     }
 }
