@@ -151,7 +151,7 @@ public sealed class TakingCloudTests : IAsyncLifetime
         await TillAsync("till-2", a => api2 = a);
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         await auth!.Storage.PutBytesAsync("garvora-data", "users/own-1/guests.json", System.Text.Encoding.UTF8.GetBytes(
-            "{\"guests\": [{\"phone\": \"+79005550199\", \"name\": \"Анна\", \"birthday\": \"" + today.Replace(today[..4], "1990") + "\"}]}"));
+            "{\"guests\": [{\"phone\": \"+79005550199\", \"name\": \"Анна\", \"birthday\": \"" + "1990" + today[4..] + "\"}]}"));
 
         // The first look asks the cloud; the chip shows "loading" until the answer is in.
         static async Task<BirthdayChipView> ViewAsync(PosBirthdayGiftModel m)
