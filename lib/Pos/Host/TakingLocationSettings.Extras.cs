@@ -27,4 +27,14 @@ public sealed partial class TakingLocationSettings
             TaxProfile = (string?)f["taxProfile"],
         };
     }
+
+    /// <summary>Проверка возраста точки: {"ageCheck": {"enabled", "minAge", "categories": [...], "items": [...]}};
+    /// без раздела — проверки нет.</summary>
+    public Taking.AgeCheckSettings AgeCheckOf(string? locationId)
+    {
+        if (Section(locationId, "ageCheck") is not { } a) return Taking.AgeCheckSettings.Off;
+        static IReadOnlyList<string> List(JsonNode? n) =>
+            n is JsonArray arr ? arr.Select(x => (string?)x ?? "").Where(x => x.Length > 0).ToList() : [];
+        return new Taking.AgeCheckSettings((bool?)a["enabled"] ?? true, (int?)a["minAge"] ?? 18, List(a["categories"]), List(a["items"]));
+    }
 }

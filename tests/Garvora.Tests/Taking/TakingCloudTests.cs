@@ -193,4 +193,32 @@ public sealed class TakingCloudTests : IAsyncLifetime
         second.Refresh();
         Assert.Equal(BirthdayChipKind.Available, (await ViewAsync(second)).Kind);
     }
+
+    [Fact]
+    public async Task AgeRestrictedLinesWaitForTheCashiersAnswer()
+    {
+        var today = new DateOnly(2026, 12, 14);
+        Assert.Equal(new DateOnly(1990, 6, 15), AgeCheckRules.ParseBirthDate("15.06.1990", today));
+        Assert.Equal(new DateOnly(2008, 12, 15), AgeCheckRules.ParseBirthDate("15.12.08", today));
+        Assert.Null(AgeCheckRules.ParseBirthDate("15.12.2027", today));
+        Assert.Equal(17, AgeCheckRules.FullYears(new DateOnly(2008, 12, 15), today));
+        Assert.Equal(18, AgeCheckRules.FullYears(new DateOnly(2008, 12, 14), today));
+
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.AgeCheckSettingsOf = _ => new AgeCheckSettings(true, 18, [], ["it-espresso"]);
+        ctl.AgeCheck.AttachHost();
+        var asked = Assert.Single(ctl.AgeCheck.Prompt.Value!.Lines);
+        string? notice = null;
+        ctl.AgeCheck.Noticed += n => notice = n;
+        ctl.RefuseAgeSale();
+        Assert.Empty(ctl.Taking.Value.Lines);
+        Assert.NotNull(notice);
+
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.NotEqual(asked.LineId, ctl.AgeCheck.Prompt.Value!.Lines.Single().LineId);
+        ctl.ConfirmAge("id_checked", null);
+        Assert.Null(ctl.AgeCheck.Prompt.Value);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.Null(ctl.AgeCheck.Prompt.Value);
+    }
 }
