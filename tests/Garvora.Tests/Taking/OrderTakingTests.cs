@@ -21,6 +21,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("garvora-taking-").FullName;
     private WebApplication _cloud = null!;
+    private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
@@ -43,6 +44,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        _auth = auth;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices
@@ -242,5 +244,25 @@ public sealed class OrderTakingTests : IAsyncLifetime
 
         var (other, _) = await TillAsync("till-2");
         Assert.Equal(0, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
+    }
+
+    [Fact]
+    public async Task UnknownCodeBoundToAnItemIsFoundOnTheNextScan()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        Assert.Equal("4607", (await host.HandleScanAsync("4607", default)).NotFoundCode);
+
+        var bind = new PosBarcodeBindModel(() => "loc-1", () => ctl.Taking.Value.Categories, _ => Task.FromResult(true),
+            _auth.Storage, _auth.Sessions, "ru", ctl.RetryMenu);
+        Assert.True(bind.TryOpen("4607", _ => { }, _ => { }));
+        bind.Search("круа");
+        bind.Pick(Assert.Single(bind.State.Value.Candidates!));
+        await bind.BindAsync();
+        Assert.Equal(BarcodeBindStep.Done, bind.State.Value.Step);
+        await ctl.MenuLoad;
+
+        Assert.True((await host.HandleScanAsync("4607", default)).Added);
+        Assert.Equal("it-croissant", Assert.Single(ctl.Taking.Value.Lines).ItemId);
     }
 }
