@@ -1,7 +1,9 @@
 using Garvora.Core.Orders;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
+using Garvora.Pos.Controller;
 using Garvora.Pos.Service.Keypad;
+using Garvora.Pos.Service.Upsell;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -62,5 +64,38 @@ public sealed class TakingRulesTests
         Assert.Null(m.Macro("#LATTE", 180, 50));
         // Binding F5 again takes it over from the first binding.
         Assert.Equal(["b", "c"], PosKeypad.Put(bindings, new KeypadBinding("c", f5, "payment.open", null)).Select(b => b.Id));
+    }
+    [Fact]
+    public void UpsellSuggestsWhatIsBoughtTogetherAndDropsItWithItsItem()
+    {
+        var table = CopurchaseClient.Parse("""{"pairs": {"latte": [{"itemId": "candy", "score": 0.1}, {"itemId": "croissant", "score": 0.4}, {"itemId": "gone", "score": 0.9}]}}""");
+        var ui = new TakingUi
+        {
+            Categories =
+            [
+                new CdnCategory
+                {
+                    Id = "c", Name = "C",
+                    Items =
+                    [
+                        new CdnMenuItem { Id = "latte", Name = "Латте", Price = 220 },
+                        new CdnMenuItem { Id = "croissant", Name = "Круассан", Price = 180 },
+                        new CdnMenuItem { Id = "candy", Name = "Конфеты", Price = 900, Stoplist = true },
+                    ],
+                },
+            ],
+        };
+        var seen = PosUpsell.Snapshot([]);
+        ui = ui with { Lines = [new TicketLine { ItemId = "latte", Name = "Латте", Quantity = 1 }] };
+        Assert.Equal("latte", PosUpsell.JustAdded(seen, ui.Lines));
+        // Highest share first; an item off the menu or on the stop list is not offered.
+        var offer = PosUpsell.ForAdded(ui, "latte", table, null);
+        Assert.Equal([new UpsellSuggestion("croissant", "Круассан", 180)], offer);
+        var anchor = new UpsellAnchor("latte", null);
+        Assert.Empty(PosUpsell.ForAdded(ui, "latte", null, null));
+        // Once the croissant is on the ticket it is no longer offered; once the latte goes, nothing is.
+        Assert.Single(PosUpsell.Reconcile(offer, anchor, ui.Lines).Suggestions);
+        Assert.Empty(PosUpsell.Reconcile(offer, anchor, [new TicketLine { ItemId = "croissant", Quantity = 1 }, ui.Lines[0]]).Suggestions);
+        Assert.Null(PosUpsell.Reconcile(offer, anchor, []).Anchor);
     }
 }

@@ -1,0 +1,13 @@
+namespace Garvora.Pos.Service.Upsell;
+
+/// <summary>Тексты допродажи на языке кассы (русский; английский для "en").</summary>
+public sealed record UpsellTexts
+{
+    public string Title { get; init; } = "";
+
+    public static UpsellTexts ForLocale(string? locale) =>
+        locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true ? En : Ru;
+
+    private static readonly UpsellTexts Ru = new() { Title = "К этому часто берут" };
+    private static readonly UpsellTexts En = new() { Title = "Often bought together" };
+}
