@@ -1,125 +1,82 @@
-using System.Collections.Concurrent;
-using System.Text.Json.Nodes;
-using Garvora.Auth;
-using Garvora.Core.Support;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Controller;
-using Garvora.Sync;
 
 namespace Garvora.Pos.Service.Upsell;
 
-/// <summary>Что берут вместе с позицией: другая позиция и сколько раз их брали вместе.</summary>
-public sealed record CopurchaseEntry(string ItemId, int Count);
-
-/// <summary>Предложение «к этому берут»: позиция меню и её цена.</summary>
+/// <summary>Предложение «к этому берут»: товар меню с ценой для кнопки под чеком.</summary>
 public sealed record UpsellSuggestion(string ItemId, string Name, double Price);
 
-/// <summary>К какой позиции чека относятся предложения (строка — если известна).</summary>
+/// <summary>К чему привязаны предложения: товар, после добавления которого они появились (и строка, если известна).
+/// Убрали этот товар из чека — предложения пропадают.</summary>
 public sealed record UpsellAnchor(string ItemId, string? LineId);
 
-/// <summary>
-/// Таблица совместных покупок точки ({домен точки}/copurchase.json в данных бренда:
-/// {"items": {"позиция": [{"itemId", "count"}]}}), прочитанная один раз на домен. Нет файла — пустая таблица.
-/// </summary>
-public sealed class CopurchaseClient(IS3Storing storage, SessionManager sessions)
-{
-    private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>>> _tables = new(StringComparer.Ordinal);
-
-    /// <summary>Таблица, если уже прочитана; иначе null.</summary>
-    public IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>>? Peek(string domain) =>
-        _tables.TryGetValue(domain, out var t) ? t : null;
-
-    public async Task<IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>>> LoadAsync(string domain, CancellationToken ct)
-    {
-        if (Peek(domain) is { } known) return known;
-        IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>> table;
-        try
-        {
-            var brand = await sessions.BrandAsync(ct);
-            table = Parse(await storage.DownloadTextAsync(brand.DataBucket, domain.TrimEnd('/') + "/copurchase.json", ct));
-        }
-        catch (GarvoraCoreException e) when (e.Kind == CoreErrorKind.NotFound)
-        {
-            // У точки нет таблицы: предложений из неё нет.
-            table = new Dictionary<string, IReadOnlyList<CopurchaseEntry>>();
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            // Сбой чтения: без таблицы сейчас, следующая позиция попробует снова.
-            return new Dictionary<string, IReadOnlyList<CopurchaseEntry>>();
-        }
-        _tables[domain] = table;
-        return table;
-    }
-
-    public static IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>> Parse(string? json)
-    {
-        var result = new Dictionary<string, IReadOnlyList<CopurchaseEntry>>(StringComparer.Ordinal);
-        if (string.IsNullOrWhiteSpace(json) || JsonNode.Parse(json)?["items"] is not JsonObject items) return result;
-        foreach (var (id, node) in items)
-            result[id] = (node as JsonArray ?? [])
-                .OfType<JsonObject>()
-                .Select(o => new CopurchaseEntry((string?)o["itemId"] ?? "", (int?)o["count"] ?? 0))
-                .Where(e => e.ItemId.Length > 0 && e.Count > 0)
-                .OrderByDescending(e => e.Count)
-                .ToList();
-        return result;
-    }
-}
-
-/// <summary>Правила «к этому берут»: что только что добавили и что к нему предложить.</summary>
+/// <summary>Правила допродажи на экране заказа: что только что добавили, что к нему предложить, что из
+/// предложенного ещё показывать.</summary>
 public static class PosUpsell
 {
-    private const int MaxSuggestions = 3;
+    /// <summary>Сколько предложений показывать за раз.</summary>
+    public const int Max = 3;
 
-    /// <summary>Количество по строкам чека — с чем сравнить следующий чек.</summary>
-    public static IReadOnlyDictionary<string, double> Snapshot(IReadOnlyList<TicketLine> lines) =>
-        lines.GroupBy(l => l.LineId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity), StringComparer.Ordinal);
+    /// <summary>Количество каждого товара в новых строках чека (id товара → сумма количеств).</summary>
+    public static IReadOnlyDictionary<string, double> Snapshot(IReadOnlyList<TicketLine> lines)
+    {
+        var map = new Dictionary<string, double>(StringComparer.Ordinal);
+        foreach (var l in lines)
+        {
+            if (l.IsCompanion || l.ItemId.Length == 0) continue;
+            map[l.ItemId] = map.GetValueOrDefault(l.ItemId) + l.Quantity;
+        }
+        return map;
+    }
 
-    /// <summary>Позиция последней новой (или выросшей) строки по сравнению с <paramref name="seen"/>; без снимка — ничего.</summary>
+    /// <summary>Товар, которого в чеке стало больше, чем в снимке <paramref name="seen"/> (из таких — последний
+    /// в чеке); null — ничего не добавилось или снимка нет (открытый заказ с уже набранными строками).</summary>
     public static string? JustAdded(IReadOnlyDictionary<string, double>? seen, IReadOnlyList<TicketLine> lines)
     {
-        if (seen is null) return null;
-        for (var i = lines.Count - 1; i >= 0; i--)
+        if (seen == null) return null;
+        var now = Snapshot(lines);
+        for (int i = lines.Count - 1; i >= 0; i--)
         {
-            var l = lines[i];
-            if (l.IsCompanion) continue;
-            if (!seen.TryGetValue(l.LineId, out var was) || l.Quantity > was) return l.ItemId;
+            var id = lines[i].ItemId;
+            if (now.TryGetValue(id, out var q) && q > seen.GetValueOrDefault(id)) return id;
         }
         return null;
     }
 
+    /// <summary>Товар меню по id (в категориях экрана); null — его нет в меню.</summary>
     public static CdnMenuItem? Item(TakingUi ui, string itemId) =>
         ui.Categories.SelectMany(c => c.Items).FirstOrDefault(i => i.Id == itemId);
 
-    /// <summary>
-    /// Предложения к позиции из таблицы совместных покупок: чаще взятые первыми, только есть в меню и не в стопе,
-    /// не в чеке и не сама позиция; не больше <paramref name="max"/> (по умолчанию трёх). Без таблицы — нет.
-    /// </summary>
+    /// <summary>Предложения к добавленному товару по таблице совместных покупок: по убыванию доли, только
+    /// товары меню, которых нет в стоп-листе и ещё нет в чеке, кроме <paramref name="skip"/>; не больше
+    /// <see cref="Max"/>. Без таблицы (ещё не загружена) или без пар у товара — пусто.</summary>
     public static IReadOnlyList<UpsellSuggestion> ForAdded(TakingUi ui, string itemId,
-        IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>>? table, int? max)
+        IReadOnlyDictionary<string, IReadOnlyList<CopurchaseEntry>>? table, IReadOnlyCollection<string>? skip)
     {
-        if (table is null || !table.TryGetValue(itemId, out var entries)) return [];
+        if (table == null || !table.TryGetValue(itemId, out var pairs)) return [];
         var onTicket = ui.Lines.Select(l => l.ItemId).ToHashSet(StringComparer.Ordinal);
-        return entries
-            .Where(e => e.ItemId != itemId && !onTicket.Contains(e.ItemId))
-            .Select(e => Item(ui, e.ItemId))
-            .OfType<CdnMenuItem>()
-            .Where(i => !i.Stoplist)
-            .Take(max ?? MaxSuggestions)
-            .Select(i => new UpsellSuggestion(i.Id, i.Name, i.Price))
-            .ToList();
+        var list = new List<UpsellSuggestion>();
+        foreach (var p in pairs.OrderByDescending(p => p.Score))
+        {
+            if (p.ItemId == itemId || onTicket.Contains(p.ItemId) || skip?.Contains(p.ItemId) == true) continue;
+            if (list.Any(s => s.ItemId == p.ItemId)) continue;
+            if (Item(ui, p.ItemId) is not { Stoplist: false } item) continue;
+            list.Add(new UpsellSuggestion(item.Id, item.Name, item.Price));
+            if (list.Count == Max) break;
+        }
+        return list;
     }
 
-    /// <summary>Предложения, ещё уместные для чека: позиция-якорь на месте, предложенное ещё не взято.</summary>
-    public static (IReadOnlyList<UpsellSuggestion>, UpsellAnchor?) Reconcile(IReadOnlyList<UpsellSuggestion>? list,
-        UpsellAnchor? anchor, IReadOnlyList<TicketLine> lines)
+    /// <summary>Предложения после правки чека: предложенное, что уже в чеке, убирается; товар-якорь ушёл из
+    /// чека — пропадают все. Пустой список снимает якорь.</summary>
+    public static (IReadOnlyList<UpsellSuggestion> Suggestions, UpsellAnchor? Anchor) Reconcile(
+        IReadOnlyList<UpsellSuggestion>? suggestions, UpsellAnchor? anchor, IReadOnlyList<TicketLine> lines)
     {
-        if (list is null || list.Count == 0) return ([], anchor);
-        if (anchor is not null && !lines.Any(l => l.ItemId == anchor.ItemId && (anchor.LineId is null || l.LineId == anchor.LineId)))
+        var onTicket = lines.Select(l => l.ItemId).ToHashSet(StringComparer.Ordinal);
+        if (suggestions == null || suggestions.Count == 0 || (anchor != null && !onTicket.Contains(anchor.ItemId)))
             return ([], null);
-        var taken = lines.Select(l => l.ItemId).ToHashSet(StringComparer.Ordinal);
-        return (list.Where(s => !taken.Contains(s.ItemId)).ToList(), anchor);
+        var left = suggestions.Where(s => !onTicket.Contains(s.ItemId)).ToList();
+        return left.Count == 0 ? ([], null) : (left, anchor);
     }
 }

@@ -1,6 +1,6 @@
 namespace Garvora.Pos.Service.Upsell;
 
-/// <summary>Тексты «к этому берут» на языке кассы (русский; английский для "en").</summary>
+/// <summary>Тексты допродажи на языке кассы (русский; английский для "en").</summary>
 public sealed record UpsellTexts
 {
     public string Title { get; init; } = "";
@@ -8,13 +8,6 @@ public sealed record UpsellTexts
     public static UpsellTexts ForLocale(string? locale) =>
         locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true ? En : Ru;
 
-    private static readonly UpsellTexts Ru = new()
-    {
-        Title = "К этому берут",
-    };
-
-    private static readonly UpsellTexts En = new()
-    {
-        Title = "Goes well with",
-    };
+    private static readonly UpsellTexts Ru = new() { Title = "К этому часто берут" };
+    private static readonly UpsellTexts En = new() { Title = "Often bought together" };
 }
