@@ -71,16 +71,13 @@ public sealed record FreePriceVerdict
     /// <summary>Цена единицы, которую ставят.</summary>
     public double Price { get; init; }
     public int Qty { get; init; } = 1;
-    public string? Name { get; init; }
     public string? ReasonCode { get; init; }
-    public string? ApprovedBy { get; init; }
     /// <summary>Смена цены строки возвращает цену меню.</summary>
     public bool Reset { get; init; }
     /// <summary>Отклонение от цены меню в процентах.</summary>
     public double Percent { get; init; }
     /// <summary>"down", "up" или "same".</summary>
     public string Direction { get; init; } = "same";
-    public bool RuMarking { get; init; }
     public IReadOnlyList<FreePriceRiskEvent> RiskEvents { get; init; } = [];
 
     internal static FreePriceVerdict Refused(string code) => new() { Refusal = code };
@@ -136,10 +133,7 @@ public static class PosFreePrice
             LineId = lineId,
             Price = Round2(input.Amount),
             Qty = input.Qty,
-            Name = input.Name,
             ReasonCode = reasonCode,
-            ApprovedBy = Approved(approver) ? approver!.Sub : null,
-            RuMarking = ruMarking,
             RiskEvents = [new FreePriceRiskEvent("freePrice.openAmount", lineId, total)],
         };
     }
@@ -170,7 +164,6 @@ public static class PosFreePrice
         return verdict with
         {
             Ok = true,
-            ApprovedBy = Approved(approver) ? approver!.Sub : null,
             RiskEvents = [new FreePriceRiskEvent(reset ? "freePrice.reset" : "freePrice.override", state.LineId, damage)],
         };
     }
