@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -68,12 +69,12 @@ public sealed record TicketLine
         return type switch
         {
             "amount" => Math.Clamp(value, 0, gross),
-            "pct" => Round(gross * Math.Clamp(value, 0, 100) / 100),
+            "pct" => MoneyMath.Percent(gross, value),
             _ => gross,
         };
     }
 
-    internal static double Round(double amount) => Math.Round(amount, 2, MidpointRounding.AwayFromZero);
+    internal static double Round(double amount) => MoneyMath.Round(amount);
 
     public override string ToString() =>
         Quantity.ToString(CultureInfo.InvariantCulture) + " × " + Name;

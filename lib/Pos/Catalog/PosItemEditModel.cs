@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -87,7 +88,7 @@ public sealed class PosItemEditModel
 
     private static double? ParsePrice(string text) =>
         double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var p) && p >= 0 && !double.IsInfinity(p)
-            ? Math.Round(p, 2, MidpointRounding.AwayFromZero) : null;
+            ? MoneyMath.Round(p) : null;
 
     private async Task WriteAsync(string itemId, string name, double price)
     {

@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
 using Garvora.Pos.OrderKitchen;
@@ -83,7 +84,7 @@ public sealed partial class PosOrderController
             .ToList();
         return line with
         {
-            ItemPrice = TicketLine.Round(combo.Price + picked.Sum(p => p.Delta)),
+            ItemPrice = MoneyMath.Round(combo.Price + picked.Sum(p => p.Delta)),
             ComboSelections = picked,
             OptionNames = picked.Select(p => p.Name).ToList(),
         };

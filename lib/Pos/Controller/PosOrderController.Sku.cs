@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Catalog;
 
@@ -58,7 +59,7 @@ public sealed partial class PosOrderController
         {
             VariantId = choice.VariantId,
             Name = string.IsNullOrEmpty(choice.Label) ? item.Name : item.Name + " · " + choice.Label,
-            ItemPrice = TicketLine.Round(choice.Price),
+            ItemPrice = MoneyMath.Round(choice.Price),
         });
         return Task.FromResult(new LineEditResult(LineEditOutcome.Done));
     }

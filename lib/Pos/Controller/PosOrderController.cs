@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Core.Orders;
@@ -255,7 +256,7 @@ public sealed partial class PosOrderController
             ItemId = item.Id,
             Name = variantNames.Count == 0 ? item.Name : item.Name + " · " + string.Join(", ", variantNames),
             Quantity = qty,
-            ItemPrice = TicketLine.Round(price),
+            ItemPrice = MoneyMath.Round(price),
             SoldByWeight = byWeight,
             VariantId = sku?.VariantId ?? variants.Values.FirstOrDefault(),
             Variants = new Dictionary<string, string>(variants),

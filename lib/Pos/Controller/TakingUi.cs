@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using Garvora.Core.Models;
 using Garvora.Core.Orders;
 using Garvora.Orders.Hall;
@@ -69,7 +70,7 @@ public sealed record TakingUi
     /// <summary>Сервисный сбор стола: процент от суммы после скидки на чек ("percentage") или сумма.</summary>
     public double ServiceFeeAmount => Table is { ServiceChargeEnabled: true } t && Subtotal > 0
         ? t.ServiceChargeType == "percentage"
-            ? Math.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100, 2, MidpointRounding.AwayFromZero)
+            ? MoneyMath.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100)
             : t.ServiceChargeValue
         : 0;
     public double DeliveryFeeAmount { get; init; }
@@ -79,12 +80,11 @@ public sealed record TakingUi
     public IEnumerable<TicketLine> AllLines => SentLines.Concat(Lines);
 
     /// <summary>Сумма строк после их скидок (отменённые строки не считаются).</summary>
-    public double Subtotal => Math.Round(AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
-        .Sum(l => l.LineTotal), 2, MidpointRounding.AwayFromZero);
+    public double Subtotal => MoneyMath.Round(AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
+        .Sum(l => l.LineTotal));
     /// <summary>От чего считается скидка на чек.</summary>
     public double CheckDiscountBase => Subtotal;
     public double ManualDiscountAmount => ManualDiscount is null ? 0 : PosCheckDiscount.AmountOf(ManualDiscount, CheckDiscountBase);
     public double CheckDiscountAmount => ManualDiscountAmount;
-    public double Total => Math.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount,
-        2, MidpointRounding.AwayFromZero);
+    public double Total => MoneyMath.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount);
 }

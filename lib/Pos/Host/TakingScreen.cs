@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
 using Garvora.Orders.Taking;
@@ -29,7 +30,7 @@ public static class TakingScreen
     /// <summary>Цена при оплате наличными со скидкой точки; null — скидки нет.</summary>
     public static double? CashPrice(double subtotal, double cashDiscountPercent) =>
         cashDiscountPercent > 0 && subtotal > 0
-            ? Math.Round(subtotal * (1 - Math.Min(cashDiscountPercent, 100) / 100), 2, MidpointRounding.AwayFromZero)
+            ? MoneyMath.Round(subtotal * (1 - Math.Min(cashDiscountPercent, 100) / 100))
             : null;
 
     /// <summary>Гостей на одного меньше; с одного — «не задано».</summary>

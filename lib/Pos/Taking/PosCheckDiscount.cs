@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Globalization;
 
 namespace Garvora.Pos.Taking;
@@ -55,7 +56,7 @@ public static class PosCheckDiscount
     public static double Damage(PosCheckDiscountRule rule, double baseSum) => Take(baseSum, rule.Type, rule.Value);
 
     private static double Take(double baseSum, string type, double value) =>
-        Math.Round(type == Percent ? baseSum * Math.Min(value, 100) / 100 : Math.Min(value, Math.Max(0, baseSum)), 2, MidpointRounding.AwayFromZero);
+        MoneyMath.Round(type == Percent ? baseSum * Math.Min(value, 100) / 100 : Math.Min(value, Math.Max(0, baseSum)));
 
     /// <summary>Скидка в процентах от суммы чека.</summary>
     public static double PercentOf(PosCheckDiscountRule rule, double baseSum) =>

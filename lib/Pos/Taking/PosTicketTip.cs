@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Globalization;
 
 namespace Garvora.Pos.Taking;
@@ -36,12 +37,12 @@ public static partial class PosTicketBlocks
 
     public static double? CustomAmount(string text) =>
         double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v > 0 && !double.IsInfinity(v)
-            ? Math.Round(v, 2, MidpointRounding.AwayFromZero) : null;
+            ? MoneyMath.Round(v) : null;
 
     /// <summary>Сумма чаевых: процент от суммы чека или своя сумма; 0 — не выбраны.</summary>
     public static double TipAmount(PosTicketTip tip, double subtotal) =>
         tip.Custom ? CustomAmount(tip.CustomText) ?? 0
-        : tip.Percent is > 0 and var p ? Math.Round(Math.Max(0, subtotal) * p / 100, 2, MidpointRounding.AwayFromZero)
+        : tip.Percent is > 0 and var p ? MoneyMath.Round(Math.Max(0, subtotal) * p / 100)
         : 0;
 
     /// <summary>Количество отправленной строки, которое уже не поменять: «🔒 2».</summary>

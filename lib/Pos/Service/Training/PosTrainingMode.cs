@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Globalization;
 using System.Text.Json;
 
@@ -88,7 +89,7 @@ public sealed class PosTrainingMode
         lock (_gate)
         {
             if (State is not { } s) return;
-            State = s with { Sales = s.Sales + 1, Total = Math.Round(s.Total + total, 2, MidpointRounding.AwayFromZero) };
+            State = s with { Sales = s.Sales + 1, Total = MoneyMath.Round(s.Total + total) };
             Save();
         }
         Changed?.Invoke();
