@@ -121,7 +121,7 @@ public sealed class PosItemStopWriter(IS3Storing storage, Func<string> bucket, F
         }
     }
 
-    private static TimeZoneInfo ZoneOf(string? id)
+    internal static TimeZoneInfo ZoneOf(string? id)
     {
         try { return id is { Length: > 0 } ? TimeZoneInfo.FindSystemTimeZoneById(id) : TimeZoneInfo.Local; }
         catch (Exception e) when (e is TimeZoneNotFoundException or InvalidTimeZoneException) { return TimeZoneInfo.Local; }

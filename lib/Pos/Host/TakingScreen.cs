@@ -38,6 +38,9 @@ public static class TakingScreen
 
     public static int GuestsPlus(int? guests) => (guests ?? 0) + 1;
 
+    /// <summary>Кнопка периодов меню в шапке: точка выбрана и меню загружено (лист сам скажет, если периодов нет).</summary>
+    public static bool ShowsMenuPeriod(TakingUi ui) => ui.Location is not null && ui.Active;
+
     /// <summary>Товар нельзя продать: он в стоп-листе.</summary>
     public static bool IsDisabled(CdnMenuItem item) => item.Stoplist;
 

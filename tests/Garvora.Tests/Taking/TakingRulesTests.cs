@@ -1,6 +1,7 @@
 using Garvora.Core.Orders;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Service.Keypad;
 using Garvora.Pos.Service.Upsell;
@@ -97,5 +98,21 @@ public sealed class TakingRulesTests
         Assert.Single(PosUpsell.Reconcile(offer, anchor, ui.Lines).Suggestions);
         Assert.Empty(PosUpsell.Reconcile(offer, anchor, [new TicketLine { ItemId = "croissant", Quantity = 1 }, ui.Lines[0]]).Suggestions);
         Assert.Null(PosUpsell.Reconcile(offer, anchor, []).Anchor);
+    }
+    [Fact]
+    public void MenuPeriodSwitchHoldsUntilTheNextScheduledStart()
+    {
+        var file = PosMenuPeriod.Parse("""{"periods": [{"id": "lunch", "label": "Обед", "start": "12:00"}, {"id": "breakfast", "label": "Завтрак", "start": "07:00"}, {"id": "dinner", "label": "Ужин", "start": "17:00"}]}""");
+        var now = new DateTimeOffset(2026, 12, 15, 9, 30, 0, TimeSpan.Zero);
+        Assert.Equal("breakfast", PosMenuPeriod.CurrentId(file, now, "UTC"));
+        var form = PosMenuPeriod.Form(file, now, "UTC");
+        Assert.Null(form.Active);
+        Assert.Equal(["lunch", "dinner"], form.Choices.Select(c => c.SourceId));
+        // Dinner switched on at 9:30 lasts until lunch starts at 12:00, then the schedule is back.
+        var picked = PosMenuPeriod.Parse(PosMenuPeriod.Write(PosMenuPeriod.Pick(file, form.Choices[1], now, "UTC")));
+        Assert.Equal("dinner", PosMenuPeriod.CurrentId(picked, now, "UTC"));
+        Assert.Equal("12:00", PosMenuPeriod.UntilLabel(picked.Override!, "UTC"));
+        Assert.Equal("lunch", PosMenuPeriod.CurrentId(picked, now.AddHours(3), "UTC"));
+        Assert.Null(PosMenuPeriod.Revert(picked).Override);
     }
 }
