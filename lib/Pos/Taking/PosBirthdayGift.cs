@@ -280,6 +280,8 @@ public sealed class PosBirthdayGiftModel
                 return BirthdayGiftOutcome.Failed;
             }
             Applied = applied;
+            // Погашен: после сброса чека кнопка спросит облако заново и покажет «уже получен».
+            lock (_status) _status.Remove(Key(locationId, phone));
             return BirthdayGiftOutcome.Ok;
         }
         catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException)
