@@ -80,7 +80,12 @@ public sealed partial class PosOrderController
             },
         });
         var saved = await SaveAsync(CancellationToken.None, sendKitchen: true, keepOpen: true);
-        if (saved is null) return new CompResult(CompOutcome.Failed, Detail: Taking.Value.Error);
+        if (saved is null)
+        {
+            // Не сохранилось — чек остаётся прежним, без скидки питания.
+            Set(x => x with { ManualDiscount = t.ManualDiscount });
+            return new CompResult(CompOutcome.Failed, Detail: Taking.Value.Error);
+        }
         var status = await StatusAsync(saved, "completed", reason, approval, CancellationToken.None);
         if (status.Outcome != OrderLifecycle.LifecycleOutcome.Synced) return new CompResult(CompOutcome.Failed, Detail: status.Detail);
         lock (_staffMeals) _staffMeals.Add(new StaffMealEntry(draft.Kind, draft.StaffSub, amount, DateTimeOffset.Now, saved.OrderId));
