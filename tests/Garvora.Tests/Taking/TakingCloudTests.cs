@@ -7,6 +7,7 @@ using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
@@ -220,5 +221,22 @@ public sealed class TakingCloudTests : IAsyncLifetime
         Assert.Null(ctl.AgeCheck.Prompt.Value);
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         Assert.Null(ctl.AgeCheck.Prompt.Value);
+    }
+
+    [Fact]
+    public async Task StaffMealOverTheAllowanceNeedsApprovalThenClosesTheOrderWithoutPayment()
+    {
+        var (ctl, orders) = await TillAsync("till-1");
+        var over = new StaffMealDraft("staff", "st-1", "Анна", "двойная смена", true);
+        Assert.Equal(CompOutcome.Blocked, (await ctl.CloseAsStaffMealAsync(over, "Питание персонала", null)).Outcome);
+        Assert.Null(ctl.Taking.Value.TargetOrder);
+
+        var manager = new Garvora.Orders.Taking.ReceiptApproval { BySub = "st-2", ByName = "Менеджер" };
+        Assert.True((await ctl.CloseAsStaffMealAsync(over, "Питание персонала", manager)).Ok);
+        var meal = Assert.Single(ctl.StaffMealsToday());
+        Assert.Equal("st-1", meal.StaffSub);
+        Assert.True(meal.Amount > 0);
+        await orders.RefreshAsync(default);
+        Assert.Equal("completed", orders.Orders.Single(o => o.OrderId == meal.OrderId).Status);
     }
 }
