@@ -8,6 +8,7 @@ using Garvora.Pos.Host;
 using Garvora.Pos.ManagerAssist;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
+using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
 using Microsoft.AspNetCore.Builder;
@@ -238,5 +239,32 @@ public sealed class TakingCloudTests : IAsyncLifetime
         Assert.True(meal.Amount > 0);
         await orders.RefreshAsync(default);
         Assert.Equal("completed", orders.Orders.Single(o => o.OrderId == meal.OrderId).Status);
+    }
+
+    [Fact]
+    public async Task FreePriceAddsAnOpenAmountLineAndRepricesALineBackToTheMenuPrice()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var s = new PosFreePriceSettings();
+        var manager = ctl.FreePriceOperatorOf(new RolePermissions { Role = "manager", CanApprove = true }, "st-2");
+        var espresso = ctl.Taking.Value.Lines.Single();
+        var before = ctl.Taking.Value.Subtotal;
+
+        var open = PosFreePrice.Decide(s, manager, new OpenAmountInput(99.5, 2, "Пирог"), null, ctl.NewFreePriceLineId(), null, false);
+        Assert.True(ctl.AddOpenAmountLine(open, "Пирог", null, null));
+        Assert.False(ctl.AddOpenAmountLine(open, "Пирог", null, null));
+        Assert.Equal(before + 199, ctl.Taking.Value.Subtotal);
+
+        var state = PosOrderController.PriceLineOf(espresso);
+        var cut = PosFreePrice.DecideLinePrice(s, manager, state, 50, false, null);
+        Assert.True((await ctl.SetLinePriceAsync(cut, null)).Ok);
+        var cheap = ctl.Taking.Value.Lines.Single(l => l.LineId == espresso.LineId);
+        Assert.Equal(50, cheap.ItemPrice);
+        // The re-priced line still knows its menu price; going back restores it.
+        Assert.Equal(espresso.ItemPrice, PosOrderController.PriceLineOf(cheap).BasePrice);
+        var back = PosFreePrice.DecideLinePrice(s, manager, PosOrderController.PriceLineOf(cheap), 0, true, null);
+        Assert.True((await ctl.SetLinePriceAsync(back, null)).Ok);
+        Assert.Equal(espresso.ItemPrice, ctl.Taking.Value.Lines.Single(l => l.LineId == espresso.LineId).ItemPrice);
+        Assert.Null(ctl.Taking.Value.Lines.Single(l => l.LineId == espresso.LineId).PriceOverride);
     }
 }
