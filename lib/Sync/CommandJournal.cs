@@ -10,7 +10,7 @@ namespace Garvora.Sync;
 public sealed class CommandJournal
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly object _gate = new();
     private readonly string _path;
     private List<CommandRecord> _records;
     private SyncStatus _status = new();
@@ -19,10 +19,16 @@ public sealed class CommandJournal
     {
         _path = path;
         _records = Load(path);
-        _status = _status with { Waiting = _records.Count(r => r.State == CommandState.Pending) };
+        _status = _status with { Waiting = _records.Count(r => r.State == CommandState.Pending && Mine(r)) };
     }
 
     public string Path => _path;
+
+    /// <summary>Владелец текущего входа: новые записи помечаются им, уходят только его записи (чужие ждут
+    /// своего входа). null — вход ещё не известен: в счёт идут все.</summary>
+    public string? Account { get; set; }
+
+    private bool Mine(CommandRecord r) => Account is null || r.Account is null || r.Account == Account;
 
     /// <summary>Подпись станции; если задана, каждая новая запись подписывается.</summary>
     public ICommandSigner? StationSigner { get; set; }
@@ -57,22 +63,22 @@ public sealed class CommandJournal
     }
 
     /// <summary>Кладёт команду в очередь; повтор того же OperationId не добавляет вторую.</summary>
-    public async Task<CommandRecord> AppendAsync(string route, string body, string? operationId = null)
+    public Task<CommandRecord> AppendAsync(string route, string body, string? operationId = null)
     {
         CommandRecord record;
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var id = operationId ?? Guid.NewGuid().ToString("N");
             if (_records.FirstOrDefault(r => r.OperationId == id) is { } known)
             {
-                return known;
+                return Task.FromResult(known);
             }
             record = new CommandRecord
             {
                 OperationId = id,
                 Route = route,
                 Body = body,
+                Account = Account,
                 CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             };
             if (StationSigner is { } signer)
@@ -82,67 +88,48 @@ public sealed class CommandJournal
             _records.Add(record);
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
-        return record;
+        return Task.FromResult(record);
     }
 
-    public async Task<IReadOnlyList<CommandRecord>> SnapshotAsync()
+    public Task<IReadOnlyList<CommandRecord>> SnapshotAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
-            return _records.ToList();
-        }
-        finally
-        {
-            _gate.Release();
+            return Task.FromResult<IReadOnlyList<CommandRecord>>(_records.ToList());
         }
     }
 
     /// <summary>Перечитывает файл (его мог переписать другой процесс той же кассы).</summary>
-    public async Task RefreshAsync()
+    public Task RefreshAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             _records = Load(_path);
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
+        return Task.CompletedTask;
     }
 
     /// <summary>Первая запись, ждущая отправки.</summary>
-    internal async Task<CommandRecord?> NextPendingAsync()
+    internal Task<CommandRecord?> NextPendingAsync()
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
-            return _records.FirstOrDefault(r => r.State == CommandState.Pending);
-        }
-        finally
-        {
-            _gate.Release();
+            return Task.FromResult(_records.FirstOrDefault(r => r.State == CommandState.Pending && Mine(r)));
         }
     }
 
     /// <summary>Записывает исход отправки: принятая уходит из журнала, отказ и конфликт ждут человека,
     /// неудача связи остаётся в очереди (после <paramref name="quarantineAfter"/> попыток — в карантин).</summary>
-    internal async Task ApplyAsync(CommandRecord record, CommandOutcome outcome, int quarantineAfter)
+    internal Task ApplyAsync(CommandRecord record, CommandOutcome outcome, int quarantineAfter)
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var i = _records.FindIndex(r => r.OperationId == record.OperationId);
             if (i < 0)
             {
-                return;
+                return Task.CompletedTask;
             }
             var attempts = _records[i].Attempts + 1;
             switch (outcome.Result)
@@ -167,27 +154,23 @@ public sealed class CommandJournal
             }
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s with
         {
             Offline = outcome.Result == CommandResult.Offline,
             AuthRequired = outcome.Result == CommandResult.AuthRequired,
             LastAcceptedAt = outcome.Result == CommandResult.Accepted ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : s.LastAcceptedAt,
         });
+        return Task.CompletedTask;
     }
 
-    private async Task<bool> ChangeAsync(string operationId, Func<CommandRecord, bool> allowed, Func<CommandRecord, CommandRecord?> change)
+    private Task<bool> ChangeAsync(string operationId, Func<CommandRecord, bool> allowed, Func<CommandRecord, CommandRecord?> change)
     {
-        await _gate.WaitAsync();
-        try
+        lock (_gate)
         {
             var i = _records.FindIndex(r => r.OperationId == operationId);
             if (i < 0 || !allowed(_records[i]))
             {
-                return false;
+                return Task.FromResult(false);
             }
             if (change(_records[i]) is { } next)
             {
@@ -199,12 +182,8 @@ public sealed class CommandJournal
             }
             Save();
         }
-        finally
-        {
-            _gate.Release();
-        }
         Publish(s => s);
-        return true;
+        return Task.FromResult(true);
     }
 
     /// <summary>Отказ облака признан человеком: запись уходит из журнала.</summary>
@@ -229,17 +208,16 @@ public sealed class CommandJournal
 
     private void Publish(Func<SyncStatus, SyncStatus> change)
     {
-        List<CommandRecord> records;
-        lock (_records)
+        SyncStatus status;
+        lock (_gate)
         {
-            records = _records.ToList();
+            status = _status = change(_status) with
+            {
+                Waiting = _records.Count(r => r.State == CommandState.Pending && Mine(r)),
+                Rejected = _records.Count(r => r.State == CommandState.Rejected),
+                Conflicts = _records.Count(r => r.State == CommandState.Conflict),
+            };
         }
-        _status = change(_status) with
-        {
-            Waiting = records.Count(r => r.State == CommandState.Pending),
-            Rejected = records.Count(r => r.State == CommandState.Rejected),
-            Conflicts = records.Count(r => r.State == CommandState.Conflict),
-        };
-        StatusChanged?.Invoke(_status);
+        StatusChanged?.Invoke(status);
     }
 }

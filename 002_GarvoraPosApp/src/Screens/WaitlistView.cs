@@ -27,6 +27,8 @@ public sealed class WaitlistView : UserControl, IPosSheet
 {
     private readonly PosShell _shell;
     private readonly WaitlistController _wl;
+    /// <summary>Диспетчер UI-потока (у контролов Avalonia 11 своего свойства нет).</summary>
+    private Dispatcher Dispatcher => Dispatcher.UIThread;
     private readonly WaitlistTexts _t;
     private readonly StackPanel _body = new();
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(30) };
@@ -256,7 +258,7 @@ public sealed class WaitlistView : UserControl, IPosSheet
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
         var party = Labeled(_t.FParty, _party);
         var quoted = Labeled(_t.FQuoted, _quoted);
-        Grid.SetColumn(quoted, 2);
+        Avalonia.Controls.Grid.SetColumn(quoted, 2);
         grid.Children.Add(party);
         grid.Children.Add(quoted);
         c.Children.Add(grid);

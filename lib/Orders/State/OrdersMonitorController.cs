@@ -17,15 +17,21 @@ public sealed class OrdersMonitorController : IAsyncDisposable
     private readonly BillMovesApi _actions;
     private bool _started;
 
-    public OrdersMonitorController(OrdersApi orders, BillMovesApi actions)
+    public OrdersMonitorController(OrdersApi orders, BillMovesApi actions, Logic.OrdersText strings)
     {
         _orders = orders;
         _actions = actions;
+        Strings = strings;
     }
 
+    /// <summary>Тексты статусов и причин вызова.</summary>
+    public Logic.OrdersText Strings { get; }
+
     public OrdersUi Orders { get; private set; } = new();
-    public OrderDetailUi Detail { get; private set; } = new(null);
+    public DetailUi Detail { get; private set; } = new(null);
     public event Action<OrdersUi>? OrdersChanged;
+    /// <summary>Сообщение действия над заказом появилось или снято.</summary>
+    public event Action<DetailUi>? DetailChanged;
 
     /// <summary>Сотрудник кассы (решения и отмены пишутся от его имени).</summary>
     public CancelledBy? ActingStaff { get; set; }
@@ -88,6 +94,13 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         return new OrderActionResult(error is null, error);
     }
 
+    /// <summary>Отмечает в заказе, что по нему напечатан пречек (время ISO UTC).</summary>
+    public async Task<OrderActionResult> MarkPrecheckPrintedAsync(OrderSummary order, string at)
+    {
+        var error = await ActAsync(order, "precheck", new JsonObject { ["at"] = at }, flash: false);
+        return new OrderActionResult(error is null, error);
+    }
+
     private async Task<string?> ActAsync(OrderSummary order, string action, JsonObject body, string? unconfirmed = null, bool flash = true)
     {
         string? error;
@@ -108,11 +121,17 @@ public sealed class OrdersMonitorController : IAsyncDisposable
         {
             error = e.Message;
         }
-        if (flash) Detail = new OrderDetailUi(error);
+        if (flash) SetDetail(new DetailUi(error));
         return error;
     }
 
-    public void ClearFlash() => Detail = new OrderDetailUi(null);
+    public void ClearFlash() => SetDetail(new DetailUi(null));
+
+    private void SetDetail(DetailUi detail)
+    {
+        Detail = detail;
+        DetailChanged?.Invoke(detail);
+    }
 
     public ValueTask DisposeAsync()
     {
