@@ -40,6 +40,8 @@ public sealed record CdnMenuItem
     public double? Carbs { get; init; }
     /// <summary>Время приготовления, в минутах.</summary>
     public int? CookingTime { get; init; }
+    /// <summary>С какого возраста продаётся (алкоголь, табак); null — без ограничения.</summary>
+    public int? MinAge { get; init; }
 
     internal static CdnMenuItem From(JsonObject o, IReadOnlyDictionary<string, CdnModifierGroup> groups)
     {
@@ -103,6 +105,7 @@ public sealed record CdnMenuItem
             Fats = Opt("fats"),
             Carbs = Opt("carbs"),
             CookingTime = o["cookingTime"] is null ? null : (int)CdnMenu.Num(o, "cookingTime"),
+            MinAge = o["minAge"] is null ? null : (int)CdnMenu.Num(o, "minAge"),
         };
     }
 }

@@ -276,6 +276,7 @@ public sealed partial class PosOrderController
             Editing = null,
             EditingPreset = null,
         });
+        CheckAge();
     }
 
     private static bool SameChoice(TicketLine a, TicketLine b) =>
@@ -434,6 +435,9 @@ public sealed partial class PosOrderController
     {
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
+            return null;
+        // Строки с возрастом без подтверждения не сохраняются: вопрос задаётся снова.
+        if (AgeCheckHolds())
             return null;
         // В учебном режиме чек не уходит ни на кухню, ни в облако: он засчитывается учебной продажей.
         if (Service.Training.PosTrainingMode.Current.Active)

@@ -59,6 +59,17 @@ public sealed partial class TakingLocationSettings
             NeedsPin: (bool?)v?["pin"] ?? true);
     }
 
+    /// <summary>Проверка возраста точки: {"ageCheck": {"on", "minAge", "categories": [...], "items": [...]}}; без
+    /// раздела — выключена (свой возраст товара в меню тогда тоже не проверяется).</summary>
+    public Taking.AgeCheckSettings AgeCheckOf(string? locationId)
+    {
+        var a = Section(locationId, "ageCheck");
+        if (a is null || (bool?)a["on"] != true) return Taking.AgeCheckSettings.Off;
+        static IReadOnlyList<string> Ids(JsonNode? n) =>
+            (n as JsonArray ?? []).Select(x => (string?)x ?? "").Where(x => x.Length > 0).ToList();
+        return new Taking.AgeCheckSettings(true, (int?)a["minAge"] ?? 18, Ids(a["categories"]), Ids(a["items"]));
+    }
+
     /// <summary>Свои причины отмены точки; пусто — у точки их нет.</summary>
     public IReadOnlyList<string> ReasonsOf(string? locationId) =>
         locationId is not null && _loaded.TryGetValue(locationId, out var o) && o["voidReasons"] is JsonArray a

@@ -265,4 +265,34 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.True((await host.HandleScanAsync("4607", default)).Added);
         Assert.Equal("it-croissant", Assert.Single(ctl.Taking.Value.Lines).ItemId);
     }
+    [Fact]
+    public async Task AgeRestrictedItemIsHeldUntilTheAgeIsConfirmed()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.AgeCheckSettingsOf = _ => new AgeCheckSettings(true, 18, [], ["it-espresso"]);
+        ctl.AgeCheck.AttachHost();
+        string? notice = null;
+        ctl.AgeCheck.Noticed += n => notice = n;
+        void AddEspresso() => ctl.AddLine(ctl.MenuItem("it-espresso")!, new Dictionary<string, string>(), [], 1, false, null, false, null);
+
+        AddEspresso();
+        var first = ctl.AgeCheck.Prompt.Value!;
+        Assert.Equal(18, first.MinAge);
+        ctl.RefuseAgeSale();
+        Assert.Empty(ctl.Taking.Value.Lines);
+        Assert.NotNull(notice);
+
+        AddEspresso();
+        ctl.AgeCheckLater();
+        // Not saved while unconfirmed: the question comes back; a 17-year-old does not pass.
+        Assert.Equal(SubmitResult.None, await ctl.SubmitTicketAsync(default));
+        Assert.NotEqual(first.Token, ctl.AgeCheck.Prompt.Value!.Token);
+        var today = new DateOnly(2026, 12, 15);
+        Assert.Equal(17, AgeCheckRules.FullYears(AgeCheckRules.ParseBirthDate("16.12.2008", today)!.Value, today));
+        ctl.ConfirmAge("birth_date", 17);
+        Assert.NotNull(ctl.AgeCheck.Prompt.Value);
+        ctl.ConfirmAge("id_checked", null);
+        Assert.Null(ctl.AgeCheck.Prompt.Value);
+        Assert.NotNull((await ctl.SubmitTicketAsync(default)).OrderId);
+    }
 }
