@@ -1,94 +1,79 @@
-using Garvora.Device;
 using Garvora.Pos.Taking;
 
 namespace Garvora.Pos.Controller;
 
-/// <summary>Проверка возраста: новые строки с ограничением по возрасту ждут ответа кассира.</summary>
+/// <summary>Проверка возраста: товары с возрастом из меню или настроек точки спрашивают подтверждение; чек с
+/// неподтверждёнными такими строками не сохраняется (вопрос задаётся снова).</summary>
 public sealed partial class PosOrderController
 {
-    private PosAgeCheck? _ageCheck;
-
-    /// <summary>Настройки проверки возраста по точке; null — проверки нет.</summary>
+    /// <summary>Настройки проверки точки (null — проверки нет).</summary>
     public Func<string?, AgeCheckSettings>? AgeCheckSettingsOf { get; set; }
 
-    public PosAgeCheck AgeCheck => _ageCheck ??= new PosAgeCheck(this);
+    public AgeCheckState AgeCheck { get; } = new();
 
-    /// <summary>Возраст подтверждён ("birth_date" с годами или "id_checked"): строки вопроса больше не спрашиваются.</summary>
-    public void ConfirmAge(string method, int? years) => AgeCheck.Answer(method, years);
+    private AgeCheckSettings AgeSettingsNow => AgeCheckSettingsOf?.Invoke(Taking.Value.Location?.Id) ?? AgeCheckSettings.Off;
 
-    /// <summary>Отказ: строки с ограничением уходят из чека.</summary>
-    public void RefuseAgeSale() => AgeCheck.Refuse();
-
-    /// <summary>Позже: вопрос снят, пока не добавят новую строку с ограничением.</summary>
-    public void AgeCheckLater() => AgeCheck.Defer();
-
-    /// <summary>Вопрос о возрасте по новым строкам чека.</summary>
-    public sealed class PosAgeCheck
+    /// <summary>Новые строки с возрастом, ещё не подтверждённые, и наибольший нужный возраст.</summary>
+    private (int MinAge, IReadOnlyList<AgeCheckPromptLine> Lines) AgeLinesOpen()
     {
-        private readonly PosOrderController _ctl;
-        private readonly HashSet<string> _answered = new(StringComparer.Ordinal);
-        private readonly HashSet<string> _deferred = new(StringComparer.Ordinal);
-        private bool _attached;
-
-        internal PosAgeCheck(PosOrderController ctl) => _ctl = ctl;
-
-        public StateCell<AgeCheckPrompt?> Prompt { get; } = new(null);
-
-        /// <summary>Сообщение кассиру (строки убраны).</summary>
-        public event Action<string>? Noticed;
-
-        /// <summary>Начинает следить за чеком (один раз).</summary>
-        public void AttachHost()
+        var settings = AgeSettingsNow;
+        var min = 0;
+        var lines = new List<AgeCheckPromptLine>();
+        foreach (var l in Taking.Value.Lines)
         {
-            if (_attached) return;
-            _attached = true;
-            _ctl.Taking.Changed += _ => Evaluate();
-            Evaluate();
+            if (AgeCheck.IsConfirmed(l.LineId) || MenuItem(l.ItemId) is not { } item) continue;
+            if (AgeCheckRules.MinAgeOf(item, settings) is not { } age) continue;
+            min = Math.Max(min, age);
+            lines.Add(new AgeCheckPromptLine(l.LineId, l.ToString()));
         }
-
-        private void Evaluate()
-        {
-            var t = _ctl.Taking.Value;
-            var s = _ctl.AgeCheckSettingsOf?.Invoke(t.Location?.Id) ?? AgeCheckSettings.Off;
-            var pending = !s.Enabled ? [] : t.Lines
-                .Where(l => !l.IsCompanion && !_answered.Contains(l.LineId) && !_deferred.Contains(l.LineId)
-                    && (s.Items.Contains(l.ItemId) || _ctl.MenuItem(l.ItemId)?.CategoryId is { } cat && s.Categories.Contains(cat)))
-                .Select(l => new AgeCheckLine(l.LineId, l.Name))
-                .ToList();
-            var now = Prompt.Value;
-            if (pending.Count == 0)
-            {
-                if (now is not null) Prompt.Value = null;
-                return;
-            }
-            if (now is not null && now.MinAge == s.MinAge && now.Lines.SequenceEqual(pending)) return;
-            // Тот же вопрос с новыми строками остаётся тем же вопросом: набранная дата не теряется.
-            Prompt.Value = new AgeCheckPrompt(now?.Token ?? Guid.NewGuid().ToString("N"), s.MinAge, pending);
-        }
-
-        internal void Answer(string method, int? years)
-        {
-            if (Prompt.Value is not { } p) return;
-            foreach (var l in p.Lines) _answered.Add(l.LineId);
-            var t = _ctl.Taking.Value;
-            _ctl.RecordRisk("age_check", t.Location?.Id ?? "", 0, method + (years is { } y ? ":" + y : ""),
-                t.TargetOrder?.OrderId, quantity: p.Lines.Count);
-            Prompt.Value = null;
-        }
-
-        internal void Refuse()
-        {
-            if (Prompt.Value is not { } p) return;
-            Prompt.Value = null;
-            foreach (var l in p.Lines) _ctl.RemoveLine(l.LineId);
-            Noticed?.Invoke(AgeCheckTexts.For(_ctl.Taking.Value.Locale).Removed);
-        }
-
-        internal void Defer()
-        {
-            if (Prompt.Value is not { } p) return;
-            foreach (var l in p.Lines) _deferred.Add(l.LineId);
-            Prompt.Value = null;
-        }
+        return (min, lines);
     }
+
+    /// <summary>После изменения чека: есть неподтверждённые строки с возрастом — вопрос (если в чеке уже есть
+    /// подтверждённая строка, тот же покупатель: подтверждаются сразу); нет — вопрос закрывается.</summary>
+    private void CheckAge()
+    {
+        if (!AgeCheck.HostAttached) return;
+        var (min, lines) = AgeLinesOpen();
+        if (lines.Count == 0)
+        {
+            AgeCheck.Close();
+            return;
+        }
+        if (Taking.Value.Lines.Any(l => AgeCheck.IsConfirmed(l.LineId)))
+        {
+            AgeCheck.ConfirmAlso(lines.Select(l => l.LineId));
+            return;
+        }
+        AgeCheck.Ask(min, lines);
+    }
+
+    /// <summary>Сохранять нельзя: есть неподтверждённые строки с возрастом (вопрос задан снова).</summary>
+    private bool AgeCheckHolds()
+    {
+        if (!AgeCheck.HostAttached) return false;
+        CheckAge();
+        return AgeCheck.Prompt.Value is not null;
+    }
+
+    /// <summary>Возраст подтверждён: по дате рождения ("birth_date", полных лет) или по документу ("id_checked").</summary>
+    public void ConfirmAge(string method, int? years)
+    {
+        if (AgeCheck.Prompt.Value is not { } p) return;
+        if (years is { } y && y < p.MinAge) return;
+        AgeCheck.Confirm(p.Lines.Select(l => l.LineId), new AgeConfirmation(method, years, DateTimeOffset.UtcNow));
+    }
+
+    /// <summary>Отказ в продаже: строки вопроса убираются из чека.</summary>
+    public void RefuseAgeSale()
+    {
+        if (AgeCheck.Prompt.Value is not { } p) return;
+        var ids = p.Lines.Select(l => l.LineId).ToHashSet(StringComparer.Ordinal);
+        Set(t => t with { Lines = t.Lines.Where(l => !ids.Contains(l.LineId)).ToList() });
+        AgeCheck.Close();
+        AgeCheck.Notice(AgeCheckTexts.Fill(AgeCheckTexts.For(Taking.Value.Locale).Removed, ("n", ids.Count)));
+    }
+
+    /// <summary>Ответ откладывается: строки остаются, чек не сохранится, пока возраст не подтверждён.</summary>
+    public void AgeCheckLater() => AgeCheck.Close();
 }
