@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Core.Orders;
@@ -33,7 +34,13 @@ public sealed partial class PosOrderController
     /// <summary>Загрузка меню, начатая последним <see cref="StartNewOrder"/>.</summary>
     internal Task MenuLoad { get; private set; } = Task.CompletedTask;
 
-    private void Set(Func<TakingUi, TakingUi> change) => Taking.Update(t => Recount(change(t)));
+    private readonly object _gate = new();
+
+    /// <summary>Меняет чек. Ответы облака приходят не на потоке экрана, поэтому изменения идут по одному.</summary>
+    private void Set(Func<TakingUi, TakingUi> change)
+    {
+        lock (_gate) Taking.Update(t => Recount(change(t)));
+    }
 
     private static TakingUi Recount(TakingUi t) => t with { UnsentCount = t.Lines.Count };
 
@@ -46,12 +53,12 @@ public sealed partial class PosOrderController
         var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
-            Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
-        Taking.Value = Recount(new TakingUi
+        lock (_gate) Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
@@ -249,7 +256,7 @@ public sealed partial class PosOrderController
             ItemId = item.Id,
             Name = variantNames.Count == 0 ? item.Name : item.Name + " · " + string.Join(", ", variantNames),
             Quantity = qty,
-            ItemPrice = TicketLine.Round(price),
+            ItemPrice = MoneyMath.Round(price),
             SoldByWeight = byWeight,
             VariantId = sku?.VariantId ?? variants.Values.FirstOrDefault(),
             Variants = new Dictionary<string, string>(variants),
@@ -269,6 +276,7 @@ public sealed partial class PosOrderController
             Editing = null,
             EditingPreset = null,
         });
+        CheckAge();
     }
 
     private static bool SameChoice(TicketLine a, TicketLine b) =>
@@ -335,6 +343,16 @@ public sealed partial class PosOrderController
         var n = Math.Max(t.Guests ?? 0, t.GuestBarCount) + 1;
         return t with { Guests = n, ActiveGuestNo = n };
     });
+
+    /// <summary>Язык гостя по заказам.</summary>
+    public PosGuestLangPicks GuestLang { get; } = new();
+
+    /// <summary>Языки гостя точки, кроме её собственного.</summary>
+    public IReadOnlyList<string> GuestLangOptions(LocationInfo? location) =>
+        (location?.GuestLanguages ?? []).Where(l => !string.Equals(l, GuestLangPrimary(location), StringComparison.OrdinalIgnoreCase)).ToList();
+
+    /// <summary>Язык точки; без него — язык кассы.</summary>
+    public string GuestLangPrimary(LocationInfo? location) => location?.Language ?? _options.Locale;
 
     /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
     public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
@@ -418,6 +436,23 @@ public sealed partial class PosOrderController
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
             return null;
+        // Строки с возрастом без подтверждения не сохраняются: вопрос задаётся снова.
+        if (AgeCheckHolds())
+            return null;
+        // В учебном режиме чек не уходит ни на кухню, ни в облако: он засчитывается учебной продажей.
+        if (Service.Training.PosTrainingMode.Current.Active)
+        {
+            var training = Service.Training.PosTrainingMode.Current;
+            training.RecordSale(t.Total);
+            StartNewOrder(location: t.Location.Id);
+            return new OrderSummary
+            {
+                OrderId = "training-" + NewLineId(),
+                LocationId = t.Location.Id,
+                Status = "training",
+                TotalAmount = t.Total,
+            };
+        }
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {

@@ -1,3 +1,4 @@
+using Garvora.Core.Money;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Catalog;
 using Garvora.Orders.Taking;
@@ -29,13 +30,16 @@ public static class TakingScreen
     /// <summary>Цена при оплате наличными со скидкой точки; null — скидки нет.</summary>
     public static double? CashPrice(double subtotal, double cashDiscountPercent) =>
         cashDiscountPercent > 0 && subtotal > 0
-            ? Math.Round(subtotal * (1 - Math.Min(cashDiscountPercent, 100) / 100), 2, MidpointRounding.AwayFromZero)
+            ? MoneyMath.Round(subtotal * (1 - Math.Min(cashDiscountPercent, 100) / 100))
             : null;
 
     /// <summary>Гостей на одного меньше; с одного — «не задано».</summary>
     public static int? GuestsMinus(int? guests) => guests is > 1 ? guests - 1 : null;
 
     public static int GuestsPlus(int? guests) => (guests ?? 0) + 1;
+
+    /// <summary>Кнопка периодов меню в шапке: точка выбрана и меню загружено (лист сам скажет, если периодов нет).</summary>
+    public static bool ShowsMenuPeriod(TakingUi ui) => ui.Location is not null && ui.Active;
 
     /// <summary>Товар нельзя продать: он в стоп-листе.</summary>
     public static bool IsDisabled(CdnMenuItem item) => item.Stoplist;

@@ -21,6 +21,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("garvora-taking-").FullName;
     private WebApplication _cloud = null!;
+    private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
@@ -43,6 +44,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        _auth = auth;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices
@@ -242,5 +244,55 @@ public sealed class OrderTakingTests : IAsyncLifetime
 
         var (other, _) = await TillAsync("till-2");
         Assert.Equal(0, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
+    }
+
+    [Fact]
+    public async Task UnknownCodeBoundToAnItemIsFoundOnTheNextScan()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        Assert.Equal("4607", (await host.HandleScanAsync("4607", default)).NotFoundCode);
+
+        var bind = new PosBarcodeBindModel(() => "loc-1", () => ctl.Taking.Value.Categories, _ => Task.FromResult(true),
+            _auth.Storage, _auth.Sessions, "ru", ctl.RetryMenu);
+        Assert.True(bind.TryOpen("4607", _ => { }, _ => { }));
+        bind.Search("круа");
+        bind.Pick(Assert.Single(bind.State.Value.Candidates!));
+        await bind.BindAsync();
+        Assert.Equal(BarcodeBindStep.Done, bind.State.Value.Step);
+        await ctl.MenuLoad;
+
+        Assert.True((await host.HandleScanAsync("4607", default)).Added);
+        Assert.Equal("it-croissant", Assert.Single(ctl.Taking.Value.Lines).ItemId);
+    }
+    [Fact]
+    public async Task AgeRestrictedItemIsHeldUntilTheAgeIsConfirmed()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.AgeCheckSettingsOf = _ => new AgeCheckSettings(true, 18, [], ["it-espresso"]);
+        ctl.AgeCheck.AttachHost();
+        string? notice = null;
+        ctl.AgeCheck.Noticed += n => notice = n;
+        void AddEspresso() => ctl.AddLine(ctl.MenuItem("it-espresso")!, new Dictionary<string, string>(), [], 1, false, null, false, null);
+
+        AddEspresso();
+        var first = ctl.AgeCheck.Prompt.Value!;
+        Assert.Equal(18, first.MinAge);
+        ctl.RefuseAgeSale();
+        Assert.Empty(ctl.Taking.Value.Lines);
+        Assert.NotNull(notice);
+
+        AddEspresso();
+        ctl.AgeCheckLater();
+        // Not saved while unconfirmed: the question comes back; a 17-year-old does not pass.
+        Assert.Equal(SubmitResult.None, await ctl.SubmitTicketAsync(default));
+        Assert.NotEqual(first.Token, ctl.AgeCheck.Prompt.Value!.Token);
+        var today = new DateOnly(2026, 12, 15);
+        Assert.Equal(17, AgeCheckRules.FullYears(AgeCheckRules.ParseBirthDate("16.12.2008", today)!.Value, today));
+        ctl.ConfirmAge("birth_date", 17);
+        Assert.NotNull(ctl.AgeCheck.Prompt.Value);
+        ctl.ConfirmAge("id_checked", null);
+        Assert.Null(ctl.AgeCheck.Prompt.Value);
+        Assert.NotNull((await ctl.SubmitTicketAsync(default)).OrderId);
     }
 }
