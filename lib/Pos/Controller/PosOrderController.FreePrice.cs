@@ -57,7 +57,7 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>Ставит строке цену решения (или возвращает цену меню).</summary>
-    public Task<CompResult> SetLinePriceAsync(FreePriceVerdict verdict, Garvora.Orders.Taking.ReceiptApproval? approval)
+    public Task<CompResult> SetLinePriceAsync(FreePriceVerdict verdict, ReceiptApproval? approval)
     {
         if (!verdict.Ok) return Task.FromResult(new CompResult(CompOutcome.Failed, Detail: verdict.Refusal));
         if (Taking.Value.Lines.FirstOrDefault(l => l.LineId == verdict.LineId) is not { } line)
@@ -77,7 +77,7 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>Пишет события риска решения в журнал.</summary>
-    public void RecordFreePriceRisk(FreePriceVerdict verdict, string detail, Garvora.Orders.Taking.ReceiptApproval? approval, string? note)
+    public void RecordFreePriceRisk(FreePriceVerdict verdict, string detail, ReceiptApproval? approval, string? note)
     {
         var t = Taking.Value;
         var loc = t.Location?.Id ?? t.TargetOrder?.LocationId ?? "";

@@ -1,6 +1,6 @@
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money;
-using PinApproval = Garvora.Pos.Money.ReceiptApproval;
+using PinApproval = Garvora.Orders.Pay.ReceiptApproval;
 using TakingApproval = Garvora.Orders.Taking.ReceiptApproval;
 
 namespace Garvora.Pos.Host;
