@@ -10,7 +10,7 @@ using Garvora.Core.Support;
 using Garvora.Orders.Taking;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Ui;
-using Garvora.Pos.App.Ui.Ux;
+using static Garvora.Pos.App.Ui.Ux;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.DaySummary;
