@@ -1,7 +1,7 @@
 // Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
-// numbered in order, register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
+// numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
 // settlement — with the register's shift state, drawer kicks, card holds for bar pre-authorisation; a print
 // queue while the file "printer-offline" is in its data dir: GET /print/jobs, POST /print/jobs/{opId}/retry). Loopback only.
 using System.Net;
@@ -116,6 +116,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         _app.MapGet("/scale/weight", () => Results.Json(new { grams = Weight(), stable = true, unit = "g" }));
         _app.MapPost("/drawer/open", DrawerOpen);
         _app.MapPost("/print", Print);
+        _app.MapPost("/print/label", PrintLabel);
         _app.MapGet("/print/jobs", () => Results.Json(new { jobs = Jobs().Select(j => new { opId = j.OpId, deviceId = j.Printer, role = "printer", attempts = j.Attempts, lastErr = j.LastErr, queuedAt = j.QueuedAt }) }));
         _app.MapPost("/print/jobs/{opId}/retry", (string opId) => RetryJob(opId));
         _app.MapPost("/fiscal/sale", FiscalSale);
@@ -176,6 +177,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         new { id = "terminal-1", role = "terminal", name = "Card terminal (stand-in)", health = "ok" },
         new { id = "printer-receipt", role = "printer", name = "Receipt printer (stand-in)", health = "ok" },
         new { id = "printer-kitchen", role = "printer", name = "Kitchen printer (stand-in)", health = "ok" },
+        new { id = "printer-label", role = "labelPrinter", name = "Label printer (stand-in)", health = "ok" },
         new { id = "scale-1", role = "scale", name = "Scale (stand-in)", health = "ok" },
         new { id = "drawer-1", role = "drawer", name = "Cash drawer (stand-in)", health = "ok" },
     };
@@ -212,6 +214,31 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         }
         var file = Next("prints", printer + ".txt");
         File.WriteAllText(file, text);
+        return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
+    }
+
+    /// <summary>A label for the label printer: its text goes to labels/NNNNNN-{printer}.txt (size, barcode symbology and
+    /// data, then the label's text), its rendered barcode (PNG, base64 "png") beside it as .png. A label sent again
+    /// with the same "operationId" is not printed twice.</summary>
+    private async Task<IResult> PrintLabel(HttpRequest request)
+    {
+        var body = await JsonNode.ParseAsync(request.Body);
+        var printer = body?["printer"]?.GetValue<string>() ?? "printer-label";
+        var opId = body?["operationId"]?.GetValue<string>();
+        var done = Path.Combine(_o.DataDir, "labels", "ops.txt");
+        lock (_gate)
+            if (opId is not null && File.Exists(done) && File.ReadLines(done).Contains(opId))
+                return Results.Json(new { printed = true, repeated = true });
+        var file = Next("labels", printer + ".txt");
+        var code = body?["barcode"];
+        File.WriteAllText(file, $"{body?["widthMm"]}x{body?["heightMm"]} mm\n"
+            + (code is null ? "" : $"{code["symbology"]}: {code["data"]?.GetValue<string>()}\n")
+            + (body?["text"]?.GetValue<string>() ?? ""));
+        if (body?["png"]?.GetValue<string>() is { } png)
+            File.WriteAllBytes(Path.ChangeExtension(file, ".png"), Convert.FromBase64String(png));
+        lock (_gate)
+            if (opId is not null)
+                File.AppendAllText(done, opId + "\n");
         return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
     }
 

@@ -1,0 +1,91 @@
+using Garvora.Auth;
+using Garvora.BridgeStandIn;
+using Garvora.CloudStub;
+using Garvora.Orders.Taking;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Service.LabelPrint;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Labels;
+
+/// <summary>Label printing against the cloud stand-in (menu, templates) and the bridge stand-in (label printer) on free
+/// loopback ports.</summary>
+public sealed class LabelPrintTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-labels-").FullName;
+    private WebApplication _cloud = null!;
+    private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
+    private AuthServices _auth = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        await _bridgeStandIn.StartAsync();
+        var url = _cloud.Urls.Single();
+        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        await _auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _bridgeStandIn.DisposeAsync();
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>The label dialog's store for a location, as OrderTakingView.LabelStore builds it.</summary>
+    private PosLabelStore Store(string loc) => new(_auth.Storage, () => _auth.Sessions.Brand.DataBucket,
+        async ct => await _auth.Sessions.CurrentOwnerIdAsync(ct), () => loc);
+
+    /// <summary>Candy sold by weight (900 a kg in the seed menu), 0.450 kg on the ticket; labels printed on loc-1.</summary>
+    private async Task<string> PrintCandyAsync(PosLabelStore store)
+    {
+        var line = new TicketLine { LineId = "l1", ItemId = "it-candy", Name = "Конфеты ассорти", Quantity = 0.45, ItemPrice = 900, SoldByWeight = true };
+        var products = await store.TicketProductsAsync([(line.ItemId, null)], default);
+        var settings = await store.LoadSettingsAsync(default);
+        var jobs = PosLabelPrintBoard.PlannedJobs(settings, PosLabelPricing.ForLines([line], products),
+            new Dictionary<string, int>(), new HashSet<string>(), "₽", DateTime.Now);
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        bridge.LocalPort.Value = _bridgeStandIn.LocalPort;
+        var printer = new RasterDevicePrinter(bridge.DeviceLinkAsync, () => null);
+        Assert.Equal(1, await printer.PrintAsync(Assert.Single(jobs), settings, Guid.NewGuid().ToString("N"), default));
+        var file = Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "labels"), "*-printer-label.txt").Order().Last();
+        Assert.True(File.Exists(Path.ChangeExtension(file, ".png")));
+        return File.ReadAllText(file);
+    }
+
+    [Fact]
+    public async Task AByWeightLabelCarriesItsWeightAndAmountInTheBarcodeAndReachesTheLabelPrinter()
+    {
+        var label = await PrintCandyAsync(Store("loc-1"));
+        // GS1-128: 450 g (3103 = kg with 3 decimals) and 405.00 to pay (3922 = 2 decimals).
+        Assert.Contains("(3103)000450(3922)40500", label);
+        Assert.Contains("code128:", label);
+        Assert.Contains("405.00 ₽", label);
+        Assert.Contains("Конфеты ассорти", label);
+    }
+
+    [Fact]
+    public async Task ATemplateSavedForTheLocationIsTheOneItsLabelsUse()
+    {
+        var loc1 = Store("loc-1");
+        var doc = await loc1.LoadAsync(default);
+        await loc1.SavePrintedAsync(doc with { Settings = doc.Settings! with { Symbology = Symbology.Ean13, WidthMm = 40, HeightMm = 25 } }, default);
+
+        // Another location keeps the default template.
+        Assert.Equal(Symbology.Auto, (await Store("loc-2").LoadSettingsAsync(default)).Symbology);
+
+        var label = await PrintCandyAsync(Store("loc-1"));
+        Assert.StartsWith("40x25 mm", label);
+        // EAN-13 with the weight: 2 2, PLU, 00450 grams, check digit.
+        var code = label.Split('\n')[1];
+        Assert.Matches(@"^ean13: 22\d{5}00450\d$", code);
+    }
+}
