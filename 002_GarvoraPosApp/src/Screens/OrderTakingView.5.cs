@@ -246,7 +246,8 @@ public sealed partial class OrderTakingView : UserControl
     /// </summary>
     private PosLabelStore LabelStore() => LabelStoreOverride?.Invoke()
         ?? new PosLabelStore(Session.Storage, () => Session.Auth.Sessions.Brand.DataBucket,
-            async ct => await Session.Auth.Sessions.CurrentOwnerIdAsync(ct));
+            async ct => await Session.Auth.Sessions.CurrentOwnerIdAsync(ct),
+            () => (_ui.Location ?? Session.CurrentLocation)?.Id);
 
     /// <summary>Пункт меню строки чека; нет — на печать она не годится.</summary>
     private static (CdnMenuItem? Item, CdnCategory? Category) LabelMenuEntry(

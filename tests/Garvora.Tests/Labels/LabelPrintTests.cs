@@ -4,6 +4,7 @@ using Garvora.CloudStub;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
+using Garvora.Pos.Print.Client;
 using Garvora.Pos.Service.LabelPrint;
 using Microsoft.AspNetCore.Builder;
 using Xunit;

@@ -1,8 +1,9 @@
 using System.Text.Json.Nodes;
 using Garvora.Print.Bridge;
+using Garvora.Pos.Service.LabelPrint;
 using Garvora.Print.Render;
 
-namespace Garvora.Pos.Service.LabelPrint;
+namespace Garvora.Pos.Print.Client;
 
 /// <summary>
 /// Печать этикеток на принтер этикеток через мост (POST /print/label): размер этикетки, её текст, код (символика и
