@@ -50,8 +50,9 @@ public sealed class LabelPrintTests : IAsyncLifetime
         var line = new TicketLine { LineId = "l1", ItemId = "it-candy", Name = "Конфеты ассорти", Quantity = 0.45, ItemPrice = 900, SoldByWeight = true };
         var products = await store.TicketProductsAsync([(line.ItemId, null)], default);
         var settings = await store.LoadSettingsAsync(default);
-        var jobs = PosLabelPrintBoard.PlannedJobs(settings, PosLabelPricing.ForLines([line], products),
-            new Dictionary<string, int>(), new HashSet<string>(), "₽", DateTime.Now);
+        var jobs = PosLabelPrintBoard.PlannedJobs(settings,
+            PosLabelPricing.ForLines([line], products.ToDictionary(p => p.Id, p => new PriceTagCatalogFacts(p))),
+            new Dictionary<string, int>());
         var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
             new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
         bridge.LocalPort.Value = _bridgeStandIn.LocalPort;
@@ -69,7 +70,7 @@ public sealed class LabelPrintTests : IAsyncLifetime
         // GS1-128: 450 g (3103 = kg with 3 decimals) and 405.00 to pay (3922 = 2 decimals).
         Assert.Contains("(3103)000450(3922)40500", label);
         Assert.Contains("code128:", label);
-        Assert.Contains("405.00 ₽", label);
+        Assert.Contains("405.00", label);
         Assert.Contains("Конфеты ассорти", label);
     }
 

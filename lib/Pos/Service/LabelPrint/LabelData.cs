@@ -29,7 +29,7 @@ public sealed record LabelJob(LabelProduct Product, TicketLine? Line, LabelData 
 /// <summary>Данные этикетки из товара и строки: цена, вес, штрихкод по шаблону.</summary>
 public static class PosLabelData
 {
-    public static LabelData Build(PosLabelInput input, PosLabelSettings settings, string? symbol, DateTime now)
+    public static LabelData Build(PosLabelInput input, PosLabelSettings settings, string? symbol)
     {
         var p = input.Product;
         var f = settings.Fields;

@@ -53,16 +53,25 @@ public sealed class PosLabelStore
         return result;
     }
 
-    /// <summary>Шаблон и учёт напечатанного; файла ещё нет — шаблон по умолчанию, ничего не напечатано.</summary>
-    public async Task<PosLabelSettingsDoc> LoadAsync(CancellationToken ct)
+    /// <summary>Файл этикеток точки; его ещё нет — пустой.</summary>
+    private async Task<(string Key, JsonObject Root)> ReadAsync(CancellationToken ct)
     {
         var key = await BaseAsync(ct) + "/labels.json";
         if ((await _storage.ListAsync(_bucket(), key, ct)).All(o => o.Key != key))
-            return new PosLabelSettingsDoc(new Dictionary<string, IReadOnlyDictionary<string, double>>(), new PosLabelSettings());
-        var root = JsonNode.Parse(await _storage.DownloadTextAsync(_bucket(), key, ct)) as JsonObject ?? [];
+            return (key, []);
+        return (key, JsonNode.Parse(await _storage.DownloadTextAsync(_bucket(), key, ct)) as JsonObject ?? []);
+    }
+
+    private Task WriteAsync(string key, JsonObject root, CancellationToken ct) =>
+        _storage.PutBytesAsync(_bucket(), key, Encoding.UTF8.GetBytes(root.ToJsonString()), ct);
+
+    /// <summary>Шаблон и учёт напечатанного; файла ещё нет — шаблон по умолчанию, ничего не напечатано.</summary>
+    public async Task<PosLabelSettingsDoc> LoadAsync(CancellationToken ct)
+    {
+        var (_, root) = await ReadAsync(ct);
+        var printed = root["printed"]?.Deserialize<Dictionary<string, Dictionary<string, double>>>(Json) ?? [];
         return new PosLabelSettingsDoc(
-            root["printed"]?.Deserialize<Dictionary<string, Dictionary<string, double>>>(Json)?
-                .ToDictionary(x => x.Key, x => (IReadOnlyDictionary<string, double>)x.Value) ?? [],
+            printed.ToDictionary(x => x.Key, x => (IReadOnlyDictionary<string, double>)x.Value, StringComparer.Ordinal),
             root["settings"]?.Deserialize<PosLabelSettings>(Json) ?? new PosLabelSettings());
     }
 
@@ -72,13 +81,22 @@ public sealed class PosLabelStore
     /// <summary>Сохраняет шаблон и учёт напечатанного; шаблона в документе нет — остаётся сохранённый.</summary>
     public async Task SavePrintedAsync(PosLabelSettingsDoc doc, CancellationToken ct)
     {
-        var settings = doc.Settings ?? await LoadSettingsAsync(ct);
-        var root = new JsonObject
-        {
-            ["settings"] = JsonSerializer.SerializeToNode(settings, Json),
-            ["printed"] = JsonSerializer.SerializeToNode(doc.Printed, Json),
-        };
-        await _storage.PutBytesAsync(_bucket(), await BaseAsync(ct) + "/labels.json",
-            Encoding.UTF8.GetBytes(root.ToJsonString()), ct);
+        var (key, root) = await ReadAsync(ct);
+        if (doc.Settings is { } settings)
+            root["settings"] = JsonSerializer.SerializeToNode(settings, Json);
+        root["printed"] = JsonSerializer.SerializeToNode(doc.Printed, Json);
+        await WriteAsync(key, root, ct);
+    }
+
+    /// <summary>Товары со своим сроком годности в этой точке.</summary>
+    public async Task<PosShelfLifeRules> ShelfLifeAsync(CancellationToken ct) =>
+        (await ReadAsync(ct)).Root["shelfLife"]?.Deserialize<List<string>>(Json) is { Count: > 0 } ids
+            ? new PosShelfLifeRules(ids) : PosShelfLifeRules.Off;
+
+    public async Task SaveShelfLifeAsync(PosShelfLifeRules rules, CancellationToken ct)
+    {
+        var (key, root) = await ReadAsync(ct);
+        root["shelfLife"] = JsonSerializer.SerializeToNode(rules.TrackedIds, Json);
+        await WriteAsync(key, root, ct);
     }
 }
