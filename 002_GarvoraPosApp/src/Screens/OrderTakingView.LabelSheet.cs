@@ -16,6 +16,7 @@ using Garvora.Orders.Taking;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Print.Render;
+using Garvora.UI.Controls;
 
 namespace Garvora.Pos.App.Screens;
 
@@ -56,6 +57,29 @@ public sealed partial class OrderTakingView : UserControl
     private static Task PlanSchemeAsync(PosLabelStore store, PosShelfLifeRules shelf, PosLabelSettings scheme,
         IReadOnlyDictionary<string, IReadOnlyDictionary<string, double>> printed, CancellationToken ct) =>
         Task.WhenAll(store.SavePrintedAsync(new PosLabelSettingsDoc(printed, scheme), ct), store.SaveShelfLifeAsync(shelf, ct));
+
+    /// <summary>Название шаблона: вид и размер, например «Ценник · 58×40 мм».</summary>
+    private string SchemeLabel(PosLabelSettings s)
+    {
+        var t = PosLabelPrintTexts.ForLocale(Session.Locale);
+        var kind = s.Template switch
+        {
+            LabelTemplate.Warehouse => t.TplWarehouse,
+            LabelTemplate.Shelf => t.TplShelf,
+            _ => t.TplPrice,
+        };
+        return $"{kind} · {s.WidthMm.ToString("0.##", CultureInfo.CurrentCulture)}×{s.HeightMm.ToString("0.##", CultureInfo.CurrentCulture)} {t.Mm}";
+    }
+
+    /// <summary>Закрывает окно после сделанного (печать прошла).</summary>
+    private static void Dismiss(GarvoraDialog dialog) => dialog.RequestClose(true);
+
+    /// <summary>Содержимое вопроса «сколько копий» для товара.</summary>
+    private static class CopiesDialog
+    {
+        internal static Control Build(string name, TextBox box, PosLabelPrintTexts t) =>
+            Ux.Column(8, Ux.Section(name), Ux.Labeled(t.Copies, box));
+    }
 
     private sealed partial class LabelsPanel
     {
