@@ -53,10 +53,14 @@ public sealed partial class OrderTakingView : UserControl
         }.Build();
     }
 
-    /// <summary>Шаблон выбран в окне: сохраняется для точки вместе с учётом напечатанного.</summary>
-    private static Task PlanSchemeAsync(PosLabelStore store, PosShelfLifeRules shelf, PosLabelSettings scheme,
-        IReadOnlyDictionary<string, IReadOnlyDictionary<string, double>> printed, CancellationToken ct) =>
-        Task.WhenAll(store.SavePrintedAsync(new PosLabelSettingsDoc(printed, scheme), ct), store.SaveShelfLifeAsync(shelf, ct));
+    /// <summary>Шаблон выбран в окне: сохраняется для точки вместе с учётом напечатанного и сроками годности (по
+    /// очереди: оба пишут один файл точки).</summary>
+    private static async Task PlanSchemeAsync(PosLabelStore store, PosShelfLifeRules shelf, PosLabelSettings scheme,
+        IReadOnlyDictionary<string, IReadOnlyDictionary<string, double>> printed, CancellationToken ct)
+    {
+        await store.SavePrintedAsync(new PosLabelSettingsDoc(printed, scheme), ct);
+        await store.SaveShelfLifeAsync(shelf, ct);
+    }
 
     /// <summary>Название шаблона: вид и размер, например «Ценник · 58×40 мм».</summary>
     private string SchemeLabel(PosLabelSettings s)
