@@ -91,3 +91,43 @@ public sealed class LabelPrintTests : IAsyncLifetime
         Assert.Matches(@"^ean13: 22\d{5}00450\d$", code);
     }
 }
+
+/// <summary>The rules the label dialog plans with: which code a label gets, and "only changed" after a print.</summary>
+public sealed class LabelRulesTests
+{
+    private static readonly LabelProduct Coffee = new("it-espresso", "Эспрессо", 150, "pcs", false, "4600000000011", null, "Кофе");
+
+    [Fact]
+    public void ALabelTakesItsOwnCodeWhereTheSymbologyFitsElseCode128OrTheInternalCode()
+    {
+        var auto = new PosLabelSettings();
+        Assert.Equal(("4600000000011", Symbology.Ean13), Code(Coffee, auto));
+        Assert.Equal(("4600000000011", Symbology.Code128), Code(Coffee, auto with { Symbology = Symbology.Ean8 }));
+        var noCode = Coffee with { Barcode = null, PosCode = "42" };
+        Assert.Equal(("2000000000428", Symbology.Code128), Code(noCode, auto with { Symbology = Symbology.Code128 }));
+        Assert.Null(LabelCodes.For(noCode, null, null, auto with { AutoInternalBarcode = false }).Code);
+    }
+
+    private static (string?, Symbology) Code(LabelProduct p, PosLabelSettings s) =>
+        LabelCodes.For(p, null, null, s) is var c ? (c.Code, c.Symbology) : default;
+
+    [Fact]
+    public void OnlyChangedSkipsWhatWasPrintedAtTheCurrentPriceAndTakesItBackAfterAPriceChange()
+    {
+        var line = new TicketLine { LineId = "l1", ItemId = Coffee.Id, Quantity = 1, ItemPrice = 150 };
+        var ctx = new PosLabelContext("₽", "ru", new PriceTagWords("/кг", "/100 г", "/л"));
+        var printed = new Dictionary<string, IReadOnlyDictionary<string, double>>();
+        var copies = new Dictionary<string, int> { [Coffee.Id] = 2 };
+        var excluded = new HashSet<string>();
+        var job = Assert.Single(PosLabelPrintBoard.PlannedJobs(new PosLabelSettings(),
+            PosLabelPricing.ForLines([line], new Dictionary<string, PriceTagCatalogFacts> { [Coffee.Id] = new(Coffee) }), copies));
+        Assert.Equal(2, job.Copies);
+        PosLabelPrintBoard.Remember(printed, job, ctx, "loc:loc-1");
+
+        Assert.Equal(0, PosLabelPrintBoard.BulkCopies(copies, [Coffee], true, excluded, printed, "loc:loc-1")[Coffee.Id]);
+        Assert.Equal(2, PosLabelPrintBoard.BulkCopies(copies, [Coffee], false, excluded, printed, "loc:loc-1")[Coffee.Id]);
+        Assert.Equal(2, PosLabelPrintBoard.BulkCopies(copies, [Coffee with { Price = 170 }], true, excluded, printed, "loc:loc-1")[Coffee.Id]);
+        excluded.Add(Coffee.Id);
+        Assert.Equal(0, PosLabelPrintBoard.BulkCopies(copies, [Coffee], false, excluded, printed, "loc:loc-1")[Coffee.Id]);
+    }
+}

@@ -41,8 +41,9 @@ public sealed record PosLabelContext(string? Symbol, string? Locale, PriceTagWor
     /// поэтому товар с изменившейся ценой снова «не напечатан».</summary>
     public string BucketKey(TicketLine? line) => line is null
         ? "item"
-        : line.ItemPrice.ToString("0.00", CultureInfo.InvariantCulture)
-          + (line.SoldByWeight ? "@" + line.Quantity.ToString("0.000", CultureInfo.InvariantCulture) : "");
+        : PriceKey(line.ItemPrice) + (line.SoldByWeight ? "@" + line.Quantity.ToString("0.000", CultureInfo.InvariantCulture) : "");
+
+    internal static string PriceKey(double unitPrice) => unitPrice.ToString("0.00", CultureInfo.InvariantCulture);
 }
 
 /// <summary>Товары со своим сроком годности: им дата на общих этикетках не печатается.</summary>
@@ -88,14 +89,20 @@ public static class PosLabelPrintBoard
         if (!excluded.Remove(productId)) excluded.Add(productId);
     }
 
-    /// <summary>Копии по товарам для печати: исключённые — 0; «только изменившиеся» — 0 у товара, который уже печатали.
-    /// Учёт напечатанного хранится по точке (<see cref="PosLabelStore"/>), <paramref name="scope"/> — её ключ.</summary>
+    /// <summary>Копии по товарам для печати: исключённые — 0; «только изменившиеся» — 0 у товара, этикетку которого по
+    /// нынешней цене меню уже печатали. Учёт напечатанного хранится по точке (<see cref="PosLabelStore"/>),
+    /// <paramref name="scope"/> — её ключ.</summary>
     public static IReadOnlyDictionary<string, int> BulkCopies(IReadOnlyDictionary<string, int> copies,
         IReadOnlyList<LabelProduct> products, bool onlyChanged, IReadOnlySet<string> excluded,
         IReadOnlyDictionary<string, IReadOnlyDictionary<string, double>> printed, string scope) =>
         products.ToDictionary(p => p.Id, p =>
-            excluded.Contains(p.Id) || (onlyChanged && printed.ContainsKey(p.Id)) ? 0 : CopyCount(copies, p.Id),
+            excluded.Contains(p.Id) || (onlyChanged && PrintedAtPrice(printed, p)) ? 0 : CopyCount(copies, p.Id),
             StringComparer.Ordinal);
+
+    private static bool PrintedAtPrice(IReadOnlyDictionary<string, IReadOnlyDictionary<string, double>> printed, LabelProduct p) =>
+        p.Price is { } price && printed.TryGetValue(p.Id, out var byLine)
+        && byLine.Any(x => (x.Key == PosLabelContext.PriceKey(price) || x.Key.StartsWith(PosLabelContext.PriceKey(price) + "@", StringComparison.Ordinal))
+                           && x.Value >= MinimumSize);
 
     /// <summary>Задания печати: строка за строкой, товары с 0 копий пропускаются. Весовая строка — своя этикетка со
     /// своим весом и суммой; копии — по товару, умноженные на копии шаблона.</summary>
