@@ -33,7 +33,13 @@ public sealed partial class PosOrderController
     /// <summary>Загрузка меню, начатая последним <see cref="StartNewOrder"/>.</summary>
     internal Task MenuLoad { get; private set; } = Task.CompletedTask;
 
-    private void Set(Func<TakingUi, TakingUi> change) => Taking.Update(t => Recount(change(t)));
+    private readonly object _gate = new();
+
+    /// <summary>Меняет чек. Ответы облака приходят не на потоке экрана, поэтому изменения идут по одному.</summary>
+    private void Set(Func<TakingUi, TakingUi> change)
+    {
+        lock (_gate) Taking.Update(t => Recount(change(t)));
+    }
 
     private static TakingUi Recount(TakingUi t) => t with { UnsentCount = t.Lines.Count };
 
@@ -46,12 +52,12 @@ public sealed partial class PosOrderController
         var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
-            Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
-        Taking.Value = Recount(new TakingUi
+        lock (_gate) Taking.Value = Recount(new TakingUi
         {
             Active = true,
             Locale = _options.Locale,
@@ -336,6 +342,16 @@ public sealed partial class PosOrderController
         return t with { Guests = n, ActiveGuestNo = n };
     });
 
+    /// <summary>Язык гостя по заказам.</summary>
+    public PosGuestLangPicks GuestLang { get; } = new();
+
+    /// <summary>Языки гостя точки, кроме её собственного.</summary>
+    public IReadOnlyList<string> GuestLangOptions(LocationInfo? location) =>
+        (location?.GuestLanguages ?? []).Where(l => !string.Equals(l, GuestLangPrimary(location), StringComparison.OrdinalIgnoreCase)).ToList();
+
+    /// <summary>Язык точки; без него — язык кассы.</summary>
+    public string GuestLangPrimary(LocationInfo? location) => location?.Language ?? _options.Locale;
+
     /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
     public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
 
@@ -418,6 +434,20 @@ public sealed partial class PosOrderController
         var t = Taking.Value;
         if (t.Submitting || t.Location is null || (t.Lines.Count == 0 && t.TargetOrder is null))
             return null;
+        // В учебном режиме чек не уходит ни на кухню, ни в облако: он засчитывается учебной продажей.
+        if (Service.Training.PosTrainingMode.Current.Active)
+        {
+            var training = Service.Training.PosTrainingMode.Current;
+            training.RecordSale(t.Total);
+            StartNewOrder(location: t.Location.Id);
+            return new OrderSummary
+            {
+                OrderId = "training-" + NewLineId(),
+                LocationId = t.Location.Id,
+                Status = "training",
+                TotalAmount = t.Total,
+            };
+        }
         var staff = _services.Staff();
         var ticket = new OrderTicket
         {
