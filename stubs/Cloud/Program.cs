@@ -74,6 +74,8 @@ public static class CloudServer
         HotelRoutes.Map(app, accounts, rpc);
         MembershipRoutes.Map(app, accounts, rpc);
         AdScreenRoutes.Map(app, buckets, accounts, rpc);
+        CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
+        ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
