@@ -265,8 +265,8 @@ public sealed partial class OrderTakingView : UserControl
         var plan = _sharedPlan; // captured now — the prompt resolves after the controller reset it
         // With a prompt, the finish step waits until the dialog closes. Without one, it runs at
         // once.
-        if (plan.Ask) _ = SharedAskAsync(res.OrderId, () => FinishSharedSave(before, after));
-        else FinishSharedSave(before, after);
+        if (plan.Ask) _ = SharedAskAsync(res.OrderId, () => FinishSharedSave(before, after, res.OrderId));
+        else FinishSharedSave(before, after, res.OrderId);
     }
 
     /// <summary>The per-save prompt about the shared ticket. Precheck is enabled only
