@@ -7,4 +7,9 @@ public sealed record EmployeeEntry
     public string Sub { get; init; } = "";
     public string Name { get; init; } = "";
     public string? Role { get; init; }
+    /// <summary>Услуги, которые оказывает сотрудник (запись гостей), и его цены на них.</summary>
+    public IReadOnlyList<ProviderOffering> Offerings { get; init; } = [];
 }
+
+/// <summary>Услуга сотрудника: позиция меню и его цена на неё (null — цена меню).</summary>
+public sealed record ProviderOffering(string ServiceId, double? Price);

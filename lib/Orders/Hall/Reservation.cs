@@ -23,6 +23,15 @@ public sealed record Reservation
     public string? UpdatedAt { get; init; }
     /// <summary>Предзаказ к брони (заказ, который уходит на кухню, когда гости сели); null — нет.</summary>
     public string? PreorderOrderId { get; init; }
+    /// <summary>Запись на услугу: сотрудник (Sub), к которому записан гость; null — бронь стола.</summary>
+    public string? ResourceId { get; init; }
+    /// <summary>Услуга записи — id позиции меню.</summary>
+    public string? ServiceId { get; init; }
+    /// <summary>Предоплата записи в копейках (центах); 0 — без предоплаты.</summary>
+    public long DepositMinor { get; init; }
+    public bool DepositPaid { get; init; }
+    /// <summary>Визит оплачен этим заказом.</summary>
+    public string? PaidOrderId { get; init; }
 
     /// <summary>Бронь ещё занимает стол: не завершена, не отменена, гость не пропал.</summary>
     public bool IsLive => Status is "pending" or "confirmed" or "seated";
