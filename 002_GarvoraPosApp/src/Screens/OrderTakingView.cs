@@ -117,7 +117,7 @@ public sealed partial class OrderTakingView : UserControl
     private PosKeypadMatcher _keypadMatcher = null!;
     private readonly HashSet<string> _keypadHeld = new(StringComparer.Ordinal);
     private bool _keypadHooked;
-    private (PosKitchenSetup Setup, DateTime At, bool Running)? _kitchen;
+    private (PosKitchenSetup Setup, DateTime At, bool Pending)? _kitchen;
     private PosLayawayModel? _layModel;
     private bool _layOpen;
     private TaskCompletionSource<LayawayDepositDone?>? _layWait;
