@@ -27,12 +27,14 @@ public sealed class PosLan : IAsyncDisposable
     private readonly AppDataLayout _layout;
     private readonly ICoreLog _log;
     private readonly Func<bool> _autonomyActive;
+    private readonly SyncRuntime? _sync;
     private string? _location;
 
     public PosLan(AuthServices auth, AppDataLayout layout, SyncRuntime sync, OrdersMonitorController monitor, ICoreLog log,
         Func<bool> autonomyActive)
     {
         _layout = layout;
+        _sync = sync;
         _log = log;
         _autonomyActive = autonomyActive;
     }
@@ -52,7 +54,7 @@ public sealed class PosLan : IAsyncDisposable
         if (cfg is null) return;
         try
         {
-            Runtime = PosLanNode.Start(cfg, () => _location);
+            Runtime = PosLanNode.Start(cfg, () => _location, () => _sync?.Journal);
             _log.Info("lan", $"сеть касс: слушаем {Runtime.Endpoint}, соседей {cfg.Peers.Count}");
         }
         catch (SocketException e)
@@ -83,6 +85,21 @@ public sealed class PosLan : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Журнал кассы изменился. Пока облако недоступно (лента идёт от соседа), неотправленные команды кассы
+    /// передаются соседу, который достаёт облако: он отправит их своим журналом с теми же OperationId.
+    /// </summary>
+    public async Task OnJournalChangedAsync()
+    {
+        if (Runtime is not { } node || _location is not { } loc || Source.Value is not { CloudReachable: true }
+            || _sync?.Journal is not { } journal) return;
+        var held = node.BridgeHeld();
+        var pending = (await journal.SnapshotAsync()).Where(r => r.State == CommandState.Pending && !held.Contains(r.OperationId)).ToList();
+        if (pending.Count == 0) return;
+        var taken = await node.HandOverAsync(loc, pending, CancellationToken.None);
+        if (taken > 0) _log.Info("lan", $"соседу передано команд: {taken}");
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (Runtime is { } node) await node.DisposeAsync();
@@ -111,21 +128,24 @@ public sealed class PosLanNode : IAsyncDisposable
     private static readonly TimeSpan PeerTimeout = TimeSpan.FromSeconds(3);
     private readonly PosLanConfig _cfg;
     private readonly Func<string?> _location;
+    private readonly Func<CommandJournal?> _journal;
+    private readonly HashSet<string> _held = new(StringComparer.Ordinal);
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _loop;
     private volatile JsonObject? _feed;
 
-    private PosLanNode(PosLanConfig cfg, Func<string?> location)
+    private PosLanNode(PosLanConfig cfg, Func<string?> location, Func<CommandJournal?> journal)
     {
         _cfg = cfg;
         _location = location;
+        _journal = journal;
         _listener = new TcpListener(cfg.Listen);
         _listener.Start();
         _loop = Task.Run(AcceptLoopAsync);
     }
 
-    public static PosLanNode Start(PosLanConfig cfg, Func<string?> location) => new(cfg, location);
+    public static PosLanNode Start(PosLanConfig cfg, Func<string?> location, Func<CommandJournal?> journal) => new(cfg, location, journal);
 
     /// <summary>Адрес, на котором узел слушает (с портом, который дала система, если в настройке 0).</summary>
     public IPEndPoint Endpoint => (IPEndPoint)_listener.LocalEndpoint;
@@ -153,6 +173,63 @@ public sealed class PosLanNode : IAsyncDisposable
             }
         }
         return null;
+    }
+
+    /// <summary>Команды этой кассы, которые взял сосед: он отправит их в облако сам.</summary>
+    public IReadOnlySet<string> BridgeHeld()
+    {
+        lock (_held) return _held.ToHashSet(StringComparer.Ordinal);
+    }
+
+    /// <summary>
+    /// Передаёт неотправленные команды первому соседу, который их взял (он на той же точке и достаёт облако);
+    /// ответ — сколько команд взято.
+    /// </summary>
+    public async Task<int> HandOverAsync(string locationId, IReadOnlyList<CommandRecord> records, CancellationToken ct)
+    {
+        var request = new JsonObject
+        {
+            ["op"] = "hold",
+            ["location"] = locationId,
+            ["from"] = _cfg.Name,
+            ["records"] = new JsonArray(records.Select(r => (JsonNode)new JsonObject
+            {
+                ["operationId"] = r.OperationId, ["route"] = r.Route, ["body"] = r.Body,
+            }).ToArray()),
+        };
+        foreach (var peer in _cfg.Peers)
+        {
+            try
+            {
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                timeout.CancelAfter(PeerTimeout);
+                if ((await AskAsync(peer, request, timeout.Token))?["held"] is not JsonArray held || held.Count == 0) continue;
+                lock (_held)
+                    foreach (var id in held.Select(h => (string?)h).OfType<string>()) _held.Add(id);
+                return held.Count;
+            }
+            catch (Exception e) when (e is SocketException or IOException or OperationCanceledException && !ct.IsCancellationRequested)
+            {
+                // Сосед молчит — следующий.
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>Команды соседа встают в свой журнал (повтор OperationId не дублирует), если облако доступно.</summary>
+    private async Task<JsonObject> HoldAsync(JsonObject request)
+    {
+        var feed = _feed;
+        if ((string?)request["location"] != _location() || feed is null || (bool?)feed["cloud"] != true || _journal() is not { } journal)
+            return new JsonObject { ["name"] = _cfg.Name, ["held"] = new JsonArray() };
+        var held = new JsonArray();
+        foreach (var r in (request["records"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            if ((string?)r["operationId"] is not { Length: > 0 } id || (string?)r["route"] is not { } route) continue;
+            await journal.AppendAsync(route, (string?)r["body"] ?? "{}", id);
+            held.Add(id);
+        }
+        return new JsonObject { ["name"] = _cfg.Name, ["held"] = held };
     }
 
     private static async Task<JsonObject?> AskAsync(IPEndPoint peer, JsonObject request, CancellationToken ct)
@@ -190,7 +267,8 @@ public sealed class PosLanNode : IAsyncDisposable
                 timeout.CancelAfter(PeerTimeout);
                 var request = JsonNode.Parse(await reader.ReadLineAsync(timeout.Token) ?? "{}") as JsonObject;
                 var feed = _feed;
-                JsonObject answer = (string?)request?["op"] == "aggregate" && feed is not null
+                JsonObject answer = (string?)request?["op"] == "hold" ? await HoldAsync(request!)
+                    : (string?)request?["op"] == "aggregate" && feed is not null
                     && (string?)request["location"] == (string?)feed["location"] && (string?)feed["location"] == _location()
                     ? (JsonObject)feed.DeepClone()
                     : new JsonObject { ["name"] = _cfg.Name };
