@@ -80,7 +80,7 @@ public sealed partial class OrderTakingView : UserControl
     }
 
     private PosCommandHandler VisitCommands() => new(
-        WithSendOrder,
+        WithAppointment,
         id => id switch
         {
             "appointmentCheckout" => "🕑 " + PosPaymentCommandsTexts.ForLocale(Session.Locale).AppointmentCheckout,

@@ -1203,7 +1203,7 @@ public sealed partial class OrderTakingView :
     PosCommandHandler ParcelCommands()
     {
         return new PosCommandHandler(
-            RenderParcelContext,
+            WithPickupPoint,
             id =>
             {
                 if (id != "parcelHandover")

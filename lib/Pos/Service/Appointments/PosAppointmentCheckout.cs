@@ -32,11 +32,8 @@ public sealed record AppointmentVisit(string ReservationId, string LocationId, s
 /// <summary>Правила расчёта по записи: часовой пояс точки, записи на сегодня, поиск, услуги сотрудника.</summary>
 public static class PosAppointmentCheckout
 {
-    private static readonly string[] Verticals = ["salon", "beauty", "barber", "spa", "clinic", "dental", "massage", "fitness", "service"];
-
-    /// <summary>Точка работает по записи (салон, клиника…), а не по столам.</summary>
-    public static bool IsAppointmentVertical(string? businessType) =>
-        businessType is not null && Verticals.Any(v => businessType.Contains(v, StringComparison.OrdinalIgnoreCase));
+    /// <summary>Точка работает по записи (красота, услуги по записи), а не по столам.</summary>
+    public static bool IsAppointmentVertical(string? businessType) => businessType is "beauty" or "booking_services";
 
     /// <summary>Часовой пояс точки; неизвестный или пустой — пояс кассы.</summary>
     public static TimeZoneInfo Zone(string? timezone)
