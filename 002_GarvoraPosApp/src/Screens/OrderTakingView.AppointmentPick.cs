@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
+using Garvora.Core.Support;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Data;
 using Garvora.Pos.Service.Appointments;
