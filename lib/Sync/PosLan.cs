@@ -7,6 +7,7 @@ using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using Garvora.Device;
 using Garvora.Orders.State;
+using Garvora.Sync.Autonomy;
 
 namespace Garvora.Sync;
 
@@ -26,17 +27,15 @@ public sealed class PosLan : IAsyncDisposable
 {
     private readonly AppDataLayout _layout;
     private readonly ICoreLog _log;
-    private readonly Func<bool> _autonomyActive;
     private readonly SyncRuntime? _sync;
     private string? _location;
 
     public PosLan(AuthServices auth, AppDataLayout layout, SyncRuntime sync, OrdersMonitorController monitor, ICoreLog log,
-        Func<bool> autonomyActive)
+        Func<PosStation?> autonomy)
     {
         _layout = layout;
         _sync = sync;
         _log = log;
-        _autonomyActive = autonomyActive;
     }
 
     /// <summary>Лента пришла от соседа (мост); null — своя, из облака.</summary>
@@ -72,7 +71,7 @@ public sealed class PosLan : IAsyncDisposable
         try
         {
             var text = await live(ct);
-            Runtime?.Publish(text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), !_autonomyActive());
+            Runtime?.Publish(text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true);
             if (Source.Value is not null) Source.Value = null;
             return text;
         }
@@ -81,6 +80,8 @@ public sealed class PosLan : IAsyncDisposable
             if (Runtime is not { } node || _location is not { } loc || await node.AskPeersAsync(loc, ct) is not { } got) throw;
             _log.Info("lan", $"лента заказов от соседа {got.Source.Name}");
             Source.Value = got.Source;
+            // Дальше по цепочке лента идёт как есть, но без облака: команды такой кассе не передают.
+            node.Publish(got.Text, got.Source.AsOfMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), false);
             return got.Text;
         }
     }
