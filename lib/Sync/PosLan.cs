@@ -49,7 +49,13 @@ public sealed class PosLan : IAsyncDisposable
     {
         _location = locationId;
         if (Runtime is not null || locationId is null) return;
-        var cfg = PosLanConfig.Read(Path.Combine(_layout.Root, "lan.json"));
+        PosLanConfig? cfg;
+        try { cfg = PosLanConfig.Read(Path.Combine(_layout.Root, "lan.json")); }
+        catch (Exception e) when (e is IOException or System.Text.Json.JsonException)
+        {
+            _log.Warn("lan", "lan.json не читается", e);
+            return;
+        }
         if (cfg is null) return;
         try
         {
