@@ -17,8 +17,6 @@ public enum PosAfterSave
 /// </summary>
 public sealed record PosSharedTerminal
 {
-    public static readonly PosSharedTerminal Off = new();
-
     /// <summary>Режим общего терминала включён.</summary>
     public bool On { get; init; }
     /// <summary>Спрашивать при каждом сохранении, что печатать по общему счёту.</summary>
