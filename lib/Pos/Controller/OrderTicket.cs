@@ -17,6 +17,8 @@ public sealed record OrderTicket
     public int? Guests { get; init; }
     public string? Notes { get; init; }
     public Garvora.Core.Orders.GuestAllergy? GuestAllergy { get; init; }
+    /// <summary>Как подтверждён возраст покупателя для строк с возрастом; null — таких строк нет.</summary>
+    public Garvora.Pos.Taking.AgeConfirmation? AgeCheck { get; init; }
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
     public JsonObject? Discount { get; init; }
     public double Subtotal { get; init; }
@@ -41,6 +43,12 @@ public sealed record OrderTicket
         {
             ["codes"] = new JsonArray(a.Codes.Select(c => (JsonNode)JsonValue.Create(c)).ToArray()),
             ["note"] = a.Note,
+        } : null,
+        ["ageCheck"] = AgeCheck is { } age ? new JsonObject
+        {
+            ["method"] = age.Method,
+            ["years"] = age.Years,
+            ["at"] = age.At.UtcDateTime.ToString("O"),
         } : null,
         ["lines"] = new JsonArray(Lines.Select(l => (JsonNode)new JsonObject
         {

@@ -74,6 +74,10 @@ public sealed partial class PosOrderController
         AgeCheck.Notice(AgeCheckTexts.Fill(AgeCheckTexts.For(Taking.Value.Locale).Removed, ("n", ids.Count)));
     }
 
+    /// <summary>Подтверждение, под которое попали строки чека (последнее); null — строк с подтверждением нет.</summary>
+    private AgeConfirmation? AgeConfirmationFor(IEnumerable<Garvora.Orders.Taking.TicketLine> lines) =>
+        lines.Any(l => AgeCheck.IsConfirmed(l.LineId)) ? AgeCheck.Confirmations.LastOrDefault() : null;
+
     /// <summary>Ответ откладывается: строки остаются, чек не сохранится, пока возраст не подтверждён.</summary>
     public void AgeCheckLater() => AgeCheck.Close();
 }

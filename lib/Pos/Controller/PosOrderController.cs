@@ -464,6 +464,7 @@ public sealed partial class PosOrderController
             Guests = t.Guests,
             Notes = t.OrderNotes,
             GuestAllergy = t.GuestAllergy,
+            AgeCheck = AgeConfirmationFor(t.Lines),
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {

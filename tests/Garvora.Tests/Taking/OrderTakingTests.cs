@@ -293,6 +293,9 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.NotNull(ctl.AgeCheck.Prompt.Value);
         ctl.ConfirmAge("id_checked", null);
         Assert.Null(ctl.AgeCheck.Prompt.Value);
-        Assert.NotNull((await ctl.SubmitTicketAsync(default)).OrderId);
+        var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
+        // The stand-in keeps how the age was confirmed with the order.
+        var stored = Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single();
+        Assert.Contains("id_checked", File.ReadAllText(stored));
     }
 }
