@@ -24,6 +24,10 @@ public sealed record CdnMenuItem
     public string? Unit { get; init; }
     /// <summary>Товар в стоп-листе точки.</summary>
     public bool Stoplist { get; init; }
+    /// <summary>В каких периодах меню продаётся (id периодов); пусто — во всех.</summary>
+    public IReadOnlyList<string> Periods { get; init; } = [];
+    /// <summary>Не продаётся в текущем периоде меню (ставится при чтении меню, не из файла).</summary>
+    public bool OffPeriod { get; init; }
     public IReadOnlyList<CdnVariantGroup> VariantGroups { get; init; } = [];
     public IReadOnlyList<CdnAddon> Addons { get; init; } = [];
     public IReadOnlyList<CdnModifierGroup> Modifiers { get; init; } = [];
@@ -106,6 +110,7 @@ public sealed record CdnMenuItem
             Carbs = Opt("carbs"),
             CookingTime = o["cookingTime"] is null ? null : (int)CdnMenu.Num(o, "cookingTime"),
             MinAge = o["minAge"] is null ? null : (int)CdnMenu.Num(o, "minAge"),
+            Periods = (o["periods"]?.AsArray() ?? []).Select(n => (string?)n ?? "").Where(s => s.Length > 0).ToList(),
         };
     }
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Garvora.Orders.Hall;
 
 namespace Garvora.Pos.Catalog;
 
@@ -116,6 +117,18 @@ public static class PosMenuPeriod
     /// <summary>Файл после выбора <paramref name="choice"/>: ручная смена до следующей смены по расписанию.</summary>
     public static MenuPeriodFile Pick(MenuPeriodFile file, MenuPeriodChoice choice, DateTimeOffset now, string? timezone) =>
         file with { Override = new MenuPeriodOverride(choice.SourceId, choice.Label, NextSwitch(file.Periods, now, timezone)) };
+
+    /// <summary>Меню в периоде <paramref name="currentId"/>: товары других периодов отмечены
+    /// <see cref="CdnMenuItem.OffPeriod"/>. Без периода (расписания нет) — меню как есть.</summary>
+    public static CdnMenu MarkOffPeriod(CdnMenu menu, string? currentId)
+    {
+        CdnMenuItem Mark(CdnMenuItem i) => i with { OffPeriod = currentId is not null && i.Periods.Count > 0 && !i.Periods.Contains(currentId) };
+        return menu with
+        {
+            Items = menu.Items.Select(Mark).ToList(),
+            Categories = menu.Categories.Select(c => c with { Items = c.Items.Select(Mark).ToList() }).ToList(),
+        };
+    }
 
     /// <summary>Файл после возврата к расписанию.</summary>
     public static MenuPeriodFile Revert(MenuPeriodFile file) => file with { Override = null };

@@ -46,6 +46,23 @@ public sealed class MenuRepository
         };
     }
 
+    /// <summary>Товары вне текущего периода меню (по часам кассы — она стоит в точке) отмечены
+    /// <see cref="CdnMenuItem.OffPeriod"/>; без файла периодов — меню как есть.</summary>
+    private async Task<CdnMenu> WithPeriodAsync(CdnMenu menu, string owner, string locationId, CancellationToken ct)
+    {
+        string json;
+        try
+        {
+            json = await _storage.DownloadTextAsync((await _sessions.BrandAsync(ct)).DataBucket, Catalog.PosMenuPeriod.PathOf(owner, locationId), ct);
+        }
+        catch (HttpRequestException e) when (StorageErrors.IsNotFound(e))
+        {
+            return menu;
+        }
+        var file = Catalog.PosMenuPeriod.Parse(json);
+        return Catalog.PosMenuPeriod.MarkOffPeriod(menu, Catalog.PosMenuPeriod.CurrentId(file, DateTimeOffset.UtcNow, null));
+    }
+
     /// <summary>Меню и время копии из кэша (мс Unix; null — меню прочитано из облака).</summary>
     public async Task<(CdnMenu Menu, long? CachedAtMs)> ReadAsync(string locationId, CancellationToken ct)
     {
@@ -65,7 +82,7 @@ public sealed class MenuRepository
         var menu = CdnMenu.Parse(json);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         await File.WriteAllTextAsync(file, json, ct);
-        return (await WithStopsAsync(menu, owner, locationId, ct), null);
+        return (await WithPeriodAsync(await WithStopsAsync(menu, owner, locationId, ct), owner, locationId, ct), null);
     }
 }
 

@@ -44,8 +44,8 @@ public static class TakingScreen
     /// <summary>Товар нельзя продать: он в стоп-листе.</summary>
     public static bool IsDisabled(CdnMenuItem item) => item.Stoplist;
 
-    /// <summary>То же для чека: ещё и когда экран занят отправкой или меню не загружено.</summary>
-    public static bool IsDisabled(CdnMenuItem item, TakingUi ui) => IsDisabled(item) || !ui.Active || ui.Submitting;
+    /// <summary>То же для чека: ещё и вне текущего периода меню, и когда экран занят отправкой или меню не загружено.</summary>
+    public static bool IsDisabled(CdnMenuItem item, TakingUi ui) => IsDisabled(item) || item.OffPeriod || !ui.Active || ui.Submitting;
 
     /// <summary>Товар без выбора: ни вариантов, ни добавок, ни модификаторов.</summary>
     public static bool IsPlain(CdnMenuItem item) =>

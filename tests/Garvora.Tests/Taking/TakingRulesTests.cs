@@ -114,5 +114,9 @@ public sealed class TakingRulesTests
         Assert.Equal("12:00", PosMenuPeriod.UntilLabel(picked.Override!, "UTC"));
         Assert.Equal("lunch", PosMenuPeriod.CurrentId(picked, now.AddHours(3), "UTC"));
         Assert.Null(PosMenuPeriod.Revert(picked).Override);
+        // A dish of the dinner menu cannot be sold at breakfast; one without periods always can.
+        var menu = new CdnMenu { Items = [new CdnMenuItem { Id = "steak", Periods = ["dinner"] }, new CdnMenuItem { Id = "tea" }] };
+        Assert.Equal([true, false], PosMenuPeriod.MarkOffPeriod(menu, "breakfast").Items.Select(i => i.OffPeriod));
+        Assert.Equal([false, false], PosMenuPeriod.MarkOffPeriod(menu, PosMenuPeriod.CurrentId(picked, now, "UTC")).Items.Select(i => i.OffPeriod));
     }
 }
