@@ -16,6 +16,9 @@ public sealed record CdnMenu
 
     public CdnMenuItem? Item(string id) => Items.FirstOrDefault(i => i.Id == id);
 
+    /// <summary>До какого момента меню верно (смена периода меню по расписанию); null — без срока.</summary>
+    public DateTimeOffset? FreshUntil { get; init; }
+
     /// <summary>Разбирает menu.json. Товар без своей категории в файле попадает в категорию, которую он называет,
     /// только если она есть; иначе он остаётся лишь в <see cref="Items"/>.</summary>
     public static CdnMenu Parse(string json)

@@ -123,6 +123,7 @@ public static class PosMenuPeriod
     public static CdnMenu MarkOffPeriod(CdnMenu menu, string? currentId)
     {
         CdnMenuItem Mark(CdnMenuItem i) => i with { OffPeriod = currentId is not null && i.Periods.Count > 0 && !i.Periods.Contains(currentId) };
+        if (currentId is null) return menu;
         return menu with
         {
             Items = menu.Items.Select(Mark).ToList(),

@@ -57,7 +57,9 @@ public sealed partial class PosOrderController
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
-        var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
+        // Меню той же точки берётся прежнее, пока не сменился период меню (тогда оно перечитывается).
+        var sameMenu = Taking.Value.Location?.Id == id && _menu is not null
+            && !(_menu.FreshUntil is { } until && until <= DateTimeOffset.UtcNow);
         lock (_gate) Taking.Value = Recount(new TakingUi
         {
             Active = true,

@@ -60,7 +60,11 @@ public sealed class MenuRepository
             return menu;
         }
         var file = Catalog.PosMenuPeriod.Parse(json);
-        return Catalog.PosMenuPeriod.MarkOffPeriod(menu, Catalog.PosMenuPeriod.CurrentId(file, DateTimeOffset.UtcNow, null));
+        var now = DateTimeOffset.UtcNow;
+        if (file.Periods.Count == 0) return menu;
+        // Меню верно до ближайшей смены периода (ручной смены или по расписанию) — тогда касса его перечитает.
+        var until = Catalog.PosMenuPeriod.ActiveOverride(file, now)?.Until ?? Catalog.PosMenuPeriod.NextSwitch(file.Periods, now, null);
+        return Catalog.PosMenuPeriod.MarkOffPeriod(menu, Catalog.PosMenuPeriod.CurrentId(file, now, null)) with { FreshUntil = until };
     }
 
     /// <summary>Меню и время копии из кэша (мс Unix; null — меню прочитано из облака).</summary>
