@@ -46,6 +46,8 @@ public sealed record CdnMenuItem
     public int? CookingTime { get; init; }
     /// <summary>С какого возраста продаётся (алкоголь, табак); null — без ограничения.</summary>
     public int? MinAge { get; init; }
+    /// <summary>Учёт серийного номера или IMEI при продаже; null — без номера.</summary>
+    public CdnSerialTracking? Serial { get; init; }
 
     internal static CdnMenuItem From(JsonObject o, IReadOnlyDictionary<string, CdnModifierGroup> groups)
     {
@@ -110,12 +112,22 @@ public sealed record CdnMenuItem
             Carbs = Opt("carbs"),
             CookingTime = o["cookingTime"] is null ? null : (int)CdnMenu.Num(o, "cookingTime"),
             MinAge = o["minAge"] is null ? null : (int)CdnMenu.Num(o, "minAge"),
+            Serial = o["serial"] is JsonObject sn
+                ? new CdnSerialTracking(CdnMenu.Str(sn, "kind") ?? "serial", CdnMenu.Flag(sn, "required"),
+                    sn["warrantyMonths"] is null ? null : (int)CdnMenu.Num(sn, "warrantyMonths"))
+                : null,
             Periods = (o["periods"]?.AsArray() ?? []).Select(n => (string?)n ?? "").Where(s => s.Length > 0).ToList(),
         };
     }
 }
 
 /// <summary>Характеристика блюда: название, значение, единица.</summary>
+/// <summary>Учёт номера товара: "serial" (серийный номер) или "imei"; обязателен ли; гарантия в месяцах.</summary>
+public sealed record CdnSerialTracking(string Kind, bool Required, int? WarrantyMonths)
+{
+    public bool Imei => Kind == "imei";
+}
+
 public sealed record CdnItemSpec(string Name, string Value, string? Unit);
 
 /// <summary>Что входит в набор и сколько.</summary>

@@ -11,8 +11,8 @@ public enum LineEditOutcome
     Failed,
 }
 
-/// <summary>Итог правки строки.</summary>
-public sealed record LineEditResult(LineEditOutcome Outcome, string? Detail = null)
+/// <summary>Итог правки строки; <see cref="RestLineId"/> — строка, отделённая от неё (остаток количества).</summary>
+public sealed record LineEditResult(LineEditOutcome Outcome, string? Detail = null, string? RestLineId = null)
 {
     public bool Ok => Outcome == LineEditOutcome.Done;
 }

@@ -60,6 +60,7 @@ public sealed record OrderTicket
             ["variantId"] = l.VariantId,
             ["options"] = new JsonArray(l.OptionNames.Select(n => (JsonNode)JsonValue.Create(n)!).ToArray()),
             ["note"] = l.Note,
+            ["serialNumber"] = l.SerialNumber,
             ["guestNo"] = l.GuestNo,
             ["course"] = l.Course,
             ["held"] = l.Course is > 1,

@@ -96,6 +96,7 @@ public sealed partial class PosOrderController
                 Loading = false,
                 MenuLoadFailed = false,
             });
+            ItemCardsRev.Update(n => n + 1);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -279,6 +280,7 @@ public sealed partial class PosOrderController
             EditingPreset = null,
         });
         CheckAge();
+        AskSerial();
     }
 
     private static bool SameChoice(TicketLine a, TicketLine b) =>
@@ -529,6 +531,8 @@ public sealed partial class PosOrderController
         public static string NoLocation(string l) => En(l) ? "Choose a location to take orders." : "Выберите точку, чтобы принимать заказы.";
         public static string EmptyCheck(string l) => En(l) ? "The check is empty." : "Чек пуст.";
         public static string DiscountTooBig(string l) => En(l) ? "The discount is more than the check." : "Скидка больше суммы чека.";
+        public static string SerialLocked(string l) => En(l) ? "The ticket cannot be changed now." : "Чек сейчас не правится.";
+        public static string SerialInTicket(string l) => En(l) ? "This number is already on the ticket." : "Этот номер уже есть в чеке.";
         public static string SubmitFailed(string l) => En(l) ? "The order was not saved. Try again." : "Заказ не сохранён. Повторите.";
     }
 }

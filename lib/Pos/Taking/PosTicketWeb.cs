@@ -8,6 +8,22 @@ namespace Garvora.Pos.Taking;
 /// <summary>Правила шапки и строк чека на экране приёма заказа (то, что не зависит от раскладки экрана).</summary>
 public static class PosTicketWeb
 {
+    /// <summary>Подписи номера строки: сам номер (с гарантией), а без номера — «нет номера» / «нужен номер»
+    /// (и обязателен ли он). Товар без учёта номера — ничего.</summary>
+    public static (string? Tags, string? Missing, bool Required) SerialTags(Garvora.Orders.Taking.TicketLine line,
+        Garvora.Orders.Hall.CdnSerialTracking? tracking, PosSerialTexts t)
+    {
+        if (tracking is null || !PosSerial.IsActive(line)) return (null, null, false);
+        if (line.SerialNumber is { Length: > 0 } n)
+        {
+            var tag = PosSerialTexts.Fill(t.Tag, "number", n);
+            if (tracking.WarrantyMonths is { } w)
+                tag += " · " + PosSerialTexts.Fill(t.WarrantyMonths, "n", w.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return (tag, null, tracking.Required);
+        }
+        return (null, tracking.Required ? t.MissingRequired : t.Missing, tracking.Required);
+    }
+
     public const int GuestCountMin = 1;
     public const int GuestCountMax = 99;
     public static readonly IReadOnlyList<int> GuestPresets = [1, 2, 3, 4, 5, 6, 8, 10];

@@ -298,4 +298,23 @@ public sealed class OrderTakingTests : IAsyncLifetime
         var stored = Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single();
         Assert.Contains("id_checked", File.ReadAllText(stored));
     }
+    [Fact]
+    public async Task SerialNumberTakesOneOfTheLineAndGoesWithTheOrder()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.AttachSerialHost();
+        ctl.AddLine(ctl.MenuItem("it-grinder")!, new Dictionary<string, string>(), [], 2, false, null, false, null);
+        var lineId = ctl.SerialAsk.Value!;
+        var done = await ctl.ApplyLineSerialAsync(lineId, " GR-001 ", default);
+        Assert.True(done.Ok);
+        Assert.Equal([(1d, "GR-001"), (1d, null)], ctl.Taking.Value.Lines.Select(l => (l.Quantity, l.SerialNumber)));
+        // One number, one grinder.
+        Assert.Equal(LineEditOutcome.SerialConflict, (await ctl.ApplyLineSerialAsync(done.RestLineId!, "gr-001", default)).Outcome);
+        Assert.Equal(done.RestLineId, ctl.SerialTargetLine(null));
+        Assert.False(PosSerial.Check("490154203237519", "imei").Ok);
+        Assert.Equal("490154203237518", PosSerial.Check("49-015420-323751-8", "imei").Value);
+
+        var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
+        Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single()));
+    }
 }
