@@ -49,6 +49,31 @@ public sealed class PosTaking : IPosTaking
 
     public PosSession Session => _shell.Session;
 
+    /// <summary>Открытый вопрос «объединить счета?» (null — вопроса нет); его показывает BillMergeAskView.</summary>
+    public StateCell<BillMergeAsk?> BillMerge { get; } = new(null);
+
+    TaskCompletionSource<bool>? _billMergeAnswer;
+
+    /// <summary>Спрашивает кассира, объединить ли счета; true — объединить. Новый вопрос отвечает на прежний «нет».</summary>
+    public Task<bool> AskBillMergeAsync(BillMergeAsk ask)
+    {
+        _billMergeAnswer?.TrySetResult(false);
+        var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _billMergeAnswer = answer;
+        BillMerge.Value = ask;
+        return answer.Task;
+    }
+
+    /// <summary>Ответ на открытый вопрос; вопрос закрывается.</summary>
+    public Task AnswerBillMergeAsync(bool merge)
+    {
+        var answer = _billMergeAnswer;
+        _billMergeAnswer = null;
+        BillMerge.Value = null;
+        answer?.TrySetResult(merge);
+        return Task.CompletedTask;
+    }
+
     async Task<ReceiptApproval?> ApproveAsync(string detail) => TakingApprovals.ToTaking(await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.VoidLine, detail));
 
     public void NewTicket() => Host.NewTicket();

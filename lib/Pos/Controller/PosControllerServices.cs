@@ -21,6 +21,8 @@ public sealed partial class PosControllerServices
     public Func<string?, Taking.VoidPolicy> VoidPolicyOf { get; init; } = _ => new Taking.VoidPolicy(true, false, true);
     /// <summary>Точка смены, когда заказ начат без точки.</summary>
     public Func<string?> HomeLocationId { get; init; } = () => null;
+    /// <summary>Столы точки (коды столов); null — экран работает без списка столов.</summary>
+    public Func<string, CancellationToken, Task<IReadOnlyList<Garvora.Orders.Hall.TableCode>>>? Tables { get; init; }
 }
 
 public sealed class PosControllerOptions

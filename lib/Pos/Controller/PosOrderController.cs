@@ -60,8 +60,11 @@ public sealed partial class PosOrderController
         // Меню той же точки берётся прежнее, пока не сменился период меню (тогда оно перечитывается).
         var sameMenu = Taking.Value.Location?.Id == id && _menu is not null
             && !(_menu.FreshUntil is { } until && until <= DateTimeOffset.UtcNow);
+        var sameTables = Taking.Value.Location?.Id == id && Taking.Value.AvailableTables.Count > 0;
+        var tables = sameTables ? Taking.Value.AvailableTables : [];
         lock (_gate) Taking.Value = Recount(new TakingUi
         {
+            AvailableTables = tables,
             Active = true,
             Locale = _options.Locale,
             Location = info,
@@ -78,6 +81,7 @@ public sealed partial class PosOrderController
             _menu = null;
             MenuLoad = LoadMenuAsync(id);
         }
+        if (!sameTables && _services.Tables is { } load) _ = LoadTablesAsync(load, id);
     }
 
     private async Task LoadMenuAsync(string locationId)
@@ -140,6 +144,27 @@ public sealed partial class PosOrderController
                 Set(t => t with { Loading = false, Error = Texts.SubmitFailed(t.Locale) });
         }
     }
+
+    /// <summary>Столы точки в чек; сбой — чек без списка столов (выбор стола в зале работает и так).</summary>
+    private async Task LoadTablesAsync(Func<string, CancellationToken, Task<IReadOnlyList<TableCode>>> load, string locationId)
+    {
+        try
+        {
+            var tables = await load(locationId, CancellationToken.None);
+            Set(t => t.Location?.Id == locationId ? t with { AvailableTables = tables } : t);
+        }
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
+        {
+            _options.OnError?.Invoke(e, "столы точки " + locationId);
+        }
+    }
+
+    /// <summary>Название товара меню для превью счёта; null — товара нет в меню.</summary>
+    public string? PreviewItemName(string itemId) => MenuItem(itemId)?.Name;
+
+    /// <summary>С какими открытыми счетами точки можно объединить <paramref name="current"/>.</summary>
+    public Hall.Timeline.BillMergeOptions MergeOptionsFor(OrderSummary current) =>
+        Hall.Timeline.BillMergePick.For(current, OpenBills(current.LocationId), Taking.Value.AvailableTables);
 
     /// <summary>Повторяет загрузку меню текущей точки.</summary>
     public void RetryMenu()

@@ -67,6 +67,8 @@ public sealed record TakingUi
     public PosCheckDiscountRule? ManualDiscount { get; init; }
     /// <summary>Стол чека; null — без стола.</summary>
     public TableCode? Table { get; init; }
+    /// <summary>Столы точки, которые можно выбрать для чека (пусто — столов нет или не прочитаны).</summary>
+    public IReadOnlyList<TableCode> AvailableTables { get; init; } = [];
     /// <summary>Сервисный сбор стола: процент от суммы после скидки на чек ("percentage") или сумма.</summary>
     public double ServiceFeeAmount => Table is { ServiceChargeEnabled: true } t && Subtotal > 0
         ? t.ServiceChargeType == "percentage"
