@@ -108,6 +108,10 @@ internal static class OrderRoutes
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>())
                             if (ids.Contains((string?)line["lineId"])) line["held"] = false;
                         break;
+                    case "release":
+                        // A reservation's preorder: the guests came, nothing of it waits any longer.
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>()) line["held"] = false;
+                        break;
                     case "line":
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))
                         {

@@ -42,6 +42,31 @@ public sealed partial class PosOrderController
         return new FireCourseResult(true, null);
     }
 
+    /// <summary>
+    /// Гости брони пришли: предзаказ брони (<see cref="Garvora.Orders.Hall.Reservation.PreorderOrderId"/>) больше не
+    /// ждёт — все его отложенные строки уходят на кухню. Сбой — в журнал (<see cref="PosControllerOptions.OnError"/>).
+    /// </summary>
+    public void ReleasePreorderOnArrival(Garvora.Orders.Hall.Reservation r, string locationId) =>
+        PreorderRelease = ReleasePreorderAsync(r, locationId);
+
+    /// <summary>Последний запуск <see cref="ReleasePreorderOnArrival"/> (null — предзаказа не было); true — отпущен.</summary>
+    public Task<bool>? PreorderRelease { get; private set; }
+
+    private async Task<bool> ReleasePreorderAsync(Garvora.Orders.Hall.Reservation r, string locationId)
+    {
+        if (r.PreorderOrderId is not { Length: > 0 } orderId) return false;
+        var error = await KitchenCommandAsync(locationId, orderId, new JsonObject { ["action"] = "release" }, CancellationToken.None);
+        if (error is not null)
+        {
+            _options.OnError?.Invoke(new InvalidOperationException(error), "предзаказ брони " + r.Id);
+            return false;
+        }
+        Set(t => t.TargetOrder?.OrderId == orderId
+            ? t with { SentLines = t.SentLines.Select(l => l with { Held = false }).ToList() }
+            : t);
+        return true;
+    }
+
     public async Task<IReadOnlyList<KitchenMsg>> KitchenMsgsAsync(CancellationToken ct) =>
         Taking.Value.TargetOrder is { } order
             ? await _services.Orders.KitchenMessagesAsync(order.LocationId, order.OrderId, ct)

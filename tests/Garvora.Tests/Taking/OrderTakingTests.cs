@@ -317,4 +317,19 @@ public sealed class OrderTakingTests : IAsyncLifetime
         var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
         Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single()));
     }
+    [Fact]
+    public async Task ReservationPreorderGoesToTheKitchenWhenTheGuestsArrive()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.CycleLineCourse(ctl.Taking.Value.Lines[0].LineId);
+        var save = await host.SaveBillAsync(default);
+        var file = Path.Combine(_dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", save.Bill!.OrderId + ".json");
+        bool[] Held() => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!["lines"]!.AsArray().Select(l => (bool)l!["held"]!).ToArray();
+        Assert.Equal([true], Held());
+        ctl.ReleasePreorderOnArrival(new Garvora.Orders.Hall.Reservation { Id = "r-1", PreorderOrderId = save.Bill.OrderId }, "loc-1");
+        Assert.True(await ctl.PreorderRelease!);
+        Assert.Equal([false], Held());
+    }
 }
