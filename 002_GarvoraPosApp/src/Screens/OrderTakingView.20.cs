@@ -343,31 +343,14 @@ public sealed partial class OrderTakingView : UserControl
             _ = hall.OpenAsync(locId, Session.Life);
         }
 
-        // This is declared before construction so that the pick and close callbacks can capture
-        // it. It is assigned before the sheet opens, so they never see null.
-        TablePickView view = null!;
-        view = new TablePickView(
-            new TablePickView.Host(
-                () => PosTableFloor.Model(hall.State.Value),
-                () => hall.State.Value.Tickets,
-                ProductsThumb,
-                () => Layout.TableRows,
-                () => Layout.GridAdaptive,
-                () => _lay?.Geometry ?? PosTakingGeometry.Office,
-                pick =>
-                {
-                    // Only an applied move closes the sheet. Any other result leaves the picker
-                    // open.
-                    if (hall.MoveTable(pick.OrderId, pick.Table, pick.FloorId) == PosTableAssignResult.Applied)
-                    {
-                        _shell.CloseSheet(view);
-                    }
-                },
-                () => _shell.CloseSheet(view),
-                Session.Locale));
-        // Subscriptions live only while the picker is shown.
-        view.AttachedToVisualTree += (_, _) => Session.TableAgeTick += view.Refresh;
-        view.DetachedFromVisualTree += (_, _) => Session.TableAgeTick -= view.Refresh;
+        // The picker host (.49) serves the sheet: floor, open bills, prices, the pick and the close; it
+        // follows the hall and the order list only while the sheet is shown.
+        var p = new TablePickHost(this) { hall = hall };
+        var view = new TablePickView(new TablePickView.Host(p.floor, p.openBills, p.price, p.lineCount, p.hasTarget,
+            p.tableId, p.onPick, p.close, Session.Locale));
+        p.view = view;
+        view.AttachedToVisualTree += p.attached;
+        view.DetachedFromVisualTree += p.detached;
         _shell.Open(view, "table-pick", SheetPlacement.Center, 920);
         return Task.CompletedTask;
     }

@@ -175,7 +175,7 @@ public sealed partial class OrderTakingView : UserControl
             });
     }
 
-    private sealed class TablePicker(OrderTakingView v)
+    private sealed class TablePickHost(OrderTakingView v)
     {
         public HallPanelController hall;
         public TablePickView view;
