@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using System.Globalization;
 using Garvora.Orders.Logic;
 using Garvora.Pos.Catalog;
@@ -8,6 +9,24 @@ namespace Garvora.Pos.Taking;
 /// <summary>Правила шапки и строк чека на экране приёма заказа (то, что не зависит от раскладки экрана).</summary>
 public static class PosTicketWeb
 {
+    /// <summary>Режим шапки чека из внешнего вида точки; без ключа — поток.</summary>
+    public static PosTicketHeaderMode HeaderMode(string? appearanceJson) =>
+        (string?)PosTicketWebAppearance.Parse(appearanceJson)?["ticketHeader"] switch
+        {
+            "fixedBarWrap" or "fixed-bar-wrap" => PosTicketHeaderMode.FixedBarWrap,
+            "monitor" => PosTicketHeaderMode.Monitor,
+            _ => PosTicketHeaderMode.Flow,
+        };
+
+    /// <summary>Есть ли кнопка «⋯» (подробности шапки): у монитора всё видно и так.</summary>
+    public static bool HeaderToggle(PosTicketHeaderMode mode) => mode != PosTicketHeaderMode.Monitor;
+
+    /// <summary>Свёрнута ли допродажа в кнопку: "upsellFold": true — всегда, "submit" — когда под чеком его кнопки
+    /// отправки (<paramref name="includeSubmit"/>).</summary>
+    public static bool UpsellFolded(string? appearanceJson, bool includeSubmit) =>
+        PosTicketWebAppearance.Parse(appearanceJson)?["upsellFold"] is JsonValue v
+        && ((v.TryGetValue<bool>(out var b) && b) || (v.TryGetValue<string>(out var s) && s == "submit" && includeSubmit));
+
     /// <summary>Подписи номера строки: сам номер (с гарантией), а без номера — «нет номера» / «нужен номер»
     /// (и обязателен ли он). Товар без учёта номера — ничего.</summary>
     public static (string? Tags, string? Missing, bool Required) SerialTags(Garvora.Orders.Taking.TicketLine line,

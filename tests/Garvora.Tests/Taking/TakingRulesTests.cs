@@ -98,6 +98,10 @@ public sealed class TakingRulesTests
         Assert.Single(PosUpsell.Reconcile(offer, anchor, ui.Lines).Suggestions);
         Assert.Empty(PosUpsell.Reconcile(offer, anchor, [new TicketLine { ItemId = "croissant", Quantity = 1 }, ui.Lines[0]]).Suggestions);
         Assert.Null(PosUpsell.Reconcile(offer, anchor, []).Anchor);
+        // The location's appearance may fold the suggestions into a button under the ticket's submit keys.
+        Assert.True(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit", "ticketHeader": "monitor"}""", true));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit"}""", false));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.HeaderToggle(Garvora.Pos.Taking.PosTicketWeb.HeaderMode("""{"ticketHeader": "monitor"}""")));
     }
     [Fact]
     public void MenuPeriodSwitchHoldsUntilTheNextScheduledStart()
