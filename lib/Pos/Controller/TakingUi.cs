@@ -12,7 +12,7 @@ namespace Garvora.Pos.Controller;
 /// Суммы считаются из строк: <see cref="Subtotal"/> — все строки после их скидок, <see cref="Total"/> — после скидки
 /// на чек, с сервисным сбором и доставкой (чаевые <see cref="TicketTip"/> добавляет оплата).
 /// </summary>
-public sealed record TakingUi
+public sealed partial record TakingUi
 {
     /// <summary>Идёт заказ: есть точка и начат чек.</summary>
     public bool Active { get; init; }
@@ -87,6 +87,6 @@ public sealed record TakingUi
     /// <summary>От чего считается скидка на чек.</summary>
     public double CheckDiscountBase => Subtotal;
     public double ManualDiscountAmount => ManualDiscount is null ? 0 : PosCheckDiscount.AmountOf(ManualDiscount, CheckDiscountBase);
-    public double CheckDiscountAmount => ManualDiscountAmount;
+    public double CheckDiscountAmount => ManualDiscountAmount + CouponOrderAmount;
     public double Total => MoneyMath.Round(Subtotal - CheckDiscountAmount + ServiceFeeAmount + DeliveryFeeAmount);
 }

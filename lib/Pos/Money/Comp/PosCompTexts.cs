@@ -1,54 +1,175 @@
 namespace Garvora.Pos.Money.Comp;
 
-/// <summary>Тексты угощения (comp) и питания персонала на строке — итоги правки строки (русский; английский для
-/// "en"). Подстановки — {имя}. Тексты листа питания персонала (нормы и т. п.) добавит его часть.</summary>
-public sealed partial record PosCompTexts
+/// <summary>Тексты угощения и питания персонала на языке кассы (русский; английский для "en").</summary>
+public sealed record PosCompTexts
 {
-    public string Comp { get; init; } = "";
-    public string StaffMeal { get; init; } = "";
-    public string CompDone { get; init; } = "";
-    public string CompRemoved { get; init; } = "";
-    public string CompPickLine { get; init; } = "";
-    public string CompGone { get; init; } = "";
-    public string NeedsNetwork { get; init; } = "";
-    public string UnsentFirst { get; init; } = "";
     public string BlockedDelivery { get; init; } = "";
     public string BlockedPaid { get; init; } = "";
+    public string Cancel { get; init; } = "";
+    public string Comp { get; init; } = "";
+    public string CompApply { get; init; } = "";
+    public string CompConfirm { get; init; } = "";
+    public string CompDone { get; init; } = "";
+    public string CompGone { get; init; } = "";
+    public string CompPickLine { get; init; } = "";
+    public string CompReason { get; init; } = "";
+    public string CompRemove { get; init; } = "";
+    public string CompRemoved { get; init; } = "";
+    public string NeedsNetwork { get; init; } = "";
     public string SaveError { get; init; } = "";
+    public string UnsentFirst { get; init; } = "";
+    public string StaffMeal { get; init; } = "";
+    public string Confirm { get; init; } = "";
+    public string Done { get; init; } = "";
+    public string GuestRow { get; init; } = "";
+    public string Intro { get; init; } = "";
+    public string MenuValue { get; init; } = "";
+    public string NormAmountLabel { get; init; } = "";
+    public string NormCountLabel { get; init; } = "";
+    public string NormOnSite { get; init; } = "";
+    public string NormSave { get; init; } = "";
+    public string NormSaveError { get; init; } = "";
+    public string NormSaved { get; init; } = "";
+    public string NormTitle { get; init; } = "";
+    public string NoteLabel { get; init; } = "";
+    public string ReasonGuest { get; init; } = "";
+    public string ReasonStaff { get; init; } = "";
+    public string StaffSearch { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string TodayEmpty { get; init; } = "";
+    public string TodayTitle { get; init; } = "";
+    public string TodayTotal { get; init; } = "";
+    public string KindAria { get; init; } = "";
+    public string KindGuest { get; init; } = "";
+    public string KindStaff { get; init; } = "";
+    public string NormAmount { get; init; } = "";
+    public string NormCount { get; init; } = "";
+    public string NormNone { get; init; } = "";
+    public string NotePlaceholderGuest { get; init; } = "";
+    public string NotePlaceholderStaff { get; init; } = "";
+    public string NoteRequired { get; init; } = "";
+    public string OverLimit { get; init; } = "";
+    public string OverLimitManager { get; init; } = "";
+    public string PickStaff { get; init; } = "";
+    public string StaffLabel { get; init; } = "";
+    public string StaffMe { get; init; } = "";
+    public string StaffNone { get; init; } = "";
+    public string UsageToday { get; init; } = "";
 
-    public static string Fill(string template, string name, string value) =>
-        template.Replace("{" + name + "}", value, StringComparison.Ordinal);
+    public static string Fill(string template, string key, string value) => template.Replace("{" + key + "}", value);
 
     public static PosCompTexts ForLocale(string? locale) =>
         locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true ? En : Ru;
 
     private static readonly PosCompTexts Ru = new()
     {
-        Comp = "Угостить",
-        StaffMeal = "Питание персонала",
-        CompDone = "Строка за счёт заведения",
-        CompRemoved = "Угощение снято",
-        CompPickLine = "Выберите строку в чеке",
-        CompGone = "Этой строки уже нет в чеке",
-        NeedsNetwork = "Нужна сеть: строка уже в облаке",
-        UnsentFirst = "Сначала отправьте строку",
         BlockedDelivery = "Заказ уже выдан — менять нельзя",
         BlockedPaid = "Заказ оплачен — менять нельзя",
-        SaveError = "Не сохранилось",
+        Cancel = "Отмена",
+        Comp = "Угощение",
+        CompApply = "Угостить",
+        CompConfirm = "Угостить: {name} на {sum}?",
+        CompDone = "Строка за счёт заведения",
+        CompGone = "Строки больше нет в чеке",
+        CompPickLine = "Выберите строку чека",
+        CompReason = "Причина",
+        CompRemove = "Снять угощение",
+        CompRemoved = "Угощение снято",
+        NeedsNetwork = "Нет связи с облаком — попробуйте позже",
+        SaveError = "Не удалось сохранить",
+        UnsentFirst = "Сначала отправьте строку",
+        StaffMeal = "Питание персонала",
+        Confirm = "Закрыть без оплаты",
+        Done = "Заказ закрыт как питание",
+        GuestRow = "Гости",
+        Intro = "Заказ закроется без оплаты; стоимость по меню попадёт в отчёт.",
+        MenuValue = "По меню: {sum}",
+        NormAmountLabel = "Сумма в день",
+        NormCountLabel = "Раз в день",
+        NormOnSite = "Норма действует для всей точки.",
+        NormSave = "Сохранить норму",
+        NormSaveError = "Не удалось сохранить норму",
+        NormSaved = "Норма сохранена",
+        NormTitle = "Норма питания",
+        NoteLabel = "Комментарий",
+        ReasonGuest = "Угощение гостя",
+        ReasonStaff = "Питание персонала",
+        StaffSearch = "Поиск сотрудника",
+        Title = "Питание персонала",
+        TodayEmpty = "Сегодня питания ещё не было",
+        TodayTitle = "Сегодня",
+        TodayTotal = "Всего: {n} на {sum}",
+        KindAria = "Кого кормим",
+        KindGuest = "Гость",
+        KindStaff = "Сотрудник",
+        NormAmount = "Не больше {limit} в день",
+        NormCount = "Не больше {limit} раз в день",
+        NormNone = "не задана",
+        NotePlaceholderGuest = "Кого угощаем и почему",
+        NotePlaceholderStaff = "Комментарий (при превышении нормы — обязательно)",
+        NoteRequired = "Нужен комментарий",
+        OverLimit = "Сверх нормы дня",
+        OverLimitManager = "Сверх нормы дня — нужен PIN менеджера",
+        PickStaff = "Выберите сотрудника",
+        StaffLabel = "Сотрудник",
+        StaffMe = "Я",
+        StaffNone = "Никого не найдено",
+        UsageToday = "{name} сегодня: {n} раз на {sum}",
     };
 
     private static readonly PosCompTexts En = new()
     {
-        Comp = "On the house",
-        StaffMeal = "Staff meal",
-        CompDone = "The line is on the house",
-        CompRemoved = "On-the-house removed",
-        CompPickLine = "Pick a line on the ticket",
-        CompGone = "That line is no longer on the ticket",
-        NeedsNetwork = "Needs the network: the line is already in the cloud",
+        BlockedDelivery = "The order is handed over — no changes",
+        BlockedPaid = "The order is paid — no changes",
+        Cancel = "Cancel",
+        Comp = "Comp",
+        CompApply = "Comp it",
+        CompConfirm = "Comp {name} for {sum}?",
+        CompDone = "Line is on the house",
+        CompGone = "The line is no longer on the ticket",
+        CompPickLine = "Select a ticket line",
+        CompReason = "Reason",
+        CompRemove = "Remove comp",
+        CompRemoved = "Comp removed",
+        NeedsNetwork = "No connection to the cloud — try later",
+        SaveError = "Could not save",
         UnsentFirst = "Send the line first",
-        BlockedDelivery = "The order was handed over — it cannot change",
-        BlockedPaid = "The order is paid — it cannot change",
-        SaveError = "Not saved",
+        StaffMeal = "Staff meal",
+        Confirm = "Close without payment",
+        Done = "Order closed as a meal",
+        GuestRow = "Guests",
+        Intro = "The order closes without payment; its menu value goes to the report.",
+        MenuValue = "Menu value: {sum}",
+        NormAmountLabel = "Amount per day",
+        NormCountLabel = "Times per day",
+        NormOnSite = "The allowance applies to the whole location.",
+        NormSave = "Save allowance",
+        NormSaveError = "Could not save the allowance",
+        NormSaved = "Allowance saved",
+        NormTitle = "Meal allowance",
+        NoteLabel = "Comment",
+        ReasonGuest = "Guest comp",
+        ReasonStaff = "Staff meal",
+        StaffSearch = "Find staff",
+        Title = "Staff meal",
+        TodayEmpty = "No meals yet today",
+        TodayTitle = "Today",
+        TodayTotal = "Total: {n} for {sum}",
+        KindAria = "Who eats",
+        KindGuest = "Guest",
+        KindStaff = "Staff",
+        NormAmount = "Up to {limit} a day",
+        NormCount = "Up to {limit} times a day",
+        NormNone = "not set",
+        NotePlaceholderGuest = "Who is treated and why",
+        NotePlaceholderStaff = "Comment (required over the allowance)",
+        NoteRequired = "A comment is required",
+        OverLimit = "Over the day's allowance",
+        OverLimitManager = "Over the day's allowance — manager PIN needed",
+        PickStaff = "Select a staff member",
+        StaffLabel = "Staff member",
+        StaffMe = "Me",
+        StaffNone = "Nobody found",
+        UsageToday = "{name} today: {n} times for {sum}",
     };
 }
