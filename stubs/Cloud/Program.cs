@@ -52,6 +52,7 @@ public static class CloudServer
         OrderRoutes.Map(app, buckets, accounts, feed);
         PaymentRoutes.Map(app, buckets, accounts, feed);
         OrderRoutes.MapKitchen(app, buckets, accounts, feed);
+        KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         StaffRoutes.Map(app, accounts, rpc, seedJson);
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
@@ -59,7 +60,6 @@ public static class CloudServer
         ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
         ReceiptSendRoutes.Map(app, accounts, rpc);
         OrderMoveRoutes.Map(app, buckets, accounts, feed);
-        KitchenPauseRoutes.Map(app, accounts, rpc, feed);
         PaymentAdjustRoutes.Map(app, buckets, accounts, feed);
         LayawayRoutes.Map(app, buckets, accounts, feed);
         PayLinkRoutes.Map(app, buckets, accounts, feed);
@@ -68,6 +68,12 @@ public static class CloudServer
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         ApprovalRoutes.Map(app, accounts, rpc);
         CompanionRoutes.Map(app, accounts, rpc, seedJson);
+        StoredValueRoutes.Map(app, accounts, rpc);
+        StockReserveRoutes.Map(app, accounts, rpc);
+        SchoolPosRoutes.Map(app, accounts, rpc);
+        HotelRoutes.Map(app, accounts, rpc);
+        MembershipRoutes.Map(app, accounts, rpc);
+        AdScreenRoutes.Map(app, buckets, accounts, rpc);
         CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);

@@ -1,11 +1,13 @@
 using System.Text.Json.Nodes;
 using Garvora.Core.Update;
+using Garvora.Pos.App.Ui;
+using Garvora.Pos.Catalog;
 using Garvora.Pos.Display;
 using Garvora.Pos.Money;
 
 namespace Garvora.Pos.App.Session;
 
-/// <summary>Сессия кассы: экран покупателя, отчёт об обновлении в записи кассы, безопасный вид.</summary>
+/// <summary>Сессия кассы: экран покупателя, отчёт об обновлении в записи кассы.</summary>
 public sealed partial class PosSession
 {
     private (UpdateStage Stage, string? Available, string? Error)? _updateSent;
@@ -13,6 +15,9 @@ public sealed partial class PosSession
     private StaffCredentialsFlow? _staffCredentials;
     private PosStationApi? _stationApi;
     private PosStationHub? _companions;
+
+    /// <summary>Вид этого устройства: по экрану окна кассы и сенсору (выбор на кассе прежде найденного).</summary>
+    public PosFormFactor FormFactor => PosDeviceClass.Detect(Prefs.TouchScreen);
 
     /// <summary>Станция этой кассы в облаке.</summary>
     public PosStationApi StationApi => _stationApi ??= new PosStationApi(StaffApi, DeviceId);
@@ -69,18 +74,23 @@ public sealed partial class PosSession
         });
     }
 
-    /// <summary>Касса запущена в безопасном виде (--safe-view).</summary>
-    public static bool SafeViewAtLaunch { get; set; }
-
-    /// <summary>Безопасный вид: настройки вида точки не применяются.</summary>
-    public bool SafeView { get; private set; } = SafeViewAtLaunch;
-
-    public event Action<bool>? SafeViewChanged;
-
-    public void SetSafeView(bool on)
+    /// <summary>Диагональ экрана по монитору (EDID, а как ответит xrandr — по нему); null — неизвестна.</summary>
+    public double? ScreenPassportDiagIn
     {
-        if (SafeView == on) return;
-        SafeView = on;
-        SafeViewChanged?.Invoke(on);
+        get
+        {
+            // Размеры xrandr спрашиваются один раз в фоне; следующее чтение их уже видит.
+            PosScreenPassport.Watch(() => { });
+            return PosScreenPassport.Probe().DiagonalIn;
+        }
     }
+
+    /// <summary>Диагональ, заданная на кассе руками; null — не задана.</summary>
+    public PosScreenManualDiag? ScreenManualDiag => Prefs.ScreenManualDiag is { } d ? new PosScreenManualDiag(d) : null;
+
+    /// <summary>Размер экрана: выбранный класс, ручная или измеренная диагональ.</summary>
+    public PosScreenSize ScreenSize => PosScreenSize.Of(Prefs.ScreenSizeClass, Prefs.ScreenManualDiag, ScreenPassportDiagIn);
+
+    /// <summary>Класс размера экрана, выбранный на кассе; null — по диагонали.</summary>
+    public void SetScreenSizeClass(string? id) => Prefs.ScreenSizeClass = id;
 }
