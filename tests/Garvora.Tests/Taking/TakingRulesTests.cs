@@ -98,6 +98,10 @@ public sealed class TakingRulesTests
         Assert.Single(PosUpsell.Reconcile(offer, anchor, ui.Lines).Suggestions);
         Assert.Empty(PosUpsell.Reconcile(offer, anchor, [new TicketLine { ItemId = "croissant", Quantity = 1 }, ui.Lines[0]]).Suggestions);
         Assert.Null(PosUpsell.Reconcile(offer, anchor, []).Anchor);
+        // The location's appearance may fold the suggestions into a button under the ticket's submit keys.
+        Assert.True(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit", "ticketHeader": "monitor"}""", true));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit"}""", false));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.HeaderToggle(Garvora.Pos.Taking.PosTicketWeb.HeaderMode("""{"ticketHeader": "monitor"}""")));
     }
     [Fact]
     public void MenuPeriodSwitchHoldsUntilTheNextScheduledStart()
@@ -114,5 +118,9 @@ public sealed class TakingRulesTests
         Assert.Equal("12:00", PosMenuPeriod.UntilLabel(picked.Override!, "UTC"));
         Assert.Equal("lunch", PosMenuPeriod.CurrentId(picked, now.AddHours(3), "UTC"));
         Assert.Null(PosMenuPeriod.Revert(picked).Override);
+        // A dish of the dinner menu cannot be sold at breakfast; one without periods always can.
+        var menu = new CdnMenu { Items = [new CdnMenuItem { Id = "steak", Periods = ["dinner"] }, new CdnMenuItem { Id = "tea" }] };
+        Assert.Equal([true, false], PosMenuPeriod.MarkOffPeriod(menu, "breakfast").Items.Select(i => i.OffPeriod));
+        Assert.Equal([false, false], PosMenuPeriod.MarkOffPeriod(menu, PosMenuPeriod.CurrentId(picked, now, "UTC")).Items.Select(i => i.OffPeriod));
     }
 }
