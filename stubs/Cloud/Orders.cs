@@ -46,7 +46,7 @@ internal static class OrderRoutes
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };
                 }
-                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "discount", "stationId" })
+                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "discount", "stationId" })
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }
@@ -107,6 +107,10 @@ internal static class OrderRoutes
                         var ids = (command["lineIds"]?.AsArray() ?? []).Select(n => (string?)n).ToHashSet();
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>())
                             if (ids.Contains((string?)line["lineId"])) line["held"] = false;
+                        break;
+                    case "release":
+                        // A reservation's preorder: the guests came, nothing of it waits any longer.
+                        foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>()) line["held"] = false;
                         break;
                     case "line":
                         foreach (var line in order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["lineId"] == (string?)command["lineId"]))

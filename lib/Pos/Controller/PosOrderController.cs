@@ -57,9 +57,14 @@ public sealed partial class PosOrderController
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
-        var sameMenu = Taking.Value.Location?.Id == id && _menu is not null;
+        // Меню той же точки берётся прежнее, пока не сменился период меню (тогда оно перечитывается).
+        var sameMenu = Taking.Value.Location?.Id == id && _menu is not null
+            && !(_menu.FreshUntil is { } until && until <= DateTimeOffset.UtcNow);
+        var sameTables = Taking.Value.Location?.Id == id && Taking.Value.AvailableTables.Count > 0;
+        var tables = sameTables ? Taking.Value.AvailableTables : [];
         lock (_gate) Taking.Value = Recount(new TakingUi
         {
+            AvailableTables = tables,
             Active = true,
             Locale = _options.Locale,
             Location = info,
@@ -76,6 +81,7 @@ public sealed partial class PosOrderController
             _menu = null;
             MenuLoad = LoadMenuAsync(id);
         }
+        if (!sameTables && _services.Tables is { } load) _ = LoadTablesAsync(load, id);
     }
 
     private async Task LoadMenuAsync(string locationId)
@@ -94,6 +100,7 @@ public sealed partial class PosOrderController
                 Loading = false,
                 MenuLoadFailed = false,
             });
+            ItemCardsRev.Update(n => n + 1);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -137,6 +144,27 @@ public sealed partial class PosOrderController
                 Set(t => t with { Loading = false, Error = Texts.SubmitFailed(t.Locale) });
         }
     }
+
+    /// <summary>Столы точки в чек; сбой — чек без списка столов (выбор стола в зале работает и так).</summary>
+    private async Task LoadTablesAsync(Func<string, CancellationToken, Task<IReadOnlyList<TableCode>>> load, string locationId)
+    {
+        try
+        {
+            var tables = await load(locationId, CancellationToken.None);
+            Set(t => t.Location?.Id == locationId ? t with { AvailableTables = tables } : t);
+        }
+        catch (Exception e) when (e is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
+        {
+            _options.OnError?.Invoke(e, "столы точки " + locationId);
+        }
+    }
+
+    /// <summary>Название товара меню для превью счёта; null — товара нет в меню.</summary>
+    public string? PreviewItemName(string itemId) => MenuItem(itemId)?.Name;
+
+    /// <summary>С какими открытыми счетами точки можно объединить <paramref name="current"/>.</summary>
+    public Hall.Timeline.BillMergeOptions MergeOptionsFor(OrderSummary current) =>
+        Hall.Timeline.BillMergePick.For(current, OpenBills(current.LocationId), Taking.Value.AvailableTables);
 
     /// <summary>Повторяет загрузку меню текущей точки.</summary>
     public void RetryMenu()
@@ -277,6 +305,7 @@ public sealed partial class PosOrderController
             EditingPreset = null,
         });
         CheckAge();
+        AskSerial();
     }
 
     private static bool SameChoice(TicketLine a, TicketLine b) =>
@@ -464,6 +493,7 @@ public sealed partial class PosOrderController
             Guests = t.Guests,
             Notes = t.OrderNotes,
             GuestAllergy = t.GuestAllergy,
+            AgeCheck = AgeConfirmationFor(t.Lines),
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {
@@ -526,6 +556,8 @@ public sealed partial class PosOrderController
         public static string NoLocation(string l) => En(l) ? "Choose a location to take orders." : "Выберите точку, чтобы принимать заказы.";
         public static string EmptyCheck(string l) => En(l) ? "The check is empty." : "Чек пуст.";
         public static string DiscountTooBig(string l) => En(l) ? "The discount is more than the check." : "Скидка больше суммы чека.";
+        public static string SerialLocked(string l) => En(l) ? "The ticket cannot be changed now." : "Чек сейчас не правится.";
+        public static string SerialInTicket(string l) => En(l) ? "This number is already on the ticket." : "Этот номер уже есть в чеке.";
         public static string SubmitFailed(string l) => En(l) ? "The order was not saved. Try again." : "Заказ не сохранён. Повторите.";
     }
 }
