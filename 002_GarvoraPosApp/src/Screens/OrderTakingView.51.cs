@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Controller;
@@ -74,6 +75,7 @@ public sealed class AgeCheckView : UserControl, IPosSheet
   private readonly ContentControl _result = new() { IsTabStop = false, Focusable = false };
   private readonly ContentControl _footer = new() { IsTabStop = false, Focusable = false };
   private bool _answered;
+  private Dispatcher Dispatcher => Dispatcher.UIThread;
 
   /// `today` is injectable so date math is testable without the wall clock; the default is the
   /// local date.
@@ -119,7 +121,7 @@ public sealed class AgeCheckView : UserControl, IPosSheet
     bool reframe = Content != null;
     Content = PosSheet.Frame(
       $"🔞 {AgeCheckTexts.Fill(_tx.Title, ("n", minAge))}", _body, Later, "pos-age-check-modal",
-      _footer, null, null, loadFocus: true, hideTabHeads: true);
+      _footer, null, null, loadFocus: true);
     // Only an in-place rebuild re-focuses the birthday field; the initial build relies on `Loaded`.
     if (reframe) DispatcherCompat.BeginInvoke(Dispatcher, () => _dob.Focus());
   }

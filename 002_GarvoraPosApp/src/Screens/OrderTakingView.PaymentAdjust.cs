@@ -57,7 +57,7 @@ partial class OrderTakingView
            && !string.IsNullOrWhiteSpace(r.OrderId)
            && r.Void is null
            && r.Pending != true
-           && refund is null or RefundState.PartiallyRefunded;
+           && refund is null or RefundState.Partial;
 
     /// <summary>Opens the adjustment for a receipt from the history.</summary>
     internal void OpenPaymentAdjustFor(Garvora.Pos.Money.Receipt r) => _ = PaymentAdjustAsync(r);
@@ -183,13 +183,13 @@ partial class OrderTakingView
         ContentControl markHolder = new() { IsTabStop = false, Focusable = false };
         TextBlock leftText = Ux.Caption("");
         TextBox amount = Ux.Input(Ux.Id("pos-payment-adjust-amount"), t.Amount,
-            "", multiline: false, number: true, maxLength: 12);
+            "", multiline: false, decimalInput: true, maxLength: 12);
         TextBox reasonText = Ux.Input(Ux.Id("pos-payment-adjust-reason-text"), t.ReasonText,
-            "", multiline: false, number: false, maxLength: 200);
+            "", multiline: false, maxLength: 200);
         GarvoraDialog? dlg = null;
 
         // Shown with at most two decimals and a dot, e.g. 12.50 becomes "12.5".
-        amount.Text = CoreJsonExtensions.Money(
+        amount.Text = Minor(
             Garvora.Pos.Money.PaymentAdjust.PosPaymentAdjust.InitialSliderMinor(order, from, country))
            .ToString("0.##", CultureInfo.InvariantCulture);
         // An amount change redraws the left-to-pay line and warnings. A reason change only needs
@@ -255,7 +255,7 @@ partial class OrderTakingView
             // For cash the signed amount is rounded up and clamped at zero before use.
             long give = from == "cash" ? PaymentAdjustDisplayOperator.CeilNonNegative(ev.Signed) : ev.Signed;
             // Left to pay never goes below zero. It shows "—" when the paid total is unknown.
-            leftText.Text = t.LeftToPay + ": " + (order.PaidMinor is { } p ? Ux.Price(CoreJsonExtensions.Money(Math.Max(0L, p - give)), money) : "—");
+            leftText.Text = t.LeftToPay + ": " + (order.PaidMinor is { } p ? Ux.Price(Minor(Math.Max(0L, p - give)), money) : "—");
             reasonHolder.Content = Ux.Row(4, sources.Contains(from) ? Ux.Label(PaymentAdjustReasonKinds.Other, "✓ " + t.ReasonOther) : Ux.Label(PaymentAdjustReasonKinds.Other, t.ReasonOther));
             if (from == "card" && to == "cash")
             {
