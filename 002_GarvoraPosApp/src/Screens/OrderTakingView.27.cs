@@ -226,7 +226,7 @@ public sealed partial class OrderTakingView : UserControl
     private Task PrintReceiptCommandAsync() =>
         _ui.Lines.Count == 0 && _ui.TargetOrder == null
             ? _shell.Models.Receipts.PrintLastAsync()
-            : PrintTableBillAsync(forFiscal: false);
+            : PrintTableBillAsync(pick: false);
 
     private async Task FireNextCourseAsync()
     {

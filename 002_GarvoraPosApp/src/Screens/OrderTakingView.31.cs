@@ -502,6 +502,6 @@ public sealed partial class OrderTakingView : UserControl
     }
 
     /// <summary>TicketSheets dockRowLayout — web dock row only for laid-out screens that show a pay button.</summary>
-    private bool WebDockOn(PosTicketDockPlan plan, bool openable)
+    private bool WebDockOn(PosTicketDockPlan plan, bool openable = false)
         => !openable && Scr.HasLayout && !plan.CompactPay && TakingScreen.SubmitKindOf(_ui, ServiceMode) != SubmitKind.MarkReady && TakingScreen.ShowsPayButton(_ui, ServiceMode);
 }

@@ -136,7 +136,7 @@ public sealed partial class OrderTakingView : UserControl
     private PosCommandHandler QrPayCommands() => new(
         c => c.With("qr.providers", QrProvidersReady()).With("money.due", MoneyDue),
         label: id => id == "qrPay" ? "📱 " + Qr.Command : null,
-        status: id =>
+        run: id =>
         {
             if (id != "qrPay") return false;
             CloseTicketSheet();

@@ -82,7 +82,7 @@ public sealed partial class OrderTakingView
             error.Content = null;
             // The quantity must be a whole number from 1 to 99, read with invariant culture. "0",
             // "100" and "2.5" are refused.
-            if ((qty.Text ?? "").Trim() is not var num
+            if ((qty.Text ?? "").Trim() is not { } num
                 || !int.TryParse(num, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var q)
                 || q < 1 || q > 99)
             {
