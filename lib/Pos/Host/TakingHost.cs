@@ -22,7 +22,7 @@ public sealed record BillSave(BillSaveKind Kind, OrderSummary? Bill);
 /// Связь экрана приёма заказа с остальной кассой: новый чек, открытие заказа, скан в чек, сохранение и парковка
 /// счёта. Правила чека — в <see cref="PosOrderController"/>.
 /// </summary>
-public sealed class TakingHost
+public sealed partial class TakingHost
 {
     private readonly PosOrderController _ctl;
     private readonly Func<bool> _checkoutBusy;
