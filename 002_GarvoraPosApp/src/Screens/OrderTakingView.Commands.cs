@@ -51,7 +51,7 @@ public sealed partial class OrderTakingView
             case "cashDrop": _shell.OpenCashShift(CashShiftEntry.Drop); break;
             case "closeCashShift": _shell.OpenCashShift(CashShiftEntry.Close); break;
 
-            case "switchCashier": _ = models.Operator.OpenSwitch(); break;
+            case "switchCashier": models.Operator.OpenSwitch(); break;
 
             case "hardware": _shell.OpenBridge(); break;
 

@@ -9,7 +9,7 @@ namespace Garvora.Orders.Taking;
 /// <see cref="PriceOverride"/>); <see cref="GrossTotal"/> — единица × количество; <see cref="LineTotal"/> —
 /// то же после скидки строки <see cref="LineDiscount"/>.
 /// </summary>
-public sealed record TicketLine
+public sealed partial record TicketLine
 {
     public string LineId { get; init; } = "";
     public string ItemId { get; init; } = "";
