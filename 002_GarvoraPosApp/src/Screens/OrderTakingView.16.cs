@@ -132,7 +132,7 @@ public sealed partial class OrderTakingView : UserControl
             foreach (var n in PosQtyMultiplier.Presets)
                 items.Add(new PosChoiceItem(n.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     $"×{n}", Ux.Id($"pos-qty-multiplier-pick-{n}"), arm == n));
-            items.Add(new PosChoiceItem("other", t.Other, Ux.Id("pos-qty-multiplier-pick-other")));
+            items.Add(new PosChoiceItem("other", t.Other, Ux.Id("pos-qty-multiplier-pick-other"), false));
             group = PosChoiceButtons.Split(Spec(label, arm is not null, items), t, () => false,
                 i => { if (i.Value == "other") { _ = QtyOtherAsync(host); return; }
                     // "other" returns earlier, so only invariant-formatted preset numbers reach
@@ -156,7 +156,7 @@ public sealed partial class OrderTakingView : UserControl
                 items.Add(new PosChoiceItem(ch.Key, ch.Label, Ux.Id($"pos-sticky-variant-pick-{key}"),
                     flagged.Count == 1 && flagged[0].Key == ch.Key));
             }
-            items.Add(new PosChoiceItem(OtherKey, t.Other, Ux.Id("pos-sticky-variant-pick-other")));
+            items.Add(new PosChoiceItem(OtherKey, t.Other, Ux.Id("pos-sticky-variant-pick-other"), false));
             group = PosChoiceButtons.Split(Spec(label, flagged.Count > 0, items), t, () => false,
                 i => { if (i.Value == OtherKey) { _ = ChangeStickyVariantAsync(); return; }
                     // A rejected pick refreshes nothing. On success the last choice is kept on the

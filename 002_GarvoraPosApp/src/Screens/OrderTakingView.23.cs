@@ -312,7 +312,7 @@ public sealed partial class OrderTakingView : UserControl
         AutomationProperties.SetHelpText(t, on ? "search-pick" : "");
     }
 
-    void SelectCategory(string id, bool subtree)
+    void SelectCategory(string id, bool subtree = false)
     {
         QuickTabClosedByCategory();
         _activeCatId = id;

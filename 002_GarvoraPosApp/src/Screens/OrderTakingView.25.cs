@@ -354,7 +354,7 @@ public sealed partial class OrderTakingView : UserControl
         // Added only once. A second call would add another 28 px of left padding on every rebuild.
         if (_searchLupa != null)
             return;
-        var glyph = new Path
+        var glyph = new Avalonia.Controls.Shapes.Path
         {
             Data = StreamGeometry.Parse(PosIcons.PathData(PosIconName.Search)),
             StrokeThickness = 2,

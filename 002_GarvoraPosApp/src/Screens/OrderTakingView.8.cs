@@ -330,11 +330,11 @@ public sealed partial class OrderTakingView :
         var name = Ux.Input(
             Ux.Id("pos-membership-sale-name"),
             t.NamePlaceholder,
-            width: 120);
+            maxLength: 120);
         var phone = Ux.Input(
             Ux.Id("pos-membership-sale-phone"),
             t.PhonePlaceholder,
-            width: 20);
+            maxLength: 20);
         var splitCash = Ux.Input(
             Ux.Id("pos-membership-sale-split-cash"),
             t.SplitCashLabel,
@@ -917,7 +917,7 @@ public sealed partial class OrderTakingView :
                         System.Globalization
                             .CultureInfo.InvariantCulture)
                 : "",
-            width: 14);
+            maxLength: 14);
         var host = new ContentControl
         {
             IsTabStop = false,

@@ -282,15 +282,15 @@ public sealed partial class OrderTakingView
         var ui = Ctl.Taking.Value;
         if (!ui.IsDeliveryTicket || ui.Delivery is not { } d) return;
         var texts = DlTexts;
-        var name = Ux.Input(Ux.Id("pos-customer-name"), texts.NamePlaceholder, ui.Customer?.Name ?? "", maxChars: 80);
-        var phone = Ux.Input(Ux.Id("pos-customer-phone"), texts.PhoneLabel, ui.Customer?.Phone ?? "", maxChars: 20);
-        var address = Ux.Input(Ux.Id("pos-delivery-address"), texts.AddressPlaceholder, d.Address, maxChars: 300);
+        var name = Ux.Input(Ux.Id("pos-customer-name"), texts.NamePlaceholder, ui.Customer?.Name ?? "", maxLength: 80);
+        var phone = Ux.Input(Ux.Id("pos-customer-phone"), texts.PhoneLabel, ui.Customer?.Phone ?? "", maxLength: 20);
+        var address = Ux.Input(Ux.Id("pos-delivery-address"), texts.AddressPlaceholder, d.Address, maxLength: 300);
         address.TextWrapping = TextWrapping.Wrap;
         address.AcceptsReturn = false;
-        var notes = Ux.Input(Ux.Id("pos-delivery-notes"), texts.NotesPlaceholder, d.Notes ?? "", maxChars: 300);
+        var notes = Ux.Input(Ux.Id("pos-delivery-notes"), texts.NotesPlaceholder, d.Notes ?? "", maxLength: 300);
         // The fee field is prefilled with the manual fee, else the sheet fee, else left empty.
         var feeText = (d.ManualFee ?? ui.DeliveryFeeForCart) is { } current ? FeeField(current) : "";
-        var fee = Ux.Input(Ux.Id("pos-delivery-fee"), texts.FeeLabel, feeText, numeric: true, maxChars: 12);
+        var fee = Ux.Input(Ux.Id("pos-delivery-fee"), texts.FeeLabel, feeText, numeric: true, maxLength: 12);
         string pay = d.PayMethod;
         var payHost = new ContentControl { IsTabStop = false, Focusable = false };
         // The chips are rebuilt on every pick so the highlight follows the local pay value.

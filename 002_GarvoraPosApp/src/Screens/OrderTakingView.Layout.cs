@@ -172,7 +172,7 @@ public sealed partial class OrderTakingView
         var text = Ux.Text("✥ " + hint, "Garvora.Text.Body", null, bold: true);
         Ux.Res(text, TextBlock.ForegroundProperty, "Pos.InfoText");
         text.VerticalAlignment = VerticalAlignment.Center;
-        var done = Ux.Button(Kp.Done, Ux.Id("pos-arrange-done"), DisarmArrange, ButtonKind.Primary);
+        var done = Ux.Button(Kp.Done, Ux.Id("pos-arrange-done"), () => DisarmArrange(), ButtonKind.Primary);
         var hintBanner = new Border
         {
             Child = Ux.Column(0, Ux.Split(text, Ux.Row(CategoryResetButton(), done)),
