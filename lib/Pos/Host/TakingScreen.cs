@@ -7,7 +7,7 @@ using Garvora.Pos.Controller;
 namespace Garvora.Pos.Host;
 
 /// <summary>Правила экрана приёма заказа, которые считаются из его состояния: что можно нажать, что показать.</summary>
-public static class TakingScreen
+public static partial class TakingScreen
 {
     /// <summary>Сколько держится «отменить» после удаления строки.</summary>
     public static readonly TimeSpan UndoWindow = TimeSpan.FromSeconds(5);
