@@ -106,6 +106,17 @@ public sealed partial class PosOperatorModel
         Pad.Value = new PinPadUiState(new PinPadRequest.Switch(), "", null, false);
     }
 
+    /// <summary>Снимает оператора по PIN: касса снова работает от учётной записи и её роли.</summary>
+    public void Reset()
+    {
+        if (IsLocked)
+        {
+            return;
+        }
+        CancelApproval();
+        _setOperator(null!);
+    }
+
     /// <summary>Запирает кассу до PIN любого сотрудника; <paramref name="note"/> — чем или кем заперта.</summary>
     public void Lock(string? note)
     {

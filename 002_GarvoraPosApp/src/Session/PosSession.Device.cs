@@ -91,6 +91,12 @@ public sealed partial class PosSession
     /// <summary>Размер экрана: выбранный класс, ручная или измеренная диагональ.</summary>
     public PosScreenSize ScreenSize => PosScreenSize.Of(Prefs.ScreenSizeClass, Prefs.ScreenManualDiag, ScreenPassportDiagIn);
 
+    /// <summary>Сенсорный экран, выбранный на кассе; null — определять самой.</summary>
+    public void SetTouchScreen(bool? value) => Prefs.TouchScreen = value;
+
+    /// <summary>Имя кассы, набранное в меню устройства; пустое снимает его.</summary>
+    public void SetRegisterName(string? name) => Prefs.RegisterName = name;
+
     /// <summary>Класс размера экрана, выбранный на кассе; null — по диагонали.</summary>
     public void SetScreenSizeClass(string? id) => Prefs.ScreenSizeClass = id;
 }

@@ -524,7 +524,8 @@ public sealed partial class PosSession : IAsyncDisposable
         });
     }
 
-    public void SetOperator(PinOperator op)
+    /// <summary>null снимает оператора по PIN (<see cref="PosOperatorModel.Reset"/>).</summary>
+    public void SetOperator(PinOperator? op)
     {
         Operator.Update(o => o with { Operator = op });
         // The controller learns the operator before permissions are recomputed for it.

@@ -57,7 +57,7 @@ public static class PosSheet
         Control? header = null, Control? headerRight = null, Control? headerLeft = null, string? subtitle = null,
         Control? tabs = null, bool? showClose = null, bool clampHeight = false, bool barred = false,
         bool stretchBody = false, bool grow = false, bool expand = false, bool matchSheetWidth = false,
-        bool loadFocus = false)
+        bool loadFocus = false, string? status = null, Control? markers = null, bool labelled = false, bool help = false)
     {
         // The screens name the same parts in several ways; each group below is one part.
         testId ??= id ?? content ?? automationId;
@@ -65,7 +65,8 @@ public static class PosSheet
         closeTestId ??= closeId ?? closeAutomationId;
         footer ??= actions;
         scroll = scrollBody ?? scrolls ?? bodyScroll ?? scrollWork ?? scroll;
-        headerExtra ??= header ?? headerRight;
+        headerExtra ??= header ?? headerRight ?? markers;
+        subtitle ??= status;
         closable = showClose ?? closable;
         // The button is always built and only hidden, so the header always has two children for
         // Split.
@@ -144,6 +145,8 @@ public static class PosSheet
         // The automation name is always the title. The automation id is set only when one is
         // given.
         AutomationProperties.SetName(sheet, title);
+        // labelled asks for that name; help also reads the subtitle out as the sheet's help text.
+        if (help && subtitle is not null) AutomationProperties.SetHelpText(sheet, subtitle);
         if (stretchBody || grow || expand) sheet.VerticalAlignment = VerticalAlignment.Stretch;
         if (matchSheetWidth) sheet.HorizontalAlignment = HorizontalAlignment.Stretch;
         // A clamped sheet never grows past nine tenths of its window's height.

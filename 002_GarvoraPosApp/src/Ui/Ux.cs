@@ -67,6 +67,13 @@ public static class Ux
         return target;
     }
 
+    /// <summary>Sets a few properties on a control in place and hands it on.</summary>
+    public static T With<T>(this T control, Action<T> set) where T : Control
+    {
+        set(control);
+        return control;
+    }
+
     /// <summary>Adds a style class once.</summary>
     public static T Styled<T>(this T control, string styleKey) where T : StyledElement
     {
@@ -79,7 +86,7 @@ public static class Ux
     public static TextBlock Text(string text, string style = "Garvora.Text.Body", IBrush? color = null,
         bool bold = false, bool wrap = true, bool medium = false, bool semibold = false, bool italic = false,
         bool muted = false, bool emphasize = false, bool selectable = false, bool semantic = false,
-        bool body = false, string? classes = null, string? role = null)
+        bool body = false, string? classes = null, string? role = null, bool emphasized = false, bool strong = false)
     {
         // classes and role name the style as the style argument does; body asks for the body style.
         style = classes ?? role ?? (body ? "Garvora.Text.Body" : style);
@@ -93,7 +100,7 @@ public static class Ux
         if (muted) block.Res(TextBlock.ForegroundProperty, "Pos.TextSecondary");
         // A semantic line (an error, a status) is read out when it changes.
         if (semantic) AutomationProperties.SetLiveSetting(block, AutomationLiveSetting.Polite);
-        bold |= emphasize;
+        bold |= emphasize || emphasized || strong;
         var (key, weight, foreground, margin) = TextStyle(style);
         block.Styled(key);
         // The caller's color and bold flag are applied after the style's keys, so they are the
@@ -133,12 +140,13 @@ public static class Ux
     public static Button Button(string label, string? testId = null, Action? onClick = null,
         ButtonKind kind = ButtonKind.Normal, bool enabled = true, ButtonKind? tone = null, string? id = null,
         Action? act = null, Action? onTap = null, bool wide = false, bool grow = false, bool stretch = false,
-        bool fill = false, bool width = false, bool outline = false, bool textIcon = false, bool screenReaderName = false)
+        bool fill = false, bool width = false, bool outline = false, bool textIcon = false, bool screenReaderName = false,
+        Action? onActivated = null)
     {
         // tone, id, act and onTap are other names for kind, testId and onClick.
         kind = tone ?? kind;
         testId ??= id;
-        var click = onClick ?? act ?? onTap;
+        var click = onClick ?? act ?? onTap ?? onActivated;
         var button = new Button { Content = label, IsEnabled = enabled }.Pos(RoleStyle(kind));
         if (wide || grow || stretch || fill)
         {

@@ -10,18 +10,6 @@ public sealed class PosStationCommandSigner(Func<PosStation?> station) : IComman
     }
 }
 
-/// <summary>Тон строки готовности.</summary>
-public enum AutonomyTone
-{
-    Info,
-    Ok,
-    Warn,
-    Bad,
-}
-
-/// <summary>Строка готовности станции на экране настройки.</summary>
-public sealed record AutonomyLine(string Text, AutonomyTone Tone);
-
 /// <summary>Состояние экрана станции: занятость, сообщения, выбранный человек и набранный PIN.</summary>
 public sealed record PosAutonomyUi
 {
