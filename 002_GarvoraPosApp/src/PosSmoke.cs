@@ -39,7 +39,7 @@ internal static class PosSmoke
                                new Vector(96, 96)))
                     {
                         bmp.Render(window);
-                        bmp.Save(Path.Combine(dir, "window.png"), PngBitmapEncoderOptions.Default);
+                        bmp.Save(Path.Combine(dir, "window.png"));
                     }
                     // The report is written only after the PNG saved. Any exception skips it and
                     // exits with code 3.
