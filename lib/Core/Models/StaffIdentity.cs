@@ -7,4 +7,6 @@ public sealed record StaffIdentity
     public string Name { get; init; } = "";
     /// <summary>"owner", "manager", "cashier", "waiter", …</summary>
     public string? Role { get; init; }
+    /// <summary>Имя — имя человека, а не адрес входа и не id учётной записи (только его показывают как «кто за кассой»).</summary>
+    public bool IsPersonName => Name.Trim().Length > 0 && !Name.Contains('@') && Name != Sub;
 }

@@ -105,6 +105,10 @@ public static class PosHotkeys
     /// <summary>Мгновенная оплата клавишей подтверждается сразу, только если так настроено на кассе.</summary>
     public static bool QuickPayConfirms(bool instantPayKeys) => instantPayKeys;
 
+    /// <summary>Enter без модификаторов подтверждает диалог; в многострочном поле Enter — перевод строки.</summary>
+    public static bool IsDialogConfirm(PosKeyStroke s, PosKeyField field) =>
+        s.NoMods && s.Key == "Enter" && field is not (PosKeyField.Multiline or PosKeyField.MultilineText);
+
     public static bool IsDiscount(PosKeyStroke s) => s.NoMods && s.Key == TicketKeys["discount"][0];
 
     /// <summary>↑ — −1, ↓ — +1; в поле ввода стрелки — полю.</summary>
