@@ -199,6 +199,24 @@ public static class PosBarcodeUnknown
 {
     /// <summary>Ставка НДС на чипе: «20%», «без НДС».</summary>
     public static string VatLabel(string token, PosBarcodeUnknownTexts t) => token == "none" ? t.VatNone : token + "%";
+
+    /// <summary>Код маркировки товара (GS1 DataMatrix «Честного знака»): 01 + GTIN из 14 цифр + 21 + серийный номер,
+    /// или со знаком-разделителем GS внутри. Такой товар по цене, без карточки, не продаётся.</summary>
+    public static bool LooksMarked(string code) =>
+        code.Contains('\u001d') || (code.Length >= 25 && code.StartsWith("01", StringComparison.Ordinal)
+            && code.AsSpan(2, 14).IndexOfAnyExceptInRange('0', '9') < 0 && code.AsSpan(16).StartsWith("21"));
+
+    /// <summary>
+    /// Продажа неизвестного штрихкода по цене: правила «товара по цене» (<see cref="Money.FreePrice.PosFreePrice"/>)
+    /// с этим кодом; там, где маркировка обязательна (<paramref name="ruMarking"/>), код маркировки так не продаётся
+    /// (отказ "barcode.marked" — товар надо завести карточкой).
+    /// </summary>
+    public static Money.FreePrice.FreePriceVerdict EvaluateSellByPrice(Money.FreePrice.PosFreePriceSettings s,
+        Money.FreePrice.FreePriceOperator op, Money.FreePrice.FreePriceOrderState order, string? country, string? markingCode,
+        Money.FreePrice.OpenAmountInput input, string barcode, bool ruMarking) =>
+        ruMarking && (LooksMarked(barcode) || markingCode is { Length: > 0 })
+            ? Money.FreePrice.FreePriceVerdict.Refused("barcode.marked")
+            : Money.FreePrice.PosFreePrice.EvaluateOpenAmountAdd(s, op, order, country, barcode, input);
 }
 
 /// <summary>Тексты окна неизвестного штрихкода (русский; английский для "en"). Подстановки — {имя}.</summary>
@@ -222,6 +240,10 @@ public sealed record PosBarcodeUnknownTexts
     public string Create { get; init; } = "";
     public string Invalid { get; init; } = "";
     public string SaveFailed { get; init; } = "";
+    /// <summary>{code}: название строки, проданной по цене без карточки.</summary>
+    public string SellName { get; init; } = "";
+    /// <summary>Отказ "barcode.marked".</summary>
+    public string MarkedRefusal { get; init; } = "";
 
     public static string Fill(string template, string name, string value) =>
         template.Replace("{" + name + "}", value, StringComparison.Ordinal);
@@ -234,7 +256,8 @@ public sealed record PosBarcodeUnknownTexts
                 SellByPriceHint = "Type the amount once, without an item", NewItem = "New item", NewItemHint = "Add an item with this code",
                 CodeLine = "Code {code}", Name = "Name", Price = "Price", Category = "Category", Tax = "VAT", TaxDefault = "As the category",
                 VatNone = "no VAT", Back = "Back", Create = "Create and add", Invalid = "Give a name, a category and a price of 0 or more",
-                SaveFailed = "Not saved.",
+                SaveFailed = "Not saved.", SellName = "Item {code}",
+                MarkedRefusal = "A marked item cannot be sold by price: add it to the menu first",
             }
             : new()
             {
@@ -242,6 +265,7 @@ public sealed record PosBarcodeUnknownTexts
                 SellByPriceHint = "Ввести сумму один раз, без товара", NewItem = "Новый товар", NewItemHint = "Завести товар с этим кодом",
                 CodeLine = "Код {code}", Name = "Название", Price = "Цена", Category = "Категория", Tax = "НДС", TaxDefault = "Как у категории",
                 VatNone = "без НДС", Back = "Назад", Create = "Создать и добавить", Invalid = "Укажите название, категорию и цену не меньше нуля",
-                SaveFailed = "Не сохранено.",
+                SaveFailed = "Не сохранено.", SellName = "Товар {code}",
+                MarkedRefusal = "Маркированный товар по цене не продаётся: сначала заведите карточку",
             };
 }

@@ -123,4 +123,16 @@ public sealed class TakingRulesTests
         Assert.Equal([true, false], PosMenuPeriod.MarkOffPeriod(menu, "breakfast").Items.Select(i => i.OffPeriod));
         Assert.Equal([false, false], PosMenuPeriod.MarkOffPeriod(menu, PosMenuPeriod.CurrentId(picked, now, "UTC")).Items.Select(i => i.OffPeriod));
     }
+    [Fact]
+    public void UnknownMarkedCodeIsNotSoldByPrice()
+    {
+        var s = new Garvora.Pos.Money.FreePrice.PosFreePriceSettings();
+        var op = new Garvora.Pos.Money.FreePrice.FreePriceOperator("st-1", true, true);
+        var open = new Garvora.Pos.Money.FreePrice.FreePriceOrderState(false);
+        var input = new Garvora.Pos.Money.FreePrice.OpenAmountInput("l1", 150, 1, "Товар 4600000000999", "no_card", null, null);
+        const string marked = "0104600000000999215abcdEFGH12";
+        Assert.Equal("barcode.marked", PosBarcodeUnknown.EvaluateSellByPrice(s, op, open, "RU", null, input, marked, true).Refusal);
+        // An ordinary EAN goes by the open-amount rules: allowed for a cashier with the right.
+        Assert.True(PosBarcodeUnknown.EvaluateSellByPrice(s, op, open, "RU", null, input, "4600000000999", true).Ok);
+    }
 }
