@@ -19,6 +19,10 @@ public sealed record OrderTicket
     public Garvora.Core.Orders.GuestAllergy? GuestAllergy { get; init; }
     /// <summary>Как подтверждён возраст покупателя для строк с возрастом; null — таких строк нет.</summary>
     public Garvora.Pos.Taking.AgeConfirmation? AgeCheck { get; init; }
+    /// <summary>Клиент чека (телефон, имя); null — без клиента.</summary>
+    public Garvora.Pos.Taking.PosTicketCustomer? Customer { get; init; }
+    /// <summary>Код купона, погашенного для этого чека; его скидка — в <see cref="DiscountAmount"/>.</summary>
+    public string? CouponCode { get; init; }
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
     public JsonObject? Discount { get; init; }
     public double Subtotal { get; init; }
@@ -44,6 +48,8 @@ public sealed record OrderTicket
             ["codes"] = new JsonArray(a.Codes.Select(c => (JsonNode)JsonValue.Create(c)).ToArray()),
             ["note"] = a.Note,
         } : null,
+        ["customer"] = Customer is { } c ? new JsonObject { ["phone"] = c.Phone, ["name"] = c.Name } : null,
+        ["coupon"] = CouponCode,
         ["ageCheck"] = AgeCheck is { } age ? new JsonObject
         {
             ["method"] = age.Method,

@@ -494,6 +494,8 @@ public sealed partial class PosOrderController
             Notes = t.OrderNotes,
             GuestAllergy = t.GuestAllergy,
             AgeCheck = AgeConfirmationFor(t.Lines),
+            Customer = t.Customer,
+            CouponCode = t.Coupon?.Code,
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {

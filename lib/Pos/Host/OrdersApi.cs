@@ -156,7 +156,7 @@ public sealed class OrdersApi : IOrdersPosHost
         LocationId = (string?)o["locationId"] ?? "",
         Status = (string?)o["status"] ?? "",
         OrderType = (string?)o["orderType"],
-        CustomerName = (string?)o["customerName"] ?? (string?)o["tabName"],
+        CustomerName = (string?)o["customerName"] ?? (string?)o["tabName"] ?? (string?)o["customer"]?["name"],
         ScheduledFor = (string?)o["scheduledFor"],
         TotalAmount = (double?)o["totalAmount"] ?? 0,
         HandedOver = (bool?)o["handedOver"] ?? false,

@@ -301,7 +301,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
     [Fact]
     public async Task SerialNumberTakesOneOfTheLineAndGoesWithTheOrder()
     {
-        var (ctl, _) = await TillAsync("till-1");
+        var (ctl, orders) = await TillAsync("till-1");
         ctl.AttachSerialHost();
         ctl.AddLine(ctl.MenuItem("it-grinder")!, new Dictionary<string, string>(), [], 2, false, null, false, null);
         var lineId = ctl.SerialAsk.Value!;
@@ -314,8 +314,12 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.False(PosSerial.Check("490154203237519", "imei").Ok);
         Assert.Equal("490154203237518", PosSerial.Check("49-015420-323751-8", "imei").Value);
 
+        Assert.Null(await ctl.AttachCustomerAsync(new PosTicketCustomer("+7 900 123-45-67", "Дина"), "st-2"));
         var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
         Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single()));
+        // The customer goes with the order, and the open-order list names it.
+        await orders.RefreshAsync(default);
+        Assert.Equal("Дина", orders.Orders.Single(o => o.OrderId == saved).CustomerName);
     }
     [Fact]
     public async Task ReservationPreorderGoesToTheKitchenWhenTheGuestsArrive()
