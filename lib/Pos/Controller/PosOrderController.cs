@@ -419,7 +419,28 @@ public sealed partial class PosOrderController
     /// <summary>Сбрасывает новые строки и всё, что задано в чеке; точка и меню остаются.</summary>
     public void DiscardTicket()
     {
-        if (Taking.Value.Location?.Id is { } id) StartNewOrder(location: id);
+        var t = Taking.Value;
+        // Купон, погашенный для брошенного чека, освобождается: чек не сохранён, скидки не было.
+        if (t.Coupon is { } coupon && _services.Post is { } post)
+            CouponRelease = ReleaseDiscardedCouponAsync(post, coupon.Code, t.CouponTicket);
+        if (t.Location?.Id is { } id) StartNewOrder(location: id);
+    }
+
+    /// <summary>Последнее освобождение купона брошенного чека (null — не было); true — облако освободило код.</summary>
+    public Task<bool>? CouponRelease { get; private set; }
+
+    private async Task<bool> ReleaseDiscardedCouponAsync(Money.MoneyPost post, string code, string? ticket)
+    {
+        try
+        {
+            await post.PostAsync("coupons/release", new JsonObject { ["code"] = code, ["ticket"] = ticket }, CancellationToken.None);
+            return true;
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException)
+        {
+            _options.OnError?.Invoke(e, "купон брошенного чека");
+            return false;
+        }
     }
 
     // ---------- скидка на чек ---------------------------------------------

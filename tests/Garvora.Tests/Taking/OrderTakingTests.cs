@@ -47,10 +47,13 @@ public sealed class OrderTakingTests : IAsyncLifetime
         _auth = auth;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
+        var staffApi = new Garvora.Core.Staff.StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct));
         var ctl = new PosOrderController(new PosControllerServices
         {
             Orders = orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            Post = MoneyApi.Of(staffApi),
             StationId = name,
         }, new PosControllerOptions());
         ctl.StartNewOrder(null, "loc-1");
@@ -335,5 +338,17 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.ReleasePreorderOnArrival(new Garvora.Orders.Hall.Reservation { Id = "r-1", PreorderOrderId = save.Bill.OrderId }, "loc-1");
         Assert.True(await ctl.PreorderRelease!);
         Assert.Equal([false], Held());
+    }
+    [Fact]
+    public async Task DiscardedTicketGivesItsCouponBack()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
+        ctl.DiscardTicket();
+        Assert.True(await ctl.CouponRelease!);
+        // The single-use code is free for the next ticket.
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
     }
 }
