@@ -4,7 +4,7 @@ namespace Garvora.Pos.Money;
 
 /// <summary>
 /// Права ролей владельца (permissions.json в его данных): {"roles": {"cashier": {"maxDiscountPercent": 10,
-/// "canApprove": false, "canVoid": false}, …}}. Роль, которой нет в файле, получает права по умолчанию.
+/// "canApprove": false, "canVoid": false, "reprintNeedsApproval": true}, …}}. Роль, которой нет в файле, получает права по умолчанию.
 /// </summary>
 public static class PosPermissions
 {
@@ -12,8 +12,8 @@ public static class PosPermissions
     {
         ["owner"] = new() { Role = "owner", MaxDiscountPercent = 100, CanApprove = true, CanVoid = true },
         ["manager"] = new() { Role = "manager", MaxDiscountPercent = 100, CanApprove = true, CanVoid = true },
-        ["cashier"] = new() { Role = "cashier", MaxDiscountPercent = 10 },
-        ["waiter"] = new() { Role = "waiter", MaxDiscountPercent = 0 },
+        ["cashier"] = new() { Role = "cashier", MaxDiscountPercent = 10, ReprintNeedsApproval = true },
+        ["waiter"] = new() { Role = "waiter", MaxDiscountPercent = 0, ReprintNeedsApproval = true },
     };
 
     public static string PathOf(string ownerId) => $"users/{ownerId}/permissions.json";
@@ -34,6 +34,7 @@ public static class PosPermissions
                     MaxDiscountPercent = (double?)o["maxDiscountPercent"] ?? d.MaxDiscountPercent,
                     CanApprove = (bool?)o["canApprove"] ?? d.CanApprove,
                     CanVoid = (bool?)o["canVoid"] ?? d.CanVoid,
+                    ReprintNeedsApproval = (bool?)o["reprintNeedsApproval"] ?? d.ReprintNeedsApproval,
                 };
             }
         }

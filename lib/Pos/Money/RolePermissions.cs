@@ -12,4 +12,6 @@ public sealed record RolePermissions
     /// <summary>Может одобрять защищённые действия других (PIN менеджера).</summary>
     public bool CanApprove { get; init; }
     public bool CanVoid { get; init; }
+    /// <summary>Повтор чека на кухню (вторая копия) — только с PIN одобряющего.</summary>
+    public bool ReprintNeedsApproval { get; init; }
 }

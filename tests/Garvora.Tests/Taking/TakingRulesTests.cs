@@ -135,4 +135,15 @@ public sealed class TakingRulesTests
         // An ordinary EAN goes by the open-amount rules: allowed for a cashier with the right.
         Assert.True(PosBarcodeUnknown.EvaluateSellByPrice(s, op, open, "RU", null, input, "4600000000999", true).Ok);
     }
+    [Fact]
+    public void KitchenReprintNeedsASentOrderAndACashiersApproval()
+    {
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.NoOrder, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(new TakingUi()));
+        var sent = new TakingUi { TargetOrder = new Garvora.Core.Models.OrderSummary { OrderId = "o1", Status = "open" } };
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.NotSent, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(sent));
+        sent = sent with { SentLines = [new TicketLine { LineId = "l1", ItemId = "soup", Quantity = 1 }] };
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.None, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(sent));
+        Assert.True(Garvora.Pos.Money.PosPermissions.Of("cashier", null).ReprintNeedsApproval);
+        Assert.False(Garvora.Pos.Money.PosPermissions.Of("manager", null).ReprintNeedsApproval);
+    }
 }
