@@ -443,7 +443,7 @@ public sealed partial class OrderTakingView : UserControl
 
     /// <summary>Кто подтверждает переключение: руководитель или оператор с правом одобрения — сам,
     /// иначе запрашивается одобрение.</summary>
-    private async Task<(bool, PosTrainingBy, Garvora.Pos.Money.ReceiptApproval)> TrainingApproveAsync(string detail)
+    private async Task<(bool, PosTrainingBy, Garvora.Orders.Pay.ReceiptApproval)> TrainingApproveAsync(string detail)
     {
         var op = Session.Operator.Value;
         var me = Session.Me.Value;
