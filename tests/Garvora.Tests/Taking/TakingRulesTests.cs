@@ -146,4 +146,19 @@ public sealed class TakingRulesTests
         Assert.True(Garvora.Pos.Money.PosPermissions.Of("cashier", null).ReprintNeedsApproval);
         Assert.False(Garvora.Pos.Money.PosPermissions.Of("manager", null).ReprintNeedsApproval);
     }
+    [Fact]
+    public void SearchHintSaysWhatWasFoundAndWhatWasJustAdded()
+    {
+        var t = PosCatalogSearchTexts.ForLocale("en");
+        TicketLine[] before = [new TicketLine { LineId = "a", Name = "Latte", Quantity = 1 }];
+        TicketLine[] after = [before[0] with { Quantity = 3 }];
+        var added = Garvora.Pos.Host.TakingMenuPanel.Added(before, after)!.Value;
+        Assert.Equal(("Latte", 2d), added);
+        var at = new DateTime(2026, 12, 15, 9, 0, 0);
+        var last = new Garvora.Pos.Host.TakingMenuPanel.LastAdded(added.Item1, added.Item2, at);
+        Assert.Equal("Added: Latte × 2", Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "", 0, null, last, at.AddSeconds(1))!.Text);
+        Assert.Null(Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "", 0, null, last, at.AddMinutes(1)));
+        Assert.Equal(Garvora.Pos.Host.TakingMenuPanel.HintTone.Warning, Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "xyz", 0, null, null, at)!.Tone);
+        Assert.Equal("Found: 2 · Enter adds Latte", Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "la", 2, "Latte", null, at)!.Text);
+    }
 }
