@@ -98,6 +98,10 @@ public sealed class TakingRulesTests
         Assert.Single(PosUpsell.Reconcile(offer, anchor, ui.Lines).Suggestions);
         Assert.Empty(PosUpsell.Reconcile(offer, anchor, [new TicketLine { ItemId = "croissant", Quantity = 1 }, ui.Lines[0]]).Suggestions);
         Assert.Null(PosUpsell.Reconcile(offer, anchor, []).Anchor);
+        // The location's appearance may fold the suggestions into a button under the ticket's submit keys.
+        Assert.True(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit", "ticketHeader": "monitor"}""", true));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.UpsellFolded("""{"upsellFold": "submit"}""", false));
+        Assert.False(Garvora.Pos.Taking.PosTicketWeb.HeaderToggle(Garvora.Pos.Taking.PosTicketWeb.HeaderMode("""{"ticketHeader": "monitor"}""")));
     }
     [Fact]
     public void MenuPeriodSwitchHoldsUntilTheNextScheduledStart()
@@ -114,5 +118,47 @@ public sealed class TakingRulesTests
         Assert.Equal("12:00", PosMenuPeriod.UntilLabel(picked.Override!, "UTC"));
         Assert.Equal("lunch", PosMenuPeriod.CurrentId(picked, now.AddHours(3), "UTC"));
         Assert.Null(PosMenuPeriod.Revert(picked).Override);
+        // A dish of the dinner menu cannot be sold at breakfast; one without periods always can.
+        var menu = new CdnMenu { Items = [new CdnMenuItem { Id = "steak", Periods = ["dinner"] }, new CdnMenuItem { Id = "tea" }] };
+        Assert.Equal([true, false], PosMenuPeriod.MarkOffPeriod(menu, "breakfast").Items.Select(i => i.OffPeriod));
+        Assert.Equal([false, false], PosMenuPeriod.MarkOffPeriod(menu, PosMenuPeriod.CurrentId(picked, now, "UTC")).Items.Select(i => i.OffPeriod));
+    }
+    [Fact]
+    public void UnknownMarkedCodeIsNotSoldByPrice()
+    {
+        var s = new Garvora.Pos.Money.FreePrice.PosFreePriceSettings();
+        var op = new Garvora.Pos.Money.FreePrice.FreePriceOperator("st-1", true, true);
+        var open = new Garvora.Pos.Money.FreePrice.FreePriceOrderState(false);
+        var input = new Garvora.Pos.Money.FreePrice.OpenAmountInput("l1", 150, 1, "Товар 4600000000999", "no_card", null, null);
+        const string marked = "0104600000000999215abcdEFGH12";
+        Assert.Equal("barcode.marked", PosBarcodeUnknown.EvaluateSellByPrice(s, op, open, "RU", null, input, marked, true).Refusal);
+        // An ordinary EAN goes by the open-amount rules: allowed for a cashier with the right.
+        Assert.True(PosBarcodeUnknown.EvaluateSellByPrice(s, op, open, "RU", null, input, "4600000000999", true).Ok);
+    }
+    [Fact]
+    public void KitchenReprintNeedsASentOrderAndACashiersApproval()
+    {
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.NoOrder, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(new TakingUi()));
+        var sent = new TakingUi { TargetOrder = new Garvora.Core.Models.OrderSummary { OrderId = "o1", Status = "open" } };
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.NotSent, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(sent));
+        sent = sent with { SentLines = [new TicketLine { LineId = "l1", ItemId = "soup", Quantity = 1 }] };
+        Assert.Equal(Garvora.Pos.Taking.Reorder.PosKitchenReprint.Why.None, Garvora.Pos.Taking.Reorder.PosKitchenReprint.WhyOff(sent));
+        Assert.True(Garvora.Pos.Money.PosPermissions.Of("cashier", null).ReprintNeedsApproval);
+        Assert.False(Garvora.Pos.Money.PosPermissions.Of("manager", null).ReprintNeedsApproval);
+    }
+    [Fact]
+    public void SearchHintSaysWhatWasFoundAndWhatWasJustAdded()
+    {
+        var t = PosCatalogSearchTexts.ForLocale("en");
+        TicketLine[] before = [new TicketLine { LineId = "a", Name = "Latte", Quantity = 1 }];
+        TicketLine[] after = [before[0] with { Quantity = 3 }];
+        var added = Garvora.Pos.Host.TakingMenuPanel.Added(before, after)!.Value;
+        Assert.Equal(("Latte", 2d), added);
+        var at = new DateTime(2026, 12, 15, 9, 0, 0);
+        var last = new Garvora.Pos.Host.TakingMenuPanel.LastAdded(added.Item1, added.Item2, at);
+        Assert.Equal("Added: Latte × 2", Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "", 0, null, last, at.AddSeconds(1))!.Text);
+        Assert.Null(Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "", 0, null, last, at.AddMinutes(1)));
+        Assert.Equal(Garvora.Pos.Host.TakingMenuPanel.HintTone.Warning, Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "xyz", 0, null, null, at)!.Tone);
+        Assert.Equal("Found: 2 · Enter adds Latte", Garvora.Pos.Host.TakingMenuPanel.SearchHint(t, "la", 2, "Latte", null, at)!.Text);
     }
 }
