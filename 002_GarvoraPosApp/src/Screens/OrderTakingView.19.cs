@@ -237,7 +237,7 @@ public sealed partial class OrderTakingView : UserControl
         var picked = ParsePicked();
         if (picked is null) return;
 
-        ReceiptApproval approval = null;
+        Garvora.Orders.Pay.ReceiptApproval? approval = null;
         // Approval is asked only after the value parses. A declined or closed approval returns
         // null, and nothing is applied. The approver and ticket are stamped onto the discount
         // itself so they travel with it.

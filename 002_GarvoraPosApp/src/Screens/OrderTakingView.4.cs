@@ -418,7 +418,7 @@ public sealed partial class OrderTakingView : UserControl
         var baseSum = _ui.CheckDiscountBase;
         var perms = Session.Operator.Value.Permissions;
         var sym = CurrencySymbol(_ui.Currency);
-        ReceiptApproval? approval = null;
+        Garvora.Orders.Pay.ReceiptApproval? approval = null;
         if (PosCheckDiscount.NeedsApproval(perms, picked, baseSum))
         {
             approval = await _shell.Models.Operator.RequestApprovalAsync(

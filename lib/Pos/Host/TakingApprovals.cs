@@ -9,7 +9,7 @@ namespace Garvora.Pos.Host;
 public static class TakingApprovals
 {
     public static TakingApproval? ToTaking(PinApproval? approval) =>
-        approval is null ? null : new TakingApproval { BySub = approval.BySub, ByName = approval.ByName, ByRole = approval.ByRole };
+        approval is null ? null : new TakingApproval { BySub = approval.BySub, ByName = approval.ByName, ByRole = approval.ByRole, Ticket = approval.Ticket };
 
     public static TakingPermissions ToTaking(RolePermissions? permissions) =>
         new(permissions?.CanVoid ?? false, permissions?.CanApprove ?? false);
