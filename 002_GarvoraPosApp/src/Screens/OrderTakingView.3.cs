@@ -354,7 +354,7 @@ public sealed partial class OrderTakingView : UserControl
             return null;
         // The cache file is receipts-db/<locationId>.db under the person's data directory.
         var path = Path.Combine(dir, "receipts-db", locationId + ".db");
-        if (!File.Exists(path))
+        if (!System.IO.File.Exists(path))
             return null;
         try
         {
