@@ -47,10 +47,13 @@ public sealed class OrderTakingTests : IAsyncLifetime
         _auth = auth;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
+        var staffApi = new Garvora.Core.Staff.StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct));
         var ctl = new PosOrderController(new PosControllerServices
         {
             Orders = orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            Post = MoneyApi.Of(staffApi),
             StationId = name,
         }, new PosControllerOptions());
         ctl.StartNewOrder(null, "loc-1");
@@ -301,7 +304,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
     [Fact]
     public async Task SerialNumberTakesOneOfTheLineAndGoesWithTheOrder()
     {
-        var (ctl, _) = await TillAsync("till-1");
+        var (ctl, orders) = await TillAsync("till-1");
         ctl.AttachSerialHost();
         ctl.AddLine(ctl.MenuItem("it-grinder")!, new Dictionary<string, string>(), [], 2, false, null, false, null);
         var lineId = ctl.SerialAsk.Value!;
@@ -314,8 +317,12 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.False(PosSerial.Check("490154203237519", "imei").Ok);
         Assert.Equal("490154203237518", PosSerial.Check("49-015420-323751-8", "imei").Value);
 
+        Assert.Null(await ctl.AttachCustomerAsync(new PosTicketCustomer("+7 900 123-45-67", "Дина"), "st-2"));
         var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
         Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single()));
+        // The customer goes with the order, and the open-order list names it.
+        await orders.RefreshAsync(default);
+        Assert.Equal("Дина", orders.Orders.Single(o => o.OrderId == saved).CustomerName);
     }
     [Fact]
     public async Task ReservationPreorderGoesToTheKitchenWhenTheGuestsArrive()
@@ -331,5 +338,17 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.ReleasePreorderOnArrival(new Garvora.Orders.Hall.Reservation { Id = "r-1", PreorderOrderId = save.Bill.OrderId }, "loc-1");
         Assert.True(await ctl.PreorderRelease!);
         Assert.Equal([false], Held());
+    }
+    [Fact]
+    public async Task DiscardedTicketGivesItsCouponBack()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
+        ctl.DiscardTicket();
+        Assert.True(await ctl.CouponRelease!);
+        // The single-use code is free for the next ticket.
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
     }
 }
