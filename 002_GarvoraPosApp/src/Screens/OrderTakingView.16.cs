@@ -120,6 +120,12 @@ public sealed partial class OrderTakingView : UserControl
             !c.Enabled || ChoiceViewOf(_ui, c.Id, null).Style != "split") return null;
         var t = ChoiceTexts; var host = ChoiceHost; var tid = CommandTestId(c.Id);
         var tail = c.Id == "qtyMultiplier" ? "pos-qty-multiplier" : "pos-sticky-variant";
+        PosChoiceSpec Spec(string label, bool armed, IReadOnlyList<PosChoiceItem> items) =>
+            new(tid + "-choice", t.GroupName(c.Id), label, armed, items)
+            {
+                CurrentTestId = tid, MoreTestId = Ux.Id(tail + "-more"), ListTestId = Ux.Id(tail + "-list"),
+                ArrowMinDip = ChoiceArrowDip, MinHeight = ChoiceTargetDip,
+            };
         Control group;
         if (c.Id == "qtyMultiplier")
         {
@@ -138,7 +144,7 @@ public sealed partial class OrderTakingView : UserControl
                     // "other" returns earlier, so only invariant-formatted preset numbers reach
                     // the parse.
                     var n = int.Parse(i.Value);
-                    host.QtyLast = n; _qtyArm.Arm(n); RefreshTop(); _ = OpenQtyMultiplierAsync(); });
+                    host.QtyLast = n; _qtyArm.Arm(n); RenderTop(); _ = OpenQtyMultiplierAsync(); });
         }
         else
         {
@@ -158,15 +164,28 @@ public sealed partial class OrderTakingView : UserControl
             }
             items.Add(new PosChoiceItem(OtherKey, t.Other, Ux.Id("pos-sticky-variant-pick-other"), false));
             group = PosChoiceButtons.Split(Spec(label, flagged.Count > 0, items), t, () => false,
-                i => { if (i.Value == OtherKey) { _ = ChangeStickyVariantAsync(); return; }
+                i => { if (i.Value == OtherKey) { _ = StickyVariantAsync(); return; }
                     // A rejected pick refreshes nothing. On success the last choice is kept on the
                     // host and the grids are rebuilt.
                     if (!Ctl.PickStickyVariant(i.Value)) return;
                     host.StickyLast = Ctl.StickyLast.Value; host.TakingScreen?.RebuildGrids();
-                    RefreshTop(); RefreshTiles(); });
+                    RenderTop(); RefreshTiles(); });
         }
         group.Margin = new Avalonia.Thickness(0, 0, 6, 6);
         return group;
+    }
+    /// <summary>A picked order type: delivery opens the delivery details, any other type is set on the ticket.</summary>
+    void ChooseOrderType(PosChoiceItem i)
+    {
+        if (i.Value != "delivery") { Ctl.ChooseOrderType(i.Value); return; }
+        if (Ctl.Taking.Value.IsDeliveryTicket || !Ctl.StartDeliveryTicket(null, null)) return;
+        QueueRender(); _ = EditDeliveryAsync();
+    }
+    /// <summary>Tile prices follow the sticky variant: the menu is rebuilt on the next render.</summary>
+    void RefreshTiles()
+    {
+        _menuKey = null;
+        QueueRender();
     }
     async Task QtyOtherAsync(PosChoiceHost host)
     {
