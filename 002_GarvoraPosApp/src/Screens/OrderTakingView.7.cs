@@ -166,6 +166,29 @@ public sealed partial class OrderTakingView : UserControl
         }
     }
 
+    /// <summary>Готовые причины отмены: касание ставит причину в поле, совпавшая с полем подсвечена.</summary>
+    private void RenderCancelReasonChips(ContentControl chips, TextBox reason)
+    {
+        var now = (reason.Text ?? "").Trim();
+        var row = new WrapPanel();
+        var reasons = PosOrderLifecycle.CancelReasonChips(Life);
+        for (var i = 0; i < reasons.Count; i++)
+        {
+            var text = reasons[i];
+            var chip = Ux.Chip(text, now == text, Ux.Id("pos-cancel-order-reason-" + i), () => reason.Text = text);
+            chip.Margin = new Thickness(0, 0, 6, 6);
+            row.Children.Add(chip);
+        }
+        chips.Content = row;
+    }
+
+    /// <summary>Правка причины: подсветка готовых причин по тексту; годная причина убирает подпись об ошибке.</summary>
+    private void CancelReasonChanged(ContentControl chips, TextBox reason, Control error)
+    {
+        RenderCancelReasonChips(chips, reason);
+        if (PosOrderLifecycle.NormalizeReason(reason.Text ?? "") != null) error.IsVisible = false;
+    }
+
     // Отмена требует причину; ПИН — когда касса не может отменить заказ сама.
     private async Task CancelOrderAsync()
     {
