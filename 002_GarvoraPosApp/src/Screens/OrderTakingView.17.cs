@@ -239,6 +239,13 @@ public sealed partial class OrderTakingView : UserControl
         QueueRender();
     }
 
+    /// <summary>Either size changes the room beside the bar, so both refit the top area (TopScrollFit).</summary>
+    private void OnLeftPaneSize(DockPanel left, ScrollViewer topScroll, SizeChangedEventArgs e) =>
+        new TopScrollFit { left = left, topScroll = topScroll, view = this }.Fit();
+
+    private void OnBarSize(DockPanel left, ScrollViewer topScroll, SizeChangedEventArgs e) =>
+        OnLeftPaneSize(left, topScroll, e);
+
     private void OnOnline(bool online) => QueueRender();
 
     private void OnSync(SyncStatus status) => QueueRender();
