@@ -220,6 +220,9 @@ public sealed partial class OrderTakingView : UserControl
                 ? Ux.Muted(st.DiscountNeedsReason) : null;
         }
 
+        // What the sheet applies: the typed value in the picked mode with its reason; null when the value does not parse.
+        PosCheckDiscountRule? ParsePicked() => PosCheckDiscount.Draft(type, value.Text, reasonInput.Text, st.ReasonLabels);
+
         value.TextChanged += (_, _) => Refresh();
         reasonInput.TextChanged += (_, _) => Refresh();
         Refresh();
