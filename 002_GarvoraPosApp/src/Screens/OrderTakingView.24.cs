@@ -140,6 +140,40 @@ public sealed partial class OrderTakingView : UserControl
         return group;
     }
 
+    /// <summary>Registers a tile's badge refresh for its item; inside <see cref="WithSinks"/> it is also kept for
+    /// the row being built, so the row's release drops it again.</summary>
+    void OnQtyChange(string itemId, Action<double> sink)
+    {
+        _qtySinks[itemId] = _qtySinks.TryGetValue(itemId, out var had) ? had + sink : sink;
+        _sinkScope?.Add((itemId, sink));
+    }
+
+    /// <summary>Builds one virtual row and remembers the badge refreshes its tiles registered.</summary>
+    Control WithSinks(Func<Control> build)
+    {
+        var outer = _sinkScope;
+        var scope = new List<(string Id, Action<double> Sink)>();
+        _sinkScope = scope;
+        try
+        {
+            var row = build();
+            _rowSinks[row] = scope;
+            return row;
+        }
+        finally { _sinkScope = outer; }
+    }
+
+    /// <summary>A row scrolled out of the panel: its tiles no longer get badge refreshes.</summary>
+    void ReleaseSinks(Control row)
+    {
+        if (!_rowSinks.Remove(row, out var sinks)) return;
+        foreach (var (id, sink) in sinks)
+        {
+            if (_qtySinks.TryGetValue(id, out var all) && (all - sink) is { } left) _qtySinks[id] = left;
+            else _qtySinks.Remove(id);
+        }
+    }
+
     static Control ListCell(Button row)
     {
         row.Margin = new Thickness(4, 2, 4, 2);
