@@ -286,6 +286,9 @@ public sealed partial class OrderTakingView
     // with that tab's flat items until it's deselected or a category closes it.
     private bool QuickShown => PosFavorites.BlockShown(_ui.View, "quickMenu");
 
+    // The category strip is on the screen, so the chips can ride in it.
+    private bool QuickStripShown => TakingMenuPanel.Shows(_ui.View, Scr, "categoryStrip");
+
     private IReadOnlyList<int> QuickVisible => PosQuickTabs.Visible(_ui.View.QuickMenuTabs, QuickShown, _arrangeOn);
 
     // Where the chip row mounts.
