@@ -14,7 +14,7 @@ public enum PosChoicePresetAction
 /// <summary>Взведённое значение и последнее взводившееся (null — нет).</summary>
 public sealed record PosChoicePresetState(string? Armed, string? Last);
 
-public static class PosChoiceStyles
+public static partial class PosChoiceStyles
 {
     /// <summary>Взведённое снимается; иначе взводится последнее; без последнего — обычное нажатие.</summary>
     public static (PosChoicePresetState State, PosChoicePresetAction Action) PresetPrimary(PosChoicePresetState s) =>
