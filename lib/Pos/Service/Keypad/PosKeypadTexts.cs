@@ -32,6 +32,10 @@ public sealed record PosKeypadTexts
     public string ImportError { get; init; } = "";
     public string NeedRight { get; init; } = "";
     public string Unavailable { get; init; } = "";
+    public string ArrangeTiles { get; init; } = "";
+    public string ArrangeTilesOnly { get; init; } = "";
+    public string ArrangeOffline { get; init; } = "";
+    public string TileOrderSaveError { get; init; } = "";
     private IReadOnlyDictionary<string, string> Actions { get; init; } = new Dictionary<string, string>();
 
     /// <summary>Название действия; неизвестное — пустая строка.</summary>
@@ -69,6 +73,10 @@ public sealed record PosKeypadTexts
         ImportError = "Файл раскладки не прочитан.",
         NeedRight = "Нужны права менеджера.",
         Unavailable = "Это действие на кассе недоступно.",
+        ArrangeTiles = "Расставить плитки",
+        ArrangeTilesOnly = "Расставлять можно только плитки: включите вид «Плитки».",
+        ArrangeOffline = "Нет сети: порядок плиток сохранится, когда связь вернётся.",
+        TileOrderSaveError = "Не удалось сохранить порядок плиток.",
         Actions = new Dictionary<string, string>
         {
             ["dish.add"] = "Добавить блюдо",
@@ -114,6 +122,10 @@ public sealed record PosKeypadTexts
         ImportError = "The layout file could not be read.",
         NeedRight = "Manager rights needed.",
         Unavailable = "This action is not available on the till.",
+        ArrangeTiles = "Arrange tiles",
+        ArrangeTilesOnly = "Only tiles can be arranged: switch to the Tiles view.",
+        ArrangeOffline = "Offline: the tile order is saved when the connection is back.",
+        TileOrderSaveError = "Could not save the tile order.",
         Actions = new Dictionary<string, string>
         {
             ["dish.add"] = "Add dish",
