@@ -22,6 +22,9 @@ namespace Garvora.Pos.App.Screens;
 /// </summary>
 public sealed partial class OrderTakingView
 {
+    /// <summary>Заказ сейчас пишется в облако (сохранение чека идёт).</summary>
+    private bool _orderIo => _ui.Submitting;
+
     private PosFreePriceTexts FreePriceTexts => PosFreePriceTexts.ForLocale(Session.Locale);
 
     /// <summary>Настройки свободной цены текущей точки.</summary>
