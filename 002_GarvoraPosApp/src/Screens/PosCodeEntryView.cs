@@ -72,9 +72,9 @@ public sealed class PosCodeEntryView : UserControl, IPosSheet, IHidDirectInput
         _needValue.Add(backspace);
         keypad.Children.Add(backspace);
         keypad.Children.Add(Key("0", () => Append('0')));
-        var submit = Key("✓", Submit, ButtonKind.Primary, "pos-code-entry-submit");
-        _needValue.Add(submit);
-        keypad.Children.Add(submit);
+        var submitKey = Key("✓", Submit, ButtonKind.Primary, "pos-code-entry-submit");
+        _needValue.Add(submitKey);
+        keypad.Children.Add(submitKey);
         column.Children.Add(keypad);
         Content = PosSheet.Frame(PosAppStrings.ServiceCodeEntryTitle, column,
             close, "pos-code-entry");

@@ -29,7 +29,7 @@ public sealed class PosCommandsSheet : UserControl, IPosSheet
         var list = commands();
         var first = companion;
         // A companion whose AfterId is not among the commands goes first.
-        if (first is not null && !list.Any(c => c.Id == first.AfterId)) Add(first);
+        if (first is not null && !list.Any(c => c.Id == first.AfterId)) AddCompanion(first);
         foreach (var c in list)
         {
             var id = c.Id;
@@ -48,13 +48,13 @@ public sealed class PosCommandsSheet : UserControl, IPosSheet
             // Why is asked for every row, enabled or not; any non-null reason wraps that row in
             // the capture layer.
             Add(btn, why is { } w ? w(c) : null);
-            if (companion is not null && companion.AfterId == id) Add(companion);
+            if (companion is not null && companion.AfterId == id) AddCompanion(companion);
         }
         Content = PosSheet.Frame(PosAppStrings.WinCmdMore, col,
             () => shell.Close(this), sheetTestId);
         AutomationProperties.SetName(this, PosAppStrings.WinCmdMore);
 
-        void Add(PosCommandCompanion cc)
+        void AddCompanion(PosCommandCompanion cc)
         {
             var b = Ux.Button(cc.Label, cc.TestId, () =>
             {

@@ -1007,7 +1007,7 @@ public sealed class PrintDocsView : UserControl, IPosSheet
         // keeps its extension.
         string tmp = Path.Combine(Path.GetTempPath(), "garvora-pos-image-" + Guid.NewGuid().ToString("N") + Path.GetExtension(files[0].Name));
         Stream src = await files[0].OpenReadAsync().ConfigureAwait(true);
-        await using (src) { await using var dst = File.Create(tmp); await src.CopyToAsync(dst).ConfigureAwait(true); }
+        await using (src) { await using var dst = System.IO.File.Create(tmp); await src.CopyToAsync(dst).ConfigureAwait(true); }
         return tmp;
     }
     /// <summary>

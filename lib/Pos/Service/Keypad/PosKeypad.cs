@@ -147,12 +147,21 @@ public sealed class PosKeypadStore(string path)
         }
     }
 
-    public void Save(IReadOnlyList<KeypadBinding> list)
+    /// <summary>Пишет список; false — файл не записан, старый остаётся.</summary>
+    public bool Save(IReadOnlyList<KeypadBinding> list)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, PosKeypad.ToFile(list, null));
-        File.Move(tmp, path, true);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            var tmp = path + ".tmp";
+            File.WriteAllText(tmp, PosKeypad.ToFile(list, null));
+            File.Move(tmp, path, true);
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
     }
 }
 
