@@ -169,12 +169,12 @@ public sealed class OnlineOrdersView : UserControl, IPosSheet
         if (o.HandedOver) statusTail.Add("✓ " + PosAppStrings.PosHandedOverBadge);
         if (!string.IsNullOrWhiteSpace(o.ScheduledFor)) statusTail.Add("🕒 " + Scheduled(o.ScheduledFor!));
         var meta = Ux.Column(2,
-            Ux.Text(ident, "Garvora.Text.Body", emphasis: true, semantic: true),
+            Ux.Text(ident, "Garvora.Text.Body", emphasize: true, semantic: true),
             Ux.Caption(string.Join(" · ", statusTail)));
         var currency = _shell.Session.CurrencyOf(o.LocationId);
         var column = new StackPanel { Margin = new(0, 8, 0, 8) };
         column.Children.Add(Ux.Split(meta,
-            Ux.Text(Ux.Price(o.TotalAmount, currency), "Garvora.Text.Body", emphasis: true, semantic: true)));
+            Ux.Text(Ux.Price(o.TotalAmount, currency), "Garvora.Text.Body", emphasize: true, semantic: true)));
         var actions = new List<Control>();
         var awaitingDecision = OrderAcceptance.IsPendingAcceptance(o.Status);
         // An unpaid order can only be handed over through a taking screen that collects payment

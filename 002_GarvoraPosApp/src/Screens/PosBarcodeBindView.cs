@@ -228,8 +228,8 @@ public sealed class PosBarcodeBindView : UserControl, IPosSheet
             return _form;
         }
 
-        _newName = Ux.Input(Ux.Id("pos-barcode-new-item-name"), _t.Name, maxLen: 120);
-        _newPrice = Ux.Input(Ux.Id("pos-barcode-new-item-price"), _t.Price, isNumber: true, maxLen: 12);
+        _newName = Ux.Input(Ux.Id("pos-barcode-new-item-name"), _t.Name, maxLength: 120);
+        _newPrice = Ux.Input(Ux.Id("pos-barcode-new-item-price"), _t.Price, decimalInput: true, maxLength: 12);
         _newName.TextChanged += (_, _) => ClearError();
         _newPrice.TextChanged += (_, _) => ClearError();
 
@@ -370,7 +370,7 @@ public sealed class PosBarcodeBindView : UserControl, IPosSheet
         _status.Children.Clear();
         if (st.Error is { } error)
         {
-            var line = ScreenTone.Error(error, style: "Garvora.Text.Caption", bodyWhenToned: false);
+            var line = ScreenTone.Error(error, style: "Garvora.Text.Caption");
             line.Margin = new Thickness(0, 8, 0, 0);
             _status.Children.Add(Ux.Group("pos-bind-barcode-error", line, error));
         }

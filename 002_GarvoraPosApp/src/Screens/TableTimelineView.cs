@@ -695,7 +695,7 @@ public sealed class TableTimelineView : UserControl, IPosSheet
                 PosAppStrings.PosHallRsvTime,
                 ReservationTimeline.Clock(startMs, owner._zone),
                 digits: false,
-                password: false,
+                isPassword: false,
                 maxLength: 5);
             _duration = new ComboBox { MinHeight = 48, MinWidth = 140, HorizontalAlignment = HorizontalAlignment.Stretch };
             AutomationProperties.SetAutomationId(_duration, Ux.Id("pos-timeline-form-duration"));
@@ -731,14 +731,14 @@ public sealed class TableTimelineView : UserControl, IPosSheet
                 PosAppStrings.PosHallRsvPartySize,
                 (editing?.PartySize ?? 2).ToString(CultureInfo.InvariantCulture),
                 digits: true,
-                password: false,
+                isPassword: false,
                 maxLength: 2);
             _name = Ux.Input(
                 Ux.Id("pos-timeline-form-name"),
                 PosAppStrings.PosHallRsvGuestName,
                 editing?.Name ?? "",
                 digits: false,
-                password: false,
+                isPassword: false,
                 maxLength: 0);
             // Any error is cleared as the guest name is typed. _error is read when the handler
             // runs, after construction has set it.
@@ -748,7 +748,7 @@ public sealed class TableTimelineView : UserControl, IPosSheet
                 PosAppStrings.PosHallRsvPhone,
                 editing?.Phone ?? "",
                 digits: false,
-                password: false,
+                isPassword: false,
                 maxLength: 0);
             _error = ScreenTone.Error("");
             var cancel = Ux.Button(

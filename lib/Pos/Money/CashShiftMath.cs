@@ -35,6 +35,9 @@ public static class CashShiftMath
     /// <summary>Продажи без начисленного сверху налога; без налога в отчёте — null.</summary>
     public static double? NetSales(CashReport r) => r.Tax is { } tax ? Math.Round(r.GrossSales - tax.Total, 2) : null;
 
+    /// <summary>Деньги до копеек, половина — от нуля.</summary>
+    public static double Round2(double v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+
     /// <summary>Сумма с экрана: пробелы разрядов убираются, запятая — десятичная; не больше двух знаков.</summary>
     private static double? Parse(string? text)
     {

@@ -25,6 +25,9 @@ public sealed record PosTemplateCommandTexts
     public string StopRestore { get; init; } = "";
     public string StopUntilEod { get; init; } = "";
     public string StopOne { get; init; } = "";
+    /// <summary>Подсказка поиска стоп-листа; {items} экран убирает.</summary>
+    public string StopSearch { get; init; } = "";
+    public string StopSubtitle { get; init; } = "";
     public string RepeatNoLine { get; init; } = "";
     public string RepeatWeight { get; init; } = "";
 
@@ -38,6 +41,7 @@ public sealed record PosTemplateCommandTexts
                 StopToastError = "Not saved. Try again.", StopEmptyMenu = "The menu is empty", StopOutNow = "Stopped now",
                 StopOutNowEmpty = "Nothing is stopped", StopInSale = "On sale", StopNothingFound = "Nothing found",
                 StopRestore = "Back on sale", StopUntilEod = "Until end of day", StopOne = "Stop",
+                StopSearch = "Search {items}…", StopSubtitle = "Tap a dish to stop it or put it back on sale",
                 RepeatNoLine = "Pick a line to repeat", RepeatWeight = "A weighed line is weighed again, not repeated",
             }
             : new()
@@ -48,6 +52,7 @@ public sealed record PosTemplateCommandTexts
                 StopToastError = "Не сохранено. Повторите.", StopEmptyMenu = "Меню пусто", StopOutNow = "Сейчас в стопе",
                 StopOutNowEmpty = "В стопе ничего нет", StopInSale = "В продаже", StopNothingFound = "Ничего не найдено",
                 StopRestore = "Вернуть в продажу", StopUntilEod = "До конца дня", StopOne = "В стоп",
+                StopSearch = "Поиск {items}…", StopSubtitle = "Нажмите блюдо, чтобы поставить в стоп или вернуть в продажу",
                 RepeatNoLine = "Выберите строку для повтора", RepeatWeight = "Весовую строку взвешивают заново, а не повторяют",
             };
 }

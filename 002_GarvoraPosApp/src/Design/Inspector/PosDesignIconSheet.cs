@@ -85,7 +85,7 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
         {
             // Names that do not parse as an icon get no button. The same icon variable is refilled
             // on each pass.
-            if (!PosIcons.TryParse(n, ref icon)) continue;
+            if (!PosIcons.TryParse(n, out icon)) continue;
             var direction = Text(n, "Garvora.Text.Caption", null, false, true);
             var glyph = PosActionIcon.Glyph(icon, direction);
             glyph.Width = glyph.Height = 28;
@@ -96,8 +96,8 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
             var b = new Button { Content = cell, Margin = new Thickness(0, 0, 6, 6) };
             ToolTip.SetTip(b, n);
             b.Pos(RoleStyle(n == _current ? ButtonKind.Primary : ButtonKind.Normal));
-            Res(b, Layoutable.MinWidthProperty, "Pos.Size.Target");
-            Res(b, Layoutable.MinHeightProperty, "Pos.Size.Target");
+            b.Res(Layoutable.MinWidthProperty, "Pos.Size.Target");
+            b.Res(Layoutable.MinHeightProperty, "Pos.Size.Target");
             AutomationProperties.SetAutomationId(b, "pos-dm-icon-" + n);
             AutomationProperties.SetName(b, n);
             if (n == _current) AutomationProperties.SetItemStatus(b, "current");

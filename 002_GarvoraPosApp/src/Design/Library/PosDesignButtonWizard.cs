@@ -345,7 +345,7 @@ public sealed partial class PosDesignButtonWizard : UserControl, IPosSheet
                                                      : _d.Kind is { } k ? PosDesignCatalog.CustomButtonIcon(k) : null) ?? "star";
             PosIconName glyph = default;
             // A name that does not parse to a glyph shows the text alone.
-            preview.Content = PosIcons.TryParse(icon, ref glyph) ? PosActionIcon.Row(glyph, new TextBlock { Text = shown }) : shown;
+            preview.Content = PosIcons.TryParse(icon, out glyph) ? PosActionIcon.Row(glyph, new TextBlock { Text = shown }) : shown;
             // The control face follows the look — the preview reads the same as the chip would.
             AutomationProperties.SetName(preview, shown);                      // as Save behind the name (§10.4)
             // Label edits do not call Render, so Done is refreshed here.
@@ -386,7 +386,7 @@ public sealed partial class PosDesignButtonWizard : UserControl, IPosSheet
             PosIconName glyph = default;
             foreach (var name in PosDesignIconSearch.Find(_iconQuery, PosDesignIconWords.All))
             {
-                if (!PosIcons.TryParse(name, ref glyph)) continue;       // names without a glyph stay out
+                if (!PosIcons.TryParse(name, out glyph)) continue;       // names without a glyph stay out
                 var tile = Ux.Text(name, "Garvora.Text.Caption", null, wrap: false, center: true);
                 var box = PosActionIcon.Glyph(glyph, tile);
                 // Fixed 28×28 glyph box, so tiles line up whatever the name length.

@@ -259,8 +259,8 @@ internal static class PosDesignTextInput
         var locked = lockProbe is not null ? lockProbe() : window?.Topmost ?? false;
 
         var lockState = KioskDisplayServer.OsLock(KioskDisplayServer.Detect(Environment.GetEnvironmentVariable));
-        // Any lock state other than Unlocked counts as device-controlled.
-        var device = lockState != KioskLockState.Unlocked;
+        // Any lock mode other than Off counts as device-controlled.
+        var device = lockState != Garvora.Core.ScreenLock.ScreenOsLockMode.Off;
 
         // The forced flag is also passed on its own, so the policy can apply rule 3 beyond
         // treating it as touch.
@@ -322,7 +322,7 @@ internal static class PosDesignTextInput
         {
             // Only "N: Name=" lines are read; a name containing "Touchscreen" counts, one
             // containing "TouchPad" in any letter case does not.
-            _touchDevice = File.ReadLines("/proc/bus/input/devices")
+            _touchDevice = System.IO.File.ReadLines("/proc/bus/input/devices")
                 .Where(l => l.StartsWith("N: Name=", StringComparison.Ordinal))
                 .Any(l => l.Contains("touch", StringComparison.OrdinalIgnoreCase)
                           && !l.Contains("touchpad", StringComparison.OrdinalIgnoreCase));
