@@ -46,6 +46,9 @@ public sealed record PosGiftReceiptTexts
     public string CodeLabel { get; init; } = "";
     public string CodeHint { get; init; } = "";
     public string QtyOf { get; init; } = "";
+    /// <summary>Метка строки истории, найденной по коду подарочного чека, и подсказка под ней.</summary>
+    public string FoundTag { get; init; } = "";
+    public string FoundHint { get; init; } = "";
 
     public static PosGiftReceiptTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
         ? new()
@@ -59,6 +62,7 @@ public sealed record PosGiftReceiptTexts
             LinesHint = "Pick what goes on the paper", NothingLeft = "Everything was returned", DaysLabel = "Exchange days",
             DaysHint = "Leave empty for no date", DaysUntil = "Exchange until {date}", CodeLabel = "Code",
             CodeHint = "Scan or type the code to find the sale", QtyOf = "of {n}",
+            FoundTag = "Found by gift receipt code", FoundHint = "Return or exchange the items from this sale",
         }
         : new()
         {
@@ -71,6 +75,7 @@ public sealed record PosGiftReceiptTexts
             LinesHint = "Отметьте, что попадёт на бумагу", NothingLeft = "Всё уже возвращено", DaysLabel = "Дней на обмен",
             DaysHint = "Пусто — без даты", DaysUntil = "Обмен до {date}", CodeLabel = "Код",
             CodeHint = "По коду (скан или ввод) продажа находится в истории", QtyOf = "из {n}",
+            FoundTag = "Найден по коду подарочного чека", FoundHint = "Верните или обменяйте позиции этой продажи",
         };
 
     public static string Fill(string text, string name, string value) => text.Replace("{" + name + "}", value, StringComparison.Ordinal);
