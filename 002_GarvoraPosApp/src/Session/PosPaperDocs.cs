@@ -17,6 +17,7 @@ public static class PosPaperDocs
     public static string Label(string kind) => kind switch
     {
         "delivery.slip" => "🛵 " + new PosPrintDocsWords(GarvoraLocale).Slip,
+        "money.open-bills" => "🖨 " + new PosPrintDocsWords(GarvoraLocale).OpenBills,
         _ => "🖨 " + new PosPrintDocsWords(GarvoraLocale).OnlineOrder,
     };
 
@@ -33,6 +34,35 @@ public static class PosPaperDocs
 
     /// <summary>Заказ с витрины (онлайн).</summary>
     public static bool OnlineOrderOn(PosSession s, OrderSummary o) => Live(o) && !string.IsNullOrEmpty(o.FrontDomain);
+
+    /// <summary>Документ есть у вертикали точки: открытые счета — там, где счёт ведут по столам, не в магазине и не в записи к мастеру.</summary>
+    public static bool ForVertical(string kind, string? businessType) => kind switch
+    {
+        "money.open-bills" => businessType is not ("retail" or "shop" or "beauty" or "booking_services"),
+        _ => true,
+    };
+
+    /// <summary>Открытые счета точки: номер, стол, официант и сумма каждого, внизу итог.</summary>
+    public static Task OpenBillsAsync(PosSession s, LocationInfo loc, IReadOnlyList<OrderSummary> bills)
+    {
+        var w = new PosPrintDocsWords(s.Locale);
+        var lines = new List<PrintLine>
+        {
+            PrintLine.Of(w.OpenBills, "center", true),
+            PrintLine.Of(loc.DisplayName, "center"),
+            PrintLine.Of(DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), "center"),
+            PrintLine.Rule,
+        };
+        foreach (var o in bills)
+        {
+            var table = string.IsNullOrWhiteSpace(o.QrCodeName) ? "" : $" · {w.Table} {o.QrCodeName}";
+            lines.Add(PrintLine.Cols($"{w.Order} #{o.OrderNumber}{table}", Garvora.Pos.App.Ui.Ux.Price(o.TotalAmount, loc.Currency)));
+            if (!string.IsNullOrWhiteSpace(o.WaiterName)) lines.Add(PrintLine.Of($"{w.Waiter}: {o.WaiterName}"));
+        }
+        lines.Add(PrintLine.Rule);
+        lines.Add(PrintLine.Cols($"{w.Total} ({bills.Count})", Garvora.Pos.App.Ui.Ux.Price(bills.Sum(o => o.TotalAmount), loc.Currency), true));
+        return PrintAsync(s, loc.Id, new PrintDocument(null, lines));
+    }
 
     public static bool WifiOn(PosSession s, string? locationId) => !string.IsNullOrWhiteSpace(locationId);
 
