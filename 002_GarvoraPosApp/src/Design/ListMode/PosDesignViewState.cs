@@ -163,7 +163,7 @@ public sealed class PosDesignViewState
     // Falls back to 36 when the resource is missing or not a double.
     var target = _overlay.TryFindResource("Pos.Size.Target", out var t) && t is double d ? d : 36;
     var session = _mode.Shell.Session;
-    Layout = PosDesignFit.Of(width, height, session.ScreenSize.Id, Touch, DipPerMm, target);
+    Layout = PosDesignFit.Of(width, height, session.ScreenSize.Class, Touch, DipPerMm, target);
     var changed = _lastMode != Layout.Mode;
     // On a later layout mode change, the mode's default view replaces the current one only if no
     // view preference is stored. The first run (_lastMode null) never changes View.

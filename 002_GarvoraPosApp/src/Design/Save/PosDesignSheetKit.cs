@@ -34,7 +34,7 @@ internal static class PosDesignSheetKit
         }, DispatcherPriority.Background);
     }
 
-    public static T Icon<T>(T control, PosIconName name) where T : ContentControl
+    public static T Icon<T>(this T control, PosIconName name) where T : ContentControl
     {
         if (control.Content is not string label) return control;
         var text = new TextBlock { Text = label, TextWrapping = Avalonia.Media.TextWrapping.Wrap, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
