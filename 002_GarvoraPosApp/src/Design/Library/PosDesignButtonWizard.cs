@@ -387,7 +387,8 @@ public sealed partial class PosDesignButtonWizard : UserControl, IPosSheet
             foreach (var name in PosDesignIconSearch.Find(_iconQuery, PosDesignIconWords.All))
             {
                 if (!PosIcons.TryParse(name, out glyph)) continue;       // names without a glyph stay out
-                var tile = Ux.Text(name, "Garvora.Text.Caption", null, wrap: false, center: true);
+                var tile = Ux.Text(name, "Garvora.Text.Caption", null, wrap: false);
+                tile.TextAlignment = TextAlignment.Center;
                 var box = PosActionIcon.Glyph(glyph, tile);
                 // Fixed 28×28 glyph box, so tiles line up whatever the name length.
                 box.Width = box.Height = 28;
