@@ -1032,7 +1032,7 @@ public sealed class PrintDocsView : UserControl, IPosSheet
                 double f = 2048d / Math.Max(img.Width, img.Height);
                 // Math.Max(1, …) keeps a very thin side from reaching zero. For example, 10000×3
                 // gives 2048×0 before the guard and 2048×1 after it.
-                scaled = img.Resize(new SkiaSharp.SKImageInfo(Math.Max(1, (int)(img.Width * f)), Math.Max(1, (int)(img.Height * f))), new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear));
+                scaled = img.Resize(new SkiaSharp.SKImageInfo(Math.Max(1, (int)(img.Width * f)), Math.Max(1, (int)(img.Height * f))), SkiaSharp.SKFilterQuality.Medium);
                 // When the resize fails, the full-size source is used. Only the scaled copy is
                 // disposed in the finally block, because the source belongs to the outer using.
                 if (scaled != null) img = scaled;
