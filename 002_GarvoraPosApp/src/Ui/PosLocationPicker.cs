@@ -19,7 +19,7 @@ public sealed class PosLocationPicker : UserControl, IPosSheet
 {
     private readonly PosSession _session;
 
-    private PosLocationPicker(PosSession session, IReadOnlyList<Core.Models.LocationInfo> choices)
+    private PosLocationPicker(PosSession session, IReadOnlyList<Garvora.Core.Models.LocationInfo> choices)
     {
         _session = session;
         var current = session.CurrentLocation?.Id;
