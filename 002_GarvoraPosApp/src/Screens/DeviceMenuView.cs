@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Core.Models;
+using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Remote;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
