@@ -74,7 +74,9 @@ public sealed partial class PosOrderController
             Loading = !sameMenu,
             OrderType = orderType ?? "dine-in",
             Table = table,
+            View = ViewFor(id) ?? PosViewSettings.Default,
         });
+        ViewLoad = LoadViewAsync(id);
         if (!sameMenu)
         {
             // Меню прежней точки не отвечает за товары новой.

@@ -1,0 +1,66 @@
+using System.Text;
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Host;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>The location's screen settings file in the cloud stand-in reaches the order-taking screen.</summary>
+public sealed class ViewSettingsTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-view-").FullName;
+    private WebApplication _cloud = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task LocationFileSetsTheScreenViewAndAMissingFileGivesTheDefault()
+    {
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        await auth.Storage.PutBytesAsync((await auth.Sessions.BrandAsync()).DataBucket,
+            PosViewSettingsRepository.LocationPath(owner, "loc-1"), Encoding.UTF8.GetBytes(
+                """{"showOrderNote": false, "staleBillHours": 3, "tileOrder": ["cat-tea", "cat-coffee"], "categoryOrder": {"": ["cat-tea"]}}"""));
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ViewSettings = new ViewSettingsRepositorySource(new PosViewSettingsRepository(auth.Storage, auth.Sessions)),
+        }, new PosControllerOptions());
+
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.ViewLoad;
+        var view = ctl.Taking.Value.View;
+        Assert.False(view.ShowOrderNote);
+        Assert.Equal(3, view.StaleBillHours);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.TileOrder);
+        Assert.Equal(["cat-tea"], view.CategoryOrder[""]);
+        Assert.Same(view, ctl.ViewFor("loc-1"));
+
+        ctl.StartNewOrder(null, "loc-none");
+        await ctl.ViewLoad;
+        Assert.True(ctl.Taking.Value.View.ShowOrderNote);
+    }
+}
