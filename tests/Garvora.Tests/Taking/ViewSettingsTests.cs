@@ -6,6 +6,7 @@ using Garvora.Pos;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
+using Garvora.Pos.Service.Arrange;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -29,14 +30,20 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         Directory.Delete(_dir, true);
     }
 
-    [Fact]
-    public async Task LocationFileSetsTheScreenViewAndAMissingFileGivesTheDefault()
+    private async Task<AuthServices> SignInAsync()
     {
         var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
             new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
         await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
         var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
         await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        return auth;
+    }
+
+    [Fact]
+    public async Task LocationFileSetsTheScreenViewAndAMissingFileGivesTheDefault()
+    {
+        var auth = await SignInAsync();
         var owner = await auth.Sessions.CurrentOwnerIdAsync();
         await auth.Storage.PutBytesAsync((await auth.Sessions.BrandAsync()).DataBucket,
             PosViewSettingsRepository.LocationPath(owner, "loc-1"), Encoding.UTF8.GetBytes(
@@ -62,5 +69,30 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         ctl.StartNewOrder(null, "loc-none");
         await ctl.ViewLoad;
         Assert.True(ctl.Taking.Value.View.ShowOrderNote);
+    }
+
+    [Fact]
+    public async Task CategoryMovedFirstStaysFirstAfterAReloadAndAMissingFileIsNotWritten()
+    {
+        var auth = await SignInAsync();
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
+        var path = PosViewSettingsRepository.LocationPath(owner, "loc-1");
+        await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes("""{"showOrderNote": false}"""));
+        var local = new PosCategoryOrderLocal(Path.Combine(_dir, "category-order-local.json"));
+        var sync = new PosCategoryOrderSync(new PosCategoryOrderWriter(auth.Storage, () => bucket, null), local);
+
+        local.Add("loc-1", CategoryOrderChange.Set("", PosCategoryOrder.Move(["cat-coffee", "cat-tea"], "cat-tea", CategoryMoveKind.Top)!));
+        var save = await sync.FlushAsync(path, "loc-1", default);
+        Assert.Equal(CategoryOrderSaveKind.Done, save.Kind);
+        Assert.Empty(local.Edits("loc-1"));
+        var view = await new PosViewSettingsRepository(auth.Storage, auth.Sessions).ReadAsync("loc-1", default);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
+        Assert.False(view.ShowOrderNote);
+
+        local.Add("loc-2", CategoryOrderChange.Set("", ["cat-tea"]));
+        Assert.Equal(CategoryOrderSaveKind.NoFile,
+            (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-2"), "loc-2", default)).Kind);
+        Assert.Single(local.Edits("loc-2"));
     }
 }
