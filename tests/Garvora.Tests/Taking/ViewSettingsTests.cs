@@ -90,6 +90,14 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
         Assert.False(view.ShowOrderNote);
 
+        // A tile dragged onto the first one is saved in the same file and read back first.
+        var tiles = PosTileOrder.Move(["cat-coffee", "cat-tea", "cat-cake"], "cat-cake", "cat-coffee")!;
+        Assert.Equal(TileOrderSaveKind.Written,
+            (await new PosTileOrderWriter(auth.Storage, () => bucket, null, null, null).SaveAsync(path, "loc-1", tiles, default)).Kind);
+        view = await new PosViewSettingsRepository(auth.Storage, auth.Sessions).ReadAsync("loc-1", default);
+        Assert.Equal(["cat-cake", "cat-coffee", "cat-tea"], view.TileOrder);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
+
         local.Add("loc-2", CategoryOrderChange.Set("", ["cat-tea"]));
         Assert.Equal(CategoryOrderSaveKind.NoFile,
             (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-2"), "loc-2", default)).Kind);

@@ -6,25 +6,28 @@ namespace Garvora.Pos.Service.Arrange;
 public enum CategoryMoveKind { Up, Down, Top, Bottom, Index, Place }
 
 /// <summary>
-/// Одна правка порядка категорий: порядок детей одного родителя ("" — корень) или сброс всего порядка.
+/// Одна правка порядка категорий: порядок детей одного родителя ("" — корень) или сброс всего порядка
+/// (<see cref="TileOrder"/> — сброс стирает и порядок плиток).
 /// </summary>
-public sealed record CategoryOrderChange(string Parent, IReadOnlyList<string> Ids, bool Reset)
+public sealed record CategoryOrderChange(string Parent, IReadOnlyList<string> Ids, bool Reset, bool TileOrder = false)
 {
     public static CategoryOrderChange Set(string parent, IReadOnlyList<string> ids) => new(parent, ids, false);
 
     /// <summary>Сброс всего порядка; <paramref name="publish"/> — сброс пишется в файл точки.</summary>
-    public static CategoryOrderChange ResetAll(bool publish) => new("", [], true);
+    public static CategoryOrderChange ResetAll(bool publish) => new("", [], true, publish);
 
     internal JsonObject ToJson() => new()
     {
         ["parent"] = Parent,
         ["ids"] = new JsonArray(Ids.Select(i => (JsonNode)i).ToArray()),
         ["reset"] = Reset,
+        ["tileOrder"] = TileOrder,
     };
 
     internal static CategoryOrderChange? FromJson(JsonNode? n) =>
         n is JsonObject o && o["parent"]?.GetValue<string>() is { } p
-            ? new(p, PosCategoryOrder.Ids(o["ids"]), o["reset"]?.GetValue<bool>() == true) : null;
+            ? new(p, PosCategoryOrder.Ids(o["ids"]), o["reset"]?.GetValue<bool>() == true, o["tileOrder"]?.GetValue<bool>() == true)
+            : null;
 }
 
 /// <summary>

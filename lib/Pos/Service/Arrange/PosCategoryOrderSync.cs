@@ -37,7 +37,10 @@ public sealed class PosCategoryOrderWriter(IS3Storing storage, Func<string> buck
 
         var order = PosCategoryOrder.Read(file["categoryOrder"]);
         foreach (var change in edits)
+        {
             order = change.Reset ? PosCategoryOrder.None : PosCategoryOrder.SetParent(order, change.Parent, change.Ids);
+            if (change is { Reset: true, TileOrder: true }) file.Remove("tileOrder");
+        }
         var rev = (file["rev"] is JsonValue v && v.TryGetValue(out long r) ? r : 0) + 1;
         file["categoryOrder"] = PosCategoryOrder.Write(order);
         file["rev"] = rev;
