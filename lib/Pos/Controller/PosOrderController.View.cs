@@ -10,9 +10,26 @@ public sealed partial class PosOrderController
     /// <summary>Чтение вида, начатое последним <see cref="StartNewOrder"/>.</summary>
     internal Task ViewLoad { get; private set; } = Task.CompletedTask;
 
-    /// <summary>Вид экрана точки, если он уже прочитан; иначе null.</summary>
+    /// <summary>Черновик дизайна поверх вида точки (точка, вид из файла → показываемый вид); null — вид как в файле.</summary>
+    private Func<string, PosViewSettings, PosViewSettings>? _preview;
+
+    /// <summary>Вид экрана точки (с черновиком, если он задан), если он уже прочитан; иначе null.</summary>
     public PosViewSettings? ViewFor(string? locationId) =>
-        locationId is not null && _views.TryGetValue(locationId, out var v) ? v : null;
+        locationId is not null && _views.TryGetValue(locationId, out var v) ? _preview?.Invoke(locationId, v) ?? v : null;
+
+    /// <summary>Ставит или снимает черновик поверх вида; чек сразу показывает вид своей точки под ним.</summary>
+    public void SetViewPreview(Func<string, PosViewSettings, PosViewSettings>? preview)
+    {
+        _preview = preview;
+        Set(t => t.Location?.Id is { } loc && ViewFor(loc) is { } v ? t with { View = v } : t);
+    }
+
+    /// <summary>Вид точки из только что записанного файла: без нового чтения из хранилища.</summary>
+    public void ApplyView(string locationId, PosViewSettings view)
+    {
+        _views[locationId] = view;
+        Set(t => t.Location?.Id == locationId ? t with { View = ViewFor(locationId)! } : t);
+    }
 
     /// <summary>Перечитывает вид экрана точки (по умолчанию — точки чека) и кладёт его в чек.</summary>
     public void ReapplyViewSettings(string? locationId = null)
@@ -25,9 +42,7 @@ public sealed partial class PosOrderController
         if (_services.ViewSettings is not { } source) return;
         try
         {
-            var view = await source.LoadAsync(locationId, CancellationToken.None);
-            _views[locationId] = view;
-            Set(t => t.Location?.Id == locationId ? t with { View = view } : t);
+            ApplyView(locationId, await source.LoadAsync(locationId, CancellationToken.None));
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

@@ -65,6 +65,11 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         Assert.Equal(["cat-tea", "cat-coffee"], view.TileOrder);
         Assert.Equal(["cat-tea"], view.CategoryOrder[""]);
         Assert.Same(view, ctl.ViewFor("loc-1"));
+        // A design draft shows over the file's view and goes away with it.
+        ctl.SetViewPreview((_, v) => v with { ShowOrderNote = true });
+        Assert.True(ctl.Taking.Value.View.ShowOrderNote);
+        ctl.SetViewPreview(null);
+        Assert.False(ctl.Taking.Value.View.ShowOrderNote);
 
         ctl.StartNewOrder(null, "loc-none");
         await ctl.ViewLoad;
