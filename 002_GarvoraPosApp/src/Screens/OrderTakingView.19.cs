@@ -220,6 +220,9 @@ public sealed partial class OrderTakingView : UserControl
                 ? Ux.Muted(st.DiscountNeedsReason) : null;
         }
 
+        // What the sheet applies: the typed value in the picked mode with its reason; null when the value does not parse.
+        PosCheckDiscountRule? ParsePicked() => PosCheckDiscount.Draft(type, value.Text, reasonInput.Text, st.ReasonLabels);
+
         value.TextChanged += (_, _) => Refresh();
         reasonInput.TextChanged += (_, _) => Refresh();
         Refresh();
@@ -237,7 +240,7 @@ public sealed partial class OrderTakingView : UserControl
         var picked = ParsePicked();
         if (picked is null) return;
 
-        ReceiptApproval approval = null;
+        Garvora.Orders.Pay.ReceiptApproval? approval = null;
         // Approval is asked only after the value parses. A declined or closed approval returns
         // null, and nothing is applied. The approver and ticket are stamped onto the discount
         // itself so they travel with it.
