@@ -32,6 +32,10 @@ public sealed record PosViewSettings
         new Dictionary<string, IReadOnlyList<string>>();
     /// <summary>Блок "appearance" файла как текст JSON; null — его нет.</summary>
     public string? AppearanceJson { get; init; }
+    /// <summary>Разделы окна оплаты, которые показывает точка ("payOptions": {"shown": [...]}).</summary>
+    public IReadOnlyList<string> PayOptionsShown { get; init; } = [];
+    /// <summary>Порядок разделов окна оплаты ("payOptions": {"order": [...]}).</summary>
+    public IReadOnlyList<string> PayOptionsOrder { get; init; } = [];
 
     /// <summary>Вид из текста файла; пустой или битый файл — вид по умолчанию.</summary>
     public static PosViewSettings Parse(string? json)
@@ -62,6 +66,8 @@ public sealed record PosViewSettings
             TileOrder = Ids(o["tileOrder"]),
             CategoryOrder = order,
             AppearanceJson = o["appearance"] is JsonObject ap ? ap.ToJsonString() : null,
+            PayOptionsShown = Ids(o["payOptions"]?["shown"]),
+            PayOptionsOrder = Ids(o["payOptions"]?["order"]),
         };
     }
 }

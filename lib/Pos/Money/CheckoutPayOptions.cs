@@ -69,6 +69,13 @@ public static class CheckoutPayOptions
 {
     private static readonly string[] DefaultOrder = ["tenderShortcuts", "currencyTender", "quickCash", "donationRoundUp", "receiptContact"];
 
+    /// <summary>Разделы, которые показывает вид точки; вид ещё не прочитан — ни одного.</summary>
+    public static IReadOnlySet<string> ShownOf(Controller.PosViewSettings? view) =>
+        (view?.PayOptionsShown ?? []).ToHashSet(StringComparer.Ordinal);
+
+    /// <summary>Порядок разделов из вида точки; без вида — обычный.</summary>
+    public static IReadOnlyList<string> Order(Controller.PosViewSettings? view) => view?.PayOptionsOrder ?? [];
+
     /// <summary>Разделы по порядку точки (неназванные — в обычном порядке следом), только те, что сейчас к месту.</summary>
     public static IEnumerable<string> Sections(IReadOnlyList<string> order, PayOptionsContext c, PaySheetOptions o, bool receiptContactShown) =>
         order.Concat(DefaultOrder).Distinct().Where(s => s switch
