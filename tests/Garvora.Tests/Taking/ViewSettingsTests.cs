@@ -1,0 +1,111 @@
+using System.Text;
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Host;
+using Garvora.Pos.Service.Arrange;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>The location's screen settings file in the cloud stand-in reaches the order-taking screen.</summary>
+public sealed class ViewSettingsTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-view-").FullName;
+    private WebApplication _cloud = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        Directory.Delete(_dir, true);
+    }
+
+    private async Task<AuthServices> SignInAsync()
+    {
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        return auth;
+    }
+
+    [Fact]
+    public async Task LocationFileSetsTheScreenViewAndAMissingFileGivesTheDefault()
+    {
+        var auth = await SignInAsync();
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        await auth.Storage.PutBytesAsync((await auth.Sessions.BrandAsync()).DataBucket,
+            PosViewSettingsRepository.LocationPath(owner, "loc-1"), Encoding.UTF8.GetBytes(
+                """{"showOrderNote": false, "staleBillHours": 3, "tileOrder": ["cat-tea", "cat-coffee"], "categoryOrder": {"": ["cat-tea"]}}"""));
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ViewSettings = new ViewSettingsRepositorySource(new PosViewSettingsRepository(auth.Storage, auth.Sessions)),
+        }, new PosControllerOptions());
+
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.ViewLoad;
+        var view = ctl.Taking.Value.View;
+        Assert.False(view.ShowOrderNote);
+        Assert.Equal(3, view.StaleBillHours);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.TileOrder);
+        Assert.Equal(["cat-tea"], view.CategoryOrder[""]);
+        Assert.Same(view, ctl.ViewFor("loc-1"));
+        // A design draft shows over the file's view and goes away with it.
+        ctl.SetViewPreview((_, v) => v with { ShowOrderNote = true });
+        Assert.True(ctl.Taking.Value.View.ShowOrderNote);
+        ctl.SetViewPreview(null);
+        Assert.False(ctl.Taking.Value.View.ShowOrderNote);
+
+        ctl.StartNewOrder(null, "loc-none");
+        await ctl.ViewLoad;
+        Assert.True(ctl.Taking.Value.View.ShowOrderNote);
+    }
+
+    [Fact]
+    public async Task CategoryMovedFirstStaysFirstAfterAReloadAndAMissingFileIsNotWritten()
+    {
+        var auth = await SignInAsync();
+        var owner = await auth.Sessions.CurrentOwnerIdAsync();
+        var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
+        var path = PosViewSettingsRepository.LocationPath(owner, "loc-1");
+        await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes("""{"showOrderNote": false}"""));
+        var local = new PosCategoryOrderLocal(Path.Combine(_dir, "category-order-local.json"));
+        var sync = new PosCategoryOrderSync(new PosCategoryOrderWriter(auth.Storage, () => bucket, null), local);
+
+        local.Add("loc-1", CategoryOrderChange.Set("", PosCategoryOrder.Move(["cat-coffee", "cat-tea"], "cat-tea", CategoryMoveKind.Top)!));
+        var save = await sync.FlushAsync(path, "loc-1", default);
+        Assert.Equal(CategoryOrderSaveKind.Done, save.Kind);
+        Assert.Empty(local.Edits("loc-1"));
+        var view = await new PosViewSettingsRepository(auth.Storage, auth.Sessions).ReadAsync("loc-1", default);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
+        Assert.False(view.ShowOrderNote);
+
+        // A tile dragged onto the first one is saved in the same file and read back first.
+        var tiles = PosTileOrder.Move(["cat-coffee", "cat-tea", "cat-cake"], "cat-cake", "cat-coffee")!;
+        Assert.Equal(TileOrderSaveKind.Written,
+            (await new PosTileOrderWriter(auth.Storage, () => bucket, null, null, null).SaveAsync(path, "loc-1", tiles, default)).Kind);
+        view = await new PosViewSettingsRepository(auth.Storage, auth.Sessions).ReadAsync("loc-1", default);
+        Assert.Equal(["cat-cake", "cat-coffee", "cat-tea"], view.TileOrder);
+        Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
+
+        local.Add("loc-2", CategoryOrderChange.Set("", ["cat-tea"]));
+        Assert.Equal(CategoryOrderSaveKind.NoFile,
+            (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-2"), "loc-2", default)).Kind);
+        Assert.Single(local.Edits("loc-2"));
+    }
+}
