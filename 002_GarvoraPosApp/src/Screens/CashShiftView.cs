@@ -1148,7 +1148,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
             // rounding; otherwise every non-fund row is a donation row. Fund rows get no marker.
             var slot = !row.Fund ? (r.CashRounding is { Count: > 0 } && row == rows[0] ? "pos-report-cash-rounding" : "pos-report-donations") : "pos-report-donation-fund";
             var marker = row.Fund ? "" : slot == "pos-report-cash-rounding" ? "🪙 " : "💚 ";
-            col.Children.Add(MoneyUx.AmountRow(marker + row.Label, row.Value, "Pos.Text.Label", id: Ux.Id(slot)));
+            col.Children.Add(MoneyUx.AmountRow(marker + row.Label, row.Value, "Pos.Text.Label", valueTestId: Ux.Id(slot)));
         }
         if (r.Donations is { Count: > 0 })
             col.Children.Add(Ux.Group("pos-report-donations-note", Ux.Caption(t.PaperReportDonationsNote), t.PaperReportDonationsNote));

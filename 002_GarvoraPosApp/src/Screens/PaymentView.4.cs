@@ -274,10 +274,10 @@ public sealed partial class PaymentView : UserControl, IPosSheet
     }
 
     /// "<icon>  <text>" line, toned when a tone is given, under a test-id group.
-    private static Control ResultLine(string icon, string text, BannerTone? tone, string testId)
+    private static Control ResultLine(string icon, string text, string testId, BannerTone? toneOverride = null)
     {
         var line = Ux.Text($"{icon}  {text}", "Garvora.Text.Body", wrap: true);
-        if (tone is { } t) MoneyUx.Toned(line, t);
+        if (toneOverride is { } t) MoneyUx.Toned(line, t);
         line.Margin = new Thickness(0, 4, 0, 0);
         return Group(testId, line, text);
     }

@@ -291,7 +291,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         }
         if (st.Busy)
         {
-            body.Children.Add(MoneyUx.Busy(gap: 4));
+            body.Children.Add(MoneyUx.Busy(margin: new Thickness(0, 4, 0, 0)));
         }
         string? error = st.Error;
         if (error is not null)

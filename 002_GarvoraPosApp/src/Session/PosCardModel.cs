@@ -27,8 +27,8 @@ public sealed class PosCardModel
         // Разбор прошлого запуска: кассир подтвердил списание — оплата записывается на заказ, запись журнала закрывается.
         Flow.RecoveredPaid += entry => _ = RecordRecoveredAsync(payments, entry);
         // Терминал перечитывается, когда мост появился или сменилась привязка.
-        bridge.Pair.Changed += _ => _ = RefreshTerminalAsync();
-        bridge.LocalPort.Changed += _ => _ = RefreshTerminalAsync();
+        bridge.Pair.Changed += pair => _ = RefreshTerminalAsync();
+        bridge.LocalPort.Changed += port => _ = RefreshTerminalAsync();
         Flow.LoadRecovery();
     }
 

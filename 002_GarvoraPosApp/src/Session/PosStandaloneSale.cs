@@ -9,6 +9,16 @@ namespace Garvora.Pos.App.Session;
 /// <summary>Выпущенный сертификат на листе продажи: код показывается один раз.</summary>
 public sealed record IssuedGiftCardView(string Code, double Amount, bool Emailed);
 
+/// <summary>Лист погашения долга: должники точки (null — ещё не прочитаны), валюта, чтение и запрос в работе, ошибка.</summary>
+public sealed record DebtRepayUi
+{
+    public IReadOnlyList<DebtBalance>? Debtors { get; init; }
+    public string Currency { get; init; } = "";
+    public bool Loading { get; init; }
+    public bool Busy { get; init; }
+    public string? Error { get; init; }
+}
+
 /// <summary>Лист продажи сертификата: точка и валюта, запрос в работе, ошибка, выпущенная карта.</summary>
 public sealed record GiftCardSaleUi
 {

@@ -61,13 +61,3 @@ public sealed class StoredValueSale(StaffApi api)
             (bool?)json["emailed"] ?? false);
     }
 }
-
-/// <summary>Лист погашения долга: должники точки (null — ещё не прочитаны), валюта, чтение и запрос в работе, ошибка.</summary>
-public sealed record DebtRepayUi
-{
-    public IReadOnlyList<DebtBalance>? Debtors { get; init; }
-    public string Currency { get; init; } = "";
-    public bool Loading { get; init; }
-    public bool Busy { get; init; }
-    public string? Error { get; init; }
-}
