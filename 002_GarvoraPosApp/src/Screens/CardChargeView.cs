@@ -13,6 +13,7 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Card;
+using Garvora.Pos.Money;
 using Garvora.UI.Controls;
 using Garvora.UI.Strings;
 

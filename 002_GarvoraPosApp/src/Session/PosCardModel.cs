@@ -7,6 +7,7 @@ using Garvora.Device.Bridge;
 using System.Text.Json.Nodes;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Host;
+using Garvora.Pos.Money;
 using Garvora.Print.Bridge;
 
 namespace Garvora.Pos.Card;
@@ -65,6 +66,35 @@ public sealed class PosCardModel
         _last = null;
         Flow.Reset();
         owner?.Cancelled();
+    }
+
+    /// <summary>
+    /// Отмена на терминале списания из разбора, пока оно ждёт ответа кассира (<c>POST /card/void</c>: мост точки, затем LAN).
+    /// Отменено — запись журнала закрывается, как «не оплачено»; null — разбирать нечего.
+    /// </summary>
+    public async Task<FiscalOpResult?> VoidRecoveryAsync()
+    {
+        if (Flow.State.Value is not CardChargeState.Recovery { Stage: RecoveryStage.WaitingOperator } r) return null;
+        var e = r.Entry;
+        var body = new JsonObject { ["opId"] = e.OpId, ["amount"] = JsonValue.Create(e.AmountMinor / 100m), ["currency"] = e.Currency }.ToJsonString();
+        var reply = await _bridge.LocalOpAsync(e.LocationId, "POST", "/card/void", body, TimeSpan.FromSeconds(90), CancellationToken.None);
+        if (reply is not BridgeHttpReply.Answered)
+            reply = await _bridge.LanOpAsync(e.LocationId, "POST", "/card/void", body, TimeSpan.FromSeconds(90), CancellationToken.None);
+        FiscalOpResult result = reply switch
+        {
+            BridgeHttpReply.Answered { Status: >= 200 and < 300 } => new FiscalOpResult.Ok(null),
+            BridgeHttpReply.Answered refused => new FiscalOpResult.Refused(ErrorOf(refused.Body) ?? "http_" + refused.Status),
+            BridgeHttpReply.NoAnswer none => new FiscalOpResult.Unknown(none.Reason),
+            _ => new FiscalOpResult.Unknown(""),
+        };
+        if (result is FiscalOpResult.Ok) Flow.RecoveryOperatorNotPaid();
+        return result;
+    }
+
+    static string? ErrorOf(string body)
+    {
+        try { return string.IsNullOrWhiteSpace(body) ? null : (string?)JsonNode.Parse(body)?["error"]; }
+        catch (System.Text.Json.JsonException) { return null; }
     }
 
     /// <summary>Ответ кассира на неизвестный исход списания.</summary>

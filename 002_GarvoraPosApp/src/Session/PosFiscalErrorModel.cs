@@ -159,7 +159,7 @@ public sealed class PosFiscalErrorModel
     private async Task<FiscalOpResult> SendAsync(FiscalCommand command, string loc)
     {
         try { return await _session.FiscalOps.SendAsync(command, loc, life: _session.Life); }
-        catch (Exception e) when (e is not OperationCanceledException) { return new FiscalOpResult.NoAnswer(e.Message); }
+        catch (Exception e) when (e is not OperationCanceledException) { return new FiscalOpResult.Unknown(e.Message); }
     }
 
     private FiscalErrorGuide GuideOf(string code, string raw)

@@ -41,7 +41,7 @@ public sealed class PosFiscalOpsModel
         State.Update(s => s with { StatusLoading = true, StatusError = null });
         FiscalOpResult result;
         try { result = await _session.FiscalOps.SendAsync(FiscalCommand.Status, loc, life: _session.Life); }
-        catch (Exception e) when (e is not OperationCanceledException) { result = new FiscalOpResult.NoAnswer(e.Message); }
+        catch (Exception e) when (e is not OperationCanceledException) { result = new FiscalOpResult.Unknown(e.Message); }
         State.Update(s => result is FiscalOpResult.Ok ok
             ? s with { StatusLoading = false, Status = StatusOf(ok.Data) }
             : s with { StatusLoading = false, Status = null, StatusError = LineOf(result, "").Text });
@@ -92,7 +92,7 @@ public sealed class PosFiscalOpsModel
         State.Update(s => s with { Busy = true, Result = null });
         FiscalOpResult result;
         try { result = await _session.FiscalOps.SendAsync(command, loc, body, _session.Life); }
-        catch (Exception e) when (e is not OperationCanceledException) { result = new FiscalOpResult.NoAnswer(e.Message); }
+        catch (Exception e) when (e is not OperationCanceledException) { result = new FiscalOpResult.Unknown(e.Message); }
         State.Update(s => s with { Busy = false, Result = LineOf(result, title) });
         await RefreshStatusAsync();
     }
