@@ -129,6 +129,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         _app.MapPost("/card/settle", () => FiscalOp("settle", null));
         _app.MapPost("/card/charge", CardCharge);
         MapPreauth(_app);
+        MapCardVoid(_app);
         await _app.StartAsync();
         foreach (var address in _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses)
         {
@@ -390,7 +391,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         var declined = _o.DeclineAll || amount <= 0 || _o.DeclineOver is { } over && amount >= over;
         lock (_gate)
             File.AppendAllText(Path.Combine(_o.DataDir, "card.log"),
-                $"{DateTime.UtcNow:O} {amount.ToString(System.Globalization.CultureInfo.InvariantCulture)} {(declined ? "declined" : "approved")}\n");
+                $"{DateTime.UtcNow:O} {amount.ToString(System.Globalization.CultureInfo.InvariantCulture)} {(declined ? "declined" : "approved")} {(string?)body?["opId"]}\n");
         return declined
             ? Results.Json(new { approved = false, reason = amount <= 0 ? "amount" : "declined" })
             : Results.Json(new { approved = true, auth = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)) });
