@@ -29,7 +29,9 @@ internal static class PaymentRoutes
                 // A payment sent again under the same "opId" (a retried advance) is recorded once: the order answers.
                 var known = list.OfType<JsonObject>().Select(p => (string?)p["opId"]).OfType<string>().ToHashSet();
                 if (payments.OfType<JsonObject>().All(p => (string?)p["opId"] is { } op && known.Contains(op))) return Results.Json(order);
-                if ((string?)order["status"] is "paid" or "cancelled") return Results.Conflict();
+                // A paid order takes only tips after payment (the whole amount is tip); a cancelled one takes nothing.
+                var tipsOnly = payments.OfType<JsonObject>().All(p => (double?)p["amount"] is > 0 and var a && (double?)p["tip"] == a);
+                if ((string?)order["status"] is "cancelled" || (string?)order["status"] is "paid" && !tipsOnly) return Results.Conflict();
                 order["payments"] = list;
                 var now = DateTimeOffset.UtcNow.ToString("O");
                 foreach (var p in payments.OfType<JsonObject>())

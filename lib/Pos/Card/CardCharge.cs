@@ -16,7 +16,7 @@ public sealed record ReaderTip(long Minor, bool Unknown)
 }
 
 /// <summary>Заявка на оплату картой через терминал моста. Сумма в копейках.</summary>
-public sealed record CardChargeRequest(string LocationId, string OrderId, string? OrderRef, long AmountMinor, string Currency,
+public sealed record CardChargeRequest(string LocationId, string OrderId, string? OrderNumber, long AmountMinor, string Currency,
     string Terminal, string Vendor, string Note, ReaderTipRequest ReaderTip);
 
 /// <summary>Одобренная терминалом оплата: номер операции, код авторизации, сумма.</summary>
@@ -109,7 +109,7 @@ public sealed class CardChargeFlow
             ["amount"] = JsonValue.Create(request.AmountMinor / 100m),
             ["currency"] = request.Currency,
             ["orderId"] = request.OrderId,
-            ["orderRef"] = request.OrderRef,
+            ["orderRef"] = request.OrderNumber,
             ["opId"] = opId,
             ["tip"] = request.ReaderTip == ReaderTipRequest.Ask,
         }.ToJsonString();
