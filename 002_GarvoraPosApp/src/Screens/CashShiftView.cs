@@ -743,7 +743,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
         var fiscal = fiscalSales != null && (locationId == null || fiscalSales.LocationId == locationId);
         var adjustDebts = _shell.Session.Controller.PaymentAdjustDebts(locationId).Count;
         var items = CloseChecklist.Items(new CloseChecklistInput(
-            bills.Count, 0, sync.Waiting, sync.Failed,
+            bills.Count, 0, sync.Waiting, sync.Rejected + sync.Conflicts,
             (fiscal ? 1 : 0) + adjustDebts,
             0));
         var ffAwaiting = _shell.Session.Controller.FiscalFirstAwaiting(locationId);

@@ -31,6 +31,9 @@ public sealed record PayOptionsTexts
     /// <summary>{amount}</summary>
     public string RoundingLine { get; init; } = "";
     public string RoundingDownOnly { get; init; } = "";
+    public string PaperReportRounding { get; init; } = "";
+    public string PaperReportDonations { get; init; } = "";
+    public string PaperReportDonationsNote { get; init; } = "";
 
     /// <summary>Подставляет значения вместо «{имя}».</summary>
     public static string Fill(string template, params (string Name, string Value)[] values)
@@ -50,6 +53,8 @@ public sealed record PayOptionsTexts
         DonateNoFund = "Фонд для округления не выбран.", DonateConfigure = "Настроить", DonateNone = "Сумма уже круглая — округлять нечего.",
         DonateButton = "Округлить до {total} в пользу «{fund}»", DonateTail = "+{amount}",
         RoundingLine = "Округление наличных: {amount}", RoundingDownOnly = "только вниз",
+        PaperReportRounding = "Округление наличных", PaperReportDonations = "Пожертвования",
+        PaperReportDonationsNote = "Пожертвования — деньги фондов, не выручка: передайте их фонду.",
     };
 
     private static readonly PayOptionsTexts En = new()
@@ -61,5 +66,7 @@ public sealed record PayOptionsTexts
         DonateNoFund = "No fund is chosen for round-ups.", DonateConfigure = "Set up", DonateNone = "The amount is already round.",
         DonateButton = "Round up to {total} for {fund}", DonateTail = "+{amount}",
         RoundingLine = "Cash rounding: {amount}", RoundingDownOnly = "down only",
+        PaperReportRounding = "Cash rounding", PaperReportDonations = "Donations",
+        PaperReportDonationsNote = "Donations belong to the funds, not the takings: hand them over to the fund.",
     };
 }
