@@ -152,7 +152,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             case PaymentProgress.Failed fail:
                 var failText1 = Ux.Column(2, MoneyUx.ToneLine("✖ " + PosAppStrings.PosPayFailedTitle,
                     BannerTone.Error, "Pos.Text.Body", bold: true),
-                    MoneyUx.ToneLine(fail.Error, BannerTone.Error, "Pos.Text.Caption", emphasize: false));
+                    MoneyUx.ToneLine(fail.Error, BannerTone.Error, "Pos.Text.Caption", bold: false));
                 var failRetry = Ux.Wide(Ux.Button(PosAppStrings.PosPayRetry,
                     "payment-retry", () => _host.RetryAsync(), ButtonKind.Critical, true), 8);
                 var failClose = Ux.Wide(Ux.Button(PosAppStrings.PosPayClose,
@@ -172,7 +172,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 var summaryStack = new StackPanel();
                 var summary = "✔ " + PosAppStrings.PosPaidSummary(Ux.Price(done.Total, cur),
                     MethodLabel(done.Method), Ux.Price(done.Tip, cur));
-                summaryStack.Children.Add(MoneyUx.ToneBox(MoneyUx.ToneLine(summary, BannerTone.Success, "Pos.Text.Title", emphasize: false),
+                summaryStack.Children.Add(MoneyUx.ToneBox(MoneyUx.ToneLine(summary, BannerTone.Success, "Pos.Text.Title", bold: false),
                     BannerTone.Success));
                 if (_host.State.Value.ResultTraining)
                     summaryStack.Children.Add(ResultLine("🎓", PosTrainingTexts.ForLocale(this.Session.Locale).SaleNote, toneOverride: BannerTone.Warning,
@@ -180,7 +180,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 if (change > 0)
                 {
                     var changeText = MoneyUx.ToneLine(PosAppStrings.CashTenderChange(Ux.Price(change, cur)),
-                        BannerTone.Success, "Pos.Text.Total", emphasize: false);
+                        BannerTone.Success, "Pos.Text.Total", bold: false);
                     var changeView = MoneyUx.ToneBox(MoneyUx.Numeric(changeText), BannerTone.Success);
                     changeView.Margin = new(0, 8, 0, 0);
                     summaryStack.Children.Add(Ux.Group("payment-done-change", changeView, changeText.Text ?? ""));

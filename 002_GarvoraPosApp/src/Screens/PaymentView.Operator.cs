@@ -122,8 +122,8 @@ internal static class MoneyUx
 
     /// <summary>Body text filled with the tone foreground (empty states, inline actions).</summary>
     public static TextBlock ToneLine(string text, BannerTone tone,
-        string role = "Pos.Text.Body", bool emphasize = false)
-        => Toned(Ux.Text(text, role, null, emphasize, true), tone);
+        string role = "Pos.Text.Body", bool bold = false, bool emphasize = false)
+        => Toned(Ux.Text(text, role, null, bold || emphasize, true), tone);
 
     /// <summary>Every money value uses the numeric font with tabular numerals.</summary>
     public static T Numeric<T>(T text) where T : TextBlock
