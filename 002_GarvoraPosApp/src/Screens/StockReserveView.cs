@@ -211,7 +211,7 @@ public sealed class StockReserveView : UserControl, IPosSheet
     /// <summary>
     /// LinksChanged may be raised on any thread; Render is always queued onto the dispatcher.
     /// </summary>
-    private void OnLinks() => Dispatcher.BeginInvoke(Render);
+    private void OnLinks() => _shell.Dispatcher.BeginInvoke(Render);
     /// <summary>
     /// Back from the form returns to the stock table and is consumed; on other tabs the shell
     /// handles it.

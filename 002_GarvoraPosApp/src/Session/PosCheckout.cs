@@ -91,10 +91,14 @@ public sealed class PosCheckout : IPosCheckout
         return Task.FromResult(true);
     }
 
+    /// <summary>Заказ оплачен не листом (онлайн, QR); слушают те, кому нужен факт оплаты (выдача резерва).</summary>
+    public event Action? PaidOutsideSheet;
+
     /// <summary>Заказ оплачен не листом (онлайн, QR): открытый лист этого заказа закрывается.</summary>
     public void NotifyPaidOutsideSheet()
     {
         if (Host.State.Value.Paying != null) Host.Dismiss();
+        PaidOutsideSheet?.Invoke();
     }
 
     /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате.</summary>

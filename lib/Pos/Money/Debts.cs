@@ -62,6 +62,10 @@ public static class Debts
             .ToList();
     }
 
+    /// <summary>Должники, у кого имя или телефон содержит строку поиска; больший долг первым.</summary>
+    public static IReadOnlyList<DebtBalance> Matches(IReadOnlyList<DebtBalance> debtors, string search) =>
+        DirectoryMatches([], debtors, search, int.MaxValue);
+
     /// <summary>Долг с этой суммой выйдет за лимит (лимит в копейках; нет лимита — не выйдет).</summary>
     public static bool LimitExceeded(double balance, double amount, long? limitMinor) =>
         limitMinor is long limit && Math.Round((balance + amount) * 100) > limit;
