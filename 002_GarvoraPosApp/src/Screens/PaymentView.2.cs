@@ -181,7 +181,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         // Passed as a delegate, so the cash section is only built if AddPaySections calls it.
         AddPaySections(body, s, p, cur, () => CashSection(fig.Payable, tender, cur, screen.Shows("quickCash")));
 
-        var shiftSection = ShiftSection(requireShift: true);
+        var shiftSection = ShiftSection(requireOpenShift: true);
         if (shiftSection is not null) body.Children.Add(shiftSection);
         // Payment is blocked while the shift requirement is not met; the stored-value and split
         // sections get the inverse as their own enabled flag.
