@@ -423,7 +423,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
         var names = PosShiftModel.CategoryNames();
         Add(Ux.Labeled(PosAppStrings.CashShiftCategory, Ux.Segmented("shift-move-category", PosAppStrings.CashShiftCategory,
             [.. Money.CashMovementCategories.ForType(_moveType).Select(c =>
-                (names.TryGetValue(c, out var n) ? n : c, _category == c, () => SetCategory(c)))])));
+                (names.TryGetValue(c, out var n) ? n : c, _category == c, (Action)(() => SetCategory(c))))])));
         if (_category == null) Add(Ux.Muted(PosAppStrings.CashShiftCategoryRequired));
 
         Add(Ux.Labeled(PosAppStrings.PosAmount + " (" + Currency + ")", Detach(_moveAmount)));
