@@ -29,13 +29,13 @@ public sealed partial class TakingLocationSettings
     public bool IsLoaded(string? locationId) => locationId is not null && _loaded.ContainsKey(locationId);
 
     /// <summary>Читает настройки точки; сбой чтения — предупреждение и правила по умолчанию до следующей попытки.</summary>
-    public async Task WarmAsync(string locationId, CancellationToken ct = default)
+    public async Task WarmAsync(string locationId)
     {
         try
         {
-            var owner = await _ownerOf(ct);
+            var owner = await _ownerOf(CancellationToken.None);
             if (owner is null) return;
-            var json = JsonNode.Parse(await _readJson(PathOf(owner, locationId), ct)) as JsonObject;
+            var json = JsonNode.Parse(await _readJson(PathOf(owner, locationId), CancellationToken.None)) as JsonObject;
             _loaded[locationId] = json ?? new JsonObject();
         }
         catch (Exception e) when (e is not OperationCanceledException)
