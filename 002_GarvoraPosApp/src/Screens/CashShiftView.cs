@@ -423,7 +423,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
         var names = PosShiftModel.CategoryNames();
         Add(Ux.Labeled(PosAppStrings.CashShiftCategory, Ux.Segmented("shift-move-category", PosAppStrings.CashShiftCategory,
             [.. Money.CashMovementCategories.ForType(_moveType).Select(c =>
-                (names.TryGetValue(c, out var n) ? n : c, _category == c, () => SetCategory(c)))])));
+                (names.TryGetValue(c, out var n) ? n : c, _category == c, (Action)(() => SetCategory(c))))])));
         if (_category == null) Add(Ux.Muted(PosAppStrings.CashShiftCategoryRequired));
 
         Add(Ux.Labeled(PosAppStrings.PosAmount + " (" + Currency + ")", Detach(_moveAmount)));
@@ -743,7 +743,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
         var fiscal = fiscalSales != null && (locationId == null || fiscalSales.LocationId == locationId);
         var adjustDebts = _shell.Session.Controller.PaymentAdjustDebts(locationId).Count;
         var items = CloseChecklist.Items(new CloseChecklistInput(
-            bills.Count, 0, sync.Waiting, sync.Failed,
+            bills.Count, 0, sync.Waiting, sync.Rejected + sync.Conflicts,
             (fiscal ? 1 : 0) + adjustDebts,
             0));
         var ffAwaiting = _shell.Session.Controller.FiscalFirstAwaiting(locationId);
@@ -1148,7 +1148,7 @@ public sealed class CashShiftView : UserControl, IPosSheet
             // rounding; otherwise every non-fund row is a donation row. Fund rows get no marker.
             var slot = !row.Fund ? (r.CashRounding is { Count: > 0 } && row == rows[0] ? "pos-report-cash-rounding" : "pos-report-donations") : "pos-report-donation-fund";
             var marker = row.Fund ? "" : slot == "pos-report-cash-rounding" ? "🪙 " : "💚 ";
-            col.Children.Add(MoneyUx.AmountRow(marker + row.Label, row.Value, "Pos.Text.Label", id: Ux.Id(slot)));
+            col.Children.Add(MoneyUx.AmountRow(marker + row.Label, row.Value, "Pos.Text.Label", valueTestId: Ux.Id(slot)));
         }
         if (r.Donations is { Count: > 0 })
             col.Children.Add(Ux.Group("pos-report-donations-note", Ux.Caption(t.PaperReportDonationsNote), t.PaperReportDonationsNote));
