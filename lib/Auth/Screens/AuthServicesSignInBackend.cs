@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Garvora.Core.Support;
 
 namespace Garvora.Auth.Screens;
@@ -44,13 +43,6 @@ public sealed class AuthServicesSignInBackend(AuthServices auth, string platform
             openUrl(url);
             return;
         }
-        try
-        {
-            Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false })?.Dispose();
-        }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
-            auth.Log.Warn("auth", "браузер не открылся: " + url, e);
-        }
+        new Garvora.Auth.UI.SystemBrowser(auth.Log).Open(url);
     }
 }
