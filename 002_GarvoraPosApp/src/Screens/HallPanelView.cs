@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Orders.Logic;
 using Garvora.Orders.State;
@@ -105,7 +106,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
 
     // ---------------- stav / volání ----------------
 
-    private List<Core.Models.OrderSummary> LocationOrders() =>
+    private List<OrderSummary> LocationOrders() =>
         _shell.Session.Monitor.Orders.Orders
             .Where(o => o.LocationId == S.LocationId).ToList();
 
@@ -113,7 +114,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
     /// A set call flag alone is not enough; the call must also pass the validity check at this
     /// instant. The badge and the Calls tab share this filter, so their counts match.
     /// </summary>
-    private List<Core.Models.OrderSummary> ActiveCalls(long now) =>
+    private List<OrderSummary> ActiveCalls(long now) =>
         LocationOrders()
             .Where(o => o.WaiterCallActive &&
                         OrderDisplay.IsWaiterCallValid(now, o)).ToList();
@@ -316,7 +317,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
     /// klik = <c>onPress</c> v mobilu. Zaneprázdněný stůl má nadpis/osobu/akci v jednom.
     /// </summary>
     private Control Table(FloorElement el, TableStatusInfo? st,
-        Dictionary<string, Core.Models.OrderSummary> byCode, TableWaitersFile waiters)
+        Dictionary<string, OrderSummary> byCode, TableWaitersFile waiters)
     {
         uint bg = st?.Status switch
         {
@@ -404,7 +405,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
     }
 
     private Control Popover(FloorElement el, TableStatusInfo? info,
-        List<Core.Models.OrderSummary> openOrders, HallPanelUiState s)
+        List<OrderSummary> openOrders, HallPanelUiState s)
     {
         var stack = new StackPanel();
         var close = Ux.IconButton("\uE711", PosAppStrings.PosCancel, null, () => { _selected = null; Render(); });
