@@ -54,6 +54,10 @@ public sealed class PosDesignSession : IDisposable
     /// Раскладка экрана по текущей части.
     public PosScreenDesign Resolve() => new(Current, Start.View);
 
+    /// Вид точки с оформлением черновика: блок "appearance" текущей части поверх вида файла.
+    public Garvora.Pos.Controller.PosViewSettings PreviewSettings(Garvora.Pos.Controller.PosViewSettings raw) =>
+        Current["appearance"] is JsonObject ap ? raw with { AppearanceJson = ap.ToJsonString() } : raw;
+
     /// Выбираемые элементы: видимые элементы зон по порядку.
     public IReadOnlyList<PosDesignSelectable> Selectable() =>
         Resolve().Zones.SelectMany(z => z.Value.Select(id => new PosDesignSelectable(id, z.Key))).ToList();
