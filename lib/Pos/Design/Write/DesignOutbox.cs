@@ -134,6 +134,21 @@ public sealed class DesignOutbox
         }
     }
 
+    /// <summary>
+    /// Вид точки с недосланной правкой устройства: правка накладывается на файл точки так же, как при
+    /// записи. Нет правки, файла или правка не ложится — вид файла как есть.
+    /// </summary>
+    public Garvora.Pos.Controller.PosViewSettings OverlayView(string owner, string loc, string? deviceId,
+        Garvora.Pos.Controller.PosViewSettings raw, string? file, Func<PosDesignDraft, PosDesignContext?> contextOf)
+    {
+        if (Get(owner, loc, deviceId) is not { } p || file is null) return raw;
+        JsonObject? o;
+        try { o = JsonNode.Parse(file) as JsonObject; }
+        catch (JsonException) { return raw; }
+        if (o is null || Compose(o, p.Draft, contextOf(p.Draft), p.Actor, null, null).Kind is not null) return raw;
+        return Garvora.Pos.Controller.PosViewSettings.Parse(o.ToJsonString());
+    }
+
     private PosDesignWrite Hold(string owner, PosDesignPending p, PosDesignSaveKind kind, string tag)
     {
         Store.Put(owner, p with { NeedsPerson = true });
