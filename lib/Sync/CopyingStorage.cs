@@ -66,6 +66,9 @@ public sealed class CopyingStorage(IS3Storing cloud, SessionLocalCopy copy) : IS
 
     public Task<IReadOnlyList<StorageObject>> ListAsync(string bucket, string prefix, CancellationToken ct = default)
         => cloud.ListAsync(bucket, prefix, ct);
+
+    public string? PeekText(string bucket, string key)
+        => copy.TryRead(bucket, key) is { } kept ? System.Text.Encoding.UTF8.GetString(kept.Bytes) : null;
 }
 
 /// <summary>Чтение текстового объекта с отметкой, откуда он (через копию, если хранилище её держит).</summary>

@@ -12,4 +12,7 @@ public interface IS3Storing
     Task<string?> PutBytesAsync(string bucket, string key, byte[] bytes, CancellationToken ct = default);
 
     Task<IReadOnlyList<StorageObject>> ListAsync(string bucket, string prefix, CancellationToken ct = default);
+
+    /// <summary>Текст объекта из машинной копии, без сети; копии нет (или хранилище её не держит) — null.</summary>
+    string? PeekText(string bucket, string key) => null;
 }
