@@ -14,6 +14,8 @@ public sealed record OrderSummary
     public string Status { get; init; } = "";
     /// <summary>"dine_in", "pickup" или "delivery".</summary>
     public string? OrderType { get; init; }
+    /// <summary>Откуда заказ ("pos", "waiter", "web", "kiosk", …); "" — не указано.</summary>
+    public string Source { get; init; } = "";
     public string? CustomerName { get; init; }
     /// <summary>Время предзаказа, ISO 8601; null — как можно скорее.</summary>
     public string? ScheduledFor { get; init; }

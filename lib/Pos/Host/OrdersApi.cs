@@ -156,6 +156,7 @@ public sealed class OrdersApi : IOrdersPosHost
         LocationId = (string?)o["locationId"] ?? "",
         Status = (string?)o["status"] ?? "",
         OrderType = (string?)o["orderType"],
+        Source = (string?)o["source"] ?? "",
         CustomerName = (string?)o["customerName"] ?? (string?)o["tabName"] ?? (string?)o["customer"]?["name"],
         ScheduledFor = (string?)o["scheduledFor"],
         TotalAmount = (double?)o["totalAmount"] ?? 0,
