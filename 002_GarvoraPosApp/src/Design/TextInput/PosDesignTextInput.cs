@@ -435,17 +435,16 @@ internal static class PosDesignTextInput
         public void ShowNumpad(TextBox field, string? locale)
         {
             var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-            // The price and adjust callbacks are no-ops: here the pad only types into the field.
+            // The code and quantity callbacks are no-ops: here the pad only types into the field.
             var numpad = new PosNumpadPad(
                 PosNumpadTexts.For(locale),
                 separator,
                 target: () => _field,
-                priceLabel: _ => null,
-                togglePrice: _ => { },
-                onAdjust: _ => { },
-                onReset: () => null,
-                onClose: Hide,
-                compact: true);
+                preview: _ => null,
+                submitCode: _ => { },
+                armQty: _ => { },
+                armed: () => null,
+                close: Hide);
 
             var chrome = new Border
             {
