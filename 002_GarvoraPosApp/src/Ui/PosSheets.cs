@@ -57,7 +57,7 @@ public static class PosSheet
         Control? header = null, Control? headerRight = null, Control? headerLeft = null, string? subtitle = null,
         Control? tabs = null, bool? showClose = null, bool clampHeight = false, bool barred = false,
         bool stretchBody = false, bool grow = false, bool expand = false, bool matchSheetWidth = false,
-        bool loadFocus = false, string? status = null, Control? markers = null, bool labelled = false, bool help = false)
+        bool loadFocus = false, string? status = null, Control? markers = null, bool labelled = false, bool help = false, bool wideSheetHeight = false)
     {
         // The screens name the same parts in several ways; each group below is one part.
         testId ??= id ?? content ?? automationId;
@@ -147,7 +147,7 @@ public static class PosSheet
         AutomationProperties.SetName(sheet, title);
         // labelled asks for that name; help also reads the subtitle out as the sheet's help text.
         if (help && subtitle is not null) AutomationProperties.SetHelpText(sheet, subtitle);
-        if (stretchBody || grow || expand) sheet.VerticalAlignment = VerticalAlignment.Stretch;
+        if (stretchBody || grow || expand || wideSheetHeight) sheet.VerticalAlignment = VerticalAlignment.Stretch;
         if (matchSheetWidth) sheet.HorizontalAlignment = HorizontalAlignment.Stretch;
         // A clamped sheet never grows past nine tenths of its window's height.
         if (clampHeight)
