@@ -130,7 +130,7 @@ public sealed class RemoteApprovalPanel : UserControl
                 // Aprobado pero el reflejo local no entró: se reintenta aplicar,
                 // no se pide otro código.
                 var stack = new StackPanel();
-                stack.Children.Add(MoneyUx.ToneLine(_t.ErrorGeneric, BannerTone.Error, "Pos.Text.Caption", wrap: false));
+                stack.Children.Add(MoneyUx.ToneLine(_t.ErrorGeneric, BannerTone.Error, "Pos.Text.Caption").With(l => l.TextWrapping = TextWrapping.NoWrap));
                 stack.Children.Add(Ux.Row(
                     Ux.Button(_t.Retry, Ux.Id("pos-remote-approval-apply-retry"),
                         () => _flow.RetryApplyAsync(), ButtonKind.Tonal),
@@ -143,7 +143,7 @@ public sealed class RemoteApprovalPanel : UserControl
             {
                 var stack = new StackPanel();
                 var line = _t.FinalText(f);
-                var st = MoneyUx.ToneLine(line, f.IsError ? BannerTone.Error : BannerTone.Success, "Pos.Text.Caption", wrap: false);
+                var st = MoneyUx.ToneLine(line, f.IsError ? BannerTone.Error : BannerTone.Success, "Pos.Text.Caption");
                 st.TextWrapping = TextWrapping.Wrap;
                 stack.Children.Add(st);
                 var detail = _t.FinalDetail(f);
