@@ -6,6 +6,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Garvora.Orders.Bill;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
