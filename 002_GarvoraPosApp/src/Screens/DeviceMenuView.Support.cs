@@ -73,7 +73,7 @@ public sealed partial class DeviceMenuView
 
     /// <inheritdoc/>
     public bool CanDismiss => !DiagDirty;
-    private PosPrintDocsTexts PrintDocsTexts => PosPrintDocsTexts.ForLocale(_shell.Session.Locale);
+    private PosPrintDocsTexts PrintDocsTexts => new(_shell.Session.Text);
 
     private ContentControl Item(string label, string? testId, Action run, ButtonKind kind = ButtonKind.Normal, PosIconName? icon = null)
     {
