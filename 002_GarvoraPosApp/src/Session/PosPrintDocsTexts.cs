@@ -16,6 +16,19 @@ public sealed record PosPrintDocsTexts
     /// <summary>Название или подсказка документа каталога по ключу (receipt, receipt.hint…); неизвестный ключ — сам ключ.</summary>
     public required IReadOnlyDictionary<string, string> Docs { get; init; }
 
+    /// <summary>Вход в лист из меню и из выбора принтера, долгое нажатие на кнопке печати (из таблицы строк кассы).</summary>
+    public string Configure { get; init; } = "", MenuEntry { get; init; } = "", LongPress { get; init; } = "", LongPressHint { get; init; } = "";
+
+    /// <summary>Слова языка кассы вместе со словами меню из таблицы строк.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public PosPrintDocsTexts(Garvora.Pos.PosText text) : this(ForLocale(Garvora.UI.Localization.GarvoraLanguage.Current))
+    {
+        Configure = text["PrintDocsConfigure"];
+        MenuEntry = text["PrintDocsMenuEntry"];
+        LongPress = text["PrintDocsLongPress"];
+        LongPressHint = text["PrintDocsLongPressHint"];
+    }
+
     public static PosPrintDocsTexts ForLocale(string? locale) => locale?.StartsWith("ru", StringComparison.OrdinalIgnoreCase) == true ? Ru : En;
 
     private static readonly PosPrintDocsTexts En = new()
