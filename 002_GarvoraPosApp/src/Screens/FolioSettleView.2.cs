@@ -85,7 +85,7 @@ public sealed class FolioSettleView : UserControl, IPosSheet
 
         var col = new StackPanel();
         if (!string.IsNullOrEmpty(folio.Label))
-            col.Children.Add(Ux.Text(folio.Label, "Garvora.Text.Body", priority: true));
+            col.Children.Add(Ux.Text(folio.Label, "Garvora.Text.Body", emphasize: true));
         if (!string.IsNullOrEmpty(_d.RoomName))
             col.Children.Add(Ux.Caption(t.FolioRoomBadge.Replace("{name}", _d.RoomName, StringComparison.Ordinal)));
         // A non-finite payment counts as zero, so one NaN or infinity cannot poison the paid
@@ -96,7 +96,7 @@ public sealed class FolioSettleView : UserControl, IPosSheet
             col.Children.Add(Ux.Caption(t.FolioPaidAlready + ": " + _d.Money(paid)));
         var balanceText = t.FolioBalance + ": " + _d.Money(balance);
         col.Children.Add(Ux.Group("pos-folio-balance",
-            Ux.Text(balanceText, "Garvora.Text.Title", priority: true), balanceText));
+            Ux.Text(balanceText, "Garvora.Text.Title", emphasize: true), balanceText));
         if (_d.Stay == FolioStay.StayPayment)
             col.Children.Add(Ux.Banner(t.FolioStayHint, BannerTone.Info, Ux.Id("pos-folio-stay-hint")));
         else if (_d.Stay == FolioStay.Unknown)
@@ -193,7 +193,7 @@ public sealed class FolioSettleView : UserControl, IPosSheet
             {
                 // Example: balance 25.50 and cash 10 gives card 15.50, rounded to cents.
                 var remaining = t.SplitCard + ": " + _d.Money(Math.Round(balance - cashIn, 2, MidpointRounding.AwayFromZero));
-                col.Children.Add(Ux.Group("pos-folio-split-card", Ux.Text(remaining, "Garvora.Text.Body", priority: true), remaining));
+                col.Children.Add(Ux.Group("pos-folio-split-card", Ux.Text(remaining, "Garvora.Text.Body", emphasize: true), remaining));
             }
         }
         else if (balance > 0 && _method == "cash")
@@ -204,7 +204,7 @@ public sealed class FolioSettleView : UserControl, IPosSheet
             if (tendered + 1e-9 >= balance)
             {
                 var change = t.Change + ": " + _d.Money(Math.Max(0, tendered - balance));
-                col.Children.Add(Ux.Group("pos-folio-change", Ux.Text(change, "Garvora.Text.Body", priority: true), change));
+                col.Children.Add(Ux.Group("pos-folio-change", Ux.Text(change, "Garvora.Text.Body", emphasize: true), change));
             }
             else if (!string.IsNullOrEmpty(_cash.Text))
             {
@@ -254,10 +254,10 @@ public sealed class FolioSettleView : UserControl, IPosSheet
         var t = _d.Texts;
         var col = new StackPanel();
         var head = done.StayOpen ? t.FolioStayPaid : t.FolioSettled;
-        col.Children.Add(Ux.Text("✅ " + head, "Garvora.Text.Title", priority: true));
+        col.Children.Add(Ux.Text("✅ " + head, "Garvora.Text.Title", emphasize: true));
         col.Children.Add(Ux.Text(t.Total + ": " + _d.Money(done.Total), "Garvora.Text.Body"));
         if (done.Change > 0.005)
-            col.Children.Add(Ux.Text(t.Change + ": " + _d.Money(done.Change), "Garvora.Text.Body", priority: true));
+            col.Children.Add(Ux.Text(t.Change + ": " + _d.Money(done.Change), "Garvora.Text.Body", emphasize: true));
         if (!string.IsNullOrEmpty(done.ReceiptNumber))
             col.Children.Add(Ux.Caption(t.ReceiptNumberLabel + " " + done.ReceiptNumber));
         _body.Content = Ux.Group("pos-folio-settle-done", col, head);

@@ -49,7 +49,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
 
     private TextBox MixInput(string testId, bool card)
     {
-        var box = Ux.Input(Ux.Id(testId), card ? MixedTexts.SplitCard : MixedTexts.SplitCash, numeric: true, width: 12);
+        var box = Ux.Input(Ux.Id(testId), card ? MixedTexts.SplitCard : MixedTexts.SplitCash, numeric: true, maxLength: 12);
         MoneyUx.AmountField(box);
         box.TextChanged += (_, _) =>
         {
