@@ -102,8 +102,9 @@ public static class PosHotkeys
             _ => null,
         };
 
-    /// <summary>Мгновенная оплата клавишей подтверждается сразу, только если так настроено на кассе.</summary>
-    public static bool QuickPayConfirms(bool instantPayKeys) => instantPayKeys;
+    /// <summary>Мгновенная оплата клавишей подтверждается сразу по правилу точки: без настройки (null) и при "confirm";
+    /// любое другое значение только ставит фокус на кнопку подтверждения.</summary>
+    public static bool QuickPayConfirms(string? instantPayKeys) => instantPayKeys is null or "confirm";
 
     /// <summary>Enter без модификаторов подтверждает диалог; в многострочном поле Enter — перевод строки.</summary>
     public static bool IsDialogConfirm(PosKeyStroke s, PosKeyField field) =>
