@@ -191,7 +191,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
     {
         var ui = _host.State.Value;
         if (_autoNextFired || ui.Progress is not PaymentProgress.Done done ||
-            !PosAutoNext.ShouldClosePc(Session.Prefs.AutoNextAfterPay, done, _sale))
+            !PosAutoNext.ShouldClosePc(Session.Prefs.WorkSite.AutoNextAfterPay, done, _sale))
         {
             return;
         }
