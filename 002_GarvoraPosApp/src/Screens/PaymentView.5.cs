@@ -194,7 +194,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         {
             if (_fxBox is not null) return _fxBox;
             _fxBox = MoneyUx.AmountField(Ux.Input(Ux.Id("pos-foreign-cash-input"), PayT.FxSection,
-                numeric: true, width: 0));
+                numeric: true));
             _fxBox.TextChanged += (_, _) => Render();
             return _fxBox;
         }
