@@ -100,7 +100,7 @@ public sealed class PosWriteoffView : UserControl, IPosSheet
         form.Children.Add(_status);
         Content = PosSheet.Frame(
             PosAppStrings.WriteoffTitle, form, () => Close(),
-            "pos-writeoff-modal", _footer, Sheet: true, Modal: true);
+            "pos-writeoff-modal", _footer);
         AutomationProperties.SetName(this, PosAppStrings.WriteoffTitle);
     }
 
