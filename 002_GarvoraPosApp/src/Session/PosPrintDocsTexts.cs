@@ -17,7 +17,9 @@ public sealed record PosPrintDocsTexts
     public required IReadOnlyDictionary<string, string> Docs { get; init; }
 
     /// <summary>Вход в лист из меню и из выбора принтера, долгое нажатие на кнопке печати (из таблицы строк кассы).</summary>
-    public string Configure { get; init; } = "", MenuEntry { get; init; } = "", LongPress { get; init; } = "", LongPressHint { get; init; } = "";
+    public string Configure = "", MenuEntry = "", LongPress = "", LongPressHint = "";
+
+    private PosPrintDocsTexts() { }
 
     /// <summary>Слова языка кассы вместе со словами меню из таблицы строк.</summary>
     [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
