@@ -96,11 +96,11 @@ public sealed partial class PosPrefs
         set => Write(false, "operatorLock", value);
     }
 
-    /// <summary>Как обслуживает эта касса: за столами или у стойки (Off — не выбрано).</summary>
+    /// <summary>Как обслуживает эта касса: за столами или у стойки (заданное на кассе, иначе правило точки).</summary>
     public Catalog.PosServiceMode ServiceMode
     {
-        get => Enum.TryParse<Catalog.PosServiceMode>(Read<string>(false, "serviceMode"), out var v) ? v : Catalog.PosServiceMode.Off;
-        set => Write(false, "serviceMode", value.ToString());
+        get => ServiceModeResolved.Value;
+        set => ServiceModeChoice = value;
     }
 
     /// <summary>Набор станций кухни, который показывает эта касса (null — все станции).</summary>
