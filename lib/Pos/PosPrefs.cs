@@ -96,6 +96,13 @@ public sealed partial class PosPrefs
         set => Write(false, "operatorLock", value);
     }
 
+    /// <summary>Как обслуживает эта касса: за столами или у стойки (заданное на кассе, иначе правило точки).</summary>
+    public Catalog.PosServiceMode ServiceMode
+    {
+        get => ServiceModeResolved.Value;
+        set => ServiceModeChoice = value;
+    }
+
     /// <summary>Набор станций кухни, который показывает эта касса (null — все станции).</summary>
     public string? StationSetId
     {

@@ -49,7 +49,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
 
     private TextBox MixInput(string testId, bool card)
     {
-        var box = Ux.Input(Ux.Id(testId), card ? MixedTexts.SplitCard : MixedTexts.SplitCash, numeric: true, width: 12);
+        var box = Ux.Input(Ux.Id(testId), card ? MixedTexts.SplitCard : MixedTexts.SplitCash, numeric: true, maxLength: 12);
         MoneyUx.AmountField(box);
         box.TextChanged += (_, _) =>
         {
@@ -194,7 +194,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         {
             if (_fxBox is not null) return _fxBox;
             _fxBox = MoneyUx.AmountField(Ux.Input(Ux.Id("pos-foreign-cash-input"), PayT.FxSection,
-                numeric: true, width: 0));
+                numeric: true));
             _fxBox.TextChanged += (_, _) => Render();
             return _fxBox;
         }
