@@ -34,25 +34,9 @@ public sealed class BillMovesApi : IOrderMovesHost
     public Task<IReadOnlyList<TableCode>> FetchTablesAsync(string locationId, CancellationToken ct) =>
         _tables.FetchTableCodesAsync(locationId, ct);
 
-    /// <summary>Строки заказа, как их хранит облако; строка ушла на кухню, если у неё есть статус или заказ отправлен.</summary>
-    public async Task<IReadOnlyList<TicketLine>> FetchLinesAsync(OrderSummary order, CancellationToken ct)
-    {
-        using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(order.LocationId)}&status=all", null, ct);
-        var stored = (JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>()
-            .FirstOrDefault(o => (string?)o["orderId"] == order.OrderId)
-            ?? throw new HttpRequestException("нет заказа " + order.OrderId, null, System.Net.HttpStatusCode.NotFound);
-        var sent = stored["sentToKitchenAt"] is not null ? "new" : null;
-        return (stored["lines"]?.AsArray() ?? []).OfType<JsonObject>().Select(l => new TicketLine
-        {
-            LineId = (string?)l["lineId"] ?? "",
-            ItemId = (string?)l["itemId"] ?? "",
-            Name = (string?)l["name"] ?? "",
-            Quantity = (double?)l["quantity"] ?? 0,
-            ItemPrice = (double?)l["itemPrice"] ?? 0,
-            Note = (string?)l["note"],
-            WorkflowStatus = (string?)l["workflowStatus"] ?? sent,
-        }).ToList();
-    }
+    /// <summary>Строки заказа, как их хранит облако (их читает <see cref="OrdersApi"/>).</summary>
+    public Task<IReadOnlyList<TicketLine>> FetchLinesAsync(OrderSummary order, CancellationToken ct) =>
+        new OrdersApi(_sessions, _http).LinesAsync(order, ct);
 
     public async Task<(OrderSummary From, OrderSummary To)> MoveLinesAsync(OrderSummary from, IReadOnlyList<MoveRef> lines,
         MoveTarget target, CancellationToken ct)

@@ -19,7 +19,7 @@ public sealed class SignInTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private async Task StartCloudAsync(int tokenTtl = 3600)

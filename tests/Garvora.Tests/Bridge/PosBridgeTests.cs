@@ -22,7 +22,7 @@ public sealed class PosBridgeTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _standIn.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private PosBridge NewBridge() => new(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),

@@ -54,7 +54,7 @@ public sealed partial class CheckoutTests : IAsyncLifetime
     {
         await _bridgeStandIn.DisposeAsync();
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     /// <summary>An open order of the given total at the stand-in, opened on the pay sheet.</summary>

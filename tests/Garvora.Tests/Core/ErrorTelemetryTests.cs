@@ -48,7 +48,7 @@ public sealed class ErrorTelemetryTests : IDisposable
     public void Dispose()
     {
         _listener.Stop();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private ErrorTelemetry Telemetry(HttpClient http) => new(

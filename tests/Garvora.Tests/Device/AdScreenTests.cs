@@ -26,7 +26,7 @@ public sealed class AdScreenTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private async Task<(StaffApi Api, AuthServices Auth)> SignInAsync(string email)

@@ -41,7 +41,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
     {
         _phone.Dispose();
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     [Fact]

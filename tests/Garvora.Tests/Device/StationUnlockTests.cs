@@ -33,7 +33,7 @@ public sealed class StationUnlockTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private static void Type(PosAutonomy a, string pin)

@@ -46,7 +46,7 @@ public sealed class HallTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     [Fact]

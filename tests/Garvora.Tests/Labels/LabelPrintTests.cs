@@ -37,7 +37,7 @@ public sealed class LabelPrintTests : IAsyncLifetime
     {
         await _bridgeStandIn.DisposeAsync();
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     /// <summary>The label dialog's store for a location, as OrderTakingView.LabelStore builds it.</summary>

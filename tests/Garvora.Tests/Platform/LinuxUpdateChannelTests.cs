@@ -46,7 +46,7 @@ public sealed class LinuxUpdateChannelTests : IDisposable
     public void Dispose()
     {
         _listener.Stop();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     [Fact]

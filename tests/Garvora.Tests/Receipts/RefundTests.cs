@@ -42,7 +42,7 @@ public sealed class RefundTests : IAsyncLifetime
         _sync?.Dispose();
         await _bridgeStandIn.DisposeAsync();
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     /// <summary>A signed-in till as PosSession wires it: registry writes through the journal, reads from the stored

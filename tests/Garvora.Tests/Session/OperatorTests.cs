@@ -39,7 +39,7 @@ public sealed class OperatorTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private PosOperatorModel Model() => new(_staff, _current, () => _permissions,

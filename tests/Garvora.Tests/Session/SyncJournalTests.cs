@@ -20,7 +20,7 @@ public sealed class SyncJournalTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (_cloud is not null) await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private async Task<string> StartCloudAsync(int port)

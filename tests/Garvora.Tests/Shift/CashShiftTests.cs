@@ -36,7 +36,7 @@ public sealed class CashShiftTests : IAsyncLifetime
         _sync?.Dispose();
         await _bridge.DisposeAsync();
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     /// <summary>The cashier's till: its shift client writing through the command journal as the session wires it

@@ -41,7 +41,7 @@ public sealed class StoredValueTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     /// <summary>A till signed in as the cashier: its controller over the menu and orders of the stand-in.</summary>

@@ -31,7 +31,7 @@ public sealed class TakingCloudTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name) =>

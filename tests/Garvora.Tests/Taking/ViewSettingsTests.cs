@@ -27,7 +27,7 @@ public sealed class ViewSettingsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _cloud.DisposeAsync();
-        Directory.Delete(_dir, true);
+        TestDirs.Remove(_dir);
     }
 
     private async Task<AuthServices> SignInAsync()
