@@ -17,7 +17,7 @@ public sealed class AuthCache(string root, Func<string?> account)
 /// Службы входа приложения: сессии (токены, бренд), шлюз службы входа, адрес облака, HTTP, хранилище
 /// бакетов и хранилище секретов, в котором лежит вход.
 /// </summary>
-public sealed class AuthServices
+public sealed partial class AuthServices
 {
     public AuthServices(ISecretStore secrets, AuthContour contour, string cacheRoot, ICoreLog log, HttpClient? http = null)
     {

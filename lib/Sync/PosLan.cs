@@ -23,7 +23,7 @@ public sealed record LanFeedSource(string? Name, long? AsOfMs, bool CloudReachab
 /// <c>{ "listen": "127.0.0.1:9131", "peers": ["127.0.0.1:9132"], "name": "Касса 1" }</c>; нет файла — сети нет.
 /// Запрос и ответ — по одной строке JSON на соединение.
 /// </summary>
-public sealed class PosLan : IAsyncDisposable
+public sealed partial class PosLan : IAsyncDisposable
 {
     private readonly AppDataLayout _layout;
     private readonly ICoreLog _log;

@@ -17,7 +17,7 @@ public sealed class PosSessionView(SessionManager sessions, Func<bool> stationMo
 /// и досылка его в облако через транспорты по префиксам маршрутов. Журнал есть сразу — записи
 /// копятся и без сети; досылка (<see cref="Engine"/>) появляется в <see cref="StartAsync"/>.
 /// </summary>
-public sealed class SyncRuntime : IDisposable
+public sealed partial class SyncRuntime : IDisposable
 {
     private readonly PosSessionView _view;
     private readonly (string Prefix, ICommandTransport Transport)[] _transports;

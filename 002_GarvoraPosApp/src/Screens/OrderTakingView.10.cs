@@ -28,7 +28,6 @@ using Garvora.Pos.Catalog;
 using Ux = Garvora.Pos.App.Ui.Ux;
 using Garvora.Pos.Confirm;
 using Garvora.Pos.Controller;
-using Garvora.Pos.File;
 using Garvora.Pos.Identifiers;
 using Garvora.Pos.Location;
 using Garvora.Pos.Operator;

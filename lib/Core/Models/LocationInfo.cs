@@ -1,7 +1,7 @@
 namespace Garvora.Core.Models;
 
 /// <summary>Точка продаж, как её отдаёт облако (locations.json владельца).</summary>
-public sealed record LocationInfo
+public sealed partial record LocationInfo
 {
     public string Id { get; init; } = "";
     public string Name { get; init; } = "";

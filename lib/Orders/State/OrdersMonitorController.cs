@@ -11,7 +11,7 @@ namespace Garvora.Orders.State;
 /// облаке — принять и отклонить онлайн-заказ, пересадить счёт за другой стол, снять вызов официанта. Каждое
 /// изменение списка сообщается <see cref="OrdersChanged"/>; ошибка действия — сообщением в <see cref="Detail"/>.
 /// </summary>
-public sealed class OrdersMonitorController : IAsyncDisposable
+public sealed partial class OrdersMonitorController : IAsyncDisposable
 {
     private readonly OrdersApi _orders;
     private readonly BillMovesApi _actions;

@@ -6,7 +6,7 @@ namespace Garvora.Orders.State;
 /// Заказы, как их видит касса: точки, открытые и онлайн-заказы, выбранная точка фильтра, ошибка последнего
 /// обновления и заказы, которые ждут решения (принять или отклонить).
 /// </summary>
-public sealed record OrdersUi
+public sealed partial record OrdersUi
 {
     public IReadOnlyList<OrderSummary> Orders { get; init; } = [];
     public IReadOnlyList<LocationInfo> Locations { get; init; } = [];

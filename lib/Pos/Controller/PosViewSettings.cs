@@ -6,7 +6,7 @@ namespace Garvora.Pos.Controller;
 /// Вид экрана приёма заказа точки — из файла настроек точки (pos-settings.json, см.
 /// <see cref="PosViewSettingsRepository.LocationPath"/>). Чего в файле нет, то берётся по умолчанию.
 /// </summary>
-public sealed record PosViewSettings
+public sealed partial record PosViewSettings
 {
     /// <summary>Вид без файла точки.</summary>
     public static PosViewSettings Default { get; } = new();

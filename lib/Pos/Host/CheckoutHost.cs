@@ -19,7 +19,7 @@ public sealed record PayingState(OrderSummary Order, string Currency, double Cas
 public sealed record PayChoice(double Tip, string Method, string? ShiftId, string? CashierSub, double? Received, PosPayExtras? Extras = null);
 
 /// <summary>Состояние оплаты: открыт ли лист, какой заказ платят, ход и итог оплаты, разделы способов.</summary>
-public sealed record CheckoutUi
+public sealed partial record CheckoutUi
 {
     public bool Open { get; init; }
     public PayingState? Paying { get; init; }
@@ -42,7 +42,7 @@ public sealed record CheckoutUi
 /// затем оплата записывается на заказ в облаке, и облако закрывает оплаченный заказ. Долг гостя — с лимитом:
 /// сверх лимита только после подтверждения, и только если сотрудник вправе его дать.
 /// </summary>
-public sealed class CheckoutHost
+public sealed partial class CheckoutHost
 {
     /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя.</summary>
     private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null, PosPayExtras? Extras = null);

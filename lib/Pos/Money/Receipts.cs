@@ -39,7 +39,7 @@ public sealed record ReceiptCashier(string? Sub, string? Name);
 public sealed record ReceiptItem(int Idx, string? ItemId, string Name, string? Options, double Qty, double UnitPrice, double LineTotal);
 
 /// <summary>Чек реестра точки: продажа ("sale") или возврат ("refund", сумма отрицательная, OriginalReceiptId — продажа).</summary>
-public sealed record Receipt
+public sealed partial record Receipt
 {
     public string Id { get; init; } = "";
     public int Number { get; init; }

@@ -32,7 +32,7 @@ public sealed record ShiftTasksUi
 }
 
 /// <summary>Правила списка задач на сегодня в поясе точки.</summary>
-public static class PosShiftTasks
+public static partial class PosShiftTasks
 {
     public static DateOnly? DueOf(string? dueDate) =>
         DateOnly.TryParseExact(dueDate ?? "", "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;

@@ -4,7 +4,7 @@ namespace Garvora.Pos.Taking;
 /// Тексты клиента чека на языке кассы (русский; английский для "en"). {term} и {Term} — слово точки для гостя
 /// (гость, клиент, пациент…), по умолчанию <see cref="DefaultTerm"/>.
 /// </summary>
-public sealed record PosCustomerTexts
+public sealed partial record PosCustomerTexts
 {
     public string Command { get; init; } = "";
     public string Title { get; init; } = "";

@@ -26,7 +26,7 @@ public static class PosDiscardAsk
 }
 
 /// <summary>Тексты вопросов о брошенном наборе по языку интерфейса; английский, когда язык не русский.</summary>
-public sealed record PosDiscardAskTexts(
+public sealed partial record PosDiscardAskTexts(
     string SignOutTitle, string NewOrderTitle, string Stay, string BackToTicket, string Unsent, string ShiftOpen, string Waiting)
 {
     public static PosDiscardAskTexts For(string? locale) =>

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Taking;
 
 /// <summary>Тексты сообщений кухне (русский; английский для "en"). Подстановки: {n}, {who}, {t}.</summary>
-public sealed record PosKitchenMsgTexts
+public sealed partial record PosKitchenMsgTexts
 {
     public string Command { get; init; } = "";
     public string CommandNoOrder { get; init; } = "";

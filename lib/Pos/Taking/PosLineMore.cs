@@ -10,7 +10,7 @@ public sealed record PosLineTransition(string To, string LabelKey, string Style)
 /// Действия над строкой: скидка строки (процент или сумма, предел роли как у скидки на чек) и шаги её состояния
 /// на кухне.
 /// </summary>
-public static class PosLineMore
+public static partial class PosLineMore
 {
     public static bool Cancelled(TicketLine l) => l.WorkflowStatus is "cancelled" or "rejected";
 

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Taking;
 
 /// <summary>Подписи команд кассы на ПК и экрана запора по языку (ru, иначе en).</summary>
-public sealed record PosPcCommandTexts(
+public sealed partial record PosPcCommandTexts(
     string Lock, string LockTitle, string LockHint, string LockedBy, string LockSignOut, string LockSignOutHint,
     string DrawerOpen, string PriceCheck, string ItemInfo, string ItemInfoPickHint, string ItemInfoCancel,
     string DineIn, string ToGo, string CreditCheckedAt)

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Taking;
 
 /// <summary>Вариант, который «прилипает» к следующим товарам (размер, объём): ключ — его название без регистра.</summary>
-public sealed record PosStickyChoice
+public sealed partial record PosStickyChoice
 {
     public string Text { get; init; } = "";
     public string Key => PosStickyVariant.Label(Text).ToLowerInvariant();

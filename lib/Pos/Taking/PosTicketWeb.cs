@@ -7,7 +7,7 @@ using Garvora.Pos.Controller;
 namespace Garvora.Pos.Taking;
 
 /// <summary>Правила шапки и строк чека на экране приёма заказа (то, что не зависит от раскладки экрана).</summary>
-public static class PosTicketWeb
+public static partial class PosTicketWeb
 {
     /// <summary>Режим шапки чека из внешнего вида точки; без ключа — поток.</summary>
     public static PosTicketHeaderMode HeaderMode(string? appearanceJson) =>

@@ -4,7 +4,7 @@ namespace Garvora.Pos.Design.Model;
 public sealed record PosDesignZoneInfo(string Id, string Order, IReadOnlyDictionary<string, string[]>? Rows = null);
 
 /// Элемент экрана продажи: зона по умолчанию, ряд (для зон по рядам), денежный ли он.
-public sealed record PosDesignElement(string Id, string Zone, string? Row = null, bool Money = false);
+public sealed partial record PosDesignElement(string Id, string Zone, string? Row = null, bool Money = false);
 
 /// <summary>
 /// Каталог экрана продажи для режима настройки: зоны с их порядком и блоки экрана. Команды

@@ -33,7 +33,7 @@ public static class PosFeatureCommands
 }
 
 /// <summary>Тексты команд возможностей чека (русский; английский для "en").</summary>
-public sealed record PosFeatureCommandsTexts
+public sealed partial record PosFeatureCommandsTexts
 {
     public string GiftCardBalance { get; init; } = "";
     public string LineDiscount { get; init; } = "";

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Service.Keypad;
 
 /// <summary>Тексты раскладки клавиш на языке кассы (русский; английский для "en").</summary>
-public sealed record PosKeypadTexts
+public sealed partial record PosKeypadTexts
 {
     public string Title { get; init; } = "";
     public string Help { get; init; } = "";

@@ -68,7 +68,7 @@ public static class PosLabelPricing
 }
 
 /// <summary>План печати окна этикеток: копии по товарам, задания по строкам, учёт напечатанного.</summary>
-public static class PosLabelPrintBoard
+public static partial class PosLabelPrintBoard
 {
     /// <summary>Сколько этикеток по ключу строки считается «уже напечатано».</summary>
     public const double MinimumSize = 1;

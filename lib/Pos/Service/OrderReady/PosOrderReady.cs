@@ -34,7 +34,7 @@ public sealed class PosCallScheduledEventArgs(bool ok, string? error) : EventArg
 /// Вызов готового заказа: номер на табло очереди и голосом. Готовые — заказы в статусе "ready", готовящиеся —
 /// принятые кухней; выданные, закрытые и (если табло так настроено) доставка не показываются.
 /// </summary>
-public static class PosOrderReady
+public static partial class PosOrderReady
 {
     /// <summary>Насколько давние заказы показывает табло.</summary>
     public static readonly TimeSpan BoardRecent = TimeSpan.FromHours(2);

@@ -50,7 +50,7 @@ public sealed record SchoolPosDone(string Kind, string AccountLabel, string? Inv
 }
 
 /// <summary>Правила школьной оплаты: суммы в копейках, раскладка наличные/карта, остаток к возврату.</summary>
-public static class PosSchoolPay
+public static partial class PosSchoolPay
 {
     /// <summary>Сумма из поля в копейках; пусто или не число — null.</summary>
     public static long? ToMinor(string text) =>
