@@ -108,7 +108,7 @@ public sealed partial class OrderTakingView : UserControl
     private (TakingUi Ui, string Sig, TakingUi Raw)? _catMemo;
     private const string GripTag = "pos-category-grip:";
     private bool _advanceBusy;
-    private (string Loc, IReadOnlyList<string> Ids, DateTime At, bool On)? _bnpl;
+    private (string LocationId, IReadOnlyList<string> Methods, DateTime LoadedAt, bool Inflight)? _bnpl;
     private PosGiftCardLoadModel? _gcLoad;
 
     private (string Room, DateTime At, bool Pending)? _folioRead;

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Garvora.Pos.Money;
 
 namespace Garvora.Pos.Controller;
 
@@ -22,5 +23,18 @@ public sealed partial class PosOrderController
         if (error is not null) return false;
         Set(x => x with { SentLines = x.SentLines.Select(l => l.LineId == lineId ? l with { Held = false } : l).ToList() });
         return true;
+    }
+
+    /// <summary>
+    /// Провайдеры онлайн-оплаты точки и их состояние ({ApiBase}/payments/providers); нет облака — пусто.
+    /// </summary>
+    public async Task<IReadOnlyList<PaymentProviderStatus>> PaymentStatusesAsync(string locationId, CancellationToken ct)
+    {
+        if (_services.Cloud is not { } cloud) return [];
+        var json = await cloud.GetAsync($"/payments/providers?locationId={Uri.EscapeDataString(locationId)}", ct);
+        return (json?["providers"] as JsonArray ?? []).OfType<JsonObject>().Select(p => new PaymentProviderStatus(
+            (string?)p["provider"] ?? "",
+            (string?)p["status"] ?? "",
+            (p["bnpl"] as JsonArray ?? []).Select(m => (string?)m ?? "").ToList())).ToList();
     }
 }
