@@ -23,6 +23,9 @@ public sealed record OrderTicket
     public Garvora.Pos.Taking.PosTicketCustomer? Customer { get; init; }
     /// <summary>Код купона, погашенного для этого чека; его скидка — в <see cref="DiscountAmount"/>.</summary>
     public string? CouponCode { get; init; }
+    /// <summary>Доставка (адрес, заметки, как платит гость, цена); null — чек не на доставку.</summary>
+    public Garvora.Pos.Taking.PosDeliveryDetails? Delivery { get; init; }
+    public double DeliveryFee { get; init; }
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
     public JsonObject? Discount { get; init; }
     public double Subtotal { get; init; }
@@ -50,6 +53,11 @@ public sealed record OrderTicket
         } : null,
         ["customer"] = Customer is { } c ? new JsonObject { ["phone"] = c.Phone, ["name"] = c.Name } : null,
         ["coupon"] = CouponCode,
+        ["delivery"] = Delivery is { } dl ? new JsonObject
+        {
+            ["address"] = dl.Address, ["addressId"] = dl.AddressId, ["notes"] = dl.Notes, ["payMethod"] = dl.PayMethod,
+            ["fee"] = DeliveryFee,
+        } : null,
         ["ageCheck"] = AgeCheck is { } age ? new JsonObject
         {
             ["method"] = age.Method,

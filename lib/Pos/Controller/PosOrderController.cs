@@ -519,6 +519,8 @@ public sealed partial class PosOrderController
             AgeCheck = AgeConfirmationFor(t.Lines),
             Customer = t.Customer,
             CouponCode = t.Coupon?.Code,
+            Delivery = t.IsDeliveryTicket ? t.Delivery : null,
+            DeliveryFee = t.DeliveryFeeAmount,
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {

@@ -75,7 +75,6 @@ public sealed partial record TakingUi
             ? MoneyMath.Round((Subtotal - CheckDiscountAmount) * t.ServiceChargeValue / 100)
             : t.ServiceChargeValue
         : 0;
-    public double DeliveryFeeAmount { get; init; }
     /// <summary>Чаевые, выбранные в чеке; уходят в оплату, в сумму чека не входят.</summary>
     public PosTicketTip TicketTip { get; init; } = PosTicketTip.None;
 
