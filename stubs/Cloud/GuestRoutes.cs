@@ -1,6 +1,9 @@
 // Stand-in for the Garvora cloud's guest-facing services at a location: the online payment providers connected to it
 // ({ApiBase}/payments/providers, read from the location's "paymentProviders" in the owner's locations.json; no
-// provider is called).
+// provider is called), and the location's call journal ({ApiBase}/callers/…): calls fed in by the phone line
+// (POST /callers/calls; a location has a journal when its "callerId" setting is true), the newest calls, who called
+// (from the location's stored orders with that phone), the caller's last delivery address, and the outcome and
+// missed-call reports the till writes back. No telephone network is reached.
 using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
@@ -15,7 +18,86 @@ internal static class GuestRoutes
             var providers = Location(buckets, accounts, locationId)?["paymentProviders"]?.DeepClone() as JsonArray ?? [];
             return Results.Json(new JsonObject { ["providers"] = providers });
         });
+
+        app.MapPost("/api/callers/calls", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject body || (string?)body["locationId"] is not { Length: > 0 } loc)
+                return Results.BadRequest();
+            if (!Journal(buckets, accounts, loc)) return Results.NotFound();
+            var seq = rpc.Read("calls-" + loc).Count + 1;
+            var call = new JsonObject
+            {
+                ["requestId"] = $"req-{loc}-{seq}",
+                ["callId"] = $"call-{loc}-{seq}",
+                ["locationId"] = loc,
+                ["phone"] = (string?)body["phone"],
+                ["receivedAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                ["cancel"] = (bool?)body["cancel"] ?? false,
+            };
+            rpc.Append("calls-" + loc, call, staff);
+            feed.Publish(new JsonObject { ["type"] = "call", ["call"] = call.DeepClone() }.ToJsonString());
+            return Results.Json(call);
+        });
+
+        app.MapGet("/api/callers/recent", (HttpRequest req, string locationId) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            if (!Journal(buckets, accounts, locationId)) return Results.NotFound();
+            var calls = rpc.Read("calls-" + locationId).Select(r => r["body"]?.DeepClone()).Reverse().Take(5).ToArray();
+            return Results.Json(new JsonObject { ["calls"] = new JsonArray(calls) });
+        });
+
+        app.MapGet("/api/callers/identity", (HttpRequest req, string locationId, string phone) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            var orders = OrdersOf(buckets, locationId, phone);
+            var name = orders.Select(o => (string?)o["customer"]?["name"]).LastOrDefault(n => !string.IsNullOrWhiteSpace(n));
+            return Results.Json(new JsonObject { ["name"] = name, ["totalOrders"] = orders.Count });
+        });
+
+        app.MapGet("/api/callers/last-delivery", (HttpRequest req, string locationId, string phone) =>
+        {
+            if (accounts.Check(req) is null) return Results.Unauthorized();
+            var last = OrdersOf(buckets, locationId, phone)
+                .LastOrDefault(o => (string?)o["orderType"] == "delivery" && !string.IsNullOrWhiteSpace((string?)o["delivery"]?["address"]));
+            return Results.Json(last is null ? new JsonObject()
+                : new JsonObject { ["id"] = (string?)last["delivery"]!["addressId"], ["address"] = (string?)last["delivery"]!["address"] });
+        });
+
+        app.MapPost("/api/callers/outcome", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject body || (string?)body["locationId"] is not { Length: > 0 } loc
+                || (string?)body["callId"] is not { Length: > 0 } || (string?)body["orderId"] is not { Length: > 0 })
+                return Results.BadRequest();
+            return Results.Json(rpc.Append("call-outcomes-" + loc, body, staff));
+        });
+
+        app.MapPost("/api/callers/report", async (HttpRequest req) =>
+        {
+            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (await AuthRoutes.Body(req) is not JsonObject body || (string?)body["callId"] is not { Length: > 0 })
+                return Results.BadRequest();
+            return Results.Json(rpc.Append("call-reports", body, staff));
+        });
     }
+
+    private static bool Journal(Buckets buckets, Accounts accounts, string locationId) =>
+        (bool?)Location(buckets, accounts, locationId)?["callerId"] ?? false;
+
+    private static string Digits(string? s) => string.Concat((s ?? "").Where(char.IsDigit));
+
+    /// <summary>The location's stored orders whose customer has this phone, oldest first.</summary>
+    private static List<JsonObject> OrdersOf(Buckets buckets, string locationId, string phone) =>
+        buckets.List("garvora-orders", $"orders/{locationId}/")
+            .Select(e => buckets.PathOf("garvora-orders", (string)e!["key"]!))
+            .Where(path => path is not null && File.Exists(path))
+            .Select(path => JsonNode.Parse(File.ReadAllText(path!)) as JsonObject)
+            .OfType<JsonObject>()
+            .Where(o => Digits(phone).Length > 0 && Digits((string?)o["customer"]?["phone"]) == Digits(phone))
+            .OrderBy(o => (string?)o["createdAt"] ?? "", StringComparer.Ordinal)
+            .ToList();
 
     /// <summary>A location's entry in the owner's locations.json.</summary>
     private static JsonObject? Location(Buckets buckets, Accounts accounts, string locationId)
