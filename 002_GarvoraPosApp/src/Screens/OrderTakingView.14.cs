@@ -146,7 +146,7 @@ public sealed partial class OrderTakingView : UserControl
             if (current is null || current.Busy) return;
             // The flag, not this dialog's own tap: the share may have grown while
             // the dialog was open, and the new last share belongs to the remainder.
-            if (current.Last) { pay.Dismiss(); _ = Pay(); return; }
+            if (current.Last) { pay.Dismiss(); Pay(); return; }
             if (!await pay.EnsureQuotedAsync(t)) continue; // not quoted: show the split again
             if (pay.State.Value is { Last: true }) continue; // the quote turned out to be the last
             // Every confirmation other than the card button counts as cash.

@@ -61,7 +61,7 @@ public sealed partial class OrderTakingView : UserControl
             foreach (var i in hits)
             {
                 var thumb = new ContentControl { Width = 64, Height = 48, Content = new StoriesMediaPreview(i.Media), IsHitTestVisible = false };
-                var row = Ux.Row(10);
+                var row = Ux.Row(); row.Spacing = 10;
                 row.Children.Add(thumb);
                 row.Children.Add(Ux.Caption(i.Title));
                 var card = Ux.ListCard(i.Id == itemId);

@@ -71,7 +71,7 @@ public sealed partial class OrderTakingView : UserControl
         ContentControl presetRow = new();
 
         /// <summary>Предпросмотр размера скидки в выбранной валюте.</summary>
-        TextBlock preview = Garvora.Pos.App.Ui.Ux.Text("", "Money", true);
+        TextBlock preview = Garvora.Pos.App.Ui.Ux.Text("", "Money", bold: true);
 
         /// <summary>Баннер о превышении лимита скидки.</summary>
         ContentControl overLimit = new();
@@ -98,7 +98,7 @@ public sealed partial class OrderTakingView : UserControl
                 // A chip shows as selected when the trimmed input equals its preset. Tapping it
                 // writes the preset number and redraws, so the selection moves.
                 ToggleButton chip = Garvora.Pos.App.Ui.Ux.Chip(label + "%", (value.Text ?? "").Trim() == label, Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-preset-" + pr), () => { value.Text = label; Modal(); }); chip.Margin = new Avalonia.Thickness(0, 0, 6, 6);
-                _ = p.Children.Add(chip);
+                p.Children.Add(chip);
             }
             presetRow.Content = p;
         }
@@ -112,8 +112,8 @@ public sealed partial class OrderTakingView : UserControl
             // Every row is rebuilt from the current type and inputs. This runs on each text change
             // and each chip tap.
             WrapPanel typeChips = new();
-            _ = typeChips.Children.Add(Garvora.Pos.App.Ui.Ux.Chip(st.DiscountPercent + " %", type == "pct", Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-type-pct"), () => { type = "pct"; Modal(); }));
-            _ = typeChips.Children.Add(Garvora.Pos.App.Ui.Ux.Chip(st.DiscountAmount + " " + sym, type == "amount", Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-type-amount"), () => { type = "amount"; Modal(); }));
+            typeChips.Children.Add(Garvora.Pos.App.Ui.Ux.Chip(st.DiscountPercent + " %", type == "pct", Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-type-pct"), () => { type = "pct"; Modal(); }));
+            typeChips.Children.Add(Garvora.Pos.App.Ui.Ux.Chip(st.DiscountAmount + " " + sym, type == "amount", Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-type-amount"), () => { type = "amount"; Modal(); }));
             typeRow.Content = typeChips;
             // Presets are percentages, so they are hidden for the amount type.
             if (type == "pct")
@@ -138,7 +138,7 @@ public sealed partial class OrderTakingView : UserControl
                 string label = st.ReasonLabel(code);
                 // Tapping the reason already entered clears it; tapping another replaces the text.
                 ToggleButton chip = Garvora.Pos.App.Ui.Ux.Chip(label, (reasonInput.Text ?? "").Trim() == label, Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-reason-" + code), () => { reasonInput.Text = (reasonInput.Text ?? "").Trim() == label ? "" : label; Modal(); }); chip.Margin = new Avalonia.Thickness(0, 0, 6, 6);
-                _ = reasons.Children.Add(chip);
+                reasons.Children.Add(chip);
             }
             reasonRow.Content = reasons;
             if (dlg != null)
@@ -185,7 +185,7 @@ public sealed partial class OrderTakingView : UserControl
         _appointmentPickerStaff = await PickAppointmentAssigneeAsync();
         try
         {
-            Garvora.Sync.CopyRead<System.Collections.Generic.IReadOnlyList<Garvora.Orders.Hall.Reservation>> r = await new Garvora.Pos.Data.ReservationsRepository(Session.Storage, Session.Auth.Sessions, null, null).ReadReservationsAsync(_ui.Location!.Id, Session.Life);
+            Garvora.Sync.CopyRead<System.Collections.Generic.IReadOnlyList<Garvora.Orders.Hall.Reservation>> r = await new Garvora.Pos.Data.ReservationsRepository(Session.Storage, Session.Auth.Sessions).ReadReservationsAsync(_ui.Location!.Id, Session.Life);
             if (r.Value == null)
             {
                 // A read without a value is turned into an exception so it reaches the same catch

@@ -1,6 +1,11 @@
 using System.Globalization;
 using Avalonia.Controls;
+using Garvora.Orders.Hall;
+using Garvora.Orders.Pay;
+using Garvora.Pos.App.Screens.OrderTaking.Settle;
 using Garvora.Pos.App.Ui;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.Advance;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Taking;
@@ -90,4 +95,100 @@ public sealed partial class OrderTakingView
             lyz.Paint();
         }
     }
+
+    /// <summary>
+    /// Takes an advance on the saved order on screen: checks what blocks it (unsaved lines, no order, offline, no
+    /// open shift, nothing to pay), asks the amount (at most what is left) and the method, and records it; a card
+    /// goes through the terminal first. The outcome is flashed.
+    /// </summary>
+    private async Task RunAdvanceAsync()
+    {
+        var a = Adv;
+        if (_ui.Location is not { } loc) return;
+        var shift = _ui.TargetOrder is null ? null : await Ctl.CurrentShiftAsync(loc.Id, Session.Life);
+        var block = PosAdvances.PreBlock(_ui.Lines.Count > 0, _ui.TargetOrder is not null && !_ui.DraftMode,
+            Session.Network.IsOnline(), shift is { ClosedAt: null });
+        if (block != AdvanceBlock.None) { await ExplainAdvanceAsync(block); return; }
+        var prepared = await Ctl.PrepareAdvanceAsync(_ui.TargetOrder!, Session.Life);
+        if (prepared.Quote is not { } q) { await ExplainAdvanceAsync(prepared.Block); return; }
+
+        var amount = Ux.Input(Ux.Id("pos-advance-amount"), a.AmountLabel, q.Remaining.ToString("0.##", CultureInfo.InvariantCulture),
+            numeric: true, allowDecimal: true, maxLength: 12);
+        var method = "cash";
+        var methodHost = new ContentControl { IsTabStop = false, Focusable = false };
+        var error = new ContentControl { IsTabStop = false, Focusable = false };
+        void PaintMethod() => methodHost.Content = Ux.Chips(new[]
+        {
+            new ChipSpec("💵 " + a.Cash, method == "cash", Ux.Id("pos-advance-cash"), () => { method = "cash"; PaintMethod(); }),
+            new ChipSpec("💳 " + a.Card, method == "card", Ux.Id("pos-advance-card"), () => { method = "card"; PaintMethod(); }),
+        });
+        PaintMethod();
+        var body = Ux.Column(8, Ux.Caption(a.Hint),
+            Ux.Caption(a.Prepaid + ": " + Ux.Price(q.Prior, q.Currency)),
+            Ux.Text(a.Remaining + " " + Ux.Price(q.Remaining, q.Currency), "Garvora.Text.Body", null, bold: true),
+            Ux.Labeled(a.AmountLabel, amount), Ux.Labeled(a.Method, methodHost), Ux.Caption(a.CardNote), error);
+        double sum;
+        for (; ; )
+        {
+            var dialog = new GarvoraDialog
+            {
+                Title = a.Title, Content = body, PrimaryText = a.Confirm, SecondaryText = a.Cancel,
+                PrimaryTestId = Ux.Id("pos-advance-confirm"), SecondaryTestId = Ux.Id("pos-advance-cancel"),
+            }.TestId("pos-advance-sheet");
+            var confirmed = await GarvoraDialogs.ShowAsync(this, dialog);
+            // The body goes into the next pass's dialog: a control has one parent.
+            dialog.Content = null;
+            if (!confirmed) return;
+            sum = PosAdvances.ParseAmount(amount.Text ?? "");
+            var check = PosAdvances.Check(sum, q.Remaining);
+            if (check == AdvanceAmountCheck.Ok) break;
+            error.Content = Ux.Banner(check == AdvanceAmountCheck.TooMuch ? a.TooMuch : a.AmountLabel, BannerTone.Warning, Ux.Id("pos-advance-error"));
+        }
+        Session.ShowFlash(a.Saving);
+        var result = await Ctl.TakeAdvanceAsync(q, sum, method, shift!.Id, PosAdvances.NewDraftKey(TimeProvider.System), a.LineName,
+            new OperatorAudit(Session.Operator.Value.Operator, null), Session.Life);
+        Session.ShowFlash(result.Refused ? a.Error + (result.Error is { } why ? ": " + why : "")
+            : !result.Signalled ? PosAdvanceTexts.Fill(a.NotSignalled, result.Error)
+            : result.Receipt?.Fiscal is { Ok: false, Skipped: false } f ? PosAdvanceTexts.Fill(a.FiscalFailed, f.Error)
+            : a.Taken);
+        QueueRender();
+    }
+
+    /// <summary>
+    /// The check the discount sheet prices a discount against. A control in the discount sheet's own tongue: a segmented
+    /// pick of keys under labels.
+    /// </summary>
+    private static class Controls
+    {
+        public static Control Segmented(IEnumerable<(string Key, string Label)> options, string selected, Action<string> pick, string separator)
+        {
+            var list = options.ToList();
+            return Ux.Segmented(Ux.Id("pos-segmented-" + string.Join("-", list.Select(o => o.Key))),
+                string.Join(separator, list.Select(o => o.Label)),
+                list.Select(o => (o.Label, o.Key == selected, (Action)(() => pick(o.Key)))).ToList());
+        }
+    }
+
+    /// <summary>The ticket as a check to settle: its gross (lines after their own discounts) in the ticket currency;
+    /// null while the ticket has no lines.</summary>
+    private SettleView Settle => new(this);
+
+    private sealed class SettleView(OrderTakingView view)
+    {
+        public PayCheck? Display() => view._ui.AllLines.Any() ? new PayCheck(view._ui.Subtotal, view._ui.Currency) : null;
+    }
+
+    /// <summary>The signed-in operator as the line discount sheet reads it: the role's permissions.</summary>
+    private OperatorView M => new(Session.Operator.Value.Permissions ?? new RolePermissions());
+
+    private sealed record OperatorView(RolePermissions Perm);
+
+    // The older appointment picker load of .50 (the picker itself is AppointmentPick): staff, the location's
+    // bookings (null while loading) and whether the read failed.
+    private IReadOnlyList<Garvora.Core.Models.EmployeeEntry> _appointmentPickerStaff = [];
+    private IReadOnlyList<Reservation>? _appointmentPickerList;
+    private bool _appointmentPickerFailed;
+
+    /// <summary>Redraws the screen with the picker's loaded state.</summary>
+    private void RenderTable() => QueueRender();
 }

@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
+using Garvora.Pos.Taking;
 
 namespace Garvora.Pos.Controller;
 
@@ -37,4 +39,34 @@ public sealed partial class PosOrderController
             (string?)p["status"] ?? "",
             (p["bnpl"] as JsonArray ?? []).Select(m => (string?)m ?? "").ToList())).ToList();
     }
+
+    /// <summary>Экран заново читает команды: состояние публикуется ещё раз, как есть.</summary>
+    public void PaintCommands() => Set(x => x);
+
+    /// <summary>Символ валюты чека (код, если символа нет).</summary>
+    public string Sym => Service.LabelPrint.LabelMoney.Symbol(Taking.Value.Currency);
+
+    /// <summary>
+    /// Купон на чек: код — проверить и поставить, null — снять. Ответ — текст отказа для кассира или null, если
+    /// получилось.
+    /// </summary>
+    public async Task<string?> ApplyCheckCouponAsync(string? code)
+    {
+        if (code is null) return await RemoveCouponAsync();
+        var texts = PosCouponTexts.ForLocale(Taking.Value.Locale);
+        return await ApplyCouponCodeAsync(code) switch
+        {
+            PosCouponResult.Applied => null,
+            PosCouponResult.Invalid i => texts.ReasonText(i.Reason),
+            _ => texts.Unavailable,
+        };
+    }
+
+    /// <summary>Пречек заказа напечатан и отмечен в облаке в <paramref name="at"/>.</summary>
+    public void NotePrecheck(string orderId, string at) =>
+        Set(x => x.TargetOrder?.OrderId == orderId ? x with { PrecheckPrintedAt = at } : x);
+
+    /// <summary>Скидка строки правилом (процент или сумма, с причиной и одобрением).</summary>
+    public Task<CompResult> SetLineDiscountAsync(string lineId, PosCheckDiscountRule rule) =>
+        SetLineCompAsync(lineId, PosLineMore.Rule(rule));
 }
