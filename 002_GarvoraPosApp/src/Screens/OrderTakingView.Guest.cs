@@ -6,6 +6,10 @@ using Garvora.Pos.App.Screens.OrderTaking.Settle;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Advance;
+using Garvora.Pos.Money.GiftCardLoad;
+using Garvora.Pos.Scan;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Taking;
@@ -191,4 +195,58 @@ public sealed partial class OrderTakingView
 
     /// <summary>Redraws the screen with the picker's loaded state.</summary>
     private void RenderTable() => QueueRender();
+
+    /// <summary>The kitchen print asked for an order: the screen, the order and the texts of its flash.</summary>
+    private sealed partial class TodayPrint
+    {
+        internal OrderTakingView view = null!;
+        internal string orderId = "";
+        internal PosKitchenPrintTexts t = null!;
+    }
+
+    /// <summary>Copies a pay link to the clipboard and says so; without a window or clipboard nothing happens.</summary>
+    internal async Task CopyLinkAsync(string url, QrPayTexts t)
+    {
+        try
+        {
+            if (TopLevel.GetTopLevel(this)?.Clipboard is not { } clip) return;
+            await clip.SetTextAsync(url);
+            Session.ShowFlash(t.LinkCopied);
+        }
+        catch (Exception ex) { Session.Log.Warn("qr-pay", "ссылка в буфер", ex); }
+    }
+
+    private sealed partial class GiftCardCheck
+    {
+        /// <summary>
+        /// Checks the card's balance: the number is normalised first (a refusal is shown, nothing is asked), then the
+        /// balance comes from the fiscal-first lookup or, failing that, straight from the cloud. One check at a time.
+        /// </summary>
+        internal async Task CheckAsync()
+        {
+            if (checking) return;
+            result.Content = null;
+            try { number.Text = PosScanDisplay.Code(number.Text); }
+            catch (PosValidationException ex) { result.Content = Ux.Banner(ex.Message, BannerTone.Warning); return; }
+            checking = true;
+            check.IsEnabled = false;
+            try
+            {
+                result.Content = await view.Ctl.CheckGiftCardBalanceAsync(number.Text) switch
+                {
+                    FiscalFirstSell.Found f => Ux.Group("pos-giftcard-balance-result", BalanceBox(t, f.Outcome, cur)),
+                    FiscalFirstSell.Busy => Ux.Banner(tl.Busy, BannerTone.Warning),
+                    FiscalFirstSell.ServerDown => Ux.Banner(t.GcDown, BannerTone.Warning),
+                    _ => BalanceBox(t, await view.Ctl.GiftCardBalanceAsync(number.Text), cur),
+                };
+            }
+            catch (PosValidationException ex) { result.Content = Ux.Banner(ex.Message, BannerTone.Warning); }
+            catch (Exception e) when (e is not OperationCanceledException) { result.Content = Ux.Banner(t.GcUnknown, BannerTone.Warning); }
+            finally
+            {
+                checking = false;
+                check.IsEnabled = !string.IsNullOrWhiteSpace(number.Text);
+            }
+        }
+    }
 }

@@ -45,3 +45,9 @@ public sealed partial record PosKitchenMsgTexts
                 SendError = "Не отправлено. Повторите.", Close = "Закрыть",
             };
 }
+
+public sealed partial record PosKitchenMsgTexts
+{
+    /// <summary>Счётчик длины сообщения: «{n} / {max}» (одинаков на всех языках).</summary>
+    public string TextCounter { get; init; } = "{n} / {max}";
+}

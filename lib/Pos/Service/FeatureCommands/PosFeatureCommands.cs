@@ -48,6 +48,7 @@ public sealed partial record PosFeatureCommandsTexts
     public string DiscountsOff { get; init; } = "";
     public string RuOnly { get; init; } = "";
     public string NoGuestLangs { get; init; } = "";
+    public string Close { get; init; } = "";
 
     public static PosFeatureCommandsTexts ForLocale(string? locale) =>
         locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
@@ -58,6 +59,7 @@ public sealed partial record PosFeatureCommandsTexts
                 FiscalDebtsNone = "All sales are fiscalised", PrecheckLang = "Pre-check language", PickLine = "Pick a line first",
                 DiscountsOff = "Discounts are off on this screen", RuOnly = "Only for locations in Russia",
                 NoGuestLangs = "The location has no guest languages",
+                Close = "Close",
             }
             : new()
             {
@@ -66,5 +68,6 @@ public sealed partial record PosFeatureCommandsTexts
                 FiscalDebtsNone = "Все продажи пробиты", PrecheckLang = "Язык пречека", PickLine = "Сначала выберите строку",
                 DiscountsOff = "Скидки на этом экране выключены", RuOnly = "Только для точек в России",
                 NoGuestLangs = "У точки нет языков гостя",
+                Close = "Закрыть",
             };
 }
