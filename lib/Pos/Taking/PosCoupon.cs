@@ -41,3 +41,6 @@ public static class PosCoupon
             : new PosCouponResult.Unavailable();
     }
 }
+
+/// <summary>Чем кончилась проверка кода купона на экране: принят или текст отказа (и скидка, если известна).</summary>
+public sealed record PosCouponCheckResult(bool Ok, string? Text, double? Discount);
