@@ -54,7 +54,7 @@ public sealed partial record PosViewSettings
         var order = new Dictionary<string, IReadOnlyList<string>>();
         if (o["categoryOrder"] is JsonObject co)
             foreach (var (parent, kids) in co) order[parent] = Ids(kids);
-        return new PosViewSettings
+        return WithLayout(new PosViewSettings
         {
             ShowOrderNote = Flag("showOrderNote", d.ShowOrderNote),
             ShowCodeNumpad = Flag("showCodeNumpad", d.ShowCodeNumpad),
@@ -68,7 +68,7 @@ public sealed partial record PosViewSettings
             AppearanceJson = o["appearance"] is JsonObject ap ? ap.ToJsonString() : null,
             PayOptionsShown = Ids(o["payOptions"]?["shown"]),
             PayOptionsOrder = Ids(o["payOptions"]?["order"]),
-        };
+        }, o);
     }
 }
 

@@ -1,0 +1,88 @@
+using System.Text.Json.Nodes;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Design.Model;
+using Garvora.UI.Theme;
+
+namespace Garvora.Pos.Controller;
+
+/// <summary>Вид экрана точки: раскладка профиля, плитки, геометрия, схема цветов, дополнения меню.</summary>
+public sealed partial record PosViewSettings
+{
+    /// <summary>Экран по профилю точки (основная часть профиля по маршрутизации точки).</summary>
+    public PosScreenView Screen { get; init; } = PosScreenView.None;
+    /// <summary>Вид плиток меню (блок "tileLook").</summary>
+    public PosTileLook TileLook { get; init; } = PosTileLook.Default;
+    /// <summary>Геометрия экрана заказа, заданная точкой (блок "geometry").</summary>
+    public PosTakingGeometry Geometry { get; init; } = PosTakingGeometry.Default;
+    /// <summary>Схема цветов точки (блок "theme": id, base, accent "#RRGGBB").</summary>
+    public PosThemeSource ThemeSource { get; init; } = new(null, "light", null);
+    /// <summary>Дополнения меню (блок "menuExtras").</summary>
+    public PosMenuExtras MenuExtras { get; init; } = PosMenuExtras.Default;
+
+    /// <summary>Разбор блоков вида экрана из файла точки.</summary>
+    private static PosViewSettings WithLayout(PosViewSettings view, JsonObject o) => view with
+    {
+        Screen = PosScreenView.Of(ScreenPart(o), null),
+        TileLook = PosTileLook.Parse(o["tileLook"] as JsonObject),
+        Geometry = PosTakingGeometry.Parse(o["geometry"] as JsonObject),
+        ThemeSource = ThemeOf(o["theme"] as JsonObject),
+        MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
+    };
+
+    /// <summary>
+    /// Часть профиля экрана: профиль по умолчанию маршрутизации точки (иначе первый); без профилей — прежняя
+    /// раскладка (screenLayout), иначе раскладка из appearance, если в ней есть зоны.
+    /// </summary>
+    private static JsonObject? ScreenPart(JsonObject o)
+    {
+        if (o["workspaces"] is JsonObject all && all.Count > 0)
+        {
+            var id = PosDesignJson.Str(o["workspaceRouting"]?["defaultWorkspaceId"]);
+            var ws = (id is not null ? all[id] as JsonObject : null) ?? all.Select(w => w.Value).OfType<JsonObject>().FirstOrDefault();
+            return PosDesignFile.PartFor(ws, null);
+        }
+        if (PosDesignLayout.SanitizeLayout(o["screenLayout"]) is { } old) return old["base"] as JsonObject;
+        return o["appearance"] is JsonObject { } ap && ap["zones"] is JsonObject
+            ? PosDesignLayout.DerivePart(ap, false)
+            : null;
+    }
+
+    private static PosThemeSource ThemeOf(JsonObject? t)
+    {
+        if (t is null) return new PosThemeSource(null, "light", null);
+        var accent = PosDesignJson.Str(t["accent"]) is { Length: 7 } hex && hex[0] == '#'
+            && uint.TryParse(hex[1..], System.Globalization.NumberStyles.HexNumber, null, out var rgb) ? rgb : (uint?)null;
+        return new PosThemeSource(PosDesignJson.Str(t["id"]), PosDesignJson.Str(t["base"]) == "dark" ? "dark" : "light", accent);
+    }
+}
+
+/// <summary>Дополнения меню точки: общий терминал, выбор SKU касанием плитки, первая непустая вкладка быстрого меню.</summary>
+public sealed partial record PosMenuExtras
+{
+    public static PosMenuExtras Default { get; } = new();
+
+    public Garvora.Pos.Taking.PosSharedTerminal SharedTerminal { get; init; } = new();
+    /// <summary>Касание плитки товара с матрицей SKU открывает выбор SKU.</summary>
+    public bool SkuPickOnTap { get; init; }
+    /// <summary>Быстрое меню открывается на первой непустой вкладке.</summary>
+    public bool QuickMenuFirstNonEmpty { get; init; }
+
+    public static PosMenuExtras Parse(JsonObject? o)
+    {
+        if (o is null) return Default;
+        bool Flag(JsonNode? n) => n is JsonValue v && v.TryGetValue(out bool b) && b;
+        var shared = o["sharedTerminal"] as JsonObject;
+        return new PosMenuExtras
+        {
+            SharedTerminal = new Garvora.Pos.Taking.PosSharedTerminal
+            {
+                On = Flag(shared?["on"]),
+                AskOnSave = Flag(shared?["askOnSave"]),
+                ParkOnly = Flag(shared?["parkOnly"]),
+                LockAfterSave = Flag(shared?["lockAfterSave"]),
+            },
+            SkuPickOnTap = Flag(o["skuPickOnTap"]),
+            QuickMenuFirstNonEmpty = Flag(o["quickMenuFirstNonEmpty"]),
+        };
+    }
+}
