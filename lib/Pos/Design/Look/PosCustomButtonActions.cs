@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Design.Look;
 
 /// Вид своих кнопок на экране продажи.
-public static class PosCustomButtonActions
+public static partial class PosCustomButtonActions
 {
     /// Значок кнопки-блюда по виду заведения.
     public static string ItemIcon(string? businessType) => businessType?.ToLowerInvariant() switch
