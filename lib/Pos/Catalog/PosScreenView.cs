@@ -69,7 +69,7 @@ public sealed partial class PosScreenView
                 foreach (var list in zones.Values) list.Remove(id);
             resolved = Resolve(zones.ToDictionary(z => z.Key, z => (IReadOnlyList<string>)z.Value, StringComparer.Ordinal));
         }
-        return new PosScreenView(FormFactor, resolved, _hidden, flags) { PadDesign = PadDesign };
+        return new PosScreenView(FormFactor, resolved, _hidden, flags) { PadDesign = PadDesign, Pad = Pad };
     }
 
     /// <summary>
@@ -85,7 +85,34 @@ public sealed partial class PosScreenView
             FunctionPad = part["design"]?["pad"] is JsonObject,
         });
         var resolved = design.Zones.Count > 0 ? Resolve(design.Zones) : null;
-        return new PosScreenView(formFactor, resolved, design.Hidden, None._flags) { PadDesign = design.Pad };
+        return new PosScreenView(formFactor, resolved, design.Hidden, None._flags)
+        {
+            PadDesign = design.Pad,
+            Pad = resolved is null ? null : PosFunctionPad.From(part["design"] as JsonObject),
+        };
+    }
+
+    /// <summary>Панель функций экрана; null — панели нет.</summary>
+    public PosFunctionPad? Pad { get; private init; }
+
+    /// <summary>
+    /// Экран с панелью, подогнанной под ширину: в зоне панели остаются клавиши, которые <paramref name="keep"/>
+    /// оставляет; <paramref name="fitChrome"/> (панель отнимает ряды чека) — не больше клавиш, чем ячеек панели.
+    /// </summary>
+    public PosScreenView WithPad(PosFunctionPad pad, Func<string, bool> keep, bool fitChrome = false)
+    {
+        var resolved = Resolved;
+        if (resolved is not null)
+        {
+            var keys = Zone("functionPad").Where(keep);
+            if (fitChrome) keys = keys.Take(pad.Cols * pad.Rows);
+            var zones = new Dictionary<string, IReadOnlyList<string>>(resolved.Zones, StringComparer.Ordinal)
+            {
+                ["functionPad"] = keys.ToList(),
+            };
+            resolved = Resolve(zones);
+        }
+        return new PosScreenView(FormFactor, resolved, _hidden, _flags) { PadDesign = PadDesign, Pad = pad };
     }
 
     /// <summary>Панель функций, как её разложила часть профиля; null — панели нет.</summary>

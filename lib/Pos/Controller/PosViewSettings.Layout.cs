@@ -8,7 +8,11 @@ namespace Garvora.Pos.Controller;
 /// <summary>Вид экрана точки: раскладка профиля, плитки, геометрия, схема цветов, дополнения меню.</summary>
 public sealed partial record PosViewSettings
 {
-    /// <summary>Экран по профилю точки (основная часть профиля по маршрутизации точки).</summary>
+    /// <summary>Профиль точки, показанный на кассе, и профили для переключения.</summary>
+    public PosActiveWorkspace Workspace { get; init; } = PosActiveWorkspace.None;
+    /// <summary>Все профили точки; null — у точки нет файла вида.</summary>
+    public PosActiveWorkspace? Workspaces => Workspace.Workspaces.Count > 0 ? Workspace : null;
+    /// <summary>Экран по показанному профилю (его базовая часть).</summary>
     public PosScreenView Screen { get; init; } = PosScreenView.None;
     /// <summary>Вид плиток меню (блок "tileLook").</summary>
     public PosTileLook TileLook { get; init; } = PosTileLook.Default;
@@ -20,31 +24,18 @@ public sealed partial record PosViewSettings
     public PosMenuExtras MenuExtras { get; init; } = PosMenuExtras.Default;
 
     /// <summary>Разбор блоков вида экрана из файла точки.</summary>
-    private static PosViewSettings WithLayout(PosViewSettings view, JsonObject o) => view with
+    private static PosViewSettings WithLayout(PosViewSettings view, JsonObject o)
     {
-        Screen = PosScreenView.Of(ScreenPart(o), null),
-        TileLook = PosTileLook.Parse(o["tileLook"] as JsonObject),
-        Geometry = PosTakingGeometry.Parse(o["geometry"] as JsonObject),
-        ThemeSource = ThemeOf(o["theme"] as JsonObject),
-        MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
-    };
-
-    /// <summary>
-    /// Часть профиля экрана: профиль по умолчанию маршрутизации точки (иначе первый); без профилей — прежняя
-    /// раскладка (screenLayout), иначе раскладка из appearance, если в ней есть зоны.
-    /// </summary>
-    private static JsonObject? ScreenPart(JsonObject o)
-    {
-        if (o["workspaces"] is JsonObject all && all.Count > 0)
+        var workspace = PosActiveWorkspace.Of(o, null, null);
+        return view with
         {
-            var id = PosDesignJson.Str(o["workspaceRouting"]?["defaultWorkspaceId"]);
-            var ws = (id is not null ? all[id] as JsonObject : null) ?? all.Select(w => w.Value).OfType<JsonObject>().FirstOrDefault();
-            return PosDesignFile.PartFor(ws, null);
-        }
-        if (PosDesignLayout.SanitizeLayout(o["screenLayout"]) is { } old) return old["base"] as JsonObject;
-        return o["appearance"] is JsonObject { } ap && ap["zones"] is JsonObject
-            ? PosDesignLayout.DerivePart(ap, false)
-            : null;
+            Workspace = workspace,
+            Screen = PosScreenView.Of(workspace.Workspace?.Layout?["base"] as JsonObject, null),
+            TileLook = PosTileLook.Parse(o["tileLook"] as JsonObject),
+            Geometry = PosTakingGeometry.Parse(o["geometry"] as JsonObject),
+            ThemeSource = ThemeOf(o["theme"] as JsonObject),
+            MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
+        };
     }
 
     private static PosThemeSource ThemeOf(JsonObject? t)
