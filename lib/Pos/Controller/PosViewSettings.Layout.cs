@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Model;
+using Garvora.Pos.Display;
 using Garvora.UI.Theme;
 
 namespace Garvora.Pos.Controller;
@@ -23,6 +24,13 @@ public sealed partial record PosViewSettings
     /// <summary>Дополнения меню (блок "menuExtras").</summary>
     public PosMenuExtras MenuExtras { get; init; } = PosMenuExtras.Default;
 
+    /// <summary>Курсы подачи точки (блок "coursing").</summary>
+    public PosCoursing Coursing { get; init; } = PosCoursing.Default;
+    /// <summary>Экран покупателя с сайта (блок "customerScreen"); null — точка его не настраивала.</summary>
+    public CustomerScreenSiteSource? CustomerScreen { get; init; }
+    /// <summary>Код счёта (для оплаты по нему) на пречеке.</summary>
+    public bool PrecheckBillCode { get; init; }
+
     /// <summary>Разбор блоков вида экрана из файла точки.</summary>
     private static PosViewSettings WithLayout(PosViewSettings view, JsonObject o)
     {
@@ -35,7 +43,41 @@ public sealed partial record PosViewSettings
             Geometry = PosTakingGeometry.Parse(o["geometry"] as JsonObject),
             ThemeSource = ThemeOf(o["theme"] as JsonObject),
             MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
+            Coursing = PosCoursing.Parse(o["coursing"] as JsonObject),
+            CustomerScreen = CustomerScreenOf(o["customerScreen"] as JsonObject),
+            PrecheckBillCode = o["precheckBillCode"] is JsonValue b && b.TryGetValue(out bool on) && on,
         };
+    }
+
+    /// <summary>Экран покупателя: общая настройка ("default") и по профилям ("workspaces").</summary>
+    private static CustomerScreenSiteSource? CustomerScreenOf(JsonObject? o)
+    {
+        if (o is null) return null;
+        var byWorkspace = new Dictionary<string, CustomerScreenConfig>(StringComparer.Ordinal);
+        if (o["workspaces"] is JsonObject ws)
+            foreach (var (id, node) in ws)
+                if (ConfigOf(node as JsonObject) is { } c) byWorkspace[id] = c;
+        return new CustomerScreenSiteSource(ConfigOf(o["default"] as JsonObject), byWorkspace);
+
+        static CustomerScreenConfig? ConfigOf(JsonObject? c)
+        {
+            if (c is null) return null;
+            bool Flag(JsonNode? n) => n is JsonValue v && v.TryGetValue(out bool b) && b;
+            double? Num(JsonNode? n) => n is JsonValue v && v.TryGetValue(out double d) ? d : null;
+            var idle = c["idle"] as JsonObject;
+            var thanks = c["thanks"] as JsonObject;
+            return new CustomerScreenConfig(
+                Flag(c["enabled"]), PosDesignJson.Int(c["rev"]) ?? 0, PosDesignJson.Str(c["theme"]),
+                PosDesignJson.Str(c["side"]) ?? "auto", Num(c["textScale"]) ?? 1,
+                c["blocks"] is JsonArray ? PosDesignJson.Strings(c["blocks"]) : null,
+                Flag(c["itemImages"]), PosDesignJson.Str(c["name"]) ?? "",
+                idle is null ? null : new CustomerScreenIdle(PosDesignJson.Str(idle["mode"]) ?? "logo",
+                    PosDesignJson.Strings(idle["slides"]), PosDesignJson.Int(idle["intervalSec"]) ?? 8,
+                    PosDesignJson.Str(idle["video"]), PosDesignJson.Str(idle["poster"]), PosDesignJson.Str(idle["text"])),
+                thanks is null ? null : new CustomerScreenThanks(Flag(thanks["on"]), PosDesignJson.Int(thanks["seconds"]),
+                    PosDesignJson.Str(thanks["text"])),
+                c["platforms"] is JsonArray ? PosDesignJson.Strings(c["platforms"]) : null);
+        }
     }
 
     private static PosThemeSource ThemeOf(JsonObject? t)
@@ -45,6 +87,15 @@ public sealed partial record PosViewSettings
             && uint.TryParse(hex[1..], System.Globalization.NumberStyles.HexNumber, null, out var rgb) ? rgb : (uint?)null;
         return new PosThemeSource(PosDesignJson.Str(t["id"]), PosDesignJson.Str(t["base"]) == "dark" ? "dark" : "light", accent);
     }
+}
+
+/// <summary>Курсы подачи точки: включены ли и свои названия курсов по номеру (1 — первый).</summary>
+public sealed record PosCoursing(bool On, IReadOnlyList<string> Names)
+{
+    public static PosCoursing Default { get; } = new(false, []);
+
+    public static PosCoursing Parse(JsonObject? o) => o is null ? Default
+        : new PosCoursing(o["on"] is JsonValue v && v.TryGetValue(out bool on) && on, PosDesignJson.Strings(o["names"]));
 }
 
 /// <summary>Дополнения меню точки: общий терминал, выбор SKU касанием плитки, первая непустая вкладка быстрого меню.</summary>
