@@ -29,6 +29,12 @@ public sealed class PosDesignBlockStrings
         ["block.hallPanel"] = "Зал", ["block.upsell"] = "Допродажа", ["block.orderNote"] = "Комментарий к заказу",
         ["block.favoriteDock"] = "Избранное",
         ["auto"] = "раскладка выбрана автоматически: {0}",
+        ["geo.ticketSide"] = "Сторона чека", ["geo.uiScale"] = "Масштаб", ["geo.ticketWidth"] = "Ширина чека", ["geo.layoutMode"] = "Место чека",
+        ["geo.ticketSide.right"] = "Справа", ["geo.ticketSide.left"] = "Слева", ["geo.uiScale.md"] = "Обычный", ["geo.uiScale.lg"] = "Крупный",
+        ["geo.ticketWidth.auto"] = "Авто", ["geo.layoutMode.auto"] = "Авто", ["geo.layoutMode.atSide"] = "Сбоку", ["geo.layoutMode.onTop"] = "Сверху",
+        ["geo.layoutMode.below"] = "Под меню", ["geo.layoutMode.dock"] = "Панелью",
+        ["why.phone"] = "узкое окно, чек открывается листом", ["why.narrow"] = "рядом с чеком не помещаются две колонки плиток",
+        ["why.short"] = "чек сверху не помещается по высоте",
         ["style.split"] = "Кнопка с выбором", ["style.sheet"] = "Лист выбора", ["style.pinned"] = "Закреплённые варианты",
     };
 
@@ -52,6 +58,12 @@ public sealed class PosDesignBlockStrings
         ["block.hallPanel"] = "Hall", ["block.upsell"] = "Upsell", ["block.orderNote"] = "Order note",
         ["block.favoriteDock"] = "Favourites",
         ["auto"] = "layout chosen automatically: {0}",
+        ["geo.ticketSide"] = "Ticket side", ["geo.uiScale"] = "Scale", ["geo.ticketWidth"] = "Ticket width", ["geo.layoutMode"] = "Ticket place",
+        ["geo.ticketSide.right"] = "Right", ["geo.ticketSide.left"] = "Left", ["geo.uiScale.md"] = "Normal", ["geo.uiScale.lg"] = "Large",
+        ["geo.ticketWidth.auto"] = "Auto", ["geo.layoutMode.auto"] = "Auto", ["geo.layoutMode.atSide"] = "Beside", ["geo.layoutMode.onTop"] = "On top",
+        ["geo.layoutMode.below"] = "Below the menu", ["geo.layoutMode.dock"] = "Docked",
+        ["why.phone"] = "narrow window, the ticket opens as a sheet", ["why.narrow"] = "two tile columns do not fit beside the ticket",
+        ["why.short"] = "the ticket on top does not fit the height",
         ["style.split"] = "Split button", ["style.sheet"] = "Choice sheet", ["style.pinned"] = "Pinned options",
     };
 
@@ -86,7 +98,7 @@ public sealed class PosDesignBlockStrings
     public string FieldNameOf(string id) => Maybe("field." + id) ?? id;
     public string GeoKey(string key) => Maybe("geo." + key) ?? key;
     public string GeoValue(string key, string value) => Maybe("geo." + key + "." + value) ?? value;
-    public string AutoWhy(string why) => string.Format(System.Globalization.CultureInfo.CurrentCulture, T("auto"), why);
+    public string AutoWhy(string why) => string.Format(System.Globalization.CultureInfo.CurrentCulture, T("auto"), Maybe("why." + why) ?? why);
 
     /// Название блока экрана или null.
     public string? BlockName(string id) => Maybe("block." + id);

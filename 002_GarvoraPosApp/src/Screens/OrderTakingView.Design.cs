@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+using Garvora.Pos.App.Design.Blocks;
+using Garvora.Pos.Controller;
+
+namespace Garvora.Pos.App.Screens;
+
+public sealed partial class OrderTakingView : UserControl
+{
+    /// <summary>Вид для листа геометрии: геометрия точки с настройкой профиля; задан ли на этой кассе
+    /// свой масштаб и своя сторона чека (они перекрывают настройку).</summary>
+    internal (PosViewSettings View, bool OnAbove, bool OnMenu) DesignGeometryState() =>
+        (WithDesignGeometry(Ctl.Taking.Value.View), Session.Prefs.UiScaleChoice is not null, Session.Prefs.TicketSideChoice is not null);
+
+    /// <summary>Меню сейчас для листа плиток; задан ли на этой кассе свой вид меню.</summary>
+    internal (PosDesignCatalogNow Now, bool DeviceOwn) DesignCatalogNow()
+    {
+        var view = WithDesignGeometry(Ctl.Taking.Value.View);
+        return (PosDesignCatalogRules.Now(PosDesignGeometryRules.DesignBlock(view, PosDesignCatalogRules.Block), view.TileLook, Session.Prefs.Layout),
+            Session.Prefs.LayoutChoice is not null);
+    }
+}
