@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Garvora.Pos.App.Design.Blocks;
 using Garvora.Pos.Controller;
@@ -17,5 +18,13 @@ public sealed partial class OrderTakingView : UserControl
         var view = WithDesignGeometry(Ctl.Taking.Value.View);
         return (PosDesignCatalogRules.Now(PosDesignGeometryRules.DesignBlock(view, PosDesignCatalogRules.Block), view.TileLook, Session.Prefs.Layout),
             Session.Prefs.LayoutChoice is not null);
+    }
+
+    private sealed partial class SharedTerminalChoice
+    {
+        /// <summary>Дальше с общим чеком: изменения сохранённого заказа уходят на кухню (как «только
+        /// изменения» в вопросе после сохранения).</summary>
+        internal Task ProceedAsync() => Ui.Kitchen.PosKitchenClient.SendZahtevAsync(
+            View.Session.Auth, View.Session.KitchenPrint?.CurrentBaseUrl, OrderId, "server-amendment");
     }
 }

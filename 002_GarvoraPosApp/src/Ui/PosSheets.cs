@@ -57,7 +57,8 @@ public static class PosSheet
         Control? header = null, Control? headerRight = null, Control? headerLeft = null, string? subtitle = null,
         Control? tabs = null, bool? showClose = null, bool clampHeight = false, bool barred = false,
         bool stretchBody = false, bool grow = false, bool expand = false, bool matchSheetWidth = false,
-        bool loadFocus = false, string? status = null, Control? markers = null, bool labelled = false, bool help = false, bool wideSheetHeight = false)
+        bool loadFocus = false, string? status = null, Control? markers = null, bool labelled = false, bool help = false, bool wideSheetHeight = false,
+        bool padWork = true, bool canBack = false, bool gateFrame = false, bool grabHandle = false)
     {
         // The screens name the same parts in several ways; each group below is one part.
         testId ??= id ?? content ?? automationId;
@@ -70,7 +71,11 @@ public static class PosSheet
         closable = showClose ?? closable;
         // The button is always built and only hidden, so the header always has two children for
         // Split.
-        var closeButton = Ux.IconButton("\uF36A", PosAppStrings.PosCancel, closeTestId, close);
+        // A sheet opened from another one goes back to it: the button is a back arrow.
+        var closeButton = canBack ? Ux.IconButton("\u2039", PosAppStrings.DesignModeBack, closeTestId, close)
+            : Ux.IconButton("\uF36A", PosAppStrings.PosCancel, closeTestId, close);
+        // A sheet guarded by its frame never grows past the window.
+        clampHeight |= gateFrame;
         closeButton.IsVisible = closable;
         var head = new StackPanel
         {
@@ -93,11 +98,20 @@ public static class PosSheet
         {
             RowDefinitions = new RowDefinitions("Auto,*,Auto")
         };
+        if (grabHandle)
+        {
+            // A bottom sheet shows a small bar to pull it by, above the title.
+            var handle = new Border { Width = 36, Height = 4, CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 6, 0, 0),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
+            Ux.Res(handle, Border.BackgroundProperty, "Pos.Divider");
+            panel.Children.Add(handle);
+        }
         panel.Children.Add(top);
+        // padWork false gives the body the whole width with no padding.
         var inner = new Border
         {
             Child = body,
-            Padding = new Thickness(16, 4, 16, 16)
+            Padding = padWork ? new Thickness(16, 4, 16, 16) : new Thickness(0)
         };
         // Only a sheet whose body must never scroll its own buttons away asks to stand still.
         Control scroller = inner;

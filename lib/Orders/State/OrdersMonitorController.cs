@@ -64,11 +64,13 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         try
         {
             await _orders.RefreshAsync(CancellationToken.None);
+            SetFeedState(Garvora.Core.Net.WsState.Open);
             if (!_started) Publish();
         }
         catch (Exception e) when (e is HttpRequestException or InvalidOperationException or TaskCanceledException)
         {
             Orders = Orders with { Loading = false, Error = e.Message };
+            SetFeedState(Garvora.Core.Net.WsState.Closed);
             OrdersChanged?.Invoke(Orders);
         }
     }

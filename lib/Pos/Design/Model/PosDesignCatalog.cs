@@ -4,7 +4,11 @@ namespace Garvora.Pos.Design.Model;
 public sealed record PosDesignZoneInfo(string Id, string Order, IReadOnlyDictionary<string, string[]>? Rows = null);
 
 /// Элемент экрана продажи: зона по умолчанию, ряд (для зон по рядам), денежный ли он.
-public sealed partial record PosDesignElement(string Id, string Zone, string? Row = null, bool Money = false);
+public sealed partial record PosDesignElement(string Id, string Zone, string? Row = null, bool Money = false)
+{
+    /// Блок экрана (block) или команда (command).
+    public string Kind => Zone is "saleTop" or "saleMain" ? "block" : "command";
+}
 
 /// <summary>
 /// Каталог экрана продажи для режима настройки: зоны с их порядком и блоки экрана. Команды
@@ -34,6 +38,9 @@ public static class PosDesignCatalog
         .Concat(new[] { "catalogGrid", "ticketLines", "numpad", "favoriteDock", "upsell", "orderNote" }.Select(id => new PosDesignElement(id, "saleMain")))
         .Concat(new[] { "pay", "mixedTender", "corporateTender", "cashDrawerOpen", "discount", "refund" }.Select(id => new PosDesignElement(id, "functionPad", null, true)))
         .ToDictionary(e => e.Id, StringComparer.Ordinal);
+
+    /// Блоки экрана продажи по зонам.
+    public static IReadOnlyList<string> Blocks { get; } = Elements.Values.Where(e => e.Kind == "block").Select(e => e.Id).ToList();
 
     public static PosDesignZoneInfo? Zone(string zone) => Zones.GetValueOrDefault(zone);
 

@@ -1,9 +1,10 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
+using Garvora.Pos.App.Design.Commands;
 using Garvora.Pos.App.Design.ListMode;
 using Garvora.Pos.Design.Model;
 
-namespace Garvora.Pos.App.Design.Commands;
+namespace Garvora.Pos.App.Design.Library;
 
 public enum PosDesignLibFilter { All, Hidden, New, Own }
 
@@ -40,6 +41,9 @@ public static class PosDesignLibraryRules
 {
     /// Сколько своих кнопок держит часть.
     public const int ButtonLimit = 12;
+
+    /// Блоки, которые экран продажи рисует сам (не команды).
+    public static IReadOnlySet<string> DrawnBlocks { get; } = PosDesignCatalog.Blocks.ToHashSet(StringComparer.Ordinal);
 
     private static IReadOnlyList<string> PutZones => ["menuBar", "ticketBar", "functionPad", "menuMore", "ticketMore"];
 
