@@ -48,6 +48,33 @@ public static class PosQuickMenuMove
     }
 
     /// <summary>
+    /// Переносит плитку одной записью: в файле точки плитка <paramref name="tiles"/>[From] встаёт на место плитки
+    /// [To] (по id, так что плитки, добавленные другой кассой, не мешают); после записи так же меняется и
+    /// <paramref name="tiles"/>. Отдаёт вид итога записи; "None" — переносить нечего.
+    /// </summary>
+    public static async Task<string> AtomicQuickMove(List<PosQuickTile> tiles, PosQuickMove? move,
+        Func<Func<IReadOnlyList<IReadOnlyList<string>>, IReadOnlyDictionary<string, PosQuickTile>, QuickMenuEdit>, Task<string>> write)
+    {
+        if (move is not { List: PosQmListItems.Quick } m || m.From >= tiles.Count || m.To >= tiles.Count) return "None";
+        var (from, to) = (tiles[m.From].Id, tiles[m.To].Id);
+        var kind = await write((tabs, all) =>
+        {
+            var ids = all.Keys.ToList();
+            var (i, j) = (ids.IndexOf(from), ids.IndexOf(to));
+            if (i < 0 || j < 0) return new QuickMenuEdit(tabs, null);
+            var moved = Apply(ids, new PosQuickMove(PosQmListItems.Quick, i, j));
+            return new QuickMenuEdit(tabs, moved.ToDictionary(id => id, id => all[id], StringComparer.Ordinal));
+        });
+        if (kind == nameof(QuickMenuSaveKind.Written))
+        {
+            var moved = Apply(tiles, m);
+            tiles.Clear();
+            tiles.AddRange(moved);
+        }
+        return kind;
+    }
+
+    /// <summary>
     /// Куда добавить товар: первая вкладка, где его ещё нет и есть место (не больше <see cref="PosQuickTileSave.TabMax"/>);
     /// без вкладок — первая; null — места нет или товар уже на всех.
     /// </summary>
