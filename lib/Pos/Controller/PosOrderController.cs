@@ -386,7 +386,7 @@ public sealed partial class PosOrderController
     public string GuestLangPrimary(LocationInfo? location) => location?.Language ?? _options.Locale;
 
     /// <summary>Стол чека (null — без стола); сервисный сбор стола пересчитывается от него.</summary>
-    public void SelectTable(TableCode? table) => Set(t => t with { Table = table });
+    public void SelectTable(TableCode? table) => Set(t => AutoTable(t with { Table = table }));
 
     public void SetTicketTip(PosTicketTip tip) => Set(t => t with { TicketTip = tip });
 
@@ -416,7 +416,7 @@ public sealed partial class PosOrderController
 
     public void SetOrderType(string orderType) => Set(t => t with { OrderType = orderType });
 
-    public void ChooseOrderType(string orderType) => SetOrderType(orderType);
+    public void ChooseOrderType(string orderType) => Set(t => t with { OrderType = orderType, OrderTypeAutoFrom = null });
 
     /// <summary>Сбрасывает новые строки и всё, что задано в чеке; точка и меню остаются.</summary>
     public void DiscardTicket()

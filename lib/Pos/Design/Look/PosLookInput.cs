@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Design.Look;
 
 /// Экран, для которого считается вид: сенсорный ли, плотность (dip на мм), класс размера, крупный интерфейс.
-public sealed record PosLookInput(bool Touch, double? DipPerMm, string? SizeClass, bool Large)
+public sealed partial record PosLookInput(bool Touch, double? DipPerMm, string? SizeClass, bool Large)
 {
     /// Высота кнопки размера size в dip: крупный интерфейс и сенсорный экран прибавляют.
     public double ButtonDip(string size)
