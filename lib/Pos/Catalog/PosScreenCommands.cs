@@ -1,4 +1,5 @@
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money.Comp;
 
 namespace Garvora.Pos.Catalog;
 
@@ -46,6 +47,7 @@ public static class PosScreenCommands
         var busy = c.Is("ticket.submitting");
         if (Shift.Contains(id)) return new PosCommandState(id, c.ShiftOpen && !c.ShiftBusy);
         if (Always.Contains(id)) return new PosCommandState(id, true, id == "onlineOrdersOpen" ? c.HandoffCount : 0);
+        if (id is "compItem" or "staffMealOrder" && c.Is("comp.screen")) return new PosCommandState(id, PosCompCommands.WhyOff(id, c) is null);
         if (!Own.Contains(id)) return new PosCommandState(id, true);
         return id switch
         {
