@@ -39,6 +39,10 @@ public static class PosScreenCommands
         .With("ticket.payable", ui.Total > 0)
         .With("service.table", mode == PosServiceMode.Table);
 
+    /// <summary>Команды зоны экрана по порядку раскладки с их состоянием; команды, которых на экране нет, пропускаются.</summary>
+    public static IReadOnlyList<PosCommandState> Zone(PosScreenView screen, string zone, PosCommandContext c) =>
+        [.. screen.Zone(zone).Where(IsSupported).Select(id => State(id, c)).OfType<PosCommandState>()];
+
     /// <summary>Состояние команды; null — команды на этом экране нет (выключена настройкой экрана).</summary>
     public static PosCommandState? State(string id, PosCommandContext c)
     {
