@@ -450,7 +450,7 @@ public sealed partial class OrderTakingView : UserControl
                 );
                 if (c != null)
                 {
-                    this.owner.view.Ctl.ArmSticky(new af<PosStickyChoice>(c));
+                    this.owner.view.Ctl.ArmSticky([c]);
                     this.owner.view.QueueRender();
                     return;
                 }

@@ -22,6 +22,8 @@ public sealed record CdnMenuItem
     /// <summary>Продаётся на вес; цена — за <see cref="Unit"/>.</summary>
     public bool? SoldByWeight { get; init; }
     public string? Unit { get; init; }
+    /// <summary>Вид позиции: "service" — услуга (её выполняет исполнитель), иначе товар; null — товар.</summary>
+    public string? ItemType { get; init; }
     /// <summary>Товар в стоп-листе точки.</summary>
     public bool Stoplist { get; init; }
     /// <summary>В каких периодах меню продаётся (id периодов); пусто — во всех.</summary>
@@ -65,6 +67,7 @@ public sealed record CdnMenuItem
             HasImage = CdnMenu.Flag(o, "hasImage"),
             SoldByWeight = o["byWeight"] is null ? null : CdnMenu.Flag(o, "byWeight"),
             Unit = CdnMenu.Str(o, "unit"),
+            ItemType = CdnMenu.Str(o, "itemType"),
             Stoplist = CdnMenu.Flag(o, "stoplist"),
             VariantGroups = (o["variantGroups"]?.AsArray() ?? [])
                 .OfType<JsonObject>()

@@ -1,5 +1,6 @@
 using Garvora.Pos.Controller;
 using Garvora.Pos.Money.Comp;
+using Garvora.Pos.OrderLifecycle;
 
 namespace Garvora.Pos.Catalog;
 
@@ -52,6 +53,8 @@ public static class PosScreenCommands
         if (Shift.Contains(id)) return new PosCommandState(id, c.ShiftOpen && !c.ShiftBusy);
         if (Always.Contains(id)) return new PosCommandState(id, true, id == "onlineOrdersOpen" ? c.HandoffCount : 0);
         if (id is "compItem" or "staffMealOrder" && c.Is("comp.screen")) return new PosCommandState(id, PosCompCommands.WhyOff(id, c) is null);
+        if (id is "cancelOrder" or "reopen" or "completeNoPayment" or "riskHistory" && c.Is("life.screen"))
+            return new PosCommandState(id, PosLifecycleCommands.WhyOff(id, c) is null);
         if (!Own.Contains(id)) return new PosCommandState(id, true);
         return id switch
         {

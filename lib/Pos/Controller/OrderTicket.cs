@@ -72,6 +72,8 @@ public sealed record OrderTicket
             ["held"] = l.Course is > 1,
             ["discount"] = l.LineDiscount?.DeepClone(),
             ["lineTotal"] = l.LineTotal,
+            ["providerSub"] = l.ProviderSub,
+            ["sellerSub"] = l.SellerSub,
         }).ToArray()),
         ["discount"] = Discount?.DeepClone(),
         ["subtotal"] = Subtotal,

@@ -1,7 +1,7 @@
 namespace Garvora.Pos.Money;
 
 /// <summary>Тексты чека покупателю (контакт при оплате, отправка копии) по языку интерфейса; английский, когда язык не русский.</summary>
-public sealed record ReceiptSendTexts
+public sealed partial record ReceiptSendTexts
 {
     public string? Title { get; init; }
     public string? ContactLabel { get; init; }

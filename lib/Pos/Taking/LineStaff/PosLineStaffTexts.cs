@@ -10,6 +10,11 @@ public sealed record PosLineStaffTexts
     public string BlockedEmpty { get; init; } = "";
     public string LineProvider { get; init; } = "";
     public string LineSeller { get; init; } = "";
+    public string Loading { get; init; } = "";
+    public string None { get; init; } = "";
+    public string Clear { get; init; } = "";
+    public string BlockedPaid { get; init; } = "";
+    public string Assigned { get; init; } = "";
 
     public static string Fill(string template, string key, string value) => template.Replace("{" + key + "}", value);
 
@@ -25,6 +30,11 @@ public sealed record PosLineStaffTexts
         BlockedEmpty = "В чеке нет позиций",
         LineProvider = "Исполнитель: {name}",
         LineSeller = "Продавец: {name}",
+        Loading = "Загрузка…",
+        None = "Никого не найдено",
+        Clear = "Снять",
+        BlockedPaid = "По заказу уже есть оплата — менять нельзя",
+        Assigned = "{name}: строк — {n}",
     };
 
     private static readonly PosLineStaffTexts En = new()
@@ -36,5 +46,10 @@ public sealed record PosLineStaffTexts
         BlockedEmpty = "The ticket has no items",
         LineProvider = "Provider: {name}",
         LineSeller = "Seller: {name}",
+        Loading = "Loading…",
+        None = "Nobody found",
+        Clear = "Clear",
+        BlockedPaid = "The order already has a payment and can't be changed",
+        Assigned = "{name}: {n} lines",
     };
 }
