@@ -31,6 +31,7 @@ public sealed class PosCheckout : IPosCheckout
             new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
             (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)),
             shifts.CurrentAsync, s.ReceiptContact);
+        Host.Journal = s.Controller.FiscalFirstJournal;
         // Авансы по заказу берут карту через тот же терминал, что и лист оплаты.
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
         PaymentView.Attach(shell, this);

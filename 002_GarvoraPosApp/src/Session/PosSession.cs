@@ -172,6 +172,7 @@ public sealed partial class PosSession : IAsyncDisposable
                 Post = Money,
                 Cloud = StaffApi,
                 PaymentAdjustDebtsPath = Path.Combine(layout.Root, "payment-adjust-debts.json"),
+                FiscalFirstPath = Path.Combine(layout.Root, "fiscal-first.json"),
                 CurrentShift = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
                     ct => auth.Sessions.CurrentIdTokenAsync(ct)).CurrentAsync,
                 OwnerId = async ct => await auth.Sessions.CurrentOwnerIdAsync(ct),

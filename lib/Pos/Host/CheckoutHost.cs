@@ -264,7 +264,7 @@ public sealed partial class CheckoutHost
         _quote = quote;
         _rounding = rounding;
         _last = null;
-        State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1 };
+        State.Value = new CheckoutUi { Open = true, Paying = paying, SheetKey = State.Value.SheetKey + 1, FiscalFirst = Journal.Of(paying.Order.OrderId)?.Pending };
         if (!paying.Offline) _ = WarmCorporateAsync();
     }
 
@@ -479,6 +479,12 @@ public sealed partial class CheckoutHost
         catch (HttpRequestException)
         {
             recorded = false;
+        }
+        if (fiscal.Ok && !recorded)
+        {
+            // Чек уже на ККТ, а облако оплату не приняло: оплата ждёт, пока кассир её доведёт.
+            FiscalFirstHold(order, parts, payments, total, fiscal, charged.Count > 0);
+            return;
         }
         var stored = State.Value.GiftCard.Applied.Count + (State.Value.Corporate.Applied is null ? 0 : 1);
         var method = parts.Count == 1 && stored == 0 ? parts[0].Method
