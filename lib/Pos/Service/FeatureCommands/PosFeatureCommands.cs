@@ -6,7 +6,7 @@ namespace Garvora.Pos.Service.FeatureCommands;
 /// Команды возможностей чека: баланс подарочной карты, скидка строки, промокод, чаевые, операции ККТ и их долги,
 /// язык пречека. Подсказка объясняет, почему команда сейчас ничего не сделает (по фактам контекста feature.*).
 /// </summary>
-public static class PosFeatureCommands
+public static partial class PosFeatureCommands
 {
     /// <summary>Подпись команды; чужая команда — null. У скидки строки — «убрать», если скидка уже есть.</summary>
     public static string? Label(string id, PosFeatureCommandsTexts t, bool lineHasDiscount) => id switch
@@ -49,7 +49,9 @@ public sealed partial record PosFeatureCommandsTexts
     public string RuOnly { get; init; } = "";
     public string NoGuestLangs { get; init; } = "";
 
-    public static PosFeatureCommandsTexts ForLocale(string? locale) =>
+    public static PosFeatureCommandsTexts ForLocale(string? locale) => WithGiftCard(locale, Base(locale));
+
+    private static PosFeatureCommandsTexts Base(string? locale) =>
         locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
             ? new()
             {
