@@ -141,12 +141,15 @@ public static class Ux
         ButtonKind kind = ButtonKind.Normal, bool enabled = true, ButtonKind? tone = null, string? id = null,
         Action? act = null, Action? onTap = null, bool wide = false, bool grow = false, bool stretch = false,
         bool fill = false, bool width = false, bool outline = false, bool textIcon = false, bool screenReaderName = false,
-        Action? onActivated = null)
+        Action? onActivated = null, bool safeAction = false)
     {
         // tone, id, act and onTap are other names for kind, testId and onClick.
         kind = tone ?? kind;
         testId ??= id;
         var click = onClick ?? act ?? onTap ?? onActivated;
+        // safeAction: a failing handler is logged, not thrown into the UI loop.
+        if (safeAction && click is { } inner)
+            click = () => { try { inner(); } catch (Exception e) { System.Diagnostics.Trace.TraceError(e.ToString()); } };
         var button = new Button { Content = label, IsEnabled = enabled }.Pos(RoleStyle(kind));
         if (wide || grow || stretch || fill)
         {
@@ -426,6 +429,13 @@ public static class Ux
         return row;
     }
 
+    public static StackPanel Row(double spacing, params Control[] children)
+    {
+        var row = Row(children);
+        row.Spacing = spacing;
+        return row;
+    }
+
     public static StackPanel Column(double spacing = 0, params Control[] children)
     {
         var column = new StackPanel();
@@ -674,6 +684,14 @@ public static class Ux
 
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
+
+    /// <summary>A label for a keyed value (a method, a reason code); the key is its automation id.</summary>
+    public static TextBlock Label(string key, string text)
+    {
+        var label = Label(text);
+        AutomationProperties.SetAutomationId(label, key);
+        return label;
+    }
 
     /// <summary>A masked field for a PIN or a password.</summary>
     public static TextBox Password(string label) => Input(null, label, isPassword: true);

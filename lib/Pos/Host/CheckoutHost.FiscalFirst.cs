@@ -149,3 +149,9 @@ public sealed partial class CheckoutHost
         });
     }
 }
+
+public sealed partial class CheckoutHost
+{
+    /// <summary>Перерисовать лист и экран покупателя по тому же состоянию (сменился язык гостя).</summary>
+    public void RefreshDisplay() => State.Update(s => s);
+}
