@@ -28,16 +28,16 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>
-    /// Провайдеры онлайн-оплаты точки и их состояние ({ApiBase}/payments/providers); нет облака — пусто.
+    /// Провайдеры онлайн-оплаты точки, подключены ли и их способы ({ApiBase}/payments/providers); нет облака — пусто.
     /// </summary>
-    public async Task<IReadOnlyList<PaymentProviderStatus>> PaymentStatusesAsync(string locationId, CancellationToken ct)
+    public async Task<IReadOnlyList<OnlinePayStatus>> PaymentStatusesAsync(string locationId, CancellationToken ct)
     {
         if (_services.Cloud is not { } cloud) return [];
         var json = await cloud.GetAsync($"/payments/providers?locationId={Uri.EscapeDataString(locationId)}", ct);
-        return (json?["providers"] as JsonArray ?? []).OfType<JsonObject>().Select(p => new PaymentProviderStatus(
+        return (json?["providers"] as JsonArray ?? []).OfType<JsonObject>().Select(p => new OnlinePayStatus(
             (string?)p["provider"] ?? "",
-            (string?)p["status"] ?? "",
-            (p["bnpl"] as JsonArray ?? []).Select(m => (string?)m ?? "").ToList())).ToList();
+            (string?)p["status"] == "active",
+            (p["methods"] as JsonArray ?? []).Select(m => (string?)m ?? "").Where(m => m.Length > 0).ToList())).ToList();
     }
 
     /// <summary>Экран заново читает команды: состояние публикуется ещё раз, как есть.</summary>
@@ -62,9 +62,6 @@ public sealed partial class PosOrderController
         };
     }
 
-    /// <summary>Пречек заказа напечатан и отмечен в облаке в <paramref name="at"/>.</summary>
-    public void NotePrecheck(string orderId, string at) =>
-        Set(x => x.TargetOrder?.OrderId == orderId ? x with { PrecheckPrintedAt = at } : x);
 
     /// <summary>Скидка строки правилом (процент или сумма, с причиной и одобрением).</summary>
     public Task<CompResult> SetLineDiscountAsync(string lineId, PosCheckDiscountRule rule) =>

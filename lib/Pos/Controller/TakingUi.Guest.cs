@@ -4,7 +4,4 @@ public sealed partial record TakingUi
 {
     /// <summary>Код купона ещё надо проверить (экран сбрасывает, когда кассир сам ввёл код).</summary>
     public bool CouponNeedsLookup { get; set; }
-
-    /// <summary>Когда напечатан пречек заказа на экране (UTC, ISO); null — не печатался.</summary>
-    public string? PrecheckPrintedAt { get; init; }
 }

@@ -1,25 +1,23 @@
 namespace Garvora.Pos.Money;
 
 /// <summary>
-/// Провайдер онлайн-оплаты точки, как его видит облако: id, состояние подключения ("active" — принимает оплату) и
-/// способы рассрочки, что он даёт (пусто — рассрочки нет).
+/// Рассрочка: оплата счёта по QR-коду у провайдера, который даёт оплату частями. Способ рассрочки в списке способов
+/// провайдера записан как "bnpl:название".
 /// </summary>
-public sealed record PaymentProviderStatus(string Provider, string Status, IReadOnlyList<string> Bnpl)
-{
-    public bool Active => Status == "active";
-}
-
-/// <summary>Рассрочка: оплата счёта по QR-коду у провайдера, который даёт оплату частями.</summary>
 public static class BnplPay
 {
+    private const string Prefix = "bnpl:";
+
+    private static IEnumerable<string> Bnpl(OnlinePayStatus s) =>
+        s.Methods.Where(m => m.StartsWith(Prefix, StringComparison.Ordinal)).Select(m => m[Prefix.Length..].Trim()).Where(m => m.Length > 0);
+
     /// <summary>Из провайдеров QR-оплаты — те, что подключены и дают рассрочку, в том же порядке.</summary>
-    public static IReadOnlyList<string> Providers(IReadOnlyList<string> qrProviders, IReadOnlyList<PaymentProviderStatus> statuses) =>
-        qrProviders.Where(p => statuses.Any(s => s.Provider == p && s.Active && s.Bnpl.Count > 0)).ToList();
+    public static IReadOnlyList<string> Providers(IReadOnlyList<string> qrProviders, IReadOnlyList<OnlinePayStatus> statuses) =>
+        qrProviders.Where(p => statuses.Any(s => s.Provider == p && s.Active && Bnpl(s).Any())).ToList();
 
     /// <summary>Названия способов рассрочки этих провайдеров, без повторов.</summary>
-    public static IReadOnlyList<string> MethodNames(IReadOnlyList<string> providers, IReadOnlyList<PaymentProviderStatus> statuses) =>
-        providers.SelectMany(p => statuses.Where(s => s.Provider == p).SelectMany(s => s.Bnpl))
-            .Where(m => m.Length > 0).Distinct(StringComparer.Ordinal).ToList();
+    public static IReadOnlyList<string> MethodNames(IReadOnlyList<string> providers, IReadOnlyList<OnlinePayStatus> statuses) =>
+        providers.SelectMany(p => statuses.Where(s => s.Provider == p).SelectMany(Bnpl)).Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>Адрес страницы оплаты, открытой сразу на рассрочке.</summary>
     public static string BillUrl(string url) => url + (url.Contains('?') ? "&" : "?") + "plan=bnpl";
