@@ -66,4 +66,24 @@ public sealed partial class PosOrderController
     /// <summary>Скидка строки правилом (процент или сумма, с причиной и одобрением).</summary>
     public Task<CompResult> SetLineDiscountAsync(string lineId, PosCheckDiscountRule rule) =>
         SetLineCompAsync(lineId, PosLineMore.Rule(rule));
+
+    /// <summary>
+    /// Клиенты, которых касса знает (привязанные здесь и клиент чека), под запрос: цифры (от трёх) — по телефону,
+    /// иначе (от двух знаков) — по имени. Пустой или короткий запрос — никого.
+    /// </summary>
+    public IReadOnlyList<PosCustomerHit> CustomerCandidates(string query)
+    {
+        var q = query.Trim();
+        var digits = PosCustomer.Digits(q);
+        List<PosTicketCustomer> known;
+        lock (_lastCustomer) known = [.. _lastCustomer.Values];
+        if (Taking.Value.Customer is { } current) known.Add(current);
+        Func<PosTicketCustomer, bool>? match = digits.Length >= 3 && digits.Length == q.Count(char.IsDigit) && !q.Any(char.IsLetter)
+            ? c => PosCustomer.Digits(c.Phone).Contains(digits, StringComparison.Ordinal)
+            : q.Length >= 2 ? c => c.Name?.Contains(q, StringComparison.CurrentCultureIgnoreCase) == true
+            : null;
+        if (match is null) return [];
+        return known.Where(match).DistinctBy(c => PosCustomer.Digits(c.Phone))
+            .Select(c => new PosCustomerHit(c.Phone, c.Name, null, null, null)).ToList();
+    }
 }
