@@ -15,7 +15,7 @@ public sealed record GuestPayUi(double Amount, string Currency, bool Busy, bool 
 /// Оплата гостем своей части заказа: сумма его строк записывается на заказ в облаке наличными или картой через
 /// терминал; облако закрывает заказ, когда оплаты покрыли счёт.
 /// </summary>
-public sealed class PosGuestPay
+public sealed partial class PosGuestPay
 {
     private readonly PosSession _session;
     private readonly PosCardModel _card;

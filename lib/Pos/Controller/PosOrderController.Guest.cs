@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Garvora.Core.Models;
+using Garvora.Orders.Bill;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Taking;
@@ -85,5 +87,43 @@ public sealed partial class PosOrderController
         if (match is null) return [];
         return known.Where(match).DistinctBy(c => PosCustomer.Digits(c.Phone))
             .Select(c => new PosCustomerHit(c.Phone, c.Name, null, null, null)).ToList();
+    }
+
+    /// <summary>Откуда взят последний счёт для бумаги: "облако" или "экран"; null — счёт не читали.</summary>
+    public string? PaperSource { get; private set; }
+
+    /// <summary>
+    /// Счёт заказа для бумаги гостя: заказ, как его хранит облако (отменённые строки не печатаются), а без облака —
+    /// отправленные строки этого заказа на экране. Null — счёт не прочитан.
+    /// </summary>
+    public async Task<TableBill?> TableBillAsync(OrderSummary order, CancellationToken ct, ReceiptLangs langs, string? locale)
+    {
+        var currency = _services.Orders.Locations.FirstOrDefault(l => l.Id == order.LocationId)?.Currency ?? Taking.Value.Currency;
+        JsonObject? canon = null;
+        try { canon = await LoadOrderForGateAsync(order.OrderId, ct); }
+        catch (HttpRequestException e) { _options.OnError?.Invoke(e, "счёт для пречека"); }
+        if (canon is not null)
+        {
+            PaperSource = "облако";
+            var lines = (canon["lines"] as JsonArray ?? []).OfType<JsonObject>()
+                .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
+                .Select(l => new BillLine((string?)l["name"] ?? "", (double?)l["quantity"] ?? 0, (double?)l["lineTotal"] ?? 0,
+                    l["options"] is JsonArray o && o.Count > 0 ? string.Join(", ", o.Select(x => (string?)x)) : null))
+                .ToList();
+            var subtotal = Math.Round(lines.Sum(l => l.Total), 2);
+            var paid = (canon["payments"] as JsonArray ?? []).OfType<JsonObject>()
+                .Where(p => p["refundedBy"] is null).Sum(p => ((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0));
+            return new TableBill((int?)canon["orderNumber"] ?? order.OrderNumber,
+                (string?)canon["tableName"] ?? order.QrCodeName ?? (string?)canon["tableCode"], (int?)canon["guests"] ?? order.Guests,
+                (string?)canon["staffName"] ?? order.WaiterName, currency, lines, subtotal, (double?)canon["discountAmount"] ?? 0,
+                (double?)canon["serviceFee"] ?? 0, (double?)canon["totalAmount"] ?? subtotal, Math.Round(paid, 2));
+        }
+        var t = Taking.Value;
+        if (t.TargetOrder?.OrderId != order.OrderId) return null;
+        PaperSource = "экран";
+        var sent = t.SentLines.Where(l => !PosLineMore.Cancelled(l))
+            .Select(l => new BillLine(l.Name, l.Quantity, l.LineTotal, l.OptionNames.Count > 0 ? l.OptionsText() : null)).ToList();
+        return new TableBill(order.OrderNumber, t.Table?.Name ?? order.QrCodeName, t.SentGuests ?? order.Guests, order.WaiterName,
+            currency, sent, t.Subtotal, t.CheckDiscountAmount, t.ServiceFeeAmount, t.Total, 0);
     }
 }

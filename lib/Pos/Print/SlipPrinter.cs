@@ -108,7 +108,7 @@ public sealed class PrintFailures
         lock (_gate) return _entries.FirstOrDefault(e => e.Id == id);
     }
 
-    internal PrecheckOutcome Add(string id, string? locationId, PrintDocument document, string classification, string reason)
+    public PrecheckOutcome Add(string id, string? locationId, PrintDocument document, string classification, string reason)
     {
         Change(list =>
         {
