@@ -406,9 +406,9 @@ public sealed partial class OrderTakingView : UserControl
                 BillStep("«Счёт на принтер…»: касание" +
                     (save ? " — сначала сохраняю счёт" : ""));
                 if (save) Observe(SaveBillThenAsync(
-                    () => Observe(PrintTableBillAsync(silent: true), "bill-print-to")),
+                    () => Observe(PrintTableBillAsync(pick: true), "bill-print-to")),
                     "bill-autosave");
-                else { CloseTicketSheet(); Observe(PrintTableBillAsync(silent: true), "bill-print-to"); }
+                else { CloseTicketSheet(); Observe(PrintTableBillAsync(pick: true), "bill-print-to"); }
             },
             CommandWhy(entry));
     }

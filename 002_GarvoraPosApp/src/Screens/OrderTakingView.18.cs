@@ -259,7 +259,7 @@ public sealed partial class OrderTakingView : UserControl
         if (_searchOpen && !SearchPinned)
         { ToggleSearch(); return true; }
         if (SearchPinned && _search.IsFocused)
-        { TopLevel.GetTopLevel(this)?.FocusManager?.Focus(null); return true; }
+        { TopLevel.GetTopLevel(this)?.FocusManager?.ClearFocus(); return true; }
         if (_area is not null && _area.ActiveId != "")
         {
             var (parent, exact) = Garvora.Pos.Host.TakingScreen.DrillUp(_area);

@@ -135,7 +135,7 @@ public sealed partial class OrderTakingView : UserControl
         if (_headerMore)
         {
             // When the status row is not already at the top, the more block starts with it inline.
-            var moreRow = HeaderMoreBlock(tw, startInline: !statusInline, inlineOnly: false);
+            var moreRow = HeaderMoreBlock(tw, withStatus: !statusInline, withGuests: false);
             if (moreRow is not null)
             {
                 column.Children.Add(moreRow);
@@ -207,7 +207,7 @@ public sealed partial class OrderTakingView : UserControl
         // Both are declared before assignment so the step buttons and the close callback can
         // capture them before they exist.
         TextBox input = null!;
-        PosSheet sheet = null!;
+        UserControl sheet = null!;
 
         var current = _ui.Guests;
         input = Ux.Input(
@@ -261,7 +261,7 @@ public sealed partial class OrderTakingView : UserControl
                     return;
                 }
 
-                _ui.SetGuests(n.Value);
+                Ctl.SetGuests(n.Value);
                 RenderTicket();
                 _shell.Close(sheet);
             },
@@ -321,7 +321,7 @@ public sealed partial class OrderTakingView : UserControl
         // active at that moment.
         string? orderId = _ui.TargetOrder?.OrderId;
         var picked = Ctl.GuestLang.Picked(orderId, options);
-        PosSheet sheet = null!;
+        UserControl sheet = null!;
         var list = new StackPanel();
 
         void Option(string code, string label, string id)

@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Garvora.Orders.Hall;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
+using Garvora.Pos.App.Ui.Tiles;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;

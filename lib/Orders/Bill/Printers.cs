@@ -61,13 +61,13 @@ public static class PrinterGroups
 /// <summary>Слова выбора принтера.</summary>
 public sealed record PosPrintRoutingTexts(string PickTitle, string PickHint, string PickByRole, string PickDevice, string PickOthers,
     string PickLoading, string NoPrinters, string Offline, string DeviceTitle, string DeviceHint, string DeviceByRole,
-    string AskOnPrecheck, string AskOnPrecheckHint)
+    string AskOnPrecheck, string AskOnPrecheckHint, string PrecheckTo)
 {
     public static PosPrintRoutingTexts For(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
         ? new("Printer", "Pick where this paper goes.", "As configured", "This register", "Other printers", "Looking for printers…",
             "No printers on the bridge", "offline", "Receipt printer", "Receipts of this register go to this printer; other papers follow their settings.",
-            "Location default", "Ask for the printer on a pre-check", "The pick opens on every pre-check print.")
+            "Location default", "Ask for the printer on a pre-check", "The pick opens on every pre-check print.", "Bill to a printer…")
         : new("Принтер", "Куда напечатать этот документ.", "Как настроено", "Эта касса", "Другие принтеры", "Ищем принтеры…",
             "У моста нет принтеров", "не в сети", "Чековый принтер", "Чеки этой кассы идут на этот принтер; прочие документы — по своим настройкам.",
-            "По умолчанию точки", "Спрашивать принтер при пречеке", "Выбор принтера открывается при каждой печати пречека.");
+            "По умолчанию точки", "Спрашивать принтер при пречеке", "Выбор принтера открывается при каждой печати пречека.", "Счёт на принтер…");
 }

@@ -11,6 +11,9 @@ public sealed record PosCatalogSearchTexts
     public string EnterAdds { get; init; } = "";
     /// <summary>{name}, {qty}</summary>
     public string Added { get; init; } = "";
+    /// <summary>Подсказка в поле поиска: блюда и товары (магазин).</summary>
+    public string PlaceholderDishes { get; init; } = "";
+    public string PlaceholderGoods { get; init; } = "";
 
     public static string Fill(string template, string name, string value) =>
         template.Replace("{" + name + "}", value, StringComparison.Ordinal);
@@ -24,6 +27,8 @@ public sealed record PosCatalogSearchTexts
         Found = "Нашлось: {n}",
         EnterAdds = "Enter — {name}",
         Added = "Добавлено: {name} × {qty}",
+        PlaceholderDishes = "Поиск блюда или кода",
+        PlaceholderGoods = "Поиск товара, кода или штрихкода",
     };
 
     private static readonly PosCatalogSearchTexts En = new()
@@ -32,5 +37,7 @@ public sealed record PosCatalogSearchTexts
         Found = "Found: {n}",
         EnterAdds = "Enter adds {name}",
         Added = "Added: {name} × {qty}",
+        PlaceholderDishes = "Search a dish or code",
+        PlaceholderGoods = "Search an item, code or barcode",
     };
 }

@@ -147,6 +147,7 @@ public sealed class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        MenuDisplay = LocationMenuDisplay.Parse(o["menuDisplay"] as JsonObject),
     };
 
     internal static OrderSummary SummaryOf(JsonObject o) => new()
