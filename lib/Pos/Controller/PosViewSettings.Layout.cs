@@ -24,6 +24,10 @@ public sealed partial record PosViewSettings
     /// <summary>Дополнения меню (блок "menuExtras").</summary>
     public PosMenuExtras MenuExtras { get; init; } = PosMenuExtras.Default;
 
+    /// <summary>Вкладки быстрого меню (блок "quickMenu"): вкладка — строки по порядку (id товара или "qt:id" плитки).</summary>
+    public IReadOnlyList<IReadOnlyList<string>> QuickMenuTabs { get; init; } = [];
+    /// <summary>Плитки быстрого меню (блок "quickTiles") по id.</summary>
+    public IReadOnlyDictionary<string, PosQuickTile> QuickTiles { get; init; } = new Dictionary<string, PosQuickTile>();
     /// <summary>Курсы подачи точки (блок "coursing").</summary>
     public PosCoursing Coursing { get; init; } = PosCoursing.Default;
     /// <summary>Экран покупателя с сайта (блок "customerScreen"); null — точка его не настраивала.</summary>
@@ -43,6 +47,8 @@ public sealed partial record PosViewSettings
             Geometry = PosTakingGeometry.Parse(o["geometry"] as JsonObject),
             ThemeSource = ThemeOf(o["theme"] as JsonObject),
             MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
+            QuickMenuTabs = PosQuickTiles.ReadTabs(o["quickMenu"]),
+            QuickTiles = PosQuickTiles.Read(o["quickTiles"]),
             Coursing = PosCoursing.Parse(o["coursing"] as JsonObject),
             CustomerScreen = CustomerScreenOf(o["customerScreen"] as JsonObject),
             PrecheckBillCode = o["precheckBillCode"] is JsonValue b && b.TryGetValue(out bool on) && on,
