@@ -57,6 +57,7 @@ internal static class OrderRoutes
                 order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
                 order["waiterName"] = staff.Name;
+                order["waiterSub"] ??= staff.Id;
                 order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
                 if ((bool?)ticket["sendKitchen"] == true) order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
                 buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));

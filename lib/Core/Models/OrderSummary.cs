@@ -25,6 +25,8 @@ public sealed record OrderSummary
     public IReadOnlyList<string> ItemIds { get; init; } = [];
     public int? Guests { get; init; }
     public string? WaiterName { get; init; }
+    /// <summary>Учётная запись официанта, открывшего заказ; null — неизвестна.</summary>
+    public string? WaiterSub { get; init; }
     /// <summary>Код стола (QR), к которому привязан заказ.</summary>
     public string? QrCode { get; init; }
     public string? QrCodeName { get; init; }

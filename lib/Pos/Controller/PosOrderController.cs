@@ -213,6 +213,7 @@ public sealed partial class PosOrderController
     /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
+        if (ForeignBlocked()) return;
         if (AskWeight(item)) return;
         if (item.ComboSlots.Count > 0 && ComboAddRequested is { } combo)
         {

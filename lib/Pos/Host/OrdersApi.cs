@@ -165,6 +165,7 @@ public sealed class OrdersApi : IOrdersPosHost
         ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
         Guests = (int?)o["guests"],
         WaiterName = (string?)o["waiterName"],
+        WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
