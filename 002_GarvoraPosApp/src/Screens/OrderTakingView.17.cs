@@ -397,7 +397,7 @@ public sealed partial class OrderTakingView : UserControl
         // With no precheck in either zone, the panel shows no print row.
         if (entry is null) return null;
         return new PosCommandCompanion(
-            "precheck", "🖨 " + PosPrintRoutingTexts.For(Session.Locale).PrecheckTo,
+            "precheck", "🖨 " + Garvora.Orders.Bill.PosPrintRoutingTexts.For(Session.Locale).PrecheckTo,
             Ux.Id("bill-print-to"), entry.Enabled,
             () =>
             {
