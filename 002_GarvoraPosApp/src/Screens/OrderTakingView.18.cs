@@ -499,7 +499,7 @@ public sealed partial class OrderTakingView : UserControl
                 {
                     Label = (((g == 0) && ui.Customer is null) ? "🔎 " : g == 1 ? PosAppStrings.ClientSelfMovements + " " : PosAppStrings.MoveMotion1) + (g == 1 ? st.Fill(st.Operations, term, new Dictionary<string, string> { ["n"] = (ui.Movement!.OutOperations + ui.Movement!.LostOperations).ToString() }) : Glyph(PosShape.Circle, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()) + " " + ((g == 0) && ui.Customer is null ? st.NewTitle : g == 1 ? st.TabMovement : st.SoldTitle) + ((g == 0) && ui.Customer is null ? PosAppStrings.Grid : "") + (g == 1 ? "" : " " + Glyph(PosShape.Filled, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()),
                     Host = this,
-                    On = on ? null : () =>
+                    On = on ? null : async () =>
                     {
                         Ctl.SetCustomerTab(g);
                         // Switching back to the find tab clears the query.

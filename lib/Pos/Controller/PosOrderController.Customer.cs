@@ -23,6 +23,7 @@ public sealed partial class PosOrderController
         var c = new PosTicketCustomer(customer.Phone.Trim(), string.IsNullOrWhiteSpace(customer.Name) ? null : customer.Name.Trim());
         Set(x => x with { Customer = c });
         lock (_lastCustomer) _lastCustomer[operatorSub ?? ""] = c;
+        lock (_customerBook) _customerBook.Insert(0, (c, DateTimeOffset.UtcNow));
         return Task.FromResult<string?>(null);
     }
 

@@ -1,7 +1,15 @@
 namespace Garvora.Pos.Taking;
 
 /// <summary>Клиент на чеке: телефон и имя (имя может быть не известно).</summary>
-public sealed record PosTicketCustomer(string Phone, string? Name);
+public sealed record PosTicketCustomer(string Phone, string? Name)
+{
+    /// <summary>Открытая вкладка окна клиента (0 — карточка).</summary>
+    public int Tab { get; set; }
+    /// <summary>Вкладка для полосы вкладок (та же, что <see cref="Tab"/>).</summary>
+    public int Tab2 => Tab;
+    /// <summary>Покупки клиента на этой кассе (по заказам точки).</summary>
+    public PosDirectoryView Sold { get; init; } = PosDirectoryView.Empty;
+}
 
 /// <summary>Телефон клиента: цифры, проверка, маска для экрана.</summary>
 public static class PosCustomer

@@ -42,6 +42,17 @@ public sealed partial record PosCustomerTexts
     public string LastConfirm { get; init; } = "";
     public string PhoneInvalid { get; init; } = "";
     public string DefaultTerm { get; init; } = "";
+    public string NewName { get; init; } = "";
+    public string NewTitle { get; init; } = "";
+    /// <summary>{n} — сколько операций.</summary>
+    public string Operations { get; init; } = "";
+    public string Operator { get; init; } = "";
+    public string TabMovement { get; init; } = "";
+    public string SoldTitle { get; init; } = "";
+    /// <summary>Вкладки окна без клиента: найти, движения на кассе.</summary>
+    public IReadOnlyList<string> FindTabs => [FindTab, TabMovement];
+    /// <summary>Вкладки окна с клиентом: карточка, движения, покупки.</summary>
+    public IReadOnlyList<string> CardTabs => [CardTab, TabMovement, SoldTitle];
 
     /// <summary>Подставляет слово для гостя и значения: {term}, {Term} (с заглавной), {ключ}.</summary>
     public string Fill(string template, string? term, IReadOnlyDictionary<string, string>? values = null)
@@ -94,6 +105,12 @@ public sealed partial record PosCustomerTexts
         LastConfirm = "Привязать {name}?",
         PhoneInvalid = "Проверьте номер телефона",
         DefaultTerm = "гость",
+        NewName = "Имя",
+        NewTitle = "Новый {term}",
+        Operations = "Операций: {n}",
+        Operator = "Привязан к чеку",
+        TabMovement = "Движения",
+        SoldTitle = "Покупки",
     };
 
     private static readonly PosCustomerTexts En = new()
@@ -134,5 +151,11 @@ public sealed partial record PosCustomerTexts
         LastConfirm = "Attach {name}?",
         PhoneInvalid = "Check the phone number",
         DefaultTerm = "guest",
+        NewName = "Name",
+        NewTitle = "New {term}",
+        Operations = "Operations: {n}",
+        Operator = "On this ticket",
+        TabMovement = "Movements",
+        SoldTitle = "Purchases",
     };
 }
