@@ -122,6 +122,7 @@ public sealed partial class PosOrderController
         Set(t => t with
         {
             TargetOrder = order,
+            ScheduledFor = order.ScheduledFor,
             DraftMode = true,
             Guests = order.Guests,
             SentGuests = order.Guests,

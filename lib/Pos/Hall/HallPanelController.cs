@@ -211,9 +211,3 @@ public sealed class HallPanelController
     /// <summary>Снимает вызов официанта со стола заказа.</summary>
     public Task DismissCallAsync(OrderSummary order) => _monitor.DismissWaiterCallAsync(order);
 }
-
-/// <summary>Предзаказ брони: отдаётся на кухню, когда гости сели.</summary>
-public static class ReservationPreorder
-{
-    public static bool Eligible(Reservation r) => !string.IsNullOrEmpty(r.PreorderOrderId);
-}
