@@ -222,7 +222,7 @@ public sealed partial class OrderTakingView : UserControl
                 new PosShiftTasksClient(Garvora.Pos.Money.MoneyApi.Of(Session.StaffApi)),
                 Session.CloudReachable);
             // Changed may fire off the UI thread, so the redraw is posted to the dispatcher.
-            _shiftTasks.Changed += () => DispatcherCompat.BeginInvoke(Dispatcher, QueueRender);
+            _shiftTasks.Changed += () => DispatcherCompat.BeginInvoke(Dispatcher.UIThread, QueueRender);
             return _shiftTasks;
         }
     }
@@ -253,7 +253,7 @@ public sealed partial class OrderTakingView : UserControl
 
         var t = TasksTexts;
         return Ux.Chip($"📋 {t.Chip}{(due > 0 ? " · " + due.ToString(CultureInfo.CurrentCulture) : "")}",
-            on: due > 0, testId: Ux.Id("pos-chip-shift-tasks"), onTap: () =>
+            selected: due > 0, testId: Ux.Id("pos-chip-shift-tasks"), onClick: () =>
         {
             ShiftTasksView.Open(_shell, flow, TasksTexts, loc, zone, OpenTasksOnSite);
         });

@@ -267,6 +267,7 @@ public sealed partial class OrderTakingView : UserControl
         TextBox reason = Ux.Input(Ux.Id("pos-comp-item-reason"),
             t.CompReason, value, false, false, 120);
         ContentControl chips = new() { IsTabStop = false, Focusable = false };
+        CompReasonChips ChipPicker() => new(reason, st.ReasonLabels);
         ChipPicker().UpdateReasons(chips);
         reason.TextChanged += (_, _) =>
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Garvora.Core.Models;
 using Garvora.Pos.App.Ui;
+using Garvora.Pos.Taking;
 using Garvora.Pos.Taking.LineStaff;
 using Garvora.UI.Controls;
 
@@ -84,5 +85,48 @@ public sealed partial class OrderTakingView : UserControl
         }
         root.Children.Add(Ux.Group(Ux.Id("pos-line-staff-list"), list, t.Title));
         host.Content = root;
+    }
+
+    /// The ready comp reasons as chips: a tap puts the reason into the box, the one matching the box is lit.
+    private sealed class CompReasonChips(TextBox reason, IReadOnlyDictionary<string, string> labels)
+    {
+        public void UpdateReasons(ContentControl chips)
+        {
+            var now = (reason.Text ?? "").Trim();
+            var row = new WrapPanel();
+            foreach (var (code, label) in labels)
+            {
+                var chip = Ux.Chip(label, string.Equals(now, label, StringComparison.CurrentCultureIgnoreCase),
+                    Ux.Id("pos-comp-item-reason-" + code), () => reason.Text = label);
+                chip.Margin = new Avalonia.Thickness(0, 0, 6, 6);
+                row.Children.Add(chip);
+            }
+            chips.Content = row;
+        }
+    }
+
+    /// <summary>
+    /// The price check list: items of the menu whose name holds the query or whose code or barcode is the query,
+    /// each with its price; nothing is added to the ticket.
+    /// </summary>
+    private void FillPriceCheck(StackPanel results, string query, PosPcCommandTexts t)
+    {
+        results.Children.Clear();
+        var q = query.Trim();
+        if (q.Length == 0) return;
+        var found = _ui.Categories.SelectMany(c => c.Items)
+            .Where(i => i.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase) || i.PosCode == q || i.Barcode == q)
+            .DistinctBy(i => i.Id)
+            .Take(20)
+            .ToList();
+        if (found.Count == 0)
+        {
+            results.Children.Add(Ux.Muted(t.PriceNone));
+            return;
+        }
+        foreach (var item in found)
+            results.Children.Add(Ux.Group(Ux.Id("pos-price-check-item-" + item.Id),
+                Ux.Split(Ux.Text(item.Name, "Garvora.Text.Body"), Ux.Text(Ux.Price(item.Price, _ui.Currency), "Garvora.Text.Body")),
+                item.Name));
     }
 }

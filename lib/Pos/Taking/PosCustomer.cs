@@ -1,7 +1,11 @@
 namespace Garvora.Pos.Taking;
 
 /// <summary>Клиент на чеке: телефон и имя (имя может быть не известно).</summary>
-public sealed record PosTicketCustomer(string Phone, string? Name);
+public sealed partial record PosTicketCustomer(string Phone, string? Name)
+{
+    /// <summary>Цифры телефона.</summary>
+    public string Digits => PosCustomer.Digits(Phone);
+}
 
 /// <summary>Телефон клиента: цифры, проверка, маска для экрана.</summary>
 public static class PosCustomer
