@@ -429,7 +429,7 @@ public sealed partial class OrderTakingView : UserControl
             NeatQueueRows.Fill(bridgeBox, jobs, Garvora.Pos.Service.PrintQueue.PrintQueueWording.JobRows(jobs, t),
                 (j,_) => j.Retry!=null
                     ?Ux.Button(t.Retry,Ux.Id("pos-print-queue-retry-"+j.Name),
-                        () => _=RetryOne(j.Retry!), ButtonKind.Tonal)
+                        () => RetryOne(j.Retry!), ButtonKind.Tonal)
                     :null);
             bridgeNote.Content=Ux.Caption(PosQueueText.QueueNote(jobs.Count,t));
         }

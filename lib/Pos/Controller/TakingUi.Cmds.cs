@@ -29,3 +29,9 @@ public sealed partial record TakingUi
     /// <summary>Кому и как отдать заказ (самовывоз, доставка); null — не задано.</summary>
     public Garvora.Core.Orders.OrderHandoff? Handoff { get; init; }
 }
+
+public sealed partial record TakingUi
+{
+    /// <summary>Тип заказа не меняется: заказ пришёл не с кассы (сайт, агрегатор) и держит свой тип.</summary>
+    public bool OrderTypeLocked => TargetOrder is { Source: { Length: > 0 } source } && source != "pos";
+}

@@ -14,7 +14,7 @@ public static class PosStaleBills
     /// Открытые счета точки, которые не менялись не меньше <paramref name="hours"/> часов (время — последнее изменение,
     /// иначе открытие), кроме счёта на экране; самый старый первым.
     /// </summary>
-    public static IReadOnlyList<PosStaleBill> ForLocation(IReadOnlyList<OrderSummary> orders, string? locationId, int hours,
+    public static IReadOnlyList<PosStaleBill> ForLocation(IReadOnlyList<OrderSummary> orders, string? locationId, double hours,
         long now, string? exceptOrderId) =>
         orders.Where(o => o.LocationId == locationId && o.OrderId != exceptOrderId && HallLogic.IsOpenOrderStatus(o.Status))
             .Select(o => (o, at: HallLogic.ParseIsoMillis(o.UpdatedAt) ?? HallLogic.ParseIsoMillis(o.SessionStart)))
