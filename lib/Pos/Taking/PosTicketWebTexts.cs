@@ -33,6 +33,11 @@ public sealed record PosTicketWebTexts
     public string StatusReady { get; init; } = "";
     public string StatusServed { get; init; } = "";
     public string StatusCancelled { get; init; } = "";
+    public string DetailStatus { get; init; } = "";
+    public string DetailTable { get; init; } = "";
+    public string DetailGuests { get; init; } = "";
+    public string DetailOpened { get; init; } = "";
+    public string DetailWaiter { get; init; } = "";
 
     /// <summary>Название языка на нём самом с большой буквы («English», «Deutsch»); неизвестный код — как есть.</summary>
     public static string LangName(string code)
@@ -63,6 +68,7 @@ public sealed record PosTicketWebTexts
         GuestModalConfirm = "Готово", GuestLangTitle = "Язык гостя", GuestLangLocationOnly = "Язык точки",
         GuestsNone = "гости", OrderNumber = "Заказ №{n}", Notes = "Заметка", Coupon = "Купон", StatusNew = "на кухне",
         StatusCooking = "готовится", StatusReady = "готово", StatusServed = "подано", StatusCancelled = "отменено",
+        DetailStatus = "Статус", DetailTable = "Стол", DetailGuests = "Гостей", DetailOpened = "Открыт", DetailWaiter = "Официант",
     };
 
     private static readonly PosTicketWebTexts En = new()
@@ -74,5 +80,6 @@ public sealed record PosTicketWebTexts
         GuestModalConfirm = "Done", GuestLangTitle = "Guest language", GuestLangLocationOnly = "Location language",
         GuestsNone = "guests", OrderNumber = "Order #{n}", Notes = "Note", Coupon = "Coupon", StatusNew = "at the kitchen",
         StatusCooking = "cooking", StatusReady = "ready", StatusServed = "served", StatusCancelled = "cancelled",
+        DetailStatus = "Status", DetailTable = "Table", DetailGuests = "Guests", DetailOpened = "Opened", DetailWaiter = "Waiter",
     };
 }
