@@ -276,7 +276,7 @@ public sealed partial class OrderTakingView
         var t = QmTexts;
         var qt = QtTexts;
         var tabs = PosQuickTileSave.Tabs(_ui.View.QuickMenuTabs);
-        var tiles = _ui.View.QuickTiles;
+        var tiles = _ui.View.QuickTiles.Values.ToList();
         var active = QuickTabDefault;
         // Bumped on every query change and passed by ref to row moves, so a move can tell that the
         // list was rebuilt underneath it.
@@ -331,7 +331,7 @@ public sealed partial class OrderTakingView
             }
         }
 
-        void renderQuickTiles(string[][] lines, IDictionary<string, (string Cat, HallItem Item)>[] index)
+        void renderQuickTiles(string[][] lines, IDictionary<string, (string Cat, CdnMenuItem Item)>[] index)
         {
             tilesBox.Children.Clear();
             // Always draws PosQuickTiles.Size rows. Slots past tiles.Count show a numbered empty
@@ -341,11 +341,11 @@ public sealed partial class OrderTakingView
                 var idx = i;
                 var has = i < tiles.Count;
                 var label = has ? tiles[i].Label : PosQuickTiles.NumberLabel(i);
-                var row = Ux.Row("8");
+                var row = Ux.Row();
                 AutomationProperties.SetAutomationId(row, Ux.Id($"pos-qm-quick-tile-{idx}"));
                 // Display numbering is one-based, so slot 0 reads "1.".
                 row.Children.Add(Ux.Text($"{idx + 1}. {label}", "Garvora.Text.Body", null,
-                    Ux.RowParams(grow: 1, shrink: 1), false, true));
+                    false, true));
                 if (has)
                     Ux.SetToken(row.Children[^1], "Garvora.Text.Title");
                 if (has)
@@ -369,12 +369,12 @@ public sealed partial class OrderTakingView
                     Ux.SetWidth(down, PosQuickMenuEdit.TileArrow);
                     row.Children.Add(down);
                     var rename = Ux.Button(t.Rename, Ux.Id($"pos-qm-quick-rename-{idx}"),
-                        () => PosQmQuickEdit.RenameQuickTileAsync(this, t,
+                        () => PosQmQuickEdit.RenameQuickTileAsync(this, tiles, idx, markQuery, t,
                             t => WriteQuickMenuAsync(t).ContinueWith(r => r.Result.Kind.ToString(), TaskScheduler.Default), () => (It: t, AfterSave: qt, Error: deniedOfSave(), RefreshError: t.Saved)));
                     Ux.SetWidth(rename, PosQuickMenuEdit.TileActionWide);
                     row.Children.Add(rename);
                     var remove = Ux.Button(t.Remove, Ux.Id($"pos-qm-quick-remove-{idx}"),
-                        async () => await PosQmQuickEdit.RemoveQuickTileAsync(this, t,
+                        async () => await PosQmQuickEdit.RemoveQuickTileAsync(this, tiles, idx, tabs, markQuery, t,
                             t => WriteQuickMenuAsync(t).ContinueWith(r => r.Result.Kind.ToString(), TaskScheduler.Default), () => (It: t, AfterSave: qt, Error: deniedOfSave(), RefreshError: t.Saved)), ButtonKind.Danger);
                     Ux.SetWidth(remove, PosQuickMenuEdit.TileAction);
                     row.Children.Add(remove);
@@ -396,7 +396,7 @@ public sealed partial class OrderTakingView
                 tabs, tiles.Count, _categories, ItemById,
                 Session.Catalog.Id(Session.TakingSettings.PriceList(_ui.Location?.Id)));
             string[][] lines = load.Lines;
-            IDictionary<string, (string Cat, HallItem Item)>[] index = load.All;
+            IDictionary<string, (string Cat, CdnMenuItem Item)>[] index = load.All;
             renderTabs();
             renderQuickTiles(lines, index);
             // Clear before Build so rows from the previous render never stack up.
@@ -491,7 +491,7 @@ public sealed partial class OrderTakingView
             {
                 var clean = PosStickyVariant.Label(text);
                 var set = picked.Any(c => PosStickyVariant.Label(c.Text) == clean);
-                chips.Children.Add(Ux.Chip(chips, text, null, set,
+                chips.Children.Add(Ux.Chip(text, set, null,
                     () =>
                     {
                         // A chip click compares against the whole armed set as one label, ignoring

@@ -99,7 +99,7 @@ public sealed partial class OrderTakingView
                 picked,
                 QuickCategoryOf(picked.ItemId),
                 typed,
-                PosQuickTileSave.LabelTranslations(typed, Session.Locale, new global::af<string>(picked.Name)),
+                PosQuickTileSave.LabelTranslations(typed, Session.Locale, [picked.Name]),
                 q,
                 DateTimeOffset.UtcNow);
             if (tile is null)

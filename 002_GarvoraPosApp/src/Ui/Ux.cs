@@ -24,7 +24,7 @@ namespace Garvora.Pos.App.Ui;
 ///     that stamp interactive controls with an <see cref="AutomationProperties.AutomationId" /> and an
 ///     accessible name. Every factory accepts an optional <c>testId</c>.
 /// </summary>
-public static class Ux
+public static partial class Ux
 {
     /// <summary>The minimum touch-target size.</summary>
     public const double Touch = 48;
@@ -471,7 +471,7 @@ public static class Ux
     public static string Id(string testId) => testId;
 
     /// <summary>Full-width actions: stretched, with a bottom margin (8 px by default).</summary>
-    public static T Wide<T>(T button, double bottom = 8, double? marginBottom = null) where T : Control
+    public static T Wide<T>(this T button, double bottom = 8, double? marginBottom = null) where T : Control
     {
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         // All four margins are replaced, so any earlier side margins are lost.
