@@ -508,6 +508,7 @@ public sealed partial class OrderTakingView : UserControl
             row.Children.Add(Ux.Chip(c.Name, selectedId == id, Ux.Id("pos-cat-" + c.Id),
                 () => SelectCategory(selectedId == id ? "" : id, false)));
         }
+        QuickStripChips(row);
         return HScroll(row);
     }
 
@@ -545,6 +546,7 @@ public sealed partial class OrderTakingView : UserControl
                 a.ActiveId == id && !a.SubtreeOn,
                 Ux.Id("pos-cat-" + c.Id), () => SelectCategory(id, false)));
         }
+        QuickStripChips(row);
         return Ux.Group("pos-category-strip", HScroll(row));
     }
 

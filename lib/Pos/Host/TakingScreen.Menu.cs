@@ -65,3 +65,16 @@ public static partial class TakingScreen
         OrderTypeChoices(ui).FirstOrDefault(t => ui.OrderType == t.Id || ui.OrderType == t.Base + ":" + t.Id)?.Name
         ?? (ui.OrderType == "delivery" ? delivery : ui.OrderType);
 }
+
+public static partial class TakingScreen
+{
+    /// <summary>Имя курса: своё имя точки (первый курс — первое имя), без него — «Курс N».</summary>
+    public static string CourseName(PosCoursing coursing, int course, Func<int, string> label) =>
+        course >= 1 && course <= coursing.Names.Count && !string.IsNullOrWhiteSpace(coursing.Names[course - 1])
+            ? coursing.Names[course - 1].Trim()
+            : label(course);
+
+    /// <summary>Значок курса у строки — когда точка подаёт по курсам, или у строки уже есть курс дальше первого.</summary>
+    public static bool LineCourseOn(TakingUi ui, TakingScreenOptions o) =>
+        o.Guests && ui.Active && (ui.View.Coursing.On || ui.AllLines.Any(l => l.Course is > 1));
+}
