@@ -82,7 +82,7 @@ public sealed class PosBarcodeBindView : UserControl, IPosSheet
             "pos-bind-barcode-modal",
             _footer,
             header: null,
-            subtitle: Ux.Caption(unknown),
+            subtitle: unknown,
             grabHandle: true);
 
         // Focus goes to the search box only when binding is allowed, because Refresh hides the
