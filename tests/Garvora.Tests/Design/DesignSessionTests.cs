@@ -65,4 +65,19 @@ public class DesignSessionTests
         Assert.Equal(["pay", "a", "void"], again.Resolve().Zones["functionPad"]);
         Assert.Single(again.Ops);
     }
+
+    [Fact]
+    public void PreviewShowsTheEditedPartOnTheScreen()
+    {
+        var file = (JsonObject)JsonNode.Parse("""{"workspaces":{"default":{"id":"default","layout":{"v":1,"base":{"design":{}}}}}}""")!;
+        var s = PosDesignSession.Open(new PosDesignStart(file, "default", Part(),
+            new PosDesignContext { DeviceId = "dev1", FormFactor = "desktop" }, "loc1", "k1",
+            new PosScreenDesignOptions { FormFactor = "desktop", FunctionPad = true }), new PosDesignCoreState(false, false), null);
+        Assert.Null(s.Apply(PosDesignOp.Move("c", "menuBar", 0)));
+
+        var view = s.PreviewSettings(Garvora.Pos.Controller.PosViewSettings.Default);
+        Assert.Equal(["c", "a", "b"], view.Screen.Zone("menuBar"));
+        Assert.Equal(["c", "a", "b"], PosDesignJson.Strings(view.Workspace.Workspace?.Layout?["desktop"]?["design"]?["zones"]?["menuBar"]));
+        Assert.Null(file["workspaces"]?["default"]?["layout"]?["desktop"]);
+    }
 }

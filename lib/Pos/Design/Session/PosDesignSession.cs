@@ -54,9 +54,24 @@ public sealed class PosDesignSession : IDisposable
     /// Раскладка экрана по текущей части.
     public PosScreenDesign Resolve() => new(Current, Start.View);
 
-    /// Вид точки с оформлением черновика: блок "appearance" текущей части поверх вида файла.
-    public Garvora.Pos.Controller.PosViewSettings PreviewSettings(Garvora.Pos.Controller.PosViewSettings raw) =>
-        Current["appearance"] is JsonObject ap ? raw with { AppearanceJson = ap.ToJsonString() } : raw;
+    /// <summary>
+    /// Вид точки с черновиком: профиль правки с текущей частью показан на экране (его раскладка и
+    /// панель функций), блок "appearance" текущей части — поверх оформления файла.
+    /// </summary>
+    public Garvora.Pos.Controller.PosViewSettings PreviewSettings(Garvora.Pos.Controller.PosViewSettings raw)
+    {
+        var view = Current["appearance"] is JsonObject ap ? raw with { AppearanceJson = ap.ToJsonString() } : raw;
+        var file = (JsonObject)Start.File.DeepClone();
+        if (PosDesignSave.WorkspacesRaw(file)?[Start.Workspace] is not JsonObject ws) return view;
+        PosDesignFile.PutPart(ws, Start.Context.FormFactor, (JsonObject)Current.DeepClone());
+        return view with
+        {
+            Workspace = Garvora.Pos.Catalog.PosActiveWorkspace.Of(file, Start.Workspace, Start.Context.DeviceId),
+            Screen = Garvora.Pos.Catalog.PosScreenView.Of((JsonObject)Current.DeepClone(),
+                Enum.GetValues<Garvora.Pos.Catalog.PosFormFactor>().Where(f => Garvora.Pos.Catalog.PosFormFactors.Id(f) == Start.Context.FormFactor)
+                    .Select(f => (Garvora.Pos.Catalog.PosFormFactor?)f).FirstOrDefault() ?? raw.Screen.FormFactor),
+        };
+    }
 
     /// Выбираемые элементы: видимые элементы зон по порядку.
     public IReadOnlyList<PosDesignSelectable> Selectable() =>
