@@ -122,6 +122,7 @@ public sealed partial class PosOrderController
         Set(t => t with
         {
             TargetOrder = order,
+            ScheduledFor = order.ScheduledFor,
             DraftMode = true,
             Guests = order.Guests,
             SentGuests = order.Guests,
@@ -520,6 +521,8 @@ public sealed partial class PosOrderController
             AgeCheck = AgeConfirmationFor(t.Lines),
             Customer = t.Customer,
             CouponCode = t.Coupon?.Code,
+            Delivery = t.IsDeliveryTicket ? t.Delivery : null,
+            DeliveryFee = t.DeliveryFeeAmount,
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {
