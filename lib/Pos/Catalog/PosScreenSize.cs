@@ -11,6 +11,9 @@ public sealed record PosScreenSize(string Class, double? DiagonalIn, string Sour
     /// <summary>Диагональ задана вручную — измерение не спорит с ней.</summary>
     public bool ManualDiagonal => Source == "manual";
 
+    /// <summary>Что отличает один размер от другого для раскладки: класс и диагональ.</summary>
+    public string Id => Class + "|" + DiagonalIn?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>
     /// Класс: выбранный на кассе, иначе по диагонали (ручной прежде измеренной), без неё — средний.
     /// </summary>
