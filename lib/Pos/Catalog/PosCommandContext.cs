@@ -4,7 +4,7 @@ namespace Garvora.Pos.Catalog;
 /// Что известно экрану, когда решается, какие команды доступны: общие признаки экрана и факты, которые добавляют
 /// обработчики команд (<see cref="With"/>: ключ «команда.признак»). Контекст не меняется: With отдаёт новый.
 /// </summary>
-public sealed record PosCommandContext
+public sealed partial record PosCommandContext
 {
     private IReadOnlyDictionary<string, object?> _facts = new Dictionary<string, object?>(StringComparer.Ordinal);
 
