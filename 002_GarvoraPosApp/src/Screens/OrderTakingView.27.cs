@@ -50,7 +50,7 @@ public sealed partial class OrderTakingView : UserControl
             var yields = (!_wide && Bounds.Height is > 0 and < 480) || PadYieldsRows(pad);
             // The cached fit is reused only for the same screen instance, the same pad width and
             // the same yields flag. A new screen object with equal contents is fitted again.
-            if (_scrFit is { } m && ReferenceEquals(m.Screen, screen) && m.Avail == width && m.Rows == yields) return m.Fit;
+            if (_scrFit is { } m && ReferenceEquals(m.View, screen) && m.Width == width && m.Wide == yields) return m.Fit;
             // These are the function-pad command ids available in the current context, compared
             // ordinally. Their count sizes the pad, and the set's Contains decides which keys the
             // fitted screen keeps.
