@@ -28,6 +28,8 @@ public sealed partial record PosViewSettings
     public IReadOnlyList<IReadOnlyList<string>> QuickMenuTabs { get; init; } = [];
     /// <summary>Плитки быстрого меню (блок "quickTiles") по id.</summary>
     public IReadOnlyDictionary<string, PosQuickTile> QuickTiles { get; init; } = new Dictionary<string, PosQuickTile>();
+    /// <summary>Признаки экрана точки (блок "screenFlags": {"признак": true|false}).</summary>
+    public PosScreenFlags ScreenFlags { get; init; } = PosScreenFlags.None;
     /// <summary>Курсы подачи точки (блок "coursing").</summary>
     public PosCoursing Coursing { get; init; } = PosCoursing.Default;
     /// <summary>Экран покупателя с сайта (блок "customerScreen"); null — точка его не настраивала.</summary>
@@ -49,6 +51,7 @@ public sealed partial record PosViewSettings
             MenuExtras = PosMenuExtras.Parse(o["menuExtras"] as JsonObject),
             QuickMenuTabs = PosQuickTiles.ReadTabs(o["quickMenu"]),
             QuickTiles = PosQuickTiles.Read(o["quickTiles"]),
+            ScreenFlags = PosScreenFlags.Parse(o["screenFlags"] as JsonObject),
             Coursing = PosCoursing.Parse(o["coursing"] as JsonObject),
             CustomerScreen = CustomerScreenOf(o["customerScreen"] as JsonObject),
             PrecheckBillCode = o["precheckBillCode"] is JsonValue b && b.TryGetValue(out bool on) && on,
@@ -93,6 +96,19 @@ public sealed partial record PosViewSettings
             && uint.TryParse(hex[1..], System.Globalization.NumberStyles.HexNumber, null, out var rgb) ? rgb : (uint?)null;
         return new PosThemeSource(PosDesignJson.Str(t["id"]), PosDesignJson.Str(t["base"]) == "dark" ? "dark" : "light", accent);
     }
+}
+
+/// <summary>Признаки экрана точки: включён ли элемент, который включается признаком.</summary>
+public sealed record PosScreenFlags(IReadOnlyDictionary<string, bool> Flags)
+{
+    public static PosScreenFlags None { get; } = new(new Dictionary<string, bool>());
+
+    /// <summary>Признак элемента, заданный точкой; не задан — как у элемента по умолчанию.</summary>
+    public bool On(PosScreenElement element) => Flags.TryGetValue(element.Flag, out var on) ? on : element.DefaultOn;
+
+    public static PosScreenFlags Parse(JsonObject? o) => o is null ? None
+        : new PosScreenFlags(o.Where(f => f.Value is JsonValue v && v.TryGetValue(out bool _))
+            .ToDictionary(f => f.Key, f => f.Value!.GetValue<bool>(), StringComparer.Ordinal));
 }
 
 /// <summary>Курсы подачи точки: включены ли и свои названия курсов по номеру (1 — первый).</summary>
