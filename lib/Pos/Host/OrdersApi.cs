@@ -147,6 +147,7 @@ public sealed class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        MenuDisplay = LocationMenuDisplay.Parse(o["menuDisplay"] as JsonObject),
         DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
 
@@ -165,6 +166,7 @@ public sealed class OrdersApi : IOrdersPosHost
         ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
         Guests = (int?)o["guests"],
         WaiterName = (string?)o["waiterName"],
+        WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
