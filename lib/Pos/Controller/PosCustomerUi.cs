@@ -1,15 +1,12 @@
 namespace Garvora.Pos.Controller;
 
 /// <summary>
-/// Окно клиента чека: открыто ли, вкладка ("find" — поиск, "card" — карточка клиента чека), запрос поиска и телефон
-/// нового клиента, справочник гостей выключен у точки или ещё грузится, карточка клиента чека.
+/// Окно клиента, как его читает карточка поиска: вкладка ("find" — поиск, "card" — карточка клиента чека),
+/// справочник гостей выключен у точки или ещё грузится, карточка клиента чека.
 /// </summary>
-public sealed record PosCustomerUi
+public sealed partial record PosCustomerUi
 {
-    public bool Open { get; init; }
     public string Tab { get; init; } = "find";
-    public string Query { get; init; } = "";
-    public string Phone { get; init; } = "";
     public bool DirectoryOff { get; init; }
     public bool LoadingSources { get; init; }
     /// <summary>Карточка клиента чека; null — не читалась.</summary>

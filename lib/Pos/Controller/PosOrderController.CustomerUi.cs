@@ -5,7 +5,7 @@ using Garvora.Pos.Taking;
 namespace Garvora.Pos.Controller;
 
 /// <summary>Окно клиента чека: поиск, новый по телефону, вкладки.</summary>
-public sealed record PosCustomerUi(bool Open, string Query, string Phone, IReadOnlyList<PosDirectoryRow> Hits)
+public sealed partial record PosCustomerUi(bool Open, string Query, string Phone, IReadOnlyList<PosDirectoryRow> Hits)
 {
     public static PosCustomerUi Closed { get; } = new(false, "", "", []);
 }

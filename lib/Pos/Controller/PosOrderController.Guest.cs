@@ -126,4 +126,7 @@ public sealed partial class PosOrderController
         return new TableBill(order.OrderNumber, t.Table?.Name ?? order.QrCodeName, t.SentGuests ?? order.Guests, order.WaiterName,
             currency, sent, t.Subtotal, t.CheckDiscountAmount, t.ServiceFeeAmount, t.Total, 0);
     }
+
+    /// <summary>Вкладка окна клиента по имени: "find" — поиск, "card" — карточка клиента чека.</summary>
+    public void SetCustomerTab(string tab) => CustomerUi.Update(u => u with { Tab = tab == "card" ? "card" : "find" });
 }
