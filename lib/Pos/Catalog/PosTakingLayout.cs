@@ -4,7 +4,7 @@ namespace Garvora.Pos.Catalog;
 
 /// <summary>
 /// Где чек относительно меню: полосой сбоку (AtSide), полосой под меню (OnTop — меню сверху), закрыт и открывается
-/// листом снизу (Below) или закреплён у края окна (Dock).
+/// листом снизу (Below) или закреплён у края окна (Dock — в файле точки; раскладка ставит его полосой сбоку).
 /// </summary>
 public enum PosTicketPlacement { AtSide, OnTop, Below, Dock }
 

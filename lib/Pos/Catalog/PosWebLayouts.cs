@@ -52,7 +52,8 @@ public static class PosWebLayouts
                 PosTicketPlacement.OnTop => h >= 560,
                 _ => true,
             };
-            placement = ok ? wanted : auto;
+            // Закреплённый у края чек раскладывается полосой сбоку.
+            placement = !ok ? auto : wanted == PosTicketPlacement.Dock ? PosTicketPlacement.AtSide : wanted;
             fallback = !ok;
         }
         var side = placement is PosTicketPlacement.AtSide or PosTicketPlacement.Dock;
