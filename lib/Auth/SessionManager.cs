@@ -17,7 +17,7 @@ public sealed record SessionIdentity(string BrandDomain, string OwnerId, string 
 /// истечения, бренд входа. Отказ облака в обновлении — вход отозван: токены стираются, поднимается
 /// <see cref="SessionDormant"/>.
 /// </summary>
-public sealed class SessionManager
+public sealed partial class SessionManager
 {
     internal const string BrandSecret = "auth.brand";
     internal const string IdentitySecret = "auth.identity";

@@ -77,6 +77,7 @@ public sealed partial class PosLan : IAsyncDisposable
         try
         {
             var text = await live(ct);
+            _lastAggregate = text;
             Runtime?.Publish(text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true);
             if (Source.Value is not null) Source.Value = null;
             return text;
@@ -86,6 +87,7 @@ public sealed partial class PosLan : IAsyncDisposable
             if (Runtime is not { } node || _location is not { } loc || await node.AskPeersAsync(loc, ct) is not { } got) throw;
             _log.Info("lan", $"лента заказов от соседа {got.Source.Name}");
             Source.Value = got.Source;
+            _lastAggregate = got.Text;
             // Дальше по цепочке лента идёт как есть, но без облака: команды такой кассе не передают.
             node.Publish(got.Text, got.Source.AsOfMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), false);
             return got.Text;

@@ -77,6 +77,7 @@ public static class CloudServer
         CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
+        OrdersAggregateRoutes.Map(app, buckets, accounts);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

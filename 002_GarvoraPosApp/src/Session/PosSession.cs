@@ -204,8 +204,10 @@ public sealed partial class PosSession : IAsyncDisposable
                 VoidPolicyOf = TakingSettings.PolicyOf,
                 StationId = DeviceId,
                 HomeLocationId = () => CurrentLocation?.Id ?? Prefs.ShiftLocationId,
+                Tables = (loc, ct) => Tables.FetchTableCodesAsync(loc, ct),
             },
             new PosControllerOptions { Locale = Locale, Text = Text, OnError = (e, m) => log.Warn("pos", m, e) });
+        Controller.Moves = Monitor.Moves;
 
         // A new order list can change CurrentLocation, so listeners are told and the LAN is
         // rebound.

@@ -25,7 +25,7 @@ public sealed partial class PosControllerServices
     public Func<string, CancellationToken, Task<IReadOnlyList<Garvora.Orders.Hall.TableCode>>>? Tables { get; init; }
 }
 
-public sealed class PosControllerOptions
+public sealed partial class PosControllerOptions
 {
     public string Locale { get; init; } = "ru";
     /// <summary>Сбой фоновой работы контроллера (загрузка меню, отправка): исключение и что делалось.</summary>

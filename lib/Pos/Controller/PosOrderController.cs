@@ -505,7 +505,7 @@ public sealed partial class PosOrderController
                 TotalAmount = t.Total,
             };
         }
-        var staff = _services.Staff();
+        var staff = OperatorStaff() ?? _services.Staff();
         var ticket = new OrderTicket
         {
             OrderId = t.TargetOrder?.OrderId,

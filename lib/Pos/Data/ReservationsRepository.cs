@@ -9,7 +9,7 @@ namespace Garvora.Pos.Data;
 /// Брони точки: users/{owner}/locations/{loc}/reservations.json. Новая бронь получает id и время создания;
 /// изменение переписывает документ с заменённой бронью.
 /// </summary>
-public sealed class ReservationsRepository(IS3Storing storage, SessionManager sessions)
+public sealed partial class ReservationsRepository(IS3Storing storage, SessionManager sessions)
 {
     private readonly HallDocs _docs = new(storage, sessions);
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -71,6 +71,7 @@ public sealed class ReservationsRepository(IS3Storing storage, SessionManager se
         {
             var list = await FetchReservationsAsync(locationId, ct);
             await _docs.WriteAsync(PathOf(locationId), new ReservationsFile(change(list)), ct);
+            _signals?.Raise(sessions.Brand.DataBucket, PathOf(locationId));
         }
         finally
         {

@@ -13,7 +13,7 @@ namespace Garvora.Pos.Host;
 /// онлайн-заказы, закрытые). Список обновляется после
 /// каждой отправки и по <see cref="RefreshAsync"/>; точки берутся из locations.json владельца.
 /// </summary>
-public sealed class OrdersApi : IOrdersPosHost
+public partial class OrdersApi : IOrdersPosHost
 {
     private readonly SessionManager _sessions;
     private readonly HttpClient _http;
@@ -33,18 +33,24 @@ public sealed class OrdersApi : IOrdersPosHost
     /// <summary>Перечитывает точки владельца и заказы каждой.</summary>
     public async Task RefreshAsync(CancellationToken ct)
     {
+        (_locations, _orders) = await ReadListAsync(ct);
+        Changed?.Invoke();
+    }
+
+    /// <summary>Точки владельца (locations.json) и заказы каждой ({ApiBase}/orders).</summary>
+    protected virtual async Task<(IReadOnlyList<LocationInfo>, IReadOnlyList<OrderSummary>)> ReadListAsync(CancellationToken ct)
+    {
         var owner = await _sessions.CurrentOwnerIdAsync(ct) ?? throw new InvalidOperationException("нет входа");
         var brand = await _sessions.BrandAsync(ct);
         var json = JsonNode.Parse(await _sessions.Storage().DownloadTextAsync(brand.DataBucket, $"users/{owner}/locations.json", ct));
-        _locations = (json?["locations"]?.AsArray() ?? []).OfType<JsonObject>().Select(LocationOf).ToList();
+        var locations = (json?["locations"]?.AsArray() ?? []).OfType<JsonObject>().Select(LocationOf).ToList();
         var orders = new List<OrderSummary>();
-        foreach (var loc in _locations)
+        foreach (var loc in locations)
         {
             using var res = await SendAsync(HttpMethod.Get, $"/orders?locationId={Uri.EscapeDataString(loc.Id)}&status=all", null, ct);
             orders.AddRange((JsonNode.Parse(await res.Content.ReadAsStringAsync(ct))?.AsArray() ?? []).OfType<JsonObject>().Select(SummaryOf));
         }
-        _orders = orders;
-        Changed?.Invoke();
+        return (locations, orders);
     }
 
     public async Task<OrderSummary> SubmitAsync(OrderTicket ticket, CancellationToken ct)
@@ -130,7 +136,7 @@ public sealed class OrdersApi : IOrdersPosHost
         return res;
     }
 
-    private static LocationInfo LocationOf(JsonObject o) => new()
+    internal static LocationInfo LocationOf(JsonObject o) => new()
     {
         Id = (string?)o["id"] ?? "",
         Name = (string?)o["name"] ?? "",

@@ -14,6 +14,8 @@ public sealed class PosFiscalChannel
     private readonly Func<string?, string, CancellationToken, Task<BridgeHttpReply>> _sale;
     private readonly Func<string?, CancellationToken, Task<BridgeHttpReply>> _status;
 
+    private readonly WsHardwareRelay? _relay;
+
     public PosFiscalChannel(Func<string?, string, CancellationToken, Task<BridgeHttpReply>> sale,
         Func<string?, CancellationToken, Task<BridgeHttpReply>> status)
     {
@@ -21,7 +23,23 @@ public sealed class PosFiscalChannel
         _status = status;
     }
 
+    /// <summary>С <paramref name="relay"/>: итог каждой продажи на ККТ сообщается другим устройствам точки.</summary>
+    public PosFiscalChannel(Func<string?, string, CancellationToken, Task<BridgeHttpReply>> sale,
+        Func<string?, CancellationToken, Task<BridgeHttpReply>> status, WsHardwareRelay? relay)
+        : this(sale, status)
+    {
+        _relay = relay;
+    }
+
     public async Task<FiscalSaleOutcome> SaleAsync(string? locationId, JsonObject receipt, CancellationToken ct)
+    {
+        var outcome = await SaleOnBridgeAsync(locationId, receipt, ct);
+        if (_relay is not null)
+            await _relay.AnnounceAsync("fiscal.sale", locationId, new JsonObject { ["ok"] = outcome.Ok, ["number"] = outcome.Number }, ct);
+        return outcome;
+    }
+
+    private async Task<FiscalSaleOutcome> SaleOnBridgeAsync(string? locationId, JsonObject receipt, CancellationToken ct)
     {
         switch (await _sale(locationId, receipt.ToJsonString(), ct))
         {
