@@ -208,6 +208,7 @@ public sealed partial class PosSession : IAsyncDisposable
             },
             new PosControllerOptions { Locale = Locale, Text = Text, OnError = (e, m) => log.Warn("pos", m, e) });
         Controller.Moves = Monitor.Moves;
+        Controller.OrderFiles = Actions;
 
         // A new order list can change CurrentLocation, so listeners are told and the LAN is
         // rebound.

@@ -16,17 +16,41 @@ public sealed class OrderActionsRepository(IS3Storing storage, Func<string> buck
     public event Action<string>? Written;
 
     /// <summary>Ставит поля <paramref name="fields"/> в заказ; заказа нет или облако отказало — ошибка в ответе.</summary>
-    public async Task<OrderActionResult> UpdateOrderFieldsAsync(string folder, string orderId, JsonObject fields, CancellationToken ct)
+    public Task<OrderActionResult> UpdateOrderFieldsAsync(string folder, string orderId, JsonObject fields, CancellationToken ct) =>
+        ChangeAsync(folder, orderId, order => Set(order, fields), ct);
+
+    /// <summary>
+    /// Дописывает запись <paramref name="entry"/> (с отметкой времени) в журнал кассы заказа (posLog) и ставит поля
+    /// <paramref name="fields"/> (null — без полей).
+    /// </summary>
+    public Task<OrderActionResult> AppendPosLogAsync(string folder, string orderId, JsonObject entry, JsonObject? fields,
+        CancellationToken ct) =>
+        ChangeAsync(folder, orderId, order =>
+        {
+            var log = order["posLog"] as JsonArray ?? new JsonArray();
+            var record = (JsonObject)entry.DeepClone();
+            record["at"] ??= DateTimeOffset.UtcNow.ToString("O");
+            log.Add(record);
+            order["posLog"] = log;
+            if (fields is not null) Set(order, fields);
+        }, ct);
+
+    private static void Set(JsonObject order, JsonObject fields)
+    {
+        foreach (var (name, value) in fields)
+        {
+            order[name] = value?.DeepClone();
+        }
+    }
+
+    private async Task<OrderActionResult> ChangeAsync(string folder, string orderId, Action<JsonObject> change, CancellationToken ct)
     {
         var key = folder.TrimEnd('/') + "/" + orderId + ".json";
         try
         {
             var order = JsonNode.Parse(await storage.DownloadTextAsync(bucket(), key, ct)) as JsonObject
                         ?? throw new InvalidDataException("файл заказа: не объект");
-            foreach (var (name, value) in fields)
-            {
-                order[name] = value?.DeepClone();
-            }
+            change(order);
             order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
             await storage.PutBytesAsync(bucket(), key, Encoding.UTF8.GetBytes(order.ToJsonString()), ct);
         }

@@ -1,4 +1,7 @@
+using System.Text.Json.Nodes;
 using Garvora.Core.Models;
+using Garvora.Orders.Data;
+using Garvora.Orders.State;
 using Garvora.Orders.Hall;
 using Garvora.Pos.Money;
 
@@ -27,5 +30,26 @@ public sealed partial class PosOrderController : IAsyncDisposable
     {
         _services.Orders.Changed -= OnOrdersChanged;
         return ValueTask.CompletedTask;
+    }
+
+    /// <summary>Файлы заказов в бакете (журнал кассы заказа); null — касса без них.</summary>
+    public OrderActionsRepository? OrderFiles { get; set; }
+
+    /// <summary>Запись в журнал кассы заказа (возврат, выдача) с полями заказа; без файлов заказов — неуспех.</summary>
+    public Task<OrderActionResult> AppendPosLogAsync(string folder, string orderId, JsonObject entry, JsonObject? fields,
+        CancellationToken ct) =>
+        OrderFiles is { } files
+            ? files.AppendPosLogAsync(folder, orderId, entry, fields, ct)
+            : Task.FromResult(new OrderActionResult(false, "нет файлов заказов"));
+
+    /// <summary>Перечитывает меню, вид и столы точки чека; ответ — меню прочиталось.</summary>
+    public async Task<bool> RefreshDataAsync(CancellationToken ct)
+    {
+        if (Taking.Value.Location?.Id is not { Length: > 0 } id) return false;
+        ct.ThrowIfCancellationRequested();
+        await LoadMenuAsync(id);
+        await LoadViewAsync(id);
+        if (_services.Tables is { } load) await LoadTablesAsync(load, id);
+        return !Taking.Value.MenuLoadFailed;
     }
 }
