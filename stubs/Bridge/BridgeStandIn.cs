@@ -1,7 +1,7 @@
 // Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
-// numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, terminal
+// numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, copy of the last receipt, terminal
 // settlement — with the register's shift state, drawer kicks, card holds for bar pre-authorisation; a print
 // queue while the file "printer-offline" is in its data dir: GET /print/jobs, POST /print/jobs/{opId}/retry). Loopback only.
 using System.Net;
@@ -126,6 +126,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         _app.MapPost("/fiscal/shift/open", () => FiscalOp("open", null));
         _app.MapPost("/fiscal/cash", async (HttpRequest request) => FiscalOp("cash", await JsonNode.ParseAsync(request.Body) as JsonObject));
         _app.MapPost("/fiscal/receipt/cancel", () => FiscalOp("cancel", null));
+        _app.MapPost("/fiscal/copy", FiscalCopy);
         _app.MapPost("/card/settle", () => FiscalOp("settle", null));
         _app.MapPost("/card/charge", CardCharge);
         MapPreauth(_app);
@@ -307,6 +308,16 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         }
         var number = int.Parse(Path.GetFileName(file)[..6]);
         return Results.Json(new { number, fiscalSign = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(body)))[..10] });
+    }
+
+    /// <summary>The register prints a copy of its last receipt (kept under fiscal-copies/); no receipt yet — 409.</summary>
+    private IResult FiscalCopy()
+    {
+        var dir = Path.Combine(_o.DataDir, "fiscal");
+        var last = Directory.Exists(dir) ? Directory.GetFiles(dir).Order(StringComparer.Ordinal).LastOrDefault() : null;
+        if (last is null) return Results.Json(new { error = "no_receipt" }, statusCode: 409);
+        File.WriteAllText(Next("fiscal-copies", "copy.json"), File.ReadAllText(last));
+        return Results.Json(new { number = int.Parse(Path.GetFileName(last)[..6]) });
     }
 
     private IResult FiscalStatus()

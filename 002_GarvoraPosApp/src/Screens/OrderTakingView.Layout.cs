@@ -82,19 +82,19 @@ public sealed partial class OrderTakingView
         {
             var owner = await Session.Auth.Sessions.CurrentOwnerIdAsync(Session.Life);
             var result = await TileWriter.SaveAsync(
-                PosViewSettingsRepository.LocationPath(owner, server.Value.LocationId),
-                server.Value.LocationId, server.Value.Pinned, Session.Life);
+                PosViewSettingsRepository.LocationPath(owner, server.Value.Loc),
+                server.Value.Loc, server.Value.Ids, Session.Life);
             switch (result.Kind)
             {
                 case TileOrderSaveKind.Written:
-                    TilePending.Clear(server.Value.LocationId);
+                    TilePending.Clear(server.Value.Loc);
                     // Announce the new tile order to the live settings, with
                     // the revision the save produced.
                     Session.SettingsLive.OnMessage("pos.settings.changed",
                         new System.Text.Json.Nodes.JsonObject
                         {
                             ["file"] = "pos-settings",
-                            ["locationId"] = server.Value.LocationId,
+                            ["locationId"] = server.Value.Loc,
                             ["rev"] = result.Rev,
                             ["sections"] = new System.Text.Json.Nodes.JsonArray("tileOrder"),
                             ["by"] = "other",
@@ -104,13 +104,13 @@ public sealed partial class OrderTakingView
                 case TileOrderSaveKind.Denied:
                     // Kept on screen and in the local copy, not dirty: the
                     // local copy keeps the new order across a relaunch.
-                    TilePending.Put(server.Value.LocationId, server.Value.Pinned, dirty: false);
+                    TilePending.Put(server.Value.Loc, server.Value.Ids, dirty: false);
                     Session.ShowFlash(Kp.ArrangeLocalOnly);
                     break;
                 default:
                     // Covers Offline and every other unsuccessful kind. The order is held as dirty
                     // so that coming back online saves it again.
-                    TilePending.Put(server.Value.LocationId, server.Value.Pinned, dirty: true);
+                    TilePending.Put(server.Value.Loc, server.Value.Ids, dirty: true);
                     WireTileRetry(retryNow: false);
                     Session.ShowFlash(result.Kind == TileOrderSaveKind.Offline
                         ? Kp.ArrangeOffline : Kp.TileOrderSaveError);
@@ -128,7 +128,7 @@ public sealed partial class OrderTakingView
         }
         // Edits that arrived while this one was writing: flush them now,
         // unless the timer is about to.
-        if (_tileLocal is { } again && !ReferenceEquals(again.Pinned, server.Value.Pinned)
+        if (_tileLocal is { } again && !ReferenceEquals(again.Ids, server.Value.Ids)
             && _tileOrderTimer?.IsEnabled != true)
             _ = FlushTileOrderAsync();
         QueueRender();
@@ -150,7 +150,7 @@ public sealed partial class OrderTakingView
                 // Post runs the check on the UI thread, where _tileLocal and the timer are used.
                 Dispatcher.UIThread.Post(() =>
                 {
-                    if (_tileLocal is { } held && TilePending.Retry(held.LocationId))
+                    if (_tileLocal is { } held && TilePending.Retry(held.Loc))
                         _ = FlushTileOrderAsync();
                 });
             };
@@ -257,12 +257,12 @@ public sealed partial class OrderTakingView
 
     /// <summary>The shared edits and the own layer stored for a location,
     /// read once per revision (every change bumps the revision).</summary>
-    private (IReadOnlyList<CategoryOrderChange> Shared,
+    private (IReadOnlyList<CategoryOrderChange> Point,
         IReadOnlyDictionary<string, IReadOnlyList<string>> Own) CatDisk(string loc)
     {
         // The cache is keyed on the location and _catRev. Every stored move bumps _catRev, so a
         // move is never read back stale.
-        if (_catDisk is { } d && d.LocationId == loc && d.Rev == _catRev) return (d.Shared, d.Own);
+        if (_catDisk is { } d && d.Loc == loc && d.Rev == _catRev) return (d.Delta, d.Live);
         var shared = CatLocal.Edits(loc);
         var own = CatLocal.Own(loc);
         _catDisk = (loc, _catRev, shared, own);
@@ -285,12 +285,12 @@ public sealed partial class OrderTakingView
         var tree = ui.View.CategoryOrder;
         // The held order is dropped when the location changes or the tree brings a different
         // CategoryOrder instance (compared by reference).
-        if (_catHeld is { } held && (held.LocationId != loc || held.Assembly != tree))
+        if (_catHeld is { } held && (held.Loc != loc || held.Live != tree))
             _catHeld = null;
         var point = _catHeld?.Held ?? tree;
         // Edits apply in the order they were stored. A Reset wipes everything before it, and later
         // edits build on an empty order.
-        foreach (var change in CatDisk(loc).Shared)
+        foreach (var change in CatDisk(loc).Point)
             point = change.Reset ? PosCategoryOrder.None
                 : PosCategoryOrder.SetParent(point, change.Parent, change.Ids);
         return point;
@@ -327,7 +327,7 @@ public sealed partial class OrderTakingView
         if (!PosCategoryOrder.AnyLayer(layers) || ui.Categories.Count == 0) return ui;
         var key = LayersKey(layers);
         // A hit needs the same source instance and the same layer key.
-        if (_catMemo is { } m && ReferenceEquals(m.Source, ui) && m.Layers == key) return m.Result;
+        if (_catMemo is { } m && ReferenceEquals(m.Ui, ui) && m.Sig == key) return m.Raw;
         var ordered = PosCategoryArrangeRules.Order(ui, layers);
         _catMemo = (ui, key, ordered);
         return ordered;

@@ -149,6 +149,7 @@ public sealed class PosShell : UserControl
         };
 
         PinPadView.Attach(this, Models.Operator);
+        PosWriteGate.Attach(Models.Operator, Models.Register);
         Models.Operator.RestoreLock();
         StaffCredentialsView.Attach(this, Session.StaffCredentials);
         CardChargeView.Attach(this, Models.Card);
@@ -245,7 +246,7 @@ public sealed class PosShell : UserControl
         // With no location, the theme is left unchanged.
         if (ui.Location == null) return;
         var site = ui.View.ThemeSource;
-        var large = Session.Prefs.TakingGeometry(PosDesignGeometryRules.WithDesign(ui.View).Geometry).UiScale == PosUiScale.Large;
+        var large = Session.Prefs.TakingGeometry(PosDesignGeometryRules.WithDesign(ui.View).Geometry).UiScale == PosUiScale.Lg;
         var radius = ui.View.TileLook.RadiusDip;
         DispatcherCompat.BeginInvoke(Dispatcher, () =>
         {

@@ -961,6 +961,13 @@ public static class PosAppStrings
     public static string TipAfterOpen => Table.Get("TipAfterOpen");
     public static string TipAfterOtherShift => Table.Get("TipAfterOtherShift");
     public static string TipAfterTitle => Table.Get("TipAfterTitle");
+    public static string TipDeclareTitle => Table.Get("TipDeclareTitle");
+    public static string TipDeclareHint => Table.Get("TipDeclareHint");
+    public static string TipDeclareAmount => Table.Get("TipDeclareAmount");
+    public static string TipDeclareConfirm => Table.Get("TipDeclareConfirm");
+    public static string TipDeclareDone => Table.Get("TipDeclareDone");
+    public static string TipDeclareFailed => Table.Get("TipDeclareFailed");
+    public static string TipDeclareDeclared(object amount) => Table.Format("TipDeclareDeclared", ("amount", amount));
     public static string UpdateBusy => Table.Get("UpdateBusy");
     public static string UpdateCheck => Table.Get("UpdateCheck");
     public static string UpdateClose => Table.Get("UpdateClose");

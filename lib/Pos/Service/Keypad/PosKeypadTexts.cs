@@ -77,6 +77,9 @@ public sealed partial record PosKeypadTexts
         ArrangeTilesOnly = "Расставлять можно только плитки: включите вид «Плитки».",
         ArrangeOffline = "Нет сети: порядок плиток сохранится, когда связь вернётся.",
         TileOrderSaveError = "Не удалось сохранить порядок плиток.",
+        ArrangeHint = "Коснитесь плитки, затем места, куда её поставить.",
+        ArrangePicked = "«{name}»: коснитесь места, куда её поставить.",
+        ArrangeLocalOnly = "Порядок плиток сохранён только на этой кассе: в файл точки записать нельзя.",
         Actions = new Dictionary<string, string>
         {
             ["dish.add"] = "Добавить блюдо",
@@ -126,6 +129,9 @@ public sealed partial record PosKeypadTexts
         ArrangeTilesOnly = "Only tiles can be arranged: switch to the Tiles view.",
         ArrangeOffline = "Offline: the tile order is saved when the connection is back.",
         TileOrderSaveError = "Could not save the tile order.",
+        ArrangeHint = "Tap a tile, then the place to put it.",
+        ArrangePicked = "“{name}”: tap the place to put it.",
+        ArrangeLocalOnly = "The tile order is kept on this till only: the location file cannot be written.",
         Actions = new Dictionary<string, string>
         {
             ["dish.add"] = "Add dish",
