@@ -2,7 +2,7 @@
 // A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
 // numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, copy of the last receipt, terminal
-// settlement — with the register's shift state, drawer kicks, card holds for bar pre-authorisation; a print
+// settlement — with the register's shift state, drawer kicks, lines on the call display (display/), card holds for bar pre-authorisation; a print
 // queue while the file "printer-offline" is in its data dir: GET /print/jobs, POST /print/jobs/{opId}/retry). Loopback only.
 using System.Net;
 using System.Security.Cryptography;
@@ -127,6 +127,13 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         _app.MapPost("/fiscal/cash", async (HttpRequest request) => FiscalOp("cash", await JsonNode.ParseAsync(request.Body) as JsonObject));
         _app.MapPost("/fiscal/receipt/cancel", () => FiscalOp("cancel", null));
         _app.MapPost("/fiscal/copy", FiscalCopy);
+        _app.MapPost("/display", async (HttpRequest request) =>
+        {
+            // The till's call display: each shown line is kept as text (title, then the line).
+            var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
+            File.WriteAllText(Next("display", "display.txt"), $"{(string?)body?["title"]}\n{(string?)body?["text"]}\n");
+            return Results.Json(new { shown = true });
+        });
         _app.MapPost("/card/settle", () => FiscalOp("settle", null));
         _app.MapPost("/card/charge", CardCharge);
         MapPreauth(_app);

@@ -28,6 +28,7 @@ using Garvora.Pos.Service.Parcels;
 using Garvora.Pos.Shift;
 using Garvora.Pos.Taking.LineStaff;
 using Garvora.UI.Controls;
+using Garvora.UI.Theme;
 using PosCatalogText = Garvora.Pos.App.Strings.PosCatalogText;
 
 namespace Garvora.Pos.App.Screens;
@@ -842,7 +843,7 @@ public sealed partial class OrderTakingView :
         try
         {
             return await send(
-                frame,
+                System.Text.Json.Nodes.JsonNode.Parse(frame)!.AsObject(),
                 Session.Life);
         }
         catch (Exception e) when (e
@@ -1112,7 +1113,7 @@ public sealed partial class OrderTakingView :
                 Children =
                 {
                     PosCatalogText.Text(
-                        t.QueueOrder(orderNumber),
+                        PosOrderReadyTexts.Fill(t.QueueOrder, "n", orderNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                         "Garvora.Text.Body",
                         true)
                 }
@@ -1164,7 +1165,7 @@ public sealed partial class OrderTakingView :
             // instead.
             if (e.Key == Key.Enter
                 && pending is null)
-                Call(_ui.TargetOrder?.FrontDomain, _ui.TargetOrder?.OrderNumber?.ToString(
+                Call(_ui.TargetOrder?.FrontDomain, _ui.TargetOrder?.OrderNumber.ToString(
                     System.Globalization
                         .CultureInfo.InvariantCulture));
         };

@@ -24,7 +24,7 @@ namespace Garvora.Pos.App.Ui;
 ///     that stamp interactive controls with an <see cref="AutomationProperties.AutomationId" /> and an
 ///     accessible name. Every factory accepts an optional <c>testId</c>.
 /// </summary>
-public static class Ux
+public static partial class Ux
 {
     /// <summary>The minimum touch-target size.</summary>
     public const double Touch = 48;

@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Garvora.Pos.App.Ui;
+
+namespace Garvora.Pos.App.Screens;
+
+public sealed partial class OrderTakingView
+{
+    /// <summary>A caption line (the membership plan cards).</summary>
+    private static TextBlock Caption(string text) => Ux.Caption(text);
+
+    /// <summary>The question mark beside a queue row: a required one in the danger color, an optional one muted.</summary>
+    private static TextBlock Question(QuestionKind kind)
+    {
+        var mark = Ux.Text("?", "Garvora.Text.Caption", bold: kind == QuestionKind.Required, wrap: false);
+        mark.Res(TextBlock.ForegroundProperty, kind == QuestionKind.Required ? "Pos.DangerText" : "Pos.TextSecondary");
+        return mark;
+    }
+}
