@@ -1,4 +1,6 @@
+using System.IO;
 using Avalonia.Controls;
+using Garvora.Pos.Inventory.Movement;
 using Garvora.Pos.App.Ui;
 
 namespace Garvora.Pos.App.Screens;
@@ -15,4 +17,12 @@ public sealed partial class OrderTakingView
         mark.Res(TextBlock.ForegroundProperty, kind == QuestionKind.Required ? "Pos.DangerText" : "Pos.TextSecondary");
         return mark;
     }
+
+    private InventoryMovementJournal? _movements;
+
+    /// <summary>The till's stock-movement journal (labels printed on goods), sent to the owner's cloud data.</summary>
+    private InventoryMovementJournal Journal() => _movements ??= new InventoryMovementJournal(
+        Path.Combine(Session.DataRoot, "inventory-movements.json"), Session.Storage,
+        () => Session.Auth.Sessions.Brand.DataBucket, ct => Session.Auth.Sessions.CurrentOwnerIdAsync(ct),
+        () => (_ui.Location ?? Session.CurrentLocation)?.Id);
 }

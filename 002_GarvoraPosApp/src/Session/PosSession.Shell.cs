@@ -33,6 +33,7 @@ public sealed partial class PosSession
     /// <summary>Окно снова активно: досылка уже разбужена окном; обновить сводку доставки.</summary>
     public void OnWindowActivated()
     {
+        _activations++;
         WifiSignal.Refresh();
         _ = RefreshSyncHealthAsync();
     }

@@ -6,7 +6,7 @@ namespace Garvora.Orders.Hall;
 /// Товар меню. Цена варианта, добавки и модификатора — надбавка к <see cref="Price"/>:
 /// база 10 + вариант 2 + добавка 1.5 = 13.5 за единицу.
 /// </summary>
-public sealed record CdnMenuItem
+public sealed partial record CdnMenuItem
 {
     public string Id { get; init; } = "";
     public string CategoryId { get; init; } = "";
@@ -112,6 +112,9 @@ public sealed record CdnMenuItem
             Carbs = Opt("carbs"),
             CookingTime = o["cookingTime"] is null ? null : (int)CdnMenu.Num(o, "cookingTime"),
             MinAge = o["minAge"] is null ? null : (int)CdnMenu.Num(o, "minAge"),
+            LabelDimensions = o["labelDimensions"] is JsonObject ld
+                ? new LabelDimensions(CdnMenu.Num(ld, "widthMm"), CdnMenu.Num(ld, "heightMm"))
+                : null,
             Serial = o["serial"] is JsonObject sn
                 ? new CdnSerialTracking(CdnMenu.Str(sn, "kind") ?? "serial", CdnMenu.Flag(sn, "required"),
                     sn["warrantyMonths"] is null ? null : (int)CdnMenu.Num(sn, "warrantyMonths"))

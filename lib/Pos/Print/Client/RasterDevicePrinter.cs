@@ -22,6 +22,16 @@ public sealed class RasterDevicePrinter
         _printer = printer;
     }
 
+    /// <summary>Принтер этикеток кассы: мост из настроек печати сеанса, принтер — выбранный владельцем.</summary>
+    public RasterDevicePrinter(PosPrintSettings settings, Func<string?> printer, Func<string> bucket)
+        : this(settings.Link, printer)
+    {
+    }
+
+    /// <summary>Печатает копии задания по его шаблону, с новым ключом операции; ответ — сколько копий принял мост.</summary>
+    public Task<int> PrintAsync(LabelJob job, CancellationToken ct) =>
+        PrintAsync(job, job.Settings ?? new PosLabelSettings(), Guid.NewGuid().ToString("N"), ct);
+
     /// <summary>Печатает копии задания; ответ — сколько копий принял мост.</summary>
     public async Task<int> PrintAsync(LabelJob job, PosLabelSettings settings, string opId, CancellationToken ct)
     {

@@ -24,7 +24,11 @@ public sealed record LabelData(string Name, string? Price, string? Weight, strin
     Symbology CodeSymbology, string? CodeText);
 
 /// <summary>Этикетка строки чека и сколько её копий.</summary>
-public sealed record LabelJob(LabelProduct Product, TicketLine? Line, LabelData Data, int Copies);
+public sealed record LabelJob(LabelProduct Product, TicketLine? Line, LabelData Data, int Copies)
+{
+    /// <summary>Шаблон, по которому задание построено (размер этикетки при печати); null — шаблон по умолчанию.</summary>
+    public PosLabelSettings? Settings { get; init; }
+}
 
 /// <summary>Данные этикетки из товара и строки: цена, вес, штрихкод по шаблону.</summary>
 public static class PosLabelData

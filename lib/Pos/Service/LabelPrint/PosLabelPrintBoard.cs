@@ -35,7 +35,7 @@ public sealed record PriceTagCatalogFacts(LabelProduct Product);
 public sealed record PriceTagWords(string PerKg, string Per100g, string PerL);
 
 /// <summary>Контекст этикеток окна: знак валюты, язык, слова цены за единицу.</summary>
-public sealed record PosLabelContext(string? Symbol, string? Locale, PriceTagWords Words)
+public sealed partial record PosLabelContext(string? Symbol, string? Locale, PriceTagWords Words)
 {
     /// <summary>Ключ учёта напечатанного для строки: цена за единицу (у весовой — и вес). Новая цена — новый ключ,
     /// поэтому товар с изменившейся ценой снова «не напечатан».</summary>
@@ -109,7 +109,7 @@ public static partial class PosLabelPrintBoard
     public static IReadOnlyList<LabelJob> PlannedJobs(PosLabelSettings settings,
         IReadOnlyList<(TicketLine Line, PosLabelInput Input)> pricing, IReadOnlyDictionary<string, int> copies) =>
         pricing.Select(x => new LabelJob(x.Input.Product, x.Line, PosLabelData.Build(x.Input, settings, null),
-                CopyCount(copies, x.Input.Product.Id) * Math.Max(1, settings.Copies)))
+                CopyCount(copies, x.Input.Product.Id) * Math.Max(1, settings.Copies)) { Settings = settings })
             .Where(j => j.Copies > 0)
             .ToList();
 

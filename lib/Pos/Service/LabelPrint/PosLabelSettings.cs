@@ -40,7 +40,7 @@ public static class PosLabelPresets
 public sealed record PriceTagStyle(bool Promo, string PromoText, bool UnitPrice, string StoreName, bool CutLines);
 
 /// <summary>Шаблон этикеток точки: вид, вывод, размер, поля, штрихкод, масштаб шрифта, копии.</summary>
-public sealed record PosLabelSettings
+public sealed partial record PosLabelSettings
 {
     public LabelTemplate Template { get; init; } = LabelTemplate.Price;
     public LabelOutput Output { get; init; } = LabelOutput.Thermal;

@@ -12,7 +12,7 @@ namespace Garvora.Pos.Service.LabelPrint;
 /// что напечатано — в users/{owner}/locations/{loc}/labels.json ({"settings": …, "printed": {область: {ключ: цена}}}).
 /// Точки нет — общий файл users/{owner}/labels.json.
 /// </summary>
-public sealed class PosLabelStore
+public sealed partial class PosLabelStore
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
@@ -69,6 +69,7 @@ public sealed class PosLabelStore
     public async Task<PosLabelSettingsDoc> LoadAsync(CancellationToken ct)
     {
         var (_, root) = await ReadAsync(ct);
+        _templatesCache = root["templates"]?.ToJsonString();
         var printed = root["printed"]?.Deserialize<Dictionary<string, Dictionary<string, double>>>(Json) ?? [];
         return new PosLabelSettingsDoc(
             printed.ToDictionary(x => x.Key, x => (IReadOnlyDictionary<string, double>)x.Value, StringComparer.Ordinal),

@@ -29,7 +29,7 @@ public sealed class PosLabelCommandTexts
 }
 
 /// <summary>Слова окна печати этикеток.</summary>
-public sealed class PosLabelPrintTexts
+public sealed partial class PosLabelPrintTexts
 {
     public string PrintLabels { get; private init; } = "";
     public string PrintAction { get; private init; } = "";
@@ -84,6 +84,10 @@ public sealed class PosLabelPrintTexts
         Cancel = "Cancel",
         TextOk = "OK",
         Printing = "Printing…",
+        StepPrinted = "Printed {done} of {total}",
+        StepRetry = "The label printer did not answer; retrying at {time}",
+        StepQueued = "The label printer is not ready: {n} labels wait for a retry",
+        ExtrasShift = "Extras {sum} are added to the price on every label",
         Loading = "Loading…",
         Mm = "mm",
         LabelsCount = "labels",
@@ -133,6 +137,10 @@ public sealed class PosLabelPrintTexts
         Cancel = "Отмена",
         TextOk = "ОК",
         Printing = "Печать…",
+        StepPrinted = "Напечатано {done} из {total}",
+        StepRetry = "Принтер этикеток не ответил, повтор в {time}",
+        StepQueued = "Принтер этикеток не готов: {n} этикеток ждут повтора",
+        ExtrasShift = "Добавки {sum} прибавлены к цене каждой этикетки",
         Loading = "Загрузка…",
         Mm = "мм",
         LabelsCount = "этикеток",
@@ -282,7 +290,7 @@ public sealed class PosPriceTagTexts
 }
 
 /// <summary>Пояснения к цене на этикетке.</summary>
-public sealed class PosLabelPriceNoteTexts
+public sealed partial class PosLabelPriceNoteTexts
 {
     public string LabelsOverrideNote { get; private init; } = "";
     public string LabelsStaleNote { get; private init; } = "";
