@@ -79,6 +79,7 @@ public static class CloudServer
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
         OrdersAggregateRoutes.Map(app, buckets, accounts);
         TipDeclareRoutes.Map(app, accounts, rpc);
+        GuestRoutes.Map(app, buckets, accounts, rpc, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>

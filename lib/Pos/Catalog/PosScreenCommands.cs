@@ -1,4 +1,6 @@
 using Garvora.Pos.Controller;
+using Garvora.Pos.Money.Comp;
+using Garvora.Pos.OrderLifecycle;
 
 namespace Garvora.Pos.Catalog;
 
@@ -38,6 +40,10 @@ public static class PosScreenCommands
         .With("ticket.payable", ui.Total > 0)
         .With("service.table", mode == PosServiceMode.Table);
 
+    /// <summary>Команды зоны экрана по порядку раскладки с их состоянием; команды, которых на экране нет, пропускаются.</summary>
+    public static IReadOnlyList<PosCommandState> Zone(PosScreenView screen, string zone, PosCommandContext c) =>
+        [.. screen.Zone(zone).Where(IsSupported).Select(id => State(id, c)).OfType<PosCommandState>()];
+
     /// <summary>Состояние команды; null — команды на этом экране нет (выключена настройкой экрана).</summary>
     public static PosCommandState? State(string id, PosCommandContext c)
     {
@@ -46,6 +52,9 @@ public static class PosScreenCommands
         var busy = c.Is("ticket.submitting");
         if (Shift.Contains(id)) return new PosCommandState(id, c.ShiftOpen && !c.ShiftBusy);
         if (Always.Contains(id)) return new PosCommandState(id, true, id == "onlineOrdersOpen" ? c.HandoffCount : 0);
+        if (id is "compItem" or "staffMealOrder" && c.Is("comp.screen")) return new PosCommandState(id, PosCompCommands.WhyOff(id, c) is null);
+        if (id is "cancelOrder" or "reopen" or "completeNoPayment" or "riskHistory" && c.Is("life.screen"))
+            return new PosCommandState(id, PosLifecycleCommands.WhyOff(id, c) is null);
         if (!Own.Contains(id)) return new PosCommandState(id, true);
         return id switch
         {

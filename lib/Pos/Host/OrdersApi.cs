@@ -153,6 +153,7 @@ public partial class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
 
     internal static OrderSummary SummaryOf(JsonObject o) => new()
