@@ -5,14 +5,6 @@ using Garvora.Core.Support;
 
 namespace Garvora.Core.Net;
 
-/// <summary>Состояние соединения с лентой облака.</summary>
-public enum WsState
-{
-    Closed,
-    Connecting,
-    Open,
-}
-
 /// <summary>
 /// Соединение кассы с живой лентой облака (WebSocket, id-токен входа в параметре token): держится, пока клиент
 /// запущен, и поднимается заново после обрыва с паузой <c>retryDelay</c> (по умолчанию 1, 2, 4… до 30 с).

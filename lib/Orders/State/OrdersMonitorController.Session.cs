@@ -113,7 +113,7 @@ public sealed partial class OrdersMonitorController
         ReadAsync = (folder, ct) => ReadOwnerFileAsync(orders, folder, ct);
         if (liveFeed is not null)
         {
-            liveFeed.StateChanged += s => FeedStateChanged?.Invoke(s);
+            liveFeed.StateChanged += SetFeedState;
             liveFeed.Frame += OnFrame;
             if (feedEnabled()) liveFeed.Start();
         }
@@ -132,9 +132,6 @@ public sealed partial class OrdersMonitorController
 
     /// <summary>Файл владельца по имени (users/{владелец}/{имя}.json); null — файла нет или читать не из чего.</summary>
     public Func<string, CancellationToken, Task<string?>>? ReadAsync { get; }
-
-    /// <summary>Соединение живой ленты открылось или закрылось.</summary>
-    public event Action<WsState>? FeedStateChanged;
 
     private void OnFrame(JsonObject frame)
     {
