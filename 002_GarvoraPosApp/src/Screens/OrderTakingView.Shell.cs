@@ -1,6 +1,9 @@
 using System.IO;
 using Avalonia.Controls;
+using Garvora.Core.Models;
+using Garvora.Orders.Hall;
 using Garvora.Pos.Inventory.Movement;
+using Garvora.Pos.Service.LabelPrint;
 using Garvora.Pos.App.Ui;
 
 namespace Garvora.Pos.App.Screens;
@@ -25,4 +28,11 @@ public sealed partial class OrderTakingView
         Path.Combine(Session.DataRoot, "inventory-movements.json"), Session.Storage,
         () => Session.Auth.Sessions.Brand.DataBucket, ct => Session.Auth.Sessions.CurrentOwnerIdAsync(ct),
         () => (_ui.Location ?? Session.CurrentLocation)?.Id);
+
+    /// <summary>The location's menu products a label design can apply to (every item of its categories).</summary>
+    private static IReadOnlyList<LabelProduct> ResolveMembers(LocationInfo? location, IReadOnlyList<CdnCategory> categories) =>
+        location is null ? [] : categories.SelectMany(c => c.Items.Select(i => new LabelProduct(i.Id, i.Name, i.Price,
+                i.Unit ?? (i.SoldByWeight == true ? "kg" : "pcs"), i.SoldByWeight == true,
+                string.IsNullOrWhiteSpace(i.Barcode) ? null : i.Barcode.Trim(), i.PosCode, c.Name)))
+            .DistinctBy(p => p.Id).ToList();
 }

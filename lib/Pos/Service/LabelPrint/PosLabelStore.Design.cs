@@ -51,3 +51,15 @@ public sealed partial class PosLabelStore
         await _storage.PutBytesAsync(_bucket(), key, Encoding.UTF8.GetBytes(menu.ToJsonString()), ct);
     }
 }
+
+/// <summary>
+/// Что студия этикетки товара берёт у окна: товары точки, к которым подходит дизайн, связанные товары, шаблоны точки
+/// и их сохранение.
+/// </summary>
+public sealed class LabelDesignDeps(Func<IReadOnlyList<LabelProduct>> members, Func<IReadOnlyList<string>> related)
+{
+    public Func<IReadOnlyList<LabelProduct>> Members { get; } = members;
+    public Func<IReadOnlyList<string>> Related { get; } = related;
+    public Func<IReadOnlyList<LabelDesignTemplate>> Templates { get; init; } = () => [];
+    public Func<LabelDesignTemplate, Task> SaveTemplate { get; init; } = _ => Task.CompletedTask;
+}

@@ -10,6 +10,12 @@ public sealed partial class PosLabelPrintTexts
     public string StepQueued { get; private init; } = "";
     /// <summary>Добавки меняют цену этикеток: {sum}.</summary>
     public string ExtrasShift { get; private init; } = "";
+    public string DesignTitle { get; private init; } = "";
+    public string DesignTemplates { get; private init; } = "";
+    public string DesignSave { get; private init; } = "";
+    public string DesignAsTemplate { get; private init; } = "";
+    /// <summary>Категория товара: {name}.</summary>
+    public string DesignFrom { get; private init; } = "";
 }
 
 public sealed partial class PosLabelPriceNoteTexts
