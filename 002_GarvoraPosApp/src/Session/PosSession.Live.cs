@@ -28,3 +28,9 @@ public sealed partial class PosSession
         }
     }
 }
+
+public sealed partial class PosSession
+{
+    /// <summary>Список заказов аккаунта из облака (с сохранённой копией) и личные данные гостей заказов.</summary>
+    public Garvora.Auth.Orders.OrdersLiveList OrdersLive { get; }
+}

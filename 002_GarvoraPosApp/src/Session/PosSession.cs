@@ -106,6 +106,7 @@ public sealed partial class PosSession : IAsyncDisposable
             ct => ReadAggregateDirectAsync(ct),
             auth.Http,
             log);
+        OrdersLive = live;
         // Lan is read each time fetch runs, not when the repository is built. Lan is assigned
         // further down, so any fetch before then goes straight to the live list; afterwards the
         // LAN path wraps that same fetch.

@@ -79,6 +79,24 @@ public sealed class OrdersLiveList(
         return text;
     }
 
+    /// <summary>
+    /// Личные данные гостя заказа (поле customer: имя, телефон, адрес) прямо из облака, мимо сохранённого списка:
+    /// папка точки (orders/{точка}) и id заказа; заказа или гостя нет — null.
+    /// </summary>
+    public async Task<JsonObject?> FetchOrderPiiAsync(string folder, string orderId, CancellationToken ct)
+    {
+        var loc = folder.TrimEnd('/').Split('/')[^1];
+        using var request = new HttpRequestMessage(HttpMethod.Get,
+            await auth.ApiBaseAsync(ct) + "/orders?locationId=" + Uri.EscapeDataString(loc) + "&status=all");
+        if (await auth.IdTokenAsync(ct) is { } token)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        using var res = await http.SendAsync(request, ct);
+        res.EnsureSuccessStatusCode();
+        var order = (JsonNode.Parse(await res.Content.ReadAsStringAsync(ct)) as JsonArray ?? []).OfType<JsonObject>()
+            .FirstOrDefault(o => (string?)o["orderId"] == orderId);
+        return order?["customer"]?.DeepClone() as JsonObject;
+    }
+
     /// <summary>Последний сохранённый список с возрастом, без сети; null — его нет.</summary>
     public Task<(string Text, TimeSpan Age)?> PeekAggregateTextAgedAsync(CancellationToken ct) => Task.FromResult(store.Peek());
 }
