@@ -143,17 +143,24 @@ public sealed partial class OrdersMonitorController
         }
     }
 
+    private string? _namesFor;
+
+    /// <summary>Названия меню перечитываются, когда сменился набор точек.</summary>
     private async Task LoadMenuNamesAsync()
     {
-        if (_menuNames is null) return;
+        var ids = _orders.Locations.Select(l => l.Id).ToList();
+        var key = string.Join("|", ids);
+        if (_menuNames is null || key == _namesFor) return;
+        _namesFor = key;
         try
         {
-            var names = await _menuNames.LoadAsync(_orders.Locations.Select(l => l.Id), CancellationToken.None);
+            var names = await _menuNames.LoadAsync(ids, CancellationToken.None);
             Orders = Orders with { MenuNames = names };
             OrdersChanged?.Invoke(Orders);
         }
         catch (Exception e) when (e is HttpRequestException or IOException or InvalidOperationException or System.Text.Json.JsonException)
         {
+            _namesFor = null;
             _log?.Warn("orders", "названия меню для заказов", e);
         }
     }

@@ -135,9 +135,9 @@ public sealed partial class OrdersMonitorController : IAsyncDisposable
         DetailChanged?.Invoke(detail);
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         if (_started) _orders.Changed -= Publish;
-        return ValueTask.CompletedTask;
+        if (LiveFeed is { } feed) await feed.DisposeAsync();
     }
 }
