@@ -1,5 +1,6 @@
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Data;
+using Garvora.Pos.Money;
 
 namespace Garvora.Pos.App.Ui;
 
@@ -12,12 +13,22 @@ public sealed record PosWriteGate(bool Frozen)
     /// <summary>The gate as of the last lock or register change; open until <see cref="Attach"/> follows a shell.</summary>
     public static PosWriteGate Current { get; private set; } = new(false);
 
-    /// <summary>Follows the shell's PIN lock and the register's remote state.</summary>
+    private static Action? _detach;
+
+    /// <summary>Follows the shell's PIN lock and the register's remote state (a new shell replaces the previous one).</summary>
     public static void Attach(PosOperatorModel op, PosRegisterModel register)
     {
+        _detach?.Invoke();
         void Update() => Current = new PosWriteGate(op.IsLocked || register.Screen.Value.State != PosRegisterState.Active);
-        op.Pad.Changed += _ => Update();
-        register.Screen.Changed += _ => Update();
+        Action<PinPadUiState> onPad = _ => Update();
+        Action<PosRegisterScreen> onRegister = _ => Update();
+        op.Pad.Changed += onPad;
+        register.Screen.Changed += onRegister;
+        _detach = () =>
+        {
+            op.Pad.Changed -= onPad;
+            register.Screen.Changed -= onRegister;
+        };
         Update();
     }
 }
