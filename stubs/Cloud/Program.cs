@@ -78,6 +78,8 @@ public static class CloudServer
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
         WebSignInRoutes.Map(app, accounts);
+        OrdersAggregateRoutes.Map(app, buckets, accounts);
+        TipDeclareRoutes.Map(app, accounts, rpc);
         GuestRoutes.Map(app, buckets, accounts, rpc, feed);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
