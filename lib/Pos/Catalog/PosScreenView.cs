@@ -29,7 +29,7 @@ public sealed partial class PosScreenView
         _flags = flags;
     }
 
-    /// <summary>Вид устройства, для которого взята часть профиля; null — базовая часть.</summary>
+    /// <summary>Вид устройства кассы, для которой разложен экран; null — не известен (вид из файла, ещё не для кассы).</summary>
     public PosFormFactor? FormFactor { get; }
 
     /// <summary>Раскладка; null — у экрана её нет.</summary>

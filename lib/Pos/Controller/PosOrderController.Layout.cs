@@ -2,6 +2,16 @@ namespace Garvora.Pos.Controller;
 
 public sealed partial class PosOrderController
 {
+    /// <summary>Кем касса смотрит на вид точки: выбранный на ней профиль и id устройства; null — по маршрутизации.</summary>
+    public Func<(string? WorkspaceChoice, string? DeviceId)>? ViewDevice { get; set; }
+
+    /// <summary>Вид точки под эту кассу: профиль по выбору и устройству, часть под вид устройства.</summary>
+    private PosViewSettings ForThisDevice(PosViewSettings view)
+    {
+        var (choice, device) = ViewDevice?.Invoke() ?? (null, null);
+        return view.ForDevice(choice, device, _services.FormFactor);
+    }
+
     /// <summary>
     /// Сверяет меню с часами: когда меню устарело (сменился период меню), оно перечитывается, и товары вне
     /// нового периода отмечаются заново.

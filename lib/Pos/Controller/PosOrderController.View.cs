@@ -27,7 +27,7 @@ public sealed partial class PosOrderController
     /// <summary>Вид точки из только что записанного файла: без нового чтения из хранилища.</summary>
     public void ApplyView(string locationId, PosViewSettings view)
     {
-        _views[locationId] = view;
+        _views[locationId] = ForThisDevice(view);
         Set(t => t.Location?.Id == locationId ? t with { View = ViewFor(locationId)! } : t);
     }
 

@@ -37,12 +37,33 @@ public sealed partial record PosViewSettings
     /// <summary>Код счёта (для оплаты по нему) на пречеке.</summary>
     public bool PrecheckBillCode { get; init; }
 
+    /// <summary>Файл точки, из которого взят вид (для профиля и части под эту кассу); null — вид по умолчанию.</summary>
+    private JsonObject? File { get; init; }
+
+    /// <summary>
+    /// Вид для этой кассы: профиль — выбранный на кассе, иначе закреплённый за устройством, иначе по маршрутизации
+    /// точки; экран — часть профиля для вида устройства (без своей части — базовая).
+    /// </summary>
+    public PosViewSettings ForDevice(string? workspaceChoice, string? deviceId, PosFormFactor formFactor)
+    {
+        if (File is null) return this;
+        var workspace = PosActiveWorkspace.Of(File, workspaceChoice, deviceId);
+        var layout = workspace.Workspace?.Layout;
+        var part = layout?[PosFormFactors.Id(formFactor)] as JsonObject;
+        return this with
+        {
+            Workspace = workspace,
+            Screen = PosScreenView.Of(part ?? layout?["base"] as JsonObject, formFactor),
+        };
+    }
+
     /// <summary>Разбор блоков вида экрана из файла точки.</summary>
     private static PosViewSettings WithLayout(PosViewSettings view, JsonObject o)
     {
         var workspace = PosActiveWorkspace.Of(o, null, null);
         return view with
         {
+            File = o,
             Workspace = workspace,
             Screen = PosScreenView.Of(workspace.Workspace?.Layout?["base"] as JsonObject, null),
             TileLook = PosTileLook.Parse(o["tileLook"] as JsonObject),

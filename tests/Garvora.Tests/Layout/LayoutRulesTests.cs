@@ -37,6 +37,24 @@ public sealed class LayoutRulesTests
     }
 
     [Fact]
+    public void TheTillsChosenWorkspaceAndItsDevicePartMakeTheScreen()
+    {
+        var view = PosViewSettings.Parse("""
+            {"workspaces": {
+                "hall": {"layout": {"v": 1, "base": {"design": {"zones": {"menuPanel": ["search"]}}}}},
+                "bar": {"layout": {"v": 1, "base": {"design": {"zones": {"menuPanel": ["search"]}}},
+                                   "desktop": {"design": {"zones": {"menuPanel": ["clock"]}}}}}},
+             "workspaceRouting": {"defaultWorkspaceId": "hall"}}
+            """);
+
+        Assert.Equal("hall", view.Workspace.Workspace?.Id);
+        var bar = view.ForDevice("bar", null, PosFormFactor.Desktop);
+        Assert.Equal("bar", bar.Workspace.Workspace?.Id);
+        Assert.Equal(["clock"], bar.Screen.Zone("menuPanel"));
+        Assert.Equal(["search"], view.ForDevice("bar", null, PosFormFactor.Cash).Screen.Zone("menuPanel"));
+    }
+
+    [Fact]
     public void TicketGoesBesideOnAWideWindowUnderASheetOnAPhoneAndFallsBackWhenTheWantedSideDoesNotFit()
     {
         var env = PosWebLayoutEnv.Of(PosScreenSize.Of(null, 15.6, null), PosScreenProbe.Unknown, true, 0, 0);
