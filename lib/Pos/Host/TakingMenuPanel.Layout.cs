@@ -9,9 +9,9 @@ public static partial class TakingMenuPanel
     /// <summary>Ячейки панели, которые умеет экран.</summary>
     private static readonly HashSet<string> Cells = new(StringComparer.Ordinal) { "search", "clock" };
 
-    /// <summary>Ячейки панели над меню по порядку зоны "menuPanel" раскладки; без раскладки — пусто.</summary>
+    /// <summary>Ячейки панели над меню — поиск и часы в верхней зоне экрана ("saleTop") по её порядку; без раскладки — пусто.</summary>
     public static IReadOnlyList<string> Row(PosViewSettings view, PosScreenView screen) =>
-        screen.Zone("menuPanel").Where(Cells.Contains).Distinct(StringComparer.Ordinal).ToList();
+        screen.Zone("saleTop").Where(Cells.Contains).Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>Поиск стоит полем в панели над меню (и всегда открыт).</summary>
     public static bool SearchField(PosViewSettings view, PosScreenView screen) => Row(view, screen).Contains("search");

@@ -15,7 +15,7 @@ public sealed class LayoutRulesTests
     {
         var view = PosViewSettings.Parse("""
             {"workspaces": {"bar": {"name": "Bar", "layout": {"v": 1, "base": {"design": {
-                "zones": {"ticketDock": ["payCash", "payCard"], "menuPanel": ["search", "clock"], "ticketMore": ["tips"]},
+                "zones": {"ticketDock": ["payCash", "payCard"], "saleTop": ["search", "clock"], "ticketMore": ["tips"]},
                 "hidden": ["tips"]}}}}},
              "workspaceRouting": {"defaultWorkspaceId": "bar"},
              "tileLook": {"density": "compact", "nameLines": 9}}
@@ -41,17 +41,17 @@ public sealed class LayoutRulesTests
     {
         var view = PosViewSettings.Parse("""
             {"workspaces": {
-                "hall": {"layout": {"v": 1, "base": {"design": {"zones": {"menuPanel": ["search"]}}}}},
-                "bar": {"layout": {"v": 1, "base": {"design": {"zones": {"menuPanel": ["search"]}}},
-                                   "desktop": {"design": {"zones": {"menuPanel": ["clock"]}}}}}},
+                "hall": {"layout": {"v": 1, "base": {"design": {"zones": {"saleTop": ["search"]}}}}},
+                "bar": {"layout": {"v": 1, "base": {"design": {"zones": {"saleTop": ["search"]}}},
+                                   "desktop": {"design": {"zones": {"saleTop": ["clock"]}}}}}},
              "workspaceRouting": {"defaultWorkspaceId": "hall"}}
             """);
 
         Assert.Equal("hall", view.Workspace.Workspace?.Id);
         var bar = view.ForDevice("bar", null, PosFormFactor.Desktop);
         Assert.Equal("bar", bar.Workspace.Workspace?.Id);
-        Assert.Equal(["clock"], bar.Screen.Zone("menuPanel"));
-        Assert.Equal(["search"], view.ForDevice("bar", null, PosFormFactor.Cash).Screen.Zone("menuPanel"));
+        Assert.Equal(["clock"], bar.Screen.Zone("saleTop"));
+        Assert.Equal(["search"], view.ForDevice("bar", null, PosFormFactor.Cash).Screen.Zone("saleTop"));
     }
 
     [Fact]
