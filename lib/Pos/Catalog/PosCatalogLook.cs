@@ -12,15 +12,14 @@ public static class PosCatalogLook
         columns > 0 ? columns : Math.Max(1, (int)(width / (ListColumnMin * (scale > 0 ? scale : 1))));
 
     /// <summary>
-    /// Ширина плитки: при заданном числе столбцов — ширина поровну на них за вычетом зазора; иначе столбцов столько,
-    /// сколько плиток наименьшей ширины входит, и они растягиваются до ширины. До раскладки (ширины нет) —
-    /// наименьшая ширина.
+    /// Ширина плитки: при заданном числе столбцов — ширина поровну на них за вычетом зазора (не уже наименьшей); иначе —
+    /// наименьшая ширина плитки, а столбцов столько, сколько их входит (считает панель меню). До раскладки (ширины нет)
+    /// — наименьшая ширина.
     /// </summary>
     public static double TileWidthFor(double width, PosTileLook look, double scale)
     {
         var min = look.MinTileWidth(scale > 0 ? scale : 1);
-        if (width <= 0) return min;
-        var cols = look.Columns > 0 ? look.Columns : Math.Max(1, (int)((width + look.Gap) / (min + look.Gap)));
-        return Math.Max(1, Math.Floor(width / cols - look.Gap));
+        if (width <= 0 || look.Columns <= 0) return min;
+        return Math.Max(min, Math.Floor(width / look.Columns - look.Gap));
     }
 }

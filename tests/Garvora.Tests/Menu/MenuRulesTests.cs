@@ -67,14 +67,12 @@ public sealed class MenuRulesTests
     }
 
     [Fact]
-    public void TileWidthFillsTheRowAndFixedColumnsSplitIt()
+    public void FixedColumnsSplitTheWidthAndAutoColumnsKeepTheSmallestTile()
     {
         var look = PosTileLook.Default;
         var min = look.MinTileWidth(1);
-        var w = PosCatalogLook.TileWidthFor(1000, look, 1);
-        Assert.True(w >= min);
-        Assert.True((int)((1000 + look.Gap) / (w + look.Gap)) >= 1);
+        Assert.Equal(min, PosCatalogLook.TileWidthFor(1000, look, 1));
         Assert.Equal(Math.Floor(1000 / 4.0 - look.Gap), PosCatalogLook.TileWidthFor(1000, look with { Columns = 4 }, 1));
-        Assert.Equal(min, PosCatalogLook.TileWidthFor(0, look, 1));
+        Assert.Equal(min, PosCatalogLook.TileWidthFor(300, look with { Columns = 6 }, 1));
     }
 }
