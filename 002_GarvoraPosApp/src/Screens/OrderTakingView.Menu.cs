@@ -84,11 +84,9 @@ public sealed partial class OrderTakingView
         return VirtualMenuArea(area, navs, Layout == PosLayout.Tiles);
     }
 
-    /// <summary>The split-bill row's pre-check: the guest's own lines of the saved order, on the slip printer.</summary>
+    /// <summary>The split-bill row's pre-check: the guest's own lines of the saved order (PosGuestPay prints it).</summary>
     private Task PrintBillAsync(int guestNo) =>
-        _ui.TargetOrder is { } order
-            ? Garvora.Pos.App.Session.PosPaperDocs.GuestBillAsync(Session, order, GuestBill.Of(_ui.Lines, _ui.SentLines, guestNo), _ui.Currency)
-            : Task.CompletedTask;
+        _ui.TargetOrder is { } order ? _shell.Models.GuestPay.PrintPrecheckAsync(order, guestNo) : Task.CompletedTask;
 
     /// <summary>Photos of a new menu are fetched ahead once, so scrolling shows them without waiting.</summary>
     private void PrefetchPhotos()

@@ -29,24 +29,3 @@ public static partial class PosPaperDocs
     }
 }
 
-public static partial class PosPaperDocs
-{
-    /// <summary>Счёт одного гостя на чековом принтере: заказ, его позиции и сумма.</summary>
-    public static Task GuestBillAsync(PosSession s, Garvora.Core.Models.OrderSummary order, GuestBill bill, string currency)
-    {
-        var w = new Garvora.Pos.App.Screens.PosPrintDocsWords(s.Locale);
-        var label = bill.GuestNo.ToString(System.Globalization.CultureInfo.CurrentCulture);
-        var lines = new List<PrintLine>
-        {
-            PrintLine.Of(Strings.PosAppStrings.ServiceGuestBillBanner(label), "center", true),
-            PrintLine.Of($"{w.Order} #{order.OrderNumber}" + (string.IsNullOrWhiteSpace(order.QrCodeName) ? "" : $" · {w.Table} {order.QrCodeName}"), "center"),
-            PrintLine.Of(DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), "center"),
-            PrintLine.Rule,
-        };
-        foreach (var l in bill.Lines)
-            lines.Add(PrintLine.Cols(PosRepeatRound.Summary(l), Garvora.Pos.App.Ui.Ux.Price(l.LineTotal, currency)));
-        lines.Add(PrintLine.Rule);
-        lines.Add(PrintLine.Cols(w.Total, Garvora.Pos.App.Ui.Ux.Price(bill.Total, currency), true));
-        return PrintAsync(s, order.LocationId, new PrintDocument(null, lines));
-    }
-}
