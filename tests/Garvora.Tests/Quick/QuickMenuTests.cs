@@ -1,0 +1,90 @@
+using Garvora.Auth;
+using Garvora.CloudStub;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Data;
+using Garvora.Pos.Host;
+using Garvora.Pos.Service.QuickMenu;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Garvora.Tests.Quick;
+
+/// <summary>Quick tiles: a ticket line saved as a tile in the location file of the cloud stand-in, then tapped.</summary>
+public sealed class QuickMenuTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-quick-").FullName;
+    private WebApplication _cloud = null!;
+
+    public async Task InitializeAsync()
+    {
+        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _cloud.DisposeAsync();
+        TestDirs.Remove(_dir);
+    }
+
+    private static Func<IReadOnlyList<IReadOnlyList<string>>, IReadOnlyDictionary<string, PosQuickTile>, QuickMenuEdit> Place(PosQuickTile tile) =>
+        (tabs, tiles) =>
+        {
+            var p = PosQuickTileSave.Place(tabs, tiles, 0, tile, PosQuickTileSave.TabMax);
+            return p.Ok ? new QuickMenuEdit(p.Tabs, p.Tiles, null, p) : new QuickMenuEdit(tabs, null, p.Reason, p);
+        };
+
+    [Fact]
+    public async Task LineSavedAsTileIsWrittenOnceAndItsTapAddsTheSameLine()
+    {
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
+        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
+        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        var views = new PosViewSettingsRepository(auth.Storage, auth.Sessions);
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ViewSettings = new ViewSettingsRepositorySource(views),
+        }, new PosControllerOptions());
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.MenuLoad;
+        ctl.AddLine(ctl.MenuItem("it-latte")!, new Dictionary<string, string> { ["vg-size"] = "v-latte-l" }, [], 2, false, null, false, null,
+            new Dictionary<string, IReadOnlyList<string>> { ["mg-milk"] = ["m-oat"] });
+        var line = PosQuickTileSave.TargetLine(ctl.Taking.Value.Lines, null)!;
+        var tile = PosQuickTileSave.FromLine(line, "cat-coffee", "Латте", PosQuickTileSave.LabelTranslations("Латте", "ru", ["Латте"]), 2, DateTimeOffset.UtcNow)!;
+        Assert.Equal("", tile.Label);
+
+        var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
+        var path = PosViewSettingsRepository.LocationPath(await auth.Sessions.CurrentOwnerIdAsync(), "loc-1");
+        var key = (await auth.Storage.ListAsync(bucket, path)).Single().ETag.Trim('"');
+        var writer = new PosQuickMenuWriter(auth.Storage, () => bucket, null, null, null, null);
+        var saved = await writer.SaveAsync(key, "loc-1", Place(tile), default);
+        Assert.Equal(QuickMenuSaveKind.Written, saved.Kind);
+        // The key the till saw is spent: a second write over it would overwrite the first one.
+        Assert.Equal(QuickMenuSaveKind.Stale, (await writer.SaveAsync(key, "loc-1", Place(tile), default)).Kind);
+        // The same tile saved again over the new version updates it in place.
+        var again = await writer.SaveAsync(saved.Key!, "loc-1", Place(tile with { Quantity = 3 }), default);
+        Assert.True(again.Placed!.Replaced);
+
+        var view = await views.ReadAsync("loc-1", default);
+        var id = PosQuickTiles.IdOf(Assert.Single(view.QuickMenuTabs[0]))!;
+        Assert.Equal(3, view.QuickTiles[id].Quantity);
+        Assert.Equal("Латте · L 400 мл", PosQuickTiles.Title(view.QuickTiles[id], "Латте", ctl.QuickTileNames));
+
+        ctl.ApplyView("loc-1", view);
+        ctl.DiscardTicket();
+        await ctl.ViewLoad;
+        var tap = await ctl.ApplyQuickTileAsync(id, 2);
+        Assert.Equal(PosQuickTileAction.Added, tap!.Action);
+        var added = Assert.Single(ctl.Taking.Value.Lines);
+        Assert.Equal(6, added.Quantity);
+        Assert.Equal(220 + 60 + 60, added.ItemPrice);
+    }
+}
