@@ -148,6 +148,7 @@ public sealed class OrdersApi : IOrdersPosHost
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
         MenuDisplay = LocationMenuDisplay.Parse(o["menuDisplay"] as JsonObject),
+        DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
 
     internal static OrderSummary SummaryOf(JsonObject o) => new()
