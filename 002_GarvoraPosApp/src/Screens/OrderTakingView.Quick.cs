@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Garvora.Orders.Hall;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Catalog;
+using Garvora.Pos.Design.Look;
 using Garvora.Pos.Design.Model;
 using Garvora.Pos.Design.Texts;
 using Garvora.Pos.Service.QuickMenu;
@@ -78,10 +79,18 @@ public sealed partial class OrderTakingView
         PosCustomButtons.IsId(id) ? DesignNow?.Actions.GetValueOrDefault(id)?.Label : null;
 
     /// <summary>Почему своя кнопка недоступна: её цели (блюда, категории, плитки, ссылки) нет.</summary>
-    private string? VisitCountTag(string id) =>
-        PosCustomButtons.IsId(id) && DesignNow?.Actions.GetValueOrDefault(id) is { Enabled: false } action
-            ? new PosDesignModeNamesTexts(Session.Text).RefMissing(action.Kind.ToString())
-            : null;
+    private string? VisitCountTag(string id)
+    {
+        if (!PosCustomButtons.IsId(id) || DesignNow?.Actions.GetValueOrDefault(id) is not { Enabled: false } action) return null;
+        var names = new PosDesignModeNamesTexts(Session.Text);
+        return action.Kind switch
+        {
+            PosButtonActionKind.Dish => names.FlagRefMissingDish,
+            PosButtonActionKind.QuickSet => names.FlagRefMissingQuickSet,
+            PosButtonActionKind.CustomLink => names.FlagRefMissingLink,
+            _ => null,
+        };
+    }
 
     /// <summary>Подпись внутри поля ввода, слева.</summary>
     private static Control IconCaption(string text)

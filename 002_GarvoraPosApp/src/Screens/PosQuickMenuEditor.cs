@@ -24,7 +24,7 @@ namespace Garvora.Pos.App.Screens;
 public static class PosQuickMenuRun
 {
     /// <summary>
-    /// Делает шаг <paramref name="step"/> (он пишет меню через <paramref name="write"/>), пока в списке
+    /// Делает шаг <paramref name="step"/> (шаг сам пишет меню, <paramref name="write"/> ему не нужен), пока в списке
     /// <paramref name="status"/> видно «сохраняем…». Без прав администратора зала (<paramref name="hall"/>,
     /// <paramref name="why"/>) или при отказе (Error) шаг не делается. После записи экран принимает меню
     /// (<paramref name="adopt"/>), список строится заново (<paramref name="refresh"/>), сбой показывается над ним.

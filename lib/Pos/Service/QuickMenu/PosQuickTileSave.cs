@@ -122,7 +122,7 @@ public static class PosQuickTileSave
     }
 
     /// <summary>Тот же товар и тот же выбор (порядок добавок и опций не важен).</summary>
-    public static bool SameChoice(PosQuickTile a, PosQuickTile b) =>
+    private static bool SameChoice(PosQuickTile a, PosQuickTile b) =>
         a.ItemId == b.ItemId
         && a.Variants.Count == b.Variants.Count && a.Variants.All(v => b.Variants.GetValueOrDefault(v.Key) == v.Value)
         && a.Addons.Order().SequenceEqual(b.Addons.Order())
