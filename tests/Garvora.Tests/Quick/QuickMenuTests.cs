@@ -78,6 +78,9 @@ public sealed class QuickMenuTests : IAsyncLifetime
         Assert.Equal(3, view.QuickTiles[id].Quantity);
         Assert.Equal("Латте · L 400 мл", PosQuickTiles.Title(view.QuickTiles[id], "Латте", ctl.QuickTileNames));
 
+        // The tile's face price: L (+60) and oat milk (+60) over the base, no choice left open.
+        Assert.Equal((120.0, false), PosQuickTiles.Extras(ctl.MenuItem("it-latte")!, view.QuickTiles[id]));
+
         ctl.ApplyView("loc-1", view);
         ctl.DiscardTicket();
         await ctl.ViewLoad;
@@ -86,5 +89,19 @@ public sealed class QuickMenuTests : IAsyncLifetime
         var added = Assert.Single(ctl.Taking.Value.Lines);
         Assert.Equal(6, added.Quantity);
         Assert.Equal(220 + 60 + 60, added.ItemPrice);
+    }
+
+    [Fact]
+    public void TileIsRefusedOnAFullTabAndOverTheTileLimit()
+    {
+        var tile = new PosQuickTile { ItemId = "it-espresso" };
+        IReadOnlyList<IReadOnlyList<string>> full = [Enumerable.Range(0, PosQuickTileSave.TabMax).Select(i => "it-" + i).ToList()];
+        var none = new Dictionary<string, PosQuickTile>();
+        Assert.Equal(PosQuickTileSaveResult.Full, PosQuickTileSave.Place(full, none, 0, tile, PosQuickTileSave.TabMax).Reason);
+
+        var many = Enumerable.Range(0, PosQuickTiles.Size).ToDictionary(i => "t" + i, i => new PosQuickTile { Id = "t" + i, ItemId = "it-" + i });
+        var limit = PosQuickTileSave.Place([[]], many, 0, tile, PosQuickTileSave.TabMax);
+        Assert.False(limit.Ok);
+        Assert.Equal(PosQuickTileSaveResult.Limit, limit.Reason);
     }
 }
