@@ -61,6 +61,7 @@ internal static class OrderRoutes
                 if ((bool?)ticket["sendKitchen"] == true) order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
                 buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
             }
+            KitchenPrintRoutes.Saved(staff.Id, order, ticket["lines"] as JsonArray);
             feed.Publish(new JsonObject { ["type"] = "order", ["order"] = order.DeepClone() }.ToJsonString());
             return Results.Json(order);
         });

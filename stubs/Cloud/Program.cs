@@ -78,6 +78,7 @@ public static class CloudServer
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
         GuestRoutes.Map(app, buckets, accounts, rpc, feed);
+        KitchenPrintRoutes.Map(app, accounts, data, buckets);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
