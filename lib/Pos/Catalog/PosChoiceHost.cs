@@ -8,7 +8,7 @@ using Garvora.Pos.Taking;
 
 namespace Garvora.Pos.Catalog;
 
-/// <summary>Как показать группу выбора: вид ("segments", "split", "sheet", "pinned", "button") и запоминать ли выбор.</summary>
+/// <summary>Как показать группу выбора: вид ("segments", "split", "sheet", "pinned", "button"; "" — как экран сам) и запоминать ли выбор.</summary>
 public sealed record PosChoiceView(string Style, bool Remember);
 
 /// <summary>Экран, на котором плитки меню зависят от выбора (липкий вариант меняет цены).</summary>
@@ -105,8 +105,9 @@ public sealed class PosChoiceHost
     }
 
     /// <summary>
-    /// Вид группы выбора: стиль из оформления, если касса его умеет (<paramref name="claims"/>), иначе первый из
-    /// умеющих. Не влезающая в ряд кнопка с выбором становится листом, не влезающие закреплённые — кнопкой с выбором.
+    /// Вид группы выбора: стиль из оформления, если касса его умеет (<paramref name="claims"/>); иначе "" — экран
+    /// показывает выбор по-своему. Не влезающая в ряд кнопка с выбором становится листом, не влезающие закреплённые —
+    /// кнопкой с выбором.
     /// </summary>
     public static PosChoiceView View(PosWorkspace? workspace, PosFormFactor? formFactor, string id, string zoneRender,
         bool? fitsSplit, IReadOnlyDictionary<string, IReadOnlyCollection<string>> claims, bool? fitsPinned)
@@ -114,10 +115,11 @@ public sealed class PosChoiceHost
         var look = RawLook(workspace, formFactor, id);
         var can = claims.GetValueOrDefault(id) ?? [];
         var style = PosDesignJson.Str(look?["style"]);
-        if (style is null || !can.Contains(style)) style = can.FirstOrDefault() ?? "segments";
-        if (zoneRender != "row" && style is "split" or "pinned" && can.Contains("sheet")) style = "sheet";
-        if (style == "pinned" && fitsPinned == false) style = can.Contains("split") ? "split" : "sheet";
-        if (style == "split" && fitsSplit == false && can.Contains("sheet")) style = "sheet";
+        if (style is null || !can.Contains(style)) style = "";
+        string Or(string other) => can.Contains(other) ? other : "";
+        if (zoneRender != "row" && style is "split" or "pinned") style = Or("sheet");
+        if (style == "pinned" && fitsPinned == false) style = can.Contains("split") ? "split" : Or("sheet");
+        if (style == "split" && fitsSplit == false) style = Or("sheet");
         var remember = look?["remember"] is JsonValue v && v.TryGetValue(out bool on) && on;
         return new PosChoiceView(style, remember);
     }

@@ -24,8 +24,8 @@ public sealed class CommandRulesTests
     [Fact]
     public void ChoiceStyleFallsBackWhenTheTillCantShowItOrItDoesNotFit()
     {
-        Assert.Equal("segments", PosChoiceHost.View(null, null, "orderType", "row", null, Claims, null).Style);
-        Assert.Equal("segments", PosChoiceHost.View(Workspace("table", "split"), null, "table", "row", null, Claims, null).Style);
+        Assert.Equal("", PosChoiceHost.View(null, null, "orderType", "row", null, Claims, null).Style);
+        Assert.Equal("", PosChoiceHost.View(Workspace("table", "split"), null, "table", "row", null, Claims, null).Style);
         Assert.Equal("sheet", PosChoiceHost.View(Workspace("orderType", "split"), null, "orderType", "row", false, Claims, null).Style);
         Assert.Equal("split", PosChoiceHost.View(Workspace("orderType", "pinned"), null, "orderType", "row", true, Claims, false).Style);
     }
