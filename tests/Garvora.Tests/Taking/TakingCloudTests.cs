@@ -17,7 +17,7 @@ using Xunit;
 namespace Garvora.Tests.Taking;
 
 /// <summary>Coupons and the order-ready call against the cloud stand-in (its seed menu and coupons) on a free loopback port.</summary>
-public sealed class TakingCloudTests : IAsyncLifetime
+public sealed partial class TakingCloudTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("garvora-coupon-").FullName;
     private WebApplication _cloud = null!;
