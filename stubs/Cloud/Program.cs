@@ -77,6 +77,8 @@ public static class CloudServer
         CouponRoutes.Map(app, buckets, accounts, rpc, seedJson);
         ManagerAssistRoutes.Map(app, accounts, rpc, feed);
         BirthdayRoutes.Map(app, buckets, accounts, rpc, seedJson);
+        OrdersAggregateRoutes.Map(app, buckets, accounts);
+        TipDeclareRoutes.Map(app, accounts, rpc);
         GuestRoutes.Map(app, buckets, accounts, rpc, feed);
         KitchenPrintRoutes.Map(app, accounts, data, buckets);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
