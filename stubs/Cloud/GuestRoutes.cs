@@ -3,7 +3,10 @@
 // provider is called), and the location's call journal ({ApiBase}/callers/…): calls fed in by the phone line
 // (POST /callers/calls; a location has a journal when its "callerId" setting is true), the newest calls, who called
 // (from the location's stored orders with that phone), the caller's last delivery address, and the outcome and
-// missed-call reports the till writes back. No telephone network is reached.
+// missed-call reports the till writes back. No telephone network is reached. It also stands in for the address
+// service of GARVORA_GEO_URL (point it at {this}/geo/): GET /geo/ answers the owner's first location's country,
+// GET /geo/search?q= finds the address in the gazetteer garvora-data/geo/gazetteer.json (every word of the query
+// in a place's name) and answers [{lat, lon, display_name}] like a search service; no map service is called.
 using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
@@ -17,6 +20,26 @@ internal static class GuestRoutes
             if (accounts.Check(req) is null) return Results.Unauthorized();
             var providers = Location(buckets, accounts, locationId)?["paymentProviders"]?.DeepClone() as JsonArray ?? [];
             return Results.Json(new JsonObject { ["providers"] = providers });
+        });
+
+        app.MapGet("/geo/", () =>
+        {
+            var path = buckets.PathOf("garvora-data", $"users/{accounts.OwnerId}/locations.json");
+            var first = path is not null && File.Exists(path)
+                ? (JsonNode.Parse(File.ReadAllText(path))?["locations"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault()
+                : null;
+            return Results.Json(new JsonObject { ["country"] = (string?)first?["country"] });
+        });
+
+        app.MapGet("/geo/search", (string q) =>
+        {
+            var path = buckets.PathOf("garvora-data", "geo/gazetteer.json");
+            var places = path is not null && File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))?["places"] as JsonArray ?? [] : [];
+            var words = q.ToLowerInvariant().Split([' ', ',', '.'], StringSplitOptions.RemoveEmptyEntries);
+            var hit = words.Length == 0 ? null : places.OfType<JsonObject>()
+                .FirstOrDefault(p => words.All(w => ((string?)p["name"] ?? "").ToLowerInvariant().Contains(w)));
+            return Results.Json(hit is null ? new JsonArray()
+                : new JsonArray(new JsonObject { ["lat"] = hit["lat"]?.DeepClone(), ["lon"] = hit["lon"]?.DeepClone(), ["display_name"] = (string?)hit["name"] }));
         });
 
         app.MapPost("/api/callers/calls", async (HttpRequest req) =>
