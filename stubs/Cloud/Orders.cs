@@ -46,7 +46,7 @@ internal static class OrderRoutes
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };
                 }
-                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId" })
+                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery" })
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }
@@ -54,7 +54,7 @@ internal static class OrderRoutes
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
                 var subtotal = lines.Sum(l => (double?)l["lineTotal"] ?? 0);
                 order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
-                order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0), 2);
+                order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
                 order["waiterName"] = staff.Name;
                 order["waiterSub"] ??= staff.Id;

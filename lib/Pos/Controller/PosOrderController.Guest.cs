@@ -129,4 +129,7 @@ public sealed partial class PosOrderController
 
     /// <summary>Вкладка окна клиента по имени: "find" — поиск, "card" — карточка клиента чека.</summary>
     public void SetCustomerTab(string tab) => CustomerUi.Update(u => u with { Tab = tab == "card" ? "card" : "find" });
+
+    /// <summary>Чек сохранён облаком в заказ (до того, как экран начнёт новый чек или останется на этом).</summary>
+    public event Action<OrderSummary>? Saved;
 }

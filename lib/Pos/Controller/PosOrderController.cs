@@ -557,6 +557,7 @@ public sealed partial class PosOrderController
             Set(x => x with { Submitting = false });
             throw;
         }
+        Saved?.Invoke(saved);
         if (!keepOpen)
         {
             StartNewOrder(location: t.Location.Id);

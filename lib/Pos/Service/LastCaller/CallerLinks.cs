@@ -40,14 +40,22 @@ public sealed class CallerLinks
     private string? _boardLocation;
     private CallerAbsence? _absence;
 
-    private CallerLinks(PosOrderController ctl) =>
-        // Заказ, что сохранил связанный чек, становится заказом звонка.
+    private CallerLinks(PosOrderController ctl)
+    {
+        // Заказ, в который сохранился связанный чек (или который он дополняет), становится заказом звонка.
+        ctl.Saved += order => Adopt(order.OrderId, order.LocationId);
         ctl.Taking.Changed += t =>
         {
-            lock (_gate)
-                if (Current is { OrderId: null } link && t.TargetOrder is { } order && t.Location?.Id == link.LocationId)
-                    Current = link with { OrderId = order.OrderId };
+            if (t.TargetOrder is { } order && t.Location?.Id is { } loc) Adopt(order.OrderId, loc);
         };
+    }
+
+    private void Adopt(string orderId, string locationId)
+    {
+        lock (_gate)
+            if (Current is { OrderId: null } link && link.LocationId == locationId)
+                Current = link with { OrderId = orderId };
+    }
 
     public static CallerLinks Of(PosOrderController ctl) => All.GetValue(ctl, c => new CallerLinks(c));
 
