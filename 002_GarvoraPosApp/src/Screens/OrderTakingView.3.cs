@@ -66,7 +66,7 @@ public sealed partial class OrderTakingView : UserControl
                 row.Children.Add(Ux.Caption(i.Title));
                 var card = Ux.ListCard(i.Id == itemId);
                 card.Child = new StackPanel { Spacing = 8, Children = { row, Ux.Caption($"{i.TypeLabel} · {i.Price}") } };
-                ((Clickable)Ux.Id(card, $"pos-ad-screen-exclude-pick-{i.Id}")).Clicked(() => { itemId = i.Id; refresh(); });
+                Ux.Id(card, $"pos-ad-screen-exclude-pick-{i.Id}").Tapped += (_, _) => { itemId = i.Id; refresh(); };
                 results.Children.Add(card);
             }
             var durationPick = DurationPicker(t, duration, d => duration = d, "pos-ad-screen-exclude-duration");
