@@ -64,7 +64,7 @@ public sealed partial class PosOrderController
     /// новая строка без номера (<see cref="LineEditResult.RestLineId"/>).</summary>
     public Task<LineEditResult> ApplyLineSerialAsync(string lineId, string? serial, CancellationToken ct)
     {
-        if (!SerialCanEdit) return Task.FromResult(new LineEditResult(LineEditOutcome.SerialLocked, Texts.SerialLocked(Taking.Value.Locale)));
+        if (!SerialCanEdit) return Task.FromResult(new LineEditResult(LineEditOutcome.SerialLocked, Say.SerialLocked(Taking.Value.Locale)));
         if (Taking.Value.Lines.FirstOrDefault(l => l.LineId == lineId) is not { } line || SerialTrackingOf(line.ItemId) is not { } tracking)
             return Task.FromResult(new LineEditResult(LineEditOutcome.NotFound));
         if (serial is not null)
@@ -73,7 +73,7 @@ public sealed partial class PosOrderController
             if (!check.Ok) return Task.FromResult(new LineEditResult(LineEditOutcome.Failed, check.Reason));
             serial = check.Value!;
             if (SerialTakenInTicket(lineId, serial) is not null)
-                return Task.FromResult(new LineEditResult(LineEditOutcome.SerialConflict, Texts.SerialInTicket(Taking.Value.Locale)));
+                return Task.FromResult(new LineEditResult(LineEditOutcome.SerialConflict, Say.SerialInTicket(Taking.Value.Locale)));
         }
         string? rest = null;
         if (serial is not null && line.Quantity > 1 && !line.SoldByWeight)

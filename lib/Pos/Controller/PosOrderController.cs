@@ -53,7 +53,7 @@ public sealed partial class PosOrderController
         var id = location ?? _services.HomeLocationId();
         if (string.IsNullOrEmpty(id))
         {
-            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Texts.NoLocation(_options.Locale) };
+            lock (_gate) Taking.Value = new TakingUi { Locale = _options.Locale, Error = Say.NoLocation(_options.Locale) };
             return;
         }
         var info = _services.Orders.Locations.FirstOrDefault(l => l.Id == id) ?? new LocationInfo { Id = id };
@@ -143,7 +143,7 @@ public sealed partial class PosOrderController
         {
             _options.OnError?.Invoke(e, "строки заказа " + order.OrderId);
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId)
-                Set(t => t with { Loading = false, Error = Texts.SubmitFailed(t.Locale) });
+                Set(t => t with { Loading = false, Error = Say.SubmitFailed(t.Locale) });
         }
     }
 
@@ -461,10 +461,10 @@ public sealed partial class PosOrderController
             return Task.FromResult<string?>(null);
         }
         if (t.CheckDiscountBase <= 0)
-            return Task.FromResult<string?>(Texts.EmptyCheck(t.Locale));
+            return Task.FromResult<string?>(Say.EmptyCheck(t.Locale));
         if (rule.Value <= 0 || (rule.Type == PosCheckDiscount.Percent && rule.Value > 100)
             || (rule.Type == PosCheckDiscount.Amount && rule.Value > t.CheckDiscountBase))
-            return Task.FromResult<string?>(Texts.DiscountTooBig(t.Locale));
+            return Task.FromResult<string?>(Say.DiscountTooBig(t.Locale));
         Set(x => x with { ManualDiscount = rule });
         return Task.FromResult<string?>(null);
     }
@@ -545,7 +545,7 @@ public sealed partial class PosOrderController
         catch (Exception e) when (e is not OperationCanceledException)
         {
             _options.OnError?.Invoke(e, "отправка чека");
-            Set(x => x with { Submitting = false, Error = Texts.SubmitFailed(x.Locale) });
+            Set(x => x with { Submitting = false, Error = Say.SubmitFailed(x.Locale) });
             return null;
         }
         catch (OperationCanceledException)
@@ -575,7 +575,7 @@ public sealed partial class PosOrderController
         return saved;
     }
 
-    private static class Texts
+    private static class Say
     {
         private static bool En(string locale) => locale.StartsWith("en", StringComparison.OrdinalIgnoreCase);
         public static string NoLocation(string l) => En(l) ? "Choose a location to take orders." : "Выберите точку, чтобы принимать заказы.";

@@ -13,4 +13,12 @@ public sealed partial record Receipt
     public int? ExchangeDays { get; init; }
     /// <summary>Когда чек создан (ISO); null — не записано.</summary>
     public string? CreatedAt { get; init; }
+    /// <summary>Продажа прошла в бумажном режиме (чек ККТ не пробит, выдан бумажный): копия помечается.</summary>
+    public bool Paper { get; init; }
+}
+
+/// <summary>Копия чека оплаты: продажа в бумажном режиме печатается с этой пометкой.</summary>
+public static class PaidPaperExtras
+{
+    public static Receipt OnPaper(Receipt receipt, bool paper) => paper ? receipt with { Paper = true } : receipt;
 }
