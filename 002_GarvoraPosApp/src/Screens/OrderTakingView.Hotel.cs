@@ -31,6 +31,12 @@ public sealed partial class OrderTakingView
         var host = new Avalonia.Controls.ContentControl { IsTabStop = false, Focusable = false };
         var dialog = new Garvora.UI.Controls.GarvoraDialog { Title = t.Title, ShowSecondary = false };
         Avalonia.Controls.Button? checkButton = null;
+        var check = Garvora.Pos.App.Ui.Ux.Button(t.CheckButton, Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-check"), () => Check(), ButtonKind.Primary);
+        checkButton = check;
+        var methodPicker = new Avalonia.Controls.ContentControl { IsTabStop = false, Focusable = false };
+        void PaintMethod() => methodPicker.Content = Garvora.Pos.App.Ui.Ux.Segmented(Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-method"), t.Method,
+            [(t.MethodCash, method == "cash", () => { method = "cash"; PaintMethod(); }), (t.MethodCard, method == "card", () => { method = "card"; PaintMethod(); })]);
+        PaintMethod();
 
         // Чтение карты сканером читается как и набор вручную — никакого отдельного click.
         Action<Garvora.Scan.ScanEvent> readScan = scan =>
@@ -117,7 +123,7 @@ public sealed partial class OrderTakingView
                         {
                             number,
                             Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, 8, [check, remoteScanButton!]),
-                            Ui.Error(checkError),
+                            UiError(checkError),
                         },
                     });
                     return;
@@ -378,7 +384,7 @@ public sealed partial class OrderTakingView
                     Section(Maybe(receipt.OrderNumber is not null,
                         Lang(l => l.Days, l => l.Days.Replace("{days}", receipt.OrderNumber?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "", System.StringComparison.Ordinal))), days, Hint(l => l.DaysHint)),
                     Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, spacing: 8, [Field(t.PickOther), pick, remoteScanButton!]),
-                    Ui.Error(Maybe(pickError, t.LookupFailed)),
+                    UiError(Maybe(pickError, t.LookupFailed)),
                     Ux.Status(t.Loading, busy),
                 },
             };
@@ -778,7 +784,7 @@ public sealed partial class OrderTakingView
                 {
                     loading = false;
                     if (!IsDisposed)
-                        view?.Refresh();
+                        view?.Reload();
                 }), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -790,7 +796,7 @@ public sealed partial class OrderTakingView
                     if (IsDisposed)
                         return;
                     meals = Garvora.Pos.Hotel.MealPackage.Unpack(p.Result);
-                    view?.ReloadMeals();
+                    view?.Reload();
                 }), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
@@ -800,7 +806,7 @@ public sealed partial class OrderTakingView
             ? _ui.Lines
             : System.Array.Empty<Garvora.Orders.Taking.TicketLine>();
         view = new RoomChargeView(
-            new RoomChargeViewData(
+            new Garvora.Pos.Hotel.RoomChargeViewData(
                 t,
                 amount,
                 a => Ux.Price(a, currency),

@@ -286,7 +286,7 @@ public sealed partial class OrderTakingView : UserControl
     private IReadOnlyDictionary<string, double>? _upsellSeen;
     private CopurchaseClient? _copurchase;
     private string? _upsellTicket;
-    private (string Loc, IReadOnlyList<string> Ids, DateTime At, bool On)? _qrProviders;
+    private (string Loc, IReadOnlyList<string> Providers, DateTime At, bool Busy)? _qrProviders;
 
     internal string DesignLabel(string id) => CommandLabel(id);
 

@@ -12,7 +12,7 @@ namespace Garvora.Pos.App.Session;
 /// Бумага по заказу целиком (заказ, лист раздачи, лист доставки, онлайн-заказ) и листок Wi‑Fi: когда документ
 /// уместен и его печать на чековый принтер кассы. Итог печати — во всплывающей строке.
 /// </summary>
-public static class PosPaperDocs
+public static partial class PosPaperDocs
 {
     public static string Label(string kind) => kind switch
     {

@@ -24,7 +24,7 @@ namespace Garvora.Pos.App.Ui;
 ///     that stamp interactive controls with an <see cref="AutomationProperties.AutomationId" /> and an
 ///     accessible name. Every factory accepts an optional <c>testId</c>.
 /// </summary>
-public static class Ux
+public static partial class Ux
 {
     /// <summary>The minimum touch-target size.</summary>
     public const double Touch = 48;
@@ -684,14 +684,6 @@ public static class Ux
 
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
-
-    /// <summary>A label for a keyed value (a method, a reason code); the key is its automation id.</summary>
-    public static TextBlock Label(string key, string text)
-    {
-        var label = Label(text);
-        AutomationProperties.SetAutomationId(label, key);
-        return label;
-    }
 
     /// <summary>A masked field for a PIN or a password.</summary>
     public static TextBox Password(string label) => Input(null, label, isPassword: true);

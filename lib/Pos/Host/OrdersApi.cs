@@ -147,6 +147,7 @@ public sealed class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        Quantity = (double?)o["quantityStep"] ?? 1,
         DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
 

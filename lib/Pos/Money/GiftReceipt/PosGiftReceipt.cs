@@ -13,7 +13,14 @@ public enum GiftReceiptKind
 }
 
 /// <summary>Позиция продажи на подарочном чеке: номер позиции, название, опции, сколько.</summary>
-public sealed record GiftReceiptLine(int Idx, string Name, string? Options, double Qty);
+public sealed record GiftReceiptLine(int Idx, string Name, string? Options, double Qty)
+{
+    /// <summary>Номер позиции в чеке.</summary>
+    public int Line => Idx;
+}
+
+/// <summary>Позиция продажи в окне подарочного чека: сама позиция, сколько продано и сколько можно отметить (после возвратов).</summary>
+public sealed record PosGiftReceiptLine(GiftReceiptLine Source, double Count, double Cap);
 
 /// <summary>Слова подарочного чека.</summary>
 public sealed record PosGiftReceiptTexts
@@ -49,6 +56,9 @@ public sealed record PosGiftReceiptTexts
     /// <summary>Метка строки истории, найденной по коду подарочного чека, и подсказка под ней.</summary>
     public string FoundTag { get; init; } = "";
     public string FoundHint { get; init; } = "";
+    public string Keyboard { get; init; } = "";
+    /// <summary>«{days}».</summary>
+    public string Days { get; init; } = "";
 
     public static PosGiftReceiptTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
         ? new()
@@ -63,6 +73,7 @@ public sealed record PosGiftReceiptTexts
             DaysHint = "Leave empty for no date", DaysUntil = "Exchange until {date}", CodeLabel = "Code",
             CodeHint = "Scan or type the code to find the sale", QtyOf = "of {n}",
             FoundTag = "Found by gift receipt code", FoundHint = "Return or exchange the items from this sale",
+            Keyboard = "− and + set how many of each item go on the paper", Days = "Order {days}",
         }
         : new()
         {
@@ -76,6 +87,7 @@ public sealed record PosGiftReceiptTexts
             DaysHint = "Пусто — без даты", DaysUntil = "Обмен до {date}", CodeLabel = "Код",
             CodeHint = "По коду (скан или ввод) продажа находится в истории", QtyOf = "из {n}",
             FoundTag = "Найден по коду подарочного чека", FoundHint = "Верните или обменяйте позиции этой продажи",
+            Keyboard = "− и + — сколько каждой позиции попадёт на бумагу", Days = "Заказ {days}",
         };
 
     public static string Fill(string text, string name, string value) => text.Replace("{" + name + "}", value, StringComparison.Ordinal);
@@ -108,9 +120,9 @@ public static partial class PosGiftReceipt
     public static bool Matches(Receipt r, string? text) => Parse(text) is { } code && code.Number == r.Number && code.Code == Code(r);
 
     /// <summary>Позиции продажи с тем, что по ним осталось (после возвратов); ничего не осталось — позиции нет.</summary>
-    public static IReadOnlyList<GiftReceiptLine> Lines(Receipt r, IReadOnlyDictionary<int, double>? remaining) =>
-        r.Items.Select(i => new GiftReceiptLine(i.Idx, i.Name, i.Options, remaining is null ? i.Qty : remaining.GetValueOrDefault(i.Idx)))
-            .Where(l => l.Qty > 1e-9)
+    public static IReadOnlyList<PosGiftReceiptLine> Lines(Receipt r, IReadOnlyDictionary<int, double>? remaining) =>
+        r.Items.Select(i => new PosGiftReceiptLine(new GiftReceiptLine(i.Idx, i.Name, i.Options, i.Qty), i.Qty,
+                remaining is null ? i.Qty : remaining.GetValueOrDefault(i.Idx)))
             .ToList();
 
     /// <summary>Отмеченные позиции: своё количество (не больше, чем есть), без записи — вся позиция.</summary>

@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Garvora.Pos.App.Ui;
+using Garvora.Pos.Money.GiftReceipt;
+using Garvora.UI.Layout;
+
+namespace Garvora.Pos.App.Screens;
+
+/// <summary>
+/// Местные помощники окон .Hotel (пополнение карты, подарочный чек, начисление на номер): UI-поток, карточка, раздел,
+/// строка, подпись поля, необязательный текст, ошибка, выбор количества.
+/// </summary>
+public sealed partial class OrderTakingView
+{
+    private Avalonia.Threading.Dispatcher Dispatcher => Avalonia.Threading.Dispatcher.UIThread;
+
+    /// <summary>Экран закрыт (выгружен): поздний ответ его уже не трогает.</summary>
+    private bool IsDisposed => !IsLoaded;
+
+    /// <summary>Сканера с телефона у этой кассы нет: ряд обходится без кнопки.</summary>
+    private Control? remoteScanButton => null;
+
+    /// <summary>Сделать на UI-потоке; с него — сразу.</summary>
+    private static void Av(Action a)
+    {
+        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) a();
+        else Avalonia.Threading.Dispatcher.UIThread.Post(a);
+    }
+
+    /// <summary>Значение, посчитанное на UI-потоке.</summary>
+    private static T Av<T>(Func<T> f) =>
+        Avalonia.Threading.Dispatcher.UIThread.CheckAccess() ? f() : Avalonia.Threading.Dispatcher.UIThread.Invoke(f);
+
+    private static string? Maybe(bool on, string? text) => on ? text : null;
+
+    private static Control Text(string text) => Ux.Text(text, "Garvora.Text.Body");
+
+    private static Control Field(string label) => Ux.Label(label);
+
+    private static Control? UiError(string? text) =>
+        string.IsNullOrEmpty(text) ? null : Toned(Ux.Text(text, "Garvora.Text.Body"), "Pos.DangerText");
+
+    private Control Hint(Func<PosGiftReceiptTexts, string> pick) => Ux.Caption(pick(GrTexts));
+
+    private string Lang(Func<PosGiftReceiptTexts, string> key, Func<PosGiftReceiptTexts, string> text) =>
+        key(GrTexts).Length > 0 ? text(GrTexts) : "";
+
+    /// <summary>Карточка окна: строки — заголовок и подписи, элементы — как есть; пустое пропускается.</summary>
+    private static Control Card(params object?[] parts)
+    {
+        var stack = new GarvoraStack { Gap = 10 };
+        var first = true;
+        foreach (var p in parts)
+        {
+            if (p is string s) stack.Children.Add(first ? Ux.Text(s, "Garvora.Text.Title", bold: true) : Ux.Caption(s));
+            else if (p is Control c) stack.Children.Add(Detached(c));
+            if (p is not null) first = false;
+        }
+        return stack;
+    }
+
+    /// <summary>Раздел формы: подзаголовок (null — без него) и его элементы.</summary>
+    private static Control Section(string? title, params object?[] parts)
+    {
+        var stack = new GarvoraStack { Gap = 6 };
+        if (!string.IsNullOrEmpty(title)) stack.Children.Add(Ux.Text(title, "Garvora.Text.Body", bold: true));
+        foreach (var p in parts)
+        {
+            if (p is string s) stack.Children.Add(Ux.Caption(s));
+            else if (p is Control c) stack.Children.Add(Detached(c));
+        }
+        return stack;
+    }
+
+    private static Control Row(GarvoraStackOrientation orientation, double spacing, IEnumerable<Control?> children)
+    {
+        var stack = new GarvoraStack { Orientation = orientation, Gap = spacing };
+        foreach (var c in children)
+            if (c is not null) stack.Children.Add(Detached(c));
+        return stack;
+    }
+
+    /// <summary>Готово: заголовок и «ОК»; обработчик получает, чем закрыть окно (с его <see cref="GarvoraDialog.Result"/>).</summary>
+    private static Control Ok(string title, Action<Action> onOk)
+    {
+        Button ok = null!;
+        ok = Ux.Button("OK", Ux.Id("pos-dialog-ok"), () => onOk(() =>
+        {
+            for (var v = ok.Parent; v is not null; v = v.Parent)
+                if (v is Garvora.UI.Controls.GarvoraDialog d) { d.RequestClose(d.Result is { IsCompleted: true } r ? r.Result : true); return; }
+        }), ButtonKind.Primary);
+        return Ux.Column(8, Ux.Banner("✓ " + title, BannerTone.Success), ok);
+    }
+
+    /// <summary>Количество позиции: подпись, «−», сколько отмечено из скольких, «+».</summary>
+    private static Control QuantityPicker(string name, double qty, double cap, double step, IEnumerable<System.Windows.Input.ICommand?> parts)
+    {
+        var commands = parts.ToList();
+        string Q(double v) => v.ToString(step < 1 ? "0.###" : "0", System.Globalization.CultureInfo.CurrentCulture);
+        var row = new DockPanel { LastChildFill = true };
+        var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        right.Children.Add(new Button { Content = "−", Command = commands.ElementAtOrDefault(0), MinWidth = 44 });
+        right.Children.Add(Ux.Text($"{Q(qty)} / {Q(cap)}", "Garvora.Text.Body"));
+        right.Children.Add(new Button { Content = "+", Command = commands.ElementAtOrDefault(1), MinWidth = 44 });
+        DockPanel.SetDock(right, Dock.Right);
+        row.Children.Add(right);
+        row.Children.Add(Ux.Text(name, "Garvora.Text.Body"));
+        return row;
+    }
+
+    /// <summary>Элемент уже стоял в прошлой раскладке окна: его снимают оттуда, чтобы поставить в новую.</summary>
+    private static Control Detached(Control c)
+    {
+        switch (c.Parent)
+        {
+            case Panel p: p.Children.Remove(c); break;
+            case ContentControl cc when ReferenceEquals(cc.Content, c): cc.Content = null; break;
+            case Decorator d when ReferenceEquals(d.Child, c): d.Child = null; break;
+        }
+        return c;
+    }
+}
