@@ -1,6 +1,6 @@
 // Part of the bridge stand-in: the card terminal's holds (pre-authorisation) for a hotel bar tab. A hold is placed
 // with the till's operation id (the same id asked again answers the same hold, so an interrupted placement can be
-// resumed), declined by the same rules as a charge, and kept in preauth.json in the data dir until released.
+// resumed), declined by the same rules as a charge, and kept in preauth.json in the data dir until released or captured (captured for no more than it holds).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -42,6 +42,23 @@ public sealed partial class BridgeStandIn
             var opId = (string?)(await JsonNode.ParseAsync(request.Body))?["opId"];
             lock (_gate)
                 return opId is not null && Holds()[opId] is JsonObject known ? Results.Json(known) : Results.Json(new { found = false });
+        });
+        app.MapPost("/card/preauth/capture", async (HttpRequest request) =>
+        {
+            var body = await JsonNode.ParseAsync(request.Body) as JsonObject;
+            var opId = (string?)body?["opId"];
+            var amount = body?["amount"]?.GetValue<decimal>() ?? 0;
+            lock (_gate)
+            {
+                var holds = Holds();
+                if (opId is null || holds[opId] is not JsonObject hold) return Results.Json(new { captured = false, reason = "unknown hold" });
+                if ((string?)hold["status"] != "held") return Results.Json(new { captured = false, reason = "hold " + (string?)hold["status"] });
+                if (amount <= 0 || amount > ((decimal?)hold["amount"] ?? 0)) return Results.Json(new { captured = false, reason = "amount" });
+                hold["status"] = "captured";
+                hold["captured"] = amount;
+                SaveHolds(holds);
+                return Results.Json(new { captured = true, amount });
+            }
         });
         app.MapPost("/card/preauth/release", async (HttpRequest request) =>
         {

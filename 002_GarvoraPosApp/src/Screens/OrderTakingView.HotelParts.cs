@@ -124,3 +124,21 @@ public sealed partial class OrderTakingView
         return c;
     }
 }
+
+public sealed partial class OrderTakingView
+{
+    /// <summary>Чек расчёта по счёту для экрана гостя: оплаты способами, сдача, итог (строки «подпись\tсумма»).</summary>
+    private static IReadOnlyList<string> CustomerDeclineReceipt(Garvora.Pos.Hotel.FolioSettleReceipt pl, Garvora.Pos.Hotel.FolioSettleTexts t,
+        Garvora.Core.Models.LocationInfo loc, string currency)
+    {
+        var lines = new List<string> { loc.DisplayName + "\t" };
+        foreach (var p in pl.Payments)
+        {
+            var method = (string?)p["method"] == "card" ? t.PayCard : t.PayCash;
+            lines.Add(method + "\t" + Ux.Price((double?)p["amount"] ?? 0, currency));
+        }
+        if (pl.Plan.Change > 0) lines.Add(t.Change + "\t" + Ux.Price(pl.Plan.Change, currency));
+        lines.Add(t.Total + "\t" + Ux.Price(System.Math.Abs(pl.Plan.BalanceMinor / 100d), currency));
+        return lines;
+    }
+}

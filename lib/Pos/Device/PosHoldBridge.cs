@@ -32,6 +32,13 @@ public sealed class PosHoldBridge(Func<CancellationToken, Task<BridgeLink>> link
     public Task<JsonObject?> StatusAsync(string opId) =>
         CallAsync("POST", "/card/preauth/status", new JsonObject { ["opId"] = opId }, TimeSpan.FromSeconds(20));
 
+    /// <summary>Списывает с холда сумму (не больше холда); ответ: captured, amount, reason.</summary>
+    public Task<JsonObject?> CaptureAsync(string opId, long amountMinor, string? terminalId) =>
+        CallAsync("POST", "/card/preauth/capture", new JsonObject
+        {
+            ["opId"] = opId, ["amount"] = JsonValue.Create(amountMinor / 100m), ["terminal"] = terminalId,
+        }, TimeSpan.FromSeconds(90));
+
     public Task<JsonObject?> ReleaseAsync(string opId, string? terminalId) =>
         CallAsync("POST", "/card/preauth/release", new JsonObject { ["opId"] = opId, ["terminal"] = terminalId }, TimeSpan.FromSeconds(60));
 
