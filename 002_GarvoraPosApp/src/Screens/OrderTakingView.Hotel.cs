@@ -31,9 +31,10 @@ public sealed partial class OrderTakingView
         var host = new Avalonia.Controls.ContentControl { IsTabStop = false, Focusable = false };
         var dialog = new Garvora.UI.Controls.GarvoraDialog { Title = t.Title, ShowSecondary = false };
         Avalonia.Controls.Button? checkButton = null;
-        var check = Garvora.Pos.App.Ui.Ux.Button(t.CheckButton, Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-check"), () => Check(), ButtonKind.Primary);
-        checkButton = check;
         var methodPicker = new Avalonia.Controls.ContentControl { IsTabStop = false, Focusable = false };
+        Avalonia.Controls.Button check = null!;
+        check = Garvora.Pos.App.Ui.Ux.Button(t.CheckButton, Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-check"), () => Check(), ButtonKind.Primary);
+        checkButton = check;
         void PaintMethod() => methodPicker.Content = Garvora.Pos.App.Ui.Ux.Segmented(Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-method"), t.Method,
             [(t.MethodCash, method == "cash", () => { method = "cash"; PaintMethod(); }), (t.MethodCard, method == "card", () => { method = "card"; PaintMethod(); })]);
         PaintMethod();
@@ -87,7 +88,7 @@ public sealed partial class OrderTakingView
             host.Content = Card(t.Title, Section(t.CardSection, new Garvora.UI.Layout.GarvoraStack
             {
                 Gap = 8,
-                Children = { Garvora.Pos.Money.GiftCardLoad.PosGiftCardLoad.ModeCaption(t, checkedCard!.Value.Mode), number },
+                Children = { Garvora.Pos.App.Ui.Ux.Caption(Garvora.Pos.Money.GiftCardLoad.PosGiftCardLoad.ModeCaption(t, checkedCard!.Value.Mode)), number },
             }), Section(t.CheckButton, check, Field(t.AmountLabel),
                 Garvora.Pos.App.Ui.Ux.Amount(Session, loc.Id, amount, ref amountText, "loadGift",
                     forceKeys: forceKeys, sticky: sticky, frames: heldFrames),
