@@ -142,3 +142,45 @@ public sealed partial class OrderTakingView
         return lines;
     }
 }
+
+public sealed partial class OrderTakingView
+{
+    /// <summary>«Назад к заказу»: лист, которым он открыт (<see cref="PosShell.PostSheet"/>), закрывается, фокус — экрану заказа.</summary>
+    private Control BackButton()
+    {
+        Button back = null!;
+        back = Ux.Button("← " + Garvora.Pos.Service.Parcels.PosPaymentCommandsTexts.ForLocale(Session.Locale).Back, Ux.Id("pos-back-to-order"), () =>
+        {
+            _shell.Close(back);
+            Focus();
+        }, ButtonKind.Primary);
+        return back;
+    }
+
+    /// <summary>Полоса меню свернулась: открытый в ней выбор закрывается; <paramref name="render"/> — перерисовать, <paramref name="focus"/> — фокус экрану.</summary>
+    private void ToolbarClosed(bool render, bool focus)
+    {
+        Ux.TryCloseOpenFocusedPicker(this);
+        if (render) QueueRender();
+        if (focus) Focus();
+    }
+
+    /// <summary>Действие с чека: сбой не роняет окно — он в журнале и во всплывающей строке; итог — null.</summary>
+    private TicketActions OnTicketAction => new(this);
+
+    private sealed class TicketActions(OrderTakingView v)
+    {
+        public async Task<T?> Run<T>(Func<Task<T>> action, PosGiftReceiptTexts? t = null)
+        {
+            try { return await action(); }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                v.Session.Log.Warn("ticket-action", t?.Title ?? "действие с чека", e);
+                v.Session.ShowFlash(e.Message);
+                return default;
+            }
+        }
+
+        public async Task Run(Func<Task> action, PosGiftReceiptTexts? t = null) => await Run<bool>(async () => { await action(); return true; }, t);
+    }
+}

@@ -41,7 +41,7 @@ namespace Garvora.Pos.App.Screens;
 /// _layer, the flash message and the idle lock. Sheets, flashes and header changes all go through
 /// this class.
 /// </summary>
-public sealed class PosShell : UserControl
+public sealed partial class PosShell : UserControl
 {
     private readonly Grid _layer = new();
     private readonly List<Control> _under = new();

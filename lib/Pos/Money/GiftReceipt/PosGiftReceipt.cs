@@ -19,6 +19,9 @@ public sealed record GiftReceiptLine(int Idx, string Name, string? Options, doub
     public int Line => Idx;
 }
 
+/// <summary>Подарочный чек точки на этой кассе: язык бумаги (null — язык кассы) и дни обмена (null — без даты).</summary>
+public sealed record PosGiftReceiptPrefs(string? Locale, int? ExchangeDays);
+
 /// <summary>Позиция продажи в окне подарочного чека: сама позиция, сколько продано и сколько можно отметить (после возвратов).</summary>
 public sealed record PosGiftReceiptLine(GiftReceiptLine Source, double Count, double Cap);
 
@@ -130,6 +133,11 @@ public static partial class PosGiftReceipt
         lines.Select(l => l with { Qty = Math.Min(l.Qty, qty.TryGetValue(l.Idx, out var q) ? q : l.Qty) })
             .Where(l => l.Qty > 1e-9)
             .ToList();
+
+    /// <summary>Запомненные настройки подарочного чека; дни вне 1–3650 не берутся.</summary>
+    public static PosGiftReceiptPrefs PrefsOf(System.Text.Json.Nodes.JsonObject? saved) =>
+        new((string?)saved?["locale"] is { Length: > 0 } l ? l : null,
+            saved?["exchangeDays"] is { } d && DaysOf(d.ToString()) is { } days ? days : null);
 
     /// <summary>Дней на обмен из ввода: 1–3650; иначе null.</summary>
     public static int? DaysOf(string? text) =>

@@ -1,0 +1,34 @@
+using Garvora.CloudStub;
+using Garvora.Orders.Pay;
+using Garvora.Pos.Host;
+using Xunit;
+
+namespace Garvora.Tests.Checkout;
+
+public sealed partial class CheckoutTests
+{
+    [Fact]
+    public async Task ReceiptPrintedButPaymentNotRecordedWaitsAndIsRecordedWhenTheMoneyIsConfirmed()
+    {
+        var order = await OpenOrderAsync(500);
+        var url = _cloud.Urls.Single();
+        await _cloud.StopAsync();
+        await _host.ConfirmAsync(new PayChoice(0, "cash", null, null, 500));
+        var ff = Assert.IsType<Garvora.Pos.Money.FiscalFirst.FiscalFirstPending>(_host.State.Value.FiscalFirst);
+        Assert.Equal((order.OrderId, "cash", 500d), (ff.OrderId, ff.Method, ff.Amount));
+        Assert.Single(FiscalReceipts());
+        Assert.Single(_host.Journal.At("loc-1"));
+        Assert.Equal("card", CheckoutHost.FiscalFirstOtherTo(ff));
+
+        // Облако вернулось: подтверждение записывает оплату по уже пробитому чеку, второй чек не пробивается.
+        await _cloud.DisposeAsync();
+        _cloud = CloudServer.Build(["--port", new Uri(url).Port.ToString(), "--data", Path.Combine(_dir, "cloud")]);
+        await _cloud.StartAsync();
+        await _host.FiscalFirstReceivedAsync(null, null);
+        Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress);
+        Assert.Null(_host.State.Value.FiscalFirst);
+        Assert.Empty(_host.Journal.At(null));
+        Assert.Equal("paid", (string?)(await StoredAsync(order.OrderId))["status"]);
+        Assert.Single(FiscalReceipts());
+    }
+}
