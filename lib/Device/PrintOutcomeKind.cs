@@ -1,4 +1,4 @@
 namespace Garvora.Device;
 
 /// <summary>Итог печати документа: напечатан, поставлен в очередь (принтер занят/недоступен), не вышел.</summary>
-public enum PrintOutcomeKind { Ok, Queued, Failed }
+public enum PrintOutcomeKind { Failed, Ok, Queued }

@@ -22,6 +22,9 @@ public sealed record GiftReceiptLine(int Idx, string Name, string? Options, doub
 /// <summary>Подарочный чек точки на этой кассе: язык бумаги (null — язык кассы) и дни обмена (null — без даты).</summary>
 public sealed record PosGiftReceiptPrefs(string? Locale, int? ExchangeDays);
 
+/// <summary>Один подарочный чек на бумагу: продажа, её позиции без цен и код для обмена.</summary>
+public sealed record GiftReceiptSlip(Receipt Sale, IReadOnlyList<GiftReceiptLine> Lines, string Code);
+
 /// <summary>Позиция продажи в окне подарочного чека: сама позиция, сколько продано и сколько можно отметить (после возвратов).</summary>
 public sealed record PosGiftReceiptLine(GiftReceiptLine Source, double Count, double Cap);
 
@@ -138,6 +141,24 @@ public static partial class PosGiftReceipt
     public static PosGiftReceiptPrefs PrefsOf(System.Text.Json.Nodes.JsonObject? saved) =>
         new((string?)saved?["locale"] is { Length: > 0 } l ? l : null,
             saved?["exchangeDays"] is { } d && DaysOf(d.ToString()) is { } days ? days : null);
+
+    /// <summary>
+    /// Бумага подарочного чека: отмеченные позиции (своё количество, не больше оставшегося). Позиция, которой в чеке
+    /// больше нет (вернули, пока окно было открыто), в бумагу не идёт — о ней говорит <paramref name="missing"/>.
+    /// </summary>
+    public static IReadOnlyList<GiftReceiptSlip> Slips(Receipt r, IReadOnlyDictionary<int, double> remaining, IReadOnlyDictionary<int, double> qty,
+        Action<int> missing)
+    {
+        var lines = new List<GiftReceiptLine>();
+        foreach (var (line, q) in qty.ToList())
+        {
+            if (q <= 1e-9) continue;
+            var left = remaining.GetValueOrDefault(line);
+            if (left <= 1e-9 || r.Items.FirstOrDefault(i => i.Idx == line) is not { } item) { missing(line); continue; }
+            lines.Add(new GiftReceiptLine(item.Idx, item.Name, item.Options, Math.Min(q, left)));
+        }
+        return lines.Count == 0 ? [] : [new GiftReceiptSlip(r, lines.OrderBy(l => l.Idx).ToList(), Code(r) ?? "")];
+    }
 
     /// <summary>Дней на обмен из ввода: 1–3650; иначе null.</summary>
     public static int? DaysOf(string? text) =>
