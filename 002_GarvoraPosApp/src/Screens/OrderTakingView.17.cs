@@ -397,7 +397,7 @@ public sealed partial class OrderTakingView : UserControl
         // With no precheck in either zone, the panel shows no print row.
         if (entry is null) return null;
         return new PosCommandCompanion(
-            "precheck", "🖨 " + PosPrintRoutingTexts.For(Session.Locale).PrecheckTo,
+            "precheck", "🖨 " + Garvora.Orders.Bill.PosPrintRoutingTexts.For(Session.Locale).PrecheckTo,
             Ux.Id("bill-print-to"), entry.Enabled,
             () =>
             {
@@ -406,9 +406,9 @@ public sealed partial class OrderTakingView : UserControl
                 BillStep("«Счёт на принтер…»: касание" +
                     (save ? " — сначала сохраняю счёт" : ""));
                 if (save) Observe(SaveBillThenAsync(
-                    () => Observe(PrintTableBillAsync(silent: true), "bill-print-to")),
+                    () => Observe(PrintTableBillAsync(pick: true), "bill-print-to")),
                     "bill-autosave");
-                else { CloseTicketSheet(); Observe(PrintTableBillAsync(silent: true), "bill-print-to"); }
+                else { CloseTicketSheet(); Observe(PrintTableBillAsync(pick: true), "bill-print-to"); }
             },
             CommandWhy(entry));
     }

@@ -106,6 +106,7 @@ public sealed partial class PosSession : IAsyncDisposable
             ct => ReadAggregateDirectAsync(ct),
             auth.Http,
             log);
+        OrdersLive = live;
         // Lan is read each time fetch runs, not when the repository is built. Lan is assigned
         // further down, so any fetch before then goes straight to the live list; afterwards the
         // LAN path wraps that same fetch.
@@ -205,8 +206,11 @@ public sealed partial class PosSession : IAsyncDisposable
                 VoidPolicyOf = TakingSettings.PolicyOf,
                 StationId = DeviceId,
                 HomeLocationId = () => CurrentLocation?.Id ?? Prefs.ShiftLocationId,
+                Tables = (loc, ct) => Tables.FetchTableCodesAsync(loc, ct),
             },
             new PosControllerOptions { Locale = Locale, Text = Text, OnError = (e, m) => log.Warn("pos", m, e) });
+        Controller.Moves = Monitor.Moves;
+        Controller.OrderFiles = Actions;
 
         // A new order list can change CurrentLocation, so listeners are told and the LAN is
         // rebound.
