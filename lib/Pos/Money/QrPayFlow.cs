@@ -11,6 +11,9 @@ public enum QrPayPhase { Waiting, Partial, Covered }
 /// </summary>
 public sealed record QrPayState(QrPayPhase Phase, long DueMinor, long OnlineSinceOpenMinor, bool ClosedElsewhere);
 
+/// <summary>Состояние онлайн-провайдера оплаты точки: провайдер, подключён ли, какие способы даёт.</summary>
+public sealed record OnlinePayStatus(string Provider, bool Active, IReadOnlyList<string> Methods);
+
 /// <summary>Правила QR-оплаты счёта: когда её можно предложить и как читать оплаты заказа.</summary>
 public static partial class QrPayFlow
 {
@@ -21,7 +24,7 @@ public static partial class QrPayFlow
     public static bool UnsentNew(TakingUi ui) => ui.NewCount > 0;
 
     /// <summary>Провайдеры, через которые точка принимает онлайн-оплату; выключена у точки — ни одного.</summary>
-    public static IReadOnlyList<string> Providers(bool enabled, IReadOnlyList<PaymentProviderStatus>? statuses) =>
+    public static IReadOnlyList<string> Providers(bool enabled, IReadOnlyList<OnlinePayStatus>? statuses) =>
         !enabled || statuses is null ? [] : statuses.Where(s => s.Active).Select(s => s.Provider).Distinct(StringComparer.Ordinal).ToList();
 
     /// <summary>
