@@ -685,14 +685,6 @@ public static partial class Ux
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
 
-    /// <summary>A label for a keyed value (a method, a reason code); the key is its automation id.</summary>
-    public static TextBlock Label(string key, string text)
-    {
-        var label = Label(text);
-        AutomationProperties.SetAutomationId(label, key);
-        return label;
-    }
-
     /// <summary>A masked field for a PIN or a password.</summary>
     public static TextBox Password(string label) => Input(null, label, isPassword: true);
 

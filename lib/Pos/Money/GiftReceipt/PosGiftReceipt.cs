@@ -13,7 +13,20 @@ public enum GiftReceiptKind
 }
 
 /// <summary>Позиция продажи на подарочном чеке: номер позиции, название, опции, сколько.</summary>
-public sealed record GiftReceiptLine(int Idx, string Name, string? Options, double Qty);
+public sealed record GiftReceiptLine(int Idx, string Name, string? Options, double Qty)
+{
+    /// <summary>Номер позиции в чеке.</summary>
+    public int Line => Idx;
+}
+
+/// <summary>Подарочный чек точки на этой кассе: язык бумаги (null — язык кассы) и дни обмена (null — без даты).</summary>
+public sealed record PosGiftReceiptPrefs(string? Locale, int? ExchangeDays);
+
+/// <summary>Один подарочный чек на бумагу: продажа, её позиции без цен и код для обмена.</summary>
+public sealed record GiftReceiptSlip(Receipt Sale, IReadOnlyList<GiftReceiptLine> Lines, string Code);
+
+/// <summary>Позиция продажи в окне подарочного чека: сама позиция, сколько продано и сколько можно отметить (после возвратов).</summary>
+public sealed record PosGiftReceiptLine(GiftReceiptLine Source, double Count, double Cap);
 
 /// <summary>Слова подарочного чека.</summary>
 public sealed record PosGiftReceiptTexts
@@ -49,6 +62,9 @@ public sealed record PosGiftReceiptTexts
     /// <summary>Метка строки истории, найденной по коду подарочного чека, и подсказка под ней.</summary>
     public string FoundTag { get; init; } = "";
     public string FoundHint { get; init; } = "";
+    public string Keyboard { get; init; } = "";
+    /// <summary>«{days}».</summary>
+    public string Days { get; init; } = "";
 
     public static PosGiftReceiptTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
         ? new()
@@ -63,6 +79,7 @@ public sealed record PosGiftReceiptTexts
             DaysHint = "Leave empty for no date", DaysUntil = "Exchange until {date}", CodeLabel = "Code",
             CodeHint = "Scan or type the code to find the sale", QtyOf = "of {n}",
             FoundTag = "Found by gift receipt code", FoundHint = "Return or exchange the items from this sale",
+            Keyboard = "− and + set how many of each item go on the paper", Days = "Order {days}",
         }
         : new()
         {
@@ -76,6 +93,7 @@ public sealed record PosGiftReceiptTexts
             DaysHint = "Пусто — без даты", DaysUntil = "Обмен до {date}", CodeLabel = "Код",
             CodeHint = "По коду (скан или ввод) продажа находится в истории", QtyOf = "из {n}",
             FoundTag = "Найден по коду подарочного чека", FoundHint = "Верните или обменяйте позиции этой продажи",
+            Keyboard = "− и + — сколько каждой позиции попадёт на бумагу", Days = "Заказ {days}",
         };
 
     public static string Fill(string text, string name, string value) => text.Replace("{" + name + "}", value, StringComparison.Ordinal);
@@ -108,9 +126,9 @@ public static partial class PosGiftReceipt
     public static bool Matches(Receipt r, string? text) => Parse(text) is { } code && code.Number == r.Number && code.Code == Code(r);
 
     /// <summary>Позиции продажи с тем, что по ним осталось (после возвратов); ничего не осталось — позиции нет.</summary>
-    public static IReadOnlyList<GiftReceiptLine> Lines(Receipt r, IReadOnlyDictionary<int, double>? remaining) =>
-        r.Items.Select(i => new GiftReceiptLine(i.Idx, i.Name, i.Options, remaining is null ? i.Qty : remaining.GetValueOrDefault(i.Idx)))
-            .Where(l => l.Qty > 1e-9)
+    public static IReadOnlyList<PosGiftReceiptLine> Lines(Receipt r, IReadOnlyDictionary<int, double>? remaining) =>
+        r.Items.Select(i => new PosGiftReceiptLine(new GiftReceiptLine(i.Idx, i.Name, i.Options, i.Qty), i.Qty,
+                remaining is null ? i.Qty : remaining.GetValueOrDefault(i.Idx)))
             .ToList();
 
     /// <summary>Отмеченные позиции: своё количество (не больше, чем есть), без записи — вся позиция.</summary>
@@ -118,6 +136,29 @@ public static partial class PosGiftReceipt
         lines.Select(l => l with { Qty = Math.Min(l.Qty, qty.TryGetValue(l.Idx, out var q) ? q : l.Qty) })
             .Where(l => l.Qty > 1e-9)
             .ToList();
+
+    /// <summary>Запомненные настройки подарочного чека; дни вне 1–3650 не берутся.</summary>
+    public static PosGiftReceiptPrefs PrefsOf(System.Text.Json.Nodes.JsonObject? saved) =>
+        new((string?)saved?["locale"] is { Length: > 0 } l ? l : null,
+            saved?["exchangeDays"] is { } d && DaysOf(d.ToString()) is { } days ? days : null);
+
+    /// <summary>
+    /// Бумага подарочного чека: отмеченные позиции (своё количество, не больше оставшегося). Позиция, которой в чеке
+    /// больше нет (вернули, пока окно было открыто), в бумагу не идёт — о ней говорит <paramref name="missing"/>.
+    /// </summary>
+    public static IReadOnlyList<GiftReceiptSlip> Slips(Receipt r, IReadOnlyDictionary<int, double> remaining, IReadOnlyDictionary<int, double> qty,
+        Action<int> missing)
+    {
+        var lines = new List<GiftReceiptLine>();
+        foreach (var (line, q) in qty.ToList())
+        {
+            if (q <= 1e-9) continue;
+            var left = remaining.GetValueOrDefault(line);
+            if (left <= 1e-9 || r.Items.FirstOrDefault(i => i.Idx == line) is not { } item) { missing(line); continue; }
+            lines.Add(new GiftReceiptLine(item.Idx, item.Name, item.Options, Math.Min(q, left)));
+        }
+        return lines.Count == 0 ? [] : [new GiftReceiptSlip(r, lines.OrderBy(l => l.Idx).ToList(), Code(r) ?? "")];
+    }
 
     /// <summary>Дней на обмен из ввода: 1–3650; иначе null.</summary>
     public static int? DaysOf(string? text) =>
