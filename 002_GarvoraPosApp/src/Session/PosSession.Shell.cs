@@ -81,6 +81,7 @@ public sealed partial class PosSession
     {
         Prefs.SetWorkspaceChoice(workspaceId);
         Log.Info("session", $"экран кассы {workspaceId ?? "по маршрутизации"} на точке {locationId}");
+        Controller.ReapplyViewSettings(locationId);
         LocationsChanged?.Invoke();
     }
 

@@ -33,6 +33,9 @@ public sealed record PosActiveWorkspace(PosWorkspace? Workspace, IReadOnlyList<P
 
     private IReadOnlySet<string> Locked { get; init; } = new HashSet<string>(StringComparer.Ordinal);
 
+    /// Файл точки, из которого выбран профиль (маршрутизация нужна для выбора под другое устройство).
+    private JsonObject? File { get; init; }
+
     /// Профили переключателя по порядку файла.
     public IReadOnlyList<PosWorkspace> Switchable => Workspaces.Where(w => !Locked.Contains(w.Id)).ToList();
 
@@ -61,6 +64,9 @@ public sealed record PosActiveWorkspace(PosWorkspace? Workspace, IReadOnlyList<P
             ?? all[0];
         var locked = map.Where(kv => kv.Value?["switchable"] is JsonValue v && v.TryGetValue(out bool on) && !on)
             .Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
-        return new PosActiveWorkspace(shown, all) { Locked = locked };
+        return new PosActiveWorkspace(shown, all) { Locked = locked, File = file };
     }
+
+    /// Профиль того же файла для выбора на кассе и устройства.
+    public PosActiveWorkspace For(string? choice, string? deviceId) => File is null ? this : Of(File, choice, deviceId);
 }

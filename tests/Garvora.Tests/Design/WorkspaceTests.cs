@@ -36,4 +36,19 @@ public class WorkspaceTests
         Assert.False(shown.CanSwitch);
         Assert.Null(old["workspaces"]);
     }
+
+    [Fact]
+    public void DeviceSeesItsRoutedWorkspaceAndItsFormFactorPart()
+    {
+        var view = Garvora.Pos.Controller.PosViewSettings.Parse("""
+            {"workspaces":{
+               "hall":{"layout":{"v":1,"base":{"design":{"zones":{"menuBar":["a","b"]}}}}},
+               "device-d1":{"layout":{"v":1,"base":{"design":{"zones":{"menuBar":["a"]}}},"cash":{"design":{"zones":{"menuBar":["b","a"]}}}}}},
+             "workspaceRouting":{"defaultWorkspaceId":"hall","byDevice":{"d1":"device-d1"}}}
+            """);
+        Assert.Equal(["a", "b"], view.Screen.Zone("menuBar"));
+        Assert.Equal(["b", "a"], view.ForDevice(null, "d1", PosFormFactor.Cash).Screen.Zone("menuBar"));
+        Assert.Equal(["a"], view.ForDevice(null, "d1", PosFormFactor.Desktop).Screen.Zone("menuBar"));
+        Assert.Equal(["a", "b"], view.ForDevice("hall", "d1", PosFormFactor.Cash).Screen.Zone("menuBar"));
+    }
 }
