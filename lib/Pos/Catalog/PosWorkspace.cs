@@ -36,6 +36,10 @@ public sealed record PosActiveWorkspace(PosWorkspace? Workspace, IReadOnlyList<P
     /// Файл точки, из которого выбран профиль (маршрутизация нужна для выбора под другое устройство).
     private JsonObject? File { get; init; }
 
+    /// Выбор на кассе и устройство, по которым выбран профиль.
+    public string? Choice { get; private init; }
+    public string? DeviceId { get; private init; }
+
     /// Профили переключателя по порядку файла.
     public IReadOnlyList<PosWorkspace> Switchable => Workspaces.Where(w => !Locked.Contains(w.Id)).ToList();
 
@@ -64,7 +68,7 @@ public sealed record PosActiveWorkspace(PosWorkspace? Workspace, IReadOnlyList<P
             ?? all[0];
         var locked = map.Where(kv => kv.Value?["switchable"] is JsonValue v && v.TryGetValue(out bool on) && !on)
             .Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
-        return new PosActiveWorkspace(shown, all) { Locked = locked, File = file };
+        return new PosActiveWorkspace(shown, all) { Locked = locked, File = file, Choice = choice, DeviceId = deviceId };
     }
 
     /// Профиль того же файла для выбора на кассе и устройства.

@@ -17,6 +17,10 @@ public sealed partial record PosViewSettings
         var part = (ff is null ? null : ws.Layout?[ff] as JsonObject) ?? ws.Layout?["base"] as JsonObject;
         return this with { Workspace = active, Screen = PosScreenView.Of(part, formFactor) };
     }
+
+    /// Вид, разложенный так же, как показанный <paramref name="shown"/> (тот же выбор, устройство и вид устройства).
+    public PosViewSettings ForDeviceLike(PosViewSettings shown) =>
+        ForDevice(shown.Workspace.Choice, shown.Workspace.DeviceId, shown.Screen.FormFactor);
 }
 
 /// <summary>Вид точки для этой кассы: вид из источника, разложенный по выбору кассы, устройству и его виду.</summary>

@@ -146,7 +146,7 @@ public sealed class DesignOutbox
         try { o = JsonNode.Parse(file) as JsonObject; }
         catch (JsonException) { return raw; }
         if (o is null || Compose(o, p.Draft, contextOf(p.Draft), p.Actor, null, null).Kind is not null) return raw;
-        return Garvora.Pos.Controller.PosViewSettings.Parse(o.ToJsonString());
+        return Garvora.Pos.Controller.PosViewSettings.Parse(o.ToJsonString()).ForDeviceLike(raw);
     }
 
     private PosDesignWrite Hold(string owner, PosDesignPending p, PosDesignSaveKind kind, string tag)
