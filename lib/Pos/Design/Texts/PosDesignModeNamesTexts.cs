@@ -23,6 +23,11 @@ public sealed class PosDesignModeNamesTexts
     public string? Density(string value) => Get("design.density." + value);
     public string? RefMissing(string problem) => Get("design.refMissing." + problem);
 
+    /// Своя кнопка ведёт на то, чего больше нет: блюдо, плитку быстрого меню, ссылку.
+    public string FlagRefMissingDish => _text["DesignModeFlagRefMissingDish"];
+    public string FlagRefMissingQuickSet => _text["DesignModeFlagRefMissingQuickSet"];
+    public string FlagRefMissingLink => _text["DesignModeFlagRefMissingLink"];
+
     /// Причина отказа; {zone} и {name} в тексте заменяются зоной и элементом.
     public string? Refuse(string code, string? zone = null, string? name = null) =>
         Get("design.refuse." + code)?.Replace("{zone}", zone ?? "").Replace("{name}", name ?? "");
