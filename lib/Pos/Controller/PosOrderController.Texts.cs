@@ -1,17 +1,15 @@
 namespace Garvora.Pos.Controller;
 
-public sealed partial class PosOrderController
+/// <summary>Тексты итогов ККТ, которые экраны сверяют с сообщениями оплаты (русский; английский для "en").</summary>
+public sealed record PosControllerTexts(string FiscalFailed, string FiscalPrinted)
 {
-    /// <summary>Тексты сообщений приёма заказа на языке чека.</summary>
-    public PosOrderTexts Texts => PosOrderTexts.ForLocale(Taking.Value.Locale);
+    public static PosControllerTexts ForLocale(string? locale) =>
+        locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
+            ? new("Fiscal receipt not printed", "Fiscal receipt printed")
+            : new("Чек ККТ не пробит", "Чек ККТ пробит");
 }
 
-/// <summary>Сообщения приёма заказа о фискальном чеке: пробит (номер дописывает экран) и не пробит.</summary>
-public sealed record PosOrderTexts(string FiscalPrinted, string FiscalFailed)
+public sealed partial class PosOrderController
 {
-    private static readonly PosOrderTexts Ru = new("Чек пробит", "Чек не пробит");
-    private static readonly PosOrderTexts En = new("Receipt printed", "Receipt not printed");
-
-    public static PosOrderTexts ForLocale(string? locale) =>
-        locale is not null && locale.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? En : Ru;
+    public PosControllerTexts Texts => PosControllerTexts.ForLocale(_options.Locale);
 }
