@@ -1,13 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json.Nodes;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Design.Look;
 using Garvora.Pos.Design.Model;
-using Garvora.Pos.Host;
 
-namespace Garvora.Pos.App.Screens;
+namespace Garvora.Pos.Host;
 
 /// На что ведёт своя кнопка: имя цели и можно ли её нажать.
 public sealed record PosButtonTarget(string Name, bool Enabled);
