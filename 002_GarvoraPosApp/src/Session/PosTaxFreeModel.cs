@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Garvora.Device;
-using Garvora.Orders.Bill;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.TaxFree;
 using Garvora.Pos.Print;
