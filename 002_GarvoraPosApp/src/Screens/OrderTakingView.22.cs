@@ -32,7 +32,6 @@ using Garvora.Pos.App.Login;
 
 using Garvora.Pos.App.Ui;
 
-using Garvora.Pos.Core;
 
 using Garvora.Pos.Controller;
 

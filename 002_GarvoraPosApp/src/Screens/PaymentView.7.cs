@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Garvora.Orders.Catalog;
 using Garvora.Orders.Pay;
 using Garvora.Orders.State;
-using Garvora.Pos.App.Host;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
