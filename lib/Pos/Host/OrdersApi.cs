@@ -153,6 +153,7 @@ public partial class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        Quantity = (double?)o["quantityStep"] ?? 1,
         MenuDisplay = LocationMenuDisplay.Parse(o["menuDisplay"] as JsonObject),
         DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
