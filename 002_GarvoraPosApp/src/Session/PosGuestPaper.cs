@@ -97,7 +97,7 @@ public static class PosGuestPaper
     /// Prints the paper: on the chosen printer through the bridge, or by role on the till's receipt printer. A paper
     /// that did not come out stays in the print failures under its key, for a repeat.
     /// </summary>
-    public static async Task<Garvora.Orders.Bill.PrecheckOutcome> PrintAsync(PosSession s, PrintDocEffective? doc, string locationId,
+    public static async Task<PrecheckOutcome> PrintAsync(PosSession s, PrintDocEffective? doc, string locationId,
         PrintDocument printed, string opId, PrecheckTexts texts, string purpose, PrinterTarget? target, CancellationToken ct)
     {
         if (target is null) return await s.SlipPrinter.PrintAsync(locationId, printed, opId, texts, ct);
@@ -110,14 +110,14 @@ public static class PosGuestPaper
         };
         return await link.Send("POST", "/print", body.ToJsonString(), TimeSpan.FromSeconds(15), ct) switch
         {
-            BridgeHttpReply.Answered { Status: 202 } => Done(new Garvora.Orders.Bill.PrecheckOutcome.Queued()),
-            BridgeHttpReply.Answered { Status: >= 200 and < 300 } => Done(new Garvora.Orders.Bill.PrecheckOutcome.Printed()),
+            BridgeHttpReply.Answered { Status: 202 } => Done(new PrecheckOutcome.Queued()),
+            BridgeHttpReply.Answered { Status: >= 200 and < 300 } => Done(new PrecheckOutcome.Printed()),
             BridgeHttpReply.Answered fail => s.SlipPrinter.Failures.Add(opId, locationId, printed, "printer", $"{texts.PrinterError}: {fail.Status}"),
             BridgeHttpReply.NoAnswer none => s.SlipPrinter.Failures.Add(opId, locationId, printed, "offline", $"{texts.NoPrinter}: {none.Reason}"),
             _ => s.SlipPrinter.Failures.Add(opId, locationId, printed, "offline", texts.NoPrinter),
         };
 
-        Garvora.Orders.Bill.PrecheckOutcome Done(Garvora.Orders.Bill.PrecheckOutcome o)
+        PrecheckOutcome Done(PrecheckOutcome o)
         {
             s.SlipPrinter.Failures.Dismiss(opId);
             return o;
