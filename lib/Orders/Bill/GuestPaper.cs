@@ -42,6 +42,9 @@ public sealed record BillLine(string Name, double Qty, double Total, string? Opt
 public sealed record TableBill(int OrderNumber, string? Table, int? Guests, string? Waiter, string Currency,
     IReadOnlyList<BillLine> Lines, double Subtotal, double Discount, double ServiceFee, double Total, double Paid)
 {
+    /// <summary>Доставка в итоге (0 — не доставка).</summary>
+    public double DeliveryFee { get; init; }
+
     public double Due => Math.Max(0, Math.Round(Total - Paid, 2));
 }
 
@@ -54,14 +57,14 @@ public static class GuestPaper
     private static readonly IReadOnlyDictionary<string, string> Ru = new Dictionary<string, string>
     {
         ["title"] = "ПРЕЧЕК", ["order"] = "Заказ", ["guests"] = "Гостей", ["waiter"] = "Официант", ["subtotal"] = "Сумма",
-        ["discount"] = "Скидка", ["service"] = "Обслуживание", ["paid"] = "Оплачено", ["due"] = "К оплате",
+        ["discount"] = "Скидка", ["service"] = "Обслуживание", ["delivery"] = "Доставка", ["paid"] = "Оплачено", ["due"] = "К оплате",
         ["tips"] = "Чаевые", ["pay"] = "Оплатить по QR-коду", ["note"] = "Не является фискальным документом",
     };
 
     private static readonly IReadOnlyDictionary<string, string> En = new Dictionary<string, string>
     {
         ["title"] = "PRE-CHECK", ["order"] = "Order", ["guests"] = "Guests", ["waiter"] = "Waiter", ["subtotal"] = "Subtotal",
-        ["discount"] = "Discount", ["service"] = "Service", ["paid"] = "Paid", ["due"] = "Due",
+        ["discount"] = "Discount", ["service"] = "Service", ["delivery"] = "Delivery", ["paid"] = "Paid", ["due"] = "Due",
         ["tips"] = "Tip", ["pay"] = "Pay by QR code", ["note"] = "Not a fiscal receipt",
     };
 
@@ -97,9 +100,10 @@ public static class GuestPaper
             lines.Add(PrintLine.Cols("  " + l.Qty.ToString("0.###", CultureInfo.InvariantCulture) + " x", Money(l.Total)));
         }
         lines.Add(PrintLine.Rule);
-        if (bill.Discount > 0 || bill.ServiceFee > 0) lines.Add(PrintLine.Cols(Both("subtotal", langs), Money(bill.Subtotal)));
+        if (bill.Discount > 0 || bill.ServiceFee > 0 || bill.DeliveryFee > 0) lines.Add(PrintLine.Cols(Both("subtotal", langs), Money(bill.Subtotal)));
         if (bill.Discount > 0) lines.Add(PrintLine.Cols(Both("discount", langs), "-" + Money(bill.Discount)));
         if (bill.ServiceFee > 0) lines.Add(PrintLine.Cols(Both("service", langs), Money(bill.ServiceFee)));
+        if (bill.DeliveryFee > 0) lines.Add(PrintLine.Cols(Both("delivery", langs), Money(bill.DeliveryFee)));
         lines.Add(PrintLine.Cols(ReceiptLang.DualBlock(t.Total, texts.Second?.Total), Money(bill.Total) + " " + bill.Currency, true));
         if (bill.Paid > 0)
         {

@@ -96,7 +96,7 @@ public sealed partial class PosOrderController
     /// Счёт заказа для бумаги гостя: заказ, как его хранит облако (отменённые строки не печатаются), а без облака —
     /// отправленные строки этого заказа на экране. Null — счёт не прочитан.
     /// </summary>
-    public async Task<TableBill?> TableBillAsync(OrderSummary order, CancellationToken ct, ReceiptLangs langs, string? locale)
+    public async Task<TableBill?> TableBillAsync(OrderSummary order, CancellationToken ct, ReceiptLangs? langs = null, string? locale = null)
     {
         var currency = _services.Orders.Locations.FirstOrDefault(l => l.Id == order.LocationId)?.Currency ?? Taking.Value.Currency;
         JsonObject? canon = null;
@@ -116,7 +116,10 @@ public sealed partial class PosOrderController
             return new TableBill((int?)canon["orderNumber"] ?? order.OrderNumber,
                 (string?)canon["tableName"] ?? order.QrCodeName ?? (string?)canon["tableCode"], (int?)canon["guests"] ?? order.Guests,
                 (string?)canon["staffName"] ?? order.WaiterName, currency, lines, subtotal, (double?)canon["discountAmount"] ?? 0,
-                (double?)canon["serviceFee"] ?? 0, (double?)canon["totalAmount"] ?? subtotal, Math.Round(paid, 2));
+                (double?)canon["serviceFee"] ?? 0, (double?)canon["totalAmount"] ?? subtotal, Math.Round(paid, 2))
+            {
+                DeliveryFee = (double?)canon["delivery"]?["fee"] ?? 0,
+            };
         }
         var t = Taking.Value;
         if (t.TargetOrder?.OrderId != order.OrderId) return null;
@@ -124,7 +127,7 @@ public sealed partial class PosOrderController
         var sent = t.SentLines.Where(l => !PosLineMore.Cancelled(l))
             .Select(l => new BillLine(l.Name, l.Quantity, l.LineTotal, l.OptionNames.Count > 0 ? l.OptionsText() : null)).ToList();
         return new TableBill(order.OrderNumber, t.Table?.Name ?? order.QrCodeName, t.SentGuests ?? order.Guests, order.WaiterName,
-            currency, sent, t.Subtotal, t.CheckDiscountAmount, t.ServiceFeeAmount, t.Total, 0);
+            currency, sent, t.Subtotal, t.CheckDiscountAmount, t.ServiceFeeAmount, t.Total, 0) { DeliveryFee = t.DeliveryFeeAmount };
     }
 
     /// <summary>Вкладка окна клиента по имени: "find" — поиск, "card" — карточка клиента чека.</summary>

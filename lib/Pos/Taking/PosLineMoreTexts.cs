@@ -9,6 +9,7 @@ public sealed record PosLineMoreTexts
     public string PrepAheadSent { get; init; } = "";
     public string PrepAheadHint { get; init; } = "";
     public string LineDiscountButton { get; init; } = "";
+    public string LineDiscountTitle { get; init; } = "";
     public string RemoveLineDiscount { get; init; } = "";
     public string Note { get; init; } = "";
     public string SaveError { get; init; } = "";
@@ -28,6 +29,7 @@ public sealed record PosLineMoreTexts
         PrepAheadSent = "Строка ушла на кухню",
         PrepAheadHint = "Кухня начнёт строку, не дожидаясь её курса",
         LineDiscountButton = "Скидка на позицию",
+        LineDiscountTitle = "Скидка на позицию",
         RemoveLineDiscount = "Убрать скидку",
         Note = "Заметка",
         SaveError = "Не сохранено. Попробуйте ещё раз.",
@@ -50,6 +52,7 @@ public sealed record PosLineMoreTexts
         PrepAheadSent = "The line went to the kitchen",
         PrepAheadHint = "The kitchen starts the line without waiting for its course",
         LineDiscountButton = "Item discount",
+        LineDiscountTitle = "Discount on the item",
         RemoveLineDiscount = "Remove discount",
         Note = "Note",
         SaveError = "Not saved. Try again.",
