@@ -148,7 +148,7 @@ public sealed partial class OrderTakingView : UserControl
     private WaitlistSummary _waitlistShown;
     private bool _waitlistSubscribed;
     internal const string DesignPlatform = "linux";
-    private (object Key, PosDesignHostState State)? _designCache;
+    private (object Stamp, PosDesignHostState? State)? _designCache;
     private PosEqualSplitPay? _equalPay;
     private KitchenPauseClient? _kpClient;
     private DateTimeOffset _kpPolledAt;
@@ -286,7 +286,7 @@ public sealed partial class OrderTakingView : UserControl
     private IReadOnlyDictionary<string, double>? _upsellSeen;
     private CopurchaseClient? _copurchase;
     private string? _upsellTicket;
-    private (string Loc, IReadOnlyList<string> Ids, DateTime At, bool On)? _qrProviders;
+    private (string Loc, IReadOnlyList<string> Providers, DateTime At, bool Busy)? _qrProviders;
 
     internal string DesignLabel(string id) => CommandLabel(id);
 
