@@ -95,4 +95,18 @@ public sealed class OrdersListTests : IAsyncLifetime
         var missing = await ctl.AppendPosLogAsync("orders/loc-1", "no-such-order", new JsonObject { ["action"] = "refund" }, null, default);
         Assert.False(missing.Success);
     }
+
+    [Fact]
+    public async Task ACashierSeesOnlyTheLocationsTheStaffFileGivesThem()
+    {
+        var auth = await SignInAsync();
+        var locations = new LocationsRepository(auth.Storage, auth.Sessions, auth.StaffScope);
+        Assert.Equal(["loc-1"], (await locations.FetchAsync(default)).Select(l => l.Id));
+
+        var staff = JsonNode.Parse(await auth.Storage.DownloadTextAsync("garvora-data", "users/own-1/staff.json"))!;
+        staff["staff"]!.AsArray().Single(s => (string?)s!["id"] == "st-2")!["locations"] = new JsonArray("loc-9");
+        await auth.Storage.PutBytesAsync("garvora-data", "users/own-1/staff.json", System.Text.Encoding.UTF8.GetBytes(staff.ToJsonString()));
+        Assert.Empty(await locations.FetchAsync(default));
+        Assert.Equal(StaffLocationsEmpty.NoAssignedLocations, locations.EmptyReason(0));
+    }
 }
