@@ -211,6 +211,7 @@ public sealed partial class PosSession : IAsyncDisposable
             new PosControllerOptions { Locale = Locale, Text = Text, OnError = (e, m) => log.Warn("pos", m, e) });
         Controller.Moves = Monitor.Moves;
         Controller.OrderFiles = Actions;
+        SettingsLive = PosSettingsLive.Of(Controller, Monitor.LiveFeed);
 
         // A new order list can change CurrentLocation, so listeners are told and the LAN is
         // rebound.

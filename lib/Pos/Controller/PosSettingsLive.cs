@@ -13,6 +13,20 @@ public sealed class PosSettingsLive(PosOrderController controller)
     public const string SettingsChanged = "pos.settings.changed";
     private readonly ConcurrentDictionary<string, long> _applied = new(StringComparer.Ordinal);
 
+    /// <summary>Настройки вживую, которые слушают и кадры ленты облака (если она есть).</summary>
+    public static PosSettingsLive Of(PosOrderController controller, Garvora.Orders.State.WebSocketLiveFeed? feed)
+    {
+        var live = new PosSettingsLive(controller);
+        if (feed is not null)
+        {
+            feed.Frame += f =>
+            {
+                if ((string?)f["type"] is { } type) live.OnMessage(type, f);
+            };
+        }
+        return live;
+    }
+
     /// <summary>Вид точки перечитан (id точки; null — точка чека).</summary>
     public event Action<string?>? Changed;
 
