@@ -61,12 +61,12 @@ public sealed partial class OrderTakingView : UserControl
             foreach (var i in hits)
             {
                 var thumb = new ContentControl { Width = 64, Height = 48, Content = new StoriesMediaPreview(i.Media), IsHitTestVisible = false };
-                var row = Ux.Row(10);
+                var row = Ux.Row(); row.Spacing = 10;
                 row.Children.Add(thumb);
                 row.Children.Add(Ux.Caption(i.Title));
                 var card = Ux.ListCard(i.Id == itemId);
                 card.Child = new StackPanel { Spacing = 8, Children = { row, Ux.Caption($"{i.TypeLabel} · {i.Price}") } };
-                ((Clickable)Ux.Id(card, $"pos-ad-screen-exclude-pick-{i.Id}")).Clicked(() => { itemId = i.Id; refresh(); });
+                Ux.Id(card, $"pos-ad-screen-exclude-pick-{i.Id}").Tapped += (_, _) => { itemId = i.Id; refresh(); };
                 results.Children.Add(card);
             }
             var durationPick = DurationPicker(t, duration, d => duration = d, "pos-ad-screen-exclude-duration");

@@ -481,7 +481,7 @@ public static partial class Ux
     public static string Id(string testId) => testId;
 
     /// <summary>Full-width actions: stretched, with a bottom margin (8 px by default).</summary>
-    public static T Wide<T>(T button, double bottom = 8, double? marginBottom = null) where T : Control
+    public static T Wide<T>(this T button, double bottom = 8, double? marginBottom = null) where T : Control
     {
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         // All four margins are replaced, so any earlier side margins are lost.
@@ -684,14 +684,6 @@ public static partial class Ux
 
     /// <summary>A form label over a field.</summary>
     public static TextBlock Label(string text) => Text(text, "Pos.Text.Label");
-
-    /// <summary>A label for a keyed value (a method, a reason code); the key is its automation id.</summary>
-    public static TextBlock Label(string key, string text)
-    {
-        var label = Label(text);
-        AutomationProperties.SetAutomationId(label, key);
-        return label;
-    }
 
     /// <summary>A masked field for a PIN or a password.</summary>
     public static TextBox Password(string label) => Input(null, label, isPassword: true);

@@ -153,6 +153,8 @@ public partial class OrdersApi : IOrdersPosHost
         CashDiscountPercent = (double?)o["cashDiscountPercent"] ?? 0,
         OnlinePaymentEnabled = (bool?)o["onlinePaymentEnabled"] ?? false,
         MerchantId = (string?)o["merchantId"],
+        Quantity = (double?)o["quantityStep"] ?? 1,
+        MenuDisplay = LocationMenuDisplay.Parse(o["menuDisplay"] as JsonObject),
         DeliveryConfig = LocationDeliveryConfig.Parse(o["delivery"]),
     };
 
@@ -171,6 +173,7 @@ public partial class OrdersApi : IOrdersPosHost
         ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
         Guests = (int?)o["guests"],
         WaiterName = (string?)o["waiterName"],
+        WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
