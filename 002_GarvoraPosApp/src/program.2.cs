@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Threading;
 using Garvora.Core;
 using Garvora.Platform.Linux.Desktop;
-using Garvora.Platform.Notifications;
 
 namespace Garvora.Pos.App;
 

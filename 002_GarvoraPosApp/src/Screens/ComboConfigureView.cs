@@ -8,8 +8,6 @@ using Garvora.Orders.Hall;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.Taking;
-using Garvora.UI.Avalonia;
-using Garvora.UI.Avalonia.Tokens;
 using Garvora.UI.Controls;
 
 namespace Garvora.Pos.App.Screens;

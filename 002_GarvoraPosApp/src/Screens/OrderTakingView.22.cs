@@ -28,7 +28,6 @@ using Garvora.Pos.App.Session;
 
 using Garvora.Pos.App.Strings;
 
-using Garvora.Pos.App.Login;
 
 using Garvora.Pos.App.Ui;
 

@@ -1,13 +1,11 @@
 namespace Garvora.Pos.App.Screens;
 
 using Garvora.Core.Models;
-using Garvora.Orders.Core;
 using Garvora.Orders.Hall;
 using Garvora.Pos.App.Design.Blocks;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
-using Garvora.Pos.App.Ui.Controls;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;

@@ -8,7 +8,6 @@ using Garvora.Core.Models;
 using Garvora.Core.Orders;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
-using Garvora.Pos.App.Ui.Guest;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Host;
 using Garvora.Pos.Taking;

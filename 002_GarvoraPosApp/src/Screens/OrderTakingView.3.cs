@@ -20,7 +20,6 @@ using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Service.AdScreen;
 using Garvora.Pos.Service.FeatureCommands;
 using Garvora.Pos.Taking;
-using Garvora.UI.Avalonia;
 using Garvora.UI.Controls;
 
 namespace Garvora.Pos.App.Screens;

@@ -8,22 +8,16 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Garvora.Pos.App.Operations;
 using Garvora.Pos.App.Session;
-using Garvora.Pos.App.State;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
-using Garvora.Pos.App.Ui.Icons;
-using Garvora.Pos.App.Ui.Printing;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
-using Garvora.Pos.Device.Posboxes;
 using Garvora.Pos.Host;
 using Garvora.Pos.Design.Look;
 using Garvora.Pos.Paper;
 using Garvora.Pos.Service.Upsell;
 using Garvora.Pos.Taking;
-using Garvora.UI.Tokens;
 
 
 

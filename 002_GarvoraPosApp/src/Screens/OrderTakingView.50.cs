@@ -13,17 +13,10 @@ using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Money;
-using Garvora.Pos.Serialization;
-using Garvora.Pos.Session;
 using Garvora.Pos.Service.AdScreen;
-using Garvora.Pos.Service.Auto;
-using Garvora.Pos.Service.Bonus;
-using Garvora.Pos.Service.Combos;
 using Garvora.Pos.Service.OrderReady;
-using Garvora.Pos.Service.Tips;
 using Garvora.Pos.Taking;
 using Garvora.UI.Controls;
-using Garvora.UI.Controls.Popup;
 
 namespace Garvora.Pos.App.Screens;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
-using Garvora.Orders.Catalog;
 using Garvora.Orders.Pay;
 using Garvora.Orders.State;
 using Garvora.Pos.App.Session;

@@ -13,7 +13,6 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Catalog;
-using Garvora.Pos.Composition;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.FiscalFirst;

@@ -12,7 +12,6 @@ using Garvora.Platform.Linux;
 using Garvora.Platform.Linux.Desktop;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Data;
-using Garvora.Pos.Data.Models;
 using SkiaSharp;
 using System.Net.Http;
 namespace Garvora.Pos.App.Screens;

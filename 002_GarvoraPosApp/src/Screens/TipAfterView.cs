@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.Money;
-using Garvora.UI.Avalonia.Styling;
 using Garvora.Pos.App.Ui;
 
 namespace Garvora.Pos.App.Screens;

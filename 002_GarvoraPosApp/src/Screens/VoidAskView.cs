@@ -8,7 +8,6 @@ using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Host;
 using Garvora.Pos.Taking;
-using Garvora.UI.Avalonia.Styling;
 
 namespace Garvora.Pos.App.Screens;
 

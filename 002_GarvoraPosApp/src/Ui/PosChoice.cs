@@ -3,7 +3,6 @@ using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
-using Garvora.Pos.Shell;
 
 namespace Garvora.Pos.App.Ui;
 
