@@ -267,7 +267,7 @@ public sealed partial class OrderTakingView : UserControl
     }
 
     /// <summary>QR payment dialog state.</summary>
-    private sealed class QrPay
+    private sealed partial class QrPay
     {
         internal OrderTakingView view = null!;
         internal bool takeRestPicked;

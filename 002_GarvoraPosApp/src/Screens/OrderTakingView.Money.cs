@@ -181,6 +181,12 @@ public sealed partial class OrderTakingView
         QueueRender();
     }
 
+    private sealed partial class QrPay
+    {
+        /// <summary>Оплата заказа пришла онлайн (страница оплаты), а не кассой.</summary>
+        internal static bool IsOnlinePart(Garvora.Core.Models.OrderPartialPayment p) => Garvora.Pos.Money.QrPayFlow.IsOnline(p.Method);
+    }
+
     private sealed partial class ReasonChip
     {
         // Поле причины и перерисовка окна, чей это чип; подпись чипа.

@@ -24,7 +24,7 @@ public sealed record OrderFileDelivery(double Fee);
 /// Файл заказа, как его хранит бакет заказов ({папка точки}/{id}.json): позиции (онлайн-заказ — items, заказ
 /// кассы — lines), скидки, сервисный сбор, чаевые, доставка, валюта и способ оплаты.
 /// </summary>
-public sealed record OrderFile
+public sealed partial record OrderFile
 {
     public string OrderId { get; init; } = "";
     public string? Status { get; init; }

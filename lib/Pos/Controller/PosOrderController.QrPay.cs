@@ -25,6 +25,13 @@ public sealed partial class PosOrderController
     {
         var post = _services.Post ?? throw new HttpRequestException("нет облака");
         var order = request.Order;
+        // Страница оплаты сама закрывает оплаченный счёт: второй записи не нужно.
+        if (await LoadOrderForGateAsync(order.OrderId, life) is { } canon && (string?)canon["status"] is "paid" or "closed")
+        {
+            if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
+            onDone();
+            return;
+        }
         var payment = new JsonObject
         {
             ["method"] = request.Method, ["amount"] = request.Amount, ["tip"] = 0, ["discount"] = 0,
@@ -46,5 +53,25 @@ public sealed partial class PosOrderController
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
             onDone();
         }
+    }
+}
+
+public sealed partial class PosOrderController
+{
+    /// <summary>
+    /// Заказ, как его хранит облако (канон), с его оплатами; нет облака или заказа — null. Оплата без id узнаётся по
+    /// времени записи.
+    /// </summary>
+    public async Task<OrderFile?> FetchCanonAsync(OrderSummary order, CancellationToken ct)
+    {
+        if (await LoadOrderForGateAsync(order.OrderId, ct) is not { } canon) return null;
+        var pay = new OrderPosPayment((long)Math.Round(((double?)canon["totalAmount"] ?? order.TotalAmount) * 100, MidpointRounding.AwayFromZero))
+        {
+            Partials = (canon["payments"] as JsonArray ?? []).OfType<JsonObject>().Where(p => p["refundedBy"] is null)
+                .Select((p, i) => new OrderPartialPayment((string?)p["id"] ?? (string?)p["at"] ?? "#" + i, (string?)p["method"] ?? "",
+                    (long)Math.Round((((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0)) * 100, MidpointRounding.AwayFromZero)))
+                .ToList(),
+        };
+        return OrderFile.Parse(canon.ToJsonString()) with { PosPayment = pay };
     }
 }

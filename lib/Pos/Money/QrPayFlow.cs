@@ -1,3 +1,4 @@
+using Garvora.Core.Models;
 using Garvora.Pos.Controller;
 
 namespace Garvora.Pos.Money;
@@ -26,6 +27,14 @@ public static partial class QrPayFlow
     /// <summary>Провайдеры, через которые точка принимает онлайн-оплату; выключена у точки — ни одного.</summary>
     public static IReadOnlyList<string> Providers(bool enabled, IReadOnlyList<OnlinePayStatus>? statuses) =>
         !enabled || statuses is null ? [] : statuses.Where(s => s.Active).Select(s => s.Provider).Distinct(StringComparer.Ordinal).ToList();
+
+    /// <summary>Оплата пришла онлайн (страница оплаты, QR), а не кассой.</summary>
+    public static bool IsOnline(string method) => method is "online" or "qr" or "bnpl";
+
+    /// <summary>Фаза счёта по его канону в облаке (итог и оплаты); валюта — та, в которой счёт показан.</summary>
+    public static QrPayState Of(OrderFile canon, string currency, IReadOnlySet<string> known, string? status) =>
+        Of(canon.PosPayment?.TotalMinor ?? 0,
+            (canon.PosPayment?.Partials ?? []).Select(p => (p.Id, p.AmountMinor, IsOnline(p.Method))), known, status);
 
     /// <summary>
     /// Фаза по сумме счёта и оплатам: оплаты, что были на заказе до открытия окна (<paramref name="known"/>), не
