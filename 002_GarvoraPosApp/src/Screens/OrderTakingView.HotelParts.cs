@@ -37,7 +37,16 @@ public sealed partial class OrderTakingView
 
     private static string? Maybe(bool on, string? text) => on ? text : null;
 
-    private static Control Text(string text) => Ux.Text(text, "Garvora.Text.Body");
+    // Text и Row — те же формы, что у Ux (файлы экрана зовут их через using static Ux): свой член класса их скрыл бы.
+    private static TextBlock Text(string text, string style = "Garvora.Text.Body", Avalonia.Media.IBrush? color = null,
+        bool bold = false, bool wrap = true, bool medium = false, bool semibold = false, bool italic = false,
+        bool muted = false, bool emphasize = false, bool selectable = false, bool semantic = false,
+        bool body = false, string? classes = null, string? role = null, bool emphasized = false, bool strong = false) =>
+        Ux.Text(text, style, color, bold, wrap, medium, semibold, italic, muted, emphasize, selectable, semantic, body, classes, role, emphasized, strong);
+
+    private static StackPanel Row(params Control[] children) => Ux.Row(children);
+
+    private static StackPanel Row(double spacing, params Control[] children) => Ux.Row(spacing, children);
 
     private static Control Field(string label) => Ux.Label(label);
 

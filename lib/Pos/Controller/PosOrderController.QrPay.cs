@@ -75,3 +75,10 @@ public sealed partial class PosOrderController
         return OrderFile.Parse(canon.ToJsonString()) with { PosPayment = pay };
     }
 }
+
+public sealed partial class PosOrderController
+{
+    /// <summary>Счёт заказа на языке кассы (для экрана покупателя), без второго языка бумаги.</summary>
+    public Task<Garvora.Orders.Bill.TableBill?> TableBillAsync(OrderSummary order, CancellationToken ct) =>
+        TableBillAsync(order, ct, new Garvora.Orders.Bill.ReceiptLangs(Taking.Value.Locale, null), Taking.Value.Locale);
+}
