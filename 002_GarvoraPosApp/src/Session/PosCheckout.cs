@@ -84,7 +84,7 @@ public sealed class PosCheckout : IPosCheckout
     /// </summary>
     public Task<bool> FiscalFirstEntryAsync(PrecheckEntry entry, OrderSummary order)
     {
-        if (Host.State.Value.FiscalFirst is { } ff && ff.OrderId == order.OrderId)
+        if ((Host.State.Value.FiscalFirst ?? Host.Journal.Of(order.OrderId)?.Pending) is { } ff && ff.OrderId == order.OrderId)
         {
             Open(order, null);
             return Task.FromResult(false);
