@@ -81,6 +81,7 @@ public static class CloudServer
         OrdersAggregateRoutes.Map(app, buckets, accounts);
         TipDeclareRoutes.Map(app, accounts, rpc);
         GuestRoutes.Map(app, buckets, accounts, rpc, feed);
+        KitchenPrintRoutes.Map(app, accounts, data, buckets);
         // Area routes (cash-shift, receipts, …) go here: one file per area with a static Map(app, …).
 
         app.Lifetime.ApplicationStarted.Register(() =>
