@@ -174,6 +174,7 @@ public sealed partial class OrderTakingView
         {
             Title = "🔗 " + t.Command,
             Content = Ux.Column(8, formBox, resultBox, error),
+            PrimaryText = Qr.Close,
             ShowSecondary = false,
             PrimaryTestId = Ux.Id("pos-pay-link-close"),
         }.TestId("pos-pay-link-dialog");
