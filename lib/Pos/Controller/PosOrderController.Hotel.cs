@@ -38,7 +38,15 @@ public sealed partial class PosOrderController
         }
         catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.Conflict)
         {
-            return new FolioChargeResult(false, e.Message.Contains("closed", StringComparison.Ordinal) ? texts.RoomNoPost : texts.RoomOverLimit, order.OrderId);
+            // Облако отказало: счёт закрыт или начисление выйдет за предел — что именно, видно по самому счёту.
+            var closed = false;
+            try
+            {
+                var folios = await new HotelClient(cloud.PostAsync).FoliosAsync(loc.Id, ct);
+                closed = folios.FirstOrDefault(f => f.Id == folioId) is not { } f || f.Closed;
+            }
+            catch (HttpRequestException) { }
+            return new FolioChargeResult(false, closed ? texts.RoomNoPost : texts.RoomOverLimit, order.OrderId);
         }
         catch (HttpRequestException e)
         {
