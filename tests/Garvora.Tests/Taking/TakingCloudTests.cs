@@ -56,6 +56,7 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
             Orders = orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
             Post = MoneyApi.Of(staffApi),
+            Cloud = staffApi,
             StationId = name,
         }, new PosControllerOptions());
         ctl.StartNewOrder(null, "loc-1");

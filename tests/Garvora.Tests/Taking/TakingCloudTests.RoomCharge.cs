@@ -1,0 +1,32 @@
+using System.Text.Json.Nodes;
+using Garvora.Core.Staff;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Hotel;
+using Garvora.Pos.Service.Parcels;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+public sealed partial class TakingCloudTests
+{
+    [Fact]
+    public async Task TicketChargedToARoomLandsOnTheFolioAndOverTheLimitIsRefused()
+    {
+        StaffApi staff = null!;
+        var (ctl, _) = await TillAsync("till-room", a => staff = a);
+        await staff.PostAsync("/rpc/hotel-folios", new JsonObject { ["locationId"] = "loc-1", ["id"] = "f-open", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "101" }, default);
+        await staff.PostAsync("/rpc/hotel-folios", new JsonObject { ["locationId"] = "loc-1", ["id"] = "f-tight", ["label"] = "Петров", ["currency"] = "RUB", ["roomId"] = "102", ["creditLimit"] = 1 }, default);
+        var total = ctl.Taking.Value.Total;
+        Assert.True(total > 1);
+
+        var refused = await ctl.ChargeToFolioAsync("f-tight", "Петров", null, null, default);
+        Assert.False(refused.Ok);
+        Assert.Equal(PosPaymentCommandsTexts.ForLocale("ru").RoomOverLimit, refused.Error);
+
+        var done = await ctl.ChargeToFolioAsync("f-open", "Иванов", null, null, default);
+        Assert.True(done.Ok);
+        Assert.Equal("f-open", ctl.Taking.Value.FolioId);
+        var folio = (await new HotelClient(staff.PostAsync).FoliosAsync("loc-1", default)).Single(f => f.Id == "f-open");
+        Assert.Equal((total, done.OrderId), (folio.Charges.Single().Amount, folio.Charges.Single().OrderId));
+    }
+}
