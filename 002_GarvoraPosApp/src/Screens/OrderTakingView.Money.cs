@@ -174,11 +174,18 @@ public sealed partial class OrderTakingView
         {
             Title = "🔗 " + t.Command,
             Content = Ux.Column(8, formBox, resultBox, error),
+            PrimaryText = Qr.Close,
             ShowSecondary = false,
             PrimaryTestId = Ux.Id("pos-pay-link-close"),
         }.TestId("pos-pay-link-dialog");
         await GarvoraDialogs.ShowAsync(this, dlg);
         QueueRender();
+    }
+
+    private sealed partial class QrPay
+    {
+        /// <summary>Оплата заказа пришла онлайн (страница оплаты), а не кассой.</summary>
+        internal static bool IsOnlinePart(Garvora.Core.Models.OrderPartialPayment p) => Garvora.Pos.Money.QrPayFlow.IsOnline(p.Method);
     }
 
     private sealed partial class ReasonChip
