@@ -3,16 +3,12 @@ using Garvora.Auth;
 using Garvora.Auth.Orders;
 using Garvora.Core.Net;
 using Garvora.Core.Platform;
-using Garvora.Core.Session;
-using Garvora.Core.Signal;
 using Garvora.Core.Staff;
-using Garvora.Core.Storage;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
 using Garvora.Orders.Data;
 using Garvora.Orders.Logic;
 using Garvora.Orders.Pay;
-using Garvora.Orders.Signals;
 using Garvora.Orders.State;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
@@ -211,6 +207,7 @@ public sealed partial class PosSession : IAsyncDisposable
             new PosControllerOptions { Locale = Locale, Text = Text, OnError = (e, m) => log.Warn("pos", m, e) });
         Controller.Moves = Monitor.Moves;
         Controller.OrderFiles = Actions;
+        SettingsLive = PosSettingsLive.Of(Controller, Monitor.LiveFeed);
 
         // A new order list can change CurrentLocation, so listeners are told and the LAN is
         // rebound.
