@@ -481,7 +481,7 @@ public static partial class Ux
     public static string Id(string testId) => testId;
 
     /// <summary>Full-width actions: stretched, with a bottom margin (8 px by default).</summary>
-    public static T Wide<T>(this T button, double bottom = 8, double? marginBottom = null) where T : Control
+    public static T Wide<T>(T button, double bottom = 8, double? marginBottom = null) where T : Control
     {
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         // All four margins are replaced, so any earlier side margins are lost.
