@@ -84,6 +84,10 @@ public sealed partial class OrderTakingView
         return VirtualMenuArea(area, navs, Layout == PosLayout.Tiles);
     }
 
+    /// <summary>The split-bill row's pre-check: the guest's own lines of the saved order (PosGuestPay prints it).</summary>
+    private Task PrintBillAsync(int guestNo) =>
+        _ui.TargetOrder is { } order ? _shell.Models.GuestPay.PrintPrecheckAsync(order, guestNo) : Task.CompletedTask;
+
     /// <summary>Photos of a new menu are fetched ahead once, so scrolling shows them without waiting.</summary>
     private void PrefetchPhotos()
     {

@@ -41,7 +41,7 @@ namespace Garvora.Pos.App.Screens;
 /// _layer, the flash message and the idle lock. Sheets, flashes and header changes all go through
 /// this class.
 /// </summary>
-public sealed class PosShell : UserControl
+public sealed partial class PosShell : UserControl
 {
     private readonly Grid _layer = new();
     private readonly List<Control> _under = new();
@@ -149,6 +149,7 @@ public sealed class PosShell : UserControl
         };
 
         PinPadView.Attach(this, Models.Operator);
+        PosWriteGate.Attach(Models.Operator, Models.Register);
         Models.Operator.RestoreLock();
         StaffCredentialsView.Attach(this, Session.StaffCredentials);
         CardChargeView.Attach(this, Models.Card);
@@ -245,7 +246,7 @@ public sealed class PosShell : UserControl
         // With no location, the theme is left unchanged.
         if (ui.Location == null) return;
         var site = ui.View.ThemeSource;
-        var large = Session.Prefs.TakingGeometry(PosDesignGeometryRules.WithDesign(ui.View).Geometry).UiScale == PosUiScale.Large;
+        var large = Session.Prefs.TakingGeometry(PosDesignGeometryRules.WithDesign(ui.View).Geometry).UiScale == PosUiScale.Lg;
         var radius = ui.View.TileLook.RadiusDip;
         DispatcherCompat.BeginInvoke(Dispatcher, () =>
         {

@@ -122,6 +122,7 @@ public sealed partial class PosOrderController
         Set(t => t with
         {
             TargetOrder = order,
+            ScheduledFor = order.ScheduledFor,
             DraftMode = true,
             Guests = order.Guests,
             SentGuests = order.Guests,
@@ -213,6 +214,7 @@ public sealed partial class PosOrderController
     /// сразу идут в чек одной штукой. Липкий вариант выбирает свой вариант сам (см. <see cref="Sticky"/>).</summary>
     public void OpenItemOptions(CdnMenuItem item)
     {
+        if (ForeignBlocked()) return;
         if (AskWeight(item)) return;
         if (item.ComboSlots.Count > 0 && ComboAddRequested is { } combo)
         {
@@ -505,7 +507,7 @@ public sealed partial class PosOrderController
                 TotalAmount = t.Total,
             };
         }
-        var staff = _services.Staff();
+        var staff = OperatorStaff() ?? _services.Staff();
         var ticket = new OrderTicket
         {
             OrderId = t.TargetOrder?.OrderId,
@@ -555,6 +557,7 @@ public sealed partial class PosOrderController
             Set(x => x with { Submitting = false });
             throw;
         }
+        Saved?.Invoke(saved);
         if (!keepOpen)
         {
             StartNewOrder(location: t.Location.Id);

@@ -454,7 +454,7 @@ public sealed partial class CheckoutHost
         if (fiscal.Ok && arm is not null) _contacts!.MarkStamped(order.OrderId);
         var fiscalText = fiscal.Ok
             ? (Ru ? $"Чек ККТ № {fiscal.Number}" : $"Fiscal receipt No. {fiscal.Number}")
-            : (Ru ? "Чек ККТ не пробит: " : "Fiscal receipt not printed: ") + fiscal.Error;
+            : (Ru ? "Чек не пробит: " : "Receipt not printed: ") + fiscal.Error;
 
         bool recorded;
         CanonOutcome? canon = null;
