@@ -148,7 +148,7 @@ public sealed partial class OrderTakingView : UserControl
     private WaitlistSummary _waitlistShown;
     private bool _waitlistSubscribed;
     internal const string DesignPlatform = "linux";
-    private (object Stamp, PosDesignHostState? State)? _designCache;
+    private (object Key, PosDesignHostState State)? _designCache;
     private PosEqualSplitPay? _equalPay;
     private KitchenPauseClient? _kpClient;
     private DateTimeOffset _kpPolledAt;

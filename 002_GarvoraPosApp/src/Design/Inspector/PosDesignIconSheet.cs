@@ -49,7 +49,7 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
         var clear = Button(PosAppStrings.DesignModeIconDefault, "pos-dm-icon-clear", () => Pick(null), enabled: current is not null);
 
         var stack = new StackPanel();
-        stack.Children.Add(Wide(clear));
+        stack.Children.Add(Ux.Wide(clear));
         stack.Children.Add(Labeled(PosAppStrings.DesignModeIconSearch, _search));
         _none.Margin = new Thickness(0, 8, 0, 0);
         _none.IsVisible = false;
