@@ -430,7 +430,7 @@ public sealed partial class OrderTakingView : UserControl
             // The cache key is the identity of the _ui object. Replacing _ui forces a recompute,
             // but changing it in place does not.
             object stamp = _ui;
-            if (_designCache is { } c && ReferenceEquals(c.Stamp, stamp))
+            if (_designCache is { } c && ReferenceEquals(c.Key, stamp))
             {
                 return c.State;
             }

@@ -93,11 +93,6 @@ public sealed partial class OrderTakingView
         };
     }
 
-    // OrderTakingView.HotelParts.cs declares its own Text(string) and Row(orientation, gap, children); class members hide
-    // the Ux forms that pieces with "using static Ux" (OrderTakingView.28.cs) call, so those forms are offered here too.
-    private static TextBlock Text(string text, string style, IBrush? color, bool bold, bool wrap) => Ux.Text(text, style, color, bold, wrap);
-
-    private static StackPanel Row(params Control[] children) => Ux.Row(children);
 
     /// <summary>Подпись внутри поля ввода, слева.</summary>
     private static Control IconCaption(string text)
