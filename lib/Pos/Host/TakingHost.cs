@@ -92,10 +92,10 @@ public sealed partial class TakingHost
         return new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item));
     }
 
-    /// <summary>Сохраняет счёт и оставляет его открытым на экране.</summary>
+    /// <summary>Сохраняет счёт и оставляет его открытым на экране; новые строки уходят на кухню.</summary>
     public async Task<BillSave> SaveBillAsync(CancellationToken ct)
     {
-        var saved = await _ctl.SaveAsync(ct, sendKitchen: false, keepOpen: true);
+        var saved = await _ctl.SaveAsync(ct, sendKitchen: true, keepOpen: true);
         return saved is null ? new BillSave(BillSaveKind.Failed, null) : new BillSave(BillSaveKind.Saved, saved);
     }
 
