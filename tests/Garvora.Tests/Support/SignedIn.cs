@@ -1,0 +1,129 @@
+using Avalonia.Threading;
+using Garvora.Auth;
+using Garvora.Auth.Screens;
+using Garvora.CloudStub;
+using Garvora.Core.Platform;
+using Garvora.Core.Staff;
+using Garvora.Core.Telemetry;
+using Garvora.Platform.Linux;
+using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos;
+using Garvora.Pos.App;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Sync;
+using Garvora.UI.Preferences;
+using Microsoft.AspNetCore.Builder;
+
+namespace Garvora.Tests;
+
+/// <summary>Общая подготовка тестов: облачная заглушка в процессе на свободном порту loopback, касса,
+/// вошедшая своим SignInFlow (одноразовый код — последняя строка {data}/cloud/cloud.log), сеанс кассы,
+/// запущенный как его запускает PosWindow, и окно кассы с оболочкой в headless-режиме.</summary>
+internal sealed class SignedIn : IAsyncDisposable
+{
+    private SignedIn(string dir, WebApplication cloud)
+    {
+        Dir = dir;
+        Cloud = cloud;
+    }
+
+    public string Dir { get; }
+    public WebApplication Cloud { get; }
+    public string Url => Cloud.Urls.Single();
+    /// <summary>Журнал сеанса и окна кассы.</summary>
+    public NullLog Log { get; } = new();
+    /// <summary>Вход кассы последнего <see cref="SignInAsync"/>.</summary>
+    public AuthServices Auth { get; private set; } = null!;
+    public PosSession? Session { get; private set; }
+    public PosWindow? Window { get; private set; }
+
+    /// <summary>Заглушка облака с данными в новой временной папке; <paramref name="cloudArgs"/> — её доп. ключи.</summary>
+    public static async Task<SignedIn> StartAsync(string name, params string[] cloudArgs)
+    {
+        var dir = Directory.CreateTempSubdirectory($"garvora-{name}-").FullName;
+        var cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(dir, "cloud"), .. cloudArgs]);
+        await cloud.StartAsync();
+        return new SignedIn(dir, cloud);
+    }
+
+    /// <summary>Службы входа кассы в папке <paramref name="till"/> теста, направленные на заглушку настройкой.</summary>
+    public AuthServices Till(string till = "")
+    {
+        var dir = Path.Combine(Dir, till);
+        return new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
+            new AuthContour(dir, n => n == AuthContour.EnvVar ? Url : null), Path.Combine(dir, "cache"), NullLog.Instance);
+    }
+
+    /// <summary>Последний одноразовый код, напечатанный заглушкой.</summary>
+    public string Code() => File.ReadLines(Path.Combine(Dir, "cloud", "cloud.log")).Last().Split(": ").Last();
+
+    /// <summary>Вход по e-mail и коду через SignInFlow экрана входа кассы.</summary>
+    public async Task<AuthServices> SignInAsync(string email = "cashier@example.test", string till = "")
+    {
+        var auth = Till(till);
+        var flow = new SignInFlow(new AuthServicesSignInBackend(auth, "linux", null), SignInHost.Options);
+        await flow.SendCodeAsync(email);
+        await flow.VerifyCodeAsync(Code());
+        if (flow.Error is { } error)
+        {
+            throw new InvalidOperationException(error);
+        }
+        return Auth = auth;
+    }
+
+    /// <summary>API персонала над входом (по умолчанию — последним).</summary>
+    public StaffApi Staff(AuthServices? auth = null)
+    {
+        auth ??= Auth;
+        return new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+    }
+
+    /// <summary>Сеанс кассы, запущенный как в PosWindow.ShowCurrentAsync: StartLocalAsync, затем StartNetworkAsync.</summary>
+    public async Task<PosSession> SessionAsync()
+    {
+        var layout = new AppDataLayout(Path.Combine(Dir, "pos"));
+        var prefs = new PosPrefs(Path.Combine(layout.Root, "pos-prefs.json"), new FileSecretStore(Path.Combine(Dir, "bridge.json"), NullLog.Instance));
+        Auth.UsePerAccountCache();
+        prefs.Account = () => Auth.Sessions.CacheAccountKey;
+        Session = new PosSession(Auth, layout, prefs, new PosBridge(prefs, SyncRuntime.LoadInstallationId(layout)), Log);
+        await Session.StartLocalAsync();
+        await Session.StartNetworkAsync();
+        return Session;
+    }
+
+    /// <summary>Окно кассы, собранное как в PosApp и показанное headless (тест — [AvaloniaFact]): окно само
+    /// восстанавливает вход, запускает сеанс и открывает оболочку кассы.</summary>
+    public async Task<PosShell> ShellAsync()
+    {
+        var layout = new LinuxAppLayout("pos", new AppDataLayout(Path.Combine(Dir, "pos")), Path.Combine(Dir, "pos-cache"));
+        var auth = Auth;
+        var telemetry = new ErrorTelemetry(LinuxTelemetry.Options(layout, Garvora.Pos.App.Program.Version, () => auth.Sessions.Brand),
+            ErrorTelemetry.HttpSender(new HttpClient()), Log);
+        Window = new PosWindow(auth, layout, new FileSecretStore(Path.Combine(Dir, "bridge.json"), NullLog.Instance),
+            new UiPreferencesStore(Path.Combine(Dir, "ui-preferences.json"), new UiPreferences(ThemeChoice.System, UiDensity.Comfortable, null)),
+            telemetry, Log, new PosOptions(false, false));
+        Window.Show();
+        for (var i = 0; Window.Shell is null; i++)
+        {
+            if (i > 500)
+            {
+                throw new TimeoutException("оболочка кассы не открылась");
+            }
+            await Task.Delay(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+        return Window.Shell;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Window?.Close();
+        if (Session is not null)
+        {
+            await Session.DisposeAsync();
+        }
+        await Cloud.DisposeAsync();
+        TestDirs.Remove(Dir);
+    }
+}
