@@ -1,4 +1,3 @@
-using Garvora.CloudStub;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Host;
 using Xunit;
@@ -11,8 +10,7 @@ public sealed partial class CheckoutTests
     public async Task ReceiptPrintedButPaymentNotRecordedWaitsAndIsRecordedWhenTheMoneyIsConfirmed()
     {
         var order = await OpenOrderAsync(500);
-        var url = _cloud.Urls.Single();
-        await _cloud.StopAsync();
+        await _till.Cloud.StopAsync();
         await _host.ConfirmAsync(new PayChoice(0, "cash", null, null, 500));
         var ff = Assert.IsType<Garvora.Pos.Money.FiscalFirst.FiscalFirstPending>(_host.State.Value.FiscalFirst);
         Assert.Equal((order.OrderId, "cash", 500d), (ff.OrderId, ff.Method, ff.Amount));
@@ -21,9 +19,8 @@ public sealed partial class CheckoutTests
         Assert.Equal("card", CheckoutHost.FiscalFirstOtherTo(ff));
 
         // Облако вернулось: подтверждение записывает оплату по уже пробитому чеку, второй чек не пробивается.
-        await _cloud.DisposeAsync();
-        _cloud = CloudServer.Build(["--port", new Uri(url).Port.ToString(), "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
+        await _till.StopCloudAsync();
+        await _till.RestartCloudAsync();
         await _host.FiscalFirstReceivedAsync(null, null);
         Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress);
         Assert.Null(_host.State.Value.FiscalFirst);

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Canon;
 using Garvora.BridgeStandIn;
-using Garvora.CloudStub;
 using Garvora.Core.Models;
 using Garvora.Orders.Pay;
 using Garvora.Orders.Taking;
@@ -13,7 +12,6 @@ using Garvora.Pos.Card;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Checkout;
@@ -21,8 +19,7 @@ namespace Garvora.Tests.Checkout;
 /// <summary>Checkout against the cloud stand-in and the bridge stand-in (cards of 5000 or more declined), both on free loopback ports.</summary>
 public sealed partial class CheckoutTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-checkout-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
     private AuthServices _auth = null!;
     private CheckoutHost _host = null!;
@@ -30,19 +27,14 @@ public sealed partial class CheckoutTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(_dir, "bridge"), DeclineOver = 5000 });
+        _till = await SignedIn.StartAsync("checkout");
+        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(_till.Dir, "bridge"), DeclineOver = 5000 });
         await _bridgeStandIn.StartAsync();
 
-        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await _auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        _auth = await _till.SignInAsync("cashier@example.test");
 
-        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
-            new FileSecretStore(Path.Combine(_dir, "bridge-secrets.json"), NullLog.Instance)), "till-1");
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_till.Dir, "bridge-secrets.json"), NullLog.Instance)), "till-1");
         await bridge.StartPairAsync("127.0.0.1", _bridgeStandIn.Port, _bridgeStandIn.Pin);
         await bridge.ConfirmAsync(true);
         _host = new CheckoutHost(new OrderPaymentsApi(_auth.Sessions, _auth.Http),
@@ -53,8 +45,7 @@ public sealed partial class CheckoutTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _bridgeStandIn.DisposeAsync();
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
+        await _till.DisposeAsync();
     }
 
     /// <summary>An open order of the given total at the stand-in, opened on the pay sheet.</summary>
@@ -73,7 +64,7 @@ public sealed partial class CheckoutTests : IAsyncLifetime
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await _auth.Sessions.CurrentIdTokenAsync());
-        var all = await http.GetFromJsonAsync<JsonArray>(_cloud.Urls.Single() + "/api/orders?locationId=loc-1&status=all");
+        var all = await http.GetFromJsonAsync<JsonArray>(_till.Url + "/api/orders?locationId=loc-1&status=all");
         return all!.OfType<JsonObject>().Single(o => (string?)o["orderId"] == orderId);
     }
 

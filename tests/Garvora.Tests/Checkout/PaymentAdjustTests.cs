@@ -17,7 +17,7 @@ public sealed partial class CheckoutTests
         return new PosOrderController(new PosControllerServices
         {
             Orders = new OrdersApi(_auth.Sessions, _auth.Http), Post = MoneyApi.Of(api), Cloud = api,
-            PaymentAdjustDebtsPath = Path.Combine(_dir, "adjust-debts.json"),
+            PaymentAdjustDebtsPath = Path.Combine(_till.Dir, "adjust-debts.json"),
         }, new PosControllerOptions());
     }
 

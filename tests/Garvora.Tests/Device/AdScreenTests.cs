@@ -1,12 +1,10 @@
 using System.Text;
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Staff;
 using Garvora.Device;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Service.AdScreen;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -14,30 +12,16 @@ namespace Garvora.Tests.Device;
 /// <summary>The location's ad screens from the till against the cloud stand-in; the device's form factor.</summary>
 public sealed class AdScreenTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-ads-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("ads");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private async Task<(StaffApi Api, AuthServices Auth)> SignInAsync(string email)
     {
-        var home = Directory.CreateDirectory(Path.Combine(_dir, email)).FullName;
-        var url = _cloud.Urls.Single();
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(home, "secrets.json"), NullLog.Instance),
-            new AuthContour(home, n => n == AuthContour.EnvVar ? url : null), Path.Combine(home, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync(email, "linux");
-        await auth.Gateway.VerifyCodeAsync(email, File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
-        return (new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct)), auth);
+        var auth = await _till.SignInAsync(email, email);
+        return (_till.Staff(auth), auth);
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Staff;
 using Garvora.Core.SupportDiag;
 using Garvora.Device;
@@ -9,7 +8,6 @@ using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Money;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -18,21 +16,16 @@ namespace Garvora.Tests.Device;
 /// support diagnostics.</summary>
 public sealed class CloudFlowTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-device-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private StaffApi _api = null!;
     private HttpClient _phone = null!;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        var url = _cloud.Urls.Single();
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("manager@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("manager@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
-        _api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        _till = await SignedIn.StartAsync("device");
+        var url = _till.Url;
+        var auth = await _till.SignInAsync("manager@example.test");
+        _api = _till.Staff(auth);
         _phone = new HttpClient { BaseAddress = new Uri(url) };
         _phone.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
     }
@@ -40,8 +33,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         _phone.Dispose();
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
+        await _till.DisposeAsync();
     }
 
     [Fact]
@@ -69,7 +61,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
     public async Task AdministratorsDecisionFromAfarAnswersTheApprovalLikeAPin()
     {
         var current = new StateCell<OperatorUiState>(new OperatorUiState(new PinOperator("st-2", "Борис", "cashier"), null));
-        var prefs = new PosPrefs(Path.Combine(_dir, "prefs.json"), new FileSecretStore(Path.Combine(_dir, "bridge.json"), NullLog.Instance));
+        var prefs = new PosPrefs(Path.Combine(_till.Dir, "prefs.json"), new FileSecretStore(Path.Combine(_till.Dir, "bridge.json"), NullLog.Instance));
         var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
         var asked = model.RequestApprovalAsync(ApprovalKind.Discount, "15%", null);
         Assert.True(model.Remote.Ready);
@@ -110,7 +102,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
     public async Task SupportRequestIsSentWithConsentAndASelfReportWaitsOnDiskWithoutTheCloud()
     {
         var diag = new DiagController(_api, "till-1", () => new JsonObject { ["log"] = "pos.log tail" }, () => false,
-            _ => Task.FromResult<JsonObject?>(null), Path.Combine(_dir, "support"), NullLog.Instance);
+            _ => Task.FromResult<JsonObject?>(null), Path.Combine(_till.Dir, "support"), NullLog.Instance);
         var results = new List<DiagResult>();
         diag.Result += results.Add;
         await _phone.PostAsJsonAsync("/api/diag/requests", new { device = "till-1", note = "receipts stuck" });
@@ -123,7 +115,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
         await diag.PollAsync();
         Assert.Null(diag.Prompt);
 
-        await _cloud.StopAsync();
+        await _till.Cloud.StopAsync();
         var report = await diag.SendSelfReportAsync("printer silent", null);
         Assert.Equal(DiagSelfStatus.Saved, report.Status);
         Assert.Contains("printer silent", File.ReadAllText(report.SavedPath!));

@@ -1,12 +1,10 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Offline;
 using Garvora.Sync.Autonomy;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -14,27 +12,17 @@ namespace Garvora.Tests.Device;
 /// <summary>The station set up against the cloud stand-in, then a cashier unlocking it by PIN with no network.</summary>
 public sealed class StationUnlockTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-station-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud"), "--bundle-ttl", "3600"]);
-        await _cloud.StartAsync();
-        var url = _cloud.Urls.Single();
-        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await _auth.Gateway.RequestCodeAsync("manager@example.test", "linux");
-        await _auth.Gateway.VerifyCodeAsync("manager@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
-        PosAutonomy.KeyStore = () => new LinuxStationKeys(new FileSecretStore(Path.Combine(_dir, "keys.json"), NullLog.Instance));
+        _till = await SignedIn.StartAsync("station", "--bundle-ttl", "3600");
+        _auth = await _till.SignInAsync("manager@example.test");
+        PosAutonomy.KeyStore = () => new LinuxStationKeys(new FileSecretStore(Path.Combine(_till.Dir, "keys.json"), NullLog.Instance));
     }
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private static void Type(PosAutonomy a, string pin)
     {

@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Staff;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Controller;
@@ -8,7 +7,6 @@ using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Service.LastCaller;
 using Garvora.Pos.Taking;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Guest;
@@ -16,29 +14,17 @@ namespace Garvora.Tests.Guest;
 /// <summary>A phone call at the cloud stand-in becomes a delivery ticket whose saved order is the call's outcome.</summary>
 public sealed class LastCallerCloudTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-caller-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("caller");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     [Fact]
     public async Task CallStartsADeliveryTicketAndItsSavedOrderAnswersTheCall()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
-        var api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var auth = await _till.SignInAsync("cashier@example.test");
+        var api = _till.Staff(auth);
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices

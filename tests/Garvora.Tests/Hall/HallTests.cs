@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Platform.Linux.Secrets;
@@ -11,7 +10,6 @@ using Garvora.Pos.Hall.Timeline;
 using Garvora.Pos.Hall.Waitlist;
 using Garvora.Pos.Host;
 using Garvora.Pos.Taking;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Hall;
@@ -34,20 +32,11 @@ public sealed class HallTests : IAsyncLifetime
         Halls = [new HallPlan { Id = "h", Name = "Зал", Elements = [.. Tables.Select((t, i) => new FloorElement { Id = "el-" + t.Id, CodeId = t.Id, X = i * 3, W = 2, H = 2 })] }],
     };
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-hall-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("hall");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     [Fact]
     public void OpenOrderMakesTableBusyAndBookingInHalfAnHourShowsReservationSoon()
@@ -105,11 +94,7 @@ public sealed class HallTests : IAsyncLifetime
     [Fact]
     public async Task MovingOneOfTwoLinesToAnotherTablesBillLeavesOneOnEachAtTheStandIn()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("waiter@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("waiter@example.test", code);
+        var auth = await _till.SignInAsync("waiter@example.test");
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices

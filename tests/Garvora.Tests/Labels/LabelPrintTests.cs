@@ -1,12 +1,10 @@
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
-using Garvora.CloudStub;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Print.Client;
 using Garvora.Pos.Service.LabelPrint;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Labels;
@@ -15,29 +13,22 @@ namespace Garvora.Tests.Labels;
 /// loopback ports.</summary>
 public sealed class LabelPrintTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-labels-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
     private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        _till = await SignedIn.StartAsync("labels");
+        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
         await _bridgeStandIn.StartAsync();
-        var url = _cloud.Urls.Single();
-        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await _auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        _auth = await _till.SignInAsync("cashier@example.test");
     }
 
     public async Task DisposeAsync()
     {
         await _bridgeStandIn.DisposeAsync();
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
+        await _till.DisposeAsync();
     }
 
     /// <summary>The label dialog's store for a location, as OrderTakingView.LabelStore builds it.</summary>
@@ -53,8 +44,8 @@ public sealed class LabelPrintTests : IAsyncLifetime
         var jobs = PosLabelPrintBoard.PlannedJobs(settings,
             PosLabelPricing.ForLines([line], products.ToDictionary(p => p.Id, p => new PriceTagCatalogFacts(p))),
             new Dictionary<string, int>());
-        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
-            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_till.Dir, "secrets.json"), NullLog.Instance)), "till-1");
         bridge.LocalPort.Value = _bridgeStandIn.LocalPort;
         var printer = new RasterDevicePrinter(bridge.DeviceLinkAsync, () => null);
         Assert.Equal(1, await printer.PrintAsync(Assert.Single(jobs), settings, Guid.NewGuid().ToString("N"), default));

@@ -1,9 +1,7 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Layout;
@@ -11,28 +9,16 @@ namespace Garvora.Tests.Layout;
 /// <summary>The order screen's customer sheet: a typed phone attaches a customer, and the till finds them again.</summary>
 public sealed class CustomerSheetTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-customer-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("customer");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     [Fact]
     public async Task TypedPhoneAttachesAndTheTillFindsTheCustomerOnTheNextTicket()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var auth = await _till.SignInAsync("cashier@example.test");
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices { Orders = orders }, new PosControllerOptions());

@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Catalog;
@@ -7,7 +6,6 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Service.QuickMenu;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Quick;
@@ -15,20 +13,11 @@ namespace Garvora.Tests.Quick;
 /// <summary>Quick tiles: a ticket line saved as a tile in the location file of the cloud stand-in, then tapped.</summary>
 public sealed class QuickMenuTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-quick-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("quick");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private static Func<IReadOnlyList<IReadOnlyList<string>>, IReadOnlyDictionary<string, PosQuickTile>, QuickMenuEdit> Place(PosQuickTile tile) =>
         (tabs, tiles) =>
@@ -40,10 +29,7 @@ public sealed class QuickMenuTests : IAsyncLifetime
     [Fact]
     public async Task LineSavedAsTileIsWrittenOnceAndItsTapAddsTheSameLine()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var auth = await _till.SignInAsync("cashier@example.test");
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
         var views = new PosViewSettingsRepository(auth.Storage, auth.Sessions);

@@ -1,6 +1,5 @@
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
-using Garvora.CloudStub;
 using Garvora.Core.Platform;
 using Garvora.Orders.Bill;
 using Garvora.Platform.Linux.Secrets;
@@ -15,7 +14,6 @@ using Garvora.Pos.Print;
 using Garvora.Pos.Service.PrintQueue;
 using Garvora.Print.Bridge;
 using Garvora.Sync;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Receipts;
@@ -23,17 +21,15 @@ namespace Garvora.Tests.Receipts;
 /// <summary>Receipts, refunds and the receipt copy against the cloud and bridge stand-ins on free loopback ports.</summary>
 public sealed class RefundTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-receipts-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private BridgeStandIn.BridgeStandIn _bridgeStandIn = null!;
     private SyncRuntime? _sync;
     private AuthServices _auth = null!;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        _till = await SignedIn.StartAsync("receipts");
+        _bridgeStandIn = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
         await _bridgeStandIn.StartAsync();
     }
 
@@ -41,8 +37,7 @@ public sealed class RefundTests : IAsyncLifetime
     {
         _sync?.Dispose();
         await _bridgeStandIn.DisposeAsync();
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
+        await _till.DisposeAsync();
     }
 
     /// <summary>A signed-in till as PosSession wires it: registry writes through the journal, reads from the stored
@@ -50,20 +45,17 @@ public sealed class RefundTests : IAsyncLifetime
     private async Task<(PosOrderController Ctl, PosBridge Bridge)> TillAsync(
         Func<Func<string?, string, CancellationToken, Task<BridgeHttpReply>>, Func<string?, string, CancellationToken, Task<BridgeHttpReply>>>? fiscalSale = null)
     {
-        var url = _cloud.Urls.Single();
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var url = _till.Url;
+        var auth = await _till.SignInAsync("cashier@example.test");
         _auth = auth;
         var rpc = new RpcHttpTransport(name => name == "receipts" ? url + "/api/receipts" : null,
             async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions)));
-        _sync = new SyncRuntime("pos", new AppDataLayout(Path.Combine(_dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false),
+        _sync = new SyncRuntime("pos", new AppDataLayout(Path.Combine(_till.Dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false),
             "test", [(RpcHttpTransport.Prefix, rpc)], 60_000L);
         await _sync.StartAsync();
         var journal = new ReceiptsJournal(() => _sync.Engine, rpc.TakeResponse, 4000L);
-        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
-            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_till.Dir, "secrets.json"), NullLog.Instance)), "till-1");
         bridge.LocalPort.Value = _bridgeStandIn.LocalPort;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         var ctl = new PosOrderController(new PosControllerServices
@@ -71,14 +63,14 @@ public sealed class RefundTests : IAsyncLifetime
             Orders = orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
             ReceiptsJournal = () => journal,
-            RefundSagas = RefundSagaStore.CreateDefault(Path.Combine(_dir, "till")),
+            RefundSagas = RefundSagaStore.CreateDefault(Path.Combine(_till.Dir, "till")),
             ReceiptsDb = async (loc, ct) =>
             {
                 var owner = (await auth.Sessions.CurrentOwnerIdAsync(ct))!;
                 try
                 {
                     return SqliteReceiptsDb.FromBytes(await auth.Storage.GetBytesAsync("db.receipts.example", SqliteReceiptsDb.KeyOf(owner, loc), ct),
-                        Path.Combine(_dir, "till", "cache"), loc);
+                        Path.Combine(_till.Dir, "till", "cache"), loc);
                 }
                 catch (Exception e) when (Garvora.Auth.Storage.StorageErrors.IsNotFound(e))
                 {
@@ -172,7 +164,7 @@ public sealed class RefundTests : IAsyncLifetime
     {
         var (ctl, bridge) = await TillAsync();
         var sale = await SaleAsync(ctl);
-        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_till.Dir, "till", "print-failures.json")));
         var texts = PrecheckTexts.ForLocale("ru");
         var outcome = await printer.PrintAsync("loc-1", ReceiptPaper.Of(sale, "RUB", texts, true), SlipPrinter.NewOpId(), texts, default);
 
@@ -213,7 +205,7 @@ public sealed class RefundTests : IAsyncLifetime
     {
         var (ctl, bridge) = await TillAsync();
         var sale = await SaleAsync(ctl);
-        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_till.Dir, "till", "print-failures.json")));
         var texts = PrecheckTexts.ForLocale("ru");
         var offline = Path.Combine(_bridgeStandIn.DataDir, "printer-offline");
         File.WriteAllText(offline, "");
@@ -251,7 +243,7 @@ public sealed class RefundTests : IAsyncLifetime
         Assert.Equal(("Касса у окна", 2, PrintDocLevel.Device), (own.Text(false, null), own.Copies, own.SourceOf("header")));
         Assert.Null(own.SourceOf("font.size"));
 
-        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_dir, "till", "print-failures.json")));
+        var printer = new SlipPrinter(bridge.DeviceLinkAsync, new PrintFailures(Path.Combine(_till.Dir, "till", "print-failures.json")));
         var texts = PrecheckTexts.ForLocale("ru");
         await printer.PrintAsync("loc-1", PrintDocTestPage.Of(plain, "Чек", "Латте", "ИТОГО", null), "op-test", texts, default);
         var text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "prints"))));

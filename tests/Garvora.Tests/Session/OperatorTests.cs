@@ -1,12 +1,10 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Staff;
 using Garvora.Device;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Money;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Session;
@@ -14,8 +12,7 @@ namespace Garvora.Tests.Session;
 /// <summary>The operator PIN pad against the cloud stand-in: PINs and role permissions come from its seed data.</summary>
 public sealed class OperatorTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-operator-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private PosPrefs _prefs = null!;
     private StateCell<OperatorUiState> _current = null!;
     private PosPermissionsConfig _permissions = null!;
@@ -23,24 +20,15 @@ public sealed class OperatorTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        var url = _cloud.Urls.Single();
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
-        _staff = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        _till = await SignedIn.StartAsync("operator");
+        var auth = await _till.SignInAsync("cashier@example.test");
+        _staff = _till.Staff(auth);
         _permissions = PosPermissions.Parse(await auth.Storage.DownloadTextAsync(auth.Sessions.Brand.DataBucket, PosPermissions.PathOf("own-1")));
-        _prefs = new PosPrefs(Path.Combine(_dir, "pos-prefs.json"), new FileSecretStore(Path.Combine(_dir, "bridge.json"), NullLog.Instance));
+        _prefs = new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"), new FileSecretStore(Path.Combine(_till.Dir, "bridge.json"), NullLog.Instance));
         _current = new StateCell<OperatorUiState>(new OperatorUiState(null, null));
     }
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private PosOperatorModel Model() => new(_staff, _current, () => _permissions,
         op => _current.Value = new OperatorUiState(op, PosPermissions.Of(op.Role, _permissions)), _prefs, () => "ru", () => { });

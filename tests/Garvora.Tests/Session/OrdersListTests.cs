@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Orders;
-using Garvora.CloudStub;
 using Garvora.Core.Models;
 using Garvora.Orders.Data;
 using Garvora.Orders.Taking;
@@ -10,7 +9,6 @@ using Garvora.Pos;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Sync;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Session;
@@ -18,28 +16,15 @@ namespace Garvora.Tests.Session;
 /// <summary>The session's orders list (live list with its saved copy) and the till's writes into an order's file.</summary>
 public sealed class OrdersListTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-orders-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("orders");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private async Task<AuthServices> SignInAsync()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var auth = await _till.SignInAsync("cashier@example.test");
         return auth;
     }
 
@@ -65,7 +50,7 @@ public sealed class OrdersListTests : IAsyncLifetime
         Assert.Equal(order.OrderId, Assert.Single(orders.Orders).OrderId);
         Assert.Null(orders.StaleAge);
 
-        await _cloud.StopAsync();
+        await _till.Cloud.StopAsync();
         await orders.RefreshAsync(default);
         Assert.Equal(order.OrderId, Assert.Single(orders.Orders).OrderId);
         Assert.NotNull(orders.StaleAge);

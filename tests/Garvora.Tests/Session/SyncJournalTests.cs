@@ -1,10 +1,8 @@
 using System.Net.Http.Headers;
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Platform;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Sync;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Session;
@@ -12,26 +10,14 @@ namespace Garvora.Tests.Session;
 /// <summary>The command journal against the cloud stand-in, which is stopped and started again on the same port.</summary>
 public sealed class SyncJournalTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-sync-").FullName;
-    private WebApplication? _cloud;
+    private SignedIn _till = null!;
 
-    public Task InitializeAsync() => Task.CompletedTask;
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("sync");
 
-    public async Task DisposeAsync()
-    {
-        if (_cloud is not null) await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
-
-    private async Task<string> StartCloudAsync(int port)
-    {
-        _cloud = CloudServer.Build(["--port", port.ToString(), "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        return _cloud.Urls.Single();
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private SyncRuntime Runtime(AuthServices auth, string url) => new(
-        "pos", new AppDataLayout(Path.Combine(_dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false), "test",
+        "pos", new AppDataLayout(Path.Combine(_till.Dir, "till")), auth.Storage, new PosSessionView(auth.Sessions, () => false), "test",
         [(RpcHttpTransport.Prefix, new RpcHttpTransport(name => url + "/api/rpc/" + name,
             async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions))))],
         60_000L);
@@ -39,15 +25,11 @@ public sealed class SyncJournalTests : IAsyncLifetime
     [Fact]
     public async Task WriteWhileCloudIsDownIsJournaledAndReachesItWhenBack()
     {
-        var url = await StartCloudAsync(0);
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        var token = (await auth.Gateway.VerifyCodeAsync("cashier@example.test", code)).IdToken;
+        var url = _till.Url;
+        var auth = await _till.SignInAsync();
+        var token = await auth.Sessions.CurrentIdTokenAsync();
         await auth.Sessions.BrandAsync();
-        await _cloud!.DisposeAsync();
-        _cloud = null;
+        await _till.StopCloudAsync();
 
         using (var offline = Runtime(auth, url))
         {
@@ -58,7 +40,7 @@ public sealed class SyncJournalTests : IAsyncLifetime
             Assert.True(offline.Status.Offline);
         }
 
-        await StartCloudAsync(new Uri(url).Port);
+        await _till.RestartCloudAsync();
         // A new start of the till finds the write in the journal on disk and sends it.
         using var online = Runtime(auth, url);
         Assert.Equal(1, online.Status.Waiting);
@@ -77,20 +59,15 @@ public sealed class SyncJournalTests : IAsyncLifetime
     [Fact]
     public async Task ReadsComeFromTheMachineCopyWhileTheCloudIsDown()
     {
-        var url = await StartCloudAsync(0);
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? url : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last());
+        var auth = await _till.SignInAsync();
         var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
-        var port = LocalCopyRuntime.Port(LocalCopyRuntime.Open(new AppDataLayout(Path.Combine(_dir, "till"))), new PosSessionView(auth.Sessions, () => false), null);
+        var port = LocalCopyRuntime.Port(LocalCopyRuntime.Open(new AppDataLayout(Path.Combine(_till.Dir, "till"))), new PosSessionView(auth.Sessions, () => false), null);
         await port.BindCurrentAsync();
         var storage = new CopyingStorage(auth.Storage, port);
 
         Assert.Equal(CopyState.Fresh, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default)).State);
         Assert.Equal(CopyState.Missing, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/none.json", null, default)).State);
-        await _cloud!.DisposeAsync();
-        _cloud = null;
+        await _till.StopCloudAsync();
 
         var kept = await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default);
         Assert.Equal(CopyState.Copy, kept.State);

@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
-using Garvora.CloudStub;
 using Garvora.Core.Platform;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
@@ -10,7 +9,6 @@ using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.ShiftClose;
 using Garvora.Sync;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Shift;
@@ -18,16 +16,14 @@ namespace Garvora.Tests.Shift;
 /// <summary>A cash shift against the cloud stand-in (shifts, movements, X/Z) and the register through the bridge stand-in.</summary>
 public sealed class CashShiftTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-shift-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private BridgeStandIn.BridgeStandIn _bridge = null!;
     private SyncRuntime? _sync;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_dir, "bridge") });
+        _till = await SignedIn.StartAsync("shift");
+        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
         await _bridge.StartAsync();
     }
 
@@ -35,20 +31,15 @@ public sealed class CashShiftTests : IAsyncLifetime
     {
         _sync?.Dispose();
         await _bridge.DisposeAsync();
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
+        await _till.DisposeAsync();
     }
 
     /// <summary>The cashier's till: its shift client writing through the command journal as the session wires it
     /// ({ApiBase}/cash-shift), and a cash sale of an order through the order payments.</summary>
     private async Task<(CashShiftApi Shifts, Func<double, Task> CashSale)> TillAsync()
     {
-        var dir = Path.Combine(_dir, "till");
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var dir = Path.Combine(_till.Dir, "till");
+        var auth = await _till.SignInAsync("cashier@example.test", "till");
         var apiBase = (await auth.Sessions.BrandAsync()).ApiBase;
         var rpc = new RpcHttpTransport(route => route == "cash-shift" ? apiBase + "/cash-shift" : null,
             async () => await auth.Sessions.CurrentIdTokenAsync(), new OpsReceiptHttp(new SessionReceiptAuth(auth.Sessions)), ShiftJournal.Ids);
@@ -118,8 +109,8 @@ public sealed class CashShiftTests : IAsyncLifetime
     [Fact]
     public async Task RegisterZAfterTheShiftCloseIsRecordedByTheBridge()
     {
-        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
-            new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance)), "till-1");
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_till.Dir, "secrets.json"), NullLog.Instance)), "till-1");
         bridge.LocalPort.Value = _bridge.LocalPort;
         var kkt = new PosFiscalOps(bridge);
 

@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Models;
 using Garvora.Core.Staff;
 using Garvora.Orders.Taking;
@@ -10,7 +9,6 @@ using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Service.StockReserve;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Stored;
@@ -18,31 +16,20 @@ namespace Garvora.Tests.Stored;
 /// <summary>Stored-value sales against the cloud stand-in on a free loopback port.</summary>
 public sealed class StoredValueTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-stored-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private AuthServices _auth = null!;
     private StoredValueSale _sale = null!;
     private StaffApi _api = null!;
 
     public async Task InitializeAsync()
     {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-        _auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await _auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await _auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
-        _api = new StaffApi(_auth.Http, async ct => (await _auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => _auth.Sessions.CurrentIdTokenAsync(ct));
+        _till = await SignedIn.StartAsync("stored");
+        _auth = await _till.SignInAsync("cashier@example.test");
+        _api = _till.Staff(_auth);
         _sale = new StoredValueSale(_api);
     }
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     [Fact]
     public async Task GiftCertificateSoldForThousandRedeemsFourHundredAndKeepsSixHundred()
@@ -53,8 +40,8 @@ public sealed class StoredValueTests : IAsyncLifetime
 
         // The pay sheet finds the card by its code and takes 400 off a bill of 500.
         var payments = new OrderPaymentsApi(_auth.Sessions, _auth.Http);
-        var bridge = new PosBridge(new PosPrefs(Path.Combine(_dir, "pos-prefs.json"),
-            new FileSecretStore(Path.Combine(_dir, "bridge-secrets.json"), NullLog.Instance)), "till-1");
+        var bridge = new PosBridge(new PosPrefs(Path.Combine(_till.Dir, "pos-prefs.json"),
+            new FileSecretStore(Path.Combine(_till.Dir, "bridge-secrets.json"), NullLog.Instance)), "till-1");
         var host = new CheckoutHost(payments, new PosFiscalChannel(bridge.FiscalSaleAsync, bridge.FiscalStatusAsync),
             new CardChargeFlow(bridge), (_, _) => Task.FromResult<(long?, bool)>((null, false)));
         var order = await new OrdersApi(_auth.Sessions, _auth.Http).SubmitAsync(new OrderTicket

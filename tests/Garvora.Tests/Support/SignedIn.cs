@@ -22,15 +22,18 @@ namespace Garvora.Tests;
 /// запущенный как его запускает PosWindow, и окно кассы с оболочкой в headless-режиме.</summary>
 internal sealed class SignedIn : IAsyncDisposable
 {
-    private SignedIn(string dir, WebApplication cloud)
+    private readonly string[] _cloudArgs;
+    private bool _cloudDown;
+
+    private SignedIn(string dir, string[] cloudArgs)
     {
         Dir = dir;
-        Cloud = cloud;
+        _cloudArgs = cloudArgs;
     }
 
     public string Dir { get; }
-    public WebApplication Cloud { get; }
-    public string Url => Cloud.Urls.Single();
+    public WebApplication Cloud { get; private set; } = null!;
+    public string Url { get; private set; } = null!;
     /// <summary>Журнал сеанса и окна кассы.</summary>
     public NullLog Log { get; } = new();
     /// <summary>Вход кассы последнего <see cref="SignInAsync"/>.</summary>
@@ -41,11 +44,29 @@ internal sealed class SignedIn : IAsyncDisposable
     /// <summary>Заглушка облака с данными в новой временной папке; <paramref name="cloudArgs"/> — её доп. ключи.</summary>
     public static async Task<SignedIn> StartAsync(string name, params string[] cloudArgs)
     {
-        var dir = Directory.CreateTempSubdirectory($"garvora-{name}-").FullName;
-        var cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(dir, "cloud"), .. cloudArgs]);
-        await cloud.StartAsync();
-        return new SignedIn(dir, cloud);
+        var till = new SignedIn(Directory.CreateTempSubdirectory($"garvora-{name}-").FullName, cloudArgs);
+        await till.StartCloudAsync(0);
+        return till;
     }
+
+    /// <summary>Заглушка облака на порту <paramref name="port"/> (0 — свободный); после остановки — снова на прежнем.</summary>
+    public async Task StartCloudAsync(int port)
+    {
+        Cloud = CloudServer.Build(["--port", port.ToString(), "--data", Path.Combine(Dir, "cloud"), .. _cloudArgs]);
+        await Cloud.StartAsync();
+        Url = Cloud.Urls.Single();
+        _cloudDown = false;
+    }
+
+    /// <summary>Облако пропадает: заглушка останавливается, её адрес остаётся за кассой.</summary>
+    public async Task StopCloudAsync()
+    {
+        _cloudDown = true;
+        await Cloud.DisposeAsync();
+    }
+
+    /// <summary>Облако возвращается на тот же адрес.</summary>
+    public Task RestartCloudAsync() => StartCloudAsync(new Uri(Url).Port);
 
     /// <summary>Службы входа кассы в папке <paramref name="till"/> теста, направленные на заглушку настройкой.</summary>
     public AuthServices Till(string till = "")
@@ -123,7 +144,10 @@ internal sealed class SignedIn : IAsyncDisposable
         {
             await Session.DisposeAsync();
         }
-        await Cloud.DisposeAsync();
+        if (!_cloudDown)
+        {
+            await Cloud.DisposeAsync();
+        }
         TestDirs.Remove(Dir);
     }
 }

@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Catalog;
@@ -11,7 +10,6 @@ using Garvora.Pos.OrderKitchen;
 using Garvora.Pos.OrderLifecycle;
 using Garvora.Pos.Scale;
 using Garvora.Pos.Taking;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -19,36 +17,21 @@ namespace Garvora.Tests.Taking;
 /// <summary>Order taking against the cloud stand-in (its seed menu and location) on a free loopback port.</summary>
 public sealed class OrderTakingTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-taking-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
     private AuthServices _auth = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("taking");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     /// <summary>A till signed in as the cashier: its controller over the menu and orders of the stand-in.</summary>
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name)
     {
-        var dir = Path.Combine(_dir, name);
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var auth = await _till.SignInAsync("cashier@example.test", name);
         _auth = auth;
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         await orders.RefreshAsync(default);
-        var staffApi = new Garvora.Core.Staff.StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var staffApi = _till.Staff(auth);
         var ctl = new PosOrderController(new PosControllerServices
         {
             Orders = orders,
@@ -215,7 +198,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Null(PosFireCourse.Next(PosFireCourse.OrderLines(ctl.Taking.Value)));
         Assert.NotNull(await ctl.SendKitchenMsgAsync("Без лука", default));
 
-        var stored = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(_dir, "cloud", "buckets", "garvora-orders",
+        var stored = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(_till.Dir, "cloud", "buckets", "garvora-orders",
             "orders", "loc-1", save.Bill!.OrderId + ".json")))!;
         Assert.Equal([false, false], stored["lines"]!.AsArray().Select(l => (bool)l!["held"]!));
         Assert.Equal("Без лука", (string?)(await ctl.KitchenMsgsAsync(default)).Single().Text);
@@ -298,7 +281,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Null(ctl.AgeCheck.Prompt.Value);
         var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
         // The stand-in keeps how the age was confirmed with the order.
-        var stored = Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single();
+        var stored = Directory.GetFiles(_till.Dir, saved + ".json", SearchOption.AllDirectories).Single();
         Assert.Contains("id_checked", File.ReadAllText(stored));
     }
     [Fact]
@@ -319,7 +302,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
 
         Assert.Null(await ctl.AttachCustomerAsync(new PosTicketCustomer("+7 900 123-45-67", "Дина"), "st-2"));
         var saved = (await ctl.SubmitTicketAsync(default)).OrderId!;
-        Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_dir, saved + ".json", SearchOption.AllDirectories).Single()));
+        Assert.Contains("GR-001", File.ReadAllText(Directory.GetFiles(_till.Dir, saved + ".json", SearchOption.AllDirectories).Single()));
         // The customer goes with the order, and the open-order list names it.
         await orders.RefreshAsync(default);
         Assert.Equal("Дина", orders.Orders.Single(o => o.OrderId == saved).CustomerName);
@@ -332,7 +315,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
         ctl.CycleLineCourse(ctl.Taking.Value.Lines[0].LineId);
         var save = await host.SaveBillAsync(default);
-        var file = Path.Combine(_dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", save.Bill!.OrderId + ".json");
+        var file = Path.Combine(_till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", save.Bill!.OrderId + ".json");
         bool[] Held() => System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!["lines"]!.AsArray().Select(l => (bool)l!["held"]!).ToArray();
         Assert.Equal([true], Held());
         ctl.ReleasePreorderOnArrival(new Garvora.Orders.Hall.Reservation { Id = "r-1", PreorderOrderId = save.Bill.OrderId }, "loc-1");

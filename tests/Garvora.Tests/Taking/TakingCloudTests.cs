@@ -1,5 +1,4 @@
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Core.Staff;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Controller;
@@ -11,7 +10,6 @@ using Garvora.Pos.Money.Comp;
 using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Service.OrderReady;
 using Garvora.Pos.Taking;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -19,20 +17,11 @@ namespace Garvora.Tests.Taking;
 /// <summary>Coupons and the order-ready call against the cloud stand-in (its seed menu and coupons) on a free loopback port.</summary>
 public sealed partial class TakingCloudTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-coupon-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("coupon");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name) =>
         await TillAsync(name, null);
@@ -40,13 +29,8 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name, Action<StaffApi>? api,
         Action<AuthServices>? signedIn = null)
     {
-        var dir = Path.Combine(_dir, name);
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
-        var staffApi = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
+        var auth = await _till.SignInAsync("cashier@example.test", name);
+        var staffApi = _till.Staff(auth);
         api?.Invoke(staffApi);
         signedIn?.Invoke(auth);
         var orders = new OrdersApi(auth.Sessions, auth.Http);

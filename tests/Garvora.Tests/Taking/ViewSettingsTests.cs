@@ -1,13 +1,11 @@
 using System.Text;
 using Garvora.Auth;
-using Garvora.CloudStub;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Data;
 using Garvora.Pos.Host;
 using Garvora.Pos.Service.Arrange;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -15,28 +13,15 @@ namespace Garvora.Tests.Taking;
 /// <summary>The location's screen settings file in the cloud stand-in reaches the order-taking screen.</summary>
 public sealed class ViewSettingsTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-view-").FullName;
-    private WebApplication _cloud = null!;
+    private SignedIn _till = null!;
 
-    public async Task InitializeAsync()
-    {
-        _cloud = CloudServer.Build(["--port", "0", "--data", Path.Combine(_dir, "cloud")]);
-        await _cloud.StartAsync();
-    }
+    public async Task InitializeAsync() => _till = await SignedIn.StartAsync("view");
 
-    public async Task DisposeAsync()
-    {
-        await _cloud.DisposeAsync();
-        TestDirs.Remove(_dir);
-    }
+    public async Task DisposeAsync() => await _till.DisposeAsync();
 
     private async Task<AuthServices> SignInAsync()
     {
-        var auth = new AuthServices(new FileSecretStore(Path.Combine(_dir, "secrets.json"), NullLog.Instance),
-            new AuthContour(_dir, n => n == AuthContour.EnvVar ? _cloud.Urls.Single() : null), Path.Combine(_dir, "cache"), NullLog.Instance);
-        await auth.Gateway.RequestCodeAsync("cashier@example.test", "linux");
-        var code = File.ReadLines(Path.Combine(_dir, "cloud", "cloud.log")).Last().Split(": ").Last();
-        await auth.Gateway.VerifyCodeAsync("cashier@example.test", code);
+        var auth = await _till.SignInAsync("cashier@example.test");
         return auth;
     }
 
@@ -84,7 +69,7 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
         var path = PosViewSettingsRepository.LocationPath(owner, "loc-1");
         await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes("""{"showOrderNote": false}"""));
-        var local = new PosCategoryOrderLocal(Path.Combine(_dir, "category-order-local.json"));
+        var local = new PosCategoryOrderLocal(Path.Combine(_till.Dir, "category-order-local.json"));
         var sync = new PosCategoryOrderSync(new PosCategoryOrderWriter(auth.Storage, () => bucket, null), local);
 
         local.Add("loc-1", CategoryOrderChange.Set("", PosCategoryOrder.Move(["cat-coffee", "cat-tea"], "cat-tea", CategoryMoveKind.Top)!));
