@@ -185,7 +185,7 @@ public sealed partial class OrderTakingView : UserControl
     private readonly Timer _searchTimer = new() { Interval = TakingScreen.SearchDebounce };
     // Menu schedules and prices by time of day are checked once a minute.
     private readonly Timer _scheduleTimer = new() { Interval = TimeSpan.FromMinutes(1) };
-    private TakingUi _ui = null!;
+    private TakingUi _ui = new();
     private bool _renderQueued;
     private bool _wide;
     private Func<TakingUi, TakingUi>? _designView;
