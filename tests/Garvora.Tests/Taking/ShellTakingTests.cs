@@ -1,0 +1,87 @@
+using System.Text.Json.Nodes;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garvora.Pos.App.Screens;
+using Xunit;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>Order taking as the signed-in till's shell runs it: keys tapped on the screen, codes typed by a wedge reader.</summary>
+public sealed class ShellTakingTests
+{
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            await Task.Delay(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    private static Control? Find(PosShell shell, string id) =>
+        shell.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == id);
+
+    /// <summary>A tap on the control with the id once the screen shows it.</summary>
+    private static async Task TapAsync(PosShell shell, string id)
+    {
+        await UntilAsync(() => Find(shell, id) is not null);
+        Find(shell, id)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The signed-in till's shell with the bridge install prompt put off for later.</summary>
+    private static async Task<PosShell> ShellAsync(SignedIn till)
+    {
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await TapAsync(shell, "pos-bridge-install-later");
+        await UntilAsync(() => !shell.HasSheets);
+        return shell;
+    }
+
+    [AvaloniaFact]
+    public async Task PrecheckOfANewLineSavesTheBillToTheKitchenAndQueuesThePaperWithoutABridge()
+    {
+        await using var till = await SignedIn.StartAsync("shell-precheck");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-tile-it-croissant");
+        Assert.Equal("it-croissant", Assert.Single(ctl.Taking.Value.Lines).ItemId);
+        await TapAsync(shell, "pos-cmd-precheck");
+
+        await UntilAsync(() => shell.Session.PrintFailures.Count == 1);
+        var order = ctl.Taking.Value.TargetOrder!;
+        var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", order.OrderId + ".json")))!;
+        Assert.NotNull(stored["sentToKitchenAt"]);
+        Assert.Equal("new", Assert.Single(ctl.Taking.Value.SentLines).WorkflowStatus);
+        Assert.Contains("Круассан", shell.Session.PrintFailures.Entries.Single().Document.ToText());
+    }
+
+    [AvaloniaFact]
+    public async Task WedgeScanAddsTheItemOfItsBarcodeAndTheSerialModalGivesTheLineItsNumber()
+    {
+        await using var till = await SignedIn.StartAsync("shell-scan");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        foreach (var c in "4600000000011") till.Window!.KeyTextInput(c.ToString());
+        till.Window!.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1);
+        Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
+
+        await TapAsync(shell, "pos-tile-it-grinder");
+        await UntilAsync(() => Find(shell, "pos-serial-input") is TextBox);
+        ((TextBox)Find(shell, "pos-serial-input")!).Text = "SN-0042";
+        await TapAsync(shell, "pos-serial-save");
+        await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l.SerialNumber == "SN-0042"));
+        Assert.Equal("it-grinder", ctl.Taking.Value.Lines.Single(l => l.SerialNumber is not null).ItemId);
+    }
+}
