@@ -253,7 +253,7 @@ public sealed partial class OrderTakingView : UserControl
     private PosItemStopWriter? _stopWriter;
     private (PosScreenView View, double Width, bool Wide, PosScreenView Fit)? _scrFit;
     private (bool, bool, string)? _rowsFit;
-    private PosStopListUi? _stopUi;
+    private PosStopListUi? _stopUi = new();
     private PosStopListSheet? _stopSheet;
     private readonly TextBox _orderNotes;
     private readonly Timer _undoTimer = new() { Interval = TakingScreen.UndoWindow };

@@ -37,9 +37,9 @@ public sealed class ShellTakingTests
     }
 
     /// <summary>The signed-in till's shell with the bridge install prompt put off for later.</summary>
-    private static async Task<PosShell> ShellAsync(SignedIn till)
+    private static async Task<PosShell> ShellAsync(SignedIn till, string email = "cashier@example.test")
     {
-        await till.SignInAsync();
+        await till.SignInAsync(email);
         var shell = await till.ShellAsync();
         await TapAsync(shell, "pos-bridge-install-later");
         await UntilAsync(() => !shell.HasSheets);
@@ -83,5 +83,21 @@ public sealed class ShellTakingTests
         await TapAsync(shell, "pos-serial-save");
         await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l.SerialNumber == "SN-0042"));
         Assert.Equal("it-grinder", ctl.Taking.Value.Lines.Single(l => l.SerialNumber is not null).ItemId);
+    }
+
+    [AvaloniaFact]
+    public async Task ManagerStopsAnItemFromTheStopListAndTheLocationsStopListKeepsIt()
+    {
+        await using var till = await SignedIn.StartAsync("shell-stop");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-stop-list");
+        await TapAsync(shell, "pos-stop-one-it-croissant");
+
+        await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Stoplist);
+        var stops = File.ReadAllText(Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", Garvora.Pos.Catalog.PosItemStop.PathOf("own-1", "loc-1")));
+        Assert.Equal(["it-croissant"], Garvora.Pos.Catalog.PosItemStop.StoppedNow(stops, DateTimeOffset.UtcNow).ToList());
     }
 }
