@@ -54,6 +54,8 @@ public sealed class PosDesignMode
         // At construction, saves left pending from earlier are sent without waiting for a
         // connectivity change.
         _ = FlushAsync();
+        // безопасный вид с ключа запуска показывается сразу
+        if (S.SafeView) SetPreview(true);
     }
 
     private PosSession S => _shell.Session;
@@ -753,6 +755,8 @@ public sealed class PosDesignMode
     public void SetSafeView(bool on, string via)
     {
         S.SetSafeView(on);
+        // вид экрана перестраивается: безопасный вид идёт через предпросмотр
+        if (!Active && !_starting) SetPreview(on || HasSavedPending());
         Log.Info("pos.design", PosDesignShellRules.SafeViewLog(on, via));
     }
 
@@ -763,6 +767,8 @@ public sealed class PosDesignMode
     /// Предпросмотр настройки на кассе
     private void SetPreview(bool on)
     {
+        // Safe view keeps the preview on, since the preview is what strips the design.
+        on |= S.SafeView;
         // Turning off an already-off preview is skipped. Turning on always re-publishes the
         // callback.
         if (!on && !_previewOn) return;
