@@ -41,7 +41,7 @@ public sealed class PrintDocsView : UserControl, IPosSheet
     /// </summary>
     private IReadOnlyList<LocationPrinter>? _printers;
     private TopLevel? _host;
-    private static readonly FontFamily Mono;
+    private static readonly FontFamily Mono = new("JetBrains Mono, Ubuntu Mono, DejaVu Sans Mono, Liberation Mono, monospace");
     private PosPrintDocsTexts T => _m.Texts;
     internal PosPrintDocsModel Model => _m;
     internal PrintDocsLayout LayoutMode => _layout;
