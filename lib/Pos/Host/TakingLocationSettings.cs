@@ -35,7 +35,9 @@ public sealed partial class TakingLocationSettings
         {
             var owner = await _ownerOf(CancellationToken.None);
             if (owner is null) return;
-            var json = JsonNode.Parse(await _readJson(PathOf(owner, locationId), CancellationToken.None)) as JsonObject;
+            // Файла настроек нет (пустой текст) — правила по умолчанию.
+            var text = await _readJson(PathOf(owner, locationId), CancellationToken.None);
+            var json = string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text) as JsonObject;
             _loaded[locationId] = json ?? new JsonObject();
         }
         catch (Exception e) when (e is not OperationCanceledException)
