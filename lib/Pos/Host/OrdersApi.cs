@@ -175,6 +175,7 @@ public partial class OrdersApi : IOrdersPosHost
         WaiterName = (string?)o["waiterName"],
         WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],
+        WaiterCallActive = (bool?)o["waiterCallActive"] ?? false,
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
         LayawayUntil = o["layaway"] is JsonObject lay && lay["cancelledAt"] is null ? (string?)lay["until"] : null,
