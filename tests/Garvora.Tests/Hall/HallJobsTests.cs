@@ -1,0 +1,102 @@
+using System.Text.Json.Nodes;
+using Garvora.Orders.Hall;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Data;
+using Garvora.Pos.Hall.Timeline;
+using Garvora.Pos.Hall.Waitlist;
+using Xunit;
+
+namespace Garvora.Tests.Hall;
+
+/// <summary>Hall jobs through the till's session as PosWindow starts it, against the cloud stand-in.</summary>
+public sealed class HallJobsTests
+{
+    private static readonly string Loc = "loc-1";
+
+    /// <summary>An order the stand-in holds as if it came from outside the till (an online order, a table's call).</summary>
+    private static string PutOrder(SignedIn s, string id, string status, bool call = false, string? table = null)
+    {
+        var path = Path.Combine(s.Dir, "cloud", "buckets", "garvora-orders", "orders", Loc, id + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, new JsonObject
+        {
+            ["orderId"] = id, ["orderNumber"] = 90, ["locationId"] = Loc, ["status"] = status, ["tableCode"] = table,
+            ["waiterCallActive"] = call, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
+            ["updatedAt"] = DateTimeOffset.UtcNow.ToString("O"), ["lines"] = new JsonArray(),
+        }.ToJsonString());
+        return path;
+    }
+
+    private static JsonNode Stored(string path) => JsonNode.Parse(File.ReadAllText(path))!;
+
+    [Fact]
+    public async Task HallShowsTheCallAnswersItAndABookingIsCreatedConfirmedAndSeatedAtTheStandIn()
+    {
+        await using var s = await SignedIn.StartAsync("hall-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        var call = PutOrder(s, "o-call", "open", call: true, table: "t-2");
+        await session.Monitor.RefreshAsync();
+        await session.Hall.OpenAsync(Loc);
+
+        var hall = session.Hall.State.Value;
+        Assert.Equal(["t-1", "t-2", "t-3", "t-4"], hall.TableCodes.Select(t => t.Id).Order());
+        var orders = session.Monitor.Orders.Orders;
+        var calls = orders.Where(o => o.WaiterCallActive).Select(o => o.QrCode!).ToHashSet();
+        var statuses = HallLogic.TableStatuses(hall.Floorplan!, orders, hall.Reservations, calls, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        Assert.Equal(TableStatus.Called, statuses.Single(x => x.CodeId == "t-2").Status);
+        await session.Hall.DismissCallAsync(orders.Single(o => o.OrderId == "o-call"));
+        Assert.False((bool)Stored(call)["waiterCallActive"]!);
+
+        var start = TimelineBooking.Iso(DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeMilliseconds());
+        var booking = await session.Hall.CreateReservationAsync(new NewReservationInput(start, 90, 2, "Анна", null, null, "t-1", "Стол 1"), default);
+        Assert.NotNull(booking);
+        Assert.True(await session.Hall.ConfirmReservationAsync(booking, default));
+        Assert.True(await session.Hall.SeatReservationAsync(booking, default));
+        var read = await new ReservationsRepository(session.Storage, session.Auth.Sessions).FetchReservationsAsync(Loc, default);
+        Assert.Equal(("seated", "t-1"), read.Select(r => (r.Status, r.CodeId)).Single());
+    }
+
+    [Fact]
+    public async Task WaitlistAddsAPartyAndSeatsItAtTheSuggestedTable()
+    {
+        await using var s = await SignedIn.StartAsync("waitlist-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        await session.Hall.OpenAsync(Loc);
+        var list = WaitlistView.ControllerFor(session);
+        await list.OpenAsync(Loc, default);
+
+        Assert.True(await list.AddAsync(list.NewDraft() with { Name = "Борис", PartySize = 5 }, default));
+        var entry = Assert.Single(list.State.Value.File.Entries);
+        Assert.True(await list.InviteAsync(entry, default));
+        var table = await list.SeatAsync(list.State.Value.File.Entries.Single(), null, default);
+        Assert.Equal("t-4", table?.CodeId);
+
+        var stored = await new WaitlistRepository(session.Storage, session.Auth.Sessions).FetchAsync(Loc, default);
+        Assert.Equal(("seated", "t-4"), stored.Entries.Select(e => (e.Status, e.CodeId)).Single());
+    }
+
+    [Fact]
+    public async Task OnlineOrderIsAcceptedOrRejectedWithItsReasonAndHandedOverAtTheStandIn()
+    {
+        await using var s = await SignedIn.StartAsync("online-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        var first = PutOrder(s, "web-1", "new");
+        var second = PutOrder(s, "web-2", "new");
+        await session.Monitor.RefreshAsync();
+        Assert.Equal(["web-1", "web-2"], session.Monitor.Orders.AwaitingAcceptance.Select(o => o.OrderId).Order());
+
+        await session.Monitor.AcceptOrderAsync(session.Monitor.Orders.Orders.Single(o => o.OrderId == "web-1"));
+        await session.Monitor.RejectOrderAsync(session.Monitor.Orders.Orders.Single(o => o.OrderId == "web-2"), "нет курьера");
+        Assert.Equal("accepted", (string?)Stored(first)["status"]);
+        Assert.Equal(("rejected", "нет курьера"), ((string?)Stored(second)["status"], (string?)Stored(second)["cancelReason"]));
+        Assert.Empty(session.Monitor.Orders.AwaitingAcceptance);
+
+        // The accepted order is handed over at the counter: the stand-in's document says so.
+        await new PosModels(session).Receipts.MarkHandedOverAsync(session.Monitor.Orders.Orders.Single(o => o.OrderId == "web-1"));
+        Assert.True((bool?)Stored(first)["handedOver"]);
+    }
+}
