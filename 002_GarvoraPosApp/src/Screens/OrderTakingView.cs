@@ -179,12 +179,12 @@ public sealed partial class OrderTakingView : UserControl
     private readonly ContentControl _bar = new() { IsTabStop = false, Focusable = false };
     private readonly Border _sideBorder;
     private readonly Grid _body = new();
-    private readonly DockPanel _menuPane = new();
+    private readonly DockPanel _menuPane = new() { LastChildFill = true };
     private PosTakingLayout? _lay;
     private ColumnDefinition? _ticketColumn;
     private readonly Timer _searchTimer = new() { Interval = TakingScreen.SearchDebounce };
     private readonly Timer _scheduleTimer = new() { Interval = TimeSpan.FromMinutes(1) };
-    private TakingUi _ui = null!;
+    private TakingUi _ui = new();
     private bool _renderQueued;
     private bool _wide;
     private Func<TakingUi, TakingUi>? _designView;
