@@ -183,6 +183,7 @@ public sealed partial class OrderTakingView : UserControl
     private PosTakingLayout? _lay;
     private ColumnDefinition? _ticketColumn;
     private readonly Timer _searchTimer = new() { Interval = TakingScreen.SearchDebounce };
+    // Menu schedules and prices by time of day are checked once a minute.
     private readonly Timer _scheduleTimer = new() { Interval = TimeSpan.FromMinutes(1) };
     private TakingUi _ui = new();
     private bool _renderQueued;
