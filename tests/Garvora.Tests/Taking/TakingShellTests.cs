@@ -27,7 +27,12 @@ public sealed class TakingShellTests
     private static T Find<T>(Visual root, Func<T, bool> match) where T : Control =>
         root.GetVisualDescendants().OfType<T>().First(match);
 
-    private static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    /// <summary>A tap, then the screen redraws as it does between two taps.</summary>
+    private static void Click(Control c)
+    {
+        c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
 
     [AvaloniaFact]
     public async Task TappedItemOpensItsOptionsAndTheirChoiceAddsTheLineAtItsPrice()
@@ -49,5 +54,34 @@ public sealed class TakingShellTests
         var line = Assert.Single(ctl.Taking.Value.Lines);
         Assert.Equal(370, line.LineTotal);
         Assert.Equal("Овсяное, Ваниль", line.OptionsText());
+    }
+
+    private static async Task<Button> ButtonAsync(PosShell shell, string id)
+    {
+        Button? found = null;
+        await UntilAsync(() => (found = shell.Window.GetVisualDescendants().OfType<Button>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == id && b.IsEffectivelyEnabled)) is not null);
+        return found!;
+    }
+
+    [AvaloniaFact]
+    public async Task TicketRowStepsTheQuantityAndARemovedLineComesBackWithUndo()
+    {
+        await using var till = await SignedIn.StartAsync("t2");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null);
+        for (var i = 0; i < 3; i++) ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var espresso = ctl.Taking.Value.Lines[0].LineId;
+
+        Click(await ButtonAsync(shell, "pos-line-dec-" + espresso));
+        Assert.Equal(2, ctl.Taking.Value.Lines[0].Quantity);
+        Click(await ButtonAsync(shell, "pos-line-remove-" + espresso));
+        Assert.DoesNotContain(ctl.Taking.Value.Lines, l => l.LineId == espresso);
+        Click(await ButtonAsync(shell, "pos-undo-remove-action"));
+        Assert.Equal([espresso, ctl.Taking.Value.Lines[1].LineId], ctl.Taking.Value.Lines.Select(l => l.LineId));
+        Assert.Equal(2, ctl.Taking.Value.Lines[0].Quantity);
     }
 }
