@@ -2,10 +2,13 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using System.Text.Json.Nodes;
 using Garvora.Pos.App.Screens;
 using Xunit;
 
@@ -30,7 +33,17 @@ public sealed class TakingShellTests
     /// <summary>A tap, then the screen redraws as it does between two taps.</summary>
     private static void Click(Control c)
     {
-        c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        if (c is ToggleButton && TopLevel.GetTopLevel(c) is Window w)
+        {
+            // A chip decides in its own Toggle, which only a real press and release reach.
+            var at = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+            w.MouseDown(at, MouseButton.Left);
+            w.MouseUp(at, MouseButton.Left);
+        }
+        else
+        {
+            c.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -59,7 +72,7 @@ public sealed class TakingShellTests
     private static async Task<Button> ButtonAsync(PosShell shell, string id)
     {
         Button? found = null;
-        await UntilAsync(() => (found = shell.Window.GetVisualDescendants().OfType<Button>()
+        await UntilAsync(() => (found = shell.Window.GetVisualDescendants().OfType<Button>().Reverse()
             .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == id && b.IsEffectivelyEnabled)) is not null);
         return found!;
     }
@@ -83,5 +96,32 @@ public sealed class TakingShellTests
         Click(await ButtonAsync(shell, "pos-undo-remove-action"));
         Assert.Equal([espresso, ctl.Taking.Value.Lines[1].LineId], ctl.Taking.Value.Lines.Select(l => l.LineId));
         Assert.Equal(2, ctl.Taking.Value.Lines[0].Quantity);
+    }
+
+    /// <summary>The one order the cloud stand-in stored (orders/{location}/{id}.json in its data).</summary>
+    private static JsonObject StoredOrder(SignedIn till) => (JsonObject)JsonNode.Parse(File.ReadAllText(
+        Directory.GetFiles(Path.Combine(till.Dir, "cloud"), "*.json", SearchOption.AllDirectories)
+            .Single(f => f.Contains("/orders/loc-1/"))))!;
+
+    [AvaloniaFact]
+    public async Task OrderNoteAndGuestAllergyGoWithTheSentOrder()
+    {
+        await using var till = await SignedIn.StartAsync("t3");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+
+        Find<TextBox>(shell.Window, b => AutomationProperties.GetAutomationId(b) == "pos-order-notes").Text = "к окну";
+        Click(await ButtonAsync(shell, "pos-guest-allergy-btn"));
+        Click(await ButtonAsync(shell, "pos-guest-allergy-code-milk"));
+        Click(await ButtonAsync(shell, "pos-guest-allergy-save"));
+        Click(await ButtonAsync(shell, "taking-send"));
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 0 && !ctl.Taking.Value.Submitting);
+
+        var order = StoredOrder(till);
+        Assert.Equal("к окну", (string?)order["notes"]);
+        Assert.Equal("milk", (string?)order["guestAllergy"]!["codes"]![0]);
     }
 }
