@@ -124,4 +124,22 @@ public sealed class TakingShellTests
         Assert.Equal("к окну", (string?)order["notes"]);
         Assert.Equal("milk", (string?)order["guestAllergy"]!["codes"]![0]);
     }
+
+    [AvaloniaFact]
+    public async Task TypedItemCodeAddsTheItemItNames()
+    {
+        await using var till = await SignedIn.StartAsync("t4");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null);
+
+        // The "code" command under the ticket's "more" opens the code keypad; the espresso's barcode typed on it adds an espresso.
+        Click(await ButtonAsync(shell, "pos-cmd-ticket-more"));
+        Click(await ButtonAsync(shell, "pos-cmd-code"));
+        foreach (var digit in "4600000000011") Click(await ButtonAsync(shell, "pos-code-key-" + digit));
+        Click(await ButtonAsync(shell, "pos-code-entry-submit"));
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1);
+        Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
+    }
 }
