@@ -1,0 +1,52 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.BridgeStandIn;
+using Garvora.Orders.Pay;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Money;
+using Xunit;
+using static Garvora.Tests.Checkout.SheetUi;
+
+namespace Garvora.Tests.Checkout;
+
+/// <summary>Payment as the till joins it: the shell's checkout opens the pay sheet over the ticket, against the cloud
+/// and bridge stand-ins on free loopback ports.</summary>
+public sealed class ShellPayTests
+{
+    [AvaloniaFact]
+    public async Task CashFromThePaySheetGivesChangeClosesTheOrderAndPrintsItsFiscalReceipt()
+    {
+        await using var till = await SignedIn.StartAsync("pay");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync();
+        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+
+        var host = ((PosCheckout)shell.Checkout).Host;
+        var done = await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+        Assert.Equal("cash", done.Method);
+        Assert.Equal(50, host.State.Value.ResultChange);
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
+        var orders = await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all");
+        Assert.Equal("paid", (string?)Assert.Single(orders!)!["status"]);
+        var receipt = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
+        Assert.Equal(150, (double?)receipt["total"]);
+    }
+}
