@@ -1,0 +1,111 @@
+using Garvora.BridgeStandIn;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Data;
+using Garvora.Pos.Money;
+using Garvora.Pos.Print;
+using Xunit;
+
+namespace Garvora.Tests.Receipts;
+
+/// <summary>R1–R3 from the till's session: the receipts and print-template models the shell opens, over a signed-in
+/// PosSession with the cloud stand-in and the local bridge stand-in on free loopback ports.</summary>
+public sealed class ReceiptJobsTests : IAsyncLifetime
+{
+    private SignedIn _till = null!;
+    private BridgeStandIn.BridgeStandIn _bridge = null!;
+    private PosModels _models = null!;
+
+    public async Task InitializeAsync()
+    {
+        _till = await SignedIn.StartAsync("receipt-jobs");
+        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
+        await _bridge.StartAsync();
+        await _till.SignInAsync();
+        var session = await _till.SessionAsync();
+        session.Bridge.LocalPort.Value = _bridge.LocalPort;
+        _models = new PosModels(session);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _bridge.DisposeAsync();
+        await _till.DisposeAsync();
+    }
+
+    private PosSession Session => _models.Session;
+
+    private string[] Prints() => Directory.Exists(Path.Combine(_bridge.DataDir, "prints"))
+        ? Directory.GetFiles(Path.Combine(_bridge.DataDir, "prints")).Order().ToArray()
+        : [];
+
+    /// <summary>A cash sale of 2 × 150 and 1 × 200 in the registry, then the receipts sheet loaded.</summary>
+    private async Task<Receipt> SaleAsync()
+    {
+        await Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-1",
+            Items = [new("it-latte", "Латте", null, 2, 150, 300), new("it-cake", "Чизкейк", null, 1, 200, 200)],
+            Subtotal = 500,
+            Total = 500,
+            Currency = "RUB",
+            PayMethod = ReceiptPayMethod.Cash,
+        }, default);
+        await _models.Receipts.LoadAsync();
+        return Assert.Single(_models.Receipts.State.Value.Receipts!, r => r.Type == "sale");
+    }
+
+    [Fact]
+    public async Task R1_HistoryShowsTheSaleItsCopyPrintsWithItsLinesAndItIsSentByEmail()
+    {
+        var sale = await SaleAsync();
+        await _models.Receipts.PrintCopyAsync(sale);
+        var copy = File.ReadAllText(Assert.Single(Prints()));
+        Assert.Contains($"#{sale.Number}", copy);
+        Assert.Contains("Чизкейк", copy);
+
+        var sent = await new ReceiptSendClient(Session.Money).SendAsync("loc-1", sale.Id, ReceiptSendChannel.Email, "guest@example.test",
+            "ru", ReceiptSendRules.OpId(sale.Id, ReceiptSendChannel.Email, "guest@example.test", 0), false, default);
+        Assert.Equal(1, sent.Sent);
+    }
+
+    [Fact]
+    public async Task R2_ARefundNeedsAnOpenShiftThenRefundsOneLineAndLeavesTheRest()
+    {
+        var sale = await SaleAsync();
+        var receipts = _models.Receipts;
+        receipts.OpenRefund(sale, RefundMode.Refund);
+        await receipts.ConfirmRefundAsync(new Dictionary<int, double> { [1] = 1 }, false, null, ReceiptPayMethod.Cash, null);
+        Assert.Equal(PosAppStrings.PosShiftRequired, receipts.State.Value.Error);
+
+        await _models.Shift.RefreshAsync();
+        await _models.Shift.OpenAsync(1000, null, null);
+        // A cashier may not void: the refund waits for a manager's PIN on the pad.
+        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [1] = 1 }, false, null, ReceiptPayMethod.Cash, null);
+        Assert.IsType<PinPadRequest.Approve>(_models.Operator.Pad.Value.Request);
+        foreach (var d in "1111") _models.Operator.Digit(d);
+        await _models.Operator.SubmitAsync();
+        await refunding;
+        Assert.Null(receipts.State.Value.Error);
+        var refund = Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "refund");
+        Assert.Equal(-200, refund.Total);
+        Assert.Equal(RefundState.Partial, ReceiptsMath.RefundStateOf(sale, receipts.State.Value.Receipts!));
+        // The refund was printed by the register.
+        Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal")));
+    }
+
+    [Fact]
+    public async Task R3_ATemplateSavedForTheLocationPrintsOnItsTestPage()
+    {
+        var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
+        docs.Open("pos.receipt");
+        Assert.Equal(PrintDocLevel.Workspace, docs.Ui.Level);
+        docs.SetText(false, "Кафе на Садовой");
+        await docs.SaveAsync();
+        Assert.Equal(PrintDocsBanner.Saved, docs.Ui.Banner);
+
+        await docs.TestPrintAsync();
+        Assert.Equal(PrintDocsBanner.TestOk, docs.Ui.Banner);
+        Assert.Contains("Кафе на Садовой", File.ReadAllText(Assert.Single(Prints())));
+    }
+}

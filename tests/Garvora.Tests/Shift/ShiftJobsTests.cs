@@ -1,0 +1,113 @@
+using Garvora.BridgeStandIn;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Money;
+using Garvora.Pos.TimeClock;
+using Xunit;
+
+namespace Garvora.Tests.Shift;
+
+/// <summary>C1–C4 from the till's session: the shell's models over a signed-in PosSession, the cloud stand-in and the
+/// local bridge stand-in on free loopback ports.</summary>
+public sealed class ShiftJobsTests : IAsyncLifetime
+{
+    private SignedIn _till = null!;
+    private BridgeStandIn.BridgeStandIn _bridge = null!;
+    private PosModels _models = null!;
+
+    public async Task InitializeAsync()
+    {
+        _till = await SignedIn.StartAsync("shift-jobs");
+        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
+        await _bridge.StartAsync();
+        await _till.SignInAsync();
+        var session = await _till.SessionAsync();
+        session.Bridge.LocalPort.Value = _bridge.LocalPort;
+        _models = new PosModels(session);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _bridge.DisposeAsync();
+        await _till.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task C1_OpenWithAFloatThenPayInAndAPrintedPayOutMakeTheExpectedCash()
+    {
+        var shift = _models.Shift;
+        await shift.RefreshAsync();
+        Assert.Equal("loc-1", shift.State.Value.LocationId);
+        await shift.OpenAsync(5000, null, null);
+        await shift.MovementAsync(CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false);
+        await shift.MovementAsync(CashMovementType.PayOut, 300, "молоко", new SupplierPayout("ООО Ферма", "Н-17", CashMovementCategories.Supplier, null), true);
+        Assert.Null(shift.State.Value.Error);
+        Assert.Equal(5700, shift.State.Value.Current!.Report!.ExpectedCash);
+        // The pay-out slip reached the receipt printer.
+        var slip = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "prints"))));
+        Assert.Contains("ООО Ферма", slip);
+    }
+
+    [Fact]
+    public async Task C2_XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
+    {
+        var shift = _models.Shift;
+        await shift.RefreshAsync();
+        await shift.OpenAsync(5000, null, null);
+        await shift.XReportAsync();
+        Assert.Equal((ReportKind.X, 5000.0), (shift.State.Value.Report!.Kind, shift.State.Value.Report.Report.ExpectedCash));
+
+        await shift.PrepareCloseAsync();
+        Assert.Equal(5000, shift.State.Value.CloseXReport!.ExpectedCash);
+        await shift.CloseAsync(4950, null, null, null);
+        Assert.Equal(new CloseRecount(4950, -50, 10), shift.State.Value.CloseRecount);
+        await shift.CloseAsync(4950, null, null, null);
+        var reasons = shift.State.Value.CloseReasons!;
+        Assert.NotEmpty(reasons);
+        await shift.CloseAsync(4950, null, null, reasons[0]);
+        Assert.Null(shift.State.Value.Current);
+        Assert.Equal((ReportKind.Z, -50.0), (shift.State.Value.Report!.Kind, shift.State.Value.Report.Report.Discrepancy));
+
+        await shift.LoadHistoryAsync(new ShiftHistoryFilter(ShiftHistoryPeriod.Today, ""));
+        Assert.Equal(4950, Assert.Single(shift.State.Value.History!).Report!.CountedCash);
+    }
+
+    [Fact]
+    public async Task C3_RegisterOpensItsShiftTakesCashInAndClosesWithZOnlyAfterTheConfirm()
+    {
+        var confirm = false;
+        var kkt = new PosFiscalOpsModel(_models.Session, _models.Operator, (_, _, _) => Task.FromResult(confirm));
+        await kkt.ZReportAsync();
+        Assert.Null(kkt.State.Value.Result);
+
+        await kkt.OpenShiftAsync();
+        await kkt.CashAsync(1, 100_000, "размен");
+        Assert.Equal(FiscalOpTone.Ok, kkt.State.Value.Result!.Tone);
+        confirm = true;
+        await kkt.ZReportAsync();
+        Assert.Equal(FiscalOpTone.Ok, kkt.State.Value.Result!.Tone);
+        Assert.EndsWith("-z.json", Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal-ops")).Order().Last());
+        // A second Z finds the register's shift closed: the line says why and what to do.
+        await kkt.ZReportAsync();
+        Assert.Equal(FiscalOpTone.Error, kkt.State.Value.Result!.Tone);
+        Assert.NotNull(kkt.State.Value.Result.Guide);
+    }
+
+    /// <summary>The time clock as the taking screen builds it for the signed-in person (own route, no PIN).</summary>
+    [Fact]
+    public async Task C4_TheCashierClocksInTakesABreakAndIsRefusedASecondClockIn()
+    {
+        var s = _models.Session;
+        var me = new ClockPerson(s.Me.Value!.Sub, s.Me.Value.Name, s.Me.Value.Role);
+        var flow = new PosTimeClockFlow(new PosTimeClockClient(MoneyApi.Of(s.StaffApi), s.StaffApi.GetAsync),
+            _ => Task.FromResult<IReadOnlyList<ClockPerson>>([me]), s.CloudReachable, () => TimeZoneInfo.Utc, () => false);
+        await flow.OpenAsync(PosClockRoute.Self);
+        var row = Assert.Single(flow.Ui.Rows);
+        Assert.Contains(ClockAction.In, row.Actions);
+
+        await flow.TapAsync(row, ClockAction.In);
+        await flow.TapAsync(flow.Ui.Rows[0], ClockAction.BreakStart);
+        Assert.Equal(ClockBucket.OnBreak, flow.Ui.Rows[0].Bucket);
+        await flow.TapAsync(row, ClockAction.In);
+        Assert.IsType<ClockError.NotAllowed>(flow.Ui.Error);
+    }
+}
