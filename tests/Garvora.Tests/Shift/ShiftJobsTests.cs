@@ -1,5 +1,10 @@
 using Garvora.BridgeStandIn;
+using System.Text.Json.Nodes;
 using Garvora.Pos.App.Session;
+using Garvora.Pos.App.Strings;
+using Garvora.Core.Models;
+using Garvora.Pos.Controller;
+using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.TimeClock;
 using Xunit;
@@ -109,5 +114,28 @@ public sealed class ShiftJobsTests : IAsyncLifetime
         Assert.Equal(ClockBucket.OnBreak, flow.Ui.Rows[0].Bucket);
         await flow.TapAsync(row, ClockAction.In);
         Assert.IsType<ClockError.NotAllowed>(flow.Ui.Error);
+    }
+
+    /// <summary>The tip-after sheet's confirm for a paid order: the tip is written as a payment of that order; an
+    /// unpaid order is refused.</summary>
+    [Fact]
+    public async Task C4_ATipAfterACashPaymentIsAddedToThePaidOrderOnly()
+    {
+        var s = _models.Session;
+        var orders = new OrdersApi(s.Auth.Sessions, s.Auth.Http);
+        var paid = await orders.SubmitAsync(new OrderTicket { LocationId = "loc-1", Total = 1000, StationId = "till" }, default);
+        await new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http).PayAsync("loc-1", paid.OrderId,
+            [new JsonObject { ["method"] = "cash", ["amount"] = 1000, ["tip"] = 0 }], null, default);
+        var unpaid = await orders.SubmitAsync(new OrderTicket { LocationId = "loc-1", Total = 500, StationId = "till" }, default);
+        TipAfterTarget Target(OrderSummary o, double subtotal) => new("loc-1", o.OrderId, 1, "RUB", null, subtotal, [10], ["cash", "card"]);
+
+        var tip = _models.TipAfter;
+        tip.Offer(Target(paid, 1000));
+        await tip.ConfirmAsync(PosTipAfter.Preset(tip.State.Value.Target!, 10), "cash");
+        Assert.Equal(100, tip.State.Value.Target!.Added);
+        tip.Offer(Target(unpaid, 500));
+        await tip.ConfirmAsync(50, "cash");
+        Assert.Equal(0, tip.State.Value.Target!.Added);
+        Assert.Equal(PosAppStrings.TipAfterNotPaid, s.Flash.Value);
     }
 }
