@@ -179,7 +179,7 @@ public sealed partial class OrderTakingView : UserControl
     private readonly ContentControl _bar = new() { IsTabStop = false, Focusable = false };
     private readonly Border _sideBorder;
     private readonly Grid _body = new();
-    private readonly DockPanel _menuPane = new();
+    private readonly DockPanel _menuPane = new() { LastChildFill = true };
     private PosTakingLayout? _lay;
     private ColumnDefinition? _ticketColumn;
     private readonly Timer _searchTimer = new() { Interval = TakingScreen.SearchDebounce };
