@@ -15,7 +15,7 @@ public sealed class HallJobsTests
     private static readonly string Loc = "loc-1";
 
     /// <summary>An order the stand-in holds as if it came from outside the till (an online order, a table's call).</summary>
-    private static string PutOrder(SignedIn s, string id, string status, bool call = false, string? table = null)
+    internal static string PutOrder(SignedIn s, string id, string status, bool call = false, string? table = null)
     {
         var path = Path.Combine(s.Dir, "cloud", "buckets", "garvora-orders", "orders", Loc, id + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -31,23 +31,12 @@ public sealed class HallJobsTests
     private static JsonNode Stored(string path) => JsonNode.Parse(File.ReadAllText(path))!;
 
     [Fact]
-    public async Task HallShowsTheCallAnswersItAndABookingIsCreatedConfirmedAndSeatedAtTheStandIn()
+    public async Task BookingIsCreatedConfirmedAndSeatedAtTheStandIn()
     {
         await using var s = await SignedIn.StartAsync("hall-jobs");
         await s.SignInAsync();
         var session = await s.SessionAsync();
-        var call = PutOrder(s, "o-call", "open", call: true, table: "t-2");
-        await session.Monitor.RefreshAsync();
         await session.Hall.OpenAsync(Loc);
-
-        var hall = session.Hall.State.Value;
-        Assert.Equal(["t-1", "t-2", "t-3", "t-4"], hall.TableCodes.Select(t => t.Id).Order());
-        var orders = session.Monitor.Orders.Orders;
-        var calls = orders.Where(o => o.WaiterCallActive).Select(o => o.QrCode!).ToHashSet();
-        var statuses = HallLogic.TableStatuses(hall.Floorplan!, orders, hall.Reservations, calls, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Assert.Equal(TableStatus.Called, statuses.Single(x => x.CodeId == "t-2").Status);
-        await session.Hall.DismissCallAsync(orders.Single(o => o.OrderId == "o-call"));
-        Assert.False((bool)Stored(call)["waiterCallActive"]!);
 
         var start = TimelineBooking.Iso(DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeMilliseconds());
         var booking = await session.Hall.CreateReservationAsync(new NewReservationInput(start, 90, 2, "Анна", null, null, "t-1", "Стол 1"), default);
