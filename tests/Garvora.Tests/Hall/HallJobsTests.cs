@@ -31,7 +31,7 @@ public sealed class HallJobsTests
     private static JsonNode Stored(string path) => JsonNode.Parse(File.ReadAllText(path))!;
 
     [Fact]
-    public async Task BookingIsCreatedConfirmedAndSeatedAtTheStandIn()
+    public async Task BookingIsCreatedConfirmedMovedAndSeatedAtTheStandIn()
     {
         await using var s = await SignedIn.StartAsync("hall-jobs");
         await s.SignInAsync();
@@ -42,9 +42,10 @@ public sealed class HallJobsTests
         var booking = await session.Hall.CreateReservationAsync(new NewReservationInput(start, 90, 2, "Анна", null, null, "t-1", "Стол 1"), default);
         Assert.NotNull(booking);
         Assert.True(await session.Hall.ConfirmReservationAsync(booking, default));
+        Assert.True(await session.Hall.AssignReservationTableAsync(booking, session.Hall.State.Value.TableCodes.Single(t => t.Id == "t-3"), default));
         Assert.True(await session.Hall.SeatReservationAsync(booking, default));
         var read = await new ReservationsRepository(session.Storage, session.Auth.Sessions).FetchReservationsAsync(Loc, default);
-        Assert.Equal(("seated", "t-1"), read.Select(r => (r.Status, r.CodeId)).Single());
+        Assert.Equal(("seated", "t-3"), read.Select(r => (r.Status, r.CodeId)).Single());
     }
 
     [Fact]
