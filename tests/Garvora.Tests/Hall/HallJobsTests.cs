@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
@@ -66,6 +67,23 @@ public sealed class HallJobsTests
 
         var stored = await new WaitlistRepository(session.Storage, session.Auth.Sessions).FetchAsync(Loc, default);
         Assert.Equal(("seated", "t-4"), stored.Entries.Select(e => (e.Status, e.CodeId)).Single());
+    }
+
+    [Fact]
+    public async Task BillMovesToAFreeTableAndAClosedOneIsRefusedAtTheStandIn()
+    {
+        await using var s = await SignedIn.StartAsync("transfer-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        var open = PutOrder(s, "o-1", "open", table: "t-1");
+        PutOrder(s, "o-2", "completed", table: "t-2");
+        await session.Monitor.RefreshAsync();
+        OrderSummary Order(string id) => session.Monitor.Orders.Orders.Single(o => o.OrderId == id);
+
+        Assert.True((await session.Monitor.TransferOrderToTableAsync(Order("o-1"), "t-3", "Стол 3", "?", "ok")).Success);
+        Assert.Equal("t-3", (string?)Stored(open)["tableCode"]);
+        var refused = await session.Monitor.TransferOrderToTableAsync(Order("o-2"), "t-4", "Стол 4", "?", "ok");
+        Assert.Equal((false, "заказ уже изменён"), (refused.Success, refused.Error));
     }
 
     [Fact]
