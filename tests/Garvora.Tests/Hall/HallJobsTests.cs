@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Garvora.Core.Models;
 using Garvora.Orders.Hall;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
@@ -15,7 +16,7 @@ public sealed class HallJobsTests
     private static readonly string Loc = "loc-1";
 
     /// <summary>An order the stand-in holds as if it came from outside the till (an online order, a table's call).</summary>
-    private static string PutOrder(SignedIn s, string id, string status, bool call = false, string? table = null)
+    internal static string PutOrder(SignedIn s, string id, string status, bool call = false, string? table = null)
     {
         var path = Path.Combine(s.Dir, "cloud", "buckets", "garvora-orders", "orders", Loc, id + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -31,31 +32,21 @@ public sealed class HallJobsTests
     private static JsonNode Stored(string path) => JsonNode.Parse(File.ReadAllText(path))!;
 
     [Fact]
-    public async Task HallShowsTheCallAnswersItAndABookingIsCreatedConfirmedAndSeatedAtTheStandIn()
+    public async Task BookingIsCreatedConfirmedMovedAndSeatedAtTheStandIn()
     {
         await using var s = await SignedIn.StartAsync("hall-jobs");
         await s.SignInAsync();
         var session = await s.SessionAsync();
-        var call = PutOrder(s, "o-call", "open", call: true, table: "t-2");
-        await session.Monitor.RefreshAsync();
         await session.Hall.OpenAsync(Loc);
-
-        var hall = session.Hall.State.Value;
-        Assert.Equal(["t-1", "t-2", "t-3", "t-4"], hall.TableCodes.Select(t => t.Id).Order());
-        var orders = session.Monitor.Orders.Orders;
-        var calls = orders.Where(o => o.WaiterCallActive).Select(o => o.QrCode!).ToHashSet();
-        var statuses = HallLogic.TableStatuses(hall.Floorplan!, orders, hall.Reservations, calls, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Assert.Equal(TableStatus.Called, statuses.Single(x => x.CodeId == "t-2").Status);
-        await session.Hall.DismissCallAsync(orders.Single(o => o.OrderId == "o-call"));
-        Assert.False((bool)Stored(call)["waiterCallActive"]!);
 
         var start = TimelineBooking.Iso(DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeMilliseconds());
         var booking = await session.Hall.CreateReservationAsync(new NewReservationInput(start, 90, 2, "Анна", null, null, "t-1", "Стол 1"), default);
         Assert.NotNull(booking);
         Assert.True(await session.Hall.ConfirmReservationAsync(booking, default));
+        Assert.True(await session.Hall.AssignReservationTableAsync(booking, session.Hall.State.Value.TableCodes.Single(t => t.Id == "t-3"), default));
         Assert.True(await session.Hall.SeatReservationAsync(booking, default));
         var read = await new ReservationsRepository(session.Storage, session.Auth.Sessions).FetchReservationsAsync(Loc, default);
-        Assert.Equal(("seated", "t-1"), read.Select(r => (r.Status, r.CodeId)).Single());
+        Assert.Equal(("seated", "t-3"), read.Select(r => (r.Status, r.CodeId)).Single());
     }
 
     [Fact]
@@ -76,6 +67,23 @@ public sealed class HallJobsTests
 
         var stored = await new WaitlistRepository(session.Storage, session.Auth.Sessions).FetchAsync(Loc, default);
         Assert.Equal(("seated", "t-4"), stored.Entries.Select(e => (e.Status, e.CodeId)).Single());
+    }
+
+    [Fact]
+    public async Task BillMovesToAFreeTableAndAClosedOneIsRefusedAtTheStandIn()
+    {
+        await using var s = await SignedIn.StartAsync("transfer-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        var open = PutOrder(s, "o-1", "open", table: "t-1");
+        PutOrder(s, "o-2", "completed", table: "t-2");
+        await session.Monitor.RefreshAsync();
+        OrderSummary Order(string id) => session.Monitor.Orders.Orders.Single(o => o.OrderId == id);
+
+        Assert.True((await session.Monitor.TransferOrderToTableAsync(Order("o-1"), "t-3", "Стол 3", "?", "ok")).Success);
+        Assert.Equal("t-3", (string?)Stored(open)["tableCode"]);
+        var refused = await session.Monitor.TransferOrderToTableAsync(Order("o-2"), "t-4", "Стол 4", "?", "ok");
+        Assert.Equal((false, "заказ уже изменён"), (refused.Success, refused.Error));
     }
 
     [Fact]
