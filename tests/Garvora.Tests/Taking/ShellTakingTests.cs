@@ -1,12 +1,11 @@
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Garvora.Scan;
 using Garvora.Pos.App.Screens;
 using Xunit;
 
@@ -72,8 +71,10 @@ public sealed class ShellTakingTests
         var shell = await ShellAsync(till);
         var ctl = shell.Session.Controller;
 
-        foreach (var c in "4600000000011") till.Window!.KeyTextInput(c.ToString());
-        till.Window!.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        // The wedge's scan as the shell's scan hub receives it (keystroke timing is 003's own tests').
+        var wedge = new Wedge();
+        shell.Scans.Attach(wedge);
+        wedge.Sink!(new ScanEvent("4600000000011", ScanSource.HidWedge, 0));
         await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1);
         Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
 
@@ -99,5 +100,14 @@ public sealed class ShellTakingTests
         await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Stoplist);
         var stops = File.ReadAllText(Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", Garvora.Pos.Catalog.PosItemStop.PathOf("own-1", "loc-1")));
         Assert.Equal(["it-croissant"], Garvora.Pos.Catalog.PosItemStop.StoppedNow(stops, DateTimeOffset.UtcNow).ToList());
+    }
+
+    private sealed class Wedge : IScanSource
+    {
+        public Action<ScanEvent>? Sink;
+        public bool IsRunning => Sink is not null;
+        public void Start(Action<ScanEvent> sink) => Sink = sink;
+        public void Start() { }
+        public void Stop() => Sink = null;
     }
 }
