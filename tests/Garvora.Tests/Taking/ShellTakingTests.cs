@@ -35,12 +35,18 @@ public sealed class ShellTakingTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The signed-in till's shell with the bridge install prompt put off for later.</summary>
+    /// <summary>The signed-in till's shell with its menu drawn and the bridge install prompt, when it shows, put off for later.</summary>
     private static async Task<PosShell> ShellAsync(SignedIn till, string email = "cashier@example.test")
     {
         await till.SignInAsync(email);
         var shell = await till.ShellAsync();
-        await TapAsync(shell, "pos-bridge-install-later");
+        await UntilAsync(() => Find(shell, "pos-tile-it-croissant") is not null);
+        for (var i = 0; i < 100 && Find(shell, "pos-bridge-install-later") is null; i++)
+        {
+            await Task.Delay(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+        if (Find(shell, "pos-bridge-install-later") is not null) await TapAsync(shell, "pos-bridge-install-later");
         await UntilAsync(() => !shell.HasSheets);
         return shell;
     }
