@@ -1,7 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using System.Text.Json.Nodes;
 using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Service.School;
 using Garvora.Pos.Host;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
@@ -53,5 +56,41 @@ public sealed class ShellSaleTests
         var written = File.ReadLines(Path.Combine(till.Dir, "cloud", "rpc", "writeoffs-loc-1.jsonl")).Single();
         Assert.Contains("\"spoiled\"", written);
         Assert.Contains("it-espresso", written);
+    }
+
+    [AvaloniaFact]
+    public async Task SchoolInvoicePaidInPartLeavesTheRestAndOnlyWhatWasPaidCanBeRefunded()
+    {
+        await using var till = await SignedIn.StartAsync("school");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.CurrentLocation is not null, "точка не выбрана");
+        await till.Staff().PostAsync("/rpc/school-accounts", new JsonObject
+        {
+            ["accountId"] = "acc-1", ["label"] = "Ивановы", ["phone"] = "79001234567",
+            ["students"] = new JsonArray(new JsonObject { ["name"] = "Маша" }),
+            ["invoices"] = new JsonArray(new JsonObject { ["id"] = "inv-1", ["number"] = "S-1", ["kind"] = "tuition", ["amountMinor"] = 150_000 }),
+        }, default);
+        // As the taking screen builds it for its "schoolPay" command.
+        var school = new PosSchoolPayModel(shell.Session, shell.Models.Shift, shell.Models.Card, shell.Models.Operator);
+        school.Open();
+        await school.SearchAsync("S-1");
+        var invoice = Assert.Single(school.State.Value!.Account!.Invoices);
+
+        await school.PayAsync(new SchoolPosDraft("acc-1", "Ивановы", invoice.Ref, 100_000, new SchoolPosTender("cash", 100_000)));
+        school.FinishDone();
+        await school.SearchAsync("Ивановы");
+        var account = school.State.Value!.Account!;
+        Assert.Equal(50_000, Assert.Single(account.Invoices).RemainingMinor);
+        var paid = Assert.Single(account.Payments!);
+        Assert.Equal(100_000, paid.RefundableMinor);
+
+        // More than was paid is not sent; a part of it is, and only the rest stays refundable.
+        await school.RefundAsync(new SchoolPosRefundDraft("acc-1", "Ивановы", paid.Target, 100_001, "cash"), "ошибка");
+        Assert.Equal(100_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
+        await school.RefundAsync(new SchoolPosRefundDraft("acc-1", "Ивановы", paid.Target, 40_000, "cash"), "ошибка");
+        school.FinishDone();
+        await school.SearchAsync("Ивановы");
+        Assert.Equal(60_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
     }
 }
