@@ -435,6 +435,10 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         _offlineResultSeen = ui.ResultOffline;
         if (ui.Progress is PaymentProgress.Done done && _orderId is { } paidOrder)
         {
+            // Оплаченный заказ — гостю предлагаются чаевые после оплаты (один раз на заказ).
+            if (_paidOrder != paidOrder && _paperOrder is { } paid) _shell.Models.TipAfter.Offer(new TipAfterTarget(paid.LocationId, paidOrder,
+                paid.OrderNumber, ui.ResultCurrency, _shiftId, done.Total - done.Tip,
+                Garvora.Pos.Taking.PosTicketBlocks.TipPresets(PosGuestPaper.TipPresets(_shell.Session, paid.LocationId)), ["cash", "card"], done.Tip));
             _paidOrder = paidOrder;
             // _deliveryFor limits delivery to once per order. A Done without fiscal text waits for
             // the sheet to close.

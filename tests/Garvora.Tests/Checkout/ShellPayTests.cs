@@ -42,6 +42,7 @@ public sealed class ShellPayTests
         var done = await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
         Assert.Equal("cash", done.Method);
         Assert.Equal(50, host.State.Value.ResultChange);
+        Assert.Equal(150, (await UntilAsync(() => shell.Models.TipAfter.State.Value.Target, "чаевые не предложены")).Subtotal);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
         var orders = await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all");
