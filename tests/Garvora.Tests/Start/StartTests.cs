@@ -1,17 +1,67 @@
+using System.Text.Json.Nodes;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.Data;
 using Xunit;
 
 namespace Garvora.Tests.Start;
 
-/// <summary>The till's start: signed in through its own flow, the window restores the sign-in and opens the shell.</summary>
+/// <summary>The till's window as the program starts it against the cloud stand-in: shell, sign-out, remote lock.</summary>
 public sealed class StartTests
 {
+    private static async Task<bool> ShowsAsync(Control root, string id)
+    {
+        for (var i = 0; i < 100 && !root.GetLogicalDescendants().OfType<Control>().Any(c => AutomationProperties.GetAutomationId(c) == id); i++)
+        {
+            await Task.Delay(20);
+        }
+        return root.GetLogicalDescendants().OfType<Control>().Any(c => AutomationProperties.GetAutomationId(c) == id);
+    }
+
+    private static async Task TypeAsync(PosShell shell, string pin)
+    {
+        foreach (var c in pin) shell.Models.Operator.Digit(c);
+        await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
     [AvaloniaFact]
-    public async Task SignedInTillOpensTheShellOverItsSession()
+    public async Task SignedInTillOpensTheShellAndForgetMeSignsOutAndDropsTheChosenLocation()
     {
         await using var till = await SignedIn.StartAsync("start");
         await till.SignInAsync();
         var shell = await till.ShellAsync();
-        Assert.Same(shell, till.Window!.Shell);
+        Assert.Equal("cashier@example.test", shell.Session.Auth.Sessions.Tokens.Current?.Email);
+        till.Window!.Prefs.ShiftLocationId = "loc-1";
+
+        await till.Window.ForgetMeAndSignOutAsync();
+        Assert.Null(till.Window.Shell);
+        Assert.Single(till.Window.GetLogicalDescendants().OfType<SignInHost>());
+        Assert.False(await till.Auth.Sessions.IsSignedInAsync());
+        Assert.DoesNotContain("loc-1", File.ReadAllText(Path.Combine(till.Dir, "pos", "pos-prefs.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task RegisterLockedAtTheCloudIsReturnedOnlyByAManagerPin()
+    {
+        await using var till = await SignedIn.StartAsync("register");
+        var owner = till.Staff(await till.SignInAsync("manager@example.test", "owner"));
+        await till.SignInAsync();
+        var shell = await till.ShellAsync().WaitAsync(TimeSpan.FromSeconds(8));
+        var register = shell.Models.Register;
+        await owner.PostAsync("registers/" + shell.Session.DeviceId, new JsonObject { ["state"] = "locked", ["reason"] = "инвентаризация" }, default);
+
+        await register.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(await ShowsAsync(till.Window!, "pos-remote-lock-unlock"));
+        var unlocking = register.UnlockAsync();
+        await TypeAsync(shell, "2222");
+        Assert.NotNull(shell.Models.Operator.Pad.Value.Error);
+        Assert.Equal(PosRegisterState.Locked, register.Screen.Value.State);
+        await TypeAsync(shell, "1111");
+        await unlocking.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(PosRegisterState.Active, register.Screen.Value.State);
+        Assert.Equal("active", (string?)(await owner.GetAsync("registers/" + shell.Session.DeviceId, default))?["state"]);
     }
 }

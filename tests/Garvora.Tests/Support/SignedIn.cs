@@ -1,4 +1,3 @@
-using Avalonia.Threading;
 using Garvora.Auth;
 using Garvora.Auth.Screens;
 using Garvora.CloudStub;
@@ -132,7 +131,6 @@ internal sealed class SignedIn : IAsyncDisposable
                 throw new TimeoutException("оболочка кассы не открылась");
             }
             await Task.Delay(10);
-            Dispatcher.UIThread.RunJobs();
         }
         return Window.Shell;
     }
