@@ -27,6 +27,24 @@ public sealed class StartTests
         await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
     }
 
+    [Fact]
+    public void VersionArgPrintsMajorMinorBuildAndExitsBeforeAnyStart()
+    {
+        var output = new StringWriter();
+        var was = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Garvora.Pos.App.Program.Main(["--version"]));
+        }
+        finally
+        {
+            Console.SetOut(was);
+        }
+        Assert.Matches(@"^\d+\.\d+\.\d+$", output.ToString().Trim());
+        Assert.Null(Garvora.Pos.App.Program.Shell);
+    }
+
     [AvaloniaFact]
     public async Task SignedInTillOpensTheShellAndForgetMeSignsOutAndDropsTheChosenLocation()
     {
