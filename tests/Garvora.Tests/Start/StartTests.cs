@@ -82,4 +82,20 @@ public sealed class StartTests
         Assert.Equal(PosRegisterState.Active, register.Screen.Value.State);
         Assert.Equal("active", (string?)(await owner.GetAsync("registers/" + shell.Session.DeviceId, default))?["state"]);
     }
+
+    [AvaloniaFact]
+    public async Task StationSetChosenAtTheTillIsKeptInItsPrefs()
+    {
+        await using var till = await SignedIn.StartAsync("stations");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        for (var i = 0; i < 100 && shell.Session.CurrentLocation is null; i++) await Task.Delay(20);
+        var sets = shell.Models.StationSet;
+
+        await sets.OpenAsync();
+        var set = sets.State.Value.OwnSets.First();
+        await sets.PickAsync(set.Id);
+        Assert.Equal((false, set.Id), (sets.State.Value.Open, sets.State.Value.ActiveId));
+        Assert.Contains(set.Id, File.ReadAllText(Path.Combine(till.Dir, "pos", "pos-prefs.json")));
+    }
 }
