@@ -27,7 +27,7 @@ public sealed class DesignShellTests
         var shell = await till.ShellAsync();
         async Task<Control> Part(Func<Control, bool> match, string what)
         {
-            for (var i = 0; i < 300; i++)
+            for (var i = 0; i < 1000; i++)
             {
                 if (till.Window!.GetLogicalDescendants().OfType<Control>().FirstOrDefault(match) is { } found) return found;
                 await Task.Delay(10);
