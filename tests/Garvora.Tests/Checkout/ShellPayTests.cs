@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Auth;
 using Garvora.BridgeStandIn;
 using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
@@ -16,11 +17,11 @@ namespace Garvora.Tests.Checkout;
 /// and bridge stand-ins on free loopback ports.</summary>
 public sealed class ShellPayTests
 {
-    [AvaloniaFact]
-    public async Task CashFromThePaySheetGivesChangeClosesTheOrderAndPrintsItsFiscalReceipt()
+    /// <summary>Смена открыта, мост спарен, в чеке оболочки — эспрессо.</summary>
+    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name)
     {
-        await using var till = await SignedIn.StartAsync("pay");
-        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        var till = await SignedIn.StartAsync(name);
+        var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
         await bridge.StartAsync();
         var auth = await till.SignInAsync();
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
@@ -28,10 +29,20 @@ public sealed class ShellPayTests
         var shell = await till.ShellAsync();
         await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
         await shell.Session.Bridge.ConfirmAsync(true);
-
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        return (till, bridge, auth, shell);
+    }
+
+    [AvaloniaFact]
+    public async Task CashFromThePaySheetGivesChangeClosesTheOrderAndPrintsItsFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (auth, shell) = (t.Auth, t.Shell);
+
         shell.Checkout!.Checkout();
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
         Part<TextBox>(sheet, "payment-cash-received").Text = "200";
@@ -54,18 +65,10 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
-        await using var till = await SignedIn.StartAsync("pay-card");
-        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
-        await bridge.StartAsync();
-        var auth = await till.SignInAsync();
-        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
-        var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
-        var ctl = shell.Session.Controller;
-        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
-        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var t = await EspressoAsync("pay-card");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (auth, shell) = (t.Auth, t.Shell);
 
         shell.Checkout!.CheckoutWith("card");
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");

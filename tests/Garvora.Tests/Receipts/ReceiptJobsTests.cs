@@ -10,29 +10,8 @@ namespace Garvora.Tests.Receipts;
 
 /// <summary>R1–R3 from the till's session: the receipts and print-template models the shell opens, over a signed-in
 /// PosSession with the cloud stand-in and the local bridge stand-in on free loopback ports.</summary>
-public sealed class ReceiptJobsTests : IAsyncLifetime
+public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 {
-    private SignedIn _till = null!;
-    private BridgeStandIn.BridgeStandIn _bridge = null!;
-    private PosModels _models = null!;
-
-    public async Task InitializeAsync()
-    {
-        _till = await SignedIn.StartAsync("receipt-jobs");
-        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
-        await _bridge.StartAsync();
-        await _till.SignInAsync();
-        var session = await _till.SessionAsync();
-        session.Bridge.LocalPort.Value = _bridge.LocalPort;
-        _models = new PosModels(session);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _bridge.DisposeAsync();
-        await _till.DisposeAsync();
-    }
-
     private PosSession Session => _models.Session;
 
     private string[] Prints() => Directory.Exists(Path.Combine(_bridge.DataDir, "prints"))

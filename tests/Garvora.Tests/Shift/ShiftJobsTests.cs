@@ -13,29 +13,8 @@ namespace Garvora.Tests.Shift;
 
 /// <summary>C1–C4 from the till's session: the shell's models over a signed-in PosSession, the cloud stand-in and the
 /// local bridge stand-in on free loopback ports.</summary>
-public sealed class ShiftJobsTests : IAsyncLifetime
+public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 {
-    private SignedIn _till = null!;
-    private BridgeStandIn.BridgeStandIn _bridge = null!;
-    private PosModels _models = null!;
-
-    public async Task InitializeAsync()
-    {
-        _till = await SignedIn.StartAsync("shift-jobs");
-        _bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(_till.Dir, "bridge") });
-        await _bridge.StartAsync();
-        await _till.SignInAsync();
-        var session = await _till.SessionAsync();
-        session.Bridge.LocalPort.Value = _bridge.LocalPort;
-        _models = new PosModels(session);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _bridge.DisposeAsync();
-        await _till.DisposeAsync();
-    }
-
     [Fact]
     public async Task C1_OpenWithAFloatThenPayInAndAPrintedPayOutMakeTheExpectedCash()
     {
