@@ -41,7 +41,7 @@ public sealed class HallShellTests
             Dispatcher.UIThread.RunJobs();
         }
         bool Id(Control c, string id) => AutomationProperties.GetAutomationId(c) == id;
-        await Part(_ => shell.Session.CurrentLocation is not null, "location");
+        await Part(_ => shell.Session.Controller.Taking.Value.Location is not null, "location");
 
         shell.OpenHall();
         await Tap(c => Id(c, "pos-hall-tab-calls"), "calls tab");

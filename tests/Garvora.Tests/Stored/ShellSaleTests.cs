@@ -20,7 +20,7 @@ public sealed class ShellSaleTests
         await using var till = await SignedIn.StartAsync("gc-sale");
         var auth = await till.SignInAsync();
         var shell = await till.ShellAsync();
-        await UntilAsync(() => shell.Session.CurrentLocation is not null, "точка не выбрана");
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
         await shell.Models.Standalone.OpenGiftCardSaleAsync();
         var sheet = await UntilAsync(() => Sheet<GiftCardSaleView>(till.Window!), "лист сертификата не открылся");
         Part<TextBox>(sheet, "pos-gc-sale-amount").Text = "1000";
@@ -64,7 +64,7 @@ public sealed class ShellSaleTests
         await using var till = await SignedIn.StartAsync("school");
         await till.SignInAsync();
         var shell = await till.ShellAsync();
-        await UntilAsync(() => shell.Session.CurrentLocation is not null, "точка не выбрана");
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
         await till.Staff().PostAsync("/rpc/school-accounts", new JsonObject
         {
             ["accountId"] = "acc-1", ["label"] = "Ивановы", ["phone"] = "79001234567",
