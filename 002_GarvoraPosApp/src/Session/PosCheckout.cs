@@ -29,7 +29,7 @@ public sealed class PosCheckout : IPosCheckout
             ct => s.Auth.Sessions.CurrentIdTokenAsync(ct));
         Host = new CheckoutHost(new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http),
             new PosFiscalChannel(s.Bridge.FiscalSaleAsync, s.Bridge.FiscalStatusAsync), shell.Models.Card.Flow,
-            (_, _) => Task.FromResult<(long?, bool)>((null, s.Operator.Value?.Permissions?.CanApprove ?? false)),
+            async (loc, ct) => (await s.TakingSettings.DebtLimitOfAsync(loc, ct), s.Operator.Value?.Permissions?.CanApprove ?? false),
             shifts.CurrentAsync, s.ReceiptContact);
         Host.Journal = s.Controller.FiscalFirstJournal;
         // Авансы по заказу берут карту через тот же терминал, что и лист оплаты.

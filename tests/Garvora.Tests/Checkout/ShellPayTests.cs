@@ -1,7 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
 using Garvora.Orders.Pay;
@@ -83,5 +85,31 @@ public sealed class ShellPayTests
         var order = Assert.Single((await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all"))!)!;
         Assert.Equal("paid", (string?)order["status"]);
         Assert.Equal("card", (string?)order["payments"]![0]!["method"]);
+    }
+
+    [AvaloniaFact]
+    public async Task DebtOverTheLocationsLimitAsksThenNeedsAManagerForACashier()
+    {
+        var t = await EspressoAsync("pay-debt");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        var settings = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users", "own-1", "locations", "loc-1", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
+        File.WriteAllText(settings, """{"debt":{"limitMinor":10000}}""");
+
+        shell.Checkout!.CheckoutWith("debt");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-debt-new-phone").Text = "79001234567";
+        Tap(sheet, "payment-debt-create");
+        await UntilAsync(() => Part<Button>(sheet, "payment-debt-confirm").IsEnabled, "долг не готов");
+        Assert.Contains(sheet.GetVisualDescendants(), c => AutomationProperties.GetAutomationId(c) == "payment-debt-limit");
+        Tap(sheet, "payment-debt-confirm");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-debt-override"), "не спросили");
+        Tap(sheet, "payment-debt-override");
+
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Debt.Error, "долг сверх лимита прошёл без менеджера");
+        Assert.Null(host.State.Value.Progress);
     }
 }
