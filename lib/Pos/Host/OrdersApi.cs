@@ -178,6 +178,7 @@ public partial class OrdersApi : IOrdersPosHost
         WaiterCallActive = (bool?)o["waiterCallActive"] ?? false,
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
+        FrontDomain = (string?)o["frontDomain"],
         LayawayUntil = o["layaway"] is JsonObject lay && lay["cancelledAt"] is null ? (string?)lay["until"] : null,
     };
 }
