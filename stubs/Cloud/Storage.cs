@@ -24,7 +24,11 @@ internal sealed class Buckets(string root)
     {
         var path = PathOf(bucket, key)!;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, bytes);
+        // Written aside (outside every bucket, so no listing shows it) and moved in: a read at the same time gets the
+        // old object or the new one, never half of it.
+        var tmp = Path.Combine(root, Guid.NewGuid().ToString("N") + ".tmp");
+        File.WriteAllBytes(tmp, bytes);
+        File.Move(tmp, path, true);
         var etag = ETag(bytes);
         Written?.Invoke(bucket, key, etag);
         return etag;

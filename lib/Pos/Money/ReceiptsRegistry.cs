@@ -32,13 +32,14 @@ public sealed class SqliteReceiptsDb : IReceiptsDb
         return new SqliteReceiptsDb(db);
     }
 
-    /// <summary>Скачанный реестр ложится в кэш (receipts-db/{точка}.db) и открывается оттуда.</summary>
+    /// <summary>Скачанный реестр ложится в кэш (receipts-db/{точка}.db) и открывается оттуда; у каждой загрузки свой
+    /// временный файл, так что две загрузки сразу не пишут одну копию.</summary>
     public static SqliteReceiptsDb FromBytes(byte[] bytes, string cacheDir, string locationId)
     {
         var dir = Path.Combine(cacheDir, "receipts-db");
         Directory.CreateDirectory(dir);
         var path = Path.Combine(dir, string.Concat(locationId.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".db");
-        var tmp = path + ".tmp";
+        var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllBytes(tmp, bytes);
         File.Move(tmp, path, true);
         return Open(path);
