@@ -52,7 +52,7 @@ public sealed class WorkstationLockShellTests
         {
             await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is not null, "PIN не спрошен");
             foreach (var d in "1111") shell.Models.Operator.Digit(d);
-            await shell.Models.Operator.SubmitAsync();
+            await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
         }
 
         Choose("pos-workstation-lock-toggle", 0);

@@ -32,8 +32,8 @@ public sealed class HallPaperShellTests
         }
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "нет точки у экрана заказа");
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin).WaitAsync(TimeSpan.FromSeconds(5));
+        await shell.Session.Bridge.ConfirmAsync(true).WaitAsync(TimeSpan.FromSeconds(5));
         return (till, bridge, shell);
     }
 
@@ -89,8 +89,8 @@ public sealed class HallPaperShellTests
         Assert.All(Prints(bridge), p => Assert.Contains("#77", File.ReadAllText(p)));
         Assert.Contains("Ирина", File.ReadAllText(Prints(bridge)[1]));
 
-        await shell.Models.Shift.RefreshAsync();
-        await shell.Models.Shift.OpenAsync(1000, null, null);
+        await shell.Models.Shift.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        await shell.Models.Shift.OpenAsync(1000, null, null).WaitAsync(TimeSpan.FromSeconds(5));
         await UntilAsync(() => Part<Button>(sheet, "online-refund-web-7").IsEnabled, "возврат недоступен");
         Tap(sheet, "online-refund-web-7");
         await UntilAsync(() => Sheet<ReceiptsView>(till.Window!), "лист чеков не открылся");
@@ -99,8 +99,8 @@ public sealed class HallPaperShellTests
         Assert.Equal(("web-7", 150), (sale.OrderId, sale.Total));
         var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, null, ReceiptPayMethod.Cash, null);
         foreach (var d in "1111") shell.Models.Operator.Digit(d);
-        await shell.Models.Operator.SubmitAsync();
-        await refunding;
+        await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        await refunding.WaitAsync(TimeSpan.FromSeconds(10));
         var stored = await shell.Session.Controller.LoadReceiptsAsync("loc-1", default);
         Assert.Equal(-150, Assert.Single(stored, r => r.Type == "refund").Total);
     }
