@@ -1,0 +1,78 @@
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Garvora.Pos.App.Screens;
+using Xunit;
+using static Garvora.Tests.Checkout.SheetUi;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>The manager's own setup of the order screen, in the signed-in till's shell (headless): keypad bindings,
+/// tile order, own buttons.</summary>
+public sealed class ScreenSetupShellTests
+{
+    /// <summary>The location's screen file in the cloud stand-in gets <paramref name="ids"/> under "⋯ More", as the
+    /// back office places a command there.</summary>
+    private static void PlaceInMore(SignedIn till, params string[] ids)
+    {
+        var file = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users", "own-1", "locations", "loc-1", "pos-settings.json");
+        var json = JsonNode.Parse(File.ReadAllText(file))!;
+        var more = json["workspaces"]!["default"]!["layout"]!["base"]!["design"]!["zones"]!["menuMore"]!.AsArray();
+        foreach (var id in ids) more.Add(id);
+        File.WriteAllText(file, json.ToJsonString());
+    }
+
+    private static async Task<PosShell> ShellAsync(SignedIn till)
+    {
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null
+            && shell.Session.Controller.MenuItem("it-espresso") is not null, "order screen");
+        return shell;
+    }
+
+    /// <summary>Taps a button of the screen or of an open sheet by its test id, once it is there.</summary>
+    private static async Task TapAsync(PosShell shell, string id)
+    {
+        await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<Control>()
+            .Any(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c) == id && c.IsEffectivelyEnabled), id);
+        Tap(shell.Window, id);
+    }
+
+    private static void Key(PosShell shell, Key key, PhysicalKey physical)
+    {
+        shell.Window.KeyPress(key, RawInputModifiers.None, physical, null);
+        shell.Window.KeyRelease(key, RawInputModifiers.None, physical, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task KeyBoundOnTheKeypadAddsItsDishAndIsListedInTheLegend()
+    {
+        await using var till = await SignedIn.StartAsync("keypad");
+        PlaceInMore(till, "keypad");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-keypad");
+        await TapAsync(shell, "pos-kp-add");
+        Key(shell, Avalonia.Input.Key.F5, PhysicalKey.F5);
+        await TapAsync(shell, "pos-kp-action-dish.add");
+        await TapAsync(shell, "pos-kp-arg-it-espresso");
+        await TapAsync(shell, "pos-kp-save");
+        await TapAsync(shell, "pos-kp-done");
+
+        Key(shell, Avalonia.Input.Key.F5, PhysicalKey.F5);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1, "line from F5");
+        Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
+
+        Key(shell, Avalonia.Input.Key.F1, PhysicalKey.F1);
+        var legend = await UntilAsync(() => Sheet<PosHotkeysSheet>(shell.Window), "hotkeys legend");
+        Assert.Contains(legend.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "F5");
+    }
+}
