@@ -505,7 +505,7 @@ public sealed partial class OrderTakingView : UserControl
         foreach (CdnCategory c in _ui.Categories)
         {
             string id = c.Id;
-            row.Children.Add(Ux.Chip(c.Name, selectedId == id, Ux.Id("pos-cat-" + c.Id),
+            AddCategoryChip(row, id, c.Name, Ux.Chip(c.Name, selectedId == id, Ux.Id("pos-cat-" + c.Id),
                 () => SelectCategory(selectedId == id ? "" : id, false)));
         }
         QuickStripChips(row);
@@ -542,7 +542,7 @@ public sealed partial class OrderTakingView : UserControl
         foreach (CdnCategory c in a.Nav.Children(level))
         {
             string id = c.Id;
-            row.Children.Add(Ux.Chip(a.Nav.HasChildren(id) ? c.Name + " ›" : c.Name,
+            AddCategoryChip(row, id, c.Name, Ux.Chip(a.Nav.HasChildren(id) ? c.Name + " ›" : c.Name,
                 a.ActiveId == id && !a.SubtreeOn,
                 Ux.Id("pos-cat-" + c.Id), () => SelectCategory(id, false)));
         }

@@ -75,4 +75,34 @@ public sealed class ScreenSetupShellTests
         var legend = await UntilAsync(() => Sheet<PosHotkeysSheet>(shell.Window), "hotkeys legend");
         Assert.Contains(legend.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "F5");
     }
+
+    /// <summary>The menu tiles' ids in the order the screen shows them.</summary>
+    private static List<string> Tiles(PosShell shell) => shell.Window.GetVisualDescendants().OfType<Button>()
+        .Select(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b) ?? "")
+        .Where(id => id.StartsWith("pos-tile-", StringComparison.Ordinal)).Select(id => id["pos-tile-".Length..]).ToList();
+
+    [AvaloniaFact]
+    public async Task TileAndCategoryMovedInArrangeModeAreSavedAtTheCloudAndReadBackFromIt()
+    {
+        await using var till = await SignedIn.StartAsync("arrange");
+        PlaceInMore(till, "arrange");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-arrange");
+        // The latte tile tapped onto the espresso takes its place; the goods category picked by its grip goes first with Home.
+        await TapAsync(shell, "pos-tile-it-latte");
+        await TapAsync(shell, "pos-tile-it-espresso");
+        await TapAsync(shell, "pos-category-grip-cat-goods");
+        Key(shell, Avalonia.Input.Key.Home, PhysicalKey.Home);
+        await TapAsync(shell, "pos-arrange-done");
+
+        // The location file the cloud stand-in keeps, and the screen's view read back from it.
+        await UntilAsync(() => ctl.Taking.Value.View.TileOrder.FirstOrDefault() == "it-latte"
+            && ctl.Taking.Value.View.CategoryOrder.Values.FirstOrDefault()?.FirstOrDefault() == "cat-goods", "order read back from the cloud");
+        var file = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File;
+        Assert.Equal(("it-latte", "cat-goods"), ((string?)file["tileOrder"]![0], (string?)file["categoryOrder"]![""]![0]));
+        await UntilAsync(() => Tiles(shell).Take(3).SequenceEqual(["it-grinder", "it-latte", "it-espresso"]), "the goods, then latte before espresso");
+    }
 }

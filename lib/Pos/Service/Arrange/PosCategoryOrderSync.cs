@@ -23,7 +23,10 @@ public sealed class PosCategoryOrderWriter(IS3Storing storage, Func<string> buck
     Func<JsonObject, CancellationToken, Task<bool>>? send)
 {
     /// <summary>Накладывает правки на порядок файла и пишет его.</summary>
-    public async Task<CategoryOrderSave> WriteAsync(string path, string loc, IReadOnlyList<CategoryOrderChange> edits, CancellationToken ct)
+    public Task<CategoryOrderSave> WriteAsync(string path, string loc, IReadOnlyList<CategoryOrderChange> edits, CancellationToken ct) =>
+        PosLocationFileGate.RunAsync(bucket(), path, () => WriteFileAsync(path, loc, edits, ct), ct);
+
+    private async Task<CategoryOrderSave> WriteFileAsync(string path, string loc, IReadOnlyList<CategoryOrderChange> edits, CancellationToken ct)
     {
         JsonObject file;
         try

@@ -7,19 +7,20 @@ using Garvora.Sync;
 
 namespace Garvora.Pos.Service.Arrange;
 
-/// <summary>Порядок плиток категорий (блок "tileOrder" файла точки): id по порядку; не названные идут следом в порядке меню.</summary>
+/// <summary>Порядок плиток блюд (блок "tileOrder" файла точки): id по порядку; не названные идут следом в порядке меню.</summary>
 public static class PosTileOrder
 {
-    /// <summary>Id всех категорий в порядке <paramref name="order"/>.</summary>
+    /// <summary>Id всех блюд категорий (каждое один раз) в порядке <paramref name="order"/>.</summary>
     public static IReadOnlyList<string> OrderedAll(IReadOnlyList<CdnCategory> categories, IReadOnlyList<string> order) =>
-        Apply(categories, order).Select(c => c.Id).ToList();
+        Apply(categories, order).SelectMany(c => c.Items).Select(i => i.Id).Distinct(StringComparer.Ordinal).ToList();
 
-    /// <summary>Категории в порядке <paramref name="order"/>; не названные — за названными, как были.</summary>
+    /// <summary>Категории с блюдами в порядке <paramref name="order"/>; не названные — за названными, как были.</summary>
     public static IReadOnlyList<CdnCategory> Apply(IReadOnlyList<CdnCategory> shown, IReadOnlyList<string> order)
     {
         var rank = new Dictionary<string, int>(StringComparer.Ordinal);
         for (var i = 0; i < order.Count; i++) rank.TryAdd(order[i], i);
-        return shown.OrderBy(c => rank.TryGetValue(c.Id, out var r) ? r : int.MaxValue).ToList();
+        return shown.Select(c => c with { Items = c.Items.OrderBy(it => rank.TryGetValue(it.Id, out var r) ? r : int.MaxValue).ToList() })
+            .ToList();
     }
 
     /// <summary>Порядок, где <paramref name="source"/> встал на место <paramref name="target"/>; null — кого-то нет или это одно место.</summary>
@@ -95,7 +96,10 @@ public sealed record TileOrderSaveResult(TileOrderSaveKind Kind, long Rev = 0);
 public sealed class PosTileOrderWriter(IS3Storing storage, Func<string> bucket,
     Func<JsonObject, CancellationToken, Task<bool>>? send, Action<string, long>? applied, Action<Exception>? announceFailed)
 {
-    public async Task<TileOrderSaveResult> SaveAsync(string path, string loc, IReadOnlyList<string> ids, CancellationToken ct)
+    public Task<TileOrderSaveResult> SaveAsync(string path, string loc, IReadOnlyList<string> ids, CancellationToken ct) =>
+        PosLocationFileGate.RunAsync(bucket(), path, () => WriteAsync(path, loc, ids, ct), ct);
+
+    private async Task<TileOrderSaveResult> WriteAsync(string path, string loc, IReadOnlyList<string> ids, CancellationToken ct)
     {
         JsonObject file;
         try
