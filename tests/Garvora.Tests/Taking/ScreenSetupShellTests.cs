@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.Pos.App.Screens;
+using Garvora.UI.Controls;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
 
@@ -104,5 +105,30 @@ public sealed class ScreenSetupShellTests
         var file = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File;
         Assert.Equal(("it-latte", "cat-goods"), ((string?)file["tileOrder"]![0], (string?)file["categoryOrder"]![""]![0]));
         await UntilAsync(() => Tiles(shell).Take(3).SequenceEqual(["it-grinder", "it-latte", "it-espresso"]), "the goods, then latte before espresso");
+    }
+
+    [AvaloniaFact]
+    public async Task LineSavedAsAQuickTileIsStoredAtTheCloudAndItsTileAddsTheLineAgain()
+    {
+        await using var till = await SignedIn.StartAsync("quick-tile");
+        PlaceInMore(till, "quickTileSave");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-tile-it-espresso");
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-quick-tile-save");
+        var dialog = await UntilAsync(() => Sheet<GarvoraDialog>(shell.Window), "quick tile dialog");
+        Part<TextBox>(dialog, "pos-quick-tile-save-qty").Text = "2";
+        Assert.True(dialog.TryPressPrimary());
+
+        await TapAsync(shell, "pos-quick-menu-tab-1");
+        var tile = await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<Button>().Select(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b))
+            .FirstOrDefault(id => id?.StartsWith("pos-quick-menu-item-qt-", StringComparison.Ordinal) == true), "the saved tile");
+        var file = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File;
+        Assert.Equal("it-espresso", (string?)file["quickTiles"]![tile["pos-quick-menu-item-qt-".Length..]]!["itemId"]);
+
+        await TapAsync(shell, tile);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Sum(l => l.Quantity) == 3, "two more espressos");
     }
 }
