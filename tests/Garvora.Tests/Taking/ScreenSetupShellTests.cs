@@ -131,4 +131,32 @@ public sealed class ScreenSetupShellTests
         await TapAsync(shell, tile);
         await UntilAsync(() => ctl.Taking.Value.Lines.Sum(l => l.Quantity) == 3, "two more espressos");
     }
+
+    [AvaloniaFact]
+    public async Task OwnButtonMadeInDesignModeIsSavedAndAddsItsDish()
+    {
+        await using var till = await SignedIn.StartAsync("own-button");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        shell.Design.OpenEntry(Garvora.Pos.Design.Session.PosDesignVia.Command);
+        await TapAsync(shell, "pos-dm-entry-here");
+        await TapAsync(shell, "pos-dm-add");
+        await TapAsync(shell, "pos-dm-lib-own");
+        await TapAsync(shell, "pos-dm-cb-kind-dish");
+        await TapAsync(shell, "pos-dm-cb-ref-it-espresso");
+        await TapAsync(shell, "pos-dm-cb-next");
+        await TapAsync(shell, "pos-dm-cb-next");
+        await TapAsync(shell, "pos-dm-cb-zone-menu-bar");
+        await TapAsync(shell, "pos-dm-cb-done");
+        Assert.Equal(Garvora.Pos.Design.Write.PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+        var served = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString();
+        Assert.Contains("\"kind\":\"dish\",\"ref\":\"it-espresso\"", served);
+        await UntilAsync(() => !shell.Design.Active, "design mode left");
+        var id = await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<Button>().Select(b => Avalonia.Automation.AutomationProperties.GetAutomationId(b))
+            .FirstOrDefault(i => i?.StartsWith("pos-cmd-cb_", StringComparison.Ordinal) == true), "own button on the menu bar");
+        await TapAsync(shell, id);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1, "espresso from the own button");
+        Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
+    }
 }

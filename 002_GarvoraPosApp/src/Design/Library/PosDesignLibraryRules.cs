@@ -176,9 +176,10 @@ public static class PosDesignLibraryRules
     public static string? RefName(PosDesignCbRefs? refs, PosCustomButton b) =>
         refs?.Of(b.Kind)?.FirstOrDefault(r => r.Id == b.Ref)?.Name;
 
-    /// "Шаг {0} из {1}".
+    /// "Шаг {step} из {last}".
     public static string StepText(string template, int step, int last) =>
-        string.Format(CultureInfo.CurrentCulture, template, step, last);
+        template.Replace("{step}", step.ToString(CultureInfo.CurrentCulture), StringComparison.Ordinal)
+            .Replace("{last}", last.ToString(CultureInfo.CurrentCulture), StringComparison.Ordinal);
 
     /// Зоны для своей кнопки и можно ли туда поставить.
     public static IReadOnlyList<PosDesignLibZone> Zones(PosDesignEditRules r, PosDesignCbDraft d) => PutZones.Select(z =>
