@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -158,5 +159,25 @@ public sealed class ScreenSetupShellTests
         await TapAsync(shell, id);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1, "espresso from the own button");
         Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
+    }
+
+    [AvaloniaFact]
+    public async Task DisabledCommandOfTheMoreSheetSaysWhyWhenTapped()
+    {
+        await using var till = await SignedIn.StartAsync("explain");
+        var shell = await ShellAsync(till);
+
+        // No shift is open, so the X report is off; a tap on it closes the sheet and says why.
+        await TapAsync(shell, "pos-cmd-menu-more");
+        var sheet = await UntilAsync(() => Sheet<PosCommandsSheet>(shell.Window), "commands sheet");
+        var xReport = Part<Button>(sheet, "pos-cmd-x-report");
+        Assert.False(xReport.IsEnabled);
+        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var at = xReport.TranslatePoint(new Point(xReport.Bounds.Width / 2, xReport.Bounds.Height / 2), shell.Window)!.Value;
+        shell.Window.MouseDown(at, MouseButton.Left);
+        shell.Window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Garvora.Pos.App.Strings.PosAppStrings.PosShiftClosedChip, shell.Session.Flash.Value);
+        Assert.Null(Sheet<PosCommandsSheet>(shell.Window));
     }
 }
