@@ -86,7 +86,8 @@ public sealed partial class TakingHost
         }
         if (_ctl.ItemByCode(code) is not { } item)
             return new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code);
-        if (TakingScreen.IsDisabled(item))
+        // Стоп с кассы отмечен в меню экрана (до перечитывания меню) — проверяется его товар.
+        if (TakingScreen.IsDisabled(t.Categories.SelectMany(c => c.Items).FirstOrDefault(i => i.Id == item.Id) ?? item))
             return new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning);
         _ctl.OpenItemOptions(item);
         return new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item));

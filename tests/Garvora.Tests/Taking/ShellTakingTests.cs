@@ -2,11 +2,15 @@ using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.Scan;
 using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Money;
+using Garvora.Pos.Scan;
 using Xunit;
 
 namespace Garvora.Tests.Taking;
@@ -106,6 +110,84 @@ public sealed class ShellTakingTests
         await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Stoplist);
         var stops = File.ReadAllText(Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", Garvora.Pos.Catalog.PosItemStop.PathOf("own-1", "loc-1")));
         Assert.Equal(["it-croissant"], Garvora.Pos.Catalog.PosItemStop.StoppedNow(stops, DateTimeOffset.UtcNow).ToList());
+    }
+
+    [AvaloniaFact]
+    public async Task StoppedItemIsRefusedByAScanBeforeTheMenuReloads()
+    {
+        await using var till = await SignedIn.StartAsync("shell-stop-scan");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-stop-list");
+        await TapAsync(shell, "pos-stop-one-it-espresso");
+        await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-espresso").Stoplist);
+
+        var fb = await ((PosTaking)shell.Taking!).HandleScanAsync("4600000000011");
+        Assert.Equal(ScanTone.Warning, fb.Tone);
+        Assert.Empty(ctl.Taking.Value.Lines);
+    }
+
+    /// <summary>The PIN pad's approval by the manager's PIN.</summary>
+    private static async Task ApproveAsync(PosShell shell, string pin = "1111")
+    {
+        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve);
+        foreach (var d in pin) shell.Models.Operator.Digit(d);
+        await shell.Models.Operator.SubmitAsync();
+    }
+
+    private static string Data(SignedIn till, string key) => Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", key);
+
+    [AvaloniaFact]
+    public async Task ItemEditedFromItsDishCardIsSavedToTheMenuAndShownAfterTheManagersPin()
+    {
+        await using var till = await SignedIn.StartAsync("shell-item-edit");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        Find(shell, "pos-tile-it-croissant")!.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Apps });
+        await TapAsync(shell, "pos-dish-edit");
+        await ApproveAsync(shell);
+        await UntilAsync(() => Find(shell, "pos-item-edit-price") is TextBox);
+        ((TextBox)Find(shell, "pos-item-edit-name")!).Text = "Круассан с маслом";
+        ((TextBox)Find(shell, "pos-item-edit-price")!).Text = "195,5";
+        await TapAsync(shell, "pos-item-edit-save");
+
+        await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Price == 195.5);
+        Assert.Equal("Круассан с маслом", ctl.MenuItem("it-croissant")!.Name);
+        var stored = JsonNode.Parse(File.ReadAllText(Data(till, "users/own-1/locations/loc-1/menu.json")))!["items"]!.AsArray()
+            .Single(i => (string?)i!["id"] == "it-croissant")!;
+        Assert.Equal(195.5, (double)stored["price"]!);
+        Assert.Equal("Круассан с маслом", (string?)stored["name"]);
+    }
+
+    [AvaloniaFact]
+    public async Task PickedMenuPeriodIsSavedAndTheMenuShownFollowsIt()
+    {
+        await using var till = await SignedIn.StartAsync("shell-menu-period");
+        // Each period has its own item.
+        var menuFile = Data(till, "users/own-1/locations/loc-1/menu.json");
+        var menu = JsonNode.Parse(File.ReadAllText(menuFile))!;
+        var periodOf = new Dictionary<string, string> { ["it-croissant"] = "breakfast", ["it-soup"] = "lunch", ["it-latte"] = "dinner" };
+        foreach (var item in menu["items"]!.AsArray())
+            if (periodOf.TryGetValue((string)item!["id"]!, out var period)) item["periods"] = new JsonArray(period);
+        File.WriteAllText(menuFile, menu.ToJsonString());
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-menu-period-open");
+        await UntilAsync(() => shell.Models.MenuPeriod.State.Value.Form is { Choices.Count: 2 });
+        var pick = shell.Models.MenuPeriod.State.Value.Form!.Choices[0].SourceId;
+        await TapAsync(shell, "pos-menu-period-choice-" + pick);
+        await ApproveAsync(shell);
+
+        await UntilAsync(() => shell.Models.MenuPeriod.State.Value.Form?.Active?.SourceId == pick);
+        bool Off(string id) => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == id).OffPeriod;
+        await UntilAsync(() => periodOf.All(p => Off(p.Key) == (p.Value != pick)));
+        Assert.False(Off("it-espresso"));
+        var stored = JsonNode.Parse(File.ReadAllText(Data(till, "users/own-1/locations/loc-1/menu-periods.json")))!;
+        Assert.Equal(pick, (string?)stored["override"]!["sourceId"]);
     }
 
     private sealed class Wedge : IScanSource
