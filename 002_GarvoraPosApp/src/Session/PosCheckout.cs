@@ -120,7 +120,11 @@ public sealed class PosCheckout : IPosCheckout
         {
             var sent = await ctl.SubmitTicketAsync(Session.Life, true, true);
             if (sent.OrderId is not { } id) return;
-            order = ctl.OpenBills(taking.Location?.Id).FirstOrDefault(o => o.OrderId == id);
+            // Учебный чек в облако не уходит: лист оплаты открывается на учебный заказ с суммой чека.
+            order = ctl.OpenBills(taking.Location?.Id).FirstOrDefault(o => o.OrderId == id)
+                ?? (Garvora.Pos.Service.Training.PosTrainingMode.Current.Active
+                    ? new OrderSummary { OrderId = id, LocationId = taking.Location!.Id, Status = "training", TotalAmount = taking.Total }
+                    : null);
             if (order is null) return;
         }
         Open(order, method);

@@ -387,6 +387,20 @@ public sealed partial class CheckoutHost
         if (State.Value.Paying is not { } p || State.Value.Progress is PaymentProgress.Sending) return;
         var order = p.Order;
         State.Update(s => s with { Progress = new PaymentProgress.Sending() });
+        if (order.Status == "training")
+        {
+            // Учебная продажа: ни терминала, ни ККТ, ни записи в облаке — только итог на листе.
+            var (sum, tips) = (CashTender.Round2(parts.Sum(x => x.Amount)), CashTender.Round2(parts.Sum(x => x.Tip)));
+            State.Update(s => s with
+            {
+                Paying = null,
+                Progress = new PaymentProgress.Done(sum, tips, parts.Count == 1 ? parts[0].Method : "mixed", null, null, false),
+                ResultCurrency = p.Currency,
+                ResultChange = received is double got && parts.Count == 1 && parts[0].Method == "cash" ? Math.Max(0, CashTender.Round2(got - sum)) : 0,
+                ResultTraining = true,
+            });
+            return;
+        }
         var payments = new JsonArray();
         var charged = new List<string>();
         foreach (var part in parts)

@@ -18,7 +18,7 @@ namespace Garvora.Tests.Taking;
 /// <summary>Order taking as the signed-in till's shell runs it: keys tapped on the screen, codes typed by a wedge reader.</summary>
 public sealed class ShellTakingTests
 {
-    private static async Task UntilAsync(Func<bool> done)
+    internal static async Task UntilAsync(Func<bool> done)
     {
         for (var i = 0; i < 300 && !done(); i++)
         {
@@ -28,11 +28,11 @@ public sealed class ShellTakingTests
         Assert.True(done());
     }
 
-    private static Control? Find(PosShell shell, string id) =>
+    internal static Control? Find(PosShell shell, string id) =>
         shell.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == id);
 
     /// <summary>A tap on the control with the id once the screen shows it.</summary>
-    private static async Task TapAsync(PosShell shell, string id)
+    internal static async Task TapAsync(PosShell shell, string id)
     {
         await UntilAsync(() => Find(shell, id) is not null);
         Find(shell, id)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -40,7 +40,7 @@ public sealed class ShellTakingTests
     }
 
     /// <summary>The signed-in till's shell with its menu drawn and the bridge install prompt, when it shows, put off for later.</summary>
-    private static async Task<PosShell> ShellAsync(SignedIn till, string email = "cashier@example.test")
+    internal static async Task<PosShell> ShellAsync(SignedIn till, string email = "cashier@example.test")
     {
         await till.SignInAsync(email);
         var shell = await till.ShellAsync();
