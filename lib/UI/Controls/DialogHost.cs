@@ -53,7 +53,13 @@ public sealed class DialogHost : Panel
         Children.Add(dialog);
         IsVisible = true;
         dialog.Focusable = true;
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog.Focus());
+        // Фокус — в первое поле ввода диалога (набор и скан сканера-клавиатуры идут в него), без поля — на сам диалог.
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (dialog.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.IsEffectivelyEnabled && t.IsEffectivelyVisible) is not { } field
+                || !field.Focus())
+                dialog.Focus();
+        }, Avalonia.Threading.DispatcherPriority.Loaded);
         dialog.RaiseShown();
         return done.Task;
     }

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -127,6 +128,21 @@ public sealed class ShellTakingTests
         var fb = await ((PosTaking)shell.Taking!).HandleScanAsync("4600000000011");
         Assert.Equal(ScanTone.Warning, fb.Tone);
         Assert.Empty(ctl.Taking.Value.Lines);
+    }
+
+    [AvaloniaFact]
+    public async Task WedgeTypingIntoTheSerialModalSavesTheLinesNumber()
+    {
+        await using var till = await SignedIn.StartAsync("shell-serial-wedge");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-tile-it-grinder");
+        await UntilAsync(() => Find(shell, "pos-serial-input") is TextBox { IsFocused: true });
+        // The wedge types as a keyboard: the symbol's characters, then Enter.
+        shell.Window.KeyTextInput("SN-0042");
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l.SerialNumber == "SN-0042"));
     }
 
     /// <summary>The PIN pad's approval by the manager's PIN.</summary>
