@@ -35,8 +35,9 @@ public static class PosWebLinks
         if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || uri.Host.Length == 0) return PosLinkReject.Invalid;
         if (uri.Scheme != Uri.UriSchemeHttps) return PosLinkReject.NotHttps;
         if (uri.UserInfo.Length > 0) return PosLinkReject.UserInfo;
-        var host = uri.IdnHost.ToLowerInvariant();
-        return domains.Any(d => host == d || host.EndsWith("." + d, StringComparison.Ordinal)) ? null : PosLinkReject.Domain;
+        // Домен в списке может быть и в юникоде («пример.рф»), и в punycode.
+        string[] hosts = [uri.IdnHost.ToLowerInvariant(), uri.Host.ToLowerInvariant()];
+        return domains.Any(d => hosts.Any(h => h == d || h.EndsWith("." + d, StringComparison.Ordinal))) ? null : PosLinkReject.Domain;
     }
 
     public static bool IsAllowed(string url, IReadOnlyList<string> domains) => Reject(url, domains) is null;
