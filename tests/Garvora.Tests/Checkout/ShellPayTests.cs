@@ -9,6 +9,9 @@ using Garvora.BridgeStandIn;
 using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
+using Garvora.Pos.Card;
+using Garvora.Pos.Host;
+using Garvora.Pos;
 using Garvora.Pos.Money;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
@@ -19,8 +22,8 @@ namespace Garvora.Tests.Checkout;
 /// and bridge stand-ins on free loopback ports.</summary>
 public sealed class ShellPayTests
 {
-    /// <summary>Смена открыта, мост спарен, в чеке оболочки — эспрессо.</summary>
-    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name)
+    /// <summary>Смена открыта, мост спарен (или нет), в чеке оболочки — эспрессо.</summary>
+    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<AuthServices, Task>? before = null)
     {
         var till = await SignedIn.StartAsync(name);
         var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
@@ -28,9 +31,13 @@ public sealed class ShellPayTests
         var auth = await till.SignInAsync();
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        if (before is not null) await before(auth);
         var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        if (pair)
+        {
+            await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+            await shell.Session.Bridge.ConfirmAsync(true);
+        }
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
@@ -111,5 +118,119 @@ public sealed class ShellPayTests
         var host = ((PosCheckout)shell.Checkout).Host;
         await UntilAsync(() => host.State.Value.Debt.Error, "долг сверх лимита прошёл без менеджера");
         Assert.Null(host.State.Value.Progress);
+    }
+
+    private static async Task<JsonObject> PaidOrderAsync(SignedIn till, AuthServices auth)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
+        var order = Assert.Single((await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all"))!)!.AsObject();
+        Assert.Equal("paid", (string?)order["status"]);
+        return order;
+    }
+
+    [AvaloniaFact]
+    public async Task UnreachableTerminalOffersManualCardWhichPaysTheOrderByCardWithoutTheTerminal()
+    {
+        var t = await EspressoAsync("pay-manual", pair: false);
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+
+        t.Shell.Checkout!.CheckoutWith("card");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => Part<Button>(sheet, "payment-card-manual").IsEnabled, "ручной ввод карты не предложен");
+        Tap(sheet, "payment-card-manual");
+
+        var host = ((PosCheckout)t.Shell.Checkout).Host;
+        Assert.Equal("card", (await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла")).Method);
+        var paid = Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!;
+        Assert.Equal("card", (string?)paid["method"]);
+        Assert.Null(paid["card"]);
+        Assert.False(File.Exists(Path.Combine(bridge.DataDir, "card.log")));
+    }
+
+    [AvaloniaFact]
+    public async Task ChargeLeftUnansweredByALastRunIsVoidedAtTheTerminalFromItsRecoverySheet()
+    {
+        var t = await EspressoAsync("pay-void");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, auth) = (t.Shell, t.Auth);
+        // The last run sent the charge; the terminal approved it, the till never heard back.
+        var charged = await shell.Session.Bridge.LanOpAsync(null, "POST", "/card/charge",
+            """{"amount":150,"currency":"RUB","orderId":"o-9","opId":"op-9"}""", TimeSpan.FromSeconds(5), default);
+        Assert.IsType<Garvora.Print.Bridge.BridgeHttpReply.Answered>(charged);
+        File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
+            """[{"OpId":"op-9","LocationId":"loc-1","OrderId":"o-9","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
+        shell.Models.Card.Flow.LoadRecovery();
+
+        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void"), "отмены нет");
+        Tap(sheet, "card-recovery-void");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void-confirm-ok"), "отмену не спросили");
+        Tap(till.Window!, "card-recovery-void-confirm-ok");
+
+        await UntilAsync(() => File.ReadAllText(Path.Combine(bridge.DataDir, "card.log")).Contains(" voided op-9"), "мост не отменил списание");
+        await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task CorporateAccountPaysTheOrderAndItsJournalKeepsWhatWasTaken()
+    {
+        var t = await EspressoAsync("pay-corp");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        await till.Staff().PostAsync("/rpc/corporate-accounts", new JsonObject
+        {
+            ["code"] = "E-7", ["accountId"] = "acc-7", ["employeeName"] = "Анна", ["clientName"] = "ООО Ромашка",
+            ["amountMinor"] = 100_000, ["dailyLimitMinor"] = 50_000,
+        }, default);
+
+        t.Shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-method-corporate"), "счёта нет");
+        Tap(sheet, "payment-method-corporate");
+        Part<TextBox>(sheet, "payment-corporate-code").Text = "E-7";
+        await UntilAsync(() => Part<Button>(sheet, "payment-corporate-lookup").IsEnabled, "поиск счёта не готов");
+        Tap(sheet, "payment-corporate-lookup");
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "payment-corporate-apply" && b.IsEnabled), "счёт не найден");
+        Tap(sheet, "payment-corporate-apply");
+
+        var host = ((PosCheckout)t.Shell.Checkout).Host;
+        Assert.Equal("corporate", (await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла")).Method);
+        Assert.Equal("corporate", (string?)Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!["method"]);
+        var journal = await new OrderPaymentsApi(t.Auth.Sessions, t.Auth.Http).JournalAsync("corporate-accounts", default);
+        Assert.Equal(85_000, journal.Where(r => (string?)r["code"] == "E-7").Sum(r => (long?)r["amountMinor"] ?? 0));
+    }
+
+    [AvaloniaFact]
+    public async Task ReceiptContactTypedBeforePayingGetsTheSalesReceiptSentAfterIt()
+    {
+        // The location's screen shows the receipt contact on the pay sheet.
+        var t = await EspressoAsync("pay-send", before: async auth =>
+        {
+            var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, PosViewSettingsRepository.LocationPath("own-1", "loc-1"));
+            var view = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+            view["payOptions"] = new JsonObject { ["shown"] = new JsonArray("receiptContact") };
+            await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(view.ToJsonString()));
+        });
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        (await UntilAsync(() => sheet.GetVisualDescendants().OfType<TextBox>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "pos-receipt-contact-input"), "поля контакта нет")).Text = "Anna@Mail.ru";
+        Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+
+        var sends = Path.Combine(till.Dir, "cloud", "rpc", "receipt-sends.jsonl");
+        await UntilAsync(() => File.Exists(sends), "чек не отправлен");
+        var sent = JsonNode.Parse(File.ReadLines(sends).Single())!["body"]!;
+        Assert.Equal("anna@mail.ru", (string?)sent["to"]);
+        Assert.Equal("email", (string?)sent["channel"]);
     }
 }
