@@ -6,6 +6,13 @@ using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Service.School;
 using Garvora.Pos.Host;
+using Avalonia.Automation;
+using Garvora.BridgeStandIn;
+using Garvora.Money;
+using Garvora.Orders.Pay;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.GiftCardLoad;
+using Garvora.Pos.Money.Membership;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
 
@@ -92,5 +99,105 @@ public sealed class ShellSaleTests
         school.FinishDone();
         await school.SearchAsync("Ивановы");
         Assert.Equal(60_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
+    }
+
+    [AvaloniaFact]
+    public async Task MembershipSoldAndGiftCardLoadedForCashLandInTheCloudsJournalsAndTheShiftsPayIns()
+    {
+        await using var till = await SignedIn.StartAsync("gc-load");
+        var auth = await till.SignInAsync();
+        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        await till.Staff().PostAsync("/rpc/membership-plans", new JsonObject
+        {
+            ["locationId"] = "loc-1", ["id"] = "pl-1", ["name"] = "Месяц", ["priceMinor"] = 300_000, ["validityMonths"] = 1, ["unlimited"] = true,
+        }, default);
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+        var m = shell.Models;
+
+        // As the order screen builds it for its "membershipSale" command: a plan at a lower price, paid in cash.
+        var membership = new PosMembershipSaleModel(shell.Session, m.Shift, m.Card, m.Operator);
+        MembershipSaleDone? issued = null;
+        membership.Done += d => issued = d;
+        var (loc, cur, _) = (await membership.PrepareAsync())!.Value;
+        var plan = Assert.Single(await membership.LoadPlansAsync(loc));
+        Assert.True(await membership.SellAsync(loc, cur, new MembershipSaleDraft(plan.Id, plan.Name, 250_000, plan.PriceMinor, "Анна", "+79001234567", "cash")));
+        var api = new OrderPaymentsApi(auth.Sessions, auth.Http);
+        var sold = Assert.Single(await api.JournalAsync("memberships", default));
+        Assert.Equal(issued!.Code, (string?)sold["code"]);
+        Assert.Equal(250_000, (long?)sold["cashMinor"]);
+
+        // As the order screen builds it for its "giftCardLoad" command: a new card is activated, then loaded again.
+        var load = new PosGiftCardLoadModel(shell.Session, m.Shift, m.Card, m.Operator);
+        Assert.IsType<GiftCardLoadMode.Activate>((await load.ResolveAsync("GC 1234-5678", default))!.Value.Mode);
+        await load.CommitAsync("cash", new MinorAmount(50_000), default);
+        Assert.IsType<GiftCardLoadMode.Load>((await load.ResolveAsync("GC12345678", default))!.Value.Mode);
+        await load.CommitAsync("cash", new MinorAmount(20_000), default);
+        Assert.Equal(70_000, Assert.IsType<GiftCardLoadResultView.Success>(load.Result.Value).BalanceMinor);
+        Assert.Equal(70_000, (await api.JournalAsync("giftcards", default)).Where(r => (string?)r["code"] == "GC12345678").Sum(r => (long?)r["amountMinor"]));
+
+        var payIns = (await api.JournalAsync("cash-shift", default)).Where(r => (string?)r["type"] == "payIn").Select(r => (double?)r["amount"]);
+        Assert.Equal([2500.0, 500.0, 200.0], payIns);
+    }
+
+    [AvaloniaFact]
+    public async Task TaxFreeIssuedOnTheLastSaleKeepsOnlyThePassportsLastDigitsPrintsTheDocumentAndIsVoided()
+    {
+        await using var till = await SignedIn.StartAsync("tax-free");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync("manager@example.test");
+        // The location is in Germany; it issues its own tax-free document.
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations.json");
+        var locations = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        locations["locations"]![0]!["country"] = "DE";
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(locations.ToJsonString()));
+        await till.Staff().PostAsync("/rpc/tax-free-loc-1", new JsonObject { ["action"] = "settings", ["enabled"] = true, ["operator"] = "self" }, default);
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 150));
+        host.CloseResult();
+
+        // As the order screen builds it for its "taxFree" command.
+        var taxFree = new PosTaxFreeModel(shell.Session, _ => false);
+        TaxFreeView.Attach(shell, taxFree);
+        await taxFree.OpenAsync(shell.Session.CanHallAdmin);
+        var sheet = await UntilAsync(() => Sheet<TaxFreeView>(till.Window!), "лист такс-фри не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-tax-free-issue"), "чек не к оформлению");
+        Part<TextBox>(sheet, "pos-tax-free-name").Text = "John Smith";
+        Part<TextBox>(sheet, "pos-tax-free-passport").Text = "X1234567";
+        foreach (var id in new[] { "pos-tax-free-passport-country", "pos-tax-free-residence" })
+        {
+            var box = Part<ComboBox>(sheet, id);
+            box.SelectedItem = box.Items.OfType<ComboBoxItem>().First(i => (string?)i.Tag == "US");
+        }
+        Tap(sheet, "pos-tax-free-issue");
+        await UntilAsync(() => taxFree.State.Value?.Receipt?.Mark is { Issued: true }, "такс-фри не оформлен");
+
+        var journal = Path.Combine(till.Dir, "cloud", "rpc", "tax-free-loc-1.jsonl");
+        var issue = JsonNode.Parse(File.ReadLines(journal).Last())!["body"]!;
+        Assert.Equal("4567", (string?)issue["passportLast4"]);
+        Assert.DoesNotContain("X1234567", File.ReadAllText(journal));
+        await UntilAsync(() => Directory.Exists(Path.Combine(bridge.DataDir, "prints"))
+            && Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")).Any(f => File.ReadAllText(f).Contains((string)issue["formNumber"]!)), "документ не напечатан");
+
+        await UntilAsync(() => Part<Button>(sheet, "pos-tax-free-void").IsEnabled, "аннулировать нельзя");
+        Tap(sheet, "pos-tax-free-void");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-tax-free-void-confirm"), "не спросили");
+        Tap(till.Window!, "pos-tax-free-void-confirm");
+        var reason = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBox>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "pos-tax-free-void-reason"), "причину не спросили");
+        reason.Text = "ошибка кассира";
+        Tap(till.Window!, "pos-tax-free-void-reason-ok");
+        await UntilAsync(() => taxFree.State.Value?.Receipt?.Mark is { Issued: false, VoidReason: "ошибка кассира" }, "не аннулирован");
+        Assert.Equal("void", (string?)JsonNode.Parse(File.ReadLines(journal).Last())!["body"]!["action"]);
     }
 }
