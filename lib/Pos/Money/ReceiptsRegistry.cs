@@ -89,31 +89,9 @@ public sealed class ReceiptsJournal
 
     /// <summary>Ответ облака (JSON); null — за отведённое время ответа нет (запись осталась в журнале).
     /// Отказ облака — <see cref="ReceiptsRejectedException"/> (запись снимается с журнала: её решает вызывающий).</summary>
-    public async Task<string?> SendAsync(string operationId, JsonObject body, CancellationToken ct)
-    {
-        if (_engine() is not { } engine) return null;
-        await engine.Journal.AppendAsync(Route, body.ToJsonString(), operationId);
-        var until = Environment.TickCount64 + _waitMs;
-        while (true)
-        {
-            engine.Kick();
-            await engine.DrainOnceAsync(ct);
-            if (_takeResponse(operationId) is { } response) return response;
-            var record = (await engine.Journal.SnapshotAsync()).FirstOrDefault(r => r.OperationId == operationId);
-            if (record is { State: CommandState.Conflict })
-            {
-                await engine.Journal.ResolveConflictAsync(operationId);
-                throw new ReceiptsRejectedException(true, record.Error);
-            }
-            if (record is { State: CommandState.Rejected })
-            {
-                await engine.Journal.AcknowledgeAsync(operationId);
-                throw new ReceiptsRejectedException(false, record.Error);
-            }
-            if (Environment.TickCount64 >= until) return null;
-            await Task.Delay(100, ct);
-        }
-    }
+    public Task<string?> SendAsync(string operationId, JsonObject body, CancellationToken ct) =>
+        ShiftJournal.SendAsync(_engine, Route, _takeResponse, _waitMs, operationId, body,
+            (conflict, error) => new ReceiptsRejectedException(conflict, error), ct);
 }
 
 /// <summary>Реестр отказал записи: Conflict — не сходится с тем, что в реестре (например, возврат сверх остатка).</summary>

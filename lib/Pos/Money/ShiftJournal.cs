@@ -28,26 +28,33 @@ public sealed class ShiftJournal
     public static Func<CommandRecord, string> Ids { get; } = r => r.OperationId;
 
     /// <summary>Ответ облака (JSON); null — за отведённое время ответа нет (запись осталась в журнале) или журнала нет.</summary>
-    public async Task<string?> SendAsync(string operationId, JsonObject body, CancellationToken ct)
+    public Task<string?> SendAsync(string operationId, JsonObject body, CancellationToken ct) =>
+        SendAsync(_engine, Route, _takeResponse, _waitMs, operationId, body, (conflict, error) =>
+            new HttpRequestException("cash-shift: " + error, null, conflict ? HttpStatusCode.Conflict : HttpStatusCode.BadRequest), ct);
+
+    /// <summary>Запись в журнал команд и ожидание ответа облака (смена и реестр чеков); отказ облака снимает запись с
+    /// журнала и бросает <paramref name="refused"/>(конфликт ли, текст облака).</summary>
+    internal static async Task<string?> SendAsync(Func<SyncEngine?> engines, string route, Func<string, string?> takeResponse,
+        long waitMs, string operationId, JsonObject body, Func<bool, string?, Exception> refused, CancellationToken ct)
     {
-        if (_engine() is not { } engine) return null;
-        await engine.Journal.AppendAsync(Route, body.ToJsonString(), operationId);
-        var until = Environment.TickCount64 + _waitMs;
+        if (engines() is not { } engine) return null;
+        await engine.Journal.AppendAsync(route, body.ToJsonString(), operationId);
+        var until = Environment.TickCount64 + waitMs;
         while (true)
         {
             engine.Kick();
             await engine.DrainOnceAsync(ct);
-            if (_takeResponse(operationId) is { } response) return response;
+            if (takeResponse(operationId) is { } response) return response;
             var record = (await engine.Journal.SnapshotAsync()).FirstOrDefault(r => r.OperationId == operationId);
             if (record is { State: CommandState.Conflict })
             {
                 await engine.Journal.ResolveConflictAsync(operationId);
-                throw new HttpRequestException("cash-shift: " + record.Error, null, HttpStatusCode.Conflict);
+                throw refused(true, record.Error);
             }
             if (record is { State: CommandState.Rejected })
             {
                 await engine.Journal.AcknowledgeAsync(operationId);
-                throw new HttpRequestException("cash-shift: " + record.Error, null, HttpStatusCode.BadRequest);
+                throw refused(false, record.Error);
             }
             if (Environment.TickCount64 >= until) return null;
             await Task.Delay(100, ct);
