@@ -22,7 +22,7 @@ internal static class HotelRoutes
             lock (Gate)
             {
                 var folios = Latest(rpc, "hotel-folios", loc);
-                var ledger = Bodies(rpc, Ledger);
+                var ledger = rpc.Bodies(Ledger);
                 var folioId = (string?)body["folioId"];
                 var folio = folios.FirstOrDefault(f => (string?)f["id"] == folioId);
                 switch ((string?)body["action"])
@@ -39,7 +39,7 @@ internal static class HotelRoutes
                     {
                         var day = (string?)body["day"] ?? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
                         var packages = new JsonObject();
-                        foreach (var p in Bodies(rpc, "hotel-meals").Where(m => (string?)m["locationId"] == loc && (string?)m["day"] == day)
+                        foreach (var p in rpc.Bodies("hotel-meals").Where(m => (string?)m["locationId"] == loc && (string?)m["day"] == day)
                                      .GroupBy(m => (string?)m["folioId"] ?? "").Select(g => g.Last()))
                         {
                             var fid = (string?)p["folioId"] ?? "";
@@ -58,7 +58,7 @@ internal static class HotelRoutes
                     }
                     case "hold" when folio is not null && body["hold"] is JsonObject hold:
                         rpc.Append(Ledger, new JsonObject { ["folioId"] = folioId, ["kind"] = "hold", ["hold"] = hold.DeepClone(), ["by"] = (string?)body["by"] }, staff);
-                        return Results.Json(View(folio, Bodies(rpc, Ledger)));
+                        return Results.Json(View(folio, rpc.Bodies(Ledger)));
                     case "settle" when folio is not null:
                     {
                         var op = (string?)body["op"];
@@ -73,7 +73,7 @@ internal static class HotelRoutes
                             if ((bool?)body["close"] == true)
                                 rpc.Append(Ledger, new JsonObject { ["folioId"] = folioId, ["kind"] = "close", ["op"] = op }, staff);
                         }
-                        return Results.Json(View(folio, Bodies(rpc, Ledger)));
+                        return Results.Json(View(folio, rpc.Bodies(Ledger)));
                     }
                     case "charge" when folio is not null:
                     {
@@ -88,7 +88,7 @@ internal static class HotelRoutes
                             ["orderId"] = (string?)body["orderId"], ["note"] = (string?)body["note"], ["at"] = DateTimeOffset.UtcNow.ToString("O"),
                             ["meal"] = body["meal"]?.DeepClone(),
                         }, staff);
-                        return Results.Json(View(folio, Bodies(rpc, Ledger)));
+                        return Results.Json(View(folio, rpc.Bodies(Ledger)));
                     }
                     default:
                         return folio is null && folioId is not null ? Results.NotFound() : Results.BadRequest();
@@ -97,11 +97,8 @@ internal static class HotelRoutes
         });
     }
 
-    private static List<JsonObject> Bodies(RpcStore rpc, string name) =>
-        rpc.Read(name).Select(r => r["body"] as JsonObject).OfType<JsonObject>().ToList();
-
     private static List<JsonObject> Latest(RpcStore rpc, string name, string loc) =>
-        Bodies(rpc, name).Where(b => (string?)b["locationId"] == loc).GroupBy(b => (string?)b["id"] ?? "").Select(g => g.Last()).ToList();
+        rpc.Bodies(name).Where(b => (string?)b["locationId"] == loc).GroupBy(b => (string?)b["id"] ?? "").Select(g => g.Last()).ToList();
 
     private static JsonObject View(JsonObject folio, List<JsonObject> ledger)
     {

@@ -23,6 +23,9 @@ internal sealed class RpcStore(string root)
         }
     }
 
+    /// <summary>The bodies of one journal's calls, in order (area routes count their state from them).</summary>
+    public List<JsonObject> Bodies(string name) => Read(name).Select(r => r["body"] as JsonObject).OfType<JsonObject>().ToList();
+
     /// <summary>Stores one call and answers the stored record (with its number "seq").</summary>
     public JsonObject Append(string name, JsonNode? body, Staff? staff)
     {

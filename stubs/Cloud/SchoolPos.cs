@@ -21,8 +21,8 @@ internal static class SchoolPosRoutes
             if (await AuthRoutes.Body(req) is not JsonObject body) return Results.BadRequest();
             lock (Gate)
             {
-                var families = Bodies(rpc, Accounts).GroupBy(a => (string?)a["accountId"] ?? "").Select(g => g.Last()).ToList();
-                var ledger = Bodies(rpc, Ledger);
+                var families = rpc.Bodies(Accounts).GroupBy(a => (string?)a["accountId"] ?? "").Select(g => g.Last()).ToList();
+                var ledger = rpc.Bodies(Ledger);
                 JsonObject? Family(string? id) => families.FirstOrDefault(f => (string?)f["accountId"] == id);
                 switch ((string?)body["action"])
                 {
@@ -59,7 +59,7 @@ internal static class SchoolPosRoutes
                                 ["cardMinor"] = (long?)body["cardMinor"], ["card"] = body["card"]?.DeepClone(), ["opId"] = op,
                                 ["locationId"] = (string?)body["locationId"], ["at"] = DateTimeOffset.UtcNow.ToString("O"),
                             }, staff);
-                        return Results.Json(View(fam, Bodies(rpc, Ledger), null));
+                        return Results.Json(View(fam, rpc.Bodies(Ledger), null));
                     }
                     case "refund":
                     {
@@ -78,7 +78,7 @@ internal static class SchoolPosRoutes
                                 ["at"] = DateTimeOffset.UtcNow.ToString("O"),
                             }, staff);
                         }
-                        return Results.Json(View(fam, Bodies(rpc, Ledger), null));
+                        return Results.Json(View(fam, rpc.Bodies(Ledger), null));
                     }
                     default:
                         return Results.BadRequest();
@@ -86,9 +86,6 @@ internal static class SchoolPosRoutes
             }
         });
     }
-
-    private static List<JsonObject> Bodies(RpcStore rpc, string name) =>
-        rpc.Read(name).Select(r => r["body"] as JsonObject).OfType<JsonObject>().ToList();
 
     private static IEnumerable<JsonObject> Invoices(JsonObject fam) => (fam["invoices"]?.AsArray() ?? []).OfType<JsonObject>();
 

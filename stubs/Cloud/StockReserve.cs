@@ -21,7 +21,7 @@ internal static class StockReserveRoutes
             if (await AuthRoutes.Body(req) is not JsonObject body) return Results.BadRequest();
             lock (Gate)
             {
-                var stock = Bodies(rpc, Stock);
+                var stock = rpc.Bodies(Stock);
                 var active = Active(rpc);
                 switch ((string?)body["action"])
                 {
@@ -58,7 +58,7 @@ internal static class StockReserveRoutes
                     case "reserve":
                     {
                         var attempt = (string?)body["attemptId"] ?? Guid.NewGuid().ToString("N");
-                        if (Bodies(rpc, Events).FirstOrDefault(e => (string?)e["id"] == attempt && (string?)e["event"] == "reserve") is { } again)
+                        if (rpc.Bodies(Events).FirstOrDefault(e => (string?)e["id"] == attempt && (string?)e["event"] == "reserve") is { } again)
                             return Results.Json(new JsonObject { ["reserved"] = true, ["tracked"] = true, ["id"] = (string?)again["id"] });
                         var sku = string.IsNullOrEmpty((string?)body["variantId"]) ? (string?)body["itemId"] ?? "" : body["itemId"] + ":" + body["variantId"];
                         var here = (string?)body["locationId"] ?? "";
@@ -112,14 +112,11 @@ internal static class StockReserveRoutes
         });
     }
 
-    private static List<JsonObject> Bodies(RpcStore rpc, string name) =>
-        rpc.Read(name).Select(r => r["body"] as JsonObject).OfType<JsonObject>().ToList();
-
     /// <summary>Reservations still held: reserved and neither released nor fulfilled; a "sent" marks its transfer sent.</summary>
     private static List<JsonObject> Active(RpcStore rpc)
     {
         var held = new List<JsonObject>();
-        foreach (var e in Bodies(rpc, Events))
+        foreach (var e in rpc.Bodies(Events))
         {
             var id = (string?)e["id"];
             switch ((string?)e["event"])
