@@ -249,73 +249,64 @@ public sealed class PosBirthdayGiftModel
     }
 
     /// <summary>Гасит подарок у облака и ставит его в чек (<paramref name="apply"/>); не легло — погашение возвращается.</summary>
-    public async Task<BirthdayGiftOutcome> ClaimAsync(string locationId, string phone, BirthdayReward reward, string? orderId,
-        string? staff, Func<string, string, BirthdayReward, Task<BirthdayGiftApplied?>> apply)
+    public Task<BirthdayGiftOutcome> ClaimAsync(string locationId, string phone, BirthdayReward reward, string? orderId,
+        string? staff, Func<string, string, BirthdayReward, Task<BirthdayGiftApplied?>> apply) => BusyAsync(async () =>
     {
-        if (Busy) return BirthdayGiftOutcome.Failed;
-        Busy = true;
-        _changed();
         var redeemRef = PosBirthdayGift.NewRedeemRef(orderId);
-        try
+        var reply = await _post("birthday/claim", new JsonObject
         {
-            var reply = await _post("birthday/claim", new JsonObject
-            {
-                ["locationId"] = locationId, ["phone"] = phone, ["redeemRef"] = redeemRef, ["orderId"] = orderId,
-                ["staff"] = staff, ["reward"] = reward.ToJson(),
-            }, Life);
-            var outcome = (string?)reply?["outcome"];
-            if (outcome == "alreadyGiven")
-            {
-                lock (_status) _status.Remove(Key(locationId, phone));
-                return BirthdayGiftOutcome.AlreadyGiven;
-            }
-            if (outcome != "ok" || (string?)reply?["period"] is not { } period) return BirthdayGiftOutcome.Failed;
-            var applied = await apply(redeemRef, period, reward);
-            if (applied is null)
-            {
-                await _post("birthday/release", new JsonObject
-                {
-                    ["locationId"] = locationId, ["phone"] = phone, ["period"] = period, ["redeemRef"] = redeemRef,
-                }, Life);
-                return BirthdayGiftOutcome.Failed;
-            }
-            Applied = applied;
-            // Погашен: после сброса чека кнопка спросит облако заново и покажет «уже получен».
+            ["locationId"] = locationId, ["phone"] = phone, ["redeemRef"] = redeemRef, ["orderId"] = orderId,
+            ["staff"] = staff, ["reward"] = reward.ToJson(),
+        }, Life);
+        var outcome = (string?)reply?["outcome"];
+        if (outcome == "alreadyGiven")
+        {
             lock (_status) _status.Remove(Key(locationId, phone));
-            return BirthdayGiftOutcome.Ok;
+            return BirthdayGiftOutcome.AlreadyGiven;
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException)
+        if (outcome != "ok" || (string?)reply?["period"] is not { } period) return BirthdayGiftOutcome.Failed;
+        var applied = await apply(redeemRef, period, reward);
+        if (applied is null)
         {
+            await _post("birthday/release", new JsonObject
+            {
+                ["locationId"] = locationId, ["phone"] = phone, ["period"] = period, ["redeemRef"] = redeemRef,
+            }, Life);
             return BirthdayGiftOutcome.Failed;
         }
-        finally
-        {
-            Busy = false;
-            _changed();
-        }
-    }
+        Applied = applied;
+        // Погашен: после сброса чека кнопка спросит облако заново и покажет «уже получен».
+        lock (_status) _status.Remove(Key(locationId, phone));
+        return BirthdayGiftOutcome.Ok;
+    });
 
     /// <summary>
     /// Возвращает погашение (<paramref name="force"/> — владелец снимает чужое) и убирает подарок из чека
     /// (<paramref name="undo"/>).
     /// </summary>
-    public async Task<BirthdayGiftOutcome> ReleaseAsync(string locationId, string phone, string period, string redeemRef,
-        bool force, Func<Task>? undo)
+    public Task<BirthdayGiftOutcome> ReleaseAsync(string locationId, string phone, string period, string redeemRef,
+        bool force, Func<Task>? undo) => BusyAsync(async () =>
+    {
+        var reply = await _post("birthday/release", new JsonObject
+        {
+            ["locationId"] = locationId, ["phone"] = phone, ["period"] = period, ["redeemRef"] = redeemRef, ["force"] = force,
+        }, Life);
+        if ((string?)reply?["outcome"] != "ok") return BirthdayGiftOutcome.Failed;
+        if (undo is not null) await undo();
+        Applied = null;
+        lock (_status) _status.Remove(Key(locationId, phone));
+        return BirthdayGiftOutcome.Ok;
+    });
+
+    /// <summary>Один запрос к облаку за раз: занято на время вызова; сбой связи — Failed.</summary>
+    private async Task<BirthdayGiftOutcome> BusyAsync(Func<Task<BirthdayGiftOutcome>> work)
     {
         if (Busy) return BirthdayGiftOutcome.Failed;
         Busy = true;
         _changed();
         try
         {
-            var reply = await _post("birthday/release", new JsonObject
-            {
-                ["locationId"] = locationId, ["phone"] = phone, ["period"] = period, ["redeemRef"] = redeemRef, ["force"] = force,
-            }, Life);
-            if ((string?)reply?["outcome"] != "ok") return BirthdayGiftOutcome.Failed;
-            if (undo is not null) await undo();
-            Applied = null;
-            lock (_status) _status.Remove(Key(locationId, phone));
-            return BirthdayGiftOutcome.Ok;
+            return await work();
         }
         catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException)
         {
