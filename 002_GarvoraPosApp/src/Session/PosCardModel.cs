@@ -41,6 +41,13 @@ public sealed class PosCardModel
     /// <summary>Имя терминала для чека и заявки.</summary>
     public static string Label(CardTerminalInfo info) => info.Name.Length > 0 ? info.Name : info.Id;
 
+    /// <summary>Списание суммы заказа терминалом (без чаевых на ридере); одобрено — оплата для записи на заказ, иначе null.</summary>
+    internal async Task<JsonObject?> ChargeOrderAsync(Garvora.Core.Models.OrderSummary order, long minor, string currency, CancellationToken ct) =>
+        await Flow.ChargeAsync(new CardChargeRequest(order.LocationId, order.OrderId,
+            order.OrderNumber > 0 ? order.OrderNumber.ToString(System.Globalization.CultureInfo.InvariantCulture) : null, minor, currency.ToUpperInvariant(),
+            Terminal.Value is { } info ? Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off), ct) is CardChargeState.Approved approved
+            ? approved.Payment.ToJson() : null;
+
     /// <summary>Запускает списание для владельца; false — идёт другое списание.</summary>
     public bool Charge(CardChargeRequest request, ICardChargeOwner owner)
     {

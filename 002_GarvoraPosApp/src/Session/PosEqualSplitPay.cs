@@ -107,15 +107,12 @@ public sealed class PosEqualSplitPay
         {
             if (action == "card")
             {
-                var request = new CardChargeRequest(order.LocationId, order.OrderId,
-                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null, minor, ui.Currency.ToUpperInvariant(),
-                    _card.Terminal.Value is { } info ? PosCardModel.Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off);
-                if (await _card.Flow.ChargeAsync(request, _session.Life) is not CardChargeState.Approved approved)
+                if (await _card.ChargeOrderAsync(order, minor, ui.Currency, _session.Life) is not { } charged)
                 {
                     State.Value = ui with { Busy = false, Error = t.Failed };
                     return;
                 }
-                paid["card"] = approved.Payment.ToJson();
+                paid["card"] = charged;
             }
             await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
             _paidMinor += minor;

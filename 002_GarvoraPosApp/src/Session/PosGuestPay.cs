@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Device;
@@ -53,15 +52,12 @@ public sealed partial class PosGuestPay
         {
             if (method == "card")
             {
-                var request = new CardChargeRequest(order.LocationId, order.OrderId,
-                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null, minor, st.Currency.ToUpperInvariant(),
-                    _card.Terminal.Value is { } info ? PosCardModel.Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off);
-                if (await _card.Flow.ChargeAsync(request, _session.Life) is not CardChargeState.Approved approved)
+                if (await _card.ChargeOrderAsync(order, minor, st.Currency, _session.Life) is not { } charged)
                 {
                     State.Value = st with { Busy = false, Error = Texts.NotPaid(_session.Locale) };
                     return;
                 }
-                paid["card"] = approved.Payment.ToJson();
+                paid["card"] = charged;
             }
             await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
             State.Value = null;

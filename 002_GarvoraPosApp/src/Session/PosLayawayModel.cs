@@ -77,13 +77,10 @@ public sealed class PosLayawayModel
             };
             if (method == "card")
             {
-                var request = new CardChargeRequest(order.LocationId, order.OrderId,
-                    order.OrderNumber > 0 ? order.OrderNumber.ToString(CultureInfo.InvariantCulture) : null, amountMinor,
-                    (_session.CurrentLocation?.Currency is { Length: > 0 } c ? c : "RUB").ToUpperInvariant(),
-                    _card.Terminal.Value is { } info ? PosCardModel.Label(info) : "terminal", "bridge", "", ReaderTipRequest.Off);
-                if (await _card.Flow.ChargeAsync(request, _session.Life) is not CardChargeState.Approved approved)
+                if (await _card.ChargeOrderAsync(order, amountMinor, _session.CurrentLocation?.Currency is { Length: > 0 } c ? c : "RUB",
+                        _session.Life) is not { } charged)
                     return Finish(new LayawayDepositDone(false, null, T.ErrSave));
-                paid["card"] = approved.Payment.ToJson();
+                paid["card"] = charged;
             }
             JsonObject? fiscal = null;
             if (PosAdvances.Visible(_session.CurrentLocation?.Country))
