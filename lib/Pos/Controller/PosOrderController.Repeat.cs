@@ -17,16 +17,19 @@ public sealed partial class PosOrderController
     public int ApplyRepeatRound(PosRepeatRound.Plan plan)
     {
         if (!Taking.Value.Active) return 0;
-        var copies = plan.Copy.Select(l => l with
-        {
-            LineId = NewLineId(),
-            WorkflowStatus = null,
-            KitchenLocked = false,
-            Held = false,
-            LineDiscount = null,
-            SerialNumber = null,
-        }).ToList();
+        var copies = plan.Copy.Select(NewCopy).ToList();
         Set(t => t with { Lines = [.. t.Lines, .. copies] });
         return copies.Count;
     }
+
+    /// <summary>Повтор строки — новая строка: без статуса кухни, скидки и серийного номера.</summary>
+    private static Garvora.Orders.Taking.TicketLine NewCopy(Garvora.Orders.Taking.TicketLine l) => l with
+    {
+        LineId = NewLineId(),
+        WorkflowStatus = null,
+        KitchenLocked = false,
+        Held = false,
+        LineDiscount = null,
+        SerialNumber = null,
+    };
 }

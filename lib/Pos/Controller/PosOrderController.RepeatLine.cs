@@ -15,15 +15,7 @@ public sealed partial class PosOrderController
             return PosRepeatLine.Block.NoLine;
         if (line.SoldByWeight) return PosRepeatLine.Block.Weight;
         if (MenuItem(line.ItemId) is not { Stoplist: false }) return PosRepeatLine.Block.Unavailable;
-        var copy = line with
-        {
-            LineId = NewLineId(),
-            WorkflowStatus = null,
-            KitchenLocked = false,
-            Held = false,
-            LineDiscount = null,
-            SerialNumber = null,
-        };
+        var copy = NewCopy(line);
         Set(x => x with { Lines = [.. x.Lines, copy, .. Companions(copy)] });
         return null;
     }
