@@ -183,8 +183,9 @@ public static partial class PosThemeResources
                 {
                     Setters =
                     {
-                        new Setter(Layoutable.HeightProperty, 1.0),
-                        new Setter(Border.BackgroundProperty, R("Pos.Divider")),
+                        // Нижняя черта: пустая рамка — линия в 1 px, рамка строки чека — строка с чертой под ней.
+                        new Setter(Border.BorderThicknessProperty, new Thickness(0, 0, 0, 1)),
+                        new Setter(Border.BorderBrushProperty, R("Pos.Divider")),
                     },
                 });
             }
