@@ -69,6 +69,8 @@ public sealed class ScreenSetupShellTests
         await TapAsync(shell, "pos-kp-save");
         await TapAsync(shell, "pos-kp-done");
 
+        // The sheet gone, the keyboard is back on the order screen.
+        await UntilAsync(() => !shell.HasSheets && shell.IsKeyboardFocusWithin, "keyboard back on the screen");
         Key(shell, Avalonia.Input.Key.F5, PhysicalKey.F5);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1, "line from F5");
         Assert.Equal("it-espresso", ctl.Taking.Value.Lines[0].ItemId);
@@ -97,6 +99,7 @@ public sealed class ScreenSetupShellTests
         await TapAsync(shell, "pos-tile-it-latte");
         await TapAsync(shell, "pos-tile-it-espresso");
         await TapAsync(shell, "pos-category-grip-cat-goods");
+        await UntilAsync(() => shell.IsKeyboardFocusWithin, "keyboard on the screen");
         Key(shell, Avalonia.Input.Key.Home, PhysicalKey.Home);
         await TapAsync(shell, "pos-arrange-done");
 
