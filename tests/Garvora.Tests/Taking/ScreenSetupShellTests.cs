@@ -34,6 +34,9 @@ public sealed class ScreenSetupShellTests
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null
             && shell.Session.Controller.MenuItem("it-espresso") is not null, "order screen");
+        // Без моста касса через 4 с после входа предлагает его поставить; шторка закрывается, чтобы клавиши шли экрану.
+        await TapAsync(shell, "pos-bridge-install-close");
+        await UntilAsync(() => !shell.HasSheets, "bridge offer closed");
         return shell;
     }
 
