@@ -11,22 +11,13 @@ using Avalonia.VisualTree;
 using System.Text.Json.Nodes;
 using Garvora.Pos.App.Screens;
 using Xunit;
+using static Garvora.Tests.Taking.ShellTakingTests;
 
 namespace Garvora.Tests.Taking;
 
 /// <summary>Order taking in the signed-in till's shell (headless) over the cloud stand-in's menu.</summary>
 public sealed class TakingShellTests
 {
-    private static async Task UntilAsync(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            await Task.Delay(10);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done());
-    }
-
     private static T Find<T>(Visual root, Func<T, bool> match) where T : Control =>
         root.GetVisualDescendants().OfType<T>().First(match);
 
