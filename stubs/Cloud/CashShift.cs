@@ -239,12 +239,11 @@ internal static class CashShiftRoutes
         };
     }
 
-    /// <summary>A location's setting from the owner's locations.json (cashTolerance, blindClose).</summary>
+    /// <summary>A location's setting from its settings.json, where the till reads it too (cashTolerance, blindClose).</summary>
     private static JsonNode? Setting(Buckets buckets, Accounts accounts, string locationId, string name)
     {
-        var path = buckets.PathOf("garvora-data", $"users/{accounts.OwnerId}/locations.json");
+        var path = buckets.PathOf("garvora-data", $"users/{accounts.OwnerId}/locations/{locationId}/settings.json");
         if (path is null || !File.Exists(path)) return null;
-        var locations = JsonNode.Parse(File.ReadAllText(path))?["locations"] as JsonArray ?? [];
-        return locations.OfType<JsonObject>().FirstOrDefault(l => (string?)l["id"] == locationId)?[name];
+        return JsonNode.Parse(File.ReadAllText(path))?[name];
     }
 }

@@ -3,7 +3,7 @@
 // creditLimit); both are seeded by POSTing to /api/rpc/{name}, the last record of an id wins. Charges, payments, holds
 // and closings are events in "hotel-ledger"; a folio is answered as its events add up. A settle operation is recorded
 // once; a charge on a closed folio or over its credit limit is refused (409). Meal packages are "hotel-meals" (locationId,
-// folioId, day, meals [{meal, limit}]); covers used are counted from charges that carry a meal choice.
+// folioId, day — none: every day, meals [{meal, limit}]); covers used are counted from charges that carry a meal choice.
 using System.Text.Json.Nodes;
 
 namespace Garvora.CloudStub;
@@ -39,7 +39,7 @@ internal static class HotelRoutes
                     {
                         var day = (string?)body["day"] ?? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
                         var packages = new JsonObject();
-                        foreach (var p in rpc.Bodies("hotel-meals").Where(m => (string?)m["locationId"] == loc && (string?)m["day"] == day)
+                        foreach (var p in rpc.Bodies("hotel-meals").Where(m => (string?)m["locationId"] == loc && ((string?)m["day"] ?? day) == day)
                                      .GroupBy(m => (string?)m["folioId"] ?? "").Select(g => g.Last()))
                         {
                             var fid = (string?)p["folioId"] ?? "";

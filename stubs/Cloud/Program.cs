@@ -43,6 +43,7 @@ public static class CloudServer
         buckets.Written += (bucket, key, etag) =>
             feed.Publish(new JsonObject { ["type"] = "object", ["bucket"] = bucket, ["key"] = key, ["etag"] = etag }.ToJsonString());
         var rpc = new RpcStore(Path.Combine(data, "rpc"));
+        rpc.Seed(seedJson["journals"]?.AsObject());
 
         app.MapGet("/brand", (HttpRequest req) => Brand(req));
         AuthRoutes.Map(app, accounts);

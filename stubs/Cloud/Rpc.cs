@@ -44,6 +44,14 @@ internal sealed class RpcStore(string root)
         }
     }
 
+    /// <summary>Seed journals ("name": [bodies]) at first start: a journal that already has a file is left as it is.</summary>
+    public void Seed(JsonObject? journals)
+    {
+        foreach (var (name, bodies) in journals ?? new JsonObject())
+            if (!File.Exists(FileOf(name)))
+                foreach (var body in bodies?.AsArray() ?? []) Append(name, body, null);
+    }
+
     public void Map(WebApplication app, Accounts accounts)
     {
         app.MapPost("/api/rpc/{name}", async (HttpRequest req, string name) =>

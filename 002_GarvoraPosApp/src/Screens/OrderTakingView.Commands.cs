@@ -146,6 +146,8 @@ public sealed partial class OrderTakingView
         try
         {
             var ok = await Ctl.RefreshDataAsync(Session.Life);
+            // Настройки точки (settings.json) экран тоже берёт из прочитанного: перечитываются вместе с меню.
+            if (_ui.Location?.Id is { } loc) await Session.TakingSettings.WarmAsync(loc, Session.Life);
             var pending = Session.SyncStatus.Value.Waiting;
             // A successful refresh with items still waiting names the count, for example "2" when
             // two entries are queued.

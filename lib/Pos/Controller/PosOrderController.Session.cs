@@ -42,7 +42,7 @@ public sealed partial class PosOrderController : IAsyncDisposable
             ? files.AppendPosLogAsync(folder, orderId, entry, fields, ct)
             : Task.FromResult(new OrderActionResult(false, "нет файлов заказов"));
 
-    /// <summary>Перечитывает меню, вид и столы точки чека; ответ — меню прочиталось.</summary>
+    /// <summary>Перечитывает меню, вид, столы точки чека и матрицы SKU; ответ — меню прочиталось.</summary>
     public async Task<bool> RefreshDataAsync(CancellationToken ct)
     {
         if (Taking.Value.Location?.Id is not { Length: > 0 } id) return false;
@@ -50,6 +50,8 @@ public sealed partial class PosOrderController : IAsyncDisposable
         await LoadMenuAsync(id);
         await LoadViewAsync(id);
         if (_services.Tables is { } load) await LoadTablesAsync(load, id);
+        _productsLoad = null;
+        await WarmProducts();
         return !Taking.Value.MenuLoadFailed;
     }
 }

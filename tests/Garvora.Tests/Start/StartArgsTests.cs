@@ -35,14 +35,8 @@ public sealed class StartArgsTests
     public async Task SignOutArgSignsOutBeforeTheWindowOpensAndLocationArgPicksTheShiftLocation()
     {
         await using var till = await SignedIn.StartAsync("start-args");
-        // A manager sees every location of the owner, who has a second one: --location picks it for the shift.
+        // A manager sees every location of the owner, who has a second one (seeded): --location picks it for the shift.
         await till.SignInAsync("manager@example.test");
-        var locations = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users", "own-1", "locations.json");
-        var json = JsonNode.Parse(File.ReadAllText(locations))!;
-        var second = json["locations"]![0]!.DeepClone();
-        (second["id"], second["name"], second["s3Prefix"]) = ("loc-2", "Бар на Лесной", "users/own-1/locations/loc-2");
-        json["locations"]!.AsArray().Add(second);
-        File.WriteAllText(locations, json.ToJsonString());
 
         var window = Window(till, "--location", "loc-2");
         window.Show();

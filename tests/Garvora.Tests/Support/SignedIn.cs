@@ -106,6 +106,8 @@ internal sealed class SignedIn : IAsyncDisposable
         var prefs = new PosPrefs(Path.Combine(layout.Root, "pos-prefs.json"), new FileSecretStore(Path.Combine(Dir, "bridge.json"), NullLog.Instance));
         Auth.UsePerAccountCache();
         prefs.Account = () => Auth.Sessions.CacheAccountKey;
+        // Управляющий видит обе точки владельца: смена — на первой, как её выбрал бы кассир.
+        prefs.ShiftLocationId ??= "loc-1";
         Session = new PosSession(Auth, layout, prefs, new PosBridge(prefs, SyncRuntime.LoadInstallationId(layout)), Log);
         await Session.StartLocalAsync();
         await Session.StartNetworkAsync();
@@ -123,6 +125,7 @@ internal sealed class SignedIn : IAsyncDisposable
         Window = new PosWindow(auth, layout, new FileSecretStore(Path.Combine(Dir, "bridge.json"), NullLog.Instance),
             new UiPreferencesStore(Path.Combine(Dir, "ui-preferences.json"), new UiPreferences(ThemeChoice.System, UiDensity.Comfortable, null)),
             telemetry, Log, new PosOptions(false, false));
+        Window.Prefs.ShiftLocationId ??= "loc-1";
         Window.Show();
         for (var i = 0; Window.Shell is null; i++)
         {

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.Pos.App.Screens;
+using Garvora.Pos.Design.Model;
 using Garvora.UI.Controls;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
@@ -53,6 +54,16 @@ public sealed class ScreenSetupShellTests
         shell.Window.KeyPress(key, RawInputModifiers.None, physical, null);
         shell.Window.KeyRelease(key, RawInputModifiers.None, physical, null);
         Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task SeededScreenPlacesEveryCommandTheTillHandlesAndThePaySheetBlocks()
+    {
+        await using var till = await SignedIn.StartAsync("seed-commands");
+        var shell = await ShellAsync(till);
+        var screen = shell.Session.Controller.Taking.Value.View.Screen;
+        Assert.All(PosDesignCatalog.Commands, id => Assert.True(screen.Shows(id) && shell.TakingView!.DesignLabel(id) != id, id));
+        Assert.All(new[] { "shiftTasks", "tips", "quickCash" }, id => Assert.True(screen.Shows(id), id));
     }
 
     [AvaloniaFact]

@@ -51,7 +51,7 @@ public static class PosDesignLibraryRules
 
     public static bool AtLimit(PosDesignEditRules r) => r.Design.Part?["buttons"] is JsonObject b && b.Count >= ButtonLimit;
 
-    /// Элементы библиотеки: всё, что есть в зонах части (и скрытое), и свои кнопки.
+    /// Элементы библиотеки: всё, что есть в зонах части (и скрытое), свои кнопки и команды кассы, которых на экране нет (новые).
     public static IReadOnlyList<PosDesignLibItem> Build(PosDesignEditRules r, Func<string, bool> drawable, Func<string, string> nameOf,
         JsonObject current, int? padSlot, string? businessType)
     {
@@ -59,6 +59,7 @@ public static class PosDesignLibraryRules
         var ids = (design["zones"] as JsonObject)?.Where(z => PosDesignEditRules.CommandZones.Contains(z.Key))
             .SelectMany(z => PosDesignJson.Strings(z.Value)).ToList() ?? [];
         ids.AddRange(PosCustomButtons.Raw(design).Select(kv => kv.Key));
+        ids.AddRange(PosDesignCatalog.Commands);
         var items = new List<PosDesignLibItem>();
         foreach (var id in ids.Distinct())
         {

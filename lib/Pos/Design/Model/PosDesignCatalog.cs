@@ -11,8 +11,8 @@ public sealed partial record PosDesignElement(string Id, string Zone, string? Ro
 }
 
 /// <summary>
-/// Каталог экрана продажи для режима настройки: зоны с их порядком и блоки экрана. Команды
-/// (кнопки лент и панели функций) в каталог не входят, кроме денежных.
+/// Каталог экрана продажи для режима настройки: зоны с их порядком, блоки экрана и команды кассы
+/// (кнопки лент и панели функций) с зоной по умолчанию.
 /// </summary>
 public static class PosDesignCatalog
 {
@@ -33,14 +33,41 @@ public static class PosDesignCatalog
         new("saleMain", "fixed"),
     }.ToDictionary(z => z.Id, StringComparer.Ordinal);
 
+    /// Команды кассы, у которых есть обработчик, с их зоной по умолчанию (кроме денежных): их предлагает библиотека.
+    private static readonly Dictionary<string, string[]> CommandZones = new(StringComparer.Ordinal)
+    {
+        ["menuBar"] = ["newOrder", "openOrders", "customerLookup", "receiptsHistory", "switchCashier"],
+        ["menuMore"] = ["xReport", "cashIn", "cashOut", "cashDrop", "closeCashShift", "lastReceipt", "receiptSend", "giftCardSale",
+            "debtRepay", "reservationsOpen", "onlineOrdersOpen", "readyQueue", "stopList", "refreshPosData", "hardware",
+            "offlineQueueStatus", "posWriteoff", "daySummary", "staffTimeClock", "staffBreak", "tableTimeline", "waitlistOpen",
+            "kitchenPause", "orderReadyCall", "lastCaller", "managerAssist", "printQueueOpen", "keypad", "arrange", "quickMenuEdit",
+            "trainingToggle", "webLinks", "adScreen", "lockScreen", "designMode", "returnNetwork", "returnCredit", "giftCardLoad",
+            "giftCardBalance", "membershipSale", "schoolPay", "taxFree", "stockTools", "tipsDeclare", "tipAfter", "fiscalOps",
+            "fiscalDebts", "bookVisit", "appointmentCheckout", "parcelHandover", "priceCheck", "touchNumpad", "riskHistory"],
+        ["ticketBar"] = ["parkTicket", "precheck", "qtyMultiplier", "clearTicket"],
+        ["ticketMore"] = ["moveLines", "repeatRound", "reseat", "splitBill", "kitchenMsg", "fireCourse", "printReceipt", "code",
+            "customerLast", "refundQuick", "merge", "repeat", "sendKitchen", "rush", "kitchenReprint", "comboConfigure", "compItem",
+            "staffMealOrder", "lineDiscount", "promoCode", "precheckLang", "openAmountItem", "linePriceOverride", "itemInfo",
+            "dineInToGo", "skuPick", "stickyVariant", "quickTileSave", "serialCapture", "assignStaff", "labelPrint", "billQr",
+            "stockReserve", "networkStock", "roomCharge", "barPreauth", "giftReceipt", "advance", "layaway", "payLinkSend",
+            "paymentAdjust", "cancelOrder", "completeNoPayment", "reopen", "bnplPay", "payConfirmReceived", "fastCheckout",
+            "payCash", "payCard"],
+        ["functionPad"] = ["giftCardRedeem", "debtTender", "qrPay", "equalSplit"],
+    };
+
     private static readonly Dictionary<string, PosDesignElement> Elements = SaleRows
         .SelectMany(r => r.Value.Select(id => new PosDesignElement(id, "saleTop", r.Key)))
         .Concat(new[] { "catalogGrid", "ticketLines", "numpad", "favoriteDock", "upsell", "orderNote" }.Select(id => new PosDesignElement(id, "saleMain")))
         .Concat(new[] { "pay", "mixedTender", "corporateTender", "cashDrawerOpen", "discount", "refund" }.Select(id => new PosDesignElement(id, "functionPad", null, true)))
+        .Concat(CommandZones.SelectMany(z => z.Value.Select(id => new PosDesignElement(id, z.Key))))
         .ToDictionary(e => e.Id, StringComparer.Ordinal);
 
     /// Блоки экрана продажи по зонам.
     public static IReadOnlyList<string> Blocks { get; } = Elements.Values.Where(e => e.Kind == "block").Select(e => e.Id).ToList();
+
+    /// Команды кассы, у которых есть обработчик (и денежные из них).
+    public static IReadOnlyList<string> Commands { get; } =
+        [.. CommandZones.Values.SelectMany(ids => ids), "mixedTender", "corporateTender", "cashDrawerOpen", "discount"];
 
     public static PosDesignZoneInfo? Zone(string zone) => Zones.GetValueOrDefault(zone);
 
