@@ -30,6 +30,26 @@ public static partial class Ux
     public const double Touch = 48;
 
     /// <summary>
+    ///     Screens rebuild by taking their fields out and placing them again. A text field that loses the
+    ///     focus only because it left the window takes it back, with its caret, as soon as it is placed again
+    ///     in the same turn, so the next key still lands in it.
+    /// </summary>
+    static Ux() => InputElement.LostFocusEvent.AddClassHandler<TextBox>((box, _) =>
+    {
+        if (TopLevel.GetTopLevel(box) is not null) return;
+        var caret = box.CaretIndex;
+        void Back(object? s, VisualTreeAttachmentEventArgs e)
+        {
+            box.AttachedToVisualTree -= Back;
+            box.Focus();
+            box.CaretIndex = caret;
+        }
+        box.AttachedToVisualTree += Back;
+        // A field that stays out (its sheet closed) takes no focus when it comes back later.
+        Dispatcher.UIThread.Post(() => box.AttachedToVisualTree -= Back, DispatcherPriority.Background);
+    });
+
+    /// <summary>
     ///     Maps a text style name to its style class, an optional font-weight key, an optional
     ///     foreground key and an optional margin. Unknown names are used as the style class itself.
     /// </summary>
@@ -404,6 +424,7 @@ public static partial class Ux
     public static UserControl Group(string testId, Control content, string? name = null)
     {
         // Not focusable and not a tab stop, so keyboard navigation passes through to the content.
+        Detach(content);
         var group = new UserControl { Content = content, IsTabStop = false, Focusable = false };
         AutomationProperties.SetAutomationId(group, testId);
         if (name is not null) AutomationProperties.SetName(group, name);
@@ -573,12 +594,25 @@ public static partial class Ux
         return field;
     }
 
+    /// <summary>A control is in one parent at a time: a rebuild that places it again takes it out of the old one.</summary>
+    public static T Detach<T>(T control) where T : Control
+    {
+        switch (control.Parent)
+        {
+            case Panel panel: panel.Children.Remove(control); break;
+            case ContentControl host: host.Content = null; break;
+            case Decorator frame: frame.Child = null; break;
+        }
+        return control;
+    }
+
     /// <summary>A caption above the control it labels.</summary>
     public static StackPanel Labeled(string label, Control field)
     {
         var panel = new StackPanel { Margin = new Thickness(0, 4, 0, 4) };
         panel.Children.Add(Caption(label));
         // The field's margin is overwritten so the caption sits 2 px above it.
+        Detach(field);
         field.Margin = new Thickness(0, 2, 0, 0);
         panel.Children.Add(field);
         return panel;
