@@ -416,7 +416,7 @@ public sealed partial class OrderTakingView : UserControl
         // Every scan ends any quantity being typed. The tone plays only if the preferences allow
         // sound for this result.
         _qtyEntry.Reset();
-        if (_shell.Session.Prefs.WorkChoice.SoundAllowed(fb.Tone == ScanTone.Ok))
+        if (_shell.Session.Prefs.WorkChoice.SoundAllowed(fb.Tone == ScanTone.Warning))
         {
             _scanTones.Play(fb.Tone);
         }

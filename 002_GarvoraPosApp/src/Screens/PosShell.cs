@@ -74,6 +74,11 @@ public sealed partial class PosShell : UserControl
     private readonly DispatcherTimer _idleTimer = new() { Interval = TimeSpan.FromSeconds(15) };
     private PosIdleLockWatch? _idleLock;
     private SupportDiagHost? _diag;
+    /// <summary>
+    /// Keys in a dialog do not pass the shell, so the dialog layer has its own reader: it takes no key and
+    /// leaves a scan in the dialog's field; the scan reaches the taking only while a dialog waits for one.
+    /// </summary>
+    private AvaloniaHidScanReceiver? _dialogHid;
     private readonly ContentControl _designHost = new() { IsVisible = false, Focusable = false, IsTabStop = false };
     private readonly ContentControl _safeHost = new() { IsVisible = false, Focusable = false, IsTabStop = false };
 
@@ -213,12 +218,18 @@ public sealed partial class PosShell : UserControl
             Models.Start();
             // The support host is created once per load and disposed on Unload.
             _diag ??= new SupportDiagHost(this);
+            _dialogHid?.Stop();
+            _dialogHid = this.FindAncestorOfType<ScreenScaffold>() is { } scaffold
+                ? new AvaloniaHidScanReceiver(scaffold.Dialogs) { CaptureMode = HidCaptureMode.Off, StripScanFromField = false, DeviceId = Scans.DeviceId }
+                : null;
+            if (_dialogHid != null) Scans.Attach(_dialogHid);
         };
         // Undoes everything Loaded set up, so a later Loaded starts clean.
         Unloaded += (_, _) =>
         {
             _diag?.Dispose();
             _diag = null;
+            _dialogHid?.Stop();
             Window.RemoveHandler(InputElement.KeyDownEvent, OnPreviewKeyDown);
             Window.RemoveHandler(InputElement.PointerPressedEvent, OnIdleActivity);
             Window.RemoveHandler(InputElement.PointerWheelChangedEvent, OnIdleActivity);
@@ -574,14 +585,15 @@ public sealed partial class PosShell : UserControl
             var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
             // Enter is left to multi-line text boxes and buttons, so their own Enter behaviour
             // still works.
-            if (focused is TextBox { AcceptsReturn: true } or Button) return;
+            if (focused is TextBox { AcceptsReturn: true }) return;
             // A sheet that takes scanner input directly gets a chance to finish a scan with this
-            // Enter first.
+            // Enter first, also over a focused button (the PIN pad's close button).
             if (top is IHidDirectInput hidInput && Hid.CompleteOnEnter(hidInput))
             {
                 e.Handled = true;
                 return;
             }
+            if (focused is Button) return;
             Hid.Session.Reset();
             if (hid.OnEnter()) e.Handled = true;
         }
@@ -603,7 +615,9 @@ public sealed partial class PosShell : UserControl
     {
         var dlg = this.FindAncestorOfType<ScreenScaffold>()?.Dialogs?.Current;
         if (dlg == null || !IsDialogKey(dlg, e.Source) || !ConfirmKey(e)) return;
-        if (dlg.TryPressPrimary()) e.Handled = true;
+        // A dialog that waits for a scan (SKU, serial number) takes a reader's Enter as the end of the scan.
+        if ((Session.Controller.ScanIntercept != null && _dialogHid?.CompleteOnEnter(null) == true) || dlg.TryPressPrimary())
+            e.Handled = true;
     }
 
     private bool IsDialogKey(GarvoraDialog dialog, object? source)
@@ -635,7 +649,7 @@ public sealed partial class PosShell : UserControl
         return v == null || v == Window || v == this || this.IsVisualAncestorOf(v);
     }
 
-    private bool DialogOpen => this.FindAncestorOfType<ScreenScaffold>()?.Dialogs?.IsOpen ?? false;
+    internal bool DialogOpen => this.FindAncestorOfType<ScreenScaffold>()?.Dialogs?.IsOpen ?? false;
 
     public void OpenDeviceMenu()
     {

@@ -5,8 +5,10 @@ using Garvora.Orders.Hall;
 using Garvora.Orders.Taking;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Strings;
+using Garvora.Pos.App.Ui;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Controller;
+using Garvora.Pos.Hall.Timeline;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Scan;
@@ -30,6 +32,7 @@ public sealed class PosTaking : IPosTaking
             orderMonitorItems: () => s.Monitor.Orders.Orders,
             orderNumberAt: s.Monitor.OrderFolder,
             acceptChecks: (orderId, folder) => shell.Checkout?.HandOverAfterPay(orderId, folder));
+        Host.BillScanned = BillScannedAsync;
         VoidGate = new TakingVoidGate(ApproveAsync);
         // Voids and line moves both ask for approval as ApprovalKind.VoidLine.
         Controller.VoidGate = VoidGate.GateAsync;
@@ -76,6 +79,33 @@ public sealed class PosTaking : IPosTaking
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Код счёта с пречека: при другом сохранённом счёте на экране кассир решает, забрать ли позиции
+    /// отсканированного счёта в него или открыть тот отдельно; пустой чек просто открывает отсканированный.
+    /// </summary>
+    async Task<ScanFeedback> BillScannedAsync(OrderSummary bill)
+    {
+        var taking = Controller.Taking.Value;
+        var current = taking.TargetOrder;
+        var label = PosTableFloor.OrderLabel(bill.OrderNumber, bill.OrderId);
+        if (current?.OrderId == bill.OrderId) return new ScanFeedback(label, ScanTone.Info);
+        var options = current is null ? null : BillMergePick.For(current, Session.Monitor.Orders.Orders, []);
+        var pull = new BillMergeChoice(BillMergeKind.Pull, options?.Bills.FirstOrDefault(b => b.Order.OrderId == bill.OrderId), null);
+        var t = PosHallTimelineTexts.ForLocale(Session.Locale);
+        if (options is null || pull.Bill is null || !await AskBillMergeAsync(new BillMergeAsk(
+                BillMergePick.ConfirmText(t, options, pull, a => Ux.Price(a, taking.Location?.Currency ?? "")),
+                PosAppStrings.PosHallRsvOpenTicket, t.MergeOpen)))
+        {
+            // Несохранённые строки чека не бросаются ради другого счёта.
+            if (current is null && taking.Lines.Count > 0) return new ScanFeedback(label, ScanTone.Warning);
+            OpenOrder(bill);
+            return new ScanFeedback(label, ScanTone.Ok);
+        }
+        var outcome = await Controller.MergeBillsAsync(bill, current!, options.CurrentLabel, Session.Life);
+        return outcome is MoveLinesOutcome.Done ? new ScanFeedback(t.MergeDone, ScanTone.Ok)
+            : new ScanFeedback(MoveLinesTexts.From(Session.Text).OutcomeError(outcome, OrdersStrings.NoStaffAccess) ?? label, ScanTone.Warning);
+    }
+
     async Task<ReceiptApproval?> ApproveAsync(string detail) => TakingApprovals.ToTaking(await _shell.Models.Operator.RequestApprovalAsync(ApprovalKind.VoidLine, detail));
 
     public void NewTicket() => Host.NewTicket();
@@ -100,8 +130,9 @@ public sealed class PosTaking : IPosTaking
 
     async Task ScanAsync(string code, Action<ScanFeedback> show)
     {
-        // Blank codes and scans made while any sheet is open are dropped, not queued.
-        if (string.IsNullOrWhiteSpace(code) || _shell.HasSheets) return;
+        // Blank codes and scans made while any sheet, or a dialog that waits for no scan, is open are
+        // dropped, not queued.
+        if (string.IsNullOrWhiteSpace(code) || _shell.HasSheets || (_shell.DialogOpen && Controller.ScanIntercept is null)) return;
         try { show(await HandleScanAsync(code)); }
         catch (Exception ex) when (ex is not OperationCanceledException) { Session.Log.Warn("taking", "скан в чек", ex); }
     }

@@ -193,7 +193,7 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
             _idle.Interval = TimeSpan.FromMilliseconds(Session.Config.IdleFlushMs + 5);
             _idle.Start();
         }
-        return step.Handled;
+        return step.Handled && CaptureMode != HidCaptureMode.Off;
     }
 
     private void OnIdle(object? sender, EventArgs e)
@@ -205,9 +205,9 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
 
     /// <summary>
     /// Ends the pending keys with an Enter that reached the window before this receiver and hands
-    /// the scan to <paramref name="input"/> first; false when the keys made no scan.
+    /// the scan to <paramref name="input"/> first (with none, to the sink); false when the keys made no scan.
     /// </summary>
-    public bool CompleteOnEnter(IHidDirectInput input)
+    public bool CompleteOnEnter(IHidDirectInput? input)
     {
         if (Session.OnKey(new HidKey("Enter", null, false, false, false), _mono()).Scan is not { } scan) return false;
         _idle.Stop();
@@ -273,6 +273,6 @@ public enum HidCaptureMode
     /// <summary>Always.</summary>
     Always,
 
-    /// <summary>Never.</summary>
+    /// <summary>Never: scans are still read, and every key goes on to the focused control.</summary>
     Off,
 }

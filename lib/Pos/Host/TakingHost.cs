@@ -62,6 +62,9 @@ public sealed partial class TakingHost
         _ctl.StartAddItems(order);
     }
 
+    /// <summary>Скан кода счёта с пречека: открытый заказ точки с этим номером; null — коды счетов не ищутся.</summary>
+    public Func<OrderSummary, Task<ScanFeedback>>? BillScanned { get; set; }
+
     /// <summary>Выдача оплаченного заказа: касса оплаты отмечает его выданным в папке его точки.</summary>
     public void HandOverAfterPay(OrderSummary order) => _acceptChecks?.Invoke(order.OrderId, _folderOf(order.LocationId));
 
@@ -78,6 +81,9 @@ public sealed partial class TakingHost
         var en = t.Locale.StartsWith("en", StringComparison.OrdinalIgnoreCase);
         if (!t.Active || _checkoutBusy())
             return new ScanFeedback(en ? "No open ticket" : "Нет открытого чека", ScanTone.Warning);
+        if (BillScanned is { } billScanned
+            && _orders().FirstOrDefault(o => o.OrderId == code && Garvora.Orders.Hall.HallLogic.IsOpenOrderStatus(o.Status)) is { } bill)
+            return await billScanned(bill);
         if (_ctl.SkuByCode(code) is { } sku)
         {
             _ctl.AddLine(sku.Item, new Dictionary<string, string>(), [], 1, false, null, true,

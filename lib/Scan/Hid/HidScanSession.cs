@@ -7,8 +7,9 @@ namespace Garvora.Scan.Hid;
 /// within <see cref="HidScanConfig.MaxGapMs"/> of the one before — and ends it with Enter, Tab or
 /// a pause of <see cref="HidScanConfig.IdleFlushMs"/>; such a burst of at least
 /// <see cref="HidScanConfig.MinLength"/> characters is a scan. Characters always pass on to the
-/// focused control; with <see cref="Capture"/> on, the terminator of a scan is taken, and a code a
-/// person typed and ended with Enter is a manual scan.
+/// focused control; the terminator of a scan is taken (also one that comes within
+/// <see cref="HidScanConfig.MaxGapMs"/> after the pause ended the scan), and with <see cref="Capture"/> on
+/// a code a person typed and ended with Enter is a manual scan.
 /// </summary>
 public sealed class HidScanSession
 {
@@ -19,6 +20,7 @@ public sealed class HidScanSession
     private int _runMaxGap;     // the longest gap inside the last burst
     private int _maxGap;        // the longest gap in all of _buf
     private long _lastMs;
+    private long _flushedMs = long.MinValue / 2; // when a pause last ended a scan
 
     public HidScanSession(HidScanConfig? config = null) => Config = config ?? new HidScanConfig();
 
@@ -45,8 +47,9 @@ public sealed class HidScanSession
                     new HidTiming(Math.Max(_runMaxGap, gap)));
             else if (Capture && key.Key == "Enter" && _buf.Length >= Config.MinLength)
                 scan = new HidScan(_buf.ToString(), true, new HidTiming(Math.Max(_maxGap, gap)));
+            var late = _buf.Length == 0 && nowMs - _flushedMs <= Config.MaxGapMs;
             Reset();
-            return new HidStep(scan, scan is not null && Capture);
+            return new HidStep(scan, scan is not null || late);
         }
 
         char[] text;
@@ -89,6 +92,7 @@ public sealed class HidScanSession
             scan = new HidScan(_buf.ToString(_runStart, _buf.Length - _runStart), false, new HidTiming(_runMaxGap));
         // A person's slow keys stay for their Enter while they are the session's.
         if (scan is not null || !Capture) Reset();
+        if (scan is not null) _flushedMs = nowMs;
         return scan;
     }
 
@@ -99,6 +103,7 @@ public sealed class HidScanSession
         _runStart = 0;
         _runMaxGap = 0;
         _maxGap = 0;
+        _flushedMs = long.MinValue / 2;
     }
 
     /// <summary>One character (a surrogate pair counts as one), no control character.</summary>

@@ -98,6 +98,67 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task ReadersEnterInTheSearchBoxEndsTheScanAndSendsNothing()
+    {
+        await using var till = await SignedIn.StartAsync("shell-scan-enter");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await TapAsync(shell, "pos-tile-it-espresso");
+        Find(shell, "pos-search")!.Focus();
+        double Espressos() => ctl.Taking.Value.Lines.Where(l => l.ItemId == "it-espresso").Sum(l => l.Quantity);
+
+        shell.Window.KeyTextInput("4600000000011");
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await UntilAsync(() => Espressos() == 2);
+        for (var i = 0; i < 20; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+
+        Assert.Equal(2, Espressos());
+        Assert.Contains(ctl.Taking.Value.Lines, l => l.ItemId == "it-croissant");
+        Assert.Null(ctl.Taking.Value.TargetOrder);
+        Assert.False(Directory.Exists(Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders")));
+    }
+
+    [AvaloniaFact]
+    public async Task BadgeReadersReturnSubmitsThePinPadOverItsFocusedCloseButton()
+    {
+        await using var till = await SignedIn.StartAsync("shell-pin-return");
+        var shell = await ShellAsync(till);
+
+        var approval = shell.Models.Operator.RequestApprovalAsync(ApprovalKind.VoidLine);
+        await UntilAsync(() => shell.Window.FocusManager?.GetFocusedElement() is Button b && b.FindAncestorOfType<PinPadView>() is not null);
+        shell.Window.KeyTextInput("1111");
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        await UntilAsync(() => approval.IsCompleted);
+        Assert.NotNull(await approval);
+    }
+
+    [AvaloniaFact]
+    public async Task ScanInTheSkuPickerPicksThatSku()
+    {
+        await using var till = await SignedIn.StartAsync("shell-sku-scan");
+        var view = JsonNode.Parse(File.ReadAllText(Data(till, "users/own-1/locations/loc-1/pos-settings.json")))!;
+        view["menuExtras"] = new JsonObject { ["skuPickOnTap"] = true };
+        File.WriteAllText(Data(till, "users/own-1/locations/loc-1/pos-settings.json"), view.ToJsonString());
+        File.WriteAllText(Data(till, "users/own-1/products.json"), """
+            {"products":[{"itemId":"it-croissant","name":"Круассан","variants":[
+              {"id":"sku-plain","label":"Классический","price":180,"barcode":"4600000000301"},
+              {"id":"sku-choc","label":"Шоколадный","price":210,"barcode":"4600000000318"}]}]}
+            """);
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await UntilAsync(() => Find(shell, "pos-sku-choice-sku-choc") is not null);
+        shell.Window.KeyTextInput("4600000000318");
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 1);
+        Assert.Equal("sku-choc", ctl.Taking.Value.Lines[0].VariantId);
+    }
+
+    [AvaloniaFact]
     public async Task ManagerStopsAnItemFromTheStopListAndTheLocationsStopListKeepsIt()
     {
         await using var till = await SignedIn.StartAsync("shell-stop");
