@@ -495,7 +495,7 @@ public sealed partial class OrderTakingView : UserControl
             PosSearchOverlay.Swap(tabsHost, PosSearchOverlay.Pane(this, PosSearchTabs.Select(ui.Customer is null ? st.FindTabs : st.CardTabs, ui.Customer is null ? ui.CustomerTab : ui.Customer.Tab2).Bind(v => v.Count < 2 ? null
                 : TapBar.Build(v.Group(g => g == v.Active, (g, on) => new TapBarCell
                 {
-                    Label = (((g == 0) && ui.Customer is null) ? "🔎 " : g == 1 ? PosAppStrings.ClientSelfMovements + " " : PosAppStrings.MoveMotion1) + (g == 1 ? st.Fill(st.Operations, term, new Dictionary<string, string> { ["n"] = (ui.Movement!.OutOperations + ui.Movement!.LostOperations).ToString() }) : Glyph(PosShape.Circle, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()) + " " + ((g == 0) && ui.Customer is null ? st.NewTitle : g == 1 ? st.TabMovement : st.SoldTitle) + ((g == 0) && ui.Customer is null ? PosAppStrings.Grid : "") + (g == 1 ? "" : " " + Glyph(PosShape.Filled, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()),
+                    Label = (((g == 0) && ui.Customer is null) ? "🔎 " : g == 1 ? PosAppStrings.ClientSelfMovements + " " : PosAppStrings.MoveMotion1) + (g == 1 ? st.Fill(st.Operations, term, new Dictionary<string, string> { ["n"] = (ui.Movement is null ? 0 : ui.Movement.OutOperations + ui.Movement.LostOperations).ToString() }) : Glyph(PosShape.Circle, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()) + " " + ((g == 0) && ui.Customer is null ? st.NewTitle : g == 1 ? st.TabMovement : st.SoldTitle) + ((g == 0) && ui.Customer is null ? PosAppStrings.Grid : "") + (g == 1 ? "" : " " + Glyph(PosShape.Filled, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()),
                     Host = this,
                     On = on ? null : async () =>
                     {
@@ -529,18 +529,17 @@ public sealed partial class OrderTakingView : UserControl
         // of closing the dialog detaches them and closes the customer state.
         Ctl.CustomerUi.Changed += OnCustomerUi;
         Ctl.Taking.Changed += OnTaking;
-        RenderBody();
-
-        dlg = new GarvoraDialog
-        {
-            Title = st.Fill(st.Title, term),
-            Content = body,
-            ShowSecondary = false,
-            PrimaryText = st.Close,
-            PrimaryTestId = Ux.Id("pos-customer-close"),
-        }.TestId("pos-customer-sheet");
         try
         {
+            RenderBody();
+            dlg = new GarvoraDialog
+            {
+                Title = st.Fill(st.Title, term),
+                Content = body,
+                ShowSecondary = false,
+                PrimaryText = st.Close,
+                PrimaryTestId = Ux.Id("pos-customer-close"),
+            }.TestId("pos-customer-sheet");
             await GarvoraDialogs.ShowAsync(this, dlg);
         }
         finally

@@ -203,7 +203,7 @@ public sealed partial class OrderTakingView : UserControl
             // Empty until the operator types anything — a preview of a preset ("0%") is noise,
             // and the value all amounts reduce to is one line, never "12-34".
             preview.Text = PosCheckDiscount.TakeFrom(baseSum, type, value.Text) is { } took
-                ? prefix + st.DiscountAmount.Replace("{n}", PosCheckDiscount.ValueText(took, type))
+                ? prefix + st.Discount + " " + PosCheckDiscount.ValueText(took, type)
                     + " · " + st.DiscountLeaves.Replace("{n}", PosCheckDiscount.ValueText(baseSum - took, type))
                 : "";
 
@@ -332,6 +332,8 @@ public sealed partial class OrderTakingView : UserControl
                     var text = await Ctl.ApplyCheckCouponAsync(c);
                     // A null reply means the coupon was accepted. Any other reply is the refusal,
                     // shown as feedback.
+                    // The snapshot is taken again: the render queued by the change has not run yet.
+                    _ui = Ctl.Taking.Value;
                     checking = false; result = new PosCouponCheckResult(text is null, text, null); Redraw();
                 },
                 () => _ = RemoveAsync()));

@@ -502,7 +502,7 @@ public sealed partial class OrderTakingView : UserControl
     {
         var row = Ux.Row(Ux.Chip(PosAppStrings.PosAllCategories, selectedId == null,
             Ux.Id("pos-cat-all"), () => SelectCategory("", false)));
-        foreach (CdnCategory c in _ui.Categories)
+        foreach (CdnCategory c in CategoryOrdered(_ui).Categories)
         {
             string id = c.Id;
             AddCategoryChip(row, id, c.Name, Ux.Chip(c.Name, selectedId == id, Ux.Id("pos-cat-" + c.Id),

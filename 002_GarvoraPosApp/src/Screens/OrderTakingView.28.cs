@@ -278,9 +278,9 @@ public sealed partial class OrderTakingView : UserControl
         bool webFlow = !includeSubmit && WebDockNow;
         if (_ui.Lines.Count == 0)
         {
-            panel.Children.Add(WebTicketOrder ? EmptyTicketWeb()
+            if (_ui.SentLines.Count == 0) panel.Children.Add(WebTicketOrder ? EmptyTicketWeb()
                 : Muted(PosAppStrings.PosTicketEmpty));
-            if (_ui.DraftMode && _ui.SentLines.Count > 0) panel.Children.Add(SentBlock());
+            else panel.Children.Add(SentBlock());
             if (WebTicketOrder && DeliveryBlock() is { } deliveryWeb) panel.Children.Add(deliveryWeb);
             if (WebTicketOrder && HandoffBlock() is { } serviceWeb) panel.Children.Add(serviceWeb);
             if (GuestAllergyBlock() is { } guestAllergy) panel.Children.Add(guestAllergy);
@@ -298,7 +298,7 @@ public sealed partial class OrderTakingView : UserControl
             foreach (var line in _ui.Lines)
                 panel.Children.Add(LineRow(line, line.LineId == editId));
             if (!WebTicketOrder && UpsellRow() is { } upsell) panel.Children.Add(upsell);
-            if (_ui.DraftMode && _ui.SentLines.Count > 0) panel.Children.Add(SentBlock());
+            if (_ui.SentLines.Count > 0) panel.Children.Add(SentBlock());
             if (WebTicketOrder && DeliveryBlock() is { } deliveryWeb) panel.Children.Add(deliveryWeb);
             if (WebTicketOrder && HandoffBlock() is { } serviceWeb) panel.Children.Add(serviceWeb);
             if (GuestAllergyBlock() is { } guestAllergy) panel.Children.Add(guestAllergy);

@@ -99,9 +99,10 @@ public sealed partial class OrderTakingView : UserControl
             lineTotal.Margin = new Thickness(8, 0, 0, 0);
             lineTotal.VerticalAlignment = VerticalAlignment.Center;
             var status = StatusBadge(l.WorkflowStatus);
-            var row = Ux.Split(right, Ux.Row(status, lineTotal));
+            var row = Ux.Split(right, LineMoreButton(l) is { } more ? Ux.Row(status, lineTotal, more) : Ux.Row(status, lineTotal));
             row.Margin = new Thickness(0, 4, 0, 4);
             stack.Children.Add(Ux.Group("pos-sent-line-" + l.LineId, row, l.Name));
+            if (LineMoreTray(l) is { } tray) stack.Children.Add(tray);
         }
 
         return stack;

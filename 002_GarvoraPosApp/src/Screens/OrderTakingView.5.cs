@@ -329,8 +329,9 @@ public sealed partial class OrderTakingView : UserControl
             PrimaryTestId = Ux.Id("label-print-sheet"),
             SecondaryTestId = Ux.Id("label-modal-close"),
         };
-        // The primary button goes ahead only while no message is shown.
-        dialog.BeforePrimary = () => message is null;
+        // The primary button prints only while no message is shown; the print closes the sheet when it is done.
+        Func<Task>? printNow = null;
+        dialog.BeforePrimary = () => { if (message is null) _ = printNow!(); return false; };
         async Task EditCopiesAsync(LabelProduct p)
         {
             // The box is prefilled with the current count in invariant culture.
@@ -436,7 +437,7 @@ public sealed partial class OrderTakingView : UserControl
                                         m.ItemId).Item?.LabelDimensions),
                 onDeleteDesign: m => _ = store.RemoveProductDimensionsAsync(
                     m.ItemId, Session.Life),
-                onPrint: async () =>
+                onPrint: printNow = async () =>
                 {
                     if (Jobs() is not { Count: > 0 } jobs) return;
                     // busy is set first, so Jobs() returns null and a second press cannot start

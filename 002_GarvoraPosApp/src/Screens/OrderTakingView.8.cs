@@ -1025,14 +1025,17 @@ public sealed partial class OrderTakingView :
             host.Content = list;
         }
 
-        void Call(string? selectedDomain, string? selectedNumber)
+        async void Call(string? selectedDomain, string? selectedNumber)
         {
-            // The pending callback is taken and cleared before anything else, so each scheduled
-            // call is answered exactly once.
-            var call = pending;
-            if (call is null)
+            // A call in progress is answered once, when it is done; a second one waits for it.
+            if (pending is not null)
                 return;
-            pending = null;
+            Action<PosCallScheduledEventArgs> call = pending = e =>
+            {
+                pending = null;
+                if (e.Ok)
+                    Session.ShowFlash(PosOrderReadyTexts.Fill(t.CalledToast, "n", selectedNumber!));
+            };
             string? selectionError = null;
             if (selectedDomain is null
                 || selectedNumber is null)
@@ -1040,10 +1043,7 @@ public sealed partial class OrderTakingView :
             else if (!string.Equals(
                     selectedDomain,
                     domain,
-                    StringComparison.Ordinal)
-                || selectedNumber !=
-                    PosOrderReady.DisplayNumber(
-                        _ui.TargetOrder?.OrderNumber))
+                    StringComparison.Ordinal))
                 selectionError = t.QueueWrongStore;
             if (selectionError is not null)
             {
@@ -1057,10 +1057,11 @@ public sealed partial class OrderTakingView :
             }
 
             var command = PosOrderReady.Parse(
-                _ui.TargetOrder?.OrderNumber);
+                int.Parse(selectedNumber!, System.Globalization.CultureInfo.InvariantCulture));
             if (command == null)
                 return;
-            PosOrderReady.Announce(
+            Rendered();
+            await PosOrderReady.Announce(
                 domain,
                 command.Value.ToString(
                     System.Globalization
@@ -1088,10 +1089,10 @@ public sealed partial class OrderTakingView :
             // Setting errorFor back to an empty string while error is null makes the next render
             // reapply the None state and clear the danger highlight.
             errorFor = "";
-            Rendered();
             call(new PosCallScheduledEventArgs(
                 true,
                 null));
+            Rendered();
         }
 
         Avalonia.Controls.Control QueueOrder(
@@ -1158,9 +1159,7 @@ public sealed partial class OrderTakingView :
             // instead.
             if (e.Key == Key.Enter
                 && pending is null)
-                Call(_ui.TargetOrder?.FrontDomain, _ui.TargetOrder?.OrderNumber.ToString(
-                    System.Globalization
-                        .CultureInfo.InvariantCulture));
+                Call(domain, PosOrderReady.NormalizeNumber(number.Text));
         };
         number.TextChanged += (_, _) =>
         {
@@ -1178,7 +1177,7 @@ public sealed partial class OrderTakingView :
             Rendered();
         };
         Rendered();
-        dialog.Content = Scrolled(host, 520);
+        dialog.Content = Scrolled(Ux.Column(8, number, host), 520);
         // The dialog is opened without awaiting it, so the board can load while it is already on
         // screen. It is awaited only after the board arrives and has been rendered.
         var shown = GarvoraDialogs.ShowAsync(

@@ -223,8 +223,15 @@ public sealed partial class OrderTakingView
             Content = body, PrimaryText = t.Add, SecondaryText = t.Cancel, IsPrimaryEnabled = false,
             PrimaryTestId = Ux.Id("pos-open-amount-add"), SecondaryTestId = Ux.Id("pos-open-amount-cancel"),
         }.TestId("pos-open-amount-modal");
-        // Confirming is blocked while order I/O is in progress.
-        dlg.BeforePrimary = () => !_orderIo;
+        // Confirming is blocked while order I/O is in progress; a price that is empty or not above zero
+        // keeps the sheet with what was typed and says why.
+        dlg.BeforePrimary = () =>
+        {
+            if (_orderIo) return false;
+            if (Ux.Parse(amount.Text) is > 0) return true;
+            refusal.Content = FreePriceRefusalBanner("amount.invalid", s, "pos-open-amount");
+            return false;
+        };
         // Focus is posted so that it runs after the dialog is shown.
         Dispatcher.UIThread.Post(() => amount.Focus());
 

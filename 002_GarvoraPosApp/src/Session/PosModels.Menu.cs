@@ -13,7 +13,7 @@ public sealed partial class PosModels
 
     public PosItemEditModel ItemEdit => _itemEdit ??= new PosItemEditModel(MenuLocationId,
         async item => await Operator.RequestApprovalAsync(ApprovalKind.Override, item.Name) is not null,
-        Session.Storage, Session.Auth.Sessions, Session.Controller.RetryMenu);
+        Session.Storage, Session.Auth.Sessions, Session.Controller.RetryMenu, Session.Locale);
 
     public PosBarcodeBindModel BarcodeBind => _barcodeBind ??= new PosBarcodeBindModel(MenuLocationId,
         () => Session.Controller.Taking.Value.Categories,

@@ -173,7 +173,7 @@ public sealed partial class PosSession : IAsyncDisposable
                 CurrentShift = new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
                     ct => auth.Sessions.CurrentIdTokenAsync(ct)).CurrentAsync,
                 OwnerId = async ct => await auth.Sessions.CurrentOwnerIdAsync(ct),
-                Staff = () => Me.Value,
+                Staff = () => Acting,
                 Menu = new MenuRepositorySource(new MenuRepository(Storage, auth.Sessions, auth.Cache)),
                 Products = new ProductsRepositorySource(new ProductsRepository(Storage, auth.Sessions)),
                 Fiscal = new PosFiscalChannel(
@@ -272,6 +272,8 @@ public sealed partial class PosSession : IAsyncDisposable
     public StateCell<WorkingSetSummary?> WorkingSet { get; } = new(null);
     public CopyRead<PosPermissionsConfig>? PermissionsSource { get; private set; }
     public StateCell<OperatorUiState> Operator { get; } = new(new OperatorUiState(null, null));
+    /// <summary>Кто работает на кассе: вошедший по PIN, иначе учётная запись кассы.</summary>
+    public StaffIdentity? Acting => Operator.Value.Operator is { } op ? new StaffIdentity { Sub = op.Sub, Name = op.Name, Role = op.Role } : Me.Value;
     public StateCell<SyncStatus> SyncStatus { get; } = new(new SyncStatus());
     public StateCell<IReadOnlyList<SyncQueueItem>> SyncItems { get; } = new(Array.Empty<SyncQueueItem>());
     public StateCell<PosSyncHealth.Snapshot?> SyncHealth { get; } = new(null);

@@ -96,7 +96,7 @@ public sealed class PosTaxFreeModel
                 ["action"] = "issue", ["receiptId"] = receipt.Id, ["kind"] = mark.Kind, ["operator"] = mark.Operator, ["formNumber"] = mark.FormNumber,
                 ["issuedAt"] = at, ["goodsTotal"] = mark.GoodsTotal, ["vatTotal"] = mark.VatTotal, ["passportCountry"] = mark.PassportCountry,
                 ["passportLast4"] = mark.PassportLast4, ["residence"] = tourist.ResidenceCountry, ["lines"] = new JsonArray(mark.Lines.Select(i => (JsonNode)i).ToArray()),
-                ["by"] = _session.Operator.Value.Operator?.Sub,
+                ["by"] = _session.Acting?.Sub,
             }, _session.Life);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -120,7 +120,7 @@ public sealed class PosTaxFreeModel
             await _session.StaffApi.PostAsync("/rpc/" + Journal(loc), new JsonObject
             {
                 ["action"] = "void", ["receiptId"] = receipt.Id, ["reason"] = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim(),
-                ["voidedAt"] = DateTimeOffset.UtcNow.ToString("O"), ["by"] = _session.Operator.Value.Operator?.Sub,
+                ["voidedAt"] = DateTimeOffset.UtcNow.ToString("O"), ["by"] = _session.Acting?.Sub,
             }, _session.Life);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

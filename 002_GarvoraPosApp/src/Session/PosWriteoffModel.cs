@@ -64,7 +64,7 @@ public sealed class PosWriteoffModel
         if (st.NeedsApproval && (approval = await _operator.RequestApprovalAsync(ApprovalKind.Void, PosAppStrings.WriteoffTitle)) is null)
             return;
         State.Value = st with { Busy = true, Error = null };
-        var by = _session.Operator.Value.Operator;
+        var by = _session.Acting;
         var at = DateTimeOffset.UtcNow;
         try
         {

@@ -580,6 +580,16 @@ public static class PosAppStrings
     public static string PosPaymentCash => Table.Get("PosPaymentCash");
     public static string PosPaymentMethod => Table.Get("PosPaymentMethod");
     public static string PosPaymentOnline => Table.Get("PosPaymentOnline");
+    public static string PosPinApproveHintCheckDiscount(object detail) => Table.Format("PosPinApproveHintCheckDiscount", ("detail", detail));
+    public static string PosPinApproveHintDesignMode => Table.Get("PosPinApproveHintDesignMode");
+    public static string PosPinApproveHintFreePrice(object detail) => Table.Format("PosPinApproveHintFreePrice", ("detail", detail));
+    public static string PosPinApproveHintOverride(object detail) => Table.Format("PosPinApproveHintOverride", ("detail", detail));
+    public static string PosPinApproveHintPaymentAdjust(object detail) => Table.Format("PosPinApproveHintPaymentAdjust", ("detail", detail));
+    public static string PosPinApproveHintPrint(object detail) => Table.Format("PosPinApproveHintPrint", ("detail", detail));
+    public static string PosPinApproveHintSettings => Table.Get("PosPinApproveHintSettings");
+    public static string PosPinApproveHintStaffMeal(object detail) => Table.Format("PosPinApproveHintStaffMeal", ("detail", detail));
+    public static string PosPinApproveHintTraining => Table.Get("PosPinApproveHintTraining");
+    public static string PosPinApproveHintVoidLine(object detail) => Table.Format("PosPinApproveHintVoidLine", ("detail", detail));
     public static string PosPinApproveHintDiscount(object detail) => Table.Format("PosPinApproveHintDiscount", ("detail", detail));
     public static string PosPinApproveHintRefund(object detail) => Table.Format("PosPinApproveHintRefund", ("detail", detail));
     public static string PosPinApproveHintVoid => Table.Get("PosPinApproveHintVoid");

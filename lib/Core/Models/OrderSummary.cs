@@ -24,6 +24,8 @@ public sealed record OrderSummary
     /// <summary>Товары заказа по порядку строк.</summary>
     public IReadOnlyList<string> ItemIds { get; init; } = [];
     public int? Guests { get; init; }
+    /// <summary>Заметка к заказу; null — нет.</summary>
+    public string? Notes { get; init; }
     public string? WaiterName { get; init; }
     /// <summary>Учётная запись официанта, открывшего заказ; null — неизвестна.</summary>
     public string? WaiterSub { get; init; }

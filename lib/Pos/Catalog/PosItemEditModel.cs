@@ -33,12 +33,15 @@ public sealed class PosItemEditModel
     private readonly IS3Storing _storage;
     private readonly SessionManager _sessions;
     private readonly Action _saved;
+    private readonly bool _en;
 
     /// <param name="approve">Одобрение правки (PIN старшего); false — не одобрено.</param>
     /// <param name="saved">Меню точки записано — экран перечитывает его.</param>
+    /// <param name="locale">Язык ошибок ("en" — английский, иначе русский).</param>
     public PosItemEditModel(Func<string?> locationId, Func<CdnMenuItem, Task<bool>> approve, IS3Storing storage,
-        SessionManager sessions, Action saved)
+        SessionManager sessions, Action saved, string? locale = null)
     {
+        _en = locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true;
         _locationId = locationId;
         _approve = approve;
         _storage = storage;
@@ -69,7 +72,8 @@ public sealed class PosItemEditModel
         var price = draft.ResetPrice ? form.BasePrice : ParsePrice(draft.PriceText);
         if (name.Length == 0 || price is null)
         {
-            State.Update(s => s with { Error = name.Length == 0 ? "Название не может быть пустым" : "Цена — число не меньше нуля" });
+            State.Update(s => s with { Error = name.Length == 0 ? (_en ? "The name can't be empty" : "Название не может быть пустым")
+                : _en ? "The price is a number not below zero" : "Цена — число не меньше нуля" });
             return;
         }
         State.Update(s => s with { Busy = true, Error = null });
@@ -79,7 +83,7 @@ public sealed class PosItemEditModel
         }
         catch (Exception e) when (e is HttpRequestException or InvalidOperationException or IOException)
         {
-            State.Update(s => s with { Busy = false, Error = "Не сохранено: " + e.Message });
+            State.Update(s => s with { Busy = false, Error = (_en ? "Not saved: " : "Не сохранено: ") + e.Message });
             return;
         }
         State.Value = ItemEditUiState.Closed;

@@ -58,13 +58,13 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>
-    /// Закрывает чек как питание: скидка 100 % с причиной, сохранение и завершение без оплаты. Сверх нормы — только
-    /// с одобрением. Оплаченный или выданный заказ не меняется.
+    /// Закрывает чек как питание: скидка 100 % с причиной, сохранение и завершение без оплаты. Одобрение сверх нормы
+    /// спрашивает экран (<see cref="PosStaffMeal.NeedsApproval"/>: управляющему не нужно). Оплаченный или выданный заказ
+    /// не меняется.
     /// </summary>
     public async Task<CompResult> CloseAsStaffMealAsync(StaffMealDraft draft, string reasonLabel, ReceiptApproval? approval)
     {
         if (PosStaffMeal.Problem(draft) != StaffMealProblem.None) return new CompResult(CompOutcome.Failed, Detail: reasonLabel);
-        if (draft.OverLimit && approval is null) return new CompResult(CompOutcome.Blocked);
         var t = Taking.Value;
         if (t.TargetOrder is { Status: "paid" or "closed" }) return new CompResult(CompOutcome.Blocked, StaffMealBlock.Paid);
         if (t.TargetOrder is { HandedOver: true }) return new CompResult(CompOutcome.Blocked, StaffMealBlock.Delivered);

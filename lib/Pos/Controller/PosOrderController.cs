@@ -126,6 +126,8 @@ public sealed partial class PosOrderController
             DraftMode = true,
             Guests = order.Guests,
             SentGuests = order.Guests,
+            OrderNotes = order.Notes,
+            SentNotes = order.Notes,
             Loading = true,
         });
         _ = LoadSentLinesAsync(order);

@@ -172,6 +172,7 @@ public partial class OrdersApi : IOrdersPosHost
         HandedOver = (bool?)o["handedOver"] ?? false,
         ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
         Guests = (int?)o["guests"],
+        Notes = (string?)o["notes"],
         WaiterName = (string?)o["waiterName"],
         WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],

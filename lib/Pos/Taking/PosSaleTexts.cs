@@ -48,7 +48,7 @@ public sealed record PosSaleTexts
 
     private static readonly PosSaleTexts Ru = new()
     {
-        Discount = "Скидка", DiscountTitle = "Скидка на чек", DiscountPercent = "Процент", DiscountAmount = "Скидка {n}",
+        Discount = "Скидка", DiscountTitle = "Скидка на чек", DiscountPercent = "Процент", DiscountAmount = "Сумма",
         DiscountByPercent = "В процентах", DiscountByAmount = "Суммой", DiscountLeaves = "к оплате {n}",
         DiscountOverLimit = "Больше {max} — нужно одобрение старшего.", DiscountNeedsReason = "Для скидки суммой укажите причину.",
         DiscountReason = "Причина", DiscountReasonLabel = "Причина скидки", DiscountValueLabel = "Размер скидки",
@@ -67,7 +67,7 @@ public sealed record PosSaleTexts
 
     private static readonly PosSaleTexts En = new()
     {
-        Discount = "Discount", DiscountTitle = "Check discount", DiscountPercent = "Percent", DiscountAmount = "Discount {n}",
+        Discount = "Discount", DiscountTitle = "Check discount", DiscountPercent = "Percent", DiscountAmount = "Amount",
         DiscountByPercent = "By percent", DiscountByAmount = "By amount", DiscountLeaves = "to pay {n}",
         DiscountOverLimit = "Above {max} needs a manager's approval.", DiscountNeedsReason = "Give a reason for an amount discount.",
         DiscountReason = "Reason", DiscountReasonLabel = "Discount reason", DiscountValueLabel = "Discount size",
