@@ -49,7 +49,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
         CardChargeView? open = null;
         // One sheet per Attach: `open` is shared across calls, and every state change is handled
         // on the shell dispatcher, in order.
-        model.Flow.State.Changed += state => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
+        void Show(CardChargeState state) => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
         {
             var view = CardChargeSheetState.View(state, shell.Session.Text);
             if (view is null)
@@ -71,6 +71,9 @@ public sealed class CardChargeView : UserControl, IPosSheet
             open._voidable = state is CardChargeState.Recovery rec && rec.Stage == RecoveryStage.WaitingOperator ? rec.Entry : null;
             open.Render(view);
         });
+        model.Flow.State.Changed += Show;
+        // The last run's recovery is loaded before this subscription, so the current state is shown now.
+        Show(model.Flow.State.Value);
     }
 
     /// <summary>Locked while a verdict is pending or a void is running - those must end.</summary>

@@ -433,6 +433,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         }
         // This follows every state change, so OnClosed sees the latest answer.
         _offlineResultSeen = ui.ResultOffline;
+        // A failure re-arms confirm: "another payment method" brings the form back.
+        if (ui.Progress is PaymentProgress.Failed) _submitted = false;
         if (ui.Progress is PaymentProgress.Done done && _orderId is { } paidOrder)
         {
             // Оплаченный заказ — гостю предлагаются чаевые после оплаты (один раз на заказ).

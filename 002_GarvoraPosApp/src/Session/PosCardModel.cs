@@ -30,6 +30,7 @@ public sealed class PosCardModel
         // Терминал перечитывается, когда мост появился или сменилась привязка.
         bridge.Pair.Changed += pair => _ = RefreshTerminalAsync();
         bridge.LocalPort.Changed += port => _ = RefreshTerminalAsync();
+        _ = RefreshTerminalAsync();
         Flow.LoadRecovery();
     }
 
@@ -72,8 +73,12 @@ public sealed class PosCardModel
         var owner = _last?.Owner;
         _last = null;
         Flow.Reset();
-        owner?.Cancelled();
+        if (owner is null) OtherMethodChosen?.Invoke();
+        else owner.Cancelled();
     }
+
+    /// <summary>Другой способ выбран для списания без владельца (лист оплаты): слушает оплата.</summary>
+    public event Action? OtherMethodChosen;
 
     /// <summary>
     /// Отмена на терминале списания из разбора, пока оно ждёт ответа кассира (<c>POST /card/void</c>: мост точки, затем LAN).
@@ -137,7 +142,8 @@ public sealed class PosCardModel
         }
     }
 
-    async Task RefreshTerminalAsync()
+    /// <summary>Перечитывает терминал моста (и при открытии оплаты: мост мог пропасть).</summary>
+    internal async Task RefreshTerminalAsync()
     {
         var link = await _bridge.DeviceLinkAsync(CancellationToken.None, probe: false);
         var reply = await link.Send("GET", "/devices", null, TimeSpan.FromSeconds(5), CancellationToken.None);

@@ -36,6 +36,7 @@ public sealed class PosCheckout : IPosCheckout
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
+        shell.Models.Card.OtherMethodChosen += Host.OtherMethod;
     }
 
     public CheckoutHost Host { get; }
@@ -134,7 +135,8 @@ public sealed class PosCheckout : IPosCheckout
     {
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
+        _ = Models.Card.RefreshTerminalAsync();
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
-            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()));
+            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()), rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
     }
 }

@@ -225,7 +225,9 @@ public sealed partial class PosSession : IAsyncDisposable
             TakingLocationId = t.Location?.Id;
             if (t.Location?.Id is { } takingLocation)
             {
-                _ = TakingSettings.WarmAsync(takingLocation);
+                // Правила работы точки (автопереход после оплаты и др.) — из её настроек.
+                _ = TakingSettings.WarmAsync(takingLocation).ContinueWith(_ => Prefs.WorkSite = TakingSettings.WorkSiteOf(takingLocation),
+                    TaskScheduler.Default);
             }
             BindLan();
         };

@@ -65,6 +65,8 @@ public sealed partial class CheckoutHost
         _fiscal = fiscal;
         _card = card;
         _debtPolicy = debtPolicy;
+        // Терминал появился или пропал: лист оплаты показывает это сразу.
+        card.Terminal.Changed += _ => State.Update(s => s);
     }
 
     public StateCell<CheckoutUi> State { get; } = new(new CheckoutUi());
@@ -248,8 +250,8 @@ public sealed partial class CheckoutHost
             await Run(() => PayAsync([], null, null));
     }
 
-    /// <summary>Терминал для карты: есть мост, через который её можно провести.</summary>
-    public CardTerminalStatus CardTerminalState() => _card.TerminalKnown ? CardTerminalStatus.Ready : CardTerminalStatus.Unreachable;
+    /// <summary>Терминал для карты: есть мост, через который её можно провести, и терминал в его списке устройств.</summary>
+    public CardTerminalStatus CardTerminalState() => _card.TerminalKnown && _card.Terminal.Value is not null ? CardTerminalStatus.Ready : CardTerminalStatus.Unreachable;
 
     /// <summary>Имя терминала моста, когда он в списке устройств и доступен.</summary>
     public string? CardTerminalLabel() => _card.TerminalKnown && _card.Terminal.Value is { } t ? t.Name : null;
@@ -309,6 +311,9 @@ public sealed partial class CheckoutHost
     }
 
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
+
+    /// <summary>После отказа карты кассир платит другим способом: лист снова предлагает способы оплаты.</summary>
+    public void OtherMethod() => State.Update(s => s.Progress is PaymentProgress.Failed ? s with { Progress = null } : s);
 
     /// <summary>Открытые смены точки, на которые можно провести оплату.</summary>
     public async Task<IReadOnlyList<CashShiftRecord>> LoadOpenShiftsAsync(string locationId) =>
@@ -370,7 +375,8 @@ public sealed partial class CheckoutHost
     private Part PartOf(PayChoice c, string method, bool terminal)
     {
         var f = Figures(State.Value.Paying!, method, c.Tip);
-        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, f.CashDiscount, terminal, null, c.Extras);
+        // Округление наличных уходит в счёт, как скидка за наличные: оплата закрывает весь счёт.
+        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, CashTender.Round2(f.CashDiscount - (f.Quote?.CashRounding ?? 0)), terminal, null, c.Extras);
     }
 
     private PaySheetFigures Figures(PayingState p, string method, double tip) =>

@@ -24,4 +24,10 @@ public sealed partial class TakingLocationSettings
         var donation = new DonationSettings((bool?)d?["enabled"] ?? false, (string?)d?["fundName"] ?? "", (double?)d?["step"] ?? 0);
         return new PayOptionsSettings(tenders, currencies, donation);
     }
+
+    /// <summary>Округление наличных точки: {"payOptions": {"cashRounding": {"step", "downOnly"}}}; без шага — null.</summary>
+    public PosCashRounding.Rule? CashRoundingOf(string? locationId) =>
+        Section(locationId, "payOptions")?["cashRounding"] is JsonObject r && (double?)r["step"] is > 0 and var step
+            ? new PosCashRounding.Rule(step, (bool?)r["downOnly"] ?? false)
+            : null;
 }

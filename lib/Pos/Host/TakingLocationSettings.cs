@@ -72,6 +72,22 @@ public sealed partial class TakingLocationSettings
         return new Taking.AgeCheckSettings(true, (int?)a["minAge"] ?? 18, Ids(a["categories"]), Ids(a["items"]));
     }
 
+    /// <summary>Правила работы точки: {"work": {"autoLockMinutes", "keyboardShortcuts", "sound", "autoNextAfterPay",
+    /// "instantPayKeys"}}; без раздела — правила по умолчанию.</summary>
+    public PosWorkSite WorkSiteOf(string? locationId)
+    {
+        var d = new PosWorkSite();
+        if (Section(locationId, "work") is not { } w) return d;
+        return d with
+        {
+            AutoLockMinutes = (int?)w["autoLockMinutes"] ?? d.AutoLockMinutes,
+            KeyboardShortcuts = (bool?)w["keyboardShortcuts"] ?? d.KeyboardShortcuts,
+            Sound = Enum.TryParse<PosFeedbackSound>((string?)w["sound"], true, out var sound) ? sound : d.Sound,
+            AutoNextAfterPay = (bool?)w["autoNextAfterPay"] ?? d.AutoNextAfterPay,
+            InstantPayKeys = (string?)w["instantPayKeys"],
+        };
+    }
+
     /// <summary>Свои причины отмены точки; пусто — у точки их нет.</summary>
     public IReadOnlyList<string> ReasonsOf(string? locationId) =>
         locationId is not null && _loaded.TryGetValue(locationId, out var o) && o["voidReasons"] is JsonArray a

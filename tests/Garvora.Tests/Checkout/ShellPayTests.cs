@@ -23,15 +23,15 @@ namespace Garvora.Tests.Checkout;
 public sealed class ShellPayTests
 {
     /// <summary>Смена открыта, мост спарен (или нет), в чеке оболочки — эспрессо.</summary>
-    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<AuthServices, Task>? before = null)
+    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<SignedIn, Task>? before = null, bool decline = false)
     {
         var till = await SignedIn.StartAsync(name);
-        var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge"), DeclineAll = decline });
         await bridge.StartAsync();
         var auth = await till.SignInAsync();
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
-        if (before is not null) await before(auth);
+        if (before is not null) await before(till);
         var shell = await till.ShellAsync();
         if (pair)
         {
@@ -132,9 +132,11 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task UnreachableTerminalOffersManualCardWhichPaysTheOrderByCardWithoutTheTerminal()
     {
-        var t = await EspressoAsync("pay-manual", pair: false);
+        var t = await EspressoAsync("pay-manual");
         await using var till = t.Till;
-        await using var bridge = t.Bridge;
+        // The paired bridge is gone when the sheet opens.
+        var bridge = t.Bridge;
+        await bridge.DisposeAsync();
 
         t.Shell.Checkout!.CheckoutWith("card");
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
@@ -152,17 +154,21 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task ChargeLeftUnansweredByALastRunIsVoidedAtTheTerminalFromItsRecoverySheet()
     {
-        var t = await EspressoAsync("pay-void");
+        // The last run's journal holds a charge with no answer; the till starts with it.
+        var t = await EspressoAsync("pay-void", before: till =>
+        {
+            Directory.CreateDirectory(Path.Combine(till.Dir, "pos"));
+            File.WriteAllText(Path.Combine(till.Dir, "pos", "card-charges.json"),
+                """[{"OpId":"op-9","LocationId":"loc-1","OrderId":"o-9","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
+            return Task.CompletedTask;
+        });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var (shell, auth) = (t.Shell, t.Auth);
-        // The last run sent the charge; the terminal approved it, the till never heard back.
+        // The terminal approved that charge; the till never heard back.
         var charged = await shell.Session.Bridge.LanOpAsync(null, "POST", "/card/charge",
             """{"amount":150,"currency":"RUB","orderId":"o-9","opId":"op-9"}""", TimeSpan.FromSeconds(5), default);
         Assert.IsType<Garvora.Print.Bridge.BridgeHttpReply.Answered>(charged);
-        File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
-            """[{"OpId":"op-9","LocationId":"loc-1","OrderId":"o-9","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
-        shell.Models.Card.Flow.LoadRecovery();
 
         var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
         await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void"), "отмены нет");
@@ -173,6 +179,50 @@ public sealed class ShellPayTests
         await UntilAsync(() => File.ReadAllText(Path.Combine(bridge.DataDir, "card.log")).Contains(" voided op-9"), "мост не отменил списание");
         await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
         Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task AnotherPaymentMethodAfterADeclineBringsThePayFormBack()
+    {
+        var t = await EspressoAsync("pay-decline", decline: true);
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+
+        t.Shell.Checkout!.CheckoutWith("card");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        var card = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "отказ не показан");
+        await UntilAsync(() => card.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-charge-other"), "другого способа нет");
+        Tap(card, "card-charge-other");
+
+        var host = ((PosCheckout)t.Shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value is { Progress: null, Paying: not null }, "лист остался на отказе");
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплату другим способом не подтвердить");
+    }
+
+    [AvaloniaFact]
+    public async Task LocationRulesRoundTheCashAndMoveOnAfterAnExactPay()
+    {
+        var t = await EspressoAsync("pay-round", before: async till =>
+        {
+            var bucket = (await till.Auth.Sessions.BrandAsync()).DataBucket;
+            await till.Auth.Storage.PutBytesAsync(bucket, TakingLocationSettings.PathOf("own-1", "loc-1"), System.Text.Encoding.UTF8.GetBytes(
+                """{"work":{"autoNextAfterPay":true},"payOptions":{"cashRounding":{"step":20,"downOnly":true}}}"""));
+        });
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "140";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+
+        await UntilAsync(() => shell.Session.Flash.Value?.StartsWith('✔') == true, "лист не закрылся сам после оплаты");
+        Assert.Null(((PosCheckout)shell.Checkout).Host.State.Value.Progress);
+        Assert.Equal(140, (double?)Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!["amount"]);
     }
 
     [AvaloniaFact]
@@ -208,8 +258,9 @@ public sealed class ShellPayTests
     public async Task ReceiptContactTypedBeforePayingGetsTheSalesReceiptSentAfterIt()
     {
         // The location's screen shows the receipt contact on the pay sheet.
-        var t = await EspressoAsync("pay-send", before: async auth =>
+        var t = await EspressoAsync("pay-send", before: async till =>
         {
+            var auth = till.Auth;
             var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, PosViewSettingsRepository.LocationPath("own-1", "loc-1"));
             var view = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
             view["payOptions"] = new JsonObject { ["shown"] = new JsonArray("receiptContact") };
