@@ -2,7 +2,8 @@
 // note a printed pre-bill, move a bill to another table, dismiss a guest's waiter call, and move lines (all or part
 // of a quantity) to another open bill or to a new bill on a free table. It changes the stored orders in the orders
 // bucket as asked, answers the stored result and tells every till over the feed. A bill left without lines is closed
-// ("merged").
+// ("merged"). A guest's waiter call (POST /api/orders/{orderId}/call {"locationId"}, no staff sign-in, as the guest's
+// page sends it) sets the call on the order.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -60,6 +61,23 @@ internal static class OrderMoveRoutes
                 feed.Publish(new JsonObject { ["type"] = "order", ["order"] = o.DeepClone() }.ToJsonString());
             return Results.Json(new JsonArray(changed.Select(o => (JsonNode)o.DeepClone()).ToArray()));
         });
+        app.MapPost("/api/orders/{orderId}/call", async (HttpRequest req, string orderId) =>
+        {
+            if (await AuthRoutes.Body(req) is not JsonObject body || (string?)body["locationId"] is not { Length: > 0 } loc
+                || buckets.PathOf(Bucket, $"orders/{loc}/x.json") is null)
+                return Results.BadRequest();
+            JsonObject order;
+            lock (Gate)
+            {
+                if (Read(buckets, loc, orderId) is not { } found) return Results.NotFound();
+                order = found;
+                order["waiterCallActive"] = true;
+                order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                buckets.Put(Bucket, $"orders/{loc}/{orderId}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
+            }
+            feed.Publish(new JsonObject { ["type"] = "order", ["order"] = order.DeepClone() }.ToJsonString());
+            return Results.Json(order);
+        });
     }
 
     private static JsonObject? Read(Buckets buckets, string loc, string orderId) =>
@@ -97,7 +115,7 @@ internal static class OrderMoveRoutes
                 ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
                 ["waiterName"] = from["waiterName"]?.DeepClone(),
                 ["lines"] = new JsonArray(),
-                ["totalAmount"] = 0,
+                ["totalAmount"] = 0.0,
             };
         }
         else return null;

@@ -46,7 +46,7 @@ internal static class OrderRoutes
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };
                 }
-                foreach (var key in new[] { "orderType", "tableCode", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery" })
+                foreach (var key in new[] { "orderType", "tableCode", "tableName", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery" })
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }

@@ -505,21 +505,21 @@ public sealed class HallPanelView : UserControl, IPosSheet
 
     // ---------------- Rezervace ----------------
 
-    private static string Hm(string iso) =>
-        HallLogic.ParseIsoMillis(iso) is { } ms
-            ? DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime()
-                .ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)
-            : "";
+    // Часы и дни броней — по поясу точки, как на таймлайне, а не по поясу компьютера.
+    private TimeZoneInfo Zone => Garvora.Pos.Hall.Timeline.ReservationTimeline.ZoneOf(_shell.Session.CurrentLocation);
+
+    private string Hm(string iso) =>
+        HallLogic.ParseIsoMillis(iso) is { } ms ? Garvora.Pos.Hall.Timeline.ReservationTimeline.Clock(ms, Zone) : "";
 
     /// <summary>
     /// An unparseable start is shown as the raw string. Today's date is replaced by the today
     /// caption, e.g. "… 18:30".
     /// </summary>
-    private static string DayTime(string iso)
+    private string DayTime(string iso)
     {
         if (HallLogic.ParseIsoMillis(iso) is not { } ms) return iso;
-        var local = DateTimeOffset.FromUnixTimeMilliseconds(ms).ToLocalTime();
-        var day = local.Date == DateTime.Today ? PosAppStrings.PosHallRsvToday
+        var local = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ms), Zone);
+        var day = local.Date == TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone).Date ? PosAppStrings.PosHallRsvToday
             : local.ToString("dd.MM", System.Globalization.CultureInfo.InvariantCulture);
         return day + " " + local.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -805,7 +805,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
         {
             // Defaults to the next whole hour, e.g. 14:37 gives 15:00. The date comes from the
             // same value, so 23:30 rolls to 00:00 the next day.
-            var when = DateTime.Now.AddHours(1);
+            var when = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, _owner.Zone).DateTime.AddHours(1);
             _date.SelectedDate = when.Date;
             _time.Text = when.ToString("HH:00", System.Globalization.CultureInfo.InvariantCulture);
             // The Max guard falls back to the first duration if 120 is ever dropped from the list.
@@ -849,11 +849,11 @@ public sealed class HallPanelView : UserControl, IPosSheet
                 return;
             }
             // No picked date means today.
-            var date = (_date.SelectedDate ?? DateTime.Today).Date;
+            var date = (_date.SelectedDate ?? TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, _owner.Zone).DateTime).Date;
             var local = date + hhmm;
-            // The local wall time is converted with the offset in force at that moment, then sent
+            // The venue's wall time is converted with its offset in force at that moment, then sent
             // as UTC with milliseconds. Example: 18:30 at UTC+2 becomes "…T16:30:00.000Z".
-            var iso = new DateTimeOffset(local, TimeZoneInfo.Local.GetUtcOffset(local))
+            var iso = new DateTimeOffset(local, _owner.Zone.GetUtcOffset(local))
                 .ToUniversalTime()
                 .ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
             var durTag = (_duration.SelectedItem as ComboBoxItem)?.Tag;

@@ -114,6 +114,8 @@ public sealed partial class OrderTakingView : UserControl
         // Occupants are fetched fresh here, so the gate may differ from the one FolioSettleOf used
         // with cached occupants for the button title.
         var occupants = await Hotel.OccupantsAsync(loc.Id, Session.Life);
+        // Счёт — свежий из списка: холд, поставленный после того, как открылся лист холда, уже в нём.
+        folio = Hotel.FoliosAt(loc.Id).FirstOrDefault(x => x.Id == folio.Id) ?? folio;
         var gate = FolioSettle.StayGate(folio, Hotel.FoliosAt(loc.Id), occupants);
         var t = FolioSettleTexts.ForLocale(Session.Locale);
         var currency = string.IsNullOrEmpty(folio.Currency) ? _ui.Currency : folio.Currency;
@@ -212,6 +214,26 @@ public sealed partial class OrderTakingView : UserControl
         }
         if (rr.Capture is CaptureHoldResult.Captured cc)
             Session.ShowFlash(bt.SettleCaptured.Replace("{amount}", Ux.Price(cc.AmountMinor / 100d, currency), StringComparison.Ordinal));
+        // Принятые деньги пробиваются чеком на ККТ (номер — в итог расчёта); наличные вносятся в смену.
+        var taken = (rr.Payments ?? Array.Empty<JsonObject>()).Where(p => ((double?)p["amount"] ?? 0) > 0).ToList();
+        var printed = rr.Receipt;
+        if (taken.Count > 0)
+        {
+            var sale = await new PosFiscalChannel(Session.Bridge.FiscalSaleAsync, Session.Bridge.FiscalStatusAsync).SaleAsync(loc.Id, new JsonObject
+            {
+                ["operationId"] = plan.Op, ["kind"] = "folio", ["folioId"] = f.Id, ["total"] = taken.Sum(p => (double?)p["amount"] ?? 0),
+                ["payments"] = new JsonArray(taken.Select(p => (JsonNode)new JsonObject { ["method"] = (string?)p["method"], ["amount"] = (double?)p["amount"] }).ToArray()),
+            }, Session.Life);
+            printed = new FolioReceipt(sale.Number ?? 0, false);
+            if (!sale.Ok) Session.ShowFlash(sale.Error ?? t.FolioSettleError);
+        }
+        var cash = taken.Where(p => (string?)p["method"] == "cash").Sum(p => (double?)p["amount"] ?? 0);
+        if (cash > 0)
+        {
+            if (_shell.Models.Shift.State.Value.Current is not { IsOpen: true }) await _shell.Models.Shift.RefreshAsync();
+            await _shell.Models.Shift.MovementAsync(CashMovementType.PayIn, cash, t.FolioSettleTitle + ": " + f.Label,
+                new SupplierPayout(null, null, "folio", null), false);
+        }
         // A null payment list is applied as empty.
         Hotel.ApplySettle(loc.Id, f, plan.Op, rr.Payments ?? Array.Empty<JsonObject>(), BarPreauth.IsoNow(DateTimeOffset.UtcNow));
         // закрытый счёт не оставляем активным для текущего чека
@@ -229,7 +251,7 @@ public sealed partial class OrderTakingView : UserControl
         // method, several report "other", and a receipt number appears only when positive.
         return new FolioSettleDone(Math.Abs(plan.BalanceMinor / 100d), plan.Change,
             plan.Tenders.Count == 1 ? plan.Tenders[0].Method : "other",
-            receipt?.Receipt is { Number: > 0 } fr ? "#" + fr.Number : null, plan.PayOnly);
+            printed is { Number: > 0 } fr ? "#" + fr.Number : null, plan.PayOnly);
     }
 
     /// <summary>Кнопка печати слипа начисления на номер; null, если слип для точки выключен.</summary>

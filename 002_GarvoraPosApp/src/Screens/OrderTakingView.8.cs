@@ -423,12 +423,17 @@ public sealed partial class OrderTakingView :
                     Ux.Card(card));
             }
 
-            // Choosing a plan writes into the captured plan, which Layout and the draft read. The
-            // typed price is left as it is.
+            // Choosing a plan writes into the captured plan, which Layout and the draft read, and
+            // puts its price into the price field.
             plansHost.Content = Ux.Radios(shown,
                 p => p.Name,
                 plan.Id,
-                group_ => plan = group_,
+                group_ =>
+                {
+                    plan = group_;
+                    price.Text = PosMembershipSale.Major(plan.PriceMinor)
+                        .ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                },
                 cards,
                 idKey: "membership-sale-plan");
         }
@@ -569,6 +574,7 @@ public sealed partial class OrderTakingView :
         {
             Title = t.Title,
             Content = body,
+            PrimaryText = t.Sell,
             SecondaryText = t.Cancel,
             PrimaryTestId = Ux.Id(
                 "pos-membership-sale-confirm"),

@@ -631,7 +631,12 @@ public sealed partial class OrderTakingView
             .OutcomeError(outcome, Garvora.Pos.App.Strings.OrdersStrings.NoStaffAccess);
         // A null message means success. An empty message shows nothing.
         if (message is null)
+        {
             Session.ShowFlash(t.MergeDone);
+            // Чек на экране — счёт, который принял позиции: его строки и итог перечитываются.
+            if (outcome is Garvora.Pos.Taking.MoveLinesOutcome.Done done)
+                _taking.OpenOrder(done.To);
+        }
         else if (message.Length > 0)
             Session.ShowFlash(message);
         // Whether the sheet closes depends only on the outcome.
@@ -828,7 +833,8 @@ public sealed partial class OrderTakingView
                 SettleOf = f => FolioSettleOf(loc, f),
                 Settle = f => _ = OpenFolioSettleAsync(loc, f),
             },
-            () => { CloseTicketSheet(); ToolbarClosed(false, false); OpenBarPreauth(); });
+            // Лист начисления закрывается сам (иначе он остаётся под листом холда и открывает его снова).
+            () => { _shell.Close(view!); CloseTicketSheet(); ToolbarClosed(false, false); OpenBarPreauth(); });
         _shell.Open(view, "room-charge", Garvora.Pos.App.Ui.SheetPlacement.Right, ShortHeight);
         LoadFolios();
         LoadMeals();

@@ -175,7 +175,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 }
                 var name = (_debtName.Text ?? "").Trim();
                 // A blank name is stored as null so the "no name" label is shown.
-                _debtGuest = new DebtGuest(phone, name.Length == 0 ? null : name);
+                // The phone is kept as digits, as the debtors list shows it after its own "+".
+                _debtGuest = new DebtGuest(Garvora.Pos.Money.Debts.NormalizePhone(phone), name.Length == 0 ? null : name);
             }
             var create = Ux.Wide(Ux.Button(PosAppStrings.StoredValueDebtCreateGuest, "payment-debt-create", CreateGuest), 0);
             create.Margin = new Avalonia.Thickness(0, 8, 0, 0);

@@ -38,6 +38,8 @@ internal sealed class PosPrintDocsWords(string locale) {
     public string Waiter => P("Waiter", "Официант", "ოფიციანტი");
     public string Guest => P("Guest", "Гость", "სტუმარი");
     public string When => P("When", "Когда", "როდის");
+    public string Address => P("Address", "Адрес", "მისამართი");
+    public string Phone => P("Phone", "Телефон", "ტელეფონი");
     public string Asap => P("As soon as possible", "Как можно скорее", "რაც შეიძლება მალე");
     public string Total => P("TOTAL", "ИТОГО", "სულ");
     public string Search => P("Find a document", "Найти документ", "დოკუმენტის ძებნა");

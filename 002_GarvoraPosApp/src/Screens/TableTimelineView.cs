@@ -470,6 +470,8 @@ public sealed class TableTimelineView : UserControl, IPosSheet
         "confirmed" => (PosAppStrings.PosHallRsvStatusConfirmed, "Pos.OnInfo", "Pos.Info"),
         "seated" => (PosAppStrings.PosHallRsvStatusSeated, "Pos.OnAccent", "Pos.Accent"),
         "completed" => (PosAppStrings.PosHallRsvStatusCompleted, "Pos.OnSuccess", "Pos.Success"),
+        "cancelled" => (PosAppStrings.PosHallRsvStatusCancelled, "Pos.TextSecondary", "Pos.BgSurface"),
+        "no-show" => (PosAppStrings.PosHallRsvStatusNoShow, "Pos.OnDanger", "Pos.Danger"),
         _ => (status ?? "", "Pos.TextSecondary", "Pos.BgSurface"),
     };
 

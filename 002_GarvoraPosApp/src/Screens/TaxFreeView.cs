@@ -54,8 +54,11 @@ internal sealed class TaxFreeView : UserControl, IPosSheet
     /// </summary>
     internal static IReadOnlyList<(string Code, string Name)> Countries(string locale)
     {
-        // Many cultures share one region, so TryAdd keeps the first display name and each code
-        // appears once.
+        CultureInfo language;
+        // An unknown or malformed locale falls back to invariant ordering instead of throwing.
+        try { language = CultureInfo.GetCultureInfo(locale); } catch (CultureNotFoundException) { language = CultureInfo.InvariantCulture; }
+        // Many cultures share one region, so each code appears once; its name is in the given
+        // language (the region as that language writes it), in English when it has none.
         var established = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
         {
@@ -65,12 +68,10 @@ internal sealed class TaxFreeView : UserControl, IPosSheet
             try { region = new RegionInfo(culture.Name); } catch (ArgumentException) { continue; }
             var code = region.TwoLetterISORegionName;
             // Some regions report a numeric code such as "419", which the two-letter check drops.
-            if (code.Length == 2 && char.IsLetter(code[0]) && char.IsLetter(code[1])) established.TryAdd(code, region.DisplayName);
+            if (code.Length != 2 || !char.IsLetter(code[0]) || !char.IsLetter(code[1]) || established.ContainsKey(code)) continue;
+            try { established[code] = new RegionInfo(language.TwoLetterISOLanguageName + "-" + code).NativeName; }
+            catch (ArgumentException) { established[code] = region.EnglishName; }
         }
-        CultureInfo language;
-        // An unknown or malformed locale falls back to invariant ordering instead of throwing.
-        // Only the sort order depends on it.
-        try { language = CultureInfo.GetCultureInfo(locale); } catch (CultureNotFoundException) { language = CultureInfo.InvariantCulture; }
         return established.Select(kv => (kv.Key, kv.Value)).OrderBy(x => x.Value, StringComparer.Create(language, true)).ToList();
     }
 

@@ -102,11 +102,19 @@ public sealed class PosCheckout : IPosCheckout
         PaidOutsideSheet?.Invoke();
     }
 
-    /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате.</summary>
+    /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате; оплаченный — выдан.</summary>
     public void HandOverAfterPay(string orderId, string domainFolder)
     {
-        if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is { } order)
-            Open(order, null);
+        if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is not { } order) return;
+        Open(order, null);
+        // Лист закрылся: оплата прошла — заказ отмечается выданным, иначе выдачи нет.
+        void Closed(CheckoutUi ui)
+        {
+            if (ui.Paying is not null) return;
+            Host.State.Changed -= Closed;
+            if (ui.Progress is PaymentProgress.Done) _ = Models.Receipts.MarkHandedOverAsync(order);
+        }
+        Host.State.Changed += Closed;
     }
 
     async Task OpenAsync(string? method)

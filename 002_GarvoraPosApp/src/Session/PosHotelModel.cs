@@ -63,7 +63,8 @@ public sealed class PosHotelModel
     public async Task RefreshAsync(string locationId, bool hotel, CancellationToken ct)
     {
         var folios = await _client.FoliosAsync(locationId, ct);
-        if (hotel) await OccupantsAsync(locationId, ct);
+        // Названия номеров нужны и не гостинице, когда её счета записаны на номера (начисление на номер из ресторана).
+        if (hotel || folios.Any(f => !string.IsNullOrEmpty(f.RoomId))) await OccupantsAsync(locationId, ct);
         lock (_gate) _folios[locationId] = folios;
         ReportConfirmed(locationId, folios);
         Changed?.Invoke();

@@ -104,7 +104,7 @@ public static partial class PosPaperDocs
     {
         var w = new PosPrintDocsWords(s.Locale);
         return PosOrderPaper.Of(o, format, id => s.Controller.MenuItem(id)?.Name ?? id,
-            new PosOrderPaper.Words(w.Order, w.Expo, w.Slip, w.Table, w.Guests, w.Waiter, w.Guest, w.When, w.Asap, w.Total),
+            new PosOrderPaper.Words(w.Order, w.Expo, w.Slip, w.Table, w.Guests, w.Waiter, w.Guest, w.When, w.Asap, w.Total, w.Address, w.Phone),
             s.CurrencyOf(o.LocationId));
     }
 

@@ -17,12 +17,17 @@ public sealed record OrderSummary
     /// <summary>Откуда заказ ("pos", "waiter", "web", "kiosk", …); "" — не указано.</summary>
     public string Source { get; init; } = "";
     public string? CustomerName { get; init; }
+    public string? CustomerPhone { get; init; }
+    /// <summary>Адрес доставки; null — не доставка.</summary>
+    public string? DeliveryAddress { get; init; }
     /// <summary>Время предзаказа, ISO 8601; null — как можно скорее.</summary>
     public string? ScheduledFor { get; init; }
     public double TotalAmount { get; init; }
     public bool HandedOver { get; init; }
     /// <summary>Товары заказа по порядку строк.</summary>
     public IReadOnlyList<string> ItemIds { get; init; } = [];
+    /// <summary>Количества строк заказа по порядку (пусто — не известны).</summary>
+    public IReadOnlyList<double> Quantities { get; init; } = [];
     public int? Guests { get; init; }
     public string? WaiterName { get; init; }
     /// <summary>Учётная запись официанта, открывшего заказ; null — неизвестна.</summary>

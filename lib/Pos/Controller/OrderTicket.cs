@@ -13,6 +13,7 @@ public sealed record OrderTicket
     public string LocationId { get; init; } = "";
     public string OrderType { get; init; } = "dine-in";
     public string? TableCode { get; init; }
+    public string? TableName { get; init; }
     public string? TabName { get; init; }
     public int? Guests { get; init; }
     public string? Notes { get; init; }
@@ -43,6 +44,7 @@ public sealed record OrderTicket
         ["locationId"] = LocationId,
         ["orderType"] = OrderType,
         ["tableCode"] = TableCode,
+        ["tableName"] = TableName,
         ["tabName"] = TabName,
         ["guests"] = Guests,
         ["notes"] = Notes,

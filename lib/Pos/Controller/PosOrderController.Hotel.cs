@@ -13,14 +13,16 @@ public sealed partial class PosOrderController
 {
     /// <summary>
     /// Сохраняет чек (заказ остаётся на экране) и начисляет его итог на счёт ({ApiBase}/hotel, действие charge): счёт
-    /// закрыт или выйдет за предел — отказ облака (409). С пакетом питания в начисление идёт приём пищи и его строки.
+    /// закрыт или выйдет за предел — отказ облака (409). С пакетом питания в начисление идёт приём пищи и его строки, а на
+    /// счёт — только то, что пакет не покрыл.
     /// </summary>
     public async Task<FolioChargeResult> ChargeToFolioAsync(string folioId, string label, MealChoice? meal, string? mealReason, CancellationToken ct)
     {
         var t = Taking.Value;
         if (_services.Cloud is not { } cloud || t.Location is not { } loc) return new FolioChargeResult(false, null, null);
         var texts = PosPaymentCommandsTexts.ForLocale(t.Locale);
-        var amount = t.Total;
+        var amount = meal is null ? t.Total
+            : MealPackage.Rest(t.Total, MealPackage.LinesOf(t.SentLines.Concat(t.Lines), null), meal.LineIds.ToHashSet(StringComparer.Ordinal));
         var order = t.TargetOrder is { } target && t.Lines.Count == 0 ? target : await SaveAsync(ct, sendKitchen: true, keepOpen: true);
         if (order is null) return new FolioChargeResult(false, Taking.Value.Error, null);
         try

@@ -514,6 +514,7 @@ public sealed partial class PosOrderController
             LocationId = t.Location.Id,
             OrderType = t.OrderType,
             TableCode = t.Table?.Id,
+            TableName = t.Table?.Name,
             TabName = t.TabName,
             Guests = t.Guests,
             Notes = t.OrderNotes,

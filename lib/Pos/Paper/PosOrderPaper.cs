@@ -4,7 +4,7 @@ using Garvora.Pos.Print;
 
 namespace Garvora.Pos.Paper;
 
-/// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у листа доставки — гость и время), позиции по порядку
+/// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у листа доставки — гость, телефон, адрес и время), позиции по порядку
 /// с количеством; на раздачу — крупно, у листа доставки — сумма.</summary>
 public static class PosOrderPaper
 {
@@ -18,7 +18,7 @@ public static class PosOrderPaper
 
     /// <summary>Слова документа на языке кассы.</summary>
     public sealed record Words(string Order, string Expo, string Slip, string Table, string Guests, string Waiter, string Guest,
-        string When, string Asap, string Total);
+        string When, string Asap, string Total, string Address, string Phone);
 
     /// <param name="nameOf">Название товара по id (из меню точки).</param>
     public static PrintDocument Of(OrderSummary o, Format format, Func<string, string> nameOf, Words w, string currency)
@@ -36,11 +36,15 @@ public static class PosOrderPaper
         if (delivery)
         {
             if (!string.IsNullOrWhiteSpace(o.CustomerName)) lines.Add(PrintLine.Of($"{w.Guest}: {o.CustomerName}"));
+            if (!string.IsNullOrWhiteSpace(o.CustomerPhone)) lines.Add(PrintLine.Of($"{w.Phone}: {o.CustomerPhone}"));
+            if (!string.IsNullOrWhiteSpace(o.DeliveryAddress)) lines.Add(PrintLine.Of($"{w.Address}: {o.DeliveryAddress}"));
             lines.Add(PrintLine.Of($"{w.When}: {When(o.ScheduledFor) ?? w.Asap}"));
         }
         lines.Add(PrintLine.Rule);
-        foreach (var (id, count) in o.ItemIds.GroupBy(i => i).Select(g => (g.Key, g.Count())))
-            lines.Add(new PrintLine { Text = $"{count} x {nameOf(id)}", Bold = expo, Size = expo ? 2 : null });
+        // Количество — по строкам заказа, когда они известны; иначе каждая строка за одну.
+        var qty = o.Quantities.Count == o.ItemIds.Count ? o.Quantities : o.ItemIds.Select(_ => 1d).ToList();
+        foreach (var (id, count) in o.ItemIds.Select((id, i) => (id, q: qty[i])).GroupBy(x => x.id).Select(g => (g.Key, g.Sum(x => x.q))))
+            lines.Add(new PrintLine { Text = $"{count.ToString("0.###", CultureInfo.InvariantCulture)} x {nameOf(id)}", Bold = expo, Size = expo ? 2 : null });
         if (delivery)
         {
             lines.Add(PrintLine.Rule);

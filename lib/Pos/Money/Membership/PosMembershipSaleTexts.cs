@@ -26,6 +26,7 @@ public sealed record PosMembershipSaleTexts
     public required string SplitInvalid { get; init; }
     public required string LiabilityHint { get; init; }
     public required string Cancel { get; init; }
+    public required string Sell { get; init; }
     public required string Unlimited { get; init; }
     public required string Issued { get; init; }
     public required string CodeLabel { get; init; }
@@ -70,6 +71,7 @@ public sealed record PosMembershipSaleTexts
         SplitInvalid = "Наличными — часть цены: больше нуля и меньше всей цены",
         LiabilityHint = "Абонемент — обязательство точки перед гостем.",
         Cancel = "Отмена",
+        Sell = "Продать",
         Unlimited = "Без ограничения визитов",
         Issued = "Абонемент выдан",
         CodeLabel = "Код абонемента",
@@ -108,6 +110,7 @@ public sealed record PosMembershipSaleTexts
         SplitInvalid = "The cash part must be above zero and below the price",
         LiabilityHint = "A membership is owed to the guest.",
         Cancel = "Cancel",
+        Sell = "Sell",
         Unlimited = "Unlimited visits",
         Issued = "Membership issued",
         CodeLabel = "Membership code",
