@@ -207,13 +207,16 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task ReceiptContactTypedBeforePayingGetsTheSalesReceiptSentAfterIt()
     {
-        // The location's screen shows the receipt contact on the pay sheet.
+        // The location's screen shows the receipt contact on the pay sheet; outside Russia the cloud sends the receipt.
         var t = await EspressoAsync("pay-send", before: async auth =>
         {
             var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, PosViewSettingsRepository.LocationPath("own-1", "loc-1"));
             var view = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
             view["payOptions"] = new JsonObject { ["shown"] = new JsonArray("receiptContact") };
             await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(view.ToJsonString()));
+            var locations = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, "users/own-1/locations.json"))!;
+            locations["locations"]![0]!["country"] = "DE";
+            await auth.Storage.PutBytesAsync(bucket, "users/own-1/locations.json", System.Text.Encoding.UTF8.GetBytes(locations.ToJsonString()));
         });
         await using var till = t.Till;
         await using var bridge = t.Bridge;

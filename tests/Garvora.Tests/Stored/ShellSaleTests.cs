@@ -108,20 +108,16 @@ public sealed class ShellSaleTests
         var auth = await till.SignInAsync();
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
-        await till.Staff().PostAsync("/rpc/membership-plans", new JsonObject
-        {
-            ["locationId"] = "loc-1", ["id"] = "pl-1", ["name"] = "Месяц", ["priceMinor"] = 300_000, ["validityMonths"] = 1, ["unlimited"] = true,
-        }, default);
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
         var m = shell.Models;
 
-        // As the order screen builds it for its "membershipSale" command: a plan at a lower price, paid in cash.
+        // As the order screen builds it for its "membershipSale" command: the seeded month plan at a lower price, paid in cash.
         var membership = new PosMembershipSaleModel(shell.Session, m.Shift, m.Card, m.Operator);
         MembershipSaleDone? issued = null;
         membership.Done += d => issued = d;
         var (loc, cur, _) = (await membership.PrepareAsync())!.Value;
-        var plan = Assert.Single(await membership.LoadPlansAsync(loc));
+        var plan = (await membership.LoadPlansAsync(loc)).Single(p => p.Id == "mp-month");
         Assert.True(await membership.SellAsync(loc, cur, new MembershipSaleDraft(plan.Id, plan.Name, 250_000, plan.PriceMinor, "Анна", "+79001234567", "cash")));
         var api = new OrderPaymentsApi(auth.Sessions, auth.Http);
         var sold = Assert.Single(await api.JournalAsync("memberships", default));

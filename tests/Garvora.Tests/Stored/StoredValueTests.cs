@@ -69,7 +69,7 @@ public sealed class StoredValueTests : IAsyncLifetime
         Assert.Equal(300, refused.Balance);
         Assert.Equal(100, await _sale.RepayAsync("loc-1", guest, 200, "cash", "r2", default));
         await Assert.ThrowsAsync<DebtRepayRefused>(() => _sale.RepayAsync("loc-1", guest, 150, "cash", "r3", default));
-        Assert.Equal(100, Assert.Single(await _sale.DebtorsAsync("loc-1", default)).Balance);
+        Assert.Equal(100, (await _sale.DebtorsAsync("loc-1", default)).Single(d => d.Phone == guest.Phone).Balance);
     }
 
     [Fact]
