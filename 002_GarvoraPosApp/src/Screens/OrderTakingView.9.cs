@@ -145,14 +145,14 @@ public sealed partial class OrderTakingView : UserControl
         hint.TextWrapping=TextWrapping.Wrap;
         var body=Ux.Column(8,hint,Ux.Section(t.DrawerReason),chips,comment,error);
         // The same body is reused when the dialog is shown again, so the picked reason and the
-        // typed comment survive a failed check. Cancel leaves without opening the drawer or
-        // writing to the journal.
+        // typed comment survive a failed check; it is taken out of the closed dialog first. Cancel
+        // leaves without opening the drawer or writing to the journal.
         while( true )
         {
             if( !await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
             {
                 Title=t.DrawerTitle,
-                Content=body,
+                Content=Ux.Detach(body),
                 PrimaryText=t.DrawerConfirm,
                 SecondaryText=t.Cancel,
                 PrimaryTestId=Ux.Id("pos-drawer-confirm"),

@@ -41,21 +41,23 @@ public sealed class PinPadView : UserControl, IPosSheet, IHidDirectInput
         Focusable = true;
         // Typing is global: the USB numpad and the on-screen keypad feed one value, whatever has
         // focus; the keypad clicks do not need focus at all. Enter submits a PIN that has been
-        // typed.
+        // typed. A text field on the pad (the remote approval note) takes its own keys.
         AddHandler(InputElement.TextInputEvent, (_, e) =>
         {
+            if (e.Source is TextBox) return;
             var text = e.Text ?? "";
             for (var i = 0; i < text.Length; i++)
             {
                 var c = text[i];
                 model.Key(c);
             }
-            // Every text input is swallowed here. Because the handler tunnels, it runs before any
-            // child control sees the characters.
+            // Every other text input is swallowed here. Because the handler tunnels, it runs before
+            // any child control sees the characters.
             e.Handled = true;
         }, RoutingStrategies.Tunnel);
         AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
+            if (e.Source is TextBox) return;
             if (e.Key == Key.Back)
             {
                 model.Backspace();

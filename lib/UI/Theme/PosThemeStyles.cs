@@ -160,7 +160,7 @@ public static partial class PosThemeResources
             {
                 Setters = { new Setter(Panel.BackgroundProperty, R("Pos.BgSurface")) },
             });
-            styles.Add(new Style(x => x.OfType<TemplatedControl>().Class("Pos.Surface"))
+            styles.Add(new Style(x => x.Is<TemplatedControl>().Class("Pos.Surface"))
             {
                 Setters = { new Setter(TemplatedControl.BackgroundProperty, R("Pos.BgSurface")) },
             });

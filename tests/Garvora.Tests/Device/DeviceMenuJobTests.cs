@@ -6,9 +6,13 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.App.Companions;
 using Garvora.Pos;
+using Garvora.UI.Controls;
 using Xunit;
+using static Garvora.Tests.Checkout.SheetUi;
 
 namespace Garvora.Tests.Device;
 
@@ -49,5 +53,28 @@ public sealed class DeviceMenuJobTests
         var file = Directory.GetFiles(till.Dir, "pos-prefs.json", SearchOption.AllDirectories).Single();
         var next = new PosPrefs(file, new FileSecretStore(Path.Combine(till.Dir, "bridge.json"), NullLog.Instance));
         Assert.Equal(("Касса у окна", 10), (next.RegisterName, next.AutoLockChoice));
+    }
+
+    [AvaloniaFact]
+    public async Task PhonesSheetOpensTwiceAndRedrawsItsQrCountdownWithoutAnError()
+    {
+        await using var till = await SignedIn.StartAsync("phones-twice");
+        await using var bridge = new Garvora.BridgeStandIn.BridgeStandIn(new() { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        // The shell with its screen drawn, so the sheet opens in the window's dialog layer; the station needs a bridge.
+        var shell = await Taking.ShellTakingTests.ShellAsync(till, "manager@example.test");
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        for (var i = 0; i < 2; i++)
+        {
+            var shown = CompanionsSheet.ShowAsync(till.Window!, shell.Session);
+            await UntilAsync(() => Sheet<GarvoraDialog>(till.Window!)?.GetVisualDescendants().OfType<Button>()
+                .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "pos-station-qr-new"), "станция не включилась");
+            // A new QR redraws the sheet, its countdown placed again under the code.
+            Tap(till.Window!, "pos-station-qr-new");
+            await UntilAsync(() => Part<UserControl>(till.Window!, "pos-station-qr-left").Content is TextBlock { Text.Length: > 0 }, "срок QR не показан");
+            Tap(till.Window!, "pos-station-close");
+            await shown;
+        }
     }
 }

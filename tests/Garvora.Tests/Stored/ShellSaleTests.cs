@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using System.Text.Json.Nodes;
 using Garvora.Pos.App.Screens;
@@ -41,6 +43,27 @@ public sealed class ShellSaleTests
         // Done closes the sheet: the code is not shown again.
         Tap(sheet, "pos-gc-sale-done");
         await UntilAsync(() => Sheet<GiftCardSaleView>(till.Window!) is null, "лист не закрылся");
+    }
+
+    [AvaloniaFact]
+    public async Task BuyerEmailTypedKeyByKeyIntoTheCertificateSheetThatRebuildsOnEachKeyLandsWhole()
+    {
+        await using var till = await SignedIn.StartAsync("gc-sale-typing");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+        await shell.Models.Standalone.OpenGiftCardSaleAsync();
+        var sheet = await UntilAsync(() => Sheet<GiftCardSaleView>(till.Window!), "лист сертификата не открылся");
+        var email = Part<TextBox>(sheet, "pos-gc-sale-email");
+        await UntilAsync(() => email.Focus() && email.IsFocused, "поле почты не в фокусе");
+        foreach (var c in "guest@example.test")
+        {
+            // Slower than a reader's burst: a person's keys, each one rebuilding the sheet.
+            await Task.Delay(60);
+            till.Window!.KeyTextInput(c.ToString());
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal("guest@example.test", email.Text);
     }
 
     [AvaloniaFact]
