@@ -55,7 +55,7 @@ partial class OrderTakingView
            && !string.IsNullOrWhiteSpace(r.OrderId)
            && r.Void is null
            && r.Pending != true
-           && refund is null or RefundState.Partial;
+           && refund is null or RefundState.None or RefundState.Partial;
 
     /// <summary>Opens the adjustment for a receipt from the history.</summary>
     internal void OpenPaymentAdjustFor(Garvora.Pos.Money.Receipt r) => _ = PaymentAdjustAsync(r);

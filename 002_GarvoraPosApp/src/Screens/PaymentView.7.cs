@@ -145,7 +145,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                     // entry.
                     var pick = new DebtGuest(b.Phone, b.Name);
                     var card = Ux.CardButton(row, $"payment-debt-guest-{b.Phone}",
-                        $"{b.Name} +{b.Phone}", () => _debtGuest = pick);
+                        $"{b.Name} +{b.Phone}", () => PickDebtGuest(pick));
                     MoneyUx.Target(card);
                     card.Margin = new Avalonia.Thickness(0, 4, 0, 0);
                     panel.Children.Add(card);
@@ -162,26 +162,11 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             {
                 panel.Children.Add(ErrorLine(PosAppStrings.StoredValueDebtPhoneInvalid, "payment-debt-phone-invalid"));
             }
-            void CreateGuest()
-            {
-                var phone = (_debtPhone.Text ?? "").Trim();
-                // Only the character set is checked here; length and emptiness are not.
-                if (HasInvalidPhoneChars(phone))
-                {
-                    _phoneError = true;
-                    Render();
-                    _debtPhone.Focus();
-                    return;
-                }
-                var name = (_debtName.Text ?? "").Trim();
-                // A blank name is stored as null so the "no name" label is shown.
-                _debtGuest = new DebtGuest(phone, name.Length == 0 ? null : name);
-            }
-            var create = Ux.Wide(Ux.Button(PosAppStrings.StoredValueDebtCreateGuest, "payment-debt-create", CreateGuest), 0);
+            var create = Ux.Wide(Ux.Button(PosAppStrings.StoredValueDebtCreateGuest, "payment-debt-create", SubmitDebtGuest), 0);
             create.Margin = new Avalonia.Thickness(0, 8, 0, 0);
             panel.Children.Add(create);
             // With no guest chosen, Enter adds the typed guest.
-            _primary = CreateGuest;
+            _primary = SubmitDebtGuest;
             return panel;
         }
         var change = Ux.Button(PosAppStrings.StoredValueDebtChangeGuest, "payment-debt-change", () =>

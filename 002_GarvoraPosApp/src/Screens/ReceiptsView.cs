@@ -1377,7 +1377,7 @@ public sealed partial class ReceiptsView : UserControl, IPosSheet
             _adjust.Margin = new Thickness(8, 0, 0, 0);
             _adjusted = Ux.Caption("");
             left.Children.Add(_adjusted);
-            Control actions = Ux.Row(_copy, _send, _refund, _exchange, _gift, _adjust);
+            Control actions = Ux.Wrap(_copy, _send, _refund, _exchange, _gift, _adjust);
             actions.Margin = new Thickness(0, 6, 0, 0);
             row.Children.Add(actions);
             _claim = Ux.Button("🎁 " + PosAppStrings.LoyaltyClaimButton, null,

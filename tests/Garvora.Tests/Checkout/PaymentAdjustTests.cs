@@ -49,5 +49,8 @@ public sealed partial class CheckoutTests
         // More than the card still holds is refused by the cloud.
         var over = new PaymentAdjustAttempt("op-2", order.OrderId, PosPaymentAdjust.Evaluate(PaymentAdjustReasonKinds.Other, Input("700")) , null, "current", false, null);
         Assert.Equal(PaymentAdjustStage.Failed, await PosPaymentAdjustRun.RunAsync(over, ports, 0, default));
+        // The receipt history offers the adjustment on the order's sale that nothing refunded.
+        var sale = new Receipt { Type = "sale", OrderId = order.OrderId };
+        Assert.True(Garvora.Pos.App.Screens.OrderTakingView.PaymentAdjustRowAllowed(sale, ReceiptsMath.RefundStateOf(sale, [])));
     }
 }

@@ -95,7 +95,7 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
-    public async Task DebtOverTheLocationsLimitAsksThenNeedsAManagerForACashier()
+    public async Task DebtGuestNeedsAPhoneAndOverTheLocationsLimitAsksThenNeedsAManagerForACashier()
     {
         var t = await EspressoAsync("pay-debt");
         await using var till = t.Till;
@@ -107,8 +107,14 @@ public sealed class ShellPayTests
 
         shell.Checkout!.CheckoutWith("debt");
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        bool Shown(string id) => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == id);
+        await UntilAsync(() => Shown("payment-debt-create") && !((PosCheckout)shell.Checkout).Host.State.Value.Debt.Loading, "долга нет");
+        // A guest with no phone is refused; a created guest shows at once.
+        Tap(sheet, "payment-debt-create");
+        Assert.True(Shown("payment-debt-phone-invalid") && !Shown("payment-debt-change"));
         Part<TextBox>(sheet, "payment-debt-new-phone").Text = "79001234567";
         Tap(sheet, "payment-debt-create");
+        Assert.True(Shown("payment-debt-change"));
         await UntilAsync(() => Part<Button>(sheet, "payment-debt-confirm").IsEnabled, "долг не готов");
         Assert.Contains(sheet.GetVisualDescendants(), c => AutomationProperties.GetAutomationId(c) == "payment-debt-limit");
         Tap(sheet, "payment-debt-confirm");
