@@ -297,6 +297,9 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
             .FirstOrDefault(f => new FileInfo(f).Length > 0 && JsonNode.Parse(File.ReadAllText(f))?["operationId"]?.GetValue<string>() == op);
         if (file is not null)
             body = File.ReadAllText(file);
+        // A receipt left open on the register (see receipt-open) keeps it from opening another.
+        else if (File.Exists(ReceiptOpenPath))
+            return Results.Json(new { error = "receipt_open" }, statusCode: 409);
         else
         {
             lock (_gate)

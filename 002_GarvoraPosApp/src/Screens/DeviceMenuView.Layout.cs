@@ -368,13 +368,13 @@ public sealed partial class DeviceMenuView
         _jumpTargets["dmDevicePrinter"] = _printerBlock;
         _col.Children.Add(_printerBlock);
 
-        var longPress = PosPrintDocsModels.For(s, () => Task.FromResult(false));
+        // The till's own pref: the session's print-docs model (and its manager approval) stays for the print sheet.
         _col.Children.Add(Ux.Section(PrintDocsTexts.LongPress));
         // Each chip sets the pref, then re-renders so the other chip lights up.
         _col.Children.Add(Segmented(Ux.Id("pos-print-docs-longpress-toggle"), PrintDocsTexts.LongPress,
         [
-            (UiStrings.Yes, longPress.LongPressEnabled, () => { longPress.LongPressEnabled = true; Render(); }),
-            (UiStrings.No, !longPress.LongPressEnabled, () => { longPress.LongPressEnabled = false; Render(); }),
+            (UiStrings.Yes, s.Prefs.PrintDocsLongPress, () => { s.Prefs.PrintDocsLongPress = true; Render(); }),
+            (UiStrings.No, !s.Prefs.PrintDocsLongPress, () => { s.Prefs.PrintDocsLongPress = false; Render(); }),
         ]));
         var longPressHint = Ux.Caption(PrintDocsTexts.LongPressHint);
         longPressHint.TextWrapping = TextWrapping.Wrap;

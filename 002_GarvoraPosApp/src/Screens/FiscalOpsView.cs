@@ -30,7 +30,7 @@ public sealed class FiscalOpsView : UserControl, IPosSheet
         _shell = shell;
         _model = new PosFiscalOpsModel(shell.Session, shell.Models.Operator, ConfirmAsync);
         _amount = MoneyUx.AmountField(Ux.Input(Ux.Id("fiscal-ops-cash-amount"),
-            P("cashAmountLabel"), "", false, true));
+            PosFiscalGuide.Fill(P("cashAmountLabel"), ("currency", _model.State.Value.LocationId is { } loc ? shell.Session.CurrencyOf(loc) : "")), "", false, true));
         _cashText = Ux.Input(Ux.Id("fiscal-ops-cash-text"),
             PosFiscalGuide.Label("cashTextLabel", shell.Session.Locale),
             "", false, false, 30);

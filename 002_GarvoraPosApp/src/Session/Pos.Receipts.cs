@@ -275,7 +275,7 @@ public sealed partial class PosReceiptsModel
             var wasKnownRefund = ReceiptsMath.RefundStateOf(target, RefundBasis(target)) != RefundState.None;
             // A receipt of another location is refunded in that location's registry; the cash and the fiscal receipt are this till's.
             var outcome = await _session.Controller.RefundReceiptAsync(loc, shift.Id, target.Id,
-                qtyByIdx, full, reasonText, method, _operator.BuildAudit(approval), restock == false ? false : null, _session.Life,
+                qtyByIdx, full, reasonText, method, _operator.BuildAudit(approval), restock, _session.Life,
                 target, wasKnownRefund, creditEmail, NetworkOrigin?.LocationId);
             var refund = outcome.Refund;
             var fiscal = outcome.Fiscal;
@@ -405,9 +405,8 @@ public sealed partial class PosReceiptsModel
         };
         try
         {
-            // A cached list is reused when one exists; receipts are loaded only when none were
-            // ever set.
-            var list = S.Receipts ?? await _session.Controller.LoadReceiptsAsync(loc, _session.Life);
+            // Loaded afresh: the cloud may have recorded the order's sale after the list was cached.
+            var list = await _session.Controller.LoadReceiptsAsync(loc, _session.Life);
             var sale = list.FirstOrDefault(r => r.Type == "sale"
                                                 && string.Equals(r.OrderId, o.OrderId, StringComparison.OrdinalIgnoreCase));
             if (sale == null)

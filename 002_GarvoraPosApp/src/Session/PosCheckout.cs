@@ -32,6 +32,8 @@ public sealed class PosCheckout : IPosCheckout
             async (loc, ct) => (await s.TakingSettings.DebtLimitOfAsync(loc, ct), s.Operator.Value?.Permissions?.CanApprove ?? false),
             shifts.CurrentAsync, s.ReceiptContact);
         Host.Journal = s.Controller.FiscalFirstJournal;
+        // Продажа без чека ККТ ждёт повтора на экране сбоя чека.
+        Host.FiscalFailed = s.FiscalSales.Record;
         // Авансы по заказу берут карту через тот же терминал, что и лист оплаты.
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
         PaymentView.Attach(shell, this);

@@ -25,5 +25,7 @@ public sealed partial class PosModels
     {
         Register.Start();
         _ = StationSet.WarmAsync();
+        // Чип смены на чеке показывает смену облака сразу, а не только после открытия листа смены.
+        _ = Shift.RefreshAsync();
     }
 }

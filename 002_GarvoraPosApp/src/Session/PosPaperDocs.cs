@@ -116,7 +116,7 @@ public static partial class PosPaperDocs
         {
             PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),
             PrecheckOutcome.Queued => PosAppStrings.BillPrintQueued,
-            _ => PosAppStrings.BillPrintedOk,
+            _ => new PosPrintDocsWords(s.Locale).Printed,
         });
     }
 }

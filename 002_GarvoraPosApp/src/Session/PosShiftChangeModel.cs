@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json.Nodes;
 using Garvora.Device;
@@ -70,6 +71,13 @@ public sealed class PosShiftChangeModel
         if (!ShiftChange.ValidTime(st.Start) || !ShiftChange.ValidTime(st.End) || st.Start.Trim() == st.End.Trim())
         {
             State.Update(s => s with { Error = Ru ? "Укажите время как ЧЧ:ММ" : "Enter the times as HH:MM" });
+            return;
+        }
+        // Конец позже начала; раньше — только у смены, что по графику переходит через полночь.
+        if (TimeOnly.Parse(st.End.Trim(), CultureInfo.InvariantCulture) < TimeOnly.Parse(st.Start.Trim(), CultureInfo.InvariantCulture)
+            && string.CompareOrdinal(ShiftChange.TimeOf(shift.End), ShiftChange.TimeOf(shift.Start)) > 0)
+        {
+            State.Update(s => s with { Error = Ru ? "Конец смены должен быть позже начала" : "The end must be after the start" });
             return;
         }
         if (string.IsNullOrWhiteSpace(st.Reason))

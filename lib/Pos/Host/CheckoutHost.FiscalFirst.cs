@@ -24,6 +24,9 @@ public sealed partial class CheckoutHost
     /// <summary>Журнал недоведённых оплат; общий с контроллером заказа.</summary>
     public FiscalFirstJournal Journal { get; set; } = new();
 
+    /// <summary>Чек ККТ оплаты не пробит: продажа передаётся тому, кто хранит её для повтора (сеанс кассы).</summary>
+    public Action<Garvora.Pos.Controller.FiscalSaleRecord>? FiscalFailed { get; set; }
+
     /// <summary>Способ, которым можно записать оплату вместо пробитого: карта ↔ наличные.</summary>
     public static string FiscalFirstOtherTo(FiscalFirstPending ff) => ff.Method == "card" ? "cash" : "card";
 

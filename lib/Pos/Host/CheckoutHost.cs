@@ -465,6 +465,7 @@ public sealed partial class CheckoutHost
             receipt["paperless"] = arm.Paperless;
         }
         var fiscal = await _fiscal.SaleAsync(order.LocationId, receipt, default);
+        if (!fiscal.Ok) FiscalFailed?.Invoke(new(order.OrderId, order.LocationId, receipt, fiscal.Error ?? "", DateTimeOffset.UtcNow));
         if (fiscal.Ok && arm is not null) _contacts!.MarkStamped(order.OrderId);
         var fiscalText = fiscal.Ok
             ? (Ru ? $"Чек ККТ № {fiscal.Number}" : $"Fiscal receipt No. {fiscal.Number}")

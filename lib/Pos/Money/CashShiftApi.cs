@@ -74,7 +74,7 @@ public sealed class CashShiftApi
             ["amount"] = amount,
             ["reason"] = reason,
             ["category"] = payout.Category,
-            ["supplier"] = string.IsNullOrWhiteSpace(payout.Name) && payout.SupplierId is null ? null : new JsonObject
+            ["supplier"] = string.IsNullOrWhiteSpace(payout.Name) && payout.SupplierId is null && string.IsNullOrWhiteSpace(payout.Doc) ? null : new JsonObject
             {
                 ["id"] = payout.SupplierId,
                 ["name"] = payout.Name?.Trim(),

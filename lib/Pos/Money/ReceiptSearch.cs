@@ -84,6 +84,8 @@ public static class ReceiptSearch
             _ => (DateOnly.MinValue, DateOnly.MaxValue),
         };
         var query = f.Query.Trim().TrimStart('#');
+        // Сумма чека (возврата — по модулю): «1 234,50» и «1234.5» — одно и то же.
+        double? amount = double.TryParse(string.Concat(query.Where(c => !char.IsWhiteSpace(c))).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var a) ? a : null;
         var table = f.Table.Trim();
         var item = f.Item.Trim();
         var last4 = f.Last4.Trim();
@@ -97,6 +99,7 @@ public static class ReceiptSearch
             }
             if (query.Length > 0
                 && !r.Number.ToString(CultureInfo.InvariantCulture).Equals(query, StringComparison.Ordinal)
+                && !(amount is { } sum && Math.Abs(Math.Abs(r.Total) - sum) < 0.005)
                 && !Has(r.OrderNumber, query) && !Has(r.Cashier.Name, query) && !Has(r.TableLabel, query)
                 && !r.Items.Any(i => Has(i.Name, query)))
                 return false;

@@ -71,6 +71,34 @@ public sealed class ShellPayTests
         Assert.Equal(150, (double?)receipt["total"]);
     }
 
+    /// <summary>The register refuses the receipt (one is left open): the paid sale waits on the fiscal error sheet,
+    /// which cancels the open receipt and prints this one.</summary>
+    [AvaloniaFact]
+    public async Task AReceiptTheRegisterRefusedIsPrintedAgainFromTheFiscalErrorSheet()
+    {
+        var t = await EspressoAsync("pay-fiscal");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        File.WriteAllText(Path.Combine(bridge.DataDir, "receipt-open"), "");
+
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        var done = await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+        Assert.False(done.FiscalOk);
+
+        var fix = await UntilAsync(() => Sheet<FiscalErrorView>(till.Window!), "экран сбоя чека не открылся");
+        Tap(fix, "pos-fiscal-error-cancel-retry");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-fiscal-error-cancel-confirm-ok"), "отмену чека не спросили");
+        Tap(till.Window!, "pos-fiscal-error-cancel-confirm-ok");
+        await UntilAsync(() => shell.Session.FiscalSales.Latest is null, "чек не пробит");
+        var receipt = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
+        Assert.Equal(150, (double?)receipt["total"]);
+    }
+
     [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {

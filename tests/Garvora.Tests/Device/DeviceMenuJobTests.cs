@@ -6,8 +6,13 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Tests.Checkout;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
+using Garvora.Pos.Money;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -49,5 +54,27 @@ public sealed class DeviceMenuJobTests
         var file = Directory.GetFiles(till.Dir, "pos-prefs.json", SearchOption.AllDirectories).Single();
         var next = new PosPrefs(file, new FileSecretStore(Path.Combine(till.Dir, "bridge.json"), NullLog.Instance));
         Assert.Equal(("Касса у окна", 10), (next.RegisterName, next.AutoLockChoice));
+    }
+
+    /// <summary>Print documents opened after the device settings still ask a manager ("Ask a manager" brings up the PIN
+    /// pad); the tape-width chips of the preview name their widths.</summary>
+    [AvaloniaFact]
+    public async Task PrintDocumentsOpenedAfterTheDeviceSettingsAskAManager()
+    {
+        await using var till = await SignedIn.StartAsync("device-print-docs");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        shell.OpenDeviceMenu();
+        var menu = await SheetUi.UntilAsync(() => SheetUi.Sheet<DeviceMenuView>(till.Window!), "меню не открылось");
+        await SheetUi.UntilAsync(() => menu.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-menu-device-settings"), "пункта нет");
+        SheetUi.Tap(menu, "pos-menu-device-settings");
+        await SheetUi.UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-print-docs-longpress-toggle"), "настроек устройства нет");
+
+        PrintDocsView.Open(shell, "pos.receipt");
+        var docs = await SheetUi.UntilAsync(() => SheetUi.Sheet<PrintDocsView>(till.Window!), "печать документов не открылась");
+        await SheetUi.UntilAsync(() => docs.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-print-docs-approve"), "кнопки нет");
+        Assert.Contains(docs.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("80 ") == true);
+        SheetUi.Tap(docs, "pos-print-docs-approve");
+        await SheetUi.UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "менеджера не спросили");
     }
 }

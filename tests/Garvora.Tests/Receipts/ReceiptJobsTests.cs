@@ -38,10 +38,16 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     public async Task R1_HistoryShowsTheSaleItsCopyPrintsWithItsLinesAndItIsSentByEmail()
     {
         var sale = await SaleAsync();
+        // The search field takes the receipt's number or its amount.
+        Assert.Equal(sale.Id, Assert.Single(ReceiptSearch.Filter(_models.Receipts.State.Value.Receipts!, new ReceiptFilter { Query = "500,00" })).Id);
         await _models.Receipts.PrintCopyAsync(sale);
         var copy = File.ReadAllText(Assert.Single(Prints()));
         Assert.Contains($"#{sale.Number}", copy);
         Assert.Contains("Чизкейк", copy);
+        // An online order's paper is no bill: its flash says it is printed.
+        await PosPaperDocs.OnlineOrderAsync(Session, new Garvora.Core.Models.OrderSummary { OrderId = "o-web-2", LocationId = "loc-1", ItemIds = ["it-cake"] });
+        Assert.Equal(2, Prints().Length);
+        Assert.NotEqual(PosAppStrings.BillPrintedOk, Session.Flash.Value);
 
         var sent = await new ReceiptSendClient(Session.Money).SendAsync("loc-1", sale.Id, ReceiptSendChannel.Email, "guest@example.test",
             "ru", ReceiptSendRules.OpId(sale.Id, ReceiptSendChannel.Email, "guest@example.test", 0), false, default);
@@ -60,17 +66,34 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         await _models.Shift.RefreshAsync();
         await _models.Shift.OpenAsync(1000, null, null);
         // A cashier may not void: the refund waits for a manager's PIN on the pad.
-        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [1] = 1 }, false, null, ReceiptPayMethod.Cash, null);
+        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [1] = 1 }, false, null, ReceiptPayMethod.Cash, true);
         Assert.IsType<PinPadRequest.Approve>(_models.Operator.Pad.Value.Request);
         foreach (var d in "1111") _models.Operator.Digit(d);
         await _models.Operator.SubmitAsync();
         await refunding;
         Assert.Null(receipts.State.Value.Error);
         var refund = Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "refund");
-        Assert.Equal(-200, refund.Total);
+        Assert.Equal((-200, true), (refund.Total, refund.Restock));
         Assert.Equal(RefundState.Partial, ReceiptsMath.RefundStateOf(sale, receipts.State.Value.Receipts!));
         // The refund was printed by the register.
         Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal")));
+    }
+
+    /// <summary>The online order's sale came to the registry after the receipts list was shown: its refund opens on that
+    /// sale, no second sale is recorded.</summary>
+    [Fact]
+    public async Task R2_AnOnlineOrdersRefundOpensOnItsSaleRecordedAfterTheListWasLoaded()
+    {
+        await _models.Receipts.LoadAsync();
+        var sale = await Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-1", OrderId = "o-web-1", Items = [new("it-cake", "Чизкейк", null, 1, 200, 200)],
+            Subtotal = 200, Total = 200, Currency = "RUB", PayMethod = ReceiptPayMethod.Card,
+        }, default);
+
+        Assert.True(await _models.Receipts.RefundOnlineOrderAsync(new Garvora.Core.Models.OrderSummary { OrderId = "o-web-1", LocationId = "loc-1" }));
+        Assert.Equal(sale.Id, _models.Receipts.State.Value.RefundTarget!.Id);
+        Assert.Single(_models.Receipts.State.Value.Receipts!, r => r.Type == "sale");
     }
 
     [Fact]

@@ -31,6 +31,35 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.Contains("ООО Ферма", slip);
     }
 
+    /// <summary>A drop to the bank, with no supplier, keeps its deposit document number in the cloud's cash-shift journal.</summary>
+    [Fact]
+    public async Task C1_ADropToTheBankKeepsItsDepositDocumentNumber()
+    {
+        var shift = _models.Shift;
+        await shift.RefreshAsync();
+        await shift.OpenAsync(5000, null, null);
+        await shift.MovementAsync(CashMovementType.Drop, 3000, null, new SupplierPayout("", "ИН-5", CashMovementCategories.Bank, null), false);
+        Assert.Null(shift.State.Value.Error);
+        var drop = File.ReadLines(Path.Combine(_till.Dir, "cloud", "rpc", "cash-shift.jsonl"))
+            .Select(l => JsonNode.Parse(l)!["body"]!).Single(b => (string?)b["type"] == "drop");
+        Assert.Equal("ИН-5", (string?)drop["supplier"]?["doc"]);
+    }
+
+    /// <summary>A work-shift change whose end comes before its start is refused on the till and not sent.</summary>
+    [Fact]
+    public async Task C4_AWorkShiftChangeEndingBeforeItStartsIsRefused()
+    {
+        var change = _models.ShiftChange;
+        await change.OpenAsync();
+        change.Select(change.State.Value.Shifts![0].Id);
+        change.SetStart("20:00");
+        change.SetEnd("19:00");
+        change.SetReason("врач");
+        await change.SubmitAsync();
+        Assert.NotNull(change.State.Value.Error);
+        Assert.False(File.Exists(Path.Combine(_till.Dir, "cloud", "rpc", "shift-change.jsonl")));
+    }
+
     [Fact]
     public async Task C2_XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
     {
