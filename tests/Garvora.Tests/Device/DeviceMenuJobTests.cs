@@ -7,10 +7,14 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Tests.Checkout;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.App.Companions;
 using Garvora.Pos;
 using Garvora.UI.Controls;
+using Garvora.Pos.Money;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
 
@@ -76,5 +80,27 @@ public sealed class DeviceMenuJobTests
             Tap(till.Window!, "pos-station-close");
             await shown;
         }
+    }
+
+    /// <summary>Print documents opened after the device settings still ask a manager ("Ask a manager" brings up the PIN
+    /// pad); the tape-width chips of the preview name their widths.</summary>
+    [AvaloniaFact]
+    public async Task PrintDocumentsOpenedAfterTheDeviceSettingsAskAManager()
+    {
+        await using var till = await SignedIn.StartAsync("device-print-docs");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        shell.OpenDeviceMenu();
+        var menu = await SheetUi.UntilAsync(() => SheetUi.Sheet<DeviceMenuView>(till.Window!), "меню не открылось");
+        await SheetUi.UntilAsync(() => menu.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-menu-device-settings"), "пункта нет");
+        SheetUi.Tap(menu, "pos-menu-device-settings");
+        await SheetUi.UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-print-docs-longpress-toggle"), "настроек устройства нет");
+
+        PrintDocsView.Open(shell, "pos.receipt");
+        var docs = await SheetUi.UntilAsync(() => SheetUi.Sheet<PrintDocsView>(till.Window!), "печать документов не открылась");
+        await SheetUi.UntilAsync(() => docs.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-print-docs-approve"), "кнопки нет");
+        Assert.Contains(docs.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("80 ") == true);
+        SheetUi.Tap(docs, "pos-print-docs-approve");
+        await SheetUi.UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "менеджера не спросили");
     }
 }
