@@ -23,7 +23,7 @@ public sealed partial class AuthServices
     {
         Secrets = secrets;
         Contour = contour;
-        Http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        Http = http ?? new HttpClient(new RefusedTokenHandler(() => Sessions)) { Timeout = TimeSpan.FromSeconds(30) };
         Gateway = new AuthGateway(Http, contour, log);
         Sessions = new SessionManager(secrets, Gateway, contour, Http, log);
         Gateway.Sessions = Sessions;
@@ -46,4 +46,19 @@ public sealed partial class AuthServices
 
     /// <summary>Кэш облачных данных раскладывается по аккаунтам: данные одного не видны другому.</summary>
     public void UsePerAccountCache() => Cache.PerAccount = true;
+}
+
+/// <summary>Облако ответило 401 на id-токен текущего входа: вход проверяется обновлением сразу, и отозванный ведёт в
+/// <see cref="SessionManager.SessionDormant"/>, не дожидаясь срока токена.</summary>
+internal sealed class RefusedTokenHandler(Func<SessionManager> sessions) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var response = await base.SendAsync(request, ct);
+        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && request.Headers.Authorization?.Parameter is { } token)
+        {
+            await sessions().TokenRefusedAsync(token, ct);
+        }
+        return response;
+    }
 }

@@ -151,6 +151,16 @@ public sealed partial class SessionManager
         }
     }
 
+    /// <summary>Облако не приняло этот id-токен (401): он обновляется сейчас; отказ в обновлении — вход отозван.</summary>
+    internal async Task TokenRefusedAsync(string idToken, CancellationToken ct)
+    {
+        if (Tokens.Current is { } t && t.IdToken == idToken)
+        {
+            Tokens.Save(t with { ExpiresAt = DateTimeOffset.UtcNow });
+            await CurrentIdTokenAsync(ct);
+        }
+    }
+
     public Task<string?> CurrentOwnerIdAsync(CancellationToken ct = default)
         => Task.FromResult(Tokens.Current?.OwnerId);
 

@@ -118,10 +118,10 @@ public static class CompanionsSheet
 
     internal static Control Build(Control anchor, PosSession session,
         StationHubView v, PosStationTexts t, TextBlock countdown) =>
-        Build(anchor, session.Companions, v, t, countdown);
+        Build(anchor, session.Companions, v, t, countdown, session.RegisterName);
 
     internal static Control Build(Control anchor, PosStationHub hub,
-        StationHubView v, PosStationTexts t, TextBlock countdown)
+        StationHubView v, PosStationTexts t, TextBlock countdown, string? registerName = null)
     {
         var col = new StackPanel();
         void add(Control c)
@@ -235,7 +235,7 @@ public static class CompanionsSheet
             add(comp.Identity is not null
                 ? Ux.Group("pos-station-pair-self-done", Ux.Caption(t.PairedSelf))
                 : Ux.Button(t.PairSelf, "pos-station-pair-self",
-                    () => hub.PairSelfAsync(PosSession.ComputerName ?? "POS"),
+                    () => hub.PairSelfAsync(registerName ?? PosSession.ComputerName ?? "POS"),
                     ButtonKind.Tonal, enabled: !v.Busy));
 
         return col;

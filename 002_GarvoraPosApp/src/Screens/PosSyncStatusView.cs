@@ -29,6 +29,7 @@ public sealed class PosSyncStatusView : UserControl, IPosSheet
         {
             shell.Session.Network.Online.Changed += OnChanged;
             shell.Session.SyncStatus.Changed += OnChanged;
+            shell.Session.SyncItems.Changed += OnChanged;
             shell.Session.Lan.Source.Changed += OnChanged;
             Render();
         };
@@ -36,6 +37,7 @@ public sealed class PosSyncStatusView : UserControl, IPosSheet
         {
             shell.Session.Network.Online.Changed -= OnChanged;
             shell.Session.SyncStatus.Changed -= OnChanged;
+            shell.Session.SyncItems.Changed -= OnChanged;
             shell.Session.Lan.Source.Changed -= OnChanged;
         };
     }
@@ -67,7 +69,8 @@ public sealed class PosSyncStatusView : UserControl, IPosSheet
             partner.Margin = new Avalonia.Thickness(0, 8, 0, 0);
             screen.Children.Add(partner);
         }
-        int queued = session.SyncStatus.Value.Waiting;
+        // Unsent records of every kind count: waiting, set aside, refused or in conflict.
+        int queued = Math.Max(session.SyncStatus.Value.Waiting, session.SyncItems.Value.Count);
         // Zero or a negative count shows the synced text.
         TextBlock queue = Ux.Text(queued > 0 ? WinCmdQueued(queued) : WinCmdSynced);
         queue.Margin = new Avalonia.Thickness(0, 12, 0, 0);

@@ -26,7 +26,7 @@ public sealed class SignInHost : UserControl
     /// </summary>
     public SignInHost(AuthServices auth, Func<SignedInEvent, Task> onSignedIn)
     {
-        Flow = new SignInFlow(new AuthServicesSignInBackend(auth, "windows", null), Options)
+        Flow = new SignInFlow(new AuthServicesSignInBackend(auth, "linux", null), Options)
         {
             // Follows the persisted language.
             Language = GarvoraLanguage.Current,

@@ -167,7 +167,11 @@ public sealed class SyncAttentionBar : UserControl
                     break;
             }
         }, item.Action == SyncAttentionAction.Discard ? ButtonKind.Danger : ButtonKind.Normal, screenReaderName: true);
-        DockPanel line = Ux.Split(text, action);
+        // A set-aside record can also go back to the queue, not only be deleted.
+        Control actions = item.Action == SyncAttentionAction.Discard
+            ? PosSheet.Actions(Ux.Button(SyncAttention.Strings.Retry(s.Text), Ux.Id("pos-sync-retry"), () => s.SyncRetryAsync(item.Item), ButtonKind.Normal, screenReaderName: true), action)
+            : action;
+        DockPanel line = Ux.Split(text, actions);
         line.Margin = new Avalonia.Thickness(0, 6, 0, 0);
         return Ux.Group("pos-sync-item-" + item.Item.OperationId, line, item.Text);
     }

@@ -241,7 +241,7 @@ public static class PhoneHandoffSession
     public static string StationLine(PosSession session, PhoneHandoffView v)
     {
         var place = session.CurrentLocation?.DisplayName;
-        var register = PosSession.ComputerName ?? session.DeviceId;
+        var register = session.RegisterName ?? session.DeviceId;
         return place is { Length: > 0 } ? register + " · " + place : register;
     }
 

@@ -36,6 +36,32 @@ public sealed class PosCheckout : IPosCheckout
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
+        // Экран покупателя следует за чеком: строки, «к оплате», пока открыт лист оплаты, после оплаты — благодарность.
+        s.Controller.Taking.Changed += _ => ShowTicket();
+        Host.State.Changed += _ => ShowTicket();
+    }
+
+    string? _shownTicket;
+    // Строки чека, который платят (чек на экране уже сброшен, когда открывается лист оплаты).
+    IReadOnlyList<string> _payRows = [];
+
+    static List<string> TicketRows(Garvora.Pos.Controller.TakingUi t) => t.AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
+        .Select(l => $"{l.Quantity:0.###}× {l.Name}\t{Ui.Ux.Price(l.LineTotal, t.Currency)}").ToList();
+
+    void ShowTicket()
+    {
+        if (_screenHeld || Session.CustomerScreen is not { } screen) return;
+        var t = Session.Controller.Taking.Value;
+        var st = Host.State.Value;
+        var paying = st.Paying is { } p && st.Progress is not PaymentProgress.Done ? p : null;
+        var rows = paying is not null ? [.. _payRows] : st.Progress is PaymentProgress.Done ? [] : TicketRows(t);
+        if (rows.Count > 0 || paying is not null) rows.Add(CustomerScreenTexts.For(Session.Locale).ToPay + "\t"
+            + (paying is null ? Ui.Ux.Price(t.Total, t.Currency) : Ui.Ux.Price(paying.Order.TotalAmount, paying.Currency)));
+        var key = (paying is null ? "" : "pay:") + string.Join("\n", rows);
+        if (key == _shownTicket) return;
+        _shownTicket = key;
+        screen.Show(CustomerScreenInput.Of(rows, paying is not null, false, t.View.CustomerScreen, t.View.Workspace.Workspace?.Id,
+            t.Location?.DisplayName, Session.Locale, null));
     }
 
     public CheckoutHost Host { get; }
@@ -73,6 +99,7 @@ public sealed class PosCheckout : IPosCheckout
     {
         if (!_screenHeld) return;
         _screenHeld = false;
+        _shownTicket = null;
         Session.CustomerScreen?.Show(CustomerScreenInput.Idle);
     }
 
@@ -114,6 +141,7 @@ public sealed class PosCheckout : IPosCheckout
         if (!await PayGuardAsync()) return;
         var ctl = Session.Controller;
         var taking = ctl.Taking.Value;
+        var rows = TicketRows(taking);
         var order = taking.TargetOrder;
         // New lines are saved first: the order is paid as the cloud has it.
         if (order is null || taking.UnsentCount > 0)
@@ -127,11 +155,12 @@ public sealed class PosCheckout : IPosCheckout
                     : null);
             if (order is null) return;
         }
-        Open(order, method);
+        Open(order, method, rows);
     }
 
-    void Open(OrderSummary order, string? method)
+    void Open(OrderSummary order, string? method, IReadOnlyList<string>? rows = null)
     {
+        _payRows = rows ?? [];
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,

@@ -63,7 +63,8 @@ public sealed class PosRegisterModel
 
     private void Apply(JsonNode? node)
     {
-        Screen.Value = PosRegisterScreen.Parse(node);
+        // Только смена состояния: одинаковое каждую минуту не перестраивает лист запора и не закрывает PIN.
+        if (PosRegisterScreen.Parse(node) is var screen && screen != Screen.Value) Screen.Value = screen;
         if (node?["screenDiag"] is { } diag)
         {
             var entry = new PosScreenDiagEntry(diag.GetValueKind() == System.Text.Json.JsonValueKind.Number ? diag.GetValue<double>() : null, (string?)node["at"]);

@@ -15,6 +15,9 @@ public sealed partial class PosSession
     /// <summary>Имя этого компьютера для других устройств точки.</summary>
     public static string? ComputerName => string.IsNullOrWhiteSpace(Environment.MachineName) ? null : Environment.MachineName;
 
+    /// <summary>Имя кассы для других устройств: заданное в настройках кассы, иначе имя компьютера.</summary>
+    public string? RegisterName => string.IsNullOrWhiteSpace(Prefs.RegisterName) ? ComputerName : Prefs.RegisterName;
+
     /// <summary>Отчёты об ошибках приложения (задаёт окно).</summary>
     public ErrorTelemetry? Telemetry { get; set; }
 
@@ -25,7 +28,10 @@ public sealed partial class PosSession
     public StateCell<IReadOnlyList<LocationInfo>?> LocationChoice { get; } = new(null);
 
     /// <summary>Сменить точку можно, когда их несколько и заказ не начат.</summary>
-    public bool CanSwitchLocation => AllLocations.Count > 1 && !Controller.Taking.Value.Active;
+    public bool CanSwitchLocation => AllLocations.Count > 1 && !OrderStarted;
+
+    /// <summary>Заказ начат: в чеке есть строки или он дополняет заказ (пустой новый чек — не начат).</summary>
+    private bool OrderStarted => Controller.Taking.Value is { Active: true } t && (t.Lines.Count > 0 || t.TargetOrder is not null);
 
     /// <summary>Журнал устройства уходит в облако, когда есть вход (с сетевым стартом).</summary>
     public void AttachDeviceLogs(DeviceLogs? logs) => _deviceLogs = logs;
@@ -55,7 +61,7 @@ public sealed partial class PosSession
         Prefs.ShiftLocationId = locationId;
         TakingLocationId = null;
         LocationChoice.Value = null;
-        if (!Controller.Taking.Value.Active)
+        if (!OrderStarted)
         {
             Controller.StartNewOrder(null, locationId);
         }

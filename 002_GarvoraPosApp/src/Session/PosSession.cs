@@ -627,7 +627,7 @@ public sealed partial class PosSession : IAsyncDisposable
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             CurrentLocation?.Id ?? Prefs.ShiftLocationId,
             DeviceId,
-            "windows",
+            "linux",
             bridgeHeld,
             _journalReplyAt,
             autonomyWindow,

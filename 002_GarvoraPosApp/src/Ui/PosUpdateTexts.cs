@@ -47,7 +47,11 @@ internal static class PosUpdateTexts
         UpdateStage.Ready => (Ru ? "Обновление {0} готово — перезапустите кассу" : "Update {0} is ready — restart the register")
             .Replace("{0}", s.Version ?? ""),
         UpdateStage.Restarting => Ru ? "Перезапуск…" : "Restarting…",
-        UpdateStage.Error => (Ru ? "Обновление не удалось" : "The update failed") + (s.Error is { Length: > 0 } e ? ": " + e : ""),
+        // The error's own text is Russian (the controller's and the installer's): the English bar names only a version
+        // that did not take.
+        UpdateStage.Error => (Ru ? "Обновление не удалось" : "The update failed") + (s.Error is { Length: > 0 } e
+            ? Ru ? ": " + e : e == UpdateController.NotApplied ? ": the register still runs the old version" : ""
+            : ""),
         UpdateStage.Manual => (Ru ? "Обновление ставит администратор командой: " : "An administrator installs the update with: ") + s.Command,
         _ => null,
     };

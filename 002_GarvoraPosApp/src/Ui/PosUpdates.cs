@@ -45,12 +45,8 @@ internal static class PosUpdates
     /// Под `dotnet` (`Environment.ProcessPath` = `/usr/bin/dotnet`) путь к сборке передаётся аргументом.</summary>
     public static void Restart(Garvora.Core.Support.ICoreLog log)
     {
-        string? exe = Environment.ProcessPath;
-        // A null ProcessPath also gives null arguments. The suffix match is ordinal and
-        // case-sensitive.
-        IReadOnlyList<string>? args = Environment.ProcessPath?.EndsWith("/dotnet", StringComparison.Ordinal) == true
-            ? [typeof(Program).Assembly.Location]
-            : null;
+        var (exe, args) = RestartCommand(Environment.GetEnvironmentVariable, Environment.ProcessPath, AppContext.BaseDirectory,
+            typeof(Program).Assembly.Location, Environment.GetCommandLineArgs());
         if (!LinuxUpdateChannel.ScheduleRestart(exe, args))
         {
             log.Warn("pos.update", "перезапуск не запланирован — закройте и откройте кассу");
@@ -63,5 +59,19 @@ internal static class PosUpdates
         LinuxDesktopShell? shell = Program.Shell;
         if (shell is not null) shell.Quit();
         else (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+    }
+
+    /// <summary>Что запустить после установки: установленный файл, а не старый процесс — AppImage (<c>$APPIMAGE</c>;
+    /// сам процесс идёт из смонтированного старого образа), иначе тот же файл в каталоге установки (заменённый каталог
+    /// архива уходит в <c>.old</c> вместе с путём процесса); аргументы этого запуска сохраняются.</summary>
+    internal static (string? Exe, IReadOnlyList<string> Args) RestartCommand(Func<string, string?> env, string? processPath,
+        string baseDir, string assembly, IReadOnlyList<string> commandLine)
+    {
+        // A null ProcessPath gives a null exe. The suffix match is ordinal and case-sensitive.
+        var dev = processPath?.EndsWith("/dotnet", StringComparison.Ordinal) == true;
+        var exe = env("APPIMAGE") is { Length: > 0 } image ? image
+            : processPath is null || dev ? processPath : Path.Combine(baseDir, Path.GetFileName(processPath));
+        IReadOnlyList<string> args = dev ? [assembly, .. commandLine.Skip(1)] : [.. commandLine.Skip(1)];
+        return (exe, args);
     }
 }

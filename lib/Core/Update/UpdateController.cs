@@ -9,6 +9,9 @@ namespace Garvora.Core.Update;
 /// </summary>
 public sealed class UpdateController
 {
+    /// <summary>Ошибка обновления: после перезапуска версия прежняя (текст полоски — на языке кассы).</summary>
+    public const string NotApplied = "не применилось";
+
     /// <summary>Между проверками ленты.</summary>
     public static readonly TimeSpan CheckPeriod = TimeSpan.FromHours(4);
 
@@ -40,7 +43,7 @@ public sealed class UpdateController
             {
                 // The restart came back on another version: the install did not take.
                 log.Warn("update", $"обновление до {attempt.To} не применилось, версия {currentVersion}");
-                State = new UpdateState(UpdateStage.Error, attempt.To, Error: "не применилось");
+                State = new UpdateState(UpdateStage.Error, attempt.To, Error: NotApplied);
             }
         }
     }

@@ -40,10 +40,11 @@ public sealed class ShiftJournal
         if (engines() is not { } engine) return null;
         await engine.Journal.AppendAsync(route, body.ToJsonString(), operationId);
         var until = Environment.TickCount64 + waitMs;
+        // Одна попытка отправки; дальше повторяет досылка по своему таймеру, а здесь только ждётся ответ
+        // (каждый проход досылки — попытка в счёт отложения записи).
+        await engine.DrainOnceAsync(ct);
         while (true)
         {
-            engine.Kick();
-            await engine.DrainOnceAsync(ct);
             if (takeResponse(operationId) is { } response) return response;
             var record = (await engine.Journal.SnapshotAsync()).FirstOrDefault(r => r.OperationId == operationId);
             if (record is { State: CommandState.Conflict })

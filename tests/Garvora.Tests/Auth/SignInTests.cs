@@ -104,6 +104,25 @@ public sealed class SignInTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SignInWithdrawnAtTheCloudGoesDormantAtTheFirst401NotAtTheTokensExpiry()
+    {
+        await StartCloudAsync();
+        var till = Till();
+        await till.Gateway.RequestCodeAsync("manager@example.test", "linux");
+        await SignInAsync(till, PrintedCode());
+        var dormant = 0;
+        till.Sessions.SessionDormant += () => dormant++;
+        var other = Till();
+        await other.Sessions.RestoreAsync();
+        await other.Gateway.SignOutAsync();
+
+        var e = await Assert.ThrowsAsync<HttpRequestException>(() => till.Storage.DownloadTextAsync(till.Sessions.Brand.DataBucket, "users/own-1/locations.json"));
+        Assert.Equal(HttpStatusCode.Unauthorized, e.StatusCode);
+        Assert.Equal(1, dormant);
+        Assert.Null(till.Sessions.Tokens.Current);
+    }
+
+    [Fact]
     public async Task DeviceCodeApprovedAtTheCloudSignsInWithTheDeclaredPlace()
     {
         await StartCloudAsync();

@@ -72,6 +72,32 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task CustomerScreenFollowsTheSaleFromTicketToAmountToPayToThanks()
+    {
+        var t = await EspressoAsync("pay-screen", before: async auth =>
+        {
+            var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
+            var settings = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+            settings["customerScreen"] = JsonNode.Parse("""{"default":{"enabled":true,"thanks":{"on":true,"seconds":60}}}""");
+            await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(settings.ToJsonString()));
+        });
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var screen = till.Window!.CustomerScreen!;
+
+        var ticket = await UntilAsync(() => screen.Picture is { Phase: "ticket" } p ? p : null, "чек не на экране покупателя");
+        Assert.Contains(ticket.View.Lines, l => l.Contains("Эспрессо"));
+        t.Shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        var pay = await UntilAsync(() => screen.Picture is { Phase: "payment" } p ? p : null, "к оплате не на экране покупателя");
+        Assert.Contains(pay.View.Lines, l => l.StartsWith("К оплате\t") && l.Contains("150"));
+        Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => screen.Picture.Phase == "thanks", "после оплаты нет благодарности");
+    }
+
+    [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
         var t = await EspressoAsync("pay-card");

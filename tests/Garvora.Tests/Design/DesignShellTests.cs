@@ -4,9 +4,13 @@ using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Avalonia;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Garvora.Pos;
+using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Design.ListMode;
 using Garvora.Pos.Design.Model;
 using Garvora.Pos.Design.Session;
@@ -19,29 +23,126 @@ namespace Garvora.Tests.Design;
 /// <summary>Design mode as the shell opens it: the manager's PIN admits, a move is undone, a rename is saved and the stand-in serves it.</summary>
 public sealed class DesignShellTests
 {
+    private static async Task<Control> PartAsync(SignedIn till, Func<Control, bool> match, string what)
+    {
+        for (var i = 0; i < 1000; i++)
+        {
+            if (till.Window!.GetLogicalDescendants().OfType<Control>().FirstOrDefault(match) is { } found) return found;
+            await Task.Delay(10);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+        }
+        throw new TimeoutException(what);
+    }
+
+    private static async Task TapAsync(SignedIn till, string id)
+    {
+        var peer = ControlAutomationPeer.CreatePeerForElement(await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == id && c.IsEffectivelyEnabled, id));
+        ((IInvokeProvider)peer).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Into design mode from the command, as a cashier a manager's PIN admits (a manager goes in himself).</summary>
+    private static async Task EnterAsync(SignedIn till, PosShell shell, string? after = null)
+    {
+        var pad = shell.Models.Operator;
+        shell.Design.OpenEntry(PosDesignVia.Command);
+        if (shell.Design.CanDesign()) await TapAsync(till, "pos-dm-entry-here");
+        else
+        {
+            await TapAsync(till, "pos-dm-entry-approve");
+            await PartAsync(till, _ => pad.Pad.Value.Request is PinPadRequest.Approve, "manager PIN pad");
+            foreach (var c in "1111") pad.Digit(c);
+            await pad.SubmitAsync();
+        }
+        if (after is not null) await TapAsync(till, after);
+        await PartAsync(till, _ => shell.Design.Overlay is { } o && o.Registry.Items.Any(i => i.Zone == "menuBar"), "design mode");
+    }
+
+    /// <summary>A left click at the middle of the control, through the window's input.</summary>
+    private static void Click(SignedIn till, Visual on, Rect box)
+    {
+        var at = on.TranslatePoint(box.Center, till.Window!)!.Value;
+        till.Window!.MouseDown(at, MouseButton.Left);
+        till.Window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task CashierAdmittedByAManagersPinIsOfferedTheDraftHeDeferredAndResumesIt()
+    {
+        await using var till = await SignedIn.StartAsync("design-resume");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        shell.Design.Exit(PosDesignExitKind.Later);
+
+        await EnterAsync(till, shell, after: "pos-dm-resume-continue");
+        Assert.Single(shell.Design.Session!.Ops);
+    }
+
+    [AvaloniaFact]
+    public async Task ClickOnAnElementSelectsItOnTheScreenAndInTheListWhichNamesItsZones()
+    {
+        await using var till = await SignedIn.StartAsync("design-select");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        var overlay = shell.Design.Overlay!;
+        var first = overlay.Registry.Items.First(i => i.Zone == "menuBar");
+
+        Click(till, overlay.Surface, new Rect(first.Box.X, first.Box.Y, first.Box.W, first.Box.H));
+        Assert.Equal(first.Id, shell.Design.Session!.Selected);
+        shell.Design.Select(null);
+        await TapAsync(till, "pos-dm-view-list");
+        var zone = Garvora.Pos.App.Strings.PosAppStrings.Table["design.zone.menuBar"];
+        Assert.NotEqual("design.zone.menuBar", zone);
+        await PartAsync(till, c => c is Button { Content: string t } && t.Contains(zone), "zone name in the list");
+        // A row drawn inside the window: its name is tapped.
+        var editor = Garvora.Pos.App.Design.Commands.PosDesignEditor.Current!;
+        (string Id, TextBlock? Name) Visible() => overlay.Registry.Items.Select(i => (i.Id, till.Window!.GetVisualDescendants().OfType<TextBlock>()
+            .FirstOrDefault(t => t.Text == editor.NameOf(i.Id) && t.FindAncestorOfType<PosDesignListView>() is not null
+                && t.TranslatePoint(default, till.Window!)!.Value.Y is > 0 and var y && y + t.Bounds.Height < till.Window!.Bounds.Height)))
+            .FirstOrDefault(r => r.Item2 is not null);
+        await PartAsync(till, _ => Visible().Name is not null, "row in view");
+        var (id, name) = Visible();
+        Click(till, name!, new Rect(name!.Bounds.Size));
+        Assert.Equal(id, shell.Design.Session!.Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
+    {
+        await using var till = await SignedIn.StartAsync("design-theirs");
+        var auth = await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        // Someone else saves the location's file meanwhile.
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
+        var theirs = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        theirs["precheckBillCode"] = true;
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(theirs.ToJsonString()));
+
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-ok");
+        await TapAsync(till, "pos-dm-conflict-take");
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.View.PrecheckBillCode, "their version in the view");
+    }
     [AvaloniaFact]
     public async Task ApprovedEditIsUndoneThenSavedAndServedByTheStandIn()
     {
         await using var till = await SignedIn.StartAsync("design-shell");
         await till.SignInAsync();
         var shell = await till.ShellAsync();
-        async Task<Control> Part(Func<Control, bool> match, string what)
-        {
-            for (var i = 0; i < 1000; i++)
-            {
-                if (till.Window!.GetLogicalDescendants().OfType<Control>().FirstOrDefault(match) is { } found) return found;
-                await Task.Delay(10);
-                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-                Dispatcher.UIThread.RunJobs();
-            }
-            throw new TimeoutException(what);
-        }
-        async Task Tap(string id)
-        {
-            var peer = ControlAutomationPeer.CreatePeerForElement(await Part(c => AutomationProperties.GetAutomationId(c) == id && c.IsEffectivelyEnabled, id));
-            ((IInvokeProvider)peer).Invoke();
-            Dispatcher.UIThread.RunJobs();
-        }
+        Task<Control> Part(Func<Control, bool> match, string what) => PartAsync(till, match, what);
+        Task Tap(string id) => TapAsync(till, id);
         await Part(_ => shell.Session.Controller.Taking.Value.Location is not null, "location");
         var pad = shell.Models.Operator;
 

@@ -6,8 +6,11 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
+using Garvora.BridgeStandIn;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
+using Garvora.Pos.App.Companions;
+using Garvora.Pos.App.Session;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -16,7 +19,7 @@ namespace Garvora.Tests.Device;
 public sealed class DeviceMenuJobTests
 {
     [AvaloniaFact]
-    public async Task RegisterNameAndAutoLockSetInTheDeviceMenuAreKeptForTheNextStart()
+    public async Task RegisterNameAndAutoLockSetInTheDeviceMenuAreKeptForTheNextStartAndPhonesSeeTheName()
     {
         await using var till = await SignedIn.StartAsync("device-menu");
         await till.SignInAsync();
@@ -49,5 +52,23 @@ public sealed class DeviceMenuJobTests
         var file = Directory.GetFiles(till.Dir, "pos-prefs.json", SearchOption.AllDirectories).Single();
         var next = new PosPrefs(file, new FileSecretStore(Path.Combine(till.Dir, "bridge.json"), NullLog.Instance));
         Assert.Equal(("Касса у окна", 10), (next.RegisterName, next.AutoLockChoice));
+
+        // The name, not the computer's, is what the phone sees in a handoff and a pairing of the till itself.
+        var session = shell.Session;
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await session.Bridge.ConfirmAsync(true);
+        Assert.StartsWith("Касса у окна", PhoneHandoffSession.StationLine(session, new PhoneHandoffView()));
+        await session.Companions.RefreshAsync();
+        var hub = CompanionsSheet.Build(shell, session, session.Companions.View, PosStationTexts.ForLocale(session.Locale), new TextBlock());
+        hub.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == "pos-station-pair-self")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 100 && !session.Companions.View.Devices.Any(d => d.Name == "Касса у окна"); i++)
+        {
+            await Task.Delay(20);
+            await session.Companions.RefreshAsync();
+        }
+        Assert.Contains(session.Companions.View.Devices, d => d.Name == "Касса у окна");
     }
 }

@@ -6,6 +6,8 @@ using Garvora.CloudStub;
 using Garvora.Core.Update;
 using Garvora.Platform.Linux;
 using Garvora.Platform.Linux.Update;
+using Garvora.Pos.App.Ui;
+using Garvora.UI.Localization;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -47,5 +49,34 @@ public sealed class UpdateFromCloudTests : IDisposable
         await updates.InstallAsync(() => true);
         Assert.Equal(UpdateStage.Ready, updates.State.Stage);
         Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(app, "version.txt")));
+    }
+
+    [Fact]
+    public void RestartStartsTheInstalledFileWithThisStartsArgumentsAndAFailureReadsInEnglish()
+    {
+        // An AppImage runs from its old image mounted aside; $APPIMAGE names the file the update replaced.
+        var image = Path.Combine(_dir, "garvora-pos.AppImage");
+        File.WriteAllText(image, "new");
+        var mount = Path.Combine(_dir, ".mount_old") + "/";
+        var (exe, args) = PosUpdates.RestartCommand(n => n == "APPIMAGE" ? image : null,
+            mount + "garvora-pos", mount, mount + "garvora-pos.dll", [mount + "garvora-pos.dll", "--location", "loc-1"]);
+        Assert.Equal((image, "--location loc-1"), (exe, string.Join(" ", args)));
+        // A tarball's process path follows its directory moved to .old; the install directory holds the new file.
+        var app = Path.Combine(_dir, "garvora-pos") + "/";
+        (exe, args) = PosUpdates.RestartCommand(_ => null,
+            Path.Combine(_dir, "garvora-pos.old", "garvora-pos"), app, app + "garvora-pos.dll", [app + "garvora-pos.dll", "--lang", "en"]);
+        Assert.Equal((app + "garvora-pos", "--lang en"), (exe, string.Join(" ", args)));
+
+        var before = GarvoraLanguage.Override;
+        GarvoraLanguage.SetOverride("en");
+        try
+        {
+            var banner = PosUpdateTexts.Banner(new UpdateState(UpdateStage.Error, "1.1.0", Error: UpdateController.NotApplied))!;
+            Assert.DoesNotMatch("[А-Яа-я]", banner);
+        }
+        finally
+        {
+            GarvoraLanguage.SetOverride(before);
+        }
     }
 }

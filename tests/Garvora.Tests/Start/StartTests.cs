@@ -3,6 +3,9 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Garvora.Auth;
+using Garvora.Auth.Social;
+using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.Data;
 using Xunit;
@@ -74,6 +77,11 @@ public sealed class StartTests
         await register.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(await ShowsAsync(till.Window!, "pos-remote-lock-unlock"));
         var unlocking = register.UnlockAsync();
+        // The minute's check finds the same lock: the sheet and the manager's pad over it stay.
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        await register.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(shell.Models.Operator.Pad.Value.Request);
         await TypeAsync(shell, "2222");
         Assert.NotNull(shell.Models.Operator.Pad.Value.Error);
         Assert.Equal(PosRegisterState.Locked, register.Screen.Value.State);
@@ -97,5 +105,45 @@ public sealed class StartTests
         await sets.PickAsync(set.Id);
         Assert.Equal((false, set.Id), (sets.State.Value.Open, sets.State.Value.ActiveId));
         Assert.Contains(set.Id, File.ReadAllText(Path.Combine(till.Dir, "pos", "pos-prefs.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task LocationIsSwitchedAgainAndAgainWhileTheTicketIsEmptyButNotOnceItHasALine()
+    {
+        await using var till = await SignedIn.StartAsync("locations");
+        var auth = await till.SignInAsync("manager@example.test");
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations.json");
+        var locations = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        locations["locations"]!.AsArray().Add(new JsonObject { ["id"] = "loc-2", ["name"] = "Кафе на Лесной", ["currency"] = "RUB" });
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(locations.ToJsonString()));
+        var shell = await till.ShellAsync();
+        var session = shell.Session;
+        for (var i = 0; i < 100 && session.Controller.Taking.Value.Location is null; i++) await Task.Delay(20);
+
+        foreach (var id in new[] { "loc-2", "loc-1" })
+        {
+            Assert.True(session.OfferLocationSwitch());
+            session.ChooseLocation(id);
+            Assert.Equal(id, session.Controller.Taking.Value.Location?.Id);
+        }
+        for (var i = 0; i < 100 && session.Controller.MenuItem("it-espresso") is null; i++) await Task.Delay(20);
+        session.Controller.OpenItemOptions(session.Controller.MenuItem("it-espresso")!);
+        Assert.False(session.CanSwitchLocation);
+    }
+
+    [AvaloniaFact]
+    public async Task BrowserSignInTellsTheCloudTheTillRunsOnLinux()
+    {
+        await using var till = await SignedIn.StartAsync("browser");
+        var log = new NullLog();
+        var auth = new AuthServices(new FileSecretStore(Path.Combine(till.Dir, "secrets.json"), log),
+            new AuthContour(till.Dir, n => n == AuthContour.EnvVar ? till.Url : null), Path.Combine(till.Dir, "cache"), log)
+        {
+            Social = new SocialAppConfig("garvora-pos", "garvora-pos"),
+        };
+
+        // No browser here: the page it would open is in the log.
+        new SignInHost(auth, _ => Task.CompletedTask).Flow.StartSocial();
+        Assert.Contains(log.Lines, l => l.Contains("/auth/social?") && l.Contains("platform=linux"));
     }
 }

@@ -205,7 +205,9 @@ public sealed class PosDesignListView : Grid
         if (row.OverflowPad) flags.Children.Add(Flag("⚠ " + PosAppStrings.DesignModeWarnOverflowPad, "pos-dm-flag-overflow-" + key, BannerTone.Warning));
         if (row.SmallMm is { } small) flags.Children.Add(Flag("⚠ " + (row.Money ? PosAppStrings.DesignModeWarnSmallMoney(PosDesignViewState.Mm(small)) : PosAppStrings.DesignModeWarnSmall(PosDesignViewState.Mm(small))), "pos-dm-flag-small-" + key, BannerTone.Warning));
         if (row.Required && !narrow) flags.Children.Add(Flag("🔒 " + PosAppStrings.DesignModeFlagRequired, "pos-dm-flag-required-" + key, BannerTone.Info));
-        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { title } };
+        // A tap or click on the name selects the element, as Tab does.
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Background = Brushes.Transparent, Children = { title } };
+        text.Tapped += (_, _) => OpenActions(row.Id);
         if (flags.Children.Count > 0)
         {
             flags.Margin = new Thickness(8, 2, 8, 0);

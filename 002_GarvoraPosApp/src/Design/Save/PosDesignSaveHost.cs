@@ -104,6 +104,8 @@ public static class PosDesignSaveHost
         if (choice == "theirs")
         {
             s.DesignOutbox.Discard(owner, d.LocationId, d.DeviceId);
+            // Их версия сразу становится видом кассы, не дожидаясь обновления данных.
+            if (await s.ReadDesignFileAsync(d.LocationId, s.Life) is { } theirs) await s.ApplyWrittenDesignAsync(d.LocationId, theirs.File.ToJsonString());
             then?.Invoke();
             return;
         }

@@ -198,6 +198,9 @@ public sealed class PosDesignMode
                 // signed-in operator.
                 _approver = new PosDesignActor(approval.BySub, approval.ByName, PosDesignShellRules.RoleCode(approval.ByRole));
                 _approval = PosDesignApproval.Pin;
+                // The pad is closed here, before the next sheet opens: its own close comes later and would take every
+                // sheet opened over it (the resume sheet) along.
+                _shell.CloseAll<PinPadView>();
                 // Re-entered with approved=true, so the entry rules move past the locked step.
                 await ContinueAsync(via, true, ticketHandled, resumeChosen, resume);
                 return;
