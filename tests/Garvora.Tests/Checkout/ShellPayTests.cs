@@ -102,8 +102,9 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task CustomerScreenFollowsTheSaleFromTicketToAmountToPayToThanks()
     {
-        var t = await EspressoAsync("pay-screen", before: async auth =>
+        var t = await EspressoAsync("pay-screen", before: async till =>
         {
+            var auth = till.Auth;
             var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
             var settings = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
             settings["customerScreen"] = JsonNode.Parse("""{"default":{"enabled":true,"thanks":{"on":true,"seconds":60}}}""");
