@@ -29,8 +29,9 @@ public static class PosDesignOps
 
     public static bool IsButton(JsonObject design, string id) => design["buttons"]?[id] is JsonObject;
 
-    /// Известен ли элемент части: стоит в зоне или это свой кнопка.
-    public static bool Known(JsonObject design, string id) => ZoneOf(design, id) is not null || IsButton(design, id);
+    /// Известен ли элемент части: стоит в зоне, это своя кнопка или элемент каталога (библиотека ставит его впервые).
+    public static bool Known(JsonObject design, string id) =>
+        ZoneOf(design, id) is not null || IsButton(design, id) || PosDesignCatalog.Element(id) is not null;
 
     /// Применяет шаг к копии части; при успехе копия заменяет часть. Возвращает код отказа или null.
     public static string? Apply(JsonObject part, JsonObject op)
