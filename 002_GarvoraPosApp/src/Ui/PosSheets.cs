@@ -47,6 +47,9 @@ public interface IPosSheet
 /// </summary>
 public static class PosSheet
 {
+    /// <summary>The title and scroll offset of the sheet body that has just left the screen.</summary>
+    private static (string? Title, Vector Offset) _scrolled;
+
     public static UserControl Frame(string title, Control body, Action? close = null,
         string? testId = null, Control? footer = null, string? closeTestId = null,
         Control? headerExtra = null, bool scroll = true, bool closable = true,
@@ -124,6 +127,20 @@ public static class PosSheet
                 Content = inner,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
+            };
+            // A screen that rebuilds its whole frame on each change (the pay sheet) stays where it was
+            // scrolled: the new frame takes the offset of the one it replaces in the same turn.
+            var viewer = (ScrollViewer)scroller;
+            viewer.DetachedFromVisualTree += (_, _) =>
+            {
+                _scrolled = (title, viewer.Offset);
+                Dispatcher.UIThread.Post(() => _scrolled = default, DispatcherPriority.Background);
+            };
+            viewer.AttachedToVisualTree += (_, _) =>
+            {
+                if (_scrolled.Title != title) return;
+                var at = _scrolled.Offset;
+                Dispatcher.UIThread.Post(() => viewer.Offset = at, DispatcherPriority.Loaded);
             };
         }
         Grid.SetRow(scroller, 1);
