@@ -420,7 +420,7 @@ public sealed partial class OrderTakingView : UserControl
         var attachHost = new ContentControl();
         var lockedHost = new ContentControl();
         var findPanel = Ux.Column(6, search, dirHost, hitsHost);
-        var newTitle = Ux.Section(st.NewTitle);
+        var newTitle = Ux.Section(st.Fill(st.NewTitle, term));
         newTitle.Margin = new Thickness(0, 10, 0, 0);
         findPanel.Children.Add(newTitle);
         findPanel.Children.Add(newPhone);
@@ -460,7 +460,7 @@ public sealed partial class OrderTakingView : UserControl
                     var ok = await Ctl.SaveCustomerAsync();
                     busy = false;
                     if (!ok) return;
-                    var name = _ui!.Customer is { } c ? (string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name) : "";
+                    var name = Ctl.Taking.Value.Customer is { } c ? (string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name) : "";
                     Session.ShowFlash(st.Fill(st.Attached, term, new Dictionary<string, string> { ["name"] = name }));
                     QueueRender();
                 },
@@ -469,7 +469,8 @@ public sealed partial class OrderTakingView : UserControl
 
         void RenderBody()
         {
-            var ui = _ui!;
+            // The ticket is read fresh: the screen's snapshot is renewed only by its queued render.
+            var ui = Ctl.Taking.Value;
             // Once a customer is attached, the attach button and search directory are hidden and
             // the locked card is shown.
             attachHost.IsVisible = ui.Customer is null;
@@ -495,7 +496,7 @@ public sealed partial class OrderTakingView : UserControl
             PosSearchOverlay.Swap(tabsHost, PosSearchOverlay.Pane(this, PosSearchTabs.Select(ui.Customer is null ? st.FindTabs : st.CardTabs, ui.Customer is null ? ui.CustomerTab : ui.Customer.Tab2).Bind(v => v.Count < 2 ? null
                 : TapBar.Build(v.Group(g => g == v.Active, (g, on) => new TapBarCell
                 {
-                    Label = (((g == 0) && ui.Customer is null) ? "🔎 " : g == 1 ? PosAppStrings.ClientSelfMovements + " " : PosAppStrings.MoveMotion1) + (g == 1 ? st.Fill(st.Operations, term, new Dictionary<string, string> { ["n"] = (ui.Movement is null ? 0 : ui.Movement.OutOperations + ui.Movement.LostOperations).ToString() }) : Glyph(PosShape.Circle, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()) + " " + ((g == 0) && ui.Customer is null ? st.NewTitle : g == 1 ? st.TabMovement : st.SoldTitle) + ((g == 0) && ui.Customer is null ? PosAppStrings.Grid : "") + (g == 1 ? "" : " " + Glyph(PosShape.Filled, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()),
+                    Label = (((g == 0) && ui.Customer is null) ? "🔎 " : g == 1 ? PosAppStrings.ClientSelfMovements + " " : PosAppStrings.MoveMotion1) + (g == 1 ? st.Fill(st.Operations, term, new Dictionary<string, string> { ["n"] = (ui.Movement is null ? 0 : ui.Movement.OutOperations + ui.Movement.LostOperations).ToString() }) : Glyph(PosShape.Circle, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()) + " " + ((g == 0) && ui.Customer is null ? st.Fill(st.NewTitle, term) : g == 1 ? st.TabMovement : st.SoldTitle) + ((g == 0) && ui.Customer is null ? PosAppStrings.Grid : "") + (g == 1 ? "" : " " + Glyph(PosShape.Filled, PosToken.Pos_Scale_Small, "Pos.Cold")!.ToString()),
                     Host = this,
                     On = on ? null : async () =>
                     {

@@ -1177,6 +1177,14 @@ public sealed partial class OrderTakingView :
             Rendered();
         };
         Rendered();
+        // The shell turns Enter in a dialog into its primary key: Enter in the number field calls
+        // the number and keeps the dialog open.
+        dialog.BeforePrimary = () =>
+        {
+            if (!number.IsFocused) return true;
+            Call(domain, PosOrderReady.NormalizeNumber(number.Text));
+            return false;
+        };
         dialog.Content = Scrolled(Ux.Column(8, number, host), 520);
         // The dialog is opened without awaiting it, so the board can load while it is already on
         // screen. It is awaited only after the board arrives and has been rendered.

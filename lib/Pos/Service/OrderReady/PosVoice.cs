@@ -95,7 +95,10 @@ public static partial class PosOrderReady
         var said = voice is not null && voices.Count > 0
             ? voice.SayAsync(speak, sayVoice, diagnostics, CancellationToken.None)
             : Task.FromResult(false);
-        if (display is not null) await display(led);
+        // Табло у кассы — мост; без моста или при его сбое вызов идёт дальше.
+        if (display is not null)
+            try { await display(led); }
+            catch (Exception e) when (e is not OperationCanceledException) { }
         if (send is not null) await send(domain, number);
         await said;
     }

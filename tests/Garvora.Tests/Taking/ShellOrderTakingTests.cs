@@ -1,0 +1,146 @@
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Catalog;
+using Garvora.Pos.Money;
+using Garvora.Pos.Money.Comp;
+using Xunit;
+using static Garvora.Tests.Taking.ShellTakingTests;
+
+namespace Garvora.Tests.Taking;
+
+/// <summary>The order screen's sheets and the sent part of a ticket as the signed-in till's shell runs them.</summary>
+public sealed class ShellOrderTakingTests
+{
+    [AvaloniaFact]
+    public async Task GuestSheetOpensWithNoGuestYetAndTheTicketChangesAfterItCloses()
+    {
+        await using var till = await SignedIn.StartAsync("shell-guest-sheet");
+        var shell = await ShellAsync(till);
+        _ = shell.TakingView!.OpenCustomerAsync();
+        await TapAsync(shell, "pos-customer-close");
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await UntilAsync(() => Find(shell, "pos-customer-sheet") is null && shell.Session.Controller.Taking.Value.Lines.Count == 1);
+    }
+
+    [AvaloniaFact]
+    public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsNote()
+    {
+        await using var till = await SignedIn.StartAsync("shell-sent-lines");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+        shell.Session.Prefs.ServiceMode = PosServiceMode.Table;
+        shell.NotifyViewSettingsChanged();
+        await TapAsync(shell, "pos-tile-it-croissant");
+        ctl.SetOrderNotes("без лука");
+        await TapAsync(shell, "taking-send");
+
+        await TapAsync(shell, "pos-draft-sent-block");
+        var line = Assert.Single(ctl.Taking.Value.SentLines).LineId;
+        await TapAsync(shell, "pos-line-workflow-toggle-" + line);
+        await TapAsync(shell, "pos-line-wf-cancelled-" + line);
+        await UntilAsync(() => Find(shell, "void-ask-reason") is TextBox);
+
+        var order = ctl.Taking.Value.TargetOrder!.OrderId;
+        await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order));
+        ctl.StartAddItems(ctl.OpenBills("loc-1").Single(o => o.OrderId == order));
+        Assert.Equal("без лука", ctl.Taking.Value.OrderNotes);
+    }
+
+    [AvaloniaFact]
+    public async Task ManagersStaffMealOverTheNormClosesTheOrderWithoutAPin()
+    {
+        await using var till = await SignedIn.StartAsync("shell-staff-meal");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+        await TapAsync(shell, "pos-tile-it-croissant");
+        // As the meal sheet asks: a manager needs no approval (PosStaffMeal.NeedsApproval), so none goes along.
+        var draft = new StaffMealDraft("staff", "st-2", "Борис Котов", "сверх нормы", OverLimit: true);
+        Assert.False(PosStaffMeal.NeedsApproval(draft, manager: true, null));
+        Assert.True((await ctl.CloseAsStaffMealAsync(draft, "Питание персонала", null)).Ok);
+        var orders = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1");
+        Assert.Equal("completed", (string?)JsonNode.Parse(File.ReadAllText(Directory.GetFiles(orders).Single()))!["status"]);
+    }
+
+    [AvaloniaFact]
+    public async Task DiscountSheetsNameTheAmountKindAndShowACouponTheyRedeemed()
+    {
+        await using var till = await SignedIn.StartAsync("shell-coupon");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await TapAsync(shell, "pos-tile-it-croissant");
+        var line = shell.Session.Controller.Taking.Value.Lines[0].LineId;
+        await TapAsync(shell, "pos-line-workflow-toggle-" + line);
+        await TapAsync(shell, "pos-line-discount-btn-" + line);
+        await UntilAsync(() => Find(shell, "pos-line-discount-type-amount") is ToggleButton);
+        Assert.DoesNotContain("{", (string)((ToggleButton)Find(shell, "pos-line-discount-type-amount")!).Content!);
+        await TapAsync(shell, "pos-line-discount-cancel");
+
+        _ = shell.TakingView!.OpenDiscountAsync();
+        await UntilAsync(() => Find(shell, "pos-discount-sheet") is not null && Find(shell, "pos-coupon-code") is TextBox);
+        ((TextBox)Find(shell, "pos-coupon-code")!).Text = "WELCOME10";
+        await TapAsync(shell, "pos-coupon-apply");
+        for (var i = 0; i < 600 && Find(shell, "pos-coupon-ok") is null; i++) { await Task.Delay(10); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+        Assert.True(Find(shell, "pos-coupon-ok") is not null, string.Join("|", shell.Window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+        Assert.Null(Find(shell, "pos-coupon-refused"));
+    }
+
+    [AvaloniaFact]
+    public async Task OrderReadyCallTakesTheTypedNumberAndCallsIt()
+    {
+        await using var till = await SignedIn.StartAsync("shell-order-ready");
+        MenuMore(till, "orderReadyCall");
+        var shell = await ShellAsync(till);
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-order-ready-call");
+        await UntilAsync(() => Find(shell, "pos-order-ready-number") is TextBox);
+        var number = (TextBox)Find(shell, "pos-order-ready-number")!;
+        number.Text = "7";
+        await UntilAsync(() => number.Focus() && number.IsFocused);
+        shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await UntilAsync(() => shell.Session.Flash.Value == "Заказ 7 вызван");
+        Assert.NotNull(Find(shell, "pos-order-ready-number"));
+    }
+
+    [AvaloniaFact]
+    public async Task CategoryStripFollowsTheArrangedOrder()
+    {
+        await using var till = await SignedIn.StartAsync("shell-category-order");
+        string[] arranged = ["cat-goods", "cat-sweets", "cat-food", "cat-coffee"];
+        EditDesign(till, d => d["categoryOrder"] = new JsonObject { [""] = new JsonArray(arranged.Select(a => (JsonNode)a).ToArray()) });
+        var shell = await ShellAsync(till);
+        var strip = shell.Window.GetVisualDescendants().OfType<Control>()
+            .Select(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c))
+            .Where(id => id is not null && id.StartsWith("pos-cat-cat-")).Select(id => id![8..]).Distinct().ToList();
+        Assert.Equal(arranged, strip);
+    }
+
+    [AvaloniaFact]
+    public async Task PinPadSaysWhatACheckDiscountAndTheDesignModeNeedTheirPinFor()
+    {
+        await using var till = await SignedIn.StartAsync("shell-pin-texts");
+        var shell = await ShellAsync(till);
+        bool Shows(string text) => shell.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
+        _ = shell.Models.Operator.RequestApprovalAsync(ApprovalKind.CheckDiscount, "15%");
+        await UntilAsync(() => Shows(PosAppStrings.PosPinApproveHintCheckDiscount("15%")));
+        _ = shell.Models.Operator.RequestApprovalAsync(ApprovalKind.DesignMode, "design-mode:enter");
+        await UntilAsync(() => Shows(PosAppStrings.PosPinApproveHintDesignMode));
+        Assert.DoesNotContain(shell.Window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.Contains("design-mode:") == true);
+    }
+
+    /// <summary>The location's sale screen design at the cloud stand-in, changed before the till reads it.</summary>
+    internal static void EditDesign(SignedIn till, Action<JsonNode> edit)
+    {
+        var file = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users/own-1/locations/loc-1/pos-settings.json");
+        var settings = JsonNode.Parse(File.ReadAllText(file))!;
+        edit(settings["workspaces"]!["default"]!["layout"]!["base"]!["design"]!);
+        File.WriteAllText(file, settings.ToJsonString());
+    }
+
+    private static void MenuMore(SignedIn till, string command) =>
+        EditDesign(till, d => d["zones"]!["menuMore"]!.AsArray().Add(command));
+}
