@@ -63,6 +63,14 @@ public sealed class ShellSaleTests
         var written = File.ReadLines(Path.Combine(till.Dir, "cloud", "rpc", "writeoffs-loc-1.jsonl")).Single();
         Assert.Contains("\"spoiled\"", written);
         Assert.Contains("it-espresso", written);
+        // Journals name who works at the till: the signed-in account, or the staff member switched in by PIN.
+        Assert.Contains("\"by\":\"st-1\"", written);
+        shell.Models.Operator.OpenSwitch();
+        foreach (var d in "3333") shell.Models.Operator.Digit(d);
+        await shell.Models.Operator.SubmitAsync();
+        ctl.RecordRisk("manual_discount", "loc-1", 10, "проверка");
+        var risk = Path.Combine(till.Dir, "cloud", "rpc", "risk.jsonl");
+        await UntilAsync(() => File.Exists(risk) && File.ReadAllText(risk).Contains("\"staffSub\":\"st-3\"") ? risk : null, "риск не записан на оператора");
     }
 
     [AvaloniaFact]

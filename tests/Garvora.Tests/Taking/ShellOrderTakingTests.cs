@@ -132,6 +132,25 @@ public sealed class ShellOrderTakingTests
         Assert.DoesNotContain(shell.Window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.Contains("design-mode:") == true);
     }
 
+    [AvaloniaFact]
+    public async Task OpenPriceSheetWithAnEmptyPriceStaysOpenWithWhatWasTypedAndSaysWhy()
+    {
+        await using var till = await SignedIn.StartAsync("shell-open-price");
+        MenuMore(till, "openAmountItem");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-open-amount-item");
+        await UntilAsync(() => Find(shell, "pos-open-amount-name") is TextBox);
+        ((TextBox)Find(shell, "pos-open-amount-name")!).Text = "Торт";
+        var reason = shell.Window.GetVisualDescendants().OfType<Control>()
+            .Select(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c)).First(id => id?.StartsWith("pos-open-amount-reason-") == true)!;
+        await TapAsync(shell, reason);
+        await TapAsync(shell, "pos-open-amount-add");
+        await UntilAsync(() => Find(shell, "pos-open-amount-refusal") is not null);
+        Assert.Equal("Торт", ((TextBox)Find(shell, "pos-open-amount-name")!).Text);
+        Assert.Empty(shell.Session.Controller.Taking.Value.Lines);
+    }
+
     /// <summary>The location's sale screen design at the cloud stand-in, changed before the till reads it.</summary>
     internal static void EditDesign(SignedIn till, Action<JsonNode> edit)
     {

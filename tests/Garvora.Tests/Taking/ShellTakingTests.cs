@@ -158,6 +158,9 @@ public sealed class ShellTakingTests
     [AvaloniaFact]
     public async Task ItemEditedFromItsDishCardIsSavedToTheMenuAndShownAfterTheManagersPin()
     {
+        // In the English UI its refusals are English too.
+        var language = Garvora.UI.Localization.GarvoraLanguage.Override;
+        Garvora.UI.Localization.GarvoraLanguage.SetOverride("en");
         await using var till = await SignedIn.StartAsync("shell-item-edit");
         var shell = await ShellAsync(till);
         var ctl = shell.Session.Controller;
@@ -166,6 +169,11 @@ public sealed class ShellTakingTests
         await TapAsync(shell, "pos-dish-edit");
         await ApproveAsync(shell);
         await UntilAsync(() => Find(shell, "pos-item-edit-price") is TextBox);
+        ((TextBox)Find(shell, "pos-item-edit-price")!).Text = "abc";
+        await TapAsync(shell, "pos-item-edit-save");
+        await UntilAsync(() => Find(shell, "pos-item-edit-error") is not null);
+        Assert.Equal("The price is a number not below zero", Avalonia.Automation.AutomationProperties.GetName(Find(shell, "pos-item-edit-error")!));
+        Garvora.UI.Localization.GarvoraLanguage.SetOverride(language);
         ((TextBox)Find(shell, "pos-item-edit-name")!).Text = "Круассан с маслом";
         ((TextBox)Find(shell, "pos-item-edit-price")!).Text = "195,5";
         await TapAsync(shell, "pos-item-edit-save");
