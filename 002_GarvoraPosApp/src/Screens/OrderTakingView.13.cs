@@ -33,7 +33,8 @@ public sealed partial class OrderTakingView : UserControl
     // design the screen's own order stands.
     private IReadOnlyList<PosCommandState> CommandsIn(string zone, PosCommandContext ctx)
     {
-        IReadOnlyList<PosCommandState> list = PosScreenCommands.Zone(Scr, zone, ctx);
+        var scr = FlaggedScr(ctx);
+        IReadOnlyList<PosCommandState> list = PosScreenCommands.Zone(scr, zone, ctx);
         PosDesignHostState? design = DesignNow;
         if (design is null) return list;
         // Keyed by command id with ordinal comparison. TryAdd keeps the first state seen, so an id
@@ -44,7 +45,7 @@ public sealed partial class OrderTakingView : UserControl
         {
             // The design may pull commands in from other zones, so this callback can be asked
             // about any zone. The list already built is reused for this one.
-            IReadOnlyList<PosCommandState> inZone = z == zone ? list : PosScreenCommands.Zone(Scr, z, ctx);
+            IReadOnlyList<PosCommandState> inZone = z == zone ? list : PosScreenCommands.Zone(scr, z, ctx);
             foreach (PosCommandState s in inZone) states.TryAdd(s.Id, s);
             return [.. inZone.Select(c => c.Id)];
         }, PadGrid);
@@ -60,6 +61,12 @@ public sealed partial class OrderTakingView : UserControl
             return PosScreenCommands.State(id, ctx) ?? new PosCommandState(id, false, 0);
         })];
     }
+
+    // The screen with the handlers' "<id>.on" facts: a command switched on joins the ticket menu
+    // unless a zone holds it, one switched off leaves every zone. Only ids a handler names join.
+    private PosScreenView FlaggedScr(PosCommandContext ctx) => ctx.OnFlags()
+        .Where(f => !f.On || HandlerLabel(f.Id) is not null)
+        .Aggregate(Scr, (s, f) => s.With(f.Id + ".on", f.On));
 
     private (int Cols, int Rows)? PadGrid => Scr.Pad is { } pad ? (pad.Cols, pad.Rows) : null;
 

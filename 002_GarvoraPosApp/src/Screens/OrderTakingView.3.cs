@@ -129,11 +129,11 @@ public sealed partial class OrderTakingView : UserControl
 
     private PosAdvanceTexts Adv => PosAdvanceTexts.ForLocale(Session.Locale);
 
-    /// <summary>Команда приёма аванса; видимость — по стране точки (<c>advance.ru</c>).</summary>
+    /// <summary>Команда приёма аванса; видимость — по стране точки (<c>advance.on</c>).</summary>
     private PosCommandHandler AdvanceCommands() => new(AdvanceFacts, AdvanceLabel, AdvanceRun, null);
 
     private PosCommandContext AdvanceFacts(PosCommandContext c)
-        => c.With("advance.ru", PosAdvances.Visible(_ui.Location?.Country));
+        => c.With("advance.on", PosAdvances.Visible(_ui.Location?.Country));
 
     private string? AdvanceLabel(string id) => id == "advance" ? $"💰 {Adv.Command}" : null;
 

@@ -516,7 +516,7 @@ public sealed partial class OrderTakingView : UserControl
     }
 
     private PosCommandHandler LayawayCommands() =>
-        new(c => c,
+        new(c => c.With("layaway.on", true),
             id => id == "layaway"
                 ? "📦 " + PosLayawayTexts.ForLocale(Session.Locale).Command : null,
             id =>

@@ -100,7 +100,7 @@ public sealed partial class OrderTakingView : UserControl
     /// and the picker list agree.
     /// </summary>
     private PosCommandContext LifecycleFacts(PosCommandContext c) =>
-        PosLifecycleCommands.WithFacts(c.With("life.screen", true), _ui, Ctl.ReopenCandidates(ReopenCandidateLimit).Count, LifecycleManager);
+        PosLifecycleCommands.WithFacts(c.With("life.screen", true).With("cancelOrder.on", true).With("completeNoPayment.on", true).With("reopen.on", true), _ui, Ctl.ReopenCandidates(ReopenCandidateLimit).Count, LifecycleManager);
 
     /// <summary>
     /// Manager rights come from either the signed-in user or the current operator. A missing role

@@ -85,11 +85,8 @@ public sealed partial class OrderTakingView
         void RenderForm(bool forceKeys, bool sticky)
         {
             Garvora.Pos.App.Ui.Ux.TryCloseOpenFocusedPicker(host);
-            host.Content = Card(t.Title, Section(t.CardSection, new Garvora.UI.Layout.GarvoraStack
-            {
-                Gap = 8,
-                Children = { Garvora.Pos.App.Ui.Ux.Caption(Garvora.Pos.Money.GiftCardLoad.PosGiftCardLoad.ModeCaption(t, checkedCard!.Value.Mode)), number },
-            }), Section(t.CheckButton, check, Field(t.AmountLabel),
+            host.Content = Card(t.Title, Section(t.CardSection, Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 8,
+                [Garvora.Pos.App.Ui.Ux.Caption(Garvora.Pos.Money.GiftCardLoad.PosGiftCardLoad.ModeCaption(t, checkedCard!.Value.Mode)), number])), Section(t.CheckButton, check, Field(t.AmountLabel),
                 Garvora.Pos.App.Ui.Ux.Amount(Session, loc.Id, amount, ref amountText, "loadGift",
                     forceKeys: forceKeys, sticky: sticky, frames: heldFrames),
                 Field(t.Method), methodPicker));
@@ -117,16 +114,9 @@ public sealed partial class OrderTakingView
                     return;
                 default:
                     dialog.PrimaryText = t.Check;
-                    host.Content = Section(t.CardSection, new Garvora.UI.Layout.GarvoraStack
-                    {
-                        Gap = 8,
-                        Children =
-                        {
-                            number,
-                            Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, 8, [check, remoteScanButton!]),
-                            UiError(checkError),
-                        },
-                    });
+                    // The number field moves from the last form into this one; no error or no phone scanner is left out.
+                    host.Content = Section(t.CardSection, Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 8,
+                        [number, Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, 8, [check, remoteScanButton]), UiError(checkError)]));
                     return;
             }
         }
@@ -138,10 +128,18 @@ public sealed partial class OrderTakingView
         };
         // Any edit to the number discards the checked card and its error, so a credit never
         // targets a number other than the one that was checked.
-        number.TextChanged += (_, __) => { checkedCard = null; checkError = null; Rebuild(); };
+        number.TextChanged += (_, __) =>
+        {
+            // Nothing to discard: the form stays, and the field keeps the keyboard.
+            if (checkedCard is null && checkError is null) return;
+            checkedCard = null; checkError = null; Rebuild();
+        };
         // Сумма и способ — форс-клавиатурой/стройстводом всегда, как и вложение.
+        // The form shows only for a checked card.
         amount.TextChanged += (_, __) =>
-            RenderForm(forceKeys: true, sticky: !Av(() => Session.Device.Peripherals.Value.HasScanner));
+        {
+            if (checkedCard is not null) RenderForm(forceKeys: true, sticky: !Av(() => Session.Device.Peripherals.Value.HasScanner));
+        };
 
         dialog.BeforePrimary = () =>
         {
@@ -371,11 +369,9 @@ public sealed partial class OrderTakingView
                     return System.Threading.Tasks.Task.CompletedTask;
                 });
             }
-            host.Content = new Garvora.UI.Layout.GarvoraStack
-            {
-                Gap = 10,
-                Children =
-                {
+            // No error or no phone scanner is simply left out (Row skips null).
+            host.Content = Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 10,
+                [
                     Text($"{receipt.Number} · {receipt.LocationName}"),
                     Text(string.Join(Ux.LineSep, rows.Select(r => Ux.Label(r.Source.Name, Ux.Count(r.Count, false))))),
                     Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 6,
@@ -387,8 +383,7 @@ public sealed partial class OrderTakingView
                     Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, spacing: 8, [Field(t.PickOther), pick, remoteScanButton!]),
                     UiError(Maybe(pickError, t.LookupFailed)),
                     Ux.Status(t.Loading, busy),
-                },
-            };
+                ]);
             dialog.PrimaryText = busy ? t.Loading : t.Print;
         }
 

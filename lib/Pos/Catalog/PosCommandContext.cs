@@ -41,6 +41,10 @@ public sealed partial record PosCommandContext
 
     /// <summary>Факт-признак: true, только если задан и равен true.</summary>
     public bool Is(string key) => _facts.GetValueOrDefault(key) is true;
+
+    /// <summary>Признаки "&lt;id&gt;.on", что задали обработчики: команда включена или выключена.</summary>
+    public IEnumerable<(string Id, bool On)> OnFlags() =>
+        _facts.Where(f => f.Key.EndsWith(".on", StringComparison.Ordinal) && f.Value is bool).Select(f => (f.Key[..^3], (bool)f.Value!));
 }
 
 /// <summary>Команда, как её показывает экран: доступна ли и число на значке (0 — без значка).</summary>

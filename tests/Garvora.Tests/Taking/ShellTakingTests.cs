@@ -57,6 +57,20 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task GiftReceiptAndGiftCardLoadOpenFromTheTicketMenu()
+    {
+        await using var till = await SignedIn.StartAsync("shell-gift-menu");
+        var shell = await ShellAsync(till);
+
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-gift-receipt");
+        await TapAsync(shell, "pos-gift-receipt-close");
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-gift-card-load");
+        await UntilAsync(() => Find(shell, "pos-giftcard-load-check") is not null);
+    }
+
+    [AvaloniaFact]
     public async Task PrecheckOfANewLineSavesTheBillToTheKitchenAndQueuesThePaperWithoutABridge()
     {
         await using var till = await SignedIn.StartAsync("shell-precheck");
