@@ -442,6 +442,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                 paid.OrderNumber, ui.ResultCurrency, _shiftId, done.Total - done.Tip,
                 Garvora.Pos.Taking.PosTicketBlocks.TipPresets(PosGuestPaper.TipPresets(_shell.Session, paid.LocationId)), ["cash", "card"], done.Tip));
             _paidOrder = paidOrder;
+            // The ticket still showing the paid order (opened from open bills) starts over: new lines never go to it.
+            if (Session.Controller.Taking.Value.TargetOrder?.OrderId == paidOrder) Session.Controller.StartNewOrder(location: _orderLocationId);
             // _deliveryFor limits delivery to once per order. A Done without fiscal text waits for
             // the sheet to close.
             if (done.FiscalText != null && _deliveryFor != paidOrder)

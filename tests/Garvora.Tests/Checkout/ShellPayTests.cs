@@ -72,6 +72,27 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task PayingABillOpenedFromOpenBillsStartsANewTicket()
+    {
+        var t = await EspressoAsync("pay-bill");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (ctl, checkout) = (t.Shell.Session.Controller, (PosCheckout)t.Shell.Checkout!);
+        // Parked, then opened again as Open bills opens it.
+        ctl.StartAddItems((await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!);
+
+        checkout.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => checkout.Host.State.Value.Progress is PaymentProgress.Done, "оплата не прошла");
+        Tap(sheet, "payment-to-tables");
+
+        await UntilAsync(() => ctl.Taking.Value.TargetOrder is null, "чек остался на оплаченном заказе");
+    }
+
+    [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
         var t = await EspressoAsync("pay-card");
