@@ -151,12 +151,9 @@ public sealed partial class OrderTakingView : UserControl
             if (pay.State.Value is { Last: true }) continue; // the quote turned out to be the last
             // Every confirmation other than the card button counts as cash.
             var attemptedAction = action == "card" ? "card" : "cash";
+            // The split shows again: the next share after a paid one (up to the last, paid on the pay
+            // sheet), the same share with the error after a failed one.
             await pay.ConfirmAsync(attemptedAction, t);
-            // A card attempt ends the loop; a rejected cash attempt shows the split again.
-            if (attemptedAction == "card") break;
-            // The split is shown again only when the confirmation left an error. Success ends the
-            // loop.
-            if (pay.State.Value is not { Error: not null }) break;
         }
     }
 

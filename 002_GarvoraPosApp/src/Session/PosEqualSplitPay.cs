@@ -10,14 +10,15 @@ using Garvora.UI.Controls;
 namespace Garvora.Pos.App.Session;
 
 /// <summary>
-/// Оплата счёта поровну: доля за долей, каждая записывается на заказ в облаке (наличными или картой через терминал);
-/// последняя доля — весь остаток, её платят обычным листом оплаты. Облако закрывает заказ, когда доли покрыли счёт.
+/// Оплата счёта поровну: доля за долей, каждая пробивается чеком ККТ и записывается на заказ в облаке на открытую смену
+/// (наличными или картой через терминал); последняя доля — весь остаток, её платят обычным листом оплаты. Облако закрывает заказ, когда доли покрыли счёт.
 /// </summary>
 public sealed class PosEqualSplitPay
 {
     private readonly PosSession _session;
     private readonly PosCardModel _card;
     private readonly OrderPaymentsApi _payments;
+    private readonly PosFiscalChannel _fiscal;
     private OrderSummary? _order;
     private long _paidMinor;
 
@@ -26,6 +27,7 @@ public sealed class PosEqualSplitPay
         _session = session;
         _card = card;
         _payments = new OrderPaymentsApi(session.Auth.Sessions, session.Auth.Http);
+        _fiscal = new PosFiscalChannel(session.Bridge.FiscalSaleAsync, session.Bridge.FiscalStatusAsync);
     }
 
     /// <summary>Лист деления; null — деления нет.</summary>
@@ -102,9 +104,13 @@ public sealed class PosEqualSplitPay
     {
         if (State.Value is not { Busy: false, Fixed: { } minor } ui || _order is not { } order) return;
         State.Value = ui with { Busy = true, Error = null };
-        var paid = new JsonObject { ["method"] = action, ["amount"] = minor / 100d, ["tip"] = 0, ["split"] = ui.IndexLine(t) };
+        var paid = new JsonObject
+        {
+            ["method"] = action, ["amount"] = minor / 100d, ["tip"] = 0, ["split"] = ui.IndexLine(t),
+        };
         try
         {
+            paid["shiftId"] = (await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life))?.Id;
             if (action == "card")
             {
                 if (await _card.ChargeOrderAsync(order, minor, ui.Currency, _session.Life) is not { } charged)
@@ -114,7 +120,14 @@ public sealed class PosEqualSplitPay
                 }
                 paid["card"] = charged;
             }
-            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
+            // Доля кончается, как оплата листом: чек ККТ на её сумму, его номер — в оплате на заказе.
+            var fiscal = await _fiscal.SaleAsync(order.LocationId, new JsonObject
+            {
+                ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = ui.Currency, ["total"] = minor / 100d,
+                ["payments"] = new JsonArray(paid.DeepClone()),
+            }, _session.Life);
+            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
+                fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null, _session.Life);
             _paidMinor += minor;
             State.Value = Quote(ui.Parts, ui.Share.Index + 1, ui with { Busy = false });
             _session.ShowFlash(t.Paid);

@@ -25,6 +25,14 @@ public sealed partial class PosOrderController
     {
         var post = _services.Post ?? throw new HttpRequestException("нет облака");
         var order = request.Order;
+        // Оплата не листом кончается, как и листом: чек ККТ на сумму счёта её способом.
+        var fiscal = _services.Fiscal is { } channel
+            ? await channel.SaleAsync(order.LocationId, new JsonObject
+            {
+                ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = QrPayCurrency(order), ["total"] = order.TotalAmount,
+                ["payments"] = new JsonArray(new JsonObject { ["method"] = request.Method, ["amount"] = order.TotalAmount }),
+            }, life)
+            : null;
         // Страница оплаты сама закрывает оплаченный счёт: второй записи не нужно.
         if (await LoadOrderForGateAsync(order.OrderId, life) is { } canon && (string?)canon["status"] is "paid" or "closed")
         {
@@ -41,7 +49,11 @@ public sealed partial class PosOrderController
         try
         {
             saved = await post.PostAsync("/orders/" + Uri.EscapeDataString(order.OrderId) + "/payments",
-                new JsonObject { ["locationId"] = order.LocationId, ["payments"] = new JsonArray(payment) }, life);
+                new JsonObject
+                {
+                    ["locationId"] = order.LocationId, ["payments"] = new JsonArray(payment),
+                    ["fiscal"] = fiscal is { Ok: true } f ? new JsonObject { ["number"] = f.Number, ["sign"] = f.Sign } : null,
+                }, life);
         }
         catch (HttpRequestException e) when (e.StatusCode is { } code && (int)code is >= 400 and < 500)
         {

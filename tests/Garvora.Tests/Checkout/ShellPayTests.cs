@@ -93,6 +93,35 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task AnEqualShareAndABillPaidByQrEndWithTheShiftAndAFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay-share");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, auth) = (t.Shell, t.Auth);
+        var ctl = shell.Session.Controller;
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+
+        var texts = EqualSplitTexts.ForLocale("ru");
+        var split = new PosEqualSplitPay(shell.Session, shell.Models.Card, shell.Models.Operator);
+        Assert.True(await split.OpenAsync(order, 2, texts));
+        await split.ConfirmAsync("cash", texts);
+        Assert.True(split.State.Value!.Last);
+        var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
+        var share = Assert.Single(canon["payments"]!.AsArray())!;
+        Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)share["shiftId"]);
+        Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
+
+        // The rest is paid online by the bill's QR; the till closes the bill.
+        await new OrderPaymentsApi(auth.Sessions, auth.Http).PayAsync("loc-1", order.OrderId,
+            new JsonArray(new JsonObject { ["method"] = "online", ["amount"] = 75 }), null, default);
+        var closed = false;
+        await ctl.PayOrderAsync(new Garvora.Pos.Controller.PosPayRequest(order, 0, "online", null, null, null), () => closed = true, _ => { }, default);
+        Assert.True(closed);
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Length);
+    }
+
+    [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
         var t = await EspressoAsync("pay-card");
