@@ -128,15 +128,19 @@ public sealed class PosCheckout : IPosCheckout
                     : null);
             if (order is null) return;
         }
-        Open(order, method);
+        // Часть счёта уже оплачена (доли поровну, гости): лист берёт к оплате остаток.
+        double paid;
+        try { paid = order.Status == "training" ? 0 : (double?)(await ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
+        catch (System.Net.Http.HttpRequestException) { paid = 0; }
+        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null);
     }
 
-    void Open(OrderSummary order, string? method)
+    void Open(OrderSummary order, string? method, PayQuote? quote = null)
     {
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
         _ = Models.Card.RefreshTerminalAsync();
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
-            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()), rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
+            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()), quote, rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
     }
 }

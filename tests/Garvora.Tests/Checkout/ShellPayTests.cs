@@ -111,6 +111,13 @@ public sealed class ShellPayTests
         var share = Assert.Single(canon["payments"]!.AsArray())!;
         Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)share["shiftId"]);
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
+        // The last share, the rest, goes to the pay sheet.
+        ctl.StartAddItems(order);
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "лист оплаты не открылся");
+        Assert.Equal(75, host.Quote("card")!.Paid);
+        host.Dismiss();
 
         // The rest is paid online by the bill's QR; the till closes the bill.
         await new OrderPaymentsApi(auth.Sessions, auth.Http).PayAsync("loc-1", order.OrderId,
