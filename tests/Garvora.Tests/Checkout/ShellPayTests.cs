@@ -127,6 +127,63 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task PayingABillOpenedFromOpenBillsStartsANewTicket()
+    {
+        var t = await EspressoAsync("pay-bill");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (ctl, checkout) = (t.Shell.Session.Controller, (PosCheckout)t.Shell.Checkout!);
+        // Parked, then opened again as Open bills opens it.
+        ctl.StartAddItems((await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!);
+
+        checkout.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => checkout.Host.State.Value.Progress is PaymentProgress.Done, "оплата не прошла");
+        Tap(sheet, "payment-to-tables");
+
+        await UntilAsync(() => ctl.Taking.Value.TargetOrder is null, "чек остался на оплаченном заказе");
+    }
+
+    [AvaloniaFact]
+    public async Task AnEqualShareAndABillPaidByQrEndWithTheShiftAndAFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay-share");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, auth) = (t.Shell, t.Auth);
+        var ctl = shell.Session.Controller;
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+
+        var texts = EqualSplitTexts.ForLocale("ru");
+        var split = new PosEqualSplitPay(shell.Session, shell.Models.Card, shell.Models.Operator);
+        Assert.True(await split.OpenAsync(order, 2, texts));
+        await split.ConfirmAsync("cash", texts);
+        Assert.True(split.State.Value!.Last);
+        var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
+        var share = Assert.Single(canon["payments"]!.AsArray())!;
+        Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)share["shiftId"]);
+        Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
+        // The last share, the rest, goes to the pay sheet.
+        ctl.StartAddItems(order);
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "лист оплаты не открылся");
+        Assert.Equal(75, host.Quote("card")!.Paid);
+        host.Dismiss();
+
+        // The rest is paid online by the bill's QR; the till closes the bill.
+        await new OrderPaymentsApi(auth.Sessions, auth.Http).PayAsync("loc-1", order.OrderId,
+            new JsonArray(new JsonObject { ["method"] = "online", ["amount"] = 75 }), null, default);
+        var closed = false;
+        await ctl.PayOrderAsync(new Garvora.Pos.Controller.PosPayRequest(order, 0, "online", null, null, null), () => closed = true, _ => { }, default);
+        Assert.True(closed);
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Length);
+    }
+
+    [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
         var t = await EspressoAsync("pay-card");
