@@ -181,6 +181,13 @@ public sealed partial class OrderTakingView : UserControl
         if (_shell!.HasSheets) return;
         // _keyTaken becomes true only when the keypad or a hotkey consumes the key.
         _keyTaken = false;
+        // A reader's Enter ends its scan and nothing else. This handler was added to the shell after the
+        // reader's, and a tunnelling key reaches the later handler first.
+        if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None && _shell.Hid.CompleteOnEnter(null))
+        {
+            e.Handled = true;
+            return;
+        }
         var focus = TopLevel.GetTopLevel(_shell)?.FocusManager?.GetFocusedElement();
         var keys = e.KeyModifiers;
         // Each Escape press undoes one layer, in this order: category pick, arrange mode, armed

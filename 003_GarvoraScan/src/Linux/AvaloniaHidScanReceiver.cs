@@ -205,11 +205,14 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
 
     /// <summary>
     /// Ends the pending keys with an Enter that reached the window before this receiver and hands
-    /// the scan to <paramref name="input"/> first (with none, to the sink); false when the keys made no scan.
+    /// the scan to <paramref name="input"/> first (with none, to the sink); false when the Enter ends no scan.
+    /// The terminator of a scan the pause already ended goes on to <paramref name="input"/>, which has the
+    /// scan's text but not the scan.
     /// </summary>
     public bool CompleteOnEnter(IHidDirectInput? input)
     {
-        if (Session.OnKey(new HidKey("Enter", null, false, false, false), _mono()).Scan is not { } scan) return false;
+        var step = Session.OnKey(new HidKey("Enter", null, false, false, false), _mono());
+        if (step.Scan is not { } scan) return input is null && step.Handled;
         _idle.Stop();
         Emit(scan, input);
         return true;

@@ -124,6 +124,10 @@ public sealed class ShellTakingTests
     {
         await using var till = await SignedIn.StartAsync("shell-pin-return");
         var shell = await ShellAsync(till);
+        // The bridge offer, 4 s after sign-in, would come up over the pad.
+        for (var i = 0; i < 500 && Find(shell, "pos-bridge-install-later") is null; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        if (Find(shell, "pos-bridge-install-later") is not null) await TapAsync(shell, "pos-bridge-install-later");
+        await UntilAsync(() => !shell.HasSheets);
 
         var approval = shell.Models.Operator.RequestApprovalAsync(ApprovalKind.VoidLine);
         await UntilAsync(() => shell.Window.FocusManager?.GetFocusedElement() is Button b && b.FindAncestorOfType<PinPadView>() is not null);
