@@ -8,7 +8,6 @@ using Avalonia.VisualTree;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.Catalog;
 using Garvora.Pos.Money;
-using Garvora.Pos.Money.Comp;
 using Xunit;
 using static Garvora.Tests.Taking.ShellTakingTests;
 
@@ -50,21 +49,6 @@ public sealed class ShellOrderTakingTests
         await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order));
         ctl.StartAddItems(ctl.OpenBills("loc-1").Single(o => o.OrderId == order));
         Assert.Equal("без лука", ctl.Taking.Value.OrderNotes);
-    }
-
-    [AvaloniaFact]
-    public async Task ManagersStaffMealOverTheNormClosesTheOrderWithoutAPin()
-    {
-        await using var till = await SignedIn.StartAsync("shell-staff-meal");
-        var shell = await ShellAsync(till, "manager@example.test");
-        var ctl = shell.Session.Controller;
-        await TapAsync(shell, "pos-tile-it-croissant");
-        // As the meal sheet asks: a manager needs no approval (PosStaffMeal.NeedsApproval), so none goes along.
-        var draft = new StaffMealDraft("staff", "st-2", "Борис Котов", "сверх нормы", OverLimit: true);
-        Assert.False(PosStaffMeal.NeedsApproval(draft, manager: true, null));
-        Assert.True((await ctl.CloseAsStaffMealAsync(draft, "Питание персонала", null)).Ok);
-        var orders = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1");
-        Assert.Equal("completed", (string?)JsonNode.Parse(File.ReadAllText(Directory.GetFiles(orders).Single()))!["status"]);
     }
 
     [AvaloniaFact]

@@ -182,15 +182,13 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StaffMealOverTheAllowanceNeedsApprovalThenClosesTheOrderWithoutPayment()
+    public async Task StaffMealOverTheAllowanceByAManagerClosesTheOrderWithoutPaymentOrPin()
     {
         var (ctl, orders) = await TillAsync("till-1");
         var over = new StaffMealDraft("staff", "st-1", "Анна", "двойная смена", true);
-        Assert.Equal(CompOutcome.Blocked, (await ctl.CloseAsStaffMealAsync(over, "Питание персонала", null)).Outcome);
-        Assert.Null(ctl.Taking.Value.TargetOrder);
-
-        var manager = new Garvora.Orders.Taking.ReceiptApproval { BySub = "st-2", ByName = "Менеджер" };
-        Assert.True((await ctl.CloseAsStaffMealAsync(over, "Питание персонала", manager)).Ok);
+        // The meal sheet asks no approval of a manager (PosStaffMeal.NeedsApproval), so none goes along.
+        Assert.False(PosStaffMeal.NeedsApproval(over, manager: true, null));
+        Assert.True((await ctl.CloseAsStaffMealAsync(over, "Питание персонала", null)).Ok);
         var meal = Assert.Single(ctl.StaffMealsToday());
         Assert.Equal("st-1", meal.StaffSub);
         Assert.True(meal.Amount > 0);
