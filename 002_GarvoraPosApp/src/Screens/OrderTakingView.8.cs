@@ -509,7 +509,9 @@ public sealed partial class OrderTakingView :
                 && PosMembershipSale.GuestOk(
                     nameTrimmed,
                     phoneTrimmed);
-            PosMembershipSale.Split(
+            // The layout of the price over cash and card: cash and card take it whole, a split
+            // needs its cash part.
+            var laid = PosMembershipSale.Split(
                 tender,
                 major ?? 0,
                 split,
@@ -526,7 +528,7 @@ public sealed partial class OrderTakingView :
                 dlg!.PrimaryEnabled = false;
             else
                 dlg!.PrimaryEnabled = ready
-                    && !(major > 0 && split ==
+                    && !(major > 0 && laid ==
                         null);
             guestError.IsVisible = check && (
                 !string.IsNullOrWhiteSpace(

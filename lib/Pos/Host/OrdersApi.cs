@@ -173,7 +173,9 @@ public partial class OrdersApi : IOrdersPosHost
         TotalAmount = (double?)o["totalAmount"] ?? 0,
         HandedOver = (bool?)o["handedOver"] ?? false,
         ItemIds = (o["itemIds"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(),
-        Quantities = ((o["lines"] ?? o["items"])?.AsArray() ?? []).OfType<JsonObject>().Select(l => (double?)l["quantity"] ?? 1).ToList(),
+        // Строки кассы — lines, онлайн-заказа — items.
+        Quantities = ((o["lines"] is JsonArray { Count: > 0 } lines ? lines : o["items"] as JsonArray) ?? []).OfType<JsonObject>()
+            .Select(l => (double?)l["quantity"] ?? 1).ToList(),
         Guests = (int?)o["guests"],
         WaiterName = (string?)o["waiterName"],
         WaiterSub = (string?)o["waiterSub"],

@@ -6,6 +6,7 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.Data;
 using Garvora.Pos.Hall.Timeline;
 using Garvora.Pos.Hall.Waitlist;
+using Garvora.Pos.Taking;
 using Xunit;
 
 namespace Garvora.Tests.Hall;
@@ -84,6 +85,28 @@ public sealed class HallJobsTests
         Assert.Equal("t-3", (string?)Stored(open)["tableCode"]);
         var refused = await session.Monitor.TransferOrderToTableAsync(Order("o-2"), "t-4", "Стол 4", "?", "ok");
         Assert.Equal((false, "заказ уже изменён"), (refused.Success, refused.Error));
+    }
+
+    [Fact]
+    public async Task PartOfALineMovesToAFreeTableAsANewBillWithTheTablesNameAndTheMoveIsToldInWords()
+    {
+        await using var s = await SignedIn.StartAsync("move-lines-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        var path = PutOrder(s, "o-1", "open", table: "t-1");
+        var stored = Stored(path).AsObject();
+        stored["totalAmount"] = 300;
+        stored["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["quantity"] = 2, ["lineTotal"] = 300 });
+        File.WriteAllText(path, stored.ToJsonString());
+        await session.Monitor.RefreshAsync();
+
+        var outcome = await session.Controller.MoveLinesAsync(session.Monitor.Orders.Orders.Single(o => o.OrderId == "o-1"),
+            [new MoveRef("l-1", 1)], new MoveToTable("t-3", "Стол 3"), false, default);
+        var done = Assert.IsType<MoveLinesOutcome.Done>(outcome);
+        Assert.Equal((150.0, "t-3", "Стол 3"), (done.To.TotalAmount, done.To.QrCode, done.To.QrCodeName));
+        Assert.Equal(150, (double?)Stored(path)["totalAmount"]);
+        var texts = MoveLinesTexts.From(session.Text);
+        Assert.All(new[] { texts.Done, texts.Failed, texts.NetworkError, texts.Rejected }, t => Assert.DoesNotContain("MoveLines", t));
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using Garvora.BridgeStandIn;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Money;
+using Garvora.Pos.Host;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
 
@@ -66,6 +67,28 @@ public sealed class HallPaperShellTests
     }
 
     [AvaloniaFact]
+    public async Task UnpaidPickupHandedOverIsPaidAndMarkedHandedOverAtTheStandIn()
+    {
+        var t = await OpenAsync("online-handover", new JsonObject
+        {
+            ["orderId"] = "web-8", ["status"] = "accepted", ["orderNumber"] = 78, ["orderType"] = "pickup", ["totalAmount"] = 150,
+            ["itemIds"] = new JsonArray("it-espresso"),
+            ["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 }),
+        });
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        t.Shell.OpenOnlineOrders(false);
+        var sheet = await UntilAsync(() => Sheet<OnlineOrdersView>(till.Window!), "лист онлайн-заказов не открылся");
+        await UntilAsync(() => Shows(sheet, "online-handover-web-8"), "нет выдачи");
+        Tap(sheet, "online-handover-web-8");
+        var host = ((PosCheckout)t.Shell.Checkout!).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 150));
+        var stored = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", "web-8.json");
+        await UntilAsync(() => File.ReadAllText(stored).Contains("\"handedOver\":true"), "заказ не отмечен выданным");
+    }
+
+    [AvaloniaFact]
     public async Task OnlineOrderPrintsItsOrderAndDeliverySlipAndItsRefundIsRecordedAtTheStandIn()
     {
         var t = await OpenAsync("online-paper", new JsonObject
@@ -74,6 +97,11 @@ public sealed class HallPaperShellTests
             ["totalAmount"] = 150, ["itemIds"] = new JsonArray("it-espresso"),
             ["items"] = new JsonArray(new JsonObject { ["itemId"] = "it-espresso", ["itemName"] = "Эспрессо", ["quantity"] = 1, ["totalPrice"] = 150 }),
             ["customerName"] = "Ирина",
+        }, new JsonObject
+        {
+            ["orderId"] = "web-9", ["status"] = "paid", ["orderNumber"] = 79, ["orderType"] = "delivery", ["totalAmount"] = 300,
+            ["itemIds"] = new JsonArray("it-espresso"), ["items"] = new JsonArray(new JsonObject { ["itemId"] = "it-espresso", ["quantity"] = 2 }),
+            ["customer"] = new JsonObject { ["phone"] = "+79001112233" }, ["delivery"] = new JsonObject { ["address"] = "Садовая ул., 5" },
         });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
@@ -88,6 +116,10 @@ public sealed class HallPaperShellTests
         await UntilAsync(() => Prints(bridge).Length == 2, "лист доставки не напечатан");
         Assert.All(Prints(bridge), p => Assert.Contains("#77", File.ReadAllText(p)));
         Assert.Contains("Ирина", File.ReadAllText(Prints(bridge)[1]));
+        // The slip tells the courier where and whom to call, and how many of each item.
+        Tap(sheet, "online-print-slip-web-9");
+        var slip = File.ReadAllText(await UntilAsync(() => Prints(bridge).Length == 3 ? Prints(bridge)[2] : null, "второй лист доставки не напечатан"));
+        Assert.All(new[] { "2 x", "+79001112233", "Садовая ул., 5" }, s => Assert.Contains(s, slip));
 
         await shell.Models.Shift.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(5));
         await shell.Models.Shift.OpenAsync(1000, null, null).WaitAsync(TimeSpan.FromSeconds(5));

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -6,9 +8,11 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Xunit;
+using static Garvora.Tests.Checkout.SheetUi;
 
 namespace Garvora.Tests.Hall;
 
@@ -20,7 +24,10 @@ public sealed class HallShellTests
     {
         await using var till = await SignedIn.StartAsync("hall-shell");
         await till.SignInAsync();
-        var call = HallJobsTests.PutOrder(till, "o-call", "open", call: true, table: "t-2");
+        var call = HallJobsTests.PutOrder(till, "o-call", "open", table: "t-2");
+        // The guest calls the waiter through the stand-in's route, as the guest's page does.
+        using (var http = new HttpClient())
+            (await http.PostAsync(till.Url + "/api/orders/o-call/call", new StringContent("{\"locationId\":\"loc-1\"}"))).EnsureSuccessStatusCode();
         var shell = await till.ShellAsync();
         async Task<Control> Part(Func<Control, bool> match, string what)
         {
@@ -52,5 +59,33 @@ public sealed class HallShellTests
         await Tap(c => c is Button && AutomationProperties.GetName(c) == "1", "table 1");
         Assert.Equal("t-1", ((PosTaking)shell.Taking!).Controller.Taking.Value.Table?.Id);
         Assert.Empty(till.Window!.GetLogicalDescendants().OfType<HallPanelView>());
+    }
+
+    [AvaloniaFact]
+    public async Task BillsMergedIntoTheOneOnScreenShowItsNewTotal()
+    {
+        await using var till = await SignedIn.StartAsync("merge-shell");
+        await till.SignInAsync();
+        foreach (var (id, table) in new[] { ("o-a", "t-1"), ("o-b", "t-2") })
+        {
+            var path = HallJobsTests.PutOrder(till, id, "open", table: table);
+            var o = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+            o["totalAmount"] = 150;
+            o["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-" + id, ["itemId"] = "it-espresso", ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 });
+            File.WriteAllText(path, o.ToJsonString());
+        }
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.Taking.Value.Location is not null && shell.Session.Monitor.Orders.Orders.Count == 2, "нет счетов");
+        ((PosTaking)shell.Taking!).OpenOrder(shell.Session.Monitor.Orders.Orders.Single(o => o.OrderId == "o-a"));
+        await UntilAsync(() => ctl.Taking.Value is { TargetOrder.OrderId: "o-a", Loading: false }, "счёт не открылся");
+
+        // The order screen's "merge" command, as its button runs it: the other bill's lines are pulled into this one.
+        typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, ["merge"]);
+        var sheet = await UntilAsync(() => Sheet<BillMergePickView>(till.Window!), "лист объединения не открылся");
+        Tap(sheet, "pos-merge-pull-o-b");
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-merge-confirm" && b.IsEnabled), "нет подтверждения");
+        Tap(sheet, "pos-merge-confirm");
+        await UntilAsync(() => ctl.Taking.Value.TargetOrder is { OrderId: "o-a", TotalAmount: 300 } && ctl.Taking.Value.SentLines.Count == 2, "чек показывает старый итог");
     }
 }

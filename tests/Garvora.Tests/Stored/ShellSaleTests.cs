@@ -142,6 +142,44 @@ public sealed class ShellSaleTests
     }
 
     [AvaloniaFact]
+    public async Task MembershipSaleConfirmedOnItsDialogWithAnotherPlanSellsAtThatPlansPrice()
+    {
+        await using var till = await SignedIn.StartAsync("mbs-dialog");
+        var auth = await till.SignInAsync();
+        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        foreach (var (id, price) in new[] { ("pl-1", 300_000), ("pl-2", 120_000) })
+            await till.Staff().PostAsync("/rpc/membership-plans", new JsonObject
+            {
+                ["locationId"] = "loc-1", ["id"] = id, ["name"] = id, ["priceMinor"] = price, ["validityMonths"] = 1, ["unlimited"] = true,
+            }, default);
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+
+        // The order screen's "membershipSale" command, as its button runs it.
+        typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(shell.TakingView, ["membershipSale"]);
+        var dialog = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Control>()
+            .FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == "membership-sale-plan-1"), "планы не показаны");
+        ((RadioButton)dialog).IsChecked = true;
+        Part<TextBox>(till.Window!, "pos-membership-sale-name").Text = "Анна";
+        Part<TextBox>(till.Window!, "pos-membership-sale-phone").Text = "+79001234567";
+        await UntilAsync(() => Part<Button>(till.Window!, "pos-membership-sale-confirm").IsEnabled, "продать нельзя");
+        Tap(till.Window!, "pos-membership-sale-confirm");
+        var journal = Path.Combine(till.Dir, "cloud", "rpc", "memberships.jsonl");
+        var sold = JsonNode.Parse(await UntilAsync(() => File.Exists(journal) ? File.ReadLines(journal).SingleOrDefault() : null, "абонемент не продан"))!["body"]!;
+        Assert.Equal(("pl-2", 120_000L), ((string?)sold["planId"], (long?)sold["cashMinor"]));
+    }
+
+    [Fact]
+    public void TaxFreeCountriesAreNamedInTheTillsLanguage()
+    {
+        var ru = TaxFreeView.Countries("ru-RU").ToDictionary(c => c.Code, c => c.Name);
+        Assert.Equal(("Бельгия", "Ангола"), (ru["BE"], ru["AO"]));
+        Assert.Equal("Belgium", TaxFreeView.Countries("en").Single(c => c.Code == "BE").Name);
+    }
+
+    [AvaloniaFact]
     public async Task TaxFreeIssuedOnTheLastSaleKeepsOnlyThePassportsLastDigitsPrintsTheDocumentAndIsVoided()
     {
         await using var till = await SignedIn.StartAsync("tax-free");

@@ -29,4 +29,20 @@ public sealed partial class TakingCloudTests
         var folio = (await new HotelClient(staff.PostAsync).FoliosAsync("loc-1", default)).Single(f => f.Id == "f-open");
         Assert.Equal((total, done.OrderId), (folio.Charges.Single().Amount, folio.Charges.Single().OrderId));
     }
+
+    [Fact]
+    public async Task RoomChargeWithAMealPackagePostsOnlyWhatThePackageLeaves()
+    {
+        StaffApi staff = null!;
+        var (ctl, _) = await TillAsync("till-meal", a => staff = a);
+        await staff.PostAsync("/rpc/hotel-folios", new JsonObject { ["locationId"] = "loc-1", ["id"] = "f-meal", ["label"] = "Сидоров", ["currency"] = "RUB", ["roomId"] = "103" }, default);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var croissant = ctl.Taking.Value.Lines.Single(l => l.ItemId == "it-croissant");
+        var total = ctl.Taking.Value.Total;
+
+        var done = await ctl.ChargeToFolioAsync("f-meal", "Сидоров", new MealChoice("breakfast", 1, "2026-12-15", [croissant.LineId]), "Завтрак", default);
+        Assert.True(done.Ok);
+        var folio = (await new HotelClient(staff.PostAsync).FoliosAsync("loc-1", default)).Single(f => f.Id == "f-meal");
+        Assert.Equal(total - croissant.LineTotal, folio.Charges.Single().Amount);
+    }
 }
