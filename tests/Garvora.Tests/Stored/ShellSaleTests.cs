@@ -51,7 +51,9 @@ public sealed class ShellSaleTests
         await using var till = await SignedIn.StartAsync("gc-sale-typing");
         await till.SignInAsync();
         var shell = await till.ShellAsync();
-        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+        // The bridge offer the till shows 4 s after sign-in is closed first, so it takes no keys midway.
+        await Taking.ShellTakingTests.TapAsync(shell, "pos-bridge-install-close");
+        await UntilAsync(() => !shell.HasSheets, "предложение моста не закрылось");
         await shell.Models.Standalone.OpenGiftCardSaleAsync();
         var sheet = await UntilAsync(() => Sheet<GiftCardSaleView>(till.Window!), "лист сертификата не открылся");
         var email = Part<TextBox>(sheet, "pos-gc-sale-email");
