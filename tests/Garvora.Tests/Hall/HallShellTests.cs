@@ -55,6 +55,13 @@ public sealed class HallShellTests
         await Tap(c => Id(c, "pos-hall-call-ack-o-call"), "call");
         await Part(_ => File.ReadAllText(call).Contains("\"waiterCallActive\":false"), "call answered at the stand-in");
 
+        // A booking shows on the list at the venue's clock (Moscow), not the computer's.
+        var start = DateTimeOffset.UtcNow.Date.AddDays(1).AddHours(16).AddMinutes(30);
+        var booking = await shell.Session.Hall.CreateReservationAsync(new Garvora.Orders.Hall.NewReservationInput(
+            start.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"), 90, 2, "Анна", null, null, null, null), default);
+        await Tap(c => Id(c, "pos-hall-tab-reservations"), "bookings tab");
+        Assert.Contains("19:30", AutomationProperties.GetName(await Part(c => Id(c, "pos-hall-rsv-" + booking!.Id), "booking")));
+
         await Tap(c => Id(c, "pos-hall-tab-scheme"), "plan tab");
         await Tap(c => c is Button && AutomationProperties.GetName(c) == "1", "table 1");
         Assert.Equal("t-1", ((PosTaking)shell.Taking!).Controller.Taking.Value.Table?.Id);

@@ -51,5 +51,10 @@ public sealed class TimelineShellTests
         pick.SelectedItem = pick.Items.OfType<ComboBoxItem>().Single(i => (i.Tag as TableCode)?.Id == "t-3");
         await UntilAsync(() => shell.Session.Hall.State.Value.Reservations.Single().CodeId == "t-3", "бронь не пересажена");
         Assert.Equal(("t-3", "Анна"), (await stored.FetchReservationsAsync("loc-1", default)).Select(r => (r.CodeId, r.Name)).Single());
+
+        // A guest who did not come: the card says so in words.
+        Assert.True(await shell.Session.Hall.NoShowReservationAsync(shell.Session.Hall.State.Value.Reservations.Single(), default));
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<TextBlock>().Any(t => AutomationProperties.GetAutomationId(t) == "pos-timeline-card-status-" + booking.Id
+            && t.Text == Garvora.Pos.App.Strings.PosAppStrings.PosHallRsvStatusNoShow), "статус брони не словами");
     }
 }
