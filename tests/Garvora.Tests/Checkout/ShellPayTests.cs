@@ -107,9 +107,11 @@ public sealed class ShellPayTests
 
         shell.Checkout!.CheckoutWith("debt");
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
-        Part<TextBox>(sheet, "payment-debt-new-phone").Text = "79001234567";
+        Part<TextBox>(sheet, "payment-debt-new-phone").Text = "+79001234567";
         Tap(sheet, "payment-debt-create");
         await UntilAsync(() => Part<Button>(sheet, "payment-debt-confirm").IsEnabled, "долг не готов");
+        // The guest's phone is kept as digits: one plus before it on the sheet.
+        Assert.Contains(sheet.GetVisualDescendants().OfType<TextBlock>(), b => b.Text == "+79001234567");
         Assert.Contains(sheet.GetVisualDescendants(), c => AutomationProperties.GetAutomationId(c) == "payment-debt-limit");
         Tap(sheet, "payment-debt-confirm");
         await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-debt-override"), "не спросили");

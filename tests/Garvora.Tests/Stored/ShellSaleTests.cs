@@ -171,6 +171,50 @@ public sealed class ShellSaleTests
         Assert.Equal(("pl-2", 120_000L), ((string?)sold["planId"], (long?)sold["cashMinor"]));
     }
 
+    [AvaloniaFact]
+    public async Task RoomChargedByTheRoomsNameClosesItsSheetAndTheStaysSettleInCashGoesToTheShiftWithAFiscalReceipt()
+    {
+        await using var till = await SignedIn.StartAsync("room-settle");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync("manager@example.test");
+        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        await till.Staff().PostAsync("/rpc/hotel-rooms", new JsonObject { ["locationId"] = "loc-1", ["id"] = "r-101", ["name"] = "Номер 101" }, default);
+        await till.Staff().PostAsync("/rpc/hotel-folios", new JsonObject
+            { ["locationId"] = "loc-1", ["id"] = "f-1", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "r-101" }, default);
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+
+        // The order screen's "roomCharge" command, as its button runs it.
+        var command = typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        command.Invoke(shell.TakingView, ["roomCharge"]);
+        var sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-room-charge-f-1"
+            && (AutomationProperties.GetName(b) ?? "").StartsWith("Номер 101")), "номер не назван");
+        Tap(sheet, "pos-room-charge-f-1");
+        await UntilAsync(() => Part<Button>(sheet, "pos-room-charge-confirm").IsEnabled, "начислить нельзя");
+        Tap(sheet, "pos-room-charge-confirm");
+        await UntilAsync(() => Sheet<RoomChargeView>(till.Window!) is null, "лист начисления остался");
+
+        // The guest leaves: the stay is closed with cash at the till.
+        command.Invoke(shell.TakingView, ["roomCharge"]);
+        sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-folio-close-f-1"), "закрыть счёт нельзя");
+        Tap(sheet, "pos-folio-close-f-1");
+        var settle = await UntilAsync(() => Sheet<FolioSettleView>(till.Window!), "лист расчёта не открылся");
+        Tap(settle, "pos-folio-exact-cash");
+        Tap(settle, "pos-folio-settle-confirm");
+        var api = new OrderPaymentsApi(auth.Sessions, auth.Http);
+        for (var i = 0; i < 100 && !(await api.JournalAsync("cash-shift", default)).Any(r => (string?)r["type"] == "payIn"); i++) await Task.Delay(50);
+        Assert.Equal(150, (await api.JournalAsync("cash-shift", default)).Where(r => (string?)r["type"] == "payIn").Select(r => (double?)r["amount"]).Single());
+        Assert.Contains(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")), f => File.ReadAllText(f).Contains("\"folio\""));
+    }
+
     [Fact]
     public void TaxFreeCountriesAreNamedInTheTillsLanguage()
     {
