@@ -224,10 +224,12 @@ public sealed class ShellPayTests
         // A guest with no phone is refused; a created guest shows at once.
         Tap(sheet, "payment-debt-create");
         Assert.True(Shown("payment-debt-phone-invalid") && !Shown("payment-debt-change"));
-        Part<TextBox>(sheet, "payment-debt-new-phone").Text = "79001234567";
+        Part<TextBox>(sheet, "payment-debt-new-phone").Text = "+79001234567";
         Tap(sheet, "payment-debt-create");
         Assert.True(Shown("payment-debt-change"));
         await UntilAsync(() => Part<Button>(sheet, "payment-debt-confirm").IsEnabled, "долг не готов");
+        // The guest's phone is kept as digits: one plus before it on the sheet.
+        Assert.Contains(sheet.GetVisualDescendants().OfType<TextBlock>(), b => b.Text == "+79001234567");
         Assert.Contains(sheet.GetVisualDescendants(), c => AutomationProperties.GetAutomationId(c) == "payment-debt-limit");
         Tap(sheet, "payment-debt-confirm");
         await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-debt-override"), "не спросили");
