@@ -45,6 +45,10 @@ public class HidScanSessionTests
         Assert.Null(s.FlushIfIdle(now + 50));
         Assert.Equal("01\u001DFb", s.FlushIfIdle(now + 100)!.Raw);
         Assert.Equal(0, s.Pending);
+
+        // A person typing fast (40 ms a key) into a field is no reader: the pause makes no scan of it.
+        Type(s, "1000", ref now, 40);
+        Assert.Null(s.FlushIfIdle(now + 100));
     }
 
     [Fact]
