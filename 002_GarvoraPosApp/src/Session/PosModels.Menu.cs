@@ -12,11 +12,11 @@ public sealed partial class PosModels
     private string? MenuLocationId() => (Session.Controller.Taking.Value.Location ?? Session.CurrentLocation)?.Id;
 
     public PosItemEditModel ItemEdit => _itemEdit ??= new PosItemEditModel(MenuLocationId,
-        async item => await Operator.RequestApprovalAsync(ApprovalKind.Override, item.Name) is not null,
+        async item => await Operator.RequestApprovalAsync(new PinPadRequest.ItemEdit(item.Name)) is not null,
         Session.Storage, Session.Auth.Sessions, Session.Controller.RetryMenu, Session.Locale);
 
     public PosBarcodeBindModel BarcodeBind => _barcodeBind ??= new PosBarcodeBindModel(MenuLocationId,
         () => Session.Controller.Taking.Value.Categories,
-        async detail => await Operator.RequestApprovalAsync(ApprovalKind.Override, detail) is not null,
+        async detail => await Operator.RequestApprovalAsync(new PinPadRequest.BarcodeBind()) is not null,
         Session.Storage, Session.Auth.Sessions, Session.Locale, Session.Controller.RetryMenu);
 }

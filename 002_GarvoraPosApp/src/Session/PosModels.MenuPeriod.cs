@@ -12,6 +12,6 @@ public sealed partial class PosModels
         () => Session.Auth.Sessions.Brand.DataBucket,
         ct => Session.Auth.Sessions.CurrentOwnerIdAsync(ct),
         () => (Session.Controller.Taking.Value.Location ?? Session.CurrentLocation) is { } l ? (l.Id, l.Timezone) : null,
-        async detail => await Operator.RequestApprovalAsync(ApprovalKind.Override, detail) is not null,
+        async detail => await Operator.RequestApprovalAsync(new PinPadRequest.MenuPeriod()) is not null,
         Session.Controller.RetryMenu);
 }

@@ -80,7 +80,11 @@ public sealed partial class PosOperatorModel
     /// Просит PIN сотрудника, который вправе одобрить действие. null — отменили (или касса заперта).
     /// Новый запрос отменяет прежний, ещё не отвеченный.
     /// </summary>
-    public Task<ReceiptApproval?> RequestApprovalAsync(ApprovalKind kind, string? detail = null)
+    public Task<ReceiptApproval?> RequestApprovalAsync(ApprovalKind kind, string? detail = null) =>
+        RequestApprovalAsync(new PinPadRequest.Approve(kind, detail));
+
+    /// <summary>Одобрение действия со своим запросом панели (правка товара, смена меню, привязка штрихкода).</summary>
+    public Task<ReceiptApproval?> RequestApprovalAsync(PinPadRequest request)
     {
         if (IsLocked)
         {
@@ -89,7 +93,7 @@ public sealed partial class PosOperatorModel
         _approval?.TrySetResult(null);
         var asked = new TaskCompletionSource<ReceiptApproval?>(TaskCreationOptions.RunContinuationsAsynchronously);
         _approval = asked;
-        Pad.Value = new PinPadUiState(new PinPadRequest.Approve(kind, detail), "", null, false);
+        Pad.Value = new PinPadUiState(request, "", null, false);
         return asked.Task;
     }
 

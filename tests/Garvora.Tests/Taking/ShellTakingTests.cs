@@ -148,7 +148,7 @@ public sealed class ShellTakingTests
     /// <summary>The PIN pad's approval by the manager's PIN.</summary>
     private static async Task ApproveAsync(PosShell shell, string pin = "1111")
     {
-        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve);
+        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is not null);
         foreach (var d in pin) shell.Models.Operator.Digit(d);
         await shell.Models.Operator.SubmitAsync();
     }
@@ -167,6 +167,8 @@ public sealed class ShellTakingTests
 
         Find(shell, "pos-tile-it-croissant")!.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Apps });
         await TapAsync(shell, "pos-dish-edit");
+        // The PIN pad says what the PIN is for.
+        await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Garvora.Pos.App.Strings.PosAppStrings.ServiceItemEditPinHint("Круассан")));
         await ApproveAsync(shell);
         await UntilAsync(() => Find(shell, "pos-item-edit-price") is TextBox);
         ((TextBox)Find(shell, "pos-item-edit-price")!).Text = "abc";
