@@ -443,11 +443,12 @@ public sealed class CashShiftView : UserControl, IPosSheet
         {
             // the label follows the required document's own kind.
             var deposit = docKind == MovementDocKind.Deposit;
-            // The single document box switches its automation id with the required document kind.
+            var docLabel = deposit ? PosAppStrings.CashShiftDepositDoc : PosAppStrings.CashShiftSupplierDoc;
+            // The single document box switches its automation id, name and placeholder with the required document kind.
             AutomationProperties.SetAutomationId(_supplierDoc, deposit ? "shift-move-deposit-doc-input" : "shift-move-supplier-doc-input");
-            Add(Ux.Labeled(deposit
-                ? PosAppStrings.CashShiftDepositDoc
-                : PosAppStrings.CashShiftSupplierDoc, Detach(_supplierDoc)));
+            AutomationProperties.SetName(_supplierDoc, docLabel);
+            _supplierDoc.PlaceholderText = docLabel;
+            Add(Ux.Labeled(docLabel, Detach(_supplierDoc)));
         }
         // a category that needs a comment makes the reason field the required slip comment.
         var needsComment = Money.CashMovementCategories.NeedsComment(_category);

@@ -56,5 +56,6 @@ public sealed class ShiftShellTests
         var doc = await UntilAsync(() => sheet.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "shift-move-deposit-doc-input"), "документа нет");
         var label = ((StackPanel)doc.Parent!).Children.OfType<TextBlock>().First().Text;
         Assert.NotEqual(PosAppStrings.PosMovementPayIn, label);
+        Assert.Equal(label, AutomationProperties.GetName(doc));
     }
 }
