@@ -27,5 +27,13 @@ public sealed partial class PosModels
         _ = StationSet.WarmAsync();
         // Чип смены на чеке показывает смену облака сразу, а не только после открытия листа смены.
         _ = Shift.RefreshAsync();
+        Session.LocationsChanged -= RefreshShiftOfNewLocation;
+        Session.LocationsChanged += RefreshShiftOfNewLocation;
+    }
+
+    /// <summary>Точка кассы сменилась или стала известна после старта: смена — этой точки.</summary>
+    private void RefreshShiftOfNewLocation()
+    {
+        if (Session.CurrentLocation?.Id is { } id && id != Shift.State.Value.LocationId) _ = Shift.RefreshAsync();
     }
 }
