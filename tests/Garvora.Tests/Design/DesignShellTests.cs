@@ -99,9 +99,6 @@ public sealed class DesignShellTests
         Assert.Equal(first.Id, shell.Design.Session!.Selected);
         shell.Design.Select(null);
         await TapAsync(till, "pos-dm-view-list");
-        var zone = Garvora.Pos.App.Strings.PosAppStrings.Table["design.zone.menuBar"];
-        Assert.NotEqual("design.zone.menuBar", zone);
-        await PartAsync(till, c => c is Button { Content: string t } && t.Contains(zone), "zone name in the list");
         // A row drawn inside the window: its name is tapped.
         var editor = Garvora.Pos.App.Design.Commands.PosDesignEditor.Current!;
         (string Id, TextBlock? Name) Visible() => overlay.Registry.Items.Select(i => (i.Id, till.Window!.GetVisualDescendants().OfType<TextBlock>()
@@ -112,6 +109,9 @@ public sealed class DesignShellTests
         var (id, name) = Visible();
         Click(till, name!, new Rect(name!.Bounds.Size));
         Assert.Equal(id, shell.Design.Session!.Selected);
+        var zone = Garvora.Pos.App.Strings.PosAppStrings.Table["design.zone.menuBar"];
+        Assert.NotEqual("design.zone.menuBar", zone);
+        await PartAsync(till, c => c is Button { Content: string t } && t.Contains(zone), "zone name in the list");
     }
 
     [AvaloniaFact]
@@ -132,8 +132,11 @@ public sealed class DesignShellTests
 
         shell.Design.OpenSave();
         await TapAsync(till, "pos-dm-save-ok");
+        // The first tap asks, the second takes theirs.
         await TapAsync(till, "pos-dm-conflict-take");
-        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.View.PrecheckBillCode, "their version in the view");
+        await TapAsync(till, "pos-dm-conflict-take");
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.View is { PrecheckBillCode: true } v
+            && v.Screen.Zone("menuBar").FirstOrDefault() != items[^1], "their version in the view");
     }
     [AvaloniaFact]
     public async Task ApprovedEditIsUndoneThenSavedAndServedByTheStandIn()

@@ -534,15 +534,11 @@ public sealed class PosDesignEditor
 
     private void OnPointerUpEarly(object? sender, PointerReleasedEventArgs e)
     {
-        // soltó antes del umbral: clic normal, que selecciona el elemento pulsado
-        if (e.Pointer.Type == PointerType.Mouse && _downAt is not null && _dragId is null && _downId is { } clicked) _mode.Select(clicked, false);
-        if (e.Pointer.Type == PointerType.Mouse) _downAt = null;
+        if (e.Pointer.Type == PointerType.Mouse) _downAt = null; // soltó antes del umbral: clic normal
         // During a drag, the release is handled on the layer instead.
         if (_dragId is not null || e.Pointer != _touch) return;
         _hold?.Stop();
         _touch = null;
-        // Released before the hold: a tap, which selects the element under the press.
-        if (ElementAt(_touchStart) is { } tapped) _mode.Select(tapped, false);
     }
 
     private void BeginDrag(string id, Point p)
