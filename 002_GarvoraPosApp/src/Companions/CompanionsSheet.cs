@@ -169,6 +169,8 @@ public static class CompanionsSheet
             : new Border { Width = 240, Height = 240 };
         img.HorizontalAlignment = HorizontalAlignment.Center;
 
+        // The one countdown leaves the body built before, or the rebuilt body can't take it.
+        if (countdown.Parent is ContentControl before) before.Content = null;
         add(Ux.Group("pos-station-qr", Ux.Column(6,
             img,
             Ux.Group("pos-station-qr-left", countdown),

@@ -60,15 +60,16 @@ public sealed class DeviceMenuJobTests
         await session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
         await session.Bridge.ConfirmAsync(true);
         Assert.StartsWith("Касса у окна", PhoneHandoffSession.StationLine(session, new PhoneHandoffView()));
+        _ = CompanionsSheet.ShowAsync(shell, session);
         await session.Companions.RefreshAsync();
-        var hub = CompanionsSheet.Build(shell, session, session.Companions.View, PosStationTexts.ForLocale(session.Locale), new TextBlock());
-        hub.GetLogicalDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == "pos-station-pair-self")
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-station-pair-self");
         for (var i = 0; i < 100 && !session.Companions.View.Devices.Any(d => d.Name == "Касса у окна"); i++)
         {
             await Task.Delay(20);
             await session.Companions.RefreshAsync();
+            Dispatcher.UIThread.RunJobs();
         }
         Assert.Contains(session.Companions.View.Devices, d => d.Name == "Касса у окна");
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-station-close");
     }
 }
