@@ -177,11 +177,6 @@ public sealed class ShellSaleTests
         var auth = await till.SignInAsync();
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
-        foreach (var (id, price) in new[] { ("pl-1", 300_000), ("pl-2", 120_000) })
-            await till.Staff().PostAsync("/rpc/membership-plans", new JsonObject
-            {
-                ["locationId"] = "loc-1", ["id"] = id, ["name"] = id, ["priceMinor"] = price, ["validityMonths"] = 1, ["unlimited"] = true,
-            }, default);
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
 
@@ -197,7 +192,8 @@ public sealed class ShellSaleTests
         Tap(till.Window!, "pos-membership-sale-confirm");
         var journal = Path.Combine(till.Dir, "cloud", "rpc", "memberships.jsonl");
         var sold = JsonNode.Parse(await UntilAsync(() => File.Exists(journal) ? File.ReadLines(journal).SingleOrDefault() : null, "абонемент не продан"))!["body"]!;
-        Assert.Equal(("pl-2", 120_000L), ((string?)sold["planId"], (long?)sold["cashMinor"]));
+        // The seed's second plan, picked over the first.
+        Assert.Equal(("mp-year", 2_400_000L), ((string?)sold["planId"], (long?)sold["cashMinor"]));
     }
 
     [AvaloniaFact]
@@ -209,6 +205,11 @@ public sealed class ShellSaleTests
         var auth = await till.SignInAsync("manager@example.test");
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        // A stay is settled at the till outside Russia.
+        var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
+        var locations = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, "users/own-1/locations.json"))!;
+        locations["locations"]![0]!["country"] = "DE";
+        await auth.Storage.PutBytesAsync(bucket, "users/own-1/locations.json", System.Text.Encoding.UTF8.GetBytes(locations.ToJsonString()));
         await till.Staff().PostAsync("/rpc/hotel-rooms", new JsonObject { ["locationId"] = "loc-1", ["id"] = "r-101", ["name"] = "Номер 101" }, default);
         await till.Staff().PostAsync("/rpc/hotel-folios", new JsonObject
             { ["locationId"] = "loc-1", ["id"] = "f-1", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "r-101" }, default);

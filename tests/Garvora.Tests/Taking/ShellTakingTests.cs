@@ -65,7 +65,8 @@ public sealed class ShellTakingTests
         await TapAsync(shell, "pos-cmd-ticket-more");
         await TapAsync(shell, "pos-cmd-gift-receipt");
         await TapAsync(shell, "pos-gift-receipt-close");
-        await TapAsync(shell, "pos-cmd-ticket-more");
+        // The seed places the gift card load in the menu's More, so it joins no other zone.
+        await TapAsync(shell, "pos-cmd-menu-more");
         await TapAsync(shell, "pos-cmd-gift-card-load");
         await UntilAsync(() => Find(shell, "pos-giftcard-load-check") is not null);
     }
