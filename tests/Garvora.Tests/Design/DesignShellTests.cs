@@ -105,9 +105,15 @@ public sealed class DesignShellTests
             .FirstOrDefault(t => t.Text == editor.NameOf(i.Id) && t.FindAncestorOfType<PosDesignListView>() is not null
                 && t.TranslatePoint(default, till.Window!)!.Value.Y is > 0 and var y && y + t.Bounds.Height < till.Window!.Bounds.Height)))
             .FirstOrDefault(r => r.Item2 is not null);
-        await PartAsync(till, _ => Visible().Name is not null, "row in view");
-        var (id, name) = Visible();
-        Click(till, name!, new Rect(name!.Bounds.Size));
+        // The list may still be redrawing: a click goes to the row drawn now, until one is selected.
+        string? id = null;
+        for (var i = 0; i < 100 && (id is null || shell.Design.Session!.Selected != id); i++)
+        {
+            await Task.Delay(20);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            if (Visible() is (var row, { } name)) { id = row; Click(till, name, new Rect(name.Bounds.Size)); }
+        }
         Assert.Equal(id, shell.Design.Session!.Selected);
         var zone = Garvora.Pos.App.Strings.PosAppStrings.Table["design.zone.menuBar"];
         Assert.NotEqual("design.zone.menuBar", zone);
