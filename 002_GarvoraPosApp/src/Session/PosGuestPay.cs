@@ -11,14 +11,15 @@ namespace Garvora.Pos.App.Session;
 public sealed record GuestPayUi(double Amount, string Currency, bool Busy, bool CanCard, string? Error);
 
 /// <summary>
-/// Оплата гостем своей части заказа: сумма его строк записывается на заказ в облаке наличными или картой через
-/// терминал; облако закрывает заказ, когда оплаты покрыли счёт.
+/// Оплата гостем своей части заказа: сумма его строк пробивается чеком ККТ и записывается на заказ в облаке на открытую
+/// смену наличными или картой через терминал; облако закрывает заказ, когда оплаты покрыли счёт.
 /// </summary>
 public sealed partial class PosGuestPay
 {
     private readonly PosSession _session;
     private readonly PosCardModel _card;
     private readonly OrderPaymentsApi _payments;
+    private readonly PosFiscalChannel _fiscal;
     private OrderSummary? _order;
     private int _guestNo;
 
@@ -27,6 +28,7 @@ public sealed partial class PosGuestPay
         _session = session;
         _card = card;
         _payments = new OrderPaymentsApi(session.Auth.Sessions, session.Auth.Http);
+        _fiscal = new PosFiscalChannel(session.Bridge.FiscalSaleAsync, session.Bridge.FiscalStatusAsync);
     }
 
     public StateCell<GuestPayUi?> State { get; } = new(null);
@@ -50,6 +52,7 @@ public sealed partial class PosGuestPay
         var paid = new JsonObject { ["method"] = method, ["amount"] = st.Amount, ["tip"] = 0, ["guestNo"] = _guestNo };
         try
         {
+            paid["shiftId"] = (await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life))?.Id;
             if (method == "card")
             {
                 if (await _card.ChargeOrderAsync(order, minor, st.Currency, _session.Life) is not { } charged)
@@ -59,7 +62,14 @@ public sealed partial class PosGuestPay
                 }
                 paid["card"] = charged;
             }
-            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), null, _session.Life);
+            // Часть гостя кончается, как оплата листом: чек ККТ на её сумму, его номер — в оплате на заказе.
+            var fiscal = await _fiscal.SaleAsync(order.LocationId, new JsonObject
+            {
+                ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = st.Currency, ["total"] = st.Amount,
+                ["payments"] = new JsonArray(paid.DeepClone()),
+            }, _session.Life);
+            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
+                fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null, _session.Life);
             State.Value = null;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)

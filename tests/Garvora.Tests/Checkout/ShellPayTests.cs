@@ -184,6 +184,32 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task AGuestsPartOfASplitBillEndsWithTheShiftAndAFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay-guest");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        var ctl = shell.Session.Controller;
+        ctl.SetGuests(2);
+        ctl.SelectGuest(1);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        ctl.StartAddItems(order);
+        await UntilAsync(() => !ctl.Taking.Value.Loading, "строки заказа не загружены");
+
+        await shell.Models.GuestPay.OpenAsync(order, 1);
+        Assert.Equal(180, shell.Models.GuestPay.State.Value!.Amount);
+        await shell.Models.GuestPay.ConfirmAsync("cash");
+        var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
+        var part = Assert.Single(canon["payments"]!.AsArray())!;
+        Assert.Equal(1, (int?)part["guestNo"]);
+        Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)part["shiftId"]);
+        Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
+        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+    }
+
+    [AvaloniaFact]
     public async Task CardChosenBeforeTheSheetIsChargedAtTheBridgeTerminalAndClosesTheOrder()
     {
         var t = await EspressoAsync("pay-card");
