@@ -128,6 +128,7 @@ public sealed class PosEqualSplitPay
             }, _session.Life);
             await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
                 fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null, _session.Life);
+            if ((string?)paid["card"]?["opId"] is { } opId) _card.Flow.Recorded(opId);
             _paidMinor += minor;
             State.Value = Quote(ui.Parts, ui.Share.Index + 1, ui with { Busy = false });
             _session.ShowFlash(t.Paid);

@@ -70,6 +70,7 @@ public sealed partial class PosGuestPay
             }, _session.Life);
             await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
                 fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null, _session.Life);
+            if ((string?)paid["card"]?["opId"] is { } opId) _card.Flow.Recorded(opId);
             State.Value = null;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)

@@ -95,6 +95,7 @@ public sealed class PosLayawayModel
                 fiscal = new JsonObject { ["number"] = outcome.Number, ["fiscalSign"] = outcome.Sign, ["kind"] = "advance" };
             }
             var after = await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid), fiscal, _session.Life);
+            if ((string?)paid["card"]?["opId"] is { } cardOp) _card.Flow.Recorded(cardOp);
             return Finish(new LayawayDepositDone(true, new LayawayDepositResult(lay with { Hold = lay.Hold ?? "held" }, after), null));
         }
         catch (HttpRequestException e)

@@ -184,7 +184,7 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
-    public async Task AGuestsPartOfASplitBillEndsWithTheShiftAndAFiscalReceipt()
+    public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
         var t = await EspressoAsync("pay-guest");
         await using var till = t.Till;
@@ -200,13 +200,16 @@ public sealed class ShellPayTests
 
         await shell.Models.GuestPay.OpenAsync(order, 1);
         Assert.Equal(180, shell.Models.GuestPay.State.Value!.Amount);
-        await shell.Models.GuestPay.ConfirmAsync("cash");
+        await shell.Models.GuestPay.ConfirmAsync("card");
         var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
         var part = Assert.Single(canon["payments"]!.AsArray())!;
         Assert.Equal(1, (int?)part["guestNo"]);
         Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)part["shiftId"]);
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
         Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        // The recorded charge leaves the charge journal: the next start offers no recovery of it.
+        shell.Models.Card.Flow.LoadRecovery();
+        Assert.IsType<CardChargeState.Idle>(shell.Models.Card.Flow.State.Value);
     }
 
     [AvaloniaFact]
