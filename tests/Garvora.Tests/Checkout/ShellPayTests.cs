@@ -184,6 +184,23 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task ABillPaidByItsPayLinkEndsWithAFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay-link");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var ctl = t.Shell.Session.Controller;
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        ctl.StartAddItems(order);
+
+        using var http = new HttpClient();
+        (await http.PostAsync($"{till.Url}/pay/{order.OrderId}?l=loc-1", null)).EnsureSuccessStatusCode();
+        await ctl.PayLinkPaidAsync(order.OrderId);
+        Assert.Null(ctl.Taking.Value.TargetOrder);
+        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+    }
+
+    [AvaloniaFact]
     public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
         var t = await EspressoAsync("pay-guest");
