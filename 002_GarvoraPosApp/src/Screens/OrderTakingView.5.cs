@@ -665,13 +665,11 @@ public sealed partial class OrderTakingView : UserControl
         // Both buttons are rebuilt on each choice so the highlight follows the current method.
         void rebuild()
         {
-            var cash = Ux.Action(t.MethodCash, null, () => { set(cashId); rebuild(); },
-                Ux.Id("btn-layaway-cash"));
-            var card = Ux.Action(t.MethodCard, null, () => { set(cardId); rebuild(); },
-                Ux.Id("btn-layaway-card"));
+            var cash = Ux.Action(t.MethodCash, null, () => { set("cash"); rebuild(); }, cashId);
+            var card = Ux.Action(t.MethodCard, null, () => { set("card"); rebuild(); }, cardId);
             var popular = "Pos.BackgroundSecondary";
-            Buttons.SetBackground(cash, get() == cashId ? GarvoraUi.PrimaryTokenKey : popular);
-            Buttons.SetBackground(card, get() == cardId ? GarvoraUi.PrimaryTokenKey : popular);
+            Buttons.SetBackground(cash, get() == "cash" ? GarvoraUi.PrimaryTokenKey : popular);
+            Buttons.SetBackground(card, get() == "card" ? GarvoraUi.PrimaryTokenKey : popular);
             host.Content = Ux.Row(cash, card);
         }
         rebuild();
