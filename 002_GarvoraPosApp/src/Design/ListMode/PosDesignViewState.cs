@@ -71,6 +71,8 @@ public sealed class PosDesignViewState
     overlay.AddLayer(state._banners);
     state._banners.ZIndex = 5;
     overlay.AddLayer(state._list);
+    // The selected element's action panel is drawn on the editor's layer, so that layer lies above the list.
+    editor.Layer.ZIndex = 1;
     var keyHook = mode.KeyHook;
     // This state gets each key first. The previous hook runs only when TryKey returns false, so
     // Ctrl+1/Ctrl+2 and list keys shadow it.
