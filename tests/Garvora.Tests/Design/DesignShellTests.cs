@@ -121,6 +121,29 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task BlockSheetOpensFromTheActionPanelOfAnElementSelectedInTheList()
+    {
+        await using var till = await SignedIn.StartAsync("design-block");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        await TapAsync(till, "pos-dm-view-list");
+        shell.Design.Select("ticketLines");
+        Assert.Equal("ticketLines", shell.Design.Session!.Selected);
+        // The panel's button is clicked where it is drawn (the list must not lie over it), until the sheet opens.
+        for (var i = 0; i < 50 && !till.Window!.GetLogicalDescendants().OfType<Garvora.Pos.App.Design.Blocks.PosDesignListViewSheet>().Any(); i++)
+        {
+            await Task.Delay(20);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            var props = await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-act-props" && c.IsEffectivelyVisible, "block props");
+            Click(till, props, new Rect(props.Bounds.Size));
+        }
+        await PartAsync(till, c => c is Garvora.Pos.App.Design.Blocks.PosDesignListViewSheet, "list view sheet");
+    }
+
+    [AvaloniaFact]
     public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
     {
         await using var till = await SignedIn.StartAsync("design-theirs");
