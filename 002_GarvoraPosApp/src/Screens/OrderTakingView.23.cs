@@ -106,7 +106,7 @@ public sealed partial class OrderTakingView : UserControl
 
     int ListColumnsFor(double width) => PosCatalogLook.ListColumnsFor(width, _ui.View.CatalogListColumns, _tileK);
 
-    PosTileLook Look => _ui.View.TileLook;
+    PosTileLook Look => WithDesignGeometry(_ui.View).TileLook;
 
     /// <summary>
     /// 24 covers the grid's side margins. Clamping keeps the width at 0 or more before layout.

@@ -144,6 +144,20 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task MenuBlockSavedInDesignModeLaysOutTheSaleScreensTiles()
+    {
+        await using var till = await SignedIn.StartAsync("design-tiles");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        var before = (await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant" && c.Bounds.Width > 0, "tile")).Bounds.Width;
+        await EnterAsync(till, shell);
+        Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = "setBlock", ["block"] = "catalogGrid", ["key"] = "columns", ["value"] = 2 }));
+        Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant" && c.Bounds.Width > before * 1.5, "two columns of tiles");
+    }
+
+    [AvaloniaFact]
     public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
     {
         await using var till = await SignedIn.StartAsync("design-theirs");
