@@ -121,6 +121,43 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task BlockSheetOpensFromTheActionPanelOfAnElementSelectedInTheList()
+    {
+        await using var till = await SignedIn.StartAsync("design-block");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        await TapAsync(till, "pos-dm-view-list");
+        shell.Design.Select("ticketLines");
+        Assert.Equal("ticketLines", shell.Design.Session!.Selected);
+        // The panel's button is clicked where it is drawn (the list must not lie over it), until the sheet opens.
+        for (var i = 0; i < 50 && !till.Window!.GetLogicalDescendants().OfType<Garvora.Pos.App.Design.Blocks.PosDesignListViewSheet>().Any(); i++)
+        {
+            await Task.Delay(20);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            var props = await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-act-props" && c.IsEffectivelyVisible, "block props");
+            Click(till, props, new Rect(props.Bounds.Size));
+        }
+        await PartAsync(till, c => c is Garvora.Pos.App.Design.Blocks.PosDesignListViewSheet, "list view sheet");
+    }
+
+    [AvaloniaFact]
+    public async Task MenuBlockSavedInDesignModeLaysOutTheSaleScreensTiles()
+    {
+        await using var till = await SignedIn.StartAsync("design-tiles");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        var before = (await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant" && c.Bounds.Width > 0, "tile")).Bounds.Width;
+        await EnterAsync(till, shell);
+        Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = "setBlock", ["block"] = "catalogGrid", ["key"] = "columns", ["value"] = 2 }));
+        Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant" && c.Bounds.Width > before * 1.5, "two columns of tiles");
+    }
+
+    [AvaloniaFact]
     public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
     {
         await using var till = await SignedIn.StartAsync("design-theirs");
