@@ -77,6 +77,9 @@ public sealed class HallPaperShellTests
         });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
+        // The bridge offer, 4 s after sign-in, closes itself once the bridge is paired, and with it a sheet opened on it.
+        for (var i = 0; i < 500 && Taking.ShellTakingTests.Find(t.Shell, "pos-bridge-install-later") is null; i++) { await Task.Delay(10); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+        await UntilAsync(() => t.Shell.HasSheets ? null : t.Shell, "предложение моста не закрылось");
         t.Shell.OpenOnlineOrders(false);
         var sheet = await UntilAsync(() => Sheet<OnlineOrdersView>(till.Window!), "лист онлайн-заказов не открылся");
         await UntilAsync(() => Shows(sheet, "online-handover-web-8"), "нет выдачи");
