@@ -245,6 +245,31 @@ public sealed class ShellSaleTests
         Assert.Contains(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")), f => File.ReadAllText(f).Contains("\"folio\""));
     }
 
+    [AvaloniaFact]
+    public async Task LabelSheetsOwnPrintButtonPrintsTheTicketsLabelsAtTheBridge()
+    {
+        await using var till = await SignedIn.StartAsync("label-print");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-croissant") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count > 0 ? ctl : null, "строки нет");
+
+        // The order screen's "labelPrint" command, as its button runs it; then the sheet's own "Печать" once its preview is drawn.
+        typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(shell.TakingView, ["labelPrint"]);
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(b => b.Text?.Contains("1 этикет") == true), "образца нет");
+        Tap(till.Window!, "label-print-sheet");
+        var labels = Path.Combine(bridge.DataDir, "labels");
+        Assert.Contains("Круассан", File.ReadAllText(await UntilAsync(() => Directory.Exists(labels)
+            ? Directory.GetFiles(labels, "*-label.txt").FirstOrDefault() : null, "этикетка не напечатана")));
+    }
+
     [Fact]
     public void TaxFreeCountriesAreNamedInTheTillsLanguage()
     {
