@@ -97,6 +97,10 @@ public sealed class DesignShellTests
 
         Click(till, overlay.Surface, new Rect(first.Box.X, first.Box.Y, first.Box.W, first.Box.H));
         Assert.Equal(first.Id, shell.Design.Session!.Selected);
+        // A click on a menu tile selects the menu.
+        var tile = till.Window!.GetVisualDescendants().OfType<Control>().First(c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant");
+        Click(till, overlay.Surface, new Rect(tile.TranslatePoint(default, overlay.Surface)!.Value, tile.Bounds.Size));
+        Assert.Equal("catalogGrid", shell.Design.Session!.Selected);
         shell.Design.Select(null);
         await TapAsync(till, "pos-dm-view-list");
         // A row drawn inside the window: its name is tapped.

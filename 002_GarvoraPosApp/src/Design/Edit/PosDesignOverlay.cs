@@ -215,6 +215,10 @@ public sealed class PosDesignOverlay : UserControl
         var zones = new Dictionary<string, PosDesignBox>(StringComparer.Ordinal);
         if (_shell.TakingView is { } view && _surface.Bounds.Width > 0)
         {
+            // Блоки каталога (меню) — свои элементы экрана; они под рамками того, что лежит в них.
+            foreach (var (block, host) in view.DesignBlockHosts())
+                if (host.IsEffectivelyVisible && host.Bounds.Width > 0 && BoxOf(host) is { } hostBox)
+                    items.Add(new PosDesignSurface(block, null, hostBox, "pos-design-block-" + block));
             Walk(view, c =>
             {
                 if (!c.IsEffectivelyVisible || c.Bounds.Width <= 0 || c.Bounds.Height <= 0) return;
