@@ -134,13 +134,27 @@ public sealed class ShellSaleTests
         Assert.Equal(60_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
     }
 
+    /// <summary>The order screen's command, as its button runs it.</summary>
+    private static void RunCommand(PosShell shell, string id) =>
+        typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(shell.TakingView, [id]);
+
+    private static Task OpenShiftAsync(Garvora.Auth.AuthServices auth) =>
+        new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+
+    private static async Task PairAsync(PosShell shell, BridgeStandIn.BridgeStandIn bridge)
+    {
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+    }
+
     [AvaloniaFact]
     public async Task MembershipSoldAndGiftCardLoadedForCashLandInTheCloudsJournalsAndTheShiftsPayIns()
     {
         await using var till = await SignedIn.StartAsync("gc-load");
         var auth = await till.SignInAsync();
-        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        await OpenShiftAsync(auth);
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
         var m = shell.Models;
@@ -175,14 +189,12 @@ public sealed class ShellSaleTests
     {
         await using var till = await SignedIn.StartAsync("mbs-dialog");
         var auth = await till.SignInAsync();
-        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        await OpenShiftAsync(auth);
         var shell = await till.ShellAsync();
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
 
         // The order screen's "membershipSale" command, as its button runs it.
-        typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(shell.TakingView, ["membershipSale"]);
+        RunCommand(shell, "membershipSale");
         var dialog = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Control>()
             .FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == "membership-sale-plan-1"), "планы не показаны");
         ((RadioButton)dialog).IsChecked = true;
@@ -203,8 +215,7 @@ public sealed class ShellSaleTests
         await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
         await bridge.StartAsync();
         var auth = await till.SignInAsync("manager@example.test");
-        await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+        await OpenShiftAsync(auth);
         // A stay is settled at the till outside Russia.
         var bucket = (await auth.Sessions.BrandAsync()).DataBucket;
         var locations = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, "users/own-1/locations.json"))!;
@@ -214,15 +225,13 @@ public sealed class ShellSaleTests
         await till.Staff().PostAsync("/rpc/hotel-folios", new JsonObject
             { ["locationId"] = "loc-1", ["id"] = "f-1", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "r-101" }, default);
         var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await PairAsync(shell, bridge);
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
 
         // The order screen's "roomCharge" command, as its button runs it.
-        var command = typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-        command.Invoke(shell.TakingView, ["roomCharge"]);
+        RunCommand(shell, "roomCharge");
         var sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
         await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-room-charge-f-1"
             && (AutomationProperties.GetName(b) ?? "").StartsWith("Номер 101")), "номер не назван");
@@ -232,7 +241,7 @@ public sealed class ShellSaleTests
         await UntilAsync(() => Sheet<RoomChargeView>(till.Window!) is null, "лист начисления остался");
 
         // The guest leaves: the stay is closed with cash at the till.
-        command.Invoke(shell.TakingView, ["roomCharge"]);
+        RunCommand(shell, "roomCharge");
         sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
         await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-folio-close-f-1"), "закрыть счёт нельзя");
         Tap(sheet, "pos-folio-close-f-1");
@@ -253,16 +262,14 @@ public sealed class ShellSaleTests
         await bridge.StartAsync();
         await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await PairAsync(shell, bridge);
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-croissant") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count > 0 ? ctl : null, "строки нет");
 
         // The order screen's "labelPrint" command, as its button runs it; then the sheet's own "Печать" once its preview is drawn.
-        typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(shell.TakingView, ["labelPrint"]);
+        RunCommand(shell, "labelPrint");
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(b => b.Text?.Contains("1 этикет") == true), "образца нет");
         Tap(till.Window!, "label-print-sheet");
         var labels = Path.Combine(bridge.DataDir, "labels");
@@ -292,8 +299,7 @@ public sealed class ShellSaleTests
         await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(locations.ToJsonString()));
         await till.Staff().PostAsync("/rpc/tax-free-loc-1", new JsonObject { ["action"] = "settings", ["enabled"] = true, ["operator"] = "self" }, default);
         var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await PairAsync(shell, bridge);
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
