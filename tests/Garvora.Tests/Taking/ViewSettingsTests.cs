@@ -88,9 +88,9 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         Assert.Equal(["cat-cake", "cat-coffee", "cat-tea"], view.TileOrder);
         Assert.Equal(["cat-tea", "cat-coffee"], view.CategoryOrder[""]);
 
-        local.Add("loc-2", CategoryOrderChange.Set("", ["cat-tea"]));
+        local.Add("loc-3", CategoryOrderChange.Set("", ["cat-tea"]));
         Assert.Equal(CategoryOrderSaveKind.NoFile,
-            (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-2"), "loc-2", default)).Kind);
-        Assert.Single(local.Edits("loc-2"));
+            (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-3"), "loc-3", default)).Kind);
+        Assert.Single(local.Edits("loc-3"));
     }
 }
