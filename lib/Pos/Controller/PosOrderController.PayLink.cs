@@ -66,13 +66,9 @@ public sealed partial class PosOrderController
             if (await LoadOrderForGateAsync(orderId, CancellationToken.None) is { } canon && (string?)canon["status"] == "paid"
                 && Taking.Value.TargetOrder is { } order && order.OrderId == orderId)
             {
-                // Счёт, оплаченный по ссылке, кончается, как оплата листом: чек ККТ на сумму счёта.
+                // Счёт, оплаченный по ссылке, кончается, как оплата листом: чек ККТ на то, что пришло по ссылке.
                 if (_services.Fiscal is { } channel)
-                    await channel.SaleAsync(order.LocationId, new JsonObject
-                    {
-                        ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = QrPayCurrency(order), ["total"] = order.TotalAmount,
-                        ["payments"] = new JsonArray(new JsonObject { ["method"] = "online", ["amount"] = order.TotalAmount }),
-                    }, CancellationToken.None);
+                    await channel.SaleAsync(order.LocationId, OnlineReceipt(order, canon, "online"), CancellationToken.None);
                 StartNewOrder(null, Taking.Value.Location?.Id);
             }
         }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Pay;
+using Garvora.Pos.Money;
 
 namespace Garvora.Pos.Controller;
 
@@ -25,16 +26,11 @@ public sealed partial class PosOrderController
     {
         var post = _services.Post ?? throw new HttpRequestException("нет облака");
         var order = request.Order;
-        // Оплата не листом кончается, как и листом: чек ККТ на сумму счёта её способом.
-        var fiscal = _services.Fiscal is { } channel
-            ? await channel.SaleAsync(order.LocationId, new JsonObject
-            {
-                ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = QrPayCurrency(order), ["total"] = order.TotalAmount,
-                ["payments"] = new JsonArray(new JsonObject { ["method"] = request.Method, ["amount"] = order.TotalAmount }),
-            }, life)
-            : null;
+        var canon = await LoadOrderForGateAsync(order.OrderId, life);
+        // Оплата не листом кончается, как и листом: чек ККТ на то, что она платит, её способом.
+        var fiscal = _services.Fiscal is { } channel ? await channel.SaleAsync(order.LocationId, OnlineReceipt(order, canon, request.Method), life) : null;
         // Страница оплаты сама закрывает оплаченный счёт: второй записи не нужно.
-        if (await LoadOrderForGateAsync(order.OrderId, life) is { } canon && (string?)canon["status"] is "paid" or "closed")
+        if (canon is not null && (string?)canon["status"] is "paid" or "closed")
         {
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
             onDone();
@@ -65,6 +61,24 @@ public sealed partial class PosOrderController
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
             onDone();
         }
+    }
+
+    /// <summary>
+    /// Чек ККТ счёта, оплаченного онлайн: на деньги, что пришли онлайн (без чаевых); аванс и доли, внесённые кассой
+    /// раньше, пробиты своими чеками. Облако заказа не прочитано — на сумму счёта.
+    /// </summary>
+    private JsonObject OnlineReceipt(OrderSummary order, JsonObject? canon, string method)
+    {
+        var online = canon?["payments"] is JsonArray paid
+            ? CashTender.Round2(paid.OfType<JsonObject>()
+                .Where(p => p["refundedBy"] is null && QrPayFlow.IsOnline((string?)p["method"] ?? ""))
+                .Sum(p => ((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0)))
+            : order.TotalAmount;
+        return new JsonObject
+        {
+            ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = QrPayCurrency(order), ["total"] = online,
+            ["payments"] = new JsonArray(new JsonObject { ["method"] = method, ["amount"] = online }),
+        };
     }
 }
 

@@ -180,11 +180,13 @@ public sealed class ShellPayTests
         var closed = false;
         await ctl.PayOrderAsync(new Garvora.Pos.Controller.PosPayRequest(order, 0, "online", null, null, null), () => closed = true, _ => { }, default);
         Assert.True(closed);
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Length);
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal(2, receipts.Count);
+        Assert.Equal(75, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
     }
 
     [AvaloniaFact]
-    public async Task ABillPaidByItsPayLinkEndsWithAFiscalReceipt()
+    public async Task ABillPaidByItsPayLinkAfterAnAdvanceEndsWithAFiscalReceiptForTheRest()
     {
         var t = await EspressoAsync("pay-link");
         await using var till = t.Till;
@@ -192,12 +194,17 @@ public sealed class ShellPayTests
         var ctl = t.Shell.Session.Controller;
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
         ctl.StartAddItems(order);
+        // An advance of 50 first: the link pays the rest, and its receipt states the rest.
+        await ctl.TakeAdvanceAsync((await ctl.PrepareAdvanceAsync(order, default)).Quote!, 50, "cash",
+            (await ctl.CurrentShiftAsync("loc-1", default))!.Id, "adv-1", "Аванс", null, default);
 
         using var http = new HttpClient();
         (await http.PostAsync($"{till.Url}/pay/{order.OrderId}?l=loc-1", null)).EnsureSuccessStatusCode();
         await ctl.PayLinkPaidAsync(order.OrderId);
         Assert.Null(ctl.Taking.Value.TargetOrder);
-        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal(2, receipts.Count);
+        Assert.Equal(100, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
     }
 
     [AvaloniaFact]
