@@ -208,6 +208,32 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task ALayawayDepositByTheCashChipIsRecordedAsCash()
+    {
+        var t = await EspressoAsync("pay-layaway");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: true))!;
+        // The deposit asks the shift model for the open shift: it is read once the shell has started.
+        await UntilAsync(() => shell.Models.Shift.State.Value.Current is { IsOpen: true }, "смена не прочитана");
+
+        // The menu is opened again if another sheet (the bridge offer) took its place under load.
+        for (var i = 0; i < 10 && Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-cmd-layaway") is null; i++, await Task.Delay(300))
+            await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-ticket-more");
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-layaway");
+        await UntilAsync(() => Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name") is not null, "нет формы отложенного");
+        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name")!).Text = "Анна";
+        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-deposit")!).Text = "60";
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-method-cash");
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-create");
+        JsonNode? paid = null;
+        for (var i = 0; i < 500 && paid is null; i++, await Task.Delay(40))
+            paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray().FirstOrDefault();
+        Assert.Equal("cash", (string?)paid?["method"]);
+    }
+
+    [AvaloniaFact]
     public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
         var t = await EspressoAsync("pay-guest");
