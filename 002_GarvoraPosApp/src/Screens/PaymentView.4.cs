@@ -364,13 +364,13 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         {
             var other = Ux.Wide(Button(
                 $"{fft.OtherMethod} → {(CheckoutHost.FiscalFirstOtherTo(ff) == "card" ? fft.MethodCard : fft.MethodCash)}",
-                "pos-fiscal-first-other", () => _ffOtherAsk = ff.OrderId,
+                "pos-fiscal-first-other", () => AskFiscalFirstOtherMethod(ff),
                 ButtonKind.Normal, enabled: !busy));
             other.Margin = new Thickness(0, 12, 0, 0);
             row.Children.Add(other);
         }
         var refund = Ux.Wide(Button(fft.Refund,
-            "pos-fiscal-first-refund", () => _ffRefundAsk = ff.OrderId,
+            "pos-fiscal-first-refund", () => AskFiscalFirstRefund(ff),
             ButtonKind.Danger, enabled: !busy));
         refund.Margin = new Thickness(0, 12, 0, 0);
         row.Children.Add(refund);

@@ -99,6 +99,33 @@ public sealed class ShellPayTests
         Assert.Equal(150, (double?)receipt["total"]);
     }
 
+    /// <summary>The receipt is printed while the cloud is down: the pay sheet asks before another method or a refund
+    /// receipt, and the refund receipt takes the printed one back.</summary>
+    [AvaloniaFact]
+    public async Task AReceiptPrintedWhileTheCloudIsDownIsTakenBackAfterTheSheetsQuestion()
+    {
+        var t = await EspressoAsync("pay-fiscal-first");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        await till.StopCloudAsync();
+        Tap(sheet, "payment-confirm");
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.FiscalFirst, "оплата не ждёт доведения");
+
+        Tap(sheet, "pos-fiscal-first-other");
+        Tap(sheet, "pos-fiscal-first-other-no");
+        Tap(sheet, "pos-fiscal-first-refund");
+        Tap(sheet, "pos-fiscal-first-refund-yes");
+        await UntilAsync(() => host.State.Value.FiscalFirst is null, "чек не возвращён");
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal("refund", (string?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["type"]);
+    }
+
     [AvaloniaFact]
     public async Task CustomerScreenFollowsTheSaleFromTicketToAmountToPayToThanks()
     {
