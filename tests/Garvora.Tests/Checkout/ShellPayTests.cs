@@ -99,6 +99,33 @@ public sealed class ShellPayTests
         Assert.Equal(150, (double?)receipt["total"]);
     }
 
+    /// <summary>The receipt is printed while the cloud is down: the pay sheet asks before another method or a refund
+    /// receipt, and the refund receipt takes the printed one back.</summary>
+    [AvaloniaFact]
+    public async Task AReceiptPrintedWhileTheCloudIsDownIsTakenBackAfterTheSheetsQuestion()
+    {
+        var t = await EspressoAsync("pay-fiscal-first");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        await till.StopCloudAsync();
+        Tap(sheet, "payment-confirm");
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.FiscalFirst, "оплата не ждёт доведения");
+
+        Tap(sheet, "pos-fiscal-first-other");
+        Tap(sheet, "pos-fiscal-first-other-no");
+        Tap(sheet, "pos-fiscal-first-refund");
+        Tap(sheet, "pos-fiscal-first-refund-yes");
+        await UntilAsync(() => host.State.Value.FiscalFirst is null, "чек не возвращён");
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal("refund", (string?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["type"]);
+    }
+
     [AvaloniaFact]
     public async Task CustomerScreenFollowsTheSaleFromTicketToAmountToPayToThanks()
     {
@@ -180,11 +207,13 @@ public sealed class ShellPayTests
         var closed = false;
         await ctl.PayOrderAsync(new Garvora.Pos.Controller.PosPayRequest(order, 0, "online", null, null, null), () => closed = true, _ => { }, default);
         Assert.True(closed);
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Length);
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal(2, receipts.Count);
+        Assert.Equal(75, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
     }
 
     [AvaloniaFact]
-    public async Task ABillPaidByItsPayLinkEndsWithAFiscalReceipt()
+    public async Task ABillPaidByItsPayLinkAfterAnAdvanceEndsWithAFiscalReceiptForTheRest()
     {
         var t = await EspressoAsync("pay-link");
         await using var till = t.Till;
@@ -192,12 +221,43 @@ public sealed class ShellPayTests
         var ctl = t.Shell.Session.Controller;
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
         ctl.StartAddItems(order);
+        // An advance of 50 first: the link pays the rest, and its receipt states the rest.
+        await ctl.TakeAdvanceAsync((await ctl.PrepareAdvanceAsync(order, default)).Quote!, 50, "cash",
+            (await ctl.CurrentShiftAsync("loc-1", default))!.Id, "adv-1", "Аванс", null, default);
 
         using var http = new HttpClient();
         (await http.PostAsync($"{till.Url}/pay/{order.OrderId}?l=loc-1", null)).EnsureSuccessStatusCode();
         await ctl.PayLinkPaidAsync(order.OrderId);
         Assert.Null(ctl.Taking.Value.TargetOrder);
-        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
+        Assert.Equal(2, receipts.Count);
+        Assert.Equal(100, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
+    }
+
+    [AvaloniaFact]
+    public async Task ALayawayDepositByTheCashChipIsRecordedAsCash()
+    {
+        var t = await EspressoAsync("pay-layaway");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: true))!;
+        // The deposit asks the shift model for the open shift: it is read once the shell has started.
+        await UntilAsync(() => shell.Models.Shift.State.Value.Current is { IsOpen: true }, "смена не прочитана");
+
+        // The menu is opened again if another sheet (the bridge offer) took its place under load.
+        for (var i = 0; i < 10 && Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-cmd-layaway") is null; i++, await Task.Delay(300))
+            await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-ticket-more");
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-layaway");
+        await UntilAsync(() => Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name") is not null, "нет формы отложенного");
+        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name")!).Text = "Анна";
+        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-deposit")!).Text = "60";
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-method-cash");
+        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-create");
+        JsonNode? paid = null;
+        for (var i = 0; i < 500 && paid is null; i++, await Task.Delay(40))
+            paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray().FirstOrDefault();
+        Assert.Equal("cash", (string?)paid?["method"]);
     }
 
     [AvaloniaFact]
