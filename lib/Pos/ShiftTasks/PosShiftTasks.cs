@@ -103,6 +103,7 @@ public sealed class PosShiftTasksFlow
     private readonly PosShiftTasksClient _client;
     private readonly Func<bool> _online;
     private DateTimeOffset _loadedAt;
+    private string? _loadedFor;
 
     public PosShiftTasksFlow(PosShiftTasksClient client, Func<bool> online)
     {
@@ -122,12 +123,13 @@ public sealed class PosShiftTasksFlow
 
     /// <summary>Пора ли обновить доску точки.</summary>
     public bool Due(string locationId) =>
-        !Ui.Loading && (Ui.Board?.LocationId != locationId || DateTimeOffset.UtcNow - _loadedAt > Fresh);
+        !Ui.Loading && (_loadedFor != locationId || DateTimeOffset.UtcNow - _loadedAt > Fresh);
 
     public async Task LoadAsync(string locationId)
     {
         if (Ui.Loading) return;
         _loadedAt = DateTimeOffset.UtcNow;
+        _loadedFor = locationId;
         var keep = Ui.Board?.LocationId == locationId ? Ui.Board : null;
         if (!_online())
         {

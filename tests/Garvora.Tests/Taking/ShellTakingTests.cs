@@ -57,6 +57,29 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task OrderScreenSwitchedToAnotherLocationWhileTheCloudIsDownComesToRest()
+    {
+        await using var till = await SignedIn.StartAsync("shell-offline-switch");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await UntilAsync(() => Find(shell, "pos-chip-shift-tasks") is not null);
+        await till.StopCloudAsync();
+        Assert.True(shell.Session.OfferLocationSwitch());
+        shell.Session.ChooseLocation("loc-2");
+
+        // Each render draws the shift tasks chip anew; with no board for the new location it has to stay the same
+        // one for 200 ms (its board is asked for once, not on every render).
+        var (chip, same) = (default(Control), 0);
+        for (var i = 0; i < 300 && same < 20; i++)
+        {
+            await Task.Delay(10);
+            var now = Find(shell, "pos-chip-shift-tasks");
+            same = now is not null && now == chip ? same + 1 : 0;
+            chip = now;
+        }
+        Assert.Equal(20, same);
+    }
+
+    [AvaloniaFact]
     public async Task GiftReceiptAndGiftCardLoadOpenFromTheTicketMenu()
     {
         await using var till = await SignedIn.StartAsync("shell-gift-menu");
