@@ -4,7 +4,7 @@ namespace Garvora.Scan.Hid;
 public sealed class HidScanConfig
 {
     /// <summary>The longest gap between two keys of one reader burst; a longer gap is a person typing.</summary>
-    public int MaxGapMs { get; init; } = 30;
+    public int MaxGapMs { get; init; } = 15;
 
     /// <summary>The fewest characters a scan has.</summary>
     public int MinLength { get; init; } = 4;

@@ -46,8 +46,9 @@ public class HidScanSessionTests
         Assert.Equal("01\u001DFb", s.FlushIfIdle(now + 100)!.Raw);
         Assert.Equal(0, s.Pending);
 
-        // A person typing fast (40 ms a key) into a field is no reader: the pause makes no scan of it.
-        Type(s, "1000", ref now, 40);
+        // A person typing fast (a key each 40 ms, pressed and released: 20 ms from key to key) into a field is no
+        // reader: the pause makes no scan of it.
+        Type(s, "1000", ref now, 20);
         Assert.Null(s.FlushIfIdle(now + 100));
     }
 
