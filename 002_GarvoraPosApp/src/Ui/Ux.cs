@@ -32,7 +32,7 @@ public static partial class Ux
     /// <summary>
     ///     Screens rebuild by taking their fields out and placing them again. A text field that loses the
     ///     focus only because it left the window takes it back, with its caret, as soon as it is placed again
-    ///     in the same turn, so the next key still lands in it.
+    ///     in the same turn, so the next key still lands in it, and its sheet stays where it was scrolled.
     /// </summary>
     static Ux() => InputElement.LostFocusEvent.AddClassHandler<TextBox>((box, _) =>
     {
@@ -41,8 +41,13 @@ public static partial class Ux
         void Back(object? s, VisualTreeAttachmentEventArgs e)
         {
             box.AttachedToVisualTree -= Back;
+            // Focus scrolls the field into view, but one placed again is not laid out yet: its sheet
+            // would jump towards the top, so the sheet keeps its place.
+            var viewer = box.FindAncestorOfType<ScrollViewer>();
+            var at = viewer?.Offset ?? default;
             box.Focus();
             box.CaretIndex = caret;
+            if (viewer is not null) viewer.Offset = at;
         }
         box.AttachedToVisualTree += Back;
         // A field that stays out (its sheet closed) takes no focus when it comes back later.
