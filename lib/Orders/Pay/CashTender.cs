@@ -4,7 +4,7 @@ namespace Garvora.Orders.Pay;
 
 /// <summary>
 /// Наличные от гостя: разбор введённой суммы, сдача и быстрые суммы. Пустое поле — без сдачи (ровно к оплате);
-/// текст, который не читается как сумма, — ошибка (<see cref="FormatException"/>), такую сдачу никто не считает.
+/// текст, который не читается как сумма (поле пропускает и «1000..»), — ничего не дали: денег не хватает.
 /// </summary>
 public static class CashTender
 {
@@ -16,7 +16,7 @@ public static class CashTender
         due = Round2(due);
         if (string.IsNullOrWhiteSpace(text))
             return new Result(due, 0, true);
-        var received = Parse(text) ?? throw new FormatException("сумма наличных: " + text);
+        var received = Parse(text) ?? 0;
         return new Result(received, Math.Max(0, Round2(received - due)), received >= due);
     }
 

@@ -82,7 +82,8 @@ public sealed partial class CheckoutTests : IAsyncLifetime
         Assert.Equal(642.6, tender.Change);
         Assert.False(CashTender.Resolve("1000", f.Payable).Enough);
         Assert.False(CheckoutLogic.CanConfirm(false, false, "cash", CashTender.Resolve("1000", f.Payable)));
-        Assert.Throws<FormatException>(() => CashTender.Resolve("две тысячи", f.Payable));
+        // The field lets any number of points through: a sum that can't be read is no money given, not an error.
+        Assert.False(CashTender.Resolve("1000..", f.Payable).Enough);
         // A cash discount comes off the bill for cash only; the tip is counted before it.
         var discounted = CheckoutLogic.Figures(null, 1000, 5, "cash", 10, "");
         Assert.Equal(1050, discounted.Payable);
