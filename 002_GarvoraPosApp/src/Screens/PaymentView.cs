@@ -485,6 +485,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             // Posted, not focused now — the rebuilt tree settles first.
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
+                // A field the rebuild gave its focus back (Ux) keeps its caret: keys read since then moved it on.
+                if (focused.IsFocused) return;
                 focused.Focus();
                 // The caret is clamped because the text may be shorter after the rebuild.
                 focused.CaretIndex = System.Math.Min(caret, (focused.Text ?? "").Length);

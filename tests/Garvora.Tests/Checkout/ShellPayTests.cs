@@ -3,6 +3,8 @@ using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
@@ -512,5 +514,30 @@ public sealed class ShellPayTests
         var sent = JsonNode.Parse(File.ReadLines(sends).Single())!["body"]!;
         Assert.Equal("anna@mail.ru", (string?)sent["to"]);
         Assert.Equal("email", (string?)sent["channel"]);
+    }
+
+    /// <summary>Each key redraws the pay sheet; a key the window reads before the redraw's own work is done
+    /// goes where the caret is, after the keys before it.</summary>
+    [AvaloniaFact]
+    public async Task CashTypedWhileThePaySheetRedrawsLandsInTheOrderItWasTyped()
+    {
+        var t = await EspressoAsync("pay-typing", pair: false);
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+
+        t.Shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        var cash = Part<TextBox>(sheet, "payment-cash-received");
+        await UntilAsync(() => cash.Focus() && cash.IsFocused, "поле не в фокусе");
+        // The window lays the redrawn sheet out before it reads the next key.
+        cash.TextChanged += (_, _) => till.Window!.UpdateLayout();
+        void key(string c) => cash.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = c });
+        key("1");
+        Dispatcher.UIThread.RunJobs(DispatcherPriority.Normal);
+        key("2");
+        // The third key is read while the redraws of the first two still have work waiting.
+        Dispatcher.UIThread.Post(() => key("3"), DispatcherPriority.Input);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("123", cash.Text);
     }
 }
