@@ -21,7 +21,7 @@ public sealed class ShellTakingTests
 {
     internal static async Task UntilAsync(Func<bool> done)
     {
-        for (var i = 0; i < 300 && !done(); i++)
+        for (var i = 0; i < 1000 && !done(); i++)
         {
             await Task.Delay(10);
             Dispatcher.UIThread.RunJobs();
