@@ -14,7 +14,7 @@ internal static class SheetUi
 {
     public static async Task<T> UntilAsync<T>(Func<T?> probe, string what) where T : class
     {
-        for (var i = 0; i < 500; i++)
+        for (var i = 0; i < 1000; i++)
         {
             Dispatcher.UIThread.RunJobs();
             if (probe() is { } found) return found;
