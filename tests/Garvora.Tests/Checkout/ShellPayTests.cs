@@ -17,6 +17,7 @@ using Garvora.Pos;
 using Garvora.Pos.Money;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
+using static Garvora.Tests.Taking.ShellTakingTests;
 
 namespace Garvora.Tests.Checkout;
 
@@ -248,14 +249,14 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Models.Shift.State.Value.Current is { IsOpen: true }, "смена не прочитана");
 
         // The menu is opened again if another sheet (the bridge offer) took its place under load.
-        for (var i = 0; i < 10 && Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-cmd-layaway") is null; i++, await Task.Delay(300))
-            await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-ticket-more");
-        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-layaway");
-        await UntilAsync(() => Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name") is not null, "нет формы отложенного");
-        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-name")!).Text = "Анна";
-        ((TextBox)Garvora.Tests.Taking.ShellTakingTests.Find(shell, "pos-layaway-deposit")!).Text = "60";
-        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-method-cash");
-        await Garvora.Tests.Taking.ShellTakingTests.TapAsync(shell, "pos-layaway-create");
+        for (var i = 0; i < 10 && Find(shell, "pos-cmd-layaway") is null; i++, await Task.Delay(300))
+            await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-layaway");
+        await UntilAsync(() => Find(shell, "pos-layaway-name") is not null, "нет формы отложенного");
+        Part<TextBox>(till.Window!, "pos-layaway-name").Text = "Анна";
+        Part<TextBox>(till.Window!, "pos-layaway-deposit").Text = "60";
+        await TapAsync(shell, "pos-layaway-method-cash");
+        await TapAsync(shell, "pos-layaway-create");
         JsonNode? paid = null;
         for (var i = 0; i < 500 && paid is null; i++, await Task.Delay(40))
             paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray().FirstOrDefault();
