@@ -71,6 +71,8 @@ public sealed partial class PosOrderController
         if (!_services.IsOnline()) return new CompResult(CompOutcome.NeedsNetwork);
         var amount = PosStaffMeal.Subtotal(t.TargetOrder is null ? t.Lines : [.. t.SentLines, .. t.Lines]);
         var reason = PosStaffMeal.Detail(draft, reasonLabel);
+        // Питание бесплатно целиком: купон чека не нужен, он возвращается облаку.
+        if (t.Coupon is not null && await RemoveCouponAsync() is { } couponError) return new CompResult(CompOutcome.Failed, Detail: couponError);
         Set(x => x with
         {
             ManualDiscount = new PosCheckDiscountRule

@@ -38,6 +38,8 @@ public sealed class CommandRulesTests
         Assert.Equal(("compItem", "Комплимент", "reasonComplimentary"), ((string?)rule["type"], (string?)rule["reason"], (string?)rule["reasonCode"]));
         Assert.Equal(0, (line with { LineDiscount = rule }).LineTotal);
         Assert.Equal(300, PosLineComp.Damage(line));
+        // A line with its own discount gives away what is left of it.
+        Assert.Equal(240, PosLineComp.Damage(line with { LineDiscount = new JsonObject { ["type"] = "pct", ["value"] = 20d } }));
         Assert.True(PosLineComp.NeedsApproval(new RolePermissions { MaxDiscountPercent = 10 }));
         Assert.False(PosLineComp.NeedsApproval(new RolePermissions { MaxDiscountPercent = 100 }));
         Assert.False(PosLineComp.Eligible(line with { IsCompanion = true }));

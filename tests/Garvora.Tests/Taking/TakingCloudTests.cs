@@ -182,9 +182,10 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StaffMealOverTheAllowanceByAManagerClosesTheOrderWithoutPaymentOrPin()
+    public async Task StaffMealOverTheAllowanceByAManagerClosesTheOrderWithoutPaymentOrPinAndGivesBackItsCoupon()
     {
         var (ctl, orders) = await TillAsync("till-1");
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
         var over = new StaffMealDraft("staff", "st-1", "Анна", "двойная смена", true);
         // The meal sheet asks no approval of a manager (PosStaffMeal.NeedsApproval), so none goes along.
         Assert.False(PosStaffMeal.NeedsApproval(over, manager: true, null));
@@ -193,7 +194,11 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
         Assert.Equal("st-1", meal.StaffSub);
         Assert.True(meal.Amount > 0);
         await orders.RefreshAsync(default);
-        Assert.Equal("completed", orders.Orders.Single(o => o.OrderId == meal.OrderId).Status);
+        var saved = orders.Orders.Single(o => o.OrderId == meal.OrderId);
+        Assert.Equal(("completed", 0d), (saved.Status, saved.TotalAmount));
+        // The meal needs no coupon: the single-use code is free for another ticket.
+        var (other, _) = await TillAsync("till-2");
+        Assert.IsType<PosCouponResult.Applied>(await other.ApplyCouponCodeAsync("WELCOME10"));
     }
 
     [Fact]

@@ -17,8 +17,8 @@ public static class PosLineComp
 
     public static bool IsComped(TicketLine line) => Str(line.LineDiscount?["type"]) == Type;
 
-    /// <summary>Сколько заведение отдаёт: вся сумма строки.</summary>
-    public static double Damage(TicketLine line) => line.GrossTotal;
+    /// <summary>Сколько заведение отдаёт: вся сумма строки после её скидки.</summary>
+    public static double Damage(TicketLine line) => line.LineTotal;
 
     public static bool NeedsApproval(RolePermissions perm) => perm.MaxDiscountPercent < 100;
 
