@@ -31,6 +31,10 @@ public sealed record OrderSummary
     public int? Guests { get; init; }
     /// <summary>Заметка к заказу; null — нет.</summary>
     public string? Notes { get; init; }
+    /// <summary>Имя счёта (таб); null — нет.</summary>
+    public string? TabName { get; init; }
+    /// <summary>Аллергия гостя заказа; null — не отмечена.</summary>
+    public Orders.GuestAllergy? GuestAllergy { get; init; }
     public string? WaiterName { get; init; }
     /// <summary>Учётная запись официанта, открывшего заказ; null — неизвестна.</summary>
     public string? WaiterSub { get; init; }

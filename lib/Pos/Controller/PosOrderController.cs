@@ -128,6 +128,10 @@ public sealed partial class PosOrderController
             SentGuests = order.Guests,
             OrderNotes = order.Notes,
             SentNotes = order.Notes,
+            TabName = order.TabName,
+            SentTabName = order.TabName,
+            GuestAllergy = order.GuestAllergy,
+            SentGuestAllergy = order.GuestAllergy,
             Loading = true,
         });
         _ = LoadSentLinesAsync(order);

@@ -178,6 +178,10 @@ public partial class OrdersApi : IOrdersPosHost
             .Select(l => (double?)l["quantity"] ?? 1).ToList(),
         Guests = (int?)o["guests"],
         Notes = (string?)o["notes"],
+        TabName = (string?)o["tabName"],
+        GuestAllergy = o["guestAllergy"] is JsonObject ga
+            ? new Garvora.Core.Orders.GuestAllergy((ga["codes"]?.AsArray() ?? []).Select(n => (string?)n ?? "").ToList(), (string?)ga["note"] ?? "")
+            : null,
         WaiterName = (string?)o["waiterName"],
         WaiterSub = (string?)o["waiterSub"],
         QrCode = (string?)o["tableCode"],
