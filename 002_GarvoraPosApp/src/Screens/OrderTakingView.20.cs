@@ -21,15 +21,17 @@ namespace Garvora.Pos.App.Screens;
 /// <summary>The cashier working screen ("Taking").</summary>
 public sealed partial class OrderTakingView : UserControl
 {
-    /// <summary>Runs a ticket-dock recipe id. sendKitchen flashes the sent
-    /// notice; cash/card take payment with their method; billQr shows the QR;
+    /// <summary>Runs a ticket-dock recipe id. sendKitchen saves the bill and
+    /// sends its new lines to the kitchen; cash/card take payment with their method; billQr shows the QR;
     /// any other id is not handled here.</summary>
     private bool RunDockCommand(string id)
     {
         switch (id)
         {
             case "sendKitchen":
-                Session.ShowFlash(OrdersStrings.FlashSentToKitchen);
+                // As the save key: the sent notice flashes once the cloud has the order.
+                CloseTicketSheet();
+                if (CanSubmitNow) _ = SendToKitchenAsync();
                 return true;
             case "billQr":
                 // The ticket sheet closes before the dialog opens, so the QR is not shown over it.

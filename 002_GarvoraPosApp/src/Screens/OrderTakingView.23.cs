@@ -401,8 +401,8 @@ public sealed partial class OrderTakingView : UserControl
             panel.Children.Add(text);
         }
 
-        // Hidden while a submit is in flight.
-        if (_ui.UnsentCount > 0 && !_ui.Submitting)
+        // Only after a send failed (its error shows above); hidden while a submit is in flight.
+        if (_ui.UnsentCount > 0 && !_ui.Submitting && _ui.Error is not null)
         {
             var note = DangerText(PosAppStrings.PosTakingDraftUnsent(_ui.UnsentCount), "Pos.Text.Body");
             note.VerticalAlignment = VerticalAlignment.Center;

@@ -94,12 +94,17 @@ public sealed partial class OrderTakingView : UserControl
             col.Children.Add(bar);
             DockPanel.SetDock(title, Dock.Top);
             col.Children.Add(title);
-            col.Children.Add(new ScrollViewer
+            // One scroll viewer and its border serve every render, so a redraw keeps the list
+            // where it was scrolled; only the body inside is new.
+            _ticketScroll ??= new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                Content = new Border { Child = TicketBody(includeSubmit: false), Padding = new Avalonia.Thickness(12, 0, 12, 12) },
-            });
+                Content = new Border { Padding = new Avalonia.Thickness(12, 0, 12, 12) },
+            };
+            (_ticketScroll.Parent as Panel)?.Children.Remove(_ticketScroll);
+            ((Border)_ticketScroll.Content!).Child = TicketBody(includeSubmit: false);
+            col.Children.Add(_ticketScroll);
             _side.Content = col;
         }
         else

@@ -264,6 +264,7 @@ public sealed partial class OrderTakingView : UserControl
     private string? _selectedLineId;
     private bool _sentExpanded;
     private ScrollViewer? _barExtras;
+    private ScrollViewer? _ticketScroll;
     private const double BarExtrasMin = 96d;
     private (object Key, PosListLook Look)? _linesLook;
     internal const double LineRemoveGap = 16d;

@@ -565,7 +565,9 @@ public sealed partial class PosSession : IAsyncDisposable
         {
             _journalReplyAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
-        SyncStatus.Value = st;
+        // An unchanged status is not published again: each drain pass reports one, and every
+        // publish redraws the order screen.
+        if (st != SyncStatus.Value) SyncStatus.Value = st;
         // If the snapshot fails, SyncItems keeps the previous list and health gets null records.
         IReadOnlyList<CommandRecord>? records = null;
         if (Sync.Journal is { } journal)

@@ -28,7 +28,7 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
-    public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsNote()
+    public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsNoteTabNameAndAllergy()
     {
         await using var till = await SignedIn.StartAsync("shell-sent-lines");
         var shell = await ShellAsync(till, "manager@example.test");
@@ -37,6 +37,8 @@ public sealed class ShellOrderTakingTests
         shell.NotifyViewSettingsChanged();
         await TapAsync(shell, "pos-tile-it-croissant");
         ctl.SetOrderNotes("без лука");
+        ctl.SetTabName("Иван");
+        await ctl.SetGuestAllergyAsync(new Garvora.Core.Orders.GuestAllergy(["milk"], ""), default);
         await TapAsync(shell, "taking-send");
 
         await TapAsync(shell, "pos-draft-sent-block");
@@ -49,6 +51,62 @@ public sealed class ShellOrderTakingTests
         await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order));
         ctl.StartAddItems(ctl.OpenBills("loc-1").Single(o => o.OrderId == order));
         Assert.Equal("без лука", ctl.Taking.Value.OrderNotes);
+        Assert.Equal(("Иван", "milk"), (ctl.Taking.Value.TabName, Assert.Single(ctl.Taking.Value.GuestAllergy!.Codes)));
+    }
+
+    [AvaloniaFact]
+    public async Task SendToKitchenFromTheTicketMenuSavesTheBillToTheKitchen()
+    {
+        await using var till = await SignedIn.StartAsync("shell-send-kitchen");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-send-kitchen");
+
+        await UntilAsync(() => ctl.Taking.Value.TargetOrder is not null);
+        var stored = JsonNode.Parse(File.ReadAllText(Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1",
+            ctl.Taking.Value.TargetOrder!.OrderId + ".json")))!;
+        Assert.NotNull(stored["sentToKitchenAt"]);
+        Assert.Equal("it-croissant", Assert.Single(ctl.Taking.Value.SentLines).ItemId);
+    }
+
+    [AvaloniaFact]
+    public async Task NewLinesAreCalledUnsentOnlyOnceASendFailed()
+    {
+        await using var till = await SignedIn.StartAsync("shell-unsent");
+        var shell = await ShellAsync(till);
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        Assert.Null(Find(shell, "pos-draft-unsent"));
+
+        await till.StopCloudAsync();
+        await TapAsync(shell, "pos-cmd-send-kitchen");
+        await UntilAsync(() => Find(shell, "pos-draft-unsent") is not null);
+    }
+
+    [AvaloniaFact]
+    public async Task TicketListStaysWhereItWasScrolledAndAQuietSyncPassDoesNotRedrawIt()
+    {
+        await using var till = await SignedIn.StartAsync("shell-ticket-scroll");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        // Lines with a note each stand alone, enough to scroll.
+        for (var i = 0; i < 20; i++)
+            ctl.AddLine(ctl.MenuItem("it-croissant")!, new Dictionary<string, string>(), [], 1, false, null, false, null, note: "n" + i);
+        ScrollViewer List() => Find(shell, "pos-ticket-pane")!.GetVisualDescendants().OfType<ScrollViewer>().First(s => s.ScrollBarMaximum.Y > 0);
+        await UntilAsync(() => Find(shell, "pos-ticket-pane")!.GetVisualDescendants().OfType<ScrollViewer>().Any(s => s.ScrollBarMaximum.Y > 0));
+        var bottom = List().ScrollBarMaximum.Y;
+        List().Offset = new Avalonia.Vector(0, bottom);
+        await shell.Session.Sync.Engine!.DrainOnceAsync(default);
+        var published = 0;
+        shell.Session.SyncStatus.Changed += _ => published++;
+
+        await shell.Session.Sync.Engine!.DrainOnceAsync(default);
+        ctl.SetOrderNotes("без лука");
+        for (var i = 0; i < 20; i++) { await Task.Delay(10); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal(0, published);
+        Assert.Equal(bottom, List().Offset.Y);
     }
 
     [AvaloniaFact]
