@@ -2,8 +2,9 @@
 // ({ApiBase}/payments/providers, read from the location's "paymentProviders" in the owner's locations.json; no
 // provider is called), and the location's call journal ({ApiBase}/callers/…): calls fed in by the phone line
 // (POST /callers/calls; a location has a journal when its "callerId" setting is true), the newest calls, who called
-// (from the location's stored orders with that phone), the caller's last delivery address, and the outcome and
-// missed-call reports the till writes back. No telephone network is reached. It also stands in for the address
+// (from the location's stored orders with that phone, else the owner's guest list), the caller's last delivery
+// address, and the outcome and missed-call reports the till writes back. No telephone network is reached.
+// It also stands in for the address
 // service of GARVORA_GEO_URL (point it at {this}/geo/): GET /geo/ answers the owner's first location's country,
 // GET /geo/search?q= finds the address in the gazetteer garvora-data/geo/gazetteer.json (every word of the query
 // in a place's name) and answers [{lat, lon, display_name}] like a search service; no map service is called.
@@ -75,7 +76,8 @@ internal static class GuestRoutes
         {
             if (accounts.Check(req) is null) return Results.Unauthorized();
             var orders = OrdersOf(buckets, locationId, phone);
-            var name = orders.Select(o => (string?)o["customer"]?["name"]).LastOrDefault(n => !string.IsNullOrWhiteSpace(n));
+            var name = orders.Select(o => (string?)o["customer"]?["name"]).LastOrDefault(n => !string.IsNullOrWhiteSpace(n))
+                ?? (string?)Guests(buckets, accounts).FirstOrDefault(g => Digits(phone).Length > 0 && Digits((string?)g["phone"]) == Digits(phone))?["name"];
             return Results.Json(new JsonObject { ["name"] = name, ["totalOrders"] = orders.Count });
         });
 
@@ -121,6 +123,12 @@ internal static class GuestRoutes
             .Where(o => Digits(phone).Length > 0 && Digits((string?)o["customer"]?["phone"]) == Digits(phone))
             .OrderBy(o => (string?)o["createdAt"] ?? "", StringComparer.Ordinal)
             .ToList();
+
+    /// <summary>The owner's guests (users/{owner}/guests.json: {"guests": [{"phone", "name", …}]}).</summary>
+    private static IEnumerable<JsonObject> Guests(Buckets buckets, Accounts accounts) =>
+        buckets.PathOf("garvora-data", $"users/{accounts.OwnerId}/guests.json") is { } path && File.Exists(path)
+            ? (JsonNode.Parse(File.ReadAllText(path))?["guests"] as JsonArray ?? []).OfType<JsonObject>()
+            : [];
 
     /// <summary>A location's entry in the owner's locations.json.</summary>
     private static JsonObject? Location(Buckets buckets, Accounts accounts, string locationId)

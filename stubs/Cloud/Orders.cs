@@ -56,8 +56,9 @@ internal static class OrderRoutes
                 order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
                 order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
-                order["waiterName"] = staff.Name;
-                order["waiterSub"] ??= staff.Id;
+                // The waiter is the staff member the till says works the ticket (a PIN cashier), else the signed-in account.
+                order["waiterName"] = (string?)ticket["staffName"] ?? staff.Name;
+                order["waiterSub"] ??= (string?)ticket["staffSub"] ?? staff.Id;
                 order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
                 if ((bool?)ticket["sendKitchen"] == true) order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
                 buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));

@@ -461,7 +461,6 @@ public sealed partial class OrderTakingView : UserControl
         var asked = new HashSet<string>(StringComparer.Ordinal);
         // Order type is a register state: pickup/delivery choices only show here.
         IReadOnlyList<CallerTicketMode> modes = PosCaller.Modes(O.OrderType && _ui.View.ShowOrderTypeToggle, true);
-        bool pending = false; // a started ticket's identity is being resolved right now
         ContentControl host = new() { IsTabStop = false, Focusable = false };
         GarvoraDialog dialog = new GarvoraDialog
         {
@@ -533,12 +532,11 @@ public sealed partial class OrderTakingView : UserControl
 
         async Task ResolveIdentityAsync()
         {
-            // While a follow-up is owed by identity matching, the stitch needs
-            // the call's ticket summary: bounded reads, each call probed once.
-            if (!pending || calls.Count == 0 || calls[0].Candidate is not null) return;
+            // The shown call's caller is looked up by its number: bounded reads, each call probed once.
+            if (calls.Count == 0 || calls[0].Candidate is null) return;
             // `asked` lets each request id be resolved at most once while the sheet is open,
             // however often the timer fires.
-            if (!LcLinks.Awaiting(calls[0].Call) || !asked.Add(calls[0].Call.RequestId)) return;
+            if (!asked.Add(calls[0].Call.RequestId)) return;
             await LcClient.ResolveAsync(calls[0], identities, Session.Life).ConfigureAwait(false);
         }
 

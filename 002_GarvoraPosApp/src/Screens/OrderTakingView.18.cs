@@ -464,7 +464,7 @@ public sealed partial class OrderTakingView : UserControl
                     // the save succeeded.
                     if (busy) return;
                     busy = true;
-                    var ok = await Ctl.SaveCustomerAsync();
+                    var ok = await Ctl.SaveCustomerAsync(newName.Text);
                     busy = false;
                     if (!ok) return;
                     var name = Ctl.Taking.Value.Customer is { } c ? (string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name) : "";

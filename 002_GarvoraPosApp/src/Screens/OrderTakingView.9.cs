@@ -187,8 +187,9 @@ public sealed partial class OrderTakingView : UserControl
         var intro=Ux.Caption(t.PriceIntro);
         intro.TextWrapping=TextWrapping.Wrap;
         var body=Ux.Column(8,intro,input,results,Ux.Caption(t.PriceNotAdded));
-        // Focus moves to the input once the dialog is shown, so typing starts the search at once.
-        body.Loaded+=(_,_) => input.Focus();
+        // Focus moves to the input once the dialog is shown, so typing starts the search at once: after the
+        // closed command sheet has handed focus back to the order screen (posted at input priority).
+        body.Loaded+=(_,_) => Avalonia.Threading.Dispatcher.UIThread.Post(() => input.Focus(),Avalonia.Threading.DispatcherPriority.Background);
         await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
         {
             Title=t.PriceTitle,

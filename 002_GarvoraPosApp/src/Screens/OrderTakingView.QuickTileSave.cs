@@ -18,8 +18,8 @@ public sealed partial class OrderTakingView
     {
         var t = PosQuickTileSaveTexts.Of(this.t);
         var dialog = new GarvoraDialog { Title = t.Title };
-        // The error row spans both form columns.
-        ContentControl error = new() { [Grid.ColumnSpanProperty] = 2 };
+        // The error row spans both form columns, under the boxes.
+        ContentControl error = new() { [Grid.ColumnSpanProperty] = 2, [Grid.RowProperty] = 1 };
 
         var qty = new TextBox
         {
@@ -36,6 +36,7 @@ public sealed partial class OrderTakingView
         var form = Ux.Grid(
             (new Avalonia.Controls.ColumnDefinition(new GridLength(7, GridUnitType.Star)), 0.0),
             (new Avalonia.Controls.ColumnDefinition(new GridLength(3, GridUnitType.Star)), 0.0));
+        form.RowDefinitions = new RowDefinitions("Auto,Auto");
         form.Children.Add(Ux.Id(qty, "pos-quick-tile-save-qty"));
         Grid.SetColumn(form.Children.Last(), 0);
         form.Children.Add(Ux.Id(name, "pos-quick-tile-save-name"));

@@ -194,7 +194,7 @@ public sealed partial class PosSession : IAsyncDisposable
                     async ct => await auth.Sessions.CurrentOwnerIdAsync(ct),
                     (bucket, key, ct) => auth.Sessions.Storage().GetBytesAsync(bucket, key, ct),
                     Money,
-                    cacheDir),
+                    cacheDir) { Bucket = () => auth.Sessions.Brand.DataBucket },
                 Permissions = async ct => _permissions ?? await LoadPermissionsAsync(ct),
                 OfflineRefs = new OfflineRefIssuer(
                     OfflineNumbering.DevicePrefix(DeviceId),

@@ -18,4 +18,6 @@ public sealed class GuestDirectory(
     public Func<string, string, CancellationToken, Task<byte[]>> GetBytes { get; } = getBytes;
     public MoneyPost Money { get; } = money;
     public string CacheDir { get; } = cacheDir;
+    /// <summary>Бакет данных бренда, где лежит справочник.</summary>
+    public Func<string> Bucket { get; init; } = () => "";
 }

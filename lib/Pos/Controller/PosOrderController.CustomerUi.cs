@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json.Nodes;
 using Garvora.Device;
 using Garvora.Pos.Taking;
 
@@ -28,6 +29,7 @@ public sealed partial class PosOrderController
 
     private readonly List<(PosTicketCustomer Customer, DateTimeOffset At)> _customerBook = [];
     private DateTimeOffset? _soldFrom;
+    private IReadOnlyList<PosTicketCustomer> _cloudGuests = [];
 
     public StateCell<PosCustomerUi> CustomerUi { get; } = new(PosCustomerUi.Closed);
 
@@ -37,6 +39,7 @@ public sealed partial class PosOrderController
         CustomerUi.Value = new PosCustomerUi(true, "", "", CustomerDirectory(""));
         Set(t => t with { CustomerMovement = Book(), CustomerTab = 0 });
         ReloadCustomerSold();
+        _ = LoadCloudGuestsAsync();
     }
 
     public void CloseCustomer() => CustomerUi.Value = PosCustomerUi.Closed;
@@ -46,11 +49,11 @@ public sealed partial class PosOrderController
 
     public void SetCustomerPhone(string? phone) => CustomerUi.Update(u => u with { Phone = (phone ?? "").Trim() });
 
-    /// <summary>Привязывает клиента по набранному телефону; false — телефон не годится или чек отправляется.</summary>
-    public async Task<bool> SaveCustomerAsync()
+    /// <summary>Привязывает клиента по набранному телефону (и имени); false — телефон не годится или чек отправляется.</summary>
+    public async Task<bool> SaveCustomerAsync(string? name = null)
     {
         var phone = CustomerUi.Value.Phone;
-        if (await AttachCustomerAsync(new PosTicketCustomer(phone, null), null) is not null) return false;
+        if (await AttachCustomerAsync(new PosTicketCustomer(phone, name), null) is not null) return false;
         Set(t => t with { CustomerMovement = Book() });
         ReloadCustomerSold();
         return true;
@@ -76,15 +79,39 @@ public sealed partial class PosOrderController
         return ReloadCustomerSold;
     }
 
-    /// <summary>Клиенты кассы под запрос: цифры телефона или часть имени; пустой запрос — все.</summary>
+    /// <summary>
+    /// Клиенты кассы под запрос: цифры телефона или часть имени; пустой запрос — все клиенты кассы, непустой — и гости
+    /// владельца из облака.
+    /// </summary>
     private IReadOnlyList<PosDirectoryRow> CustomerDirectory(string? query)
     {
         var q = (query ?? "").Trim();
         var digits = PosCustomer.Digits(q);
-        return Book().Rows.Where(r => q.Length == 0
+        return Book().Rows.Concat(q.Length == 0 ? [] : _cloudGuests.Select(g => Row(g, null)))
+            .Where(r => q.Length == 0
                 || (digits.Length > 0 && r.Key.Contains(digits, StringComparison.Ordinal))
                 || r.Title.Contains(q, StringComparison.CurrentCultureIgnoreCase))
+            .DistinctBy(r => r.Key)
             .ToList();
+    }
+
+    /// <summary>Гости владельца из облака (users/{owner}/guests.json), пока лента облака включена; потом запрос повторяется.</summary>
+    private async Task LoadCloudGuestsAsync()
+    {
+        if (_services.Guests is not { } dir || !await dir.CloudEnabled(CancellationToken.None)
+            || await dir.OwnerId(CancellationToken.None) is not { Length: > 0 } owner) return;
+        try
+        {
+            var json = JsonNode.Parse(await dir.GetBytes(dir.Bucket(), $"users/{owner}/guests.json", CancellationToken.None));
+            _cloudGuests = (json?["guests"] as JsonArray ?? []).OfType<JsonObject>()
+                .Select(g => new PosTicketCustomer((string?)g["phone"] ?? "", (string?)g["name"])).ToList();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _options.OnError?.Invoke(e, "справочник гостей");
+            return;
+        }
+        if (CustomerUi.Value.Open) SetCustomerQuery(CustomerUi.Value.Query);
     }
 
     /// <summary>Привязанные на кассе клиенты, по одному на телефон, последние первыми.</summary>
@@ -94,11 +121,12 @@ public sealed partial class PosOrderController
         lock (_customerBook)
             return new PosDirectoryView(texts.Fill(texts.TabMovement, null), _customerBook
                 .DistinctBy(e => PosCustomer.Digits(e.Customer.Phone))
-                .Select(e => new PosDirectoryRow(PosCustomer.Digits(e.Customer.Phone),
-                    string.IsNullOrWhiteSpace(e.Customer.Name) ? PosCustomer.Mask(e.Customer.Phone) : e.Customer.Name,
-                    PosCustomer.Mask(e.Customer.Phone), e.At))
+                .Select(e => Row(e.Customer, e.At))
                 .ToList());
     }
+
+    private static PosDirectoryRow Row(PosTicketCustomer c, DateTimeOffset? at) => new(PosCustomer.Digits(c.Phone),
+        string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name, PosCustomer.Mask(c.Phone), at);
 
     /// <summary>Заказы точки на имя клиента (с даты, выбранной в покупках), новые первыми.</summary>
     private IEnumerable<Core.Models.OrderSummary> OrdersOf(PosTicketCustomer c, string? locationId) =>

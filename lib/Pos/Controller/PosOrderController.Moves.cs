@@ -52,6 +52,12 @@ public sealed partial class PosOrderController
                         .Where(l => l.Quantity > 1e-9).ToList(),
                 });
             }
+            // Чек на экране — тот, куда пришли строки: его строки читаются заново.
+            else if (Taking.Value.TargetOrder?.OrderId == b.OrderId)
+            {
+                Set(t => t with { TargetOrder = b });
+                await LoadSentLinesAsync(b);
+            }
             return new MoveLinesOutcome.Done(a, b);
         }
         catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
