@@ -68,10 +68,9 @@ public sealed class HallShellTests
         Assert.Empty(till.Window!.GetLogicalDescendants().OfType<HallPanelView>());
     }
 
-    [AvaloniaFact]
-    public async Task BillsMergedIntoTheOneOnScreenShowItsNewTotal()
+    /// <summary>Two open bills of 150 at the stand-in (o-a at table 1, o-b at table 2); o-a is on the order screen.</summary>
+    private static async Task<PosShell> TwoBillsAsync(SignedIn till)
     {
-        await using var till = await SignedIn.StartAsync("merge-shell");
         await till.SignInAsync();
         foreach (var (id, table) in new[] { ("o-a", "t-1"), ("o-b", "t-2") })
         {
@@ -86,6 +85,15 @@ public sealed class HallShellTests
         await UntilAsync(() => ctl.Taking.Value.Location is not null && shell.Session.Monitor.Orders.Orders.Count == 2, "нет счетов");
         ((PosTaking)shell.Taking!).OpenOrder(shell.Session.Monitor.Orders.Orders.Single(o => o.OrderId == "o-a"));
         await UntilAsync(() => ctl.Taking.Value is { TargetOrder.OrderId: "o-a", Loading: false }, "счёт не открылся");
+        return shell;
+    }
+
+    [AvaloniaFact]
+    public async Task BillsMergedIntoTheOneOnScreenShowItsNewTotal()
+    {
+        await using var till = await SignedIn.StartAsync("merge-shell");
+        var shell = await TwoBillsAsync(till);
+        var ctl = shell.Session.Controller;
 
         // The order screen's "merge" command, as its button runs it: the other bill's lines are pulled into this one.
         typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, ["merge"]);
@@ -94,5 +102,19 @@ public sealed class HallShellTests
         await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-merge-confirm" && b.IsEnabled), "нет подтверждения");
         Tap(sheet, "pos-merge-confirm");
         await UntilAsync(() => ctl.Taking.Value.TargetOrder is { OrderId: "o-a", TotalAmount: 300 } && ctl.Taking.Value.SentLines.Count == 2, "чек показывает старый итог");
+    }
+
+    [AvaloniaFact]
+    public async Task PrintedBillScannedIntoTheOneOnScreenShowsItsNewTotal()
+    {
+        await using var till = await SignedIn.StartAsync("scan-merge-shell");
+        var shell = await TwoBillsAsync(till);
+        var ctl = shell.Session.Controller;
+
+        // o-b's bill code scanned while o-a is on screen; the cashier merges rather than opening it.
+        var scan = ((PosTaking)shell.Taking!).HandleScanAsync("o-b");
+        Tap(await UntilAsync(() => Sheet<BillMergeAskView>(till.Window!), "нет вопроса об объединении"), "pos-bill-scan-merge");
+        await UntilAsync(() => scan.IsCompleted, "скан не дошёл");
+        Assert.Equal((300.0, 2), (ctl.Taking.Value.TargetOrder?.TotalAmount, ctl.Taking.Value.SentLines.Count));
     }
 }

@@ -28,6 +28,49 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
+    public async Task GuestSheetFindsTheCloudsGuestAndKeepsTheNameTypedForANewOne()
+    {
+        await using var till = await SignedIn.StartAsync("shell-guest-find");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        _ = shell.TakingView!.OpenCustomerAsync();
+        await UntilAsync(() => Find(shell, "pos-customer-search") is TextBox);
+        ((TextBox)Find(shell, "pos-customer-search")!).Text = "Анна";
+        await UntilAsync(() => Find(shell, "pos-directory-row-79005550199") is not null);
+
+        ((TextBox)Find(shell, "pos-customer-new-phone")!).Text = "+7 900 123-45-67";
+        ((TextBox)Find(shell, "pos-customer-new-name")!).Text = "Пётр";
+        await UntilAsync(() => ctl.CustomerUi.Value.Phone.Length > 0);
+        shell.Window.GetVisualDescendants().OfType<Button>().First(b => Avalonia.Automation.AutomationProperties.GetName(b) == "Привязать")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => ctl.Taking.Value.Customer?.Name == "Пётр");
+    }
+
+    [AvaloniaFact]
+    public async Task LastCallSheetNamesTheGuestWhosePhoneCalled()
+    {
+        await using var till = await SignedIn.StartAsync("shell-last-caller");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await shell.Session.StaffApi.PostAsync("/callers/calls", new JsonObject { ["locationId"] = "loc-1", ["phone"] = "+79005550199" }, default);
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-last-caller");
+        await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "📞 Анна"));
+    }
+
+    [AvaloniaFact]
+    public async Task PriceCheckTakesTheKeysTypedAsSoonAsItOpens()
+    {
+        await using var till = await SignedIn.StartAsync("shell-price-check");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-price-check");
+        await UntilAsync(() => Find(shell, "pos-price-check-input") is TextBox && !shell.HasSheets);
+        for (var i = 0; i < 10; i++) Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        foreach (var c in "Латте") shell.Window.KeyTextInput(c.ToString());
+        Assert.Equal("Латте", ((TextBox)Find(shell, "pos-price-check-input")!).Text);
+    }
+
+    [AvaloniaFact]
     public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsNote()
     {
         await using var till = await SignedIn.StartAsync("shell-sent-lines");
