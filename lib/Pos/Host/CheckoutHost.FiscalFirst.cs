@@ -65,6 +65,7 @@ public sealed partial class CheckoutHost
     public async Task FiscalFirstRefundAsync()
     {
         if (State.Value.FiscalFirst is not { } ff || Journal.Of(ff.OrderId) is not { } entry || State.Value.FiscalFirstBusy) return;
+        _last = FiscalFirstRefundAsync;
         State.Update(s => s with { FiscalFirstBusy = true, Progress = null });
         var refund = await _fiscal.SaleAsync(ff.LocationId, new JsonObject
         {
@@ -117,6 +118,8 @@ public sealed partial class CheckoutHost
     private async Task FiscalFirstStepAsync(Func<FiscalFirstJournal.Entry, Task<FiscalFirstJournal.Entry?>> step, string? shiftId)
     {
         if (State.Value.FiscalFirst is not { } ff || Journal.Of(ff.OrderId) is not { } entry || State.Value.FiscalFirstBusy) return;
+        // «Повторить» после сбоя повторяет этот шаг, а не оплату: чек уже пробит.
+        _last = () => FiscalFirstStepAsync(step, shiftId);
         State.Update(s => s with { FiscalFirstBusy = true, Progress = null });
         var ready = await step(entry);
         if (ready is null)
@@ -135,6 +138,8 @@ public sealed partial class CheckoutHost
         }
         catch (HttpRequestException e)
         {
+            // Повтор только записывает готовую оплату: чек уже пробит, карта (если была) уже списана.
+            _last = () => FiscalFirstStepAsync(_ => Task.FromResult<FiscalFirstJournal.Entry?>(ready), shiftId);
             State.Update(s => s with { FiscalFirstBusy = false, FiscalFirst = ready.Pending, Progress = new PaymentProgress.Failed(e.Message) });
             return;
         }

@@ -18,10 +18,13 @@ public sealed partial class CheckoutTests
         Assert.Single(_host.Journal.At("loc-1"));
         Assert.Equal("card", CheckoutHost.FiscalFirstOtherTo(ff));
 
-        // Облако вернулось: подтверждение записывает оплату по уже пробитому чеку, второй чек не пробивается.
+        // Подтверждение, пока облака нет, не проходит; «Повторить», когда облако вернулось, записывает оплату по уже
+        // пробитому чеку, второй чек не пробивается.
+        await _host.FiscalFirstReceivedAsync(null, null);
+        Assert.IsType<PaymentProgress.Failed>(_host.State.Value.Progress);
         await _till.StopCloudAsync();
         await _till.RestartCloudAsync();
-        await _host.FiscalFirstReceivedAsync(null, null);
+        await _host.RetryAsync();
         Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress);
         Assert.Null(_host.State.Value.FiscalFirst);
         Assert.Empty(_host.Journal.At(null));
