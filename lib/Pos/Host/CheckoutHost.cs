@@ -84,8 +84,7 @@ public sealed partial class CheckoutHost
         var gift = GiftApplied();
         var quote = gift > 0 ? (_quote ?? new PayQuote(p.Order.TotalAmount)) with { Paid = CashTender.Round2((_quote?.Paid ?? 0) + gift) } : _quote;
         if (_rounding is not { } rule || method != "cash") return quote;
-        var due = CashTender.Round2((quote?.Total ?? p.Order.TotalAmount) - (quote?.Paid ?? 0));
-        return (quote ?? new PayQuote(p.Order.TotalAmount)) with { CashRounding = PosCashRounding.Of(due, rule) };
+        return (quote ?? new PayQuote(p.Order.TotalAmount)) with { Rounding = rule };
     }
 
     /// <summary>Сколько уже списано с подарочных карт и корпоративного счёта в счёт этого заказа.</summary>

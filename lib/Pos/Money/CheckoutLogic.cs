@@ -5,10 +5,10 @@ namespace Garvora.Pos.Money;
 
 /// <summary>
 /// Счёт с сервера к оплате этим способом: скидка на чек, налог сверху, уже оплаченное, итог счёта и округление
-/// наличных (со знаком; только для наличных).
+/// наличных (со знаком; только для наличных) по правилу точки.
 /// </summary>
 public sealed record PayQuote(double Total, double OrderDiscount = 0, double Tax = 0, string? TaxCaption = null, double Paid = 0,
-    double? CashRounding = null);
+    double? CashRounding = null, PosCashRounding.Rule? Rounding = null);
 
 /// <summary>
 /// Цифры листа оплаты: строка счёта, чаевые, скидка за наличные и сумма к оплате
@@ -41,6 +41,9 @@ public static class CheckoutLogic
             : CashTender.Parse(customTip) ?? 0;
         var applied = method == "cash" && cashDiscountPercent > 0 && due > 0;
         var discount = applied ? CashTender.Round2(due * cashDiscountPercent / 100) : 0;
+        // Наличные округляются по правилу точки с чаевыми и скидкой: гость платит круглую сумму.
+        if (method == "cash" && quote?.Rounding is { } rule)
+            quote = quote with { CashRounding = PosCashRounding.Of(CashTender.Round2(due + tip - discount), rule) };
         var rounding = method == "cash" ? quote?.CashRounding ?? 0 : 0;
         return new PaySheetFigures(quote, bill, tip, discount, applied, Math.Max(0, CashTender.Round2(due + tip - discount + rounding)));
     }

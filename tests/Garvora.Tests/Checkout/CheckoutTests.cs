@@ -91,6 +91,16 @@ public sealed partial class CheckoutTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CashIsRoundedToTheLocationsStepWithTheTip()
+    {
+        var order = await OpenOrderAsync(680);
+        _host.Open(new PayingState(order, "RUB"), null, new PosCashRounding.Rule(50, false));
+        await _host.ConfirmAsync(new PayChoice(45, "cash", null, null, 1000));
+        Assert.Equal(750, Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress).Total);
+        Assert.Equal(250, _host.State.Value.ResultChange);
+    }
+
+    [Fact]
     public async Task SplitCashAndCardBalancesAndClosesTheOrder()
     {
         var s = PosMixed.Tender(1357.4, "1000", "", false);
