@@ -277,7 +277,7 @@ partial class OrderTakingView
         // The dialog now exists, so this pass sets the Apply button's enabled state.
         RefreshAdjust();
         // The verdict is evaluated again at the moment Apply is pressed.
-        dlg.BeforePrimary = () => !CurrentEvaluation().Ok;
+        dlg.BeforePrimary = () => CurrentEvaluation().Ok;
         if (!await GarvoraDialogs.ShowAsync(this, dlg)) return;
 
         // Re-evaluated after the dialog closes, from the final field values.

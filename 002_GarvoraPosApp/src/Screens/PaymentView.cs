@@ -217,7 +217,9 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             {
                 // A tender that cannot be resolved throws. It then counts as non-zero change,
                 // never as exact cash.
-                change = Garvora.Orders.Pay.CashTender.Resolve(_cash.Text, Figures(p).Payable).Change;
+                // Foreign cash gives its change from the foreign field; the local field is empty then.
+                change = CheckoutPayOptions.FxQuote(OptCtx(p), _opts, BaseDue(p), _fxBox?.Text)?.Change
+                    ?? Garvora.Orders.Pay.CashTender.Resolve(_cash.Text, Figures(p).Payable).Change;
             }
             catch (System.Exception)
             {

@@ -142,10 +142,10 @@ public sealed class PosCardModel
         }
     }
 
-    /// <summary>Перечитывает терминал моста (и при открытии оплаты: мост мог пропасть).</summary>
-    internal async Task RefreshTerminalAsync()
+    /// <summary>Перечитывает терминал моста (и при открытии оплаты, с новой проверкой моста: он мог пропасть или вернуться).</summary>
+    internal async Task RefreshTerminalAsync(bool probe = false)
     {
-        var link = await _bridge.DeviceLinkAsync(CancellationToken.None, probe: false);
+        var link = await _bridge.DeviceLinkAsync(CancellationToken.None, probe);
         var reply = await link.Send("GET", "/devices", null, TimeSpan.FromSeconds(5), CancellationToken.None);
         Terminal.Value = reply is BridgeHttpReply.Answered a && BridgeRoster.Parse(a.Status, a.Body) is BridgeRoster.Ok ok
             && ok.Devices.FirstOrDefault(d => d.Role == "terminal") is { } t

@@ -178,7 +178,7 @@ public sealed class PosCheckout : IPosCheckout
         _payRows = rows ?? [];
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
-        _ = Models.Card.RefreshTerminalAsync();
+        _ = Models.Card.RefreshTerminalAsync(probe: true);
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
             location?.CashDiscountPercent ?? 0, !Session.CloudReachable()), quote, rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
     }

@@ -437,7 +437,7 @@ public sealed class ShellPayTests
         {
             var bucket = (await till.Auth.Sessions.BrandAsync()).DataBucket;
             await till.Auth.Storage.PutBytesAsync(bucket, TakingLocationSettings.PathOf("own-1", "loc-1"), System.Text.Encoding.UTF8.GetBytes(
-                """{"work":{"autoNextAfterPay":true},"payOptions":{"cashRounding":{"step":20,"downOnly":true}}}"""));
+                """{"work":{"autoNextAfterPay":true},"payOptions":{"cashRounding":{"step":20,"downOnly":true},"currencies":[{"code":"USD","rate":90}]}}"""));
         });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
@@ -452,6 +452,81 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Session.Flash.Value?.StartsWith('✔') == true, "лист не закрылся сам после оплаты");
         Assert.Null(((PosCheckout)shell.Checkout).Host.State.Value.Progress);
         Assert.Equal(140, (double?)Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!["amount"]);
+
+        // Dollars with change: the sheet stays on the change to give.
+        shell.Session.Controller.OpenItemOptions(shell.Session.Controller.MenuItem("it-espresso")!);
+        shell.Checkout.Checkout();
+        sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Tap(sheet, "pos-foreign-cash-USD");
+        Part<TextBox>(sheet, "pos-foreign-cash-input").Text = "2";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата в долларах не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-done-change"), "сдачи нет");
+        Assert.Equal(40, ((PosCheckout)shell.Checkout).Host.State.Value.ResultChange);
+    }
+
+    [AvaloniaFact]
+    public async Task AReceiptPaidByCardIsChangedToCashFromItsDialog()
+    {
+        var t = await EspressoAsync("pay-adjust");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.CheckoutWith("card");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+
+        shell.TakingView!.OpenPaymentAdjustFor(Assert.Single(await shell.Session.Controller.LoadReceiptsAsync("loc-1", default)));
+        var reason = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBox>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "pos-payment-adjust-reason-text"), "смены способа нет");
+        reason.Text = "гость заплатил наличными";
+        await UntilAsync(() => Part<Button>(till.Window!, "pos-payment-adjust-apply").IsEnabled, "«Сменить» не готово");
+        Tap(till.Window!, "pos-payment-adjust-apply");
+        // The cashier may not change it alone: the manager's PIN approves.
+        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "PIN не спросили");
+        foreach (var d in "1111") shell.Models.Operator.Digit(d);
+        await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        var done = Garvora.Pos.Money.PaymentAdjust.PosPaymentAdjustTexts.ForLocale(shell.Session.Locale).RuDone;
+        await UntilAsync(() => shell.Session.Flash.Value == done, "способ не сменён");
+        var adjusted = Assert.Single((await PaidOrderAsync(till, t.Auth))["paymentAdjustments"]!.AsArray())!;
+        Assert.Equal(("card", "cash"), ((string?)adjusted["from"], (string?)adjusted["to"]));
+    }
+
+    /// <summary>The till's local bridge did not answer once (the till offered to install it); it is looked for again
+    /// when the pay sheet opens.</summary>
+    [AvaloniaFact]
+    public async Task ALocalBridgeThatWasAwayTakesTheCardWhenThePaySheetOpensAgain()
+    {
+        var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
+        try
+        {
+            var t = await EspressoAsync("pay-bridge-back", pair: false);
+            await using var till = t.Till;
+            await using var lan = t.Bridge;
+            var offer = await UntilAsync(() => Sheet<BridgeInstallPromptView>(till.Window!), "установить мост не предложено");
+            Tap(offer, "pos-bridge-install-later");
+            await using var local = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = port, DataDir = Path.Combine(till.Dir, "local") });
+            await local.StartAsync();
+
+            t.Shell.Checkout!.CheckoutWith("card");
+            var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+            var host = ((PosCheckout)t.Shell.Checkout).Host;
+            await UntilAsync(() => host.CardTerminalState() == CardTerminalStatus.Ready, "терминал моста не найден");
+            await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+            Tap(sheet, "payment-confirm");
+            await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "карта не проведена");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was);
+        }
     }
 
     [AvaloniaFact]
