@@ -199,6 +199,10 @@ public sealed class CommandJournal
         => ChangeAsync(operationId, r => r.State != CommandState.Conflict,
             r => r with { State = CommandState.Pending, Attempts = 0, Error = null });
 
+    /// <summary>Ещё не отправленная запись выброшена: её операцию отменили на кассе.</summary>
+    public Task<bool> DiscardPendingAsync(string operationId)
+        => ChangeAsync(operationId, r => r.State is CommandState.Pending or CommandState.Quarantined, _ => null);
+
     /// <summary>Отложенная запись выброшена.</summary>
     public Task<bool> DiscardQuarantinedAsync(string operationId)
         => ChangeAsync(operationId, r => r.State == CommandState.Quarantined, _ => null);

@@ -58,7 +58,7 @@ public static class CloudServer
         CashShiftRoutes.Map(app, buckets, accounts, rpc);
         WorkShiftRoutes.Map(app, buckets, accounts, rpc);
         TaskRoutes.Map(app, buckets, accounts, rpc);
-        ReceiptRoutes.Map(app, buckets, accounts, Path.Combine(data, "receipts"));
+        ReceiptRoutes.Map(app, buckets, accounts, rpc, Path.Combine(data, "receipts"));
         ReceiptSendRoutes.Map(app, accounts, rpc);
         OrderMoveRoutes.Map(app, buckets, accounts, feed);
         PaymentAdjustRoutes.Map(app, buckets, accounts, feed);

@@ -2,9 +2,10 @@
 // of a stored sale. Receipts are numbered per location and kept in one SQLite file per location, which is also put
 // into the "db.receipts.example" bucket (users/{owner}/receipts/{location}.db) for the tills to read. A refund is
 // checked against what is left of the sale (409 when it asks for more); the same receipt or refund id asked again
-// answers the stored one and writes nothing. A refund to store credit ("giftcard") gets a credit code; a loyalty
-// claim puts the guest's phone on a sale once; a refund without a receipt is stored with its own lines. An order
-// stored as paid gets its sale receipt here (once).
+// answers the stored one and writes nothing. A refund to store credit ("giftcard") gets a credit code, a card of the
+// "giftcards" rpc journal holding the refunded amount; a loyalty claim puts the guest's phone on a sale once; a refund
+// without a receipt is stored with its own lines. An order stored as paid gets its sale receipt here (once); a tip
+// added to it after payment goes onto that receipt.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -16,7 +17,7 @@ internal static class ReceiptRoutes
     private const string Bucket = "db.receipts.example";
     private static readonly object Gate = new();
 
-    public static void Map(WebApplication app, Buckets buckets, Accounts accounts, string dir)
+    public static void Map(WebApplication app, Buckets buckets, Accounts accounts, RpcStore rpc, string dir)
     {
         // An order that became paid gets its sale receipt: lines, totals and payments as the tills stored them.
         buckets.Written += (bucket, key, _) =>
@@ -39,7 +40,7 @@ internal static class ReceiptRoutes
                     "record" when body["receipt"] is JsonObject r && (string?)r["locationId"] is { Length: > 0 } loc =>
                         Write(buckets, accounts, dir, loc, db => Record(db, loc, (JsonObject)r.DeepClone(), staff)),
                     "refund" when (string?)body["locationId"] is { Length: > 0 } loc =>
-                        Write(buckets, accounts, dir, loc, db => Refund(db, loc, body, staff)),
+                        Write(buckets, accounts, dir, loc, db => Refund(db, loc, body, staff, rpc)),
                     "refund-free" when (string?)body["locationId"] is { Length: > 0 } loc =>
                         Write(buckets, accounts, dir, loc, db => FreeRefund(db, loc, body, staff)),
                     "loyalty-claim" when (string?)body["locationId"] is { Length: > 0 } loc =>
@@ -76,7 +77,7 @@ internal static class ReceiptRoutes
     }
 
     /// <summary>Refund of the given lines (or of all that is left when "full"), each no more than is left of it.</summary>
-    private static IResult Refund(SqliteConnection db, string loc, JsonObject body, Staff staff)
+    private static IResult Refund(SqliteConnection db, string loc, JsonObject body, Staff staff, RpcStore rpc)
     {
         var id = (string?)body["refundId"] is { Length: > 0 } given ? given : Guid.NewGuid().ToString("N");
         if (Find(db, id) is { } known) return Results.Text(known.ToJsonString(), "application/json");
@@ -105,6 +106,15 @@ internal static class ReceiptRoutes
             back["lineTotal"] = line;
             items.Add(back);
         }
+        // A refund to store credit gets a credit code: a card in the gift-card journal holding what was refunded.
+        var credit = (string?)body["payMethod"] == "giftcard" ? Convert.ToHexString(Guid.NewGuid().ToByteArray())[..10] : null;
+        if (credit is not null)
+            rpc.Append("giftcards", new JsonObject
+            {
+                ["code"] = credit, ["cardId"] = "gc-" + id[..Math.Min(12, id.Length)], ["last4"] = credit[^4..],
+                ["amountMinor"] = (long)Math.Round(-total * 100), ["expiresAt"] = DateTimeOffset.UtcNow.AddYears(1).ToString("O"),
+                ["locationId"] = loc, ["opId"] = id, ["credit"] = true,
+            }, staff);
         return Results.Text(Insert(db, loc, new JsonObject
         {
             ["id"] = id,
@@ -122,8 +132,8 @@ internal static class ReceiptRoutes
             ["payMethod"] = body["payMethod"]?.DeepClone(),
             ["reason"] = body["reason"]?.DeepClone(),
             ["restock"] = body["restock"]?.DeepClone(),
-            // A refund to store credit gets a credit code; an e-mail given with it counts as sent.
-            ["creditCode"] = (string?)body["payMethod"] == "giftcard" ? Convert.ToHexString(Guid.NewGuid().ToByteArray())[..10] : null,
+            // An e-mail given with a credit code counts as sent.
+            ["creditCode"] = credit,
             ["creditEmailed"] = (string?)body["payMethod"] == "giftcard" && ((string?)body["creditEmail"])?.Contains('@') == true,
         }).ToJsonString(), "application/json");
     }
@@ -168,7 +178,22 @@ internal static class ReceiptRoutes
     private static IResult SaleOf(SqliteConnection db, string loc, JsonObject order, Accounts accounts)
     {
         var orderId = (string?)order["orderId"] ?? "";
-        if (All(db).Any(r => (string?)r["type"] == "sale" && (string?)r["orderId"] == orderId)) return Results.Ok();
+        var payments = (order["payments"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        var tips = Math.Round(payments.Sum(p => (double?)p["tip"] ?? 0), 2);
+        if (All(db).FirstOrDefault(r => (string?)r["type"] == "sale" && (string?)r["orderId"] == orderId) is { } sold)
+        {
+            // A tip added after payment goes onto the order's sale receipt: its tip and what was paid with it.
+            var added = Math.Round(tips - ((double?)sold["tip"] ?? 0), 2);
+            if (added <= 0) return Results.Ok();
+            sold["tip"] = tips;
+            sold["total"] = Math.Round(((double?)sold["total"] ?? 0) + added, 2);
+            using var update = db.CreateCommand();
+            update.CommandText = "UPDATE receipts SET body = $body WHERE id = $id";
+            update.Parameters.AddWithValue("$body", sold.ToJsonString());
+            update.Parameters.AddWithValue("$id", (string)sold["id"]!);
+            update.ExecuteNonQuery();
+            return Results.Ok();
+        }
         var lines = (order["lines"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
         var items = new JsonArray();
         for (var i = 0; i < lines.Count; i++)
@@ -186,7 +211,6 @@ internal static class ReceiptRoutes
                 ["lineTotal"] = total,
             });
         }
-        var payments = (order["payments"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
         var method = payments.Select(p => (string?)p["method"]).FirstOrDefault(m => m is not null) ?? "cash";
         var staff = accounts.Staff.FirstOrDefault(s => s.Id == (string?)payments.LastOrDefault()?["staff"]);
         Insert(db, loc, new JsonObject
@@ -201,8 +225,9 @@ internal static class ReceiptRoutes
             ["items"] = items,
             ["subtotal"] = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2),
             ["discount"] = (double?)order["discountAmount"] ?? 0,
-            ["tip"] = Math.Round(payments.Sum(p => (double?)p["tip"] ?? 0), 2),
-            ["total"] = (double?)order["totalAmount"] ?? 0,
+            // What the guest paid: the bill and the tips on top of it.
+            ["tip"] = tips,
+            ["total"] = Math.Round(((double?)order["totalAmount"] ?? 0) + tips, 2),
             ["currency"] = order["currency"]?.DeepClone(),
             ["payMethod"] = method is "cash" or "card" or "giftcard" ? method : "externalOnline",
         });

@@ -174,7 +174,8 @@ public sealed partial class OrderTakingView : UserControl
     private bool ClockPinRequired => PosTimeClock.PinRequired(Session.Me.Value?.Role, Session.Operator.Value.Operator?.Role);
 
     private PosTimeClockFlow TimeClockFlow => _timeClock ??= new PosTimeClockFlow(
-        new PosTimeClockClient(Garvora.Pos.Money.MoneyApi.Of(Session.StaffApi), Session.StaffApi.GetAsync),
+        new PosTimeClockClient(Garvora.Pos.Money.MoneyApi.Of(Session.StaffApi), Session.StaffApi.GetAsync,
+            () => (_ui.Location ?? Session.CurrentLocation)?.Id),
         ClockPeopleAsync,
         Session.CloudReachable,
         () => PointZone,

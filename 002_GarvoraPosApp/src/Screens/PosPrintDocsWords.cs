@@ -20,6 +20,8 @@ internal sealed class PosPrintDocsWords(string locale) {
     public string SlipHint => P("Guest, time and amount for the courier.", "Гость, время и сумма для курьера.", "სტუმარი, დრო და თანხა კურიერისთვის.");
     public string OpenBills => P("Open bills", "Открытые счета", "ღია ანგარიშები");
     public string OnlineOrder => P("Print order", "Печать заказа", "შეკვეთის ბეჭდვა");
+    public string DaySummary => P("Print today's summary", "Печать итогов дня", "დღის შეჯამების ბეჭდვა");
+    public string WaiterReport => P("Print waiter report", "Печать отчёта официанта", "ოფიციანტის ანგარიშის ბეჭდვა");
     public string Printed => P("Printed", "Напечатано", "დაიბეჭდა");
     public string WifiButton => P("📶 Wi‑Fi slip", "📶 Листок Wi‑Fi", "📶 Wi‑Fi ფურცელი");
     public string WifiHint => P("The network name, password and a QR code for the guest.", "Сеть, пароль и QR для гостя.", "ქსელი, პაროლი და QR სტუმრისთვის.");

@@ -12,7 +12,7 @@ public sealed partial class ReceiptsView
         RefundForm form = Form(target);
         if (_total is not null) _total.Text = Ux.Price(form.Total, _model.Currency);
         if (_exceeds is not null) _exceeds.IsVisible = form.Exceeds;
-        if (_confirm is not null) _confirm.IsEnabled = form.CanConfirm(_model.State.Value.Busy);
+        if (_confirm is not null) _confirm.IsEnabled = form.CanConfirm(_model.State.Value.Busy) && _model.NetworkBlockText(target, _method) is null;
         if (_restock is not null && _restockManual is null) _restock.IsChecked = form.Restock;
     }
 }

@@ -856,7 +856,7 @@ public sealed partial class ReceiptsView : UserControl, IPosSheet
         Receipt? target = _model.State.Value.RefundTarget;
         if (target is null) return;
         RefundForm form = Form(target);
-        if (!form.CanConfirm(_model.State.Value.Busy)) return;
+        if (!form.CanConfirm(_model.State.Value.Busy) || _model.NetworkBlockText(target, _method) is not null) return;
         bool exchange = _model.State.Value.RefundMode == RefundMode.Exchange;
         string reason = _reason.Text ?? "";
         ReceiptPayMethod method = _method;

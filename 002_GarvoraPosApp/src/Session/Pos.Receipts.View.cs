@@ -39,7 +39,7 @@ public sealed partial class PosReceiptsModel
     public PosNetworkReturnTexts NetworkTexts => PosNetworkReturnTexts.ForLocale(_session.Locale);
 
     public string? NetworkBlockText(Receipt target, ReceiptPayMethod method) =>
-        NetworkOrigin is { } origin ? PosNetworkReturn.BlockText(NetworkTexts, origin, target, method) : null;
+        NetworkOrigin is { } origin ? PosNetworkReturn.BlockText(NetworkTexts, origin, target, method, _session.CurrencyOf(LocationId)) : null;
 
     /// <summary>Другие точки сети (id, имя), где можно искать чек.</summary>
     public IReadOnlyList<(string, string)> NetworkLocations =>

@@ -55,7 +55,8 @@ public sealed partial class PosReceiptsModel
     /// <summary>Текущая точка (null → сообщение об отсутствии точки).</summary>
     private string? LocationId => _session.CurrentLocation?.Id;
 
-    public string Currency => _session.CurrencyOf(LocationId);
+    /// <summary>Валюта сумм экрана: этой точки; у чека другой точки — его собственная.</summary>
+    public string Currency => NetworkOrigin is not null && S.RefundTarget?.Currency is { Length: > 0 } sold ? sold : _session.CurrencyOf(LocationId);
 
     public async Task LoadAsync()
     {
@@ -173,8 +174,8 @@ public sealed partial class PosReceiptsModel
     {
         var loc = LocationId;
         if (loc == null || S.Busy) return;
-        // Discard is synchronous, so Busy is not set. A false result is reported as a save error.
-        if (!_session.Controller.DiscardRefund(saga.Id)) S = S with
+        // Discard touches only files on the till, so Busy is not set. A false result is reported as a save error.
+        if (!await _session.Controller.DiscardRefundAsync(saga.Id)) S = S with
         {
             Error = PosAppStrings.PosSaveError
         };

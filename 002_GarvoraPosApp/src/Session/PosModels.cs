@@ -31,9 +31,11 @@ public sealed partial class PosModels
         Session.LocationsChanged += RefreshShiftOfNewLocation;
     }
 
-    /// <summary>Точка кассы сменилась или стала известна после старта: смена — этой точки.</summary>
+    /// <summary>Точка кассы сменилась или стала известна после старта: смена — этой точки, чаевые после оплаты
+    /// предлагаются только к заказу этой точки.</summary>
     private void RefreshShiftOfNewLocation()
     {
         if (Session.CurrentLocation?.Id is { } id && id != Shift.State.Value.LocationId) _ = Shift.RefreshAsync();
+        if (_tipAfter?.State.Value.Target is { } tip && tip.LocationId != Session.CurrentLocation?.Id) _tipAfter.Dismiss();
     }
 }

@@ -18,6 +18,8 @@ public static partial class PosPaperDocs
     {
         "delivery.slip" => "🛵 " + new PosPrintDocsWords(GarvoraLocale).Slip,
         "money.open-bills" => "🖨 " + new PosPrintDocsWords(GarvoraLocale).OpenBills,
+        "money.day-summary" => "🖨 " + new PosPrintDocsWords(GarvoraLocale).DaySummary,
+        "money.waiter-report" => "🖨 " + new PosPrintDocsWords(GarvoraLocale).WaiterReport,
         _ => "🖨 " + new PosPrintDocsWords(GarvoraLocale).OnlineOrder,
     };
 

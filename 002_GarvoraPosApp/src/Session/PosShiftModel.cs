@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Device;
 using Garvora.Pos.App.Strings;
+using Garvora.Pos.App.Ui;
 using Garvora.Pos.Money;
 using Garvora.Print.Bridge;
 
@@ -75,9 +76,11 @@ public sealed class PosShiftModel
                 return;
             }
         }
+        // A report shown for another location is not this drawer's.
         State.Update(s => s with
         {
             LocationChoices = [],
+            Report = s.LocationId == location.Id ? s.Report : null,
             LocationId = location.Id,
             LocationName = location.DisplayName,
             LocationCurrency = string.IsNullOrEmpty(location.Currency) ? null : location.Currency,
@@ -243,12 +246,14 @@ public sealed class PosShiftModel
         var sb = new StringBuilder();
         sb.AppendLine(shown.Kind == ReportKind.Z ? PosAppStrings.PosZReport : PosAppStrings.PosXReport);
         sb.AppendLine(PosAppStrings.PosShiftCashierLabel + ": " + (r.Cashier.Name ?? r.Cashier.Sub));
-        sb.AppendLine(PosAppStrings.PosShiftOpenedAt + ": " + r.OpenedAt);
-        if (r.ClosedAt != null) sb.AppendLine(PosAppStrings.PosShiftClosedAt + ": " + r.ClosedAt);
+        sb.AppendLine(PosAppStrings.PosShiftOpenedAt + ": " + Ux.IsoDateTime(r.OpenedAt));
+        if (r.ClosedAt != null) sb.AppendLine(PosAppStrings.PosShiftClosedAt + ": " + Ux.IsoDateTime(r.ClosedAt));
         void Row(string label, double v) => sb.AppendLine(label + ": " + v.ToString("0.00", CultureInfo.InvariantCulture) + " " + cur);
         Row(PosAppStrings.PosOpeningFloat, r.OpeningFloat);
         if (!r.Blind) Row(PosAppStrings.PosSalesCash, r.Cash.Total);
         Row(PosAppStrings.PosSalesCard, r.Card.Total);
+        if (!r.Blind) Row($"{PosAppStrings.PosGrossSales} ({r.OrdersCount})", r.GrossSales);
+        if (r.Tips is { Total: > 0 } tips) Row($"{PosAppStrings.CashShiftTips} ({tips.Count})", tips.Total);
         Row(PosAppStrings.PosPayInTotal, r.PayIn);
         Row(PosAppStrings.PosPayOutTotal, r.PayOut);
         Row(PosAppStrings.PosDropsTotal, r.Drops);

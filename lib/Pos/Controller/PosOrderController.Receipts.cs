@@ -131,9 +131,14 @@ public sealed partial class PosOrderController
         }
     }
 
-    /// <summary>Выбрасывает возврат, пока реестр его не принял; принятый выбросить нельзя.</summary>
-    public bool DiscardRefund(string sagaId) =>
-        Sagas.Get(sagaId) is { RegistryAccepted: false } && Sagas.Delete(sagaId);
+    /// <summary>Выбрасывает возврат, пока реестр его не принял, вместе с его записью, ждущей отправки в реестр;
+    /// принятый выбросить нельзя.</summary>
+    public async Task<bool> DiscardRefundAsync(string sagaId)
+    {
+        if (Sagas.Get(sagaId) is not { RegistryAccepted: false } || !Sagas.Delete(sagaId)) return false;
+        if (_services.ReceiptsJournal() is { } journal) await journal.DiscardAsync(sagaId);
+        return true;
+    }
 
     /// <summary>Строка о чеке ККТ для сообщения кассиру.</summary>
     public string FiscalFlashMessage(FiscalSaleOutcome fiscal) => fiscal.Ok

@@ -93,6 +93,10 @@ public sealed class ReceiptsJournal
     public Task<string?> SendAsync(string operationId, JsonObject body, CancellationToken ct) =>
         ShiftJournal.SendAsync(_engine, Route, _takeResponse, _waitMs, operationId, body,
             (conflict, error) => new ReceiptsRejectedException(conflict, error), ct);
+
+    /// <summary>Снимает с журнала ещё не отправленную запись операции; false — её там нет.</summary>
+    public async Task<bool> DiscardAsync(string operationId) =>
+        _engine() is { } engine && await engine.Journal.DiscardPendingAsync(operationId);
 }
 
 /// <summary>Реестр отказал записи: Conflict — не сходится с тем, что в реестре (например, возврат сверх остатка).</summary>

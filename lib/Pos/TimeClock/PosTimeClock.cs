@@ -108,16 +108,19 @@ public static class PosTimeClock
     };
 }
 
-/// <summary>Учёт времени в облаке: состояния людей ({ApiBase}/staff/clock?subs=…) и отметки (POST {ApiBase}/staff/clock).</summary>
+/// <summary>Учёт времени в облаке: состояния людей ({ApiBase}/staff/clock?subs=…) и отметки (POST {ApiBase}/staff/clock)
+/// на точке кассы.</summary>
 public sealed class PosTimeClockClient
 {
     private readonly MoneyPost _post;
     private readonly Func<string, CancellationToken, Task<JsonNode?>> _get;
+    private readonly Func<string?> _locationId;
 
-    public PosTimeClockClient(MoneyPost post, Func<string, CancellationToken, Task<JsonNode?>> get)
+    public PosTimeClockClient(MoneyPost post, Func<string, CancellationToken, Task<JsonNode?>> get, Func<string?> locationId)
     {
         _post = post;
         _get = get;
+        _locationId = locationId;
     }
 
     public async Task<IReadOnlyDictionary<string, JsonObject>> StatesAsync(IEnumerable<string> subs, CancellationToken ct)
@@ -137,6 +140,7 @@ public sealed class PosTimeClockClient
             {
                 ["sub"] = sub,
                 ["action"] = PosTimeClock.Wire(action),
+                ["locationId"] = _locationId(),
                 ["pin"] = pin,
                 ["confirm"] = confirm,
             }, ct);

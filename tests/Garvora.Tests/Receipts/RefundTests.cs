@@ -154,9 +154,36 @@ public sealed class RefundTests : IAsyncLifetime
         lost = false;
         await ctl.ResumeAcceptedRefundsAsync("loc-1", default);
         Assert.Empty(await ctl.UnfinishedRefundsAsync("loc-1", default));
-        Assert.False(ctl.DiscardRefund(saga.Id));
+        Assert.False(await ctl.DiscardRefundAsync(saga.Id));
         Assert.Single(await ctl.LoadReceiptsAsync("loc-1", default), r => r.Type == "refund");
         Assert.Single(Directory.GetFiles(Path.Combine(_bridgeStandIn.DataDir, "fiscal")));
+    }
+
+    [Fact]
+    public async Task ARefundDiscardedWhileTheCloudIsDownIsNotRecordedWhenItIsBack()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        await _till.StopCloudAsync();
+        await Assert.ThrowsAsync<RefundUncertainException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
+            new Dictionary<int, double> { [1] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, false));
+        Assert.True(await ctl.DiscardRefundAsync(Assert.Single(await ctl.UnfinishedRefundsAsync("loc-1", default)).Id));
+
+        await _till.RestartCloudAsync();
+        await _sync!.Engine!.DrainOnceAsync(default);
+        Assert.DoesNotContain(await ctl.LoadReceiptsAsync("loc-1", default), r => r.Type == "refund");
+    }
+
+    [Fact]
+    public async Task StoreCreditOfARefundIsACardThePaySheetFinds()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        var outcome = await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, new Dictionary<int, double> { [1] = 1 }, false,
+            null, ReceiptPayMethod.Giftcard, null, null, default, sale, false);
+
+        var cards = await new OrderPaymentsApi(_auth.Sessions, _auth.Http).JournalAsync("giftcards", default);
+        Assert.Equal(20000, (long?)Assert.Single(cards, c => (string?)c["code"] == outcome.Refund.CreditCode)["amountMinor"]);
     }
 
     [Fact]
@@ -191,6 +218,10 @@ public sealed class RefundTests : IAsyncLifetime
         Assert.Equal("loc-2", match.LocationId);
         Assert.Equal(300, match.Refunded);
         Assert.True(PosNetworkReturn.HasRemaining(match));
+        // Sold in the same currency it is paid back in cash here; sold in another, not at all.
+        var (texts, origin) = (PosNetworkReturnTexts.ForLocale("ru"), new NetworkOrigin("loc-2", "Бар"));
+        Assert.Null(PosNetworkReturn.BlockText(texts, origin, match.Receipt, ReceiptPayMethod.Cash, "RUB"));
+        Assert.Contains("GEL", PosNetworkReturn.BlockText(texts, origin, match.Receipt with { Currency = "GEL" }, ReceiptPayMethod.Cash, "RUB"));
         await Assert.ThrowsAsync<NetworkLookupFailure>(() => ctl.NetworkLookupAsync(["loc-2"], "  # ", default));
 
         // A full refund from the match goes to loc-2's registry and takes only the two lines left.

@@ -4,6 +4,7 @@ using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Core.Models;
 using Garvora.Pos.Controller;
+using Garvora.Pos.DaySummary;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.TimeClock;
@@ -29,6 +30,32 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         // The pay-out slip reached the receipt printer.
         var slip = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "prints"))));
         Assert.Contains("ООО Ферма", slip);
+    }
+
+    /// <summary>The printed X has the screen's dates and its gross and tips lines; switched to the other location, the
+    /// shift sheet no longer holds this location's report.</summary>
+    [Fact]
+    public async Task C1_ThePrintedXHasTheScreensLinesAndTheReportStaysWithItsLocation()
+    {
+        var models = await ManagerAsync();
+        var (s, shift) = (models.Session, models.Shift);
+        await shift.RefreshAsync();
+        await shift.OpenAsync(5000, null, null);
+        var order = await new OrdersApi(s.Auth.Sessions, s.Auth.Http).SubmitAsync(new OrderTicket { LocationId = "loc-1", Total = 1000, StationId = "till" }, default);
+        await new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http).PayAsync("loc-1", order.OrderId,
+            [new JsonObject { ["method"] = "cash", ["amount"] = 1086, ["tip"] = 86 }], null, default);
+        await shift.XReportAsync();
+        await shift.PrintReportAsync();
+        var x = shift.State.Value.Report!.Report;
+        var text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "prints"))));
+        Assert.Contains(PosAppStrings.PosShiftOpenedAt + ": " + Garvora.Pos.App.Ui.Ux.IsoDateTime(x.OpenedAt), text);
+        Assert.Contains(PosAppStrings.PosGrossSales + " (1): 1000.00", text);
+        Assert.Contains(PosAppStrings.CashShiftTips + " (1): 86.00", text);
+
+        s.ChooseLocation("loc-2");
+        await shift.RefreshAsync();
+        Assert.Equal("loc-2", shift.State.Value.LocationId);
+        Assert.Null(shift.State.Value.Report);
     }
 
     /// <summary>A drop to the bank, with no supplier, keeps its deposit document number in the cloud's cash-shift journal.</summary>
@@ -111,7 +138,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
     {
         var s = _models.Session;
         var me = new ClockPerson(s.Me.Value!.Sub, s.Me.Value.Name, s.Me.Value.Role);
-        var flow = new PosTimeClockFlow(new PosTimeClockClient(MoneyApi.Of(s.StaffApi), s.StaffApi.GetAsync),
+        var flow = new PosTimeClockFlow(new PosTimeClockClient(MoneyApi.Of(s.StaffApi), s.StaffApi.GetAsync, () => "loc-1"),
             _ => Task.FromResult<IReadOnlyList<ClockPerson>>([me]), s.CloudReachable, () => TimeZoneInfo.Utc, () => false);
         await flow.OpenAsync(PosClockRoute.Self);
         var row = Assert.Single(flow.Ui.Rows);
@@ -122,6 +149,8 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.Equal(ClockBucket.OnBreak, flow.Ui.Rows[0].Bucket);
         await flow.TapAsync(row, ClockAction.In);
         Assert.IsType<ClockError.NotAllowed>(flow.Ui.Error);
+        var marks = await new OrderPaymentsApi(s.Auth.Sessions, s.Auth.Http).JournalAsync("time-clock", default);
+        Assert.Equal(["loc-1", "loc-1"], marks.Select(m => (string?)m["locationId"]));
     }
 
     /// <summary>The tip-after sheet's confirm for a paid order: the tip is written as a payment of that order; an
@@ -141,9 +170,28 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         tip.Offer(Target(paid, 1000));
         await tip.ConfirmAsync(PosTipAfter.Preset(tip.State.Value.Target!, 10), "cash");
         Assert.Equal(100, tip.State.Value.Target!.Added);
+        // «Сегодня» counts it with the sale's tips; its print button says what it prints.
+        var day = DaySummaryCalc.Compute(new(await s.Controller.LoadReceiptsAsync("loc-1", default), null, DateTimeOffset.UtcNow, DaySummaryScope.Location, null, null));
+        Assert.Equal(100, day.Tips);
+        Assert.NotEqual(PosPaperDocs.Label("delivery.order"), PosPaperDocs.Label("money.day-summary"));
         tip.Offer(Target(unpaid, 500));
         await tip.ConfirmAsync(50, "cash");
         Assert.Equal(0, tip.State.Value.Target!.Added);
         Assert.Equal(PosAppStrings.TipAfterNotPaid, s.Flash.Value);
+        // At another location the offer of this one's order is gone.
+        var manager = await ManagerAsync();
+        manager.TipAfter.Offer(Target(paid, 1000));
+        manager.Start();
+        manager.Session.ChooseLocation("loc-2");
+        Assert.Null(manager.TipAfter.State.Value.Target);
+    }
+
+    /// <summary>The manager's till, who sees both locations.</summary>
+    private async Task<PosModels> ManagerAsync()
+    {
+        await _till.SignInAsync("manager@example.test");
+        var models = new PosModels(await _till.SessionAsync());
+        models.Session.Bridge.LocalPort.Value = _bridge.LocalPort;
+        return models;
     }
 }

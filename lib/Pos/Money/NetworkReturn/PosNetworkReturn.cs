@@ -10,7 +10,7 @@ public sealed record NetworkReturnPolicy(bool Enabled);
 public sealed record PosNetworkReturnTexts(string Title, string Command, string CommandOff, string OriginNote, string OriginRules,
     string CashOnly, string SearchLabel, string Search, string Close, string Intro, string Searching, string WhereLabel,
     string WhereAll, string UnknownLocation, string Partial, string Truncated, string NothingFound, string ReceiptOf,
-    string RefundedSoFar, string FullyRefunded, string Refund, string Exchange, string BadQuery, string Unavailable)
+    string RefundedSoFar, string FullyRefunded, string Refund, string Exchange, string BadQuery, string Unavailable, string OtherCurrency)
 {
     public static PosNetworkReturnTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
         ? new("Return from another location", "Return a receipt of another location", "Returns across locations are off",
@@ -21,7 +21,8 @@ public sealed record PosNetworkReturnTexts(string Title, string Command, string 
             "Unknown location", "{count} location(s) did not answer: the list may be incomplete.",
             "Only the newest matches are shown: narrow the search.", "Nothing found.", "Receipt {number} · {name}",
             "Refunded so far: {amount}", "Already returned in full", "Refund", "Exchange",
-            "Type a receipt number, an order number or a receipt id.", "The receipt registries did not answer. Try again.")
+            "Type a receipt number, an order number or a receipt id.", "The receipt registries did not answer. Try again.",
+            "Sold in {currency}: this drawer pays in another currency, so the receipt is returned where it was sold.")
         : new("Возврат из другой точки", "Возврат по чеку другой точки", "Возврат между точками выключен",
             "Продано: {name}", "Возврат по ценам того чека; деньги выдаются из этой кассы.",
             "Возврат на карту по чеку другой точки идёт через её терминал: здесь — только наличными.",
@@ -30,7 +31,8 @@ public sealed record PosNetworkReturnTexts(string Title, string Command, string 
             "Неизвестная точка", "Не ответили точки: {count}. Список может быть неполным.",
             "Показаны только последние совпадения: уточните поиск.", "Ничего не найдено.", "Чек {number} · {name}",
             "Уже возвращено: {amount}", "Уже возвращён полностью", "Возврат", "Обмен",
-            "Введите номер чека, номер заказа или id чека.", "Реестры чеков не ответили. Попробуйте ещё раз.");
+            "Введите номер чека, номер заказа или id чека.", "Реестры чеков не ответили. Попробуйте ещё раз.",
+            "Продано в {currency}: эта касса платит в другой валюте, чек возвращают там, где его продали.");
 
     /// <summary>Подсказка кассиру при возврате чека точки <paramref name="locationId"/>.</summary>
     public string CashierOf(string locationId) => locationId.Length == 0 ? "" : OriginRules;
@@ -41,9 +43,12 @@ public sealed record PosNetworkReturnTexts(string Title, string Command, string 
 /// <summary>Правила возврата по чеку другой точки.</summary>
 public static class PosNetworkReturn
 {
-    /// <summary>Почему так вернуть нельзя; null — можно. Карта другой точки здесь не возвращается.</summary>
-    public static string? BlockText(PosNetworkReturnTexts t, NetworkOrigin origin, Receipt target, ReceiptPayMethod method) =>
-        method == ReceiptPayMethod.Card && target.LocationId != "" && target.LocationId == origin.LocationId ? t.CashOnly : null;
+    /// <summary>Почему так вернуть нельзя; null — можно. Карта другой точки здесь не возвращается; чек в другой валюте,
+    /// чем <paramref name="currency"/> этой кассы, — тоже: по ценам того чека из этой кассы его не выдать.</summary>
+    public static string? BlockText(PosNetworkReturnTexts t, NetworkOrigin origin, Receipt target, ReceiptPayMethod method, string currency) =>
+        target.Currency is { Length: > 0 } sold && !string.Equals(sold, currency, StringComparison.OrdinalIgnoreCase)
+            ? PosNetworkReturnTexts.Fill(t.OtherCurrency, "currency", sold)
+            : method == ReceiptPayMethod.Card && target.LocationId != "" && target.LocationId == origin.LocationId ? t.CashOnly : null;
 
     /// <summary>По чеку ещё есть что вернуть.</summary>
     public static bool HasRemaining(NetworkMatch m) => ReceiptsMath.Remaining(m.Receipt, m.Basis).Values.Any(q => q > 1e-9);
