@@ -76,9 +76,14 @@ public sealed partial class PosReceiptsModel
         }
     }
 
-    /// <summary>Поиск продажи в реестрах других точек (<paramref name="where"/> — одна точка; null — все).</summary>
-    public Task<NetworkLookupResult> NetworkLookupAsync(string query, string? where) =>
-        _session.Controller.NetworkLookupAsync(where is null ? NetworkLocations.Select(l => l.Item1).ToList() : [where], query, _session.Life);
+    /// <summary>Поиск продажи в реестрах других точек (<paramref name="where"/> — одна точка; null — все); чек без своей
+    /// валюты — в валюте своей точки, а не этой.</summary>
+    public async Task<NetworkLookupResult> NetworkLookupAsync(string query, string? where)
+    {
+        var found = await _session.Controller.NetworkLookupAsync(where is null ? NetworkLocations.Select(l => l.Item1).ToList() : [where], query, _session.Life);
+        return found with { Matches = [.. found.Matches.Select(m => m.Receipt.Currency is { Length: > 0 } ? m
+            : m with { Receipt = m.Receipt with { Currency = _session.CurrencyOf(m.LocationId) } })] };
+    }
 
     private IReadOnlyList<Receipt>? _networkBasis;
 

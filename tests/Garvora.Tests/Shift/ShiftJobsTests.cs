@@ -186,6 +186,22 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.Null(manager.TipAfter.State.Value.Target);
     }
 
+    /// <summary>A sale of the bar found from the cafe is in the bar's currency, and the cafe's drawer does not pay it back.</summary>
+    [Fact]
+    public async Task C3_ASaleInLariFoundFromTheCafeIsNotPaidBackInRoubles()
+    {
+        var models = await ManagerAsync();
+        var sale = await models.Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-2", Items = [new("it-wine", "Вино, бокал", null, 1, 12, 12)], Subtotal = 12, Total = 12, PayMethod = ReceiptPayMethod.Cash,
+        }, default);
+        var receipts = models.Receipts;
+        var match = Assert.Single((await receipts.NetworkLookupAsync("#" + sale.Number, null)).Matches);
+        receipts.OpenNetworkRefund(match, RefundMode.Refund, "");
+        Assert.Equal("GEL", receipts.Currency);
+        Assert.NotNull(receipts.NetworkBlockText(match.Receipt, ReceiptPayMethod.Cash));
+    }
+
     /// <summary>The manager's till, who sees both locations.</summary>
     private async Task<PosModels> ManagerAsync()
     {
