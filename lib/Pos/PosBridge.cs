@@ -213,9 +213,10 @@ public sealed class PosBridge
         }
     }
 
-    /// <summary>Отвязка: связка и ключ забыты, для новой нужен новый PIN моста.</summary>
-    public void Unpair()
+    /// <summary>Отвязка: мост забывает ключ кассы (не ответил — забудет касса одна), касса — связку и ключ; для новой нужен новый PIN моста.</summary>
+    public async Task UnpairAsync()
     {
+        await LanOpAsync(null, "DELETE", "/pair", null, PairTimeout, default);
         _prefs.BridgePair = null;
         Pair.Value = null;
         TestResult.Value = null;

@@ -1,5 +1,5 @@
 // Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
-// A plain device stand-in: it pairs a till with a PIN it prints, serves its own self-signed TLS
+// A plain device stand-in: it pairs a till with a PIN it prints (DELETE /pair unpairs it), serves its own self-signed TLS
 // certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
 // numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, copy of the last receipt, terminal
 // settlement — with the register's shift state, drawer kicks, lines on the call display (display/), card holds for bar pre-authorisation; a print
@@ -112,6 +112,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
             await next(ctx);
         });
         _app.MapPost("/pair", Pair);
+        _app.MapDelete("/pair", Unpair);
         _app.MapGet("/devices", () => Results.Json(new { devices = Devices() }));
         _app.MapGet("/scale/weight", () => Results.Json(new { grams = Weight(), stable = true, unit = "g" }));
         _app.MapPost("/drawer/open", DrawerOpen);
@@ -178,6 +179,18 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
             PinChanged?.Invoke(Pin);
             return Results.Json(new { token, name = "Garvora bridge stand-in" });
         }
+    }
+
+    /// <summary>A paired till unpairs: its token is no longer accepted.</summary>
+    private IResult Unpair(HttpContext ctx)
+    {
+        if (!Authorized(ctx)) return Results.Json(new { error = "unpaired" }, statusCode: 401);
+        lock (_gate)
+        {
+            _tokens.Remove(ctx.Request.Headers.Authorization.ToString()[7..]);
+            File.WriteAllText(TokensPath, JsonSerializer.Serialize(_tokens));
+        }
+        return Results.Json(new { ok = true });
     }
 
     private static object[] Devices() => new object[]

@@ -3,7 +3,7 @@
 // of a quantity) to another open bill or to a new bill on a free table. It changes the stored orders in the orders
 // bucket as asked, answers the stored result and tells every till over the feed. A bill left without lines is closed
 // ("merged"). A guest's waiter call (POST /api/orders/{orderId}/call {"locationId"}, no staff sign-in, as the guest's
-// page sends it) sets the call on the order.
+// page sends it) sets the call and its time (waiterCallAt) on the order.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -73,6 +73,7 @@ internal static class OrderMoveRoutes
                 order = found;
                 order["waiterCallActive"] = true;
                 order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
+                order["waiterCallAt"] = order["updatedAt"]!.DeepClone();
                 buckets.Put(Bucket, $"orders/{loc}/{orderId}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
             }
             feed.Publish(new JsonObject { ["type"] = "order", ["order"] = order.DeepClone() }.ToJsonString());
@@ -109,6 +110,7 @@ internal static class OrderMoveRoutes
                 ["orderNumber"] = count + 1,
                 ["locationId"] = loc,
                 ["status"] = "open",
+                ["source"] = from["source"]?.DeepClone(),
                 ["orderType"] = from["orderType"]?.DeepClone(),
                 ["tableCode"] = table,
                 ["tableName"] = body["toTableName"]?.DeepClone(),
@@ -151,6 +153,8 @@ internal static class OrderMoveRoutes
         foreach (var o in new[] { from, target })
             o["itemIds"] = new JsonArray(o["lines"]!.AsArray().OfType<JsonObject>().Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
         if (source.Count == 0) from["status"] = "merged";
+        // Lines sent to the kitchen stay sent on the bill they moved to.
+        if (from["sentToKitchenAt"] is { } sent) target["sentToKitchenAt"] ??= sent.DeepClone();
         return target;
     }
 }

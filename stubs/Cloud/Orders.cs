@@ -1,6 +1,6 @@
 // Stand-in for the Garvora cloud's orders API ({ApiBase}/orders): a till submits a ticket (a new order, or lines
 // added to an open one), the stand-in stores it in the orders bucket (orders/{locationId}/{orderId}.json), gives a
-// new order the next number of its location, answers the stored summary, and tells every connected till over the
+// new order the next number of its location (its source "pos": a till's), answers the stored summary, and tells every connected till over the
 // WebSocket feed. GET answers the location's orders as stored, open ones by default. Kitchen commands (fire a
 // course, reprint, rush) and messages to the kitchen are kept in the order's document and fed live too.
 using System.Text;
@@ -42,6 +42,7 @@ internal static class OrderRoutes
                         ["orderNumber"] = stored.Count + 1,
                         ["locationId"] = loc,
                         ["status"] = "open",
+                        ["source"] = "pos",
                         ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };

@@ -123,7 +123,7 @@ public sealed class BridgeSettingsView : UserControl
             SecondaryTestId = Ux.Id("pos-bridge-unpair-cancel"),
         }.TestId(Ux.Id("pos-bridge-unpair-ask"));
         if (await GarvoraDialogs.ShowAsync(this, dialog))
-            _bridge.Unpair();
+            await _bridge.UnpairAsync();
     }
 
     /// <summary>

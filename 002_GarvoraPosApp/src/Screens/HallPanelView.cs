@@ -676,7 +676,7 @@ public sealed class HallPanelView : UserControl, IPosSheet
     {
         // Oldest call first. Timestamps are compared as strings, which is chronological only when
         // they share one format.
-        var calls = ActiveCalls(now).OrderBy(o => o.UpdatedAt ?? o.SessionStart ?? "").ToList();
+        var calls = ActiveCalls(now).OrderBy(o => o.WaiterCallAt ?? o.UpdatedAt ?? o.SessionStart ?? "").ToList();
         var stack = new StackPanel();
         if (calls.Count == 0)
         {

@@ -214,8 +214,7 @@ internal sealed class TaxFreeView : UserControl, IPosSheet
     /// Text without an offset is read as UTC and shown in local time. Unparseable text is shown
     /// unchanged.
     /// </summary>
-    string Date(string iso) => DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)
-        ? d.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : iso;
+    static string Date(string iso) => PosTaxFreeModel.Date(iso);
 
     void Rerender()
     {
@@ -301,8 +300,8 @@ internal sealed class TaxFreeView : UserControl, IPosSheet
             lines.Children.Add(Spaced(row, 4));
         }
         lines.Children.Add(Spaced(Ux.Split(Ux.Text(t.GoodsTotal, "Garvora.Text.Body", bold: true, wrap: true),
-            Ux.Row(Ux.Group("pos-tax-free-vat", Ux.Text(_model.Money(check.VatTotal), "Garvora.Text.Body", bold: true)), Ux.Text(" · ", "Garvora.Text.Body"),
-                Ux.Group("pos-tax-free-goods", Ux.Text(_model.Money(check.GoodsTotal), "Garvora.Text.Body", bold: true)))), 6));
+            Ux.Row(Ux.Group("pos-tax-free-goods", Ux.Text(_model.Money(check.GoodsTotal), "Garvora.Text.Body", bold: true)), Ux.Text(" · ", "Garvora.Text.Body"),
+                Ux.Group("pos-tax-free-vat", Ux.Text(_model.Money(check.VatTotal), "Garvora.Text.Body", bold: true)))), 6));
         _body.Children.Add(Spaced(Ux.Group("pos-tax-free-lines", lines), 12));
 
         var th = check.Threshold is { } tv

@@ -434,6 +434,8 @@ public sealed class WaitlistView : UserControl, IPosSheet
             // free-table data so the order can still open.
             taking.StartOrderAt(_shell.Session.Hall.State.Value.TableCodes.FirstOrDefault(c => c.Id == table.CodeId)
                 ?? new TableCode(table.CodeId, table.Label, loc, false, "percentage", 0), loc);
+            // The new ticket seats the whole party.
+            if (_shell.Session.Controller.Taking.Value.Table?.Id == table.CodeId) _shell.Session.Controller.SetGuests(e.PartySize);
             // The sheet closes only after the order screen has taken over. Without an order-taking
             // screen, the list is just redrawn.
             _shell.Close(this);

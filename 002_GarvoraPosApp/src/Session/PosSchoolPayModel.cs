@@ -152,7 +152,7 @@ public sealed class PosSchoolPayModel : ICardChargeOwner
             var after = await _client.RefundAsync(loc, draft, reason, "school_" + Guid.NewGuid().ToString("N")[..12], _session.Life);
             var movementFailed = draft.Method == "cash" && !await CashAsync(CashMovementType.PayOut, draft.AmountMinor, draft.AccountLabel);
             Finish(after, new SchoolPosDone("refund", draft.AccountLabel,
-                acc.Invoices.FirstOrDefault(i => i.Id == pay.InvoiceId)?.Number, draft.AmountMinor)
+                after.Invoices.Concat(acc.Invoices).FirstOrDefault(i => i.Id == pay.InvoiceId)?.Number, draft.AmountMinor)
                 { FiscalUnsupported = true, MovementFailed = movementFailed });
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

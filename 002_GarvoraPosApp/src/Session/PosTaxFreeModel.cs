@@ -34,6 +34,10 @@ public sealed class PosTaxFreeModel
 
     public string Money(decimal amount, string currency) => PosTaxFree.Money((double)amount, currency);
 
+    /// <summary>Время ISO для людей: без смещения читается как UTC, показывается местным; нечитаемое — как есть.</summary>
+    public static string Date(string iso) => DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)
+        ? d.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : iso;
+
     public string ErrorText(string error) => error switch
     {
         "load" => T.ErrLoad,
@@ -144,12 +148,12 @@ public sealed class PosTaxFreeModel
             new() { Text = kind == "document" ? t.DocTitleDocument : OperatorLabel(t, ui.Settings.Operator, ui.Settings.OperatorName), Align = "center" },
         };
         if (formNumber is not null) doc.Add(new PrintLine { Type = "cols", Left = t.FormNumber, Right = formNumber });
-        doc.Add(new PrintLine { Type = "cols", Left = PosTaxFreeTexts.Fill(t.ReceiptLine, "number", receipt.Number.ToString(CultureInfo.InvariantCulture)), Right = issuedAt ?? receipt.IssuedAt });
+        doc.Add(new PrintLine { Type = "cols", Left = PosTaxFreeTexts.Fill(t.ReceiptLine, "number", receipt.Number.ToString(CultureInfo.InvariantCulture)), Right = Date(issuedAt ?? receipt.IssuedAt) });
         if (ui.Settings.MerchantId is { Length: > 0 } merchant) doc.Add(new PrintLine { Type = "cols", Left = t.SheetMerchant, Right = merchant });
         doc.Add(new PrintLine { Type = "rule" });
         doc.AddRange(lines.Select(l => new PrintLine { Type = "cols", Left = l.Name + " × " + l.Qty.ToString(CultureInfo.InvariantCulture), Right = Money(l.Total) }));
         doc.Add(new PrintLine { Type = "rule" });
-        doc.Add(new PrintLine { Type = "cols", Left = t.GoodsTotal, Right = Money(vat) + " · " + Money(goods), Bold = true });
+        doc.Add(new PrintLine { Type = "cols", Left = t.GoodsTotal, Right = Money(goods) + " · " + Money(vat), Bold = true });
         if (approx) doc.Add(new PrintLine { Text = t.ApproxNote });
         doc.Add(new PrintLine { Type = "cols", Left = t.SheetTourist, Right = tourist.Name.Trim() });
         doc.Add(new PrintLine { Type = "cols", Left = t.SheetPassport, Right = tourist.PassportCountry + " ···" + PosTaxFree.Last4(tourist.Passport) });

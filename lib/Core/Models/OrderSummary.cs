@@ -39,6 +39,8 @@ public sealed record OrderSummary
     public string? QrCodeName { get; init; }
     public string? FrontDomain { get; init; }
     public bool WaiterCallActive { get; init; }
+    /// <summary>Когда гость вызвал официанта, ISO 8601; null — не известно.</summary>
+    public string? WaiterCallAt { get; init; }
     public string? UpdatedAt { get; init; }
     public string? SessionStart { get; init; }
     /// <summary>Отложен до этого дня (yyyy-MM-dd); null — не отложен.</summary>

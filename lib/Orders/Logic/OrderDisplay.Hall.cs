@@ -6,7 +6,7 @@ namespace Garvora.Orders.Logic;
 // Статусы заказов в списках и вызовы официанта (зал, онлайн-заказы).
 public static partial class OrderDisplay
 {
-    /// <summary>Вызов официанта считается живым полчаса с последнего изменения заказа.</summary>
+    /// <summary>Вызов официанта считается живым полчаса с вызова (время не известно — с последнего изменения заказа).</summary>
     public const long WaiterCallTtlMs = 30 * 60_000L;
 
     /// <summary>Подпись статуса заказа; готовый заказ навынос — «ждёт выдачи». Неизвестный статус — как есть.</summary>
@@ -22,9 +22,10 @@ public static partial class OrderDisplay
         _ => status,
     };
 
-    /// <summary>Вызов официанта поднят и не старше <see cref="WaiterCallTtlMs"/> (время неизвестно — живой).</summary>
+    /// <summary>Вызов официанта поднят на открытом счёте и не старше <see cref="WaiterCallTtlMs"/> (время неизвестно — живой).</summary>
     public static bool IsWaiterCallValid(long now, OrderSummary o) =>
-        o.WaiterCallActive && (HallLogic.ParseIsoMillis(o.UpdatedAt) is not { } at || now - at < WaiterCallTtlMs);
+        o.WaiterCallActive && HallLogic.IsOpenOrderStatus(o.Status)
+        && (HallLogic.ParseIsoMillis(o.WaiterCallAt ?? o.UpdatedAt) is not { } at || now - at < WaiterCallTtlMs);
 }
 
 /// <summary>Вызов официанта гостем: причина ("bill", "help", …) и когда (мс Unix).</summary>
@@ -33,7 +34,7 @@ public sealed record WaiterCall(string? Reason, long? AtMs);
 public static class WaiterCalls
 {
     /// <summary>С какого момента гость ждёт: время вызова, иначе последнее изменение заказа.</summary>
-    public static long? SinceMs(OrderSummary o, WaiterCall? call) => call?.AtMs ?? HallLogic.ParseIsoMillis(o.UpdatedAt);
+    public static long? SinceMs(OrderSummary o, WaiterCall? call) => call?.AtMs ?? HallLogic.ParseIsoMillis(o.WaiterCallAt ?? o.UpdatedAt);
 
     /// <summary>Подпись причины из таблицы строк ("WaiterReason" + причина); без причины — пусто.</summary>
     public static string ReasonLabel(string? reason, OrdersText strings) =>

@@ -18,9 +18,9 @@ public static class OmniOrders
         && !OrderAcceptance.IsPendingAcceptance(o.Status)
         && o.Status is not ("cancelled" or "rejected" or "refunded" or "merged");
 
-    /// <summary>Заказы точки (все точки, когда id не дан), новые сверху.</summary>
+    /// <summary>Заказы точки (все точки, когда id не дан), новые сверху; счета зала самой кассы сюда не входят.</summary>
     public static IReadOnlyList<OrderSummary> OrdersForLocation(IEnumerable<OrderSummary> orders, string? locationId) =>
-        orders.Where(o => locationId is null || o.LocationId == locationId)
+        orders.Where(o => (locationId is null || o.LocationId == locationId) && !IsOwnHallBill(o))
             .DistinctBy(o => o.OrderId)
             .OrderByDescending(o => o.SessionStart ?? "", StringComparer.Ordinal)
             .ThenByDescending(o => o.OrderNumber)
@@ -32,6 +32,9 @@ public static class OmniOrders
             .OrderBy(o => o.Status == "ready" ? 0 : 1)
             .ThenBy(o => o.ScheduledFor ?? o.SessionStart ?? "", StringComparer.Ordinal)
             .ToList();
+
+    /// <summary>Счёт зала, открытый кассой или официантом: не навынос и не доставка.</summary>
+    private static bool IsOwnHallBill(OrderSummary o) => o.Source is "pos" or "waiter" && o.OrderType is not ("pickup" or "delivery");
 
     /// <summary>Поиск по номеру, имени гостя и id заказа, без учёта регистра.</summary>
     public static IEnumerable<OrderSummary> Search(IEnumerable<OrderSummary> orders, string query)

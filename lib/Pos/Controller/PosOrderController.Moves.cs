@@ -27,15 +27,15 @@ public sealed partial class PosOrderController
     public IOrderMovesHost? Moves { get; set; }
 
     /// <summary>
-    /// Переносит строки заказа. Строки, ушедшие на кухню, переносятся только с подтверждением. Ответ облака:
+    /// Переносит строки заказа. Строки, ушедшие на кухню, переносятся только с подтверждением (в запросе — названия
+    /// переносимых строк, <paramref name="sentLines"/>; null — на кухню ничего не ушло). Ответ облака:
     /// 401/403 — нет прав, 409 — счёт закрыт или изменился, нет ответа — сетевая ошибка.
     /// </summary>
     internal async Task<MoveLinesOutcome> MoveLinesAsync(OrderSummary from, IReadOnlyList<MoveRef> refs, MoveTarget target,
-        bool sentLines, CancellationToken ct)
+        string? sentLines, CancellationToken ct)
     {
         if (Moves is not { } moves || refs.Count == 0) return new MoveLinesOutcome.Failed();
-        if (sentLines && MoveApproval is { } approve
-            && await approve($"#{from.OrderNumber}: {string.Join(", ", refs.Select(r => r.LineId))}") is null)
+        if (sentLines is not null && MoveApproval is { } approve && await approve($"#{from.OrderNumber}: {sentLines}") is null)
             return new MoveLinesOutcome.Denied();
         try
         {
@@ -82,6 +82,6 @@ public sealed partial class PosOrderController
         try { lines = await moves.FetchLinesAsync(from, ct); }
         catch (HttpRequestException e) when (e.StatusCode is null) { return new MoveLinesOutcome.NetworkError(); }
         return await MoveLinesAsync(from, lines.Select(l => new MoveRef(l.LineId, l.Quantity)).ToList(),
-            new MoveToBill(into.OrderId, intoLabel), lines.Any(l => l.WorkflowStatus is not null), ct);
+            new MoveToBill(into.OrderId, intoLabel), lines.Any(l => l.WorkflowStatus is not null) ? string.Join(", ", lines.Select(l => l.Name)) : null, ct);
     }
 }

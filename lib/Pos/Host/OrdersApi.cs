@@ -183,6 +183,7 @@ public partial class OrdersApi : IOrdersPosHost
         QrCode = (string?)o["tableCode"],
         QrCodeName = (string?)o["tableName"],
         WaiterCallActive = (bool?)o["waiterCallActive"] ?? false,
+        WaiterCallAt = (string?)o["waiterCallAt"],
         UpdatedAt = (string?)o["updatedAt"],
         SessionStart = (string?)o["createdAt"],
         FrontDomain = (string?)o["frontDomain"],

@@ -170,7 +170,8 @@ public sealed class TakingMoveLines
     {
         if (State.Value is not { Busy: false } ui || _order is not { } order) return;
         State.Value = ui with { Busy = true, Error = null };
-        var sent = refs.Any(r => ui.Lines.FirstOrDefault(l => l.LineId == r.LineId)?.Sent == true);
+        var sent = refs.Any(r => ui.Lines.FirstOrDefault(l => l.LineId == r.LineId)?.Sent == true)
+            ? string.Join(", ", refs.Select(r => ui.Lines.FirstOrDefault(l => l.LineId == r.LineId)?.Name ?? r.LineId)) : null;
         var outcome = await _controller.MoveLinesAsync(order, refs, target, sent, ct);
         if (outcome is MoveLinesOutcome.NetworkError) _offline(new HttpRequestException("перенос позиций: нет ответа"));
         var error = _texts.OutcomeError(outcome, _readOnly());

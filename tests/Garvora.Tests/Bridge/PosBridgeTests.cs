@@ -58,6 +58,12 @@ public sealed class PosBridgeTests : IAsyncLifetime
         weigh.OnRead(ScaleRead.FromHttp(weight.Status, weight.Body), 1000);
         Assert.True(weigh.Stable(1000));
         Assert.Equal(0.75, weigh.ConfirmKg(1000));
+
+        // Unpaired, the till's key no longer opens the bridge.
+        var token = bridge.Pair.Value!.Token;
+        await bridge.UnpairAsync();
+        Assert.Null(bridge.Pair.Value);
+        Assert.DoesNotContain(token, File.ReadAllText(Path.Combine(_standIn.DataDir, "tokens.json")));
     }
 
     [Fact]

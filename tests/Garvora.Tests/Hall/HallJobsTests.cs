@@ -96,17 +96,56 @@ public sealed class HallJobsTests
         var path = PutOrder(s, "o-1", "open", table: "t-1");
         var stored = Stored(path).AsObject();
         stored["totalAmount"] = 300;
-        stored["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["quantity"] = 2, ["lineTotal"] = 300 });
+        stored["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["name"] = "Эспрессо", ["quantity"] = 2, ["lineTotal"] = 300 });
+        stored["sentToKitchenAt"] = DateTimeOffset.UtcNow.ToString("O");
         File.WriteAllText(path, stored.ToJsonString());
         await session.Monitor.RefreshAsync();
 
         var outcome = await session.Controller.MoveLinesAsync(session.Monitor.Orders.Orders.Single(o => o.OrderId == "o-1"),
-            [new MoveRef("l-1", 1)], new MoveToTable("t-3", "Стол 3"), false, default);
+            [new MoveRef("l-1", 1)], new MoveToTable("t-3", "Стол 3"), null, default);
         var done = Assert.IsType<MoveLinesOutcome.Done>(outcome);
         Assert.Equal((150.0, "t-3", "Стол 3"), (done.To.TotalAmount, done.To.QrCode, done.To.QrCodeName));
         Assert.Equal(150, (double?)Stored(path)["totalAmount"]);
         var texts = MoveLinesTexts.From(session.Text);
         Assert.All(new[] { texts.Done, texts.Failed, texts.NetworkError, texts.Rejected }, t => Assert.DoesNotContain("MoveLines", t));
+
+        // The moved line stays sent to the kitchen: merging its new bill back asks for a PIN, naming the line.
+        string? asked = null;
+        session.Controller.MoveApproval = detail => { asked = detail; return Task.FromResult<Garvora.Orders.Taking.ReceiptApproval?>(null); };
+        Assert.IsType<MoveLinesOutcome.Denied>(await session.Controller.MergeBillsAsync(done.To,
+            session.Monitor.Orders.Orders.Single(o => o.OrderId == "o-1"), "Стол 1", default));
+        Assert.Equal($"#{done.To.OrderNumber}: Эспрессо", asked);
+    }
+
+    [Fact]
+    public async Task WaiterCallAgesFromTheGuestsCallAndLeavesWithItsBillMergedAway()
+    {
+        await using var s = await SignedIn.StartAsync("call-jobs");
+        await s.SignInAsync();
+        var session = await s.SessionAsync();
+        foreach (var (id, table) in new[] { ("o-1", "t-1"), ("o-2", "t-2") })
+        {
+            var path = PutOrder(s, id, "open", table: table);
+            var stored = Stored(path).AsObject();
+            stored["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-" + id, ["itemId"] = "it-espresso", ["quantity"] = 1, ["lineTotal"] = 150 });
+            File.WriteAllText(path, stored.ToJsonString());
+            using var http = new HttpClient();
+            (await http.PostAsync(s.Url + $"/api/orders/{id}/call", new StringContent("{\"locationId\":\"loc-1\"}"))).EnsureSuccessStatusCode();
+        }
+        // The guest at table 1 called half an hour ago; the bill changes now.
+        var first = Stored(Path.Combine(s.Dir, "cloud", "buckets", "garvora-orders", "orders", Loc, "o-1.json")).AsObject();
+        first["waiterCallAt"] = DateTimeOffset.UtcNow.AddMinutes(-31).ToString("O");
+        File.WriteAllText(Path.Combine(s.Dir, "cloud", "buckets", "garvora-orders", "orders", Loc, "o-1.json"), first.ToJsonString());
+        await session.Monitor.RefreshAsync();
+        OrderSummary Order(string id) => session.Monitor.Orders.Orders.Single(o => o.OrderId == id);
+        await session.Monitor.MarkPrecheckPrintedAsync(Order("o-1"), DateTimeOffset.UtcNow.ToString("O"));
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        Assert.False(Garvora.Orders.Logic.OrderDisplay.IsWaiterCallValid(now, Order("o-1")));
+        Assert.True(Garvora.Orders.Logic.OrderDisplay.IsWaiterCallValid(now, Order("o-2")));
+
+        Assert.IsType<MoveLinesOutcome.Done>(await session.Controller.MergeBillsAsync(Order("o-2"), Order("o-1"), "Стол 1", default));
+        Assert.Equal("merged", Order("o-2").Status);
+        Assert.False(Garvora.Orders.Logic.OrderDisplay.IsWaiterCallValid(now, Order("o-2")));
     }
 
     [Fact]

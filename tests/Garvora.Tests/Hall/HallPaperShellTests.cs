@@ -105,7 +105,7 @@ public sealed class HallPaperShellTests
             ["orderId"] = "web-9", ["status"] = "paid", ["orderNumber"] = 79, ["orderType"] = "delivery", ["totalAmount"] = 300,
             ["itemIds"] = new JsonArray("it-espresso"), ["items"] = new JsonArray(new JsonObject { ["itemId"] = "it-espresso", ["quantity"] = 2 }),
             ["customer"] = new JsonObject { ["phone"] = "+79001112233" }, ["delivery"] = new JsonObject { ["address"] = "Садовая ул., 5" },
-        });
+        }, new JsonObject { ["orderId"] = "own-1", ["status"] = "open", ["source"] = "pos", ["orderType"] = "dine-in", ["tableCode"] = "t-1" });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var shell = t.Shell;
@@ -113,6 +113,8 @@ public sealed class HallPaperShellTests
         shell.OpenOnlineOrders(false);
         var sheet = await UntilAsync(() => Sheet<OnlineOrdersView>(till.Window!), "лист онлайн-заказов не открылся");
         await UntilAsync(() => Shows(sheet, "online-print-slip-web-7"), "нет печати листа доставки");
+        // The till's own table bill is not an online order.
+        Assert.DoesNotContain(sheet.GetVisualDescendants(), c => AutomationProperties.GetAutomationId(c) == "online-order-own-1");
         Tap(sheet, "online-print-order-web-7");
         await UntilAsync(() => Prints(bridge).Length == 1, "заказ не напечатан");
         Tap(sheet, "online-print-slip-web-7");

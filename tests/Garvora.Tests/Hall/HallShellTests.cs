@@ -95,4 +95,26 @@ public sealed class HallShellTests
         Tap(sheet, "pos-merge-confirm");
         await UntilAsync(() => ctl.Taking.Value.TargetOrder is { OrderId: "o-a", TotalAmount: 300 } && ctl.Taking.Value.SentLines.Count == 2, "чек показывает старый итог");
     }
+
+    [AvaloniaFact]
+    public async Task WaitlistPartySeatedFromItsSheetStartsTheTicketForThePartysGuests()
+    {
+        await using var till = await SignedIn.StartAsync("waitlist-shell");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.Taking.Value.Location is not null, "точка не выбрана");
+        WaitlistView.Open(shell);
+        var list = WaitlistView.ControllerFor(shell.Session);
+        await UntilAsync(() => list.State.Value.LocationId is not null && shell.Session.Hall.State.Value.TableCodes.Count > 0, "очередь не открылась");
+        Assert.True(await list.AddAsync(list.NewDraft() with { Name = "Борис", PartySize = 3 }, default));
+        var sheet = await UntilAsync(() => Sheet<WaitlistView>(till.Window!), "лист очереди не открылся");
+        var id = list.State.Value.File.Entries.Single().Id;
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-waitlist-seat-" + id), "гостя нет в очереди");
+        Tap(sheet, "pos-waitlist-seat-" + id);
+        var table = await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEnabled
+            && AutomationProperties.GetAutomationId(b)?.StartsWith("pos-waitlist-table-" + id + "-") == true), "нет свободного стола");
+        Tap(sheet, AutomationProperties.GetAutomationId(table)!);
+        await UntilAsync(() => ctl.Taking.Value is { Table: not null, Guests: 3 }, "чек стола не на всю компанию");
+    }
 }

@@ -132,6 +132,14 @@ public sealed class ShellSaleTests
         school.FinishDone();
         await school.SearchAsync("Ивановы");
         Assert.Equal(60_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
+
+        // A refund on an invoice paid in full names that invoice, not an advance.
+        await school.PayAsync(new SchoolPosDraft("acc-1", "Ивановы", invoice.Ref, 90_000, new SchoolPosTender("cash", 90_000)));
+        school.FinishDone();
+        await school.SearchAsync("Ивановы");
+        Assert.Empty(school.State.Value!.Account!.Invoices);
+        await school.RefundAsync(new SchoolPosRefundDraft("acc-1", "Ивановы", school.State.Value!.Account!.Payments![0].Target, 10_000, "cash"), "ошибка");
+        Assert.Equal("S-1", school.State.Value!.Done!.InvoiceNumber);
     }
 
     /// <summary>The order screen's command, as its button runs it.</summary>
@@ -329,8 +337,12 @@ public sealed class ShellSaleTests
         var issue = JsonNode.Parse(File.ReadLines(journal).Last())!["body"]!;
         Assert.Equal("4567", (string?)issue["passportLast4"]);
         Assert.DoesNotContain("X1234567", File.ReadAllText(journal));
-        await UntilAsync(() => Directory.Exists(Path.Combine(bridge.DataDir, "prints"))
-            && Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")).Any(f => File.ReadAllText(f).Contains((string)issue["formNumber"]!)), "документ не напечатан");
+        var paper = File.ReadAllText(await UntilAsync(() => Directory.Exists(Path.Combine(bridge.DataDir, "prints"))
+            ? Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")).FirstOrDefault(f => File.ReadAllText(f).Contains((string)issue["formNumber"]!)) : null, "документ не напечатан"));
+        // Totals as their label says (goods · VAT) and the issue time for people, not the ISO stamp.
+        Assert.Contains(taxFree.Money((double)issue["goodsTotal"]!) + " · " + taxFree.Money((double)issue["vatTotal"]!), paper);
+        Assert.Contains(PosTaxFreeModel.Date((string)issue["issuedAt"]!), paper);
+        Assert.DoesNotContain((string)issue["issuedAt"]!, paper);
 
         await UntilAsync(() => Part<Button>(sheet, "pos-tax-free-void").IsEnabled, "аннулировать нельзя");
         Tap(sheet, "pos-tax-free-void");
