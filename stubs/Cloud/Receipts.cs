@@ -189,6 +189,8 @@ internal static class ReceiptRoutes
         var payments = (order["payments"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
         var method = payments.Select(p => (string?)p["method"]).FirstOrDefault(m => m is not null) ?? "cash";
         var staff = accounts.Staff.FirstOrDefault(s => s.Id == (string?)payments.LastOrDefault()?["staff"]);
+        // The order's total is the bill; the sale's total is what was paid for it, tips included, as on the fiscal receipt.
+        var tip = Math.Round(payments.Sum(p => (double?)p["tip"] ?? 0), 2);
         Insert(db, loc, new JsonObject
         {
             ["id"] = Guid.NewGuid().ToString("N"),
@@ -201,8 +203,8 @@ internal static class ReceiptRoutes
             ["items"] = items,
             ["subtotal"] = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2),
             ["discount"] = (double?)order["discountAmount"] ?? 0,
-            ["tip"] = Math.Round(payments.Sum(p => (double?)p["tip"] ?? 0), 2),
-            ["total"] = (double?)order["totalAmount"] ?? 0,
+            ["tip"] = tip,
+            ["total"] = Math.Round(((double?)order["totalAmount"] ?? 0) + tip, 2),
             ["currency"] = order["currency"]?.DeepClone(),
             ["payMethod"] = method is "cash" or "card" or "giftcard" ? method : "externalOnline",
         });

@@ -200,13 +200,14 @@ public sealed class CardChargeView : UserControl, IPosSheet
         try { result = await _model.VoidRecoveryAsync(); }
         finally { _voiding = false; }
 
-        // A null result shows no flash. Any result other than Ok or Unknown counts as a failure.
+        // A null result shows no flash. Any result other than Ok or Unknown counts as a failure, shown with the
+        // terminal's reason.
         var success = result switch
         {
             FiscalOpResult.Ok => texts.RecoveryVoidDone,
             FiscalOpResult.Unknown => texts.RecoveryVoidUnknown,
             null => null,
-            _ => texts.RecoveryVoidFailed
+            _ => texts.RecoveryVoidFailed + (result.ErrorText is { Length: > 0 } why ? ": " + why : "")
         };
         if (result is not FiscalOpResult.Ok and not null && result.ErrorText is { Length: > 0 } detail)
             _shell.Session.Log.Info("card", $"отмена списания: {detail}");

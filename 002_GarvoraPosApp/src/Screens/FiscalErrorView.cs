@@ -26,12 +26,14 @@ public sealed class FiscalErrorView : UserControl, IPosSheet
     private readonly StackPanel _body = new();
     private readonly StackPanel _footer = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
     private Action? _primary;
+    private readonly Action<string>? _printed;
 
     private string Lang => _shell.Session.Locale;
 
-    public FiscalErrorView(PosShell shell, FiscalSaleRecord? record, string rawError, string? context)
+    public FiscalErrorView(PosShell shell, FiscalSaleRecord? record, string rawError, string? context, Action<string>? printed = null)
     {
         _shell = shell;
+        _printed = printed;
         _model = new PosFiscalErrorModel(shell.Session, record, rawError, context,
             (title, msg, ok) => GarvoraDialogs.ConfirmIrreversibleAsync(this, title, msg, ok,
                 automationId: Ux.Id("pos-fiscal-error-z-confirm")),
@@ -53,13 +55,14 @@ public sealed class FiscalErrorView : UserControl, IPosSheet
         Unloaded += (_, _) => _model.State.Changed -= OnState;
     }
 
-    public static void Show(PosShell shell, string? orderId, string rawError, string? context)
+    /// <param name="printed">Told the receipt line once a retry prints the receipt (the paid panel shows it).</param>
+    public static void Show(PosShell shell, string? orderId, string rawError, string? context, Action<string>? printed = null)
     {
         // A null or empty order id falls back to the latest fiscal sale. Either lookup may yield
         // null, which the view accepts.
         var rec = orderId is { Length: > 0 } id ? shell.Session.FiscalSales.Find(id)
             : shell.Session.FiscalSales.Latest;
-        shell.Open(new FiscalErrorView(shell, rec, rawError, context), "fiscal-error",
+        shell.Open(new FiscalErrorView(shell, rec, rawError, context, printed), "fiscal-error",
             SheetPlacement.Center, 560);
     }
 
@@ -83,8 +86,9 @@ public sealed class FiscalErrorView : UserControl, IPosSheet
             {
                 // A completed retry dismisses, announcing the new receipt.
                 var t = _shell.Session.Controller.Texts;
-                _shell.Session.ShowFlash(t.FiscalPrinted
-                    + (string.IsNullOrEmpty(st.Printed) ? "" : " #" + st.Printed));
+                var line = t.FiscalPrinted + (string.IsNullOrEmpty(st.Printed) ? "" : " #" + st.Printed);
+                _shell.Session.ShowFlash(line);
+                _printed?.Invoke(line);
                 _shell.Close(this);
             }
             else Render();

@@ -372,7 +372,8 @@ public sealed partial class OrderTakingView
             // No error or no phone scanner is simply left out (Row skips null).
             host.Content = Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 10,
                 [
-                    Text($"{receipt.Number} · {receipt.LocationName}"),
+                    Text(Garvora.Pos.Money.GiftReceipt.PosGiftReceiptTexts.Fill(t.ReceiptLine, "number",
+                        receipt.Number.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " · " + (receipt.LocationName ?? location.DisplayName)),
                     Text(string.Join(Ux.LineSep, rows.Select(r => Ux.Label(r.Source.Name, Ux.Count(r.Count, false))))),
                     Row(Garvora.UI.Layout.GarvoraStackOrientation.Vertical, 6,
                         [.. rows.Select(r => QuantityPicker(r.Source.Name,

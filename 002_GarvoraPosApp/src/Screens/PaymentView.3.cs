@@ -202,7 +202,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                     {
                         var raw = FiscalRaw(fiscalText);
                         var fix = Ux.Wide(Ux.Button(PosFiscalOpsTexts.For(this.Session.Locale).Fix,
-                            "payment-fiscal-fix", () => FiscalErrorView.Show(_shell, _orderId, raw, summary),
+                            "payment-fiscal-fix", () => FiscalErrorView.Show(_shell, _orderId, raw, summary, FiscalPrinted(_orderId)),
                             ButtonKind.Normal, true), 0);
                         fix.Margin = new Thickness(0, 8, 0, 0);
                         summaryStack.Children.Add(fix);
@@ -216,7 +216,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
                             // Posted to the dispatcher instead of shown inline, so this result
                             // finishes building first.
                             DispatcherCompat.BeginInvoke(_shell.Dispatcher, () =>
-                                FiscalErrorView.Show(_shell, order, raw, summary));
+                                FiscalErrorView.Show(_shell, order, raw, summary, FiscalPrinted(order)));
                         }
                     }
                 }
@@ -253,6 +253,10 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         }
         return c;
     }
+
+    /// <summary>A receipt the fiscal error sheet printed again: the paid panel of that order shows it printed.</summary>
+    private Action<string> FiscalPrinted(string? order) => line => _host.State.Update(s =>
+        _orderId == order && s.Progress is PaymentProgress.Done d ? s with { Progress = d with { FiscalText = line, FiscalOk = true } } : s);
 
     private string ExitLabel() => this.Session.Prefs.ServiceMode != PosServiceMode.Off
         ? PosAppStrings.CashTenderNewCheck : PosAppStrings.PosPayToTables;

@@ -124,16 +124,17 @@ public sealed partial class PosShell : UserControl
         main.Children.Add(_safeHost);
         DockPanel.SetDock(attention, Dock.Bottom);
         main.Children.Add(attention);
+        // The tip offer takes its own strip under the order screen, so it covers none of its keys.
+        var tipBar = TipAfterView.Bar(this, Models.TipAfter);
+        DockPanel.SetDock(tipBar, Dock.Bottom);
+        main.Children.Add(tipBar);
         main.Children.Add(_takingHost);
 
         var root = new Grid();
         root.Children.Add(main);
-        var tipBar = TipAfterView.Bar(this, Models.TipAfter);
-        root.Children.Add(tipBar);
         // _under lists what sits beneath the sheets. The flash host and _layer are left out.
         // _layer is added last, so sheets cover everything.
         _under.Add(main);
-        _under.Add(tipBar);
         root.Children.Add(_designHost);
         _under.Add(_designHost);
         root.Children.Add(_flashHost);

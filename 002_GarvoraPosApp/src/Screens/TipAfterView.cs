@@ -93,7 +93,7 @@ public sealed class TipAfterView : UserControl, IPosSheet
     /// <summary>The banner offering a tip for the order the model holds. Read-only on the model; the tap opens the sheet.</summary>
     public static Control Bar(PosShell shell, PosTipAfter model)
     {
-        var host = new ContentControl { IsTabStop = false, Focusable = false, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 16, 88) };
+        var host = new ContentControl { IsTabStop = false, Focusable = false, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 16, 0) };
         model.State.Changed += st => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
         {
             var target = st.Target;

@@ -249,11 +249,8 @@ public static class PosSheet
     /// <summary>A right-aligned action row (Cancel, then OK) for a sheet footer.</summary>
     public static Control Actions(params Control[] buttons)
     {
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right
-        };
+        // Buttons that do not fit the sheet's width go on to a second line instead of being cut off.
+        var row = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, ItemsAlignment = WrapPanelItemsAlignment.End, LineSpacing = 8 };
         foreach (var b in buttons)
         {
             // Every button gets the 8-unit left gap, including the first.

@@ -56,7 +56,7 @@ public static class CardChargeSheetState
                     true, null, false, null);
             case CardChargeState.Recovery { Stage: RecoveryStage.WaitingOperator } r:
                 return new CardChargeSheetView(t["CardRecoveryTitle"],
-                    [new CardChargeLine(t.Format("CardRecoveryUnknown", ("amount", Money(r.Entry.AmountMinor, r.Entry.Currency)), ("at", r.Entry.At)), false, "card-recovery-entry")],
+                    [new CardChargeLine(t.Format("CardRecoveryUnknown", ("amount", Money(r.Entry.AmountMinor, r.Entry.Currency)), ("at", When(r.Entry.At))), false, "card-recovery-entry")],
                     [new CardChargeButton(t["CardChargeOperatorNotPaid"], "card-operator-not-paid", CardChargeAction.RecoveryOperatorNotPaid, false),
                      new CardChargeButton(t["CardChargeOperatorPaid"], "card-operator-paid", CardChargeAction.RecoveryOperatorPaid, true)],
                     false, CardChargeAction.RecoveryHide, false, null);
@@ -77,4 +77,9 @@ public static class CardChargeSheetState
 
     private static string Money(long minor, string currency) =>
         (minor / 100m).ToString("0.00", CultureInfo.InvariantCulture) + " " + currency;
+
+    /// <summary>Время списания (ISO в журнале) по часам кассы; непрочитанное — как есть.</summary>
+    private static string When(string iso) =>
+        DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at)
+            ? at.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture) : iso;
 }
