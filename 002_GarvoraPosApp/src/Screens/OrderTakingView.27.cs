@@ -272,7 +272,7 @@ public sealed partial class OrderTakingView : UserControl
                 Ux.Button("🧾", Ux.Id($"pos-split-bill-precheck-{no}"),
                     () => Session.Life.Track(PrintBillAsync(no)), ButtonKind.Normal),
                 Ux.Button(PosAppStrings.ServiceGuestPay, Ux.Id($"pos-split-bill-pay-{no}"),
-                    () => Session.Life.Track(PayGuestAsync(no)), ButtonKind.Primary));
+                    () => { after = () => PayGuestAsync(no); dlg.RequestClose(false); }, ButtonKind.Primary));
             panel.Children.Add(Ux.Group($"pos-split-bill-guest-{no}", Ux.Split(labels, actions), null));
             panel.Children.Add(Ux.Divider());
         }

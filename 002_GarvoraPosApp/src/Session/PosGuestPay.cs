@@ -68,10 +68,13 @@ public sealed partial class PosGuestPay
                 ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = st.Currency, ["total"] = st.Amount,
                 ["payments"] = new JsonArray(paid.DeepClone()),
             }, _session.Life);
-            await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
+            var saved = await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),
                 fiscal.Ok ? new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign } : null, _session.Life);
             if ((string?)paid["card"]?["opId"] is { } opId) _card.Flow.Recorded(opId);
             State.Value = null;
+            // Последняя часть закрыла заказ: на экране — новый чек, как после оплаты листом.
+            if (saved.Status == "paid" && _session.Controller.Taking.Value.TargetOrder?.OrderId == order.OrderId)
+                _session.Controller.StartNewOrder(location: order.LocationId);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {

@@ -72,6 +72,13 @@ public sealed class ShellPayTests
         Assert.Equal("paid", (string?)Assert.Single(orders!)!["status"]);
         var receipt = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
         Assert.Equal(150, (double?)receipt["total"]);
+
+        // The sale's gift receipt names it by number and place, and a print with nothing ticked says what to do.
+        await UntilAsync(() => Part<Button>(sheet, "pos-paid-gift-receipt").IsEnabled, "подарочного чека нет");
+        Tap(sheet, "pos-paid-gift-receipt");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text == "Чек #1 · Кафе на Садовой"), "подарочный чек без продажи");
+        Tap(till.Window!, "pos-gift-receipt-print");
+        await UntilAsync(() => shell.Session.Flash.Value == "Отметьте, что попадёт на бумагу", "печать без позиций промолчала");
     }
 
     /// <summary>The register refuses the receipt (one is left open): the paid sale waits on the fiscal error sheet,
@@ -100,6 +107,8 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Session.FiscalSales.Latest is null, "чек не пробит");
         var receipt = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
         Assert.Equal(150, (double?)receipt["total"]);
+        // The paid panel behind the sheet no longer says the receipt is missing.
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-fiscal-ok"), "лист оплаты всё ещё без чека");
     }
 
     /// <summary>The receipt is printed while the cloud is down: the pay sheet asks before another method or a refund
@@ -272,6 +281,9 @@ public sealed class ShellPayTests
         var shell = t.Shell;
         var ctl = shell.Session.Controller;
         ctl.SetGuests(2);
+        // The espresso goes to guest 2: the guests' parts are the whole bill.
+        ctl.CycleLineGuest(ctl.Taking.Value.Lines[0].LineId);
+        ctl.CycleLineGuest(ctl.Taking.Value.Lines[0].LineId);
         ctl.SelectGuest(1);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
@@ -290,6 +302,13 @@ public sealed class ShellPayTests
         // The recorded charge leaves the charge journal: the next start offers no recovery of it.
         shell.Models.Card.Flow.LoadRecovery();
         Assert.IsType<CardChargeState.Idle>(shell.Models.Card.Flow.State.Value);
+
+        // The last guest's part closes the order: the screen moves on to a new ticket.
+        Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
+        await shell.Models.GuestPay.OpenAsync(order, 2);
+        await shell.Models.GuestPay.ConfirmAsync("cash");
+        Assert.Equal("paid", (string?)(await ctl.LoadOrderForGateAsync(order.OrderId, default))!["status"]);
+        Assert.Null(ctl.Taking.Value.TargetOrder);
     }
 
     [AvaloniaFact]
@@ -303,11 +322,22 @@ public sealed class ShellPayTests
         shell.Checkout!.CheckoutWith("card");
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
         await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        var tenPercent = sheet.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ToggleButton>()
+            .First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(x => x.Text == "10%"));
+        ((Avalonia.Automation.Provider.IToggleProvider)Avalonia.Automation.Peers.ControlAutomationPeer.CreatePeerForElement(tenPercent)).Toggle();
+        Dispatcher.UIThread.RunJobs();
         Tap(sheet, "payment-confirm");
 
         var host = ((PosCheckout)shell.Checkout).Host;
         var done = await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
         Assert.Equal("card", done.Method);
+        // The sale in the receipt registry (its copy, its Send) is what the fiscal receipt took: the tip included.
+        var fiscal = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
+        Assert.Equal(165, (double?)fiscal["total"]);
+        Receipt? sale = null;
+        for (var i = 0; i < 500 && sale is null; i++, await Task.Delay(20))
+            sale = (await shell.Session.Controller.LoadReceiptsAsync("loc-1", default)).FirstOrDefault();
+        Assert.Equal(165, sale?.Total);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await auth.Sessions.CurrentIdTokenAsync());
         var order = Assert.Single((await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all"))!)!;
@@ -394,16 +424,25 @@ public sealed class ShellPayTests
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var (shell, auth) = (t.Shell, t.Auth);
+        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
+        // The charge's time reads as the till's clock does, not as the journal's stamp.
+        var at = DateTimeOffset.Parse("2026-12-15T05:00:00Z").ToLocalTime().ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Contains(sheet.GetVisualDescendants().OfType<TextBlock>(), b => b.Text?.Contains(" " + at + " ") == true);
+        async Task VoidAsync()
+        {
+            await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void" && c.IsEnabled), "отмены нет");
+            Tap(sheet, "card-recovery-void");
+            await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void-confirm-ok"), "отмену не спросили");
+            Tap(till.Window!, "card-recovery-void-confirm-ok");
+        }
+        // The terminal knows no such charge yet: it refuses the void, and the cashier reads why.
+        await VoidAsync();
+        await UntilAsync(() => shell.Session.Flash.Value?.EndsWith(": unknown_op") == true, "причины отказа нет");
         // The terminal approved that charge; the till never heard back.
         var charged = await shell.Session.Bridge.LanOpAsync(null, "POST", "/card/charge",
             """{"amount":150,"currency":"RUB","orderId":"o-9","opId":"op-9"}""", TimeSpan.FromSeconds(5), default);
         Assert.IsType<Garvora.Print.Bridge.BridgeHttpReply.Answered>(charged);
-
-        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
-        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void"), "отмены нет");
-        Tap(sheet, "card-recovery-void");
-        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-recovery-void-confirm-ok"), "отмену не спросили");
-        Tap(till.Window!, "card-recovery-void-confirm-ok");
+        await VoidAsync();
 
         await UntilAsync(() => File.ReadAllText(Path.Combine(bridge.DataDir, "card.log")).Contains(" voided op-9"), "мост не отменил списание");
         await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
