@@ -191,7 +191,8 @@ public sealed partial class OrderTakingView : UserControl
     {
         var t = Qr;
         var bt = bnplMethods == null ? null : BnplPayTexts.ForLocale(Session.Locale);
-        if (_ui.TargetOrder is not { } order) return;
+        // A ticket never sent has no bill to pay online yet: the cashier is told, as for new lines not sent.
+        if (_ui.TargetOrder is not { } order) { Session.ShowFlash(t.Unsent); return; }
         // All of these checks run before any dialog opens. The pay guard and the fiscal pre-check
         // each may cancel the flow.
         if (QrPayFlow.UnsentNew(_ui)) { Session.ShowFlash(t.Unsent); return; }

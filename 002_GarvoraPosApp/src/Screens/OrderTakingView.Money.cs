@@ -24,8 +24,13 @@ public sealed partial class OrderTakingView
     /// </summary>
     private async Task PayLinkAsync()
     {
-        if (_ui.TargetOrder is not { } order) return;
         var t = PayLinkTexts;
+        // A ticket not yet saved has no bill to link: the cashier is told so rather than the tap doing nothing.
+        if (_ui.TargetOrder is not { } order)
+        {
+            Session.ShowFlash(t.SaveFirst);
+            return;
+        }
         var currency = _ui.Currency;
         string[] channels = ["link", "email", "sms"];
         var channel = "link";

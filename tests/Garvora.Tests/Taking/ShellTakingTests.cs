@@ -95,6 +95,20 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task QrPayAndPayLinkOfATicketNotYetSavedSaySoInsteadOfDoingNothing()
+    {
+        await using var till = await SignedIn.StartAsync("shell-online-unsaved");
+        var shell = await ShellAsync(till);
+
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await TapAsync(shell, "pos-cmd-qr-pay");
+        Assert.Equal("Сначала отправьте новые позиции.", shell.Session.Flash.Value);
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-pay-link-send");
+        await UntilAsync(() => shell.Session.Flash.Value == "Сначала сохраните заказ.");
+    }
+
+    [AvaloniaFact]
     public async Task PrecheckOfANewLineSavesTheBillToTheKitchenAndQueuesThePaperWithoutABridge()
     {
         await using var till = await SignedIn.StartAsync("shell-precheck");
