@@ -337,7 +337,7 @@ internal sealed class KeypadSetupView : UserControl, IPosSheet
     {
         // Relies on the footer built by PosSheet.Actions(cancel, save), with the save button
         // second. The four-button list footer fails this check and is left alone.
-        if (_footer.Content is not StackPanel { Children.Count: 2 } row) return;
+        if (_footer.Content is not Panel { Children.Count: 2 } row) return;
         if (row.Children[1] is not Button save) return;
         save.IsEnabled = CanSave(d);
     }
