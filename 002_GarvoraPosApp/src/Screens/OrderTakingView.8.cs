@@ -447,7 +447,12 @@ public sealed partial class OrderTakingView :
                     "card",
                     "split"
                 },
-                value => tender = value,
+                value =>
+                {
+                    tender = value;
+                    ShowTender();
+                    Layout();
+                },
                  key => key switch
                 {
                     "cash"
@@ -611,7 +616,9 @@ public sealed partial class OrderTakingView :
             var split = PosMembershipSale
                 .Split(
                     tender,
-                    major);
+                    major,
+                    Guest(),
+                    out _);
             Layout();
             // Any of these sends the loop back to the dialog, with the errors now shown by Layout.
             if (major <= 0
@@ -634,7 +641,8 @@ public sealed partial class OrderTakingView :
                         [..Math.Min(120,
                             name.Text.Trim().Length)],
                 phoneE164,
-                tender);
+                tender,
+                Guest());
             // SellAsync returning false keeps the loop going, so the dialog reopens with what
             // staff already typed.
             if (await Mbs.SellAsync(

@@ -55,7 +55,7 @@ public sealed class PosMembershipSaleModel : ICardChargeOwner
     /// <summary>Продаёт абонемент; true — выдан (Done уже сообщён), false — окно остаётся открытым.</summary>
     public async Task<bool> SellAsync(string loc, string currency, MembershipSaleDraft draft)
     {
-        if (Busy || PosMembershipSale.Split(draft.Tender, draft.PriceMinor) is not { } split) return false;
+        if (Busy || PosMembershipSale.Split(draft.Tender, draft.PriceMinor, draft.SplitCashMinor, out _) is not { } split) return false;
         Busy = true;
         var opId = "mbs_" + Guid.NewGuid().ToString("N")[..12];
         try

@@ -6,9 +6,10 @@ namespace Garvora.Pos.Money.Membership;
 /// <summary>План абонемента точки: цена, срок в месяцах, визиты (безлимит или сколько).</summary>
 public sealed record MembershipPlan(string Id, string Name, string? Description, long PriceMinor, int ValidityMonths, bool UnlimitedVisits, int? Visits);
 
-/// <summary>Продажа абонемента: план, цена продажи и цена плана, гость (имя, телефон E.164), способ ("cash", "card", "split").</summary>
+/// <summary>Продажа абонемента: план, цена продажи и цена плана, гость (имя, телефон E.164), способ ("cash", "card", "split"),
+/// часть наличными при split.</summary>
 public sealed record MembershipSaleDraft(string PlanId, string PlanName, long PriceMinor, long ListPriceMinor, string? CustomerName, string? Phone,
-    string Tender);
+    string Tender, long? SplitCashMinor = null);
 
 /// <summary>Выданный абонемент: план, гость, сумма, код (показывается один раз) или его последние знаки.</summary>
 public sealed record MembershipSaleDone(string PlanName, string? CustomerName, long AmountMinor, string? Code, string? Last4);
