@@ -64,8 +64,8 @@ public sealed partial class OrderTakingView
             if (raw.Length == 0 || model.Ui.Value.Step is Garvora.Pos.Money.GiftCardLoad.GiftCardLoadStep.Busy)
                 return;
             // Old results are cleared before the resolve starts, so the form shows the checking
-            // state and not a previous card.
-            checking = true; checkError = null; checkedCard = null;
+            // state and not a previous card; the model forgets it too.
+            checking = true; checkError = null; checkedCard = null; model.Reset();
             Rebuild();
             // The resolve runs off the UI thread, and its result is applied back through Av.
             _ = System.Threading.Tasks.Task.Run(() => model.ResolveAsync(raw, default))
@@ -89,7 +89,7 @@ public sealed partial class OrderTakingView
                 [Garvora.Pos.App.Ui.Ux.Caption(Garvora.Pos.Money.GiftCardLoad.PosGiftCardLoad.ModeCaption(t, checkedCard!.Value.Mode)), number])), Section(t.CheckButton, check, Field(t.AmountLabel),
                 Garvora.Pos.App.Ui.Ux.Amount(Session, loc.Id, amount, ref amountText, "loadGift",
                     forceKeys: forceKeys, sticky: sticky, frames: heldFrames),
-                Field(t.Method), methodPicker));
+                Field(t.Method), methodPicker, UiError(checkError)));
         }
 
         void Rebuild()
@@ -132,7 +132,8 @@ public sealed partial class OrderTakingView
         {
             // Nothing to discard: the form stays, and the field keeps the keyboard.
             if (checkedCard is null && checkError is null) return;
-            checkedCard = null; checkError = null; Rebuild();
+            // The field moves to the number form and keeps the keyboard for the keys that follow.
+            checkedCard = null; checkError = null; model.Reset(); Rebuild(); number.Focus();
         };
         // Сумма и способ — форс-клавиатурой/стройстводом всегда, как и вложение.
         // The form shows only for a checked card.
