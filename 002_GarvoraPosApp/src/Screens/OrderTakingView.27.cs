@@ -62,6 +62,15 @@ public sealed partial class OrderTakingView : UserControl
         }
     }
 
+    /// <summary>The columns this screen gives a pad with the "pad" properties <paramref name="pad"/>, as
+    /// <see cref="Scr"/> fits it; null before the screen is laid out.</summary>
+    internal int? PadColsFit(System.Text.Json.Nodes.JsonObject pad)
+    {
+        var p = PosFunctionPad.From(new System.Text.Json.Nodes.JsonObject { ["pad"] = pad.DeepClone() })!;
+        var width = PadWidth(p.RenderSlot);
+        return width > 0 ? PosAdaptiveFit.FitPad(p, 1, width, _ui.View.Screen.FormFactor ?? PosFormFactor.Cash, Gap).Cols : null;
+    }
+
     /// <summary>Height of the ticket column beside the menu, falling back to the view's own
     /// height before the column is measured; zero when the ticket is not beside.</summary>
     private double TicketColumnHeight =>

@@ -36,7 +36,8 @@ public sealed partial class PosOperatorModel
         _approval = null;
         _ticket = null;
         Pad.Value = PinPadUiState.Closed;
-        asked.TrySetResult(new ReceiptApproval(r.DecidedBySub ?? "", r.DecidedBy ?? "", r.DecidedByRole, a.Kind, a.Detail, DateTimeOffset.UtcNow));
+        asked.TrySetResult(new ReceiptApproval(r.DecidedBySub ?? "", r.DecidedBy ?? "", r.DecidedByRole, a.Kind, a.Detail, DateTimeOffset.UtcNow)
+            { Ticket = r.Id });
         return Task.FromResult(true);
     }
 }

@@ -19,7 +19,7 @@ namespace Garvora.Pos.App.Design.Inspector;
 
 /// <summary>The picker behind the icon button's Icon value: a name field to search by, and the matching icons under
 /// it as one button each (<see cref="PosDesignIconSearch"/>). A blank search lists them all, with the one already
-/// chosen floated to the top; a search that finds nothing says so and lists them all. A sheet the shell hosts, not
+/// chosen floated to the top; a search that finds nothing says so and lists none. A sheet the shell hosts, not
 /// the editor.</summary>
 public sealed class PosDesignIconSheet : UserControl, IPosSheet
 {
@@ -29,10 +29,7 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
     readonly string? _current;
     readonly WrapPanel _grid = new();
     readonly TextBlock _none = Muted(PosAppStrings.DesignModeNamesRefuseIcon);
-    /// <summary>
-    /// Holds the real search result, not the fallback list shown after a miss; OnEnter reads this,
-    /// so Enter after a miss takes nothing.
-    /// </summary>
+    /// <summary>The search result; OnEnter reads this, so Enter after a miss takes nothing.</summary>
     IReadOnlyList<string> _found = System.Array.Empty<string>();
 
     public PosDesignIconSheet(PosDesignEditor ed, string id, string name, string? current)
@@ -72,8 +69,7 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
         // notice.
         var refused = !string.IsNullOrWhiteSpace(query) && _found.Count == 0;
         _none.IsVisible = refused;
-        // The full list is shown, but _found stays empty.
-        IEnumerable<string> shown = refused ? PosDesignIconSearch.Find("", PosDesignIconWords.All) : _found;
+        IEnumerable<string> shown = _found;
         // OrderBy is stable, so only the current icon moves up and the rest keep the search order.
         // This happens only when the query is blank.
         if (string.IsNullOrWhiteSpace(query) && _current is not null)
@@ -116,7 +112,6 @@ public sealed class PosDesignIconSheet : UserControl, IPosSheet
     /// instead.</summary>
     public bool OnEnter()
     {
-        // False after a refused search too, even though the fallback list is on screen.
         if (_found.Count == 0) return false;
         Pick(_found[0]);
         return true;

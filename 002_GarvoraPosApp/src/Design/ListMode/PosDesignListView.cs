@@ -166,7 +166,7 @@ public sealed class PosDesignListView : Grid
     {
         // true when the group is collapsed. ▸ marks a collapsed group, ▾ an expanded one.
         var open = _collapsed.Contains(group.Zone);
-        var text = group.Hidden ? PosAppStrings.DesignModeListHidden(group.Rows.Count) : ZoneName(group.Zone) + " (" + PosAppStrings.DesignModeZoneCount(group.Fit.Shown, group.Fit.Total) + ")";
+        var text = group.Hidden ? PosAppStrings.DesignModeListHidden(group.Rows.Count) : ZoneName(group.Zone) + " (" + PosAppStrings.DesignModeZoneCount(group.Rows.Count - group.Fit.Overflow.Count, group.Fit.Overflow.Count) + ")";
         var key = "zone:" + group.Zone;
         var button = Ux.Button((open ? "▸ " : "▾ ") + text, group.AutomationId, () => ToggleGroup(group.Zone, key), ButtonKind.Quiet, true);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;

@@ -239,7 +239,8 @@ public sealed class PosDesignViewState
     var warnings = PosDesignFit.Warnings(Touch, _mode.Shell.Session.ScreenSize.Source,
         _mode.Shell.Session.ScreenDipPerMm, zones, sizes, id => PosDesignCatalog.Element(id)?.Money == true).ToList();
 
-    foreach (var key in rules.Design.Pad?.Overflow ?? [])
+    // A key already warned of as off the screen is not listed twice.
+    foreach (var key in (rules.Design.Pad?.Overflow ?? []).Where(k => !warnings.Any(w => w.Kind == PosDesignWarningKind.Overflow && w.Id == k)))
       warnings.Add(new PosDesignWarning(PosDesignWarningKind.Overflow, key, "functionPad", null, Money: false));
     return warnings;
   }

@@ -123,7 +123,8 @@ public static class PosDesignSaveHost
         if (read is null) return;
         var rows = (PosDesignSave.WorkspacesRaw(read.Value.File) ?? [])
             .Where(kv => kv.Value is JsonObject o && PosDesignJson.Str(o["deviceId"]) is { } dev && dev != d.DeviceId)
-            .Select(kv => new PosDesignProfileRow(kv.Key, PosDesignJson.Str(kv.Value!["name"]) ?? kv.Key, PosDesignJson.Str(kv.Value!["deviceId"]),
+            // Имени устройства файл не хранит (только его id): подписью служит имя профиля.
+            .Select(kv => new PosDesignProfileRow(kv.Key, PosDesignJson.Str(kv.Value!["name"]) ?? kv.Key, null,
                 DateTimeOffset.TryParse(PosDesignJson.Str(kv.Value!["updatedAt"]), out var at) ? at : null))
             .ToList();
         Show(mode, PosDesignSaveSheet.Limit(mode.Shell, target == "device",

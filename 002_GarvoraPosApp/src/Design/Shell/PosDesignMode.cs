@@ -197,7 +197,7 @@ public sealed class PosDesignMode
                 // Set before re-entering, so Actor() credits the approving manager instead of the
                 // signed-in operator.
                 _approver = new PosDesignActor(approval.BySub, approval.ByName, PosDesignShellRules.RoleCode(approval.ByRole));
-                _approval = PosDesignApproval.Pin;
+                _approval = approval.Ticket is null ? PosDesignApproval.Pin : PosDesignApproval.Remote;
                 // The pad is closed here, before the next sheet opens: its own close comes later and would take every
                 // sheet opened over it (the resume sheet) along.
                 _shell.CloseAll<PinPadView>();
@@ -274,7 +274,7 @@ public sealed class PosDesignMode
             var part = PosDesignSession.PartFor(PosDesignSave.WorkspacesRaw(file)?[ws] as JsonObject, fid);
             var context = Context(resume?.StartedAt);
             var start = new PosDesignStart(file, ws, part, context, location.Id, key,
-                new PosScreenDesignOptions { FormFactor = fid, FunctionPad = true });
+                new PosScreenDesignOptions { FormFactor = fid, FunctionPad = true, PadCols = pad => _shell.TakingView?.PadColsFit(pad) });
             var session = PosDesignSession.Open(start, PosDesignShellRules.CoreState(facts, approved), resume);
             _session = session;
             _loc = location.Id;
@@ -663,8 +663,8 @@ public sealed class PosDesignMode
         if (_session is { Closed: false, Dirty: true }) PosDesignSaveHost.Open(this);
     }
 
-    // утвердивший по PIN, иначе вошедший
-    private PosDesignActor Actor() => _approval == PosDesignApproval.Pin && _approver is not null
+    // утвердивший (по PIN или издалека), иначе вошедший
+    private PosDesignActor Actor() => _approval != PosDesignApproval.None && _approver is not null
         ? _approver
         : new PosDesignActor(S.Me.Value?.Sub, S.Me.Value?.Name, PosDesignShellRules.RoleCode(S.Me.Value?.Role));
 

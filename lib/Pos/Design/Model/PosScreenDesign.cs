@@ -29,7 +29,8 @@ public sealed class PosScreenDesign
         _buttons = d?["buttons"] as JsonObject;
         if (!options.FunctionPad) return;
         var pad = d?["pad"] as JsonObject ?? PosDesignLayout.DefaultPad();
-        var cells = (PosDesignJson.Int(pad["cols"]) ?? 3) * (PosDesignJson.Int(pad["rows"]) ?? 2);
+        // Ячеек столько, сколько экран продажи покажет: столбцы — какие он даст панели.
+        var cells = (options.PadCols?.Invoke(pad) ?? PosDesignJson.Int(pad["cols"]) ?? 3) * (PosDesignJson.Int(pad["rows"]) ?? 2);
         var items = new List<(string, int)>();
         var overflow = new List<string>();
         var used = 0;

@@ -5,4 +5,7 @@ public sealed class PosScreenDesignOptions
 {
     public string? FormFactor { get; init; }
     public bool FunctionPad { get; init; }
+
+    /// Сколько столбцов экран даст панели с этими свойствами "pad"; null — сколько задано.
+    public Func<System.Text.Json.Nodes.JsonObject, int?>? PadCols { get; init; }
 }

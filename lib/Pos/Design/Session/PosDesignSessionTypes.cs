@@ -7,7 +7,7 @@ namespace Garvora.Pos.Design.Session;
 public enum PosDesignVia { Menu, Command, Keys, SafeBanner }
 
 /// Как подтверждён вход: без подтверждения или PIN руководителя.
-public enum PosDesignApproval { None, Pin }
+public enum PosDesignApproval { None, Pin, Remote }
 
 public enum PosDesignExitKind { Saved, Later, Discard }
 
