@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -206,6 +207,69 @@ public sealed class ShellSaleTests
         var sold = JsonNode.Parse(await UntilAsync(() => File.Exists(journal) ? File.ReadLines(journal).SingleOrDefault() : null, "абонемент не продан"))!["body"]!;
         // The seed's second plan, picked over the first.
         Assert.Equal(("mp-year", 2_400_000L), ((string?)sold["planId"], (long?)sold["cashMinor"]));
+    }
+
+    [AvaloniaFact]
+    public async Task MembershipSplitOnItsDialogLightsItsChipShowsTheCashFieldAndSellsPartCashPartCard()
+    {
+        await using var till = await SignedIn.StartAsync("mbs-split");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync();
+        await OpenShiftAsync(auth);
+        var shell = await till.ShellAsync();
+        await PairAsync(shell, bridge);
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+
+        RunCommand(shell, "membershipSale");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "membership-sale-tender-split"), "способов нет");
+        Tap(till.Window!, "membership-sale-tender-split");
+        Assert.Equal((true, false), (Part<ToggleButton>(till.Window!, "membership-sale-tender-split").IsChecked == true,
+            Part<ToggleButton>(till.Window!, "membership-sale-tender-cash").IsChecked == true));
+        var cash = Part<TextBox>(till.Window!, "pos-membership-sale-split-cash");
+        Assert.True(cash.IsEffectivelyVisible);
+        cash.Text = "1000";
+        await UntilAsync(() => Part<Button>(till.Window!, "pos-membership-sale-confirm").IsEnabled, "продать нельзя");
+        Tap(till.Window!, "pos-membership-sale-confirm");
+        var journal = Path.Combine(till.Dir, "cloud", "rpc", "memberships.jsonl");
+        var sold = JsonNode.Parse(await UntilAsync(() => File.Exists(journal) ? File.ReadLines(journal).SingleOrDefault() : null, "абонемент не продан"))!["body"]!;
+        // The month plan's 3 000: 1 000 in cash, the rest charged on the bridge's terminal.
+        Assert.Equal((100_000L, 200_000L), ((long?)sold["cashMinor"], (long?)sold["cardMinor"]));
+    }
+
+    [AvaloniaFact]
+    public async Task GiftCardLoadShowsAnEmptyAmountsErrorAndAfterANumberEditedAndCheckedAgainLoadsThatCard()
+    {
+        await using var till = await SignedIn.StartAsync("gc-load-dialog");
+        var auth = await till.SignInAsync();
+        await OpenShiftAsync(auth);
+        var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Location is not null, "точка не выбрана");
+        var w = till.Window!;
+        Button Primary() => Part<Control>(w, "pos-giftcard-load-modal").GetVisualDescendants().OfType<Button>().First(b => b.Content is "Пополнить");
+        async Task CheckAsync(string? number = null)
+        {
+            if (number is not null) Part<TextBox>(w, "pos-giftcard-load-number").Text = number;
+            Tap(w, "pos-giftcard-load-check");
+            await UntilAsync(() => w.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-giftcard-load-amount"), "карта не проверена");
+        }
+
+        // The order screen's "giftCardLoad" command, as its button runs it.
+        RunCommand(shell, "giftCardLoad");
+        await UntilAsync(() => w.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-giftcard-load-number"), "окно не открылось");
+        await CheckAsync("GIFT1000");
+        Primary().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var empty = Garvora.Pos.App.Ui.Ux.ParseMoney("", 2, MidpointRounding.AwayFromZero).Error!;
+        await UntilAsync(() => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == empty && t.IsEffectivelyVisible), "ошибка суммы не показана");
+        // Checked again, then edited to another card and checked: the form follows, and the load goes to that card.
+        await CheckAsync();
+        await CheckAsync("GIFT5000");
+        Part<TextBox>(w, "pos-giftcard-load-amount").Text = "500";
+        Dispatcher.UIThread.RunJobs();
+        Primary().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var journal = Path.Combine(till.Dir, "cloud", "rpc", "giftcards.jsonl");
+        var loaded = JsonNode.Parse(await UntilAsync(() => File.ReadLines(journal).FirstOrDefault(l => l.Contains("\"load\":true")), "не пополнено"))!["body"]!;
+        Assert.Equal(("GIFT5000", 50_000L), ((string?)loaded["code"], (long?)loaded["amountMinor"]));
     }
 
     [AvaloniaFact]
