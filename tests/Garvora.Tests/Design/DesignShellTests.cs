@@ -162,6 +162,69 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task APadKeyTheSaleScreenHasNoColumnForIsWarnedOfBeforeSaving()
+    {
+        await using var till = await SignedIn.StartAsync("design-pad-fit");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        // Four columns of large keys, seven keys: the ticket column fits three columns, so six cells.
+        Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = "setPad", ["cols"] = 4 }));
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move("giftCardBalance", "functionPad", int.MaxValue)));
+        Assert.Equal(3, shell.TakingView!.PadColsFit(shell.Design.Session!.Current["design"]!["pad"]!.AsObject()));
+        // The design's own pad overflow, which the list flags and the warnings carry whatever is measured on screen.
+        Assert.Equal(["giftCardBalance"], Garvora.Pos.App.Design.Commands.PosDesignEditor.Current!.Rules!.Design.Pad!.Overflow);
+    }
+
+    [AvaloniaFact]
+    public async Task ListHeadersCountTheirRowsAndAnIconSearchThatFindsNothingListsNoIcons()
+    {
+        await using var till = await SignedIn.StartAsync("design-counts");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        await TapAsync(till, "pos-dm-view-list");
+        // The menu's More list is off the screen, yet its header counts its rows.
+        var rows = Garvora.Pos.App.Design.Commands.PosDesignEditor.Current!.Rules!.Order("menuMore").Count;
+        Assert.True(rows > 0);
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-list-zone-menu-more" && c is Button { Content: string t }
+            && t.Contains(Garvora.Pos.App.Strings.PosAppStrings.DesignModeZoneCount(rows, 0)), "menu More header with its rows");
+
+        var icons = new Garvora.Pos.App.Design.Inspector.PosDesignIconSheet(Garvora.Pos.App.Design.Commands.PosDesignEditor.Current!, "newOrder", "", null);
+        bool Listed() => icons.GetLogicalDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) is { } id
+            && id.StartsWith("pos-dm-icon-", StringComparison.Ordinal) && id != "pos-dm-icon-clear");
+        Assert.True(Listed());
+        icons.GetLogicalDescendants().OfType<TextBox>().First(t => AutomationProperties.GetAutomationId(t) == "pos-dm-icon-search").Text = "zzqqxx";
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(Listed());
+    }
+
+    [AvaloniaFact]
+    public async Task TheProfileLimitSheetNamesTheOtherTillsViewsByTheirNames()
+    {
+        await using var till = await SignedIn.StartAsync("design-limit");
+        var auth = await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        // Eight other tills already have their own views: the location's limit.
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
+        var file = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        for (var i = 1; i <= DesignOutbox.DeviceProfileLimit; i++)
+            file["workspaces"]![$"device-dev{i}"] = new System.Text.Json.Nodes.JsonObject { ["id"] = $"device-dev{i}", ["name"] = $"Касса {i}", ["deviceId"] = $"dev{i}" };
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(file.ToJsonString()));
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-ok");
+        var retire = (Button)await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-save-limit-retire-device-dev3", "limit sheet");
+        Assert.Equal(Garvora.Pos.App.Strings.PosAppStrings.DesignModeSaveLimitRetire("Касса 3"), retire.GetVisualDescendants().OfType<TextBlock>().Single().Text);
+    }
+
+    [AvaloniaFact]
     public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
     {
         await using var till = await SignedIn.StartAsync("design-theirs");

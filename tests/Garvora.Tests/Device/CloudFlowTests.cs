@@ -71,7 +71,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
         var decided = await _phone.PostAsJsonAsync($"/api/approvals/{waiting.Request.Id}/decide", new { decision = "approved" });
         decided.EnsureSuccessStatusCode();
         var approval = await asked.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("st-1", approval!.BySub);
+        Assert.Equal(("st-1", waiting.Request.Id), (approval!.BySub, approval.Ticket));
         Assert.Equal(PinPadUiState.Closed, model.Pad.Value);
         Assert.Equal("approved", Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Final>(model.Remote.Current).Outcome);
     }
