@@ -32,6 +32,9 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
     private readonly Button _own;
     private readonly WrapPanel _filters = new() { Margin = new Avalonia.Thickness(0, 8, 0, 0) };
     private readonly StackPanel _body = new();
+    // The list is rebuilt once typing in the search pauses: a rebuild per key held the UI thread
+    // while the next keys came, and keys typed fast were lost.
+    private readonly DispatcherTimer _settle = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private PosDesignLibFilter _filter;
     private string? _putToOpen;
     private IReadOnlyList<PosDesignLibGroup> _groups = [];
@@ -42,7 +45,8 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
         _padSlot = padSlot;
         var locale = lib.Shell.Session.Locale;
         _search = Ux.Input("pos-dm-lib-search", PosAppStrings.DesignModeLibSearch, "");
-        _search.TextChanged += (_, _) => Render();
+        _settle.Tick += (_, _) => { _settle.Stop(); Render(); };
+        _search.TextChanged += (_, _) => { _settle.Stop(); _settle.Start(); };
         PosDesignTextInput.Attach(_search, PosDesignFieldKind.Shortcode, locale);
         var top = new StackPanel();
         _search.Margin = new Avalonia.Thickness(0, 4, 0, 0);
@@ -110,7 +114,11 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
     /// This pairs with the Changed subscription in the constructor, so a closed sheet stops
     /// rerendering.
     /// </summary>
-    public void OnClosed() => _lib.Changed -= Render;
+    public void OnClosed()
+    {
+        _settle.Stop();
+        _lib.Changed -= Render;
+    }
 
     private void Render()
     {
@@ -435,6 +443,8 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
     {
         // Enter on a button is left to the button itself.
         if (Focused is Button) return false;
+        // A search still settling is applied first, so Enter takes from what was typed.
+        if (_settle.IsEnabled) { _settle.Stop(); Render(); }
         // Enter puts the first item in display order that can be put, across all groups.
         var first = _groups.SelectMany(g => g.Items).FirstOrDefault(i => i.Put.Enabled);
         if (first == null) return false;
