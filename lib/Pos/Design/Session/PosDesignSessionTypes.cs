@@ -6,7 +6,7 @@ namespace Garvora.Pos.Design.Session;
 /// Откуда открыт режим настройки.
 public enum PosDesignVia { Menu, Command, Keys, SafeBanner }
 
-/// Как подтверждён вход: без подтверждения или PIN руководителя.
+/// Как подтверждён вход: без подтверждения, PIN руководителя или руководитель издалека.
 public enum PosDesignApproval { None, Pin, Remote }
 
 public enum PosDesignExitKind { Saved, Later, Discard }
