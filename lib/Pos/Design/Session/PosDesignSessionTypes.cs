@@ -6,8 +6,8 @@ namespace Garvora.Pos.Design.Session;
 /// Откуда открыт режим настройки.
 public enum PosDesignVia { Menu, Command, Keys, SafeBanner }
 
-/// Как подтверждён вход: без подтверждения или PIN руководителя.
-public enum PosDesignApproval { None, Pin }
+/// Как подтверждён вход: без подтверждения, PIN руководителя или руководитель издалека.
+public enum PosDesignApproval { None, Pin, Remote }
 
 public enum PosDesignExitKind { Saved, Later, Discard }
 
