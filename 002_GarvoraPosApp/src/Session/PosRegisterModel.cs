@@ -22,12 +22,15 @@ public sealed class PosRegisterModel
     private static readonly TimeSpan Period = TimeSpan.FromMinutes(1);
     private readonly PosSession _session;
     private readonly PosOperatorModel _operator;
+    // Срок сессии, взятый, пока она жива: после выхода её источник закрыт и Life бросает.
+    private readonly CancellationToken _life;
     private Timer? _timer;
 
     public PosRegisterModel(PosSession session, PosOperatorModel op)
     {
         _session = session;
         _operator = op;
+        _life = session.Life;
     }
 
     public StateCell<PosRegisterScreen> Screen { get; } = new(PosRegisterScreen.Active);
@@ -41,18 +44,24 @@ public sealed class PosRegisterModel
 
     private string Path => "registers/" + Uri.EscapeDataString(_session.DeviceId);
 
-    public void Start() => _timer ??= new Timer(_ => _ = RefreshAsync(), null, TimeSpan.Zero, Period);
+    /// <summary>Перечитывает состояние раз в минуту, пока жива сессия: её закрытие останавливает таймер.</summary>
+    public void Start()
+    {
+        if (_timer is not null) return;
+        _timer = new Timer(_ => _ = RefreshAsync(), null, TimeSpan.Zero, Period);
+        _life.Register(_timer.Dispose);
+    }
 
     public async Task RefreshAsync()
     {
-        if (_session.Life.IsCancellationRequested)
+        if (_life.IsCancellationRequested)
         {
             _timer?.Dispose();
             return;
         }
         try
         {
-            Apply(await _session.StaffApi.GetAsync(Path, _session.Life));
+            Apply(await _session.StaffApi.GetAsync(Path, _life));
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
