@@ -21,7 +21,6 @@ public sealed partial class PosOperatorModel
     {
         var asked = RequestApprovalAsync(kind, detail);
         _ticket = ticket;
-        Remote.Cancel();
         return asked;
     }
 

@@ -93,6 +93,10 @@ public sealed partial class PosOperatorModel
         _approval?.TrySetResult(null);
         var asked = new TaskCompletionSource<ReceiptApproval?>(TaskCreationOptions.RunContinuationsAsynchronously);
         _approval = asked;
+        // Новая просьба — без итога и заметки прежнего удалённого одобрения.
+        _ticket = null;
+        Remote.Cancel();
+        Remote.SetNote("");
         Pad.Value = new PinPadUiState(request, "", null, false);
         return asked.Task;
     }
