@@ -7,6 +7,7 @@ using Garvora.Core.Models;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
+using Garvora.Pos.Money;
 using Garvora.Sync.Autonomy;
 
 namespace Garvora.Pos.App.Screens;
@@ -134,11 +135,13 @@ public sealed class AutonomySetupView : UserControl, IPosSheet
 /// the PIN.</summary>
 public sealed class AutonomyPickView : UserControl, IPosSheet
 {
+    private readonly PosShell _shell;
     private readonly PosAutonomy _model;
     private readonly StackPanel _body = new();
 
     public AutonomyPickView(PosShell shell)
     {
+        _shell = shell;
         _model = shell.Session.Autonomy;
         Content = PosSheet.Frame(PosAppStrings.AutonomyPickTitle, _body,
             onBackdrop: () => shell.Close(this), id: "autonomy-pick-sheet");
@@ -178,8 +181,17 @@ public sealed class AutonomyPickView : UserControl, IPosSheet
     {
         // Enter submits whatever the PIN length, unlike the Unlock button, which needs exactly
         // four digits.
-        _model.Submit();
+        Unlock();
         return true;
+    }
+
+    /// <summary>A PIN that opens the station makes its person the till's operator (the head names them) and closes
+    /// the sheet.</summary>
+    private void Unlock()
+    {
+        if (!_model.Submit() || _model.Station?.Session is not { } who) return;
+        _shell.Session.SetOperator(new PinOperator(who.Person.Id, who.Name, null));
+        _shell.Close(this);
     }
 
     /// <summary>Back from the PIN step returns to the picker first; otherwise the
@@ -311,7 +323,7 @@ public sealed class AutonomyPickView : UserControl, IPosSheet
 
         _body.Children.Add(Ux.Wide(Ux.Button(PosAppStrings.AutonomyUnlock,
             id: Ux.Id("autonomy-pin-submit"),
-            onClick: _model.Submit,
+            onClick: Unlock,
             kind: ButtonKind.Primary,
             enabled: ui.Pin.Length == 4)));
 

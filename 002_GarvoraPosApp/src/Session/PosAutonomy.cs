@@ -248,19 +248,21 @@ public sealed class PosAutonomy : IAsyncDisposable
         if (v.Pin.Length > 0) Ui.Value = v with { Pin = v.Pin[..^1], PinError = null };
     }
 
-    /// <summary>Runs on Enter / the unlock button — synchronous local check (no network).</summary>
-    public void Submit()
+    /// <summary>Runs on Enter / the unlock button — synchronous local check (no network); true when the PIN opened
+    /// the station.</summary>
+    public bool Submit()
     {
         var v = Ui.Value;
         var station = Station;
         // Only a full four-digit PIN is checked. Shorter input is ignored without feedback.
-        if (station == null || v.Picked == null || v.Pin.Length != 4) return;
+        if (station == null || v.Picked == null || v.Pin.Length != 4) return false;
         var res = station.Unlock(v.Picked.Person, v.Pin);
         // Success clears the pick so the screen returns to the name list. Failure keeps the pick
         // and empties the PIN for a retry.
         Ui.Value = res is PosUnlockResult.Ok
             ? v with { Picked = null, Pin = "", PinError = null, Message = null }
             : v with { Pin = "", PinError = UnlockText(res, DateTimeOffset.UtcNow.ToUnixTimeSeconds()) };
+        return res is PosUnlockResult.Ok;
     }
 
     /// <summary>Lockout/delay wording carries the time (HH:mm) — pure function.</summary>
