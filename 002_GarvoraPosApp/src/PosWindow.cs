@@ -638,6 +638,8 @@ public sealed class PosWindow : Window
         }
         var shell = new PosShell(this, session);
         _shell = shell;
+        // Панель телефонов — на языке кассы, он мог смениться с её последней отрисовки.
+        ShowCompanionsBar(session.Companions.View);
         Workstation.State.SetSignedIn(true);
         SyncRemote(_stationAccount is null);
         if (_stationAccount is null)

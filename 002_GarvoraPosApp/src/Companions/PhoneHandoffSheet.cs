@@ -271,7 +271,7 @@ public static class PhoneHandoffSheet
         if (decision?.Reason is { } reason && decision.Action is not (HandoffAction.Apply or HandoffAction.Reload))
         {
             col.Children.Add(Ux.Group("pos-phone-handoff-reason",
-                Ux.Text(reason, "Garvora.Text.Caption", wrap: true), null));
+                Ux.Text(pst.Reason(reason), "Garvora.Text.Caption", wrap: true), null));
         }
         if (v.AdminCode is { } ac)
         {

@@ -2,12 +2,14 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Money;
 using Garvora.Pos.Taking;
 using Garvora.Scan;
 using Garvora.Scan.Hid;
+using S = Garvora.Pos.App.Strings.PosAppStrings;
 
 namespace Garvora.Pos.App.Screens;
 
@@ -303,14 +305,15 @@ public sealed class PinPadView : UserControl, IPosSheet, IHidDirectInput
             ApprovalKind.Discount => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintDiscount(approve.Detail ?? ""),
             ApprovalKind.Void => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintVoid,
             ApprovalKind.Refund => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintRefund(approve.Detail ?? ""),
-            ApprovalKind.Register => Garvora.Pos.App.Strings.PosAppStrings.PosRegisterPinHint,
+            // Без подробности — снятие запора кассы; операция регистратора называет себя сама.
+            ApprovalKind.Register => approve.Detail ?? Garvora.Pos.App.Strings.PosAppStrings.PosRegisterPinHint,
             ApprovalKind.Vault or ApprovalKind.ActionPin => approve.Detail ?? "",
             ApprovalKind.DiscountOverLimit => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintDiscount(approve.Detail ?? ""),
             ApprovalKind.CheckDiscount => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintCheckDiscount(approve.Detail ?? ""),
             ApprovalKind.VoidLine => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintVoidLine(approve.Detail ?? ""),
             ApprovalKind.RefundComp => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintRefund(approve.Detail ?? ""),
             ApprovalKind.Override => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintOverride(approve.Detail ?? ""),
-            ApprovalKind.Settings => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintSettings,
+            ApprovalKind.Settings => SettingsHint(approve.Detail),
             ApprovalKind.Restriction => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintTraining,
             ApprovalKind.Print => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintPrint(approve.Detail ?? ""),
             ApprovalKind.FreePrice => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintFreePrice(approve.Detail ?? ""),
@@ -321,6 +324,23 @@ public sealed class PinPadView : UserControl, IPosSheet, IHidDirectInput
         }).Trim(),
         _ => Garvora.Pos.App.Strings.PosAppStrings.PosPinSwitchHint
     };
+
+    /// <summary>What a settings approval is for: the workstation action or screen its detail names.</summary>
+    internal static string SettingsHint(string? detail)
+    {
+        var what = detail switch
+        {
+            null or nameof(PosWorkstationAction.Maintenance) => null,
+            nameof(PosWorkstationAction.Enable) => S.WinWorkstationLockMenu(S.WinWorkstationOn),
+            nameof(PosWorkstationAction.Disable) => S.WinWorkstationLockMenu(S.WinWorkstationOff),
+            nameof(PosWorkstationAction.AutostartOn) => S.WinWorkstationAutostart + ": " + S.WinWorkstationOn,
+            nameof(PosWorkstationAction.AutostartOff) => S.WinWorkstationAutostart + ": " + S.WinWorkstationOff,
+            nameof(PosWorkstationAction.Exit) => S.AppSignOut,
+            "print-docs" => S.Table.Get("PrintDocsConfigure"),
+            _ => detail,
+        };
+        return what is null ? S.PosPinApproveHintSettings : S.PosPinApproveHintOverride(what);
+    }
 
     private static Button PadKey(string label, bool enabled, Action onClick) =>
         MoneyUx.Key(label, Ux.Id("pin-key-" + label), onClick, enabled);

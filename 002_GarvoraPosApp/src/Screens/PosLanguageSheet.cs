@@ -17,8 +17,9 @@ public sealed class PosLanguageSheet : UserControl, IPosSheet
         string current = GarvoraLanguage.Override;
         StackPanel col = new();
 
-        // «как на устройстве» отдельной строкой: это не язык, а выключатель переопределения
-        Row(UiStrings.LanguageSystem + " · " + GarvoraLanguage.Of(GarvoraLanguage.System)?.Name, null, "language-option-system");
+        // «как на устройстве» отдельной строкой: это не язык, а выключатель переопределения; язык устройства, которого
+        // нет в таблицах, даёт первый язык, как и CurrentInfo
+        Row(UiStrings.LanguageSystem + " · " + (GarvoraLanguage.Of(GarvoraLanguage.System) ?? GarvoraLanguages.All[0]).Name, null, "language-option-system");
         foreach (GarvoraLanguageInfo l in GarvoraLanguages.All) Row(l.Name, l.Code, "language-option-" + l.Code);
         TextBlock hint = Ux.Caption(UiStrings.LanguageHint);
         hint.TextWrapping = Avalonia.Media.TextWrapping.Wrap;

@@ -321,6 +321,7 @@ public sealed class PosStationTexts(Func<string, string> get)
         "code_mismatch" => get("StationErrCode"),
         "expired" => get("StationErrExpired"),
         "not_found" => get("StationErrNotFound"),
+        "no_operator" => get("StationErrNoOperator"),
         _ => get("StationErrGeneric").Replace("{code}", code),
     };
 
