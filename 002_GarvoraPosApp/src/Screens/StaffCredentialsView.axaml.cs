@@ -90,9 +90,11 @@ public sealed class StaffCredentialsView : UserControl, IPosSheet, IHidDirectInp
         // The two boxes are created once and moved between renders, which keeps their text, caret
         // and focus across state changes.
         _pin = Ux.Input(Ux.Id("pos-staff-credentials-pin"), PosAppStrings.ServiceManageNewPin, isPassword: true, maxLength: 6);
-        _pin.TextChanged += (_, _) => { if (!_syncing) flow.SetPinInput(_pin.Text ?? ""); };
+        // TextChanged comes after the write, once Render has ended: a box that only shows the flow's value (emptied
+        // after a save) is no edit and must not clear the saved note.
+        _pin.TextChanged += (_, _) => { if (!_syncing && (_pin.Text ?? "") != flow.Ui.Value.PinInput) flow.SetPinInput(_pin.Text ?? ""); };
         _badge = Ux.Input(Ux.Id("pos-staff-credentials-badge"), PosAppStrings.ServiceManageBadgePlaceholder, maxLength: 64);
-        _badge.TextChanged += (_, _) => { if (!_syncing) flow.SetBadgeInput(_badge.Text ?? ""); };
+        _badge.TextChanged += (_, _) => { if (!_syncing && (_badge.Text ?? "") != flow.Ui.Value.BadgeInput) flow.SetBadgeInput(_badge.Text ?? ""); };
 
         // The on-screen keypad types into the view with nothing focused; while signed out,
         // typed characters and Backspace go to the login value.
