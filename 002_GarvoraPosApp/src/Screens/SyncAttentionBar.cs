@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -9,6 +10,7 @@ using Avalonia.Threading;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Pos.App.Ui;
+using Garvora.Pos.Money;
 using Garvora.Pos.Sync;
 using Garvora.Sync;
 
@@ -126,6 +128,14 @@ public sealed class SyncAttentionBar : UserControl
         Content = Ux.Group("pos-sync-attention", surface, summary);
     }
 
+    /// <summary>A shift write the cloud never took has left the journal: the shift is read again, so the till no
+    /// longer shows a shift only it had opened.</summary>
+    private async Task ThenShiftAsync(Task done, SyncQueueItem item)
+    {
+        await done;
+        if (item.Route == ShiftJournal.Route) await _shell.Models.Shift.RefreshAsync();
+    }
+
     private Control Row(SyncAttentionItem item)
     {
         PosSession s = _shell.Session;
@@ -138,7 +148,7 @@ public sealed class SyncAttentionBar : UserControl
             Button keep = Ux.Button(SyncAttention.KeepButton(s.Text), null, () => { _confirmDiscard = null; Render(); }, ButtonKind.Normal, screenReaderName: true);
             // The confirmation is cleared before the discard starts; the discard call is not
             // awaited.
-            Button confirm = Ux.Button(SyncAttention.DiscardConfirmButton(s.Text), Ux.Id("pos-sync-discard-confirm"), () => { _confirmDiscard = null; s.SyncDiscardAsync(item.Item); }, ButtonKind.Danger, screenReaderName: true);
+            Button confirm = Ux.Button(SyncAttention.DiscardConfirmButton(s.Text), Ux.Id("pos-sync-discard-confirm"), () => { _confirmDiscard = null; _ = ThenShiftAsync(s.SyncDiscardAsync(item.Item), item.Item); }, ButtonKind.Danger, screenReaderName: true);
             TextBlock warn = Ux.Text(SyncAttention.DiscardConfirm(item.Item, s.Text), "Garvora.Text.Body", wrap: true);
             warn.Margin = new Avalonia.Thickness(0, 4, 0, 4);
             StackPanel row = Ux.Column(4, text, warn, PosSheet.Actions(keep, confirm));
@@ -157,7 +167,7 @@ public sealed class SyncAttentionBar : UserControl
                     s.SyncRetryAsync(item.Item);
                     break;
                 case SyncAttentionAction.Ack:
-                    s.SyncAcknowledgeAsync(item.Item);
+                    _ = ThenShiftAsync(s.SyncAcknowledgeAsync(item.Item), item.Item);
                     break;
                 // Every other action counts as discard and only arms the confirmation; the second
                 // tap does the discard.
