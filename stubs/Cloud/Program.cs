@@ -64,7 +64,7 @@ public static class CloudServer
         PaymentAdjustRoutes.Map(app, buckets, accounts, feed);
         LayawayRoutes.Map(app, buckets, accounts, feed);
         PayLinkRoutes.Map(app, buckets, accounts, feed);
-        StationRoutes.Map(app, accounts, rpc, TimeSpan.FromSeconds(bundleTtl));
+        StationRoutes.Map(app, accounts, rpc, seedJson, TimeSpan.FromSeconds(bundleTtl));
         DiagRoutes.Map(app, accounts, rpc);
         StaffCredentialRoutes.Map(app, accounts, rpc, seedJson);
         ApprovalRoutes.Map(app, accounts, rpc);

@@ -1,7 +1,8 @@
 // Stand-in for the Garvora cloud's station (offline autonomy) API: a till registers its device key (proving it
-// holds the key by signing a fresh challenge), then takes its access bundle — the owner's staff with salted PIN
-// hashes, valid for a set time (--bundle-ttl SECONDS, default 7 days). Stations, bundles and delegations are kept
-// in the rpc journals "stations", "station-bundles" and "station-delegations"; a register marked "retired" is revoked.
+// holds the key by signing a fresh challenge), then takes its access bundle — the owner's staff with salted hashes of
+// the PINs in force (staff credential changes included), valid for a set time (--bundle-ttl SECONDS, default 7 days).
+// Stations, bundles and delegations are kept in the rpc journals "stations", "station-bundles" and
+// "station-delegations"; a register marked "retired" is revoked.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,7 +14,7 @@ internal static class StationRoutes
 {
     private const int PinIterations = 10_000;
 
-    public static void Map(WebApplication app, Accounts accounts, RpcStore rpc, TimeSpan bundleTtl)
+    public static void Map(WebApplication app, Accounts accounts, RpcStore rpc, JsonObject seed, TimeSpan bundleTtl)
     {
         var challenges = new ConcurrentDictionary<string, DateTimeOffset>();
         IResult Error(int status, string code) => Results.Json(new JsonObject { ["error"] = code }, statusCode: status);
@@ -70,7 +71,8 @@ internal static class StationRoutes
             var issued = rpc.Append("station-bundles", new JsonObject { ["deviceId"] = station["deviceId"]!.DeepClone(), ["by"] = staff.Id }, staff);
             var now = DateTimeOffset.UtcNow;
             var people = new JsonArray();
-            foreach (var s in accounts.Staff)
+            // PINs in force: the seed's, with the changes made in staff credentials.
+            foreach (var (s, pin, _) in StaffCredentialRoutes.Current(accounts, rpc, seed))
             {
                 var salt = RandomNumberGenerator.GetBytes(16);
                 people.Add(new JsonObject
@@ -79,8 +81,8 @@ internal static class StationRoutes
                     ["kind"] = "staff",
                     ["name"] = s.Name,
                     ["pinSalt"] = Convert.ToBase64String(salt),
-                    ["pinHash"] = s.Pin.Length == 0 ? null : Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(
-                        Encoding.UTF8.GetBytes(s.Pin), salt, PinIterations, HashAlgorithmName.SHA256, 32)),
+                    ["pinHash"] = pin.Length == 0 ? null : Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(
+                        Encoding.UTF8.GetBytes(pin), salt, PinIterations, HashAlgorithmName.SHA256, 32)),
                     ["pinIterations"] = PinIterations,
                     ["canDelegate"] = s.Role is "manager" or "owner",
                     ["delegationKey"] = delegated.Contains("staff:" + s.Id),
