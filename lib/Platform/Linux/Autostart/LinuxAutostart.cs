@@ -18,13 +18,14 @@ public sealed class LinuxAutostart
         _exec = exec;
     }
 
-    /// <summary>Запись для текущего процесса; под <c>dotnet</c> в Exec идёт и путь сборки приложения.</summary>
+    /// <summary>Запись для текущего процесса; под <c>dotnet</c> в Exec идёт и путь сборки приложения, у AppImage — сам
+    /// файл образа (<c>$APPIMAGE</c>): процесс идёт из временной точки монтирования, её не будет при следующем входе.</summary>
     public static LinuxAutostart For(string app, string binary, string displayName)
         => For(app, binary, displayName, Environment.GetEnvironmentVariable, Environment.ProcessPath);
 
     internal static LinuxAutostart For(string app, string binary, string displayName, Func<string, string?> env, string? processPath)
     {
-        var program = processPath ?? binary;
+        var program = env("APPIMAGE") is { Length: > 0 } image ? image : processPath ?? binary;
         List<string> args = [];
         if (Path.GetFileNameWithoutExtension(program) == "dotnet" && System.Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } dll)
         {
