@@ -65,6 +65,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
         var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
         var asked = model.RequestApprovalAsync(ApprovalKind.Discount, "15%", null);
         Assert.True(model.Remote.Ready);
+        model.Remote.SetNote("постоянный гость");
         await model.Remote.SendAsync();
         var waiting = Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Waiting>(model.Remote.Current);
 
@@ -74,6 +75,11 @@ public sealed class CloudFlowTests : IAsyncLifetime
         Assert.Equal("st-1", approval!.BySub);
         Assert.Equal(PinPadUiState.Closed, model.Pad.Value);
         Assert.Equal("approved", Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Final>(model.Remote.Current).Outcome);
+
+        // The next request, of any kind, opens without the last outcome and note.
+        _ = model.RequestApprovalAsync(ApprovalKind.Settings, "Exit");
+        Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Idle>(model.Remote.Current);
+        Assert.Equal("", model.Remote.Note);
     }
 
     [Fact]

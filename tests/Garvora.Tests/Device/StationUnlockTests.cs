@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
 using Garvora.Auth;
 using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
@@ -5,6 +7,7 @@ using Garvora.Pos.App.Strings;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.Offline;
 using Garvora.Sync.Autonomy;
+using Garvora.Tests.Taking;
 using Xunit;
 
 namespace Garvora.Tests.Device;
@@ -38,10 +41,16 @@ public sealed class StationUnlockTests : IAsyncLifetime
         Assert.Null(autonomy.Active);
         Assert.Equal(new PosUnlockResult.Refused("not_provisioned"), station.Unlock(new Person("staff", "st-2"), "2222"));
 
+        // A PIN changed in Staff access is the one the bundle carries.
+        await _till.Staff(_auth).PostAsync("staff/credentials", new JsonObject { ["actor"] = "st-1", ["target"] = "st-3", ["pin"] = "4321" }, default);
         await autonomy.RegisterAsync("loc-1", "Front");
         Assert.Null(autonomy.Ui.Value.Error);
         Assert.Same(station, autonomy.Active);
         var cashier = station.Operators().Single(o => o.Person.Id == "st-2");
+        var waiter = new Person("staff", "st-3");
+        Assert.IsType<PosUnlockResult.Wrong>(station.Unlock(waiter, "3333"));
+        Assert.IsType<PosUnlockResult.Ok>(station.Unlock(waiter, "4321"));
+        autonomy.Lock();
 
         autonomy.Pick(cashier);
         Type(autonomy, "1111");
@@ -62,5 +71,22 @@ public sealed class StationUnlockTests : IAsyncLifetime
             PosStationMode.Probe(station), DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds()));
         Assert.Equal(PosStart.StationMode, PosStationMode.Decide(false, new PosStationAccount(station.Account.Brand!, owner),
             PosStationMode.Probe(station), DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+    }
+
+    [AvaloniaFact]
+    public async Task PinThatOpensTheStationOnTheTillMakesItsPersonTheOperatorAndClosesThePick()
+    {
+        await using var till = await SignedIn.StartAsync("station-shell");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        var autonomy = shell.Session.Autonomy;
+        await autonomy.RegisterAsync("loc-1", "Front");
+        shell.OpenAutonomyPick();
+        autonomy.Pick(autonomy.Station!.Operators().Single(o => o.Person.Id == "st-2"));
+        foreach (var c in "2222") autonomy.Digit(c);
+
+        await ShellTakingTests.TapAsync(shell, "autonomy-pin-submit");
+        await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is null);
+        Assert.Equal("Борис Котов", shell.Session.Operator.Value.Operator?.Name);
     }
 }

@@ -1,4 +1,5 @@
 using Garvora.Platform.Linux;
+using Garvora.Platform.Linux.Autostart;
 using Garvora.Platform.Linux.Desktop;
 using Garvora.Platform.Linux.Protocol;
 using Xunit;
@@ -64,6 +65,25 @@ public sealed class LinuxDesktopTests
             Assert.Equal(
                 ["[Default Applications]", "text/plain=editor.desktop", "x-scheme-handler/garvora-pos=garvora-pos.desktop",
                  "x-scheme-handler/cenalypos=garvora-pos.desktop", "[Added Associations]", "image/png=viewer.desktop"], list);
+        }
+        finally
+        {
+            Directory.Delete(xdg, true);
+        }
+    }
+
+    [Fact]
+    public void AutostartOfAnAppImageStartsTheImageFileNotItsMount()
+    {
+        var xdg = Directory.CreateTempSubdirectory("garvora-xdg-").FullName;
+        try
+        {
+            var autostart = LinuxAutostart.For("pos", "garvora-pos", "Garvora POS",
+                n => n switch { "XDG_CONFIG_HOME" => xdg, "APPIMAGE" => "/home/kassa/Garvora.AppImage", _ => null },
+                "/tmp/.mount_GarvorXYZ/usr/bin/garvora-pos");
+            autostart.Enable();
+            Assert.True(autostart.IsEnabled);
+            Assert.Contains("Exec=/home/kassa/Garvora.AppImage --autostart", File.ReadAllLines(Path.Combine(xdg, "autostart", "garvora-pos.desktop")));
         }
         finally
         {

@@ -56,8 +56,11 @@ public sealed class StartTests
         var shell = await till.ShellAsync();
         Assert.Equal("cashier@example.test", shell.Session.Auth.Sessions.Tokens.Current?.Email);
         till.Window!.Prefs.ShiftLocationId = "loc-1";
+        var register = shell.Models.Register;
 
         await till.Window.ForgetMeAndSignOutAsync();
+        // The signed-out session's minute check of the register ends quietly instead of throwing.
+        await register.RefreshAsync();
         Assert.Null(till.Window.Shell);
         Assert.Single(till.Window.GetLogicalDescendants().OfType<SignInHost>());
         Assert.False(await till.Auth.Sessions.IsSignedInAsync());

@@ -1,0 +1,112 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Garvora.BridgeStandIn;
+using Garvora.Pos.App.Screens;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.App.Strings;
+using Garvora.Pos.Money;
+using Garvora.Sync;
+using Garvora.UI.Localization;
+using Xunit;
+using static Garvora.Tests.Taking.ShellTakingTests;
+
+namespace Garvora.Tests.Device;
+
+/// <summary>Staff access, the sync attention bar and the language as the till's shell shows them, and what the pads
+/// and sheets say they are for.</summary>
+public sealed class DeviceShellTests
+{
+    [AvaloniaFact]
+    public async Task SavedPinStaysNotedOnTheStaffAccessSheet()
+    {
+        await using var till = await SignedIn.StartAsync("staff-access");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var flow = shell.Session.StaffCredentials;
+        flow.Open();
+        foreach (var c in "1111") flow.AuthKey(c);
+        await flow.AuthenticateAsync();
+        flow.Pick("st-3");
+        await UntilAsync(() => Find(shell, "pos-staff-credentials-pin") is TextBox);
+        ((TextBox)Find(shell, "pos-staff-credentials-pin")!).Text = "4321";
+        await UntilAsync(() => flow.Ui.Value.CanSavePin);
+
+        await TapAsync(shell, "pos-staff-credentials-pin-save");
+        await UntilAsync(() => Find(shell, "pos-staff-credentials-note") is not null);
+        for (var i = 0; i < 20; i++)
+        {
+            await Task.Delay(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(StaffCredentialsMsg.PinSaved, flow.Ui.Value.Note);
+    }
+
+    [AvaloniaFact]
+    public async Task ShiftOpenThatTheCloudRefusedLeavesTheTillOnceAcknowledged()
+    {
+        await using var till = await SignedIn.StartAsync("shift-refused");
+        var shell = await ShellAsync(till);
+        var shift = shell.Models.Shift;
+        await UntilAsync(() => shift.State.Value.LocationId == "loc-1");
+        await till.StopCloudAsync();
+        await shift.OpenAsync(1000, null, null);
+        Assert.True(shift.State.Value.Current?.Pending);
+        var journal = shell.Session.Sync.Journal!;
+        var open = (await journal.SnapshotAsync()).Single(r => r.Route == ShiftJournal.Route);
+        await journal.ApplyAsync(open, new CommandOutcome(CommandResult.Rejected, null, "400"), 50);
+        await till.RestartCloudAsync();
+
+        shell.OpenSyncStatus();
+        await TapAsync(shell, "pos-sync-attention-toggle");
+        await TapAsync(shell, "pos-sync-ack");
+        await UntilAsync(() => shift.State.Value.Current is null);
+    }
+
+    [AvaloniaFact]
+    public async Task LanguageChosenOnTheTillRedrawsThePhonesBarAndTheDeviceRowNamesALanguage()
+    {
+        var language = GarvoraLanguage.Override;
+        try
+        {
+            await using var till = await SignedIn.StartAsync("language");
+            var shell = await ShellAsync(till);
+            await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+            await bridge.StartAsync();
+            shell.Session.Bridge.LocalPort.Value = bridge.LocalPort;
+            await shell.Session.Companions.RefreshAsync();
+            await UntilAsync(() => Find(shell, "pos-station-bar") is not null);
+            PosLanguageSheet.Open(shell);
+            await UntilAsync(() => Find(shell, "language-option-system") is not null);
+            Assert.DoesNotMatch(@"·\s*$", AutomationProperties.GetName(Find(shell, "language-option-system")!));
+
+            Checkout.SheetUi.Tap(till.Window!, "language-option-en");
+            await UntilAsync(() => till.Window!.Shell != shell);
+            Assert.Equal(PosStationTexts.ForLocale("en").Connected(0), AutomationProperties.GetName(Find(shell, "pos-station-bar")!));
+        }
+        finally
+        {
+            GarvoraLanguage.SetOverride(language);
+        }
+    }
+
+    [Fact]
+    public void PadsAndSheetsSayWhatTheyAreFor()
+    {
+        var language = GarvoraLanguage.Override;
+        try
+        {
+            GarvoraLanguage.SetOverride("ru");
+            Assert.Equal(PosAppStrings.PosPinApproveHintSettings, PinPadView.SettingsHint("Maintenance"));
+            Assert.Equal(PosAppStrings.PosPinApproveHintOverride(PosAppStrings.AppSignOut), PinPadView.SettingsHint("Exit"));
+            Assert.DoesNotContain("no_operator", PosStationTexts.ForLocale("ru").Reason("no_operator"));
+            Assert.Contains("кассы и моста", PosAppStrings.DiagSelfBody(PosAppStrings.DiagAndBridge));
+            GarvoraLanguage.SetOverride("en");
+            Assert.Contains("logs and the bridge", PosAppStrings.DiagSelfBody(PosAppStrings.DiagAndBridge));
+        }
+        finally
+        {
+            GarvoraLanguage.SetOverride(language);
+        }
+    }
+}
