@@ -306,7 +306,7 @@ public sealed class PinPadView : UserControl, IPosSheet, IHidDirectInput
             ApprovalKind.Void => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintVoid,
             ApprovalKind.Refund => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintRefund(approve.Detail ?? ""),
             // Без подробности — снятие запора кассы; операция регистратора называет себя сама.
-            ApprovalKind.Register => approve.Detail ?? Garvora.Pos.App.Strings.PosAppStrings.PosRegisterPinHint,
+            ApprovalKind.Register => approve.Detail is { } op ? S.PosPinApproveHintOverride(op) : S.PosRegisterPinHint,
             ApprovalKind.Vault or ApprovalKind.ActionPin => approve.Detail ?? "",
             ApprovalKind.DiscountOverLimit => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintDiscount(approve.Detail ?? ""),
             ApprovalKind.CheckDiscount => Garvora.Pos.App.Strings.PosAppStrings.PosPinApproveHintCheckDiscount(approve.Detail ?? ""),
