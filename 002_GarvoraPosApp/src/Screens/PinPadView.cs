@@ -295,7 +295,7 @@ public sealed class PinPadView : UserControl, IPosSheet, IHidDirectInput
         _body.Children.Add(Ux.Wide(Ux.Button(Garvora.Pos.App.Strings.PosAppStrings.PosCancel, null, _model.Close, ButtonKind.Quiet, !st.Busy), 0));
     }
 
-    private static string HintFor(PinPadRequest request) => request switch
+    internal static string HintFor(PinPadRequest request) => request switch
     {
         PinPadRequest.ItemEdit edit => Garvora.Pos.App.Strings.PosAppStrings.ServiceItemEditPinHint(edit.ItemName),
         PinPadRequest.MenuPeriod => Garvora.Pos.App.Strings.PosAppStrings.ServiceMenuPeriodPinHint,

@@ -99,6 +99,7 @@ public sealed class DeviceShellTests
             GarvoraLanguage.SetOverride("ru");
             Assert.Equal(PosAppStrings.PosPinApproveHintSettings, PinPadView.SettingsHint("Maintenance"));
             Assert.Equal(PosAppStrings.PosPinApproveHintOverride(PosAppStrings.AppSignOut), PinPadView.SettingsHint("Exit"));
+            Assert.Equal(PosAppStrings.PosPinApproveHintOverride("Изъятие"), PinPadView.HintFor(new PinPadRequest.Approve(ApprovalKind.Register, "Изъятие")));
             Assert.DoesNotContain("no_operator", PosStationTexts.ForLocale("ru").Reason("no_operator"));
             Assert.Contains("кассы и моста", PosAppStrings.DiagSelfBody(PosAppStrings.DiagAndBridge));
             GarvoraLanguage.SetOverride("en");
