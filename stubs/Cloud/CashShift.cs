@@ -62,7 +62,8 @@ internal static class CashShiftRoutes
                     ["openingFloat"] = (double)body["openingFloat"]!,
                     ["note"] = body["note"]?.DeepClone(),
                     ["count"] = body["count"]?.DeepClone(),
-                    ["cashier"] = new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name },
+                    // The cashier the till names (one signed in by PIN), else the signed-in account.
+                    ["cashier"] = body["cashier"] is JsonObject by && (string?)by["sub"] is { Length: > 0 } ? by.DeepClone() : new JsonObject { ["sub"] = staff.Id, ["name"] = staff.Name },
                     ["openedAt"] = DateTimeOffset.UtcNow.ToString("O"),
                 };
                 rpc.Append(Journal, opened, staff);

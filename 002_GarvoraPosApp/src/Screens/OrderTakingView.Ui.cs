@@ -443,5 +443,5 @@ public sealed partial class OrderTakingView
         return tap;
     }
 
-    private bool TabNameOn => ServiceMode == PosServiceMode.Hall && (_ui.Table is not null || _ui.TargetOrder?.QrCode is not null);
+    private bool TabNameOn => ServiceMode == PosServiceMode.Hall && _ui.Table is not null;
 }

@@ -130,9 +130,11 @@ public sealed class PosShiftModel
     public Task OpenAsync(double openingFloat, string? note, CashCount? count) => RunAsync("открытие смены", async () =>
     {
         if (State.Value.LocationId is not { } loc) return;
-        var shift = await _api.OpenAsync(loc, openingFloat, note, count, Life);
+        // The shift is the cashier's who works the till (signed in by PIN), else the account's.
+        var who = new ShiftCashier(_session.Acting?.Sub ?? "", _session.Acting?.Name);
+        var shift = await _api.OpenAsync(loc, openingFloat, note, count, Life, who);
         shift = shift.Pending
-            ? shift with { Cashier = new ShiftCashier(_session.Me.Value?.Sub ?? "", _session.Me.Value?.Name) }
+            ? shift with { Cashier = who }
             : shift with { Report = await _api.XReportAsync(shift.Id, Life) };
         State.Update(s => s with { Current = shift });
     });

@@ -118,7 +118,11 @@ public sealed partial class PosOrderController
     /// </summary>
     public void StartAddItems(OrderSummary order, JsonObject? patchPreorder = null)
     {
-        StartNewOrder(location: order.LocationId, orderType: order.OrderType);
+        // Стол заказа — из столов точки, пока их нет — по коду и имени, что хранит облако.
+        var table = order.QrCode is not { } code ? null
+            : Taking.Value.AvailableTables.FirstOrDefault(x => x.Id == code && x.LocationId == order.LocationId)
+                ?? new TableCode(code, order.QrCodeName ?? code, order.LocationId, false, "", 0);
+        StartNewOrder(table, order.LocationId, order.OrderType);
         Set(t => t with
         {
             TargetOrder = order,

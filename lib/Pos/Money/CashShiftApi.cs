@@ -45,7 +45,9 @@ public sealed class CashShiftApi
     public async Task<CashShiftRecord?> CurrentAsync(string locationId, CancellationToken ct) =>
         ShiftOf((await CallAsync(new JsonObject { ["action"] = "current", ["locationId"] = locationId }, ct)).Body?["shift"]);
 
-    public async Task<CashShiftRecord> OpenAsync(string locationId, double openingFloat, string? note, CashCount? count, CancellationToken ct)
+    /// <summary><paramref name="cashier"/> — кто открывает (кассир по PIN); null — учётная запись кассы.</summary>
+    public async Task<CashShiftRecord> OpenAsync(string locationId, double openingFloat, string? note, CashCount? count, CancellationToken ct,
+        ShiftCashier? cashier = null)
     {
         var id = "sh-" + Guid.NewGuid().ToString("N")[..12];
         var (queued, body) = await WriteAsync(new JsonObject
@@ -57,6 +59,7 @@ public sealed class CashShiftApi
             ["openingFloat"] = openingFloat,
             ["note"] = note,
             ["count"] = CountJson(count),
+            ["cashier"] = cashier is null ? null : new JsonObject { ["sub"] = cashier.Sub, ["name"] = cashier.Name },
         }, ct);
         return queued
             ? new CashShiftRecord { Id = id, LocationId = locationId, OpeningFloat = openingFloat, OpenedAt = DateTimeOffset.UtcNow.ToString("O"), Pending = true }

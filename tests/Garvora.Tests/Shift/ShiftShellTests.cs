@@ -27,6 +27,20 @@ public sealed class ShiftShellTests
         return (till, await Taking.ShellTakingTests.ShellAsync(till));
     }
 
+    /// <summary>A shift opened while a cashier works the manager's till by PIN is the cashier's.</summary>
+    [AvaloniaFact]
+    public async Task AShiftOpenedByAPinCashierIsTheCashiers()
+    {
+        await using var till = await SignedIn.StartAsync("shift-pin-cashier");
+        var shell = await Taking.ShellTakingTests.ShellAsync(till, "manager@example.test");
+        shell.Models.Operator.OpenSwitch();
+        foreach (var d in "2222") shell.Models.Operator.Digit(d);
+        await shell.Models.Operator.SubmitAsync();
+        await shell.Models.Shift.RefreshAsync();
+        await shell.Models.Shift.OpenAsync(1000, null, null);
+        Assert.Equal(new ShiftCashier("st-2", "Борис Котов"), shell.Models.Shift.State.Value.Current?.Cashier);
+    }
+
     [AvaloniaFact]
     public async Task TheTicketsShiftChipShowsTheOpenShiftWithoutTheShiftSheet()
     {

@@ -71,13 +71,16 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
-    public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsNoteTabNameAndAllergy()
+    public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsTableNoteTabNameAndAllergy()
     {
         await using var till = await SignedIn.StartAsync("shell-sent-lines");
         var shell = await ShellAsync(till, "manager@example.test");
         var ctl = shell.Session.Controller;
         shell.Session.Prefs.ServiceMode = PosServiceMode.Table;
         shell.NotifyViewSettingsChanged();
+        await UntilAsync(() => ctl.Taking.Value.AvailableTables.Count > 1);
+        var table = ctl.Taking.Value.AvailableTables[1];
+        ctl.SelectTable(table);
         await TapAsync(shell, "pos-tile-it-croissant");
         ctl.SetOrderNotes("без лука");
         ctl.SetTabName("Иван");
@@ -94,7 +97,7 @@ public sealed class ShellOrderTakingTests
         await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order));
         ctl.StartAddItems(ctl.OpenBills("loc-1").Single(o => o.OrderId == order));
         Assert.Equal("без лука", ctl.Taking.Value.OrderNotes);
-        Assert.Equal(("Иван", "milk"), (ctl.Taking.Value.TabName, Assert.Single(ctl.Taking.Value.GuestAllergy!.Codes)));
+        Assert.Equal(("Иван", "milk", table), (ctl.Taking.Value.TabName, Assert.Single(ctl.Taking.Value.GuestAllergy!.Codes), ctl.Taking.Value.Table));
     }
 
     [AvaloniaFact]
