@@ -320,7 +320,7 @@ public sealed partial class OrderTakingView : UserControl
             scope => scope == DaySummaryScope.Day
                 ? PosPaperDocs.Label("money.day-summary")
                 : PosPaperDocs.ForVertical("money.waiter-report", location.BusinessType) ? PosPaperDocs.Label("money.waiter-report") : null,
-            v => PosPaperDocs.DaySummaryAsync(Session, location, v));
+            v => PosPaperDocs.DaySummaryAsync(Session, location, v, tz));
         var view = new DaySummaryView(t, args, source, Session.Log, StaffNamesAsync, printSummary);
         await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
         {

@@ -174,10 +174,15 @@ public sealed partial class PosReceiptsModel
     {
         var loc = LocationId;
         if (loc == null || S.Busy) return;
-        // Discard touches only files on the till, so Busy is not set. A false result is reported as a save error.
+        // Discard touches only files on the till, so Busy is not set. A false result is reported as a save error;
+        // a discarded refund takes with it the word that its outcome is unknown.
         if (!await _session.Controller.DiscardRefundAsync(saga.Id)) S = S with
         {
             Error = PosAppStrings.PosSaveError
+        };
+        else if (S.Error == PosAppStrings.WinRefundUncertain) S = S with
+        {
+            Error = null
         };
         await ReloadAsync(loc);
     }

@@ -27,9 +27,10 @@ public static partial class PosPaperDocs
 
     /// <summary>
     /// Prints the open "Today" snapshot on the till's receipt printer: sales, refunds, prepayments, net and tips (not
-    /// when the amounts are hidden), the top items and the staff rows with their names.
+    /// when the amounts are hidden), the top items and the staff rows with their names; the time is the location's
+    /// (<paramref name="timeZone"/>), as on the screen.
     /// </summary>
-    public static Task DaySummaryAsync(PosSession s, LocationInfo location, PosDaySummaryPrintView v)
+    public static Task DaySummaryAsync(PosSession s, LocationInfo location, PosDaySummaryPrintView v, string? timeZone)
     {
         var t = DaySummaryTexts.ForLocale(s.Locale);
         var r = v.Result;
@@ -37,7 +38,7 @@ public static partial class PosPaperDocs
         var lines = new List<PrintLine>
         {
             PrintLine.Of(location.DisplayName, "center", true),
-            PrintLine.Of(t.Title + " · " + v.At.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture), "center"),
+            PrintLine.Of(t.Title + " · " + TimeZoneInfo.ConvertTime(v.At, DaySummaryCalc.Zone(timeZone) ?? TimeZoneInfo.Local).ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture), "center"),
             PrintLine.Rule,
             PrintLine.Cols(t.Sales + " (" + DaySummaryTexts.Fill(t.Checks, "n", r.Sales.Count.ToString(CultureInfo.InvariantCulture)) + ")", Money(r.Sales.Total)),
             PrintLine.Cols(t.Refunds + " (" + r.Refunds.Count.ToString(CultureInfo.InvariantCulture) + ")", Money(r.Refunds.Total)),

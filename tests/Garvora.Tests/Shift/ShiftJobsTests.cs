@@ -173,6 +173,11 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         // «Сегодня» counts it with the sale's tips; its print button says what it prints.
         var day = DaySummaryCalc.Compute(new(await s.Controller.LoadReceiptsAsync("loc-1", default), null, DateTimeOffset.UtcNow, DaySummaryScope.Location, null, null));
         Assert.Equal(100, day.Tips);
+        // Its print tells the location's time, as the screen does, not the machine's.
+        var at = DateTimeOffset.UtcNow;
+        await PosPaperDocs.DaySummaryAsync(s, s.Location("loc-1"), new(day, DaySummaryScope.Location, at, false, false, null), "Europe/Moscow");
+        Assert.Contains(at.ToOffset(TimeSpan.FromHours(3)).ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+            string.Concat(Directory.GetFiles(Path.Combine(_bridge.DataDir, "prints")).Select(File.ReadAllText)));
         Assert.NotEqual(PosPaperDocs.Label("delivery.order"), PosPaperDocs.Label("money.day-summary"));
         tip.Offer(Target(unpaid, 500));
         await tip.ConfirmAsync(50, "cash");
@@ -200,6 +205,27 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         receipts.OpenNetworkRefund(match, RefundMode.Refund, "");
         Assert.Equal("GEL", receipts.Currency);
         Assert.NotNull(receipts.NetworkBlockText(match.Receipt, ReceiptPayMethod.Cash));
+    }
+
+    /// <summary>A refund the cloud left unanswered, discarded, takes with it the word that its outcome is unknown.</summary>
+    [Fact]
+    public async Task C3_ARefundDiscardedWhileTheCloudIsDownLeavesNoUnknownOutcomeOnScreen()
+    {
+        var models = await ManagerAsync();
+        await models.Shift.RefreshAsync();
+        await models.Shift.OpenAsync(5000, null, null);
+        var sale = await models.Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-1", Items = [new("it-latte", "Латте", null, 1, 180, 180)], Subtotal = 180, Total = 180, PayMethod = ReceiptPayMethod.Cash,
+        }, default);
+        var receipts = models.Receipts;
+        receipts.OpenRefund(sale, RefundMode.Refund);
+        await _till.StopCloudAsync();
+        await receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, null, ReceiptPayMethod.Cash, null);
+        Assert.Equal(PosAppStrings.WinRefundUncertain, receipts.State.Value.Error);
+        await receipts.DiscardRefundAsync(Assert.Single(receipts.State.Value.Unfinished));
+        Assert.Empty(receipts.State.Value.Unfinished);
+        Assert.Null(receipts.State.Value.Error);
     }
 
     /// <summary>The manager's till, who sees both locations.</summary>
