@@ -128,7 +128,7 @@ internal static class SchoolPosRoutes
             ["payments"] = new JsonArray(Pays(fam, ledger).Where(p => Refundable(p, ledger) > 0).Reverse().Select(p => (JsonNode)new JsonObject
             {
                 ["entryId"] = (string?)p["entryId"],
-                ["invoiceId"] = Invoices(fam).FirstOrDefault(i => ((string?)i["ref"] ?? (string?)i["id"]) == (string?)p["invoiceRef"])?["id"]?.DeepClone(),
+                ["invoiceNumber"] = Invoices(fam).FirstOrDefault(i => ((string?)i["ref"] ?? (string?)i["id"]) == (string?)p["invoiceRef"])?["number"]?.DeepClone(),
                 ["amountMinor"] = (long?)p["amountMinor"], ["refundableMinor"] = Refundable(p, ledger), ["at"] = (string?)p["at"],
                 ["method"] = ((long?)p["cardMinor"] ?? 0) > 0 ? ((long?)p["cashMinor"] ?? 0) > 0 ? "split" : "card" : "cash",
             }).ToArray()),

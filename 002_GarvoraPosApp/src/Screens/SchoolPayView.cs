@@ -370,7 +370,7 @@ internal sealed class SchoolPayView : UserControl, IPosSheet
         var list = Ux.Column(6);
         foreach (var p in pays)
         {
-            var invoice = p.InvoiceId is { } iid ? acc.Invoices.FirstOrDefault(i => i.Id == iid)?.Number : null;
+            var invoice = p.InvoiceNumber;
             // The first ten characters of At are shown; a shorter value is kept whole.
             var head = (p.At.Length > 10 ? p.At[..10] : p.At) + " · " + M(p.AmountMinor)
                 + (invoice is null ? "" : " · " + PosSchoolPayTexts.Fill(t.InvoiceRow, "number", invoice));

@@ -151,8 +151,7 @@ public sealed class PosSchoolPayModel : ICardChargeOwner
         {
             var after = await _client.RefundAsync(loc, draft, reason, "school_" + Guid.NewGuid().ToString("N")[..12], _session.Life);
             var movementFailed = draft.Method == "cash" && !await CashAsync(CashMovementType.PayOut, draft.AmountMinor, draft.AccountLabel);
-            Finish(after, new SchoolPosDone("refund", draft.AccountLabel,
-                after.Invoices.Concat(acc.Invoices).FirstOrDefault(i => i.Id == pay.InvoiceId)?.Number, draft.AmountMinor)
+            Finish(after, new SchoolPosDone("refund", draft.AccountLabel, pay.InvoiceNumber, draft.AmountMinor)
                 { FiscalUnsupported = true, MovementFailed = movementFailed });
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

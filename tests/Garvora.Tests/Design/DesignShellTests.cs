@@ -213,12 +213,18 @@ public sealed class DesignShellTests
         var file = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
         for (var i = 1; i <= DesignOutbox.DeviceProfileLimit; i++)
             file["workspaces"]![$"device-dev{i}"] = new System.Text.Json.Nodes.JsonObject { ["id"] = $"device-dev{i}", ["name"] = $"Касса {i}", ["deviceId"] = $"dev{i}" };
+        // One of them is routed to this till's view: the save sheet names it among the screens a view save affects.
+        file["workspaceRouting"]!["byDevice"] = new System.Text.Json.Nodes.JsonObject { ["dev1"] = (string?)file["workspaceRouting"]!["defaultWorkspaceId"] };
         await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(file.ToJsonString()));
         await EnterAsync(till, shell);
         var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
         Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
 
         shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-workspace");
+        var others = await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-save-others", "other screens");
+        Assert.EndsWith(" Касса 1", AutomationProperties.GetName(others));
+        await TapAsync(till, "pos-dm-save-device");
         await TapAsync(till, "pos-dm-save-ok");
         var retire = (Button)await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-save-limit-retire-device-dev3", "limit sheet");
         Assert.Equal(Garvora.Pos.App.Strings.PosAppStrings.DesignModeSaveLimitRetire("Касса 3"), retire.GetVisualDescendants().OfType<TextBlock>().Single().Text);

@@ -134,11 +134,12 @@ public sealed class ShellSaleTests
         await school.SearchAsync("Ивановы");
         Assert.Equal(60_000, Assert.Single(school.State.Value!.Account!.Payments!).RefundableMinor);
 
-        // A refund on an invoice paid in full names that invoice, not an advance.
+        // A payment on an invoice paid in full, and a refund of it, name that invoice, not an advance.
         await school.PayAsync(new SchoolPosDraft("acc-1", "Ивановы", invoice.Ref, 90_000, new SchoolPosTender("cash", 90_000)));
         school.FinishDone();
         await school.SearchAsync("Ивановы");
         Assert.Empty(school.State.Value!.Account!.Invoices);
+        Assert.All(school.State.Value!.Account!.Payments!, p => Assert.Equal("S-1", p.InvoiceNumber));
         await school.RefundAsync(new SchoolPosRefundDraft("acc-1", "Ивановы", school.State.Value!.Account!.Payments![0].Target, 10_000, "cash"), "ошибка");
         Assert.Equal("S-1", school.State.Value!.Done!.InvoiceNumber);
     }

@@ -43,7 +43,9 @@ public static class PosDesignSaveHost
         var name = PosDesignJson.Str(ws?["name"]) ?? s.Start.Workspace;
         var routing = file["workspaceRouting"] as JsonObject;
         var routed = (routing?["byDevice"] as JsonObject)?.Where(kv => PosDesignJson.Str(kv.Value) == s.Start.Workspace && kv.Key != device)
-            .Select(kv => new PosDesignOtherScreen(kv.Key, kv.Key, "")).ToList() ?? [];
+            // Имени устройства файл не хранит: подписью служит имя его профиля устройства, если он есть.
+            .Select(kv => new PosDesignOtherScreen(kv.Key, PosDesignJson.Str(map?.Select(w => w.Value as JsonObject)
+                .FirstOrDefault(o => PosDesignJson.Str(o?["deviceId"]) == kv.Key)?["name"]) ?? kv.Key, "")).ToList() ?? [];
         // на основной профиль ведут и не перечисленные устройства: их число неизвестно
         var isDefault = PosDesignJson.Str(routing?["defaultWorkspaceId"]) == s.Start.Workspace;
         var choice = new PosDesignSaveChoice(editingProfile, s.Start.Workspace, name, s.Start.Workspace, name,

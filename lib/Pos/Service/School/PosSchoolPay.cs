@@ -12,8 +12,8 @@ public sealed record SchoolPosFamily(string AccountId, string Label, long DebtMi
 /// <summary>Открытый счёт семьи (invoice): номер, период, вид (topup — пополнение), остаток к оплате, просрочен ли.</summary>
 public sealed record SchoolPosInvoice(string Id, string Ref, string Number, string? Period, string Kind, long RemainingMinor, bool Overdue);
 
-/// <summary>Оплата семьи, которую можно вернуть: сколько ещё можно вернуть (оплата − уже возвращённое).</summary>
-public sealed record SchoolPosPayment(string EntryId, string? InvoiceId, long AmountMinor, long RefundableMinor, string At, string Target,
+/// <summary>Оплата семьи, которую можно вернуть: номер её счёта (null — аванс), сколько ещё можно вернуть (оплата − уже возвращённое).</summary>
+public sealed record SchoolPosPayment(string EntryId, string? InvoiceNumber, long AmountMinor, long RefundableMinor, string At, string Target,
     string Method);
 
 /// <summary>
@@ -120,7 +120,7 @@ public sealed class SchoolPosClient(Func<string, JsonNode?, CancellationToken, T
             (string?)i["number"] ?? "", (string?)i["period"], (string?)i["kind"] ?? "invoice", (long?)i["remainingMinor"] ?? 0,
             (bool?)i["overdue"] ?? false)).ToList(),
         a["payments"] is JsonArray pays
-            ? pays.OfType<JsonObject>().Select(p => new SchoolPosPayment((string)p["entryId"]!, (string?)p["invoiceId"], (long?)p["amountMinor"] ?? 0,
+            ? pays.OfType<JsonObject>().Select(p => new SchoolPosPayment((string)p["entryId"]!, (string?)p["invoiceNumber"], (long?)p["amountMinor"] ?? 0,
                 (long?)p["refundableMinor"] ?? 0, (string?)p["at"] ?? "", (string?)p["entryId"] ?? "", (string?)p["method"] ?? "")).ToList()
             : null,
         (string?)a["matchedInvoiceId"], (string?)a["matchedStatus"]);
