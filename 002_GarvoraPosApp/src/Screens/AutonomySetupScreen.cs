@@ -186,12 +186,16 @@ public sealed class AutonomyPickView : UserControl, IPosSheet
     }
 
     /// <summary>A PIN that opens the station makes its person the till's operator (the head names them) and closes
-    /// the sheet.</summary>
-    private void Unlock()
+    /// the sheet. The bundle carries no role: it is the staff directory's (its machine copy offline), none without it.</summary>
+    private async void Unlock()
     {
         if (!_model.Submit() || _model.Station?.Session is not { } who) return;
-        _shell.Session.SetOperator(new PinOperator(who.Person.Id, who.Name, null));
         _shell.Close(this);
+        string? role = null;
+        try { role = (await _shell.Session.Staff.EmployeesAsync(_shell.Session.Life)).FirstOrDefault(e => e.Sub == who.Person.Id)?.Role; }
+        catch (OperationCanceledException) { return; }
+        catch (Exception e) when (e is IOException or InvalidOperationException or HttpRequestException) { }
+        _shell.Session.SetOperator(new PinOperator(who.Person.Id, who.Name, role));
     }
 
     /// <summary>Back from the PIN step returns to the picker first; otherwise the

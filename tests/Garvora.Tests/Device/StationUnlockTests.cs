@@ -5,6 +5,7 @@ using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Money;
 using Garvora.Pos.Offline;
 using Garvora.Sync.Autonomy;
 using Garvora.Tests.Taking;
@@ -74,7 +75,7 @@ public sealed class StationUnlockTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task PinThatOpensTheStationOnTheTillMakesItsPersonTheOperatorAndClosesThePick()
+    public async Task PinThatOpensTheStationOnTheTillMakesItsPersonTheOperatorInTheirRoleAndClosesThePick()
     {
         await using var till = await SignedIn.StartAsync("station-shell");
         await till.SignInAsync("manager@example.test");
@@ -87,6 +88,7 @@ public sealed class StationUnlockTests : IAsyncLifetime
 
         await ShellTakingTests.TapAsync(shell, "autonomy-pin-submit");
         await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is null);
-        Assert.Equal("Борис Котов", shell.Session.Operator.Value.Operator?.Name);
+        await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
+        Assert.Equal(new PinOperator("st-2", "Борис Котов", "cashier"), shell.Session.Operator.Value.Operator);
     }
 }
