@@ -27,6 +27,9 @@ public static class CompanionsSheet
         var host = new ContentControl { IsTabStop = false, Focusable = false };
         var countdown = Ux.Caption("");
         var outcomeInput = Ux.Input("pos-station-outcome-input", t.OutcomeHint);
+        // The station feed names who signed in on a device by staff id only; the staff directory gives the name.
+        IReadOnlyList<Garvora.Core.Models.EmployeeEntry> staff = [];
+        string? nameOf(string? id) => staff.FirstOrDefault(e => e.Sub == id)?.Name is { Length: > 0 } n ? n : id;
 
         var money = new CompanionsMoney(anchor, session);
         var take = Ux.Button(
@@ -46,7 +49,7 @@ public static class CompanionsSheet
         {
             // The whole body is rebuilt on every change; the one countdown TextBlock is passed in
             // each time so the timer writes into the visible one.
-            host.Content = Build(anchor, session, v, t, countdown);
+            host.Content = Build(anchor, session, v, t, countdown, nameOf);
             // Handoff is offered only while the station is on.
             take.IsVisible = v.Mode == StationMode.On;
             money.SetMode(v.Mode);
@@ -89,6 +92,7 @@ public static class CompanionsSheet
         // watching begins is missed.
         hub.Changed += onChanged;
         refresh(hub.View);
+        _ = LoadStaffAsync();
         hub.Watch(true);
         money.Attach();
         timer.Start();
@@ -105,6 +109,13 @@ public static class CompanionsSheet
             hub.Changed -= onChanged;
             hub.Watch(false);
         }
+
+        async Task LoadStaffAsync()
+        {
+            try { staff = await session.Staff.EmployeesAsync(session.Life); }
+            catch (Exception e) when (e is IOException or InvalidOperationException or HttpRequestException or OperationCanceledException) { return; }
+            Dispatcher.UIThread.Post(() => refresh(hub.View));
+        }
     }
 
     /// <summary>The countdown line under the QR code.</summary>
@@ -117,11 +128,11 @@ public static class CompanionsSheet
     };
 
     internal static Control Build(Control anchor, PosSession session,
-        StationHubView v, PosStationTexts t, TextBlock countdown) =>
-        Build(anchor, session.Companions, v, t, countdown, session.RegisterName);
+        StationHubView v, PosStationTexts t, TextBlock countdown, Func<string?, string?>? nameOf = null) =>
+        Build(anchor, session.Companions, v, t, countdown, session.RegisterName, nameOf);
 
     internal static Control Build(Control anchor, PosStationHub hub,
-        StationHubView v, PosStationTexts t, TextBlock countdown, string? registerName = null)
+        StationHubView v, PosStationTexts t, TextBlock countdown, string? registerName = null, Func<string?, string?>? nameOf = null)
     {
         var col = new StackPanel();
         void add(Control c)
@@ -213,7 +224,7 @@ public static class CompanionsSheet
             var isSelf = d.DeviceId == v.OwnDeviceId;
             var name = isSelf ? t.ThisPos
                 : string.IsNullOrWhiteSpace(d.Name) ? (d.App == "pos" ? t.AppPos : t.UnnamedPhone) : d.Name;
-            var who = d.SignedIn ? t.SignedInAs(d.ActorId) : t.NobodySignedIn;
+            var who = d.SignedIn ? t.SignedInAs(nameOf?.Invoke(d.ActorId) ?? d.ActorId) : t.NobodySignedIn;
             // Untrusted always says so. Trusted shows an expiry only when not cloud-confirmed and
             // TrustUntil is nonzero; TrustUntil 0 adds nothing.
             var trust = d.Trusted

@@ -2,6 +2,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garvora.BridgeStandIn;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
@@ -88,6 +89,33 @@ public sealed class DeviceShellTests
         {
             GarvoraLanguage.SetOverride(language);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task PhonesSheetNamesTheStaffSignedInOnADevice()
+    {
+        await using var till = await SignedIn.StartAsync("phones-who");
+        var shell = await ShellAsync(till);
+        var session = shell.Session;
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        session.Bridge.LocalPort.Value = bridge.LocalPort;
+        await session.Companions.RefreshAsync();
+        _ = Garvora.Pos.App.Companions.CompanionsSheet.ShowAsync(shell, session);
+        await TapAsync(shell, "pos-station-pair-self");
+        await UntilAsync(() => session.Companions.Companion?.Identity is not null);
+        Assert.True((await session.Companions.Companion!.SignInAsync("st-3", "3333")).Ok);
+        for (var i = 0; i < 100 && !Shown("Вера Лисова"); i++)
+        {
+            await session.Companions.RefreshAsync();
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(Shown("Вера Лисова"));
+        Assert.False(Shown("st-3"));
+
+        bool Shown(string who) => Find(shell, "pos-station-devices") is { } list
+            && list.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text?.Contains(who) == true);
     }
 
     [Fact]
