@@ -225,9 +225,9 @@ internal static class ReceiptRoutes
             ["items"] = items,
             ["subtotal"] = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2),
             ["discount"] = (double?)order["discountAmount"] ?? 0,
-            // What the guest paid: the bill and the tips on top of it.
+            // What the guest paid, as on the fiscal receipt: the bill after a cash discount or rounding, tips on top.
             ["tip"] = tips,
-            ["total"] = Math.Round(((double?)order["totalAmount"] ?? 0) + tips, 2),
+            ["total"] = payments.Count > 0 ? Math.Round(payments.Sum(p => (double?)p["amount"] ?? 0), 2) : (double?)order["totalAmount"] ?? 0,
             ["currency"] = order["currency"]?.DeepClone(),
             ["payMethod"] = method is "cash" or "card" or "giftcard" ? method : "externalOnline",
         });

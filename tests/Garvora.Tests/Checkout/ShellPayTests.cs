@@ -491,6 +491,8 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Session.Flash.Value?.StartsWith('✔') == true, "лист не закрылся сам после оплаты");
         Assert.Null(((PosCheckout)shell.Checkout).Host.State.Value.Progress);
         Assert.Equal(140, (double?)Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!["amount"]);
+        // The sale's copy is what the fiscal receipt took: the rounded cash.
+        Assert.Equal(140, Assert.Single(await shell.Session.Controller.LoadReceiptsAsync("loc-1", default)).Total);
 
         // Dollars with change: the sheet stays on the change to give.
         shell.Session.Controller.OpenItemOptions(shell.Session.Controller.MenuItem("it-espresso")!);
