@@ -97,9 +97,10 @@ public sealed class PosBridge
         return reply;
     }
 
-    /// <summary>Сначала локальный мост, затем LAN.</summary>
+    /// <summary>Сначала локальный мост (не найденный прежде ищется снова: он мог вернуться), затем LAN.</summary>
     private async Task<BridgeHttpReply> OpAsync(string? locationId, string method, string path, string? body, CancellationToken ct)
     {
+        if (LocalPort.Value is null) await ProbeLocalAsync(ct);
         var reply = await LocalOpAsync(locationId, method, path, body, TimeSpan.FromSeconds(10), ct);
         return reply is BridgeHttpReply.Answered ? reply : await LanOpAsync(locationId, method, path, body, TimeSpan.FromSeconds(10), ct);
     }

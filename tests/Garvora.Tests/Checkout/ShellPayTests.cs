@@ -570,6 +570,41 @@ public sealed class ShellPayTests
         }
     }
 
+    /// <summary>The local bridge was away when a cash sale was paid: once it is back, the fiscal error sheet's
+    /// retry prints the receipt there (a local bridge missed once was never looked for again).</summary>
+    [AvaloniaFact]
+    public async Task AReceiptMissedWhileTheLocalBridgeWasAwayIsPrintedThereOnceItIsBack()
+    {
+        var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
+        try
+        {
+            var t = await EspressoAsync("pay-fiscal-back", pair: false);
+            await using var till = t.Till;
+            await using var lan = t.Bridge;
+            t.Shell.Checkout!.Checkout();
+            var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+            Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+            await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+            Tap(sheet, "payment-confirm");
+            var fix = await UntilAsync(() => Sheet<FiscalErrorView>(till.Window!), "экран сбоя чека не открылся");
+
+            await using var local = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = port, DataDir = Path.Combine(till.Dir, "local") });
+            await local.StartAsync();
+            Tap(fix, "pos-fiscal-error-retry");
+            await UntilAsync(() => t.Shell.Session.FiscalSales.Latest is null, "чек не пробит");
+            Assert.Single(Directory.GetFiles(Path.Combine(local.DataDir, "fiscal")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was);
+        }
+    }
+
     [AvaloniaFact]
     public async Task CorporateAccountPaysTheOrderAndItsJournalKeepsWhatWasTaken()
     {
