@@ -257,7 +257,8 @@ public sealed partial class OrderTakingView : UserControl
     /// pay button.</summary>
     private async Task ShowSplitBillAsync()
     {
-        if (_ui.TargetOrder is not { } order) return;
+        // A ticket not yet sent has no guests' bills: the cashier is told so rather than the tap doing nothing.
+        if (_ui.TargetOrder is not { } order) { Session.ShowFlash(Eq.Unsent); return; }
         var st = PosSplitBillTexts.ForLocale(Session.Locale);
         var guests = PosSplitBill.Guests(_ui);
         var panel = Ux.Column(4);

@@ -106,6 +106,9 @@ public sealed class ShellTakingTests
         await TapAsync(shell, "pos-cmd-ticket-more");
         await TapAsync(shell, "pos-cmd-pay-link-send");
         await UntilAsync(() => shell.Session.Flash.Value == "Сначала сохраните заказ.");
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-split-bill");
+        await UntilAsync(() => shell.Session.Flash.Value == "Сначала отправьте заказ.");
     }
 
     [AvaloniaFact]
