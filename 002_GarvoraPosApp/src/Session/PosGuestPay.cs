@@ -34,14 +34,20 @@ public sealed partial class PosGuestPay
     public StateCell<GuestPayUi?> State { get; } = new(null);
 
     /// <summary>Открывает оплату гостя по строкам заказа на экране приёма.</summary>
-    public Task OpenAsync(OrderSummary order, int guestNo)
+    public async Task OpenAsync(OrderSummary order, int guestNo)
     {
         var ui = _session.Controller.Taking.Value;
         _order = order;
         _guestNo = guestNo;
         var bill = GuestBill.Of(ui.Lines, ui.SentLines, guestNo);
-        State.Value = bill.Total > 0 ? new GuestPayUi(bill.Total, ui.Currency, false, _card.Terminal.Value is not null, null) : null;
-        return Task.CompletedTask;
+        // Что гость уже заплатил по заказу, второй раз с него не берётся (без облака — как раньше, вся часть).
+        JsonObject? saved;
+        try { saved = await _session.Controller.LoadOrderForGateAsync(order.OrderId, _session.Life); }
+        catch (HttpRequestException) { saved = null; }
+        var paid = (saved?["payments"] as JsonArray)?.OfType<JsonObject>().Where(p => (int?)p["guestNo"] == guestNo)
+            .Sum(p => ((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0)) ?? 0;
+        var due = Math.Round(bill.Total - paid, 2);
+        State.Value = due > 0 ? new GuestPayUi(due, ui.Currency, false, _card.Terminal.Value is not null, null) : null;
     }
 
     public async Task ConfirmAsync(string method)

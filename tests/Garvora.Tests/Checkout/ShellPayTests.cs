@@ -302,6 +302,9 @@ public sealed class ShellPayTests
         // The recorded charge leaves the charge journal: the next start offers no recovery of it.
         shell.Models.Card.Flow.LoadRecovery();
         Assert.IsType<CardChargeState.Idle>(shell.Models.Card.Flow.State.Value);
+        // The split offers guest 1 again: nothing is left for them to pay.
+        await shell.Models.GuestPay.OpenAsync(order, 1);
+        Assert.Null(shell.Models.GuestPay.State.Value);
 
         // The last guest's part closes the order: the screen moves on to a new ticket.
         Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
