@@ -302,6 +302,9 @@ public sealed class ShellPayTests
         // The recorded charge leaves the charge journal: the next start offers no recovery of it.
         shell.Models.Card.Flow.LoadRecovery();
         Assert.IsType<CardChargeState.Idle>(shell.Models.Card.Flow.State.Value);
+        // The split offers guest 1 again: nothing is left for them to pay.
+        await shell.Models.GuestPay.OpenAsync(order, 1);
+        Assert.Null(shell.Models.GuestPay.State.Value);
 
         // The last guest's part closes the order: the screen moves on to a new ticket.
         Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
@@ -491,6 +494,8 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Session.Flash.Value?.StartsWith('✔') == true, "лист не закрылся сам после оплаты");
         Assert.Null(((PosCheckout)shell.Checkout).Host.State.Value.Progress);
         Assert.Equal(140, (double?)Assert.Single((await PaidOrderAsync(till, t.Auth))["payments"]!.AsArray())!["amount"]);
+        // The sale's copy is what the fiscal receipt took: the rounded cash.
+        Assert.Equal(140, Assert.Single(await shell.Session.Controller.LoadReceiptsAsync("loc-1", default)).Total);
 
         // Dollars with change: the sheet stays on the change to give.
         shell.Session.Controller.OpenItemOptions(shell.Session.Controller.MenuItem("it-espresso")!);
@@ -561,6 +566,41 @@ public sealed class ShellPayTests
             await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
             Tap(sheet, "payment-confirm");
             await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "карта не проведена");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was);
+        }
+    }
+
+    /// <summary>The local bridge was away when a cash sale was paid: once it is back, the fiscal error sheet's
+    /// retry prints the receipt there (a local bridge missed once was never looked for again).</summary>
+    [AvaloniaFact]
+    public async Task AReceiptMissedWhileTheLocalBridgeWasAwayIsPrintedThereOnceItIsBack()
+    {
+        var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
+        try
+        {
+            var t = await EspressoAsync("pay-fiscal-back", pair: false);
+            await using var till = t.Till;
+            await using var lan = t.Bridge;
+            t.Shell.Checkout!.Checkout();
+            var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+            Part<TextBox>(sheet, "payment-cash-received").Text = "200";
+            await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+            Tap(sheet, "payment-confirm");
+            var fix = await UntilAsync(() => Sheet<FiscalErrorView>(till.Window!), "экран сбоя чека не открылся");
+
+            await using var local = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = port, DataDir = Path.Combine(till.Dir, "local") });
+            await local.StartAsync();
+            Tap(fix, "pos-fiscal-error-retry");
+            await UntilAsync(() => t.Shell.Session.FiscalSales.Latest is null, "чек не пробит");
+            Assert.Single(Directory.GetFiles(Path.Combine(local.DataDir, "fiscal")));
         }
         finally
         {
