@@ -321,6 +321,7 @@ public sealed partial class OrderTakingView
         var loading = true;
         var busy = false;
         var pickError = false;
+        var nothingPicked = false;
         var qty = new System.Collections.Generic.Dictionary<int, double>();
         // Days start from the saved prefs and stay empty when none are saved.
         var days = Garvora.Pos.App.Ui.Ux.Input(
@@ -384,6 +385,7 @@ public sealed partial class OrderTakingView
                         Lang(l => l.Days, l => l.Days.Replace("{days}", receipt.OrderNumber?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "", System.StringComparison.Ordinal))), days, Hint(l => l.DaysHint)),
                     Row(Garvora.UI.Layout.GarvoraStackOrientation.Horizontal, spacing: 8, [Field(t.PickOther), pick, remoteScanButton!]),
                     UiError(Maybe(pickError, t.LookupFailed)),
+                    UiError(Maybe(nothingPicked && !qty.Values.Any(q => q > 0), t.LinesHint)),
                     Ux.Status(t.Loading, busy),
                 ]);
             dialog.PrimaryText = busy ? t.Loading : t.Print;
@@ -393,6 +395,12 @@ public sealed partial class OrderTakingView
         {
             if (busy)
                 return false;
+            // Ничего не отмечено — подсказка в самом окне (вспышка осталась бы под листом оплаты).
+            if (nothingPicked = !qty.Values.Any(q => q > 0))
+            {
+                RenderList();
+                return false;
+            }
             // busy is set before the print starts. A second press returns at the check above
             // instead of starting a second print.
             busy = true;                // двойной клик = один диалог принтера

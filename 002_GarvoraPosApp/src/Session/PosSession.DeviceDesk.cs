@@ -58,12 +58,7 @@ public static class GiftReceiptPrint
         System.Func<PrintDocument, PrintDocument> locate, System.Func<string, PosGiftReceiptPrefs> prefsFor,
         IReadOnlyList<GiftReceiptSlip> slips, string? daysText)
     {
-        if (slips.Count == 0)
-        {
-            // Nothing ticked: the cashier is told what to do instead of a print that silently does not happen.
-            s.ShowFlash(PosGiftReceiptTexts.ForLocale(s.Locale).LinesHint);
-            return new(PrintOutcomeKind.Failed, null);
-        }
+        if (slips.Count == 0) return new(PrintOutcomeKind.Failed, null);
         var prefs = prefsFor(s.Locale);
         var t = PosGiftReceiptTexts.ForLocale(prefs.Locale);
         var days = PosGiftReceipt.DaysOf(daysText) ?? prefs.ExchangeDays;

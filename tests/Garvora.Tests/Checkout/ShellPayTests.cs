@@ -78,7 +78,8 @@ public sealed class ShellPayTests
         Tap(sheet, "pos-paid-gift-receipt");
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text == "Чек #1 · Кафе на Садовой"), "подарочный чек без продажи");
         Tap(till.Window!, "pos-gift-receipt-print");
-        await UntilAsync(() => shell.Session.Flash.Value == "Отметьте, что попадёт на бумагу", "печать без позиций промолчала");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Garvora.UI.Controls.GarvoraDialog>().Single().GetVisualDescendants()
+            .OfType<TextBlock>().Any(b => b.Text == "Отметьте, что попадёт на бумагу"), "печать без позиций промолчала");
     }
 
     /// <summary>The register refuses the receipt (one is left open): the paid sale waits on the fiscal error sheet,
