@@ -539,10 +539,8 @@ public sealed class ShellPayTests
         Assert.Equal(("card", "cash"), ((string?)adjusted["from"], (string?)adjusted["to"]));
     }
 
-    /// <summary>The till's local bridge did not answer once (the till offered to install it); it is looked for again
-    /// when the pay sheet opens.</summary>
-    [AvaloniaFact]
-    public async Task ALocalBridgeThatWasAwayTakesTheCardWhenThePaySheetOpensAgain()
+    /// <summary>Runs <paramref name="body"/> with the till's local bridge pointed at a free port nothing answers on yet.</summary>
+    private static async Task WithLocalBridgeAwayAsync(Func<int, Task> body)
     {
         var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
         var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -550,7 +548,16 @@ public sealed class ShellPayTests
         var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
-        try
+        try { await body(port); }
+        finally { Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was); }
+    }
+
+    /// <summary>The till's local bridge did not answer once (the till offered to install it); it is looked for again
+    /// when the pay sheet opens.</summary>
+    [AvaloniaFact]
+    public async Task ALocalBridgeThatWasAwayTakesTheCardWhenThePaySheetOpensAgain()
+    {
+        await WithLocalBridgeAwayAsync(async port =>
         {
             var t = await EspressoAsync("pay-bridge-back", pair: false);
             await using var till = t.Till;
@@ -567,11 +574,7 @@ public sealed class ShellPayTests
             await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
             Tap(sheet, "payment-confirm");
             await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "карта не проведена");
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was);
-        }
+        });
     }
 
     /// <summary>The local bridge was away when a cash sale was paid: once it is back, the fiscal error sheet's
@@ -579,13 +582,7 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task AReceiptMissedWhileTheLocalBridgeWasAwayIsPrintedThereOnceItIsBack()
     {
-        var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
-        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
-        try
+        await WithLocalBridgeAwayAsync(async port =>
         {
             var t = await EspressoAsync("pay-fiscal-back", pair: false);
             await using var till = t.Till;
@@ -602,11 +599,7 @@ public sealed class ShellPayTests
             Tap(fix, "pos-fiscal-error-retry");
             await UntilAsync(() => t.Shell.Session.FiscalSales.Latest is null, "чек не пробит");
             Assert.Single(Directory.GetFiles(Path.Combine(local.DataDir, "fiscal")));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was);
-        }
+        });
     }
 
     [AvaloniaFact]
