@@ -51,9 +51,9 @@ internal static class OrderRoutes
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }
-                // The total is what the lines and the check discount come to, as the till counted them.
+                // The total is what the lines and the check discount come to, as the till counted them (a cancelled line no longer counts).
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
-                var subtotal = lines.Sum(l => (double?)l["lineTotal"] ?? 0);
+                var subtotal = lines.Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected")).Sum(l => (double?)l["lineTotal"] ?? 0);
                 order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
                 order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());

@@ -205,7 +205,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CashierVoidOfSentLineNeedsReasonAndManagerPin()
+    public async Task CashierVoidOfSentLineNeedsReasonAndManagerPinAndIsNotCountedAgainWhenMoreIsSaved()
     {
         var (ctl, _) = await TillAsync("till-1");
         var host = new TakingHost(ctl, () => false, () => [], loc => loc, null);
@@ -228,8 +228,14 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(LifecycleOutcome.Synced, (await ctl.TransitionLineAsync(line, "cancelled")).Outcome);
         Assert.Equal(0, ctl.Taking.Value.Subtotal);
 
-        var (other, _) = await TillAsync("till-2");
+        var (other, otherOrders) = await TillAsync("till-2");
         Assert.Equal(0, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
+
+        // A croissant is added and saved: the voided soup is not counted again.
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        await host.SaveBillAsync(default);
+        await otherOrders.RefreshAsync(default);
+        Assert.Equal(180, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
     }
 
     [Fact]
