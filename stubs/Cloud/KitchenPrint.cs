@@ -1,5 +1,6 @@
 // Stand-in for the Garvora cloud's kitchen print ({ApiBase}/kitchen-print) as a shared terminal uses it. Lines a till
-// saves are "printed" at once: the kitchen ticket's text is appended to kitchen-print/tickets.txt in the data folder.
+// sends to the kitchen are "printed" at once (a parked bill's when it is sent): the kitchen ticket's text is appended
+// to kitchen-print/tickets.txt in the data folder.
 // While a till holds printing (it is asking the waiter what to print), its saves wait as "asked" until the till says
 // print them or drop them. A request prints an order's waiting changes ("server-amendment") or its precheck.
 using System.Text.Json.Nodes;
@@ -65,7 +66,7 @@ internal static class KitchenPrintRoutes
         });
     }
 
-    /// <summary>A till saved lines of an order: printed now, or kept as asked while that till holds printing.</summary>
+    /// <summary>A till sent lines of an order to the kitchen: printed now, or kept as asked while that till holds printing.</summary>
     public static void Saved(string staffId, JsonObject order, JsonArray? lines)
     {
         var list = (lines ?? []).OfType<JsonObject>().Select(l => (JsonObject)l.DeepClone()).ToList();

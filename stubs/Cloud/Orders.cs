@@ -22,6 +22,7 @@ internal static class OrderRoutes
                 || buckets.PathOf(Bucket, $"orders/{loc}/x.json") is null)
                 return Results.BadRequest();
             JsonObject order;
+            JsonArray? toKitchen = null;
             lock (Gate)
             {
                 var stored = All(buckets, loc);
@@ -61,10 +62,15 @@ internal static class OrderRoutes
                 order["waiterName"] = (string?)ticket["staffName"] ?? staff.Name;
                 order["waiterSub"] ??= (string?)ticket["staffSub"] ?? staff.Id;
                 order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
-                if ((bool?)ticket["sendKitchen"] == true) order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
+                if ((bool?)ticket["sendKitchen"] == true)
+                {
+                    // A parked bill (saved, never sent) goes to the kitchen whole when it is sent.
+                    toKitchen = (order["sentToKitchenAt"] is null ? order["lines"] : ticket["lines"]) as JsonArray;
+                    order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
+                }
                 buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));
             }
-            KitchenPrintRoutes.Saved(staff.Id, order, ticket["lines"] as JsonArray);
+            if (toKitchen is not null) KitchenPrintRoutes.Saved(staff.Id, order, toKitchen);
             feed.Publish(new JsonObject { ["type"] = "order", ["order"] = order.DeepClone() }.ToJsonString());
             return Results.Json(order);
         });

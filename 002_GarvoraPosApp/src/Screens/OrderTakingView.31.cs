@@ -39,7 +39,8 @@ public sealed partial class OrderTakingView : UserControl
     {
         var stack = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         var n = TakingScreen.SentCount(_ui.SentLines);
-        var label = PosAppStrings.PosTakingDraftSentBlock(n);
+        // A parked bill's lines (no kitchen status yet) are not sent.
+        var label = _ui.SentLines.Any(l => l.WorkflowStatus is not null) ? PosAppStrings.PosTakingDraftSentBlock(n) : PosAppStrings.PosTakingDraftUnsent(n);
         var head = Ux.CardButton(
             Ux.Split(Ux.Text(label, "Garvora.Text.Body"),
                 Ux.Text(_sentExpanded ? "▴" : "▾", "Garvora.Text.Body")),

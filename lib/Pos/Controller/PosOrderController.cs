@@ -575,13 +575,13 @@ public sealed partial class PosOrderController
             return saved;
         }
         var sentStatus = sendKitchen ? "new" : null;
-        // Курс старше первого ждёт на кухне, пока его не подадут.
+        // Курс старше первого ждёт на кухне, пока его не подадут. Строки отложенного счёта уходят на кухню с ним.
         Set(x => x with
         {
             Submitting = false,
             TargetOrder = saved,
             DraftMode = false,
-            SentLines = [.. x.SentLines, .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus, Held = l.Course is > 1 })],
+            SentLines = [.. x.SentLines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus }), .. x.Lines.Select(l => l with { WorkflowStatus = l.WorkflowStatus ?? sentStatus, Held = l.Course is > 1 })],
             Lines = [],
             SentNotes = x.OrderNotes,
             SentGuests = x.Guests,

@@ -118,6 +118,27 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
+    public async Task ParkedBillReachesTheKitchenOnlyWhenItIsSentAndReopenedCallsItsLinesUnsent()
+    {
+        await using var till = await SignedIn.StartAsync("shell-park");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        await TapAsync(shell, "pos-tile-it-croissant");
+        shell.Window.KeyPress(Key.F4, RawInputModifiers.None, PhysicalKey.F4, null);
+        await UntilAsync(() => ctl.OpenBills("loc-1").Count == 1);
+        var tickets = Path.Combine(till.Dir, "cloud", "kitchen-print", "tickets.txt");
+        Assert.False(File.Exists(tickets));
+
+        string? Head() => Find(shell, "pos-draft-sent-block") is { } b ? Avalonia.Automation.AutomationProperties.GetName(b) : null;
+        ctl.StartAddItems(ctl.OpenBills("loc-1").Single());
+        await UntilAsync(() => Head() == "Не отправлено: 1");
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-send-kitchen");
+        await UntilAsync(() => Head() == "Отправлено (1)" && File.Exists(tickets));
+        Assert.Contains("1 x Круассан", File.ReadAllText(tickets));
+    }
+
+    [AvaloniaFact]
     public async Task NewLinesAreCalledUnsentOnlyOnceASendFailed()
     {
         await using var till = await SignedIn.StartAsync("shell-unsent");
