@@ -384,10 +384,10 @@ public sealed partial class PosPrintDocsModel
         }
     }
 
-    /// <summary>Пробная страница действующего шаблона (с черновиком) на чековый принтер кассы через мост.</summary>
+    /// <summary>Пробная страница действующего шаблона документа или этикетки (с черновиком) на чековый принтер кассы через мост.</summary>
     public async Task TestPrintAsync()
     {
-        if (Effective() is not { } eff || Ui.Busy) return;
+        if ((Effective() ?? LabelEffectiveDoc()) is not { } eff || Ui.Busy) return;
         var t = Texts;
         Set(Ui with { Busy = true, Banner = null, BannerText = null });
         var doc = PrintDocTestPage.Of(eff, t.Sample + " · " + Title(eff.Def.Title), t.SampleItem, t.Total, Ui.Channel, Ui.PaperDraft?.Cols);

@@ -110,4 +110,16 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         Assert.Equal(PrintDocsBanner.TestOk, docs.Ui.Banner);
         Assert.Contains("Кафе на Садовой", File.ReadAllText(Assert.Single(Prints())));
     }
+
+    /// <summary>A label of the label catalog (Ценник) prints its test page too.</summary>
+    [Fact]
+    public async Task R3_ALabelTemplatePrintsItsTestPage()
+    {
+        var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
+        docs.Open(null);
+        docs.SelectLabel("label.price");
+        await docs.TestPrintAsync();
+        Assert.Equal(PrintDocsBanner.TestOk, docs.Ui.Banner);
+        Assert.Contains("Ценник", File.ReadAllText(Assert.Single(Prints())));
+    }
 }
