@@ -4,7 +4,7 @@ using Garvora.Pos.Print;
 
 namespace Garvora.Pos.Paper;
 
-/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, итог.</summary>
+/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, чаевые, итог.</summary>
 public static class ReceiptPaper
 {
     public static PrintDocument Of(Receipt r, string currency, PrecheckTexts t, bool copy)
@@ -26,6 +26,7 @@ public static class ReceiptPaper
             lines.Add(PrintLine.Cols($"  {Num(item.Qty)} x {Num(item.UnitPrice)}", Num(item.LineTotal)));
         }
         lines.Add(PrintLine.Rule);
+        if (r.Tip > 0) lines.Add(PrintLine.Cols(t.Tip, Num(r.Tip)));
         lines.Add(PrintLine.Cols(t.Total, $"{Num(r.Total)} {r.Currency ?? currency}", true));
         return new PrintDocument(null, lines);
     }

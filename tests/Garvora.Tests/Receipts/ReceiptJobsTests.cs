@@ -54,6 +54,20 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         Assert.Equal(1, sent.Sent);
     }
 
+    /// <summary>A sale of 180 + 640 with a tip of 95 in cash: its copy carries the tip above the total of 915.</summary>
+    [Fact]
+    public async Task R1_ACopyOfASaleWithATipPrintsTheTipSoItsLinesAddUpToTheTotal()
+    {
+        var sale = await Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
+        {
+            LocationId = "loc-1",
+            Items = [new("it-latte", "Латте", null, 1, 180, 180), new("it-cake", "Чизкейк", null, 1, 640, 640)],
+            Subtotal = 820, Tip = 95, Total = 915, Currency = "RUB", PayMethod = ReceiptPayMethod.Cash,
+        }, default);
+        await _models.Receipts.PrintCopyAsync(sale);
+        Assert.Matches(@"Чаевые\s+95\s*\n.*ИТОГО\s+915", File.ReadAllText(Assert.Single(Prints())));
+    }
+
     [Fact]
     public async Task R2_ARefundNeedsAnOpenShiftThenRefundsOneLineAndLeavesTheRest()
     {
