@@ -184,6 +184,8 @@ public sealed partial class OrderTakingView : UserControl
         var input=Ux.Input(Ux.Id("pos-price-check-input"),t.PricePlaceholder,"",false,false,120);
         var results=Ux.Column(4);
         input.TextChanged+=(_,_) => FillPriceCheck(results,input.Text??"",t);
+        // The SKU matrices start loading, so a variant's barcode is found too.
+        Ctl.HasSkuMatrix("");
         var intro=Ux.Caption(t.PriceIntro);
         intro.TextWrapping=TextWrapping.Wrap;
         var body=Ux.Column(8,intro,input,results,Ux.Caption(t.PriceNotAdded));

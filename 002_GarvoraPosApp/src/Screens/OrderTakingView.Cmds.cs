@@ -107,7 +107,7 @@ public sealed partial class OrderTakingView : UserControl
 
     /// <summary>
     /// The price check list: items of the menu whose name holds the query or whose code or barcode is the query,
-    /// each with its price; nothing is added to the ticket.
+    /// and the SKU variant whose barcode is the query, each with its price; nothing is added to the ticket.
     /// </summary>
     private void FillPriceCheck(StackPanel results, string query, PosPcCommandTexts t)
     {
@@ -118,7 +118,9 @@ public sealed partial class OrderTakingView : UserControl
             .Where(i => i.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase) || i.PosCode == q || i.Barcode == q)
             .DistinctBy(i => i.Id)
             .Take(20)
+            .Select(i => (i.Id, i.Name, i.Price))
             .ToList();
+        if (Ctl.SkuByCode(q) is { } sku) found.Insert(0, (sku.Item.Id, sku.Item.Name + " · " + sku.Sku.Label, sku.Sku.Price));
         if (found.Count == 0)
         {
             results.Children.Add(Ux.Muted(t.PriceNone));

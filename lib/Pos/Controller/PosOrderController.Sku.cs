@@ -65,7 +65,7 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>Товар и SKU по штрихкоду SKU (после загрузки матриц).</summary>
-    internal (Orders.Hall.CdnMenuItem Item, PosSkuVariant Sku)? SkuByCode(string code)
+    public (Orders.Hall.CdnMenuItem Item, PosSkuVariant Sku)? SkuByCode(string code)
     {
         foreach (var p in _products?.Values ?? [])
         {

@@ -71,6 +71,22 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
+    public async Task PriceCheckShowsTheSkuVariantWhoseBarcodeIsTyped()
+    {
+        await using var till = await SignedIn.StartAsync("shell-price-check-sku");
+        var shell = await ShellAsync(till, "manager@example.test");
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-price-check");
+        await UntilAsync(() => Find(shell, "pos-price-check-input") is TextBox);
+        await shell.Session.Controller.WarmSkusAsync();
+        ((TextBox)Find(shell, "pos-price-check-input")!).Text = "4600000000059";
+        await UntilAsync(() => Find(shell, "pos-price-check-item-it-mug") is not null);
+        var texts = Find(shell, "pos-price-check-item-it-mug")!.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text).ToList();
+        Assert.Contains("Кружка · Белая 450 мл", texts);
+        Assert.Contains(texts, x => x!.Contains("550"));
+    }
+
+    [AvaloniaFact]
     public async Task SavedLinesShowSentWhereOneIsVoidedThroughTheVoidAskAndTheReopenedOrderKeepsItsTableNoteTabNameAndAllergy()
     {
         await using var till = await SignedIn.StartAsync("shell-sent-lines");
