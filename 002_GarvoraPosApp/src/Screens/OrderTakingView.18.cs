@@ -449,7 +449,23 @@ public sealed partial class OrderTakingView : UserControl
             Ux.Watch(dirHost, PosDirectoryScreen.Select(Ctl.CustomerUi.Value, PosAppStrings.PosCustomerDirectoryHead).Bind(
                 v => PosDirectoryScreen.Build(v,
                     requery: () => { search.Text = ""; Ctl.SetCustomerQuery(""); },
+                    // A tapped hit goes onto the ticket by its phone; the name comes with it from the directory.
+                    pick: r => { Ctl.SetCustomerPhone(r.Key); _ = SaveCustomer(null); },
                     filter: Ctl.CustomerUi.Value.Query.Length == 0 ? p => Ctl.FilterCustomerPeriod(p) : null)), this);
+        }
+
+        async Task SaveCustomer(string? typedName)
+        {
+            // busy blocks a second save while one is awaited. It is cleared whether or not
+            // the save succeeded.
+            if (busy) return;
+            busy = true;
+            var ok = await Ctl.SaveCustomerAsync(typedName);
+            busy = false;
+            if (!ok) return;
+            var name = Ctl.Taking.Value.Customer is { } c ? (string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name) : "";
+            Session.ShowFlash(st.Fill(st.Attached, term, new Dictionary<string, string> { ["name"] = name }));
+            QueueRender();
         }
 
         void AttachButton()
@@ -458,19 +474,7 @@ public sealed partial class OrderTakingView : UserControl
             {
                 Label = st.Attach,
                 Host = this,
-                On = async () =>
-                {
-                    // busy blocks a second save while one is awaited. It is cleared whether or not
-                    // the save succeeded.
-                    if (busy) return;
-                    busy = true;
-                    var ok = await Ctl.SaveCustomerAsync(newName.Text);
-                    busy = false;
-                    if (!ok) return;
-                    var name = Ctl.Taking.Value.Customer is { } c ? (string.IsNullOrWhiteSpace(c.Name) ? PosCustomer.Mask(c.Phone) : c.Name) : "";
-                    Session.ShowFlash(st.Fill(st.Attached, term, new Dictionary<string, string> { ["name"] = name }));
-                    QueueRender();
-                },
+                On = () => SaveCustomer(newName.Text),
             }]);
         }
 

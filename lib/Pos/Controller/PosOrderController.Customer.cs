@@ -20,11 +20,21 @@ public sealed partial class PosOrderController
         var texts = PosCustomerTexts.ForLocale(t.Locale);
         if (!PosCustomer.PhoneOk(customer.Phone)) return Task.FromResult<string?>(texts.PhoneInvalid);
         if (t.Submitting) return Task.FromResult<string?>(texts.Fill(texts.Locked, null));
-        var c = new PosTicketCustomer(customer.Phone.Trim(), string.IsNullOrWhiteSpace(customer.Name) ? null : customer.Name.Trim());
+        // Телефон без имени — гость справочника с этим телефоном (привязанный на кассе или из облака) со своим именем.
+        var c = (string.IsNullOrWhiteSpace(customer.Name) ? KnownCustomer(customer.Phone) : null)
+            ?? new PosTicketCustomer(customer.Phone.Trim(), string.IsNullOrWhiteSpace(customer.Name) ? null : customer.Name.Trim());
         Set(x => x with { Customer = c });
         lock (_lastCustomer) _lastCustomer[operatorSub ?? ""] = c;
         lock (_customerBook) _customerBook.Insert(0, (c, DateTimeOffset.UtcNow));
         return Task.FromResult<string?>(null);
+    }
+
+    /// <summary>Гость справочника с именем и с цифрами этого телефона; null — такого нет.</summary>
+    private PosTicketCustomer? KnownCustomer(string phone)
+    {
+        lock (_customerBook)
+            return _customerBook.Select(e => e.Customer).Concat(_cloudGuests).FirstOrDefault(g =>
+                !string.IsNullOrWhiteSpace(g.Name) && PosCustomer.Digits(g.Phone) == PosCustomer.Digits(phone));
     }
 
     /// <summary>Отвязывает клиента; ответ — текст отказа или null.</summary>

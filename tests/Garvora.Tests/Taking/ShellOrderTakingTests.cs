@@ -47,6 +47,35 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
+    public async Task GuestSheetPutsAFoundGuestOnTheTicketWithHerNameAndPhone()
+    {
+        await using var till = await SignedIn.StartAsync("shell-guest-pick");
+        var shell = await ShellAsync(till);
+        _ = shell.TakingView!.OpenCustomerAsync();
+        await UntilAsync(() => Find(shell, "pos-customer-search") is TextBox);
+        ((TextBox)Find(shell, "pos-customer-search")!).Text = "Анна";
+        await TapAsync(shell, "pos-directory-row-79005550199");
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Customer is { Name: "Анна", Phone: "+79005550199" });
+    }
+
+    [AvaloniaFact]
+    public async Task GuestSheetGivesAGuestsPhoneTypedWithNoNameTheDirectorysName()
+    {
+        await using var till = await SignedIn.StartAsync("shell-guest-phone");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        _ = shell.TakingView!.OpenCustomerAsync();
+        await UntilAsync(() => Find(shell, "pos-customer-search") is TextBox);
+        ((TextBox)Find(shell, "pos-customer-search")!).Text = "0199";
+        await UntilAsync(() => Find(shell, "pos-directory-row-79005550199") is not null);
+        ((TextBox)Find(shell, "pos-customer-new-phone")!).Text = "+7 900 555-01-99";
+        await UntilAsync(() => ctl.CustomerUi.Value.Phone.Length > 0);
+        shell.Window.GetVisualDescendants().OfType<Button>().First(b => Avalonia.Automation.AutomationProperties.GetName(b) == "Привязать")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => ctl.Taking.Value.Customer?.Name == "Анна");
+    }
+
+    [AvaloniaFact]
     public async Task LastCallSheetNamesTheGuestWhosePhoneCalled()
     {
         await using var till = await SignedIn.StartAsync("shell-last-caller");
