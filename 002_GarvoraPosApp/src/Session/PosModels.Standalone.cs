@@ -6,7 +6,7 @@ public sealed partial class PosModels
     PosStandaloneSale? _standalone;
     PosWriteoffModel? _writeoff;
 
-    public PosStandaloneSale Standalone => _standalone ??= new PosStandaloneSale(Session, Card);
+    public PosStandaloneSale Standalone => _standalone ??= new PosStandaloneSale(Session, Card, Shift);
 
     public PosWriteoffModel Writeoff => _writeoff ??= new PosWriteoffModel(Session, Operator);
 }

@@ -38,13 +38,15 @@ public sealed class PosStandaloneSale : ICardChargeOwner
 {
     readonly StoredValueSale _api;
     readonly PosCardModel _card;
+    readonly PosShiftModel _shift;
     // Безналичная заявка ждёт ответа терминала: что записать в облаке после одобрения.
     Func<string, Task>? _onCard;
 
-    public PosStandaloneSale(PosSession session, PosCardModel card)
+    public PosStandaloneSale(PosSession session, PosCardModel card, PosShiftModel shift)
     {
         Session = session;
         _card = card;
+        _shift = shift;
         _api = new StoredValueSale(session.StaffApi);
     }
 
@@ -88,6 +90,7 @@ public sealed class PosStandaloneSale : ICardChargeOwner
             try
             {
                 await _api.RepayAsync(loc, guest, amount, m, NewOpId("repay"), Session.Life);
+                await CashInAsync(m, amount, PosAppStrings.StoredValueDebtRepayTitle + ": " + (guest.Name ?? guest.Phone), "debt");
                 Session.ShowFlash(PosAppStrings.StoredValueDebtRepayConfirm + ": " + amount.ToString("0.##", CultureInfo.InvariantCulture));
                 DebtRepay.Value = null;
             }
@@ -119,6 +122,7 @@ public sealed class PosStandaloneSale : ICardChargeOwner
         await PayThenAsync(ui.LocationId, amount, method, ui.Currency, async m =>
         {
             var card = await _api.SellGiftCardAsync(ui.LocationId, amount, m, email, opId, Session.Life);
+            await CashInAsync(m, amount, PosAppStrings.StoredValueGcSellTitle, "giftcard");
             GiftCardSale.Value = ui with { Busy = false, Issued = new IssuedGiftCardView(card.Code, card.Amount, card.Emailed) };
         }, e => GiftCardSale.Update(s => s is null ? null : s with { Busy = false, Error = e ?? PosAppStrings.StoredValueGcSaleError }));
     }
@@ -177,6 +181,12 @@ public sealed class PosStandaloneSale : ICardChargeOwner
             failed(null);
         }
     }
+
+    /// <summary>Наличные, записанные в облаке, — внесение в открытую смену кассы (как у пополнения карты и абонемента).</summary>
+    Task CashInAsync(string method, double amount, string reason, string category) =>
+        method == "cash" && _shift.State.Value.Current is { IsOpen: true }
+            ? _shift.MovementAsync(CashMovementType.PayIn, amount, reason, new SupplierPayout(null, null, category, null), false)
+            : Task.CompletedTask;
 
     async Task LoadDebtorsAsync(string loc, string? error)
     {

@@ -194,6 +194,24 @@ public sealed class ShellSaleTests
         Assert.Equal([2500.0, 500.0, 200.0], payIns);
     }
 
+    /// <summary>A gift certificate sold and a debt repaid in cash on their sheets are pay-ins of the open shift: the X expects them.</summary>
+    [AvaloniaFact]
+    public async Task GiftCertificateAndDebtRepaymentPaidInCashGoIntoTheShiftsExpectedCash()
+    {
+        await using var till = await SignedIn.StartAsync("gc-debt-cash");
+        var auth = await till.SignInAsync();
+        await OpenShiftAsync(auth);
+        var shell = await till.ShellAsync();
+        var (sale, shift) = (shell.Models.Standalone, shell.Models.Shift);
+        await UntilAsync(() => shift.State.Value.Current, "смена не прочитана");
+        await sale.OpenGiftCardSaleAsync();
+        await sale.ConfirmGiftCardSaleAsync(1200, "cash", null);
+        await sale.OpenDebtRepayAsync();
+        await sale.ConfirmDebtRepayAsync(new DebtGuest("79005550199", "Анна"), 125, "cash");
+        Assert.Null(sale.DebtRepay.Value);
+        Assert.Equal(5000 + 1200 + 125, shift.State.Value.Current!.Report!.ExpectedCash);
+    }
+
     [AvaloniaFact]
     public async Task MembershipSaleConfirmedOnItsDialogWithAnotherPlanSellsAtThatPlansPrice()
     {
