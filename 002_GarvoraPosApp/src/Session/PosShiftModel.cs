@@ -137,6 +137,7 @@ public sealed class PosShiftModel
             ? shift with { Cashier = who }
             : shift with { Report = await _api.XReportAsync(shift.Id, Life) };
         State.Update(s => s with { Current = shift });
+        SaveCopy(loc, shift);
     });
 
     public Task MovementAsync(CashMovementType type, double amount, string? reason, SupplierPayout payout, bool printSlip) =>
@@ -146,6 +147,7 @@ public sealed class PosShiftModel
             var x = await _api.MoveAsync(cur.Id, type, amount, reason, payout, printSlip, Life);
             var pending = x is null || await _session.Shifts.PendingAsync();
             State.Update(s => s with { Current = s.Current is { } c ? c with { Report = x ?? c.Report, Pending = pending } : null });
+            SaveCopy(cur.LocationId, State.Value.Current);
             if (printSlip) await PrintAsync(SlipText(cur, type, amount, reason, payout));
         });
 
@@ -290,7 +292,7 @@ public sealed class PosShiftModel
     private string CopyFile(string locationId) =>
         Path.Combine(_session.DataRoot, "shift-copy", string.Concat(locationId.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".json");
 
-    /// <summary>Копия смены точки на кассе: что облако сказало последним и когда.</summary>
+    /// <summary>Копия смены точки на кассе: что облако сказало или касса записала (открытие, движение) последним и когда.</summary>
     private void SaveCopy(string locationId, CashShiftRecord? shift)
     {
         try

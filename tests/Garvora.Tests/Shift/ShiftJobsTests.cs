@@ -87,6 +87,24 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.False(File.Exists(Path.Combine(_till.Dir, "cloud", "rpc", "shift-change.jsonl")));
     }
 
+    /// <summary>Without the cloud the shift sheet shows the till's copy as of its last open and cash movement, not an older one.</summary>
+    [Fact]
+    public async Task C1_WithoutTheCloudTheShiftSheetShowsTheShiftOpenedAndMovedSinceItsLastRead()
+    {
+        var shift = _models.Shift;
+        await shift.RefreshAsync();
+        await shift.OpenAsync(5000, null, null);
+        await _till.StopCloudAsync();
+        await shift.RefreshAsync();
+        Assert.Equal(5000, shift.State.Value.Current?.Report?.ExpectedCash);
+        await _till.RestartCloudAsync();
+        await shift.MovementAsync(CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false);
+        await _till.StopCloudAsync();
+        await shift.RefreshAsync();
+        Assert.Equal(6000, shift.State.Value.Current?.Report?.ExpectedCash);
+        Assert.NotNull(shift.State.Value.CopyAtMs);
+    }
+
     [Fact]
     public async Task C2_XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
     {
