@@ -26,11 +26,13 @@ internal static class WorkShiftRoutes
             return Results.Json(new JsonObject { ["shifts"] = new JsonArray(shifts.ToArray()) });
         });
 
-        // POST {ApiBase}/staff/shift-change {"shiftId", "start": "HH:mm", "end": "HH:mm", "reason"} → the pending request.
+        // POST {ApiBase}/staff/shift-change {"shiftId", "start": "HH:mm", "end": "HH:mm", "reason", "sub"?} → the pending request;
+        // "sub" is the staff member who works the till by PIN (else the account's own).
         app.MapPost("/api/staff/shift-change", async (HttpRequest req) =>
         {
-            if (accounts.Check(req) is not { } staff) return Results.Unauthorized();
+            if (accounts.Check(req) is not { } by) return Results.Unauthorized();
             if (await AuthRoutes.Body(req) is not JsonObject body) return Results.BadRequest();
+            if (accounts.Staff.FirstOrDefault(s => s.Id == ((string?)body["sub"] ?? by.Id)) is not { } staff) return Results.NotFound();
             var shift = Schedule(buckets, accounts).FirstOrDefault(s => (string?)s["id"] == (string?)body["shiftId"]);
             if (shift is null) return Results.NotFound();
             if ((string?)shift["staff"] != staff.Id) return Results.Json(new JsonObject { ["error"] = "not_your_shift" }, statusCode: 403);
@@ -40,7 +42,7 @@ internal static class WorkShiftRoutes
             request["id"] = "sc-" + (rpc.Read("shift-change").Count + 1);
             request["status"] = "pending";
             request["staffName"] = staff.Name;
-            rpc.Append("shift-change", request, staff);
+            rpc.Append("shift-change", request, by);
             return Results.Json(request);
         });
     }

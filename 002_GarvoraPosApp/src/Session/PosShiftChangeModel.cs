@@ -22,7 +22,8 @@ public sealed class PosShiftChangeModel
 
     public async Task OpenAsync()
     {
-        var me = _session.Me.Value;
+        // Смены того, кто работает на кассе (вошёл по PIN), иначе — учётной записи.
+        var me = _session.Acting;
         State.Value = new ShiftChangeUiState { Open = true, Loading = true, Name = me?.Name ?? "" };
         if (me is null)
         {
@@ -94,6 +95,7 @@ public sealed class PosShiftChangeModel
                 ["start"] = st.Start.Trim(),
                 ["end"] = st.End.Trim(),
                 ["reason"] = st.Reason.Trim(),
+                ["sub"] = _session.Acting?.Sub,
             }, _session.Life);
             State.Value = new ShiftChangeUiState();
             _session.ShowFlash(Ru ? "Запрос отправлен менеджеру" : "Request sent to the manager");

@@ -87,6 +87,26 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.False(File.Exists(Path.Combine(_till.Dir, "cloud", "rpc", "shift-change.jsonl")));
     }
 
+    /// <summary>A cashier who took the manager's till by PIN is offered their own shifts, not the account's, and asks to change one.</summary>
+    [Fact]
+    public async Task C4_AWorkShiftChangeListsTheShiftsOfTheCashierWhoTookTheTillByPin()
+    {
+        var models = await ManagerAsync();
+        models.Operator.OpenSwitch();
+        foreach (var d in "2222") models.Operator.Digit(d);
+        await models.Operator.SubmitAsync();
+        var change = models.ShiftChange;
+        await change.OpenAsync();
+        Assert.Equal("Борис Котов", change.State.Value.Name);
+        change.Select(change.State.Value.Shifts![0].Id);
+        change.SetStart("10:00");
+        change.SetReason("врач");
+        await change.SubmitAsync();
+        Assert.Null(change.State.Value.Error);
+        var asked = Assert.Single(await new OrderPaymentsApi(models.Session.Auth.Sessions, models.Session.Auth.Http).JournalAsync("shift-change", default));
+        Assert.Equal("Борис Котов", (string?)asked["staffName"]);
+    }
+
     /// <summary>Without the cloud the shift sheet shows the till's copy as of its last open and cash movement, not an older one.</summary>
     [Fact]
     public async Task C1_WithoutTheCloudTheShiftSheetShowsTheShiftOpenedAndMovedSinceItsLastRead()
