@@ -229,7 +229,8 @@ public sealed partial class OrderTakingView : UserControl
 
     private PosLayout Layout => Session.Prefs.Layout;
 
-    private PosServiceMode ServiceMode => Session.Prefs.ServiceMode;
+    // A ticket started at a table (hall plan, timeline, waitlist) is a table ticket whatever the till's mode.
+    private PosServiceMode ServiceMode => _ui.Table is not null ? PosServiceMode.Table : Session.Prefs.ServiceMode;
 
     private PosCategoryNavMode NavMode => Session.Prefs.CategoryNav;
 

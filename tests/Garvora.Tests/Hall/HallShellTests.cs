@@ -66,6 +66,8 @@ public sealed class HallShellTests
         await Tap(c => c is Button && AutomationProperties.GetName(c) == "1", "table 1");
         Assert.Equal("t-1", ((PosTaking)shell.Taking!).Controller.Taking.Value.Table?.Id);
         Assert.Empty(till.Window!.GetLogicalDescendants().OfType<HallPanelView>());
+        // In the seed's counter mode the ticket started at the table is a table ticket: its table shows on the order screen.
+        await Part(c => Id(c, "pos-table-button") && c.IsVisible, "table button");
     }
 
     /// <summary>Two open bills of 150 at the stand-in (o-a at table 1, o-b at table 2); o-a is on the order screen.</summary>
