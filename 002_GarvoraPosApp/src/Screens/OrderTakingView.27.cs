@@ -253,14 +253,14 @@ public sealed partial class OrderTakingView : UserControl
             : (string.IsNullOrWhiteSpace(result.Error) ? Tpl.StopToastError : result.Error));
     }
 
-    /// <summary>The split-bill dialog: one row per guest with its total, a pre-check and a
-    /// pay button.</summary>
+    /// <summary>The split-bill dialog: one row per guest with what is left for them to pay, a
+    /// pre-check and, while something is left, a pay button.</summary>
     private async Task ShowSplitBillAsync()
     {
         // A ticket not yet sent has no guests' bills: the cashier is told so rather than the tap doing nothing.
         if (_ui.TargetOrder is not { } order) { Session.ShowFlash(Eq.Unsent); return; }
         var st = PosSplitBillTexts.ForLocale(Session.Locale);
-        var guests = PosSplitBill.Guests(_ui);
+        var guests = await _shell.Models.GuestPay.LeftAsync(order);
         var panel = Ux.Column(4);
         Func<Task> after = null;
         var dlg = new GarvoraDialog
@@ -277,11 +277,13 @@ public sealed partial class OrderTakingView : UserControl
             var no = row.GuestNo;
             var labels = Ux.Column(0,
                 Ux.Text(PosAppStrings.ServiceGuestBillBanner(no.ToString(CultureInfo.CurrentCulture)), "Garvora.Text.Body", null, true),
-                Ux.Caption(Ux.Price(row.Total, _ui.Currency)));
+                Ux.Caption(row.Total > 0 ? Ux.Price(row.Total, _ui.Currency) : PosAppStrings.BillPaid));
             var actions = Ux.Row(
                 Ux.Button("🧾", Ux.Id($"pos-split-bill-precheck-{no}"),
-                    () => Session.Life.Track(PrintBillAsync(no)), ButtonKind.Normal),
-                Ux.Button(PosAppStrings.ServiceGuestPay, Ux.Id($"pos-split-bill-pay-{no}"),
+                    () => Session.Life.Track(PrintBillAsync(no)), ButtonKind.Normal));
+            // A guest who has paid their whole part has nothing left to pay: no pay key.
+            if (row.Total > 0)
+                actions.Children.Add(Ux.Button(PosAppStrings.ServiceGuestPay, Ux.Id($"pos-split-bill-pay-{no}"),
                     () => { after = () => PayGuestAsync(no); dlg.RequestClose(false); }, ButtonKind.Primary));
             panel.Children.Add(Ux.Group($"pos-split-bill-guest-{no}", Ux.Split(labels, actions), null));
             panel.Children.Add(Ux.Divider());

@@ -39,15 +39,21 @@ public sealed partial class PosGuestPay
         var ui = _session.Controller.Taking.Value;
         _order = order;
         _guestNo = guestNo;
-        var bill = GuestBill.Of(ui.Lines, ui.SentLines, guestNo);
-        // Что гость уже заплатил по заказу, второй раз с него не берётся (без облака — как раньше, вся часть).
+        var due = (await LeftAsync(order)).FirstOrDefault(g => g.GuestNo == guestNo)?.Total ?? 0;
+        State.Value = due > 0 ? new GuestPayUi(due, ui.Currency, false, _card.Terminal.Value is not null, null) : null;
+    }
+
+    /// <summary>
+    /// Что осталось заплатить каждому гостю заказа на экране приёма: что гость уже заплатил по заказу, второй раз с него
+    /// не берётся (без облака — как раньше, вся часть).
+    /// </summary>
+    public async Task<IReadOnlyList<SplitBillGuest>> LeftAsync(OrderSummary order)
+    {
+        var ui = _session.Controller.Taking.Value;
         JsonObject? saved;
         try { saved = await _session.Controller.LoadOrderForGateAsync(order.OrderId, _session.Life); }
         catch (HttpRequestException) { saved = null; }
-        var paid = (saved?["payments"] as JsonArray)?.OfType<JsonObject>().Where(p => (int?)p["guestNo"] == guestNo)
-            .Sum(p => ((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0)) ?? 0;
-        var due = Math.Round(bill.Total - paid, 2);
-        State.Value = due > 0 ? new GuestPayUi(due, ui.Currency, false, _card.Terminal.Value is not null, null) : null;
+        return PosSplitBill.Guests(ui, saved);
     }
 
     public async Task ConfirmAsync(string method)

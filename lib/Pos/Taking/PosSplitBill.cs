@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Garvora.Orders.Taking;
 using Garvora.Pos.Controller;
 
@@ -13,15 +14,18 @@ public sealed record GuestBill(int GuestNo, IReadOnlyList<TicketLine> Lines, dou
     }
 }
 
-/// <summary>Строка деления счёта по гостям: номер гостя и его сумма.</summary>
+/// <summary>Строка деления счёта по гостям: номер гостя и сколько ему осталось заплатить.</summary>
 public sealed record SplitBillGuest(int GuestNo, double Total);
 
 /// <summary>Деление счёта по гостям: каждый гость со строками — своей строкой; строки без гостя общие и в деление не входят.</summary>
 public static class PosSplitBill
 {
-    public static IReadOnlyList<SplitBillGuest> Guests(TakingUi ui)
+    /// <summary>Часть гостя — его строки без того, что он уже заплатил по заказу (оплаты с его номером в заказе облака, без чаевых).</summary>
+    public static IReadOnlyList<SplitBillGuest> Guests(TakingUi ui, JsonObject? saved)
         => ui.AllLines.Where(l => l.GuestNo is > 0).Select(l => l.GuestNo!.Value).Distinct().Order()
-            .Select(no => new SplitBillGuest(no, GuestBill.Of(ui.Lines, ui.SentLines, no).Total)).ToList();
+            .Select(no => new SplitBillGuest(no, Math.Round(GuestBill.Of(ui.Lines, ui.SentLines, no).Total
+                - ((saved?["payments"] as JsonArray)?.OfType<JsonObject>().Where(p => (int?)p["guestNo"] == no)
+                    .Sum(p => ((double?)p["amount"] ?? 0) - ((double?)p["tip"] ?? 0)) ?? 0), 2))).ToList();
 }
 
 /// <summary>Тексты деления счёта по гостям.</summary>

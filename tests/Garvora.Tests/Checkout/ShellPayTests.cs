@@ -306,6 +306,13 @@ public sealed class ShellPayTests
         // The split offers guest 1 again: nothing is left for them to pay.
         await shell.Models.GuestPay.OpenAsync(order, 1);
         Assert.Null(shell.Models.GuestPay.State.Value);
+        // The split list shows what is left for each guest: guest 1 has paid and offers no pay key, guest 2 still owes.
+        await TapAsync(shell, "pos-cmd-ticket-more");
+        await TapAsync(shell, "pos-cmd-split-bill");
+        await UntilAsync(() => Find(shell, "pos-split-bill-guest-2") is not null);
+        Assert.Null(Find(shell, "pos-split-bill-pay-1"));
+        Assert.Contains("Оплачено", Find(shell, "pos-split-bill-guest-1")!.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
+        Assert.NotNull(Find(shell, "pos-split-bill-pay-2"));
 
         // The last guest's part closes the order: the screen moves on to a new ticket.
         Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
