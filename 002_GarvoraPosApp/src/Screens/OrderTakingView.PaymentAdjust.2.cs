@@ -31,9 +31,9 @@ public sealed partial class OrderTakingView
                 // A Done stage is expected to carry a verdict.
                 var v = attempt.Verdict!;
                 Ctl.RecordRisk("payment_adjust", locationId, v.Amount, $"{v.FromMethod}→{v.ToMethod}",
-                    attempt.OrderId, orderNumber, receiptId, approval, 0, attempt.Reason, v.ReasonCode);
+                    attempt.OrderId, orderNumber, receiptId, approval, 0, v.ReasonCode, attempt.Reason);
                 // Зеркало аудита — фоном, без ожидания
-                _ = Ctl.PaymentAdjustMirrorAsync(PosPaymentAdjust.ReceiptMirrorBody(locationId, attempt.OpId, receiptId, v), Session.Life)
+                _ = Ctl.PaymentAdjustMirrorAsync(PosPaymentAdjust.ReceiptMirrorBody(locationId, attempt.OpId, receiptId, v, attempt.Reason), Session.Life)
                     .ContinueWith(static _ => { }, TaskScheduler.Default);
                 // Pair selects between the plain and the paired texts.
                 Session.ShowFlash(attempt.Pair is null ? t.Done : t.RuDone);

@@ -537,6 +537,12 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Session.Flash.Value == done, "способ не сменён");
         var adjusted = Assert.Single((await PaidOrderAsync(till, t.Auth))["paymentAdjustments"]!.AsArray())!;
         Assert.Equal(("card", "cash"), ((string?)adjusted["from"], (string?)adjusted["to"]));
+        // The risk journal holds the reason's code and the typed reason; the receipts' mirror keeps the reason too.
+        var rpc = Path.Combine(till.Dir, "cloud", "rpc");
+        JsonNode? Last(string journal) => File.Exists(Path.Combine(rpc, journal)) ? JsonNode.Parse(File.ReadLines(Path.Combine(rpc, journal)).Last())!["body"] : null;
+        var risk = await UntilAsync(() => Last("risk.jsonl") is { } b && (string?)b["kind"] == "payment_adjust" ? b : null, "смены нет в журнале рисков");
+        Assert.Equal(("other", "гость заплатил наличными"), ((string?)risk["reasonCode"], (string?)risk["note"]));
+        Assert.Equal("гость заплатил наличными", (string?)(await UntilAsync(() => Last("receipt-payment-adjust.jsonl"), "зеркала смены нет"))["reason"]);
     }
 
     /// <summary>Runs <paramref name="body"/> with the till's local bridge pointed at a free port nothing answers on yet.</summary>

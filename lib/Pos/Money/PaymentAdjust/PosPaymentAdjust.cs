@@ -184,7 +184,7 @@ public static class PosPaymentAdjust
     }
 
     /// <summary>Запись смены способа в реестр чеков (зеркало аудита).</summary>
-    public static JsonObject ReceiptMirrorBody(string locationId, string opId, string receiptId, AdjustVerdict v) => new()
+    public static JsonObject ReceiptMirrorBody(string locationId, string opId, string receiptId, AdjustVerdict v, string? reason) => new()
     {
         ["locationId"] = locationId,
         ["opId"] = opId,
@@ -193,6 +193,7 @@ public static class PosPaymentAdjust
         ["to"] = v.ToMethod,
         ["amount"] = v.Amount,
         ["reasonCode"] = v.ReasonCode,
+        ["reason"] = reason,
     };
 
     /// <summary>Способы чека сейчас: способ оплаты чека с переносами из его смен способа.</summary>
