@@ -39,10 +39,11 @@ public sealed partial class CheckoutHost
         State.Value.FiscalFirst is { } ff && Journal.Of(ff.OrderId) is { CardCharged: false }
         && (FiscalFirstOtherTo(ff) == "cash" || _card.TerminalKnown);
 
-    private void FiscalFirstHold(OrderSummary order, IReadOnlyList<Part> parts, JsonArray payments, double total, FiscalSaleOutcome fiscal, bool charged)
+    private void FiscalFirstHold(OrderSummary order, IReadOnlyList<Part> parts, JsonArray payments, double total, FiscalSaleOutcome fiscal, bool charged, double? received)
     {
         var method = parts.Count == 1 ? parts[0].Method : "mixed";
-        var pending = new FiscalFirstPending(order.OrderId, order.LocationId, method, total, fiscal.Number?.ToString(CultureInfo.InvariantCulture));
+        var pending = new FiscalFirstPending(order.OrderId, order.LocationId, method, total, fiscal.Number?.ToString(CultureInfo.InvariantCulture),
+            received is double r && method == "cash" ? Math.Max(0, CashTender.Round2(r - total)) : 0);
         Journal.Put(new FiscalFirstJournal.Entry(pending, payments, new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign }, charged));
         State.Update(s => s with { Progress = null, FiscalFirst = pending, FiscalFirstBusy = false });
     }
@@ -151,7 +152,7 @@ public sealed partial class CheckoutHost
         var currency = State.Value.Paying?.Currency ?? "";
         State.Update(s => s with
         {
-            Paying = null, FiscalFirst = null, FiscalFirstBusy = false, ResultCurrency = currency, ResultChange = 0,
+            Paying = null, FiscalFirst = null, FiscalFirstBusy = false, ResultCurrency = currency, ResultChange = ready.Pending.Method == "cash" ? ready.Pending.Change : 0,
             Progress = new PaymentProgress.Done(ready.Pending.Amount, CashTender.Round2(tip), ready.Pending.Method, fiscalText, true, true,
                 saved.Status == "paid" ? CanonOutcome.Done : CanonOutcome.Unverified),
         });

@@ -503,7 +503,7 @@ public sealed partial class CheckoutHost
         if (fiscal.Ok && !recorded)
         {
             // Чек уже на ККТ, а облако оплату не приняло: оплата ждёт, пока кассир её доведёт.
-            FiscalFirstHold(order, parts, payments, total, fiscal, charged.Count > 0);
+            FiscalFirstHold(order, parts, payments, total, fiscal, charged.Count > 0, received);
             return;
         }
         var stored = State.Value.GiftCard.Applied.Count + (State.Value.Corporate.Applied is null ? 0 : 1);

@@ -11,7 +11,7 @@ public sealed partial class CheckoutTests
     {
         var order = await OpenOrderAsync(500);
         await _till.Cloud.StopAsync();
-        await _host.ConfirmAsync(new PayChoice(0, "cash", null, null, 500));
+        await _host.ConfirmAsync(new PayChoice(0, "cash", null, null, 650));
         var ff = Assert.IsType<Garvora.Pos.Money.FiscalFirst.FiscalFirstPending>(_host.State.Value.FiscalFirst);
         Assert.Equal((order.OrderId, "cash", 500d), (ff.OrderId, ff.Method, ff.Amount));
         Assert.Single(FiscalReceipts());
@@ -26,6 +26,7 @@ public sealed partial class CheckoutTests
         await _till.RestartCloudAsync();
         await _host.RetryAsync();
         Assert.IsType<PaymentProgress.Done>(_host.State.Value.Progress);
+        Assert.Equal(150, _host.State.Value.ResultChange);
         Assert.Null(_host.State.Value.FiscalFirst);
         Assert.Empty(_host.Journal.At(null));
         Assert.Equal("paid", (string?)(await StoredAsync(order.OrderId))["status"]);

@@ -24,7 +24,7 @@ public sealed class FiscalFirstJournal
             foreach (var n in JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? [])
             {
                 if (n is not JsonObject o || (string?)o["orderId"] is not { } id) continue;
-                var p = new FiscalFirstPending(id, (string?)o["locationId"] ?? "", (string?)o["method"] ?? "cash", (double?)o["amount"] ?? 0, (string?)o["fiscalNo"]);
+                var p = new FiscalFirstPending(id, (string?)o["locationId"] ?? "", (string?)o["method"] ?? "cash", (double?)o["amount"] ?? 0, (string?)o["fiscalNo"], (double?)o["change"] ?? 0);
                 _entries[id] = new Entry(p, o["payments"]?.DeepClone() as JsonArray ?? [], o["fiscal"]?.DeepClone() as JsonObject, (bool?)o["cardCharged"] ?? false);
             }
         }
@@ -71,7 +71,7 @@ public sealed class FiscalFirstJournal
             {
                 ["orderId"] = e.Pending.OrderId, ["locationId"] = e.Pending.LocationId, ["method"] = e.Pending.Method,
                 ["amount"] = e.Pending.Amount, ["fiscalNo"] = e.Pending.FiscalNo, ["payments"] = e.Payments.DeepClone(),
-                ["fiscal"] = e.Fiscal?.DeepClone(), ["cardCharged"] = e.CardCharged,
+                ["fiscal"] = e.Fiscal?.DeepClone(), ["cardCharged"] = e.CardCharged, ["change"] = e.Pending.Change,
             });
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
         File.WriteAllText(_path, arr.ToJsonString());
