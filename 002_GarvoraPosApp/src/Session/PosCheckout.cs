@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Garvora.Core.Models;
 using Garvora.Orders.Pay;
@@ -50,6 +51,10 @@ public sealed class PosCheckout : IPosCheckout
 
     static List<string> TicketRows(Garvora.Pos.Controller.TakingUi t) => t.AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
         .Select(l => $"{l.Quantity:0.###}× {l.Name}\t{Ui.Ux.Price(l.LineTotal, t.Currency)}").ToList();
+
+    /// <summary>Строки чека для ККТ: название, количество, цена, сумма (как в чеке возврата).</summary>
+    static JsonArray TicketItems(Garvora.Pos.Controller.TakingUi t) => new(t.AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
+        .Select(l => (JsonNode)new JsonObject { ["name"] = l.Name, ["qty"] = l.Quantity, ["price"] = l.ItemPrice, ["sum"] = l.LineTotal }).ToArray());
 
     void ShowTicket()
     {
@@ -170,16 +175,16 @@ public sealed class PosCheckout : IPosCheckout
         double paid;
         try { paid = order.Status == "training" ? 0 : (double?)(await ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
         catch (System.Net.Http.HttpRequestException) { paid = 0; }
-        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows);
+        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking));
     }
 
-    void Open(OrderSummary order, string? method, PayQuote? quote = null, IReadOnlyList<string>? rows = null)
+    void Open(OrderSummary order, string? method, PayQuote? quote = null, IReadOnlyList<string>? rows = null, JsonArray? items = null)
     {
         _payRows = rows ?? [];
         var location = Session.AllLocations.FirstOrDefault(l => l.Id == order.LocationId);
         _preferred = method;
         _ = Models.Card.RefreshTerminalAsync(probe: true);
         Host.Open(new PayingState(order, location?.Currency ?? Session.Controller.Taking.Value.Currency,
-            location?.CashDiscountPercent ?? 0, !Session.CloudReachable()), quote, rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
+            location?.CashDiscountPercent ?? 0, !Session.CloudReachable(), items), quote, rounding: Session.TakingSettings.CashRoundingOf(order.LocationId));
     }
 }

@@ -12,8 +12,8 @@ using Garvora.UI.Localization;
 
 namespace Garvora.Pos.Host;
 
-/// <summary>Заказ на листе оплаты: сам заказ, валюта точки, скидка за наличные (%), заказ без связи.</summary>
-public sealed record PayingState(OrderSummary Order, string Currency, double CashDiscountPercent = 0, bool Offline = false);
+/// <summary>Заказ на листе оплаты: сам заказ, валюта точки, скидка за наличные (%), заказ без связи, строки для чека ККТ.</summary>
+public sealed record PayingState(OrderSummary Order, string Currency, double CashDiscountPercent = 0, bool Offline = false, JsonArray? Items = null);
 
 /// <summary>Выбор кассира при подтверждении: чаевые, способ, смена и её кассир, сколько дали наличными, надбавки.</summary>
 public sealed record PayChoice(double Tip, string Method, string? ShiftId, string? CashierSub, double? Received, PosPayExtras? Extras = null);
@@ -460,6 +460,7 @@ public sealed partial class CheckoutHost
             ["orderNumber"] = order.OrderNumber,
             ["currency"] = p.Currency,
             ["total"] = total,
+            ["items"] = p.Items?.DeepClone(),
             ["payments"] = payments.DeepClone(),
         };
         // Контакт покупателя (Россия) идёт в чек: его пришлёт ОФД.

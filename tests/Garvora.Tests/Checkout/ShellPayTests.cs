@@ -72,6 +72,8 @@ public sealed class ShellPayTests
         Assert.Equal("paid", (string?)Assert.Single(orders!)!["status"]);
         var receipt = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
         Assert.Equal(150, (double?)receipt["total"]);
+        var item = Assert.Single(receipt["items"]!.AsArray())!;
+        Assert.Equal(("Эспрессо", 1d, 150d, 150d), ((string?)item["name"], (double?)item["qty"], (double?)item["price"], (double?)item["sum"]));
 
         // The sale's gift receipt names it by number and place, and a print with nothing ticked says what to do.
         await UntilAsync(() => Part<Button>(sheet, "pos-paid-gift-receipt").IsEnabled, "подарочного чека нет");
