@@ -1331,6 +1331,7 @@ public sealed partial class ReceiptsView : UserControl, IPosSheet
             {
                 Title = t.IssuedTitle,
                 Content = Ux.Group("pos-refund-credit-issued", msg, t.IssuedTitle),
+                PrimaryText = Garvora.UI.Strings.UiStrings.Ok,
                 ShowSecondary = false,
                 PrimaryTestId = Ux.Id("pos-refund-credit-issued-ok"),
             });

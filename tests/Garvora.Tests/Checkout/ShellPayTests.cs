@@ -539,6 +539,37 @@ public sealed class ShellPayTests
         Assert.Equal(("card", "cash"), ((string?)adjusted["from"], (string?)adjusted["to"]));
     }
 
+    /// <summary>A sale refunded to store credit from the receipts sheet: the credit's code comes in a dialog with its
+    /// OK, which closes that dialog and leaves the receipts sheet behind it.</summary>
+    [AvaloniaFact]
+    public async Task AStoreCreditRefundShowsItsCodeInADialogClosedByItsOkOverTheReceiptsSheet()
+    {
+        var t = await EspressoAsync("refund-credit");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.Checkout();
+        var pay = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(pay, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(pay, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(pay, "payment-confirm");
+        await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+
+        shell.OpenReceipts();
+        var receipts = shell.Models.Receipts;
+        var sale = await UntilAsync(() => receipts.State.Value.Receipts?.SingleOrDefault(), "чека нет в листе");
+        receipts.OpenRefund(sale, RefundMode.Refund);
+        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, "ошибка", ReceiptPayMethod.Giftcard, null);
+        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "PIN не спросили");
+        foreach (var d in "1111") shell.Models.Operator.Digit(d);
+        await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
+            .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
+        Tap(till.Window!, "pos-refund-credit-issued-ok");
+        await refunding.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.NotNull(Sheet<ReceiptsView>(till.Window!));
+    }
+
     /// <summary>Runs <paramref name="body"/> with the till's local bridge pointed at a free port nothing answers on yet.</summary>
     private static async Task WithLocalBridgeAwayAsync(Func<int, Task> body)
     {
