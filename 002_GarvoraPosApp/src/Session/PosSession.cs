@@ -44,6 +44,7 @@ public sealed partial class PosSession : IAsyncDisposable
     public PosSession(AuthServices auth, AppDataLayout layout, PosPrefs prefs, PosBridge bridge, ICoreLog log)
     {
         Auth = auth;
+        Life = _life.Token;
         _log = log;
         _dataRoot = layout.Root;
         Prefs = prefs;
@@ -324,7 +325,8 @@ public sealed partial class PosSession : IAsyncDisposable
         }
     }
 
-    public CancellationToken Life => _life.Token;
+    /// <summary>Взят при создании: экран, переживший выход, читает отменённый токен, а не уничтоженный источник.</summary>
+    public CancellationToken Life { get; }
 
     public ICoreLog Log => _log;
     public string DataRoot { get; }

@@ -61,6 +61,9 @@ public sealed class StartTests
         await till.Window.ForgetMeAndSignOutAsync();
         // The signed-out session's minute check of the register ends quietly instead of throwing.
         await register.RefreshAsync();
+        // So does the old order screen's print queue poll, which reads the session's life after the session is gone.
+        await (Task)typeof(OrderTakingView).GetMethod("PollPrintQueueAsync", System.Reflection.BindingFlags.NonPublic
+            | System.Reflection.BindingFlags.Instance)!.Invoke(shell.TakingView, [])!;
         Assert.Null(till.Window.Shell);
         Assert.Single(till.Window.GetLogicalDescendants().OfType<SignInHost>());
         Assert.False(await till.Auth.Sessions.IsSignedInAsync());
