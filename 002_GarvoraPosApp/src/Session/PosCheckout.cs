@@ -53,7 +53,7 @@ public sealed class PosCheckout : IPosCheckout
         .Select(l => $"{l.Quantity:0.###}× {l.Name}\t{Ui.Ux.Price(l.LineTotal, t.Currency)}").ToList();
 
     /// <summary>Строки чека для ККТ: название, количество, цена, сумма (как в чеке возврата).</summary>
-    static JsonArray TicketItems(Garvora.Pos.Controller.TakingUi t) => new(t.AllLines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
+    internal static JsonArray TicketItems(IEnumerable<Garvora.Orders.Taking.TicketLine> lines) => new(lines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
         .Select(l => (JsonNode)new JsonObject { ["name"] = l.Name, ["qty"] = l.Quantity, ["price"] = l.ItemPrice, ["sum"] = l.LineTotal }).ToArray());
 
     void ShowTicket()
@@ -138,10 +138,16 @@ public sealed class PosCheckout : IPosCheckout
     }
 
     /// <summary>Принять оплату за счёт по его id: так taking передаёт счёт (зала, онлайн-заказа) к оплате; оплаченный — выдан.</summary>
-    public void HandOverAfterPay(string orderId, string domainFolder)
+    public void HandOverAfterPay(string orderId, string domainFolder) => _ = HandOverAsync(orderId);
+
+    async Task HandOverAsync(string orderId)
     {
         if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is not { } order) return;
-        Open(order, null);
+        // Счёта нет на экране приёма: строки чека ККТ — из заказа, как его хранит облако.
+        IReadOnlyList<Garvora.Orders.Taking.TicketLine> lines;
+        try { lines = await Session.Orders.LinesAsync(order, Session.Life); }
+        catch (System.Net.Http.HttpRequestException) { lines = []; }
+        Open(order, null, items: TicketItems(lines));
         // Лист закрылся: оплата прошла — заказ отмечается выданным, иначе выдачи нет.
         void Closed(CheckoutUi ui)
         {
@@ -175,7 +181,7 @@ public sealed class PosCheckout : IPosCheckout
         double paid;
         try { paid = order.Status == "training" ? 0 : (double?)(await ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
         catch (System.Net.Http.HttpRequestException) { paid = 0; }
-        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking));
+        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking.AllLines));
     }
 
     void Open(OrderSummary order, string? method, PayQuote? quote = null, IReadOnlyList<string>? rows = null, JsonArray? items = null)

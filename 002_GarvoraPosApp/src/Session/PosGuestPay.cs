@@ -78,6 +78,7 @@ public sealed partial class PosGuestPay
             var fiscal = await _fiscal.SaleAsync(order.LocationId, new JsonObject
             {
                 ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = st.Currency, ["total"] = st.Amount,
+                ["items"] = PosCheckout.TicketItems(GuestBill.Of(_session.Controller.Taking.Value.Lines, _session.Controller.Taking.Value.SentLines, _guestNo).Lines),
                 ["payments"] = new JsonArray(paid.DeepClone()),
             }, _session.Life);
             var saved = await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),

@@ -301,7 +301,9 @@ public sealed class ShellPayTests
         Assert.Equal(1, (int?)part["guestNo"]);
         Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)part["shiftId"]);
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
-        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        // The guest's fiscal receipt lists that guest's lines: the croissant, not guest 2's espresso.
+        var item = Assert.Single(JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["items"]!.AsArray())!;
+        Assert.Equal(("Круассан", 1d, 180d, 180d), ((string?)item["name"], (double?)item["qty"], (double?)item["price"], (double?)item["sum"]));
         // The recorded charge leaves the charge journal: the next start offers no recovery of it.
         shell.Models.Card.Flow.LoadRecovery();
         Assert.IsType<CardChargeState.Idle>(shell.Models.Card.Flow.State.Value);

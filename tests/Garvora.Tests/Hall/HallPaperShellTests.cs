@@ -73,7 +73,7 @@ public sealed class HallPaperShellTests
         {
             ["orderId"] = "web-8", ["status"] = "accepted", ["orderNumber"] = 78, ["orderType"] = "pickup", ["totalAmount"] = 150,
             ["itemIds"] = new JsonArray("it-espresso"),
-            ["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 }),
+            ["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-1", ["itemId"] = "it-espresso", ["name"] = "Эспрессо", ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 }),
         });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
@@ -89,6 +89,9 @@ public sealed class HallPaperShellTests
         await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 150));
         var stored = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", "web-8.json");
         await UntilAsync(() => File.ReadAllText(stored).Contains("\"handedOver\":true"), "заказ не отмечен выданным");
+        // Its fiscal receipt lists the order's lines as the cloud holds them.
+        var item = Assert.Single(JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["items"]!.AsArray())!;
+        Assert.Equal(("Эспрессо", 1d, 150d, 150d), ((string?)item["name"], (double?)item["qty"], (double?)item["price"], (double?)item["sum"]));
     }
 
     [AvaloniaFact]
