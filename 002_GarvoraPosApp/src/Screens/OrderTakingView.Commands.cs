@@ -247,9 +247,14 @@ public sealed partial class OrderTakingView
             var unsent = _ui.Lines.Any(l => l.GuestNo == guest.GuestNo && !l.HasSent);
             var acts = Ux.Row(
                 Ux.Button("🧾 " + PosAppStrings.ServiceGuestPrecheck, Ux.Id("pos-guest-precheck"),
-                    () => { }),
-                Ux.Button("💳 " + PosAppStrings.ServiceGuestPay, Ux.Id("pos-guest-pay"),
+                    () => { }));
+            // As in the split list: the pay key only while something is left to pay; a guest who has paid reads «Оплачено».
+            var left = (await _shell.Models.GuestPay.LeftAsync(order)).FirstOrDefault(g => g.GuestNo == guest.GuestNo)?.Total ?? 0;
+            if (left > 0)
+                acts.Children.Add(Ux.Button("💳 " + PosAppStrings.ServiceGuestPay, Ux.Id("pos-guest-pay"),
                     () => _ = GuestPayAsync(order, guest.GuestNo)));
+            else if (guest.Lines.Count > 0)
+                acts.Children.Add(Ux.Caption(PosAppStrings.BillPaid));
             acts.Margin = new Avalonia.Thickness(0, 8, 0, 0);
             body.Children.Add(acts);
         }

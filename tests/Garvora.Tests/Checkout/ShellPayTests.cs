@@ -278,7 +278,15 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
-        var t = await EspressoAsync("pay-guest");
+        // The ticket's blocks stand in the web order, whose guest bar has the guest's own bill.
+        var t = await EspressoAsync("pay-guest", before: till =>
+        {
+            var file = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users/own-1/locations/loc-1/pos-settings.json");
+            var view = JsonNode.Parse(File.ReadAllText(file))!;
+            view["appearance"] = new JsonObject { ["blockOrder"] = "web" };
+            File.WriteAllText(file, view.ToJsonString());
+            return Task.CompletedTask;
+        });
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var shell = t.Shell;
@@ -289,9 +297,8 @@ public sealed class ShellPayTests
         ctl.CycleLineGuest(ctl.Taking.Value.Lines[0].LineId);
         ctl.SelectGuest(1);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
-        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
-        ctl.StartAddItems(order);
-        await UntilAsync(() => !ctl.Taking.Value.Loading, "строки заказа не загружены");
+        // The bill stays on the screen as sent: the guest's own bill offers its pay actions.
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: true))!;
 
         await shell.Models.GuestPay.OpenAsync(order, 1);
         Assert.Equal(180, shell.Models.GuestPay.State.Value!.Amount);
@@ -317,6 +324,23 @@ public sealed class ShellPayTests
         Assert.Null(Find(shell, "pos-split-bill-pay-1"));
         Assert.Contains("Оплачено", Find(shell, "pos-split-bill-guest-1")!.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
         Assert.NotNull(Find(shell, "pos-split-bill-pay-2"));
+        // The guest's own bill (the guest bar of a table's ticket) follows the same rule: guest 1 reads «Оплачено» with no
+        // pay key, guest 2 still has it.
+        shell.Session.Prefs.ServiceMode = Garvora.Pos.Catalog.PosServiceMode.Table;
+        shell.NotifyViewSettingsChanged();
+        async Task GuestBillAsync(int no)
+        {
+            ctl.SelectGuest(no);
+            await UntilAsync(() => Find(shell, "pos-guest-chip-" + no) is Avalonia.Controls.Primitives.ToggleButton { IsChecked: true });
+            ((Avalonia.Automation.Provider.IToggleProvider)Avalonia.Automation.Peers.ControlAutomationPeer.CreatePeerForElement(Find(shell, "pos-guest-bill")!)).Toggle();
+        }
+        await GuestBillAsync(1);
+        var bill = await UntilAsync(() => Find(shell, "pos-guest-bill-all")?.GetVisualAncestors().OfType<Garvora.UI.Controls.GarvoraDialog>().First(), "нет счёта гостя");
+        Assert.Contains("Оплачено", bill.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
+        Assert.Null(Find(shell, "pos-guest-pay"));
+        await TapAsync(shell, "pos-guest-bill-all");
+        await GuestBillAsync(2);
+        await UntilAsync(() => Find(shell, "pos-guest-pay") is not null);
 
         // The last guest's part closes the order: the screen moves on to a new ticket.
         Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
