@@ -248,11 +248,12 @@ public sealed partial class OrderTakingView
             var acts = Ux.Row(
                 Ux.Button("🧾 " + PosAppStrings.ServiceGuestPrecheck, Ux.Id("pos-guest-precheck"),
                     () => { }));
-            // As in the split list: the pay key only while something is left to pay; a guest who has paid reads «Оплачено».
+            // As in the split list: the pay key only while something is left to pay, and it closes the bill (a bill left
+            // open under the pay kept its key after the guest had paid); a guest who has paid reads «Оплачено».
             var left = (await _shell.Models.GuestPay.LeftAsync(order)).FirstOrDefault(g => g.GuestNo == guest.GuestNo)?.Total ?? 0;
             if (left > 0)
                 acts.Children.Add(Ux.Button("💳 " + PosAppStrings.ServiceGuestPay, Ux.Id("pos-guest-pay"),
-                    () => _ = GuestPayAsync(order, guest.GuestNo)));
+                    () => { dlg.RequestClose(false); _ = GuestPayAsync(order, guest.GuestNo); }));
             else if (guest.Lines.Count > 0)
                 acts.Children.Add(Ux.Caption(PosAppStrings.BillPaid));
             acts.Margin = new Avalonia.Thickness(0, 8, 0, 0);

@@ -340,12 +340,14 @@ public sealed class ShellPayTests
         Assert.Null(Find(shell, "pos-guest-pay"));
         await TapAsync(shell, "pos-guest-bill-all");
         await GuestBillAsync(2);
-        await UntilAsync(() => Find(shell, "pos-guest-pay") is not null);
 
-        // The last guest's part closes the order: the screen moves on to a new ticket.
+        // The last guest's part, paid from their bill (which closes under the pay), closes the order: the screen moves on
+        // to a new ticket.
         Assert.Equal(order.OrderId, ctl.Taking.Value.TargetOrder?.OrderId);
-        await shell.Models.GuestPay.OpenAsync(order, 2);
-        await shell.Models.GuestPay.ConfirmAsync("cash");
+        await TapAsync(shell, "pos-guest-pay");
+        await UntilAsync(() => Find(shell, "pos-guest-pay-cash") is not null && Find(shell, "pos-guest-bill-all") is null);
+        await TapAsync(shell, "pos-guest-pay-cash");
+        for (var i = 0; i < 500 && ctl.Taking.Value.TargetOrder is not null; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
         Assert.Equal("paid", (string?)(await ctl.LoadOrderForGateAsync(order.OrderId, default))!["status"]);
         Assert.Null(ctl.Taking.Value.TargetOrder);
     }
