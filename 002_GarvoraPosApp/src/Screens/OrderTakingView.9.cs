@@ -192,14 +192,20 @@ public sealed partial class OrderTakingView : UserControl
         // Focus moves to the input once the dialog is shown, so typing starts the search at once: after the
         // closed command sheet has handed focus back to the order screen (posted at input priority).
         body.Loaded+=(_,_) => Avalonia.Threading.Dispatcher.UIThread.Post(() => input.Focus(),Avalonia.Threading.DispatcherPriority.Background);
-        await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
+        // A scan is looked up here (once the SKU matrices are loaded), not added to the ticket; its Enter keeps the dialog.
+        Ctl.ScanIntercept=code => { Avalonia.Threading.Dispatcher.UIThread.Post(() => { input.Text=code; FillPriceCheck(results,code,t); }); return new P.Scan.ScanFeedback(code,P.Scan.ScanTone.Info,false); };
+        try
         {
-            Title=t.PriceTitle,
-            Content=body,
-            PrimaryText=t.PriceClose,
-            ShowSecondary=false,
-            PrimaryTestId=Ux.Id("pos-price-check-close"),
-        }.TestId("pos-price-check"));
+            await GarvoraDialogs.ShowAsync(this, new GarvoraDialog
+            {
+                Title=t.PriceTitle,
+                Content=body,
+                PrimaryText=t.PriceClose,
+                ShowSecondary=false,
+                PrimaryTestId=Ux.Id("pos-price-check-close"),
+            }.TestId("pos-price-check"));
+        }
+        finally { Ctl.ScanIntercept=null; }
     }
 
     void OpenDesignerCommand()

@@ -153,6 +153,23 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task ScanInThePriceCheckShowsTheSkuVariantAndAddsNothing()
+    {
+        await using var till = await SignedIn.StartAsync("shell-price-check-scan");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var wedge = new Wedge();
+        shell.Scans.Attach(wedge);
+        await TapAsync(shell, "pos-cmd-menu-more");
+        await TapAsync(shell, "pos-cmd-price-check");
+        await UntilAsync(() => Find(shell, "pos-price-check-input") is TextBox);
+
+        wedge.Sink!(new ScanEvent("4600000000059", ScanSource.HidWedge, 0));
+        await UntilAsync(() => Find(shell, "pos-price-check-item-it-mug") is not null);
+        Assert.Contains(Find(shell, "pos-price-check-item-it-mug")!.GetVisualDescendants().OfType<TextBlock>(), b => b.Text!.Contains("550"));
+        Assert.Empty(shell.Session.Controller.Taking.Value.Lines);
+    }
+
+    [AvaloniaFact]
     public async Task ReadersEnterInTheSearchBoxEndsTheScanAndSendsNothing()
     {
         await using var till = await SignedIn.StartAsync("shell-scan-enter");
