@@ -159,8 +159,8 @@ public sealed class PosCheckout : IPosCheckout
         var taking = ctl.Taking.Value;
         var rows = TicketRows(taking);
         var order = taking.TargetOrder;
-        // New lines are saved first: the order is paid as the cloud has it.
-        if (order is null || taking.UnsentCount > 0)
+        // New lines are saved first: the order is paid as the cloud has it. A parked bill's lines go to the kitchen with it.
+        if (order is null || taking.UnsentCount > 0 || taking.SentLines.Any(l => l.WorkflowStatus is null))
         {
             var sent = await ctl.SubmitTicketAsync(Session.Life, true, true);
             if (sent.OrderId is not { } id) return;

@@ -187,6 +187,8 @@ public sealed class ShellPayTests
         Tap(sheet, "payment-to-tables");
 
         await UntilAsync(() => ctl.Taking.Value.TargetOrder is null, "чек остался на оплаченном заказе");
+        // The parked espresso reaches the kitchen with its payment.
+        Assert.Contains("1 x Эспрессо", File.ReadAllText(Path.Combine(till.Dir, "cloud", "kitchen-print", "tickets.txt")));
     }
 
     [AvaloniaFact]
