@@ -511,8 +511,8 @@ public sealed partial class PosShell : UserControl
         if (_sheets.Count > 0) DispatcherCompat.BeginInvoke(Dispatcher, Avalonia.Threading.DispatcherPriority.Input, () =>
         {
             // The stack may change before this posted callback runs, so the count is checked
-            // again.
-            if (_sheets.Count > 0) PosSheet.FocusFirst(_sheets[^1].Sheet);
+            // again. A dialog opened meanwhile keeps the focus: keys go to it, not to the sheet behind.
+            if (_sheets.Count > 0 && !DialogOpen) PosSheet.FocusFirst(_sheets[^1].Sheet);
         });
         else DispatcherCompat.BeginInvoke(Dispatcher, Avalonia.Threading.DispatcherPriority.Input, () =>
         {

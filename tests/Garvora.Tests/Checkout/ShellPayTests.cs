@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -555,9 +556,10 @@ public sealed class ShellPayTests
     }
 
     /// <summary>A sale refunded to store credit from the receipts sheet: the credit's code comes in a dialog with its
-    /// OK, which closes that dialog and leaves the receipts sheet behind it.</summary>
+    /// OK; Escape, pressed as the manager's PIN pad has just closed, closes that dialog and leaves the receipts sheet
+    /// behind it (the pad's close gave the focus back to the sheet under the dialog).</summary>
     [AvaloniaFact]
-    public async Task AStoreCreditRefundShowsItsCodeInADialogClosedByItsOkOverTheReceiptsSheet()
+    public async Task AStoreCreditRefundShowsItsCodeInADialogThatEscapeClosesOverTheReceiptsSheet()
     {
         var t = await EspressoAsync("refund-credit");
         await using var till = t.Till;
@@ -580,7 +582,8 @@ public sealed class ShellPayTests
         await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
             .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
-        Tap(till.Window!, "pos-refund-credit-issued-ok");
+        Dispatcher.UIThread.RunJobs();
+        till.Window!.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         await refunding.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.NotNull(Sheet<ReceiptsView>(till.Window!));
     }
