@@ -200,6 +200,7 @@ public sealed class PosShiftModel
                 CloseOffline = false,
                 Report = z?.Report is { } report ? new ShownReport(report, ReportKind.Z) : null,
             });
+            SaveCopy(cur.LocationId, null);
             if (z is null) _session.ShowFlash(PosAppStrings.AutonomyShiftCloseLocal);
             return;
         }
@@ -214,6 +215,7 @@ public sealed class PosShiftModel
                     CloseReasons = null,
                     Report = closed.Shift.Report is { } z ? new ShownReport(z, ReportKind.Z) : null,
                 });
+                SaveCopy(cur.LocationId, null);
                 break;
             case CloseOutcome.Recount recount:
                 State.Update(s => s with { CloseRecount = recount.Required });
@@ -292,7 +294,7 @@ public sealed class PosShiftModel
     private string CopyFile(string locationId) =>
         Path.Combine(_session.DataRoot, "shift-copy", string.Concat(locationId.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".json");
 
-    /// <summary>Копия смены точки на кассе: что облако сказало или касса записала (открытие, движение) последним и когда.</summary>
+    /// <summary>Копия смены точки на кассе: что облако сказало или касса записала (открытие, движение, закрытие) последним и когда.</summary>
     private void SaveCopy(string locationId, CashShiftRecord? shift)
     {
         try

@@ -125,6 +125,29 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
         Assert.NotNull(shift.State.Value.CopyAtMs);
     }
 
+    /// <summary>Without the cloud a shift closed online, or closed offline, reads closed, not the open copy from before its close.</summary>
+    [Fact]
+    public async Task C1_WithoutTheCloudAShiftClosedOnlineOrOfflineReadsClosed()
+    {
+        var shift = _models.Shift;
+        await shift.RefreshAsync();
+        await shift.OpenAsync(5000, null, null);
+        await shift.PrepareCloseAsync();
+        await shift.CloseAsync(5000, null, null, null);
+        await _till.StopCloudAsync();
+        await shift.RefreshAsync();
+        Assert.Null(shift.State.Value.Current);
+        await _till.RestartCloudAsync();
+        await shift.RefreshAsync();
+        await shift.OpenAsync(3000, null, null);
+        await _till.StopCloudAsync();
+        await shift.PrepareCloseAsync();
+        await shift.CloseAsync(3000, null, null, null);
+        await shift.RefreshAsync();
+        Assert.Null(shift.State.Value.Current);
+        Assert.NotNull(shift.State.Value.CopyAtMs);
+    }
+
     [Fact]
     public async Task C2_XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
     {
