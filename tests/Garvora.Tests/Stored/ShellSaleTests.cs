@@ -194,14 +194,18 @@ public sealed class ShellSaleTests
         Assert.Equal([2500.0, 500.0, 200.0], payIns);
     }
 
-    /// <summary>A gift certificate sold and a debt repaid in cash on their sheets are pay-ins of the open shift: the X expects them.</summary>
+    /// <summary>A gift certificate sold and a debt repaid in cash on their sheets are pay-ins of the open shift: the X expects them;
+    /// paid by card, neither is.</summary>
     [AvaloniaFact]
     public async Task GiftCertificateAndDebtRepaymentPaidInCashGoIntoTheShiftsExpectedCash()
     {
         await using var till = await SignedIn.StartAsync("gc-debt-cash");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
         var auth = await till.SignInAsync();
         await OpenShiftAsync(auth);
         var shell = await till.ShellAsync();
+        await PairAsync(shell, bridge);
         var (sale, shift) = (shell.Models.Standalone, shell.Models.Shift);
         await UntilAsync(() => shift.State.Value.Current, "смена не прочитана");
         await sale.OpenGiftCardSaleAsync();
@@ -209,6 +213,13 @@ public sealed class ShellSaleTests
         await sale.OpenDebtRepayAsync();
         await sale.ConfirmDebtRepayAsync(new DebtGuest("79005550199", "Анна"), 125, "cash");
         Assert.Null(sale.DebtRepay.Value);
+        Assert.Equal(5000 + 1200 + 125, shift.State.Value.Current!.Report!.ExpectedCash);
+        await sale.OpenGiftCardSaleAsync();
+        await sale.ConfirmGiftCardSaleAsync(700, "card", null);
+        await UntilAsync(() => sale.GiftCardSale.Value?.Issued, "сертификат картой не выпущен");
+        await sale.OpenDebtRepayAsync();
+        await sale.ConfirmDebtRepayAsync(new DebtGuest("79005550199", "Анна"), 25, "card");
+        await UntilAsync(() => sale.DebtRepay.Value is null ? sale : null, "долг картой не погашен");
         Assert.Equal(5000 + 1200 + 125, shift.State.Value.Current!.Report!.ExpectedCash);
     }
 
