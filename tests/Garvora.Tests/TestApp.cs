@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(Garvora.Tests.TestApp))]
 
@@ -9,7 +10,14 @@ namespace Garvora.Tests;
 /// <summary>The headless Avalonia app the UI tests run in. Skia draws, so captured frames have pixels.</summary>
 public sealed class TestApp : Application
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize()
+    {
+        // Each test gets a new dispatcher, but a context of an earlier test's (shut down) dispatcher can be left on the
+        // test thread, and Avalonia keeps it: every await of the test would then post to a dispatcher that never runs.
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        AvaloniaSynchronizationContext.InstallIfNeeded();
+        Styles.Add(new FluentTheme());
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
