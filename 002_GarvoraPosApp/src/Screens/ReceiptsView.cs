@@ -289,11 +289,12 @@ public sealed partial class ReceiptsView : UserControl, IPosSheet
         }
         // Restore focus only if the focused box is still parented, which means it was a reused box
         // that this pass re-attached. The Input-priority post runs after the rebuild, and the
-        // top-level check skips a control that has left the visual tree.
+        // top-level check skips a control that has left the visual tree. A dialog opened meanwhile
+        // (the store credit's code) keeps the focus.
         if (focused is not null && focused.Parent is not null)
             Dispatcher.UIThread.Post(() =>
             {
-                if (TopLevel.GetTopLevel(focused) is not null && !focused.IsFocused)
+                if (TopLevel.GetTopLevel(focused) is not null && !focused.IsFocused && !_shell.DialogOpen)
                     focused.Focus();
             }, DispatcherPriority.Input);
     }

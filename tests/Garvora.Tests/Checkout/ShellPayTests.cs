@@ -27,12 +27,12 @@ namespace Garvora.Tests.Checkout;
 public sealed class ShellPayTests
 {
     /// <summary>Смена открыта, мост спарен (или нет), в чеке оболочки — эспрессо.</summary>
-    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<SignedIn, Task>? before = null, bool decline = false)
+    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<SignedIn, Task>? before = null, bool decline = false, string email = "cashier@example.test")
     {
         var till = await SignedIn.StartAsync(name);
         var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge"), DeclineAll = decline });
         await bridge.StartAsync();
-        var auth = await till.SignInAsync();
+        var auth = await till.SignInAsync(email);
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
             ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
         if (before is not null) await before(till);
@@ -610,6 +610,39 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "PIN не спросили");
         foreach (var d in "1111") shell.Models.Operator.Digit(d);
         await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
+            .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
+        Dispatcher.UIThread.RunJobs();
+        till.Window!.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await refunding.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.NotNull(Sheet<ReceiptsView>(till.Window!));
+    }
+
+    /// <summary>A manager's store-credit refund needs no PIN: its tapped confirm leaves with the refund page, the sheet's
+    /// close button takes the focus, and the receipts list drawn before the dialog must not give it back over the dialog
+    /// (Escape then did nothing and Enter closed the receipts sheet behind it).</summary>
+    [AvaloniaFact]
+    public async Task AManagersStoreCreditRefundLeavesTheFocusOnItsDialog()
+    {
+        var t = await EspressoAsync("refund-credit-mgr", email: "manager@example.test");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.Checkout();
+        var pay = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(pay, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(pay, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(pay, "payment-confirm");
+        await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+        shell.CloseAll<PaymentView>();
+
+        shell.OpenReceipts();
+        var receipts = shell.Models.Receipts;
+        var sale = await UntilAsync(() => receipts.State.Value.Receipts?.SingleOrDefault(), "чека нет в листе");
+        receipts.OpenRefund(sale, RefundMode.Refund);
+        Dispatcher.UIThread.RunJobs();
+        Part<Button>(Sheet<ReceiptsView>(till.Window!)!, "refund-confirm").Focus();
+        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, "ошибка", ReceiptPayMethod.Giftcard, null);
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
             .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
         Dispatcher.UIThread.RunJobs();
