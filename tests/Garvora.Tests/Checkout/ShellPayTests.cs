@@ -178,6 +178,7 @@ public sealed class ShellPayTests
         var (ctl, checkout) = (t.Shell.Session.Controller, (PosCheckout)t.Shell.Checkout!);
         // Parked, then opened again as Open bills opens it.
         ctl.StartAddItems((await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!);
+        await UntilAsync(() => ctl.Taking.Value.SentLines.Count == 1, "строки счёта не загрузились");
 
         checkout.Checkout();
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
