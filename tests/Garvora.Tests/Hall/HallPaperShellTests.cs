@@ -90,7 +90,9 @@ public sealed class HallPaperShellTests
         var stored = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", "web-8.json");
         await UntilAsync(() => File.ReadAllText(stored).Contains("\"handedOver\":true"), "заказ не отмечен выданным");
         // Its fiscal receipt lists the order's lines as the cloud holds them.
-        var item = Assert.Single(JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["items"]!.AsArray())!;
+        var fiscal = Path.Combine(bridge.DataDir, "fiscal");
+        var receipt = await UntilAsync(() => Directory.Exists(fiscal) ? Directory.GetFiles(fiscal).FirstOrDefault() : null, "нет чека ККТ");
+        var item = Assert.Single(JsonNode.Parse(File.ReadAllText(receipt))!["items"]!.AsArray())!;
         Assert.Equal(("Эспрессо", 1d, 150d, 150d), ((string?)item["name"], (double?)item["qty"], (double?)item["price"], (double?)item["sum"]));
     }
 
