@@ -587,12 +587,16 @@ public sealed class ShellPayTests
     }
 
     /// <summary>A sale refunded to store credit from the receipts sheet: the credit's code comes in a dialog with its
-    /// OK; Escape, pressed as the manager's PIN pad has just closed, closes that dialog and leaves the receipts sheet
-    /// behind it (the pad's close gave the focus back to the sheet under the dialog).</summary>
-    [AvaloniaFact]
-    public async Task AStoreCreditRefundShowsItsCodeInADialogThatEscapeClosesOverTheReceiptsSheet()
+    /// OK, and Escape closes that dialog and leaves the receipts sheet behind it. A cashier's refund is approved on the
+    /// manager's PIN pad, whose close gave the focus back to the sheet under the dialog; a manager's asks no PIN, and the
+    /// receipts list drawn before the dialog gave the focus back to the sheet (Enter then closed it behind the dialog).</summary>
+    [AvaloniaTheory]
+    [InlineData("cashier@example.test")]
+    [InlineData("manager@example.test")]
+    public async Task AStoreCreditRefundShowsItsCodeInADialogThatEscapeClosesOverTheReceiptsSheet(string email)
     {
-        var t = await EspressoAsync("refund-credit");
+        var manager = email.StartsWith("manager");
+        var t = await EspressoAsync(manager ? "refund-credit-mgr" : "refund-credit", email: email);
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var shell = t.Shell;
@@ -602,48 +606,24 @@ public sealed class ShellPayTests
         await UntilAsync(() => Part<Button>(pay, "payment-confirm").IsEnabled, "оплата не готова");
         Tap(pay, "payment-confirm");
         await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
+        if (manager) shell.CloseAll<PaymentView>();
 
         shell.OpenReceipts();
         var receipts = shell.Models.Receipts;
         var sale = await UntilAsync(() => receipts.State.Value.Receipts?.SingleOrDefault(), "чека нет в листе");
         receipts.OpenRefund(sale, RefundMode.Refund);
+        if (manager)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Part<Button>(Sheet<ReceiptsView>(till.Window!)!, "refund-confirm").Focus();
+        }
         var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, "ошибка", ReceiptPayMethod.Giftcard, null);
-        await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "PIN не спросили");
-        foreach (var d in "1111") shell.Models.Operator.Digit(d);
-        await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
-        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
-            .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
-        Dispatcher.UIThread.RunJobs();
-        till.Window!.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-        await refunding.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.NotNull(Sheet<ReceiptsView>(till.Window!));
-    }
-
-    /// <summary>A manager's store-credit refund needs no PIN: its tapped confirm leaves with the refund page, the sheet's
-    /// close button takes the focus, and the receipts list drawn before the dialog must not give it back over the dialog
-    /// (Escape then did nothing and Enter closed the receipts sheet behind it).</summary>
-    [AvaloniaFact]
-    public async Task AManagersStoreCreditRefundLeavesTheFocusOnItsDialog()
-    {
-        var t = await EspressoAsync("refund-credit-mgr", email: "manager@example.test");
-        await using var till = t.Till;
-        await using var bridge = t.Bridge;
-        var shell = t.Shell;
-        shell.Checkout!.Checkout();
-        var pay = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
-        Part<TextBox>(pay, "payment-cash-received").Text = "150";
-        await UntilAsync(() => Part<Button>(pay, "payment-confirm").IsEnabled, "оплата не готова");
-        Tap(pay, "payment-confirm");
-        await UntilAsync(() => ((PosCheckout)shell.Checkout).Host.State.Value.Progress as PaymentProgress.Done, "оплата не прошла");
-        shell.CloseAll<PaymentView>();
-
-        shell.OpenReceipts();
-        var receipts = shell.Models.Receipts;
-        var sale = await UntilAsync(() => receipts.State.Value.Receipts?.SingleOrDefault(), "чека нет в листе");
-        receipts.OpenRefund(sale, RefundMode.Refund);
-        Dispatcher.UIThread.RunJobs();
-        Part<Button>(Sheet<ReceiptsView>(till.Window!)!, "refund-confirm").Focus();
-        var refunding = receipts.ConfirmRefundAsync(new Dictionary<int, double> { [0] = 1 }, true, "ошибка", ReceiptPayMethod.Giftcard, null);
+        if (!manager)
+        {
+            await UntilAsync(() => shell.Models.Operator.Pad.Value.Request is PinPadRequest.Approve, "PIN не спросили");
+            foreach (var d in "1111") shell.Models.Operator.Digit(d);
+            await shell.Models.Operator.SubmitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        }
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
             .Any(b => AutomationProperties.GetAutomationId(b) == "pos-refund-credit-issued-ok" && b.IsEffectivelyVisible), "у кредита нет кнопки");
         Dispatcher.UIThread.RunJobs();
