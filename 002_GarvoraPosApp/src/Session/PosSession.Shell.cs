@@ -80,6 +80,8 @@ public sealed partial class PosSession
     /// <summary>Место запуска из входа кодом с устройства: точка и экран кассы берутся один раз.</summary>
     public void ExpectLaunchPlace(PosLaunchPlace place)
     {
+        // Точки ещё не прочитаны: заказ начнёт StartTakingAsync на точке из настроек, куда её записал вход.
+        if (AllLocations.Count == 0) return;
         place.Apply(ChooseLocation, w => SelectWorkspace(place.LocationId, w));
     }
 

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Garvora.Auth;
+using Garvora.Auth.Screens;
 using Garvora.Auth.Social;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos.App.Screens;
@@ -135,6 +136,30 @@ public sealed class StartTests
         for (var i = 0; i < 100 && session.Controller.MenuItem("it-espresso") is null; i++) await Task.Delay(20);
         session.Controller.OpenItemOptions(session.Controller.MenuItem("it-espresso")!);
         Assert.False(session.CanSwitchLocation);
+    }
+
+    [AvaloniaFact]
+    public async Task DeviceCodeSignInStartsTheTicketOnItsPlaceAsTheCloudDescribesIt()
+    {
+        await using var till = await SignedIn.StartAsync("device");
+        await till.SignInAsync();
+        await till.ShellAsync();
+        await till.Window!.ForgetMeAndSignOutAsync();
+        var flow = till.Window.GetLogicalDescendants().OfType<SignInHost>().Single().Flow;
+        var shown = new TaskCompletionSource();
+        flow.Changed += () => { if (flow.Step == SignInStep.Device) shown.TrySetResult(); };
+        var polling = flow.StartDeviceAsync("self");
+        await shown.Task;
+        using var http = new HttpClient();
+        (await http.PostAsync(flow.Device!.VerificationUri, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["user_code"] = flow.Device.UserCode, ["email"] = "waiter@example.test", ["location"] = "loc-1",
+        }))).EnsureSuccessStatusCode();
+        await polling;
+
+        // The ticket's place is the cloud's loc-1 (its currency and delivery), not a bare id set before the locations were read.
+        for (var i = 0; i < 400 && till.Window.Shell?.Session.Controller.Taking.Value.Location?.Currency != "RUB"; i++) await Task.Delay(20);
+        Assert.Equal("RUB", till.Window.Shell?.Session.Controller.Taking.Value.Location?.Currency);
     }
 
     [AvaloniaFact]
