@@ -666,6 +666,8 @@ public sealed class PosWindow : Window
         {
             shell.Loaded += (_, _) => shell.OpenAutonomyPick();
         }
+        // Смена и снятие кассира на дежурстве — тоже через выбор станции: её PIN возвращает человека.
+        shell.Models.Operator.StationPick = shell.OpenAutonomyPick;
         Navigate(host, "pos-station");
     }
 

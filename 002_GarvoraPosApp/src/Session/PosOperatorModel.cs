@@ -104,6 +104,10 @@ public sealed partial class PosOperatorModel
     /// <summary>Для журнала действия: кто на кассе и чьё одобрение.</summary>
     public OperatorAudit BuildAudit(ReceiptApproval? approval = null) => new(Operator, approval);
 
+    /// <summary>Режим станции (вход в облако отозван): кассира сменяет PIN станции в её выборе сотрудника —
+    /// облако PIN не проверит.</summary>
+    public Action? StationPick { get; set; }
+
     public void OpenSwitch()
     {
         if (IsLocked)
@@ -111,6 +115,11 @@ public sealed partial class PosOperatorModel
             return;
         }
         CancelApproval();
+        if (StationPick is { } pick)
+        {
+            pick();
+            return;
+        }
         Pad.Value = new PinPadUiState(new PinPadRequest.Switch(), "", null, false);
     }
 
@@ -123,6 +132,7 @@ public sealed partial class PosOperatorModel
         }
         CancelApproval();
         _setOperator(null!);
+        StationPick?.Invoke();
     }
 
     /// <summary>Запирает кассу до PIN любого сотрудника; <paramref name="note"/> — чем или кем заперта.</summary>

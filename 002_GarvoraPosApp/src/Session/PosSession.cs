@@ -539,6 +539,8 @@ public sealed partial class PosSession : IAsyncDisposable
     public void SetOperator(PinOperator? op)
     {
         Operator.Update(o => o with { Operator = op });
+        // Снятый оператор уходит и со станции: её выбор снова просит PIN.
+        if (op is null) Autonomy.Lock();
         // The controller learns the operator before permissions are recomputed for it.
         Controller.SetActiveOperator(op);
         RecomputePermissions();

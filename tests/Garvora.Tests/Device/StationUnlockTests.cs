@@ -91,4 +91,39 @@ public sealed class StationUnlockTests : IAsyncLifetime
         await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
         Assert.Equal(new PinOperator("st-2", "Борис Котов", "cashier"), shell.Session.Operator.Value.Operator);
     }
+
+    [AvaloniaFact]
+    public async Task InStationModeTheCashierSwitchAndResetAskTheStationsPickWhosePinPutsThePersonBack()
+    {
+        await using var till = await SignedIn.StartAsync("station-reset");
+        var auth = await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await shell.Session.Autonomy.RegisterAsync("loc-1", "Front");
+        // The sign-in is withdrawn at the cloud: at the first 401 the window goes over to the station's PINs.
+        var other = till.Till();
+        await other.Sessions.RestoreAsync();
+        await other.Gateway.SignOutAsync();
+        await Assert.ThrowsAsync<HttpRequestException>(() => auth.Storage.DownloadTextAsync(auth.Sessions.Brand.DataBucket, "users/own-1/locations.json"));
+        await ShellTakingTests.UntilAsync(() => till.Window!.Shell != shell && till.Window.Shell!.Session.StationMode.Value);
+        shell = till.Window!.Shell!;
+        var autonomy = shell.Session.Autonomy;
+        async Task UnlockAsync(string id, string pin)
+        {
+            await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is not null);
+            autonomy.Pick(autonomy.Station!.Operators().Single(o => o.Person.Id == id));
+            foreach (var c in pin) autonomy.Digit(c);
+            await ShellTakingTests.TapAsync(shell, "autonomy-pin-submit");
+            await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator?.Sub == id);
+        }
+        await UnlockAsync("st-3", "3333");
+        // The cashier's chip asks the station's pick, not the cloud's PIN pad.
+        shell.Models.Operator.OpenSwitch();
+        Assert.Null(shell.Models.Operator.Pad.Value.Request);
+        await UnlockAsync("st-2", "2222");
+        // «Сменить кассира»: nobody on the till and none on the station, whose pick asks again.
+        shell.Models.Operator.Reset();
+        Assert.Null(shell.Session.Operator.Value.Operator);
+        Assert.Null(autonomy.Station!.Session);
+        await UnlockAsync("st-3", "3333");
+    }
 }
