@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
@@ -138,7 +139,8 @@ public sealed class PosHotelModel
         lock (_gate)
         {
             done = _watched.Where(w => w.Location == locationId && folios.Any(f => f.Id == w.FolioId
-                && f.Charges.Any(c => c.OrderId == w.OrderId && string.CompareOrdinal(c.At ?? "", w.AttemptAt) >= 0))).ToList();
+                && f.Charges.Any(c => c.OrderId == w.OrderId && DateTimeOffset.TryParse(c.At, CultureInfo.InvariantCulture, out var at)
+                    && at >= DateTimeOffset.Parse(w.AttemptAt, CultureInfo.InvariantCulture)))).ToList();
             _watched.RemoveAll(done.Contains);
         }
         var text = RoomChargeTexts.ForLocale(_session.Locale);

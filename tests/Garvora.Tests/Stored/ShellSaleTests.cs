@@ -341,6 +341,7 @@ public sealed class ShellSaleTests
         await UntilAsync(() => Part<Button>(sheet, "pos-room-charge-confirm").IsEnabled, "начислить нельзя");
         Tap(sheet, "pos-room-charge-confirm");
         await UntilAsync(() => Sheet<RoomChargeView>(till.Window!) is null, "лист начисления остался");
+        await UntilAsync(() => shell.Session.Flash.Value == "Начислено на счёт: Иванов", "начисление не подтверждено");
 
         // The guest leaves: the stay is closed with cash at the till.
         RunCommand(shell, "roomCharge");
