@@ -772,7 +772,7 @@ public sealed partial class OrderTakingView
             return;
         var t = Garvora.Pos.Service.Parcels.PosPaymentCommandsTexts.ForLocale(Session.Locale);
         var currency = _ui.Currency;
-        var amount = Garvora.Pos.Hotel.RoomCharge.TicketAmount(_ui);
+        var amount = Garvora.Pos.Hotel.RoomCharge.TicketAmount(_ui, Hotel.FoliosAt(loc.Id));
         var loading = true;
         Garvora.Pos.Hotel.MealPackages? meals = null;
         RoomChargeView? view = null;

@@ -27,6 +27,9 @@ public sealed partial class PosOrderController
         if (order is null) return new FolioChargeResult(false, Taking.Value.Error, null);
         try
         {
+            // Повторное начисление заказа: на счёт идёт только то, что ещё не записано.
+            if (t.TargetOrder is not null)
+                amount = Math.Round(amount - RoomCharge.Charged(order.OrderId, await new HotelClient(cloud.PostAsync).FoliosAsync(loc.Id, ct)), 2);
             await cloud.PostAsync("/hotel", new JsonObject
             {
                 ["action"] = "charge", ["locationId"] = loc.Id, ["folioId"] = folioId, ["amount"] = amount, ["orderId"] = order.OrderId,

@@ -11,8 +11,12 @@ public static class RoomCharge
         businessType is not null && (businessType.Equals("hotel", StringComparison.OrdinalIgnoreCase)
             || businessType.Equals("hostel", StringComparison.OrdinalIgnoreCase) || businessType.Equals("resort", StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Сумма, которая ляжет на номер: итог чека.</summary>
-    public static double TicketAmount(TakingUi ui) => ui.Total;
+    /// <summary>Сумма, которая ляжет на номер: итог чека без того, что заказ уже записал на счета.</summary>
+    public static double TicketAmount(TakingUi ui, IReadOnlyList<PosFolio> folios) => Math.Round(ui.Total - Charged(ui.TargetOrder?.OrderId, folios), 2);
+
+    /// <summary>Сколько заказ уже записал на счета точки.</summary>
+    public static double Charged(string? orderId, IReadOnlyList<PosFolio> folios) =>
+        orderId is null ? 0 : folios.SelectMany(f => f.Charges).Where(c => c.OrderId == orderId).Sum(c => c.Amount);
 
     /// <summary>Время попытки с точностью до секунды, UTC.</summary>
     public static string AttemptAt(DateTimeOffset now) => now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);

@@ -343,9 +343,12 @@ public sealed class ShellSaleTests
         await UntilAsync(() => Sheet<RoomChargeView>(till.Window!) is null, "лист начисления остался");
         await UntilAsync(() => shell.Session.Flash.Value == "Начислено на счёт: Иванов", "начисление не подтверждено");
 
-        // The guest leaves: the stay is closed with cash at the till.
+        // The guest leaves: the stay is closed with cash at the till; the sheet offers only the espresso added since.
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Dispatcher.UIThread.RunJobs();
         RunCommand(shell, "roomCharge");
         sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
+        Assert.Contains(sheet.GetVisualDescendants().OfType<TextBlock>(), b => b.Text?.StartsWith("🛏️") == true && b.Text.EndsWith(Garvora.Pos.App.Ui.Ux.Price(150, ctl.Taking.Value.Currency)));
         await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-folio-close-f-1"), "закрыть счёт нельзя");
         Tap(sheet, "pos-folio-close-f-1");
         var settle = await UntilAsync(() => Sheet<FolioSettleView>(till.Window!), "лист расчёта не открылся");

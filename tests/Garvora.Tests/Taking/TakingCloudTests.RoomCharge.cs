@@ -28,6 +28,13 @@ public sealed partial class TakingCloudTests
         Assert.Equal("f-open", ctl.Taking.Value.FolioId);
         var folio = (await new HotelClient(staff.PostAsync).FoliosAsync("loc-1", default)).Single(f => f.Id == "f-open");
         Assert.Equal((total, done.OrderId), (folio.Charges.Single().Amount, folio.Charges.Single().OrderId));
+
+        // One more line on the same bill charged again: only that line goes on the folio.
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var added = ctl.Taking.Value.Lines.Single(l => l.ItemId == "it-croissant").LineTotal;
+        Assert.True((await ctl.ChargeToFolioAsync("f-open", "Иванов", null, null, default)).Ok);
+        folio = (await new HotelClient(staff.PostAsync).FoliosAsync("loc-1", default)).Single(f => f.Id == "f-open");
+        Assert.Equal([total, added], folio.Charges.Select(c => c.Amount));
     }
 
     [Fact]
