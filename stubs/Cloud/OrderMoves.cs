@@ -122,6 +122,14 @@ internal static class OrderMoveRoutes
         }
         else return null;
 
+        // A line keeps whether the kitchen has had it: where one bill is sent and the other not, the sent bill's lines
+        // say so themselves and the bill waits to be sent (its unsent lines go to the kitchen then).
+        if ((from["sentToKitchenAt"] is null) != (target["sentToKitchenAt"] is null))
+        {
+            foreach (var l in new[] { from, target }.Where(o => o["sentToKitchenAt"] is not null).SelectMany(o => o["lines"]!.AsArray().OfType<JsonObject>()))
+                l["workflowStatus"] ??= "new";
+            target.Remove("sentToKitchenAt");
+        }
         var source = from["lines"]!.AsArray();
         var into = target["lines"]!.AsArray();
         double moved = 0;
@@ -153,8 +161,6 @@ internal static class OrderMoveRoutes
         foreach (var o in new[] { from, target })
             o["itemIds"] = new JsonArray(o["lines"]!.AsArray().OfType<JsonObject>().Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
         if (source.Count == 0) from["status"] = "merged";
-        // Lines sent to the kitchen stay sent on the bill they moved to.
-        if (from["sentToKitchenAt"] is { } sent) target["sentToKitchenAt"] ??= sent.DeepClone();
         return target;
     }
 }

@@ -64,8 +64,10 @@ internal static class OrderRoutes
                 order["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
                 if ((bool?)ticket["sendKitchen"] == true)
                 {
-                    // A parked bill (saved, never sent) goes to the kitchen whole when it is sent.
-                    toKitchen = (order["sentToKitchenAt"] is null ? order["lines"] : ticket["lines"]) as JsonArray;
+                    // A parked bill (saved, never sent) goes to the kitchen when it is sent: all its lines the kitchen has not had.
+                    toKitchen = order["sentToKitchenAt"] is null
+                        ? new JsonArray([.. order["lines"]!.AsArray().Where(l => l?["workflowStatus"] is null).Select(l => l!.DeepClone())])
+                        : ticket["lines"] as JsonArray;
                     order["sentToKitchenAt"] = order["updatedAt"]!.DeepClone();
                 }
                 buckets.Put(Bucket, $"orders/{loc}/{id}.json", Encoding.UTF8.GetBytes(order.ToJsonString()));

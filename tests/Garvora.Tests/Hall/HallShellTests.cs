@@ -70,7 +70,7 @@ public sealed class HallShellTests
         await Part(c => Id(c, "pos-table-button") && c.IsVisible, "table button");
     }
 
-    /// <summary>Two open bills of 150 at the stand-in (o-a at table 1, o-b at table 2); o-a is on the order screen.</summary>
+    /// <summary>Two open bills of 150 at the stand-in (o-a at table 1, sent to the kitchen; o-b at table 2, parked); o-a is on the order screen.</summary>
     private static async Task<PosShell> TwoBillsAsync(SignedIn till)
     {
         await till.SignInAsync();
@@ -79,7 +79,8 @@ public sealed class HallShellTests
             var path = HallJobsTests.PutOrder(till, id, "open", table: table);
             var o = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
             o["totalAmount"] = 150;
-            o["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-" + id, ["itemId"] = "it-espresso", ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 });
+            o["lines"] = new JsonArray(new JsonObject { ["lineId"] = "l-" + id, ["itemId"] = "it-espresso", ["name"] = id, ["quantity"] = 1, ["itemPrice"] = 150, ["lineTotal"] = 150 });
+            if (id == "o-a") o["sentToKitchenAt"] = o["createdAt"]!.DeepClone();
             File.WriteAllText(path, o.ToJsonString());
         }
         var shell = await till.ShellAsync();
@@ -118,6 +119,10 @@ public sealed class HallShellTests
         Tap(await UntilAsync(() => Sheet<BillMergeAskView>(till.Window!), "нет вопроса об объединении"), "pos-bill-scan-merge");
         await UntilAsync(() => scan.IsCompleted, "скан не дошёл");
         Assert.Equal((300.0, 2), (ctl.Taking.Value.TargetOrder?.TotalAmount, ctl.Taking.Value.SentLines.Count));
+        // The parked bill's line is not sent on the bill it joined: it reaches the kitchen when that bill is saved.
+        Assert.Equal(["new", null], ctl.Taking.Value.SentLines.Select(l => l.WorkflowStatus));
+        await ctl.SubmitTicketAsync(default);
+        Assert.Equal("KITCHEN #90\n  1 x o-b\n\n", File.ReadAllText(Path.Combine(till.Dir, "cloud", "kitchen-print", "tickets.txt")).ReplaceLineEndings("\n"));
     }
 
     [AvaloniaFact]
