@@ -110,6 +110,7 @@ public sealed class TakingMoveLines
     private readonly Action<string> _toast;
     private readonly Action<Exception> _offline;
     private OrderSummary? _order;
+    private IReadOnlyList<TicketLine> _lines = [];
 
     private TakingMoveLines(PosOrderController controller, MoveLinesTexts texts, Func<string> readOnly,
         Action<string> toast, Action<Exception> offline)
@@ -140,9 +141,12 @@ public sealed class TakingMoveLines
             var lines = await moves.FetchLinesAsync(order, ct);
             var tables = await moves.FetchTablesAsync(order.LocationId, ct);
             if (State.Value is null) return;
+            _lines = lines;
             State.Value = new MoveLinesUi
             {
-                Lines = lines.Select(l => new MovableLine(l.LineId, l.Name, l.Quantity, l.WorkflowStatus is not null, l.SoldByWeight)).ToList(),
+                // Строки-спутники комбо («комбо:слот») идут за своим комбо и отдельно не переносятся.
+                Lines = lines.Where(l => !lines.Any(c => IsPartOf(l, c.LineId)))
+                    .Select(l => new MovableLine(l.LineId, l.Name, l.Quantity, l.WorkflowStatus is not null, l.SoldByWeight)).ToList(),
                 Targets = TargetsOf(order, tables),
             };
         }
@@ -172,6 +176,7 @@ public sealed class TakingMoveLines
         State.Value = ui with { Busy = true, Error = null };
         var sent = refs.Any(r => ui.Lines.FirstOrDefault(l => l.LineId == r.LineId)?.Sent == true)
             ? string.Join(", ", refs.Select(r => ui.Lines.FirstOrDefault(l => l.LineId == r.LineId)?.Name ?? r.LineId)) : null;
+        refs = [.. refs, .. refs.SelectMany(r => _lines.Where(l => IsPartOf(l, r.LineId)).Select(l => new MoveRef(l.LineId, r.Quantity)))];
         var outcome = await _controller.MoveLinesAsync(order, refs, target, sent, ct);
         if (outcome is MoveLinesOutcome.NetworkError) _offline(new HttpRequestException("перенос позиций: нет ответа"));
         var error = _texts.OutcomeError(outcome, _readOnly());
@@ -183,6 +188,8 @@ public sealed class TakingMoveLines
         }
         if (State.Value is { } still) State.Value = still with { Busy = false, Error = string.IsNullOrEmpty(error) ? null : error };
     }
+
+    private static bool IsPartOf(TicketLine l, string comboLineId) => l.LineId.StartsWith(comboLineId + ":", StringComparison.Ordinal);
 
     /// <summary>Лист закрыт (кнопкой, назад или извне).</summary>
     public void Dismiss()

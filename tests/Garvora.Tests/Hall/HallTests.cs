@@ -92,7 +92,7 @@ public sealed class HallTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task MovingOneOfTwoLinesToAnotherTablesBillLeavesOneOnEachAtTheStandIn()
+    public async Task MovingLinesToAnotherTablesBillTakesAComboWithItsPartsAtTheStandIn()
     {
         var auth = await _till.SignInAsync("waiter@example.test");
         var orders = new OrdersApi(auth.Sessions, auth.Http);
@@ -113,26 +113,29 @@ public sealed class HallTests : IAsyncLifetime
         await ctl.MenuLoad;
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        ctl.AddComboLine(ctl.MenuItem("it-lunch")!, new Dictionary<string, string> { ["main"] = "it-croissant", ["drink"] = "it-latte" });
         var bill = (await host.SaveBillAsync(default)).Bill!;
 
         var move = TakingMoveLines.For(ctl, MoveLinesTexts.From(new PosText(k => k)), () => "no access", _ => { }, _ => { });
         Assert.True(move.CanOpen);
         await move.OpenAsync();
         var ui = move.State.Value!;
-        Assert.Equal(2, ui.Lines.Count);
+        // The combo's parts are not lines of their own: they move with it.
+        Assert.Equal(["Эспрессо", "Круассан", "Бизнес-ланч"], ui.Lines.Select(l => l.Name));
         var target = Assert.Single(ui.Targets.OpenBills);
         Assert.Equal(other.Bill!.OrderId, target.OrderId);
         Assert.Equal(["t-3", "t-4"], ui.Targets.FreeTables.Select(t => t.Id));
 
         var pick = new MoveSelection { Target = target };
         pick.Step(ui.Lines.Single(l => l.Name == "Эспрессо"), +1);
+        pick.Step(ui.Lines.Single(l => l.Name == "Бизнес-ланч"), +1);
         await move.ConfirmAsync(pick.Refs, pick.Target);
         Assert.Null(move.State.Value);
         Assert.Equal(["Круассан"], ctl.Taking.Value.SentLines.Select(l => l.Name));
 
         await orders.RefreshAsync(default);
         Assert.Equal(["it-croissant"], orders.Orders.Single(o => o.OrderId == bill.OrderId).ItemIds);
-        Assert.Equal(["it-soup", "it-espresso"], orders.Orders.Single(o => o.OrderId == target.OrderId).ItemIds);
+        Assert.Equal(["it-soup", "it-espresso", "it-lunch", "it-croissant", "it-latte"], orders.Orders.Single(o => o.OrderId == target.OrderId).ItemIds);
         Assert.Equal(180, orders.Orders.Single(o => o.OrderId == bill.OrderId).TotalAmount);
     }
 }
