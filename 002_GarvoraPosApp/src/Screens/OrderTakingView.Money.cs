@@ -32,6 +32,10 @@ public sealed partial class OrderTakingView
             return;
         }
         var currency = _ui.Currency;
+        // К оплате по ссылке — остаток счёта: аванс и доли, уже внесённые, ссылка не берёт.
+        double paid;
+        try { paid = (double?)(await Ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
+        catch (System.Net.Http.HttpRequestException) { paid = 0; }
         string[] channels = ["link", "email", "sms"];
         var channel = "link";
         var busy = false;
@@ -57,7 +61,7 @@ public sealed partial class OrderTakingView
             {
                 formBox.Children.Add(Ux.Caption(t.Intro));
                 formBox.Children.Add(Ux.Group("pos-pay-link-amount",
-                    Ux.Text(PosPayLinkTexts.Fill(t.AmountLine, "amount", Ux.Price(order.TotalAmount, currency)), "Garvora.Text.Title", bold: true)));
+                    Ux.Text(PosPayLinkTexts.Fill(t.AmountLine, "amount", Ux.Price(order.TotalAmount - paid, currency)), "Garvora.Text.Title", bold: true)));
                 var chips = new WrapPanel();
                 foreach (var ch in channels)
                 {

@@ -120,10 +120,11 @@ public sealed class PosEqualSplitPay
                 }
                 paid["card"] = charged;
             }
-            // Доля кончается, как оплата листом: чек ККТ на её сумму, его номер — в оплате на заказе.
+            // Доля кончается, как оплата листом: чек ККТ на её сумму со строками счёта, его номер — в оплате на заказе.
             var fiscal = await _fiscal.SaleAsync(order.LocationId, new JsonObject
             {
                 ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = ui.Currency, ["total"] = minor / 100d,
+                ["items"] = PosCheckout.TicketItems(_session.Controller.Taking.Value.AllLines),
                 ["payments"] = new JsonArray(paid.DeepClone()),
             }, _session.Life);
             await _payments.PayAsync(order.LocationId, order.OrderId, new JsonArray(paid),

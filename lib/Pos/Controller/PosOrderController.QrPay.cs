@@ -64,8 +64,8 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>
-    /// Чек ККТ счёта, оплаченного онлайн: на деньги, что пришли онлайн (без чаевых); аванс и доли, внесённые кассой
-    /// раньше, пробиты своими чеками. Облако заказа не прочитано — на сумму счёта.
+    /// Чек ККТ счёта, оплаченного онлайн: на деньги, что пришли онлайн (без чаевых), со строками заказа; аванс и доли,
+    /// внесённые кассой раньше, пробиты своими чеками. Облако заказа не прочитано — на сумму счёта, без строк.
     /// </summary>
     private JsonObject OnlineReceipt(OrderSummary order, JsonObject? canon, string method)
     {
@@ -77,6 +77,13 @@ public sealed partial class PosOrderController
         return new JsonObject
         {
             ["orderId"] = order.OrderId, ["orderNumber"] = order.OrderNumber, ["currency"] = QrPayCurrency(order), ["total"] = online,
+            // Строки чека — заказ, как его хранит облако (название, количество, цена, сумма), как на чеке листа оплаты.
+            ["items"] = new JsonArray((canon?["lines"] as JsonArray ?? []).OfType<JsonObject>()
+                .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
+                .Select(l => (JsonNode)new JsonObject
+                {
+                    ["name"] = (string?)l["name"], ["qty"] = (double?)l["quantity"], ["price"] = (double?)l["itemPrice"], ["sum"] = (double?)l["lineTotal"],
+                }).ToArray()),
             ["payments"] = new JsonArray(new JsonObject { ["method"] = method, ["amount"] = online }),
         };
     }

@@ -202,6 +202,8 @@ public sealed class ShellPayTests
         var (shell, auth) = (t.Shell, t.Auth);
         var ctl = shell.Session.Controller;
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        ctl.StartAddItems(order);
+        await UntilAsync(() => ctl.Taking.Value.AllLines.Any(), "строки счёта не загружены");
 
         var texts = EqualSplitTexts.ForLocale("ru");
         var split = new PosEqualSplitPay(shell.Session, shell.Models.Card, shell.Models.Operator);
@@ -213,7 +215,6 @@ public sealed class ShellPayTests
         Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)share["shiftId"]);
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
         // The last share, the rest, goes to the pay sheet.
-        ctl.StartAddItems(order);
         shell.Checkout!.Checkout();
         var host = ((PosCheckout)shell.Checkout).Host;
         await UntilAsync(() => host.State.Value.Paying is not null, "лист оплаты не открылся");
@@ -229,6 +230,8 @@ public sealed class ShellPayTests
         var receipts = Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Order().ToList();
         Assert.Equal(2, receipts.Count);
         Assert.Equal(75, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
+        // Both receipts, the share's and the QR's, list the bill's espresso.
+        Assert.All(receipts, r => Assert.Equal("Эспрессо", (string?)JsonNode.Parse(File.ReadAllText(r))!["items"]![0]!["name"]));
     }
 
     [AvaloniaFact]
@@ -243,6 +246,12 @@ public sealed class ShellPayTests
         // An advance of 50 first: the link pays the rest, and its receipt states the rest.
         await ctl.TakeAdvanceAsync((await ctl.PrepareAdvanceAsync(order, default)).Quote!, 50, "cash",
             (await ctl.CurrentShiftAsync("loc-1", default))!.Id, "adv-1", "Аванс", null, default);
+        // The link's dialog asks what the link takes: the rest, not the bill.
+        for (var i = 0; i < 10 && Find(t.Shell, "pos-cmd-pay-link-send") is null; i++, await Task.Delay(300))
+            await TapAsync(t.Shell, "pos-cmd-ticket-more");
+        await TapAsync(t.Shell, "pos-cmd-pay-link-send");
+        await UntilAsync(() => Find(t.Shell, "pos-pay-link-amount") is not null, "окно ссылки не открылось");
+        Assert.Contains(Find(t.Shell, "pos-pay-link-amount")!.GetVisualDescendants().OfType<TextBlock>(), b => b.Text?.StartsWith("К оплате: 100") == true);
 
         using var http = new HttpClient();
         (await http.PostAsync($"{till.Url}/pay/{order.OrderId}?l=loc-1", null)).EnsureSuccessStatusCode();
