@@ -325,7 +325,7 @@ public sealed partial class PosOrderController
     private static bool SameChoice(TicketLine a, TicketLine b) =>
         !a.SoldByWeight && !a.IsCompanion && a.Note is null && a.LineDiscount is null && a.PriceOverride is null
         && a.ItemId == b.ItemId && a.VariantId == b.VariantId && a.ItemPrice == b.ItemPrice && a.GuestNo == b.GuestNo
-        && a.Course == b.Course && a.OptionNames.SequenceEqual(b.OptionNames);
+        && a.Course == b.Course && a.SerialNumber == b.SerialNumber && a.OptionNames.SequenceEqual(b.OptionNames);
 
     private static string NewLineId() => Guid.NewGuid().ToString("N")[..12];
 

@@ -303,6 +303,9 @@ public sealed class OrderTakingTests : IAsyncLifetime
         // One number, one grinder.
         Assert.Equal(LineEditOutcome.SerialConflict, (await ctl.ApplyLineSerialAsync(done.RestLineId!, "gr-001", default)).Outcome);
         Assert.Equal(done.RestLineId, ctl.SerialTargetLine(null));
+        // Another tap joins the line without a number, not the numbered one.
+        ctl.AddLine(ctl.MenuItem("it-grinder")!, new Dictionary<string, string>(), [], 1, false, null, false, null);
+        Assert.Equal([(1d, "GR-001"), (2d, null)], ctl.Taking.Value.Lines.Select(l => (l.Quantity, l.SerialNumber)));
         Assert.False(PosSerial.Check("490154203237519", "imei").Ok);
         Assert.Equal("490154203237518", PosSerial.Check("49-015420-323751-8", "imei").Value);
 
