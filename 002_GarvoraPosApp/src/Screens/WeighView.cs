@@ -109,7 +109,7 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
 
         _manual = Ux.Input(Ux.Id("pos-weigh-manual-input"), _tx.Manual);
         // Preset and keypad input also pass through here, since SetManual sets Text.
-        _manual.TextChanged += (_, _) => { _session.ManualTouched = true; Refresh(); };
+        _manual.TextChanged += (_, _) => { _session.ManualTouched |= _manual.Text is { Length: > 0 }; Refresh(); };
         _manualConfirm = Ux.Button(_tx.Add, Ux.Id("pos-weigh-manual-confirm-btn"), ConfirmManual, ButtonKind.Primary);
         var typed = new DockPanel { LastChildFill = true };
         DockPanel.SetDock(_manualConfirm, Dock.Right);
@@ -272,6 +272,7 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
             ? $"{Ux.Price(PosWeighInput.Total(grams / 1000d, _req.PricePerKg), _currency)} ({Ux.Price(_req.PricePerKg, _currency)}/kg)"
             : "";
         _confirm.IsEnabled = _session.CanConfirm(now);
+        _auto.Chip.IsChecked = _session.Auto;
         _banner.Content = link == ScaleLink.NoBridge
             ? Ux.Group(
                 "pos-weigh-no-scale",
@@ -375,7 +376,7 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
     sealed class ToggleButtonHost
     {
         public ToggleButtonHost(string label, bool on, Action<bool> changed)
-            => Chip = Ux.Chip(label, on, Ux.Id("pos-weigh-auto-toggle"), () => changed(Chip.IsChecked == true));
+            => Chip = Ux.Chip(label, on, Ux.Id("pos-weigh-auto-toggle"), () => changed(on = !on));
 
         public ToggleButton Chip { get; }
     }

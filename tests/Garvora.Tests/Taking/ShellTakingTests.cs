@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -7,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Garvora.BridgeStandIn;
 using Garvora.Scan;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
@@ -280,6 +283,33 @@ public sealed class ShellTakingTests
         shell.Window.KeyTextInput("SN-0042");
         shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l.SerialNumber == "SN-0042"));
+    }
+
+    [AvaloniaFact]
+    public async Task WeighSheetsAutoChipIsSavedAndASteadyWeightConfirmsItself()
+    {
+        await using var till = await SignedIn.StartAsync("shell-weigh-auto");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge"), WeightGrams = 250 });
+        await bridge.StartAsync();
+        // The chip's setting is the device's own, under XDG_CONFIG_HOME: a temp dir, nothing real.
+        var was = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(till.Dir, "config"));
+        try
+        {
+            var shell = await ShellAsync(till);
+            await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+            await shell.Session.Bridge.ConfirmAsync(true);
+            var ctl = shell.Session.Controller;
+            ctl.OpenItemOptions(ctl.MenuItem("it-candy")!);
+            await UntilAsync(() => Find(shell, "pos-weigh-auto-toggle") is not null);
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(Find(shell, "pos-weigh-auto-toggle")!)).Toggle();
+            Assert.Equal("1", File.ReadAllText(Path.Combine(till.Dir, "config", "garvora-pos", "weigh-auto")));
+            await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l is { ItemId: "it-candy", Quantity: 0.25 }));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", was);
+        }
     }
 
     /// <summary>The PIN pad's approval by the manager's PIN.</summary>
