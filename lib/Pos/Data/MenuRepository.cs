@@ -24,7 +24,8 @@ public sealed class MenuRepository
 
     public static string PathOf(string ownerId, string locationId) => $"users/{ownerId}/locations/{locationId}/menu.json";
 
-    /// <summary>Товары из стоп-листа точки отмечены <see cref="CdnMenuItem.Stoplist"/>; без стоп-листа — меню как есть.</summary>
+    /// <summary>Товары из стоп-листа точки отмечены <see cref="CdnMenuItem.Stoplist"/>; без стоп-листа (или без связи и его копии)
+    /// — меню как есть.</summary>
     private async Task<CdnMenu> WithStopsAsync(CdnMenu menu, string owner, string locationId, CancellationToken ct)
     {
         string? stops;
@@ -32,7 +33,7 @@ public sealed class MenuRepository
         {
             stops = await _storage.DownloadTextAsync((await _sessions.BrandAsync(ct)).DataBucket, Catalog.PosItemStop.PathOf(owner, locationId), ct);
         }
-        catch (HttpRequestException e) when (StorageErrors.IsNotFound(e))
+        catch (Exception e) when (StorageErrors.IsNotFound(e) || CopyingStorage.IsUnreachable(e) && !ct.IsCancellationRequested)
         {
             return menu;
         }

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using Garvora.Auth;
 using Garvora.Core.Platform;
 using Garvora.Platform.Linux.Secrets;
+using Garvora.Pos.Data;
 using Garvora.Sync;
 using Xunit;
 
@@ -67,7 +68,12 @@ public sealed class SyncJournalTests : IAsyncLifetime
 
         Assert.Equal(CopyState.Fresh, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default)).State);
         Assert.Equal(CopyState.Missing, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/none.json", null, default)).State);
+        var menus = new MenuRepository(storage, auth.Sessions, auth.Cache);
+        await menus.ReadAsync("loc-1", default);
         await _till.StopCloudAsync();
+
+        // loc-1 has no stop list: without the cloud, and so without its copy, the menu's copy stands unmarked.
+        Assert.NotEmpty((await menus.ReadAsync("loc-1", default)).Menu.Items);
 
         var kept = await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default);
         Assert.Equal(CopyState.Copy, kept.State);
