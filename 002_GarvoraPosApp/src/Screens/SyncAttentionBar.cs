@@ -133,7 +133,7 @@ public sealed class SyncAttentionBar : UserControl
     private async Task ThenShiftAsync(Task done, SyncQueueItem item)
     {
         await done;
-        if (item.Route == ShiftJournal.Route) await _shell.Models.Shift.RefreshAsync();
+        if (item.Route == ShiftJournal.Route) await _shell.Models.Shift.RefreshAsync(item.OperationId);
     }
 
     private Control Row(SyncAttentionItem item)

@@ -62,8 +62,9 @@ public sealed class PosShiftModel
 
     public void ShowReport(CashReport report, ReportKind kind) => State.Update(s => s with { Report = new ShownReport(report, kind) });
 
-    /// <summary>Точка смены: выбранная на кассе; когда её нет, а точек несколько — выбор.</summary>
-    public async Task RefreshAsync()
+    /// <summary>Точка смены: выбранная на кассе; когда её нет, а точек несколько — выбор. <paramref name="dropped"/> — запись
+    /// смены, снятая с журнала неотправленной: смена, которую она открыла, остаётся как до открытия.</summary>
+    public async Task RefreshAsync(string? dropped = null)
     {
         var location = _session.CurrentLocation;
         if (location is null)
@@ -101,6 +102,7 @@ public sealed class PosShiftModel
         {
             _session.Log.Warn("shift", "смена точки", e);
             // Without the cloud the page shows the till's last copy of the shift with its age.
+            if (dropped is not null && ReadCopy(location.Id)?.Shift?.Id == dropped) SaveCopy(location.Id, null);
             var copy = ReadCopy(location.Id);
             State.Update(s => s with
             {
