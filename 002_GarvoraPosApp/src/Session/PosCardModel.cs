@@ -58,14 +58,18 @@ public sealed class PosCardModel
         return true;
     }
 
-    /// <summary>Повтор последнего списания владельца после отказа; без него лист просто закрывается.</summary>
+    /// <summary>Повтор последнего списания после отказа: владельца или листа оплаты; иначе лист просто закрывается.</summary>
     public Task RetryAsync()
     {
         if (_last is { } last && Flow.State.Value is CardChargeState.Declined)
             return RunAsync(last.Request, last.Owner);
+        var declined = Flow.State.Value is CardChargeState.Declined;
         Flow.Reset();
-        return Task.CompletedTask;
+        return declined && RetryChosen is { } retry ? retry() : Task.CompletedTask;
     }
+
+    /// <summary>Повтор для списания без владельца (лист оплаты): повторяет оплата.</summary>
+    public event Func<Task>? RetryChosen;
 
     /// <summary>Кассир платит другим способом: списание отменено для владельца.</summary>
     public void OtherMethod()

@@ -40,6 +40,7 @@ public sealed class PosCheckout : IPosCheckout
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
         shell.Models.Card.OtherMethodChosen += Host.OtherMethod;
+        shell.Models.Card.RetryChosen += Host.RetryAsync;
         // Экран покупателя следует за чеком: строки, «к оплате», пока открыт лист оплаты, после оплаты — благодарность.
         s.Controller.Taking.Changed += _ => ShowTicket();
         Host.State.Changed += _ => ShowTicket();

@@ -495,7 +495,7 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
-    public async Task AnotherPaymentMethodAfterADeclineBringsThePayFormBack()
+    public async Task RetryAndThenAnotherPaymentMethodAfterADeclineChargeAgainAndBringThePayFormBack()
     {
         var t = await EspressoAsync("pay-decline", decline: true);
         await using var till = t.Till;
@@ -506,6 +506,12 @@ public sealed class ShellPayTests
         await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
         Tap(sheet, "payment-confirm");
         var card = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "отказ не показан");
+        // «Повторить» of the decline dialog charges the pay sheet's card again.
+        await UntilAsync(() => card.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-charge-retry"), "повтора нет");
+        Tap(card, "card-charge-retry");
+        var log = Path.Combine(bridge.DataDir, "card.log");
+        await UntilAsync(() => File.ReadAllLines(log).Length == 2 && t.Shell.Models.Card.Flow.State.Value is CardChargeState.Declined, "повтор не списывал");
+        card = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "второй отказ не показан");
         await UntilAsync(() => card.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-charge-other"), "другого способа нет");
         Tap(card, "card-charge-other");
 
