@@ -125,15 +125,25 @@ public sealed class PosCardModel
         Flow.Reset();
     }
 
+    /// <summary>Оплата списания из разбора листом оплаты его счёта (чек ККТ, смена, итог на экране); false — счёт не открыт.</summary>
+    public Func<string, CardTerminalPayment, Task<bool>>? PayRecovered { get; set; }
+
     async Task RecordRecoveredAsync(OrderPaymentsApi payments, PosChargeJournalEntry entry)
     {
         try
         {
+            var card = new CardTerminalPayment(entry.OpId, entry.AuthCode ?? "", entry.AmountMinor, "");
+            if (PayRecovered is { } sheet && await sheet(entry.OrderId, card))
+            {
+                // Запись журнала закрыл лист, если оплата записана; иначе разбор покажет её снова.
+                Flow.LoadRecovery();
+                return;
+            }
             var paid = new JsonObject
             {
                 ["method"] = "card",
                 ["amount"] = entry.AmountMinor / 100d,
-                ["card"] = new CardTerminalPayment(entry.OpId, entry.AuthCode ?? "", entry.AmountMinor, "").ToJson(),
+                ["card"] = card.ToJson(),
                 ["recovered"] = true,
             };
             await payments.PayAsync(entry.LocationId, entry.OrderId, new JsonArray(paid), null, CancellationToken.None);

@@ -41,6 +41,13 @@ public sealed class PosCheckout : IPosCheckout
         StockReserveView.AttachGuard(shell, this);
         shell.Models.Card.OtherMethodChosen += Host.OtherMethod;
         shell.Models.Card.RetryChosen += Host.RetryAsync;
+        // Списание, признанное оплаченным при разборе после перезапуска, оплачивает свой счёт на листе, как ручная карта.
+        shell.Models.Card.PayRecovered = async (orderId, card) =>
+        {
+            if (await OpenBillAsync(orderId) is null) return false;
+            await Host.ConfirmRecoveredCardAsync(card);
+            return true;
+        };
         // Экран покупателя следует за чеком: строки, «к оплате», пока открыт лист оплаты, после оплаты — благодарность.
         s.Controller.Taking.Changed += _ => ShowTicket();
         Host.State.Changed += _ => ShowTicket();
@@ -143,12 +150,7 @@ public sealed class PosCheckout : IPosCheckout
 
     async Task HandOverAsync(string orderId)
     {
-        if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is not { } order) return;
-        // Счёта нет на экране приёма: строки чека ККТ — из заказа, как его хранит облако.
-        IReadOnlyList<Garvora.Orders.Taking.TicketLine> lines;
-        try { lines = await Session.Orders.LinesAsync(order, Session.Life); }
-        catch (System.Net.Http.HttpRequestException) { lines = []; }
-        Open(order, null, items: TicketItems(lines));
+        if (await OpenBillAsync(orderId) is not { } order) return;
         // Лист закрылся: оплата прошла — заказ отмечается выданным, иначе выдачи нет.
         void Closed(CheckoutUi ui)
         {
@@ -157,6 +159,18 @@ public sealed class PosCheckout : IPosCheckout
             if (ui.Progress is PaymentProgress.Done) _ = Models.Receipts.MarkHandedOverAsync(order);
         }
         Host.State.Changed += Closed;
+    }
+
+    /// <summary>Лист оплаты открытого счёта по id; null — такого счёта нет.</summary>
+    async Task<OrderSummary?> OpenBillAsync(string orderId)
+    {
+        if (Session.Controller.OpenBills(null).FirstOrDefault(o => o.OrderId == orderId) is not { } order) return null;
+        // Счёта нет на экране приёма: строки чека ККТ — из заказа, как его хранит облако.
+        IReadOnlyList<Garvora.Orders.Taking.TicketLine> lines;
+        try { lines = await Session.Orders.LinesAsync(order, Session.Life); }
+        catch (System.Net.Http.HttpRequestException) { lines = []; }
+        Open(order, null, items: TicketItems(lines));
+        return order;
     }
 
     async Task OpenAsync(string? method)

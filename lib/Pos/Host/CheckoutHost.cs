@@ -44,8 +44,9 @@ public sealed partial record CheckoutUi
 /// </summary>
 public sealed partial class CheckoutHost
 {
-    /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя.</summary>
-    private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null, PosPayExtras? Extras = null);
+    /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя, списание из разбора.</summary>
+    private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null, PosPayExtras? Extras = null,
+        CardTerminalPayment? Recovered = null);
 
     private readonly OrderPaymentsApi _payments;
     private readonly PosFiscalChannel _fiscal;
@@ -309,6 +310,14 @@ public sealed partial class CheckoutHost
         return Run(() => PayAsync(parts, null, shiftId));
     }
 
+    /// <summary>Списание, которое разбор после перезапуска признал оплаченным: оплата картой с чеком ККТ и сменой, как у ручной карты.</summary>
+    public async Task ConfirmRecoveredCardAsync(CardTerminalPayment card)
+    {
+        if (State.Value.Paying is not { } p) return;
+        var shiftId = (await LoadOpenShiftsAsync(p.Order.LocationId)).FirstOrDefault()?.Id;
+        await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shiftId));
+    }
+
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
 
     /// <summary>После отказа карты кассир платит другим способом: лист снова предлагает способы оплаты.</summary>
@@ -432,6 +441,12 @@ public sealed partial class CheckoutHost
                 }
                 paid["card"] = approved.Payment.ToJson();
                 charged.Add(approved.Payment.OpId);
+            }
+            if (part.Recovered is { } recovered)
+            {
+                paid["card"] = recovered.ToJson();
+                paid["recovered"] = true;
+                charged.Add(recovered.OpId);
             }
             if (part.Extras is { } extras)
             {

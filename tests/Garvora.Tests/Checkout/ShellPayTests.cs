@@ -495,6 +495,33 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
+    public async Task AChargeTheRecoverySheetConfirmsPaysItsBillWithTheShiftAndAFiscalReceipt()
+    {
+        var t = await EspressoAsync("pay-recovered");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order.OrderId), "счёта нет");
+        // The last run's charge for that bill got no answer; the next start asks the cashier, who saw it paid.
+        File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
+            $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
+        shell.Models.Card.Flow.LoadRecovery();
+        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-operator-paid"), "«Оплачено» нет");
+        Tap(sheet, "card-operator-paid");
+
+        // The pay sheet shows the card payment with its fiscal receipt, on the shift, as a manual card would.
+        var done = await UntilAsync(() => ((PosCheckout)shell.Checkout!).Host.State.Value.Progress as PaymentProgress.Done, "оплата не показана");
+        Assert.Equal(("card", true), (done.Method, done.FiscalOk));
+        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        var paid = Assert.Single((await ctl.LoadOrderForGateAsync(order.OrderId, default))!["payments"]!.AsArray())!;
+        Assert.Equal(((await ctl.CurrentShiftAsync("loc-1", default))!.Id, true, "op-9"), ((string?)paid["shiftId"], (bool?)paid["recovered"], (string?)paid["card"]!["opId"]));
+        await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+    }
+
+    [AvaloniaFact]
     public async Task RetryAndThenAnotherPaymentMethodAfterADeclineChargeAgainAndBringThePayFormBack()
     {
         var t = await EspressoAsync("pay-decline", decline: true);
