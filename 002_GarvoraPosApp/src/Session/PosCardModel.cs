@@ -58,14 +58,18 @@ public sealed class PosCardModel
         return true;
     }
 
-    /// <summary>Повтор последнего списания владельца после отказа; без него лист просто закрывается.</summary>
+    /// <summary>Повтор последнего списания после отказа: владельца или листа оплаты; иначе лист просто закрывается.</summary>
     public Task RetryAsync()
     {
         if (_last is { } last && Flow.State.Value is CardChargeState.Declined)
             return RunAsync(last.Request, last.Owner);
+        var declined = Flow.State.Value is CardChargeState.Declined;
         Flow.Reset();
-        return Task.CompletedTask;
+        return declined && RetryChosen is { } retry ? retry() : Task.CompletedTask;
     }
+
+    /// <summary>Повтор для списания без владельца (лист оплаты): повторяет оплата.</summary>
+    public event Func<Task>? RetryChosen;
 
     /// <summary>Кассир платит другим способом: списание отменено для владельца.</summary>
     public void OtherMethod()
@@ -121,15 +125,25 @@ public sealed class PosCardModel
         Flow.Reset();
     }
 
+    /// <summary>Оплата списания из разбора листом оплаты его счёта (чек ККТ, смена, итог на экране); false — счёт не открыт.</summary>
+    public Func<string, CardTerminalPayment, Task<bool>>? PayRecovered { get; set; }
+
     async Task RecordRecoveredAsync(OrderPaymentsApi payments, PosChargeJournalEntry entry)
     {
         try
         {
+            var card = new CardTerminalPayment(entry.OpId, entry.AuthCode ?? "", entry.AmountMinor, "");
+            if (PayRecovered is { } sheet && await sheet(entry.OrderId, card))
+            {
+                // Запись журнала закрыл лист, если оплата записана; иначе разбор покажет её снова.
+                Flow.LoadRecovery();
+                return;
+            }
             var paid = new JsonObject
             {
                 ["method"] = "card",
                 ["amount"] = entry.AmountMinor / 100d,
-                ["card"] = new CardTerminalPayment(entry.OpId, entry.AuthCode ?? "", entry.AmountMinor, "").ToJson(),
+                ["card"] = card.ToJson(),
                 ["recovered"] = true,
             };
             await payments.PayAsync(entry.LocationId, entry.OrderId, new JsonArray(paid), null, CancellationToken.None);
