@@ -35,12 +35,16 @@ public sealed partial class OrderTakingView : UserControl
     private string CourseName(int c) => TakingScreen.CourseName(_ui.View.Coursing, c, n => PosAppStrings.PosTakingCourseLabel(n));
 
     /// <summary>TickTicket sent blocks: collapsed header (N new products, sent · ▾/▴) + card lines. Web = TableGuestBill sessionBlock.</summary>
-    private Avalonia.Controls.Control SentBlock()
+    private Avalonia.Controls.Control SentBlock(System.Collections.Generic.IReadOnlyList<GarvoraOrders.Taking.TicketLine>? lines = null)
     {
+        // Lines no kitchen has had (a parked bill's, one merged into a sent bill too) stand apart from the sent ones.
+        if (lines is null && _ui.SentLines.GroupBy(l => l.WorkflowStatus is null).ToList() is { Count: 2 } parts)
+            return new StackPanel { Children = { SentBlock([.. parts[0]]), SentBlock([.. parts[1]]) } };
+        lines ??= _ui.SentLines;
         var stack = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        var n = TakingScreen.SentCount(_ui.SentLines);
+        var n = TakingScreen.SentCount(lines);
         // A parked bill's lines (no kitchen status yet) are not sent.
-        var label = _ui.SentLines.Any(l => l.WorkflowStatus is not null) ? PosAppStrings.PosTakingDraftSentBlock(n) : PosAppStrings.PosTakingDraftUnsent(n);
+        var label = lines.Any(l => l.WorkflowStatus is not null) ? PosAppStrings.PosTakingDraftSentBlock(n) : PosAppStrings.PosTakingDraftUnsent(n);
         var head = Ux.CardButton(
             Ux.Split(Ux.Text(label, "Garvora.Text.Body"),
                 Ux.Text(_sentExpanded ? "▴" : "▾", "Garvora.Text.Body")),
@@ -56,7 +60,7 @@ public sealed partial class OrderTakingView : UserControl
         }
         // TableGuestBill grLineG: G{n} chip on sent rows only when guests are on.
         var showGuests = TakingScreen.ShowSentGuest(_ui);
-        foreach (var l in _ui.SentLines)
+        foreach (var l in lines)
         {
             var right = new StackPanel();
             // TableGuestBill lockedQtyChip: 🔒 prefix + tooltip on locked sent rows.

@@ -113,15 +113,21 @@ public sealed class HallShellTests
         await using var till = await SignedIn.StartAsync("scan-merge-shell");
         var shell = await TwoBillsAsync(till);
         var ctl = shell.Session.Controller;
+        var host = ((PosTaking)shell.Taking!).Host;
+        // «Сохранить» leaves o-a on screen as a sent bill.
+        await host.SaveBillAsync(default);
 
         // o-b's bill code scanned while o-a is on screen; the cashier merges rather than opening it.
         var scan = ((PosTaking)shell.Taking!).HandleScanAsync("o-b");
         Tap(await UntilAsync(() => Sheet<BillMergeAskView>(till.Window!), "нет вопроса об объединении"), "pos-bill-scan-merge");
         await UntilAsync(() => scan.IsCompleted, "скан не дошёл");
         Assert.Equal((300.0, 2), (ctl.Taking.Value.TargetOrder?.TotalAmount, ctl.Taking.Value.SentLines.Count));
-        // The parked bill's line is not sent on the bill it joined: it reaches the kitchen when that bill is saved.
+        // The parked bill's line is not sent on the bill it joined: it stands apart as unsent and «Сохранить» sends it.
         Assert.Equal(["new", null], ctl.Taking.Value.SentLines.Select(l => l.WorkflowStatus));
-        await ctl.SubmitTicketAsync(default);
+        await UntilAsync(() => till.Window!.GetLogicalDescendants().OfType<Control>().Where(c => AutomationProperties.GetAutomationId(c) == "pos-draft-sent-block")
+            .Select(AutomationProperties.GetName).SequenceEqual(["Отправлено (1)", "Не отправлено: 1"]), "строка отложенного счёта стоит под «Отправлено»");
+        Assert.True(Garvora.Pos.Host.TakingScreen.CanSubmit(ctl.Taking.Value));
+        await host.SaveBillAsync(default);
         Assert.Equal("KITCHEN #90\n  1 x o-b\n\n", File.ReadAllText(Path.Combine(till.Dir, "cloud", "kitchen-print", "tickets.txt")).ReplaceLineEndings("\n"));
     }
 
