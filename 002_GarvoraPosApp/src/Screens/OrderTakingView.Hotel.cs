@@ -765,11 +765,15 @@ public sealed partial class OrderTakingView
         return _ui.TargetOrder is { } o ? Hotel.FolioOfOrder(loc.Id, o.OrderId) : null;
     }
 
-    private void OpenRoomCharge()
+    private async void OpenRoomCharge()
     {
         var loc = _ui.Location ?? Session.CurrentLocation;
         if (loc is null)
             return;
+        // Сумма листа — без того, что заказ уже записал на счета: они читаются свежими (после перезапуска их ещё нет).
+        if (_ui.TargetOrder is not null)
+            try { await Hotel.RefreshAsync(loc.Id, Garvora.Pos.Hotel.RoomCharge.IsHotel(loc.BusinessType), Session.Life); }
+            catch (System.Exception e) when (e is not OperationCanceledException) { Session.Log.Warn("hotel", "счета точки", e); }
         var t = Garvora.Pos.Service.Parcels.PosPaymentCommandsTexts.ForLocale(Session.Locale);
         var currency = _ui.Currency;
         var amount = Garvora.Pos.Hotel.RoomCharge.TicketAmount(_ui, Hotel.FoliosAt(loc.Id));

@@ -361,6 +361,26 @@ public sealed class ShellSaleTests
     }
 
     [AvaloniaFact]
+    public async Task RoomChargeSheetOfABillTheTillHoldsNoFoliosForOffersOnlyWhatTheFolioLacks()
+    {
+        await using var till = await SignedIn.StartAsync("room-fresh");
+        await till.SignInAsync("manager@example.test");
+        await till.Staff().PostAsync("/rpc/hotel-folios", new JsonObject
+            { ["locationId"] = "loc-1", ["id"] = "f-1", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "r-101" }, default);
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        // Charged as before a restart: the till's hotel holds no folio with this charge.
+        Assert.True((await ctl.ChargeToFolioAsync("f-1", "Иванов", null, null, default)).Ok);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Dispatcher.UIThread.RunJobs();
+        RunCommand(shell, "roomCharge");
+        var sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
+        Assert.Contains(sheet.GetVisualDescendants().OfType<TextBlock>(), b => b.Text?.StartsWith("🛏️") == true && b.Text.EndsWith(Garvora.Pos.App.Ui.Ux.Price(150, ctl.Taking.Value.Currency)));
+    }
+
+    [AvaloniaFact]
     public async Task LabelSheetsOwnPrintButtonPrintsTheTicketsLabelsAtTheBridge()
     {
         await using var till = await SignedIn.StartAsync("label-print");
