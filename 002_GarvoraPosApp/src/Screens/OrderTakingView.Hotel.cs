@@ -773,7 +773,8 @@ public sealed partial class OrderTakingView
         // Сумма листа — без того, что заказ уже записал на счета: они читаются свежими (после перезапуска их ещё нет).
         if (_ui.TargetOrder is not null)
             try { await Hotel.RefreshAsync(loc.Id, Garvora.Pos.Hotel.RoomCharge.IsHotel(loc.BusinessType), Session.Life); }
-            catch (System.Exception e) when (e is not OperationCanceledException) { Session.Log.Warn("hotel", "счета точки", e); }
+            catch (OperationCanceledException) { return; }
+            catch (System.Exception e) { Session.Log.Warn("hotel", "счета точки", e); }
         var t = Garvora.Pos.Service.Parcels.PosPaymentCommandsTexts.ForLocale(Session.Locale);
         var currency = _ui.Currency;
         var amount = Garvora.Pos.Hotel.RoomCharge.TicketAmount(_ui, Hotel.FoliosAt(loc.Id));
