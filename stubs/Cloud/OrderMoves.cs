@@ -133,6 +133,7 @@ internal static class OrderMoveRoutes
         var source = from["lines"]!.AsArray();
         var into = target["lines"]!.AsArray();
         double moved = 0;
+        var copies = new Dictionary<string, string>();
         foreach (var ask in body["lines"]?.AsArray().OfType<JsonObject>() ?? [])
         {
             var line = source.OfType<JsonObject>().FirstOrDefault(l => (string?)l["lineId"] == (string?)ask["lineId"]);
@@ -149,7 +150,10 @@ internal static class OrderMoveRoutes
                 continue;
             }
             var copy = line.DeepClone().AsObject();
-            copy["lineId"] = Guid.NewGuid().ToString("N");
+            // A combo's part («combo:slot») follows its combo's copy, so the bill it lands on still knows it as a part.
+            var id = (string)line["lineId"]!;
+            var cut = id.IndexOf(':');
+            copy["lineId"] = cut > 0 && copies.TryGetValue(id[..cut], out var combo) ? combo + id[cut..] : copies[id] = Guid.NewGuid().ToString("N");
             copy["quantity"] = qty;
             copy["lineTotal"] = part;
             into.Add(copy);

@@ -114,6 +114,7 @@ public sealed class HallTests : IAsyncLifetime
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         ctl.AddComboLine(ctl.MenuItem("it-lunch")!, new Dictionary<string, string> { ["main"] = "it-croissant", ["drink"] = "it-latte" });
+        ctl.ChangeLineQty(ctl.Taking.Value.Lines.Single(l => l.ItemId == "it-lunch").LineId, +1);
         var bill = (await host.SaveBillAsync(default)).Bill!;
 
         var move = TakingMoveLines.For(ctl, MoveLinesTexts.From(new PosText(k => k)), () => "no access", _ => { }, _ => { });
@@ -131,11 +132,15 @@ public sealed class HallTests : IAsyncLifetime
         pick.Step(ui.Lines.Single(l => l.Name == "Бизнес-ланч"), +1);
         await move.ConfirmAsync(pick.Refs, pick.Target);
         Assert.Null(move.State.Value);
-        Assert.Equal(["Круассан"], ctl.Taking.Value.SentLines.Select(l => l.Name));
+        Assert.Equal(["Круассан", "Бизнес-ланч", "Круассан", "Латте"], ctl.Taking.Value.SentLines.Select(l => l.Name));
 
         await orders.RefreshAsync(default);
-        Assert.Equal(["it-croissant"], orders.Orders.Single(o => o.OrderId == bill.OrderId).ItemIds);
+        Assert.Equal(["it-croissant", "it-lunch", "it-croissant", "it-latte"], orders.Orders.Single(o => o.OrderId == bill.OrderId).ItemIds);
         Assert.Equal(["it-soup", "it-espresso", "it-lunch", "it-croissant", "it-latte"], orders.Orders.Single(o => o.OrderId == target.OrderId).ItemIds);
-        Assert.Equal(180, orders.Orders.Single(o => o.OrderId == bill.OrderId).TotalAmount);
+        Assert.Equal(180 + 470, orders.Orders.Single(o => o.OrderId == bill.OrderId).TotalAmount);
+        // One of two combos moved: its parts' copies are still its parts on the bill they landed on.
+        var landed = await ctl.Moves.FetchLinesAsync(orders.Orders.Single(o => o.OrderId == target.OrderId), default);
+        var lunch = landed.Single(l => l.ItemId == "it-lunch").LineId;
+        Assert.Equal([lunch + ":main", lunch + ":drink"], landed.Where(l => l.ItemId is "it-croissant" or "it-latte").Select(l => l.LineId));
     }
 }
