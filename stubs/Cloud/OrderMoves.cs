@@ -123,11 +123,14 @@ internal static class OrderMoveRoutes
         else return null;
 
         // A line keeps whether the kitchen has had it: where one bill is sent and the other not, the sent bill's lines
-        // say so themselves and the bill waits to be sent (its unsent lines go to the kitchen then).
+        // say so themselves, and the bill stands sent only while the kitchen has had all its lines (else its unsent lines
+        // go to the kitchen when it is sent).
+        JsonNode? sent = null;
         if ((from["sentToKitchenAt"] is null) != (target["sentToKitchenAt"] is null))
         {
             foreach (var l in new[] { from, target }.Where(o => o["sentToKitchenAt"] is not null).SelectMany(o => o["lines"]!.AsArray().OfType<JsonObject>()))
                 l["workflowStatus"] ??= "new";
+            sent = (from["sentToKitchenAt"] ?? target["sentToKitchenAt"])!.DeepClone();
             target.Remove("sentToKitchenAt");
         }
         var source = from["lines"]!.AsArray();
@@ -165,6 +168,7 @@ internal static class OrderMoveRoutes
         foreach (var o in new[] { from, target })
             o["itemIds"] = new JsonArray(o["lines"]!.AsArray().OfType<JsonObject>().Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
         if (source.Count == 0) from["status"] = "merged";
+        if (sent is not null && into.All(l => l?["workflowStatus"] is not null)) target["sentToKitchenAt"] = sent;
         return target;
     }
 }
