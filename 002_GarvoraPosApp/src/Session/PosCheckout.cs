@@ -37,6 +37,7 @@ public sealed class PosCheckout : IPosCheckout
         Host.FiscalFailed = s.FiscalSales.Record;
         // Авансы по заказу берут карту через тот же терминал, что и лист оплаты.
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
+        s.Controller.CardRecorded = shell.Models.Card.Flow.Recorded;
         PaymentView.Attach(shell, this);
         StockReserveView.AttachGuard(shell, this);
         shell.Models.Card.OtherMethodChosen += Host.OtherMethod;

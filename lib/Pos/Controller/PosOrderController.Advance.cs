@@ -43,6 +43,9 @@ public sealed partial class PosOrderController
     /// <summary>Оплата картой через терминал кассы; ставит лист оплаты, пока его нет — карты нет.</summary>
     public Func<CardChargeRequest, CancellationToken, Task<CardChargeState>>? CardCharge { get; set; }
 
+    /// <summary>Списание карты записано на заказ: запись журнала терминала закрывается (иначе разбор спросит о нём при запуске).</summary>
+    public Action<string>? CardRecorded { get; set; }
+
     public async Task<CashShiftRecord?> CurrentShiftAsync(string locationId, CancellationToken ct)
         => _services.CurrentShift is { } current ? await current(locationId, ct) : null;
 
@@ -102,6 +105,7 @@ public sealed partial class PosOrderController
         {
             return new AdvanceTakeResult(false, false, e.Message, null);
         }
+        if ((string?)paid["card"]?["opId"] is { } opId) CardRecorded?.Invoke(opId);
         if (_services.Fiscal is not { } fiscal) return new AdvanceTakeResult(false, true, null, new AdvanceReceipt(null, new AdvanceFiscal(false, true, null)));
         var receipt = new JsonObject
         {

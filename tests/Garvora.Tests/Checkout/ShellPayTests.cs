@@ -243,9 +243,11 @@ public sealed class ShellPayTests
         var ctl = t.Shell.Session.Controller;
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
         ctl.StartAddItems(order);
-        // An advance of 50 first: the link pays the rest, and its receipt states the rest.
-        await ctl.TakeAdvanceAsync((await ctl.PrepareAdvanceAsync(order, default)).Quote!, 50, "cash",
+        // An advance of 50 by card first: the link pays the rest, and its receipt states the rest.
+        await ctl.TakeAdvanceAsync((await ctl.PrepareAdvanceAsync(order, default)).Quote!, 50, "card",
             (await ctl.CurrentShiftAsync("loc-1", default))!.Id, "adv-1", "Аванс", null, default);
+        // The advance's charge is recorded: the next start has no card payment to ask about.
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(t.Shell.Session.DataRoot, "card-charges.json")));
         // The link's dialog asks what the link takes: the rest, not the bill.
         for (var i = 0; i < 10 && Find(t.Shell, "pos-cmd-pay-link-send") is null; i++, await Task.Delay(300))
             await TapAsync(t.Shell, "pos-cmd-ticket-more");
