@@ -48,7 +48,7 @@ public sealed class MenuRepository
     }
 
     /// <summary>Товары вне текущего периода меню (по часам кассы — она стоит в точке) отмечены
-    /// <see cref="CdnMenuItem.OffPeriod"/>; без файла периодов — меню как есть.</summary>
+    /// <see cref="CdnMenuItem.OffPeriod"/>; без файла периодов (или без связи и его копии) — меню как есть.</summary>
     private async Task<CdnMenu> WithPeriodAsync(CdnMenu menu, string owner, string locationId, CancellationToken ct)
     {
         string json;
@@ -56,7 +56,7 @@ public sealed class MenuRepository
         {
             json = await _storage.DownloadTextAsync((await _sessions.BrandAsync(ct)).DataBucket, Catalog.PosMenuPeriod.PathOf(owner, locationId), ct);
         }
-        catch (HttpRequestException e) when (StorageErrors.IsNotFound(e))
+        catch (Exception e) when (StorageErrors.IsNotFound(e) || CopyingStorage.IsUnreachable(e) && !ct.IsCancellationRequested)
         {
             return menu;
         }

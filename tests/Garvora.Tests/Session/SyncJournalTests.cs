@@ -69,11 +69,12 @@ public sealed class SyncJournalTests : IAsyncLifetime
         Assert.Equal(CopyState.Fresh, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default)).State);
         Assert.Equal(CopyState.Missing, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/none.json", null, default)).State);
         var menus = new MenuRepository(storage, auth.Sessions, auth.Cache);
-        await menus.ReadAsync("loc-1", default);
+        foreach (var loc in new[] { "loc-1", "loc-2" }) await menus.ReadAsync(loc, default);
         await _till.StopCloudAsync();
 
-        // loc-1 has no stop list: without the cloud, and so without its copy, the menu's copy stands unmarked.
-        Assert.NotEmpty((await menus.ReadAsync("loc-1", default)).Menu.Items);
+        // loc-1 has no stop list, loc-2 neither a stop list nor menu periods: without the cloud, and so without
+        // their copies, the menu's copy stands unmarked.
+        foreach (var loc in new[] { "loc-1", "loc-2" }) Assert.NotEmpty((await menus.ReadAsync(loc, default)).Menu.Items);
 
         var kept = await CanonRead.ReadAsync(storage, bucket, "users/own-1/locations.json", null, default);
         Assert.Equal(CopyState.Copy, kept.State);
