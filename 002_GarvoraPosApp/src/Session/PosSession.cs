@@ -115,7 +115,7 @@ public sealed partial class PosSession : IAsyncDisposable
                 : Lan.FetchAggregateAsync(live.FetchAggregateTextAsync, ct),
             peek: live.PeekAggregateTextAgedAsync);
         Orders = orders;
-        Locations = new LocationsRepository(Storage, auth.Sessions, auth.StaffScope);
+        Locations = new LocationsRepository(Storage, auth.Sessions, ct => auth.StaffScope(Storage, ct));
         Actions = new OrderActionsRepository(
             Storage,
             () => auth.Sessions.Brand.OrdersBucket,

@@ -70,7 +70,12 @@ public sealed class SyncJournalTests : IAsyncLifetime
         Assert.Equal(CopyState.Missing, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/none.json", null, default)).State);
         var menus = new MenuRepository(storage, auth.Sessions, auth.Cache);
         foreach (var loc in new[] { "loc-1", "loc-2" }) await menus.ReadAsync(loc, default);
+        var session = await _till.SessionAsync();
+        var assigned = (await session.Locations.FetchAsync(default)).Select(l => l.Id).ToList();
         await _till.StopCloudAsync();
+
+        // The cashier's assigned places come from the till's copy too.
+        Assert.Equal(assigned, (await session.Locations.FetchAsync(default)).Select(l => l.Id));
 
         // loc-1 has no stop list, loc-2 neither a stop list nor menu periods: without the cloud, and so without
         // their copies, the menu's copy stands unmarked.
