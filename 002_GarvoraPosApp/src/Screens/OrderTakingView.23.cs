@@ -32,7 +32,7 @@ public sealed partial class OrderTakingView : UserControl
     async Task OpenLineDiscountAsync(string lineId)
     {
         var sheet = new LineDiscountSheet { lineId = lineId };
-        var line = _ui.Lines.FirstOrDefault(sheet.Matches);
+        var line = _ui.Lines.Concat(_ui.SentLines).FirstOrDefault(sheet.Matches);
         if (line is null) return;
         sheet.st = SaleTexts;
         var more = LineMoreTexts;

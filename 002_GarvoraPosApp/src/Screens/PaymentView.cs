@@ -439,8 +439,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         if (ui.Progress is PaymentProgress.Failed) _submitted = false;
         if (ui.Progress is PaymentProgress.Done done && _orderId is { } paidOrder)
         {
-            // Оплаченный заказ — гостю предлагаются чаевые после оплаты (один раз на заказ).
-            if (_paidOrder != paidOrder && _paperOrder is { } paid) _shell.Models.TipAfter.Offer(new TipAfterTarget(paid.LocationId, paidOrder,
+            // Оплаченный заказ — гостю предлагаются чаевые после оплаты (один раз на заказ); учебному — нет, его нет в облаке.
+            if (_paidOrder != paidOrder && !ui.ResultTraining && _paperOrder is { } paid) _shell.Models.TipAfter.Offer(new TipAfterTarget(paid.LocationId, paidOrder,
                 paid.OrderNumber, ui.ResultCurrency, _shiftId, done.Total - done.Tip,
                 Garvora.Pos.Taking.PosTicketBlocks.TipPresets(PosGuestPaper.TipPresets(_shell.Session, paid.LocationId)), ["cash", "card"], done.Tip));
             _paidOrder = paidOrder;

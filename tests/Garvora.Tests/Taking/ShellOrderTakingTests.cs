@@ -244,6 +244,30 @@ public sealed class ShellOrderTakingTests
     }
 
     [AvaloniaFact]
+    public async Task LineDiscountFromTheSentLinesMenuReachesTheCloudsOrder()
+    {
+        await using var till = await SignedIn.StartAsync("shell-sent-discount");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+        shell.Session.Prefs.ServiceMode = PosServiceMode.Table;
+        shell.NotifyViewSettingsChanged();
+        await UntilAsync(() => ctl.Taking.Value.AvailableTables.Count > 1);
+        ctl.SelectTable(ctl.Taking.Value.AvailableTables[1]);
+        await TapAsync(shell, "pos-tile-it-croissant");
+        await TapAsync(shell, "taking-send");
+        await TapAsync(shell, "pos-draft-sent-block");
+        var line = Assert.Single(ctl.Taking.Value.SentLines).LineId;
+        await TapAsync(shell, "pos-line-workflow-toggle-" + line);
+        await TapAsync(shell, "pos-line-discount-btn-" + line);
+        await UntilAsync(() => Find(shell, "pos-line-discount-value") is TextBox);
+        ((TextBox)Find(shell, "pos-line-discount-value")!).Text = "10";
+        await TapAsync(shell, "pos-line-discount-apply");
+
+        var file = Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders", "loc-1", ctl.Taking.Value.TargetOrder!.OrderId + ".json");
+        await UntilAsync(() => JsonNode.Parse(File.ReadAllText(file))!["totalAmount"]!.GetValue<double>() == 162);
+    }
+
+    [AvaloniaFact]
     public async Task OrderReadyCallTakesTheTypedNumberAndCallsIt()
     {
         await using var till = await SignedIn.StartAsync("shell-order-ready");

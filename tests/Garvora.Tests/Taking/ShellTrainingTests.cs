@@ -60,5 +60,6 @@ public sealed class ShellTrainingTests
         await TapAsync(shell, "pos-tile-it-croissant");
         await TapAsync(shell, "pos-cmd-park-ticket");
         await UntilAsync(() => Stored() == 1);
+        Assert.Null(shell.Models.TipAfter.State.Value.Target);
     }
 }
