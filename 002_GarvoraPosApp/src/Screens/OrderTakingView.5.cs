@@ -398,6 +398,8 @@ public sealed partial class OrderTakingView : UserControl
                 },
                 schemeLabel: SchemeLabel, onScheme: async p =>
                 {
+                    // The sheet takes the new settings at once, so «Печать» pressed while they save prints with them.
+                    settings = p;
                     await PlanSchemeAsync(store, shelf, p, printed, Session.Life);
                     // Settings are reloaded after planning the scheme so that the preview uses
                     // what the store now holds.

@@ -3,6 +3,7 @@ using Garvora.BridgeStandIn;
 using Garvora.Orders.Taking;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
+using Garvora.Pos.Inventory.Movement;
 using Garvora.Pos.Print.Client;
 using Garvora.Pos.Service.LabelPrint;
 using Xunit;
@@ -80,6 +81,26 @@ public sealed class LabelPrintTests : IAsyncLifetime
         // EAN-13 with the weight: 2 2, PLU, 00450 grams, check digit.
         var code = label.Split('\n')[1];
         Assert.Matches(@"^ean13: 22\d{5}00450\d$", code);
+    }
+
+    [Fact]
+    public async Task EveryLabelPrintsMovementReachesTheCloudNotOnlyTheFirst()
+    {
+        // The journal as the order screen builds it; each print records its jobs, then the dialog's close sends them.
+        var journal = new InventoryMovementJournal(Path.Combine(_till.Dir, "inventory-movements.json"), _auth.Storage,
+            () => _auth.Sessions.Brand.DataBucket, async ct => await _auth.Sessions.CurrentOwnerIdAsync(ct), () => "loc-1");
+        var coffee = new LabelProduct("it-espresso", "Эспрессо", 150, "pcs", false, "4600000000011", null, "Кофе");
+        var line = new TicketLine { LineId = "l1", ItemId = coffee.Id, Quantity = 1, ItemPrice = 150 };
+        var job = new LabelJob(coffee, line, PosLabelData.Build(new PosLabelInput(coffee, null, null), new PosLabelSettings(), null), 1);
+        var ctx = new PosLabelContext("₽", "ru", new PriceTagWords("/кг", "/100 г", "/л"));
+        for (var print = 0; print < 2; print++)
+        {
+            await InventoryMovementJournal.RecordPrintedAsync(journal, [job], ctx, default);
+            Assert.Equal(1, await InventoryMovementJournal.FinalizeAbandonedAsync(journal));
+        }
+        var cloud = System.Text.Json.Nodes.JsonNode.Parse(await _auth.Storage.DownloadTextAsync(_auth.Sessions.Brand.DataBucket,
+            "users/own-1/inventory-movements.json"))!["movements"]!.AsArray();
+        Assert.Equal(2, cloud.Count);
     }
 }
 

@@ -394,13 +394,23 @@ public sealed class ShellSaleTests
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count > 0 ? ctl : null, "строки нет");
 
-        // The order screen's "labelPrint" command, as its button runs it; then the sheet's own "Печать" once its preview is drawn.
+        // The order screen's "labelPrint" command, as its button runs it; 3 typed in «Копий», then the sheet's own «Печать»
+        // once its preview is drawn: pressing it takes the focus from the box first.
         RunCommand(shell, "labelPrint");
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(b => b.Text?.Contains("1 этикет") == true), "образца нет");
+        var box = Part<TextBox>(till.Window!, "inv-labels-copies-default");
+        box.Focus();
+        box.Text = "3";
+        Part<Button>(till.Window!, "label-print-sheet").Focus();
         Tap(till.Window!, "label-print-sheet");
         var labels = Path.Combine(bridge.DataDir, "labels");
-        Assert.Contains("Круассан", File.ReadAllText(await UntilAsync(() => Directory.Exists(labels)
-            ? Directory.GetFiles(labels, "*-label.txt").FirstOrDefault() : null, "этикетка не напечатана")));
+        var printed = await UntilAsync(() => Directory.Exists(labels) && Directory.GetFiles(labels, "*-label.txt") is { Length: 3 } all
+            ? all : null, "не три этикетки");
+        Assert.All(printed, f => Assert.Contains("Круассан", File.ReadAllText(f)));
+        // The box reads 3 at the next open.
+        await UntilAsync(() => till.Window!.GetVisualDescendants().All(c => AutomationProperties.GetAutomationId(c) != "label-modal"), "окно не закрылось");
+        RunCommand(shell, "labelPrint");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(b => b.Text?.Contains("3 этикет") == true), "копии не сохранились");
     }
 
     [Fact]

@@ -61,7 +61,7 @@ public sealed class InventoryMovementJournal(string path, IS3Storing storage, Fu
             JsonArray cloud;
             try
             {
-                cloud = JsonNode.Parse(await journal.Storage.DownloadTextAsync(journal.Bucket(), key))?["movements"] as JsonArray ?? [];
+                cloud = JsonNode.Parse(await journal.Storage.DownloadTextAsync(journal.Bucket(), key))?["movements"]?.DeepClone() as JsonArray ?? [];
             }
             catch (HttpRequestException e) when (e.StatusCode is System.Net.HttpStatusCode.NotFound)
             {
