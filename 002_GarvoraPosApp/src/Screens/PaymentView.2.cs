@@ -14,6 +14,7 @@ using Garvora.Pos.Catalog;
 using Garvora.Pos.Host;
 using Garvora.Pos.Icons;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.FiscalFirst;
 using Garvora.Pos.Taking;
 
 using CashTender = Garvora.Orders.Pay.CashTender;
@@ -28,6 +29,12 @@ public sealed partial class PaymentView : UserControl, IPosSheet
     {
         var cur = p.Currency;
         var body = new StackPanel();
+        // The fiscal-first refund receipt took back a charged card: the cashier refunds it on the terminal.
+        if (s.FiscalFirstCardRefund is { } back)
+        {
+            var text = PosFiscalFirstTexts.Fill(PosFiscalFirstTexts.ForLocale(Session.Locale).CardRefund, ("amount", Ux.Price(back, cur)));
+            body.Children.Add(Ux.Group("pos-fiscal-first-card-refund", MoneyUx.ToneBox(MoneyUx.ToneLine(text, BannerTone.Warning), BannerTone.Warning), text));
+        }
 
         body.Children.Add(Ux.Section(PosAppStrings.PosPaymentMethod));
         var methods = new[] { "cash", "card", "online" };

@@ -82,7 +82,7 @@ public sealed partial class PosOrderController
         IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, OperatorAudit? audit,
         bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund, string? creditEmail = null, string? registryLocationId = null)
     {
-        var basis = wasKnownRefund ? await LoadReceiptsAsync(registryLocationId ?? locationId, ct) : [];
+        var basis = full && wasKnownRefund ? await LoadReceiptsAsync(registryLocationId ?? locationId, ct) : [];
         var qty = full
             ? ReceiptsMath.Remaining(sale, basis).Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value)
             : qtyByIdx.Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);

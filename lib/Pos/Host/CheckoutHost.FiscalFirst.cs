@@ -12,6 +12,8 @@ public sealed partial record CheckoutUi
 {
     /// <summary>Идёт действие над недоведённой fiscal-first оплатой (терминал, запись, возврат).</summary>
     public bool FiscalFirstBusy { get; init; }
+    /// <summary>Чек возврата пробит, а карта была списана: сколько кассир возвращает на карту на терминале.</summary>
+    public double? FiscalFirstCardRefund { get; init; }
 }
 
 /// <summary>
@@ -62,7 +64,8 @@ public sealed partial class CheckoutHost
             ? FiscalFirstStepAsync(e => FiscalFirstOtherTo(ff) == "card" ? ChargeAsync(e, "card") : Task.FromResult<FiscalFirstJournal.Entry?>(Switch(e, "cash", null)), null)
             : Task.CompletedTask;
 
-    /// <summary>Чек возврата на ККТ: оплата снимается, заказ остаётся неоплаченным, лист открыт для новой оплаты.</summary>
+    /// <summary>Чек возврата на ККТ: оплата снимается, заказ остаётся неоплаченным, лист открыт для новой оплаты; списанную
+    /// карту кассир возвращает на терминале.</summary>
     public async Task FiscalFirstRefundAsync()
     {
         if (State.Value.FiscalFirst is not { } ff || Journal.Of(ff.OrderId) is not { } entry || State.Value.FiscalFirstBusy) return;
@@ -79,7 +82,11 @@ public sealed partial class CheckoutHost
             return;
         }
         Journal.Remove(ff.OrderId);
-        State.Update(s => s with { FiscalFirstBusy = false, FiscalFirst = null });
+        // Списание карты на заказ уже не запишется: кассир возвращает его на терминале.
+        var card = entry.Payments.OfType<JsonObject>().Where(o => o["card"] is not null).ToList();
+        card.ForEach(o => _card.Recorded((string)o["card"]!["opId"]!));
+        State.Update(s => s with { FiscalFirstBusy = false, FiscalFirst = null,
+            FiscalFirstCardRefund = entry.CardCharged ? card.Sum(o => (long?)o["card"]!["amountMinor"] ?? 0) / 100d : null });
     }
 
     private async Task<FiscalFirstJournal.Entry?> ChargeAsync(FiscalFirstJournal.Entry e, string method)

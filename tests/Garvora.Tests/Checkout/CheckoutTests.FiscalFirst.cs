@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Garvora.Orders.Pay;
 using Garvora.Pos.Host;
 using Xunit;
@@ -31,5 +32,21 @@ public sealed partial class CheckoutTests
         Assert.Empty(_host.Journal.At(null));
         Assert.Equal("paid", (string?)(await StoredAsync(order.OrderId))["status"]);
         Assert.Single(FiscalReceipts());
+    }
+
+    [Fact]
+    public async Task ARefundReceiptForACardAlreadyChargedTellsTheCashierToRefundTheCardOnTheTerminal()
+    {
+        var order = await OpenOrderAsync(500);
+        await _till.Cloud.StopAsync();
+        await _host.ConfirmAsync(new PayChoice(0, "card", null, null, null));
+        Assert.True(_host.Journal.Of(order.OrderId)!.CardCharged);
+
+        await _host.FiscalFirstRefundAsync();
+        Assert.Null(_host.State.Value.FiscalFirst);
+        Assert.Equal(500, _host.State.Value.FiscalFirstCardRefund);
+        Assert.Equal("refund", (string?)JsonNode.Parse(File.ReadAllText(FiscalReceipts().Order().Last()))!["type"]);
+        // The charge is closed in the card journal: the next start does not offer to record it on the order.
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(_till.Dir, "card-charges.json")));
     }
 }

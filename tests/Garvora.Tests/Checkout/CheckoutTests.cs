@@ -38,7 +38,7 @@ public sealed partial class CheckoutTests : IAsyncLifetime
         await bridge.StartPairAsync("127.0.0.1", _bridgeStandIn.Port, _bridgeStandIn.Pin);
         await bridge.ConfirmAsync(true);
         _host = new CheckoutHost(new OrderPaymentsApi(_auth.Sessions, _auth.Http),
-            new PosFiscalChannel(bridge.FiscalSaleAsync, bridge.FiscalStatusAsync), new CardChargeFlow(bridge),
+            new PosFiscalChannel(bridge.FiscalSaleAsync, bridge.FiscalStatusAsync), new CardChargeFlow(bridge, Path.Combine(_till.Dir, "card-charges.json")),
             (_, _) => Task.FromResult(_debtPolicy));
     }
 

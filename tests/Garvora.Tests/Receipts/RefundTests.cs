@@ -175,6 +175,24 @@ public sealed class RefundTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task APartialRefundOfAReceiptRefundedBeforeIsKeptWhileTheCloudIsDownAndSentWhenItIsBack()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, new Dictionary<int, double> { [0] = 1 }, false, null, ReceiptPayMethod.Cash,
+            null, null, default, sale, false);
+        await _till.StopCloudAsync();
+        // Only a full refund reads the registry: a partial one is kept offline as a first refund is.
+        await Assert.ThrowsAsync<RefundUncertainException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
+            new Dictionary<int, double> { [0] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, true));
+        Assert.Single(await ctl.UnfinishedRefundsAsync("loc-1", default));
+
+        await _till.RestartCloudAsync();
+        await _sync!.Engine!.DrainOnceAsync(default);
+        Assert.Equal(2, (await ctl.LoadReceiptsAsync("loc-1", default)).Count(r => r.Type == "refund"));
+    }
+
+    [Fact]
     public async Task StoreCreditOfARefundIsACardThePaySheetFinds()
     {
         var (ctl, _) = await TillAsync();

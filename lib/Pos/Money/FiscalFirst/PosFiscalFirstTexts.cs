@@ -17,6 +17,8 @@ public sealed record PosFiscalFirstTexts
     public string Refund { get; init; } = "";
     /// <summary>«{amount}».</summary>
     public string RefundAsk { get; init; } = "";
+    /// <summary>«{amount}».</summary>
+    public string CardRefund { get; init; } = "";
     public string Cancel { get; init; } = "";
     /// <summary>«{n}» — сколько заказов ждут.</summary>
     public string Checklist { get; init; } = "";
@@ -37,6 +39,7 @@ public sealed record PosFiscalFirstTexts
         ConfirmHint = "Нажмите, если гость уже заплатил: оплата запишется на заказ по пробитому чеку.",
         OtherMethod = "Другим способом", OtherAsk = "Чек № {no} на {amount} пробит как оплата {from}. Записать оплату {to}?",
         Refund = "Вернуть чек", RefundAsk = "Пробить чек возврата на {amount}? Заказ останется неоплаченным.", Cancel = "Отмена",
+        CardRefund = "Чек возврата пробит, а карта списана: верните {amount} на карту на терминале.",
         Checklist = "Оплаты по пробитым чекам не доведены: {n}", Badge = "чек пробит", Command = "Подтвердить получение",
         CommandHint = "Чек пробит, оплата не записана: доведите её на листе оплаты.", NothingAwaiting = "У заказа нет недоведённой оплаты.",
     };
@@ -48,6 +51,7 @@ public sealed record PosFiscalFirstTexts
         ConfirmHint = "Tap if the guest has already paid: the payment is recorded on the order against the printed receipt.",
         OtherMethod = "Another method", OtherAsk = "Receipt No. {no} for {amount} was printed as paid {from}. Record the payment {to}?",
         Refund = "Refund the receipt", RefundAsk = "Print a refund receipt for {amount}? The order stays unpaid.", Cancel = "Cancel",
+        CardRefund = "The refund receipt is printed but the card was charged: refund {amount} to the card on the terminal.",
         Checklist = "Payments on printed receipts not finished: {n}", Badge = "receipt printed", Command = "Confirm received",
         CommandHint = "The receipt is printed but the payment isn't recorded: finish it on the payment sheet.", NothingAwaiting = "The order has no unfinished payment.",
     };
