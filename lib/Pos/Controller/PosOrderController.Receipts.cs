@@ -74,18 +74,21 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>
-    /// Возврат по чеку. full — весь остаток (по реестру, если чек уже возвращали: <paramref name="wasKnownRefund"/>),
-    /// иначе количества по номерам позиций. Реестр не ответил — <see cref="RefundUncertainException"/> (сага остаётся),
-    /// сверх остатка — <see cref="RefundExceedsException"/> (сага выбрасывается).
+    /// Возврат по чеку. full — весь остаток (по реестру, если чек уже возвращали: <paramref name="wasKnownRefund"/>; реестр
+    /// недоступен — <paramref name="qtyByIdx"/>), иначе количества по номерам позиций. Реестр не ответил —
+    /// <see cref="RefundUncertainException"/> (сага остаётся), сверх остатка — <see cref="RefundExceedsException"/> (сага выбрасывается).
     /// </summary>
     public async Task<RefundOutcome> RefundReceiptAsync(string locationId, string? shiftId, string saleId,
         IReadOnlyDictionary<int, double> qtyByIdx, bool full, string? reason, ReceiptPayMethod method, OperatorAudit? audit,
         bool? restock, CancellationToken ct, Receipt sale, bool wasKnownRefund, string? creditEmail = null, string? registryLocationId = null)
     {
-        var basis = full && wasKnownRefund ? await LoadReceiptsAsync(registryLocationId ?? locationId, ct) : [];
-        var qty = full
-            ? ReceiptsMath.Remaining(sale, basis).Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value)
-            : qtyByIdx.Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);
+        IReadOnlyList<Receipt>? basis = full ? [] : null;
+        // Реестр не ответил — остаток, который видел кассир: лишнее реестр отклонит, когда возврат дойдёт до него.
+        if (full && wasKnownRefund)
+            try { basis = await LoadReceiptsAsync(registryLocationId ?? locationId, ct); }
+            catch (Exception) when (!ct.IsCancellationRequested) { basis = null; }
+        var qty = (basis is null ? qtyByIdx : ReceiptsMath.Remaining(sale, basis))
+            .Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);
         var saga = new RefundSaga
         {
             Id = Guid.NewGuid().ToString("N"),

@@ -175,7 +175,7 @@ public sealed class RefundTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task APartialRefundOfAReceiptRefundedBeforeIsKeptWhileTheCloudIsDownAndSentWhenItIsBack()
+    public async Task ARefundOfAReceiptRefundedBeforeIsKeptWhileTheCloudIsDownAndSentWhenItIsBack()
     {
         var (ctl, _) = await TillAsync();
         var sale = await SaleAsync(ctl);
@@ -185,11 +185,14 @@ public sealed class RefundTests : IAsyncLifetime
         // Only a full refund reads the registry: a partial one is kept offline as a first refund is.
         await Assert.ThrowsAsync<RefundUncertainException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
             new Dictionary<int, double> { [0] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, true));
-        Assert.Single(await ctl.UnfinishedRefundsAsync("loc-1", default));
+        // A full one that can't read it takes what the cashier saw left.
+        await Assert.ThrowsAsync<RefundUncertainException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
+            new Dictionary<int, double> { [1] = 1, [2] = 3 }, true, null, ReceiptPayMethod.Cash, null, null, default, sale, true));
+        Assert.Equal(2, (await ctl.UnfinishedRefundsAsync("loc-1", default)).Count);
 
         await _till.RestartCloudAsync();
         await _sync!.Engine!.DrainOnceAsync(default);
-        Assert.Equal(2, (await ctl.LoadReceiptsAsync("loc-1", default)).Count(r => r.Type == "refund"));
+        Assert.Equal(-650, (await ctl.LoadReceiptsAsync("loc-1", default)).Where(r => r.Type == "refund").Sum(r => r.Total));
     }
 
     [Fact]
