@@ -37,6 +37,7 @@ public static class CloudServer
 
         var seedJson = JsonNode.Parse(File.ReadAllText(seed))!.AsObject();
         var buckets = new Buckets(Path.Combine(data, "buckets"));
+        WorkShiftRoutes.MoveSeedDays(seedJson);
         buckets.Seed(seedJson["objects"]?.AsObject());
         var accounts = new Accounts(seedJson, Path.Combine(data, "auth.json"), TimeSpan.FromSeconds(ttl));
         var feed = new Feed();

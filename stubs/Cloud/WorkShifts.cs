@@ -1,6 +1,7 @@
 // Stand-in for the Garvora cloud's staff schedule ({ApiBase}/staff/shifts) and work-shift change requests
-// ({ApiBase}/staff/shift-change). The schedule is the owner's schedule.json in the data bucket (seeded); a change
-// request is kept in the rpc journal "shift-change" as pending, for a manager to decide. The time clock
+// ({ApiBase}/staff/shift-change). The schedule is the owner's schedule.json in the data bucket (seeded, its days moved so
+// that the first is the day the stand-in seeds: MoveSeedDays); a change request is kept in the rpc journal "shift-change"
+// as pending, for a manager to decide. The time clock
 // ({ApiBase}/staff/clock) keeps clock-in/out and break marks in the rpc journal "time-clock" and answers each person's
 // state from them; a clock-out with the person's bills still open (any location) is answered 409 until confirmed;
 // a wrong PIN is 403, a mark that does not fit the state (in twice, break while out) 422.
@@ -130,6 +131,17 @@ internal static class WorkShiftRoutes
                 ["actualEnd"] = !inNow && lastInOut is not null ? (string?)lastInOut["at"] : null,
             },
         };
+    }
+
+    /// <summary>Moves the seed's shift days so that the first one is today (the shift's own offset); times stay.</summary>
+    public static void MoveSeedDays(JsonObject seed)
+    {
+        if (seed["objects"]?[$"garvora-data/users/{seed["owner"]?["id"]}/schedule.json"]?["shifts"] is not JsonArray shifts || shifts.Count == 0) return;
+        var first = shifts.Select(s => DateTimeOffset.Parse((string)s!["start"]!)).Min();
+        var days = (DateTimeOffset.UtcNow.ToOffset(first.Offset).Date - first.Date).Days;
+        foreach (var s in shifts.OfType<JsonObject>())
+            foreach (var key in new[] { "start", "end" })
+                s[key] = DateTimeOffset.Parse((string)s[key]!).AddDays(days).ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     internal static IEnumerable<JsonObject> Schedule(Buckets buckets, Accounts accounts)
