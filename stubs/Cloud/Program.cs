@@ -37,7 +37,10 @@ public static class CloudServer
 
         var seedJson = JsonNode.Parse(File.ReadAllText(seed))!.AsObject();
         var buckets = new Buckets(Path.Combine(data, "buckets"));
-        WorkShiftRoutes.MoveSeedDays(seedJson);
+        // The seed's dates stand as on its first day: the schedule starts today, the gift cards expire as many days later.
+        var days = WorkShiftRoutes.MoveSeedDays(seedJson);
+        foreach (var card in (seedJson["journals"]?["giftcards"] as JsonArray ?? []).OfType<JsonObject>().Where(c => c["expiresAt"] is not null))
+            card["expiresAt"] = DateTimeOffset.Parse((string)card["expiresAt"]!).AddDays(days).ToString("O");
         buckets.Seed(seedJson["objects"]?.AsObject());
         var accounts = new Accounts(seedJson, Path.Combine(data, "auth.json"), TimeSpan.FromSeconds(ttl));
         var feed = new Feed();

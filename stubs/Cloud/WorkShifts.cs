@@ -133,15 +133,17 @@ internal static class WorkShiftRoutes
         };
     }
 
-    /// <summary>Moves the seed's shift days so that the first one is today (the shift's own offset); times stay.</summary>
-    public static void MoveSeedDays(JsonObject seed)
+    /// <summary>Moves the seed's shift days so that the first one is today (the shift's own offset); times stay. Answers
+    /// the days moved.</summary>
+    public static int MoveSeedDays(JsonObject seed)
     {
-        if (seed["objects"]?[$"garvora-data/users/{seed["owner"]?["id"]}/schedule.json"]?["shifts"] is not JsonArray shifts || shifts.Count == 0) return;
+        if (seed["objects"]?[$"garvora-data/users/{seed["owner"]?["id"]}/schedule.json"]?["shifts"] is not JsonArray shifts || shifts.Count == 0) return 0;
         var first = shifts.Select(s => DateTimeOffset.Parse((string)s!["start"]!)).Min();
         var days = (DateTimeOffset.UtcNow.ToOffset(first.Offset).Date - first.Date).Days;
         foreach (var s in shifts.OfType<JsonObject>())
             foreach (var key in new[] { "start", "end" })
                 s[key] = DateTimeOffset.Parse((string)s[key]!).AddDays(days).ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
+        return days;
     }
 
     internal static IEnumerable<JsonObject> Schedule(Buckets buckets, Accounts accounts)
