@@ -73,6 +73,8 @@ public sealed class CloudFlowTests : IAsyncLifetime
         decided.EnsureSuccessStatusCode();
         var approval = await asked.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("st-1", waiting.Request.Id), (approval!.BySub, approval.Ticket));
+        // The flow marks its outcome after the approval's task is done.
+        for (var i = 0; i < 500 && model.Remote.Current is not Garvora.Pos.Host.RemoteApprovalFlow.Phase.Final; i++) await Task.Delay(10);
         Assert.Equal(PinPadUiState.Closed, model.Pad.Value);
         Assert.Equal("approved", Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Final>(model.Remote.Current).Outcome);
 
