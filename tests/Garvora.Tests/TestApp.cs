@@ -16,6 +16,11 @@ public sealed class TestApp : Application
         // test thread, and Avalonia keeps it: every await of the test would then post to a dispatcher that never runs.
         System.Threading.SynchronizationContext.SetSynchronizationContext(null);
         AvaloniaSynchronizationContext.InstallIfNeeded();
+        // Each test its own font manager: one bound outside the tests' scopes (by work an earlier test left running) would
+        // be shared, disposed at the end of the first test that used it, and every later window would find no system fonts.
+        dynamic scope = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
+        scope.Bind<Avalonia.Media.FontManager>().ToConstant(new Avalonia.Media.FontManager(
+            (Avalonia.Platform.IFontManagerImpl)scope.GetService(typeof(Avalonia.Platform.IFontManagerImpl))));
         Styles.Add(new FluentTheme());
     }
 
