@@ -8,9 +8,7 @@ public sealed partial class AuthServices
     /// Точки, назначенные вошедшему сотруднику (поле locations его записи в users/{владелец}/staff.json); null —
     /// ему открыты все точки владельца (владелец, управляющий, запись без списка или справочника нет).
     /// </summary>
-    public Task<IReadOnlyList<string>?> StaffScope(CancellationToken ct) => StaffScope(Storage, ct);
-
-    /// <summary>То же через <paramref name="storage"/> (у кассы — с машинной копией: без облака точки назначены по копии).</summary>
+    /// <remarks>Справочник читается через <paramref name="storage"/> (у кассы — с машинной копией: без облака точки назначены по копии).</remarks>
     public async Task<IReadOnlyList<string>?> StaffScope(Garvora.Sync.IS3Storing storage, CancellationToken ct)
     {
         if (Sessions.Tokens.Current is not { } t || t.Role is "owner" or "manager") return null;

@@ -85,7 +85,7 @@ public sealed class OrdersListTests : IAsyncLifetime
     public async Task ACashierSeesOnlyTheLocationsTheStaffFileGivesThem()
     {
         var auth = await SignInAsync();
-        var locations = new LocationsRepository(auth.Storage, auth.Sessions, auth.StaffScope);
+        var locations = new LocationsRepository(auth.Storage, auth.Sessions, ct => auth.StaffScope(auth.Storage, ct));
         Assert.Equal(["loc-1"], (await locations.FetchAsync(default)).Select(l => l.Id));
 
         var staff = JsonNode.Parse(await auth.Storage.DownloadTextAsync("garvora-data", "users/own-1/staff.json"))!;
