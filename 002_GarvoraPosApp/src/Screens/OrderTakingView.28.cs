@@ -314,7 +314,7 @@ public sealed partial class OrderTakingView : UserControl
             if (!webFlow) ChargeRows(panel);
             // Lines of 30 and 12 with a 2 discount give 40; adding a service fee of 4 and delivery
             // of 3 gives 47.
-            var itemsSum = _ui.Lines.Sum(l => l.LineTotal);
+            var itemsSum = _ui.Subtotal;
             double discountedSubtotal = itemsSum - _ui.CheckDiscountAmount;
             double subtotal = discountedSubtotal + _ui.ServiceFeeAmount + _ui.DeliveryFeeAmount;
             var total = Text(PosAppStrings.PosTotal, "Pos.Text.Body", null, true, true);

@@ -18,6 +18,14 @@ public sealed record OrderSummary
     public string Source { get; init; } = "";
     public string? CustomerName { get; init; }
     public string? CustomerPhone { get; init; }
+    /// <summary>Клиент чека кассы ({"phone", "name"}); null — без клиента.</summary>
+    public System.Text.Json.Nodes.JsonObject? Customer { get; init; }
+    /// <summary>Ручная скидка на чек ({"type", "value", "reason", "approvedBy"}); null — нет.</summary>
+    public System.Text.Json.Nodes.JsonObject? Discount { get; init; }
+    /// <summary>Код купона заказа; null — нет.</summary>
+    public string? CouponCode { get; init; }
+    /// <summary>Сколько сняли скидка на чек и купон вместе.</summary>
+    public double DiscountAmount { get; init; }
     /// <summary>Адрес доставки; null — не доставка.</summary>
     public string? DeliveryAddress { get; init; }
     /// <summary>Время предзаказа, ISO 8601; null — как можно скорее.</summary>

@@ -136,6 +136,14 @@ public sealed partial class PosOrderController
             SentTabName = order.TabName,
             GuestAllergy = order.GuestAllergy,
             SentGuestAllergy = order.GuestAllergy,
+            Customer = order.Customer is { } c ? new PosTicketCustomer((string?)c["phone"] ?? "", (string?)c["name"]) : null,
+            ManualDiscount = order.Discount is { } d ? new PosCheckDiscountRule
+            {
+                Type = (string?)d["type"] ?? PosCheckDiscount.Percent,
+                Value = (double?)d["value"] ?? 0,
+                Reason = (string?)d["reason"],
+                ApprovalBySub = (string?)d["approvedBy"],
+            } : null,
             Loading = true,
         });
         _ = LoadSentLinesAsync(order);
@@ -148,7 +156,10 @@ public sealed partial class PosOrderController
             var lines = await _services.Orders.LinesAsync(order, CancellationToken.None);
             if (Taking.Value.TargetOrder?.OrderId != order.OrderId) return;
             await MenuLoad;
-            Set(t => t with { SentLines = lines, Loading = false });
+            // Купон заказа снимает то, что снял при сохранении: скидка заказа без ручной скидки на чек.
+            Set(t => t with { SentLines = lines, Loading = false } is var x && order.CouponCode is { } code
+                ? x with { Coupon = new Coupon.TicketCoupon(code, PosCheckDiscount.Amount, MoneyMath.Round(order.DiscountAmount - x.ManualDiscountAmount)) }
+                : x);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -434,8 +445,9 @@ public sealed partial class PosOrderController
     public void DiscardTicket()
     {
         var t = Taking.Value;
-        // Купон, погашенный для брошенного чека, освобождается: чек не сохранён, скидки не было.
-        if (t.Coupon is { } coupon && _services.Post is { } post)
+        // Купон, погашенный для брошенного чека, освобождается: чек не сохранён, скидки не было. Купон сохранённого
+        // заказа (без ключа чека) остаётся за заказом.
+        if (t.Coupon is { } coupon && t.CouponTicket is not null && _services.Post is { } post)
             CouponRelease = ReleaseDiscardedCouponAsync(post, coupon.Code, t.CouponTicket);
         if (t.Location?.Id is { } id) StartNewOrder(location: id);
     }
