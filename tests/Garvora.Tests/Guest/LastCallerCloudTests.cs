@@ -59,4 +59,23 @@ public sealed class LastCallerCloudTests : IAsyncLifetime
         Assert.Equal(new CallerIdentity("Ира", 1), await client.IdentityAsync("loc-1", candidate.Phone, default));
         await client.OutcomeAsync(null, "loc-1", candidate.CallId, id, default);
     }
+
+    [Fact]
+    public async Task ABillOpenedWhileTheCallAwaitsItsOrderDoesNotAnswerTheCall()
+    {
+        var auth = await _till.SignInAsync("cashier@example.test");
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = new OrdersApi(auth.Sessions, auth.Http),
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+        }, new PosControllerOptions());
+        ctl.StartNewOrder(null, "loc-1");
+        await ctl.MenuLoad;
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var bill = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        var links = CallerLinks.Of(ctl);
+        links.Start("call-1", "loc-1");
+        ctl.StartAddItems(bill);
+        Assert.Null(links.Current!.OrderId);
+    }
 }

@@ -42,12 +42,8 @@ public sealed class CallerLinks
 
     private CallerLinks(PosOrderController ctl)
     {
-        // Заказ, в который сохранился связанный чек (или который он дополняет), становится заказом звонка.
+        // Заказ, в который сохранился связанный чек, становится заказом звонка.
         ctl.Saved += order => Adopt(order.OrderId, order.LocationId);
-        ctl.Taking.Changed += t =>
-        {
-            if (t.TargetOrder is { } order && t.Location?.Id is { } loc) Adopt(order.OrderId, loc);
-        };
     }
 
     private void Adopt(string orderId, string locationId)
