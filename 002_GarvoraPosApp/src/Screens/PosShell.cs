@@ -196,6 +196,8 @@ public sealed partial class PosShell : UserControl
             // twice. Tunnel routing lets the shell see keys before the focused control does.
             Window.RemoveHandler(InputElement.KeyDownEvent, OnPreviewKeyDown);
             Window.AddHandler(InputElement.KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel, false);
+            Window.PropertyChanged -= OnWindowFocus;
+            Window.PropertyChanged += OnWindowFocus;
             Window.RemoveHandler(InputElement.PointerPressedEvent, OnIdleActivity);
             // The idle handlers pass handledEventsToo = true. Input counts as activity even when a
             // control has already handled it.
@@ -232,6 +234,7 @@ public sealed partial class PosShell : UserControl
             _diag = null;
             _dialogHid?.Stop();
             Window.RemoveHandler(InputElement.KeyDownEvent, OnPreviewKeyDown);
+            Window.PropertyChanged -= OnWindowFocus;
             Window.RemoveHandler(InputElement.PointerPressedEvent, OnIdleActivity);
             Window.RemoveHandler(InputElement.PointerWheelChangedEvent, OnIdleActivity);
             Window.RemoveHandler(InputElement.KeyDownEvent, OnIdleActivity);
@@ -519,6 +522,21 @@ public sealed partial class PosShell : UserControl
             // Focus is given back to the taking screen only if nothing reopened meanwhile and
             // focus is not already inside that screen.
             if (_sheets.Count == 0 && _takingHost.Content is Control t && !t.IsKeyboardFocusWithin) t.Focus();
+        });
+    }
+
+    /// <summary>
+    /// A tap that draws anew the part holding the focused control, or a dialog that closes, leaves the
+    /// focus nowhere, and keys then reach only the window, past the shell's reader. With nothing over
+    /// the taking screen, the focus goes back to it.
+    /// </summary>
+    private void OnWindowFocus(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property != IsKeyboardFocusWithinProperty || Window.IsKeyboardFocusWithin) return;
+        DispatcherCompat.BeginInvoke(Dispatcher, DispatcherPriority.Input, () =>
+        {
+            if (_sheets.Count == 0 && !_designHost.IsVisible && !DialogOpen && Window.FocusManager?.GetFocusedElement() == null
+                && _takingHost.Content is Control t) t.Focus();
         });
     }
 

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -192,6 +193,33 @@ public sealed class ShellTakingTests
         Assert.Contains(ctl.Taking.Value.Lines, l => l.ItemId == "it-croissant");
         Assert.Null(ctl.Taking.Value.TargetOrder);
         Assert.False(Directory.Exists(Path.Combine(till.Dir, "cloud", "buckets", "garvora-orders", "orders")));
+    }
+
+    [AvaloniaFact]
+    public async Task WedgeScanRightAfterACategoryTapOrADialogAddsTheItem()
+    {
+        await using var till = await SignedIn.StartAsync("shell-scan-after-tap");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        async Task ScanAsync(int lines)
+        {
+            shell.Window.KeyTextInput("4600000000011");
+            shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await UntilAsync(() => ctl.Taking.Value.Lines.Sum(l => l.Quantity) == lines);
+        }
+
+        // A real tap: the chip takes the focus, and the strip is drawn anew without it.
+        var chip = Find(shell, "pos-cat-cat-coffee")!;
+        var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), shell.Window)!.Value;
+        shell.Window.MouseDown(at, MouseButton.Left);
+        shell.Window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        await ScanAsync(1);
+
+        await TapAsync(shell, "pos-cmd-new-order");
+        await UntilAsync(() => Find(shell, "pos-menu-discard-cancel") is not null);
+        await TapAsync(shell, "pos-menu-discard-cancel");
+        await ScanAsync(2);
     }
 
     [AvaloniaFact]
