@@ -342,9 +342,10 @@ public sealed partial class OrderTakingView : UserControl
             var copiesBox = Ux.Input(Ux.Id("inv-labels-copies-default"), t.Copies,
                 current.Copies.ToString(CultureInfo.InvariantCulture), true, false, 2);
             copiesBox.Width = 56;
+            copiesBox.VerticalAlignment = VerticalAlignment.Top;
             copiesBox.LostFocus += (_, _) => SetDefaultCopies(copiesBox.Text);
 
-            var header = Ux.Row(Ux.Section(heading));
+            var header = Ux.Wrap(Ux.Section(heading));
             if (showSelection && listed.Count > 0)
             {
                 // If every listed product is already included, the button deselects them;

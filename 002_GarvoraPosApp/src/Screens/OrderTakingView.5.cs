@@ -11,6 +11,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garvora.Core.Models;
 using Garvora.Core.Support;
 using Garvora.UI.Controls;
@@ -377,6 +378,11 @@ public sealed partial class OrderTakingView : UserControl
                              PosLabelPrintBoard.ShiftsLaterJobs(settings, preview, EffectiveRun()),
                              Ux.Price, symbol, t)
                       ?? message ?? PosLabelPreview.StopMessage(preview, t);
+            // Лист собирается заново (и после сохранения шаблона, когда в нём уже набирают): поле или кнопка в фокусе
+            // снова в фокусе в новом листе, у поля — с тем же выделением, чтобы набранное дальше легло в него.
+            var focused = TopLevel.GetTopLevel(host)?.FocusManager?.GetFocusedElement() as Control;
+            var was = focused is not null && host.IsVisualAncestorOf(focused) ? AutomationProperties.GetAutomationId(focused) : null;
+            var (from, to) = focused is TextBox typed ? (typed.SelectionStart, typed.SelectionEnd) : (0, 0);
             host.Content = BuildLabelPrintSheet(
                 t, settings, products, copies, excluded, message, busy,
                 k => printed.TryGetValue(k.Product.Id, out var prod)
@@ -483,6 +489,14 @@ public sealed partial class OrderTakingView : UserControl
                         new PosLabelSettingsDoc(printed, settings?.Settings), Session.Life);
                     busy = false; message = null; Dismiss(dialog);
                 });
+            if (was is not null)
+                Dispatcher.UIThread.Post(() =>
+                {
+                    if (host.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => c.Focusable && c.Bounds.Width > 0
+                            && AutomationProperties.GetAutomationId(c) == was) is not { } again) return;
+                    again.Focus();
+                    if (again is TextBox box) (box.SelectionStart, box.SelectionEnd) = (from, to);
+                }, DispatcherPriority.Background);
         }
 
         render();

@@ -413,6 +413,43 @@ public sealed class ShellSaleTests
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(b => b.Text?.Contains("3 этикет") == true), "копии не сохранились");
     }
 
+    [AvaloniaFact]
+    public async Task LabelCopiesTypedInAProductsRowAfterTheSavedCopiesBoxRebuiltTheSheetLandInTheRowAndArePrinted()
+    {
+        await using var till = await SignedIn.StartAsync("label-row-copies");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PairAsync(shell, bridge);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-croissant") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 2, "строк нет");
+
+        // 1 typed in «Копий», then the first product's row taken and its 1 selected: leaving «Копий» saves it, and the
+        // sheet rebuilt after the save keeps the row's box in focus with its selection, so the 2 typed then replaces the 1.
+        RunCommand(shell, "labelPrint");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text?.Contains("2 этикет") == true), "образца нет");
+        var all = Part<TextBox>(till.Window!, "inv-labels-copies-default");
+        all.Focus();
+        all.Text = "1";
+        var row = till.Window!.GetVisualDescendants().OfType<TextBox>().First(b =>
+            AutomationProperties.GetAutomationId(b) is { } id && id.StartsWith("inv-labels-copies-") && b != all);
+        var rowId = AutomationProperties.GetAutomationId(row)!;
+        row.Focus();
+        row.SelectAll();
+        var again = await UntilAsync(() => till.Window!.FocusManager?.GetFocusedElement() is TextBox b && b != row
+            && AutomationProperties.GetAutomationId(b) == rowId ? b : null, "поле строки в новом листе без фокуса");
+        till.Window!.KeyTextInput("2");
+        Assert.Equal("2", again.Text);
+        Part<Button>(till.Window!, "label-print-sheet").Focus();
+        Tap(till.Window!, "label-print-sheet");
+        var labels = Path.Combine(bridge.DataDir, "labels");
+        await UntilAsync(() => Directory.Exists(labels) && Directory.GetFiles(labels, "*-label.txt").Length == 3, "не три этикетки");
+    }
+
     [Fact]
     public void TaxFreeCountriesAreNamedInTheTillsLanguage()
     {
