@@ -96,7 +96,7 @@ public sealed class CardChargeFlow
         State.Value = new CardChargeState.Charging(request);
         if (_bridge.LocalPort.Value is null && _bridge.Pair.Value is { CanChargeCard: false })
             return State.Value = new CardChargeState.Declined(request, NeedsSecurePairing, true);
-        var link = await _bridge.DeviceLinkAsync(ct, probe: false);
+        var link = await _bridge.DeviceLinkAsync(ct, probe: _bridge.LocalPort.Value is null);
         if (!link.Reachable)
             return State.Value = new CardChargeState.Declined(request, NotPaired, true);
 

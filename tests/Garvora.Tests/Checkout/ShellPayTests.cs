@@ -714,6 +714,29 @@ public sealed class ShellPayTests
         });
     }
 
+    /// <summary>The card was declined while the local bridge was away: once it is back, «Повторить» charges there.</summary>
+    [AvaloniaFact]
+    public async Task RetryOfACardDeclinedWhileTheLocalBridgeWasAwayChargesThereOnceItIsBack()
+    {
+        await WithLocalBridgeAwayAsync(async port =>
+        {
+            var t = await EspressoAsync("pay-retry-back", pair: false);
+            await using var till = t.Till;
+            await using var lan = t.Bridge;
+            t.Shell.Checkout!.CheckoutWith("card");
+            var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+            await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+            Tap(sheet, "payment-confirm");
+            var card = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "отказ не показан");
+            await UntilAsync(() => card.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-charge-retry"), "повтора нет");
+
+            await using var local = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = port, DataDir = Path.Combine(till.Dir, "local") });
+            await local.StartAsync();
+            Tap(card, "card-charge-retry");
+            await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "повтор не списывал");
+        });
+    }
+
     /// <summary>The local bridge was away when a cash sale was paid: once it is back, the fiscal error sheet's
     /// retry prints the receipt there (a local bridge missed once was never looked for again).</summary>
     [AvaloniaFact]
