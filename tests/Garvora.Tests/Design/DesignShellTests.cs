@@ -178,6 +178,20 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task TheBarsWarningCountIsTheWarningsSheetsOnceTheScreenIsScanned()
+    {
+        await using var till = await SignedIn.StartAsync("design-warn-count");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        // The bar is drawn before the first scan; the count read from the scanned screen renews it.
+        var vs = PosDesignViewState.For(shell.Design)!;
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) is "pos-dm-warnings" or "pos-dm-more" && c is Button { Content: string t }
+            && t.Replace(" ", "").EndsWith("⚠" + vs.Warnings().Count), "the sheet's count on the bar");
+    }
+
+    [AvaloniaFact]
     public async Task ListHeadersCountTheirRowsAndAnIconSearchThatFindsNothingListsNoIcons()
     {
         await using var till = await SignedIn.StartAsync("design-counts");

@@ -148,7 +148,8 @@ public sealed class PosDesignViewState
       _queued = false;
       // The session can close between posting and running.
       if (!_attached || _mode.Session is not { Closed: false }) return;
-      if (Relayout()) _overlay.RefreshBar();
+      Relayout();
+      _overlay.RefreshBar();
       Render();
     }, DispatcherPriority.Background);
   }
