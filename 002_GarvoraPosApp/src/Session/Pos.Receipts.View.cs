@@ -98,8 +98,9 @@ public sealed partial class PosReceiptsModel
     }
 
     /// <summary>Чеки, по которым считаются остатки возврата: загруженный список (в нём и возвраты этого чека);
-    /// у чека другой точки — он и его возвраты из её реестра.</summary>
-    public IReadOnlyList<Receipt> RefundBasis(Receipt target) => NetworkOrigin is not null && _networkBasis is { } nb ? nb : S.Receipts ?? [target];
+    /// у чека другой точки — он и его возвраты из её реестра; к ним — недоигранные возвраты этой кассы.</summary>
+    public IReadOnlyList<Receipt> RefundBasis(Receipt target) =>
+        ReceiptsMath.WithSagas(NetworkOrigin is not null && _networkBasis is { } nb ? nb : S.Receipts ?? [target], S.Unfinished);
 
     /// <summary>Бонусы можно начислить по продаже, по которой их ещё не начисляли.</summary>
     public bool CanClaimLoyalty(Receipt r) => r.Type == "sale" && r.Total > 0 && r.LoyaltyPhone is null;

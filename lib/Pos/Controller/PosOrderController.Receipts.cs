@@ -74,7 +74,7 @@ public sealed partial class PosOrderController
     }
 
     /// <summary>
-    /// Возврат по чеку. full — весь остаток (по реестру, если чек уже возвращали: <paramref name="wasKnownRefund"/>; реестр
+    /// Возврат по чеку. full — весь остаток (по реестру и недоигранным возвратам кассы, если чек уже возвращали: <paramref name="wasKnownRefund"/>; реестр
     /// недоступен — <paramref name="qtyByIdx"/>), иначе количества по номерам позиций. Реестр не ответил —
     /// <see cref="RefundUncertainException"/> (сага остаётся), сверх остатка — <see cref="RefundExceedsException"/> (сага выбрасывается).
     /// </summary>
@@ -85,7 +85,7 @@ public sealed partial class PosOrderController
         IReadOnlyList<Receipt>? basis = full ? [] : null;
         // Реестр не ответил — остаток, который видел кассир: лишнее реестр отклонит, когда возврат дойдёт до него.
         if (full && wasKnownRefund)
-            try { basis = await LoadReceiptsAsync(registryLocationId ?? locationId, ct); }
+            try { basis = ReceiptsMath.WithSagas(await LoadReceiptsAsync(registryLocationId ?? locationId, ct), Sagas.All(locationId)); }
             catch (Exception) when (!ct.IsCancellationRequested) { basis = null; }
         var qty = (basis is null ? qtyByIdx : ReceiptsMath.Remaining(sale, basis))
             .Where(kv => kv.Value > 1e-9).ToDictionary(kv => kv.Key, kv => kv.Value);

@@ -132,6 +132,14 @@ public static class ReceiptsMath
         return left;
     }
 
+    /// <summary>Чеки и недоигранные возвраты этой кассы, которых среди них ещё нет (ждут реестра), — как чеки возврата.</summary>
+    public static IReadOnlyList<Receipt> WithSagas(IReadOnlyList<Receipt> receipts, IEnumerable<RefundSaga> sagas) =>
+        [.. receipts, .. sagas.Where(s => receipts.All(r => r.Id != s.Id)).Select(s => new Receipt
+        {
+            Id = s.Id, Type = "refund", OriginalReceiptId = s.SaleId,
+            Items = [.. s.Qty.Select(kv => new ReceiptItem(kv.Key, null, "", null, kv.Value, 0, 0))],
+        })];
+
     /// <summary>Ничего не возвращено, часть или всё.</summary>
     public static RefundState RefundStateOf(Receipt sale, IEnumerable<Receipt> receipts)
     {

@@ -93,6 +93,27 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal")));
     }
 
+    /// <summary>A refund kept on the till while the cloud is down counts in what is left of its sale, and once it has
+    /// reached the registry, only once.</summary>
+    [Fact]
+    public async Task R2_ARefundKeptWhileTheCloudIsDownCountsInWhatIsLeftOnceBeforeAndAfterItReachesTheRegistry()
+    {
+        var sale = await SaleAsync();
+        var receipts = _models.Receipts;
+        double Left() => RefundForm.Of(sale, receipts.RefundBasis(sale), new Dictionary<int, string>(), null).Remaining[0];
+        await _till.StopCloudAsync();
+        await Assert.ThrowsAsync<RefundUncertainException>(() => Session.Controller.RefundReceiptAsync("loc-1", null, sale.Id,
+            new Dictionary<int, double> { [0] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, false));
+        await receipts.LoadAsync();
+        Assert.Equal(1, Left());
+
+        await _till.RestartCloudAsync();
+        await Session.Sync.Engine!.DrainOnceAsync(default);
+        await receipts.LoadAsync();
+        Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "refund");
+        Assert.Equal(1, Left());
+    }
+
     /// <summary>The online order's sale came to the registry after the receipts list was shown: its refund opens on that
     /// sale, no second sale is recorded.</summary>
     [Fact]

@@ -195,6 +195,23 @@ public sealed class RefundTests : IAsyncLifetime
         Assert.Equal(-650, (await ctl.LoadReceiptsAsync("loc-1", default)).Where(r => r.Type == "refund").Sum(r => r.Total));
     }
 
+    /// <summary>The cloud is back but a refund kept while it was down has not reached the registry yet: a full refund
+    /// that reads the registry leaves that one out.</summary>
+    [Fact]
+    public async Task AFullRefundReadingTheRegistryLeavesOutARefundStillOnItsWayThere()
+    {
+        var (ctl, _) = await TillAsync();
+        var sale = await SaleAsync(ctl);
+        await _till.StopCloudAsync();
+        await Assert.ThrowsAsync<RefundUncertainException>(() => ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id,
+            new Dictionary<int, double> { [0] = 1 }, false, null, ReceiptPayMethod.Cash, null, null, default, sale, false));
+        await _till.RestartCloudAsync();
+
+        var full = await ctl.RefundReceiptAsync("loc-1", "shift-1", sale.Id, new Dictionary<int, double> { [0] = 2, [1] = 1, [2] = 3 },
+            true, null, ReceiptPayMethod.Cash, null, null, default, sale, true);
+        Assert.Equal(-500, full.Refund.Total);
+    }
+
     [Fact]
     public async Task StoreCreditOfARefundIsACardThePaySheetFinds()
     {
