@@ -259,6 +259,9 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             _ = _host.DebtOpenAsync();
         // Runs before _method changes, so it still sees the previous method.
         ClearOptionsFor(m);
+        // Терминал не отвечал: карта, выбранная снова, ищет мост заново (он мог вернуться после отказа).
+        if (m == "card" && _host.CardTerminalState() == CardTerminalStatus.Unreachable)
+            _ = _shell.Models.Card.RefreshTerminalAsync(probe: true);
         _method = m;
         Render();
         if (m == "cash")

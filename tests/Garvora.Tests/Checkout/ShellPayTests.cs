@@ -1,7 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -12,6 +14,7 @@ using Garvora.BridgeStandIn;
 using Garvora.Orders.Pay;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
+using Garvora.Pos.App.Strings;
 using Garvora.Pos.Card;
 using Garvora.Pos.Host;
 using Garvora.Pos;
@@ -734,6 +737,37 @@ public sealed class ShellPayTests
             await local.StartAsync();
             Tap(card, "card-charge-retry");
             await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "повтор не списывал");
+        });
+    }
+
+    /// <summary>The pay sheet opened while the local bridge was away: once it is back, «Наличные» → «Карта» finds its
+    /// terminal, and the card is charged there.</summary>
+    [AvaloniaFact]
+    public async Task CardPickedAgainAfterTheLocalBridgeCameBackFindsItsTerminal()
+    {
+        await WithLocalBridgeAwayAsync(async port =>
+        {
+            var t = await EspressoAsync("pay-pick-back", pair: false);
+            await using var till = t.Till;
+            await using var lan = t.Bridge;
+            Tap(await UntilAsync(() => Sheet<BridgeInstallPromptView>(till.Window!), "установить мост не предложено"), "pos-bridge-install-later");
+            t.Shell.Checkout!.CheckoutWith("card");
+            var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+            await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-card-terminal-unreachable"), "терминал будто есть");
+            await using var local = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = port, DataDir = Path.Combine(till.Dir, "local") });
+            await local.StartAsync();
+            foreach (var label in new[] { PosAppStrings.PosPaymentCash, PosAppStrings.PosPaymentCard })
+            {
+                // Чип решает в своём Toggle: нажатие и отпускание настоящие.
+                var chip = sheet.GetVisualDescendants().OfType<ToggleButton>().First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(x => x.Text == label));
+                var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), till.Window!)!.Value;
+                till.Window!.MouseDown(at, MouseButton.Left);
+                till.Window!.MouseUp(at, MouseButton.Left);
+                Dispatcher.UIThread.RunJobs();
+            }
+            await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "payment-card-terminal"), "терминал не найден");
+            Tap(sheet, "payment-confirm");
+            await UntilAsync(() => File.Exists(Path.Combine(local.DataDir, "card.log")), "карта не проведена");
         });
     }
 
