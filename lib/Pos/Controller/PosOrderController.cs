@@ -529,6 +529,13 @@ public sealed partial class PosOrderController
                 TotalAmount = t.Total,
             };
         }
+        // Строки открытого счёта не прочитаны (облако не ответило при открытии): сначала читаются они, иначе
+        // скидка на чек легла бы на одни новые строки, а купон заказа пропал бы.
+        if (t.TargetOrder is { ItemIds.Count: > 0 } target && t.SentLines.Count == 0)
+        {
+            await LoadSentLinesAsync(target);
+            if ((t = Taking.Value).SentLines.Count == 0) return null;
+        }
         var staff = OperatorStaff() ?? _services.Staff();
         var ticket = new OrderTicket
         {

@@ -48,4 +48,22 @@ public sealed partial class TakingCloudTests
         ctl.DiscardTicket();
         Assert.Null(ctl.CouponRelease);
     }
+
+    [Fact]
+    public async Task ABillReopenedWhileTheCloudWasDownReadsItsLinesBeforeItIsSaved()
+    {
+        var (ctl, _) = await TillAsync("till-1");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("MINUS100"));
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        await _till.StopCloudAsync();
+        ctl.StartAddItems(order);
+        for (var i = 0; i < 500 && ctl.Taking.Value.Loading; i++) await Task.Delay(10);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+
+        // The cloud is back: «Повторить» saves 750 less the coupon's 100, not the new line alone.
+        await _till.RestartCloudAsync();
+        Assert.Equal(650, (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!.TotalAmount);
+    }
 }
