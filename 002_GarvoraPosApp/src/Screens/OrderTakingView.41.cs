@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.VisualTree;
 using Garvora.Pos.App.Ui;
 using Garvora.Pos.Service.LabelPrint;
 using Garvora.Print.Label;
@@ -343,7 +344,7 @@ public sealed partial class OrderTakingView : UserControl
                 current.Copies.ToString(CultureInfo.InvariantCulture), true, false, 2);
             copiesBox.Width = 56;
             copiesBox.VerticalAlignment = VerticalAlignment.Top;
-            copiesBox.LostFocus += (_, _) => SetDefaultCopies(copiesBox.Text);
+            copiesBox.LostFocus += (_, _) => { if (copiesBox.IsAttachedToVisualTree()) SetDefaultCopies(copiesBox.Text); };
 
             var header = Ux.Wrap(Ux.Section(heading));
             if (showSelection && listed.Count > 0)
@@ -385,7 +386,7 @@ public sealed partial class OrderTakingView : UserControl
                 var copies = Ux.Input(Ux.Id("inv-labels-copies-" + product.Id), name,
                     CopiesFor(product.Id).ToString(CultureInfo.InvariantCulture), true, false, 2);
                 copies.Width = 56;
-                copies.LostFocus += (_, _) => SetCopies(product.Id, copies.Text);
+                copies.LostFocus += (_, _) => { if (copies.IsAttachedToVisualTree()) SetCopies(product.Id, copies.Text); };
 
                 var right = Ux.Row();
                 if (fields.Price)

@@ -496,7 +496,7 @@ public sealed partial class OrderTakingView : UserControl
                             && AutomationProperties.GetAutomationId(c) == was) is not { } again) return;
                     again.Focus();
                     if (again is TextBox box) (box.SelectionStart, box.SelectionEnd) = (from, to);
-                }, DispatcherPriority.Background);
+                }, DispatcherPriority.Input);
         }
 
         render();

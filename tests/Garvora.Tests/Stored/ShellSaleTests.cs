@@ -450,6 +450,35 @@ public sealed class ShellSaleTests
         await UntilAsync(() => Directory.Exists(labels) && Directory.GetFiles(labels, "*-label.txt").Length == 3, "не три этикетки");
     }
 
+    [AvaloniaFact]
+    public async Task CopiesTypedInTheCopiesBoxTappedRightAfterAProductsRowLandInIt()
+    {
+        await using var till = await SignedIn.StartAsync("label-copies-after-row");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-croissant") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        await UntilAsync(() => ctl.Taking.Value.Lines.Count == 2, "строк нет");
+        RunCommand(shell, "labelPrint");
+        var row = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(b =>
+            AutomationProperties.GetAutomationId(b) is { } id && id.StartsWith("inv-labels-copies-it-")), "строк товаров нет");
+        row.Focus();
+        row.Text = "2";
+
+        // The tap on «Копий» takes the focus from the row, whose save rebuilds the sheet there and then; the keys typed next
+        // are handled at input priority, so the new «Копий» box is in focus before them.
+        Part<TextBox>(till.Window!, "inv-labels-copies-default").Focus();
+        Dispatcher.UIThread.RunJobs(DispatcherPriority.Input);
+        var focused = (Control)till.Window!.FocusManager!.GetFocusedElement()!;
+        Assert.True(focused.IsAttachedToVisualTree(), "фокус на поле старого листа");
+        Assert.Equal("inv-labels-copies-default", AutomationProperties.GetAutomationId(focused));
+        // The box left in the old sheet saves nothing as the focus leaves it, so the sheet is not rebuilt over and over.
+        for (var i = 0; i < 10; i++) { await Task.Delay(30); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(focused.IsAttachedToVisualTree(), "лист собирается снова и снова");
+    }
+
     [Fact]
     public void TaxFreeCountriesAreNamedInTheTillsLanguage()
     {
