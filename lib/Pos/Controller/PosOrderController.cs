@@ -156,9 +156,10 @@ public sealed partial class PosOrderController
             var lines = await _services.Orders.LinesAsync(order, CancellationToken.None);
             if (Taking.Value.TargetOrder?.OrderId != order.OrderId) return;
             await MenuLoad;
-            // Купон заказа снимает то, что снял при сохранении: скидка заказа без ручной скидки на чек.
+            // Купон заказа снимает то, что снял при сохранении: скидка заказа без ручной скидки на чек (по его строкам,
+            // без добавленных с тех пор).
             Set(t => t with { SentLines = lines, Loading = false } is var x && order.CouponCode is { } code
-                ? x with { Coupon = new Coupon.TicketCoupon(code, PosCheckDiscount.Amount, MoneyMath.Round(order.DiscountAmount - x.ManualDiscountAmount)) }
+                ? x with { Coupon = new Coupon.TicketCoupon(code, PosCheckDiscount.Amount, MoneyMath.Round(order.DiscountAmount - (x with { Lines = [] }).ManualDiscountAmount)) }
                 : x);
         }
         catch (Exception e) when (e is not OperationCanceledException)

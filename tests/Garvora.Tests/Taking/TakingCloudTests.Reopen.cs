@@ -55,6 +55,7 @@ public sealed partial class TakingCloudTests
         var (ctl, _) = await TillAsync("till-1");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.Null(await ctl.ApplyCheckDiscountAsync(new PosCheckDiscountRule { Value = 10 }));
         Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("MINUS100"));
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
         await _till.StopCloudAsync();
@@ -62,8 +63,8 @@ public sealed partial class TakingCloudTests
         for (var i = 0; i < 500 && ctl.Taking.Value.Loading; i++) await Task.Delay(10);
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
 
-        // The cloud is back: «Повторить» saves 750 less the coupon's 100, not the new line alone.
+        // The cloud is back: «Повторить» saves 750 less 10 % and the coupon's 100, not the new line alone.
         await _till.RestartCloudAsync();
-        Assert.Equal(650, (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!.TotalAmount);
+        Assert.Equal(575, (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!.TotalAmount);
     }
 }
