@@ -99,8 +99,11 @@ public sealed class StationUnlockTests : IAsyncLifetime
         var auth = await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
         await shell.Session.Autonomy.RegisterAsync("loc-1", "Front");
-        // The sign-in is withdrawn at the cloud: at the first 401 the window goes over to the station's PINs.
-        var other = till.Till();
+        // The sign-in is withdrawn at the cloud (from a copy of the till's sign-in: each secrets file has its one store):
+        // at the first 401 the window goes over to the station's PINs.
+        Directory.CreateDirectory(Path.Combine(till.Dir, "other"));
+        File.Copy(Path.Combine(till.Dir, "secrets.json"), Path.Combine(till.Dir, "other", "secrets.json"));
+        var other = till.Till("other");
         await other.Sessions.RestoreAsync();
         await other.Gateway.SignOutAsync();
         await Assert.ThrowsAsync<HttpRequestException>(() => auth.Storage.DownloadTextAsync(auth.Sessions.Brand.DataBucket, "users/own-1/locations.json"));

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Garvora.BridgeStandIn;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
@@ -131,7 +132,8 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         Assert.Single(_models.Receipts.State.Value.Receipts!, r => r.Type == "sale");
     }
 
-    [Fact]
+    /// <summary>On the UI thread, as the shell runs the model: the template's load, started by Open, ends there too.</summary>
+    [AvaloniaFact]
     public async Task R3_ATemplateSavedForTheLocationPrintsOnItsTestPage()
     {
         var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
