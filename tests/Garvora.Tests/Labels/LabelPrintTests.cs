@@ -83,16 +83,23 @@ public sealed class LabelPrintTests : IAsyncLifetime
         Assert.Matches(@"^ean13: 22\d{5}00450\d$", code);
     }
 
+    /// <summary>One label of Эспрессо and the context the order screen prints it with.</summary>
+    private static (LabelJob, PosLabelContext) CoffeeLabel()
+    {
+        var coffee = new LabelProduct("it-espresso", "Эспрессо", 150, "pcs", false, "4600000000011", null, "Кофе");
+        var line = new TicketLine { LineId = "l1", ItemId = coffee.Id, Quantity = 1, ItemPrice = 150 };
+        var job = new LabelJob(coffee, line, PosLabelData.Build(new PosLabelInput(coffee, null, null), new PosLabelSettings(), null), 1);
+        var ctx = new PosLabelContext("₽", "ru", new PriceTagWords("/кг", "/100 г", "/л"));
+        return (job, ctx);
+    }
+
     [Fact]
     public async Task EveryLabelPrintsMovementReachesTheCloudNotOnlyTheFirst()
     {
         // The journal as the order screen builds it; each print records its jobs, then the dialog's close sends them.
         var journal = new InventoryMovementJournal(Path.Combine(_till.Dir, "inventory-movements.json"), _auth.Storage,
             () => _auth.Sessions.Brand.DataBucket, async ct => await _auth.Sessions.CurrentOwnerIdAsync(ct), () => "loc-1");
-        var coffee = new LabelProduct("it-espresso", "Эспрессо", 150, "pcs", false, "4600000000011", null, "Кофе");
-        var line = new TicketLine { LineId = "l1", ItemId = coffee.Id, Quantity = 1, ItemPrice = 150 };
-        var job = new LabelJob(coffee, line, PosLabelData.Build(new PosLabelInput(coffee, null, null), new PosLabelSettings(), null), 1);
-        var ctx = new PosLabelContext("₽", "ru", new PriceTagWords("/кг", "/100 г", "/л"));
+        var (job, ctx) = CoffeeLabel();
         for (var print = 0; print < 2; print++)
         {
             await InventoryMovementJournal.RecordPrintedAsync(journal, [job], ctx, default);
@@ -101,6 +108,27 @@ public sealed class LabelPrintTests : IAsyncLifetime
         var cloud = System.Text.Json.Nodes.JsonNode.Parse(await _auth.Storage.DownloadTextAsync(_auth.Sessions.Brand.DataBucket,
             "users/own-1/inventory-movements.json"))!["movements"]!.AsArray();
         Assert.Equal(2, cloud.Count);
+    }
+
+    /// <summary>A till's send whose continuation nothing runs (posted to a dispatcher that has stopped, as when a test's
+    /// window is gone) holds its own journal only: another till's print records at once.</summary>
+    [Fact]
+    public async Task AJournalWhoseSendNeverGoesOnHoldsNoOtherTillsJournal()
+    {
+        InventoryMovementJournal Journal(string name) => new(Path.Combine(_till.Dir, name, "inventory-movements.json"), _auth.Storage,
+            () => _auth.Sessions.Brand.DataBucket, async ct => await _auth.Sessions.CurrentOwnerIdAsync(ct), () => "loc-1");
+        var (job, ctx) = CoffeeLabel();
+        var stuck = Journal("a");
+        await InventoryMovementJournal.RecordPrintedAsync(stuck, [job], ctx, default);
+        SynchronizationContext.SetSynchronizationContext(new Stopped());
+        _ = InventoryMovementJournal.FinalizeAbandonedAsync(stuck);
+        SynchronizationContext.SetSynchronizationContext(null);
+        await InventoryMovementJournal.RecordPrintedAsync(Journal("b"), [job], ctx, default).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private sealed class Stopped : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
 using Garvora.Pos.Service.LabelPrint;
@@ -13,13 +14,16 @@ namespace Garvora.Pos.Inventory.Movement;
 public sealed class InventoryMovementJournal(string path, IS3Storing storage, Func<string> bucket,
     Func<CancellationToken, Task<string?>> owner, Func<string?> locationId)
 {
-    private static readonly SemaphoreSlim Gate = new(1, 1);
+    // Одна запись файла журнала за раз — у каждого файла своя очередь, чужой журнал её не держит.
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> Gates = new(StringComparer.Ordinal);
+
+    private SemaphoreSlim Gate => Gates.GetOrAdd(Path.GetFullPath(path), _ => new SemaphoreSlim(1, 1));
 
     /// <summary>Напечатанные задания — открытыми записями журнала (товар, ключ цены строки, копии, точка, время).</summary>
     public static async Task RecordPrintedAsync(InventoryMovementJournal journal, IReadOnlyList<LabelJob> jobs,
         PosLabelContext ctx, CancellationToken ct)
     {
-        await Gate.WaitAsync(ct);
+        await journal.Gate.WaitAsync(ct);
         try
         {
             var all = journal.Read();
@@ -41,7 +45,7 @@ public sealed class InventoryMovementJournal(string path, IS3Storing storage, Fu
         }
         finally
         {
-            Gate.Release();
+            journal.Gate.Release();
         }
     }
 
@@ -51,7 +55,7 @@ public sealed class InventoryMovementJournal(string path, IS3Storing storage, Fu
     /// </summary>
     public static async Task<int> FinalizeAbandonedAsync(InventoryMovementJournal journal)
     {
-        await Gate.WaitAsync();
+        await journal.Gate.WaitAsync();
         try
         {
             var all = journal.Read();
@@ -89,7 +93,7 @@ public sealed class InventoryMovementJournal(string path, IS3Storing storage, Fu
         }
         finally
         {
-            Gate.Release();
+            journal.Gate.Release();
         }
     }
 
