@@ -88,7 +88,8 @@ public sealed partial class OrderTakingView : UserControl
         Ux.Res(button, TemplatedControl.FontSizeProperty, "Pos.FontSize.LineTotal");
         button.Padding = new Thickness(0);
         AutomationName(button, name);
-        button.Click += (_, _) => onClick();
+        // The click stops here, so a row button the stepper sits in does not take it too.
+        button.Click += (_, e) => { e.Handled = true; onClick(); };
         return button;
     }
 

@@ -411,6 +411,29 @@ public sealed class ShellTakingTests
         Assert.Equal(pick, (string?)stored["override"]!["sourceId"]);
     }
 
+    [AvaloniaFact]
+    public async Task PlusAndMinusInAListRowStepTheDishByOne()
+    {
+        await using var till = await SignedIn.StartAsync("shell-list-step");
+        var shell = await ShellAsync(till);
+        var lines = shell.Session.Controller.Taking;
+        shell.OpenDeviceMenu();
+        await UntilAsync(() => Find(shell, "pos-menu-device-settings") is not null);
+        Checkout.SheetUi.Tap(shell.Window, "pos-menu-device-settings");
+        Checkout.SheetUi.Tap(shell.Window, "pos-view-toggle-list");
+        await TapAsync(shell, "menu-item-it-croissant");
+
+        // The row's stepper is drawn anew after each step: «+» then «−», each found afresh.
+        foreach (var (step, qty) in new[] { (1, 2d), (0, 1d) })
+        {
+            await UntilAsync(() => Find(shell, "menu-item-stepper-it-croissant") is not null);
+            Find(shell, "menu-item-stepper-it-croissant")!.GetVisualDescendants().OfType<Button>().ElementAt(step)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(qty, Assert.Single(lines.Value.Lines).Quantity);
+        }
+    }
+
     private sealed class Wedge : IScanSource
     {
         public Action<ScanEvent>? Sink;
