@@ -155,6 +155,8 @@ internal static class OrderRoutes
                         }
                         goto case "total";
                     case "total":
+                        // The till sends the order's check discount as the changed line leaves it.
+                        if (command["discountAmount"] is { } amount) order["discountAmount"] = amount.DeepClone();
                         order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
                             .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
                             .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);

@@ -27,7 +27,7 @@ public sealed partial class PosOrderController
             EditLine(lineId, l => l with { LineDiscount = discount });
             return new CompResult(outcome);
         }
-        if (t.TargetOrder is not { } order || !t.SentLines.Any(l => l.LineId == lineId))
+        if (t.TargetOrder is not { } order || t.SentLines.FirstOrDefault(l => l.LineId == lineId) is not { } line)
             return new CompResult(CompOutcome.LineGone);
         if (order.Status is "paid" or "closed")
             return new CompResult(CompOutcome.Blocked, StaffMealBlock.Paid);
@@ -36,7 +36,11 @@ public sealed partial class PosOrderController
         if (!_services.IsOnline())
             return new CompResult(CompOutcome.NeedsNetwork);
         var error = await KitchenCommandAsync(order.LocationId, order.OrderId,
-            new JsonObject { ["action"] = "lineDiscount", ["lineId"] = lineId, ["discount"] = discount?.DeepClone() }, ct);
+            new JsonObject
+            {
+                ["action"] = "lineDiscount", ["lineId"] = lineId, ["discount"] = discount?.DeepClone(),
+                ["discountAmount"] = OrderDiscountWith(line with { LineDiscount = discount }),
+            }, ct);
         if (error is not null) return new CompResult(CompOutcome.Failed, Detail: error);
         Set(x => x with { SentLines = x.SentLines.Select(l => l.LineId == lineId ? l with { LineDiscount = discount } : l).ToList() });
         return new CompResult(outcome);

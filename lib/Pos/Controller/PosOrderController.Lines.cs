@@ -42,9 +42,20 @@ public sealed partial class PosOrderController
             command["disposition"] = VoidDispositions.Wire(answer.Disposition);
             command["approvedBy"] = answer.Approval?.BySub;
         }
+        command["discountAmount"] = OrderDiscountWith(line with { WorkflowStatus = to });
         if (await KitchenCommandAsync(order.LocationId, order.OrderId, command, CancellationToken.None) is { } error)
             return new LifecycleResult(LifecycleOutcome.Failed, error);
         Set(x => x with { SentLines = x.SentLines.Select(l => l.LineId == lineId ? l with { WorkflowStatus = to } : l).ToList() });
         return new LifecycleResult(LifecycleOutcome.Synced);
+    }
+
+    /// <summary>
+    /// Скидка на чек заказа, когда его отправленная строка станет <paramref name="changed"/>: облако пересчитывает
+    /// итог заказа с ней (процент и купон — от строк заказа; новые строки ещё не в нём).
+    /// </summary>
+    private double OrderDiscountWith(TicketLine changed)
+    {
+        var t = Taking.Value;
+        return (t with { Lines = [], SentLines = t.SentLines.Select(l => l.LineId == changed.LineId ? changed : l).ToList() }).CheckDiscountAmount;
     }
 }
