@@ -679,7 +679,7 @@ public sealed partial class OrderTakingView
                 EnsureFolios(loc);    // отдать список может и сетке — запрос уже идёт или свежий
             return ctx.With("room.hotel", roomsOn)    // гостиница — кнопка «На счет номера»
                 .With("preauth.folios", foliosOn)     // тот же источник, другая команда
-                .With("preauth.tab", foliosOn && TicketFolio() is not null)
+                .With("preauth.tab", TicketFolio() is not null)
                 .With("preauth.terminal", _shell.Models.Card.Terminal.Value is not null);
         },
         id => id switch

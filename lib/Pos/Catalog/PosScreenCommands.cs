@@ -7,7 +7,7 @@ namespace Garvora.Pos.Catalog;
 /// <summary>
 /// Команды экрана приёма заказа и когда они доступны. Команды кассы (смена, чеки, чек на экране) решаются здесь по
 /// признакам контекста и чека (<see cref="WithTicket"/>); команду обработчика (<see cref="PosCommandHandler"/>) экран
-/// предлагает, а обработчик сам отказывает, когда выполнить её нельзя.
+/// предлагает, а обработчик сам отказывает, когда выполнить её нельзя (холд карты выключают его факты «preauth.*»).
 /// </summary>
 public static class PosScreenCommands
 {
@@ -55,6 +55,7 @@ public static class PosScreenCommands
         if (id is "compItem" or "staffMealOrder" && c.Is("comp.screen")) return new PosCommandState(id, PosCompCommands.WhyOff(id, c) is null);
         if (id is "cancelOrder" or "reopen" or "completeNoPayment" or "riskHistory" && c.Is("life.screen"))
             return new PosCommandState(id, PosLifecycleCommands.WhyOff(id, c) is null);
+        if (id == "barPreauth") return new PosCommandState(id, c.Is("preauth.tab") && c.Is("preauth.terminal"));
         if (!Own.Contains(id)) return new PosCommandState(id, true);
         return id switch
         {

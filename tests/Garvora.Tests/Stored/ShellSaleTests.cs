@@ -381,6 +381,44 @@ public sealed class ShellSaleTests
     }
 
     [AvaloniaFact]
+    public async Task CardHoldIsGreyedWithItsReasonOnABillWithNoFolioAndOpensOnARoomsBill()
+    {
+        await using var till = await SignedIn.StartAsync("bar-hold");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await till.SignInAsync("manager@example.test");
+        await till.Staff().PostAsync("/rpc/hotel-folios", new JsonObject
+            { ["locationId"] = "loc-1", ["id"] = "f-1", ["label"] = "Иванов", ["currency"] = "RUB", ["roomId"] = "r-101" }, default);
+        var shell = await till.ShellAsync();
+        await PairAsync(shell, bridge);
+        await UntilAsync(() => shell.Models.Card.Terminal.Value is not null, "терминала нет");
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null, "меню не загружено");
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        // The newest «Ещё» sheet's «Холд карты».
+        Task<Button> HoldAsync() => UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
+            .LastOrDefault(b => AutomationProperties.GetAutomationId(b) == "pos-cmd-bar-preauth"), "холда нет");
+
+        // «Ещё» of a bill with no folio: «Холд карты» is greyed and tells why.
+        await Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-ticket-more");
+        var hold = await HoldAsync();
+        Assert.Equal((false, "У чека нет счёта гостя"), (hold.IsEnabled, AutomationProperties.GetHelpText(hold)));
+        // Charged to the room, the bill has the folio: the hold opens its sheet.
+        RunCommand(shell, "roomCharge");
+        var sheet = await UntilAsync(() => Sheet<RoomChargeView>(till.Window!), "лист начисления не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetAutomationId(b) == "pos-room-charge-f-1"), "счёта нет");
+        Tap(sheet, "pos-room-charge-f-1");
+        await UntilAsync(() => Part<Button>(sheet, "pos-room-charge-confirm").IsEnabled, "начислить нельзя");
+        Tap(sheet, "pos-room-charge-confirm");
+        await UntilAsync(() => shell.Session.Flash.Value == "Начислено на счёт: Иванов", "начисление не подтверждено");
+        await Taking.ShellTakingTests.TapAsync(shell, "pos-cmd-ticket-more");
+        hold = await HoldAsync();
+        Assert.True(hold.IsEnabled);
+        hold.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => Sheet<BarPreauthView>(till.Window!), "лист холда не открылся");
+    }
+
+    [AvaloniaFact]
     public async Task LabelSheetsOwnPrintButtonPrintsTheTicketsLabelsAtTheBridge()
     {
         await using var till = await SignedIn.StartAsync("label-print");
