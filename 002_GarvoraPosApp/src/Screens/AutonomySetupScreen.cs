@@ -122,11 +122,12 @@ public sealed class AutonomySetupView : UserControl, IPosSheet
             enabled: provisioned
                 && (station?.Readiness().BundleVersion ?? 0L) > 0L)));
 
-        // The lock button appears only while the station holds an active session.
+        // The lock button appears only while the station holds an active session. It takes the cashier off the till
+        // (and off the station) and asks the station's pick again.
         if (station?.Session is not null)
         {
             _body.Children.Add(Ux.Wide(Ux.Button(PosAppStrings.AutonomyLockTill,
-                onClick: _model.Lock)));
+                onClick: () => { _shell.Session.SetOperator(null); _shell.OpenAutonomyPick(); })));
         }
     }
 }

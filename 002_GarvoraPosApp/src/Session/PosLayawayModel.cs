@@ -88,6 +88,7 @@ public sealed class PosLayawayModel
                 var receipt = new JsonObject
                 {
                     ["operationId"] = opId, ["kind"] = "advance", ["orderId"] = order.OrderId, ["total"] = amountMinor / 100d,
+                    ["items"] = new JsonArray(new JsonObject { ["name"] = PosAdvanceTexts.ForLocale(_session.Locale).LineName, ["qty"] = 1, ["price"] = amountMinor / 100d, ["total"] = amountMinor / 100d }),
                     ["payments"] = new JsonArray(new JsonObject { ["method"] = method, ["amount"] = amountMinor / 100d }),
                 };
                 var outcome = await _fiscal.SaleAsync(order.LocationId, receipt, _session.Life);

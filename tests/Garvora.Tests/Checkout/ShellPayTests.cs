@@ -268,7 +268,7 @@ public sealed class ShellPayTests
     }
 
     [AvaloniaFact]
-    public async Task ALayawayDepositByTheCashChipIsRecordedAsCash()
+    public async Task ALayawayDepositByTheCashChipIsRecordedAsCashWithItsAdvanceLineOnTheRegisterReceipt()
     {
         var t = await EspressoAsync("pay-layaway");
         await using var till = t.Till;
@@ -291,6 +291,8 @@ public sealed class ShellPayTests
         for (var i = 0; i < 500 && paid is null; i++, await Task.Delay(40))
             paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray().FirstOrDefault();
         Assert.Equal("cash", (string?)paid?["method"]);
+        var item = Assert.Single(JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["items"]!.AsArray())!;
+        Assert.Equal(("Аванс по заказу", 60d), ((string?)item["name"], (double?)item["total"]));
     }
 
     [AvaloniaFact]

@@ -1,5 +1,8 @@
 using System.Text.Json.Nodes;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Garvora.Auth;
 using Garvora.Pos.App.Platform;
 using Garvora.Pos.App.Session;
@@ -90,6 +93,30 @@ public sealed class StationUnlockTests : IAsyncLifetime
         await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is null);
         await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
         Assert.Equal(new PinOperator("st-2", "Борис Котов", "cashier"), shell.Session.Operator.Value.Operator);
+    }
+
+    [AvaloniaFact]
+    public async Task LockingTheTillFromTheSetupSheetTakesTheCashierOffAndAsksTheStationsPick()
+    {
+        await using var till = await SignedIn.StartAsync("station-lock");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        var autonomy = shell.Session.Autonomy;
+        await autonomy.RegisterAsync("loc-1", "Front");
+        shell.OpenAutonomyPick();
+        autonomy.Pick(autonomy.Station!.Operators().Single(o => o.Person.Id == "st-2"));
+        foreach (var c in "2222") autonomy.Digit(c);
+        await ShellTakingTests.TapAsync(shell, "autonomy-pin-submit");
+        await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
+
+        // «Работа без связи» → «Заблокировать кассу»: nobody on the till or the station, and the pick asks for a PIN.
+        shell.OpenAutonomy();
+        Button LockButton() => shell.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, PosAppStrings.AutonomyLockTill))!;
+        await ShellTakingTests.UntilAsync(() => LockButton() is not null);
+        LockButton().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Null(shell.Session.Operator.Value.Operator);
+        Assert.Null(autonomy.Station!.Session);
+        await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is not null);
     }
 
     [AvaloniaFact]
