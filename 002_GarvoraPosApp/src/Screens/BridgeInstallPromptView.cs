@@ -94,9 +94,14 @@ public sealed class BridgeInstallPromptView : UserControl, IPosSheet
             await model.EvaluateAsync(BridgeNeedTrigger.Offer);
         };
 
-        // Места сменились — пересчитать предложение.
+        // Места сменились — пересчитать предложение. Событие приходит и с каждым новым списком заказов, где места те же:
+        // тогда закрытое предложение не всплывает снова.
+        var places = "";
         shell.Session.LocationsChanged += () =>
         {
+            var now = shell.Session.CurrentLocation?.Id + "|" + string.Join("|", shell.Session.AllLocations.Select(l => l.Id));
+            if (now == places) return;
+            places = now;
             // Location changes before the first evaluation are ignored, so the first offer still
             // waits out the delay.
             if (started) _ = model.EvaluateAsync(BridgeNeedTrigger.Offer);

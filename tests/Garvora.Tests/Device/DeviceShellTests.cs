@@ -19,6 +19,24 @@ namespace Garvora.Tests.Device;
 /// and sheets say they are for.</summary>
 public sealed class DeviceShellTests
 {
+    /// <summary>The bridge offer closed with its ✕ stays closed when the order list changes at the same places (an order
+    /// saved), as it did not before and kept taking the screen from the sheet opened next.</summary>
+    [AvaloniaFact]
+    public async Task BridgeOfferClosedStaysClosedWhenAnOrderIsSavedAtTheSamePlaces()
+    {
+        await using var till = await SignedIn.StartAsync("bridge-offer-closed");
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await TapAsync(shell, "pos-bridge-install-close");
+        await UntilAsync(() => !shell.HasSheets);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false);
+        for (var i = 0; i < 200 && !shell.HasSheets; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        Assert.False(shell.HasSheets);
+    }
+
     [AvaloniaFact]
     public async Task SavedPinStaysNotedOnTheStaffAccessSheet()
     {

@@ -500,6 +500,8 @@ public sealed class ShellSaleTests
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count == 2, "строк нет");
         RunCommand(shell, "labelPrint");
+        // The sheet's data loaded (its preview counts the labels): the sheet is not rebuilt by the load under the test.
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text?.Contains("2 этикет") == true), "образца нет");
         var row = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(b =>
             AutomationProperties.GetAutomationId(b) is { } id && id.StartsWith("inv-labels-copies-it-")), "строк товаров нет");
         row.Focus();
