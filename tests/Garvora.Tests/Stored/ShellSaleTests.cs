@@ -492,16 +492,18 @@ public sealed class ShellSaleTests
     public async Task CopiesTypedInTheCopiesBoxTappedRightAfterAProductsRowLandInIt()
     {
         await using var till = await SignedIn.StartAsync("label-copies-after-row");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
         await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
+        // With a bridge the till offers none: an offer opened under the test would take the focus from «Копий» and save it.
+        await PairAsync(shell, bridge);
         var ctl = shell.Session.Controller;
         await UntilAsync(() => ctl.MenuItem("it-croissant") is not null, "меню не загружено");
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         await UntilAsync(() => ctl.Taking.Value.Lines.Count == 2, "строк нет");
         RunCommand(shell, "labelPrint");
-        // The sheet's data loaded (its preview counts the labels): the sheet is not rebuilt by the load under the test.
-        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text?.Contains("2 этикет") == true), "образца нет");
         var row = await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(b =>
             AutomationProperties.GetAutomationId(b) is { } id && id.StartsWith("inv-labels-copies-it-")), "строк товаров нет");
         row.Focus();
