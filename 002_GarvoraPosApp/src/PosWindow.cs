@@ -924,7 +924,7 @@ public sealed class PosWindow : Window
         _lockNotice.Content = relock;
     }
 
-    private async Task EndSessionAsync()
+    internal async Task EndSessionAsync()
     {
         // The fields are cleared before the await, so handlers that run while the old session is
         // disposing see no session and no shell. The old session is still disposed through the

@@ -140,7 +140,14 @@ internal sealed class SignedIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        Window?.Close();
+        if (Window is { } window)
+        {
+            // The window ends its session as it closes, through awaits that need this test's dispatcher, which stops with
+            // the test: ended here first, or the session's timers and the closed shell's views live on for the rest of the
+            // run and draw on the later tests' threads.
+            await window.EndSessionAsync();
+            window.Close();
+        }
         if (Session is not null)
         {
             await Session.DisposeAsync();
