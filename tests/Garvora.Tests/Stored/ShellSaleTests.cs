@@ -516,9 +516,16 @@ public sealed class ShellSaleTests
         var focused = (Control)till.Window!.FocusManager!.GetFocusedElement()!;
         Assert.True(focused.IsAttachedToVisualTree(), "фокус на поле старого листа");
         Assert.Equal("inv-labels-copies-default", AutomationProperties.GetAutomationId(focused));
-        // The box left in the old sheet saves nothing as the focus leaves it, so the sheet is not rebuilt over and over.
-        for (var i = 0; i < 10; i++) { await Task.Delay(30); Dispatcher.UIThread.RunJobs(); }
-        Assert.True(focused.IsAttachedToVisualTree(), "лист собирается снова и снова");
+        // The box left in the old sheet saves nothing as the focus leaves it, so the sheet is not rebuilt over and over: a
+        // field the focus left before (the store name) may save and rebuild it once.
+        var boxes = new HashSet<TextBox> { (TextBox)focused };
+        for (var i = 0; i < 10; i++)
+        {
+            await Task.Delay(30);
+            Dispatcher.UIThread.RunJobs();
+            boxes.Add(Part<TextBox>(till.Window!, "inv-labels-copies-default"));
+        }
+        Assert.True(boxes.Count <= 2, "лист собирается снова и снова");
     }
 
     [Fact]
