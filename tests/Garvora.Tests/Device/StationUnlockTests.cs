@@ -78,7 +78,7 @@ public sealed class StationUnlockTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task PinThatOpensTheStationOnTheTillMakesItsPersonTheOperatorInTheirRoleAndClosesThePick()
+    public async Task PinThatOpensTheStationOnTheTillMakesItsPersonTheOperatorInTheirRoleAndClosesThePickAndTheLockTakesThemOffAgain()
     {
         await using var till = await SignedIn.StartAsync("station-shell");
         await till.SignInAsync("manager@example.test");
@@ -93,21 +93,6 @@ public sealed class StationUnlockTests : IAsyncLifetime
         await ShellTakingTests.UntilAsync(() => ShellTakingTests.Find(shell, "autonomy-pick-sheet") is null);
         await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
         Assert.Equal(new PinOperator("st-2", "Борис Котов", "cashier"), shell.Session.Operator.Value.Operator);
-    }
-
-    [AvaloniaFact]
-    public async Task LockingTheTillFromTheSetupSheetTakesTheCashierOffAndAsksTheStationsPick()
-    {
-        await using var till = await SignedIn.StartAsync("station-lock");
-        await till.SignInAsync("manager@example.test");
-        var shell = await till.ShellAsync();
-        var autonomy = shell.Session.Autonomy;
-        await autonomy.RegisterAsync("loc-1", "Front");
-        shell.OpenAutonomyPick();
-        autonomy.Pick(autonomy.Station!.Operators().Single(o => o.Person.Id == "st-2"));
-        foreach (var c in "2222") autonomy.Digit(c);
-        await ShellTakingTests.TapAsync(shell, "autonomy-pin-submit");
-        await ShellTakingTests.UntilAsync(() => shell.Session.Operator.Value.Operator is not null);
 
         // «Работа без связи» → «Заблокировать кассу»: nobody on the till or the station, and the pick asks for a PIN.
         shell.OpenAutonomy();
