@@ -84,6 +84,7 @@ public sealed class BridgeInstallPromptView : UserControl, IPosSheet
         // Loaded can fire again for the same shell. This flag limits the delayed first evaluation
         // to one run.
         var started = false;
+        var evaluated = false;
         shell.Loaded += async (_, _) =>
         {
             if (started) return;
@@ -91,6 +92,7 @@ public sealed class BridgeInstallPromptView : UserControl, IPosSheet
             // Первое предложение не сразу в глаза после входа: старт программы
             // уже нагружен, шторка всплывёт, пока кассир огляделся.
             await Task.Delay(TimeSpan.FromSeconds(4));
+            evaluated = true;
             await model.EvaluateAsync(BridgeNeedTrigger.Offer);
         };
 
@@ -104,7 +106,7 @@ public sealed class BridgeInstallPromptView : UserControl, IPosSheet
             places = now;
             // Location changes before the first evaluation are ignored, so the first offer still
             // waits out the delay.
-            if (started) _ = model.EvaluateAsync(BridgeNeedTrigger.Offer);
+            if (evaluated) _ = model.EvaluateAsync(BridgeNeedTrigger.Offer);
         };
     }
 

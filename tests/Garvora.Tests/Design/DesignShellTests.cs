@@ -148,6 +148,21 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task AtALocationWithNoMenuTheSaleScreenShowsTheSampleTicketsUnnamedLines()
+    {
+        await using var till = await SignedIn.StartAsync("design-no-menu");
+        var menuFile = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users/own-1/locations/loc-1/menu.json");
+        var menu = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(menuFile))!;
+        menu["items"] = new System.Text.Json.Nodes.JsonArray();
+        File.WriteAllText(menuFile, menu.ToJsonString());
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-line-qty-sample_line4", "sample ticket");
+    }
+
+    [AvaloniaFact]
     public async Task MenuBlockSavedInDesignModeLaysOutTheSaleScreensTiles()
     {
         await using var till = await SignedIn.StartAsync("design-tiles");

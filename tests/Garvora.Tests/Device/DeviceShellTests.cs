@@ -20,20 +20,23 @@ namespace Garvora.Tests.Device;
 public sealed class DeviceShellTests
 {
     /// <summary>The bridge offer closed with its ✕ stays closed when the order list changes at the same places (an order
-    /// saved), as it did not before and kept taking the screen from the sheet opened next.</summary>
+    /// saved), as it did not before and kept taking the screen from the sheet opened next. A place chosen within the first
+    /// offer's delay is not offered on at once: the offer comes once, after the delay.</summary>
     [AvaloniaFact]
     public async Task BridgeOfferClosedStaysClosedWhenAnOrderIsSavedAtTheSamePlaces()
     {
         await using var till = await SignedIn.StartAsync("bridge-offer-closed");
-        await till.SignInAsync();
+        await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
+        await UntilAsync(() => shell.IsLoaded);
+        shell.Session.ChooseLocation("loc-2");
         await TapAsync(shell, "pos-bridge-install-close");
         await UntilAsync(() => !shell.HasSheets);
         var ctl = shell.Session.Controller;
-        await UntilAsync(() => ctl.MenuItem("it-espresso") is not null);
-        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        await UntilAsync(() => ctl.MenuItem("it-beer") is not null);
+        ctl.OpenItemOptions(ctl.MenuItem("it-beer")!);
         await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false);
-        for (var i = 0; i < 200 && !shell.HasSheets; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        for (var i = 0; i < 400 && !shell.HasSheets; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
         Assert.False(shell.HasSheets);
     }
 

@@ -3,14 +3,14 @@ using Garvora.Orders.Hall;
 namespace Garvora.Pos.Design.Sample;
 
 /// Строка образца чека: товар, имя, количество, цена за единицу.
-public sealed record PosDesignSampleLine(string? ItemId, string Name, double Quantity, double Price);
+public sealed record PosDesignSampleLine(string ItemId, string Name, double Quantity, double Price);
 
 /// Образец для экрана продажи в режиме настройки: чек из нескольких строк.
 public sealed record PosDesignSampleData(IReadOnlyList<PosDesignSampleLine> Ticket, string Currency);
 
 /// <summary>
 /// Образец чека для режима настройки: первые товары разных категорий меню точки (до четырёх,
-/// у второй строки — два). Без меню — строки без товара и имени: экран подпишет их сам.
+/// у второй строки — два). Без меню — строки без товара (пустой id, как у строки чека) и без имени: экран подпишет их сам.
 /// </summary>
 public static class PosDesignSample
 {
@@ -25,7 +25,7 @@ public static class PosDesignSample
             if (picked.Count < Lines && picked.All(p => p.Id != item.Id)) picked.Add(item);
         var lines = picked.Count > 0
             ? picked.Select((i, n) => new PosDesignSampleLine(i.Id, i.Name, n == 1 ? 2 : 1, i.Price)).ToList()
-            : Enumerable.Range(0, Lines).Select(n => new PosDesignSampleLine(null, "", n == 1 ? 2 : 1, 100 * (n + 1))).ToList();
+            : Enumerable.Range(0, Lines).Select(n => new PosDesignSampleLine("", "", n == 1 ? 2 : 1, 100 * (n + 1))).ToList();
         return new PosDesignSampleData(lines, currency);
     }
 }
