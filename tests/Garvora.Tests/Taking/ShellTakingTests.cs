@@ -44,13 +44,14 @@ public sealed class ShellTakingTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The signed-in till's shell with its menu drawn and the bridge install prompt, when it shows, put off for later.</summary>
+    /// <summary>The signed-in till's shell with its menu drawn and the bridge install prompt put off for later: with no
+    /// bridge it comes 4 s after the shell loads, and would otherwise take the focus in the middle of the test.</summary>
     internal static async Task<PosShell> ShellAsync(SignedIn till, string email = "cashier@example.test")
     {
         await till.SignInAsync(email);
         var shell = await till.ShellAsync();
         await UntilAsync(() => Find(shell, "pos-tile-it-croissant") is not null);
-        for (var i = 0; i < 100 && Find(shell, "pos-bridge-install-later") is null; i++)
+        for (var i = 0; i < 1000 && Find(shell, "pos-bridge-install-later") is null; i++)
         {
             await Task.Delay(10);
             Dispatcher.UIThread.RunJobs();
