@@ -221,13 +221,15 @@ public sealed partial class PosOrderController
 
     private void OnOrdersChanged()
     {
-        // Дополняемый заказ подхватывает новый номер и статус из списка.
-        if (Taking.Value.TargetOrder is { } target
-            && _services.Orders.Orders.FirstOrDefault(o => o.OrderId == target.OrderId) is { } fresh
-            && fresh != target)
-        {
-            Set(t => t with { TargetOrder = fresh });
-        }
+        // Дополняемый заказ подхватывает новый номер и статус из списка. Список меняется не на потоке экрана: проверка
+        // и запись идут под замком, иначе новый чек, начатый между ними, получил бы заказ прежнего.
+        lock (_gate)
+            if (Taking.Value.TargetOrder is { } target
+                && _services.Orders.Orders.FirstOrDefault(o => o.OrderId == target.OrderId) is { } fresh
+                && fresh != target)
+            {
+                Set(t => t with { TargetOrder = fresh });
+            }
     }
 
     // ---------- строки ----------------------------------------------------

@@ -27,7 +27,7 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
         await TillAsync(name, null);
 
     private async Task<(PosOrderController Ctl, OrdersApi Orders)> TillAsync(string name, Action<StaffApi>? api,
-        Action<AuthServices>? signedIn = null)
+        Action<AuthServices>? signedIn = null, Func<OrdersApi, IOrdersPosHost>? host = null)
     {
         var auth = await _till.SignInAsync("cashier@example.test", name);
         var staffApi = _till.Staff(auth);
@@ -37,7 +37,7 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
         await orders.RefreshAsync(default);
         var ctl = new PosOrderController(new PosControllerServices
         {
-            Orders = orders,
+            Orders = host?.Invoke(orders) ?? orders,
             Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
             Post = MoneyApi.Of(staffApi),
             Cloud = staffApi,
@@ -199,6 +199,41 @@ public sealed partial class TakingCloudTests : IAsyncLifetime
         // The meal needs no coupon: the single-use code is free for another ticket.
         var (other, _) = await TillAsync("till-2");
         Assert.IsType<PosCouponResult.Applied>(await other.ApplyCouponCodeAsync("WELCOME10"));
+    }
+
+    [Fact]
+    public async Task ANewTicketStartedWhileTheListIsRefreshedOffTheScreensThreadKeepsNoOrderOfTheTicketBefore()
+    {
+        // The live feed refreshes the list on a pool thread; the screen starts a new ticket (the last guest has paid)
+        // just as the refresh takes the kept order's fresh copy from the list.
+        ListRead? read = null;
+        var (ctl, orders) = await TillAsync("till-1", null, host: o => (IOrdersPosHost)(read = ListRead.Of(o)));
+        Assert.NotNull((await ctl.SaveAsync(default, sendKitchen: false, keepOpen: true))?.OrderId);
+        Task? started = null;
+        read!.Reading = () => { started = Task.Run(() => ctl.StartNewOrder(null, "loc-1")); started.Wait(500); };
+        await Task.Run(() => orders.RefreshAsync(default));
+        await started!;
+        Assert.Null(ctl.Taking.Value.TargetOrder);
+    }
+
+    /// <summary>The till's order list as the controller reads it: the test's step runs while the orders are read, once.</summary>
+    public class ListRead : System.Reflection.DispatchProxy
+    {
+        private OrdersApi _api = null!;
+        public Action? Reading;
+
+        public static ListRead Of(OrdersApi api)
+        {
+            var read = (ListRead)(object)Create<IOrdersPosHost, ListRead>();
+            read._api = api;
+            return read;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == "get_Orders") Interlocked.Exchange(ref Reading, null)?.Invoke();
+            return method.Invoke(_api, args);
+        }
     }
 
     [Fact]
