@@ -155,11 +155,11 @@ internal static class OrderRoutes
                         }
                         goto case "total";
                     case "total":
-                        // The till sends the order's check discount as the changed line leaves it.
+                        // The till sends the order's check discount as the changed line leaves it; the delivery fee stays.
                         if (command["discountAmount"] is { } amount) order["discountAmount"] = amount.DeepClone();
                         order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
                             .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
-                            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0), 2);
+                            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
                         break;
                     case "status":
                         // A paid order stays as it is; the rest take the status the till sets (cancel, complete).

@@ -296,7 +296,7 @@ public sealed partial class OrderTakingView : UserControl
                         closing = true;
                         // The success flash is kept until after the finally block, so it appears
                         // once the dialog and the customer screen have been released.
-                        if (await CloseCoveredAsync(order)) { closedFlash = "✓ " + t.Covered; dlg.RequestClose(true); break; }
+                        if (await CloseCoveredAsync(order, t) is { } done) { closedFlash = done; dlg.RequestClose(true); break; }
                         ShowText(t.CloseFailed);
                         closing = false;
                     }
@@ -378,24 +378,26 @@ public sealed partial class OrderTakingView : UserControl
         }
     }
 
-    /// <summary>Закрывает счёт, полностью оплаченный онлайн.</summary>
-    private async Task<bool> CloseCoveredAsync(OrderSummary order)
+    /// <summary>Закрывает счёт, полностью оплаченный онлайн; ответ — что сказать, когда окно закроется (null — не закрыт).</summary>
+    private async Task<string?> CloseCoveredAsync(OrderSummary order, QrPayTexts t)
     {
         var ok = false;
         string? refused = null;
+        Garvora.Pos.Host.FiscalSaleOutcome? fiscal = null;
         try
         {
             var shift = await Session.Controller.CurrentShiftAsync(order.LocationId, Session.Life);
-            await Session.Controller.PayOrderAsync(new PosPayRequest(order, 0, "online", shift?.Id, shift?.Cashier?.Sub, _shell.Models.Operator.BuildAudit()),
+            fiscal = await Session.Controller.PayOrderAsync(new PosPayRequest(order, 0, "online", shift?.Id, shift?.Cashier?.Sub, _shell.Models.Operator.BuildAudit()),
                 onDone: () => ok = true, onRefused: r => refused = r, life: Session.Life);
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { Session.Log.Error("qr-pay", "закрыть счёт, оплаченный онлайн", ex); }
-        // A refusal reason is flashed. Returning false makes the caller show CloseFailed and
+        // A refusal reason is flashed. Returning null makes the caller show CloseFailed and
         // retry.
         if (refused != null) Session.ShowFlash(refused);
         // The checkout is told only after the server confirms the close.
         if (ok && _shell.Checkout is PosCheckout checkout) checkout.NotifyPaidOutsideSheet();
-        return ok;
+        // A register receipt that failed is said instead: the sale waits in the unprinted sales.
+        return !ok ? null : fiscal is { Ok: false } f ? Session.Controller.Texts.FiscalFailed + ": " + f.Error : "✓ " + t.Covered;
     }
 
     /// <summary>Квадратный QR-код окна оплаты на белой подложке.</summary>

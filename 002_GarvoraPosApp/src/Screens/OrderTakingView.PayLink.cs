@@ -84,10 +84,16 @@ partial class OrderTakingView
         if (view?.State == "paid" && prev?.State != "paid")
         {
             Session.ShowFlash("🔗 " + PayLinkTexts.WaitingPaid);
-            _ = Ctl.PayLinkPaidAsync(order.OrderId);
+            _ = PayLinkLandAsync(order);
         }
         // A re-render happens only when the state or the expiry actually changed.
         if (prev?.State != view?.State || prev?.ExpiresAt != view?.ExpiresAt) QueueRender();
+    }
+
+    /// <summary>The bill paid by its link closes here; a register receipt that failed is said (the sale waits in the unprinted sales).</summary>
+    private async Task PayLinkLandAsync(OrderSummary order)
+    {
+        if (await Ctl.PayLinkPaidAsync(order.OrderId) is { Ok: false } f) Session.ShowFlash(Ctl.Texts.FiscalFailed + ": " + f.Error);
     }
 
     /// <summary>Wall clock for the row — ` HH:mm` today, else date and time, in the locale's culture.</summary>

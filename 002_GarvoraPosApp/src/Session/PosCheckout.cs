@@ -35,6 +35,8 @@ public sealed class PosCheckout : IPosCheckout
         Host.Journal = s.Controller.FiscalFirstJournal;
         // Продажа без чека ККТ ждёт повтора на экране сбоя чека.
         Host.FiscalFailed = s.FiscalSales.Record;
+        // Как и счёт, оплаченный онлайн (QR, ссылка).
+        s.Controller.FiscalFailed = s.FiscalSales.Record;
         // Авансы по заказу берут карту через тот же терминал, что и лист оплаты.
         s.Controller.CardCharge = shell.Models.Card.Flow.ChargeAsync;
         s.Controller.CardRecorded = shell.Models.Card.Flow.Recorded;

@@ -28,6 +28,8 @@ public sealed record OrderSummary
     public double DiscountAmount { get; init; }
     /// <summary>Адрес доставки; null — не доставка.</summary>
     public string? DeliveryAddress { get; init; }
+    /// <summary>Доставка заказа ({"address", "addressId", "notes", "payMethod", "fee"}); null — не доставка.</summary>
+    public System.Text.Json.Nodes.JsonObject? Delivery { get; init; }
     /// <summary>Время предзаказа, ISO 8601; null — как можно скорее.</summary>
     public string? ScheduledFor { get; init; }
     public double TotalAmount { get; init; }

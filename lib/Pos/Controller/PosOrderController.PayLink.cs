@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
+using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 using Garvora.Pos.Money.PayLink;
 
@@ -58,17 +59,18 @@ public sealed partial class PosOrderController
         }
     }
 
-    /// <summary>Счёт оплачен по ссылке: если он открыт на экране приёма, касса начинает новый чек.</summary>
-    public async Task PayLinkPaidAsync(string orderId)
+    /// <summary>Счёт оплачен по ссылке: если он открыт на экране приёма, касса начинает новый чек. Ответ — итог чека
+    /// ККТ (null — чек не пробивали).</summary>
+    public async Task<FiscalSaleOutcome?> PayLinkPaidAsync(string orderId)
     {
+        FiscalSaleOutcome? fiscal = null;
         try
         {
             if (await LoadOrderForGateAsync(orderId, CancellationToken.None) is { } canon && (string?)canon["status"] == "paid"
                 && Taking.Value.TargetOrder is { } order && order.OrderId == orderId)
             {
                 // Счёт, оплаченный по ссылке, кончается, как оплата листом: чек ККТ на то, что пришло по ссылке.
-                if (_services.Fiscal is { } channel)
-                    await channel.SaleAsync(order.LocationId, OnlineReceipt(order, canon, "online"), CancellationToken.None);
+                fiscal = await OnlineSaleAsync(order, canon, "online", CancellationToken.None);
                 StartNewOrder(null, Taking.Value.Location?.Id);
             }
         }
@@ -76,6 +78,7 @@ public sealed partial class PosOrderController
         {
             _options.OnError?.Invoke(e, "оплата по ссылке");
         }
+        return fiscal;
     }
 
     private async Task<PayLinkCall> PayLinkPostAsync(OrderSummary order, string suffix, JsonObject body, CancellationToken ct)

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json.Nodes;
 using Garvora.Core.Models;
 using Garvora.Orders.Pay;
+using Garvora.Pos.Host;
 using Garvora.Pos.Money;
 
 namespace Garvora.Pos.Controller;
@@ -21,20 +22,21 @@ public sealed partial class PosOrderController
     /// <summary>
     /// Записывает оплату на заказ в облаке ({ApiBase}/orders/{id}/payments); облако закрывает заказ, оплаченный целиком.
     /// Отказ облака (4xx) — <paramref name="onRefused"/> с его текстом; заказ закрыт — <paramref name="onDone"/>.
+    /// Ответ — итог чека ККТ (null — ККТ нет).
     /// </summary>
-    public async Task PayOrderAsync(PosPayRequest request, Action onDone, Action<string> onRefused, CancellationToken life)
+    public async Task<FiscalSaleOutcome?> PayOrderAsync(PosPayRequest request, Action onDone, Action<string> onRefused, CancellationToken life)
     {
         var post = _services.Post ?? throw new HttpRequestException("нет облака");
         var order = request.Order;
         var canon = await LoadOrderForGateAsync(order.OrderId, life);
         // Оплата не листом кончается, как и листом: чек ККТ на то, что она платит, её способом.
-        var fiscal = _services.Fiscal is { } channel ? await channel.SaleAsync(order.LocationId, OnlineReceipt(order, canon, request.Method), life) : null;
+        var fiscal = await OnlineSaleAsync(order, canon, request.Method, life);
         // Страница оплаты сама закрывает оплаченный счёт: второй записи не нужно.
         if (canon is not null && (string?)canon["status"] is "paid" or "closed")
         {
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
             onDone();
-            return;
+            return fiscal;
         }
         var payment = new JsonObject
         {
@@ -54,13 +56,27 @@ public sealed partial class PosOrderController
         catch (HttpRequestException e) when (e.StatusCode is { } code && (int)code is >= 400 and < 500)
         {
             onRefused(e.Message);
-            return;
+            return fiscal;
         }
         if ((string?)saved?["status"] is "paid" or "closed")
         {
             if (Taking.Value.TargetOrder?.OrderId == order.OrderId) StartNewOrder(location: order.LocationId);
             onDone();
         }
+        return fiscal;
+    }
+
+    /// <summary>Продажа без чека ККТ: ждёт повтора, как с листа оплаты; null — не записывается.</summary>
+    public Action<FiscalSaleRecord>? FiscalFailed { get; set; }
+
+    /// <summary>Чек ККТ оплаты не листом; не пробит — продажа ждёт повтора (<see cref="FiscalFailed"/>). Нет ККТ — null.</summary>
+    private async Task<FiscalSaleOutcome?> OnlineSaleAsync(OrderSummary order, JsonObject? canon, string method, CancellationToken ct)
+    {
+        if (_services.Fiscal is not { } channel) return null;
+        var receipt = OnlineReceipt(order, canon, method);
+        var fiscal = await channel.SaleAsync(order.LocationId, receipt, ct);
+        if (!fiscal.Ok) FiscalFailed?.Invoke(new(order.OrderId, order.LocationId, receipt, fiscal.Error ?? "", DateTimeOffset.UtcNow));
+        return fiscal;
     }
 
     /// <summary>

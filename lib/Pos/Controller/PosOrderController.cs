@@ -144,6 +144,12 @@ public sealed partial class PosOrderController
                 Reason = (string?)d["reason"],
                 ApprovalBySub = (string?)d["approvedBy"],
             } : null,
+            // Доставка заказа — с ценой, что он сохранил: она остаётся в счёте, пока кассир её не пересчитает.
+            Delivery = order.Delivery is { } dl ? new PosDeliveryDetails
+            {
+                Address = (string?)dl["address"] ?? "", AddressId = (string?)dl["addressId"], Notes = (string?)dl["notes"],
+                PayMethod = (string?)dl["payMethod"] ?? "cash", ManualFee = (double?)dl["fee"],
+            } : null,
             Loading = true,
         });
         _ = LoadSentLinesAsync(order);

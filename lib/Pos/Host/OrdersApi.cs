@@ -173,6 +173,7 @@ public partial class OrdersApi : IOrdersPosHost
         CouponCode = (string?)(o["coupon"] as JsonValue),
         DiscountAmount = (double?)o["discountAmount"] ?? 0,
         DeliveryAddress = (string?)(o["delivery"] as JsonObject)?["address"],
+        Delivery = o["delivery"]?.DeepClone() as JsonObject,
         ScheduledFor = (string?)o["scheduledFor"],
         TotalAmount = (double?)o["totalAmount"] ?? 0,
         HandedOver = (bool?)o["handedOver"] ?? false,

@@ -267,6 +267,40 @@ public sealed class ShellPayTests
         Assert.Equal(100, (double?)JsonNode.Parse(File.ReadAllText(receipts[1]))!["total"]);
     }
 
+    /// <summary>Bills paid by the pay link and by QR while the register refuses receipts wait in the unprinted sales;
+    /// the fiscal error sheet prints the latest there.</summary>
+    [AvaloniaFact]
+    public async Task BillsPaidByPayLinkAndByQrWhileTheRegisterRefusesWaitInTheUnprintedSalesAndPrintFromThere()
+    {
+        var t = await EspressoAsync("pay-online-fiscal");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        File.WriteAllText(Path.Combine(bridge.DataDir, "receipt-open"), "");
+        var link = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        ctl.StartAddItems(link);
+        using var http = new HttpClient();
+        (await http.PostAsync($"{till.Url}/pay/{link.OrderId}?l=loc-1", null)).EnsureSuccessStatusCode();
+        Assert.False((await ctl.PayLinkPaidAsync(link.OrderId))!.Ok);
+        Assert.NotNull(shell.Session.FiscalSales.Find(link.OrderId));
+
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var qr = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        await new OrderPaymentsApi(t.Auth.Sessions, t.Auth.Http).PayAsync("loc-1", qr.OrderId,
+            new JsonArray(new JsonObject { ["method"] = "online", ["amount"] = 150 }), null, default);
+        await ctl.PayOrderAsync(new Garvora.Pos.Controller.PosPayRequest(qr, 0, "online", null, null, null), () => { }, _ => { }, default);
+        Assert.Equal(qr.OrderId, shell.Session.FiscalSales.Latest?.OrderId);
+
+        // «Непробитые продажи» open the latest: the open receipt is cancelled and it prints.
+        FiscalErrorView.Show(shell, null, "", null);
+        Tap(await UntilAsync(() => Sheet<FiscalErrorView>(till.Window!), "экран сбоя чека не открылся"), "pos-fiscal-error-cancel-retry");
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-fiscal-error-cancel-confirm-ok"), "отмену чека не спросили");
+        Tap(till.Window!, "pos-fiscal-error-cancel-confirm-ok");
+        await UntilAsync(() => shell.Session.FiscalSales.Find(qr.OrderId) is null, "чек не пробит");
+        Assert.Equal(150, (double?)JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["total"]);
+        Assert.NotNull(shell.Session.FiscalSales.Find(link.OrderId));
+    }
+
     [AvaloniaFact]
     public async Task ALayawayDepositByTheCashChipIsRecordedAsCashWithItsAdvanceLineOnTheRegisterReceipt()
     {

@@ -238,6 +238,35 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(180, other.OpenBills("loc-1").Single(b => b.OrderId == bill.OrderId).TotalAmount);
     }
 
+    /// <summary>A delivery bill reopened from the open bills keeps its delivery and fee; a sent line voided there leaves
+    /// the fee in the cloud's total.</summary>
+    [Fact]
+    public async Task AReopenedDeliveryBillKeepsItsFeeAndAVoidedLineLeavesItInTheCloudsTotal()
+    {
+        var (ctl, orders) = await TillAsync("till-1");
+        Assert.True(ctl.StartDeliveryTicket(null, null));
+        ctl.SetDeliveryDetails("Ирина", "+79005550613", "Садовая ул., 20", "", "card-on-delivery", "150", true);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        var saved = (await ctl.SaveAsync(default, sendKitchen: true, keepOpen: false))!;
+        await orders.RefreshAsync(default);
+        var listed = ctl.OpenBills("loc-1").Single(b => b.OrderId == saved.OrderId);
+
+        ctl.StartAddItems(listed);
+        for (var i = 0; i < 100 && ctl.Taking.Value.SentLines.Count < 2; i++) await Task.Delay(50);
+        Assert.Equal(("Садовая ул., 20", 150d), (ctl.Taking.Value.Delivery?.Address, ctl.Taking.Value.DeliveryFeeAmount));
+        Assert.Equal(listed.TotalAmount, ctl.Taking.Value.Total);
+
+        var gate = new TakingVoidGate(_ => Task.FromResult<ReceiptApproval?>(new ReceiptApproval { BySub = "st-1", ByName = "Анна Смирнова" }));
+        ctl.VoidGate = gate.GateAsync;
+        gate.Ask.Changed += ask => { if (ask is not null) gate.Answer(TakingVoidGate.Compose(ask.Policy, "Гость отказался", VoidDisposition.Waste)); };
+        var croissant = ctl.Taking.Value.SentLines.Single(l => l.ItemId == "it-croissant");
+        Assert.Equal(LifecycleOutcome.Synced, (await ctl.TransitionLineAsync(croissant.LineId, "cancelled")).Outcome);
+        await orders.RefreshAsync(default);
+        Assert.Equal(listed.TotalAmount - croissant.LineTotal, ctl.OpenBills("loc-1").Single(b => b.OrderId == saved.OrderId).TotalAmount);
+        Assert.Equal(listed.TotalAmount - croissant.LineTotal, ctl.Taking.Value.Total);
+    }
+
     [Fact]
     public async Task UnknownCodeBoundToAnItemIsFoundOnTheNextScan()
     {
