@@ -194,7 +194,10 @@ internal static class ReceiptRoutes
             update.ExecuteNonQuery();
             return Results.Ok();
         }
-        var lines = (order["lines"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        var all = (order["lines"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        // A combo's parts ride on as lines of their own for the kitchen ("{combo's lineId}:{slot}", no price); the
+        // receipt has them under the combo (its options), not again as items.
+        var lines = all.Where(l => !all.Any(c => ((string?)l["lineId"])?.StartsWith((string?)c["lineId"] + ":", StringComparison.Ordinal) == true)).ToList();
         var items = new JsonArray();
         for (var i = 0; i < lines.Count; i++)
         {
@@ -227,6 +230,7 @@ internal static class ReceiptRoutes
             ["discount"] = (double?)order["discountAmount"] ?? 0,
             // What the guest paid, as on the fiscal receipt: the bill after a cash discount or rounding, tips on top.
             ["tip"] = tips,
+            ["rounding"] = Math.Round(payments.Sum(p => (double?)p["rounding"] ?? 0), 2),
             ["total"] = payments.Count > 0 ? Math.Round(payments.Sum(p => (double?)p["amount"] ?? 0), 2) : (double?)order["totalAmount"] ?? 0,
             ["currency"] = order["currency"]?.DeepClone(),
             ["payMethod"] = method is "cash" or "card" or "giftcard" ? method : "externalOnline",

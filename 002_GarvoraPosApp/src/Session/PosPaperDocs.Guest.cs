@@ -26,6 +26,18 @@ public static partial class PosPaperDocs
     }
 
     /// <summary>
+    /// A paper as the saved template of <paramref name="kind"/> at the location sets it, as the pre-check and the
+    /// template's test page carry it: the template read from its levels now, its header and footer for the channel and
+    /// as many copies as it sets.
+    /// </summary>
+    public static async Task<PrintDocument> TemplatedAsync(PosSession s, string kind, string locationId, string? channel, PrintDocument printed)
+    {
+        var doc = await PosGuestPaper.WithCapsAsync(s, PosGuestPaper.Applied(s, kind, locationId, channel), null, s.Life);
+        return BillFill(printed, doc, PosGuestPaper.Branding(s, locationId, doc), channel, (s.PrecheckText(), null), new ReceiptLangs(s.Locale, null))
+            .Copies(doc?.Copies ?? 1);
+    }
+
+    /// <summary>
     /// Prints the open "Today" snapshot on the till's receipt printer: sales, refunds, prepayments, net and tips (not
     /// when the amounts are hidden), the top items and the staff rows with their names; the time is the location's
     /// (<paramref name="timeZone"/>), as on the screen.

@@ -92,7 +92,8 @@ public static partial class PosPaperDocs
 
     public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Expo));
 
-    public static Task DeliverySlipAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip));
+    public static async Task DeliverySlipAsync(PosSession s, OrderSummary o) => await PrintAsync(s, o.LocationId,
+        await TemplatedAsync(s, "delivery.slip", o.LocationId, PosGuestPaper.Channel(o), OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip)));
 
     public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 

@@ -44,9 +44,10 @@ public sealed partial record CheckoutUi
 /// </summary>
 public sealed partial class CheckoutHost
 {
-    /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя, списание из разбора.</summary>
+    /// <summary>Одна часть оплаты: способ, сумма (с чаевыми), чаевые, скидка за наличные, долг на гостя, списание из разбора,
+    /// округление наличных (для чека).</summary>
     private sealed record Part(string Method, double Amount, double Tip, double Discount, bool Terminal, DebtGuest? Guest = null, PosPayExtras? Extras = null,
-        CardTerminalPayment? Recovered = null);
+        CardTerminalPayment? Recovered = null, double Rounding = 0);
 
     private readonly OrderPaymentsApi _payments;
     private readonly PosFiscalChannel _fiscal;
@@ -384,7 +385,8 @@ public sealed partial class CheckoutHost
     {
         var f = Figures(State.Value.Paying!, method, c.Tip);
         // Округление наличных уходит в счёт, как скидка за наличные: оплата закрывает весь счёт.
-        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, CashTender.Round2(f.CashDiscount - (f.Quote?.CashRounding ?? 0)), terminal, null, c.Extras);
+        return new Part(method, CashTender.Round2(f.Payable + (c.Extras?.Donation ?? 0)), f.Tip, CashTender.Round2(f.CashDiscount - (f.Quote?.CashRounding ?? 0)), terminal, null, c.Extras,
+            Rounding: f.Quote?.CashRounding ?? 0);
     }
 
     private PaySheetFigures Figures(PayingState p, string method, double tip) =>
@@ -425,6 +427,7 @@ public sealed partial class CheckoutHost
                 ["amount"] = part.Amount,
                 ["tip"] = part.Tip,
                 ["discount"] = part.Discount,
+                ["rounding"] = part.Rounding,
                 ["shiftId"] = shiftId,
             };
             if (part.Terminal)

@@ -60,6 +60,8 @@ public sealed partial record Receipt
     public double Discount { get; init; }
     public double ServiceFee { get; init; }
     public double Tip { get; init; }
+    /// <summary>Округление наличных (плюс — гость доплатил до шага), оно в итоге.</summary>
+    public double Rounding { get; init; }
     public double Total { get; init; }
     public string? Currency { get; init; }
     public ReceiptPayMethod PayMethod { get; init; }

@@ -4,7 +4,7 @@ using Garvora.Pos.Print;
 
 namespace Garvora.Pos.Paper;
 
-/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, чаевые, итог.</summary>
+/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, чаевые, округление наличных, итог.</summary>
 public static class ReceiptPaper
 {
     public static PrintDocument Of(Receipt r, string currency, PrecheckTexts t, bool copy)
@@ -27,6 +27,7 @@ public static class ReceiptPaper
         }
         lines.Add(PrintLine.Rule);
         if (r.Tip > 0) lines.Add(PrintLine.Cols(t.Tip, Num(r.Tip)));
+        if (r.Rounding != 0) lines.Add(PrintLine.Cols(t.Rounding, PosCashRounding.Signed(r.Rounding, Num)));
         lines.Add(PrintLine.Cols(t.Total, $"{Num(r.Total)} {r.Currency ?? currency}", true));
         return new PrintDocument(null, lines);
     }

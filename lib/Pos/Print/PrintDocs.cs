@@ -456,7 +456,7 @@ public static class PrintDocTestPage
         lines.Add(PrintLine.Rule);
         foreach (var line in bottom)
             lines.Add(PrintLine.Of(line, "center"));
-        return new PrintDocument(width, Enumerable.Repeat(lines, Math.Max(1, eff.Copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList());
+        return new PrintDocument(width, lines).Copies(eff.Copies);
     }
 }
 

@@ -31,6 +31,10 @@ public sealed record PrintLine
 /// <summary>Бумажный документ для чекового принтера: ширина ленты в колонках (null — 42) и строки.</summary>
 public sealed record PrintDocument(int? Width, IReadOnlyList<PrintLine> Lines)
 {
+    /// <summary>Документ <paramref name="copies"/> раз подряд (не меньше одного), за каждым — две пустые строки.</summary>
+    public PrintDocument Copies(int copies) =>
+        this with { Lines = Enumerable.Repeat(Lines, Math.Max(1, copies)).SelectMany(x => x.Append(new PrintLine { Type = "feed", Count = 2 })).ToList() };
+
     /// <summary>Документ текстом ленты: колонки выровнены по ширине, коды — значением.</summary>
     public string ToText()
     {

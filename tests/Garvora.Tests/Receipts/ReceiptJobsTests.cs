@@ -5,6 +5,7 @@ using Garvora.Pos.App.Strings;
 using Garvora.Pos.Data;
 using Garvora.Pos.Money;
 using Garvora.Pos.Print;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Garvora.Tests.Receipts;
@@ -67,6 +68,23 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         }, default);
         await _models.Receipts.PrintCopyAsync(sale);
         Assert.Matches(@"Чаевые\s+95\s*\n.*ИТОГО\s+915", File.ReadAllText(Assert.Single(Prints())));
+    }
+
+    /// <summary>The receipt template saved for all locations with a header and two copies: a sale's copy carries both, as
+    /// the template's test page does.</summary>
+    [AvaloniaFact]
+    public async Task R1_ACopyOfASaleCarriesTheHeaderAndTheCopiesOfTheReceiptTemplateSavedForAllLocations()
+    {
+        var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
+        docs.Open("pos.receipt");
+        docs.SetLevel(PrintDocLevel.Default);
+        docs.SetText(false, "Garvora Cafes - thank you");
+        docs.SetCopies(2);
+        await docs.SaveAsync();
+        Assert.Equal(PrintDocsBanner.Saved, docs.Ui.Banner);
+
+        await _models.Receipts.PrintCopyAsync(await SaleAsync());
+        Assert.Equal(2, Regex.Matches(File.ReadAllText(Assert.Single(Prints())), @"Garvora Cafes - thank you\s+КОПИЯ").Count);
     }
 
     [Fact]
@@ -146,6 +164,25 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         await docs.TestPrintAsync();
         Assert.Equal(PrintDocsBanner.TestOk, docs.Ui.Banner);
         Assert.Contains("Кафе на Садовой", File.ReadAllText(Assert.Single(Prints())));
+    }
+
+    /// <summary>The delivery slip's template saved at the location with a header and a footer: a saved delivery order's
+    /// slip carries them around its paper.</summary>
+    [AvaloniaFact]
+    public async Task H5_ADeliverySlipCarriesTheHeaderAndFooterOfItsTemplateSavedAtTheLocation()
+    {
+        var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
+        docs.Open("delivery.slip");
+        docs.SetText(false, "Курьер: звонить заранее");
+        docs.SetText(true, "Спасибо за заказ");
+        await docs.SaveAsync();
+        Assert.Equal(PrintDocsBanner.Saved, docs.Ui.Banner);
+
+        await PosPaperDocs.DeliverySlipAsync(Session, new Garvora.Core.Models.OrderSummary
+        {
+            OrderId = "o-dl-5", OrderNumber = 5, LocationId = "loc-1", OrderType = "delivery", ItemIds = ["it-soup"],
+        });
+        Assert.Matches(@"Курьер: звонить заранее\s+Лист доставки #5[\s\S]+ИТОГО.+\s+Спасибо за заказ", File.ReadAllText(Assert.Single(Prints())));
     }
 
     /// <summary>A label of the label catalog (Ценник) prints its test page too.</summary>

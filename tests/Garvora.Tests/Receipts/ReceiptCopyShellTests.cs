@@ -1,0 +1,51 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Avalonia.Headless.XUnit;
+using Garvora.BridgeStandIn;
+using Garvora.Orders.Pay;
+using Garvora.Pos.App.Session;
+using Garvora.Pos.Host;
+using Xunit;
+using static Garvora.Tests.Checkout.SheetUi;
+
+namespace Garvora.Tests.Receipts;
+
+/// <summary>The copy of a sale paid on the till's shell, against the cloud and bridge stand-ins on free loopback ports.</summary>
+public sealed class ReceiptCopyShellTests
+{
+    /// <summary>A business lunch with a croissant (430) and a soup (320) paid in cash with a tip of 33 where cash is
+    /// rounded to 5: the copy lists the croissant once, under its combo, and the rounding, so 430 + 320 + 33 + 2 make
+    /// its total of 785.</summary>
+    [AvaloniaFact]
+    public async Task R1_ACopyOfACashSaleOfAComboRoundedUpListsEachPartOnceAndTheRoundingSoItAddsUpToTheTotal()
+    {
+        await using var till = await SignedIn.StartAsync("copy-rounding");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync();
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/settings.json");
+        var settings = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        settings["payOptions"]!["cashRounding"] = new JsonObject { ["step"] = 5 };
+        await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes(settings.ToJsonString()));
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-lunch") is not null, "меню не загружено");
+        ctl.AddComboLine(ctl.MenuItem("it-lunch")!, new Dictionary<string, string> { ["main"] = "it-croissant" });
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        await host.ConfirmAsync(new PayChoice(33, "cash", null, null, 785));
+        Assert.Equal(785, Assert.IsType<PaymentProgress.Done>(host.State.Value.Progress).Total);
+
+        var receipts = shell.Models.Receipts;
+        await receipts.LoadAsync();
+        await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
+        var copy = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints"))));
+        Assert.Single(Regex.Matches(copy, "Круассан"));
+        Assert.Matches(@"Чаевые\s+33\s*\nОкругление\s+\+2\s*\nИТОГО\s+785", copy);
+    }
+}
