@@ -48,15 +48,13 @@ internal static class OrderRoutes
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };
                 }
-                foreach (var key in new[] { "orderType", "tableCode", "tableName", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery" })
+                foreach (var key in new[] { "orderType", "tableCode", "tableName", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery", "serviceFee" })
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }
-                // The total is what the lines and the check discount come to, as the till counted them (a cancelled line no longer counts).
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
-                var subtotal = lines.Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected")).Sum(l => (double?)l["lineTotal"] ?? 0);
                 order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
-                order["totalAmount"] = Math.Round(subtotal - ((double?)ticket["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
+                order["totalAmount"] = Total(order);
                 order["itemIds"] = new JsonArray(lines.Select(l => (JsonNode?)JsonValue.Create((string?)l["itemId"])).ToArray());
                 // The waiter is the staff member the till says works the ticket (a PIN cashier), else the signed-in account.
                 order["waiterName"] = (string?)ticket["staffName"] ?? staff.Name;
@@ -85,6 +83,18 @@ internal static class OrderRoutes
             return Results.Json(new JsonArray(list.Select(o => (JsonNode)o).ToArray()));
         });
     }
+
+    /// <summary>The total is what the lines and the check discount come to, as the till counted them (a cancelled line no
+    /// longer counts), with the table's service charge (a percentage of that or a sum) and the delivery fee.</summary>
+    internal static double Total(JsonObject order)
+    {
+        var net = order["lines"]!.AsArray().OfType<JsonObject>().Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
+            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0);
+        return Math.Round(net + ServiceFee(order, net) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
+    }
+
+    internal static double ServiceFee(JsonObject order, double net) => order["serviceFee"] is not JsonObject fee || net <= 0 ? 0
+        : (string?)fee["type"] == "percentage" ? Math.Round(net * ((double?)fee["value"] ?? 0) / 100, 2, MidpointRounding.AwayFromZero) : (double?)fee["value"] ?? 0;
 
     /// <summary>Reads one stored order, changes it under the lock, stores and announces it.</summary>
     private static IResult Change(Buckets buckets, Feed feed, string loc, string id, Func<JsonObject, JsonNode?> change, string type)
@@ -155,11 +165,9 @@ internal static class OrderRoutes
                         }
                         goto case "total";
                     case "total":
-                        // The till sends the order's check discount as the changed line leaves it; the delivery fee stays.
+                        // The till sends the order's check discount as the changed line leaves it.
                         if (command["discountAmount"] is { } amount) order["discountAmount"] = amount.DeepClone();
-                        order["totalAmount"] = Math.Round(order["lines"]!.AsArray().OfType<JsonObject>()
-                            .Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected"))
-                            .Sum(l => (double?)l["lineTotal"] ?? 0) - ((double?)order["discountAmount"] ?? 0) + ((double?)order["delivery"]?["fee"] ?? 0), 2);
+                        order["totalAmount"] = Total(order);
                         break;
                     case "status":
                         // A paid order stays as it is; the rest take the status the till sets (cancel, complete).

@@ -196,8 +196,9 @@ internal static class ReceiptRoutes
         }
         var all = (order["lines"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
         // A combo's parts ride on as lines of their own for the kitchen ("{combo's lineId}:{slot}", no price); the
-        // receipt has them under the combo (its options), not again as items.
-        var lines = all.Where(l => !all.Any(c => ((string?)l["lineId"])?.StartsWith((string?)c["lineId"] + ":", StringComparison.Ordinal) == true)).ToList();
+        // receipt has them under the combo (its options), not again as items. A cancelled line is not sold.
+        var lines = all.Where(l => (string?)l["workflowStatus"] is not ("cancelled" or "rejected")
+            && !all.Any(c => ((string?)l["lineId"])?.StartsWith((string?)c["lineId"] + ":", StringComparison.Ordinal) == true)).ToList();
         var items = new JsonArray();
         for (var i = 0; i < lines.Count; i++)
         {
@@ -214,6 +215,8 @@ internal static class ReceiptRoutes
                 ["lineTotal"] = total,
             });
         }
+        var subtotal = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2);
+        var checkDiscount = (double?)order["discountAmount"] ?? 0;
         var method = payments.Select(p => (string?)p["method"]).FirstOrDefault(m => m is not null) ?? "cash";
         var staff = accounts.Staff.FirstOrDefault(s => s.Id == (string?)payments.LastOrDefault()?["staff"]);
         Insert(db, loc, new JsonObject
@@ -226,8 +229,11 @@ internal static class ReceiptRoutes
             ["cashier"] = new JsonObject { ["sub"] = staff?.Id, ["name"] = staff?.Name },
             ["tableLabel"] = order["tableName"]?.DeepClone() ?? order["tableCode"]?.DeepClone(),
             ["items"] = items,
-            ["subtotal"] = Math.Round(lines.Sum(l => (double?)l["lineTotal"] ?? 0), 2),
-            ["discount"] = (double?)order["discountAmount"] ?? 0,
+            ["subtotal"] = subtotal,
+            // The check discount and a cash discount the payments took (their discount less the rounding folded into it).
+            ["discount"] = Math.Round(checkDiscount + payments.Sum(p => ((double?)p["discount"] ?? 0) + ((double?)p["rounding"] ?? 0)), 2),
+            ["serviceFee"] = OrderRoutes.ServiceFee(order, subtotal - checkDiscount),
+            ["deliveryFee"] = (double?)order["delivery"]?["fee"] ?? 0,
             // What the guest paid, as on the fiscal receipt: the bill after a cash discount or rounding, tips on top.
             ["tip"] = tips,
             ["rounding"] = Math.Round(payments.Sum(p => (double?)p["rounding"] ?? 0), 2),

@@ -67,6 +67,24 @@ public sealed class PosCheckout : IPosCheckout
     internal static JsonArray TicketItems(IEnumerable<Garvora.Orders.Taking.TicketLine> lines) => new(lines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
         .Select(l => (JsonNode)new JsonObject { ["name"] = l.Name, ["qty"] = l.Quantity, ["price"] = l.ItemPrice, ["sum"] = l.LineTotal }).ToArray());
 
+    /// <summary>Строки чека ККТ по чеку кассы: скидка на чек разнесена по строкам (остаток — на последнюю), сервисный сбор и
+    /// доставка — строками, так что строки дают сумму счёта.</summary>
+    internal static JsonArray TicketItems(Garvora.Pos.Controller.TakingUi t, string locale)
+    {
+        var items = TicketItems(t.AllLines);
+        var left = t.CheckDiscountAmount;
+        for (var i = 0; i < items.Count && t.CheckDiscountAmount > 0; i++)
+        {
+            var sum = (double)items[i]!["sum"]!;
+            var off = i == items.Count - 1 ? left : Garvora.Core.Money.MoneyMath.Round(t.CheckDiscountAmount * sum / t.Subtotal);
+            items[i]!["sum"] = Garvora.Core.Money.MoneyMath.Round(sum - off);
+            left -= off;
+        }
+        foreach (var (name, fee) in new[] { (Strings.PosAppStrings.PosFiscalServiceLine, t.ServiceFeeAmount), (Garvora.Pos.Taking.PosDeliveryTexts.ForLocale(locale).Fee, t.DeliveryFeeAmount) })
+            if (fee > 0) items.Add(new JsonObject { ["name"] = name, ["qty"] = 1, ["price"] = fee, ["sum"] = fee });
+        return items;
+    }
+
     void ShowTicket()
     {
         if (_screenHeld || Session.CustomerScreen is not { } screen) return;
@@ -183,8 +201,8 @@ public sealed class PosCheckout : IPosCheckout
         var taking = ctl.Taking.Value;
         var rows = TicketRows(taking);
         var order = taking.TargetOrder;
-        // New lines are saved first: the order is paid as the cloud has it. A parked bill's lines go to the kitchen with it.
-        if (order is null || taking.UnsentCount > 0 || taking.SentLines.Any(l => l.WorkflowStatus is null))
+        // New lines and a changed check discount are saved first: the order is paid as the cloud has it. A parked bill's lines go to the kitchen with it.
+        if (order is null || taking.UnsentCount > 0 || taking.CheckDiscountUnsaved || taking.SentLines.Any(l => l.WorkflowStatus is null))
         {
             var sent = await ctl.SubmitTicketAsync(Session.Life, true, true);
             if (sent.OrderId is not { } id) return;
@@ -199,7 +217,7 @@ public sealed class PosCheckout : IPosCheckout
         double paid;
         try { paid = order.Status == "training" ? 0 : (double?)(await ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
         catch (System.Net.Http.HttpRequestException) { paid = 0; }
-        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking.AllLines));
+        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking, Session.Locale));
     }
 
     void Open(OrderSummary order, string? method, PayQuote? quote = null, IReadOnlyList<string>? rows = null, JsonArray? items = null)

@@ -105,9 +105,10 @@ public static partial class PosPaperDocs
 
     private static PrintDocument OrderDoc(PosSession s, OrderSummary o, PosOrderPaper.Format format)
     {
-        var w = new PosPrintDocsWords(s.Locale);
+        var (w, t) = (new PosPrintDocsWords(s.Locale), PrecheckTexts.ForLocale(s.Locale));
         return PosOrderPaper.Of(o, format, id => s.Controller.MenuItem(id)?.Name ?? id,
-            new PosOrderPaper.Words(w.Order, w.Expo, w.Slip, w.Table, w.Guests, w.Waiter, w.Guest, w.When, w.Asap, w.Total, w.Address, w.Phone),
+            new PosOrderPaper.Words(w.Order, w.Expo, w.Slip, w.Table, w.Guests, w.Waiter, w.Guest, w.When, w.Asap, w.Total, w.Address, w.Phone,
+                t.Subtotal, t.Discount, t.Delivery),
             s.CurrencyOf(o.LocationId));
     }
 

@@ -27,6 +27,8 @@ public sealed record OrderTicket
     /// <summary>Доставка (адрес, заметки, как платит гость, цена); null — чек не на доставку.</summary>
     public Garvora.Pos.Taking.PosDeliveryDetails? Delivery { get; init; }
     public double DeliveryFee { get; init; }
+    /// <summary>Сервисный сбор стола (процент или сумма); null — стол без сбора.</summary>
+    public Garvora.Core.Models.OrderServiceFee? ServiceFee { get; init; }
     public IReadOnlyList<TicketLine> Lines { get; init; } = [];
     public JsonObject? Discount { get; init; }
     public double Subtotal { get; init; }
@@ -60,6 +62,7 @@ public sealed record OrderTicket
             ["address"] = dl.Address, ["addressId"] = dl.AddressId, ["notes"] = dl.Notes, ["payMethod"] = dl.PayMethod,
             ["fee"] = DeliveryFee,
         } : null,
+        ["serviceFee"] = ServiceFee is { } fee ? new JsonObject { ["type"] = fee.Type, ["value"] = fee.Value } : null,
         ["ageCheck"] = AgeCheck is { } age ? new JsonObject
         {
             ["method"] = age.Method,

@@ -562,6 +562,7 @@ public sealed partial class PosOrderController
             CouponCode = t.Coupon?.Code,
             Delivery = t.IsDeliveryTicket ? t.Delivery : null,
             DeliveryFee = t.DeliveryFeeAmount,
+            ServiceFee = t.Table is { ServiceChargeEnabled: true } tb ? new(tb.ServiceChargeType, tb.ServiceChargeValue) : null,
             Lines = t.Lines,
             Discount = t.ManualDiscount is { } d ? new JsonObject
             {

@@ -11,4 +11,7 @@ public sealed partial record TakingUi
     public string? CouponTicket { get; init; }
     /// <summary>Сколько купон снимает с чека после скидок строк (до ручной скидки на чек).</summary>
     public double CouponOrderAmount => PosCoupon.AmountOf(Coupon, Subtotal);
+    /// <summary>Скидка на чек или купон сохранённого счёта изменены на экране: облако их ещё не знает, счёт сохраняется снова.</summary>
+    public bool CheckDiscountUnsaved => TargetOrder is { } o && !Loading && (Coupon?.Code != o.CouponCode
+        || ManualDiscount?.Type != (string?)o.Discount?["type"] || ManualDiscount?.Value != (double?)o.Discount?["value"]);
 }

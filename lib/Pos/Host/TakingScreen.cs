@@ -14,10 +14,11 @@ public static partial class TakingScreen
     /// <summary>Пауза набора в поиске, после которой ищется.</summary>
     public static readonly TimeSpan SearchDebounce = TimeSpan.FromMilliseconds(250);
 
-    /// <summary>Отправить можно новые строки и строки счёта, которых кухня не видела; черновик дополнения — и без них (заметки, гости).</summary>
+    /// <summary>Отправить можно новые строки и строки счёта, которых кухня не видела; черновик дополнения — и без них (заметки, гости),
+    /// сохранённый счёт — с изменённой скидкой на чек или купоном.</summary>
     public static bool CanSubmit(TakingUi ui) =>
         ui.Active && ui.Location is not null && !ui.Loading
-        && (ui.Lines.Count > 0 || (ui.TargetOrder is not null && (ui.DraftMode || ui.SentLines.Any(l => l.WorkflowStatus is null))));
+        && (ui.Lines.Count > 0 || (ui.TargetOrder is not null && (ui.DraftMode || ui.CheckDiscountUnsaved || ui.SentLines.Any(l => l.WorkflowStatus is null))));
 
     /// <summary>К оплате — чек, где есть что оплачивать.</summary>
     public static bool CanPay(TakingUi ui) =>

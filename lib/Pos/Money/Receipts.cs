@@ -59,6 +59,7 @@ public sealed partial record Receipt
     /// <summary>Скидка чека (сумма).</summary>
     public double Discount { get; init; }
     public double ServiceFee { get; init; }
+    public double DeliveryFee { get; init; }
     public double Tip { get; init; }
     /// <summary>Округление наличных (плюс — гость доплатил до шага), оно в итоге.</summary>
     public double Rounding { get; init; }

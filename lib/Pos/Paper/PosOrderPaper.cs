@@ -5,7 +5,7 @@ using Garvora.Pos.Print;
 namespace Garvora.Pos.Paper;
 
 /// <summary>Заказ на бумаге: шапка (номер, стол, гости, официант; у листа доставки — гость, телефон, адрес и время), позиции по порядку
-/// с количеством; на раздачу — крупно, у листа доставки — сумма.</summary>
+/// с количеством; на раздачу — крупно, у листа доставки — сумма позиций, скидка, доставка и итог.</summary>
 public static class PosOrderPaper
 {
     /// <summary>Какой документ заказа.</summary>
@@ -18,7 +18,7 @@ public static class PosOrderPaper
 
     /// <summary>Слова документа на языке кассы.</summary>
     public sealed record Words(string Order, string Expo, string Slip, string Table, string Guests, string Waiter, string Guest,
-        string When, string Asap, string Total, string Address, string Phone);
+        string When, string Asap, string Total, string Address, string Phone, string Subtotal, string Discount, string Delivery);
 
     /// <param name="nameOf">Название товара по id (из меню точки).</param>
     public static PrintDocument Of(OrderSummary o, Format format, Func<string, string> nameOf, Words w, string currency)
@@ -48,10 +48,17 @@ public static class PosOrderPaper
         if (delivery)
         {
             lines.Add(PrintLine.Rule);
-            lines.Add(PrintLine.Cols(w.Total, $"{o.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture)} {currency}", true));
+            // Сумма позиций — итог без доставки, со скидкой заказа: лист сходится с итогом.
+            var fee = (double?)o.Delivery?["fee"] ?? 0;
+            if (fee > 0 || o.DiscountAmount > 0) lines.Add(PrintLine.Cols(w.Subtotal, Num(o.TotalAmount - fee + o.DiscountAmount)));
+            if (o.DiscountAmount > 0) lines.Add(PrintLine.Cols(w.Discount, "-" + Num(o.DiscountAmount)));
+            if (fee > 0) lines.Add(PrintLine.Cols(w.Delivery, Num(fee)));
+            lines.Add(PrintLine.Cols(w.Total, $"{Num(o.TotalAmount)} {currency}", true));
         }
         return new PrintDocument(null, lines);
     }
+
+    private static string Num(double v) => Math.Round(v, 2).ToString("0.##", CultureInfo.InvariantCulture);
 
     private static string? When(string? iso) =>
         DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at)

@@ -4,7 +4,7 @@ using Garvora.Pos.Print;
 
 namespace Garvora.Pos.Paper;
 
-/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, чаевые, округление наличных, итог.</summary>
+/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, скидка, сборы, чаевые, округление наличных, итог.</summary>
 public static class ReceiptPaper
 {
     public static PrintDocument Of(Receipt r, string currency, PrecheckTexts t, bool copy)
@@ -26,6 +26,10 @@ public static class ReceiptPaper
             lines.Add(PrintLine.Cols($"  {Num(item.Qty)} x {Num(item.UnitPrice)}", Num(item.LineTotal)));
         }
         lines.Add(PrintLine.Rule);
+        if (r.Discount > 0 || r.ServiceFee > 0 || r.DeliveryFee > 0) lines.Add(PrintLine.Cols(t.Subtotal, Num(r.Subtotal)));
+        if (r.Discount > 0) lines.Add(PrintLine.Cols(t.Discount, "-" + Num(r.Discount)));
+        if (r.ServiceFee > 0) lines.Add(PrintLine.Cols(t.Service, Num(r.ServiceFee)));
+        if (r.DeliveryFee > 0) lines.Add(PrintLine.Cols(t.Delivery, Num(r.DeliveryFee)));
         if (r.Tip > 0) lines.Add(PrintLine.Cols(t.Tip, Num(r.Tip)));
         if (r.Rounding != 0) lines.Add(PrintLine.Cols(t.Rounding, PosCashRounding.Signed(r.Rounding, Num)));
         lines.Add(PrintLine.Cols(t.Total, $"{Num(r.Total)} {r.Currency ?? currency}", true));

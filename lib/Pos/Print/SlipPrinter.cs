@@ -5,13 +5,13 @@ using Garvora.Print.Bridge;
 
 namespace Garvora.Pos.Print;
 
-/// <summary>Слова бумажных документов кассы (чек, копия, итог, чаевые, округление) и причин, по которым бумага не вышла.</summary>
+/// <summary>Слова бумажных документов кассы (чек, копия, итог, сумма, скидка, сборы, чаевые, округление) и причин, по которым бумага не вышла.</summary>
 public sealed record PrecheckTexts(string Receipt, string Refund, string Copy, string Total, string Cashier, string Table,
-    string NoPrinter, string PrinterError, string Tip, string Rounding)
+    string NoPrinter, string PrinterError, string Tip, string Rounding, string Subtotal, string Discount, string Service, string Delivery)
 {
     public static PrecheckTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
-        ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding")
-        : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление");
+        ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding", "Subtotal", "Discount", "Service", "Delivery")
+        : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление", "Сумма", "Скидка", "Обслуживание", "Доставка");
 }
 
 /// <summary>

@@ -48,4 +48,42 @@ public sealed class ReceiptCopyShellTests
         Assert.Single(Regex.Matches(copy, "Круассан"));
         Assert.Matches(@"Чаевые\s+33\s*\nОкругление\s+\+2\s*\nИТОГО\s+785", copy);
     }
+
+    /// <summary>Стол 3 with a 10 % service charge: soup ×2 and an espresso (790) saved and kept open, then 10 % off the
+    /// check. Paying saves the discount first, so the pay sheet asks the screen's 782.10 (790 − 79 + 71.10); the register
+    /// receipt's lines (the discount spread over them, the charge a line of its own) and the copy's lines add up to it.</summary>
+    [AvaloniaFact]
+    public async Task R1_ABillWithACheckDiscountAndAServiceChargeIsPaidAsTheScreenShowsAndItsPapersAddUpToTheTotal()
+    {
+        await using var till = await SignedIn.StartAsync("copy-service");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await till.SignInAsync();
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var ctl = shell.Session.Controller;
+        await UntilAsync(() => ctl.MenuItem("it-soup") is not null, "меню не загружено");
+        ctl.SelectTable(new Garvora.Orders.Hall.TableCode("t-3", "Стол 3", "loc-1", true, "percentage", 10));
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        Assert.NotNull(await ctl.SaveAsync(default, sendKitchen: true, keepOpen: true));
+        await ctl.ApplyCheckDiscountAsync(new Garvora.Pos.Taking.PosCheckDiscountRule { Type = Garvora.Pos.Taking.PosCheckDiscount.Percent, Value = 10 });
+        Assert.Equal(782.10, ctl.Taking.Value.Total);
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        Assert.Equal(782.10, host.State.Value.Paying!.Order.TotalAmount);
+        await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 782.10));
+        Assert.Equal(782.10, Assert.IsType<PaymentProgress.Done>(host.State.Value.Progress).Total);
+        var fiscal = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
+        Assert.Equal(782.10, Math.Round(fiscal["items"]!.AsArray().Sum(i => (double)i!["sum"]!), 2));
+
+        var receipts = shell.Models.Receipts;
+        await receipts.LoadAsync();
+        await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
+        Assert.Matches(@"Сумма\s+790\s*\nСкидка\s+-79\s*\nОбслуживание\s+71.10\s*\nИТОГО\s+782.10",
+            File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")))));
+    }
 }

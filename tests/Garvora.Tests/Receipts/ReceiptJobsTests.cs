@@ -167,7 +167,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     }
 
     /// <summary>The delivery slip's template saved at the location with a header and a footer: a saved delivery order's
-    /// slip carries them around its paper.</summary>
+    /// slip carries them around its paper, and its items' sum and delivery fee add up to its total.</summary>
     [AvaloniaFact]
     public async Task H5_ADeliverySlipCarriesTheHeaderAndFooterOfItsTemplateSavedAtTheLocation()
     {
@@ -181,8 +181,10 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         await PosPaperDocs.DeliverySlipAsync(Session, new Garvora.Core.Models.OrderSummary
         {
             OrderId = "o-dl-5", OrderNumber = 5, LocationId = "loc-1", OrderType = "delivery", ItemIds = ["it-soup"],
+            TotalAmount = 420, Delivery = new System.Text.Json.Nodes.JsonObject { ["fee"] = 100d },
         });
-        Assert.Matches(@"Курьер: звонить заранее\s+Лист доставки #5[\s\S]+ИТОГО.+\s+Спасибо за заказ", File.ReadAllText(Assert.Single(Prints())));
+        Assert.Matches(@"Курьер: звонить заранее\s+Лист доставки #5[\s\S]+Сумма\s+320\s*\nДоставка\s+100\s*\nИТОГО\s+420.+\s+Спасибо за заказ",
+            File.ReadAllText(Assert.Single(Prints())));
     }
 
     /// <summary>A label of the label catalog (Ценник) prints its test page too.</summary>

@@ -267,6 +267,38 @@ public sealed class OrderTakingTests : IAsyncLifetime
         Assert.Equal(listed.TotalAmount - croissant.LineTotal, ctl.Taking.Value.Total);
     }
 
+    /// <summary>Стол 3 with a 10 % service charge: the bill saved and kept open is in the cloud with its charge; a check
+    /// discount and a coupon put on it afterwards make it savable again, reach the cloud's order and come back when the
+    /// bill is reopened from the list.</summary>
+    [Fact]
+    public async Task ACheckDiscountAndCouponOnABillKeptOpenReachTheCloudWithTheTablesServiceCharge()
+    {
+        var (ctl, orders) = await TillAsync("till-1");
+        var table = new Garvora.Orders.Hall.TableCode("t-3", "Стол 3", "loc-1", true, "percentage", 10);
+        ctl.SetTableCodes([table]);
+        ctl.SelectTable(table);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var saved = (await ctl.SaveAsync(default, sendKitchen: true, keepOpen: true))!;
+        Assert.Equal(ctl.Taking.Value.Total, saved.TotalAmount);
+        Assert.False(TakingScreen.CanSubmit(ctl.Taking.Value));
+
+        Assert.Null(await ctl.ApplyCheckDiscountAsync(new PosCheckDiscountRule { Type = PosCheckDiscount.Percent, Value = 8 }));
+        Assert.IsType<PosCouponResult.Applied>(await ctl.ApplyCouponCodeAsync("WELCOME10"));
+        Assert.True(TakingScreen.CanSubmit(ctl.Taking.Value));
+        await ctl.SaveAsync(default, sendKitchen: true, keepOpen: true);
+        await orders.RefreshAsync(default);
+        var listed = ctl.OpenBills("loc-1").Single(b => b.OrderId == saved.OrderId);
+        Assert.Equal(ctl.Taking.Value.Total, listed.TotalAmount);
+        Assert.False(TakingScreen.CanSubmit(ctl.Taking.Value));
+
+        ctl.StartNewOrder(null, "loc-1");
+        ctl.StartAddItems(listed);
+        for (var i = 0; i < 100 && ctl.Taking.Value.SentLines.Count < 2; i++) await Task.Delay(50);
+        Assert.Equal((8d, "WELCOME10"), (ctl.Taking.Value.ManualDiscount?.Value, ctl.Taking.Value.Coupon?.Code));
+        Assert.Equal(listed.TotalAmount, ctl.Taking.Value.Total);
+    }
+
     [Fact]
     public async Task UnknownCodeBoundToAnItemIsFoundOnTheNextScan()
     {
