@@ -67,20 +67,20 @@ public sealed class PosCheckout : IPosCheckout
     internal static JsonArray TicketItems(IEnumerable<Garvora.Orders.Taking.TicketLine> lines) => new(lines.Where(l => l.WorkflowStatus is not ("cancelled" or "rejected"))
         .Select(l => (JsonNode)new JsonObject { ["name"] = l.Name, ["qty"] = l.Quantity, ["price"] = l.ItemPrice, ["sum"] = l.LineTotal }).ToArray());
 
-    /// <summary>Строки чека ККТ по чеку кассы: скидка на чек разнесена по строкам (остаток — на последнюю), сервисный сбор и
+    /// <summary>Строки чека ККТ счёта: скидка на чек разнесена по строкам (остаток — на последнюю), сервисный сбор и
     /// доставка — строками, так что строки дают сумму счёта.</summary>
-    internal static JsonArray TicketItems(Garvora.Pos.Controller.TakingUi t, string locale)
+    internal static JsonArray TicketItems(IEnumerable<Garvora.Orders.Taking.TicketLine> lines, double discount, double service, double delivery, string locale)
     {
-        var items = TicketItems(t.AllLines);
-        var left = t.CheckDiscountAmount;
-        for (var i = 0; i < items.Count && t.CheckDiscountAmount > 0; i++)
+        var items = TicketItems(lines);
+        var (left, subtotal) = (discount, items.Sum(x => (double)x!["sum"]!));
+        for (var i = 0; i < items.Count && discount > 0; i++)
         {
             var sum = (double)items[i]!["sum"]!;
-            var off = i == items.Count - 1 ? left : Garvora.Core.Money.MoneyMath.Round(t.CheckDiscountAmount * sum / t.Subtotal);
+            var off = i == items.Count - 1 ? left : Garvora.Core.Money.MoneyMath.Round(discount * sum / subtotal);
             items[i]!["sum"] = Garvora.Core.Money.MoneyMath.Round(sum - off);
             left -= off;
         }
-        foreach (var (name, fee) in new[] { (Strings.PosAppStrings.PosFiscalServiceLine, t.ServiceFeeAmount), (Garvora.Pos.Taking.PosDeliveryTexts.ForLocale(locale).Fee, t.DeliveryFeeAmount) })
+        foreach (var (name, fee) in new[] { (Strings.PosAppStrings.PosFiscalServiceLine, service), (Garvora.Pos.Taking.PosDeliveryTexts.ForLocale(locale).Fee, delivery) })
             if (fee > 0) items.Add(new JsonObject { ["name"] = name, ["qty"] = 1, ["price"] = fee, ["sum"] = fee });
         return items;
     }
@@ -190,7 +190,7 @@ public sealed class PosCheckout : IPosCheckout
         IReadOnlyList<Garvora.Orders.Taking.TicketLine> lines;
         try { lines = await Session.Orders.LinesAsync(order, Session.Life); }
         catch (System.Net.Http.HttpRequestException) { lines = []; }
-        Open(order, null, items: TicketItems(lines));
+        Open(order, null, items: TicketItems(lines, order.DiscountAmount, 0, (double?)order.Delivery?["fee"] ?? 0, Session.Locale));
         return order;
     }
 
@@ -217,7 +217,7 @@ public sealed class PosCheckout : IPosCheckout
         double paid;
         try { paid = order.Status == "training" ? 0 : (double?)(await ctl.LoadOrderForGateAsync(order.OrderId, Session.Life))?["paidAmount"] ?? 0; }
         catch (System.Net.Http.HttpRequestException) { paid = 0; }
-        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking, Session.Locale));
+        Open(order, method, paid > 0 ? new PayQuote(order.TotalAmount, Paid: paid) : null, rows, TicketItems(taking.AllLines, taking.CheckDiscountAmount, taking.ServiceFeeAmount, taking.DeliveryFeeAmount, Session.Locale));
     }
 
     void Open(OrderSummary order, string? method, PayQuote? quote = null, IReadOnlyList<string>? rows = null, JsonArray? items = null)

@@ -51,7 +51,8 @@ public sealed class ReceiptCopyShellTests
 
     /// <summary>Стол 3 with a 10 % service charge: soup ×2 and an espresso (790) saved and kept open, then 10 % off the
     /// check. Paying saves the discount first, so the pay sheet asks the screen's 782.10 (790 − 79 + 71.10); the register
-    /// receipt's lines (the discount spread over them, the charge a line of its own) and the copy's lines add up to it.</summary>
+    /// receipt's lines (the discount spread over them, the charge a line of its own) and the copy's lines add up to it, as
+    /// the register receipt of a delivery order paid from the online orders does with its fee.</summary>
     [AvaloniaFact]
     public async Task R1_ABillWithACheckDiscountAndAServiceChargeIsPaidAsTheScreenShowsAndItsPapersAddUpToTheTotal()
     {
@@ -85,5 +86,17 @@ public sealed class ReceiptCopyShellTests
         await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
         Assert.Matches(@"Сумма\s+790\s*\nСкидка\s+-79\s*\nОбслуживание\s+71.10\s*\nИТОГО\s+782.10",
             File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")))));
+
+        // A delivery order paid as it is handed over (from the online orders): its register receipt has the fee as a line.
+        Assert.True(ctl.StartDeliveryTicket(null, null));
+        ctl.SetDeliveryDetails("Ирина", "+79005550613", "Садовая ул., 20", "", "cash", "100", true);
+        ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
+        var delivery = (await ctl.SaveAsync(default, sendKitchen: true, keepOpen: false))!;
+        await UntilAsync(() => ctl.OpenBills(null).Any(o => o.OrderId == delivery.OrderId), "заказ не в списке");
+        shell.Checkout.HandOverAfterPay(delivery.OrderId, "");
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 420));
+        var items = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Max()!))!["items"]!.AsArray();
+        Assert.Equal((420d, "Доставка"), (items.Sum(i => (double)i!["sum"]!), (string?)items[^1]!["name"]));
     }
 }
