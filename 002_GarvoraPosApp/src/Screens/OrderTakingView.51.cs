@@ -140,7 +140,7 @@ public sealed class AgeCheckView : UserControl, IPosSheet
     // The single open view for this shell. It is read and replaced only inside dispatcher
     // callbacks, so prompt changes are applied one at a time.
     AgeCheckView? open = null;
-    ctl.AgeCheck.Prompt.Changed += p => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
+    Action<AgeCheckPrompt?> prompt = p => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
     {
       if (open != null)
       {
@@ -164,7 +164,11 @@ public sealed class AgeCheckView : UserControl, IPosSheet
         shell.Open(open, "pos-age-check", SheetPlacement.Center, 520d);
       }
     });
-    ctl.AgeCheck.Noticed += text => DispatcherCompat.BeginInvoke(shell.Dispatcher, () => s.ShowFlash(text));
+    Action<string> noticed = text => DispatcherCompat.BeginInvoke(shell.Dispatcher, () => s.ShowFlash(text));
+    ctl.AgeCheck.Prompt.Changed += prompt;
+    ctl.AgeCheck.Noticed += noticed;
+    // A shell discarded for a new one (a language switch) takes its hooks off the controller, which outlives it.
+    shell.Unloaded += (_, _) => { ctl.AgeCheck.Prompt.Changed -= prompt; ctl.AgeCheck.Noticed -= noticed; };
   }
 
   internal void Update(AgeCheckPrompt p)

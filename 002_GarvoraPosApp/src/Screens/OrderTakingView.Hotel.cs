@@ -327,7 +327,7 @@ public sealed partial class OrderTakingView
         var days = Garvora.Pos.App.Ui.Ux.Input(
             Garvora.Pos.App.Ui.Ux.Id("pos-gift-receipt-days"), t.DaysLabel,
             prefs.ExchangeDays?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "",
-            numeric: true, maxLength: 4);
+            digits: true, maxLength: 4);
         var pick = Garvora.Pos.App.Ui.Ux.Input(
             Garvora.Pos.App.Ui.Ux.Id("pos-gift-receipt-pick"), t.PickOther, "", maxLength: 24);
         var host = new Avalonia.Controls.ContentControl { IsTabStop = false, Focusable = false };

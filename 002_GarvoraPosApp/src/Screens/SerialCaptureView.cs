@@ -33,7 +33,7 @@ internal static class SerialCaptureView
     {
         var ctl = taking.Controller;
         ctl.AttachSerialHost();
-        ctl.SerialAsk.Changed += lineId =>
+        Action<string?> ask = lineId =>
         {
             // A null id means the ask was reset, which OpenAsync does on exit; ignoring it keeps
             // that reset from reopening the modal.
@@ -42,6 +42,10 @@ internal static class SerialCaptureView
             // the event handler returns at once.
             Dispatcher.UIThread.Post(() => _ = OpenAsync(shell, taking.Session, ctl, lineId));
         };
+        ctl.SerialAsk.Changed += ask;
+        // The controller outlives the shell: a shell discarded for a new one (a language switch) takes its hook off,
+        // or its unseen modal would take the ask and the scans.
+        shell.Unloaded += (_, _) => ctl.SerialAsk.Changed -= ask;
     }
 
     /// <summary>

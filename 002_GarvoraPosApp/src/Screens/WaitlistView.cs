@@ -58,9 +58,9 @@ public sealed class WaitlistView : UserControl, IPosSheet
         _wl = ControllerFor(shell.Session);
         _t = WaitlistTexts.ForLocale(shell.Session.Locale);
         _name = Input(Id("pos-waitlist-form-name"), _t.FName, "", maxLength: 120);
-        _party = Input(Id("pos-waitlist-form-party"), _t.FParty, "2", numeric: true, maxLength: 2);
+        _party = Input(Id("pos-waitlist-form-party"), _t.FParty, "2", digits: true, maxLength: 2);
         _phone = Input(Id("pos-waitlist-form-phone"), _t.FPhone, "", maxLength: 40);
-        _quoted = Input(Id("pos-waitlist-form-quoted"), _t.FQuoted, "0", numeric: true, maxLength: 3);
+        _quoted = Input(Id("pos-waitlist-form-quoted"), _t.FQuoted, "0", digits: true, maxLength: 3);
         _comment = Input(Id("pos-waitlist-form-comment"), _t.FComment, "", maxLength: 500);
 
         Content = PosSheet.Frame("📋 " + _t.Title, _body, () => shell.Close(this), "pos-waitlist-sheet");

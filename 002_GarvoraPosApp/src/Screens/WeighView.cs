@@ -27,11 +27,6 @@ namespace Garvora.Pos.App.Screens;
 /// </summary>
 public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
 {
-    /// <summary>
-    /// Maps each controller to the result of AttachWeighScreen, so Attach wires a controller only
-    /// once. The weak table does not keep the controller alive.
-    /// </summary>
-    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<PosOrderController, object> Attached = new();
     static readonly int[] PresetsG = { 250, 500, 1000 };
     static readonly string[] PadKeys = { "7", "8", "9", "4", "5", "6", "1", "2", "3", "dot", "0", "back" };
 
@@ -171,11 +166,10 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
     public static void Attach(PosShell shell, PosTaking taking)
     {
         var ctl = taking.Controller;
-        if (Attached.TryGetValue(ctl, out _)) return;
         var session = taking.Session;
-        Attached.Add(ctl, ctl.AttachWeighScreen());
+        var screen = ctl.AttachWeighScreen();
         WeighView? open = null;
-        ctl.WeighRequested += req => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
+        Action<PosWeighRequest> weigh = req => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
         {
             // Only one weigh sheet per shell: a new request replaces any dialog still open.
             if (open is not null && shell.IsOpen(open)) shell.Close(open);
@@ -189,6 +183,10 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
                 session.Locale);
             shell.Open(open, "pos-weigh", SheetPlacement.Center, 480);
         });
+        ctl.WeighRequested += weigh;
+        // Each shell wires its own weighing; one discarded for a new one (a language switch) unwires it from the
+        // controller, which outlives it.
+        shell.Unloaded += (_, _) => { ctl.WeighRequested -= weigh; screen.Dispose(); };
     }
 
     // ─── poll ───

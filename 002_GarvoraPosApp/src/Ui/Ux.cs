@@ -556,9 +556,8 @@ public static partial class Ux
         bool digits = false, bool decimalInput = false, int maxLength = 0, bool numeric = false,
         bool allowDecimal = false, bool isPassword = false, bool multiline = false, bool mono = false, double? px = null)
     {
-        // numeric and allowDecimal are other names for digits and decimalInput.
-        digits |= numeric;
-        decimalInput |= allowDecimal;
+        // numeric (an amount or a price) and allowDecimal are other names for decimalInput; whole numbers take digits.
+        decimalInput |= numeric || allowDecimal;
         // A MaxLength of 0 puts no limit on length.
         var field = new TextBox { Text = text, MaxLength = maxLength, PlaceholderText = label };
         field.Pos("Pos.TextBox");

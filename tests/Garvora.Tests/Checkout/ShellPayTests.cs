@@ -889,7 +889,8 @@ public sealed class ShellPayTests
         Tap(sheet, "payment-confirm");
 
         var sends = Path.Combine(till.Dir, "cloud", "rpc", "receipt-sends.jsonl");
-        await UntilAsync(() => File.Exists(sends), "чек не отправлен");
+        // The stand-in creates the file before its line is in: the wait is for the whole line.
+        await UntilAsync(() => File.Exists(sends) && File.ReadAllText(sends).EndsWith('\n'), "чек не отправлен");
         var sent = JsonNode.Parse(File.ReadLines(sends).Single())!["body"]!;
         Assert.Equal("anna@mail.ru", (string?)sent["to"]);
         Assert.Equal("email", (string?)sent["channel"]);

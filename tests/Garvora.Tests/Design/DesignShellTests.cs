@@ -230,21 +230,27 @@ public sealed class DesignShellTests
         Assert.False(Listed());
     }
 
-    [AvaloniaFact]
-    public async Task TheProfileLimitSheetNamesTheOtherTillsViewsByTheirNames()
+    /// <summary>The manager's shell at a location where eight other tills already have their own views: the limit.
+    /// One of them is routed to this till's view.</summary>
+    private static async Task<PosShell> AtTheProfileLimitAsync(SignedIn till)
     {
-        await using var till = await SignedIn.StartAsync("design-limit");
         var auth = await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
         await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
-        // Eight other tills already have their own views: the location's limit.
         var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
         var file = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
         for (var i = 1; i <= DesignOutbox.DeviceProfileLimit; i++)
             file["workspaces"]![$"device-dev{i}"] = new System.Text.Json.Nodes.JsonObject { ["id"] = $"device-dev{i}", ["name"] = $"Касса {i}", ["deviceId"] = $"dev{i}" };
-        // One of them is routed to this till's view: the save sheet names it among the screens a view save affects.
         file["workspaceRouting"]!["byDevice"] = new System.Text.Json.Nodes.JsonObject { ["dev1"] = (string?)file["workspaceRouting"]!["defaultWorkspaceId"] };
         await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(file.ToJsonString()));
+        return shell;
+    }
+
+    [AvaloniaFact]
+    public async Task TheProfileLimitSheetNamesTheOtherTillsViewsByTheirNames()
+    {
+        await using var till = await SignedIn.StartAsync("design-limit");
+        var shell = await AtTheProfileLimitAsync(till);
         await EnterAsync(till, shell);
         var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
         Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
@@ -257,6 +263,61 @@ public sealed class DesignShellTests
         await TapAsync(till, "pos-dm-save-ok");
         var retire = (Button)await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-save-limit-retire-device-dev3", "limit sheet");
         Assert.Equal(Garvora.Pos.App.Strings.PosAppStrings.DesignModeSaveLimitRetire("Касса 3"), retire.GetVisualDescendants().OfType<TextBlock>().Single().Text);
+    }
+
+    /// <summary>A save the limit refused and «Назад» kept comes back at the next entry with the limit's choices, not as
+    /// a conflict (nothing changed the file); retiring another till's view writes it.</summary>
+    [AvaloniaFact]
+    public async Task AnEditKeptAtTheProfileLimitComesBackWithTheLimitsChoicesAndRetiringAViewWritesIt()
+    {
+        await using var till = await SignedIn.StartAsync("design-limit-kept");
+        var shell = await AtTheProfileLimitAsync(till);
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-device");
+        await TapAsync(till, "pos-dm-save-ok");
+        await TapAsync(till, "pos-dm-save-limit-back");
+
+        shell.Design.OpenEntry(PosDesignVia.Command);
+        await TapAsync(till, "pos-dm-entry-here");
+        // Two taps: the first asks.
+        await TapAsync(till, "pos-dm-save-limit-retire-device-dev3");
+        await TapAsync(till, "pos-dm-save-limit-retire-device-dev3");
+        await PartAsync(till, _ => shell.Session.DesignOutbox.Get("own-1", "loc-1", shell.Session.DeviceId) is null, "the kept edit written");
+        var served = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString();
+        Assert.DoesNotContain("device-dev3", served);
+        Assert.Contains($"\"menuBar\":[\"{items[^1]}\"", served);
+    }
+
+    /// <summary>A save another till's write made stale, its conflict sheet closed unanswered, comes back at the next
+    /// entry as the conflict; «Записать поверх» writes it.</summary>
+    [AvaloniaFact]
+    public async Task AnEditKeptOnAConflictComesBackAsOneAndWritingItOverWritesIt()
+    {
+        await using var till = await SignedIn.StartAsync("design-conflict-kept");
+        var auth = await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
+        // Another till writes the location's file meanwhile.
+        var theirs = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        theirs["precheckBillCode"] = true;
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(theirs.ToJsonString()));
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-ok");
+        await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-conflict-overwrite", "conflict sheet");
+        shell.CloseAll<Control>();
+
+        shell.Design.OpenEntry(PosDesignVia.Command);
+        await TapAsync(till, "pos-dm-entry-here");
+        await TapAsync(till, "pos-dm-conflict-overwrite");
+        await PartAsync(till, _ => shell.Session.DesignOutbox.Get("own-1", "loc-1", shell.Session.DeviceId) is null, "the kept edit written");
+        Assert.Contains($"\"menuBar\":[\"{items[^1]}\"", (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString());
     }
 
     [AvaloniaFact]

@@ -384,6 +384,65 @@ public sealed class ShellTakingTests
         Assert.Equal("Круассан с маслом", (string?)stored["name"]);
     }
 
+    /// <summary>A price typed with a point keeps it (read as digits only, 175.5 was saved as 1755); a waiting party's
+    /// size, a whole number, stays whole.</summary>
+    [AvaloniaFact]
+    public async Task APriceTypedWithAPointKeepsItAndAWaitingPartysSizeStaysWhole()
+    {
+        await using var till = await SignedIn.StartAsync("shell-typed-point");
+        var shell = await ShellAsync(till);
+        WaitlistView.Open(shell);
+        await TapAsync(shell, "pos-waitlist-add");
+        Assert.Equal("15", await TypeAsync(shell, "pos-waitlist-form-party", "1.5"));
+        shell.CloseAll<WaitlistView>();
+
+        Find(shell, "pos-tile-it-croissant")!.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Apps });
+        await TapAsync(shell, "pos-dish-edit");
+        await ApproveAsync(shell);
+        await TypeAsync(shell, "pos-item-edit-price", "175.5");
+        await TapAsync(shell, "pos-item-edit-save");
+        await UntilAsync(() => shell.Session.Controller.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Price == 175.5);
+    }
+
+    /// <summary>Keys typed one by one into the emptied field of the id, as a keyboard types them; the field's text after.</summary>
+    private static async Task<string?> TypeAsync(PosShell shell, string id, string keys)
+    {
+        await UntilAsync(() => Find(shell, id) is TextBox);
+        var box = (TextBox)Find(shell, id)!;
+        box.Text = "";
+        box.Focus();
+        foreach (var key in keys) shell.Window.KeyTextInput(key.ToString());
+        return box.Text;
+    }
+
+    /// <summary>A language switch rebuilds the screen as a new shell on the same order: a serial item's sheet opens on
+    /// the new screen, not unseen on the discarded one, and with it closed a scan adds its product.</summary>
+    [AvaloniaFact]
+    public async Task AfterALanguageSwitchTheSerialSheetOpensOnTheNewScreenAndAScanAddsItsProduct()
+    {
+        var language = Garvora.UI.Localization.GarvoraLanguage.Override;
+        try
+        {
+            await using var till = await SignedIn.StartAsync("shell-serial-language");
+            var old = await ShellAsync(till);
+            PosLanguageSheet.Apply(old, language == "ru" ? "en" : "ru");
+            await UntilAsync(() => till.Window!.Shell is { } s && s != old && Find(s, "pos-tile-it-grinder") is not null);
+            var shell = till.Window!.Shell!;
+            var ctl = shell.Session.Controller;
+
+            await TapAsync(shell, "pos-tile-it-grinder");
+            await TapAsync(shell, "pos-serial-close");
+            var wedge = new Wedge();
+            shell.Scans.Attach(wedge);
+            wedge.Sink!(new ScanEvent("4600000000042", ScanSource.HidWedge, 0));
+            await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l.ItemId == "it-mug"));
+        }
+        finally
+        {
+            Garvora.UI.Localization.GarvoraLanguage.SetOverride(language);
+        }
+    }
+
     [AvaloniaFact]
     public async Task PickedMenuPeriodIsSavedAndTheMenuShownFollowsIt()
     {

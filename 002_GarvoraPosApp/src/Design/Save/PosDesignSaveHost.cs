@@ -69,15 +69,18 @@ public static class PosDesignSaveHost
     }
 
     /// <summary>
-    /// Правка, сохранённая и не записанная, при новом входе: требует решения — лист конфликта;
-    /// ждёт связи — дослать, продолжить или выбросить. true — вход взял лист на себя.
+    /// Правка, сохранённая и не записанная, при новом входе: упёрлась в предел — лист предела, как при
+    /// сохранении; требует другого решения — лист конфликта; ждёт связи — дослать, продолжить или выбросить.
+    /// true — вход взял лист на себя.
     /// </summary>
     public static bool TakePending(PosDesignMode mode, PosDesignPending pending, PosDesignVia via, bool approved)
     {
         if (mode.Account is not { Length: > 0 } own) return false;
         if (pending.NeedsPerson)
         {
-            Conflict(mode, own, pending, () => _ = mode.OpenAfterPendingAsync(via, approved, null));
+            Action then = () => _ = mode.OpenAfterPendingAsync(via, approved, null);
+            if (pending.AtLimit) _ = LimitAsync(mode, own, pending, pending.Draft.Target, then);
+            else Conflict(mode, own, pending, then);
             return true;
         }
         var d = pending.Draft;
@@ -117,7 +120,7 @@ public static class PosDesignSaveHost
     }
 
     /// Предел профилей устройств: убрать один из профилей других устройств или сохранить в профиль.
-    private static async Task LimitAsync(PosDesignMode mode, string owner, PosDesignPending pending, string target)
+    private static async Task LimitAsync(PosDesignMode mode, string owner, PosDesignPending pending, string target, Action? then = null)
     {
         var s = mode.Shell.Session;
         var d = pending.Draft;
@@ -131,16 +134,17 @@ public static class PosDesignSaveHost
             .ToList();
         Show(mode, PosDesignSaveSheet.Limit(mode.Shell, target == "device",
             rows,
-            () => _ = RetryAsync(mode, owner, pending with { Draft = d with { Target = "workspace" } }, null),
-            id => _ = RetryAsync(mode, owner, pending, id)), "design-save-limit");
+            () => _ = RetryAsync(mode, owner, pending with { Draft = d with { Target = "workspace" } }, null, then),
+            id => _ = RetryAsync(mode, owner, pending, id, then)), "design-save-limit");
     }
 
-    private static async Task RetryAsync(PosDesignMode mode, string owner, PosDesignPending pending, string? retire)
+    private static async Task RetryAsync(PosDesignMode mode, string owner, PosDesignPending pending, string? retire, Action? then)
     {
         var s = mode.Shell.Session;
         var d = pending.Draft;
         var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, null, s.Life);
         await Done(mode, d, w);
+        then?.Invoke();
     }
 
     private static async Task Done(PosDesignMode mode, PosDesignDraft d, PosDesignWrite w)

@@ -866,10 +866,10 @@ public sealed class PosDesignMode
     public string? PendingNote()
     {
         if (Account is not { Length: > 0 } own || S.Controller.Taking.Value.Location?.Id is not { } loc) return null;
-        // A saved edit that needs a person's decision shows the conflict text instead of the
+        // A saved edit that needs a person's decision shows the limit or the conflict text instead of the
         // waiting badge.
         return S.DesignOutbox.Get(own, loc, S.DeviceId) is { Saved: true } pen
-            ? pen.NeedsPerson ? PosAppStrings.DesignModePendingConflict : PosAppStrings.DesignModePendingBadge
+            ? pen.AtLimit ? PosAppStrings.DesignModeSaveLimit : pen.NeedsPerson ? PosAppStrings.DesignModePendingConflict : PosAppStrings.DesignModePendingBadge
             : null;
     }
 

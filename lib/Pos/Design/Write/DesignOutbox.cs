@@ -151,7 +151,7 @@ public sealed class DesignOutbox
 
     private PosDesignWrite Hold(string owner, PosDesignPending p, PosDesignSaveKind kind, string tag)
     {
-        Store.Put(owner, p with { NeedsPerson = true });
+        Store.Put(owner, p with { NeedsPerson = true, AtLimit = kind == PosDesignSaveKind.Limit });
         Raise(owner, p.Draft, false);
         return new PosDesignWrite(kind, null, tag);
     }

@@ -8,9 +8,10 @@ namespace Garvora.Pos.Design.Write;
 /// <summary>
 /// Правка, ждущая на устройстве: отложенный черновик (Saved=false) или сохранённая, но ещё не
 /// записанная в облако (Saved=true). NeedsPerson — запись упёрлась в чужое изменение или отказ
-/// и ждёт решения человека.
+/// и ждёт решения человека; AtLimit — отказ по пределу профилей устройств (решение — лист предела).
 /// </summary>
-public sealed record PosDesignPending(PosDesignDraft Draft, bool Saved, bool NeedsPerson = false, PosDesignActor? Actor = null);
+public sealed record PosDesignPending(PosDesignDraft Draft, bool Saved, bool NeedsPerson = false, PosDesignActor? Actor = null,
+    bool AtLimit = false);
 
 public sealed record PosDesignPendingChange(string Owner, string LocationId, string? DeviceId, bool Written);
 
@@ -45,6 +46,7 @@ public sealed class PosDesignPendingStore
             ["draft"] = p.Draft.ToJson(),
             ["saved"] = p.Saved,
             ["needsPerson"] = p.NeedsPerson,
+            ["atLimit"] = p.AtLimit,
             ["actor"] = p.Actor is { } a ? new JsonObject { ["sub"] = a.Sub, ["name"] = a.Name, ["role"] = a.Role } : null,
         };
         lock (_gate)
@@ -75,7 +77,8 @@ public sealed class PosDesignPendingStore
             if (PosDesignDraft.FromJson(o?["draft"]) is not { } d) return null;
             var a = o!["actor"] as JsonObject;
             return new PosDesignPending(d, o["saved"]?.GetValue<bool>() == true, o["needsPerson"]?.GetValue<bool>() == true,
-                a is null ? null : new PosDesignActor(PosDesignJson.Str(a["sub"]), PosDesignJson.Str(a["name"]), PosDesignJson.Str(a["role"]) ?? "none"));
+                a is null ? null : new PosDesignActor(PosDesignJson.Str(a["sub"]), PosDesignJson.Str(a["name"]), PosDesignJson.Str(a["role"]) ?? "none"),
+                o["atLimit"]?.GetValue<bool>() == true);
         }
         catch (JsonException) { return null; }
     }
