@@ -52,6 +52,8 @@ internal static class OrderRoutes
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }
+                // A check discount or coupon the till took off the bill is taken off the order.
+                foreach (var key in new[] { "discount", "coupon" }) order[key] = ticket[key]?.DeepClone();
                 var lines = order["lines"]!.AsArray().OfType<JsonObject>().ToList();
                 order["discountAmount"] = (double?)ticket["discountAmount"] ?? 0;
                 order["totalAmount"] = Total(order);

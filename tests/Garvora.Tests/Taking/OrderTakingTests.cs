@@ -269,7 +269,7 @@ public sealed class OrderTakingTests : IAsyncLifetime
 
     /// <summary>Стол 3 with a 10 % service charge: the bill saved and kept open is in the cloud with its charge; a check
     /// discount and a coupon put on it afterwards make it savable again, reach the cloud's order and come back when the
-    /// bill is reopened from the list.</summary>
+    /// bill is reopened from the list; the discount taken off leaves the order.</summary>
     [Fact]
     public async Task ACheckDiscountAndCouponOnABillKeptOpenReachTheCloudWithTheTablesServiceCharge()
     {
@@ -297,6 +297,13 @@ public sealed class OrderTakingTests : IAsyncLifetime
         for (var i = 0; i < 100 && ctl.Taking.Value.SentLines.Count < 2; i++) await Task.Delay(50);
         Assert.Equal((8d, "WELCOME10"), (ctl.Taking.Value.ManualDiscount?.Value, ctl.Taking.Value.Coupon?.Code));
         Assert.Equal(listed.TotalAmount, ctl.Taking.Value.Total);
+
+        // Taken off again, the discount leaves the cloud's order too.
+        await ctl.ApplyCheckDiscountAsync(null);
+        await ctl.SaveAsync(default, sendKitchen: true, keepOpen: true);
+        Assert.False(TakingScreen.CanSubmit(ctl.Taking.Value));
+        await orders.RefreshAsync(default);
+        Assert.Equal(ctl.Taking.Value.Total, ctl.OpenBills("loc-1").Single(b => b.OrderId == saved.OrderId).TotalAmount);
     }
 
     [Fact]
