@@ -291,25 +291,32 @@ public sealed class DesignShellTests
         Assert.Contains($"\"menuBar\":[\"{items[^1]}\"", served);
     }
 
+    /// <summary>An edit moved to the front of the menu bar while another till writes the location's file, then saved:
+    /// the save meets the conflict.</summary>
+    private static async Task<(PosShell Shell, string Moved)> SavedOnAConflictAsync(SignedIn till)
+    {
+        var auth = await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
+        await EnterAsync(till, shell);
+        var moved = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).Last();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(moved, "menuBar", 0)));
+        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
+        var theirs = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+        theirs["precheckBillCode"] = true;
+        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(theirs.ToJsonString()));
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-ok");
+        return (shell, moved);
+    }
+
     /// <summary>A save another till's write made stale, its conflict sheet closed unanswered, comes back at the next
     /// entry as the conflict; «Записать поверх» writes it.</summary>
     [AvaloniaFact]
     public async Task AnEditKeptOnAConflictComesBackAsOneAndWritingItOverWritesIt()
     {
         await using var till = await SignedIn.StartAsync("design-conflict-kept");
-        var auth = await till.SignInAsync("manager@example.test");
-        var shell = await till.ShellAsync();
-        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
-        await EnterAsync(till, shell);
-        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
-        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
-        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
-        // Another till writes the location's file meanwhile.
-        var theirs = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
-        theirs["precheckBillCode"] = true;
-        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(theirs.ToJsonString()));
-        shell.Design.OpenSave();
-        await TapAsync(till, "pos-dm-save-ok");
+        var (shell, moved) = await SavedOnAConflictAsync(till);
         await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-dm-conflict-overwrite", "conflict sheet");
         shell.CloseAll<Control>();
 
@@ -317,32 +324,19 @@ public sealed class DesignShellTests
         await TapAsync(till, "pos-dm-entry-here");
         await TapAsync(till, "pos-dm-conflict-overwrite");
         await PartAsync(till, _ => shell.Session.DesignOutbox.Get("own-1", "loc-1", shell.Session.DeviceId) is null, "the kept edit written");
-        Assert.Contains($"\"menuBar\":[\"{items[^1]}\"", (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString());
+        Assert.Contains($"\"menuBar\":[\"{moved}\"", (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString());
     }
 
     [AvaloniaFact]
     public async Task TheirVersionTakenOnASaveConflictIsTheTillsViewAtOnce()
     {
         await using var till = await SignedIn.StartAsync("design-theirs");
-        var auth = await till.SignInAsync("manager@example.test");
-        var shell = await till.ShellAsync();
-        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.Location is not null, "location");
-        await EnterAsync(till, shell);
-        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
-        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
-        // Someone else saves the location's file meanwhile.
-        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/pos-settings.json");
-        var theirs = System.Text.Json.Nodes.JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
-        theirs["precheckBillCode"] = true;
-        await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(theirs.ToJsonString()));
-
-        shell.Design.OpenSave();
-        await TapAsync(till, "pos-dm-save-ok");
+        var (shell, moved) = await SavedOnAConflictAsync(till);
         // The first tap asks, the second takes theirs.
         await TapAsync(till, "pos-dm-conflict-take");
         await TapAsync(till, "pos-dm-conflict-take");
         await PartAsync(till, _ => shell.Session.Controller.Taking.Value.View is { PrecheckBillCode: true } v
-            && v.Screen.Zone("menuBar").FirstOrDefault() != items[^1], "their version in the view");
+            && v.Screen.Zone("menuBar").FirstOrDefault() != moved, "their version in the view");
     }
     [AvaloniaFact]
     public async Task ApprovedEditIsUndoneThenSavedAndServedByTheStandIn()
