@@ -48,7 +48,7 @@ internal static class OrderRoutes
                         ["lines"] = ticket["lines"]?.DeepClone() ?? new JsonArray(),
                     };
                 }
-                foreach (var key in new[] { "orderType", "tableCode", "tableName", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "coupon", "discount", "stationId", "delivery", "serviceFee" })
+                foreach (var key in new[] { "orderType", "tableCode", "tableName", "tabName", "guests", "notes", "guestAllergy", "ageCheck", "customer", "stationId", "delivery", "serviceFee" })
                 {
                     if (ticket[key] is { } value) order[key] = value.DeepClone();
                 }

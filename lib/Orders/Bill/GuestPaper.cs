@@ -68,7 +68,7 @@ public static class GuestPaper
         ["tips"] = "Tip", ["pay"] = "Pay by QR code", ["note"] = "Not a fiscal receipt",
     };
 
-    private static string W(string key, string lang) =>
+    internal static string W(string key, string lang) =>
         (lang.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? En : Ru)[key];
 
     private static string Both(string key, ReceiptLangs l) => ReceiptLang.DualBlock(W(key, l.Primary), l.Second is { } s ? W(key, s) : null);

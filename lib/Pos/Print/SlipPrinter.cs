@@ -9,9 +9,14 @@ namespace Garvora.Pos.Print;
 public sealed record PrecheckTexts(string Receipt, string Refund, string Copy, string Total, string Cashier, string Table,
     string NoPrinter, string PrinterError, string Tip, string Rounding, string Subtotal, string Discount, string Service, string Delivery)
 {
-    public static PrecheckTexts ForLocale(string? locale) => locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
-        ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding", "Subtotal", "Discount", "Service", "Delivery")
-        : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление", "Сумма", "Скидка", "Обслуживание", "Доставка");
+    public static PrecheckTexts ForLocale(string? locale)
+    {
+        // Сумма, скидка, обслуживание и доставка — теми же словами, что на пречеке.
+        string W(string key) => GuestPaper.W(key, locale ?? "");
+        return locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
+            ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding", W("subtotal"), W("discount"), W("service"), W("delivery"))
+            : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление", W("subtotal"), W("discount"), W("service"), W("delivery"));
+    }
 }
 
 /// <summary>

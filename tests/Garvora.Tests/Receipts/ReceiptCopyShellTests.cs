@@ -3,7 +3,9 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
 using Garvora.BridgeStandIn;
+using Garvora.Auth;
 using Garvora.Orders.Pay;
+using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Host;
 using Xunit;
@@ -14,6 +16,41 @@ namespace Garvora.Tests.Receipts;
 /// <summary>The copy of a sale paid on the till's shell, against the cloud and bridge stand-ins on free loopback ports.</summary>
 public sealed class ReceiptCopyShellTests
 {
+    private static BridgeStandIn.BridgeStandIn Bridge(SignedIn till) =>
+        new(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+
+    /// <summary>The till's shell signed in, paired with the bridge stand-in and its menu read; <paramref name="before"/>
+    /// changes the cloud before the shell starts.</summary>
+    private static async Task<PosShell> ShellAsync(SignedIn till, BridgeStandIn.BridgeStandIn bridge, Func<AuthServices, Task>? before = null)
+    {
+        await bridge.StartAsync();
+        var auth = await till.SignInAsync();
+        if (before is not null) await before(auth);
+        var shell = await till.ShellAsync();
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        await UntilAsync(() => shell.Session.Controller.MenuItem("it-lunch") is not null, "меню не загружено");
+        return shell;
+    }
+
+    /// <summary>The ticket on screen taken to the pay sheet, as its button does.</summary>
+    private static async Task<CheckoutHost> PayingAsync(PosShell shell)
+    {
+        shell.Checkout!.Checkout();
+        var host = ((PosCheckout)shell.Checkout).Host;
+        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        return host;
+    }
+
+    /// <summary>The copy of the one sale in the receipts, as the bridge printed it.</summary>
+    private static async Task<string> CopyAsync(PosShell shell, BridgeStandIn.BridgeStandIn bridge)
+    {
+        var receipts = shell.Models.Receipts;
+        await receipts.LoadAsync();
+        await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
+        return File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints"))));
+    }
+
     /// <summary>A business lunch with a croissant (430) and a soup (320) paid in cash with a tip of 33 where cash is
     /// rounded to 5: the copy lists the croissant once, under its combo, and the rounding, so 430 + 320 + 33 + 2 make
     /// its total of 785.</summary>
@@ -21,30 +58,22 @@ public sealed class ReceiptCopyShellTests
     public async Task R1_ACopyOfACashSaleOfAComboRoundedUpListsEachPartOnceAndTheRoundingSoItAddsUpToTheTotal()
     {
         await using var till = await SignedIn.StartAsync("copy-rounding");
-        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
-        await bridge.StartAsync();
-        var auth = await till.SignInAsync();
-        var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/settings.json");
-        var settings = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
-        settings["payOptions"]!["cashRounding"] = new JsonObject { ["step"] = 5 };
-        await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes(settings.ToJsonString()));
-        var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await using var bridge = Bridge(till);
+        var shell = await ShellAsync(till, bridge, async auth =>
+        {
+            var (bucket, path) = ((await auth.Sessions.BrandAsync()).DataBucket, "users/own-1/locations/loc-1/settings.json");
+            var settings = JsonNode.Parse(await auth.Storage.DownloadTextAsync(bucket, path))!;
+            settings["payOptions"]!["cashRounding"] = new JsonObject { ["step"] = 5 };
+            await auth.Storage.PutBytesAsync(bucket, path, Encoding.UTF8.GetBytes(settings.ToJsonString()));
+        });
         var ctl = shell.Session.Controller;
-        await UntilAsync(() => ctl.MenuItem("it-lunch") is not null, "меню не загружено");
         ctl.AddComboLine(ctl.MenuItem("it-lunch")!, new Dictionary<string, string> { ["main"] = "it-croissant" });
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
-        shell.Checkout!.Checkout();
-        var host = ((PosCheckout)shell.Checkout).Host;
-        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        var host = await PayingAsync(shell);
         await host.ConfirmAsync(new PayChoice(33, "cash", null, null, 785));
         Assert.Equal(785, Assert.IsType<PaymentProgress.Done>(host.State.Value.Progress).Total);
 
-        var receipts = shell.Models.Receipts;
-        await receipts.LoadAsync();
-        await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
-        var copy = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints"))));
+        var copy = await CopyAsync(shell, bridge);
         Assert.Single(Regex.Matches(copy, "Круассан"));
         Assert.Matches(@"Чаевые\s+33\s*\nОкругление\s+\+2\s*\nИТОГО\s+785", copy);
     }
@@ -57,14 +86,9 @@ public sealed class ReceiptCopyShellTests
     public async Task R1_ABillWithACheckDiscountAndAServiceChargeIsPaidAsTheScreenShowsAndItsPapersAddUpToTheTotal()
     {
         await using var till = await SignedIn.StartAsync("copy-service");
-        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
-        await bridge.StartAsync();
-        await till.SignInAsync();
-        var shell = await till.ShellAsync();
-        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
-        await shell.Session.Bridge.ConfirmAsync(true);
+        await using var bridge = Bridge(till);
+        var shell = await ShellAsync(till, bridge);
         var ctl = shell.Session.Controller;
-        await UntilAsync(() => ctl.MenuItem("it-soup") is not null, "меню не загружено");
         ctl.SelectTable(new Garvora.Orders.Hall.TableCode("t-3", "Стол 3", "loc-1", true, "percentage", 10));
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
@@ -72,20 +96,14 @@ public sealed class ReceiptCopyShellTests
         Assert.NotNull(await ctl.SaveAsync(default, sendKitchen: true, keepOpen: true));
         await ctl.ApplyCheckDiscountAsync(new Garvora.Pos.Taking.PosCheckDiscountRule { Type = Garvora.Pos.Taking.PosCheckDiscount.Percent, Value = 10 });
         Assert.Equal(782.10, ctl.Taking.Value.Total);
-        shell.Checkout!.Checkout();
-        var host = ((PosCheckout)shell.Checkout).Host;
-        await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
+        var host = await PayingAsync(shell);
         Assert.Equal(782.10, host.State.Value.Paying!.Order.TotalAmount);
         await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 782.10));
         Assert.Equal(782.10, Assert.IsType<PaymentProgress.Done>(host.State.Value.Progress).Total);
         var fiscal = JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!;
         Assert.Equal(782.10, Math.Round(fiscal["items"]!.AsArray().Sum(i => (double)i!["sum"]!), 2));
 
-        var receipts = shell.Models.Receipts;
-        await receipts.LoadAsync();
-        await receipts.PrintCopyAsync(Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale"));
-        Assert.Matches(@"Сумма\s+790\s*\nСкидка\s+-79\s*\nОбслуживание\s+71.10\s*\nИТОГО\s+782.10",
-            File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")))));
+        Assert.Matches(@"Сумма\s+790\s*\nСкидка\s+-79\s*\nОбслуживание\s+71.10\s*\nИТОГО\s+782.10", await CopyAsync(shell, bridge));
 
         // A delivery order paid as it is handed over (from the online orders): its register receipt has the fee as a line.
         Assert.True(ctl.StartDeliveryTicket(null, null));
@@ -93,7 +111,7 @@ public sealed class ReceiptCopyShellTests
         ctl.OpenItemOptions(ctl.MenuItem("it-soup")!);
         var delivery = (await ctl.SaveAsync(default, sendKitchen: true, keepOpen: false))!;
         await UntilAsync(() => ctl.OpenBills(null).Any(o => o.OrderId == delivery.OrderId), "заказ не в списке");
-        shell.Checkout.HandOverAfterPay(delivery.OrderId, "");
+        shell.Checkout!.HandOverAfterPay(delivery.OrderId, "");
         await UntilAsync(() => host.State.Value.Paying is not null, "оплата не открылась");
         await host.ConfirmAsync(new PayChoice(0, "cash", null, null, 420));
         var items = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")).Max()!))!["items"]!.AsArray();
