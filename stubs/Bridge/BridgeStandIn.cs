@@ -1,6 +1,7 @@
 // Stand-in for the hardware bridge (fiscal register, card terminal, printers, scale, cash drawer).
 // A plain device stand-in: it pairs a till with a PIN it prints (DELETE /pair unpairs it), serves its own self-signed TLS
-// certificate, lists its devices and records what it is asked (printed text to files, fiscal receipts
+// certificate, lists its devices and records what it is asked (printed text to files, a file a copy, the register's tape
+// in fiscal-prints/; fiscal receipts
 // numbered in order, labels for the label printer (POST /print/label), register operations — X, Z, shift open, cash in/out, cancel receipt, copy of the last receipt, terminal
 // settlement — with the register's shift state, drawer kicks, lines on the call display (display/), card holds for bar pre-authorisation; a print
 // queue while the file "printer-offline" is in its data dir: GET /print/jobs, POST /print/jobs/{opId}/retry). Loopback only.
@@ -217,26 +218,38 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
         return Results.Json(new { opened = true });
     }
 
+    /// <summary>A print of "text", "copies" times, on "printer" (the receipt printer without one). With "role": "fiscal" it
+    /// goes on the register's tape (its id, else the bridge's register), kept apart from the printers' prints in
+    /// fiscal-prints/.</summary>
     private async Task<IResult> Print(HttpRequest request)
     {
         var body = await JsonNode.ParseAsync(request.Body);
-        var printer = body?["printer"]?.GetValue<string>() ?? "printer-receipt";
+        var fiscal = body?["role"]?.GetValue<string>() == "fiscal";
+        var printer = body?["printer"]?.GetValue<string>() is { Length: > 0 } id ? id : fiscal ? "kkt-1" : "printer-receipt";
         var text = body?["text"]?.GetValue<string>() ?? "";
+        var copies = Math.Max(1, body?["copies"]?.GetValue<int>() ?? 1);
         // While the file "printer-offline" is in the data dir the printer is away: the job waits in the bridge's queue.
-        if (File.Exists(Path.Combine(_o.DataDir, "printer-offline")))
+        if (!fiscal && File.Exists(Path.Combine(_o.DataDir, "printer-offline")))
         {
             var opId = body?["operationId"]?.GetValue<string>() ?? Guid.NewGuid().ToString("N");
             lock (_gate)
             {
                 var jobs = Jobs().Where(j => j.OpId != opId).ToList();
-                jobs.Add(new PrintJob(opId, printer, text, DateTimeOffset.UtcNow, 1, "printer offline"));
+                jobs.Add(new PrintJob(opId, printer, text, DateTimeOffset.UtcNow, 1, "printer offline", copies));
                 SaveJobs(jobs);
             }
             return Results.Json(new { queued = true, job = opId }, statusCode: 202);
         }
-        var file = Next("prints", printer + ".txt");
-        File.WriteAllText(file, text);
-        return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
+        return Results.Json(new { printed = true, job = Write(fiscal ? "fiscal-prints" : "prints", printer, text, copies) });
+    }
+
+    /// <summary>Each copy of a print is a numbered file of its own; the job is named by the last.</summary>
+    private string Write(string folder, string printer, string text, int copies)
+    {
+        var file = "";
+        for (var i = 0; i < copies; i++)
+            File.WriteAllText(file = Next(folder, printer + ".txt"), text);
+        return Path.GetFileNameWithoutExtension(file);
     }
 
     /// <summary>A label for the label printer: its text goes to labels/NNNNNN-{printer}.txt (size, barcode symbology and
@@ -265,7 +278,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
     }
 
     /// <summary>A job waiting in the bridge's print queue (print-jobs.json).</summary>
-    private sealed record PrintJob(string OpId, string Printer, string Text, DateTimeOffset QueuedAt, int Attempts, string? LastErr);
+    private sealed record PrintJob(string OpId, string Printer, string Text, DateTimeOffset QueuedAt, int Attempts, string? LastErr, int Copies = 1);
 
     private string JobsPath => Path.Combine(_o.DataDir, "print-jobs.json");
 
@@ -295,9 +308,7 @@ public sealed partial class BridgeStandIn : IAsyncDisposable
             }
             SaveJobs(jobs);
         }
-        var file = Next("prints", job.Printer + ".txt");
-        File.WriteAllText(file, job.Text);
-        return Results.Json(new { printed = true, job = Path.GetFileNameWithoutExtension(file) });
+        return Results.Json(new { printed = true, job = Write("prints", job.Printer, job.Text, job.Copies) });
     }
 
     private async Task<IResult> FiscalSale(HttpRequest request)

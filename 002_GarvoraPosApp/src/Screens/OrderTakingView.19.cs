@@ -477,6 +477,8 @@ public sealed partial class OrderTakingView : UserControl
             // The paper settings are refined for the chosen target before the bill is laid out,
             // and everything below uses the refined version.
             printDoc = await PosGuestPaper.WithCapsAsync(Session, printDoc, target, Session.Life);
+            // Принтер — тот, что задаёт шаблон, прочитанный сейчас, а не прежний.
+            target = PosBillPrinters.PrecheckTarget(Session, order.LocationId, picked, choice?.Target, printDoc);
             var bill = await Ctl.TableBillAsync(order, Session.Life, langs, Session.Locale);
             if (bill is null) {
                 BillProblem("bill-load", "счёт не прочитан", null);

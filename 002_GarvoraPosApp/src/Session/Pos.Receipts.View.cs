@@ -140,13 +140,12 @@ public sealed partial class PosReceiptsModel
         await ReloadAsync(loc);
     }
 
-    /// <summary>Копия чека на чековый принтер, как её задаёт шаблон чека (шапка, подвал, копии); итог — во всплывающей строке.</summary>
+    /// <summary>Копия чека, как её задаёт шаблон чека (шапка, подвал, копии, принтер); итог — во всплывающей строке.</summary>
     public async Task PrintCopyAsync(Receipt r)
     {
         var texts = _session.PrecheckText();
         var loc = r.LocationId is { Length: > 0 } l ? l : LocationId;
-        var outcome = await _session.SlipPrinter.PrintAsync(loc, await PosPaperDocs.TemplatedAsync(_session, "pos.receipt", loc ?? "", null,
-            ReceiptPaper.Of(r, Currency, texts, true)), SlipPrinter.NewOpId(), texts, _session.Life);
+        var outcome = await PosPaperDocs.TemplatedAsync(_session, "pos.receipt", loc ?? "", null, ReceiptPaper.Of(r, Currency, texts, true));
         _session.ShowFlash(outcome switch
         {
             PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),

@@ -31,9 +31,9 @@ public static class PosBillPrinters
             : [];
     }
 
-    /// <summary>Принтер пречека: выбранный оператором (когда выбирали; null — по роли), иначе принтер из шаблона
-    /// документа (устройство, или первое устройство группы точки), иначе чековый принтер этой кассы для точки,
-    /// иначе null — по роли.</summary>
+    /// <summary>Принтер пречека (и копии чека, листа доставки): выбранный оператором (когда выбирали; null — по роли),
+    /// иначе принтер из шаблона документа (устройство, первое устройство группы точки или ККТ — «На ККТ»), иначе
+    /// чековый принтер этой кассы для точки, иначе null — по роли.</summary>
     public static PrinterTarget? PrecheckTarget(PosSession s, string locationId, bool picked, PrinterTarget? chosen, Garvora.Pos.Print.PrintDocEffective? doc)
     {
         if (picked) return chosen;
@@ -45,6 +45,8 @@ public static class PosBillPrinters
                 if (Groups(s, locationId).FirstOrDefault(g => g.Id == group)?.DeviceIds.FirstOrDefault() is { } first)
                     return new PrinterTarget(first, null, null);
                 break;
+            case { Mode: "fiscal" } p:
+                return new PrinterTarget(p.DeviceId ?? "", p.BridgeId, p.Name, true);
         }
         return Pref(s, locationId).Receipt;
     }

@@ -94,24 +94,25 @@ public static class PosGuestPaper
         s.AllLocations.FirstOrDefault(l => l.Id == locationId)?.TipPresets;
 
     /// <summary>
-    /// Prints the paper: on the chosen printer through the bridge, or by role on the till's receipt printer. A paper
-    /// that did not come out stays in the print failures under its key, for a repeat.
+    /// Prints the paper as many times as its template sets: on the chosen printer (or the register's tape) through the
+    /// bridge, or by role on the till's receipt printer. A paper that did not come out stays in the print failures under
+    /// its key, for a repeat.
     /// </summary>
     public static async Task<PrecheckOutcome> PrintAsync(PosSession s, PrintDocEffective? doc, string locationId,
         PrintDocument printed, string opId, PrecheckTexts texts, string purpose, PrinterTarget? target, CancellationToken ct)
     {
-        if (target is null) return await s.SlipPrinter.PrintAsync(locationId, printed, opId, texts, ct);
+        if (target is null) return await s.SlipPrinter.PrintAsync(locationId, printed.Copies(doc?.Copies ?? 1), opId, texts, ct);
         var link = await s.Bridge.DeviceLinkAsync(ct, false);
         if (!link.Reachable) return s.SlipPrinter.Failures.Add(opId, locationId, printed, "offline", texts.NoPrinter);
         var body = new JsonObject
         {
-            ["printer"] = target.DeviceId, ["operationId"] = opId, ["purpose"] = purpose, ["copies"] = doc?.Copies ?? 1,
-            ["text"] = printed.ToText(),
+            ["printer"] = target.DeviceId, ["role"] = target.Fiscal ? "fiscal" : null, ["operationId"] = opId, ["purpose"] = purpose,
+            ["copies"] = doc?.Copies ?? 1, ["text"] = printed.ToText(),
         };
         return await link.Send("POST", "/print", body.ToJsonString(), TimeSpan.FromSeconds(15), ct) switch
         {
             BridgeHttpReply.Answered { Status: 202 } => Done(new PrecheckOutcome.Queued()),
-            BridgeHttpReply.Answered { Status: >= 200 and < 300 } => Done(new PrecheckOutcome.Printed()),
+            BridgeHttpReply.Answered { Status: >= 200 and < 300 } => Done(target.Fiscal ? new PrecheckOutcome.Fiscal() : new PrecheckOutcome.Printed()),
             BridgeHttpReply.Answered fail => s.SlipPrinter.Failures.Add(opId, locationId, printed, "printer", $"{texts.PrinterError}: {fail.Status}"),
             BridgeHttpReply.NoAnswer none => s.SlipPrinter.Failures.Add(opId, locationId, printed, "offline", $"{texts.NoPrinter}: {none.Reason}"),
             _ => s.SlipPrinter.Failures.Add(opId, locationId, printed, "offline", texts.NoPrinter),

@@ -26,15 +26,16 @@ public static partial class PosPaperDocs
     }
 
     /// <summary>
-    /// A paper as the saved template of <paramref name="kind"/> at the location sets it, as the pre-check and the
-    /// template's test page carry it: the template read from its levels now, its header and footer for the channel and
-    /// as many copies as it sets.
+    /// Prints a paper as the saved template of <paramref name="kind"/> at the location sets it, as the pre-check is
+    /// printed: the template read from its levels now, its header and footer for the channel, as many copies as it sets,
+    /// on the printer, group or register it picks.
     /// </summary>
-    public static async Task<PrintDocument> TemplatedAsync(PosSession s, string kind, string locationId, string? channel, PrintDocument printed)
+    public static async Task<PrecheckOutcome> TemplatedAsync(PosSession s, string kind, string locationId, string? channel, PrintDocument printed)
     {
         var doc = await PosGuestPaper.WithCapsAsync(s, PosGuestPaper.Applied(s, kind, locationId, channel), null, s.Life);
-        return BillFill(printed, doc, PosGuestPaper.Branding(s, locationId, doc), channel, (s.PrecheckText(), null), new ReceiptLangs(s.Locale, null))
-            .Copies(doc?.Copies ?? 1);
+        return await PosGuestPaper.PrintAsync(s, doc, locationId,
+            BillFill(printed, doc, PosGuestPaper.Branding(s, locationId, doc), channel, (s.PrecheckText(), null), new ReceiptLangs(s.Locale, null)),
+            SlipPrinter.NewOpId(), s.PrecheckText(), kind, PosBillPrinters.PrecheckTarget(s, locationId, false, null, doc), s.Life);
     }
 
     /// <summary>

@@ -92,8 +92,8 @@ public static partial class PosPaperDocs
 
     public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Expo));
 
-    public static async Task DeliverySlipAsync(PosSession s, OrderSummary o) => await PrintAsync(s, o.LocationId,
-        await TemplatedAsync(s, "delivery.slip", o.LocationId, PosGuestPaper.Channel(o), OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip)));
+    public static async Task DeliverySlipAsync(PosSession s, OrderSummary o) =>
+        Flash(s, await TemplatedAsync(s, "delivery.slip", o.LocationId, PosGuestPaper.Channel(o), OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip)));
 
     public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 
@@ -112,17 +112,16 @@ public static partial class PosPaperDocs
             s.CurrencyOf(o.LocationId));
     }
 
-    private static async Task PrintAsync(PosSession s, string? locationId, PrintDocument doc)
+    private static async Task PrintAsync(PosSession s, string? locationId, PrintDocument doc) =>
+        Flash(s, await s.SlipPrinter.PrintAsync(locationId, doc, SlipPrinter.NewOpId(), s.PrecheckText(), s.Life));
+
+    private static void Flash(PosSession s, PrecheckOutcome outcome) => s.ShowFlash(outcome switch
     {
-        var texts = s.PrecheckText();
-        var outcome = await s.SlipPrinter.PrintAsync(locationId, doc, SlipPrinter.NewOpId(), texts, s.Life);
-        s.ShowFlash(outcome switch
-        {
-            PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),
-            PrecheckOutcome.Queued => PosAppStrings.BillPrintQueued,
-            _ => new PosPrintDocsWords(s.Locale).Printed,
-        });
-    }
+        PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),
+        PrecheckOutcome.Queued => PosAppStrings.BillPrintQueued,
+        PrecheckOutcome.Fiscal => PosAppStrings.BillPrintedOnRegister,
+        _ => new PosPrintDocsWords(s.Locale).Printed,
+    });
 }
 
 /// <summary>Запомненное для документов точки на этой кассе: сеть и пароль листка Wi‑Fi.</summary>

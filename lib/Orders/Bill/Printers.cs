@@ -1,7 +1,8 @@
 namespace Garvora.Orders.Bill;
 
-/// <summary>Принтер как адрес печати: устройство моста (id), мост, имя для людей.</summary>
-public sealed record PrinterTarget(string DeviceId, string? BridgeId, string? Name);
+/// <summary>Принтер как адрес печати: устройство моста (id), мост, имя для людей; Fiscal — лента ККТ (id пуст — ККТ,
+/// какая ответит на мосту).</summary>
+public sealed record PrinterTarget(string DeviceId, string? BridgeId, string? Name, bool Fiscal = false);
 
 /// <summary>Принтер точки, каким его видит мост сейчас.</summary>
 public sealed record LocationPrinter(PrinterTarget Target, bool Online)

@@ -71,7 +71,7 @@ public sealed class HallShellTests
     }
 
     /// <summary>Two open bills of 150 at the stand-in (o-a at table 1, sent to the kitchen; o-b at table 2, parked); o-a is on the order screen.</summary>
-    private static async Task<PosShell> TwoBillsAsync(SignedIn till)
+    internal static async Task<PosShell> TwoBillsAsync(SignedIn till)
     {
         await till.SignInAsync();
         foreach (var (id, table) in new[] { ("o-a", "t-1"), ("o-b", "t-2") })

@@ -178,13 +178,50 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
         await docs.SaveAsync();
         Assert.Equal(PrintDocsBanner.Saved, docs.Ui.Banner);
 
-        await PosPaperDocs.DeliverySlipAsync(Session, new Garvora.Core.Models.OrderSummary
-        {
-            OrderId = "o-dl-5", OrderNumber = 5, LocationId = "loc-1", OrderType = "delivery", ItemIds = ["it-soup"],
-            TotalAmount = 420, Delivery = new System.Text.Json.Nodes.JsonObject { ["fee"] = 100d },
-        });
+        await PosPaperDocs.DeliverySlipAsync(Session, Delivery);
         Assert.Matches(@"Курьер: звонить заранее\s+Лист доставки #5[\s\S]+Сумма\s+320\s*\nДоставка\s+100\s*\nИТОГО\s+420.+\s+Спасибо за заказ",
             File.ReadAllText(Assert.Single(Prints())));
+    }
+
+    private static readonly Garvora.Core.Models.OrderSummary Delivery = new()
+    {
+        OrderId = "o-dl-5", OrderNumber = 5, LocationId = "loc-1", OrderType = "delivery", ItemIds = ["it-soup"],
+        TotalAmount = 420, Delivery = new System.Text.Json.Nodes.JsonObject { ["fee"] = 100d },
+    };
+
+    /// <summary>The template of <paramref name="kind"/> saved at the location with the printer it picks.</summary>
+    private static async Task SaveRouteAsync(PosSession session, string kind, PrintDocPrinter printer)
+    {
+        var docs = PosPrintDocsModels.For(session, () => Task.FromResult(true));
+        docs.Open(kind);
+        docs.SetPrinter(printer);
+        await docs.SaveAsync();
+        Assert.Equal(PrintDocsBanner.Saved, docs.Ui.Banner);
+    }
+
+    /// <summary>The receipt's and the slip's templates pick the kitchen printer: a sale's copy and a slip print there.</summary>
+    [AvaloniaFact]
+    public async Task R1_ACopyOfASaleAndADeliverySlipPrintOnThePrinterTheirTemplatesPick()
+    {
+        var kitchen = new PrintDocPrinter("device", "printer-kitchen", null, null, "Kitchen printer (stand-in)");
+        await SaveRouteAsync(Session, "pos.receipt", kitchen);
+        await SaveRouteAsync(Session, "delivery.slip", kitchen);
+        await _models.Receipts.PrintCopyAsync(await SaleAsync());
+        await PosPaperDocs.DeliverySlipAsync(Session, Delivery);
+        Assert.Equal(2, Prints().Count(f => f.EndsWith("-printer-kitchen.txt")));
+        Assert.Equal(2, Prints().Length);
+    }
+
+    /// <summary>A slip whose template is set «На ККТ» prints on the register's tape, not the receipt printer, and the
+    /// cashier is told it printed on the register.</summary>
+    [AvaloniaFact]
+    public async Task H5_ADeliverySlipSetToTheRegisterPrintsOnItsTapeAndTheCashierIsToldSo()
+    {
+        await SaveRouteAsync(Session, "delivery.slip", PosPrintDocsModel.FiscalHere);
+        await PosPaperDocs.DeliverySlipAsync(Session, Delivery);
+        Assert.Empty(Prints());
+        Assert.Contains("Лист доставки #5", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_bridge.DataDir, "fiscal-prints")))));
+        Assert.Equal(PosAppStrings.BillPrintedOnRegister, Session.Flash.Value);
     }
 
     /// <summary>A label of the label catalog (Ценник) prints its test page too.</summary>
