@@ -231,8 +231,8 @@ public sealed class DesignShellTests
     }
 
     /// <summary>The manager's shell at a location where eight other tills already have their own views: the limit.
-    /// One of them is routed to this till's view.</summary>
-    private static async Task<PosShell> AtTheProfileLimitAsync(SignedIn till)
+    /// One of them is routed to this till's view. In design mode, the menu bar's last item is moved to its front.</summary>
+    private static async Task<(PosShell Shell, string Moved)> AtTheProfileLimitAsync(SignedIn till)
     {
         var auth = await till.SignInAsync("manager@example.test");
         var shell = await till.ShellAsync();
@@ -243,17 +243,17 @@ public sealed class DesignShellTests
             file["workspaces"]![$"device-dev{i}"] = new System.Text.Json.Nodes.JsonObject { ["id"] = $"device-dev{i}", ["name"] = $"Касса {i}", ["deviceId"] = $"dev{i}" };
         file["workspaceRouting"]!["byDevice"] = new System.Text.Json.Nodes.JsonObject { ["dev1"] = (string?)file["workspaceRouting"]!["defaultWorkspaceId"] };
         await auth.Storage.PutBytesAsync(bucket, path, System.Text.Encoding.UTF8.GetBytes(file.ToJsonString()));
-        return shell;
+        await EnterAsync(till, shell);
+        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        return (shell, items[^1]);
     }
 
     [AvaloniaFact]
     public async Task TheProfileLimitSheetNamesTheOtherTillsViewsByTheirNames()
     {
         await using var till = await SignedIn.StartAsync("design-limit");
-        var shell = await AtTheProfileLimitAsync(till);
-        await EnterAsync(till, shell);
-        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
-        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        var (shell, _) = await AtTheProfileLimitAsync(till);
 
         shell.Design.OpenSave();
         await TapAsync(till, "pos-dm-save-workspace");
@@ -271,10 +271,7 @@ public sealed class DesignShellTests
     public async Task AnEditKeptAtTheProfileLimitComesBackWithTheLimitsChoicesAndRetiringAViewWritesIt()
     {
         await using var till = await SignedIn.StartAsync("design-limit-kept");
-        var shell = await AtTheProfileLimitAsync(till);
-        await EnterAsync(till, shell);
-        var items = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).ToList();
-        Assert.Null(shell.Design.Apply(PosDesignOp.Move(items[^1], "menuBar", 0)));
+        var (shell, moved) = await AtTheProfileLimitAsync(till);
         shell.Design.OpenSave();
         await TapAsync(till, "pos-dm-save-device");
         await TapAsync(till, "pos-dm-save-ok");
@@ -288,7 +285,7 @@ public sealed class DesignShellTests
         await PartAsync(till, _ => shell.Session.DesignOutbox.Get("own-1", "loc-1", shell.Session.DeviceId) is null, "the kept edit written");
         var served = (await shell.Session.ReadDesignFileAsync("loc-1", default))!.Value.File.ToJsonString();
         Assert.DoesNotContain("device-dev3", served);
-        Assert.Contains($"\"menuBar\":[\"{items[^1]}\"", served);
+        Assert.Contains($"\"menuBar\":[\"{moved}\"", served);
     }
 
     /// <summary>An edit moved to the front of the menu bar while another till writes the location's file, then saved:
