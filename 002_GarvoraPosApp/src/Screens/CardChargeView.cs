@@ -323,6 +323,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
         "card-operator-not-paid" => Ux.Id("card-operator-not-paid"),
         "card-recovery-ok" => Ux.Id("card-recovery-ok"),
         "card-recovery-dismiss" => Ux.Id("card-recovery-dismiss"),
+        "card-recovery-record" => Ux.Id("card-recovery-record"),
         _ => null
     };
 

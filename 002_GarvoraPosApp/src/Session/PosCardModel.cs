@@ -148,11 +148,12 @@ public sealed class PosCardModel
             };
             await payments.PayAsync(entry.LocationId, entry.OrderId, new JsonArray(paid), null, CancellationToken.None);
             Flow.Recorded(entry.OpId);
-            Flow.RecoveryDismissApproved();
+            Flow.LoadRecovery();
         }
         catch (System.Net.Http.HttpRequestException)
         {
-            // Запись остаётся «одобрено, не записано» — разбор покажет её снова.
+            // Запись остаётся «одобрено, не записано» — разбор показывает её снова.
+            Flow.LoadRecovery();
         }
     }
 

@@ -172,14 +172,16 @@ public sealed class CardChargeFlow
         ShowNext(list);
     }
 
-    /// <summary>Разбор: кассир видит по терминалу, что деньги списаны — событие <see cref="RecoveredPaid"/> записывает оплату.</summary>
+    /// <summary>Разбор: кассир видит по терминалу, что деньги списаны, или терминал их уже одобрил — событие
+    /// <see cref="RecoveredPaid"/> записывает оплату.</summary>
     public void RecoveryOperatorPaid()
     {
-        if (State.Value is not CardChargeState.Recovery { Stage: RecoveryStage.WaitingOperator } r) return;
+        if (State.Value is not CardChargeState.Recovery r) return;
         var approved = r.Entry with { Status = "approved" };
         Journal(list => list.Select(e => e.OpId == approved.OpId ? approved : e).ToList());
+        // Пока оплата записывается, разбор закрыт (второе нажатие её не запишет ещё раз); не записанную он покажет снова.
+        State.Value = new CardChargeState.Idle();
         RecoveredPaid?.Invoke(approved);
-        State.Value = new CardChargeState.Recovery(RecoveryStage.ApprovedUnrecorded, approved);
     }
 
     /// <summary>Разбор: денег не списано — запись закрыта.</summary>

@@ -63,7 +63,8 @@ public static class CardChargeSheetState
             case CardChargeState.Recovery r:
                 return new CardChargeSheetView(t["CardRecoveryTitle"],
                     [new CardChargeLine(t.Format("CardRecoveryApproved", ("amount", Money(r.Entry.AmountMinor, r.Entry.Currency)), ("order", r.Entry.OrderId)), false, "card-recovery-entry")],
-                    [new CardChargeButton(t["CardRecoveryDismiss"], "card-recovery-dismiss", CardChargeAction.RecoveryDismissApproved, true)],
+                    [new CardChargeButton(t["CardRecoveryDismiss"], "card-recovery-dismiss", CardChargeAction.RecoveryDismissApproved, false),
+                     new CardChargeButton(t["CardRecoveryRecord"], "card-recovery-record", CardChargeAction.RecoveryOperatorPaid, true)],
                     false, CardChargeAction.RecoveryHide, false, null);
             case CardChargeState.CorruptJournal j:
                 return new CardChargeSheetView(t["CardRecoveryTitle"],

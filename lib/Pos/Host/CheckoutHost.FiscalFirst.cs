@@ -41,13 +41,13 @@ public sealed partial class CheckoutHost
         State.Value.FiscalFirst is { } ff && Journal.Of(ff.OrderId) is { CardCharged: false }
         && (FiscalFirstOtherTo(ff) == "cash" || _card.TerminalKnown);
 
-    private void FiscalFirstHold(OrderSummary order, IReadOnlyList<Part> parts, JsonArray payments, double total, FiscalSaleOutcome fiscal, bool charged, double? received)
+    private FiscalFirstPending FiscalFirstHold(OrderSummary order, IReadOnlyList<Part> parts, JsonArray payments, double total, FiscalSaleOutcome fiscal, bool charged, double? received)
     {
         var method = parts.Count == 1 ? parts[0].Method : "mixed";
         var pending = new FiscalFirstPending(order.OrderId, order.LocationId, method, total, fiscal.Number?.ToString(CultureInfo.InvariantCulture),
             received is double r && method == "cash" ? Math.Max(0, CashTender.Round2(r - total)) : 0);
         Journal.Put(new FiscalFirstJournal.Entry(pending, payments, new JsonObject { ["number"] = fiscal.Number, ["sign"] = fiscal.Sign }, charged));
-        State.Update(s => s with { Progress = null, FiscalFirst = pending, FiscalFirstBusy = false });
+        return pending;
     }
 
     /// <summary>Кассир подтвердил, что деньги получены: оплата записывается на заказ по пробитому чеку.</summary>

@@ -316,7 +316,9 @@ public sealed partial class CheckoutHost
     {
         if (State.Value.Paying is not { } p) return;
         var shiftId = (await LoadOpenShiftsAsync(p.Order.LocationId)).FirstOrDefault()?.Id;
-        await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shiftId));
+        // Чек этой продажи уже пробит (fiscal-first): оплата записывается по нему, второй чек не пробивается.
+        if (State.Value.FiscalFirst is not null) await FiscalFirstReceivedAsync(shiftId, null);
+        else await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shiftId));
     }
 
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
@@ -494,6 +496,8 @@ public sealed partial class CheckoutHost
         var fiscalText = fiscal.Ok
             ? (Ru ? $"Чек ККТ № {fiscal.Number}" : $"Fiscal receipt No. {fiscal.Number}")
             : (Ru ? "Чек не пробит: " : "Receipt not printed: ") + fiscal.Error;
+        // Чек уже на ККТ: продажа в журнале fiscal-first, пока облако не записало оплату (касса может остановиться раньше).
+        var held = fiscal.Ok ? FiscalFirstHold(order, parts, payments, total, fiscal, charged.Count > 0, received) : null;
 
         bool recorded;
         CanonOutcome? canon = null;
@@ -513,16 +517,17 @@ public sealed partial class CheckoutHost
                 }, default);
             }
             recorded = true;
+            Journal.Remove(order.OrderId);
             charged.ForEach(_card.Recorded);
         }
         catch (HttpRequestException)
         {
             recorded = false;
         }
-        if (fiscal.Ok && !recorded)
+        if (held is not null && !recorded)
         {
             // Чек уже на ККТ, а облако оплату не приняло: оплата ждёт, пока кассир её доведёт.
-            FiscalFirstHold(order, parts, payments, total, fiscal, charged.Count > 0, received);
+            State.Update(s => s with { Progress = null, FiscalFirst = held, FiscalFirstBusy = false });
             return;
         }
         var stored = State.Value.GiftCard.Applied.Count + (State.Value.Corporate.Applied is null ? 0 : 1);

@@ -544,6 +544,15 @@ public sealed class ShellPayTests
         Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
     }
 
+    /// <summary>The next start: the charge journal's first entry on its recovery sheet, and the cashier's answer to it.</summary>
+    private static async Task RecoveryTapAsync(SignedIn till, PosShell shell, string button)
+    {
+        shell.Models.Card.Flow.LoadRecovery();
+        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
+        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == button), button + " нет");
+        Tap(sheet, button);
+    }
+
     [AvaloniaFact]
     public async Task AChargeTheRecoverySheetConfirmsPaysItsBillWithTheShiftAndAFiscalReceipt()
     {
@@ -556,10 +565,7 @@ public sealed class ShellPayTests
         // The last run's charge for that bill got no answer; the next start asks the cashier, who saw it paid.
         File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
             $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
-        shell.Models.Card.Flow.LoadRecovery();
-        var sheet = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор списания не открылся");
-        await UntilAsync(() => sheet.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "card-operator-paid"), "«Оплачено» нет");
-        Tap(sheet, "card-operator-paid");
+        await RecoveryTapAsync(till, shell, "card-operator-paid");
 
         // The pay sheet shows the card payment with its fiscal receipt, on the shift, as a manual card would.
         var done = await UntilAsync(() => ((PosCheckout)shell.Checkout!).Host.State.Value.Progress as PaymentProgress.Done, "оплата не показана");
@@ -569,6 +575,70 @@ public sealed class ShellPayTests
         Assert.Equal(((await ctl.CurrentShiftAsync("loc-1", default))!.Id, true, "op-9"), ((string?)paid["shiftId"], (bool?)paid["recovered"], (string?)paid["card"]!["opId"]));
         await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
         Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task AChargeTheTerminalApprovedBeforeTheStopIsRecordedFromTheRecoverySheetWithOneReceiptAndNoSecondCharge()
+    {
+        var t = await EspressoAsync("pay-approved");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order.OrderId), "счёта нет");
+        // The terminal approved the last run's charge for that bill; the till stopped before the register printed it.
+        File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
+            $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"approved","AuthCode":"A1B2C3"}]""");
+        await RecoveryTapAsync(till, shell, "card-recovery-record");
+
+        // The bill is paid by that charge, with the one receipt the register had not printed; the terminal is not asked again.
+        var done = await UntilAsync(() => ((PosCheckout)shell.Checkout!).Host.State.Value.Progress as PaymentProgress.Done, "оплата не показана");
+        Assert.Equal(("card", true), (done.Method, done.FiscalOk));
+        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        Assert.False(File.Exists(Path.Combine(bridge.DataDir, "card.log")));
+        var paid = Assert.Single((await ctl.LoadOrderForGateAsync(order.OrderId, default))!["payments"]!.AsArray())!;
+        Assert.Equal((150d, "op-9", "A1B2C3"), ((double?)paid["amount"], (string?)paid["card"]!["opId"], (string?)paid["card"]!["authCode"]));
+        await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+    }
+
+    /// <summary>The till stops while the cloud takes a card payment the register has printed: the next start records it
+    /// by that receipt.</summary>
+    [AvaloniaFact]
+    public async Task AChargeApprovedAndPrintedBeforeTheStopIsRecordedByItsReceiptWithNoSecondChargeOrReceipt()
+    {
+        var t = await EspressoAsync("pay-approved-printed");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var shell = t.Shell;
+        shell.Checkout!.CheckoutWith("card");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        var host = ((PosCheckout)shell.Checkout).Host;
+        var orderId = host.State.Value.Paying!.Order.OrderId;
+        // The cloud takes the payment and never answers.
+        await till.StopCloudAsync();
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, new Uri(till.Url).Port);
+        silent.Start();
+        Tap(sheet, "payment-confirm");
+        // What the next start reads, had the till stopped now: the receipt printed for the charge.
+        var kept = Path.Combine(shell.Session.DataRoot, "fiscal-first.json");
+        await UntilAsync(() => new Garvora.Pos.Money.FiscalFirst.FiscalFirstJournal(kept).Of(orderId) is { CardCharged: true }, "пробитый чек не сохранён");
+        silent.Stop();
+        await UntilAsync(() => host.State.Value.FiscalFirst is not null, "оплата не ждёт");
+        await till.RestartCloudAsync();
+
+        await RecoveryTapAsync(till, shell, "card-recovery-record");
+        var done = await UntilAsync(() => host.State.Value.Progress as PaymentProgress.Done, "оплата не записана");
+        Assert.Equal("card", done.Method);
+        // One receipt at the register (№ 1, the one printed before the stop) and one charge at the terminal.
+        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
+        var charge = Assert.Single(File.ReadAllLines(Path.Combine(bridge.DataDir, "card.log")));
+        var canon = (await shell.Session.Controller.LoadOrderForGateAsync(orderId, default))!;
+        var paid = Assert.Single(canon["payments"]!.AsArray())!;
+        Assert.Equal(("paid", 150d, charge.Split(' ').Last()), ((string?)canon["status"], (double?)paid["amount"], (string?)paid["card"]!["opId"]));
+        Assert.Equal(1, (int?)Assert.Single(canon["fiscalReceipts"]!.AsArray())!["number"]);
+        await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
     }
 
     [AvaloniaFact]
