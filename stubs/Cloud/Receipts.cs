@@ -234,8 +234,9 @@ internal static class ReceiptRoutes
             ["discount"] = Math.Round(checkDiscount + payments.Sum(p => ((double?)p["discount"] ?? 0) + ((double?)p["rounding"] ?? 0)), 2),
             ["serviceFee"] = OrderRoutes.ServiceFee(order, subtotal - checkDiscount),
             ["deliveryFee"] = (double?)order["delivery"]?["fee"] ?? 0,
-            // What the guest paid, as on the fiscal receipt: the bill after a cash discount or rounding, tips on top.
+            // What the guest paid, as on the fiscal receipt: the bill after a cash discount or rounding, tips and a donation on top.
             ["tip"] = tips,
+            ["donation"] = Math.Round(payments.Sum(p => (double?)p["donation"] ?? 0), 2),
             ["rounding"] = Math.Round(payments.Sum(p => (double?)p["rounding"] ?? 0), 2),
             ["total"] = payments.Count > 0 ? Math.Round(payments.Sum(p => (double?)p["amount"] ?? 0), 2) : (double?)order["totalAmount"] ?? 0,
             ["currency"] = order["currency"]?.DeepClone(),

@@ -437,7 +437,7 @@ public sealed partial class OrderTakingView : UserControl
             Session.ShowFlash(PosAppStrings.ServiceGuestPayUnsent);
             return;
         }
-        // Принтер выбирают по запросу или по настройке устройства.
+        // Принтер выбирают по запросу или по настройке устройства (по шаблону — когда он прочитан, ниже).
         var picked = pick || Session.Prefs.DevicePrinter(order.LocationId).AskOnPrecheck;
         BillStep($"счёт {order.OrderId}: печать (выбор принтера: {(picked ? "да" : "нет")})");
         PrinterPick choice = null;
@@ -477,8 +477,12 @@ public sealed partial class OrderTakingView : UserControl
             // The paper settings are refined for the chosen target before the bill is laid out,
             // and everything below uses the refined version.
             printDoc = await PosGuestPaper.WithCapsAsync(Session, printDoc, target, Session.Life);
-            // Принтер — тот, что задаёт шаблон, прочитанный сейчас, а не прежний.
-            target = PosBillPrinters.PrecheckTarget(Session, order.LocationId, picked, choice?.Target, printDoc);
+            // Принтер — тот, что задаёт шаблон, прочитанный сейчас, а не прежний; «Спрашивать каждый раз» — выбранный в окне.
+            if (await PosBillPrinters.TargetAsync(Session, order.LocationId, "pos.precheck", picked, choice?.Target, printDoc) is not { } printer) {
+                BillStep($"счёт {order.OrderId}: окно выбора принтера закрыто без выбора");
+                Session.Flash.Value = null; return;
+            }
+            target = printer.Target;
             var bill = await Ctl.TableBillAsync(order, Session.Life, langs, Session.Locale);
             if (bill is null) {
                 BillProblem("bill-load", "счёт не прочитан", null);

@@ -86,6 +86,7 @@ public sealed partial class PosShell : UserControl
     {
         Window = window;
         Session = session;
+        session.PickPrinter = (locationId, kind) => PrinterPickView.PickAsync(this, session, locationId, this, kind);
         Models = new PosModels(session);
         Scans = new ScanHub(0, session.DeviceId, null);
         Hid = Scans.AttachHid(this, null);

@@ -145,7 +145,7 @@ public sealed partial class PosReceiptsModel
     {
         var texts = _session.PrecheckText();
         var loc = r.LocationId is { Length: > 0 } l ? l : LocationId;
-        var outcome = await PosPaperDocs.TemplatedAsync(_session, "pos.receipt", loc ?? "", null, ReceiptPaper.Of(r, Currency, texts, true));
+        if (await PosPaperDocs.TemplatedAsync(_session, "pos.receipt", loc ?? "", null, ReceiptPaper.Of(r, Currency, texts, true)) is not { } outcome) return;
         _session.ShowFlash(outcome switch
         {
             PrecheckOutcome.Failed f => PosAppStrings.BillPrintFailed(f.Reason),

@@ -51,6 +51,13 @@ public static class PosBillPrinters
         return Pref(s, locationId).Receipt;
     }
 
+    /// <summary>Принтер документа, как его выбирает <see cref="PrecheckTarget"/>; шаблон «Спрашивать каждый раз» (mode "ask"),
+    /// когда ещё не выбирали, сначала показывает окно выбора принтера (его задаёт оболочка): выбранный (null — по роли);
+    /// null вместо выбора — окно закрыто без выбора, печати нет.</summary>
+    public static async Task<PrinterPick?> TargetAsync(PosSession s, string locationId, string kind, bool picked, PrinterTarget? chosen, Garvora.Pos.Print.PrintDocEffective? doc) =>
+        !picked && doc?.Printer.Mode == "ask" && s.PickPrinter is { } pick ? await pick(locationId, kind)
+            : new(PrecheckTarget(s, locationId, picked, chosen, doc));
+
     /// <summary>Имя принтера из списка моста (или сохранённое), с пометкой, если он не в сети.</summary>
     public static string Label(PrinterTarget target, IReadOnlyList<LocationPrinter>? available, string offline)
     {

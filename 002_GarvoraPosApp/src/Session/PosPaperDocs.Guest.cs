@@ -28,14 +28,15 @@ public static partial class PosPaperDocs
     /// <summary>
     /// Prints a paper as the saved template of <paramref name="kind"/> at the location sets it, as the pre-check is
     /// printed: the template read from its levels now, its header and footer for the channel, as many copies as it sets,
-    /// on the printer, group or register it picks.
+    /// on the printer, group or register it picks, or the one picked when it says to ask; null — the pick was closed, nothing printed.
     /// </summary>
-    public static async Task<PrecheckOutcome> TemplatedAsync(PosSession s, string kind, string locationId, string? channel, PrintDocument printed)
+    public static async Task<PrecheckOutcome?> TemplatedAsync(PosSession s, string kind, string locationId, string? channel, PrintDocument printed)
     {
         var doc = await PosGuestPaper.WithCapsAsync(s, PosGuestPaper.Applied(s, kind, locationId, channel), null, s.Life);
+        if (await PosBillPrinters.TargetAsync(s, locationId, kind, false, null, doc) is not { } printer) return null;
         return await PosGuestPaper.PrintAsync(s, doc, locationId,
             BillFill(printed, doc, PosGuestPaper.Branding(s, locationId, doc), channel, (s.PrecheckText(), null), new ReceiptLangs(s.Locale, null)),
-            SlipPrinter.NewOpId(), s.PrecheckText(), kind, PosBillPrinters.PrecheckTarget(s, locationId, false, null, doc), s.Life);
+            SlipPrinter.NewOpId(), s.PrecheckText(), kind, printer.Target, s.Life);
     }
 
     /// <summary>

@@ -92,8 +92,11 @@ public static partial class PosPaperDocs
 
     public static Task ExpoAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Expo));
 
-    public static async Task DeliverySlipAsync(PosSession s, OrderSummary o) =>
-        Flash(s, await TemplatedAsync(s, "delivery.slip", o.LocationId, PosGuestPaper.Channel(o), OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip)));
+    public static async Task DeliverySlipAsync(PosSession s, OrderSummary o)
+    {
+        if (await TemplatedAsync(s, "delivery.slip", o.LocationId, PosGuestPaper.Channel(o), OrderDoc(s, o, PosOrderPaper.Format.DeliverySlip)) is { } outcome)
+            Flash(s, outcome);
+    }
 
     public static Task OnlineOrderAsync(PosSession s, OrderSummary o) => PrintAsync(s, o.LocationId, OrderDoc(s, o, PosOrderPaper.Format.Ticket));
 

@@ -21,6 +21,9 @@ public sealed partial class PosSession
     /// <summary>Отчёты об ошибках приложения (задаёт окно).</summary>
     public ErrorTelemetry? Telemetry { get; set; }
 
+    /// <summary>Окно выбора принтера (задаёт оболочка): точка, вид документа → выбор; null — закрыто без выбора.</summary>
+    public Func<string, string, Task<Garvora.Orders.Bill.PrinterPick?>>? PickPrinter { get; set; }
+
     /// <summary>Сигнал Wi-Fi этой кассы.</summary>
     public PosWifiSignal WifiSignal { get; } = new();
 

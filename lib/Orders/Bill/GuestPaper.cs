@@ -58,14 +58,14 @@ public static class GuestPaper
     {
         ["title"] = "ПРЕЧЕК", ["order"] = "Заказ", ["guests"] = "Гостей", ["waiter"] = "Официант", ["subtotal"] = "Сумма",
         ["discount"] = "Скидка", ["service"] = "Обслуживание", ["delivery"] = "Доставка", ["paid"] = "Оплачено", ["due"] = "К оплате",
-        ["tips"] = "Чаевые", ["pay"] = "Оплатить по QR-коду", ["note"] = "Не является фискальным документом",
+        ["tips"] = "Чаевые", ["donation"] = "Пожертвование", ["pay"] = "Оплатить по QR-коду", ["note"] = "Не является фискальным документом",
     };
 
     private static readonly IReadOnlyDictionary<string, string> En = new Dictionary<string, string>
     {
         ["title"] = "PRE-CHECK", ["order"] = "Order", ["guests"] = "Guests", ["waiter"] = "Waiter", ["subtotal"] = "Subtotal",
         ["discount"] = "Discount", ["service"] = "Service", ["delivery"] = "Delivery", ["paid"] = "Paid", ["due"] = "Due",
-        ["tips"] = "Tip", ["pay"] = "Pay by QR code", ["note"] = "Not a fiscal receipt",
+        ["tips"] = "Tip", ["donation"] = "Donation", ["pay"] = "Pay by QR code", ["note"] = "Not a fiscal receipt",
     };
 
     internal static string W(string key, string lang) =>

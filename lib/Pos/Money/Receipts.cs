@@ -61,6 +61,8 @@ public sealed partial record Receipt
     public double ServiceFee { get; init; }
     public double DeliveryFee { get; init; }
     public double Tip { get; init; }
+    /// <summary>Пожертвование (округление в пользу фонда), оно в итоге.</summary>
+    public double Donation { get; init; }
     /// <summary>Округление наличных (плюс — гость доплатил до шага), оно в итоге.</summary>
     public double Rounding { get; init; }
     public double Total { get; init; }

@@ -4,7 +4,7 @@ using Garvora.Pos.Print;
 
 namespace Garvora.Pos.Paper;
 
-/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, скидка, сборы, чаевые, округление наличных, итог.</summary>
+/// <summary>Чек реестра на бумаге: шапка (номер, время, кассир, стол), позиции с количеством и суммой, скидка, сборы, чаевые, пожертвование, округление наличных, итог.</summary>
 public static class ReceiptPaper
 {
     public static PrintDocument Of(Receipt r, string currency, PrecheckTexts t, bool copy)
@@ -31,6 +31,7 @@ public static class ReceiptPaper
         if (r.ServiceFee > 0) lines.Add(PrintLine.Cols(t.Service, Num(r.ServiceFee)));
         if (r.DeliveryFee > 0) lines.Add(PrintLine.Cols(t.Delivery, Num(r.DeliveryFee)));
         if (r.Tip > 0) lines.Add(PrintLine.Cols(t.Tip, Num(r.Tip)));
+        if (r.Donation > 0) lines.Add(PrintLine.Cols(t.Donation, Num(r.Donation)));
         if (r.Rounding != 0) lines.Add(PrintLine.Cols(t.Rounding, PosCashRounding.Signed(r.Rounding, Num)));
         lines.Add(PrintLine.Cols(t.Total, $"{Num(r.Total)} {r.Currency ?? currency}", true));
         return new PrintDocument(null, lines);

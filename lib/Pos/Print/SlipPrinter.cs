@@ -5,17 +5,17 @@ using Garvora.Print.Bridge;
 
 namespace Garvora.Pos.Print;
 
-/// <summary>Слова бумажных документов кассы (чек, копия, итог, сумма, скидка, сборы, чаевые, округление) и причин, по которым бумага не вышла.</summary>
+/// <summary>Слова бумажных документов кассы (чек, копия, итог, сумма, скидка, сборы, чаевые, округление, пожертвование) и причин, по которым бумага не вышла.</summary>
 public sealed record PrecheckTexts(string Receipt, string Refund, string Copy, string Total, string Cashier, string Table,
-    string NoPrinter, string PrinterError, string Tip, string Rounding, string Subtotal, string Discount, string Service, string Delivery)
+    string NoPrinter, string PrinterError, string Tip, string Rounding, string Subtotal, string Discount, string Service, string Delivery, string Donation)
 {
     public static PrecheckTexts ForLocale(string? locale)
     {
-        // Сумма, скидка, обслуживание и доставка — теми же словами, что на пречеке.
+        // Сумма, скидка, обслуживание, доставка и пожертвование — словами пречека.
         string W(string key) => GuestPaper.W(key, locale ?? "");
         return locale?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true
-            ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding", W("subtotal"), W("discount"), W("service"), W("delivery"))
-            : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление", W("subtotal"), W("discount"), W("service"), W("delivery"));
+            ? new("Receipt", "Refund", "COPY", "TOTAL", "Cashier", "Table", "no printer link", "printer error", "Tip", "Rounding", W("subtotal"), W("discount"), W("service"), W("delivery"), W("donation"))
+            : new("Чек", "Возврат", "КОПИЯ", "ИТОГО", "Кассир", "Стол", "нет связи с принтером", "ошибка принтера", "Чаевые", "Округление", W("subtotal"), W("discount"), W("service"), W("delivery"), W("donation"));
     }
 }
 

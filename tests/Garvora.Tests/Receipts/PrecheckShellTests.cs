@@ -9,6 +9,7 @@ using Garvora.Orders.Bill;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.App.Strings;
+using Garvora.UI.Controls;
 using Xunit;
 using static Garvora.Tests.Checkout.SheetUi;
 
@@ -60,6 +61,30 @@ public sealed class PrecheckShellTests
         Tap(till.Window!, "pos-printer-pick-printer-kitchen");
         await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.BillPrintedOk, "пречек на выбранном принтере не напечатан");
         Assert.Equal(2, Copies("printer-kitchen"));
+    }
+
+    /// <summary>The printer pick, once its printers are listed, as a template set «Спрашивать каждый раз» shows it.</summary>
+    internal static Task<GarvoraDialog> PickAsync(SignedIn till) => UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Button>()
+        .Any(b => AutomationProperties.GetAutomationId(b) == "pos-printer-pick-printer-kitchen") ? till.Window.GetVisualDescendants()
+        .OfType<GarvoraDialog>().First(d => AutomationProperties.GetAutomationId(d) == "pos-printer-pick-modal") : null, "нет выбора принтера");
+
+    internal static readonly Garvora.Pos.Print.PrintDocPrinter Ask = new("ask", null, null, null, null);
+
+    /// <summary>A pre-check whose template says «Спрашивать каждый раз» shows the printer pick first: closed, it prints
+    /// nothing; a printer picked, it prints there.</summary>
+    [AvaloniaFact]
+    public async Task APrecheckSetToAskShowsThePickFirstAndPrintsWherePickedOrNothingWhenItIsClosed()
+    {
+        await using var till = await SignedIn.StartAsync("precheck-ask");
+        await using var bridge = Bridge(till);
+        var shell = await PrecheckAsync(till, bridge, docs => docs.SetPrinter(Ask));
+        (await PickAsync(till)).RequestClose(false);
+        await UntilAsync(() => shell.Session.Flash.Value is null, "пречек не отменён");
+        Precheck(shell);
+        await PickAsync(till);
+        Tap(till.Window!, "pos-printer-pick-printer-kitchen");
+        await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.BillPrintedOk, "пречек на выбранном принтере не напечатан");
+        Assert.EndsWith("-printer-kitchen.txt", Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints"))));
     }
 
     /// <summary>A pre-check whose template is set «На ККТ» prints on the register's tape and the cashier is told so.</summary>

@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Garvora.BridgeStandIn;
 using Garvora.Auth;
 using Garvora.Orders.Pay;
+using Garvora.Pos.Money;
 using Garvora.Pos.App.Screens;
 using Garvora.Pos.App.Session;
 using Garvora.Pos.Host;
@@ -76,6 +77,59 @@ public sealed class ReceiptCopyShellTests
         var copy = await CopyAsync(shell, bridge);
         Assert.Single(Regex.Matches(copy, "Круассан"));
         Assert.Matches(@"Чаевые\s+33\s*\nОкругление\s+\+2\s*\nИТОГО\s+785", copy);
+    }
+
+    /// <summary>A soup (320) paid by card rounded up to 400 in favour of a fund: the copy lists the donation, so 320 + 80
+    /// make its total of 400.</summary>
+    [AvaloniaFact]
+    public async Task R1_ACopyOfACardSaleRoundedUpForAFundListsTheDonationSoItAddsUpToTheTotal()
+    {
+        await using var till = await SignedIn.StartAsync("copy-donation");
+        await using var bridge = Bridge(till);
+        var shell = await ShellAsync(till, bridge);
+        shell.Session.Controller.OpenItemOptions(shell.Session.Controller.MenuItem("it-soup")!);
+        var host = await PayingAsync(shell);
+        await host.ConfirmAsync(new PayChoice(0, "card", null, null, null, new PosPayExtras(80, null, null)));
+        Assert.Equal(400, Assert.IsType<PaymentProgress.Done>(host.State.Value.Progress).Total);
+        Assert.Matches(@"\s320\s*\n.+\nПожертвование\s+80\s*\nИТОГО\s+400", await CopyAsync(shell, bridge));
+    }
+
+    /// <summary>The receipt's and the delivery slip's templates say «Спрашивать каждый раз»: the copy and the slip show the
+    /// printer pick first, and closed, it prints nothing and tells nothing; a printer picked, the copy prints there.</summary>
+    [AvaloniaFact]
+    public async Task R1_ACopyAndADeliverySlipSetToAskShowThePickFirstAndPrintWherePickedOrNothingWhenItIsClosed()
+    {
+        await using var till = await SignedIn.StartAsync("copy-ask");
+        await using var bridge = Bridge(till);
+        var shell = await ShellAsync(till, bridge);
+        shell.Session.Controller.OpenItemOptions(shell.Session.Controller.MenuItem("it-soup")!);
+        await (await PayingAsync(shell)).ConfirmAsync(new PayChoice(0, "cash", null, null, 320));
+        foreach (var kind in new[] { "pos.receipt", "delivery.slip" })
+        {
+            var docs = PosPrintDocsModels.For(shell.Session, () => Task.FromResult(true));
+            docs.Open(kind);
+            docs.SetPrinter(PrecheckShellTests.Ask);
+            await docs.SaveAsync();
+        }
+        var receipts = shell.Models.Receipts;
+        await receipts.LoadAsync();
+        var sale = Assert.Single(receipts.State.Value.Receipts!, r => r.Type == "sale");
+        var slip = new Garvora.Core.Models.OrderSummary { OrderId = "o-dl-5", OrderNumber = 5, LocationId = "loc-1", OrderType = "delivery", ItemIds = ["it-soup"] };
+        shell.Session.Flash.Value = null;
+        foreach (var print in new Func<Task>[] { () => receipts.PrintCopyAsync(sale), () => PosPaperDocs.DeliverySlipAsync(shell.Session, slip) })
+        {
+            var printing = print();
+            (await PrecheckShellTests.PickAsync(till)).RequestClose(false);
+            await printing;
+        }
+        Assert.False(Directory.Exists(Path.Combine(bridge.DataDir, "prints")));
+        Assert.Null(shell.Session.Flash.Value);
+
+        var picked = receipts.PrintCopyAsync(sale);
+        await PrecheckShellTests.PickAsync(till);
+        Tap(till.Window!, "pos-printer-pick-printer-kitchen");
+        await picked;
+        Assert.EndsWith("-printer-kitchen.txt", Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints"))));
     }
 
     /// <summary>Стол 3 with a 10 % service charge: soup ×2 and an espresso (790) saved and kept open, then 10 % off the
