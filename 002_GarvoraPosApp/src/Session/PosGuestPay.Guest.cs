@@ -9,7 +9,7 @@ public sealed partial class PosGuestPay
 {
     /// <summary>
     /// Prints one guest's pre-check: that guest's lines of the order on screen, on the till's receipt printer (or as
-    /// the template routes it); the outcome is flashed. A guest with no lines prints nothing.
+    /// the template routes it, or where picked when it asks); the outcome is flashed. A guest with no lines prints nothing.
     /// </summary>
     public async Task PrintPrecheckAsync(OrderSummary order, int guestNo)
     {
@@ -29,7 +29,8 @@ public sealed partial class PosGuestPay
             order.LocationId, PosGuestPaper.TipPresets(s, order.LocationId), null, true, doc);
         paper = PosPaperDocs.BillFill(paper, doc, branding, channel, texts, langs);
         using var touch = PosPrintTouch.Begin();
-        var target = PosBillPrinters.PrecheckTarget(s, order.LocationId, false, null, doc);
+        if (await PosBillPrinters.TargetAsync(s, order.LocationId, "pos.precheck", false, null, doc) is not { } printer) return;
+        var target = printer.Target;
         var outcome = await PosGuestPaper.PrintAsync(s, doc, order.LocationId, paper, PrecheckPrinter.NewOpId(), texts.Primary,
             "precheck", target, s.Life);
         s.ShowFlash(outcome switch
