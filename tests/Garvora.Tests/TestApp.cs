@@ -21,6 +21,17 @@ public sealed class TestApp : Application
         dynamic scope = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
         scope.Bind<Avalonia.Media.FontManager>().ToConstant(new Avalonia.Media.FontManager(
             (Avalonia.Platform.IFontManagerImpl)scope.GetService(typeof(Avalonia.Platform.IFontManagerImpl))));
+        // The program marks a UI thread's exception handled (PosApp). Here one thrown by a job left for the end of a test, while
+        // its dispatcher is drained (it runs no loops then), would stop the drain midway: the test's locator scope would never
+        // be left, and every later test would find its layout and render context, bound to the dead dispatcher, and lay
+        // nothing out (sheets never come, waits time out, one hangs). It is written out and passed over; in a test it fails it.
+        var dispatcher = Dispatcher.UIThread;
+        dispatcher.UnhandledException += (_, e) =>
+        {
+            if (dispatcher.SupportsRunLoops) return;
+            Console.Error.WriteLine("после теста: " + e.Exception);
+            e.Handled = true;
+        };
         Styles.Add(new FluentTheme());
     }
 
