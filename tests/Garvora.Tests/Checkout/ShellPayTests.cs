@@ -553,53 +553,47 @@ public sealed class ShellPayTests
         Tap(sheet, button);
     }
 
-    [AvaloniaFact]
-    public async Task AChargeTheRecoverySheetConfirmsPaysItsBillWithTheShiftAndAFiscalReceipt()
+    /// <summary>The last run's charge of an espresso bill, left in the charge journal with <paramref name="status"/>, answered
+    /// on the next start's recovery sheet with <paramref name="button"/>: the bill is paid by card with one receipt at the
+    /// register, the sheet closed and the journal empty. Its one payment, the open shift, and whether the terminal was
+    /// charged again.</summary>
+    private static async Task<(JsonNode Paid, string ShiftId, bool Charged)> RecoveredAsync(string name, string status, string button)
     {
-        var t = await EspressoAsync("pay-recovered");
+        var t = await EspressoAsync(name);
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
         var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
         await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order.OrderId), "счёта нет");
-        // The last run's charge for that bill got no answer; the next start asks the cashier, who saw it paid.
         File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
-            $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"pending"}]""");
-        await RecoveryTapAsync(till, shell, "card-operator-paid");
+            $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z",{{status}}}]""");
+        await RecoveryTapAsync(till, shell, button);
 
-        // The pay sheet shows the card payment with its fiscal receipt, on the shift, as a manual card would.
         var done = await UntilAsync(() => ((PosCheckout)shell.Checkout!).Host.State.Value.Progress as PaymentProgress.Done, "оплата не показана");
         Assert.Equal(("card", true), (done.Method, done.FiscalOk));
         Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
         var paid = Assert.Single((await ctl.LoadOrderForGateAsync(order.OrderId, default))!["payments"]!.AsArray())!;
-        Assert.Equal(((await ctl.CurrentShiftAsync("loc-1", default))!.Id, true, "op-9"), ((string?)paid["shiftId"], (bool?)paid["recovered"], (string?)paid["card"]!["opId"]));
         await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
         Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+        return (paid, (await ctl.CurrentShiftAsync("loc-1", default))!.Id, File.Exists(Path.Combine(bridge.DataDir, "card.log")));
+    }
+
+    [AvaloniaFact]
+    public async Task AChargeTheRecoverySheetConfirmsPaysItsBillWithTheShiftAndAFiscalReceipt()
+    {
+        // The last run's charge for that bill got no answer; the next start asks the cashier, who saw it paid. The pay
+        // sheet shows the card payment with its fiscal receipt, on the shift, as a manual card would.
+        var (paid, shiftId, _) = await RecoveredAsync("pay-recovered", "\"Status\":\"pending\"", "card-operator-paid");
+        Assert.Equal((shiftId, true, "op-9"), ((string?)paid["shiftId"], (bool?)paid["recovered"], (string?)paid["card"]!["opId"]));
     }
 
     [AvaloniaFact]
     public async Task AChargeTheTerminalApprovedBeforeTheStopIsRecordedFromTheRecoverySheetWithOneReceiptAndNoSecondCharge()
     {
-        var t = await EspressoAsync("pay-approved");
-        await using var till = t.Till;
-        await using var bridge = t.Bridge;
-        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
-        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
-        await UntilAsync(() => ctl.OpenBills("loc-1").Any(o => o.OrderId == order.OrderId), "счёта нет");
-        // The terminal approved the last run's charge for that bill; the till stopped before the register printed it.
-        File.WriteAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json"),
-            $$"""[{"OpId":"op-9","LocationId":"loc-1","OrderId":"{{order.OrderId}}","AmountMinor":15000,"Currency":"RUB","At":"2026-12-15T05:00:00Z","Status":"approved","AuthCode":"A1B2C3"}]""");
-        await RecoveryTapAsync(till, shell, "card-recovery-record");
-
-        // The bill is paid by that charge, with the one receipt the register had not printed; the terminal is not asked again.
-        var done = await UntilAsync(() => ((PosCheckout)shell.Checkout!).Host.State.Value.Progress as PaymentProgress.Done, "оплата не показана");
-        Assert.Equal(("card", true), (done.Method, done.FiscalOk));
-        Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")));
-        Assert.False(File.Exists(Path.Combine(bridge.DataDir, "card.log")));
-        var paid = Assert.Single((await ctl.LoadOrderForGateAsync(order.OrderId, default))!["payments"]!.AsArray())!;
-        Assert.Equal((150d, "op-9", "A1B2C3"), ((double?)paid["amount"], (string?)paid["card"]!["opId"], (string?)paid["card"]!["authCode"]));
-        await UntilAsync(() => shell.Models.Card.Flow.State.Value is CardChargeState.Idle, "разбор не закрыт");
-        Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
+        // The terminal approved the last run's charge for that bill; the till stopped before the register printed it. The
+        // bill is paid by that charge, with the one receipt the register had not printed; the terminal is not asked again.
+        var (paid, _, charged) = await RecoveredAsync("pay-approved", "\"Status\":\"approved\",\"AuthCode\":\"A1B2C3\"", "card-recovery-record");
+        Assert.Equal((false, 150d, "op-9", "A1B2C3"), (charged, (double?)paid["amount"], (string?)paid["card"]!["opId"], (string?)paid["card"]!["authCode"]));
     }
 
     /// <summary>The till stops while the cloud takes a card payment the register has printed: the next start records it
