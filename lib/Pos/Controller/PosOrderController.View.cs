@@ -37,12 +37,18 @@ public sealed partial class PosOrderController
         if ((locationId ?? Taking.Value.Location?.Id) is { Length: > 0 } id) _ = LoadViewAsync(id);
     }
 
+    /// <summary>Чтения вида по точкам, по порядку начала.</summary>
+    private readonly ConcurrentDictionary<string, int> _viewReads = new(StringComparer.Ordinal);
+
     private async Task LoadViewAsync(string locationId)
     {
         if (_services.ViewSettings is not { } source) return;
+        var read = _viewReads.AddOrUpdate(locationId, 1, (_, n) => n + 1);
         try
         {
-            ApplyView(locationId, await source.LoadAsync(locationId, CancellationToken.None));
+            var view = await source.LoadAsync(locationId, CancellationToken.None);
+            // Чтение, начатое раньше другого, но закончившееся позже, несёт прежнюю ревизию: вид из него не кладётся.
+            if (_viewReads[locationId] == read) ApplyView(locationId, view);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

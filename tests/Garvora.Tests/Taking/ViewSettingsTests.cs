@@ -93,4 +93,38 @@ public sealed class ViewSettingsTests : IAsyncLifetime
             (await sync.FlushAsync(PosViewSettingsRepository.LocationPath(owner, "loc-3"), "loc-3", default)).Kind);
         Assert.Single(local.Edits("loc-3"));
     }
+
+    /// <summary>Two reads of the location's view in flight, as the order's start and a settings message begin them: the
+    /// one begun first ends last with the older file, and the screen keeps the newer view.</summary>
+    [Fact]
+    public async Task AReadOfTheViewBegunFirstButEndedLastDoesNotPutTheOlderViewBack()
+    {
+        var auth = await SignInAsync();
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        var reads = new List<TaskCompletionSource<PosViewSettings>>();
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ViewSettings = new HeldReads(reads),
+        }, new PosControllerOptions());
+
+        ctl.StartNewOrder(null, "loc-1");
+        new PosSettingsLive(ctl).OnMessage(PosSettingsLive.SettingsChanged, new System.Text.Json.Nodes.JsonObject { ["locationId"] = "loc-1", ["rev"] = 2L });
+        reads[1].SetResult(new PosViewSettings { StaleBillHours = 2 });
+        reads[0].SetResult(new PosViewSettings { StaleBillHours = 1 });
+        await ctl.ViewLoad;
+        Assert.Equal(2, ctl.Taking.Value.View.StaleBillHours);
+    }
+
+    /// <summary>Reads of the view that end when the test says.</summary>
+    private sealed class HeldReads(List<TaskCompletionSource<PosViewSettings>> reads) : IViewSettingsSource
+    {
+        public Task<PosViewSettings> LoadAsync(string locationId, CancellationToken ct)
+        {
+            reads.Add(new TaskCompletionSource<PosViewSettings>());
+            return reads[^1].Task;
+        }
+    }
 }
