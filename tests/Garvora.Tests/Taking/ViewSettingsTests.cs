@@ -25,6 +25,19 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         return auth;
     }
 
+    /// <summary>The order screen's controller over the signed-in till's orders and menu, its view read from <paramref name="views"/>.</summary>
+    private static async Task<PosOrderController> ControllerAsync(AuthServices auth, IViewSettingsSource views)
+    {
+        var orders = new OrdersApi(auth.Sessions, auth.Http);
+        await orders.RefreshAsync(default);
+        return new PosOrderController(new PosControllerServices
+        {
+            Orders = orders,
+            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
+            ViewSettings = views,
+        }, new PosControllerOptions());
+    }
+
     [Fact]
     public async Task LocationFileSetsTheScreenViewAndAMissingFileGivesTheDefault()
     {
@@ -33,14 +46,7 @@ public sealed class ViewSettingsTests : IAsyncLifetime
         await auth.Storage.PutBytesAsync((await auth.Sessions.BrandAsync()).DataBucket,
             PosViewSettingsRepository.LocationPath(owner, "loc-1"), Encoding.UTF8.GetBytes(
                 """{"showOrderNote": false, "staleBillHours": 3, "tileOrder": ["cat-tea", "cat-coffee"], "categoryOrder": {"": ["cat-tea"]}}"""));
-        var orders = new OrdersApi(auth.Sessions, auth.Http);
-        await orders.RefreshAsync(default);
-        var ctl = new PosOrderController(new PosControllerServices
-        {
-            Orders = orders,
-            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
-            ViewSettings = new ViewSettingsRepositorySource(new PosViewSettingsRepository(auth.Storage, auth.Sessions)),
-        }, new PosControllerOptions());
+        var ctl = await ControllerAsync(auth, new ViewSettingsRepositorySource(new PosViewSettingsRepository(auth.Storage, auth.Sessions)));
 
         ctl.StartNewOrder(null, "loc-1");
         await ctl.ViewLoad;
@@ -100,15 +106,8 @@ public sealed class ViewSettingsTests : IAsyncLifetime
     public async Task AReadOfTheViewBegunFirstButEndedLastDoesNotPutTheOlderViewBack()
     {
         var auth = await SignInAsync();
-        var orders = new OrdersApi(auth.Sessions, auth.Http);
-        await orders.RefreshAsync(default);
         var reads = new List<TaskCompletionSource<PosViewSettings>>();
-        var ctl = new PosOrderController(new PosControllerServices
-        {
-            Orders = orders,
-            Menu = new MenuRepositorySource(new MenuRepository(auth.Storage, auth.Sessions, auth.Cache)),
-            ViewSettings = new HeldReads(reads),
-        }, new PosControllerOptions());
+        var ctl = await ControllerAsync(auth, new HeldReads(reads));
 
         ctl.StartNewOrder(null, "loc-1");
         new PosSettingsLive(ctl).OnMessage(PosSettingsLive.SettingsChanged, new System.Text.Json.Nodes.JsonObject { ["locationId"] = "loc-1", ["rev"] = 2L });
