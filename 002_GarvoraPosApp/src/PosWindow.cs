@@ -613,7 +613,7 @@ public sealed class PosWindow : Window
         }
 
         // The location and workspace go to the prefs as well as to the session.
-        place.Apply(loc => Prefs.ShiftLocationId = loc, Prefs.SetWorkspaceChoice);
+        place.Apply(loc => Prefs.ShiftLocationId = loc, w => Prefs.SetWorkspaceChoice(place.LocationId, w));
         _launchPlace = place;
         _log.Info("session", $"вход кодом с устройства: точка {place.LocationId}, экран кассы {place.WorkspaceId ?? "по маршрутизации"}");
     }

@@ -77,10 +77,10 @@ public sealed partial class PosPrefs
         set => Write(true, "shiftLocationId", value);
     }
 
-    /// <summary>Экран кассы, выбранный для этой кассы (null — по маршрутизации точки).</summary>
-    public string? WorkspaceChoice => Read<string>(true, "workspace");
+    /// <summary>Экран кассы, выбранный для этой кассы на точке (null — по маршрутизации точки).</summary>
+    public string? WorkspaceChoice(string locationId) => Read<string>(true, "workspace:" + locationId);
 
-    public void SetWorkspaceChoice(string? workspaceId) => Write(true, "workspace", workspaceId);
+    public void SetWorkspaceChoice(string locationId, string? workspaceId) => Write(true, "workspace:" + locationId, workspaceId);
 
     /// <summary>Имя кассы, которое видят в отчётах и на других кассах.</summary>
     public string? RegisterName

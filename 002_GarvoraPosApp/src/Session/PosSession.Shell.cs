@@ -91,7 +91,7 @@ public sealed partial class PosSession
     /// <summary>Экран кассы (зал или бар) для точки; хранится в настройках кассы.</summary>
     public void SelectWorkspace(string locationId, string? workspaceId)
     {
-        Prefs.SetWorkspaceChoice(workspaceId);
+        Prefs.SetWorkspaceChoice(locationId, workspaceId);
         Log.Info("session", $"экран кассы {workspaceId ?? "по маршрутизации"} на точке {locationId}");
         Controller.ReapplyViewSettings(locationId);
         LocationsChanged?.Invoke();

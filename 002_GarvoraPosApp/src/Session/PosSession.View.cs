@@ -11,7 +11,7 @@ public sealed partial class PosSession
     /// <summary>Файл точки, только что записанный дизайном, становится её видом (для этой кассы).</summary>
     public Task ApplyWrittenDesignAsync(string locationId, string written)
     {
-        Controller.ApplyView(locationId, PosViewSettings.Parse(written).ForDevice(Prefs.WorkspaceChoice, DeviceId, FormFactor));
+        Controller.ApplyView(locationId, PosViewSettings.Parse(written).ForDevice(Prefs.WorkspaceChoice(locationId), DeviceId, FormFactor));
         return Task.CompletedTask;
     }
 }

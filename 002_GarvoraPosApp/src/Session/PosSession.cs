@@ -181,7 +181,7 @@ public sealed partial class PosSession : IAsyncDisposable
                     bridge.FiscalSaleAsync,
                     bridge.FiscalStatusAsync,
                     ws is null ? null : new WsHardwareRelay((text, ct) => ws.SendTextAsync(text, ct))),
-                ViewSettings = new DeviceViewSettingsSource(new ViewSettingsRepositorySource(new PosViewSettingsRepository(Storage, auth.Sessions)), () => Prefs.WorkspaceChoice, DeviceId, () => FormFactor),
+                ViewSettings = new DeviceViewSettingsSource(new ViewSettingsRepositorySource(new PosViewSettingsRepository(Storage, auth.Sessions)), Prefs.WorkspaceChoice, DeviceId, () => FormFactor),
                 FormFactor = PosDeviceClass.Detect(),
                 PaymentUnreconciled = PosJournalPorts.PaymentUncertainOf(() => Sync.Engine),
                 ShiftJournal = () => new ShiftJournalCommands(Shifts),

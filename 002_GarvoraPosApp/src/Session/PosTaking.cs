@@ -40,7 +40,7 @@ public sealed class PosTaking : IPosTaking
         // Read on every call, so an operator must be set whenever void permissions are asked.
         Controller.VoidPermissions = () => TakingApprovals.ToTaking(s.Operator.Value!.Permissions);
         // The location's view is taken for this till: its chosen workspace and its device id.
-        Controller.ViewDevice = () => (s.Prefs.WorkspaceChoice, s.DeviceId);
+        Controller.ViewDevice = loc => (s.Prefs.WorkspaceChoice(loc), s.DeviceId);
         MoveLines = TakingMoveLines.For(Controller, MoveLinesTexts.From(s.Text),
             readOnly: () => OrdersStrings.NoStaffAccess, toast: s.ShowFlash,
             offline: e => s.Log.Warn("taking", "перенос позиций", e));

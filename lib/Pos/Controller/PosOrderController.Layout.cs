@@ -2,13 +2,13 @@ namespace Garvora.Pos.Controller;
 
 public sealed partial class PosOrderController
 {
-    /// <summary>Кем касса смотрит на вид точки: выбранный на ней профиль и id устройства; null — по маршрутизации.</summary>
-    public Func<(string? WorkspaceChoice, string? DeviceId)>? ViewDevice { get; set; }
+    /// <summary>Кем касса смотрит на вид точки: выбранный на ней для точки профиль и id устройства; null — по маршрутизации.</summary>
+    public Func<string, (string? WorkspaceChoice, string? DeviceId)>? ViewDevice { get; set; }
 
     /// <summary>Вид точки под эту кассу: профиль по выбору и устройству, часть под вид устройства.</summary>
-    private PosViewSettings ForThisDevice(PosViewSettings view)
+    private PosViewSettings ForThisDevice(string locationId, PosViewSettings view)
     {
-        var (choice, device) = ViewDevice?.Invoke() ?? (null, null);
+        var (choice, device) = ViewDevice?.Invoke(locationId) ?? (null, null);
         return view.ForDevice(choice, device, _services.FormFactor);
     }
 

@@ -27,7 +27,7 @@ public sealed partial class PosOrderController
     /// <summary>Вид точки из только что записанного файла: без нового чтения из хранилища.</summary>
     public void ApplyView(string locationId, PosViewSettings view)
     {
-        _views[locationId] = ForThisDevice(view);
+        _views[locationId] = ForThisDevice(locationId, view);
         Set(t => t.Location?.Id == locationId ? t with { View = ViewFor(locationId)! } : t);
     }
 

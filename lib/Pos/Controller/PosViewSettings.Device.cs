@@ -24,9 +24,9 @@ public sealed partial record PosViewSettings
 }
 
 /// <summary>Вид точки для этой кассы: вид из источника, разложенный по выбору кассы, устройству и его виду.</summary>
-public sealed class DeviceViewSettingsSource(IViewSettingsSource inner, Func<string?> choice, string? deviceId, Func<PosFormFactor?> formFactor)
+public sealed class DeviceViewSettingsSource(IViewSettingsSource inner, Func<string, string?> choice, string? deviceId, Func<PosFormFactor?> formFactor)
     : IViewSettingsSource
 {
     public async Task<PosViewSettings> LoadAsync(string locationId, CancellationToken ct) =>
-        (await inner.LoadAsync(locationId, ct)).ForDevice(choice(), deviceId, formFactor());
+        (await inner.LoadAsync(locationId, ct)).ForDevice(choice(locationId), deviceId, formFactor());
 }

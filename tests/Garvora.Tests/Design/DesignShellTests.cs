@@ -288,6 +288,34 @@ public sealed class DesignShellTests
         Assert.Contains($"\"menuBar\":[\"{moved}\"", served);
     }
 
+    /// <summary>The manager's shell, each location's file given a second view "bar" (the hall's copy), "bar" picked from
+    /// the pill's sheet at loc-1.</summary>
+    private static async Task<PosShell> PickedAsync(SignedIn till)
+    {
+        foreach (var loc in new[] { "loc-1", "loc-2" })
+        {
+            var path = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", $"users/own-1/locations/{loc}/pos-settings.json");
+            var file = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!;
+            file["workspaces"]!["bar"] = file["workspaces"]!["default"]!.DeepClone();
+            File.WriteAllText(path, file.ToJsonString());
+        }
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        await TapAsync(till, "pos-workspace-badge");
+        await TapAsync(till, "pos-workspace-option-bar");
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value.View.Workspace.Workspace?.Id == "bar", "the picked view");
+        return shell;
+    }
+
+    [AvaloniaFact]
+    public async Task AViewPickedFromThePillAtOneLocationIsNotShownAtAnother()
+    {
+        await using var till = await SignedIn.StartAsync("design-pick-location");
+        var shell = await PickedAsync(till);
+        shell.Session.ChooseLocation("loc-2");
+        await PartAsync(till, _ => shell.Session.Controller.Taking.Value is { Location.Id: "loc-2", View.Workspace.Workspace.Id: "default" }, "loc-2's own view");
+    }
+
     /// <summary>An edit moved to the front of the menu bar while another till writes the location's file, then saved:
     /// the save meets the conflict.</summary>
     private static async Task<(PosShell Shell, string Moved)> SavedOnAConflictAsync(SignedIn till)
