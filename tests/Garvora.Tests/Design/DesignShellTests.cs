@@ -316,6 +316,20 @@ public sealed class DesignShellTests
         await PartAsync(till, _ => shell.Session.Controller.Taking.Value is { Location.Id: "loc-2", View.Workspace.Workspace.Id: "default" }, "loc-2's own view");
     }
 
+    [AvaloniaFact]
+    public async Task AViewSavedForThisTillAfterAPickFromThePillIsShownAndOpensAtTheNextEntry()
+    {
+        await using var till = await SignedIn.StartAsync("design-pick-save");
+        var shell = await PickedAsync(till);
+        await EnterAsync(till, shell);
+        var moved = shell.Design.Overlay!.Registry.Items.Where(i => i.Zone == "menuBar").Select(i => i.Id).Last();
+        Assert.Null(shell.Design.Apply(PosDesignOp.Move(moved, "menuBar", 0)));
+        Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync("device"))?.Kind);
+        Assert.Equal(moved, shell.Session.Controller.Taking.Value.View.Screen.Zone("menuBar").First());
+        await EnterAsync(till, shell);
+        Assert.Equal("device-" + shell.Session.DeviceId, shell.Design.Session!.Start.Workspace);
+    }
+
     /// <summary>An edit moved to the front of the menu bar while another till writes the location's file, then saved:
     /// the save meets the conflict.</summary>
     private static async Task<(PosShell Shell, string Moved)> SavedOnAConflictAsync(SignedIn till)

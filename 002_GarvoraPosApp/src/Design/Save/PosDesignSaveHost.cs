@@ -152,7 +152,7 @@ public static class PosDesignSaveHost
         var s = mode.Shell.Session;
         if (w.Kind == PosDesignSaveKind.Saved && w.Text is { } written)
         {
-            await s.ApplyWrittenDesignAsync(d.LocationId, written);
+            await s.ApplyWrittenDesignAsync(d.LocationId, written, d.Target);
             s.ShowFlash(PosAppStrings.DesignModeSavedCloud);
         }
         else s.ShowFlash(w.Kind is PosDesignSaveKind.KeptLocal ? PosAppStrings.DesignModeSavedLocal : PosAppStrings.DesignModeSaveError);

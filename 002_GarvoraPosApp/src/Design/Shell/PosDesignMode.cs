@@ -652,7 +652,7 @@ public sealed class PosDesignMode
         };
         Log.Info("pos.design", PosDesignShellRules.ExitLog(outcome, ops, target) + " " + w.LogLine);
         // записанный сервером файл применяется на кассе сразу
-        if (w.Kind == PosDesignSaveKind.Saved && w.Text is { } written) await S.ApplyWrittenDesignAsync(loc, written);
+        if (w.Kind == PosDesignSaveKind.Saved && w.Text is { } written) await S.ApplyWrittenDesignAsync(loc, written, target);
         // quiet suppresses only the flash; the log line is always written.
         if (!quiet) S.ShowFlash(text);
         return w;
