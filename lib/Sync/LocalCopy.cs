@@ -38,7 +38,7 @@ public sealed class LocalCopy : IDisposable
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly string _root;
     private readonly ICoreLog? _log;
-    private readonly object _gate = new();
+    private static readonly object Gate = new();
 
     internal LocalCopy(string root, ICoreLog? log)
     {
@@ -74,7 +74,7 @@ public sealed class LocalCopy : IDisposable
 
     public void Save(string identity, string bucket, string key, byte[] bytes)
     {
-        lock (_gate)
+        lock (Gate)
         {
             Directory.CreateDirectory(Dir(identity));
             var name = Name(bucket, key);
@@ -89,7 +89,7 @@ public sealed class LocalCopy : IDisposable
 
     public void Remove(string identity, string bucket, string key)
     {
-        lock (_gate)
+        lock (Gate)
         {
             var name = Name(bucket, key);
             var index = Index(identity);
@@ -104,7 +104,7 @@ public sealed class LocalCopy : IDisposable
     /// <summary>Объект из копии с временем записи; null — копии нет или она не сходится с суммой.</summary>
     public (byte[] Bytes, long SavedAt)? TryRead(string identity, string bucket, string key)
     {
-        lock (_gate)
+        lock (Gate)
         {
             var name = Name(bucket, key);
             var path = Path.Combine(Dir(identity), name);
@@ -119,7 +119,7 @@ public sealed class LocalCopy : IDisposable
 
     public IReadOnlyList<WorkingSet> WorkingSets()
     {
-        lock (_gate)
+        lock (Gate)
         {
             if (!Directory.Exists(_root))
             {

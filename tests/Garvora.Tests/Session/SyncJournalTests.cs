@@ -86,4 +86,20 @@ public sealed class SyncJournalTests : IAsyncLifetime
         Assert.Contains("loc-1", kept.Text);
         Assert.Equal(CopyState.Unavailable, (await CanonRead.ReadAsync(storage, bucket, "users/own-1/staff.json", null, default)).State);
     }
+
+    /// <summary>A session ending while the next one starts over the same till (an account switch) still writes the
+    /// till's copy: the two sessions' copies, writing at once, keep every object and neither fails.</summary>
+    [Fact]
+    public async Task TwoSessionsCopiesOfOneTillWritingAtOnceKeepEveryObject()
+    {
+        var auth = await _till.SignInAsync();
+        var layout = new AppDataLayout(Path.Combine(_till.Dir, "till"));
+        var ports = new[] { 0, 1 }.Select(_ => LocalCopyRuntime.Port(LocalCopyRuntime.Open(layout), new PosSessionView(auth.Sessions, () => false), null)).ToList();
+        foreach (var port in ports) await port.BindCurrentAsync();
+        await Task.WhenAll(ports.Select((port, n) => Task.Run(() =>
+        {
+            for (var i = 0; i < 200; i++) port.Save("garvora-data", $"{n}/{i}.json", [(byte)i]);
+        })));
+        Assert.All(Enumerable.Range(0, 400), i => Assert.NotNull(ports[0].TryRead("garvora-data", $"{i / 200}/{i % 200}.json")));
+    }
 }
