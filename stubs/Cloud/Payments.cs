@@ -38,7 +38,7 @@ internal static class PaymentRoutes
                 {
                     var paid = (JsonObject)p.DeepClone();
                     paid["at"] = now;
-                    paid["staff"] = staff.Id;
+                    paid["staff"] = (string?)p["cashierSub"] ?? staff.Id;
                     list.Add(paid);
                 }
                 if (body["fiscal"] is JsonObject fiscal)

@@ -52,11 +52,11 @@ public sealed partial class CheckoutHost
 
     /// <summary>Кассир подтвердил, что деньги получены: оплата записывается на заказ по пробитому чеку.</summary>
     public Task FiscalFirstReceivedAsync(string? shiftId, string? cashierSub) =>
-        FiscalFirstStepAsync(e => Task.FromResult<FiscalFirstJournal.Entry?>(e), shiftId);
+        FiscalFirstStepAsync(e => Task.FromResult<FiscalFirstJournal.Entry?>(e), shiftId, cashierSub);
 
     /// <summary>Карта ещё раз через терминал; одобрена — оплата записывается.</summary>
     public Task FiscalFirstRetryTerminalAsync(string? shiftId, string? cashierSub) =>
-        FiscalFirstStepAsync(e => ChargeAsync(e, "card"), shiftId);
+        FiscalFirstStepAsync(e => ChargeAsync(e, "card"), shiftId, cashierSub);
 
     /// <summary>Оплата записывается другим способом (карта — через терминал).</summary>
     public Task FiscalFirstOtherMethodAsync() =>
@@ -123,11 +123,11 @@ public sealed partial class CheckoutHost
         return e with { Pending = e.Pending with { Method = method }, Payments = payments, CardCharged = card is not null || e.CardCharged };
     }
 
-    private async Task FiscalFirstStepAsync(Func<FiscalFirstJournal.Entry, Task<FiscalFirstJournal.Entry?>> step, string? shiftId)
+    private async Task FiscalFirstStepAsync(Func<FiscalFirstJournal.Entry, Task<FiscalFirstJournal.Entry?>> step, string? shiftId, string? cashierSub = null)
     {
         if (State.Value.FiscalFirst is not { } ff || Journal.Of(ff.OrderId) is not { } entry || State.Value.FiscalFirstBusy) return;
         // «Повторить» после сбоя повторяет этот шаг, а не оплату: чек уже пробит.
-        _last = () => FiscalFirstStepAsync(step, shiftId);
+        _last = () => FiscalFirstStepAsync(step, shiftId, cashierSub);
         State.Update(s => s with { FiscalFirstBusy = true, Progress = null });
         var ready = await step(entry);
         if (ready is null)
@@ -139,6 +139,8 @@ public sealed partial class CheckoutHost
         if (shiftId is not null)
             foreach (var n in payments)
                 if (n is JsonObject o && o["shiftId"] is null) o["shiftId"] = shiftId;
+        foreach (var n in payments)
+            if (n is JsonObject o && o["cashierSub"] is null) o["cashierSub"] = cashierSub;
         OrderSummary saved;
         try
         {
@@ -147,7 +149,7 @@ public sealed partial class CheckoutHost
         catch (HttpRequestException e)
         {
             // Повтор только записывает готовую оплату: чек уже пробит, карта (если была) уже списана.
-            _last = () => FiscalFirstStepAsync(_ => Task.FromResult<FiscalFirstJournal.Entry?>(ready), shiftId);
+            _last = () => FiscalFirstStepAsync(_ => Task.FromResult<FiscalFirstJournal.Entry?>(ready), shiftId, cashierSub);
             State.Update(s => s with { FiscalFirstBusy = false, FiscalFirst = ready.Pending, Progress = new PaymentProgress.Failed(e.Message) });
             return;
         }

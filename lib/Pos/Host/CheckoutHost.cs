@@ -296,10 +296,10 @@ public sealed partial class CheckoutHost
     /// <summary>Закрыть показанный итог.</summary>
     public void CloseResult() => State.Value = new CheckoutUi { SheetKey = State.Value.SheetKey };
 
-    public Task ConfirmAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, c.Method, c.Method == "card")], c.Received, c.ShiftId));
+    public Task ConfirmAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, c.Method, c.Method == "card")], c.Received, c.ShiftId, c.CashierSub));
 
     /// <summary>Карта без терминала: кассир провёл её сам, терминал не спрашиваем.</summary>
-    public Task ConfirmManualCardAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, "card", false)], null, c.ShiftId));
+    public Task ConfirmManualCardAsync(PayChoice c) => Run(() => PayAsync([PartOf(c, "card", false)], null, c.ShiftId, c.CashierSub));
 
     /// <summary>Раздельная оплата: наличные и карта через терминал; чаевые идут с картой, если она есть.</summary>
     public Task ConfirmMixedAsync(double tip, string? shiftId, string? cashierSub, PosMixedTender s)
@@ -308,17 +308,17 @@ public sealed partial class CheckoutHost
         var parts = new List<Part>();
         if (s.Cash > 0) parts.Add(new Part("cash", s.Cash, tipOnCard ? 0 : tip, 0, false));
         if (s.Card > 0) parts.Add(new Part("card", s.Card, tip, 0, true));
-        return Run(() => PayAsync(parts, null, shiftId));
+        return Run(() => PayAsync(parts, null, shiftId, cashierSub));
     }
 
     /// <summary>Списание, которое разбор после перезапуска признал оплаченным: оплата картой с чеком ККТ и сменой, как у ручной карты.</summary>
     public async Task ConfirmRecoveredCardAsync(CardTerminalPayment card)
     {
         if (State.Value.Paying is not { } p) return;
-        var shiftId = (await LoadOpenShiftsAsync(p.Order.LocationId)).FirstOrDefault()?.Id;
+        var shift = (await LoadOpenShiftsAsync(p.Order.LocationId)).FirstOrDefault();
         // Чек этой продажи уже пробит (fiscal-first): оплата записывается по нему, второй чек не пробивается.
-        if (State.Value.FiscalFirst is not null) await FiscalFirstReceivedAsync(shiftId, null);
-        else await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shiftId));
+        if (State.Value.FiscalFirst is not null) await FiscalFirstReceivedAsync(shift?.Id, shift?.Cashier.Sub);
+        else await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shift?.Id, shift?.Cashier.Sub));
     }
 
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
@@ -379,7 +379,7 @@ public sealed partial class CheckoutHost
             }
         }
         State.Update(s => s with { Debt = s.Debt with { Busy = true, Confirm = null, Error = null } });
-        await Run(() => PayAsync([new Part("debt", amount, tip, 0, false, guest)], null, shiftId));
+        await Run(() => PayAsync([new Part("debt", amount, tip, 0, false, guest)], null, shiftId, cashierSub));
         State.Update(s => s with { Debt = s.Debt with { Busy = false } });
     }
 
@@ -400,7 +400,7 @@ public sealed partial class CheckoutHost
         return attempt();
     }
 
-    private async Task PayAsync(IReadOnlyList<Part> parts, double? received, string? shiftId)
+    private async Task PayAsync(IReadOnlyList<Part> parts, double? received, string? shiftId, string? cashierSub = null)
     {
         if (State.Value.Paying is not { } p || State.Value.Progress is PaymentProgress.Sending) return;
         var order = p.Order;
@@ -431,6 +431,7 @@ public sealed partial class CheckoutHost
                 ["discount"] = part.Discount,
                 ["rounding"] = part.Rounding,
                 ["shiftId"] = shiftId,
+                ["cashierSub"] = cashierSub,
             };
             if (part.Terminal)
             {

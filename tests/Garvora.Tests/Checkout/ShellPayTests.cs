@@ -30,14 +30,14 @@ namespace Garvora.Tests.Checkout;
 public sealed class ShellPayTests
 {
     /// <summary>Смена открыта, мост спарен (или нет), в чеке оболочки — эспрессо.</summary>
-    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<SignedIn, Task>? before = null, bool decline = false, string email = "cashier@example.test")
+    private static async Task<(SignedIn Till, BridgeStandIn.BridgeStandIn Bridge, AuthServices Auth, PosShell Shell)> EspressoAsync(string name, bool pair = true, Func<SignedIn, Task>? before = null, bool decline = false, string email = "cashier@example.test", ShiftCashier? cashier = null)
     {
         var till = await SignedIn.StartAsync(name);
         var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge"), DeclineAll = decline });
         await bridge.StartAsync();
         var auth = await till.SignInAsync(email);
         await new CashShiftApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase,
-            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default);
+            ct => auth.Sessions.CurrentIdTokenAsync(ct)).OpenAsync("loc-1", 5000, null, null, default, cashier);
         if (before is not null) await before(till);
         var shell = await till.ShellAsync();
         if (pair)
@@ -86,6 +86,30 @@ public sealed class ShellPayTests
         Tap(till.Window!, "pos-gift-receipt-print");
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Garvora.UI.Controls.GarvoraDialog>().Single().GetVisualDescendants()
             .OfType<TextBlock>().Any(b => b.Text == "Отметьте, что попадёт на бумагу"), "печать без позиций промолчала");
+    }
+
+    /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift: the sale's copy names him.</summary>
+    [AvaloniaFact]
+    public async Task ASaleByTheCashierSignedInByPinIsRecordedUnderHim()
+    {
+        var t = await EspressoAsync("pay-pin", email: "manager@example.test", cashier: new("st-2", "Борис Котов"));
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var ops = t.Shell.Models.Operator;
+        ops.OpenSwitch();
+        foreach (var d in "2222") ops.Digit(d);
+        await ops.SubmitAsync();
+
+        t.Shell.Checkout!.Checkout();
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => Find(t.Shell, "payment-done-reprint") is { IsEnabled: true }, "оплата не записана");
+        Tap(sheet, "payment-done-reprint");
+        var prints = Path.Combine(bridge.DataDir, "prints");
+        var copy = await UntilAsync(() => Directory.Exists(prints) ? Directory.GetFiles(prints).FirstOrDefault() : null, "копия не напечатана");
+        Assert.Contains("Кассир: Борис Котов", File.ReadAllText(copy));
     }
 
     /// <summary>The register refuses the receipt (one is left open): the paid sale waits on the fiscal error sheet,
