@@ -1,7 +1,8 @@
 // Stand-in for the Garvora cloud's online bill payment: the order's pay page address ({ApiBase}/orders/{id}/pay-url),
 // pay links issued for it ({ApiBase}/orders/{id}/pay-link: issue, status, cancel; kept on the order as "payLinks"),
 // and the guest's pay page itself (/pay/{orderId}). No payment provider is called: paying on the page records the
-// rest of the bill as an "online" payment, which closes the order. No e-mail or SMS leaves the machine.
+// rest of the bill as an "online" payment taken by the order's waiter, which closes the order. No e-mail or SMS
+// leaves the machine.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -85,7 +86,7 @@ internal static class PayLinkRoutes
             var due = Math.Round(((double?)order["totalAmount"] ?? 0) - ((double?)order["paidAmount"] ?? 0), 2);
             var now = DateTimeOffset.UtcNow.ToString("O");
             (order["payments"] as JsonArray ?? (JsonArray)(order["payments"] = new JsonArray()))
-                .Add(new JsonObject { ["method"] = "online", ["amount"] = due, ["tip"] = 0, ["at"] = now });
+                .Add(new JsonObject { ["method"] = "online", ["amount"] = due, ["tip"] = 0, ["at"] = now, ["staff"] = order["waiterSub"]?.DeepClone() });
             order["paidAmount"] = Math.Round(((double?)order["paidAmount"] ?? 0) + due, 2);
             order["status"] = "paid";
             order["paidAt"] = now;
