@@ -404,14 +404,20 @@ public sealed class ShellTakingTests
         await UntilAsync(() => shell.Session.Controller.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-croissant").Price == 175.5);
     }
 
-    /// <summary>Keys typed one by one into the emptied field of the id, as a keyboard types them; the field's text after.</summary>
+    /// <summary>Keys typed one by one into the emptied field of the id, as a person types them; the field's text after.</summary>
     private static async Task<string?> TypeAsync(PosShell shell, string id, string keys)
     {
         await UntilAsync(() => Find(shell, id) is TextBox);
         var box = (TextBox)Find(shell, id)!;
         box.Text = "";
         box.Focus();
-        foreach (var key in keys) shell.Window.KeyTextInput(key.ToString());
+        foreach (var key in keys)
+        {
+            shell.Window.KeyTextInput(key.ToString());
+            // Slower than a reader's burst: four keys at a reader's pace are a scan, whose text the till takes back out of
+            // the field once 100 ms pass with no key.
+            await Task.Delay(60);
+        }
         return box.Text;
     }
 
