@@ -803,14 +803,17 @@ public sealed class ShellPayTests
         Assert.NotNull(Sheet<ReceiptsView>(till.Window!));
     }
 
-    /// <summary>Runs <paramref name="body"/> with the till's local bridge pointed at a free port nothing answers on yet.</summary>
+    /// <summary>Runs <paramref name="body"/> with the till's local bridge pointed at a free port nothing answers on yet: one
+    /// below the range the system hands out to listeners on port 0 and to connections (from 32768), so that none of them
+    /// takes it in the seconds before the test's bridge listens there.</summary>
     private static async Task WithLocalBridgeAwayAsync(Func<int, Task> body)
     {
         var was = Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT");
-        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = Enumerable.Range(20000 + Random.Shared.Next(12000), 700).First(p =>
+        {
+            try { var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p); free.Start(); free.Stop(); return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        });
         Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", port.ToString());
         try { await body(port); }
         finally { Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", was); }
