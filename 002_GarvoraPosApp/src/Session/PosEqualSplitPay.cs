@@ -110,7 +110,9 @@ public sealed class PosEqualSplitPay
         };
         try
         {
-            paid["shiftId"] = (await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life))?.Id;
+            var shift = await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life);
+            paid["shiftId"] = shift?.Id;
+            paid["cashierSub"] = shift?.Cashier.Sub;
             if (action == "card")
             {
                 if (await _card.ChargeOrderAsync(order, minor, ui.Currency, _session.Life) is not { } charged)

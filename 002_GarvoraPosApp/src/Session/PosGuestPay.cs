@@ -64,7 +64,9 @@ public sealed partial class PosGuestPay
         var paid = new JsonObject { ["method"] = method, ["amount"] = st.Amount, ["tip"] = 0, ["guestNo"] = _guestNo };
         try
         {
-            paid["shiftId"] = (await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life))?.Id;
+            var shift = await _session.Controller.CurrentShiftAsync(order.LocationId, _session.Life);
+            paid["shiftId"] = shift?.Id;
+            paid["cashierSub"] = shift?.Cashier.Sub;
             if (method == "card")
             {
                 if (await _card.ChargeOrderAsync(order, minor, st.Currency, _session.Life) is not { } charged)

@@ -470,9 +470,9 @@ public sealed partial class CheckoutHost
         }
 
         foreach (var gift in State.Value.GiftCard.Applied)
-            payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId });
+            payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId, ["cashierSub"] = cashierSub });
         if (State.Value.Corporate.Applied is { } corp)
-            payments.Add(new JsonObject { ["method"] = "corporate", ["amount"] = corp.RedeemedMinor / 100d, ["accountId"] = corp.AccountId });
+            payments.Add(new JsonObject { ["method"] = "corporate", ["amount"] = corp.RedeemedMinor / 100d, ["accountId"] = corp.AccountId, ["cashierSub"] = cashierSub });
         var total = CashTender.Round2(parts.Sum(x => x.Amount) + GiftApplied());
         var tip = CashTender.Round2(parts.Sum(x => x.Tip));
         var receipt = new JsonObject

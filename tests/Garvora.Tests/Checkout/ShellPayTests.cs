@@ -88,7 +88,8 @@ public sealed class ShellPayTests
             .OfType<TextBlock>().Any(b => b.Text == "Отметьте, что попадёт на бумагу"), "печать без позиций промолчала");
     }
 
-    /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift: the sale's copy names him.</summary>
+    /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift, part by gift card: the sale's
+    /// copy names him.</summary>
     [AvaloniaFact]
     public async Task ASaleByTheCashierSignedInByPinIsRecordedUnderHim()
     {
@@ -99,10 +100,14 @@ public sealed class ShellPayTests
         ops.OpenSwitch();
         foreach (var d in "2222") ops.Digit(d);
         await ops.SubmitAsync();
+        var gift = await new StoredValueSale(till.Staff(t.Auth)).SellGiftCardAsync("loc-1", 100, "cash", null, "gc_pin", default);
 
         t.Shell.Checkout!.Checkout();
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
-        Part<TextBox>(sheet, "payment-cash-received").Text = "150";
+        var host = ((PosCheckout)t.Shell.Checkout).Host;
+        await host.GiftCardLookupAsync(gift.Code, 0);
+        await host.GiftCardApplyAsync(100, 0);
+        Part<TextBox>(sheet, "payment-cash-received").Text = "50";
         await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
         Tap(sheet, "payment-confirm");
         await UntilAsync(() => Find(t.Shell, "payment-done-reprint") is { IsEnabled: true }, "оплата не записана");
@@ -223,7 +228,7 @@ public sealed class ShellPayTests
     [AvaloniaFact]
     public async Task AnEqualShareAndABillPaidByQrEndWithTheShiftAndAFiscalReceipt()
     {
-        var t = await EspressoAsync("pay-share");
+        var t = await EspressoAsync("pay-share", email: "manager@example.test", cashier: new("st-2", "Борис Котов"));
         await using var till = t.Till;
         await using var bridge = t.Bridge;
         var (shell, auth) = (t.Shell, t.Auth);
@@ -239,7 +244,7 @@ public sealed class ShellPayTests
         Assert.True(split.State.Value!.Last);
         var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
         var share = Assert.Single(canon["payments"]!.AsArray())!;
-        Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)share["shiftId"]);
+        Assert.Equal(((await ctl.CurrentShiftAsync("loc-1", default))!.Id, "st-2"), ((string?)share["shiftId"], (string?)share["staff"]));
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
         // The last share, the rest, goes to the pay sheet.
         shell.Checkout!.Checkout();
@@ -357,7 +362,7 @@ public sealed class ShellPayTests
     public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
         // The ticket's blocks stand in the web order, whose guest bar has the guest's own bill.
-        var t = await EspressoAsync("pay-guest", before: till =>
+        var t = await EspressoAsync("pay-guest", email: "manager@example.test", cashier: new("st-2", "Борис Котов"), before: till =>
         {
             var file = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users/own-1/locations/loc-1/pos-settings.json");
             var view = JsonNode.Parse(File.ReadAllText(file))!;
@@ -384,7 +389,7 @@ public sealed class ShellPayTests
         var canon = (await ctl.LoadOrderForGateAsync(order.OrderId, default))!;
         var part = Assert.Single(canon["payments"]!.AsArray())!;
         Assert.Equal(1, (int?)part["guestNo"]);
-        Assert.Equal((await ctl.CurrentShiftAsync("loc-1", default))!.Id, (string?)part["shiftId"]);
+        Assert.Equal(((await ctl.CurrentShiftAsync("loc-1", default))!.Id, "st-2"), ((string?)part["shiftId"], (string?)part["staff"]));
         Assert.NotNull(Assert.Single(canon["fiscalReceipts"]!.AsArray()));
         // The guest's fiscal receipt lists that guest's lines: the croissant, not guest 2's espresso.
         var item = Assert.Single(JsonNode.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "fiscal")))))!["items"]!.AsArray())!;
