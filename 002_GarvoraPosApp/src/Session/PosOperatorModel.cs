@@ -235,6 +235,8 @@ public sealed partial class PosOperatorModel
                 var detail = (st.Request as PinPadRequest.Approve)?.Detail;
                 var asked = _approval;
                 _approval = null;
+                // PIN ответил на просьбу: запрос администратору, если ждёт, снимается.
+                Remote.Cancel();
                 Pad.Value = PinPadUiState.Closed;
                 asked?.TrySetResult(new ReceiptApproval(op.Sub, op.Name, op.Role, kind, detail, DateTimeOffset.UtcNow));
                 break;

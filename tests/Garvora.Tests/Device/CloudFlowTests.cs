@@ -84,6 +84,30 @@ public sealed class CloudFlowTests : IAsyncLifetime
         Assert.Equal("", model.Remote.Note);
     }
 
+    /// <summary>A manager's PIN given while the administrator is asked answers the approval and takes the request back.</summary>
+    [Fact]
+    public async Task APinGivenWhileTheAdministratorIsAskedCancelsTheRequest()
+    {
+        var current = new StateCell<OperatorUiState>(new OperatorUiState(new PinOperator("st-2", "Борис", "cashier"), null));
+        var prefs = new PosPrefs(Path.Combine(_till.Dir, "prefs.json"), new FileSecretStore(Path.Combine(_till.Dir, "bridge.json"), NullLog.Instance));
+        var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
+        var asked = model.RequestApprovalAsync(ApprovalKind.DesignMode, "design-mode:enter");
+        await model.Remote.SendAsync();
+        var waiting = Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Waiting>(model.Remote.Current);
+
+        foreach (var d in "1111") model.Digit(d);
+        await model.SubmitAsync();
+        Assert.Equal("st-1", (await asked)!.BySub);
+        Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Idle>(model.Remote.Current);
+        JsonObject? request = null;
+        for (var i = 0; i < 500 && (string?)request?["state"] != "cancelled"; i++)
+        {
+            await Task.Delay(10);
+            request = await _phone.GetFromJsonAsync<JsonObject>($"/api/approvals/{waiting.Request.Id}");
+        }
+        Assert.Equal("cancelled", (string?)request!["state"]);
+    }
+
     [Fact]
     public async Task ManagerSetsAColleaguesPinThatThenSignsIn()
     {
