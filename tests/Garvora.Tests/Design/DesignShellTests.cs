@@ -288,6 +288,49 @@ public sealed class DesignShellTests
         Assert.Contains($"\"menuBar\":[\"{moved}\"", served);
     }
 
+    /// <summary>A save at the profile limit that another till's write made stale needs «Записать поверх» and a view
+    /// retired: whichever sheet comes first (the conflict at the save, or the limit when the kept edit comes back), the
+    /// other follows with that choice, and the edit is written beside their change, the retired view gone.</summary>
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task AStaleEditAtTheProfileLimitIsWrittenOnceItsOverwriteAndARetiredViewAreBothChosen(bool limitFirst)
+    {
+        await using var till = await SignedIn.StartAsync(limitFirst ? "design-limit-stale-kept" : "design-limit-stale");
+        var (shell, moved) = await AtTheProfileLimitAsync(till);
+        var path = Path.Combine(till.Dir, "cloud", "buckets", "garvora-data", "users/own-1/locations/loc-1/pos-settings.json");
+        void TheirWrite()
+        {
+            var theirs = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!;
+            theirs["precheckBillCode"] = true;
+            File.WriteAllText(path, theirs.ToJsonString());
+        }
+        shell.Design.OpenSave();
+        await TapAsync(till, "pos-dm-save-device");
+        if (limitFirst)
+        {
+            await TapAsync(till, "pos-dm-save-ok");
+            await TapAsync(till, "pos-dm-save-limit-back");
+            TheirWrite();
+            shell.Design.OpenEntry(PosDesignVia.Command);
+            await TapAsync(till, "pos-dm-entry-here");
+        }
+        else
+        {
+            TheirWrite();
+            await TapAsync(till, "pos-dm-save-ok");
+            await TapAsync(till, "pos-dm-conflict-overwrite");
+        }
+        await TapAsync(till, "pos-dm-save-limit-retire-device-dev3");
+        await TapAsync(till, "pos-dm-save-limit-retire-device-dev3");
+        if (limitFirst) await TapAsync(till, "pos-dm-conflict-overwrite");
+        await PartAsync(till, _ => shell.Session.DesignOutbox.Get("own-1", "loc-1", shell.Session.DeviceId) is null, "the edit written");
+        var served = File.ReadAllText(path);
+        Assert.DoesNotContain("device-dev3", served);
+        Assert.Contains("\"precheckBillCode\":true", served);
+        Assert.Contains($"\"menuBar\":[\"{moved}\"", served);
+    }
+
     /// <summary>The manager's shell, each location's file given a second view "bar" (the hall's copy), "bar" picked from
     /// the pill's sheet at loc-1.</summary>
     private static async Task<PosShell> PickedAsync(SignedIn till)

@@ -95,14 +95,15 @@ public static class PosDesignSaveHost
         return true;
     }
 
-    private static void Conflict(PosDesignMode mode, string owner, PosDesignPending pending, Action? then)
+    private static void Conflict(PosDesignMode mode, string owner, PosDesignPending pending, Action? then, string? retire = null)
     {
         Show(mode, PosDesignSaveSheet.Conflict(mode.Shell, PosAppStrings.DesignModePendingConflict, [],
-            choice => _ = ResolveAsync(mode, owner, pending, choice, then), pending.Draft.Ops.Count), "design-conflict");
+            choice => _ = ResolveAsync(mode, owner, pending, choice, then, retire), pending.Draft.Ops.Count), "design-conflict");
     }
 
-    /// Решение по конфликту: "mine" — записать поверх, "copy" — копией профиля, "theirs" — выбросить свою.
-    private static async Task ResolveAsync(PosDesignMode mode, string owner, PosDesignPending pending, string choice, Action? then)
+    /// Решение по конфликту: "mine" — записать поверх, "copy" — копией профиля, "theirs" — выбросить свою;
+    /// retire — профиль, уже убранный на листе предела.
+    private static async Task ResolveAsync(PosDesignMode mode, string owner, PosDesignPending pending, string choice, Action? then, string? retire)
     {
         var s = mode.Shell.Session;
         var d = pending.Draft;
@@ -114,13 +115,12 @@ public static class PosDesignSaveHost
             then?.Invoke();
             return;
         }
-        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), null, choice, s.Life);
-        await Done(mode, d, w);
-        then?.Invoke();
+        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, choice, s.Life);
+        await Done(mode, owner, pending, w, then, retire, choice);
     }
 
     /// Предел профилей устройств: убрать один из профилей других устройств или сохранить в профиль.
-    private static async Task LimitAsync(PosDesignMode mode, string owner, PosDesignPending pending, string target, Action? then = null)
+    private static async Task LimitAsync(PosDesignMode mode, string owner, PosDesignPending pending, string target, Action? then = null, string? choice = null)
     {
         var s = mode.Shell.Session;
         var d = pending.Draft;
@@ -134,28 +134,41 @@ public static class PosDesignSaveHost
             .ToList();
         Show(mode, PosDesignSaveSheet.Limit(mode.Shell, target == "device",
             rows,
-            () => _ = RetryAsync(mode, owner, pending with { Draft = d with { Target = "workspace" } }, null, then),
-            id => _ = RetryAsync(mode, owner, pending, id, then)), "design-save-limit");
+            () => _ = RetryAsync(mode, owner, pending with { Draft = d with { Target = "workspace" } }, null, then, choice),
+            id => _ = RetryAsync(mode, owner, pending, id, then, choice)), "design-save-limit");
     }
 
-    private static async Task RetryAsync(PosDesignMode mode, string owner, PosDesignPending pending, string? retire, Action? then)
+    private static async Task RetryAsync(PosDesignMode mode, string owner, PosDesignPending pending, string? retire, Action? then, string? choice)
     {
         var s = mode.Shell.Session;
         var d = pending.Draft;
-        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, null, s.Life);
-        await Done(mode, d, w);
-        then?.Invoke();
+        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, choice, s.Life);
+        await Done(mode, owner, pending, w, then, retire, choice);
     }
 
-    private static async Task Done(PosDesignMode mode, PosDesignDraft d, PosDesignWrite w)
+    /// Запись после решения упёрлась в другое (предел после «Записать поверх», конфликт после выбора на листе
+    /// предела): его лист, и сделанное решение идёт вместе с новым.
+    private static async Task Done(PosDesignMode mode, string owner, PosDesignPending pending, PosDesignWrite w, Action? then, string? retire, string? choice)
     {
+        if (w.Kind == PosDesignSaveKind.Limit)
+        {
+            await LimitAsync(mode, owner, pending, pending.Draft.Target, then, choice);
+            return;
+        }
+        if (w.Kind == PosDesignSaveKind.Superseded)
+        {
+            Conflict(mode, owner, pending, then, retire);
+            return;
+        }
         var s = mode.Shell.Session;
+        var d = pending.Draft;
         if (w.Kind == PosDesignSaveKind.Saved && w.Text is { } written)
         {
             await s.ApplyWrittenDesignAsync(d.LocationId, written, d.Target);
             s.ShowFlash(PosAppStrings.DesignModeSavedCloud);
         }
         else s.ShowFlash(w.Kind is PosDesignSaveKind.KeptLocal ? PosAppStrings.DesignModeSavedLocal : PosAppStrings.DesignModeSaveError);
+        then?.Invoke();
     }
 
     private static void Show(PosDesignMode mode, Control sheet, string route)
