@@ -57,12 +57,18 @@ public sealed class CloudFlowTests : IAsyncLifetime
         Assert.Empty(hub.View.Devices);
     }
 
-    [Fact]
-    public async Task AdministratorsDecisionFromAfarAnswersTheApprovalLikeAPin()
+    /// <summary>The till's operator model with cashier Борис signed in by PIN.</summary>
+    private PosOperatorModel CashierAtTheTill()
     {
         var current = new StateCell<OperatorUiState>(new OperatorUiState(new PinOperator("st-2", "Борис", "cashier"), null));
         var prefs = new PosPrefs(Path.Combine(_till.Dir, "prefs.json"), new FileSecretStore(Path.Combine(_till.Dir, "bridge.json"), NullLog.Instance));
-        var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
+        return new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
+    }
+
+    [Fact]
+    public async Task AdministratorsDecisionFromAfarAnswersTheApprovalLikeAPin()
+    {
+        var model = CashierAtTheTill();
         var asked = model.RequestApprovalAsync(ApprovalKind.Discount, "15%", null);
         Assert.True(model.Remote.Ready);
         model.Remote.SetNote("постоянный гость");
@@ -88,9 +94,7 @@ public sealed class CloudFlowTests : IAsyncLifetime
     [Fact]
     public async Task APinGivenWhileTheAdministratorIsAskedCancelsTheRequest()
     {
-        var current = new StateCell<OperatorUiState>(new OperatorUiState(new PinOperator("st-2", "Борис", "cashier"), null));
-        var prefs = new PosPrefs(Path.Combine(_till.Dir, "prefs.json"), new FileSecretStore(Path.Combine(_till.Dir, "bridge.json"), NullLog.Instance));
-        var model = new PosOperatorModel(_api, current, () => null, _ => { }, prefs, () => "ru", () => { });
+        var model = CashierAtTheTill();
         var asked = model.RequestApprovalAsync(ApprovalKind.DesignMode, "design-mode:enter");
         await model.Remote.SendAsync();
         var waiting = Assert.IsType<Garvora.Pos.Host.RemoteApprovalFlow.Phase.Waiting>(model.Remote.Current);

@@ -115,8 +115,7 @@ public static class PosDesignSaveHost
             then?.Invoke();
             return;
         }
-        var w = await s.DesignOutbox.SaveAsync(owner, d.Key ?? "", d, mode.ContextNow(), pending.Actor ?? mode.ActorNow(), retire, choice, s.Life);
-        await Done(mode, owner, pending, w, then, retire, choice);
+        await RetryAsync(mode, owner, pending, retire, then, choice);
     }
 
     /// Предел профилей устройств: убрать один из профилей других устройств или сохранить в профиль.
