@@ -182,7 +182,7 @@ public sealed partial class CheckoutHost
             Busy = false, Preview = null, Suggested = null, Applied = new CorporateApplied(acc.AccountId, acc.Code, acc.EmployeeName, acc.ClientName, minor),
         } });
         if (Math.Abs(due - amount) < 0.005)
-            await Run(() => PayAsync([], null, null));
+            await PayStoredValueAsync(p.Order.LocationId);
     }
 
     /// <summary>Подарочная карта по коду: остаток — по журналу карт в облаке (пополнения плюсом, списания минусом).</summary>
@@ -248,7 +248,7 @@ public sealed partial class CheckoutHost
             Applied = [.. s.GiftCard.Applied, new AppliedGiftCard(card.CardId, card.Code, card.Last4, minor, card.BalanceMinor - minor)],
         } });
         if (Math.Abs(due - amount) < 0.005)
-            await Run(() => PayAsync([], null, null));
+            await PayStoredValueAsync(p.Order.LocationId);
     }
 
     /// <summary>Терминал для карты: есть мост, через который её можно провести, и терминал в его списке устройств.</summary>
@@ -319,6 +319,13 @@ public sealed partial class CheckoutHost
         // Чек этой продажи уже пробит (fiscal-first): оплата записывается по нему, второй чек не пробивается.
         if (State.Value.FiscalFirst is not null) await FiscalFirstReceivedAsync(shift?.Id, shift?.Cashier.Sub);
         else await Run(() => PayAsync([new Part("card", card.AmountMinor / 100d, 0, 0, false, Recovered: card)], null, shift?.Id, shift?.Cashier.Sub));
+    }
+
+    /// <summary>Карта или счёт покрыли всю сумму: заказ оплачен на открытую смену точки и её кассира, как остальные оплаты.</summary>
+    private async Task PayStoredValueAsync(string locationId)
+    {
+        var shift = (await LoadOpenShiftsAsync(locationId)).FirstOrDefault();
+        await Run(() => PayAsync([], null, shift?.Id, shift?.Cashier.Sub));
     }
 
     public Task RetryAsync() => _last?.Invoke() ?? Task.CompletedTask;
@@ -470,9 +477,9 @@ public sealed partial class CheckoutHost
         }
 
         foreach (var gift in State.Value.GiftCard.Applied)
-            payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId, ["cashierSub"] = cashierSub });
+            payments.Add(new JsonObject { ["method"] = "giftcard", ["amount"] = gift.AppliedMinor / 100d, ["cardId"] = gift.CardId, ["shiftId"] = shiftId, ["cashierSub"] = cashierSub });
         if (State.Value.Corporate.Applied is { } corp)
-            payments.Add(new JsonObject { ["method"] = "corporate", ["amount"] = corp.RedeemedMinor / 100d, ["accountId"] = corp.AccountId, ["cashierSub"] = cashierSub });
+            payments.Add(new JsonObject { ["method"] = "corporate", ["amount"] = corp.RedeemedMinor / 100d, ["accountId"] = corp.AccountId, ["shiftId"] = shiftId, ["cashierSub"] = cashierSub });
         var total = CashTender.Round2(parts.Sum(x => x.Amount) + GiftApplied());
         var tip = CashTender.Round2(parts.Sum(x => x.Tip));
         var receipt = new JsonObject

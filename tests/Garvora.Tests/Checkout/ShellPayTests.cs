@@ -88,8 +88,8 @@ public sealed class ShellPayTests
             .OfType<TextBlock>().Any(b => b.Text == "Отметьте, что попадёт на бумагу"), "печать без позиций промолчала");
     }
 
-    /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift, part by gift card: the sale's
-    /// copy names him.</summary>
+    /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift, part by gift card, then wholly by
+    /// gift card and wholly from a corporate account: each payment carries his shift and names him, and so does each copy.</summary>
     [AvaloniaFact]
     public async Task ASaleByTheCashierSignedInByPinIsRecordedUnderHim()
     {
@@ -100,21 +100,44 @@ public sealed class ShellPayTests
         ops.OpenSwitch();
         foreach (var d in "2222") ops.Digit(d);
         await ops.SubmitAsync();
-        var gift = await new StoredValueSale(till.Staff(t.Auth)).SellGiftCardAsync("loc-1", 100, "cash", null, "gc_pin", default);
+        var gift = await new StoredValueSale(till.Staff(t.Auth)).SellGiftCardAsync("loc-1", 250, "cash", null, "gc_pin", default);
+        var prints = Path.Combine(bridge.DataDir, "prints");
+        async Task<string> CopyAsync(int n)
+        {
+            await UntilAsync(() => Find(t.Shell, "payment-done-reprint") is { IsEnabled: true }, "оплата не записана");
+            await TapAsync(t.Shell, "payment-done-reprint");
+            return await UntilAsync(() => Directory.Exists(prints) && Directory.GetFiles(prints) is { } f && f.Length == n
+                && File.ReadAllText(f.Max()!) is { Length: > 0 } text ? text : null, "копия не напечатана");
+        }
 
         t.Shell.Checkout!.Checkout();
         var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
         var host = ((PosCheckout)t.Shell.Checkout).Host;
         await host.GiftCardLookupAsync(gift.Code, 0);
         await host.GiftCardApplyAsync(100, 0);
-        Part<TextBox>(sheet, "payment-cash-received").Text = "50";
-        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        (await UntilAsync(() => Find(t.Shell, "payment-cash-received") as TextBox, "поля наличных нет")).Text = "50";
+        await UntilAsync(() => Find(t.Shell, "payment-confirm") is Button { IsEnabled: true }, "оплата не готова");
         Tap(sheet, "payment-confirm");
-        await UntilAsync(() => Find(t.Shell, "payment-done-reprint") is { IsEnabled: true }, "оплата не записана");
-        Tap(sheet, "payment-done-reprint");
-        var prints = Path.Combine(bridge.DataDir, "prints");
-        var copy = await UntilAsync(() => Directory.Exists(prints) ? Directory.GetFiles(prints).FirstOrDefault() : null, "копия не напечатана");
-        Assert.Contains("Кассир: Борис Котов", File.ReadAllText(copy));
+        Assert.Contains("Кассир: Борис Котов", await CopyAsync(1));
+        // The card or the account that covers the whole bill closes the sale itself.
+        Func<Task>[] wholly = [
+            async () => { await host.GiftCardLookupAsync(gift.Code, 0); await host.GiftCardApplyAsync(150, 0); },
+            async () => { await host.CorporateLookupAsync("CORP001", 0); await host.CorporateApplyAsync(150, 0); }];
+        for (var i = 0; i < wholly.Length; i++)
+        {
+            await TapAsync(t.Shell, "payment-to-tables");
+            t.Shell.Session.Controller.OpenItemOptions(t.Shell.Session.Controller.MenuItem("it-espresso")!);
+            t.Shell.Checkout.Checkout();
+            await UntilAsync(() => host.State.Value.Paying is not null && Find(t.Shell, "payment-confirm") is not null, "лист оплаты не открылся");
+            await wholly[i]();
+            Assert.Contains("Кассир: Борис Котов", await CopyAsync(i + 2));
+        }
+        var shift = Assert.Single(await host.LoadOpenShiftsAsync("loc-1"));
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await t.Auth.Sessions.CurrentIdTokenAsync());
+        var orders = (await http.GetFromJsonAsync<JsonArray>(till.Url + "/api/orders?locationId=loc-1&status=all"))!;
+        Assert.Equal(["cash", "corporate", "giftcard", "giftcard"], orders.SelectMany(o => o!["payments"]!.AsArray()).Select(p => (string?)p!["method"]).Order());
+        Assert.All(orders.SelectMany(o => o!["payments"]!.AsArray()), p => Assert.Equal(("st-2", shift.Id), ((string?)p!["staff"], (string?)p["shiftId"])));
     }
 
     /// <summary>The register refuses the receipt (one is left open): the paid sale waits on the fiscal error sheet,
