@@ -111,12 +111,13 @@ public sealed class CommandJournal
         return Task.CompletedTask;
     }
 
-    /// <summary>Первая запись, ждущая отправки.</summary>
+    /// <summary>Первая запись, ждущая отправки; отложенная держит те, что за ней, пока её не пошлют снова или не удалят.</summary>
     internal Task<CommandRecord?> NextPendingAsync()
     {
         lock (_gate)
         {
-            return Task.FromResult(_records.FirstOrDefault(r => r.State == CommandState.Pending && Mine(r)));
+            var next = _records.FirstOrDefault(r => r.State is CommandState.Pending or CommandState.Quarantined && Mine(r));
+            return Task.FromResult(next?.State == CommandState.Pending ? next : null);
         }
     }
 
