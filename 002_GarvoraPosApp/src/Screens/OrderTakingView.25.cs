@@ -224,7 +224,8 @@ public sealed partial class OrderTakingView : UserControl
             Session.Flash.Value = item.Name + ": " + PosAppStrings.PosStoplist;
             return;
         }
-        TapItem(item);
+        // After the bind sheet's close, posted before this: the options or weigh sheet would go with it.
+        Dispatcher.Post(() => TapItem(item));
     }
 
     private void OpenCodeEntry()

@@ -127,10 +127,12 @@ public sealed class PosBarcodeBindModel
         await WriteAsync(menu => ItemOf(menu, item.Id)["barcode"] = _previousBarcode, BarcodeBindStep.Undone);
     }
 
+    /// <summary>Лист закрывается первым: лист параметров или взвешивания товара открывается уже над чеком.</summary>
     public void AddToTicket()
     {
-        if (State.Value is { Step: BarcodeBindStep.Done, Item: { } item }) _add?.Invoke(item);
+        var item = State.Value is { Step: BarcodeBindStep.Done, Item: { } done } ? done : null;
         Dismiss();
+        if (item is not null) _add?.Invoke(item);
     }
 
     public void SellByPrice()

@@ -158,6 +158,40 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task UnknownCodeBoundToAnItemWithASheetOpensItOnAddToTicket()
+    {
+        await using var till = await SignedIn.StartAsync("shell-bind-add");
+        var shell = await ShellAsync(till);
+        var ctl = shell.Session.Controller;
+        var wedge = new Wedge();
+        shell.Scans.Attach(wedge);
+        async Task BindAndAddAsync(string code, string search)
+        {
+            wedge.Sink!(new ScanEvent(code, ScanSource.HidWedge, 0));
+            await UntilAsync(() => Find(shell, "pos-bind-barcode-search") is TextBox);
+            ((TextBox)Find(shell, "pos-bind-barcode-search")!).Text = search;
+            await UntilAsync(() => shell.Window.GetVisualDescendants().Count(c => AutomationProperties.GetAutomationId(c) == "pos-bind-barcode-item") == 1);
+            await TapAsync(shell, "pos-bind-barcode-item");
+            await TapAsync(shell, "pos-bind-barcode-confirm");
+            await ApproveAsync(shell);
+            await TapAsync(shell, "pos-bind-barcode-add");
+        }
+
+        await BindAndAddAsync("4607001234561", "лат");
+        await UntilAsync(() => shell.Window.GetVisualDescendants().OfType<ItemOptionsView>().Any());
+        var sheet = shell.Window.GetVisualDescendants().OfType<ItemOptionsView>().Single();
+        sheet.GetVisualDescendants().OfType<RadioButton>().First(r => AutomationProperties.GetName(r)!.StartsWith("L ")).IsChecked = true;
+        await TapAsync(shell, "item-add");
+        Assert.Equal(("it-latte", 280d), (Assert.Single(ctl.Taking.Value.Lines).ItemId, ctl.Taking.Value.Lines[0].LineTotal));
+
+        await BindAndAddAsync("4607001234578", "конф");
+        await UntilAsync(() => Find(shell, "pos-weigh-manual-input") is TextBox);
+        ((TextBox)Find(shell, "pos-weigh-manual-input")!).Text = "0.4";
+        await TapAsync(shell, "pos-weigh-manual-confirm-btn");
+        await UntilAsync(() => ctl.Taking.Value.Lines.Any(l => l is { ItemId: "it-candy", Quantity: 0.4 }));
+    }
+
+    [AvaloniaFact]
     public async Task ScanInThePriceCheckShowsTheSkuVariantAndAddsNothing()
     {
         await using var till = await SignedIn.StartAsync("shell-price-check-scan");
