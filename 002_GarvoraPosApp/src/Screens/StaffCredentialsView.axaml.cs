@@ -23,13 +23,15 @@ public sealed class StaffCredentialsView : UserControl, IPosSheet, IHidDirectInp
     /// <summary>
     /// One sheet per open session. A Changed that arrives while the sheet is open re-renders it in
     /// place, and a closed state removes it. Work is posted to the shell dispatcher so view changes
-    /// run on the UI thread.
+    /// run on the UI thread, and it renders the flow's state as it is then: a state passed by keys
+    /// typed since would write their box back to an older text, which comes back as an edit.
     /// </summary>
     public static void Attach(PosShell shell, StaffCredentialsFlow flow)
     {
         StaffCredentialsView? open = null;
-        flow.Ui.Changed += (StaffCredentialsUi st) => shell.Dispatcher.Post(() =>
+        flow.Ui.Changed += _ => shell.Dispatcher.Post(() =>
         {
+            var st = flow.Ui.Value;
             if (!st.Open)
             {
                 if (open is { } close)

@@ -1,6 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Garvora.BridgeStandIn;
@@ -62,6 +63,41 @@ public sealed class DeviceShellTests
             Dispatcher.UIThread.RunJobs();
         }
         Assert.Equal(StaffCredentialsMsg.PinSaved, flow.Ui.Value.Note);
+    }
+
+    [AvaloniaFact]
+    public async Task CardReadersBurstIntoTheBadgeBoxLinksTheCardOnceAndTheSheetStillCloses()
+    {
+        await using var till = await SignedIn.StartAsync("staff-badge-burst");
+        var shell = await ShellAsync(till, "manager@example.test");
+        var flow = shell.Session.StaffCredentials;
+        flow.Open();
+        foreach (var c in "1111") flow.AuthKey(c);
+        await flow.AuthenticateAsync();
+        flow.Pick("st-2");
+        await UntilAsync(() => Find(shell, "pos-staff-credentials-badge") is TextBox);
+        var box = (TextBox)Find(shell, "pos-staff-credentials-badge")!;
+        box.Focus();
+
+        // A card reader types like a keyboard, each digit coming while the till still works on the one before, then
+        // Return; the dispatcher is left to run on its own, as the till's.
+        void Type(int i)
+        {
+            if (i == 9)
+            {
+                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                return;
+            }
+            box.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "800777888"[i].ToString() });
+            Dispatcher.UIThread.Post(() => Type(i + 1));
+        }
+        Dispatcher.UIThread.Post(() => Type(0));
+        for (var i = 0; i < 300 && (flow.Ui.Value.Note != StaffCredentialsMsg.BadgeSaved || box.Text != ""); i++) await Task.Delay(10);
+        Assert.Equal((StaffCredentialsMsg.BadgeSaved, ""), (flow.Ui.Value.Note, box.Text));
+        Assert.Contains("\"badge\":\"800777888\"", Assert.Single(File.ReadAllLines(Path.Combine(till.Dir, "cloud", "rpc", "staff-credentials.jsonl"))));
+
+        await TapAsync(shell, "pos-staff-credentials-close");
+        await UntilAsync(() => !shell.HasSheets);
     }
 
     [AvaloniaFact]
