@@ -195,6 +195,14 @@ internal static class CashShiftRoutes
             foreach (var p in (order["payments"] as JsonArray ?? []).OfType<JsonObject>())
                 if (DateTimeOffset.TryParse((string?)p["at"], out var at) && at >= from && at < to)
                     payments.Add(((string)order["orderId"]!, (string?)p["method"] ?? "other", (double?)p["amount"] ?? 0, (double?)p["tip"] ?? 0));
+            // A change of payment method takes its amount off one method and onto the other in the shift open when it
+            // was made: the sale's while that is open ("original"), else the current one.
+            foreach (var a in (order["paymentAdjustments"] as JsonArray ?? []).OfType<JsonObject>())
+                if (DateTimeOffset.TryParse((string?)a["at"], out var at) && at >= from && at < to)
+                {
+                    payments.Add(((string)order["orderId"]!, (string?)a["from"] ?? "other", -((double?)a["amount"] ?? 0), 0));
+                    payments.Add(((string)order["orderId"]!, (string?)a["to"] ?? "other", (double?)a["amount"] ?? 0, 0));
+                }
         }
         JsonObject Line(IEnumerable<(string Order, string Method, double Amount, double Tip)> list) =>
             new() { ["count"] = list.Count(), ["total"] = Math.Round(list.Sum(p => p.Amount), 2) };

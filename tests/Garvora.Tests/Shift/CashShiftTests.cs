@@ -2,11 +2,13 @@ using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
 using Garvora.Core.Platform;
+using Garvora.Core.Staff;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Controller;
 using Garvora.Pos.Host;
 using Garvora.Pos.Money;
+using Garvora.Pos.Money.PaymentAdjust;
 using Garvora.Pos.ShiftClose;
 using Garvora.Sync;
 using Xunit;
@@ -35,8 +37,8 @@ public sealed class CashShiftTests : IAsyncLifetime
     }
 
     /// <summary>The cashier's till: its shift client writing through the command journal as the session wires it
-    /// ({ApiBase}/cash-shift), and a cash sale of an order through the order payments.</summary>
-    private async Task<(CashShiftApi Shifts, Func<double, Task> CashSale)> TillAsync()
+    /// ({ApiBase}/cash-shift), and a sale of an order paid by one method through the order payments (its order id).</summary>
+    private async Task<(CashShiftApi Shifts, Func<double, string, Task<string>> Sale)> TillAsync()
     {
         var dir = Path.Combine(_till.Dir, "till");
         var auth = await _till.SignInAsync("cashier@example.test", "till");
@@ -51,21 +53,22 @@ public sealed class CashShiftTests : IAsyncLifetime
             new ShiftJournal(() => sync.Engine, rpc.TakeResponse, 4000L));
         var orders = new OrdersApi(auth.Sessions, auth.Http);
         var payments = new OrderPaymentsApi(auth.Sessions, auth.Http);
-        return (shifts, async amount =>
+        return (shifts, async (amount, method) =>
         {
             var order = await orders.SubmitAsync(new OrderTicket { LocationId = "loc-1", Total = amount, StationId = "till" }, default);
-            await payments.PayAsync("loc-1", order.OrderId, [new JsonObject { ["method"] = "cash", ["amount"] = amount, ["tip"] = 0 }], null, default);
+            await payments.PayAsync("loc-1", order.OrderId, [new JsonObject { ["method"] = method, ["amount"] = amount, ["tip"] = 0 }], null, default);
+            return order.OrderId;
         });
     }
 
     [Fact]
     public async Task OpenMovementsAndACashSaleMakeTheExpectedCashOfTheXReport()
     {
-        var (shifts, cashSale) = await TillAsync();
+        var (shifts, sale) = await TillAsync();
         var shift = await shifts.OpenAsync("loc-1", CashShiftMath.ParseOpeningFloat("5 000")!.Value, null, null, default);
         await shifts.MoveAsync(shift.Id, CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false, default);
         await shifts.MoveAsync(shift.Id, CashMovementType.PayOut, 300, "молоко", new SupplierPayout("ООО Ферма", "Н-17", CashMovementCategories.Supplier, null), false, default);
-        await cashSale(1234);
+        await sale(1234, "cash");
 
         var x = await shifts.XReportAsync(shift.Id, default);
         Assert.Equal(6934, x.ExpectedCash);
@@ -80,11 +83,11 @@ public sealed class CashShiftTests : IAsyncLifetime
     [Fact]
     public async Task CloseBeyondToleranceAsksARecountThenAReasonAndKeepsTheShortageInZ()
     {
-        var (shifts, cashSale) = await TillAsync();
+        var (shifts, sale) = await TillAsync();
         var shift = await shifts.OpenAsync("loc-1", 5000, null, null, default);
         await shifts.MoveAsync(shift.Id, CashMovementType.PayIn, 1000, null, new SupplierPayout(null, null, CashMovementCategories.Change, null), false, default);
         await shifts.MoveAsync(shift.Id, CashMovementType.PayOut, 300, null, new SupplierPayout(null, null, CashMovementCategories.Expense, null), false, default);
-        await cashSale(1234);
+        await sale(1234, "cash");
         var x = await shifts.XReportAsync(shift.Id, default);
 
         var d = CashShiftMath.Discrepancy(6900, x.ExpectedCash);
@@ -104,6 +107,43 @@ public sealed class CashShiftTests : IAsyncLifetime
         Assert.Equal((6900, -34), (closed.Shift.Report!.CountedCash, closed.Shift.Report.Discrepancy));
         var kept = Assert.Single(await shifts.HistoryAsync("loc-1", new ShiftHistoryFilter(ShiftHistoryPeriod.Today, ""), DateTimeOffset.UtcNow, default));
         Assert.Equal(-34, kept.Report!.Discrepancy);
+    }
+
+    /// <summary>A change of payment method on a sale counts in the sale's shift while it is open, and in the shift open
+    /// when it is made once the sale's is closed; the closed shift's Z stays as it was.</summary>
+    [Fact]
+    public async Task AChangeOfPaymentMethodMovesItsAmountBetweenTheLinesOfTheShiftItCountsIn()
+    {
+        var (shifts, sale) = await TillAsync();
+        var api = new StaffApi(_till.Auth.Http, async ct => (await _till.Auth.Sessions.BrandAsync(ct)).ApiBase, ct => _till.Auth.Sessions.CurrentIdTokenAsync(ct));
+        var ctl = new PosOrderController(new PosControllerServices
+        {
+            Orders = new OrdersApi(_till.Auth.Sessions, _till.Auth.Http), Post = MoneyApi.Of(api), Cloud = api,
+            PaymentAdjustDebtsPath = Path.Combine(_till.Dir, "adjust-debts.json"),
+        }, new PosControllerOptions());
+        async Task AdjustAsync(string orderId, string from, string to, double amount, string countIn) =>
+            Assert.Equal(PaymentAdjustStage.Done, await PosPaymentAdjustRun.RunAsync(
+                new PaymentAdjustAttempt(Guid.NewGuid().ToString("N"), orderId, new AdjustVerdict { FromMethod = from, ToMethod = to, Amount = amount },
+                    null, countIn, false, null),
+                new PaymentAdjustPorts(ctl.LoadOrderForGateAsync, ctl.PaymentAdjustAsync, ctl.TerminalCorrectionAsync, null, null), 0, default));
+
+        var first = await shifts.OpenAsync("loc-1", 5000, null, null, default);
+        var cashOrder = await sale(1000, "cash");
+        var cardOrder = await sale(500, "card");
+        await AdjustAsync(cashOrder, "cash", "card", 200, "original");
+        await AdjustAsync(cardOrder, "card", "cash", 50, "original");
+        var x = await shifts.XReportAsync(first.Id, default);
+        Assert.Equal((850d, 650d, 5850d), (x.Cash.Total, x.Card.Total, x.ExpectedCash));
+        var closed = Assert.IsType<CloseOutcome.Closed>(await shifts.CloseAsync(first.Id, 5850, null, null, null, default));
+        Assert.Equal(0, closed.Shift.Report!.Discrepancy);
+
+        var second = await shifts.OpenAsync("loc-1", 3000, null, null, default);
+        await AdjustAsync(cashOrder, "cash", "card", 100, "current");
+        x = await shifts.XReportAsync(second.Id, default);
+        Assert.Equal((-100d, 100d, 2900d), (x.Cash.Total, x.Card.Total, x.ExpectedCash));
+        var z = (await shifts.HistoryAsync("loc-1", new ShiftHistoryFilter(ShiftHistoryPeriod.Today, ""), DateTimeOffset.UtcNow, default))
+            .Single(h => h.Id == first.Id).Report!;
+        Assert.Equal((850d, 650d, 5850d, 0d), (z.Cash.Total, z.Card.Total, z.ExpectedCash, z.Discrepancy));
     }
 
     [Fact]
