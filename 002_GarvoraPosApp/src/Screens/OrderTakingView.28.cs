@@ -300,7 +300,7 @@ public sealed partial class OrderTakingView : UserControl
         else
         {
             var editId = SelectedLine()?.LineId;
-            foreach (var line in _ui.Lines)
+            foreach (var line in SortedLines())
                 panel.Children.Add(LineRow(line, line.LineId == editId));
             if (!WebTicketOrder && UpsellRow() is { } upsell) panel.Children.Add(upsell);
             if (_ui.SentLines.Count > 0) panel.Children.Add(SentBlock());

@@ -44,6 +44,20 @@ public sealed partial class OrderTakingView : UserControl
         }
     }
 
+    /// <summary>The ticket's lines in the look's sort: by name, by course (one course as added), else as added. A companion
+    /// line (combo part, required add-on) sorts with the line it belongs to, so it stays right after it.</summary>
+    private IEnumerable<TicketLine> SortedLines()
+    {
+        TicketLine Own(TicketLine l) =>
+            l.IsCompanion ? _ui.Lines.FirstOrDefault(p => l.LineId.StartsWith(p.LineId + ":", StringComparison.Ordinal)) ?? l : l;
+        return TicketLinesLook?.View.Sort switch
+        {
+            "name" => _ui.Lines.OrderBy(l => Own(l).Name, StringComparer.CurrentCulture),
+            "course" => _ui.Lines.OrderBy(l => Own(l).Course ?? 1),
+            _ => _ui.Lines,
+        };
+    }
+
     /// <summary>Alan gösterim şartı; bakış yoksa hepsi.</summary>
     private static bool LineShows(PosListLook? look, string field) => PosDesignHost.ShowsLineField(look, field);
 

@@ -177,6 +177,44 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task TicketLinesSortSavedInDesignModeOrdersTheTicketAndATappedLineIsTheOneEdited()
+    {
+        await using var till = await SignedIn.StartAsync("design-line-sort");
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        var ctl = shell.Session.Controller;
+        await PartAsync(till, _ => ctl.Taking.Value.Location is not null && ctl.MenuItem("it-soup") is not null, "location");
+        // Saved with an empty ticket (one with lines is offered to be saved first); then Суп дня ×2 (second course),
+        // Круассан and Эспрессо are added.
+        async Task ShownAsync(string sort, params string[] items)
+        {
+            ctl.StartNewOrder(null, "loc-1");
+            await EnterAsync(till, shell);
+            Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = "setBlock", ["block"] = "list:ticketLines", ["key"] = "sort", ["value"] = sort }));
+            Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+            foreach (var (item, qty) in new[] { ("it-soup", 2), ("it-croissant", 1), ("it-espresso", 1) })
+                ctl.AddLine(ctl.MenuItem(item)!, new Dictionary<string, string>(), [], qty, false, null, false, null);
+            ctl.CycleLineCourse(ctl.Taking.Value.Lines[0].LineId);
+            string[] Shown() => till.Window!.GetVisualDescendants().Select(AutomationProperties.GetAutomationId).OfType<string>()
+                .Select(id => ctl.Taking.Value.Lines.FirstOrDefault(l => "pos-line-qty-" + l.LineId == id)?.ItemId).OfType<string>().ToArray();
+            await PartAsync(till, _ => Shown().SequenceEqual(items), "lines by " + sort);
+        }
+
+        await ShownAsync("name", "it-croissant", "it-soup", "it-espresso");
+        await ShownAsync("course", "it-croissant", "it-espresso", "it-soup");
+        var croissant = ctl.Taking.Value.Lines.Single(l => l.ItemId == "it-croissant");
+        await TapAsync(till, "pos-line-qty-" + croissant.LineId);
+        // The quantity dialog is drawn over the screen, not in its logical tree.
+        await PartAsync(till, _ => Taking.ShellTakingTests.Find(shell, "pos-line-qty-input") is TextBox, "quantity");
+        var input = (TextBox)Taking.ShellTakingTests.Find(shell, "pos-line-qty-input")!;
+        Assert.Equal("1", input.Text);
+        input.Text = "3";
+        await Taking.ShellTakingTests.TapAsync(shell, "pos-line-qty-apply");
+        Assert.Equal(3, ctl.Taking.Value.Lines.Single(l => l.ItemId == "it-croissant").Quantity);
+        await ShownAsync("added", "it-soup", "it-croissant", "it-espresso");
+    }
+
+    [AvaloniaFact]
     public async Task APadKeyTheSaleScreenHasNoColumnForIsWarnedOfBeforeSaving()
     {
         await using var till = await SignedIn.StartAsync("design-pad-fit");
