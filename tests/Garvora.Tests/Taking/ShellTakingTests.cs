@@ -219,7 +219,9 @@ public sealed class ShellTakingTests
         Find(shell, "pos-search")!.Focus();
         double Espressos() => ctl.Taking.Value.Lines.Where(l => l.ItemId == "it-espresso").Sum(l => l.Quantity);
 
-        shell.Window.KeyTextInput("4600000000011");
+        // The symbol goes straight to the box, with no run of the dispatcher before its Enter: a loaded machine would
+        // otherwise let the reader's pause end the scan there and its Enter come too late to be the scan's.
+        Find(shell, "pos-search")!.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "4600000000011" });
         shell.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await UntilAsync(() => Espressos() == 2);
         for (var i = 0; i < 20; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
