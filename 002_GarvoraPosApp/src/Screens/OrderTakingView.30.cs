@@ -48,8 +48,7 @@ public sealed partial class OrderTakingView : UserControl
     /// line (combo part, required add-on) sorts with the line it belongs to, so it stays right after it.</summary>
     private IEnumerable<TicketLine> SortedLines()
     {
-        TicketLine Own(TicketLine l) =>
-            l.IsCompanion ? _ui.Lines.FirstOrDefault(p => l.LineId.StartsWith(p.LineId + ":", StringComparison.Ordinal)) ?? l : l;
+        TicketLine Own(TicketLine l) => _ui.Lines.FirstOrDefault(p => PosOrderController.IsCompanionOf(l, p.LineId)) ?? l;
         return TicketLinesLook?.View.Sort switch
         {
             "name" => _ui.Lines.OrderBy(l => Own(l).Name, StringComparer.CurrentCulture),

@@ -102,6 +102,6 @@ public sealed partial class PosOrderController
             IsCompanion = true,
         });
 
-    private static bool IsCompanionOf(TicketLine l, string comboLineId) =>
+    public static bool IsCompanionOf(TicketLine l, string comboLineId) =>
         l.IsCompanion && l.LineId.StartsWith(comboLineId + ":", StringComparison.Ordinal);
 }

@@ -11,13 +11,15 @@ namespace Garvora.Tests.Checkout;
 public sealed partial class CheckoutTests
 {
     /// <summary>The till's controller with its pay part over the same cloud stand-in.</summary>
-    private PosOrderController PayController()
+    private PosOrderController PayController() => PayController(_auth, _till.Dir);
+
+    internal static PosOrderController PayController(AuthServices auth, string dir)
     {
-        var api = new StaffApi(_auth.Http, async ct => (await _auth.Sessions.BrandAsync(ct)).ApiBase, ct => _auth.Sessions.CurrentIdTokenAsync(ct));
+        var api = new StaffApi(auth.Http, async ct => (await auth.Sessions.BrandAsync(ct)).ApiBase, ct => auth.Sessions.CurrentIdTokenAsync(ct));
         return new PosOrderController(new PosControllerServices
         {
-            Orders = new OrdersApi(_auth.Sessions, _auth.Http), Post = MoneyApi.Of(api), Cloud = api,
-            PaymentAdjustDebtsPath = Path.Combine(_till.Dir, "adjust-debts.json"),
+            Orders = new OrdersApi(auth.Sessions, auth.Http), Post = MoneyApi.Of(api), Cloud = api,
+            PaymentAdjustDebtsPath = Path.Combine(dir, "adjust-debts.json"),
         }, new PosControllerOptions());
     }
 

@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.BridgeStandIn;
 using Garvora.Core.Platform;
-using Garvora.Core.Staff;
 using Garvora.Platform.Linux.Secrets;
 using Garvora.Pos;
 using Garvora.Pos.Controller;
@@ -115,12 +114,7 @@ public sealed class CashShiftTests : IAsyncLifetime
     public async Task AChangeOfPaymentMethodMovesItsAmountBetweenTheLinesOfTheShiftItCountsIn()
     {
         var (shifts, sale) = await TillAsync();
-        var api = new StaffApi(_till.Auth.Http, async ct => (await _till.Auth.Sessions.BrandAsync(ct)).ApiBase, ct => _till.Auth.Sessions.CurrentIdTokenAsync(ct));
-        var ctl = new PosOrderController(new PosControllerServices
-        {
-            Orders = new OrdersApi(_till.Auth.Sessions, _till.Auth.Http), Post = MoneyApi.Of(api), Cloud = api,
-            PaymentAdjustDebtsPath = Path.Combine(_till.Dir, "adjust-debts.json"),
-        }, new PosControllerOptions());
+        var ctl = Checkout.CheckoutTests.PayController(_till.Auth, _till.Dir);
         async Task AdjustAsync(string orderId, string from, string to, double amount, string countIn) =>
             Assert.Equal(PaymentAdjustStage.Done, await PosPaymentAdjustRun.RunAsync(
                 new PaymentAdjustAttempt(Guid.NewGuid().ToString("N"), orderId, new AdjustVerdict { FromMethod = from, ToMethod = to, Amount = amount },
