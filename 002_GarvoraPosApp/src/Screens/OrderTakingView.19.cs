@@ -431,7 +431,7 @@ public sealed partial class OrderTakingView : UserControl
             Session.ShowFlash(PosAppStrings.BillLoadFailed); return;
         }
         // На пречек печатают только то, что ушло: с неотправленными позициями печать не начинается.
-        if (_ui.DraftMode && _ui.Lines.Count > 0)
+        if (_ui.Lines.Count > 0)
         {
             BillStep($"счёт {order.OrderId}: в чеке неотправленные позиции ({_ui.Lines.Count}) — печать не начата");
             Session.ShowFlash(PosAppStrings.ServiceGuestPayUnsent);

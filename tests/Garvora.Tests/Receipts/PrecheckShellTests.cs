@@ -34,8 +34,8 @@ public sealed class PrecheckShellTests
         return shell;
     }
 
-    private static void Precheck(PosShell shell) =>
-        typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, ["precheck"]);
+    private static void Precheck(PosShell shell, string command = "precheck") =>
+        typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, [command]);
 
     private static BridgeStandIn.BridgeStandIn Bridge(SignedIn till) =>
         new(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
@@ -61,6 +61,32 @@ public sealed class PrecheckShellTests
         Tap(till.Window!, "pos-printer-pick-printer-kitchen");
         await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.BillPrintedOk, "пречек на выбранном принтере не напечатан");
         Assert.Equal(2, Copies("printer-kitchen"));
+    }
+
+    /// <summary>«Печать чека» on a bill kept open after «Сохранить», with a croissant added since, prints nothing and asks
+    /// for the line to be sent first; saved again, the bill prints with the croissant.</summary>
+    [AvaloniaFact]
+    public async Task PrintReceiptOnAKeptOpenBillWithAnUnsentLinePrintsNothingUntilTheLineIsSent()
+    {
+        await using var till = await SignedIn.StartAsync("precheck-unsent");
+        await using var bridge = Bridge(till);
+        await bridge.StartAsync();
+        var shell = await Hall.HallShellTests.TwoBillsAsync(till);
+        shell.Session.Bridge.LocalPort.Value = bridge.LocalPort;
+        var (ctl, host) = (shell.Session.Controller, ((PosTaking)shell.Taking!).Host);
+        await host.SaveBillAsync(default);
+        ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
+        bool Unsent() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) is { } id && id.StartsWith("pos-line-qty-"));
+        await UntilAsync(Unsent, "строки нет в чеке");
+        Precheck(shell, "printReceipt");
+        await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.ServiceGuestPayUnsent, "печать начата с неотправленной строкой");
+        Assert.False(Directory.Exists(Path.Combine(bridge.DataDir, "prints")));
+
+        await host.SaveBillAsync(default);
+        await UntilAsync(() => !Unsent(), "строка не отправлена");
+        Precheck(shell, "printReceipt");
+        await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.BillPrintedOk, "пречек не напечатан");
+        Assert.Contains("Круассан", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")))));
     }
 
     /// <summary>The printer pick, once its printers are listed, as a template set «Спрашивать каждый раз» shows it.</summary>
