@@ -592,9 +592,9 @@ public sealed partial class OrderTakingView : UserControl
                 continue;
             }
 
-            // An explicit target comes first. Otherwise the current target order is used, but only
-            // outside draft mode.
-            var order = target ?? (_ui.TargetOrder is { } t2 && !_ui.DraftMode ? t2 : null);
+            // An explicit target comes first. Otherwise the current target order is used, but not
+            // while new lines are added to it.
+            var order = target ?? (_ui.TargetOrder is { } t2 && (!_ui.DraftMode || _ui.Lines.Count == 0) ? t2 : null);
             // The target is used for one pass only, unless "again" sets it again.
             target = null;
             if (order is null)

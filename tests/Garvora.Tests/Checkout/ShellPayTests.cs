@@ -381,6 +381,51 @@ public sealed class ShellPayTests
         Assert.Equal(("Аванс по заказу", 60d), ((string?)item["name"], (double?)item["total"]));
     }
 
+    /// <summary>A saved bill opened again as «Открытые счета» opens it takes an advance and a layaway deposit on its own
+    /// order; with a line added to it, both stop as they do on a ticket with unsaved lines.</summary>
+    [AvaloniaFact]
+    public async Task ASavedBillOpenedFromTheListTakesAnAdvanceAndALayawayDepositUntilALineIsAdded()
+    {
+        var t = await EspressoAsync("pay-opened-bill");
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var (shell, ctl) = (t.Shell, t.Shell.Session.Controller);
+        var order = (await ctl.SaveAsync(default, sendKitchen: false, keepOpen: false))!;
+        await UntilAsync(() => shell.Models.Shift.State.Value.Current is { IsOpen: true }, "смена не прочитана");
+        ((PosTaking)shell.Taking!).OpenOrder(order);
+        await UntilAsync(() => ctl.Taking.Value is { TargetOrder: not null, Loading: false }, "счёт не открылся");
+        void Run(string id) => typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic
+            | System.Reflection.BindingFlags.Instance)!.Invoke(shell.TakingView, [id]);
+        var texts = Garvora.Pos.Money.Advance.PosAdvanceTexts.ForLocale("ru");
+
+        Run("advance");
+        await UntilAsync(() => Find(shell, "pos-advance-amount") is not null, "нет окна аванса");
+        Part<TextBox>(till.Window!, "pos-advance-amount").Text = "100";
+        await TapAsync(shell, "pos-advance-confirm");
+        await UntilAsync(() => shell.Session.Flash.Value == texts.Taken, "аванс не внесён");
+        Run("layaway");
+        await UntilAsync(() => Find(shell, "pos-layaway-name") is not null, "нет формы отложенного");
+        Part<TextBox>(till.Window!, "pos-layaway-name").Text = "Анна";
+        Part<TextBox>(till.Window!, "pos-layaway-deposit").Text = "30";
+        await TapAsync(shell, "pos-layaway-method-cash");
+        await TapAsync(shell, "pos-layaway-create");
+        JsonArray? paid = null;
+        for (var i = 0; i < 500 && paid is not { Count: 2 }; i++, await Task.Delay(40))
+            paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray();
+        Assert.Equal([100d, 30d], paid!.Select(p => (double)p!["amount"]!));
+
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        await UntilAsync(() => Find(shell, "pos-line-qty-" + ctl.Taking.Value.Lines[0].LineId) is not null, "строки нет в чеке");
+        Run("advance");
+        await UntilAsync(() => Find(shell, "pos-advance-why-close") is not null, "аванс не остановлен");
+        Assert.Contains(texts.Why(Garvora.Pos.Money.Advance.AdvanceBlock.UnsavedLines),
+            till.Window!.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
+        await TapAsync(shell, "pos-advance-why-close");
+        shell.Session.Flash.Value = null;
+        Run("layaway");
+        await UntilAsync(() => shell.Session.Flash.Value == Garvora.Pos.Money.Layaway.PosLayawayTexts.ForLocale("ru").ErrSave, "отложенный не остановлен");
+    }
+
     [AvaloniaFact]
     public async Task AGuestsPartOfASplitBillPaidByCardEndsWithTheShiftAFiscalReceiptAndAClosedChargeJournal()
     {
