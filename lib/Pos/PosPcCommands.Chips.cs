@@ -14,7 +14,7 @@ public static partial class PosPcCommands
     /// <summary>
     /// Фишки шапки чека по порядку: какие — из внешнего вида точки (appearance "headerChips": [...], без ключа — все),
     /// и только те, что к чеку относятся: режим обслуживания — не у доставки, клиент, его кредит и подарок — с клиентом,
-    /// время — у заказа на время, зал — с правами зала.
+    /// время — у заказа на время, зал — с правами зала; скрытые на экране (в режиме настройки) — нет.
     /// </summary>
     public static IReadOnlyList<string> Chips(Controller.PosViewSettings view, ChipFacts facts)
     {
@@ -22,7 +22,7 @@ public static partial class PosPcCommands
         if (Appearance(view.AppearanceJson)?["headerChips"] is JsonArray a)
             wanted = a.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>()
                 .Where(AllChips.Contains).Distinct();
-        return wanted.Where(id => id switch
+        return wanted.Where(id => !view.Screen.Hides(id)).Where(id => id switch
         {
             "serviceMode" => !facts.Delivery,
             "customerContext" or "creditAvailable" or "birthdayOffer" => facts.HasCustomer,

@@ -355,7 +355,7 @@ public sealed partial class OrderTakingView : UserControl
         Add(ArrangeBanner());
         if (TablePickerOn && !TableAsButton && !TicketHeaderInTicket) panel.Children.Add(TablePicker());
         if (TabNameOn && !WebTicketOrder) panel.Children.Add(TabNameField());
-        if (TakingScreen.OrderTypeOn(_ui, O)) panel.Children.Add(OrderTypePicker());
+        if (TakingScreen.OrderTypeOn(_ui, O) && Scr.Shows("orderType")) panel.Children.Add(OrderTypePicker());
         Add(PreorderBanner());
         Add(StaleBanner());
         Add(ForeignBanner());

@@ -48,6 +48,9 @@ public sealed partial class PosScreenView
         return Resolved is { } r ? r.Placement.ContainsKey(id) : _hidden?.Contains(id) != true;
     }
 
+    /// <summary>Элемент скрыт профилем (режимом настройки), стоит он в зоне или нет.</summary>
+    public bool Hides(string id) => _hidden?.Contains(id) == true;
+
     /// <summary>Элементы зоны по порядку; без раскладки или без зоны — пусто.</summary>
     public IReadOnlyList<string> Zone(string zone) => Resolved?.Zones.GetValueOrDefault(zone) ?? [];
 

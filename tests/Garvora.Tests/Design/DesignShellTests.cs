@@ -176,6 +176,28 @@ public sealed class DesignShellTests
         await PartAsync(till, c => AutomationProperties.GetAutomationId(c) == "pos-tile-it-croissant" && c.Bounds.Width > before * 1.5, "two columns of tiles");
     }
 
+    /// <summary>«Тип заказа» and «Режим обслуживания» hidden in design mode and saved leave the sale screen, the shift tasks
+    /// and hall chips (the hall in no zone of the layout) staying; shown again and saved, they come back.</summary>
+    [AvaloniaFact]
+    public async Task OrderTypeAndServiceModeHiddenInDesignModeLeaveTheSaleScreenAndComeBackWhenShown()
+    {
+        await using var till = await SignedIn.StartAsync("design-hide-order");
+        // The bridge offer is put off first: coming 4 s after the shell loads, it would take the screen from design mode.
+        var shell = await Taking.ShellTakingTests.ShellAsync(till, "manager@example.test");
+        bool On(string id) => till.Window!.GetLogicalDescendants().OfType<Control>().Any(c => AutomationProperties.GetAutomationId(c) == id);
+        await PartAsync(till, _ => On("pos-order-type-toggle") && On("pos-chip-service-mode") && On("pos-chip-shift-tasks") && On("pos-hall-chip"),
+            "order type, mode, tasks and hall");
+        foreach (var op in new[] { "hide", "show" })
+        {
+            await EnterAsync(till, shell);
+            foreach (var id in new[] { "orderType", "serviceMode" })
+                Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = op, ["id"] = id }));
+            Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+            await PartAsync(till, _ => On("pos-order-type-toggle") == (op == "show") && On("pos-chip-service-mode") == (op == "show")
+                && On("pos-chip-shift-tasks") && On("pos-hall-chip"), op + " order type and mode");
+        }
+    }
+
     [AvaloniaFact]
     public async Task TicketLinesSortSavedInDesignModeOrdersTheTicketAndATappedLineIsTheOneEdited()
     {
