@@ -55,7 +55,7 @@ public sealed class BridgeInstallModel
     }
 
     /// <summary>
-    /// Нужен ли мост: есть локальный или связка по LAN — нет. Само предложение молчит, пока его отложили;
+    /// Нужен ли мост: есть локальный — нет; связка по LAN и «Не сейчас» глушат только само предложение,
     /// кнопка в настройках спрашивает всегда.
     /// </summary>
     public async Task EvaluateAsync(BridgeNeedTrigger trigger)
@@ -64,7 +64,7 @@ public sealed class BridgeInstallModel
             return;
         var bridge = _session.Bridge;
         await bridge.ProbeLocalAsync(default);
-        if (bridge.LocalPort.Value is not null || bridge.Pair.Value is not null)
+        if (bridge.LocalPort.Value is not null || (trigger == BridgeNeedTrigger.Offer && bridge.Pair.Value is not null))
         {
             if (_wait is null)
                 Offer.Value = BridgeOfferReason.None;

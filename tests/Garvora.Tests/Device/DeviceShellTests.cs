@@ -41,6 +41,31 @@ public sealed class DeviceShellTests
         Assert.False(shell.HasSheets);
     }
 
+    /// <summary>With a network bridge paired and none on this computer, «Установить мост» on the bridge sheet opens the
+    /// install prompt; the offer after sign-in stays away while the network bridge is paired.</summary>
+    [AvaloniaFact]
+    public async Task InstallBridgeOnTheBridgeSheetOpensThePromptWhileANetworkBridgeIsPaired()
+    {
+        await using var till = await SignedIn.StartAsync("bridge-install-paired");
+        await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, DataDir = Path.Combine(till.Dir, "bridge") });
+        await bridge.StartAsync();
+        await till.SignInAsync("manager@example.test");
+        var shell = await till.ShellAsync();
+        // The offer after sign-in, with no bridge yet, is closed with its ✕ (not put off).
+        await TapAsync(shell, "pos-bridge-install-close");
+        await UntilAsync(() => !shell.HasSheets);
+        await shell.Session.Bridge.StartPairAsync("127.0.0.1", bridge.Port, bridge.Pin);
+        await shell.Session.Bridge.ConfirmAsync(true);
+        var model = BridgeInstallModel.For(shell.Session.Bridge)!;
+        await model.EvaluateAsync(Garvora.Pos.Bridge.BridgeNeedTrigger.Offer);
+        Assert.Equal(Garvora.Pos.Bridge.BridgeOfferReason.None, model.Offer.Value);
+
+        shell.OpenBridge();
+        await TapAsync(shell, "pos-bridge-local-install");
+        await UntilAsync(() => Find(shell, "pos-bridge-install-command") is not null);
+        Assert.Equal(Garvora.Pos.Bridge.BridgeOfferReason.Local, model.Offer.Value);
+    }
+
     [AvaloniaFact]
     public async Task SavedPinStaysNotedOnTheStaffAccessSheet()
     {
