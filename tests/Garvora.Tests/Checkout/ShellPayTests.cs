@@ -381,10 +381,10 @@ public sealed class ShellPayTests
         Assert.Equal(("Аванс по заказу", 60d), ((string?)item["name"], (double?)item["total"]));
     }
 
-    /// <summary>A saved bill opened again as «Открытые счета» opens it takes an advance and a layaway deposit on its own
-    /// order; with a line added to it, both stop as they do on a ticket with unsaved lines.</summary>
+    /// <summary>A saved bill opened again as «Открытые счета» opens it: with a line added to it, an advance and a layaway
+    /// stop as they do on a ticket with unsaved lines; the line removed, both take its own order.</summary>
     [AvaloniaFact]
-    public async Task ASavedBillOpenedFromTheListTakesAnAdvanceAndALayawayDepositUntilALineIsAdded()
+    public async Task ASavedBillOpenedFromTheListTakesAnAdvanceAndALayawayDepositWhileNoLineIsAdded()
     {
         var t = await EspressoAsync("pay-opened-bill");
         await using var till = t.Till;
@@ -397,6 +397,19 @@ public sealed class ShellPayTests
         void Run(string id) => typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic
             | System.Reflection.BindingFlags.Instance)!.Invoke(shell.TakingView, [id]);
         var texts = Garvora.Pos.Money.Advance.PosAdvanceTexts.ForLocale("ru");
+
+        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
+        var line = "pos-line-qty-" + ctl.Taking.Value.Lines[0].LineId;
+        await UntilAsync(() => Find(shell, line) is not null, "строки нет в чеке");
+        Run("advance");
+        await UntilAsync(() => Find(shell, "pos-advance-why-close") is not null, "аванс не остановлен");
+        Assert.Contains(texts.Why(Garvora.Pos.Money.Advance.AdvanceBlock.UnsavedLines),
+            till.Window!.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
+        await TapAsync(shell, "pos-advance-why-close");
+        Run("layaway");
+        await UntilAsync(() => shell.Session.Flash.Value == Garvora.Pos.Money.Layaway.PosLayawayTexts.ForLocale("ru").ErrSave, "отложенный не остановлен");
+        ctl.RemoveLine(ctl.Taking.Value.Lines[0].LineId);
+        await UntilAsync(() => Find(shell, line) is null, "строка не убрана");
 
         Run("advance");
         await UntilAsync(() => Find(shell, "pos-advance-amount") is not null, "нет окна аванса");
@@ -413,17 +426,6 @@ public sealed class ShellPayTests
         for (var i = 0; i < 500 && paid is not { Count: 2 }; i++, await Task.Delay(40))
             paid = (await ctl.LoadOrderForGateAsync(order.OrderId, default))?["payments"]?.AsArray();
         Assert.Equal([100d, 30d], paid!.Select(p => (double)p!["amount"]!));
-
-        ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);
-        await UntilAsync(() => Find(shell, "pos-line-qty-" + ctl.Taking.Value.Lines[0].LineId) is not null, "строки нет в чеке");
-        Run("advance");
-        await UntilAsync(() => Find(shell, "pos-advance-why-close") is not null, "аванс не остановлен");
-        Assert.Contains(texts.Why(Garvora.Pos.Money.Advance.AdvanceBlock.UnsavedLines),
-            till.Window!.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
-        await TapAsync(shell, "pos-advance-why-close");
-        shell.Session.Flash.Value = null;
-        Run("layaway");
-        await UntilAsync(() => shell.Session.Flash.Value == Garvora.Pos.Money.Layaway.PosLayawayTexts.ForLocale("ru").ErrSave, "отложенный не остановлен");
     }
 
     [AvaloniaFact]
