@@ -29,11 +29,13 @@ public class HidScanReceiverTests
         var hub = new ScanHub(0, "till-1");
         var scans = new List<ScanEvent>();
         using var claim = hub.Claim(scans.Add);
-        // Real time here: thresholds wide enough that a loaded machine stays a reader.
-        hub.AttachHid(window, new HidScanConfig { MaxGapMs = 250, IdleFlushMs = 0 });
+        // The receiver as the hub attaches it, on a clock the test moves (real time split the burst on a loaded machine).
+        long now = 0;
+        hub.Attach(new AvaloniaHidScanReceiver(window, new HidScanConfig { IdleFlushMs = 0 }, monotonic: () => now) { DeviceId = hub.DeviceId });
 
-        foreach (var c in "ab") { window.KeyTextInput(c.ToString()); Thread.Sleep(300); }
-        foreach (var c in "4601234567890") window.KeyTextInput(c.ToString());
+        foreach (var c in "ab") { window.KeyTextInput(c.ToString()); now += 300; }
+        foreach (var c in "4601234567890") { now += 5; window.KeyTextInput(c.ToString()); }
+        now += 5;
         Enter(window);
 
         var scan = Assert.IsType<ScanEvent.Barcode>(Assert.Single(scans));
