@@ -110,7 +110,7 @@ public sealed partial class OrderTakingView
         var a = Adv;
         if (_ui.Location is not { } loc) return;
         var shift = _ui.TargetOrder is null ? null : await Ctl.CurrentShiftAsync(loc.Id, Session.Life);
-        var block = PosAdvances.PreBlock(_ui.Lines.Count > 0, _ui.TargetOrder is not null && (!_ui.DraftMode || _ui.Lines.Count == 0),
+        var block = PosAdvances.PreBlock(_ui.Lines.Count > 0, _ui.TargetOrder is not null,
             Session.Network.IsOnline(), shift is { ClosedAt: null });
         if (block != AdvanceBlock.None) { await ExplainAdvanceAsync(block); return; }
         var prepared = await Ctl.PrepareAdvanceAsync(_ui.TargetOrder!, Session.Life);

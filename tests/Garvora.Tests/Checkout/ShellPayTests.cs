@@ -394,8 +394,7 @@ public sealed class ShellPayTests
         await UntilAsync(() => shell.Models.Shift.State.Value.Current is { IsOpen: true }, "смена не прочитана");
         ((PosTaking)shell.Taking!).OpenOrder(order);
         await UntilAsync(() => ctl.Taking.Value is { TargetOrder: not null, Loading: false }, "счёт не открылся");
-        void Run(string id) => typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic
-            | System.Reflection.BindingFlags.Instance)!.Invoke(shell.TakingView, [id]);
+        void Run(string id) => Stored.ShellSaleTests.RunCommand(shell, id);
         var texts = Garvora.Pos.Money.Advance.PosAdvanceTexts.ForLocale("ru");
 
         ctl.OpenItemOptions(ctl.MenuItem("it-espresso")!);

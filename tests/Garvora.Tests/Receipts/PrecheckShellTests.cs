@@ -34,8 +34,8 @@ public sealed class PrecheckShellTests
         return shell;
     }
 
-    private static void Precheck(PosShell shell, string command = "precheck") =>
-        typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, [command]);
+    private static void Precheck(PosShell shell) =>
+        typeof(OrderTakingView).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shell.TakingView, ["precheck"]);
 
     private static BridgeStandIn.BridgeStandIn Bridge(SignedIn till) =>
         new(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
@@ -78,13 +78,13 @@ public sealed class PrecheckShellTests
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);
         bool Unsent() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) is { } id && id.StartsWith("pos-line-qty-"));
         await UntilAsync(Unsent, "строки нет в чеке");
-        Precheck(shell, "printReceipt");
+        Stored.ShellSaleTests.RunCommand(shell, "printReceipt");
         await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.ServiceGuestPayUnsent, "печать начата с неотправленной строкой");
         Assert.False(Directory.Exists(Path.Combine(bridge.DataDir, "prints")));
 
         await host.SaveBillAsync(default);
         await UntilAsync(() => !Unsent(), "строка не отправлена");
-        Precheck(shell, "printReceipt");
+        Stored.ShellSaleTests.RunCommand(shell, "printReceipt");
         await UntilAsync(() => shell.Session.Flash.Value == PosAppStrings.BillPrintedOk, "пречек не напечатан");
         Assert.Contains("Круассан", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(bridge.DataDir, "prints")))));
     }

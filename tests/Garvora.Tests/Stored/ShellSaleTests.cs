@@ -145,7 +145,7 @@ public sealed class ShellSaleTests
     }
 
     /// <summary>The order screen's command, as its button runs it.</summary>
-    private static void RunCommand(PosShell shell, string id) =>
+    internal static void RunCommand(PosShell shell, string id) =>
         typeof(OrderTakingView).GetMethod("RunCommand", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(shell.TakingView, [id]);
 
