@@ -84,17 +84,18 @@ public sealed partial class TakingHost
         if (BillScanned is { } billScanned
             && _orders().FirstOrDefault(o => o.OrderId == code && Garvora.Orders.Hall.HallLogic.IsOpenOrderStatus(o.Status)) is { } bill)
             return await billScanned(bill);
-        if (_ctl.SkuByCode(code) is { } sku)
+        var bySku = _ctl.SkuByCode(code);
+        if ((bySku?.Item ?? _ctl.ItemByCode(code)) is not { } item)
+            return new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code);
+        // Стоп с кассы отмечен в меню экрана (до перечитывания меню) — проверяется его товар, и по штрихкоду его SKU.
+        if (TakingScreen.IsDisabled(t.Categories.SelectMany(c => c.Items).FirstOrDefault(i => i.Id == item.Id) ?? item))
+            return new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning);
+        if (bySku is { } sku)
         {
             _ctl.AddLine(sku.Item, new Dictionary<string, string>(), [], 1, false, null, true,
                 new Controller.ScanSku(sku.Sku.Id, sku.Sku.Label.Length > 0 ? sku.Sku.Label : null, sku.Sku.Price));
             return new ScanFeedback(sku.Item.Name + " · " + sku.Sku.Label, ScanTone.Ok, true);
         }
-        if (_ctl.ItemByCode(code) is not { } item)
-            return new ScanFeedback((en ? "Unknown code " : "Неизвестный код ") + code, ScanTone.Warning, false, code);
-        // Стоп с кассы отмечен в меню экрана (до перечитывания меню) — проверяется его товар.
-        if (TakingScreen.IsDisabled(t.Categories.SelectMany(c => c.Items).FirstOrDefault(i => i.Id == item.Id) ?? item))
-            return new ScanFeedback(item.Name + (en ? ": stopped" : ": в стопе"), ScanTone.Warning);
         _ctl.OpenItemOptions(item);
         return new ScanFeedback(item.Name, ScanTone.Ok, TakingScreen.IsPlain(item));
     }

@@ -333,6 +333,19 @@ public sealed class ShellTakingTests
         var fb = await ((PosTaking)shell.Taking!).HandleScanAsync("4600000000011");
         Assert.Equal(ScanTone.Warning, fb.Tone);
         Assert.Empty(ctl.Taking.Value.Lines);
+
+        // A stopped item's SKU barcode is refused as its code is, and adds its variant once the item is back in sale.
+        await UntilAsync(() => Find(shell, "pos-stop-one-it-mug") is { IsEffectivelyEnabled: true });
+        await TapAsync(shell, "pos-stop-one-it-mug");
+        await UntilAsync(() => ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-mug").Stoplist);
+        fb = await ((PosTaking)shell.Taking!).HandleScanAsync("4600000000042");
+        Assert.Equal(("Кружка: в стопе", ScanTone.Warning), (fb.Text, fb.Tone));
+        Assert.Empty(ctl.Taking.Value.Lines);
+        await UntilAsync(() => Find(shell, "pos-stop-return-it-mug") is { IsEffectivelyEnabled: true });
+        await TapAsync(shell, "pos-stop-return-it-mug");
+        await UntilAsync(() => !ctl.Taking.Value.Categories.SelectMany(c => c.Items).Single(i => i.Id == "it-mug").Stoplist);
+        await ((PosTaking)shell.Taking!).HandleScanAsync("4600000000042");
+        Assert.Equal("mug-black", Assert.Single(ctl.Taking.Value.Lines).VariantId);
     }
 
     [AvaloniaFact]
