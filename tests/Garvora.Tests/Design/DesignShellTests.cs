@@ -199,6 +199,34 @@ public sealed class DesignShellTests
     }
 
     [AvaloniaFact]
+    public async Task TheNumpadTheLayoutPlacesUnderTheMenuEntersCodesAndQuantitiesAndIsTickedInDesignMode()
+    {
+        await using var till = await SignedIn.StartAsync("design-numpad");
+        var shell = await Taking.ShellTakingTests.ShellAsync(till, "manager@example.test");
+        var ctl = shell.Session.Controller;
+        // The seed's «Зал» places the numpad under the menu: one pad, outside the ticket's pane.
+        Control[] Pads() => till.Window!.GetLogicalDescendants().OfType<Control>()
+            .Where(c => AutomationProperties.GetAutomationId(c) == "pos-numpad-block").ToArray();
+        bool UnderTheMenu() => Pads() is [var pad]
+            && !pad.GetLogicalAncestors().OfType<Control>().Any(a => AutomationProperties.GetAutomationId(a) == "pos-ticket-pane");
+        await PartAsync(till, _ => UnderTheMenu(), "one numpad under the menu");
+        foreach (var key in "4600000000011".Select(c => c.ToString()).Append("code").Concat(["2", "qty"]))
+            await TapAsync(till, "pos-numpad-key-" + key);
+        await Taking.ShellTakingTests.TapAsync(shell, "pos-tile-it-croissant");
+        await PartAsync(till, _ => ctl.Taking.Value.Lines.Count == 2, "two lines");
+        Assert.Equal([("it-espresso", 1.0), ("it-croissant", 2.0)], ctl.Taking.Value.Lines.Select(l => (l.ItemId, (double)l.Quantity)));
+        ctl.StartNewOrder(null, "loc-1");
+        // Unticked, the layout leaves it out (a pad in each zone, as for a layout without it); ticked, it is back under the menu.
+        foreach (var op in new[] { "hide", "show" })
+        {
+            await EnterAsync(till, shell);
+            Assert.Null(shell.Design.Apply(new System.Text.Json.Nodes.JsonObject { ["op"] = op, ["id"] = "numpad" }));
+            Assert.Equal(PosDesignSaveKind.Saved, (await shell.Design.SaveAsync())?.Kind);
+            await PartAsync(till, _ => op == "hide" ? Pads().Length == 2 : UnderTheMenu(), op + " numpad");
+        }
+    }
+
+    [AvaloniaFact]
     public async Task TicketLinesSortSavedInDesignModeOrdersTheTicketAndATappedLineIsTheOneEdited()
     {
         await using var till = await SignedIn.StartAsync("design-line-sort");

@@ -7,7 +7,7 @@ public sealed record PosDesignZoneInfo(string Id, string Order, IReadOnlyDiction
 public sealed partial record PosDesignElement(string Id, string Zone, string? Row = null, bool Money = false)
 {
     /// Блок экрана (block) или команда (command).
-    public string Kind => Zone is "saleTop" or "saleMain" ? "block" : "command";
+    public string Kind => Zone is "saleTop" or "saleMain" or "menuBlocks" ? "block" : "command";
 }
 
 /// <summary>
@@ -57,7 +57,9 @@ public static class PosDesignCatalog
 
     private static readonly Dictionary<string, PosDesignElement> Elements = SaleRows
         .SelectMany(r => r.Value.Select(id => new PosDesignElement(id, "saleTop", r.Key)))
-        .Concat(new[] { "catalogGrid", "ticketLines", "numpad", "favoriteDock", "upsell", "orderNote" }.Select(id => new PosDesignElement(id, "saleMain")))
+        .Concat(new[] { "catalogGrid", "ticketLines", "favoriteDock", "upsell", "orderNote" }.Select(id => new PosDesignElement(id, "saleMain")))
+        // Цифры экран ставит под меню ("menuBlocks") или над чеком ("ticketBlocks"), в зону, которую называет раскладка.
+        .Append(new PosDesignElement("numpad", "menuBlocks"))
         .Concat(new[] { "pay", "mixedTender", "corporateTender", "cashDrawerOpen", "discount", "refund" }.Select(id => new PosDesignElement(id, "functionPad", null, true)))
         .Concat(CommandZones.SelectMany(z => z.Value.Select(id => new PosDesignElement(id, z.Key))))
         .ToDictionary(e => e.Id, StringComparer.Ordinal);
