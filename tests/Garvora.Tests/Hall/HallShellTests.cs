@@ -63,7 +63,7 @@ public sealed class HallShellTests
         Assert.Contains("19:30", AutomationProperties.GetName(await Part(c => Id(c, "pos-hall-rsv-" + booking!.Id), "booking")));
 
         await Tap(c => Id(c, "pos-hall-tab-scheme"), "plan tab");
-        await Tap(c => c is Button && AutomationProperties.GetName(c) == "1", "table 1");
+        await Tap(c => c is Button && AutomationProperties.GetName(c) == "1" && c.GetLogicalAncestors().OfType<HallPanelView>().Any(), "table 1");
         Assert.Equal("t-1", ((PosTaking)shell.Taking!).Controller.Taking.Value.Table?.Id);
         Assert.Empty(till.Window!.GetLogicalDescendants().OfType<HallPanelView>());
         // In the seed's counter mode the ticket started at the table is a table ticket: its table shows on the order screen.

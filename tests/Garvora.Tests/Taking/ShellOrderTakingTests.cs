@@ -288,7 +288,7 @@ public sealed class ShellOrderTakingTests
     public async Task CategoryStripFollowsTheArrangedOrder()
     {
         await using var till = await SignedIn.StartAsync("shell-category-order");
-        string[] arranged = ["cat-bar", "cat-ware", "cat-goods", "cat-sweets", "cat-food", "cat-coffee"];
+        string[] arranged = ["cat-food", "cat-bar", "cat-ware", "cat-goods", "cat-sweets", "cat-coffee"];
         EditDesign(till, d => d["categoryOrder"] = new JsonObject { [""] = new JsonArray(arranged.Select(a => (JsonNode)a).ToArray()) });
         var shell = await ShellAsync(till);
         var strip = shell.Window.GetVisualDescendants().OfType<Control>()
