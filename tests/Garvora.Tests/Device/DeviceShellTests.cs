@@ -156,7 +156,7 @@ public sealed class DeviceShellTests
             var shell = await ShellAsync(till);
             await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
             await bridge.StartAsync();
-            shell.Session.Bridge.LocalPort.Value = bridge.LocalPort;
+            till.HandLocalBridge(shell.Session, bridge);
             await shell.Session.Companions.RefreshAsync();
             await UntilAsync(() => Find(shell, "pos-station-bar") is not null);
             PosLanguageSheet.Open(shell);
@@ -181,7 +181,7 @@ public sealed class DeviceShellTests
         var session = shell.Session;
         await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });
         await bridge.StartAsync();
-        session.Bridge.LocalPort.Value = bridge.LocalPort;
+        till.HandLocalBridge(session, bridge);
         await session.Companions.RefreshAsync();
         _ = Garvora.Pos.App.Companions.CompanionsSheet.ShowAsync(shell, session);
         await TapAsync(shell, "pos-station-pair-self");

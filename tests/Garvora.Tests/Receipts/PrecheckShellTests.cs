@@ -25,7 +25,7 @@ public sealed class PrecheckShellTests
     {
         await bridge.StartAsync();
         var shell = await Hall.HallShellTests.TwoBillsAsync(till);
-        shell.Session.Bridge.LocalPort.Value = bridge.LocalPort;
+        till.HandLocalBridge(shell.Session, bridge);
         var docs = PosPrintDocsModels.For(shell.Session, () => Task.FromResult(true));
         docs.Open("pos.precheck");
         set(docs);
@@ -72,7 +72,7 @@ public sealed class PrecheckShellTests
         await using var bridge = Bridge(till);
         await bridge.StartAsync();
         var shell = await Hall.HallShellTests.TwoBillsAsync(till);
-        shell.Session.Bridge.LocalPort.Value = bridge.LocalPort;
+        till.HandLocalBridge(shell.Session, bridge);
         var (ctl, host) = (shell.Session.Controller, ((PosTaking)shell.Taking!).Host);
         await host.SaveBillAsync(default);
         ctl.OpenItemOptions(ctl.MenuItem("it-croissant")!);

@@ -23,6 +23,7 @@ internal sealed class SignedIn : IAsyncDisposable
 {
     private readonly string[] _cloudArgs;
     private bool _cloudDown;
+    private (bool Set, string? Was) _localBridgePort;
 
     private SignedIn(string dir, string[] cloudArgs)
     {
@@ -138,8 +139,24 @@ internal sealed class SignedIn : IAsyncDisposable
         return Window.Shell;
     }
 
+    /// <summary>Сеанс получает заглушку локального моста, как касса находит мост: GARVORA_BRIDGE_LOCAL_PORT называет её
+    /// порт, пока касса теста не закрыта, и поздняя проверка моста оболочкой его не снимает.</summary>
+    public void HandLocalBridge(PosSession session, BridgeStandIn.BridgeStandIn bridge)
+    {
+        if (!_localBridgePort.Set)
+        {
+            _localBridgePort = (true, Environment.GetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT"));
+        }
+        Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", bridge.LocalPort.ToString());
+        session.Bridge.LocalPort.Value = bridge.LocalPort;
+    }
+
     public async ValueTask DisposeAsync()
     {
+        if (_localBridgePort.Set)
+        {
+            Environment.SetEnvironmentVariable("GARVORA_BRIDGE_LOCAL_PORT", _localBridgePort.Was);
+        }
         if (Window is { } window)
         {
             // The window ends its session as it closes, through awaits that need this test's dispatcher, which stops with
