@@ -312,10 +312,10 @@ public sealed class AvaloniaWindowHost : IFrameSource, IUiTreeSource, ICommandSi
     var key    = cmd.Key ?? "";
     var mods   = ModsOf(cmd.Mods);
     var target = Focused() as Interactive ?? _top;
-    // Length 1 or 2 lets a character made of two UTF-16 units, such as a surrogate pair, count as
-    // one character. Space is left to MapKey so it arrives as Key.Space. Any modifier besides
+    // Length 2 is accepted only for a surrogate pair, so a character made of two UTF-16 units counts
+    // as one character. Space is left to MapKey so it arrives as Key.Space. Any modifier besides
     // Shift, as in Ctrl+A, makes this a key press, not text.
-    if (key.Length is 1 or 2 && !char.IsControl(key[0]) && key != " " && (mods & ~KeyModifiers.Shift) == 0)
+    if ((key.Length == 1 || key.Length == 2 && char.IsSurrogatePair(key[0], key[1])) && !char.IsControl(key[0]) && key != " " && (mods & ~KeyModifiers.Shift) == 0)
     {
       if (target is not (TextBox or AutoCompleteBox or NumericUpDown)) return new Verdict("unsupported", "element", null);
       using (Synthetic.Enter())
@@ -730,7 +730,7 @@ public sealed class AvaloniaWindowHost : IFrameSource, IUiTreeSource, ICommandSi
         {
           // Password contents never enter the tree: a secret node carries no label.
           nodes.Add(new Live(new UiNode(id, RoleOf(c), depth, box, isSecret ? null : LabelOf(c),
-                                        Disabled: false, Secret: isSecret, Scrollable: ScrollOf(c)), c, surface));
+                                        Disabled: !c.IsEffectivelyEnabled, Secret: isSecret, Scrollable: ScrollOf(c)), c, surface));
           childDepth = depth + 1;
         }
         else if (isSecret) masks.Add(box);
