@@ -639,6 +639,7 @@ public sealed class PosDesignEditor
         foreach (var (z, box) in _moreButtons)
             _layer.Children.Add(MoreToggle(z, box));
         RenderMoreLists(r, s.Selected);
+        if (s.Selected is not null) _emptyKey = null;
         RenderEmptyKeys();
         if (_placing is not null || _dragId is not null)
         {
