@@ -265,7 +265,8 @@ public sealed partial class PosDesignActionPanel : Border
         {
             var name = names.ZoneName(m.Zone) ?? m.Zone;
             var step = m.Step;
-            var moveMenuBtn = Act("→ " + name, "pos-dm-move-to-" + PosDesignEditRules.Kebab(m.Zone), step, names,
+            var moveMenuBtn = Act("→ " + name, "pos-dm-move-to-" + PosDesignEditRules.Kebab(m.Zone),
+                m.PadFull ? new PosDesignStep(new JsonObject(), null) : step, names,
                 m.PadFull ? ed.TogglePadSwap : () => ed.Apply(step.Op, a.Id));
             moveMenuBtn.HorizontalContentAlignment = HorizontalAlignment.Left;
             stack.Children.Add(moveMenuBtn);
