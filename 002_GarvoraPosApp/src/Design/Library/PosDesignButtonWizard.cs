@@ -427,7 +427,7 @@ public sealed partial class PosDesignButtonWizard : UserControl, IPosSheet
     private void RenderZone()
     {
         var names = _lib.Names;
-        if (_lib.AtLimit) _body.Children.Add(LimitBanner());
+        if (!_d.Editing && _lib.AtLimit) _body.Children.Add(LimitBanner());
         _body.Children.Add(Ux.Section(PosAppStrings.DesignModeCbWhere));
         // Without zone rules no zones are listed.
         if (_lib.Rules is not { } rules) return;
