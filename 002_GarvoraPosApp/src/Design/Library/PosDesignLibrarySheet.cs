@@ -386,7 +386,9 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
             || e.Key == Key.Apps)
         {
             // In a pad slot there is no put-to menu, so the key passes through unhandled.
-            if (FocusedItem() is { } focused && _padSlot == null)
+            if (FocusedItem() is { } focused && _padSlot == null
+                && _groups.SelectMany(g => g.Items).FirstOrDefault(i => i.Id == focused) is { Problem: null, CanPutTo: true } it
+                && it.PutTo.Count > 0)
             {
                 TogglePutTo(focused);
                 e.Handled = true;
