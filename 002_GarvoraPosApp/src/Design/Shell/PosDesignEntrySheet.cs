@@ -278,7 +278,11 @@ public sealed class PosDesignEntrySheet : UserControl, IPosSheet
         sh = new PosDesignEntrySheet(mode,
             PosAppStrings.DesignModeResumeTitle,
             Body(body), "pos-dm-resume",
-            resume, Footer(dis, cont), cont);
+            () =>
+            {
+                mode.Shell.Close(sh!);
+                resume();
+            }, Footer(dis, cont), cont);
         return sh;
     }
 
