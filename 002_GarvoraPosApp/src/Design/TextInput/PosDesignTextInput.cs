@@ -196,6 +196,7 @@ internal static class PosDesignTextInput
             // Plain shows no surface of this class.
             case PosTextInputMode.Plain:
                 // The field that just refused to be covered comes onto the screen first.
+                Presenter.Hide();
                 Dispatcher.UIThread.Post(() => field.BringIntoView(), DispatcherPriority.Background);
                 break;
             case PosTextInputMode.Register:
