@@ -136,6 +136,8 @@ public sealed class IdleVideoPlayer : IDisposable
         {
             if (gen != _generation) return;
             _proc = null;
+            _cts?.Cancel(); _cts?.Dispose(); _cts = null;
+            p.Dispose();
             // If at least one frame played, the exit counts as the end of a run and playback
             // restarts. If no frame played, it counts as a failure.
             if (played > 0) { if (!HasFailed) Play(); }
