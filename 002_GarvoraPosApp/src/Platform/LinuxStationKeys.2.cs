@@ -19,16 +19,16 @@ public sealed class LinuxStationKeys : IStationKeyStore
         var data = _secrets.Read(Prefix + name);
         // A missing or empty entry gives null, the same as having no key.
         if (string.IsNullOrEmpty(data)) return null;
+        var ec = ECDsa.Create();
         try
         {
-            var ec = ECDsa.Create();
             ec.ImportPkcs8PrivateKey(Convert.FromBase64String(data), out _);
             // The import accepts any curve, so a stored key that is not 256-bit is disposed and
             // treated as absent.
             if (ec.KeySize != 256) { ec.Dispose(); return null; }
             return new LinuxStationKey(ec);
         }
-        catch (Exception e) when (e is CryptographicException or FormatException) { return null; }
+        catch (Exception e) when (e is CryptographicException or FormatException) { ec.Dispose(); return null; }
     }
 
     public IStationKey Create(string name)
