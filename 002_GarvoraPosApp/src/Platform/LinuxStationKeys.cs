@@ -26,9 +26,10 @@ public sealed class LinuxStationKeys(ISecretStore secrets) : IStationKeyStore
         var record = secrets.Read(SecretName(name));
         // A missing or empty record means no key, not an error.
         if (string.IsNullOrEmpty(record)) return null;
+        ECDsa? ec = null;
         try
         {
-            var ec = ECDsa.Create();
+            ec = ECDsa.Create();
             ec.ImportPkcs8PrivateKey(Convert.FromBase64String(record), out _);
             // Only 256-bit keys are accepted. The unused object is disposed before returning.
             if (ec.KeySize != 256) { ec.Dispose(); return null; }
@@ -37,6 +38,7 @@ public sealed class LinuxStationKeys(ISecretStore secrets) : IStationKeyStore
         catch (Exception e) when (e is CryptographicException or FormatException)
         {
             // Bad Base64 or an unreadable key reads as no key.
+            ec?.Dispose();
             return null;
         }
     }
