@@ -19,7 +19,7 @@ public static class Program
     public const string LocationArg = "--location";
 
     /// <summary>Схема соц-провайдеров POS.</summary>
-    public static readonly SocialAppConfig Social = new(WindowClass: "win-pos", Scheme: "cenalypos");
+    public static readonly SocialAppConfig Social = new(WindowClass: App, Scheme: "cenalypos");
 
     /// <summary>
     /// The window class is App ("pos"), not the binary name. The social provider scheme is
