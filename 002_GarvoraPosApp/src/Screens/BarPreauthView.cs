@@ -218,7 +218,13 @@ public sealed class BarPreauthView : UserControl, IPosSheet
             Set(Stage.Idle);
             return;
         }
-        await _d.Save(_d.FolioId, hold with { Status = "voided", At = BarPreauth.IsoNow(DateTimeOffset.UtcNow) });
+        var save = await _d.Save(_d.FolioId, hold with { Status = "voided", At = BarPreauth.IsoNow(DateTimeOffset.UtcNow) });
+        if (!save.Success)
+        {
+            _d.Notify((_d.Texts.SaveFailed + " " + save.Error).Trim());
+            Set(Stage.Idle);
+            return;
+        }
         _d.Notify(_d.Texts.Released);
         Set(Stage.Idle);
     }
