@@ -109,6 +109,8 @@ public sealed class BillMergePickView : UserControl, IPosSheet {
             // The finally block resets _busy even if _run throws, so the dialog can be dismissed
             // again.
             done = await _run(c);
+        } catch (Exception) {
+            done = false;
         } finally {
             _busy = false;
         }
