@@ -20,6 +20,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
   private readonly ContentControl _frame = new() { IsTabStop = false, Focusable = false };
   private CardChargeSheetView? _view;
   private Action? _primary;
+  private bool _closed;
 
   private CardChargeView(PosCardModel model)
   {
@@ -41,6 +42,11 @@ public sealed class CardChargeView : UserControl, IPosSheet
         () =>
         {
           var view = CardChargeSheetState.View(state, shell.Session.Text);
+          if (open is not null && open._closed)
+          {
+            open = null;
+          }
+
           if (view == null)
           {
             if (open is not null)
@@ -93,6 +99,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
 
   public void OnClosed()
   {
+    _closed = true;
     var view = _view;
     // Runs the dismiss action only for an unlocked view that has one. A null view, as after a
     // flow-driven close, does nothing.

@@ -33,6 +33,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
     private CardChargeSheetView? _view;
     private Action? _primary;
     private Control? _bridgeSheet;
+    private bool _closed;
 
     private CardChargeView(PosShell shell, PosCardModel model) : base()
     {
@@ -52,6 +53,8 @@ public sealed class CardChargeView : UserControl, IPosSheet
         void Show(CardChargeState state) => DispatcherCompat.BeginInvoke(shell.Dispatcher, () =>
         {
             var view = CardChargeSheetState.View(state, shell.Session.Text);
+            // A sheet the operator closed is not drawn into again: the next view opens a new one.
+            if (open is { _closed: true }) open = null;
             if (view is null)
             {
                 // `open` is cleared before closing so a later state opens a new sheet. `_view` is
@@ -102,6 +105,7 @@ public sealed class CardChargeView : UserControl, IPosSheet
     /// </summary>
     public void OnClosed()
     {
+        _closed = true;
         // A null `_view` also skips this, so a close caused by the flow itself never runs a
         // dismiss action.
         if (_view is { Locked: false, DismissAction: { } dismiss }) Run(dismiss);

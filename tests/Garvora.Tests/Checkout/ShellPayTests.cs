@@ -642,6 +642,29 @@ public sealed class ShellPayTests
         Assert.Equal("[]", File.ReadAllText(Path.Combine(shell.Session.DataRoot, "card-charges.json")));
     }
 
+    [AvaloniaFact]
+    public async Task ACardSheetClosedOverAnUnreadableJournalOpensAgainForTheNextChargesDecline()
+    {
+        // The journal cannot be read; the cashier closes its sheet, which leaves that state as it is, and takes a card.
+        var t = await EspressoAsync("pay-corrupt", decline: true, before: till =>
+        {
+            Directory.CreateDirectory(Path.Combine(till.Dir, "pos"));
+            File.WriteAllText(Path.Combine(till.Dir, "pos", "card-charges.json"), "{not json");
+            return Task.CompletedTask;
+        });
+        await using var till = t.Till;
+        await using var bridge = t.Bridge;
+        var corrupt = await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "разбор не открылся");
+        t.Shell.Close(corrupt);
+        Dispatcher.UIThread.RunJobs();
+        t.Shell.Checkout!.CheckoutWith("card");
+        var sheet = await UntilAsync(() => Sheet<PaymentView>(till.Window!), "лист оплаты не открылся");
+        await UntilAsync(() => Part<Button>(sheet, "payment-confirm").IsEnabled, "оплата не готова");
+        Tap(sheet, "payment-confirm");
+        await UntilAsync(() => t.Shell.Models.Card.Flow.State.Value is CardChargeState.Declined, "не отказ");
+        await UntilAsync(() => Sheet<CardChargeView>(till.Window!), "отказ не показан");
+    }
+
     /// <summary>The next start: the charge journal's first entry on its recovery sheet, and the cashier's answer to it.</summary>
     private static async Task RecoveryTapAsync(SignedIn till, PosShell shell, string button)
     {
