@@ -254,7 +254,7 @@ internal sealed class DaySummaryView : UserControl
     {
         // Staff runs inside Render, and LoadNamesAsync calls Render again. Setting the flag before
         // starting the fetch keeps that second render from starting another one, so names are
-        // requested at most once per view.
+        // requested once per view unless a fetch is cancelled.
         if (s.StaffLines && !_namesAsked && _staffNames != null)
         {
             _namesAsked = true;
@@ -292,7 +292,7 @@ internal sealed class DaySummaryView : UserControl
             _names = names;
             Render();
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) { _namesAsked = false; }
         catch (Exception e) { _log?.Warn("day-summary", "список сотрудников", e); }
     }
 
