@@ -157,7 +157,7 @@ public sealed partial class DeviceMenuView
                 if (!await WorkstationExitAllowedAsync()) return;
                 if (!await LeaveAllowedAsync()) return;
                 Close();
-                _shell.Window.ForgetMeAndSignOutAsync();
+                await _shell.Window.ForgetMeAndSignOutAsync();
             }, ButtonKind.Danger);
         forgetConfirm.HorizontalAlignment = HorizontalAlignment.Left;
         forgetConfirm.IsVisible = false;
