@@ -330,7 +330,9 @@ internal sealed partial class FloorBoard : Grid
 
     private void OnWheel(object? sender, PointerWheelEventArgs e)
     {
-        if (_vp == null) return;
+        if (_vp == null || InZoomBar(e.Source)) return;
+        // Only the scheme itself zooms: the area chip row sits outside the clip.
+        if (e.Source is Visual sv && sv != _clip && !_clip.IsVisualAncestorOf(sv)) return;
         e.Handled = true;
         var p = e.GetPosition(_clip);
         // One wheel notch (Delta.Y = 1) zooms in by 15%, and −1 zooms out by 1/1.15, anchored at
