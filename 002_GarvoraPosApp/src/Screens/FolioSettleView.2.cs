@@ -244,6 +244,14 @@ public sealed class FolioSettleView : UserControl, IPosSheet
         // The finally clears busy even when Run throws, so the sheet can be closed again. The
         // outcome then stays unset.
         try { _done = await _d.Run(plan); }
+        catch (Exception)
+        {
+            _busy = false;
+            Render();
+            _live.Content = Ux.Banner(_d.Texts.FolioSettleError, BannerTone.Warning,
+                Ux.Id("pos-folio-settle-failed"));
+            return;
+        }
         finally { _busy = false; }
         // The repaint happens after busy is cleared, so a set outcome is drawn by RenderDone.
         Render();
