@@ -420,7 +420,7 @@ internal sealed class KeypadSetupView : UserControl, IPosSheet
             // An empty result is treated like unreadable JSON so both show the same import error.
             if (parsed.Count == 0) throw new JsonException("no bindings");
             Commit(parsed);
-            _message = _t.Imported.Replace("{count}", parsed.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), StringComparison.Ordinal);
+            if (ReferenceEquals(_list, parsed)) _message = _t.Imported.Replace("{count}", parsed.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), StringComparison.Ordinal);
         }
         catch (Exception ex) when (ex is JsonException || ex is System.IO.IOException || ex is UnauthorizedAccessException)
         {
