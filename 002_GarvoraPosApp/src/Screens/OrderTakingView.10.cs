@@ -311,7 +311,7 @@ public sealed partial class OrderTakingView
                 var idx = i;
                 var button = Ux.Button(tabs[i].Name,
                     Ux.Id($"pos-qm-tab-{tabs[i].Id}"),
-                    () => { active = idx; Render(); querySafe(); }, ButtonKind.Normal);
+                    () => { querySafe(); active = idx; Render(); }, ButtonKind.Normal);
                 // The current tab button is disabled only once the tab count reaches the cap.
                 // Below the cap every tab stays clickable.
                 if (PosQuickMenuEdit.TabCap(tabs.Count) <= tabs.Count)
@@ -491,6 +491,7 @@ public sealed partial class OrderTakingView
                             Ctl.ClearSticky();
                         else
                             Ctl.ArmSticky([new PosStickyChoice { Text = text }]);
+                        rePaint();
                     }));
             }
         }
