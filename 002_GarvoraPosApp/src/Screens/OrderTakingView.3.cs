@@ -53,7 +53,7 @@ public sealed partial class OrderTakingView : UserControl
             // Already excluded items are listed too, so they can be picked again. DistinctBy keeps
             // the copy from Items.
             var all = state.Items.Concat(state.Excluded.Select(e => e.Item)).DistinctBy(i => i.Id)
-                .OrderBy(i => StringComparer.CurrentCultureIgnoreCase.Compare(i.Title, q));
+                .OrderBy(i => i.Title, StringComparer.CurrentCultureIgnoreCase);
             // An empty query matches every item. The list is capped at 30 cards.
             var hits = all.Where(i => q.Length == 0 || i.Matches(q)).Take(30).ToArray();
             results.Children.Clear();
