@@ -30,6 +30,7 @@ public sealed partial class OrderTakingView : UserControl
         // Built once, outside Body, so the typed reason survives every re-render. Body detaches it
         // from the previous panel first, because an Avalonia control can have only one parent.
         TextBox reason = Ux.Password(t.ReasonPlaceholder);
+        reason.PasswordChar = default;
         int busyExtra = KitchenPauseLogic.BusyExtraDefault;
         bool busy = false;
         GarvoraDialog dialog = null!;
@@ -184,12 +185,12 @@ public sealed partial class OrderTakingView : UserControl
                 _ = Task.Run(async () =>
                 {
                     CallerIdentity? hit = await CustomersClient.ByPhoneAsync(owner, phone, Session!.Life).ConfigureAwait(false);
-                    // A NEW map, not a mutation, so a reader mid-render can never see a half-filled one.
-                    Dictionary<string, CallerIdentity?> next = new(identities, StringComparer.Ordinal);
-                    next[phone] = hit;
                     Post(() =>
                     {
                         if (!alive) return;
+                        // A NEW map, not a mutation, so a reader mid-render can never see a half-filled one.
+                        Dictionary<string, CallerIdentity?> next = new(identities, StringComparer.Ordinal);
+                        next[phone] = hit;
                         identities = next;
                         host.Content = Body();
                     });
