@@ -92,7 +92,8 @@ public sealed partial class OrderTakingView : UserControl
                 code = raw;
                 result = null;
                 note.Content = null;
-                apply.IsEnabled = !checking && PosCoupon.Normalize(code) is not null;
+                apply.IsEnabled = !checking && !v.Ctl.Taking.Value.Submitting
+                    && PosCoupon.Normalize(code) is not null;
             };
             input.AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
