@@ -1315,6 +1315,8 @@ public sealed class OrderTakingView : UserControl
         if (!item.HasImage || _ui.Location?.S3Prefix is not { Length: > 0 } prefix)
             return null;
         string? u = Session.Auth.Sessions.Brand.ImagesBase;
+        if (u == null)
+            return null;
         return $"{u.TrimEnd('/')}/{prefix}/menu-photos/{item.Id}/medium.webp";
     }
 
