@@ -230,7 +230,7 @@ public sealed partial class OrderTakingView
         var toggle = Ux.Chip((cur > 0 ? "☑ " : "☐ ") + label, cur > 0,
             Ux.Id("pos-gift-receipt-line-" + l.Idx), () =>
             {
-                if (cur > 0) giftReceiptQty.Remove(l.Idx);
+                if (cur > 0) giftReceiptQty[l.Idx] = 0;
                 else giftReceiptQty[l.Idx] = l.Qty;
                 host.Content = DialogBody();
                 dialog.IsPrimaryEnabled = !giftReceiptBusy && PosGiftReceipt.Allowed(giftReceipt)
