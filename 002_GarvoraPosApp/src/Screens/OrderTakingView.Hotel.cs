@@ -24,6 +24,8 @@ public sealed partial class OrderTakingView
         var cur = loc.Currency ?? Session.CurrencyOf(loc.Id);
         (string Code, Garvora.Pos.Money.GiftCardLoad.GiftCardLoadMode Mode)? checkedCard = null;
         var checking = false; string? checkError = null; var amountText = ""; var method = "cash";
+        // Each check takes a number, so a lookup that finishes after a later one is ignored.
+        var checkSeq = 0;
         var number = Garvora.Pos.App.Ui.Ux.Input(
             Garvora.Pos.App.Ui.Ux.Id("pos-giftcard-load-number"), t.NumberLabel, "", maxLength: 40);
         var amount = Garvora.Pos.App.Ui.Ux.Input(
@@ -67,10 +69,12 @@ public sealed partial class OrderTakingView
             // state and not a previous card; the model forgets it too.
             checking = true; checkError = null; checkedCard = null; model.Reset();
             Rebuild();
+            var seq = ++checkSeq;
             // The resolve runs off the UI thread, and its result is applied back through Av.
             _ = System.Threading.Tasks.Task.Run(() => model.ResolveAsync(raw, default))
                 .ContinueWith(p => Av(() =>
                 {
+                    if (seq != checkSeq) return;
                     checking = false;
                     checkedCard = p.Result;
                     // A null result means the card was not found.
@@ -145,8 +149,9 @@ public sealed partial class OrderTakingView
         dialog.BeforePrimary = () =>
         {
             // The first primary press only checks the card. Crediting happens only once the model
-            // is in the Resolved step.
-            if (model.Ui.Value.Step is not Garvora.Pos.Money.GiftCardLoad.GiftCardLoadStep.Resolved)
+            // is in the Resolved step, for the card the form shows.
+            if (model.Ui.Value.Step is not Garvora.Pos.Money.GiftCardLoad.GiftCardLoadStep.Resolved
+                || model.Ui.Value.Code != checkedCard?.Code)
             {
                 Check();
                 return false;

@@ -13,6 +13,9 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView
 {
+    // Incremented for each classification so a lookup that finishes late is ignored.
+    int lookupSeq;
+
     void OnScanEvent(Garvora.Scan.ScanEvent e)
     {
         // Post so the handler touches the controls on the UI thread, whatever thread raised the
@@ -31,6 +34,7 @@ public sealed partial class OrderTakingView
     async Task ClassifyCode(string raw)
     {
         string code = PosGiftCardLoad.Normalize(raw);
+        int seq = ++lookupSeq;
         // Clear the previous card first so the pad never shows an old result beside the new code.
         checkError = null;
         checkedCard = null;
@@ -40,6 +44,7 @@ public sealed partial class OrderTakingView
             // A malformed number is recorded as blocked without a lookup, so the pad still shows a
             // result.
             checkedCard = (code, new GiftCardLoadMode.Blocked("invalid"));
+            checking = false;
             UpdatePad();
             return;
         }
@@ -50,6 +55,7 @@ public sealed partial class OrderTakingView
         try
         {
             GiftCardLoadMode mode = await model.LookupAsync(location.Id, code);
+            if (seq != lookupSeq) return;
             checkedCard = (code, mode);
             // Only a mode with a Kind can be loaded. Posting the focus runs it after the finally
             // has refreshed the pad.
@@ -66,9 +72,9 @@ public sealed partial class OrderTakingView
             // The lookup failure is logged and shown as offline. Cancellation is not caught and
             // propagates.
             Session.Log.Warn("giftcard-load", "lookup", ex);
-            checkError = giftCardLoadTexts.ErrOffline;
+            if (seq == lookupSeq) checkError = giftCardLoadTexts.ErrOffline;
         }
-        finally { checking = false; UpdatePad(); }
+        finally { if (seq == lookupSeq) { checking = false; UpdatePad(); } }
     }
 
     async Task<bool> AskRetryAsync(
