@@ -110,10 +110,10 @@ public sealed partial class OrderTakingView : UserControl
             {
                 (outcome, Scope.State) = await Scope.Client.RunAsync(Scope.Location, Scope.State, ops, Scope.View.Session.Life);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (Scope.View.Session.Life.IsCancellationRequested)
             {
-                // On cancellation the panel is left as it was: no note is set and nothing is
-                // rebuilt. The finally block still clears Busy.
+                // When the session is cancelled the panel is left as it was: no note is set and
+                // nothing is rebuilt. The finally block still clears Busy.
                 return;
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is TaskCanceledException)
