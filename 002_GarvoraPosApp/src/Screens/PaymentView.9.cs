@@ -708,13 +708,14 @@ public sealed class PaymentView : UserControl, IPosSheet
 
     /// <summary>Сумма подставляется заново при смене карты или предложенной суммы.</summary>
     private (string? CardId, double? Suggested) _gcPreviewKey;
+    private bool _fillingGcAmount;
     private DebtGuest? _debtGuest;
     private bool _phoneError;
 
     private void WireStoredValueInputs()
     {
         _gcCode.TextChanged += (_, _) => Render();
-        _gcAmount.TextChanged += (_, _) => Render();
+        _gcAmount.TextChanged += (_, _) => { if (!_fillingGcAmount) Render(); };
         _debtSearch.TextChanged += (_, _) => Render();
         _debtName.TextChanged += (_, _) => Render();
         _debtPhone.TextChanged += (_, _) => { _phoneError = false; Render(); };
@@ -774,7 +775,9 @@ public sealed class PaymentView : UserControl, IPosSheet
             if (_gcPreviewKey != (prev.CardId, st.Suggested))
             {
                 _gcPreviewKey = (prev.CardId, st.Suggested);
-                _gcAmount.Text = st.Suggested is { } s ? CashTender.PlainAmount(s) : "";
+                _fillingGcAmount = true;
+                try { _gcAmount.Text = st.Suggested is { } s ? CashTender.PlainAmount(s) : ""; }
+                finally { _fillingGcAmount = false; }
             }
 
             var lines = new StackPanel { Margin = new(0, 8, 0, 0) };
