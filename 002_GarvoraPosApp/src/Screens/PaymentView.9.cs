@@ -55,6 +55,7 @@ public sealed class PaymentView : UserControl, IPosSheet
     /// </summary>
     private int? _tipPercent = 0;
     private IReadOnlyList<CashShiftRecord>? _shifts;
+    private int _shiftLoad;
     /// <summary>
     /// Empty means no shift is picked.
     /// </summary>
@@ -219,6 +220,7 @@ public sealed class PaymentView : UserControl, IPosSheet
     private async System.Threading.Tasks.Task LoadShiftsAsync(string locationId)
     {
         IReadOnlyList<CashShiftRecord> loaded;
+        var load = ++_shiftLoad;
         try { loaded = await _host.LoadOpenShiftsAsync(locationId); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -227,6 +229,8 @@ public sealed class PaymentView : UserControl, IPosSheet
             // propagates.
             loaded = [];
         }
+        // Only the latest load may fill the list; an older one that finishes late is dropped.
+        if (load != _shiftLoad) return;
         _shifts = loaded;
         // The initial pick uses the signed-in user's Sub, or null when nobody is signed in.
         _shiftId = CheckoutLogic.InitialShift(loaded, Session.Me.Value?.Sub);

@@ -46,6 +46,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
     IReadOnlyList<CashShiftRecord> _shifts;
     string _shiftId = "";
     string _shiftKey;
+    int _shiftLoad;
     bool _submitted;
     bool _closingByState;
     Action _primary;
@@ -347,6 +348,7 @@ public sealed partial class PaymentView : UserControl, IPosSheet
     async Task LoadShiftsAsync(string locationId)
     {
         IReadOnlyList<CashShiftRecord> shifts;
+        var load = ++_shiftLoad;
         try
         {
             shifts = await _host.LoadOpenShiftsAsync(locationId);
@@ -356,6 +358,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             Session.Log.Warn("checkout", "открытые смены точки", ex);
             shifts = System.Array.Empty<CashShiftRecord>();
         }
+        // Only the latest load may fill the list; an older one that finishes late is dropped.
+        if (load != _shiftLoad) return;
         _shifts = shifts;
         _shiftId = CheckoutLogic.InitialShift(shifts, Session.Me.Value?.Sub);
         Render();
