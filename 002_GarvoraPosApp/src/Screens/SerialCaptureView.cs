@@ -97,6 +97,7 @@ internal static class SerialCaptureView
         string? rest = null;
         bool applied = false;
         bool checking = false;
+        bool closed = false;
         (string Serial, string Line)? soldWarn = null;
         GarvoraDialog? dialog = null;
 
@@ -187,6 +188,8 @@ internal static class SerialCaptureView
             SerialSale? hit;
             try { hit = await ctl.SerialSoldNotReturnedAsync(value, session.Life); }
             finally { checking = false; }
+            // The dialog closed while the check ran; the line was already dismissed.
+            if (closed) return;
             status.Content = null;
             if (hit is not null)
             {
@@ -282,6 +285,7 @@ internal static class SerialCaptureView
             // The intercept is removed even if the dialog throws, so later scans never reach a
             // closed field.
             ctl.ScanIntercept = null;
+            closed = true;
         }
         // Een toepassing werd bewaard; is het niet gegaan, de regel afmelden.
         if (!applied) ctl.SerialDismiss(line.LineId);
