@@ -89,7 +89,8 @@ public sealed class ShiftTasksView : UserControl, IPosSheet
             _body.Children.Add(Spaced(Ux.Banner(_t.Offline, BannerTone.Warning, "pos-shift-tasks-offline")));
         // With no board, Unauthorized or a Failed load with an access-type error code shows
         // NoAccess, and other failures show LoadFailed. With a board, a failure shows the error
-        // code, or the failure name when there is no code.
+        // code, or the failure name when there is no code; an offline load with a kept board has
+        // the stale banner instead.
         if (board == null
             && st.Failure is ShiftTasksFailure.Unauthorized or ShiftTasksFailure.Failed)
         {
@@ -98,7 +99,7 @@ public sealed class ShiftTasksView : UserControl, IPosSheet
                     or "module_disabled" ? _t.NoAccess : _t.LoadFailed,
                 BannerTone.Error, "pos-shift-tasks-load-failed")));
         }
-        else if (board != null && st.Failure == ShiftTasksFailure.Failed)
+        else if (board != null && st.Failure != ShiftTasksFailure.None && !(st.Stale && st.Failure == ShiftTasksFailure.Offline))
             _body.Children.Add(Spaced(Ux.Banner(
                 PosShiftTasksTexts.Fill(_t.Rejected, "code", st.ErrorCode ?? st.Failure.ToString()),
                 BannerTone.Error, "pos-shift-tasks-error")));
