@@ -33,7 +33,12 @@ internal sealed class DebtRepayView : UserControl, IPosSheet
 	{
 		_model = model;
 		_search = Ux.Input(Ux.Id("pos-debt-repay-search"), S.StoredValueDebtSearchPlaceholder);
-		_search.TextChanged += (_, _) => Rerender();
+		_search.TextChanged += (_, _) =>
+		{
+			bool hadFocus = _search.IsKeyboardFocusWithin;
+			Rerender();
+			if (hadFocus) Dispatcher.UIThread.Post(() => _search.Focus());
+		};
 		_amount = Ux.Input(Ux.Id("pos-debt-repay-amount"), S.StoredValueDebtRepayAmountLabel, numeric: true);
 		// Rebuilds only when a local error is showing. Otherwise typing would rebuild the body on
 		// every key.
