@@ -12,6 +12,7 @@ public sealed class SupportDiagHost : IDisposable
     private readonly PosShell _shell;
     private readonly DiagController _c;
     private SupportDiagConsentView? _view;
+    private bool _disposed;
 
     public SupportDiagHost(PosShell shell)
     {
@@ -34,6 +35,7 @@ public sealed class SupportDiagHost : IDisposable
 
     private void Sync()
     {
+        if (_disposed) return;
         DiagPrompt? p = _c.Prompt;
         if (p == null) { if (_view != null) _shell.Close(_view); _view = null; return; }
         // The same request with its sheet still open is updated in place; if the user closed that
@@ -52,6 +54,7 @@ public sealed class SupportDiagHost : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _c.Changed -= OnChanged;
         _c.Result -= OnResult;
         _c.SetForeground(false);
