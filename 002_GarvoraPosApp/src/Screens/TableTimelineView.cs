@@ -44,6 +44,7 @@ public sealed class TableTimelineView : UserControl, IPosSheet
     private string _day;
     private string? _selectedId;
     private TimelineForm? _form;
+    private double? _scrollX;
 
     private TableTimelineView(PosShell shell, PosTaking? taking)
     {
@@ -292,9 +293,17 @@ public sealed class TableTimelineView : UserControl, IPosSheet
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
-        // Once laid out, scrolled so the now line sits just past the name
-        // column.
-        if (tl.Now is { } nowAt)
+        // Once laid out, the position from the previous render is kept;
+        // on the first render the now line sits just past the name column.
+        var keep = _scrollX;
+        scroll.ScrollChanged += (_, e) => { if (e.OffsetDelta.X != 0) _scrollX = scroll.Offset.X; };
+        if (keep is { } keptX)
+        {
+            scroll.Loaded += (_, _) => Dispatcher.UIThread.Post(() =>
+                scroll.Offset = new Vector(keptX, 0),
+                DispatcherPriority.Loaded);
+        }
+        else if (tl.Now is { } nowAt)
         {
             // Posted at Loaded priority after Loaded, so the scroll extent is known before the
             // offset is set. For example, nowAt 0.5 on a 1064 px grid gives 136 + 532 − 152 = 516.
