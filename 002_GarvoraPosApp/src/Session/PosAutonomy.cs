@@ -165,7 +165,12 @@ public sealed class PosAutonomy : IAsyncDisposable
             var message = await Task.Run(() => work(station)).ConfigureAwait(false);
             Ui.Value = Ui.Value with { Busy = false, Message = message };
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (OperationCanceledException ex)
+        {
+            _log.Warn("autonomy", "подготовка кассы: " + ex.Message);
+            Ui.Value = Ui.Value with { Busy = false, Error = PosAppStrings.AutonomyErrNetwork };
+        }
+        catch (Exception ex)
         {
             _log.Warn("autonomy", "подготовка кассы: " + ex.Message);
             Ui.Value = Ui.Value with { Busy = false, Error = ErrorText(ex) };
