@@ -56,7 +56,7 @@ public sealed class PosWsTransport : IWsTransport
                 string scheme = result!.Scheme;
                 flag = scheme == "https" || scheme == "http";
             }
-            return flag ? result!.GetLeftPart(UriPartial.Authority) : null;
+            return flag ? result!.GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped) : null;
         }
         catch (Exception)
         {
