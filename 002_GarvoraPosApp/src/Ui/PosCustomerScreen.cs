@@ -744,7 +744,8 @@ public sealed class PosCustomerScreen : IPosCustomerScreen, IDisposable
         var w = _window;
         // _window is cleared first, so a second Hide does nothing.
         _window = null;
-        // Video is stopped before the window closes.
+        // The slide rotation and the video are stopped before the window closes.
+        _board?.SetSlides(Array.Empty<string>(), _slideInterval);
         _board?.CloseVideo();
         _board = null;
         _placedKey = null;
