@@ -50,10 +50,14 @@ public sealed class AvaloniaHidScanReceiver : IScanSource
     {
         _root = root ?? throw new ArgumentNullException(nameof(root));
         _wallClock = wallClock ?? ScanEvent.NowMs;
-        // The timestamp is multiplied before it is divided so precision is kept. For example, a
-        // timestamp of 25,000,000 at a frequency of 10,000,000 gives 2500 ms. At that frequency
-        // the product reaches long.MaxValue only after about 29 years of timestamp.
-        _mono = monotonic ?? (() => Stopwatch.GetTimestamp() * 1000L / Stopwatch.Frequency);
+        // Whole seconds and the remainder are converted separately, so precision is kept and no
+        // product overflows. For example, a timestamp of 25,000,000 at a frequency of 10,000,000
+        // gives 2 s plus a remainder of 5,000,000 ticks, which is 2500 ms.
+        _mono = monotonic ?? (() =>
+        {
+            long ts = Stopwatch.GetTimestamp(), f = Stopwatch.Frequency;
+            return ts / f * 1000L + ts % f * 1000L / f;
+        });
         Session = new HidScanSession(config);
         // DispatcherTimer ticks on the UI thread, so OnIdle never runs at the same time as the key
         // handlers.
