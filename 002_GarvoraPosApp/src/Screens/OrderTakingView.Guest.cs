@@ -72,7 +72,7 @@ public sealed partial class OrderTakingView
         return col;
     }
 
-    /// <summary>The per-guest pick of .48 names the pay and its two steps otherwise than its other half (.47).</summary>
+    /// <summary>The per-guest pick of .CustomerDialog names the pay and its two steps otherwise than its other half (.NetworkReturn).</summary>
     private sealed partial class ans
     {
         GuestPayNames lwx => new(pay);
@@ -187,7 +187,7 @@ public sealed partial class OrderTakingView
 
     private sealed record OperatorView(RolePermissions Perm);
 
-    // The older appointment picker load of .50 (the picker itself is AppointmentPick): staff, the location's
+    // The older appointment picker load of .LineDiscount (the picker itself is AppointmentPick): staff, the location's
     // bookings (null while loading) and whether the read failed.
     private IReadOnlyList<Garvora.Core.Models.EmployeeEntry> _appointmentPickerStaff = [];
     private IReadOnlyList<Reservation>? _appointmentPickerList;

@@ -20,7 +20,7 @@ using Garvora.UI.Controls;
 
 namespace Garvora.Pos.App.Screens;
 
-// Лист окна «Этикетки» (OpenLabelPrintAsync): панель LabelsPanel (.41 строит её разметку) над состоянием окна.
+// Лист окна «Этикетки» (OpenLabelPrintAsync): панель LabelsPanel (.LabelsPanel строит её разметку) над состоянием окна.
 public sealed partial class OrderTakingView : UserControl
 {
     /// <summary>Лист окна этикеток: образец, шаблон точки, товары с копиями. Правка шаблона уходит в

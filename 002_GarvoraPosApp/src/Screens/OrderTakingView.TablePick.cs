@@ -7,9 +7,9 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView
 {
-    // Copied unchanged from the left-out OrderTakingView.52.cs: .21 and .31 call it and no built piece had it.
-    // The nested picker host in .49 was renamed TablePickHost, since a type and a method of one class cannot
-    // share the name.
+    // Copied unchanged from the left-out OrderTakingView.52.cs: .TicketHeader and .TicketBlocks call it and no
+    // built piece had it. The nested picker host in .Pickers was renamed TablePickHost, since a type and a method
+    // of one class cannot share the name.
 
     /// <summary>Table picker — a horizontal, scrolling chip bar.</summary>
     private Control TablePicker()

@@ -645,7 +645,7 @@ public sealed partial class OrderTakingView : UserControl
         // With no locations there is nothing to search, so no sheet is shown.
         if (locations.Count == 0) return; // nothing to search
 
-        // The search sheet's state and rendering live in NetworkReturnSearch (.47).
+        // The search sheet's state and rendering live in NetworkReturnSearch (.NetworkReturn).
         NetworkReturnSearch s = new() { locations = locations, t = t, model = model, view = this };
         TextBox search = s.search = Ux.Input(Ux.Id("pos-network-return-search"), t.SearchLabel, (query ?? "").Trim(), maxLength: 128);
         ContentControl whereHost = s.whereHost = new() { IsTabStop = false, Focusable = false };

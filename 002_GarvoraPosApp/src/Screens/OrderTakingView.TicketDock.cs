@@ -345,7 +345,7 @@ public sealed partial class OrderTakingView : UserControl
             _ = hall.OpenAsync(locId, Session.Life);
         }
 
-        // The picker host (.49) serves the sheet: floor, open bills, prices, the pick and the close; it
+        // The picker host (.Pickers) serves the sheet: floor, open bills, prices, the pick and the close; it
         // follows the hall and the order list only while the sheet is shown.
         var p = new TablePickHost(this) { hall = hall };
         var view = new TablePickView(new TablePickView.Host(p.floor, p.openBills, p.price, p.lineCount, p.hasTarget,
