@@ -285,7 +285,7 @@ public sealed partial class OrderTakingView : UserControl
         body.Children.Add(Ux.Caption(t.AskHint));
         body.Children.Add(Ux.Button(t.AskChanges, Ux.Id("pos-shared-ask-changes"), () =>
         {
-            run = () => Ui.Kitchen.PosKitchenClient.SendZahtevAsync(
+            run = () => Ui.Kitchen.PosKitchenClient.SendRequestAsync(
                 Session.Auth, Session.KitchenPrint?.CurrentBaseUrl, orderId,
                 "server-amendment");
             dlg.Close(BaseDialog.PrimaryAction);
@@ -297,7 +297,7 @@ public sealed partial class OrderTakingView : UserControl
             && string.Equals(tgt.OrderId, orderId, StringComparison.OrdinalIgnoreCase);
         body.Children.Add(Ux.Button(t.PrecheckGuest, Ux.Id("pos-shared-ask-precheck"), () =>
         {
-            run = () => PosKitchenPrethodni.PrecheckAsync(Session.Auth, orderId!);
+            run = () => PosKitchenPrecheck.PrecheckAsync(Session.Auth, orderId!);
             dlg.Close(BaseDialog.PrimaryAction);
         }, enabled: live));
         await GarvoraDialogs.ShowAsync(this, dlg);

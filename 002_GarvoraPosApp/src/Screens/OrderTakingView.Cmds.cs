@@ -14,15 +14,15 @@ namespace Garvora.Pos.App.Screens;
 public sealed partial class OrderTakingView : UserControl
 {
     /// The caller picker: its state while a ticket for a caller starts.
-    private sealed partial class amr
+    private sealed partial class CallerPicker
     {
         /// The screen that starts tickets and looks callers up.
-        public OrderTakingView lug;
+        public OrderTakingView view;
 
         /// Where the picker draws itself, and what it draws.
         public ContentControl host;
 
-        public Func<Control> luk;
+        public Func<Control> render;
 
         public GarvoraDialog dialog;
 

@@ -14,27 +14,27 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView : UserControl
 {
-    private sealed partial class ans
+    private sealed partial class GuestPick
     {
         internal void CloseThen(Func<Task> act)
         {
-            // When unsent is set, the requested action is not stored and lwx.lww is queued
+            // When unsent is set, the requested action is not stored and pay.FlashUnsent is queued
             // instead. The action is stored before the close is requested, and the close always
             // passes false.
-            lwx.after = unsent ? new Func<Task>(lwx.lww) : act;
-            lwx.dlg.RequestClose(false);
+            pay.after = unsent ? new Func<Task>(pay.FlashUnsent) : act;
+            pay.dlg.RequestClose(false);
         }
 
         /// <summary>
         /// ??= builds the delegate once and reuses that same instance on later calls.
         /// </summary>
-        internal void PrintPrecheck() => CloseThen(lwy ??= PrintPrecheckTask);
+        internal void PrintPrecheck() => CloseThen(stepOne ??= PrintPrecheckTask);
 
-        internal Task PrintPrecheckTask() => lwx.lwv._shell.Models.GuestPay.PrintPrecheckAsync(lwx.order, guestNo);
+        internal Task PrintPrecheckTask() => pay.view._shell.Models.GuestPay.PrintPrecheckAsync(pay.order, guestNo);
 
-        internal void Pay() => CloseThen(lwz ??= PayTask);
+        internal void Pay() => CloseThen(stepTwo ??= PayTask);
 
-        internal Task PayTask() => lwx.lwv.GuestPayAsync(lwx.order, guestNo);
+        internal Task PayTask() => pay.view.GuestPayAsync(pay.order, guestNo);
     }
 
     private sealed class TopScrollFit
@@ -379,9 +379,9 @@ public sealed partial class OrderTakingView : UserControl
             var reasonChips = new WrapPanel();
             foreach (var (code, _) in PosCheckDiscount.ReasonCodes)
             {
-                // Each reason chip gets its own aof holder carrying that chip's label.
-                var reason = new aof { lyz = this, label = st.ReasonLabel(code) };
-                var chip = Ux.Chip(reason.label, (reasonInput.Text ?? "").Trim() == reason.label, Ux.Id("pos-discount-reason-" + code), reason.lza);
+                // Each reason chip gets its own DiscountReasonChip holder carrying that chip's label.
+                var reason = new DiscountReasonChip { dialog = this, label = st.ReasonLabel(code) };
+                var chip = Ux.Chip(reason.label, (reasonInput.Text ?? "").Trim() == reason.label, Ux.Id("pos-discount-reason-" + code), reason.Pick);
                 chip.Margin = new Thickness(0, 0, 6, 6);
                 reasonChips.Children.Add(chip);
             }
@@ -418,9 +418,9 @@ public sealed partial class OrderTakingView : UserControl
         internal void OnReasonChanged(object? sender, TextChangedEventArgs e) => Paint();
     }
 
-    private sealed partial class aof
+    private sealed partial class DiscountReasonChip
     {
         public string label;
-        public DiscountDialog lyz;
+        public DiscountDialog dialog;
     }
 }

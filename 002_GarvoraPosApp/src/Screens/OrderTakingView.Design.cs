@@ -24,7 +24,7 @@ public sealed partial class OrderTakingView : UserControl
     {
         /// <summary>Дальше с общим чеком: изменения сохранённого заказа уходят на кухню (как «только
         /// изменения» в вопросе после сохранения).</summary>
-        internal Task ProceedAsync() => Ui.Kitchen.PosKitchenClient.SendZahtevAsync(
+        internal Task ProceedAsync() => Ui.Kitchen.PosKitchenClient.SendRequestAsync(
             View.Session.Auth, View.Session.KitchenPrint?.CurrentBaseUrl, OrderId, "server-amendment");
     }
 }

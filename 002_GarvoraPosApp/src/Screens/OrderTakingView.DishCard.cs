@@ -308,7 +308,7 @@ public sealed partial class OrderTakingView : UserControl
                 box.VerticalAlignment = VerticalAlignment.Center;
                 box.Margin = new Thickness(0);
                 SetSearchPlaceholder();
-                SearchLupa(box);
+                AddSearchIcon(box);
                 // Search takes the remaining width, while the hint and clock size to content.
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 Grid.SetColumn(box, column++);
@@ -351,10 +351,10 @@ public sealed partial class OrderTakingView : UserControl
         ToolTip.SetTip(_search, PosHotkeys.Titled(text, PosHotkey.Search));
     }
 
-    private void SearchLupa(Grid box)
+    private void AddSearchIcon(Grid box)
     {
         // Added only once. A second call would add another 28 px of left padding on every rebuild.
-        if (_searchLupa != null)
+        if (_searchIcon != null)
             return;
         var glyph = new Avalonia.Controls.Shapes.Path
         {
@@ -378,7 +378,7 @@ public sealed partial class OrderTakingView : UserControl
             IsHitTestVisible = false,
         };
         AutomationProperties.SetAutomationId(icon, "pos-search-icon");
-        box.Children.Add(_searchLupa = icon);
+        box.Children.Add(_searchIcon = icon);
         var pad = _search.Padding;
         // Extra left padding keeps the typed text clear of the icon.
         _search.Padding = new Thickness(pad.Left + 28, pad.Top, pad.Right, pad.Bottom);

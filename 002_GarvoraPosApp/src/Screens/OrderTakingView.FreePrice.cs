@@ -11,7 +11,7 @@ using Garvora.Pos.Money.FreePrice;
 using Garvora.Pos.Scan;
 using Garvora.Pos.App.Ui;
 using Garvora.UI.Controls;
-using BvNv = Garvora.Pos.App.Ui.Ux.BadgeValue;
+using Bv = Garvora.Pos.App.Ui.Ux.BadgeValue;
 
 namespace Garvora.Pos.App.Screens;
 
@@ -132,7 +132,7 @@ public sealed partial class OrderTakingView
             holder.Content = s.Reasons.Length == 0
                 ? (Control)Ux.Caption(t.ReasonNoList)
                 : Ux.SegmentedToggle(prefix + "-reason", text, s.Reasons.Select(r => (r, t.ReasonLabel(r))),
-                    () => code, v => { code = v; sync(); changed(); }, BvNv.Label);
+                    () => code, v => { code = v; sync(); changed(); }, Bv.Label);
         }
         var input = Ux.Input(Ux.Id(prefix + "-reason-text"), t.ReasonText, "", false, false, 200);
         sync();

@@ -72,31 +72,13 @@ public sealed partial class OrderTakingView
         return col;
     }
 
-    /// <summary>The per-guest pick of .CustomerDialog names the pay and its two steps otherwise than its other half (.NetworkReturn).</summary>
-    private sealed partial class ans
-    {
-        GuestPayNames lwx => new(pay);
-        Func<Task> lwy { get => stepOne; set => stepOne = value; }
-        Func<Task> lwz { get => stepTwo; set => stepTwo = value; }
-    }
-
-    /// <summary>A guest pay under the names the per-guest pick reads.</summary>
-    private sealed class GuestPayNames(GuestPay pay)
-    {
-        public Func<Task> after { get => pay.after; set => pay.after = value; }
-        public GarvoraDialog dlg => pay.dlg;
-        public Garvora.Core.Models.OrderSummary order => pay.order;
-        public OrderTakingView lwv => pay.view;
-        public Task lww() => pay.FlashUnsent();
-    }
-
     /// <summary>A discount reason chip: its label goes into the reason field.</summary>
-    private sealed partial class aof
+    private sealed partial class DiscountReasonChip
     {
-        public void lza()
+        public void Pick()
         {
-            lyz.reasonInput.Text = label;
-            lyz.Paint();
+            dialog.reasonInput.Text = label;
+            dialog.Paint();
         }
     }
 

@@ -455,16 +455,16 @@ public sealed partial class OrderTakingView : UserControl
                         () => Session.Auth.Sessions.OwnerSettings.GarvoraLabelPrinter,
                         () => Session.Auth.Sessions.Brand.DataBucket);
                     // An empty owner id becomes null for the retry queue and the guard store.
-                    var impulses = await Session.Auth.Sessions.CurrentOwnerIdAsync(Session.Life) is { Length: > 0 } statused
-                        ? statused : null;
+                    var ownerId = await Session.Auth.Sessions.CurrentOwnerIdAsync(Session.Life) is { Length: > 0 } id
+                        ? id : null;
                     await new PosLabelPrintStepper(new GarvoraApiDeviceStatusSource(
                             new LabelDeviceTransport(Session.Settings,
                                 () => Session.Auth.Sessions.OwnerSettings.GarvoraLabelPrinter,
                                 () => Session.Auth.Sessions.Brand.DataBucket)),
-                            new PrintRetryQueue(Session.Settings, () => impulses),
+                            new PrintRetryQueue(Session.Settings, () => ownerId),
                             new PosNoLabelGuardStore(Session.Storage,
                                 Session.Auth.Sessions.Brand.DataBucket,
-                                () => impulses))
+                                () => ownerId))
                         .RunAsync(jobs, p => printer.PrintAsync(p, Session.Life),
                                 () => false, CancellationToken.None,
                                 step =>

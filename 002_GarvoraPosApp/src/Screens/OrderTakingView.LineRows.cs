@@ -242,9 +242,9 @@ public sealed partial class OrderTakingView : UserControl
         else row.Res(Avalonia.Layout.Layoutable.MinHeightProperty, "Pos.Size.Target");
 
         // Korunan gönderilmiş satırda adet kilitli gösterilir.
-        Avalonia.Controls.Control cntl;
+        Avalonia.Controls.Control qtyControl;
         // A Guarded line shows a locked quantity, so its count cannot be changed.
-        if (sent == PosSentLineMark.Guarded) cntl = LockedQty(line);
+        if (sent == PosSentLineMark.Guarded) qtyControl = LockedQty(line);
         // Tartılarak satışta adet satırın doğal kütlesi: elde indirme yolunu sunan düğme değil, info olarak gösterilir.
         else if (line.SoldByWeight)
         {
@@ -252,7 +252,7 @@ public sealed partial class OrderTakingView : UserControl
             var weight = Ux.Text(QtyFormat.FormatLineQty(line.Quantity, true), "Pos.Text.LineTotal", null, false, false);
             weight.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
             weight.Margin = new Avalonia.Thickness(8, 0, 8, 0);
-            cntl = weight;
+            qtyControl = weight;
         }
         else
         {
@@ -260,7 +260,7 @@ public sealed partial class OrderTakingView : UserControl
             if (compact) count.Res(Avalonia.Controls.TextBlock.FontSizeProperty, "Pos.FontSize.Body");
             count.MinWidth = 24; count.TextAlignment = Avalonia.Media.TextAlignment.Center; count.VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center;
             var askTexts = PosDiscardAskTexts.For(Session.Locale);
-            cntl = Ux.Row(
+            qtyControl = Ux.Row(
                 CompactKey(StepButton("−", askTexts.Decrease, () => Ctl.ChangeLineQty(line.LineId, -1), Ux.Id("pos-line-dec-" + line.LineId)), compact),
                 LineQtyButton(line, count),
                 CompactKey(StepButton("+", askTexts.Increase, () => Ctl.ChangeLineQty(line.LineId, 1), null), compact));
@@ -274,7 +274,7 @@ public sealed partial class OrderTakingView : UserControl
         CompactKey(removeBtn, compact);
         // The remove button and its divider appear only when the look shows "remove" and the line
         // is not Guarded. Otherwise the quantity control stands alone.
-        Control[] actions = LineShows(cfg, "remove") && sent != PosSentLineMark.Guarded ? [cntl, lineDivider, removeBtn] : [cntl];
+        Control[] actions = LineShows(cfg, "remove") && sent != PosSentLineMark.Guarded ? [qtyControl, lineDivider, removeBtn] : [qtyControl];
         var moreBtn = LineMoreButton(line);
         // The more button goes right after the quantity control, ahead of the divider and remove
         // button.
@@ -301,7 +301,7 @@ public sealed partial class OrderTakingView : UserControl
             var rail = new DockPanel { LastChildFill = false };
             DockPanel.SetDock(notesBtn, Dock.Right);
             rail.Children.Add(notesBtn);
-            rail.Children.Add(cntl);
+            rail.Children.Add(qtyControl);
             AutomationProperties.SetAutomationId(rail, "pos-line-tight-actions");
             var column = new StackPanel();
             column.Children.Add(row);

@@ -200,14 +200,14 @@ public sealed partial class OrderTakingView
     private sealed partial class ReasonChip
     {
         // Поле причины и перерисовка окна, чей это чип; подпись чипа.
-        internal (TextBox reasonInput, Action lyr) lyz;
+        internal (TextBox reasonInput, Action repaint) owner;
         internal string label = "";
     }
 
     private sealed partial class AppointmentPicker
     {
         /// <summary>Перечитывает записи точки; ошибка чтения — «Повторить».</summary>
-        private async Task mcn()
+        private async Task ReloadAsync()
         {
             failed = false;
             list = null;

@@ -25,7 +25,7 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView : UserControl
 {
-    private sealed partial class amr
+    private sealed partial class CallerPicker
     {
         public async Task StartTicketAsync(Garvora.Pos.Service.LastCaller.CallerCandidate c, Garvora.Pos.Service.LastCaller.CallerTicketMode mode, string name)
         {
@@ -37,10 +37,10 @@ public sealed partial class OrderTakingView : UserControl
             // pending is set before the redraw so that the redraw already sees the ticket as in
             // flight.
             this.pending = true;
-            this.host.Content = this.luk();
+            this.host.Content = this.render();
             try
             {
-                bool ok = await this.lug.StartCallerTicketAsync(c, mode, name);
+                bool ok = await this.view.StartCallerTicketAsync(c, mode, name);
                 // The picker closes only when the start reports success. On false it stays open
                 // for another try.
                 if (ok)
@@ -53,7 +53,7 @@ public sealed partial class OrderTakingView : UserControl
                 this.pending = false;
                 // No redraw once the picker is no longer alive.
                 if (this.alive)
-                    this.host.Content = this.luk();
+                    this.host.Content = this.render();
             }
         }
     }
@@ -63,11 +63,11 @@ public sealed partial class OrderTakingView : UserControl
     {
         public string phone;
 
-        public amr picker;
+        public CallerPicker picker;
 
         public async Task LookUpAsync()
         {
-            Garvora.Pos.Service.LastCaller.CallerIdentity idt = await this.picker.lug.LcClient.IdentityAsync(this.picker.loc, this.phone, this.picker.lug.Session.Life);
+            Garvora.Pos.Service.LastCaller.CallerIdentity idt = await this.picker.view.LcClient.IdentityAsync(this.picker.loc, this.phone, this.picker.view.Session.Life);
             // The result is stored and drawn on the UI thread, because the await above may resume
             // elsewhere and the picker's state is also read by UI code.
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(delegate ()
@@ -76,7 +76,7 @@ public sealed partial class OrderTakingView : UserControl
                 // earlier identity.
                 this.picker.identities[this.phone] = idt;
                 if (this.picker.alive)
-                    this.picker.host.Content = this.picker.luk();
+                    this.picker.host.Content = this.picker.render();
             }
             );
         }
@@ -86,7 +86,7 @@ public sealed partial class OrderTakingView : UserControl
     {
         public string name;
 
-        public amr picker;
+        public CallerPicker picker;
     }
 
     private sealed class CallerRowStart
@@ -252,13 +252,13 @@ public sealed partial class OrderTakingView : UserControl
             if (cashier != null && cashier.Length > 0)
                 meta.Add(cashier);
 
-            bool openish = PosNetworkReturn.HasRemaining(m);
+            bool hasRemaining = PosNetworkReturn.HasRemaining(m);
             // The refunded amount is shown only while something remains. A fully returned receipt
             // shows FullyRefunded instead.
-            if (m.Refunded > 0.0 && openish)
+            if (m.Refunded > 0.0 && hasRemaining)
                 meta.Add(PosNetworkReturnTexts.Fill(this.t.RefundedSoFar, "amount", BillMoney.Format(m.Refunded, r.Currency ?? this.model.Currency)));
 
-            if (!openish)
+            if (!hasRemaining)
                 meta.Add(this.t.FullyRefunded);
 
             // Null and empty parts are dropped so that the separators never double up.
@@ -273,7 +273,7 @@ public sealed partial class OrderTakingView : UserControl
             foreach (ReceiptItem it in r.Items.Take(6))
                 body.Children.Add(Ux.Caption("• " + it.Name + " × " + it.Qty.ToString("0.###", CultureInfo.InvariantCulture)));
 
-            if (openish)
+            if (hasRemaining)
                 body.Children.Add(OrderTakingView.Spaced<StackPanel>(Ux.Row(Ux.Button(this.t.Refund, "pos-network-return-refund", (Action)delegate { this.Pick(m, RefundMode.Refund); }, ButtonKind.Normal, true), Ux.Button(this.t.Exchange, "pos-network-return-exchange", (Action)delegate { this.Pick(m, RefundMode.Exchange); }, ButtonKind.Normal, true)), 0.0, 6.0));
 
             return Ux.Group("pos-network-return-row", body, header);
@@ -380,9 +380,9 @@ public sealed partial class OrderTakingView : UserControl
         public bool QtyPrimaryTap()
         {
             // The pending armed quantity as text, or null when nothing is armed.
-            string dvc = ((this.view._qtyArm.Pending is int cur) ? cur.ToString(CultureInfo.InvariantCulture) : null);
+            string armed = ((this.view._qtyArm.Pending is int cur) ? cur.ToString(CultureInfo.InvariantCulture) : null);
             int? last = this.host.QtyLast;
-            ValueTuple<PosChoicePresetState, PosChoicePresetAction> vt = PosChoiceStyles.PresetPrimary(new PosChoicePresetState(dvc, (last.HasValue ? last.GetValueOrDefault().ToString(CultureInfo.InvariantCulture) : null)));
+            ValueTuple<PosChoicePresetState, PosChoicePresetAction> vt = PosChoiceStyles.PresetPrimary(new PosChoicePresetState(armed, (last.HasValue ? last.GetValueOrDefault().ToString(CultureInfo.InvariantCulture) : null)));
             PosChoicePresetState state = vt.Item1;
             PosChoicePresetAction a = vt.Item2;
             // Only Dispatch returns true and lets the caller carry on with the primary action. The
@@ -480,7 +480,7 @@ public sealed partial class OrderTakingView : UserControl
     }
 
     /// Picks one guest's lines.
-    private sealed partial class ans
+    private sealed partial class GuestPick
     {
         public int guestNo;
 

@@ -420,7 +420,7 @@ public sealed partial class OrderTakingView : UserControl
             if( retrying||selected.Count==0 ) return;
             retrying=true;
             retrySelected!.IsEnabled=false; // one pass at a time; it refreshes from the base
-            var n=await log.RetryAsync(selected, Session.BonFisForJob, Session.Life);
+            var n=await log.RetryAsync(selected, Session.RetrySlipJobAsync, Session.Life);
             selected.Clear();
             FillLog();
             retrySelected.IsEnabled=true;

@@ -34,8 +34,8 @@ public sealed partial class OrderTakingView : UserControl
         {
             // Tapping the chip whose label already fills the reason clears it; surrounding spaces
             // are ignored when comparing.
-            lyz.reasonInput.Text = (lyz.reasonInput.Text ?? "").Trim() == label ? "" : label;
-            lyz.lyr();
+            owner.reasonInput.Text = (owner.reasonInput.Text ?? "").Trim() == label ? "" : label;
+            owner.repaint();
         }
     }
 
@@ -351,7 +351,7 @@ public sealed partial class OrderTakingView : UserControl
                 body.Content = Ux.Group("pos-appointment-error", Ux.Column(8, new Control[]
                 {
                     Ux.Caption(t.VisitError),
-                    Ux.Button(t.Retry, "pos-appointment-retry", () => _ = mcn(), ButtonKind.Normal, true),
+                    Ux.Button(t.Retry, "pos-appointment-retry", () => _ = ReloadAsync(), ButtonKind.Normal, true),
                 }), null);
                 return;
             }

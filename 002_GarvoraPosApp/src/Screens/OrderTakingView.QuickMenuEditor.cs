@@ -89,7 +89,7 @@ public sealed partial class OrderTakingView
                     // The save dialog runs without being awaited. The command counts as handled
                     // even when there is no target line.
                     if (line != null)
-                        _ = lpl(line);
+                        _ = SaveQuickTileAsync(line);
                     return true;
                 }
                 case "quickMenuEdit":

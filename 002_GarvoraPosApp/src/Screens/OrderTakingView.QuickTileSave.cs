@@ -14,7 +14,7 @@ public sealed partial class OrderTakingView
     /// Saves a ticket line as a quick-menu tile, with a quantity and a name,
     /// on the tab the operator picks.
     /// </summary>
-    private async Task lpl(TicketLine line)
+    private async Task SaveQuickTileAsync(TicketLine line)
     {
         var t = PosQuickTileSaveTexts.Of(this.t);
         var dialog = new GarvoraDialog { Title = t.Title };

@@ -235,7 +235,7 @@ public sealed partial class OrderTakingView : UserControl
     private IReadOnlyList<TicketLine>? _hintLines;
     private string? _hintTicket;
     private TakingMenuPanel.LastAdded? _lastAdded;
-    private Control? _searchLupa;
+    private Control? _searchIcon;
     private TextBox? _numField;
     private DateTime? _numFieldLeft;
     private PosNumpadPad? _numpadMenu;

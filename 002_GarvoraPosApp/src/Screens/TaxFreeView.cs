@@ -318,21 +318,21 @@ internal sealed class TaxFreeView : UserControl, IPosSheet
         // Turist bilgileri yalnız uygun ya da kesilmiş fişte gösterilir.
         if (check.Ok || issued is not null)
         {
-            var fatura = Ux.Column(4, new Control[]
+            var touristForm = Ux.Column(4, new Control[]
             {
                 Ux.Text(t.TouristTitle, "Garvora.Text.Body", bold: true, wrap: true),
                 Ux.Labeled(t.TouristName, _name),
             });
-            if (PosTaxFree.RuleOf(ui.Country)?.LatinName is true) fatura.Children.Add(Ux.Caption(t.TouristNameHintLatin));
-            if (Err("name") is { } nameErr) fatura.Children.Add(Danger(Ux.Caption(nameErr)));
-            fatura.Children.Add(Ux.Labeled(t.TouristPassport, _passport));
-            if (Err("passport") is { } passErr) fatura.Children.Add(Danger(Ux.Caption(passErr)));
-            fatura.Children.Add(Ux.Labeled(t.PassportCountry, _passportCountry));
-            if (Err("passportCountry") is { } cErr) fatura.Children.Add(Danger(Ux.Caption(cErr)));
-            fatura.Children.Add(Ux.Labeled(t.ResidenceCountry, _residence));
-            fatura.Children.Add(Ux.Caption(t.PrivacyNote));
+            if (PosTaxFree.RuleOf(ui.Country)?.LatinName is true) touristForm.Children.Add(Ux.Caption(t.TouristNameHintLatin));
+            if (Err("name") is { } nameErr) touristForm.Children.Add(Danger(Ux.Caption(nameErr)));
+            touristForm.Children.Add(Ux.Labeled(t.TouristPassport, _passport));
+            if (Err("passport") is { } passErr) touristForm.Children.Add(Danger(Ux.Caption(passErr)));
+            touristForm.Children.Add(Ux.Labeled(t.PassportCountry, _passportCountry));
+            if (Err("passportCountry") is { } cErr) touristForm.Children.Add(Danger(Ux.Caption(cErr)));
+            touristForm.Children.Add(Ux.Labeled(t.ResidenceCountry, _residence));
+            touristForm.Children.Add(Ux.Caption(t.PrivacyNote));
 
-            _body.Children.Add(Spaced(Ux.Group("pos-tax-free-tourist", fatura), 12));
+            _body.Children.Add(Spaced(Ux.Group("pos-tax-free-tourist", touristForm), 12));
             // Errors appear only after an attempt. Any error code not listed falls back to the
             // country message.
             string? Err(string k) => _touched && errs.TryGetValue(k, out var e) ? e switch

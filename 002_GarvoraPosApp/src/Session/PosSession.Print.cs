@@ -22,5 +22,5 @@ public sealed partial class PosSession
     public PrecheckTexts PrecheckText(string? locale = null) => PrecheckTexts.ForLocale(locale ?? Locale);
 
     /// <summary>Повтор не вышедшего документа по его ключу.</summary>
-    public Task<PrecheckOutcome> BonFisForJob(string jobId, CancellationToken ct) => SlipPrinter.RetryAsync(jobId, PrecheckText(), ct);
+    public Task<PrecheckOutcome> RetrySlipJobAsync(string jobId, CancellationToken ct) => SlipPrinter.RetryAsync(jobId, PrecheckText(), ct);
 }

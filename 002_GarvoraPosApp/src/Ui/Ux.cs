@@ -407,12 +407,12 @@ public static partial class Ux
             if (foreground is not null)
                 control.Styles.Add(new Style(x => x.Is(type).Class(HoldClass).Class(state))
                 {
-                    Setters = { new Setter(TemplatedControl.ForegroundProperty, Doq<T>(foreground)) }
+                    Setters = { new Setter(TemplatedControl.ForegroundProperty, SetterValue<T>(foreground)) }
                 });
             var chrome = new Style(x => x.Is(type).Class(HoldClass).Class(state).Template().OfType<Border>()
                 .Name("PosChrome"));
-            if (background is not null) chrome.Setters.Add(new Setter(Border.BackgroundProperty, Doq<T>(background)));
-            if (border is not null) chrome.Setters.Add(new Setter(Border.BorderBrushProperty, Doq<T>(border)));
+            if (background is not null) chrome.Setters.Add(new Setter(Border.BackgroundProperty, SetterValue<T>(background)));
+            if (border is not null) chrome.Setters.Add(new Setter(Border.BorderBrushProperty, SetterValue<T>(border)));
             // default(BoxShadows) is the empty shadow list, so no shadow is drawn in these states.
             if (noEffect) chrome.Setters.Add(new Setter(Border.BoxShadowProperty, default(BoxShadows)));
             // A chrome style with no setters is not added.
@@ -861,7 +861,7 @@ public static partial class Ux
     ///     A style setter value: strings are treated as resource keys and become dynamic resource
     ///     bindings; any other value is used as is.
     /// </summary>
-    internal static object? Doq<T>(object? v) where T : TemplatedControl =>
+    internal static object? SetterValue<T>(object? v) where T : TemplatedControl =>
         v is string key ? new DynamicResourceExtension(key) : v;
 }
 

@@ -200,7 +200,7 @@ public sealed class PosDesignEditor
     internal void Apply(JsonObject op, string? id, bool moved = false)
     {
         // Nombre tomado ANTES de aplicar: la orden puede cambiar lo que se ve.
-        var nombre = id is null ? null : NameOf(id);
+        var name = id is null ? null : NameOf(id);
         // A non-null result stops here. No toast is shown and the cached rules and open sub-panels
         // stay as they were.
         if (_mode.Apply(op) is not null) return;
@@ -210,10 +210,10 @@ public sealed class PosDesignEditor
         {
             // Al mover: bloque, zona y posición.
             var pos = Rules.Order(z).ToList().IndexOf(id) + 1;
-            _overlay.Toast(PosAppStrings.DesignModeToastMoved(nombre, Names.ZoneName(z) ?? z, pos), true);
+            _overlay.Toast(PosAppStrings.DesignModeToastMoved(name, Names.ZoneName(z) ?? z, pos), true);
             return;
         }
-        _overlay.Toast(nombre + " · " + OpText(op), true);
+        _overlay.Toast(name + " · " + OpText(op), true);
     }
 
     /// <summary>Oculta el elemento, seleccionándolo antes si hace falta.</summary>
@@ -257,8 +257,8 @@ public sealed class PosDesignEditor
             if (r.Inspect(id)?.Label.Refuse is { } lref) _overlay.Toast(Names.Refuse(lref) ?? lref, false);
             return;
         }
-        var etiqueta = Shell.TakingView?.DesignLabel(id) ?? NameOf(id);
-        Shell.Open(new PosDesignLabelSheet(this, id, etiqueta, r.CurrentLook(id, zone).Label,
+        var label = Shell.TakingView?.DesignLabel(id) ?? NameOf(id);
+        Shell.Open(new PosDesignLabelSheet(this, id, label, r.CurrentLook(id, zone).Label,
                 r.Inspect(id)!.CurrentSize == "icon"),
             "design-label", SheetPlacement.Right, 440);
     }
@@ -725,21 +725,21 @@ public sealed class PosDesignEditor
     {
         foreach (var (z, box) in _extraZones)
         {
-            var lienzo = new Border { CornerRadius = new(8), BorderThickness = new(1), IsHitTestVisible = false };
-            Ux.Res(lienzo, Border.BackgroundProperty, "Pos.BgPanel");
-            Ux.Res(lienzo, Border.BorderBrushProperty, "Pos.Divider");
-            Place(lienzo, box);
-            _layer.Children.Add(lienzo);
+            var backdrop = new Border { CornerRadius = new(8), BorderThickness = new(1), IsHitTestVisible = false };
+            Ux.Res(backdrop, Border.BackgroundProperty, "Pos.BgPanel");
+            Ux.Res(backdrop, Border.BorderBrushProperty, "Pos.Divider");
+            Place(backdrop, box);
+            _layer.Children.Add(backdrop);
         }
         foreach (var (id, moreId, box, name) in _extraItems)
         {
             var zone = r.ZoneOf(id);
-            var mal = zone is not null && zone != moreId;
-            var tl = Ux.Text((mal ? "⚠ " : "") + name, "Garvora.Text.Body", null, id == selected, false);
+            var misplaced = zone is not null && zone != moreId;
+            var tl = Ux.Text((misplaced ? "⚠ " : "") + name, "Garvora.Text.Body", null, id == selected, false);
             tl.VerticalAlignment = VerticalAlignment.Center;
             tl.TextTrimming = TextTrimming.CharacterEllipsis;
             var b = new Border { Child = tl, Padding = new(10, 0, 8, 0), IsHitTestVisible = false };
-            if (mal) ToolTip.SetTip(b, PosAppStrings.DesignModeWarnOverflow);
+            if (misplaced) ToolTip.SetTip(b, PosAppStrings.DesignModeWarnOverflow);
             Place(b, box);
             _layer.Children.Add(b);
         }

@@ -269,11 +269,11 @@ public sealed class PosDesignLibrary
     {
         var ses = _mode.Session;
         if (ses is null || ses.Closed) return null;
-        var crudo = ses.Current["design"]?["buttons"]?[id] as JsonObject;
+        var raw = ses.Current["design"]?["buttons"]?[id] as JsonObject;
         // The validated design is preferred; the sanitized raw entry covers buttons the rules do
         // not yet hold.
         var lib = Rules?.Design.Button(id)
-            ?? (crudo is null ? null : PosCustomButtons.Sanitize(crudo));
+            ?? (raw is null ? null : PosCustomButtons.Sanitize(raw));
         return lib;
     }
 
@@ -284,10 +284,10 @@ public sealed class PosDesignLibrary
         var cb = EditableButton(id);
         if (cb is null) return;     // sin botón no hay nada que editar
         // el nombre del elemento enlazado
-        string? lleva = Refs(null).Of(cb.Kind)?.FirstOrDefault(x => x.Id == cb.Ref)?.Name;
+        string? refName = Refs(null).Of(cb.Kind)?.FirstOrDefault(x => x.Id == cb.Ref)?.Name;
         Shell.CloseAll<PosDesignLibrarySheet>();
         var (side, wide) = SheetSize(480);
-        var draft = PosDesignLibraryRules.EditDraft(id, cb, lleva);
+        var draft = PosDesignLibraryRules.EditDraft(id, cb, refName);
         // Starting over drops the linked element and opens at step 1; otherwise the wizard opens
         // at step 2.
         if (fromStart) draft = draft with { Ref = null, RefName = null };
@@ -326,8 +326,8 @@ public sealed class PosDesignLibrary
         Shell.CloseAll<PosDesignButtonWizard>();
         var now = PosCustomButtons.Raw(_mode.Session?.Current["design"]).Select(kv => kv.Key);
         // If no new id shows up, nothing is selected.
-        if (PosDesignLibraryRules.NewButtonId(prev, now) is { } nuevo)
-            _mode.Select(nuevo);
+        if (PosDesignLibraryRules.NewButtonId(prev, now) is { } newId)
+            _mode.Select(newId);
         return true;
     }
 }

@@ -11,7 +11,7 @@ namespace Garvora.Pos.App.Ui.Kitchen;
 public static class PosKitchenClient
 {
     /// <summary>Sends the request for the order; with no kitchen print address nothing is sent.</summary>
-    public static async Task SendZahtevAsync(AuthServices auth, string? baseUrl, string orderId, string kind)
+    public static async Task SendRequestAsync(AuthServices auth, string? baseUrl, string orderId, string kind)
     {
         if (string.IsNullOrEmpty(baseUrl)) return;
         using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + "/requests")
