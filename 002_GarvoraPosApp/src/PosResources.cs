@@ -115,10 +115,10 @@ public static class PosResources
             }
         }
 
-        ((TopLevel)window).Opened += (_, _) =>
+        window.Opened += (_, _) =>
         {
             UpdateRender("render");
-            var screens = ((WindowBase)window).Screens;
+            var screens = window.Screens;
             if (screens is not null)
             {
                 screens.Changed += (_, _) =>
@@ -130,11 +130,11 @@ public static class PosResources
                 };
             }
         };
-        ((TopLevel)window).ScalingChanged += (_, _) =>
+        window.ScalingChanged += (_, _) =>
         {
             UpdateRender("scale");
         };
-        ((AvaloniaObject)window).PropertyChanged += (_, e) =>
+        window.PropertyChanged += (_, e) =>
         {
             // Foreground means visible and not minimized.
             if (e.Property == Window.WindowStateProperty
@@ -143,7 +143,7 @@ public static class PosResources
                 // Only visibility and window-state changes recompute the flag, and both conditions
                 // must hold for foreground.
                 sampler.SetForeground(
-                    ((Visual)window).IsVisible
+                    window.IsVisible
                     && window.WindowState != WindowState.Minimized);
             }
         };
@@ -163,9 +163,9 @@ public static class PosResources
         {
             gpuInterop = await compositor.TryGetCompositionGpuInterop() is not null;
         }
-        double scale = ((TopLevel)window).RenderScaling;
-        var monitors = ((WindowBase)window).Screens?.ScreenCount;
-        Size client = ((TopLevel)window).ClientSize;
+        double scale = window.RenderScaling;
+        var monitors = window.Screens?.ScreenCount;
+        Size client = window.ClientSize;
         // Each axis is rounded before multiplying, and long keeps the product from overflowing
         // int. For example, 1280×800 at scale 1.5 gives 1920×1200 = 2,304,000 pixels. A zero-sized
         // client gives null.

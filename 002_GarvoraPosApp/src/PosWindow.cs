@@ -173,7 +173,7 @@ public sealed class PosWindow : Window
         var all = Screens.All.Select(Area).ToList();
         // With no startup screen the primary screen is used; if there is none either, current
         // stays null.
-        var current = startup is null ? Screens.Primary is { } p ? Area(p) : (ScreenArea?)null : Area(startup);
+        var current = startup is null ? Screens.Primary is { } p ? Area(p) : null : Area(startup);
         var store = WindowBoundsStore.Load(_boundsPath);
         // The minimum of 720×560 dip matches the fallback minimum below.
         var placement = WindowFit.Place(all, current, PreferredWidth, PreferredHeight, 720, 560, store);

@@ -290,7 +290,7 @@ public sealed class BridgeSettingsView : UserControl
                 BridgeDeviceHealth.Failed => BannerTone.Error,
                 _ => BannerTone.Info,
             };
-            var pill = Ux.Pill(health, tone, (string)null);
+            var pill = Ux.Pill(health, tone, null);
             pill.Margin = new Thickness(8, 0, 0, 0);
             Grid.SetColumn(pill, 2);
             grid.Children.Add(pill);

@@ -223,7 +223,7 @@ public sealed partial class DeviceMenuView
                 return;
             }
             // Reached when Parse gives no value; the message quotes 5 and 100 as the bounds.
-            error.Text = PosAppStrings.WinScreenDiagInvalid(PosScreenDiag.Format(5), PosScreenDiag.Format(100));
+            error.Text = PosAppStrings.WinScreenDiagInvalid(PosScreenDiag.Format(PosScreenDiag.Min), PosScreenDiag.Format(PosScreenDiag.Max));
             error.IsVisible = true;
         }, ButtonKind.Primary, DiagDirty);
         box.TextChanged += (_, _) =>

@@ -59,7 +59,7 @@ public static uint Mix(uint a, uint b, double t) {
 uint Ch(int shift) {
 uint from = a >> shift & 0xFFu;
 uint to = b >> shift & 0xFFu;
-return (uint)Math.Round(from + ((double)to - (double)from) * t) & 0xFFu;
+return (uint)Math.Round(from + ((double)to - from) * t) & 0xFFu;
 }
 return (Ch(16) << 16) | (Ch(8) << 8) | Ch(0);
 }

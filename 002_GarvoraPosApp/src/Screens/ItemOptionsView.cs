@@ -271,7 +271,7 @@ public sealed class ItemOptionsView : UserControl, IPosSheet
                     OptionAvailability.Stopped(option, _now)));
                 // Click, not IsCheckedChanged: RefreshGroup sets IsChecked itself, so only the
                 // cashier's pick reaches Toggle, which returns the group's whole new choice.
-                ((Button)input).Click += (_, _) =>
+                input.Click += (_, _) =>
                 {
                     // A group not yet in the map counts as having nothing picked.
                     _modifiers[g.Id] = ModifierGroups.Toggle(g,

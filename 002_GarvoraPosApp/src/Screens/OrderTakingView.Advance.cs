@@ -103,7 +103,7 @@ public sealed partial class OrderTakingView
                 PrimaryTestId = Ux.Id("pos-advance-confirm"), SecondaryTestId = Ux.Id("pos-advance-cancel"),
             }.TestId("pos-advance-dialog");
             bool ok = await GarvoraDialogs.ShowAsync(this, dlg);
-            ((ContentControl)dlg).Content = null;
+            dlg.Content = null;
             if (!ok) return;
 
             double amount = PosAdvances.ParseAmount(amountBox.Text ?? "");

@@ -406,7 +406,7 @@ public sealed partial class OrderTakingView
             if (barZone == "menuBar" && !Faced(el)) MenuBarIconOnly(el, c);
             // A preset chooser, when present, stands in for the button. The key goes on whichever
             // element is actually added, so the row can match it by command id.
-            var edge = (PresetChoice(c) is { } choice ? (Control)choice : el);
+            var edge = (PresetChoice(c) is { } choice ? choice : el);
             PosFitRow.SetKey(edge, c.Id);
             row.Children.Add(edge);
         }

@@ -31,7 +31,7 @@ public sealed partial class OrderTakingView : UserControl
             // With no kitchen print service, made stays null, so the flash shows both when nothing
             // can print and when the print produced zero tickets.
             int? made = view.Session.KitchenPrint is null
-                ? (int?)null : await view.Session.KitchenPrint.PrintAskedAsync(orderId, view.Session.Life);
+                ? null : await view.Session.KitchenPrint.PrintAskedAsync(orderId, view.Session.Life);
             if (made is null or 0) view.Session.ShowFlash(t.NoChangesToPrint);
         }
     }

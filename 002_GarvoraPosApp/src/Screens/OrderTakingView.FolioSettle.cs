@@ -275,7 +275,7 @@ public sealed partial class OrderTakingView : UserControl
     RoomChargeSlipInput RoomChargeSlipInputOf(LocationInfo loc, PosFolio f, double rest)
     {
         // без сохранённого заказа — текущие позиции; в режиме черновика — сохранённые и новые; иначе — сохранённые
-        var lines = _ui.TargetOrder is null ? (IEnumerable<TicketLine>)_ui.Lines
+        var lines = _ui.TargetOrder is null ? _ui.Lines
             : _ui.DraftMode ? _ui.SavedLines.Concat(_ui.Lines) : _ui.SavedLines;
         var items = lines.Select(l => new RoomChargeSlipItem(l.Name, l.Quantity, l.LineTotal)).ToList();
         var room = string.IsNullOrEmpty(f.RoomId) ? "" : Hotel.RoomName(f.RoomId);

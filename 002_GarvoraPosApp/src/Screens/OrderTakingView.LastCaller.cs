@@ -313,7 +313,7 @@ public sealed partial class OrderTakingView : UserControl
         QueueRender();
 
         // Default extra prep minutes offered for the busy state.
-        int busyExtra = 15;
+        int busyExtra = KitchenPauseLogic.BusyExtraDefault;
         bool busy = false;
         TextBox reason = Ux.Input(Ux.Id("pos-kitchen-pause-reason"), t.ReasonPh, "", maxLength: 200);
         ContentControl host = new() { IsTabStop = false, Focusable = false };

@@ -407,7 +407,7 @@ public sealed partial class OrderTakingView
         var place = PosCategoryOrder.Read(placeOrder);
         var area = DesignArea(place);
         // The top level ("") has an empty trail.
-        var trail = parent.Length == 0 ? (IReadOnlyList<Garvora.Orders.Hall.CdnCategory>)[]
+        var trail = parent.Length == 0 ? []
             : area.Nav.Trail(area.Tree, parent);
         // The last value tells whether the candidate place order has an entry for this parent.
         return new DesignCategoryLevelInfo(area.Nav.Children(parent), trail, place.ContainsKey(parent));

@@ -209,7 +209,7 @@ public sealed partial class OrderTakingView : UserControl
                 // A bad query gets no retry button, because sending the same text again would fail
                 // the same way.
                 if (reason != NetworkLookupError.BadQuery)
-                    failure.Children.Add(Ux.Button(this.t.Search, "pos-network-return-retry", (Action)delegate { this.RunSearchAsync(); }, ButtonKind.Normal, true));
+                    failure.Children.Add(Ux.Button(this.t.Search, "pos-network-return-retry", delegate { this.RunSearchAsync(); }, ButtonKind.Normal, true));
 
                 stack.Children.Add(Ux.Group("pos-network-return-error", failure, null));
             }
@@ -274,7 +274,7 @@ public sealed partial class OrderTakingView : UserControl
                 body.Children.Add(Ux.Caption("• " + it.Name + " × " + it.Qty.ToString("0.###", CultureInfo.InvariantCulture)));
 
             if (hasRemaining)
-                body.Children.Add(OrderTakingView.Spaced<StackPanel>(Ux.Row(Ux.Button(this.t.Refund, "pos-network-return-refund", (Action)delegate { this.Pick(m, RefundMode.Refund); }, ButtonKind.Normal, true), Ux.Button(this.t.Exchange, "pos-network-return-exchange", (Action)delegate { this.Pick(m, RefundMode.Exchange); }, ButtonKind.Normal, true)), 0.0, 6.0));
+                body.Children.Add(OrderTakingView.Spaced<StackPanel>(Ux.Row(Ux.Button(this.t.Refund, "pos-network-return-refund", delegate { this.Pick(m, RefundMode.Refund); }, ButtonKind.Normal, true), Ux.Button(this.t.Exchange, "pos-network-return-exchange", delegate { this.Pick(m, RefundMode.Exchange); }, ButtonKind.Normal, true)), 0.0, 6.0));
 
             return Ux.Group("pos-network-return-row", body, header);
         }

@@ -386,8 +386,7 @@ public sealed partial class OrderTakingView : UserControl
         _shell.Open(new PosCommandsSheet(_shell,
             () => new List<PosCommandState>(ids.Select(
                 i => new PosCommandState(i,
-                    !_shell.Models.Shift.State.Value.Busy)))
-                as IReadOnlyList<PosCommandState>,
+                    !_shell.Models.Shift.State.Value.Busy))),
             i => i=="openCashShift"? "🟢 "+PosAppStrings.PosOpenShift : CommandLabel(i),
             i => Ux.Id("pos-shift-chip-"+i),
             i => {

@@ -58,7 +58,7 @@ public sealed partial class OrderTakingView
                 // The loop index is copied so each chip's handler selects its own tab.
                 var n = i;
                 var chip = Ux.Chip(
-                    FillAll(t.TabOption, ("n", (i + 1).ToString(System.Globalization.CultureInfo.CurrentCulture)), ("count", tabs[i].Count.ToString(System.Globalization.CultureInfo.CurrentCulture)), ("max", 24.ToString(System.Globalization.CultureInfo.CurrentCulture))),
+                    FillAll(t.TabOption, ("n", (i + 1).ToString(System.Globalization.CultureInfo.CurrentCulture)), ("count", tabs[i].Count.ToString(System.Globalization.CultureInfo.CurrentCulture)), ("max", PosQuickTileSave.TabMax.ToString(System.Globalization.CultureInfo.CurrentCulture))),
                     tab == i,
                     Ux.Id("pos-quick-tile-save-tab-" + i),
                     () => { tab = n; renderTabs(); });
@@ -67,7 +67,7 @@ public sealed partial class OrderTakingView
             }
 
             // A tab is full at 24 tiles. Saving is disabled while a full tab is selected.
-            var full = tabs[tab].Count >= 24;
+            var full = tabs[tab].Count >= PosQuickTileSave.TabMax;
             tabFull.Content = full
                 ? Ux.Caption(PosQuickTileSaveTexts.Fill(t.Full, "n", (tab + 1).ToString(System.Globalization.CultureInfo.CurrentCulture)))
                 : null;
@@ -120,7 +120,7 @@ public sealed partial class OrderTakingView
                     {
                         // A refused placement keeps the tabs as they were, passes no tiles and
                         // carries the reason.
-                        var placed = PosQuickTileSave.Place(ft, tiles, target, tile, 24);
+                        var placed = PosQuickTileSave.Place(ft, tiles, target, tile, PosQuickTileSave.TabMax);
                         return placed.Ok
                             ? new QuickMenuEdit(placed.Tabs, placed.Tiles, default, placed)
                             : new QuickMenuEdit(ft, null, placed.Reason, placed);

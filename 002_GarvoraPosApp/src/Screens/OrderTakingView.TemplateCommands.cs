@@ -313,7 +313,7 @@ public sealed partial class OrderTakingView : UserControl
         var templates = await KitchenMsgTemplatesAsync(loc.Id, st.DefaultTemplates);
         var history = await Ctl.KitchenMsgsAsync(Session.Life);
 
-        var text = Ux.Input(Ux.Id("pos-kitchen-msg-text"), st.TextPlaceholder, "", false, false, 280);
+        var text = Ux.Input(Ux.Id("pos-kitchen-msg-text"), st.TextPlaceholder, "", false, false, PosKitchenMsg.MaxLength);
         var counter = Ux.Caption("");
         var dlg = new GarvoraDialog
         {

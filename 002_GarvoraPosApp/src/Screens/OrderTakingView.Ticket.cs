@@ -118,7 +118,7 @@ public sealed partial class OrderTakingView : UserControl
     {
         // Summary total is subtotal minus check discount plus service and delivery fees, e.g. 40 -
         // 5 + 3 + 2 = 40.
-        var summary = Column(0, Text($"{PosAppStrings.PosTicket}: {TakingScreen.TicketCount((IEnumerable<Line>)_ui.Lines)}", "Pos.Text.Label", null, false, false), Text(Price(_ui.Subtotal - _ui.CheckDiscountAmount + _ui.ServiceFeeAmount + _ui.DeliveryFeeAmount, _ui.Currency), "Pos.Text.Total", null, false, false));
+        var summary = Column(0, Text($"{PosAppStrings.PosTicket}: {TakingScreen.TicketCount(_ui.Lines)}", "Pos.Text.Label", null, false, false), Text(Price(_ui.Subtotal - _ui.CheckDiscountAmount + _ui.ServiceFeeAmount + _ui.DeliveryFeeAmount, _ui.Currency), "Pos.Text.Total", null, false, false));
         Control open = summary;
         // With a layout and no sheet to open, the summary gives way to an empty placeholder so the
         // dock keeps its shape.

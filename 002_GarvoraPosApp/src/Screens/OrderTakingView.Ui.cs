@@ -246,7 +246,7 @@ public sealed partial class OrderTakingView
             _numFieldLeft = DateTime.UtcNow;
             // Focus moving to a different element ends the dismissal, so the field can auto-show
             // the pad again later.
-            if (e.Source != (object)_numField) _numpadDismissedFor = null;
+            if (e.Source != _numField) _numpadDismissedFor = null;
         }
         RefreshNumpads();
     }

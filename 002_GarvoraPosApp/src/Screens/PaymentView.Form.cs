@@ -137,9 +137,8 @@ public sealed partial class PaymentView : UserControl, IPosSheet
         var quote = fig.Quote;
         if (quote is not null && quote.OrderDiscount > 0)
             totals.Children.Add(Row2(PosAppStrings.BillDiscount, "−" + Ux.Price(quote.OrderDiscount, cur)));
-        var quoted = fig.Quote;
-        if (quoted is not null && quoted.Tax > 0)
-            totals.Children.Add(Row2(quoted.TaxCaption ?? "Sales tax", Ux.Price(quoted.Tax, cur)));
+        if (quote is not null && quote.Tax > 0)
+            totals.Children.Add(Row2(quote.TaxCaption ?? "Sales tax", Ux.Price(quote.Tax, cur)));
         totals.Children.Add(Row2(PosAppStrings.PosTotal, Ux.Price(fig.BillLine, cur)));
         if (fig.Tip > 0)
             totals.Children.Add(Row2(PosAppStrings.PosTip, Ux.Price(fig.Tip, cur)));
@@ -147,12 +146,11 @@ public sealed partial class PaymentView : UserControl, IPosSheet
             totals.Children.Add(Row2("💵 " + PosAppStrings.PosCashDiscount
                                      + CheckoutLogic.PercentSuffix(p.CashDiscountPercent),
                 "−" + Ux.Price(fig.CashDiscount, cur)));
-        var quote2 = fig.Quote;
-        if (quote2 is not null && quote2.Paid > 0)
-            totals.Children.Add(Row2(PosAppStrings.BillPaid, "−" + Ux.Price(quote2.Paid, cur)));
+        if (quote is not null && quote.Paid > 0)
+            totals.Children.Add(Row2(PosAppStrings.BillPaid, "−" + Ux.Price(quote.Paid, cur)));
         var total = Ux.Split(Ux.Text(PosAppStrings.PosGrandTotal, "Pos.Text.Title",
                 bold: false, muted: true), MoneyUx.Hero(Ux.Price(fig.Payable, cur)));
-        ((Layoutable)total.Children[1]).VerticalAlignment = VerticalAlignment.Center;
+        total.Children[1].VerticalAlignment = VerticalAlignment.Center;
         total.Margin = new Thickness(0, 8, 0, 0);
         totals.Children.Add(total);
         if (CashRoundingLine(fig, p) is { } roundLine)

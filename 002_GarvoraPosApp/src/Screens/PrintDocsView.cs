@@ -609,7 +609,7 @@ public sealed class PrintDocsView : UserControl, IPosSheet
             SheetHead(group, _m.SheetText(flag), "sheet." + flag);
             // Logo and requisites read the draft, not the effective value. Null therefore means
             // "as the level above".
-            bool? tri = _m.SheetDraftValue(flag) is System.Text.Json.Nodes.JsonValue dv && dv.TryGetValue<bool>(out bool b) ? b : (bool?)null;
+            bool? tri = _m.SheetDraftValue(flag) is System.Text.Json.Nodes.JsonValue dv && dv.TryGetValue<bool>(out bool b) ? b : null;
             group.Children.Add(TriState("pos-print-docs-sheet-" + flag, _m.SheetText(flag), tri, x => _m.SetSheetField(f, x == null ? null : System.Text.Json.Nodes.JsonValue.Create(x.Value))));
         }
         SheetHead(group, _m.SheetText("printer"), "sheet.printer");
@@ -706,7 +706,7 @@ public sealed class PrintDocsView : UserControl, IPosSheet
             // value.
             if (box.Text == shown) return;
             shown = box.Text;
-            set(int.TryParse((box.Text ?? "").Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : (int?)null);
+            set(int.TryParse((box.Text ?? "").Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : null);
         }
         return box;
     }
@@ -1294,8 +1294,8 @@ public sealed class PrintDocsView : UserControl, IPosSheet
             }
             when.Children.Add(pays);
             // Turning these off stores null rather than false, which leaves the value unset.
-            when.Children.Add(Touch(Ux.Chip(_m.V2EnumText("autoWhen.skipIfDigital"), w.SkipIfDigital == true, "pos-print-docs-auto-when-skip-digital", () => _m.SetAutoSkipDigital(w.SkipIfDigital == true ? null : (bool?)true))));
-            when.Children.Add(Touch(Ux.Chip(_m.V2EnumText("autoWhen.ask"), w.Ask == true, "pos-print-docs-auto-when-ask", () => _m.SetAutoAsk(w.Ask == true ? null : (bool?)true))));
+            when.Children.Add(Touch(Ux.Chip(_m.V2EnumText("autoWhen.skipIfDigital"), w.SkipIfDigital == true, "pos-print-docs-auto-when-skip-digital", () => _m.SetAutoSkipDigital(w.SkipIfDigital == true ? null : true))));
+            when.Children.Add(Touch(Ux.Chip(_m.V2EnumText("autoWhen.ask"), w.Ask == true, "pos-print-docs-auto-when-ask", () => _m.SetAutoAsk(w.Ask == true ? null : true))));
             col.Children.Add(Ux.Group("pos-print-docs-auto-when", when, _m.V2FieldTitle("autoWhen")));
         }
         if (_m.HasV2("prepLead"))

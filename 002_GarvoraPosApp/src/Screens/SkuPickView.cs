@@ -157,5 +157,5 @@ internal static class SkuPickView
     }
 
     private static Color? TryColor(string hex)
-        => Color.TryParse(hex.StartsWith('#') ? hex : "#" + hex, out Color c) ? c : (Color?)null;
+        => Color.TryParse(hex.StartsWith('#') ? hex : "#" + hex, out Color c) ? c : null;
 }

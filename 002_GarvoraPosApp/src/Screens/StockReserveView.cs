@@ -275,7 +275,7 @@ public sealed class StockReserveView : UserControl, IPosSheet
         !string.IsNullOrEmpty(a) && string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     private IReadOnlyList<PosLocationQty> Locations() => _stock is null
-        ? (IReadOnlyList<PosLocationQty>)Array.Empty<PosLocationQty>()
+        ? Array.Empty<PosLocationQty>()
         : PosStockReserve.SortLocations(_stock.Locations, _locationId);
 
     private string Qty(double n, string? unit = null) =>

@@ -214,13 +214,13 @@ internal static class TakingPictures
 	/// </summary>
 	internal static int PlanWidth(int srcW, int srcH, int width, long maxPixels)
 	{
-		if (srcW <= 0 || srcH <= 0 || (long)width * HeightAt(srcW, srcH, width) <= maxPixels) {
+		if (srcW <= 0 || srcH <= 0 || width * HeightAt(srcW, srcH, width) <= maxPixels) {
 			return width;
 		}
-		int fit = (int)Math.Floor(Math.Sqrt((double)maxPixels * (double)srcW / (double)srcH));
+		int fit = (int)Math.Floor(Math.Sqrt((double)maxPixels * srcW / srcH));
 		// Rounding in HeightAt can push the square-root guess over the cap, so it steps down until
 		// it fits.
-		while (fit > 1 && (long)fit * HeightAt(srcW, srcH, fit) > maxPixels) {
+		while (fit > 1 && fit * HeightAt(srcW, srcH, fit) > maxPixels) {
 			fit--;
 		}
 		return Math.Clamp(fit, 1, width);
@@ -230,7 +230,7 @@ internal static class TakingPictures
 	{
 		// The height keeps the source aspect, rounded, at least 1, e.g. 1000×500 at width 360
 		// gives 180.
-		return Math.Max(1L, (long)Math.Round((double)srcH * (double)w / srcW));
+		return Math.Max(1L, (long)Math.Round((double)srcH * w / srcW));
 	}
 
 	/// <summary>

@@ -285,7 +285,7 @@ public sealed class WeighView : Avalonia.Controls.UserControl, IPosSheet
         _manualConfirm.IsEnabled = typed.HasValue;
         // The typed weight overrides the scale reading for the cross-check total. With neither
         // present, only the unit price is shown.
-        double? crossKg = typed ?? (grams > 0 ? grams / 1000d : (double?)null);
+        double? crossKg = typed ?? (grams > 0 ? grams / 1000d : null);
         // Kilograms are rounded to whole grams for display, e.g. 0.2504 kg shows as 250 g.
         _total.Text = crossKg is { } kg
             ? $"{PosWeighInput.Display((int)Math.Round(kg * 1000))} × {Ux.Price(_req.PricePerKg, _currency)} = {Ux.Price(PosWeighInput.Total(kg, _req.PricePerKg), _currency)}"

@@ -211,7 +211,7 @@ public sealed class ErrorTelemetry
         report["stack"] = error.ToString();
         using (_lock.EnterScope())
         {
-            report["breadcrumbs"] = new JsonArray(_breadcrumbs.Select(b => (JsonNode)b.DeepClone()).ToArray());
+            report["breadcrumbs"] = new JsonArray(_breadcrumbs.Select(b => b.DeepClone()).ToArray());
         }
 
         return report;

@@ -40,7 +40,7 @@ public sealed class HotelClient(Func<string, JsonNode?, CancellationToken, Task<
         FolioOf((await post("/hotel", new JsonObject
         {
             ["action"] = "settle", ["locationId"] = locationId, ["folioId"] = folioId, ["op"] = op, ["close"] = close,
-            ["payments"] = new JsonArray(payments.Select(p => (JsonNode)p.DeepClone()).ToArray()),
+            ["payments"] = new JsonArray(payments.Select(p => p.DeepClone()).ToArray()),
         }, ct))!.AsObject());
 
     private static PosFolio FolioOf(JsonObject f) => new((string)f["id"]!, (string?)f["locationId"] ?? "", (string?)f["label"] ?? "",

@@ -18,7 +18,7 @@ public static class PosKitchenMsgs
 
     /// <summary>Текст, как он уйдёт: без пробелов по краям, переводы строк и повторы пробелов — один пробел.</summary>
     public static string Normalize(string text) =>
-        string.Join(' ', text.Split((char[])[' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
+        string.Join(' ', text.Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>Текст, который можно отправить (приведённый); null — пустой или длиннее <see cref="PosKitchenMsg.MaxLength"/>.</summary>
     public static Ok<string>? Validated(PosKitchenMsgTexts _, string? text) =>

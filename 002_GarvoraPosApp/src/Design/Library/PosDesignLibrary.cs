@@ -272,9 +272,8 @@ public sealed class PosDesignLibrary
         var raw = ses.Current["design"]?["buttons"]?[id] as JsonObject;
         // The validated design is preferred; the sanitized raw entry covers buttons the rules do
         // not yet hold.
-        var lib = Rules?.Design.Button(id)
+        return Rules?.Design.Button(id)
             ?? (raw is null ? null : PosCustomButtons.Sanitize(raw));
-        return lib;
     }
 
     public void EditButton(string id, bool fromStart = false)

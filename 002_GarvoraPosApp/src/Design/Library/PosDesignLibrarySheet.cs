@@ -266,7 +266,7 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
         {
             actions.Children.Add(Act(PosAppStrings.DesignModeActEditButton, "pos-dm-lib-edit-" + item.Tail,
                 _lib.EditableButton(item.Id) == null
-                    ? new PosDesignStep((JsonObject?)null, "ref")
+                    ? new PosDesignStep(null, "ref")
                     : new PosDesignStep(new JsonObject(), null), () => _lib.EditButton(item.Id, true), itemName));
             actions.Children.Add(Act(PosAppStrings.DesignModeActRemoveButton, "pos-dm-lib-remove-" + item.Tail,
                 new PosDesignStep(new JsonObject(), null), () => _lib.AskRemove(item.Id, item.Name), itemName));
@@ -279,7 +279,7 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
             {
                 var movable = item.CanPutTo;
                 var putTo = Act(PosAppStrings.DesignModeLibPutTo, "pos-dm-lib-put-to-" + item.Tail,
-                    movable ? new PosDesignStep(new JsonObject(), null) : new PosDesignStep((JsonObject?)null, item.PutTo.Select(m => m.Step.Refuse).FirstOrDefault(r => r != null)),
+                    movable ? new PosDesignStep(new JsonObject(), null) : new PosDesignStep(null, item.PutTo.Select(m => m.Step.Refuse).FirstOrDefault(r => r != null)),
                     () => TogglePutTo(item.Id), itemName);
                 AutomationProperties.SetItemStatus(putTo, _putToOpen == item.Id ? "expanded" : "collapsed");
                 actions.Children.Add(putTo);
@@ -396,7 +396,7 @@ public sealed class PosDesignLibrarySheet : UserControl, IPosSheet
             return;
         }
         // Shift+Tab from the search box goes to the own-new button.
-        if (e.Key == Key.Tab && e.KeyModifiers == KeyModifiers.Shift && Focused == (IInputElement)_search
+        if (e.Key == Key.Tab && e.KeyModifiers == KeyModifiers.Shift && Focused == _search
             && _own.IsEffectivelyEnabled)
         {
             _own.Focus(NavigationMethod.Tab);

@@ -203,7 +203,7 @@ public sealed class PosDesignViewState
     {
       _auditQueued = false;
       if (!_attached || _mode.Session is not { Closed: false }) return;
-      var host = TopLevel.GetTopLevel(_overlay) is Visual top ? top : (Visual)_overlay;
+      var host = TopLevel.GetTopLevel(_overlay) is Visual top ? top : _overlay;
       // Nothing is measured yet, so the audit is skipped instead of logging an empty check.
       if (host.Bounds.Width < 1) return;
       var targets = PosDesignFitAudit.Targets(host);

@@ -286,7 +286,7 @@ public sealed class PosDesignSaveSheet : UserControl, IPosSheet
     {
         StackPanel body = Body(Ux.Banner(PosAppStrings.DesignModeSaveLimit,
             BannerTone.Warning, "pos-dm-save-limit-text"));
-        ((Control)body.Children[0]).Margin = new Thickness(0, 0, 0, 12);
+        body.Children[0].Margin = new Thickness(0, 0, 0, 12);
         PosDesignSaveSheet sheet = null;
         Action Close(Action a) => () => { shell.Close(sheet); a(); };
         Button back = Action(PosAppStrings.DesignModeBack, "pos-dm-save-limit-back",

@@ -68,7 +68,7 @@ public static class PosDesignKeyboardLayouts
 public static class PosDesignKeyboard
 {
     public static string KeyId(PosKbKey key) => "pos-dm-kb-" + (key.Kind == PosKbKeyKind.Char
-        ? "char-" + ((int)char.ConvertToUtf32(key.Char!, 0)).ToString("x", CultureInfo.InvariantCulture)
+        ? "char-" + char.ConvertToUtf32(key.Char!, 0).ToString("x", CultureInfo.InvariantCulture)
         : key.Kind.ToString().ToLowerInvariant());
 
     private static string Shown(PosKbKey key, PosKbState state, string locale) =>
