@@ -82,7 +82,7 @@ public sealed partial class OrderTakingView : UserControl
             body.Children.Add(Ux.Group("pos-layaway-list", rowsBox, t.TitleList));
         }
 
-        // Диалог нужен высоты окна: длинный список ушёл бы за экран — прокручиваемая середина (#3734).
+        // Диалог нужен высоты окна: длинный список ушёл бы за экран — прокручиваемая середина.
         var shown = new Garvora.UI.Controls.GarvoraDialog { Title = t.TitleList, Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 620 }, PrimaryText = t.Close, PrimaryTestId = Ux.Id("pos-layaway-close") };
         dlg = shown;
         await Garvora.UI.Controls.GarvoraDialogs.ShowAsync(this, shown.TestId("pos-layaway-modal"));

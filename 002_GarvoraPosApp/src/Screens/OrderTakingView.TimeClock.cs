@@ -318,7 +318,7 @@ public sealed partial class OrderTakingView : UserControl
                 string.IsNullOrEmpty(c.Label) ? data.Name : $"{data.Name} · {c.Label}"));
     }
 
-    // ─── Сетевое наличие + резерв (5#21): два окна из команд палитры ───
+    // ─── Сетевое наличие + резерв: два окна из команд палитры ───
     private Garvora.Pos.Service.StockReserve.PosStockReserveTexts ReserveT =>
         Garvora.Pos.Service.StockReserve.PosStockReserveTexts.ForLocale(Session.Locale);
 

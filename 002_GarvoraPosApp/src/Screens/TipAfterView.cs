@@ -12,7 +12,7 @@ using Garvora.Pos.App.Ui;
 
 namespace Garvora.Pos.App.Screens;
 
-/// <summary>The "add a tip after payment" sheet (#82, «Чаевые для администратора»): an amount add-on on an already-printed receipt. Ux-only, like the other POS sheets; no platform dependency.</summary>
+/// <summary>The "add a tip after payment" sheet («Чаевые для администратора»): an amount add-on on an already-printed receipt. Ux-only, like the other POS sheets; no platform dependency.</summary>
 public sealed class TipAfterView : UserControl, IPosSheet
 {
     /// <summary>

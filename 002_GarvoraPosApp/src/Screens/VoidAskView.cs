@@ -11,7 +11,7 @@ using Garvora.Pos.Taking;
 
 namespace Garvora.Pos.App.Screens;
 
-/// <summary>The POS′ answer to a void consent (#87): which dishes, the reason when the policy requires one, and the
+/// <summary>The POS′ answer to a void consent: which dishes, the reason when the policy requires one, and the
 /// waste/return split only when the policy offers it; "return to stock" is the default. Closing by any other means
 /// is a decline.</summary>
 public sealed class VoidAskView : UserControl, IPosSheet
@@ -124,7 +124,7 @@ public sealed class VoidAskView : UserControl, IPosSheet
 
     private void Refresh()
     {
-        if (_reason is not null) // the preset reasons as a chip wall (#86)
+        if (_reason is not null) // the preset reasons as a chip wall
         {
             _chips.Children.Clear();
             foreach (var label in _reasonChips)

@@ -14,11 +14,10 @@ using Garvora.UI.Theme;
 namespace Garvora.Pos.App.Ui;
 
 /// <summary>The three choice renderings, the chooser expansion memory, the auto-mark rule, and
-/// the hardware-keyboard shortcuts (plan/pos/25_REVIEWPLUS.txt R5, R8, R9).</summary>
+/// the hardware-keyboard shortcuts.</summary>
 internal static class PosChoiceButtons
 {
-    // Floor for the arrow's width, whatever minimum the rendering asks for
-    // (plan/pos/25_REVIEWPLUS.txt R6.6e).
+    // Floor for the arrow's width, whatever minimum the rendering asks for.
     internal const double MouseArrowDip = 36;
 
     // -- split: the arrow opens the list, the primary segment too when it says so ---------------
@@ -66,7 +65,7 @@ internal static class PosChoiceButtons
         // The primary segment opens the list only when primary() returns true; otherwise this
         // handler does nothing.
         from.Click += (_, _) => { if (primary()) OpenList(g, more, s, pick); };
-        // Hold is also the AT-less path to the list (plan/pos/26_POSACCESSIBLE.txt F9b).
+        // Hold is also the AT-less path to the list.
         PosTouch.Hold(from, () => OpenList(g, more, s, pick), () => s.Enabled);
         WireAltDown(g, () => OpenList(g, more, s, pick), () => s.Enabled);
         return g;
@@ -142,7 +141,7 @@ internal static class PosChoiceButtons
     // -- the auto-mark: a visible mark with its undo control one step away ----------------------
 
     /// <summary>The visible mark beside the field keeping the POS's choice, with an individually
-    /// named undo control (plan/pos/25_REVIEWPLUS.txt R8).</summary>
+    /// named undo control.</summary>
     public static Control AutoMark(
         PosChoiceTexts t, string groupName, string value, double minHeight, Action undo)
     {
@@ -175,8 +174,7 @@ internal static class PosChoiceButtons
         return group;
     }
 
-    /// <summary>Alt+Down opens the group's list, in every rendering and from anywhere inside it
-    /// (plan/pos/25_REVIEWPLUS.txt R9b).</summary>
+    /// <summary>Alt+Down opens the group's list, in every rendering and from anywhere inside it.</summary>
     internal static void WireAltDown(Control group, Action open, Func<bool> enabled)
     {
         // Tunnel: the focused button consumes Down to move focus away, so a bubbling handler on
@@ -209,8 +207,8 @@ internal static class PosChoiceButtons
         if (open is not null && open.IsOpen) open.Close();
     }
 
-    /// <summary>The list drops DOWN from its control immediately (plan/pos/26_POSACCESSIBLE.txt
-    /// F9). One open list per group; while one is open, further ▾/click does nothing.</summary>
+    /// <summary>The list drops DOWN from its control immediately.
+    /// One open list per group; while one is open, further ▾/click does nothing.</summary>
     private static void OpenList(UserControl group, PosChoiceListButton anchor, PosChoiceSpec s, Action<PosChoiceItem> pick)
     {
         // Every path that opens a list comes through here, so the enabled flag and the frozen
@@ -252,7 +250,7 @@ internal static class PosChoiceButtons
             if (ReferenceEquals(group.GetValue(ListProperty), menu))
                 group.SetValue(ListProperty, null);
             // Keyboard focus returns to the selector on close. Anchor is the list button for
-            // every rendering, so this covers all three modes (plan/pos/26_POSACCESSIBLE.txt F9).
+            // every rendering, so this covers all three modes.
             if (anchor.IsAttachedToVisualTree() && anchor.IsEffectivelyVisible && anchor.IsEffectivelyEnabled)
                 anchor.Focus();
         };
@@ -260,6 +258,6 @@ internal static class PosChoiceButtons
         // shown.
         group.SetValue(ListProperty, menu);
         menu.Open(group);   // drops down immediately, from the group — the POS expects the list
-                            // right under the control (plan/pos/26_POSACCESSIBLE.txt F9)
+                            // right under the control
     }
 }

@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Garvora.Tests.Bridge;
 
-/// <summary>D2 from the till's session: its bridge on the local bridge stand-in opens the drawer and lists the
+/// <summary>The bridge job from the till's session: its bridge on the local bridge stand-in opens the drawer and lists the
 /// printers and the card terminal.</summary>
 public sealed class BridgeJobsTests
 {
     [Fact]
-    public async Task D2_TheLocalBridgeOpensTheDrawerAndListsItsPrintersAndTerminal()
+    public async Task TheLocalBridgeOpensTheDrawerAndListsItsPrintersAndTerminal()
     {
         await using var till = await SignedIn.StartAsync("bridge-jobs");
         await using var bridge = new BridgeStandIn.BridgeStandIn(new BridgeOptions { Port = 0, LocalPort = 0, DataDir = Path.Combine(till.Dir, "bridge") });

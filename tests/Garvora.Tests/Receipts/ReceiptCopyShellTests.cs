@@ -56,7 +56,7 @@ public sealed class ReceiptCopyShellTests
     /// rounded to 5: the copy lists the croissant once, under its combo, and the rounding, so 430 + 320 + 33 + 2 make
     /// its total of 785.</summary>
     [AvaloniaFact]
-    public async Task R1_ACopyOfACashSaleOfAComboRoundedUpListsEachPartOnceAndTheRoundingSoItAddsUpToTheTotal()
+    public async Task ACopyOfACashSaleOfAComboRoundedUpListsEachPartOnceAndTheRoundingSoItAddsUpToTheTotal()
     {
         await using var till = await SignedIn.StartAsync("copy-rounding");
         await using var bridge = Bridge(till);
@@ -82,7 +82,7 @@ public sealed class ReceiptCopyShellTests
     /// <summary>A soup (320) paid by card rounded up to 400 in favour of a fund: the copy lists the donation, so 320 + 80
     /// make its total of 400.</summary>
     [AvaloniaFact]
-    public async Task R1_ACopyOfACardSaleRoundedUpForAFundListsTheDonationSoItAddsUpToTheTotal()
+    public async Task ACopyOfACardSaleRoundedUpForAFundListsTheDonationSoItAddsUpToTheTotal()
     {
         await using var till = await SignedIn.StartAsync("copy-donation");
         await using var bridge = Bridge(till);
@@ -97,7 +97,7 @@ public sealed class ReceiptCopyShellTests
     /// <summary>The receipt's and the delivery slip's templates say «Спрашивать каждый раз»: the copy and the slip show the
     /// printer pick first, and closed, it prints nothing and tells nothing; a printer picked, the copy prints there.</summary>
     [AvaloniaFact]
-    public async Task R1_ACopyAndADeliverySlipSetToAskShowThePickFirstAndPrintWherePickedOrNothingWhenItIsClosed()
+    public async Task ACopyAndADeliverySlipSetToAskShowThePickFirstAndPrintWherePickedOrNothingWhenItIsClosed()
     {
         await using var till = await SignedIn.StartAsync("copy-ask");
         await using var bridge = Bridge(till);
@@ -137,7 +137,7 @@ public sealed class ReceiptCopyShellTests
     /// receipt's lines (the discount spread over them, the charge a line of its own) and the copy's lines add up to it, as
     /// the register receipt of a delivery order paid from the online orders does with its fee.</summary>
     [AvaloniaFact]
-    public async Task R1_ABillWithACheckDiscountAndAServiceChargeIsPaidAsTheScreenShowsAndItsPapersAddUpToTheTotal()
+    public async Task ABillWithACheckDiscountAndAServiceChargeIsPaidAsTheScreenShowsAndItsPapersAddUpToTheTotal()
     {
         await using var till = await SignedIn.StartAsync("copy-service");
         await using var bridge = Bridge(till);

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Garvora.Tests.Receipts;
 
-/// <summary>R1–R3 from the till's session: the receipts and print-template models the shell opens, over a signed-in
+/// <summary>The receipt jobs from the till's session: the receipts and print-template models the shell opens, over a signed-in
 /// PosSession with the cloud stand-in and the local bridge stand-in on free loopback ports.</summary>
 public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 {
@@ -37,7 +37,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     }
 
     [Fact]
-    public async Task R1_HistoryShowsTheSaleItsCopyPrintsWithItsLinesAndItIsSentByEmail()
+    public async Task HistoryShowsTheSaleItsCopyPrintsWithItsLinesAndItIsSentByEmail()
     {
         var sale = await SaleAsync();
         // The search field takes the receipt's number or its amount.
@@ -58,7 +58,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 
     /// <summary>A sale of 180 + 640 with a tip of 95 in cash: its copy carries the tip above the total of 915.</summary>
     [Fact]
-    public async Task R1_ACopyOfASaleWithATipPrintsTheTipSoItsLinesAddUpToTheTotal()
+    public async Task ACopyOfASaleWithATipPrintsTheTipSoItsLinesAddUpToTheTotal()
     {
         var sale = await Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
         {
@@ -73,7 +73,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     /// <summary>The receipt template saved for all locations with a header and two copies: a sale's copy carries both, as
     /// the template's test page does.</summary>
     [AvaloniaFact]
-    public async Task R1_ACopyOfASaleCarriesTheHeaderAndTheCopiesOfTheReceiptTemplateSavedForAllLocations()
+    public async Task ACopyOfASaleCarriesTheHeaderAndTheCopiesOfTheReceiptTemplateSavedForAllLocations()
     {
         var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
         docs.Open("pos.receipt");
@@ -88,7 +88,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     }
 
     [Fact]
-    public async Task R2_ARefundNeedsAnOpenShiftThenRefundsOneLineAndLeavesTheRest()
+    public async Task ARefundNeedsAnOpenShiftThenRefundsOneLineAndLeavesTheRest()
     {
         var sale = await SaleAsync();
         var receipts = _models.Receipts;
@@ -115,7 +115,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     /// <summary>A refund kept on the till while the cloud is down counts in what is left of its sale, and once it has
     /// reached the registry, only once.</summary>
     [Fact]
-    public async Task R2_ARefundKeptWhileTheCloudIsDownCountsInWhatIsLeftOnceBeforeAndAfterItReachesTheRegistry()
+    public async Task ARefundKeptWhileTheCloudIsDownCountsInWhatIsLeftOnceBeforeAndAfterItReachesTheRegistry()
     {
         var sale = await SaleAsync();
         var receipts = _models.Receipts;
@@ -136,7 +136,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     /// <summary>The online order's sale came to the registry after the receipts list was shown: its refund opens on that
     /// sale, no second sale is recorded.</summary>
     [Fact]
-    public async Task R2_AnOnlineOrdersRefundOpensOnItsSaleRecordedAfterTheListWasLoaded()
+    public async Task AnOnlineOrdersRefundOpensOnItsSaleRecordedAfterTheListWasLoaded()
     {
         await _models.Receipts.LoadAsync();
         var sale = await Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
@@ -152,7 +152,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 
     /// <summary>On the UI thread, as the shell runs the model: the template's load, started by Open, ends there too.</summary>
     [AvaloniaFact]
-    public async Task R3_ATemplateSavedForTheLocationPrintsOnItsTestPage()
+    public async Task ATemplateSavedForTheLocationPrintsOnItsTestPage()
     {
         var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
         docs.Open("pos.receipt");
@@ -169,7 +169,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     /// <summary>The delivery slip's template saved at the location with a header and a footer: a saved delivery order's
     /// slip carries them around its paper, and its items' sum and delivery fee add up to its total.</summary>
     [AvaloniaFact]
-    public async Task H5_ADeliverySlipCarriesTheHeaderAndFooterOfItsTemplateSavedAtTheLocation()
+    public async Task ADeliverySlipCarriesTheHeaderAndFooterOfItsTemplateSavedAtTheLocation()
     {
         var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
         docs.Open("delivery.slip");
@@ -201,7 +201,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 
     /// <summary>The receipt's and the slip's templates pick the kitchen printer: a sale's copy and a slip print there.</summary>
     [AvaloniaFact]
-    public async Task R1_ACopyOfASaleAndADeliverySlipPrintOnThePrinterTheirTemplatesPick()
+    public async Task ACopyOfASaleAndADeliverySlipPrintOnThePrinterTheirTemplatesPick()
     {
         var kitchen = new PrintDocPrinter("device", "printer-kitchen", null, null, "Kitchen printer (stand-in)");
         await SaveRouteAsync(Session, "pos.receipt", kitchen);
@@ -215,7 +215,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
     /// <summary>A slip whose template is set «На ККТ» prints on the register's tape, not the receipt printer, and the
     /// cashier is told it printed on the register.</summary>
     [AvaloniaFact]
-    public async Task H5_ADeliverySlipSetToTheRegisterPrintsOnItsTapeAndTheCashierIsToldSo()
+    public async Task ADeliverySlipSetToTheRegisterPrintsOnItsTapeAndTheCashierIsToldSo()
     {
         await SaveRouteAsync(Session, "delivery.slip", PosPrintDocsModel.FiscalHere);
         await PosPaperDocs.DeliverySlipAsync(Session, Delivery);
@@ -226,7 +226,7 @@ public sealed class ReceiptJobsTests() : BridgedTill("receipt-jobs")
 
     /// <summary>A label of the label catalog (Ценник) prints its test page too.</summary>
     [Fact]
-    public async Task R3_ALabelTemplatePrintsItsTestPage()
+    public async Task ALabelTemplatePrintsItsTestPage()
     {
         var docs = PosPrintDocsModels.For(Session, () => Task.FromResult(true));
         docs.Open(null);

@@ -12,12 +12,12 @@ using Xunit;
 
 namespace Garvora.Tests.Shift;
 
-/// <summary>C1–C4 from the till's session: the shell's models over a signed-in PosSession, the cloud stand-in and the
+/// <summary>The cash shift jobs from the till's session: the shell's models over a signed-in PosSession, the cloud stand-in and the
 /// local bridge stand-in on free loopback ports.</summary>
 public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 {
     [Fact]
-    public async Task C1_OpenWithAFloatThenPayInAndAPrintedPayOutMakeTheExpectedCash()
+    public async Task OpenWithAFloatThenPayInAndAPrintedPayOutMakeTheExpectedCash()
     {
         var shift = _models.Shift;
         await shift.RefreshAsync();
@@ -35,7 +35,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
     /// <summary>The printed X has the screen's dates and its gross and tips lines; switched to the other location, the
     /// shift sheet no longer holds this location's report.</summary>
     [Fact]
-    public async Task C1_ThePrintedXHasTheScreensLinesAndTheReportStaysWithItsLocation()
+    public async Task ThePrintedXHasTheScreensLinesAndTheReportStaysWithItsLocation()
     {
         var models = await ManagerAsync();
         var (s, shift) = (models.Session, models.Shift);
@@ -60,7 +60,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>A drop to the bank, with no supplier, keeps its deposit document number in the cloud's cash-shift journal.</summary>
     [Fact]
-    public async Task C1_ADropToTheBankKeepsItsDepositDocumentNumber()
+    public async Task ADropToTheBankKeepsItsDepositDocumentNumber()
     {
         var shift = _models.Shift;
         await shift.RefreshAsync();
@@ -74,7 +74,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>A work-shift change whose end comes before its start is refused on the till and not sent.</summary>
     [Fact]
-    public async Task C4_AWorkShiftChangeEndingBeforeItStartsIsRefused()
+    public async Task AWorkShiftChangeEndingBeforeItStartsIsRefused()
     {
         var change = _models.ShiftChange;
         await change.OpenAsync();
@@ -89,7 +89,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>A cashier who took the manager's till by PIN is offered their own shifts, not the account's, and asks to change one.</summary>
     [Fact]
-    public async Task C4_AWorkShiftChangeListsTheShiftsOfTheCashierWhoTookTheTillByPin()
+    public async Task AWorkShiftChangeListsTheShiftsOfTheCashierWhoTookTheTillByPin()
     {
         var models = await ManagerAsync();
         models.Operator.OpenSwitch();
@@ -109,7 +109,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>Without the cloud the shift sheet shows the till's copy as of its last open and cash movement, not an older one.</summary>
     [Fact]
-    public async Task C1_WithoutTheCloudTheShiftSheetShowsTheShiftOpenedAndMovedSinceItsLastRead()
+    public async Task WithoutTheCloudTheShiftSheetShowsTheShiftOpenedAndMovedSinceItsLastRead()
     {
         var shift = _models.Shift;
         await shift.RefreshAsync();
@@ -127,7 +127,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>Without the cloud a shift closed online, or closed offline, reads closed, not the open copy from before its close.</summary>
     [Fact]
-    public async Task C1_WithoutTheCloudAShiftClosedOnlineOrOfflineReadsClosed()
+    public async Task WithoutTheCloudAShiftClosedOnlineOrOfflineReadsClosed()
     {
         var shift = _models.Shift;
         await shift.RefreshAsync();
@@ -149,7 +149,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
     }
 
     [Fact]
-    public async Task C2_XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
+    public async Task XThenACloseShortBeyondToleranceAsksARecountAndAReasonThenKeepsTheZInHistory()
     {
         var shift = _models.Shift;
         await shift.RefreshAsync();
@@ -173,7 +173,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
     }
 
     [Fact]
-    public async Task C3_RegisterOpensItsShiftTakesCashInAndClosesWithZOnlyAfterTheConfirm()
+    public async Task RegisterOpensItsShiftTakesCashInAndClosesWithZOnlyAfterTheConfirm()
     {
         var confirm = false;
         var kkt = new PosFiscalOpsModel(_models.Session, _models.Operator, (_, _, _) => Task.FromResult(confirm));
@@ -195,7 +195,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>The time clock as the taking screen builds it for the signed-in person (own route, no PIN).</summary>
     [Fact]
-    public async Task C4_TheCashierClocksInTakesABreakAndIsRefusedASecondClockIn()
+    public async Task TheCashierClocksInTakesABreakAndIsRefusedASecondClockIn()
     {
         var s = _models.Session;
         var me = new ClockPerson(s.Me.Value!.Sub, s.Me.Value.Name, s.Me.Value.Role);
@@ -217,7 +217,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
     /// <summary>The tip-after sheet's confirm for a paid order: the tip is written as a payment of that order; an
     /// unpaid order is refused.</summary>
     [Fact]
-    public async Task C4_ATipAfterACashPaymentIsAddedToThePaidOrderOnly()
+    public async Task ATipAfterACashPaymentIsAddedToThePaidOrderOnly()
     {
         var s = _models.Session;
         var orders = new OrdersApi(s.Auth.Sessions, s.Auth.Http);
@@ -254,7 +254,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>A sale of the bar found from the cafe is in the bar's currency, and the cafe's drawer does not pay it back.</summary>
     [Fact]
-    public async Task C3_ASaleInLariFoundFromTheCafeIsNotPaidBackInRoubles()
+    public async Task ASaleInLariFoundFromTheCafeIsNotPaidBackInRoubles()
     {
         var models = await ManagerAsync();
         var sale = await models.Session.Controller.RecordBackfillReceiptAsync(new RecordReceiptInput
@@ -270,7 +270,7 @@ public sealed class ShiftJobsTests() : BridgedTill("shift-jobs")
 
     /// <summary>A refund the cloud left unanswered, discarded, takes with it the word that its outcome is unknown.</summary>
     [Fact]
-    public async Task C3_ARefundDiscardedWhileTheCloudIsDownLeavesNoUnknownOutcomeOnScreen()
+    public async Task ARefundDiscardedWhileTheCloudIsDownLeavesNoUnknownOutcomeOnScreen()
     {
         var models = await ManagerAsync();
         await models.Shift.RefreshAsync();
