@@ -18,7 +18,7 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView : UserControl
 {
-    private sealed partial class alg
+    private sealed partial class QuickMenuTabsEditor
     {
         internal void Render()
         {
@@ -57,11 +57,11 @@ public sealed partial class OrderTakingView : UserControl
             {
                 var id = PosQuickTiles.IdOf(row)!;
                 tiles.TryGetValue(id, out var tile);
-                var menuItem = tile is null ? null : lqv.Ctl.MenuItem(tile.ItemId);
+                var menuItem = tile is null ? null : view.Ctl.MenuItem(tile.ItemId);
                 // An unknown tile falls back to its raw id as the title.
                 var title = tile is null
                     ? id
-                    : PosQuickTiles.Title(tile, menuItem?.Name ?? tile.ItemId, lqv.Ctl.QuickTileNames);
+                    : PosQuickTiles.Title(tile, menuItem?.Name ?? tile.ItemId, view.Ctl.QuickTileNames);
                 if (tile is { Quantity: > 1 })
                     title += " ×" + tile.Quantity.ToString(CultureInfo.CurrentCulture);
                 // With no menu item, which includes an unknown tile, the note becomes the
@@ -76,7 +76,7 @@ public sealed partial class OrderTakingView : UserControl
                 var row2 = Ux.Split(labels, Ux.Button(
                     qt.PickerRemove,
                     Ux.Id($"pos-qm-quick-tile-remove-{id}"),
-                    () => lqx(PosQuickMenuTabs.Remove(tabs, active, row)),
+                    () => Apply(PosQuickMenuTabs.Remove(tabs, active, row)),
                     ButtonKind.Normal, small: true));
                 tilesBox.Children.Add(Ux.Group(Ux.Id($"pos-qm-quick-tile-{id}"), row2));
             }
@@ -87,7 +87,7 @@ public sealed partial class OrderTakingView : UserControl
             var q = query.Trim().ToLowerInvariant();
             var anything = false;
 
-            foreach (var cat in lqv._ui.Categories)
+            foreach (var cat in view._ui.Categories)
             {
                 var items = cat.Items.Where(i =>
                     q.Length == 0 || i.Name.ToLowerInvariant().Contains(q, StringComparison.Ordinal)).ToList();
@@ -106,7 +106,7 @@ public sealed partial class OrderTakingView : UserControl
                             var next = PosQuickMenuTabs.Toggle(tabs, active, i.Id);
                             // A null result means there is nothing to apply, and no save is
                             // queued.
-                            if (next is not null) lqx(next);
+                            if (next is not null) Apply(next);
                         },
                         picked);
                     // When the tab is full only already-picked rows stay enabled, so items can
@@ -135,16 +135,16 @@ public sealed partial class OrderTakingView : UserControl
             // The list is captured before the await, so this write sends the tabs as they stood at
             // this version.
             var snapshot = tabs;
-            var result = await lqv.WriteQuickMenuAsync((_, _) => new QuickMenuEdit(snapshot, null));
+            var result = await view.WriteQuickMenuAsync((_, _) => new QuickMenuEdit(snapshot, null));
             if (result.Kind != QuickMenuSaveKind.Ok)
-                lqv.Session.ShowFlash(t.TileOrderSaveError);
+                view.Session.ShowFlash(t.TileOrderSaveError);
         }
     }
 
     private sealed class DeferredSave
     {
         public int v;
-        public alg editor;
+        public QuickMenuTabsEditor editor;
 
         internal void OnSettled(Task settled)
         {
@@ -326,7 +326,7 @@ public sealed partial class OrderTakingView : UserControl
         public PosEqualSplitPay pay;
     }
 
-    private sealed partial class amo
+    private sealed partial class EqualSplitDialog
     {
         public string action;
         public GarvoraDialog dlg;

@@ -8,12 +8,12 @@ namespace Garvora.Pos.App.Screens;
 
 public sealed partial class OrderTakingView
 {
-    private sealed partial class akx
+    private sealed partial class PrintQueueDialog
     {
         /// <summary>
         /// Print-queue list refresh
         /// </summary>
-        private async Task lpu()
+        private async Task RefreshBridgeAsync()
         {
             // The panel is captured before the await, so the same panel is cleared and filled even
             // if the field changes while the list loads.
@@ -22,7 +22,7 @@ public sealed partial class OrderTakingView
             BridgeJobsRead bridge;
             try
             {
-                bridge = await jobs.ListAsync(lpr.Session.Life);
+                bridge = await jobs.ListAsync(view.Session.Life);
             }
             catch (OperationCanceledException)
             {
@@ -34,7 +34,7 @@ public sealed partial class OrderTakingView
             bridgeBox.Children.Clear();
             // An unreachable bridge counts as zero waiting jobs. An unsupported one still reports
             // its job count.
-            lpr._pqWaiting = bridge.Reachable ? bridge.Jobs.Count : 0;
+            view._pqWaiting = bridge.Reachable ? bridge.Jobs.Count : 0;
 
             if (!bridge.Reachable)
             {
@@ -94,7 +94,7 @@ public sealed partial class OrderTakingView
                     ? Ux.Split(row, Ux.Button(
                         t.CancelJob,
                         Ux.Id("pos-print-queue-cancel"),
-                        () => lpw(job.OpId),
+                        () => CancelJob(job.OpId),
                         ButtonKind.Danger))
                     : row;
                 list.Children.Add(Ux.Group(
@@ -111,7 +111,7 @@ public sealed partial class OrderTakingView
         /// Lists the receipts that failed to print, each with select, collect
         /// and dismiss.
         /// </summary>
-        private void lpx()
+        private void RenderFailures()
         {
             var failNote = this.failNote;
             var retryButton = this.retryButton;
@@ -169,7 +169,7 @@ public sealed partial class OrderTakingView
                         // Remove returns false when the id was not selected, so this toggles. The
                         // list is rebuilt to show the new state.
                         if (!selected.Remove(opId)) selected.Add(opId);
-                        lpx();
+                        RenderFailures();
                     });
                 var row = Ux.Split(
                     Ux.Column(0,
@@ -180,13 +180,13 @@ public sealed partial class OrderTakingView
                         Ux.Button(
                             t.Collect,
                             Ux.Id("pos-print-queue-collect"),
-                            () => lpy(new global::af<string>(opId)),
+                            () => Collect(new global::af<string>(opId)),
                             ButtonKind.Accent,
                             true),
                         Ux.Button(
                             t.Dismiss,
                             Ux.Id("pos-print-queue-dismiss"),
-                            () => { log.Dismiss(opId); lpx(); },
+                            () => { log.Dismiss(opId); RenderFailures(); },
                             ButtonKind.Danger)));
 
                 list.Children.Add(Ux.Group(
@@ -204,16 +204,16 @@ public sealed partial class OrderTakingView
         /// <summary>
         /// Retries printing the given failed receipts and reports the outcome.
         /// </summary>
-        private async Task lpz(IReadOnlyList<string> ids)
+        private async Task RetryAsync(IReadOnlyList<string> ids)
         {
             // Re-entry is ignored while a retry runs, and an empty id list does nothing.
             if (retrying || ids.Count == 0) return;
             retrying = true;
             // The list is rebuilt once with the flag already set, before any printing starts.
-            lpx();
+            RenderFailures();
             // One printer and one set of texts serve every id in this batch.
-            var before = lpr.Session.SlipPrinter;
-            var texts = lpr.Session.PrecheckText();
+            var printer = view.Session.SlipPrinter;
+            var texts = view.Session.PrecheckText();
 
             int sent = 0, kept = 0;
             string failed = null;
@@ -221,7 +221,7 @@ public sealed partial class OrderTakingView
             {
                 foreach (var id in ids)
                 {
-                    switch (await before.RetryAsync(id, texts, lpr.Session.Life))
+                    switch (await printer.RetryAsync(id, texts, view.Session.Life))
                     {
                         case PrecheckOutcome.Printed:
                         case PrecheckOutcome.Fiscal:
@@ -250,21 +250,21 @@ public sealed partial class OrderTakingView
                 retrying = false;
                 selected.ExceptWith(ids);
             }
-            lpx();
+            RenderFailures();
 
             if (failed != null)
             {
-                dsh(failNote, PrintQueueTexts.Fill(t.RetryFailed, "reason", failed), BannerTone.Error, Ux.Id("pos-print-queue-failed-note"));
+                ShowNote(failNote, PrintQueueTexts.Fill(t.RetryFailed, "reason", failed), BannerTone.Error, Ux.Id("pos-print-queue-failed-note"));
             }
             else
             {
                 // With 2 queued and 0 sent the note says queued. With 1 queued and 1 sent it says
                 // retried.
-                dsh(failNote, kept > 0 && sent == 0 ? t.RetryQueued : t.Retried, BannerTone.Success, Ux.Id("pos-print-queue-failed-note"));
+                ShowNote(failNote, kept > 0 && sent == 0 ? t.RetryQueued : t.Retried, BannerTone.Success, Ux.Id("pos-print-queue-failed-note"));
             }
 
             await lpv();
-            lpr.QueueRender();
+            view.QueueRender();
         }
         #endregion
     }
