@@ -279,6 +279,22 @@ public sealed class ShellTakingTests
     }
 
     [AvaloniaFact]
+    public async Task TheQuickMenuEditorShowsTheRowsOfTheTabTapped()
+    {
+        await using var till = await SignedIn.StartAsync("shell-qm-tabs");
+        var view = JsonNode.Parse(File.ReadAllText(Data(till, "users/own-1/locations/loc-1/pos-settings.json")))!;
+        view["quickMenu"] = new JsonArray(new JsonArray("it-espresso"), new JsonArray("it-latte"));
+        File.WriteAllText(Data(till, "users/own-1/locations/loc-1/pos-settings.json"), view.ToJsonString());
+        var shell = await ShellAsync(till, "manager@example.test");
+        Garvora.Tests.Stored.ShellSaleTests.RunCommand(shell, "quickMenuEdit");
+        string Rows() => string.Join(" ", Find(shell, "pos-qm-list")!.GetVisualDescendants().OfType<TextBlock>().Select(b => b.Text));
+        await UntilAsync(() => Find(shell, "pos-qm-list") is not null && Rows().Contains("Эспрессо"));
+        await TapAsync(shell, "pos-qm-tab-2");
+        await UntilAsync(() => Rows().Contains("Латте"));
+        Assert.DoesNotContain("Эспрессо", Rows());
+    }
+
+    [AvaloniaFact]
     public async Task ScanInTheSkuPickerPicksThatSku()
     {
         await using var till = await SignedIn.StartAsync("shell-sku-scan");
