@@ -18,7 +18,7 @@ using Garvora.Orders.Taking;
 /// </summary>
 public sealed partial class OrderTakingView : UserControl
 {
-    private void OpenLineStaffAsync(string lineId)
+    private async Task OpenLineStaffAsync(string lineId)
     {
         var t = PosLineStaffTexts.Bg;
         string providerWord = Pl(Ctl.Catalog.Kernel.ProviderNoun);
@@ -290,6 +290,10 @@ public sealed partial class OrderTakingView : UserControl
             },
             t.Clear,
             _ => host);
+        // The list is loaded once the dialog is open; a failed load shows the empty list, not the loading text.
+        try { employees = await Session.Staff.EmployeesAsync(Session.Life); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { employees = Array.Empty<EmployeeEntry>(); }
+        Render();
     }
 
     private void OpenMembershipSale()
