@@ -69,7 +69,7 @@ public sealed partial class OrderTakingView : UserControl
         /// <summary>Баннер о превышении лимита скидки.</summary>
         ContentControl overLimit = new();
 
-        // With no check there is no gross to price the discount against, so the dialog is not
+        // With no check there is no currency to price the discount in, so the dialog is not
         // shown.
         Garvora.Pos.App.Screens.OrderTaking.Settle.PayCheck check = Settle.Display();
         if (check == null)
@@ -77,7 +77,7 @@ public sealed partial class OrderTakingView : UserControl
             return;
         }
 
-        double gross = check.Gross;
+        double gross = ln.GrossTotal;
         string cur = check.PrimaryCurrency;
         RolePermissions perm = M.Perm;
         ContentControl reasonRow = new();
@@ -122,7 +122,7 @@ public sealed partial class OrderTakingView : UserControl
             // banner is hidden and Apply is disabled.
             PosCheckDiscountRule? rule = RuleNow();
             preview.Text = rule == null ? "" : "−" + Garvora.Pos.App.Ui.Ux.Price(PosLineMore.Damage(rule, gross), cur);
-            // The warning depends on this rule and the check gross against the role's permissions.
+            // The warning depends on this rule and the line gross against the role's permissions.
             // {max} is filled from the role's maximum percent.
             overLimit.Content = rule != null && PosLineMore.NeedsApproval(perm, rule, gross) ? Garvora.Pos.App.Ui.Ux.Banner(st.DiscountOverLimit.Replace("{max}", OrderTakingView.PosMenuPeriodLabel(perm.MaxDiscountPercent), System.StringComparison.Ordinal), Garvora.Pos.App.Ui.BannerTone.Warning, Garvora.Pos.App.Ui.Ux.Id("pos-line-discount-over-limit")) : null;
             WrapPanel reasons = new();
