@@ -545,9 +545,9 @@ public sealed partial class OrderTakingView :
             // The split cash field only appears for the split payment.
             splitBox.IsVisible =
                 tender == "split";
-            splitError.IsVisible = check && (
-                tender != "split"
-                || major is null
+            splitError.IsVisible = check
+                && tender == "split" && (
+                major is null
                 || major == 0
                 || split == null);
         }

@@ -239,6 +239,14 @@ public sealed class ShellSaleTests
         ((RadioButton)dialog).IsChecked = true;
         Part<TextBox>(till.Window!, "pos-membership-sale-name").Text = "Анна";
         Part<TextBox>(till.Window!, "pos-membership-sale-phone").Text = "+79001234567";
+        // By card with no terminal the sale fails and the dialog comes back with no split error under the card.
+        var splitError = till.Window!.GetVisualDescendants().OfType<TextBlock>().Single(b => b.Text == PosMembershipSaleTexts.ForLocale("ru").SplitInvalid);
+        Tap(till.Window!, "membership-sale-tender-card");
+        Tap(till.Window!, "pos-membership-sale-confirm");
+        await UntilAsync(() => shell.Session.Flash.Value == PosMembershipSaleTexts.ForLocale("ru").NoTerminal, "продажа картой не отказана");
+        Assert.False(splitError.IsVisible);
+        await UntilAsync(() => till.Window!.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "membership-sale-tender-cash"), "окно не вернулось");
+        Tap(till.Window!, "membership-sale-tender-cash");
         await UntilAsync(() => Part<Button>(till.Window!, "pos-membership-sale-confirm").IsEnabled, "продать нельзя");
         Tap(till.Window!, "pos-membership-sale-confirm");
         var journal = Path.Combine(till.Dir, "cloud", "rpc", "memberships.jsonl");
