@@ -358,8 +358,8 @@ public sealed partial class OrderTakingView
             var rows = Garvora.Pos.Money.GiftReceipt.PosGiftReceipt.Lines(receipt, remaining);
             System.Collections.Generic.IEnumerable<System.Windows.Input.ICommand?> Parts(Garvora.Pos.Money.GiftReceipt.PosGiftReceiptLine r)
             {
-                busy |= r.Cap <= 0;
-                yield return Ux.Step(busy, () =>
+                var off = busy || r.Cap <= 0;
+                yield return Ux.Step(off, () =>
                 {
                     // Minus never goes below 1. An unset line reads as 0 and becomes max(1, -1) =
                     // 1.
@@ -367,7 +367,7 @@ public sealed partial class OrderTakingView
                     RenderList();
                     return System.Threading.Tasks.Task.CompletedTask;
                 });
-                yield return Ux.StepPlus(busy, () =>
+                yield return Ux.StepPlus(off, () =>
                 {
                     // Plus is capped at the line's Cap. An unset line becomes 1, or Cap if Cap is
                     // below 1.
@@ -467,9 +467,8 @@ public sealed partial class OrderTakingView
             loading = true;
             pickError = false;
             RenderList();
-            // receiptId is passed on every search, and LoadGiftReceiptAsync checks it before the
-            // pick text.
-            var result = await LoadGiftReceiptAsync(location.Id, id, receiptId);
+            // receiptId is passed only to the first load; a typed search goes by its own text.
+            var result = await LoadGiftReceiptAsync(location.Id, id, id is null ? receiptId : null);
             // An older search can finish after a newer one. Returning here keeps it from
             // overwriting the newer result or clearing the loading state early.
             if (seq != loadSeq)
@@ -497,12 +496,14 @@ public sealed partial class OrderTakingView
         };
         // Typing only clears an error that is showing, and then redraws.
         pick.TextChanged += (_, __) => { if (pickError) { pickError = false; RenderList(); } };
+        // The text the handler wrote itself: its own change event does not take the days off again.
+        string? adjusted = null;
         days.TextChanged += (_, __) =>
         {
             Ux.FieldInForm(dialog, days);
             // Журнал не отдал запись (RefundDaysUnreadable) — поле нельзя оставить
             // пустым: фискалка проставит свои сутки без нашего ведома.
-            if (receipt?.ExchangeDays is null && receipt?.CreatedAt is { } created)
+            if (receipt?.ExchangeDays is null && receipt?.CreatedAt is { } created && days.Text != adjusted)
             {
                 var now = DateTime.UtcNow;
                 // Text that does not parse counts as 0 asked days, which always ends as "0" after
@@ -512,7 +513,7 @@ public sealed partial class OrderTakingView
                 // dated two days ago gives rest = 1 + 2 = 3, so a typed 14 becomes 11, and a typed
                 // 2 clamps to 0.
                 var rest = 1 + (now.Date - Garvora.Pos.Receipts.PosReceiptIndex.ReceiptDay(created).Date).TotalDays;
-                days.Text = ((int)Math.Clamp(asked - rest, 0, int.MaxValue))
+                days.Text = adjusted = ((int)Math.Clamp(asked - rest, 0, int.MaxValue))
                     .ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             RenderList();

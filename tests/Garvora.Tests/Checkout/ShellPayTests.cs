@@ -86,6 +86,26 @@ public sealed class ShellPayTests
         Tap(till.Window!, "pos-gift-receipt-print");
         await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<Garvora.UI.Controls.GarvoraDialog>().Single().GetVisualDescendants()
             .OfType<TextBlock>().Any(b => b.Text == "Отметьте, что попадёт на бумагу"), "печать без позиций промолчала");
+
+        // Another sale, two days old without stored exchange days, its first line since refunded: a number typed in the
+        // dialog opened for the first sale finds it, print stays on, and typed days lose the elapsed days once.
+        var other = JsonNode.Parse("""{"op":"record","receipt":{"locationId":"loc-1","total":300,"currency":"RUB","items":[""" +
+            """{"idx":0,"name":"Эспрессо","qty":1,"unitPrice":150,"lineTotal":150},{"idx":1,"name":"Круассан","qty":1,"unitPrice":150,"lineTotal":150}]}}""")!;
+        other["receipt"]!["createdAt"] = DateTimeOffset.UtcNow.AddDays(-2).ToString("O");
+        var sold = (await till.Staff(auth).PostAsync("/receipts", other, default))!;
+        await till.Staff(auth).PostAsync("/receipts", JsonNode.Parse($$"""{"op":"refund","locationId":"loc-1","saleId":"{{sold["id"]}}","payMethod":"cash","items":[{"idx":0,"qty":1}]}"""), default);
+        var pick = Part<TextBox>(till.Window!, "pos-gift-receipt-pick");
+        pick.Text = sold["number"]!.ToString();
+        // With the till's keyboard shortcuts off, Enter in the field searches instead of confirming the dialog.
+        shell.Session.Prefs.KeyboardShortcutsChoice = false;
+        pick.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await UntilAsync(() => till.Window!.GetVisualDescendants().OfType<TextBlock>().Any(b => b.Text == $"Чек #{sold["number"]} · Кафе на Садовой"), "набранный номер не найден");
+        Assert.Equal("Печать", till.Window!.GetVisualDescendants().OfType<Garvora.UI.Controls.GarvoraDialog>().Single().PrimaryText);
+        var days = Part<TextBox>(till.Window!, "pos-gift-receipt-days");
+        days.Text = "14";
+        for (var i = 0; i < 5; i++) Dispatcher.UIThread.RunJobs();
+        // 14 less today and the two days before (a day either way for the till's zone against UTC).
+        Assert.InRange(int.Parse(days.Text!), 10, 12);
     }
 
     /// <summary>A cashier signed in by PIN on the manager's till pays on his own shift, part by gift card, then wholly by
