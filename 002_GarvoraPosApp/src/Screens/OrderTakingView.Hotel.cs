@@ -76,9 +76,9 @@ public sealed partial class OrderTakingView
                 {
                     if (seq != checkSeq) return;
                     checking = false;
-                    checkedCard = p.Result;
-                    // A null result means the card was not found.
-                    checkError = p.Result is null ? t.NotFound : null;
+                    // A lookup that threw (a timeout passes the model's catch) counts as not checked, like a null result.
+                    checkedCard = p.IsCompletedSuccessfully ? p.Result : null;
+                    checkError = checkedCard is null ? t.NotFound : null;
                     Rebuild();
                 }), System.Threading.Tasks.TaskScheduler.Default);
         }

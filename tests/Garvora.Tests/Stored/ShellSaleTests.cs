@@ -316,6 +316,18 @@ public sealed class ShellSaleTests
         var journal = Path.Combine(till.Dir, "cloud", "rpc", "giftcards.jsonl");
         var loaded = JsonNode.Parse(await UntilAsync(() => File.ReadLines(journal).FirstOrDefault(l => l.Contains("\"load\":true")), "не пополнено"))!["body"]!;
         Assert.Equal(("GIFT5000", 50_000L), ((string?)loaded["code"], (long?)loaded["amountMinor"]));
+
+        // A check the cloud never answers ends at the till's request timeout: the form says the card wasn't checked.
+        Tap(w, "pos-dialog-ok");
+        await till.StopCloudAsync();
+        using var stall = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, new Uri(till.Url).Port);
+        stall.Start();
+        RunCommand(shell, "giftCardLoad");
+        await UntilAsync(() => w.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-giftcard-load-number"), "окно не открылось");
+        Part<TextBox>(w, "pos-giftcard-load-number").Text = "GIFT1000";
+        Tap(w, "pos-giftcard-load-check");
+        await Task.Delay(TimeSpan.FromSeconds(30));
+        await UntilAsync(() => w.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == PosGiftCardLoadTexts.ForLocale("ru").NotFound), "сбой проверки не показан");
     }
 
     [AvaloniaFact]
