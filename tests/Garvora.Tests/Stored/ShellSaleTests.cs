@@ -318,6 +318,7 @@ public sealed class ShellSaleTests
         Assert.Equal(("GIFT5000", 50_000L), ((string?)loaded["code"], (long?)loaded["amountMinor"]));
 
         // A check the cloud never answers ends at the till's request timeout: the form says the card wasn't checked.
+        await UntilAsync(() => w.GetVisualDescendants().Any(c => AutomationProperties.GetAutomationId(c) == "pos-dialog-ok"), "пополнение не показано");
         Tap(w, "pos-dialog-ok");
         await till.StopCloudAsync();
         using var stall = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, new Uri(till.Url).Port);
